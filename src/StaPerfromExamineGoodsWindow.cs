@@ -1,0 +1,99 @@
+using System;
+using Htmlayout;
+using RaldeRix.Model;
+using RaldeRix.Service;
+using RaldeRix.Service.Entity;
+
+namespace RaldeRix.Control
+{
+    [Window(Title = "验货绩效", 
+            View = "statistic/sta_perform/sta_per_examinegoods_view.html",
+            Style = Style.WS_MINIMIZEBOX
+                  | Style.WS_MAXIMIZEBOX
+                | Style.WS_BORDER
+              | Style.WS_RESIZE
+              | Style.WS_CAPTION
+                  | Style.WS_MAIN_WINDOW,
+            Width = 900, Height = 700)]
+    public class StaPerfromExamineGoodsWindow : BaseWindow<object>
+    {
+        /// <summary>
+        /// Values of #date_flag: 0 queries without a date range, 1 with one.
+        /// </summary>
+        private Int32 STAT_NO_DATE = 0;
+        private Int32 STAT_HAVE_DATE = 1;
+
+        public StaPerfromExamineGoodsWindow()
+            : base()
+        { }
+
+        protected override void OnLoad()
+        {
+            String ct_from = Session.Now.ToString("yyyy-MM-dd 00:00:00");
+            String ct_to = Session.Now.ToString("yyyy-MM-dd 23:59:59");
+            Q("#ct_from").SetValue(ct_from)
+                    .SetAttr("defval", ct_from);
+            Q("#ct_to").SetValue(ct_to)
+                    .SetAttr("defval", ct_to);
+            OnClickSearch();
+        }
+
+        [Click("#is_show_deleted_employee")]
+        private void OnClickShowDeletedEmployee()
+        {
+            if (Q("#is_show_deleted_employee").BoolValue == true)
+            {
+                Q("[qp='employee_id']").DbBindSelect("hr_employee_list3");
+            }
+            else
+            {
+                Q("[qp='employee_id']").DbBindSelect("hr_employee_list");
+            }
+        }
+
+        [Click("#btn_search")]
+        private void OnClickSearch()
+        {
+            // Examination queries can be slow; a 180000 ms limit is set.
+            using (DB.Protect(false, 180000))
+            {
+                String filter = this.ToQueryParam(".flat_bar", "[qp]");
+                Int32 date_flag = Q("#date_flag").IntegerValue;
+                Int32 sel_order_type = Q("#sel_order_type").IntegerValue;
+                if (date_flag == STAT_NO_DATE)
+                {
+                    // sel_order_type 1 uses the sales-only queries; every other value falls back
+                    // to the general query.
+                    if (sel_order_type == 1)
+                    {
+                        Q("#perform_list").DbBind("sta_performance_examinegoods_nodate_sales_query", filter);
+                    }
+                    else
+                    {
+                        Q("#perform_list").DbBind("sta_performance_examinegoods_nodate_query", filter);
+                    }
+                }
+                else if (date_flag == STAT_HAVE_DATE)
+                {
+                    if (sel_order_type == 1)
+                    {
+                        Q("#perform_list").DbBind("sta_performance_examinegoods_date_sales_query", filter);
+                    }
+                    else
+                    {
+                        Q("#perform_list").DbBind("sta_performance_examinegoods_date_query", filter);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 导出数据
+        /// </summary>
+        [Click("#btn_export")]
+        private void onClickExport()
+        {
+            ExportListView("#perform_list", true);
+        }
+    }
+}

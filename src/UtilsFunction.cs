@@ -1,0 +1,25 @@
+using RaldeRix.Model;
+namespace RaldeRix.Control
+{
+    public static class UtilsFunction
+    {
+        /// <summary>
+        /// The lookup returns a row only when the barcode matches exactly one goods entry. When the
+        /// barcode matches no entries or several, it returns null.
+        /// </summary>
+        public static Row GetGoodsByBarcode<T>(BaseWindow<T> win, string barcode, int ownerId)
+        {
+            RowSet rows = DB.Rows("goods_barcode_get_by_barcode", ownerId, barcode); ;
+            int rowCount = rows.Count;
+            if (rowCount == 1)
+            {
+                return rows[0];
+            }
+            else if (rowCount > 1)
+            {
+                return null;
+            }
+            return null;
+        }
+    }
+}
