@@ -3,7 +3,7 @@ using Htmlayout;
 using CommonUtil;
 
 namespace RaldeRix.Control {
-	[Window(View = "help/about.html", Title = "关于云仓WMS", Style = Style.SIZEABLE + Style.DIALOG, Width = 540, Height = 320)]
+	[Window(View = "help/about.html", Title = "关于云仓WMS", Style = Style.WS_SIZABLE_DLG, Width = 540, Height = 320)]
 	class AboutWindow : BaseWindow<Object> {
 		public AboutWindow() {
 		}

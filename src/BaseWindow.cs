@@ -120,7 +120,7 @@ namespace RaldeRix.Control
 
 	}
 
-	[WindowAttribute(View = "test.html", Title = "测试", Style = Style.WS_CAPTION | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_SIZEBOX | Style.WindowFlagCenterScreen, Width = 800, Height = 600)]
+	[WindowAttribute(View = "test.html", Title = "测试", Style = Style.WS_CAPTION | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_THICKFRAME, Width = 800, Height = 600)]
 	class TestWindow : BaseWindow<object>
 	{
 		public TestWindow() : base() { }
@@ -290,7 +290,7 @@ namespace RaldeRix.Control
 	/// "title" is optional. Save clears and refills that same list, so the caller reads the result
 	/// from it.
 	/// </summary>
-	[WindowAttribute(Title = "选择地区", View = "common/area_select.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WindowFlagCenterScreen, Width = 760, Height = 540)]
+	[WindowAttribute(Title = "选择地区", View = "common/area_select.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 760, Height = 540)]
 	class AreaSelectWindow : BaseWindow<Dictionary<string, object>>
 	{
 		public AreaSelectWindow() : base() { }
@@ -302,14 +302,14 @@ namespace RaldeRix.Control
 				SetTitle((string)args["title"]);
 			}
 			var root = Q("#area_tree > option:first-child");
-			root.SetState(ElementState.STATE_COLLAPSED, ElementState.STATE_CLEAR);
+			root.SetState(ElementState.STATE_COLLAPSED, 0);
 			var provinces = LDB.Rows("select province_id,name from province");
 			foreach (var province in provinces)
 			{
 				var node = new Element("option", province["name"]);
 				node.SetAttr("value", province["province_id"]);
 				node.SetAttr("level", "1");
-				node.SetState(ElementState.STATE_COLLAPSED, ElementState.STATE_CLEAR);
+				node.SetState(ElementState.STATE_COLLAPSED, 0);
 				root.Append(node);
 			}
 			// Cities come sorted by province, so the province node is looked up only when
@@ -330,10 +330,10 @@ namespace RaldeRix.Control
 				var node = new Element("option", cname);
 				node.SetAttr("value", cid);
 				node.SetAttr("level", "2");
-				node.SetState(ElementState.STATE_COLLAPSED, ElementState.STATE_CLEAR);
+				node.SetState(ElementState.STATE_COLLAPSED, 0);
 				provinceNode.Append(node);
 			}
-			root.SetState(ElementState.STATE_EXPANDED, ElementState.STATE_CLEAR);
+			root.SetState(ElementState.STATE_EXPANDED, 0);
 			var curArea = (List<object>)args["area"];
 			foreach (Dictionary<string, object> ca in curArea)
 			{
@@ -342,7 +342,7 @@ namespace RaldeRix.Control
 				// Saved entries whose province and city pair is not in the tree are skipped.
 				var node = root.Q(string.Format(":root > option[value='{0}'] > option[value='{1}']", pid, cid));
 				if (node != null)
-					node.SetState(ElementState.STATE_CHECKED, ElementState.STATE_CLEAR);
+					node.SetState(ElementState.STATE_CHECKED, 0);
 			}
 			OnRefresh();
 		}
@@ -376,11 +376,11 @@ namespace RaldeRix.Control
 					allnone = false;
 					if (count2all < count2 - 1)
 					{
-						child1.SetState(ElementState.STATE_INCOMPLETE, ElementState.STATE_CLEAR);
+						child1.SetState(ElementState.STATE_INCOMPLETE, 0);
 					}
 					else
 					{
-						child1.SetState(ElementState.STATE_CHECKED, ElementState.STATE_CLEAR);
+						child1.SetState(ElementState.STATE_CHECKED, 0);
 						++count1all;
 					}
 				}
@@ -390,11 +390,11 @@ namespace RaldeRix.Control
 				{
 					if (count1all < count1 - 1)
 					{
-						root.SetState(ElementState.STATE_INCOMPLETE, ElementState.STATE_CLEAR);
+						root.SetState(ElementState.STATE_INCOMPLETE, 0);
 					}
 					else
 					{
-						root.SetState(ElementState.STATE_CHECKED, ElementState.STATE_CLEAR);
+						root.SetState(ElementState.STATE_CHECKED, 0);
 					}
 				}
 			}

@@ -23,7 +23,7 @@ namespace RaldeRix.Control
     [Htmlayout.Click("#btn_new")]
     void OnNew()
     {
-      var ret = DoModal<BrandEditWindow, int>();
+      var ret = DoModal<BrandEditWindow, int>(null, 0);
       if(ret == 1)
       {
         Q("#goods_brand").Xcall("refresh", new object[] {});
@@ -42,7 +42,7 @@ namespace RaldeRix.Control
       }
 
       var rec_id = (int)tr.RecId();
-      var ret = DoModal<BrandEditWindow, int>(r:rec_id);
+      var ret = DoModal<BrandEditWindow, int>(null, rec_id);
       if (ret == 1)
       {
         // Only the edited row is reloaded; rec_id is set again because the rebind replaces the

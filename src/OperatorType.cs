@@ -1,14 +1,8 @@
 using System.Windows.Forms;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Model.BaseBusiness;
-using RaldeRix.Service.Printer.Base;
-using RaldeRix.Service.Printer;
 using Htmlayout;
-using RaldeRix.Service.SearchService;
 using CommonUtil;
-using RaldeRix.Service.Conf;
-using RaldeRix.Business.GoodsConvert;
 
 namespace RaldeRix.Control
 {

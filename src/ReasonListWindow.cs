@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Htmlayout;
-using RaldeRix.CommonUtil;
+using CommonUtil;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control
@@ -13,8 +13,7 @@ namespace RaldeRix.Control
     /// that single class.
     /// </summary>
     [Window(View = "setting/basic/reason_list.html",
-                Style = Style.WS_CHILD | Style.STYLE_TITLEBAR | Style.WS_CAPTION |
-                Style.STYLE_RESIZE | Style.STYLE_CONTROLS | Style.STYLE_CENTER_PARENT | Style.STYLE_BACKGROUND_TYPE,
+                Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_THICKFRAME,
                 Title = "原因列表", Width = 900, Height = 600)]
     public class ReasonListWindow : BaseWindow<Dictionary<string, object>>
     {
@@ -182,7 +181,7 @@ namespace RaldeRix.Control
                 }
                 Dictionary<string, object> Row = element.Inputs("[field]:not([not_update]):not([not_insert])");
                 long nRecId = element.RecId();
-                Row["priority"] = element.GetData<int>("priority");
+                Row["priority"] = element.GetData("priority");
                 detail.Add(new object[] { nRecId, Window.ToQueryParam(Row) });
             }, "tr[changed]");
 
@@ -207,7 +206,7 @@ namespace RaldeRix.Control
                     Alert("存在重复的原因描述!");
                     return;
                 }
-                Alert("保存失败:{0}".FormatWith(err.Message));
+                Alert(string.Format("保存失败:{0}", err.Message));
                 return;
             }
             Alert("保存成功!");
@@ -234,9 +233,9 @@ namespace RaldeRix.Control
             {
                 return;
             }
-            int temp = prev.GetData<int>("priority");
+            int temp = prev.GetData("priority");
             prev.SetAttr("changed", true, true)
-                .SetData("priority", sel.GetData<int>("priority"));
+                .SetData("priority", sel.GetData("priority"));
             sel.SetAttr("changed", true, true)
                 .SetData("priority", temp);
             sel.Swap(prev);
@@ -261,9 +260,9 @@ namespace RaldeRix.Control
             {
                 return;
             }
-            int temp = next.GetData<int>("priority");
+            int temp = next.GetData("priority");
             next.SetAttr("changed", true, true)
-                .SetData("priority", sel.GetData<int>("priority"));
+                .SetData("priority", sel.GetData("priority"));
             sel.SetAttr("changed", true, true)
                 .SetData("priority", temp);
             sel.Swap(next);

@@ -5,7 +5,7 @@ using RaldeRix;
 using CommonUtil;
 
 namespace RaldeRix.Control {
-	[Window(View = "help/welcome.html", Title = "欢迎", Style = Style.SIZEABLE + Style.DIALOG, Width = 960, Height = 640)]
+	[Window(View = "help/welcome.html", Title = "欢迎", Style = Style.WS_SIZABLE_DLG, Width = 960, Height = 640)]
 	class WelcomeWindow : BaseWindow<Object> {
 		public WelcomeWindow() {
 		}

@@ -25,14 +25,14 @@ namespace RaldeRix.Control {
             var win = (ErrorListWindow)Window.FromName("ErrorListWindow");
             if (win != null) {
                 win.Load(arg);
-                win.ShowWindow((int)ShowWindowCmd.SW_SHOWNORMAL);
+                win.ShowWindow(SW_SHOWNORMAL);
                 return win;
             }
             return (ErrorListWindow)owner.MakeWindow("ErrorListWindow", arg);
         }
 
         public void Hide() {
-            ShowWindow((int)ShowWindowCmd.SW_HIDE);
+            ShowWindow(SW_HIDE);
         }
 
         protected override void OnLoad() {
@@ -320,7 +320,7 @@ namespace RaldeRix.Control {
         public Func<PrintTemplate, List<long>, object, List<PrintData>> GetPrintData;
     }
 
-    [Window(View = "common/print_preview.html", Title = "打印预览", Style = Style.popup, Width = 1000, Height = 700)]
+    [Window(View = "common/print_preview.html", Title = "打印预览", Style = Style.WS_POPUP, Width = 1000, Height = 700)]
     class PrintPreviewWindow : BaseWindow<PrintPreviewParams> {
         PrintTemplate template;
         string width, height;
@@ -429,7 +429,7 @@ namespace RaldeRix.Control {
     #endregion
 
     #region  打印设置
-    [Window(View = "common/print_setting.html", Title = "打印设置", Width = 600, Height = 300, Style = Style.popup)]
+    [Window(View = "common/print_setting.html", Title = "打印设置", Width = 600, Height = 300, Style = Style.WS_POPUP)]
     class CommonPrintSettingWindow : BaseWindow<Dictionary<string, object>> {
         public CommonPrintSettingWindow() : base() { }
 
@@ -469,9 +469,9 @@ namespace RaldeRix.Control {
 
             // Silent mode skips the dialog only when auto-print is on and both a printer and a
             // template are stored; otherwise the settings window opens.
-            if (slient && LDB.Cfg.Get<int>("print_" + t + "_auto", 0) != 0) {
-                param["printer"] = LDB.Cfg.Get<string>("print_printer_" + t, string.Empty);
-                param["template"] = LDB.Cfg.Get<int>("print_temp_" + t, 0);
+            if (slient && LDB.Cfg.Get("print_" + t + "_auto", 0) != 0) {
+                param["printer"] = LDB.Cfg.Get("print_printer_" + t, string.Empty);
+                param["template"] = LDB.Cfg.Get("print_temp_" + t, 0);
                 if (!string.IsNullOrEmpty((string)param["printer"])
                     && param["template"].ToInteger() != 0) {
                     param["action"] = "print";
@@ -544,7 +544,7 @@ namespace RaldeRix.Control {
         }
     }
 
-    [Window(View = "common/select_printer.html", Title = "选择打印机", Width = 400, Height = 300, Style = Style.popup)]
+    [Window(View = "common/select_printer.html", Title = "选择打印机", Width = 400, Height = 300, Style = Style.WS_POPUP)]
     class SelectPrinterWindow : BaseWindow<Dictionary<string, object>> {
         public SelectPrinterWindow() : base() { }
 
@@ -579,7 +579,7 @@ namespace RaldeRix.Control {
     #endregion
 
     #region 便签
-    [Window(View = "common/note.html", Title = "便签", Width = 600, Height = 400, Style = Style.main)]
+    [Window(View = "common/note.html", Title = "便签", Width = 600, Height = 400, Style = Style.WS_OVERLAPPEDWINDOW)]
     class NoteEditWindow : BaseWindow<Dictionary<string, object>> {
         public NoteEditWindow() : base() { }
 
@@ -619,7 +619,7 @@ namespace RaldeRix.Control {
         }
     }
 
-    [Window(View = "common/note.html", Title = "编辑扩展框", Width = 600, Height = 400, Style = Style.main)]
+    [Window(View = "common/note.html", Title = "编辑扩展框", Width = 600, Height = 400, Style = Style.WS_OVERLAPPEDWINDOW)]
     class ExpandEditDisplayWindow : BaseWindow<Dictionary<string, object>> {
         public ExpandEditDisplayWindow() : base() { }
 
@@ -646,7 +646,7 @@ namespace RaldeRix.Control {
     }
     #endregion
 
-    [Window(View = "common/select_position.html", Title = "选择货位", Width = 800, Height = 600, Style = Style.main)]
+    [Window(View = "common/select_position.html", Title = "选择货位", Width = 800, Height = 600, Style = Style.WS_OVERLAPPEDWINDOW)]
     class PositionSelectWindow : BaseWindow<Dictionary<string, object>> {
         int warehouseId;
         public PositionSelectWindow() : base() { }

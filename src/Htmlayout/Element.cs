@@ -775,7 +775,7 @@ namespace Htmlayout {
             }
         }
 
-        public object S(string selector)
+        public dynamic S(string selector)
         {
             return new ElementSet(this, selector);
         }

@@ -36,7 +36,7 @@ namespace Htmlayout
         /// <summary>
         /// Subclasses keep this default group unless they set Code themselves.
         /// </summary>
-        public uint Code = HTMLayout.HANDLE_BEHAVIOR_EVENT;
+        public uint Code = (uint)EventGroups.HANDLE_BEHAVIOR_EVENT;
         public uint Cmd;
         public string Target;
 
@@ -52,7 +52,7 @@ namespace Htmlayout
     {
         public ClickAttribute(string target) : base(target)
         {
-            Cmd = BEHAVIOR_EVENTS.BUTTON_CLICK;
+            Cmd = (uint)BehaviorEvents.BUTTON_CLICK;
         }
     }
 
@@ -61,7 +61,7 @@ namespace Htmlayout
     {
         public PressAttribute(string target) : base(target)
         {
-            Cmd = BEHAVIOR_EVENTS.BUTTON_PRESS;
+            Cmd = (uint)BehaviorEvents.BUTTON_PRESS;
         }
     }
 
@@ -81,7 +81,7 @@ namespace Htmlayout
     {
         public ClickTRAttribute(string target) : base(target)
         {
-            Cmd = BEHAVIOR_EVENTS.TABLE_ROW_CLICK;
+            Cmd = (uint)BehaviorEvents.TABLE_ROW_CLICK;
         }
     }
 
@@ -90,7 +90,7 @@ namespace Htmlayout
     {
         public DblClickTRAttribute(string target) : base(target)
         {
-            Cmd = BEHAVIOR_EVENTS.TABLE_ROW_DBL_CLICK;
+            Cmd = (uint)BehaviorEvents.TABLE_ROW_DBL_CLICK;
         }
     }
 
@@ -108,7 +108,7 @@ namespace Htmlayout
     {
         public SelectChangedAttribute(string target) : base(target)
         {
-            Cmd = BEHAVIOR_EVENTS.SELECT_SELECTION_CHANGED;
+            Cmd = (uint)BehaviorEvents.SELECT_SELECTION_CHANGED;
         }
     }
 
@@ -117,7 +117,7 @@ namespace Htmlayout
     {
         public ButtonStateChangedAttribute(string target) : base(target)
         {
-            Cmd = BEHAVIOR_EVENTS.BUTTON_STATE_CHANGED;
+            Cmd = (uint)BehaviorEvents.BUTTON_STATE_CHANGED;
         }
     }
 
@@ -126,7 +126,7 @@ namespace Htmlayout
     {
         public SelectStateChangedAttribute(string target) : base(target)
         {
-            Cmd = BEHAVIOR_EVENTS.SELECT_STATE_CHANGED;
+            Cmd = (uint)BehaviorEvents.SELECT_STATE_CHANGED;
         }
     }
 
@@ -135,7 +135,7 @@ namespace Htmlayout
     {
         public EditValueChangedAttribute(string target) : base(target)
         {
-            Cmd = BEHAVIOR_EVENTS.EDIT_VALUE_CHANGED;
+            Cmd = (uint)BehaviorEvents.EDIT_VALUE_CHANGED;
         }
     }
 
@@ -154,7 +154,7 @@ namespace Htmlayout
     {
         public PopupDismissedAttribute(string target) : base(target)
         {
-            Cmd = BEHAVIOR_EVENTS.POPUP_DISMISSED;
+            Cmd = (uint)BehaviorEvents.POPUP_DISMISSED;
         }
     }
 
@@ -165,7 +165,7 @@ namespace Htmlayout
         {
             // Focus handlers need the focus group; a Cmd without the matching Code would never be
             // dispatched.
-            Code = HTMLayout.HANDLE_FOCUS;
+            Code = (uint)EventGroups.HANDLE_FOCUS;
             // The two focus commands are 32768 and 32769; got and lost differ only by this value.
             Cmd = 32768u;
         }
@@ -176,7 +176,7 @@ namespace Htmlayout
     {
         public LostFocusAttribute(string target) : base(target)
         {
-            Code = HTMLayout.HANDLE_FOCUS;
+            Code = (uint)EventGroups.HANDLE_FOCUS;
             Cmd = 32769u;
         }
     }
@@ -187,8 +187,8 @@ namespace Htmlayout
         public MouseDownAttribute(string target) : base(target)
         {
             // Mouse attributes switch Code to the mouse group so Cmd is read as a mouse event.
-            Code = HTMLayout.HANDLE_MOUSE;
-            Cmd = MOUSE_EVENTS.MOUSE_DOWN;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.MOUSE_DOWN;
         }
     }
 
@@ -197,8 +197,8 @@ namespace Htmlayout
     {
         public MouseUpAttribute(string target) : base(target)
         {
-            Code = HTMLayout.HANDLE_MOUSE;
-            Cmd = MOUSE_EVENTS.MOUSE_UP;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.MOUSE_UP;
         }
     }
 
@@ -207,8 +207,8 @@ namespace Htmlayout
     {
         public MouseClickAttribute(string target) : base(target)
         {
-            Code = HTMLayout.HANDLE_MOUSE;
-            Cmd = MOUSE_EVENTS.MOUSE_CLICK;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.MOUSE_CLICK;
         }
     }
 
@@ -217,8 +217,8 @@ namespace Htmlayout
     {
         public MouseDblClickAttribute(string target) : base(target)
         {
-            Code = HTMLayout.HANDLE_MOUSE;
-            Cmd = MOUSE_EVENTS.MOUSE_DCLICK;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.MOUSE_DCLICK;
         }
     }
 
@@ -227,8 +227,8 @@ namespace Htmlayout
     {
         public DropAttribute(string target) : base(target)
         {
-            Code = HTMLayout.HANDLE_MOUSE;
-            Cmd = MOUSE_EVENTS.DROP;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.DROP;
         }
     }
 
@@ -238,8 +238,8 @@ namespace Htmlayout
         public KeyDownAttribute(string target) : base(target)
         {
             // Key attributes switch Code to the key group so Cmd is read as a key event.
-            Code = HTMLayout.HANDLE_KEY;
-            Cmd = KEY_EVENTS.KEY_DOWN;
+            Code = (uint)EventGroups.HANDLE_KEY;
+            Cmd = (uint)KeyEvents.KEY_DOWN;
         }
     }
 
@@ -248,8 +248,8 @@ namespace Htmlayout
     {
         public KeyUpAttribute(string target) : base(target)
         {
-            Code = HTMLayout.HANDLE_KEY;
-            Cmd = KEY_EVENTS.KEY_UP;
+            Code = (uint)EventGroups.HANDLE_KEY;
+            Cmd = (uint)KeyEvents.KEY_UP;
         }
     }
 
@@ -258,8 +258,8 @@ namespace Htmlayout
     {
         public KeyCharAttribute(string target) : base(target)
         {
-            Code = HTMLayout.HANDLE_KEY;
-            Cmd = KEY_EVENTS.KEY_CHAR;
+            Code = (uint)EventGroups.HANDLE_KEY;
+            Cmd = (uint)KeyEvents.KEY_CHAR;
         }
     }
 }

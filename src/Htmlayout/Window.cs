@@ -271,6 +271,9 @@ namespace Htmlayout
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void UnwatchPrinter(int threadId);
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public extern void SetVideoCB(Action<String> cb);
+
         /// <summary>
         /// Only for dialog
         /// </summary>
@@ -382,7 +385,7 @@ namespace Htmlayout
             Q(tabSelector).S(":root > [name]").RemoveAttr("tab_key");
             if (tr != null)
             {
-                tr.SetState(0, ElementState.CURRENT | ElementState.CHECKED, true);
+                tr.SetState(0, ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, true);
             }
         }
         #endregion
@@ -525,7 +528,7 @@ namespace Htmlayout
                     Delegate d;
                     switch (a.Code)
                     {
-                        case (int)HTMLAYOUT_EVENTS.HANDLE_BEHAVIOR_EVENT:
+                        case (int)EventGroups.HANDLE_BEHAVIOR_EVENT:
                             switch (length)
                             {
                                 case 0:
@@ -583,7 +586,7 @@ namespace Htmlayout
                                     throw new ArgumentException("wrong paramster count for event handler: " + m.Name);
                             }
                             break;
-                        case (int)HTMLAYOUT_EVENTS.HANDLE_KEY:
+                        case (int)EventGroups.HANDLE_KEY:
                             switch (length)
                             {
                                 case 0:
@@ -635,7 +638,7 @@ namespace Htmlayout
                                     throw new ArgumentException("wrong paramster count for event handler: " + m.Name);
                             }
                             break;
-                        case (int)HTMLAYOUT_EVENTS.HANDLE_FOCUS:
+                        case (int)EventGroups.HANDLE_FOCUS:
                             switch (length)
                             {
                                 case 0:
@@ -696,7 +699,7 @@ namespace Htmlayout
                                     throw new ArgumentException("wrong paramster count for event handler: " + m.Name);
                             }
                             break;
-                        case (int)HTMLAYOUT_EVENTS.HANDLE_MOUSE:
+                        case (int)EventGroups.HANDLE_MOUSE:
                             switch (length)
                             {
                                 case 0:

@@ -823,6 +823,22 @@ namespace RaldeRix.Model
 	}
 	public class Cache
 	{
+		public static readonly CfgReader Config = new CfgReader();
+		/// <summary>
+		/// Typed reads of the cached settings: Cache.Config.Get("name", false).
+		/// </summary>
+		public class CfgReader
+		{
+			public T Get<T>(string name, T def = default(T))
+			{
+				string val = GetCfg(name, null);
+				if (val == null)
+					return def;
+				if (typeof(T) == typeof(bool))
+					return (T)(object)val.ToBool();
+				return (T)Convert.ChangeType(val, typeof(T));
+			}
+		}
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		public extern static string GetItem(string sql, Int32 key, string def = null);
 		[MethodImpl(MethodImplOptions.InternalCall)]

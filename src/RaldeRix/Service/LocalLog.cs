@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Runtime.CompilerServices;
-using Message;
 using RaldeRix.Model;
 
 namespace RaldeRix.Service

@@ -7,7 +7,6 @@ using System.Drawing.Printing;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Windows;
-using Bayarea;
 using CommonUtil;
 using System.IO.Ports;
 using System.IO.Compression;

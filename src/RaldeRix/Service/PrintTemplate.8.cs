@@ -20,7 +20,7 @@ namespace RaldeRix.Service
             // A background image applies only when the template has a truthy "image" entry.
             // Otherwise bgImg is reset to null, so an image from a previously loaded template does
             // not carry over.
-            if ("image".In(obj) && ToBool(obj["image"]))
+            if ("image".In((object)obj) && ToBool(obj["image"]))
             {
                 string path = Session.GetAppDir() + @"images\express\" + obj["image"];
                                 
@@ -63,6 +63,21 @@ namespace RaldeRix.Service
             dynamic obj = JSON.Parse((string)row["json"]);
 
             LoadTemplate(name, obj);
+        }
+
+        /// <summary>
+        /// Lays the template's nodes out in a block named name under #template rather than in the
+        /// page body; LoadDoc clears #template, so these blocks last until the next LoadDoc.
+        /// </summary>
+        void LoadTemplate(string name, dynamic obj)
+        {
+            Htmlayout.Element tpl = new Htmlayout.Element("div").SetAttr("name", name);
+            dom.Q("#template").Append(tpl);
+
+            LoadFont(tpl, obj);
+
+            foreach (dynamic node in obj["nodes"])
+                LoadSprite(tpl, node, tpl, tables);
         }
     }
 }

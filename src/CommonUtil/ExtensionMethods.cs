@@ -1,0 +1,92 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace CommonUtil
+{
+    /// <summary>
+    /// Loose conversions of values that come from the view, the server or JSON: null, DBNull and
+    /// empty text count as zero / false; numbers may arrive as text.
+    /// </summary>
+    public static class ExtensionMethods
+    {
+        static bool IsBlank(object v)
+        {
+            return v == null || v is DBNull || (v is string && ((string)v).Trim().Length == 0);
+        }
+
+        public static int ToInteger(this object v)
+        {
+            if (IsBlank(v)) return 0;
+            if (v is bool) return (bool)v ? 1 : 0;
+            if (v is string) return (int)decimal.Parse((string)v, NumberStyles.Float, CultureInfo.InvariantCulture);
+            return Convert.ToInt32(v, CultureInfo.InvariantCulture);
+        }
+
+        public static long ToLong(this object v)
+        {
+            if (IsBlank(v)) return 0;
+            if (v is bool) return (bool)v ? 1 : 0;
+            if (v is string) return (long)decimal.Parse((string)v, NumberStyles.Float, CultureInfo.InvariantCulture);
+            return Convert.ToInt64(v, CultureInfo.InvariantCulture);
+        }
+
+        public static decimal ToDecimal(this object v)
+        {
+            if (IsBlank(v)) return 0;
+            if (v is bool) return (bool)v ? 1 : 0;
+            if (v is string) return decimal.Parse((string)v, NumberStyles.Float, CultureInfo.InvariantCulture);
+            return Convert.ToDecimal(v, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// "true" and any non-zero number are true; "false", zero, blank and null are false.
+        /// </summary>
+        public static bool ToBool(this object v)
+        {
+            if (IsBlank(v)) return false;
+            if (v is bool) return (bool)v;
+            var s = v as string;
+            if (s != null)
+            {
+                bool b;
+                if (bool.TryParse(s.Trim(), out b)) return b;
+                return s.ToDecimal() != 0;
+            }
+            if (v is IConvertible)
+                return Convert.ToDecimal(v, CultureInfo.InvariantCulture) != 0;
+            // Any other object (an element, a row) is true for being there.
+            return true;
+        }
+
+        /// <summary>
+        /// Whether the key names an entry of a dictionary (a decoded JSON object, a Row).
+        /// </summary>
+        public static bool In(this string key, object o)
+        {
+            var generic = o as IDictionary<string, object>;
+            if (generic != null) return generic.ContainsKey(key);
+            var dict = o as IDictionary;
+            return dict != null && dict.Contains(key);
+        }
+
+        /// <summary>
+        /// Rounded to the given digits (a negative count keeps them all); trimZeros drops trailing
+        /// zeros after the point, so 1.50 gives "1.5" and 2.00 gives "2".
+        /// </summary>
+        public static string ToString(this decimal v, int digits, bool trimZeros)
+        {
+            var s = digits < 0 ? v.ToString(CultureInfo.InvariantCulture)
+                : Math.Round(v, digits, MidpointRounding.AwayFromZero).ToString("F" + digits, CultureInfo.InvariantCulture);
+            if (trimZeros && s.IndexOf('.') >= 0)
+                s = s.TrimEnd('0').TrimEnd('.');
+            return s;
+        }
+
+        public static bool IsNullOrEmpty<T>(this ICollection<T> c)
+        {
+            return c == null || c.Count == 0;
+        }
+    }
+}

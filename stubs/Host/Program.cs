@@ -1,0 +1,75 @@
+// Part of the stand-in host: the start. It binds the externs of src/ first, then opens what the
+// native program opened at login (the main frame with MainWindowHook, then WelcomeWindow), or the
+// window named on the command line, and reads the typed commands of shared/HOST.md.
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace Host
+{
+    public static class Program
+    {
+        static bool booted;
+
+        public static int Main(string[] args)
+        {
+            Boot();
+            Start(args);
+            Native.Unregister();
+            return 0;
+        }
+
+        /// <summary>
+        /// Binds every extern before any project method that calls one is compiled.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Boot()
+        {
+            if (booted)
+                return;
+            booted = true;
+            Dom.Register();
+            Dom.RegisterElementCalls();
+            Services.Register();
+        }
+
+        /// <summary>
+        /// The folder that holds views/ and db/: the working folder or one above the program.
+        /// </summary>
+        public static string Root()
+        {
+            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+                if (Directory.Exists(Path.Combine(dir.FullName, "views")) && Directory.Exists(Path.Combine(dir.FullName, "db")))
+                    return dir.FullName;
+            return Directory.GetCurrentDirectory();
+        }
+
+        /// <summary>
+        /// Connects DB to the server stand-in and LDB to the local database file.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Connect()
+        {
+            var root = Root();
+            Shell.ViewsDir = Path.Combine(root, "views");
+            RaldeRix.Model.DB.SetConnection((IntPtr)Server.Remote);
+            RaldeRix.Model.LDB.SetConnection((IntPtr)Server.Local);
+            Server.OpenLocal(Environment.GetEnvironmentVariable("WMS_LOCAL_DB") ?? Path.Combine(root, "local.db"), Path.Combine(root, "db", "local.sql"));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void Start(string[] args)
+        {
+            Connect();
+            if (args.Length == 0)
+            {
+                Shell.Open("MainWindowHook", null);
+                Shell.Open("WelcomeWindow", null);
+            }
+            else
+                Shell.Open(args[0], args.Length > 1 ? CommonUtil.JSON.Decode(args[1]) : null);
+            Services.RunPending();
+            Shell.Run(Console.In);
+        }
+    }
+}

@@ -1,0 +1,412 @@
+// Part of the stand-in host: the window manager and the typed commands of shared/HOST.md.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Htmlayout;
+using Newtonsoft.Json;
+
+namespace Host
+{
+    public static class Shell
+    {
+        public static TextWriter Out = Console.Out;
+        public static string ViewsDir = "views";
+        public const string MainView = "main.html";
+
+        // One open window: its object, its view's root element and the handlers it registered.
+        public class Win
+        {
+            public int Id;
+            public string Class;
+            public Window Window;
+            public IntPtr Root;
+            public int? EndCode;
+            public readonly List<Entry> Entries = new List<Entry>();
+        }
+
+        public class Entry
+        {
+            public uint Code, Cmd;
+            public string Target;
+            public Delegate Callback;
+        }
+
+        static readonly Dictionary<int, Win> windows = new Dictionary<int, Win>();
+        static readonly List<Win> stack = new List<Win>();
+        static readonly Queue<bool> answers = new Queue<bool>();
+        static int lastId;
+        static bool quitting;
+        static TextReader input = TextReader.Null;
+        static readonly MethodInfo createInstance = typeof(Window).GetMethod("CreateInstance", BindingFlags.NonPublic | BindingFlags.Static);
+        static readonly MethodInfo setHandle = typeof(Element).GetMethod("SetHandle", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly MethodInfo onLoad = typeof(Window).GetMethod("OnLoad", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly FieldInfo handleField = typeof(Element).GetField("handle", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        public static void Print(string line)
+        {
+            Out.WriteLine(line);
+            Out.Flush();
+        }
+
+        public static IntPtr H(Element e)
+        {
+            return e == null ? IntPtr.Zero : ((System.Runtime.InteropServices.HandleRef)handleField.GetValue(e)).Handle;
+        }
+
+        public static Win Current { get { return stack.Count == 0 ? null : stack[stack.Count - 1]; } }
+
+        public static Win ById(IntPtr inst)
+        {
+            Win w;
+            windows.TryGetValue((int)inst, out w);
+            return w;
+        }
+
+        public static Win Of(Window window)
+        {
+            return windows.Values.FirstOrDefault(w => ReferenceEquals(w.Window, window));
+        }
+
+        /// <summary>
+        /// What the native program did for a window: create it by class name (which registers its
+        /// handlers), load its view as its own element, then OnLoad.
+        /// </summary>
+        public static Win Open(string className, object args, string title = null)
+        {
+            var win = new Win { Id = ++lastId, Class = className };
+            windows[win.Id] = win;
+            var w = (Window)createInstance.Invoke(null, new object[] { (IntPtr)win.Id, className, args });
+            if (w == null)
+            {
+                windows.Remove(win.Id);
+                Print("NO WINDOW " + className);
+                return null;
+            }
+            var attr = (WindowAttribute)Attribute.GetCustomAttribute(w.GetType(), typeof(WindowAttribute));
+            win.Window = w;
+            win.Root = Dom.Load(Path.Combine(ViewsDir, string.IsNullOrEmpty(attr?.View) ? MainView : attr.View.TrimStart('/')));
+            setHandle.Invoke(w, new object[] { win.Root });
+            stack.Add(win);
+            Print("OPEN " + className);
+            Guard(() => onLoad.Invoke(w, null));
+            return win;
+        }
+
+        public static void Close(Win win, int code)
+        {
+            if (!stack.Remove(win))
+                return;
+            windows.Remove(win.Id);
+            Print("CLOSE " + win.Class + " " + code);
+        }
+
+        /// <summary>
+        /// A nested command loop that runs until the dialog ends; its code is returned.
+        /// </summary>
+        public static int DoModal(string className, object args, string title)
+        {
+            var win = Open(className, args, title);
+            if (win == null)
+                return 0;
+            modal.Add(win);
+            Services.RunPending();
+            while (win.EndCode == null && !quitting)
+            {
+                var line = input.ReadLine();
+                if (line == null)
+                    break;
+                Execute(line);
+            }
+            modal.Remove(win);
+            var code = win.EndCode ?? Window.IDCANCEL;
+            Close(win, code);
+            return code;
+        }
+
+        /// <summary>
+        /// A dialog's loop closes it once its code is set; any other window closes at once.
+        /// </summary>
+        public static void EndDialog(Win win, int code)
+        {
+            if (win == null)
+                return;
+            win.EndCode = code;
+            if (!modal.Contains(win))
+                Close(win, code);
+        }
+        static readonly HashSet<Win> modal = new HashSet<Win>();
+
+        public static bool Confirm(string message)
+        {
+            var yes = answers.Count == 0 || answers.Dequeue();
+            Print("CONFIRM " + message + " -> " + (yes ? "yes" : "no"));
+            return yes;
+        }
+
+        public static void Run(TextReader reader)
+        {
+            input = reader;
+            string line;
+            while (!quitting && (line = input.ReadLine()) != null)
+                Execute(line);
+        }
+
+        /// <summary>
+        /// Runs a handler or OnLoad as the native program did: an exception that escapes it is
+        /// printed, and the program goes on.
+        /// </summary>
+        static void Guard(Action a)
+        {
+            try
+            {
+                a();
+            }
+            catch (Exception ex)
+            {
+                while (ex is TargetInvocationException && ex.InnerException != null)
+                    ex = ex.InnerException;
+                Print("EXCEPTION " + ex.GetType().Name + ": " + ex.Message);
+            }
+        }
+
+        // "SEL rest": a selector with spaces is written in quotes.
+        static string[] SplitSelector(string rest)
+        {
+            rest = rest.Trim();
+            if (rest.StartsWith("\"") || rest.StartsWith("'"))
+            {
+                int end = rest.IndexOf(rest[0], 1);
+                return new[] { rest.Substring(1, end - 1), rest.Substring(end + 1).Trim() };
+            }
+            int sp = rest.IndexOf(' ');
+            return sp < 0 ? new[] { rest, "" } : new[] { rest.Substring(0, sp), rest.Substring(sp + 1).Trim() };
+        }
+
+        static IntPtr Find(string sel)
+        {
+            var win = Current;
+            var h = win == null ? IntPtr.Zero : (sel == "" ? win.Root : Dom.FindFirst(win.Root, sel));
+            if (h == IntPtr.Zero)
+                Print("NOT FOUND " + sel);
+            return h;
+        }
+
+        public static void Execute(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#"))
+                return;
+            int sp = line.IndexOf(' ');
+            var verb = sp < 0 ? line : line.Substring(0, sp);
+            var rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+            IntPtr h;
+            switch (verb)
+            {
+                case "open":
+                    var parts = SplitSelector(rest);
+                    Open(parts[0], parts[1] == "" ? null : CommonUtil.JSON.Decode(parts[1]));
+                    break;
+                case "reply":
+                    var r = SplitSelector(rest);
+                    Server.Reply(r[0], r[1]);
+                    break;
+                case "yes":
+                case "no":
+                    answers.Enqueue(verb == "yes");
+                    break;
+                case "show":
+                    if ((h = Find(rest)) != IntPtr.Zero)
+                        Print(Dom.Show(h));
+                    break;
+                case "close":
+                    EndDialog(Current, Window.IDCANCEL);
+                    break;
+                case "quit":
+                    quitting = true;
+                    break;
+                case "click":
+                    if ((h = Find(rest)) != IntPtr.Zero)
+                        Guard(() => Click(h));
+                    break;
+                case "dblclick":
+                    if ((h = Find(rest)) != IntPtr.Zero)
+                        Guard(() => DblClick(h));
+                    break;
+                case "select":
+                    if ((h = Find(rest)) != IntPtr.Zero)
+                        Guard(() => Select(h));
+                    break;
+                case "menu":
+                    if ((h = Find(rest)) != IntPtr.Zero)
+                        Guard(() => Behavior(h, (uint)BehaviorEvents.MENU_ITEM_CLICK));
+                    break;
+                case "set":
+                    var s = SplitSelector(rest);
+                    if ((h = Find(s[0])) != IntPtr.Zero)
+                        Guard(() => Set(h, s[1]));
+                    break;
+                case "check":
+                    var c = SplitSelector(rest);
+                    if ((h = Find(c[0])) != IntPtr.Zero)
+                        Guard(() => Check(h, c[1] != "off"));
+                    break;
+                case "key":
+                    var k = SplitSelector(rest);
+                    if ((h = Find(k[0])) != IntPtr.Zero)
+                        Guard(() => Key(h, k[1]));
+                    break;
+                default:
+                    Print("UNKNOWN COMMAND " + verb);
+                    break;
+            }
+            Guard(Services.RunPending);
+        }
+
+        const uint Behavior_ = 0x100, Mouse = 1, KeyGroup = 2;
+
+        static void Click(IntPtr h)
+        {
+            Dispatch(h, Mouse, (uint)MouseEvents.MOUSE_CLICK, h, 0);
+            if (IsToggle(h))
+            {
+                Dom.SetState(h, Dom.GetState(h) ^ (uint)ElementState.STATE_CHECKED, 0);
+                if ((Dom.GetState(h) & (uint)ElementState.STATE_CHECKED) == 0 && IsRadio(h))
+                    Dom.SetState(h, (uint)ElementState.STATE_CHECKED, 0);
+                Behavior(h, (uint)BehaviorEvents.BUTTON_STATE_CHANGED);
+            }
+            Behavior(h, (uint)BehaviorEvents.BUTTON_CLICK);
+        }
+
+        static void DblClick(IntPtr h)
+        {
+            Dispatch(h, Mouse, (uint)MouseEvents.MOUSE_DCLICK, h, 0);
+            var tr = Dom.SelectParent(h, "tr", 0);
+            if (tr != IntPtr.Zero)
+            {
+                SelectRow(tr);
+                Behavior(tr, (uint)BehaviorEvents.TABLE_ROW_DBL_CLICK);
+            }
+        }
+
+        // A row click checks and makes current that row alone; an option becomes its select's value.
+        static void Select(IntPtr h)
+        {
+            var tr = Dom.SelectParent(h, "tr", 0);
+            if (tr != IntPtr.Zero)
+            {
+                SelectRow(tr);
+                Behavior(tr, (uint)BehaviorEvents.TABLE_ROW_CLICK);
+                return;
+            }
+            var select = Dom.SelectParent(h, "select,widget,[type=select],[type=dropdown],[type=select-dropdown]", 0);
+            if (select != IntPtr.Zero && select != h)
+            {
+                var option = Dom.Get(h);
+                Dom.SetValue(select, option.GetAttribute("value") ?? option.TextContent);
+                Behavior(select, (uint)BehaviorEvents.SELECT_SELECTION_CHANGED);
+                return;
+            }
+            Dom.SetState(h, (uint)(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT), 0);
+            Behavior(h, (uint)BehaviorEvents.SELECT_SELECTION_CHANGED);
+        }
+
+        static void SelectRow(IntPtr tr)
+        {
+            var bits = (uint)(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT);
+            var table = Dom.Handle(Dom.Get(tr).ParentElement);
+            Dom.FindAll(table, ":root > tr", row => { Dom.SetState(row, 0, bits); return false; });
+            Dom.SetState(tr, bits, 0);
+        }
+
+        static void Set(IntPtr h, string value)
+        {
+            var type = (CtlType)Dom.CtrlType(h);
+            if (type == CtlType.CTL_CHECKBOX || type == CtlType.CTL_RADIO)
+            {
+                Check(h, value == "on" || value == "1" || value == "true");
+                return;
+            }
+            Dom.SetValue(h, value);
+            var select = type == CtlType.CTL_SELECT_SINGLE || type == CtlType.CTL_SELECT_MULTIPLE || type == CtlType.CTL_DD_SELECT;
+            Behavior(h, (uint)(select ? BehaviorEvents.SELECT_SELECTION_CHANGED : BehaviorEvents.EDIT_VALUE_CHANGED));
+        }
+
+        static void Check(IntPtr h, bool on)
+        {
+            var bit = (uint)ElementState.STATE_CHECKED;
+            Dom.SetState(h, on ? bit : 0, on ? 0 : bit);
+            Behavior(h, (uint)BehaviorEvents.BUTTON_STATE_CHANGED);
+        }
+
+        static void Key(IntPtr h, string key)
+        {
+            uint code;
+            if (!uint.TryParse(key, out code))
+                code = key == "Enter" ? 13u : key == "Escape" ? 27u : key == "Tab" ? 9u : (uint)char.ToUpperInvariant(key[0]);
+            Dispatch(h, KeyGroup, (uint)KeyEvents.KEY_DOWN, h, code);
+            Dispatch(h, KeyGroup, (uint)KeyEvents.KEY_UP, h, code);
+        }
+
+        static bool IsToggle(IntPtr h)
+        {
+            var type = (CtlType)Dom.CtrlType(h);
+            return type == CtlType.CTL_CHECKBOX || type == CtlType.CTL_RADIO;
+        }
+
+        static bool IsRadio(IntPtr h)
+        {
+            return (CtlType)Dom.CtrlType(h) == CtlType.CTL_RADIO;
+        }
+
+        public static bool Behavior(IntPtr target, uint cmd)
+        {
+            return Dispatch(target, Behavior_, cmd, target, 0);
+        }
+
+        /// <summary>
+        /// The event goes from the target up to the root; at each element, the handlers of the
+        /// current window whose group, command and selector fit it run, until one handles it.
+        /// </summary>
+        static bool Dispatch(IntPtr target, uint group, uint cmd, IntPtr source, uint arg)
+        {
+            var win = Current;
+            if (win == null)
+                return false;
+            for (var e = target; e != IntPtr.Zero; e = Dom.Handle(Dom.Get(e).ParentElement))
+            {
+                foreach (var entry in win.Entries.ToList())
+                {
+                    if (entry.Code != group || entry.Cmd != cmd)
+                        continue;
+                    if (!string.IsNullOrEmpty(entry.Target) && !Dom.Matches(e, entry.Target))
+                        continue;
+                    object handled;
+                    switch (group)
+                    {
+                        case Mouse:
+                            handled = entry.Callback.DynamicInvoke(e, target, arg, 0u, false, 0, 0, IntPtr.Zero);
+                            break;
+                        case KeyGroup:
+                            handled = entry.Callback.DynamicInvoke(e, target, arg, 0u);
+                            break;
+                        default:
+                            handled = entry.Callback.DynamicInvoke(e, target, source, 0u, null);
+                            break;
+                    }
+                    if ((bool)handled)
+                        return true;
+                }
+                if (e == win.Root)
+                    break;
+            }
+            return false;
+        }
+
+        public static string Json(object o)
+        {
+            return JsonConvert.SerializeObject(o);
+        }
+    }
+}
