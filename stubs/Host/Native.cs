@@ -27,8 +27,11 @@ namespace Host
         static readonly List<Func<string, Delegate>> symbols = new List<Func<string, Delegate>>();
         static readonly Dictionary<string, IntPtr> symbolCache = new Dictionary<string, IntPtr>();
 
+        public static readonly HashSet<string> Bound = new HashSet<string>();  // icall names registered
+
         public static void Icall(string name, Delegate d)
         {
+            Bound.Add(name);
             alive.Add(d);
             mono_add_internal_call(name, Marshal.GetFunctionPointerForDelegate(d));
         }

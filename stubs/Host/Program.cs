@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 namespace Host
 {
@@ -11,11 +12,17 @@ namespace Host
     {
         static bool booted;
 
+        [DllImport("libc")]
+        static extern void _exit(int status);
+
         public static int Main(string[] args)
         {
             Boot();
             Start(args);
-            Native.Unregister();
+            // Ends at once: finalizers run at shutdown would call back into the stand-in's
+            // delegates while the runtime is being torn down.
+            Console.Out.Flush();
+            _exit(0);
             return 0;
         }
 

@@ -39,7 +39,8 @@ namespace Host
         static int lastId;
         static bool quitting;
         static TextReader input = TextReader.Null;
-        static readonly MethodInfo createInstance = typeof(Window).GetMethod("CreateInstance", BindingFlags.NonPublic | BindingFlags.Static);
+        static readonly Func<IntPtr, string, object, Window> createInstance = (Func<IntPtr, string, object, Window>)Delegate.CreateDelegate(
+            typeof(Func<IntPtr, string, object, Window>), typeof(Window).GetMethod("CreateInstance", BindingFlags.NonPublic | BindingFlags.Static));
         static readonly MethodInfo setHandle = typeof(Element).GetMethod("SetHandle", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly MethodInfo onLoad = typeof(Window).GetMethod("OnLoad", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly FieldInfo handleField = typeof(Element).GetField("handle", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -77,8 +78,9 @@ namespace Host
         {
             var win = new Win { Id = ++lastId, Class = className };
             windows[win.Id] = win;
-            var w = (Window)createInstance.Invoke(null, new object[] { (IntPtr)win.Id, className, args });
-            if (w == null)
+            var w = createInstance((IntPtr)win.Id, className, args);
+            // An Element without a handle yet compares equal to null.
+            if (ReferenceEquals(w, null))
             {
                 windows.Remove(win.Id);
                 Print("NO WINDOW " + className);
@@ -186,6 +188,7 @@ namespace Host
 
         static IntPtr Find(string sel)
         {
+            sel = sel.Trim('"', '\'');
             var win = Current;
             var h = win == null ? IntPtr.Zero : (sel == "" ? win.Root : Dom.FindFirst(win.Root, sel));
             if (h == IntPtr.Zero)

@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Wms.Tests
+{
+    /// <summary>
+    /// The stand-in host, booted once before any test runs project code: tests run typed commands
+    /// through it as the program joins the classes, and read what it printed.
+    /// </summary>
+    public class HostFixture
+    {
+        public HostFixture()
+        {
+            Environment.SetEnvironmentVariable("WMS_LOCAL_DB", Path.Combine(Path.GetTempPath(), "wms-tests-" + Guid.NewGuid().ToString("N") + ".db"));
+            Host.Program.Boot();
+            Host.Program.Connect();
+        }
+
+        public static string[] Run(string script)
+        {
+            return Capture(() => Host.Shell.Run(new StringReader(script.Replace("\r", ""))));
+        }
+
+        public static string[] Capture(Action action)
+        {
+            var output = new StringWriter();
+            Host.Shell.Out = output;
+            action();
+            return output.ToString().Split('\n').Select(l => l.TrimEnd()).Where(l => l.Length > 0).ToArray();
+        }
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<HostFixture>
+    {
+    }
+}
