@@ -22,7 +22,7 @@ namespace RaldeRix.Control
 
             if(errorWin != null)
             {
-                errorWin.EndDialog(ID_OK);
+                errorWin.EndDialog(IDOK);
             }
             errorWin = null;
         }
@@ -107,7 +107,7 @@ namespace RaldeRix.Control
                     return;
                 }
                 Alert("设置成功！");
-                this.EndDialog(ID_OK);
+                this.EndDialog(IDOK);
             }
             catch(System.Exception e)
             {

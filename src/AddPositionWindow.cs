@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// [页面]员工编辑--添加职位
     /// </summary>
     [Window(View = "setting/basic/employee/add_position.html", Title = "员工编辑-添加职位", Width = 960, Height = 640, 
-        Style = Htmlayout.Style.WS_THIN_DIALOG_WND | Htmlayout.Style.WS_THIN_SYSTEM_WND)]
+        Style = Style.WS_OVERLAPPED)]
     class AddPositionWindow : BaseWindow<bool>
     {
         protected override void OnLoad()
@@ -26,7 +26,7 @@ namespace RaldeRix.Control
             Dictionary<string, object> postioninfo = new Dictionary<string, object>();
             postioninfo["title"] = "职位："; 
             postioninfo["title2"] = "级别："; 
-            if (DoModal<TextInputWindow, Dictionary<string, object>>(postioninfo) == 1)
+            if (DoModal<TextInputWindow, Dictionary<string, object>>(null, postioninfo) == 1)
             {
                 try
                 {
@@ -74,7 +74,7 @@ namespace RaldeRix.Control
             postioninfo["title2"] = "级别：";
             postioninfo["body2"] = row["level"];
              
-                if (DoModal<TextInputWindow, Dictionary<string, object>>(postioninfo) == 1)
+                if (DoModal<TextInputWindow, Dictionary<string, object>>(null, postioninfo) == 1)
             {
                 try
                 {

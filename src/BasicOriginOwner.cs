@@ -310,7 +310,7 @@ namespace RaldeRix.Control
                     errorWin = ErrorListWindow.Show(this, new ErrorListParams()
                     {
                         Title = "保存虚拟货主失败",
-                        Head = new TupleList<string, string>() { 
+                        Head = new TupleList() { 
                                     { "owner_no", "货主编号" },
                                     {"error_msg","错误原因"}
                                 },
@@ -658,7 +658,7 @@ namespace RaldeRix.Control
                 {
                     Title = "货品映射" + (disabled ? "停用" : "启用") + "失败原因",
                     Key = "rec_id",
-                    Head = new TupleList<string, string>() { 
+                    Head = new TupleList() { 
                                     { "consume_name", "耗材名称" },
                                     {"owner_name","货主"},
                                     {"error","错误原因"}
@@ -775,7 +775,7 @@ namespace RaldeRix.Control
                 ErrorListWindow.Show(this, new ErrorListParams()
                 {
                     Title = "自动映射错误列表",
-                    Head = new TupleList<string, string>() { 
+                    Head = new TupleList() { 
                                     { "consume_name", "耗材品名称" },
                                     {"short_name","货主"},
                                     {"error","错误原因"}

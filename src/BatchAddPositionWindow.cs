@@ -174,7 +174,7 @@ namespace RaldeRix.Control
 			DB.Exec("sys_import_tmp", Util.JSON.Stringify(sqlList));
 			DB.Exec("cfg_warehouse_position_batch_insert", warehouseId, zoneId, type);
 			Alert("生成成功");
-			EndDialog(DialogResult.OK);
+			EndDialog(IDOK);
 		}
 	}
 }

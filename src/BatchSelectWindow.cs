@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Picks a batch; batch_id and batch_no are returned through args.
     /// </summary>
-    [Window(View = "common/select_batch.html", Title = "选择批次", Style = Style.STYLE_RESIZEABLE | Style.STYLE_TITLEBAR | Style.STYLE_CENTER, Width = 800, Height = 600)]
+    [Window(View = "common/select_batch.html", Title = "选择批次", Style = Style.WS_THICKFRAME | Style.WS_CAPTION, Width = 800, Height = 600)]
     class BatchSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         int ownerId;

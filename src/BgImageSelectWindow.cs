@@ -52,7 +52,7 @@ namespace RaldeRix.Control
         /// <summary>
         /// Both the OK button and selecting an option confirm the choice.
         /// </summary>
-        [Click("#btn_ok"), Event(Code = 1, Cmd = OptionCommand.SELECT, Target = "#image_list > option")]
+        [Click("#btn_ok"), Event(Code = 1, Cmd = (uint)MouseEvents.MOUSE_DCLICK, Target = "#image_list > option")]
         void OnClickSave()
         {
             Element selection = this.Q("#image_list > option:checked");
@@ -63,7 +63,7 @@ namespace RaldeRix.Control
             }
             // The result is only the file name; the caller combines it with dir itself.
             this.args["name"] = selection.GetText();
-            this.EndDialog((int)ModalResult.OK);
+            this.EndDialog(IDOK);
         }
 
         [Click("#tip span")]

@@ -262,8 +262,8 @@ namespace RaldeRix.Control
                 Q("#workbench_info").DbBind("stockout_sales_workbench_get", args);
                 // The number and warehouse are locked once a workbench exists, and the disabled
                 // flag is hidden because enabling and disabling is done from the list screen.
-                Q("[field='workbench_no']").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
-                Q("[field='warehouse_id']").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
+                Q("[field='workbench_no']").SetState(ElementState.STATE_DISABLED, 0, true);
+                Q("[field='warehouse_id']").SetState(ElementState.STATE_DISABLED, 0, true);
                 Q("[field='is_disabled']").SetStyleAttr("display", "none");
             }
             else

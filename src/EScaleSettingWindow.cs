@@ -57,7 +57,7 @@ namespace RaldeRix.Control
             LDB.Cfg["weight_escale_type"] = device;
             LDB.Cfg["weight_com_port"] = comport;
             LDB.Cfg["weight_com_bandrate"] = bandrate;
-            this.EndDialog((int)ModalResult.OK);
+            this.EndDialog(IDOK);
 
            
         }

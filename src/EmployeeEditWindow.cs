@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     /// [页面] 用于新增员工，编辑员工信息，新增员工职位
     /// </summary>
     [Window(View = "setting/basic/employee/employee_edit.html", Title = "员工信息", Width = 960, Height = 600, 
-        Style = Htmlayout.Style.WS_THIN_DIALOG_WND | Htmlayout.Style.WS_THIN_SYSTEM_WND)]
+        Style = Style.WS_OVERLAPPED)]
     class EmployeeEditWindow : BaseWindow<int>
     {
         protected override void OnLoad()
@@ -43,7 +43,7 @@ namespace RaldeRix.Control
         {
             // The position list is refreshed after the dialog closes whatever its result, so new
             // positions become selectable.
-            DoModal<AddPositionWindow, bool>();
+            DoModal<AddPositionWindow, bool>(null, default);
             Q("widget[field='position_id']").Xcall("refresh");
         }
         /// <summary>

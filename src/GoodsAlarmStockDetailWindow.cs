@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// Popup for creating or editing one goods item's alarm and maximum stock for a
     /// storage-position type; args is the record id, and zero or less means a new record.
     /// </summary>
-    [Window(View = "setting/basic/goods_alarm/goods_alarm_stock_detail.html", Title = "添加警戒库存", Style = SS.POPUP_WINDOW, Width = 400, Height = 450)]
+    [Window(View = "setting/basic/goods_alarm/goods_alarm_stock_detail.html", Title = "添加警戒库存", Style = Style.WS_POPUPWINDOW, Width = 400, Height = 450)]
     class GoodsAlarmStockDetailWindow : BaseWindow<int>
     {
         protected override void OnLoad()

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(View = "setting/basic/goods_alarm/goods_alarm_stock.html",
         Title = "警戒库存",
-        Style = Style.BASIC,
+        Style = Style.WS_OVERLAPPED,
         Width = 400, Height = 250)]
     class GoodsAlarmStockWindow : BaseWindow<object>
     {

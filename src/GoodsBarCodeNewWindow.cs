@@ -48,7 +48,7 @@ namespace RaldeRix.Control
       var owner = Q("#owner").GetValue();
       // The picker writes the chosen spec_id back into this same dictionary.
       var args = new Dictionary<string, object> {{"owner_id", owner}, {"single", 1}};
-      var ret = DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(r:args);
+      var ret = DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, args);
 
       if (ret == 1)
       {

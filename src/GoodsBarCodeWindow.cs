@@ -28,7 +28,7 @@ namespace RaldeRix.Control
     [Htmlayout.Click("#btn_new_goods_barcode")]
     void OnClickNewGoodsBarCode()
     {
-      var ret = DoModal<GoodsBarCodeNewWindow, int>(r:0);
+      var ret = DoModal<GoodsBarCodeNewWindow, int>(null, 0);
       if(ret == 1)
       {
         // 刷新当前列表
@@ -48,7 +48,7 @@ namespace RaldeRix.Control
       }
       int recId = (int)tr.RecId();
 
-      var ret = DoModal<GoodsBarCodeNewWindow, int>(r:recId);
+      var ret = DoModal<GoodsBarCodeNewWindow, int>(null, recId);
       if (ret == 1)
       {
         tr.Bind("goods_barcode_get_by_recid", recId);
@@ -79,7 +79,7 @@ namespace RaldeRix.Control
           {"title", "请输入批量删除条码密码"},
           {"password1", true}
         };
-        var ret = DoModal<TextInputWindow, Row>(r:args);
+        var ret = DoModal<TextInputWindow, Row>(null, args);
         if (ret==1)
         {
           var invalid = args["body"];

@@ -7,15 +7,10 @@ namespace RaldeRix.Control {
     using System.Runtime.CompilerServices;
     using System.Xml.Serialization;
     using System.Security.Cryptography;
-    using Helper;
     using Model;
-    using StatusSalaCache;
-    using Storage;
     using Service;
-    using Service.dacRPC;
-    using Service.Report;
 
-    [Window(View = "goods/goods_boxcode/goods_boxcode.html", Title = "货品箱码", Width = 700, Height = 350, Style = Style.STYLE_MAIN_WINDOW)]
+    [Window(View = "goods/goods_boxcode/goods_boxcode.html", Title = "货品箱码", Width = 700, Height = 350, Style = Style.WS_OVERLAPPEDWINDOW)]
     class GoodsBoxCodeWindow: BaseWindow<object> {
         public GoodsBoxCodeWindow() {}
 

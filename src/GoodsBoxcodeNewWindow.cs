@@ -2,7 +2,6 @@ namespace RaldeRix.Control {
     using CommonUtil;
     using fastJSON;
     using Htmlayout;
-    using Helper;
     using Microsoft.CSharp.RuntimeBinder;
     using Model;
     using Service;
@@ -10,7 +9,6 @@ namespace RaldeRix.Control {
     using System.Collections.Generic;
     using System.Data;
     using System.Runtime.CompilerServices;
-    using Util;
 
     [Window(View = "goods/goods_boxcode/goods_boxcode_modify.html", Title = "新建箱码", Width = 460, Height = 350)]
     class GoodsBoxCodeNewWindow: BaseWindow<int> {

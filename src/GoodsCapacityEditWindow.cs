@@ -3,7 +3,7 @@ using RaldeRix.Model;
 using Htmlayout;
 namespace RaldeRix.Control
 {
-    [Window(View = "setting/basic/goods/goods_capacity_edit.html", Title = "货品容量编辑", Style = Style.DIALOG, Width = 400, Height = 450)]
+    [Window(View = "setting/basic/goods/goods_capacity_edit.html", Title = "货品容量编辑", Style = Style.WS_DLGFRAME, Width = 400, Height = 450)]
     class GoodsCapacityEditWindow : BaseWindow<long>
     {
         public GoodsCapacityEditWindow()
@@ -30,7 +30,7 @@ namespace RaldeRix.Control
             Dictionary<string, object> param = new Dictionary<string, object>();
             param["single"] = 1;//single 单选
 
-            if (DoModal<GoodsSpecSelectWindow>(null, param) != ID_OK)
+            if (((Window)this).DoModal("GoodsSpecSelectWindow", param) != IDOK)
             {
                 return;
             }
@@ -113,7 +113,7 @@ namespace RaldeRix.Control
             {
                 Alert("添加成功");
             }
-            this.EndDialog(ID_OK);
+            this.EndDialog(IDOK);
 
         }
     }

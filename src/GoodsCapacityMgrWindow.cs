@@ -5,7 +5,7 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "setting/basic/goods/goods_capacity_mgr.html", Title = "货品容量", Style = Style.MAIN_WINDOW | Style.SYSINFO, Width = 800, Height = 450)]
+    [Window(View = "setting/basic/goods/goods_capacity_mgr.html", Title = "货品容量", Style = Style.WS_OVERLAPPEDWINDOW, Width = 800, Height = 450)]
     class GoodsCapacityMgrWindow : BaseWindow<object>
     {
         public GoodsCapacityMgrWindow()
@@ -58,7 +58,7 @@ namespace RaldeRix.Control
         [Click("#btn_add_goods_capacity")]
         private void OnClickAddGoodsCapacity()
         {
-            if (this.DoModal("GoodsCapacityEditWindow") == ID_OK)
+            if (this.DoModal("GoodsCapacityEditWindow") == IDOK)
             {
                 Q("#goods_capacity_list").Xcall("refresh");
                 return;
@@ -75,7 +75,7 @@ namespace RaldeRix.Control
                 Alert("请选择要修改的信息");
                 return;
             }
-            if (this.DoModal<GoodsCapacityEditWindow>(null,element.RecId()) == ID_OK)
+            if (((Window)this).DoModal("GoodsCapacityEditWindow", element.RecId()) == IDOK)
             {
                 Q("#goods_capacity_list").Xcall("refresh");
                 return;

@@ -34,7 +34,7 @@ namespace RaldeRix.Control
             Q("#goods_log_list").Xcall("attach", Res.goods_log_by_goodsid);
             OnClickSearch();
             // Maximizes only after the first search has filled the list.
-            ShowWindow(W.Maximize);
+            ShowWindow(SW_MAXIMIZE);
         }
 
         protected override void OnUnload()

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// virtual owners.
     /// </summary>
     [Htmlayout.Window(View = "goods/goods_mapping/goods_mapping_detail.html",
-                    Style = Htmlayout.Style.WS_DEFAULT,
+                    Style = Htmlayout.Style.WS_OVERLAPPEDWINDOW,
                     Title = "编辑映射货品", Width = 380, Height = 450)]
     internal class GoodsMappingEditWindow : BaseWindow<Dictionary<String, Object>>
     {

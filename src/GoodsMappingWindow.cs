@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// edit.
     /// </summary>
     [Htmlayout.Window(View = "goods/goods_mapping/goods_mapping.html", 
-                    Style = Htmlayout.Style.WS_DEFAULT, //生成对话框
+                    Style = Htmlayout.Style.WS_OVERLAPPEDWINDOW, //生成对话框
                     Title = "货品映射", Width = 900, Height = 600)]
     internal class GoodsMappingWindow : BaseWindow<Object>
     {
@@ -117,7 +117,7 @@ namespace RaldeRix.Control
 
             // Mapping edits are blocked when the source owner has "update virtual owner goods" on,
             // and the alert says so. A missing value reads as the default, so editing is allowed.
-            int isUpdateGoods = item.GetData<int>("is_update_goods");
+            int isUpdateGoods = item.GetData("is_update_goods");
             if (isUpdateGoods == 1)
             {
                 Alert("货品的原货主开启了更新虚拟货主货品，不能修改映射!", false, "旺店通WMS");

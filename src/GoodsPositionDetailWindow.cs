@@ -6,7 +6,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-	[Window(View = "setting/basic/position/goods_position_detail.html", Title = "货品货位明细", Style = WindowStyle.FIXED, Width = 400, Height = 450)]
+	[Window(View = "setting/basic/position/goods_position_detail.html", Title = "货品货位明细", Style = Style.WS_OVERLAPPED, Width = 400, Height = 450)]
 	class GoodsPositionDetailWindow : BaseWindow<int>
 	{
 		public GoodsPositionDetailWindow()
@@ -28,7 +28,7 @@ namespace RaldeRix.Control
 			Dictionary<string, object> param = new Dictionary<string, object>();
 			param["single"] = 1;
 			// The selection dialog writes the chosen spec_id back into param.
-			if (this.DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, param, null) != DialogResult.OK)
+			if (this.DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, param, null) != IDOK)
 			{
 				return;
 			}
@@ -52,7 +52,7 @@ namespace RaldeRix.Control
 		{
 			Dictionary<string, object> param = new Dictionary<string, object>();
 			param["all"] = 1;
-			if (this.DoModal<PositionSelectWindow, Dictionary<string, object>>(null, param, null) != DialogResult.OK)
+			if (this.DoModal<PositionSelectWindow, Dictionary<string, object>>(null, param, null) != IDOK)
 			{
 				return;
 			}
@@ -120,7 +120,7 @@ namespace RaldeRix.Control
 			}
 			// Shown on both insert and update.
 			Alert("添加成功");
-			EndDialog(DialogResult.OK);
+			EndDialog(IDOK);
 		}
 	}
 }

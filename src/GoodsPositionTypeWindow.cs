@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using CommonUtil;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.UI;
 using Util = CommonUtil;
 
 namespace RaldeRix.Control
@@ -13,7 +12,7 @@ namespace RaldeRix.Control
 	/// Edits position types in place as a table; types are stored as flags of the position type
 	/// class.
 	/// </summary>
-	[Window(View = "setting/basic/position/position_type.html", Title = "货位类型", Style = WindowStyle.FIXED, Width = 400, Height = 450)]
+	[Window(View = "setting/basic/position/position_type.html", Title = "货位类型", Style = Style.WS_OVERLAPPED, Width = 400, Height = 450)]
 	class GoodsPositionTypeWindow : BaseWindow<int>
 	{
 		public GoodsPositionTypeWindow()
@@ -58,7 +57,7 @@ namespace RaldeRix.Control
 
 			if (!container.AttrExists("changed"))
 			{
-				EndDialog(DialogResult.OK);
+				EndDialog(IDOK);
 				return;
 			}
 
@@ -130,7 +129,7 @@ namespace RaldeRix.Control
 			}
 
 			Cache.RemoveSQL("cfg_flags_style");
-			EndDialog(DialogResult.OK);
+			EndDialog(IDOK);
 		}
 	}
 }

@@ -7,7 +7,7 @@ using Util = CommonUtil;
 
 namespace RaldeRix.Control
 {
-	[Window(View = "setting/basic/position/goods_position.html", Title = "货品货位", Style = WindowStyle.EFFECT_ALPHA_BLEND | WindowStyle.FIXED, Width = 400, Height = 250)]
+	[Window(View = "setting/basic/position/goods_position.html", Title = "货品货位", Style = Style.WS_OVERLAPPED, Width = 400, Height = 250)]
 	class GoodsPositionWindow : BaseWindow<object>
 	{
 		public GoodsPositionWindow()
@@ -49,7 +49,7 @@ namespace RaldeRix.Control
                     {
                         Title = "货品货位删除失败原因",
                         Key = "rec_id",
-                        Head = new TupleList<string, string>
+                        Head = new TupleList
                         {
                             { "position_no", "货品货位" },
                             { "error", "失败原因" }
@@ -65,7 +65,7 @@ namespace RaldeRix.Control
 		[Click("#btn_add_goods_position")]
 		void OnClickAddGoodsPosition()
 		{
-			if (((Window)this).DoModal("GoodsPositionDetailWindow", null, null) == DialogResult.OK)
+			if (((Window)this).DoModal("GoodsPositionDetailWindow", null, null) == IDOK)
 			{
 				this.Q("#goods_position_list").Xcall("refresh");
 				return;
@@ -93,7 +93,7 @@ namespace RaldeRix.Control
 			}
 
 
-			if (this.DoModal<GoodsPositionDetailWindow, int>(null, recId, null) == DialogResult.OK)
+			if (this.DoModal<GoodsPositionDetailWindow, int>(null, recId, null) == IDOK)
 			{
 				this.Q("#goods_position_list").Xcall("refresh");
 				return;

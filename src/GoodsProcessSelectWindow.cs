@@ -9,7 +9,7 @@ namespace RaldeRix.Control
 {
     [WindowAttribute(View = "goods/goods_process/process_select.html",
     Title = "生产单选择", Width = 1024, Height = 768,
-    Style = Style.WINDOW_MODAL | Style.WINDOW_FRAME | Style.WINDOW_MAXIMIZABLE | Style.DIALOG_DEFAULT)]
+    Style = Style.WS_DLGFRAME | Style.WS_MAXIMIZEBOX)]
     public class GoodsProcessSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

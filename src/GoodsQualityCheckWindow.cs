@@ -5,11 +5,9 @@ using Htmlayout;
 using CommonUtil;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Service.Printer;
-using RaldeRix.Extension;
 namespace RaldeRix.Control
 {
-    [Window(View = "stock_in/goods_quality_check.html", Title = "货品质检", Style = Style.DISABLE_MAXIMIZE | Style.RESIZEABLE, Width = 1024, Height = 768)]
+    [Window(View = "stock_in/goods_quality_check.html", Title = "货品质检", Style = Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     class GoodsQualityCheckWindow : BaseWindow<object>
     {
         private bool OpenSpecNo;
@@ -26,7 +24,7 @@ namespace RaldeRix.Control
         {
             // Focus is set after a short delay so the scanner input gets it once the page has
             // loaded.
-            Window.SetTimeout(() => Q("#barcode").SetState(ElementState.STATE_FOCUS, ElementState.None, true), 10);
+            Window.SetTimeout(() => Q("#barcode").SetState(ElementState.STATE_FOCUS, 0, true), 10);
             // Each display option defaults to true when it has no stored setting.
             OpenSpecNo = LDB.Cfg.Get("goods_quality_check_open_spec_no", true);
             OpenSpecName = LDB.Cfg.Get("goods_quality_check_open_spec_name", true);
@@ -49,13 +47,13 @@ namespace RaldeRix.Control
             if (string.IsNullOrEmpty(barcode))
             {
                 Alert("请扫描条码");
-                Q("#barcode").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                Q("#barcode").SetState(ElementState.STATE_FOCUS, 0, true);
                 return;
             }
             ShowPictureData(barcode, ownerId);
             // The field is cleared and focused again so the next scan can follow right away.
             bardithis.Clear();
-            bardithis.SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+            bardithis.SetState(ElementState.STATE_FOCUS, 0, true);
         }
         //获取要展示的商品信息
         void ShowPictureData(string barcode, int ownerId)

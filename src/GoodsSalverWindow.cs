@@ -3,7 +3,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "goods/goods_salver/goods_salver.html", Title = "货品托盘", Style = Style.Child | Style.Visible | Style.ClipChildren, Width = 700, Height = 350)]
+    [Window(View = "goods/goods_salver/goods_salver.html", Title = "货品托盘", Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN, Width = 700, Height = 350)]
     class GoodsSalverWindow : BaseWindow<object>
     {
         private ErrorListWindow errorWin;

@@ -11,7 +11,7 @@ using CommonUtil;
 
 namespace RaldeRix.Control
 {
-	[Window(Title = "选择单品", View = "goods/goods_select/owner_spec_select.html", Style = Htmlayout.Style.Visible | Htmlayout.Style.Caption | Htmlayout.Style.SysMenu | Htmlayout.Style.ThickFrame, Width = 900, Height = 600)]
+	[Window(Title = "选择单品", View = "goods/goods_select/owner_spec_select.html", Style = Htmlayout.Style.WS_VISIBLE | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_THICKFRAME, Width = 900, Height = 600)]
 	public class GoodsSpecSelectWindow : BaseWindow<Dictionary<string, object>>
 	{
 		protected override void OnLoad()
@@ -73,7 +73,7 @@ namespace RaldeRix.Control
 		{
 			Q("#goods_list").ForEach(delegate(Element el)
 			{
-				int spec_id = el.RecId();
+				int spec_id = (int)el.RecId();
 				Element e = Q("#spec_select_list").FindFirst("tr[rec_id="+spec_id+"]");
 				if (e != null) {
 					Element num = e.FindFirst("[field='number']");
@@ -119,7 +119,7 @@ namespace RaldeRix.Control
             List<object> lNums = new List<object>();
 			Q("#spec_select_list").ForEach(delegate(Element el)
 			{
-				int spec_id = el.RecId();
+				int spec_id = (int)el.RecId();
 				decimal number = el.FindFirst("[field='number']").GetValue().ToDecimal();
 				lSpecIDs.Add(spec_id);
 				lNums.Add(number);

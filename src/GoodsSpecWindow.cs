@@ -81,7 +81,7 @@ namespace RaldeRix.Control
     [Htmlayout.Click("#btn_deleted")]
     void OnClickDeleted()
     {
-      var ret = DoModal<GoodsSpecDeletedWindow, bool>();
+      var ret = DoModal<GoodsSpecDeletedWindow, bool>(null, false);
       if( ret == 1 )
       {
         Q("#spec_list").Xcall("refresh", new object[]{});
@@ -396,7 +396,7 @@ namespace RaldeRix.Control
     [Htmlayout.Click("#btn_flag")]
     void OnClickFlag()
     {
-      DoModal<FlagWindow, int>(r:3);
+      DoModal<FlagWindow, int>(null, 3);
       
       // The flag list can change in the flag window, so the selector is reloaded after it closes.
       Q("#spec_flag").Xcall("refresh", new object[]{});

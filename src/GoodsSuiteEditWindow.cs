@@ -15,7 +15,7 @@ namespace RaldeRix.Control
     /// Editor for one kit. An argument of 0 creates a kit; a positive argument is the suite id
     /// being edited.
     /// </summary>
-    [Window(View = "goods/goods_suite/goods_suite_edit.html", Style = WindowStyles.FIXED_SIZE | WindowStyles.MODAL | WindowStyles.ON_TOP | WindowStyles.POPUP_WINDOW, Title = "组合装编辑", Width = 900, Height = 600)]
+    [Window(View = "goods/goods_suite/goods_suite_edit.html", Style = Style.WS_DLGFRAME | Style.WS_POPUPWINDOW, Title = "组合装编辑", Width = 900, Height = 600)]
     class GoodsSuiteEditWindow : BaseWindow<int>
     {
         override protected void OnLoad()

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// List window for kits. Selecting a row drives the bottom tabs and the flag dropdown; edits go
     /// through GoodsSuiteEditWindow as a modal.
     /// </summary>
-    [Window(View = "goods/goods_suite/goods_suite.html", Style = WindowStyles.FIXED_SIZE | WindowStyles.MODAL | WindowStyles.ON_TOP | WindowStyles.POPUP_WINDOW, Title = "组合装列表", Width = 900, Height = 600)]
+    [Window(View = "goods/goods_suite/goods_suite.html", Style = Style.WS_DLGFRAME | Style.WS_POPUPWINDOW, Title = "组合装列表", Width = 900, Height = 600)]
     class GoodsSuiteWindow : BaseWindow<object>
     {
         Window errorWin = null;
@@ -156,7 +156,7 @@ namespace RaldeRix.Control
             int rec = DoModal<GoodsSuiteEditWindow, int>(null, id, null);
             if (rec == 1)
             {
-                Dictionary<String, Object> resultMap = DB.Row("goods_suite_info", id);
+                Row resultMap = DB.Row("goods_suite_info", id);
                 // After a save, only this row is reread and rebound, so the list keeps its paging
                 // and selection.
                 row.Bind((Row)resultMap, "suite_id", "goods_suite_query");

@@ -75,7 +75,7 @@ namespace RaldeRix.Control
             OnShowError(string.Empty, false);
             oldBarcode = barcode;
             // The barcode field is cleared and refocused for the next scan.
-            Q("#edt_barcode").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
+            Q("#edt_barcode").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, 0);
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace RaldeRix.Control
             Q("#edt_weight").SetValue("0", true);
             oldBarcode = string.Empty;
             OnShowError("保存成功", true);
-            Q("#edt_barcode").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
+            Q("#edt_barcode").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, 0);
         }
 
         /// <summary>
@@ -159,7 +159,7 @@ namespace RaldeRix.Control
                 elTxtErr.SetStyleAttr("color", "red");
                 // On any failure focus returns to the barcode field so the operator can rescan
                 // right away.
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, 0);
             }
         }
 

@@ -14,7 +14,7 @@ namespace RaldeRix.Control
         protected override void OnLoad() 
         {
             Q("#position_type").DbBindSelect("cfg_warehouse_position_type", false);
-            Q("[qp = group_id]").SetValue(args["group_id"]).SetState(ElementState.STATE_DISABLED,ElementState.STATE_NONE);
+            Q("[qp = group_id]").SetValue(args["group_id"]).SetState(ElementState.STATE_DISABLED,0);
             OnClickSearch();
         }
 

@@ -51,7 +51,7 @@ namespace RaldeRix.Control
         private void OnClickAddGroup()
         {
             var args = new Dictionary<string, object>();
-            if (this.DoModal<GroupSettingWindow, Dictionary<string, object>>(null, args, null) == DialogResult.OK)
+            if (this.DoModal<GroupSettingWindow, Dictionary<string, object>>(null, args, null) == IDOK)
             {
                 Q("#group_position_list").Xcall("refresh");
             }
@@ -70,7 +70,7 @@ namespace RaldeRix.Control
             }
             // A nonzero group_id makes the settings dialog edit instead of insert.
             var args = new Dictionary<string, object> { { "group_id", row.RecId() } };
-            if (this.DoModal<GroupSettingWindow, Dictionary<string, object>>(null, args, null) == DialogResult.OK)
+            if (this.DoModal<GroupSettingWindow, Dictionary<string, object>>(null, args, null) == IDOK)
             {
                 Q("#group_position_list").Xcall("refresh");
             }
@@ -129,7 +129,7 @@ namespace RaldeRix.Control
             // The position editor receives the group name and code from the selected row for
             // display, along with its id.
             var args = new Dictionary<string, object> { { "group_id", groupId }, { "group_name", groupName }, { "group_no", groupNo } };
-            if (this.DoModal<GroupAddPositionWindow, Dictionary<string, object>>(null, args, null) == DialogResult.OK)
+            if (this.DoModal<GroupAddPositionWindow, Dictionary<string, object>>(null, args, null) == IDOK)
             {
                 // Only the position list is refreshed, because group membership changed but the
                 // group rows did not.

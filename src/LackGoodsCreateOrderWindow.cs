@@ -420,7 +420,7 @@ namespace RaldeRix.Control
                 {
                     Title = "分配货位错误列表",
                     Key = "spec_id",
-                    Head = new TupleList<string, string> { { "spec_no", "商家编码" }, { "error_message", "错误原因" } },
+                    Head = new TupleList { { "spec_no", "商家编码" }, { "error_message", "错误原因" } },
                     Rows = errorsRow
                 });
             }

@@ -59,7 +59,7 @@ namespace RaldeRix.Control
         {
             //选择仓库
             var param = new Dictionary<string, object> { { "owner_id", Q("[qp='owner_id']").StringValue }, { "warehouse_id",Q("[qp='warehouse_id']").IntegerValue }};
-            this.DoModal<StockBatchReplenishWindow, Dictionary<string, object>>(param: param);
+            this.DoModal<StockBatchReplenishWindow, Dictionary<string, object>>(null, param);
             if (args.ContainsKey("selected_order"))
             {
                 // After the child dialog returns, trade_ids are written to the import temp table
@@ -206,7 +206,7 @@ namespace RaldeRix.Control
             param["warehouse_id"] = Q("[qp = 'warehouse_id']").IntegerValue;
             param["owner_id"] = Q("[qp = 'owner_id']").StringValue;
             //显示生成补货单窗口
-            var diagResult = this.DoModal<LackGoodsCreateOrderWindow, Dictionary<string, object>>(param: param);
+            var diagResult = this.DoModal<LackGoodsCreateOrderWindow, Dictionary<string, object>>(null, param);
             if (args.ContainsKey("selected_order"))
             {
                 DB.Exec("sys_import_tmp", JSON.Stringify(args["trade_ids"]));

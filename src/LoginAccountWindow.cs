@@ -5,7 +5,7 @@ using RaldeRix.Service;
 using CommonUtil;
 
 namespace RaldeRix.Control {
-    [Window( Title="登陆账户", View ="setting/safety/login_account.html",Width=900,Height=600, Style=Style.kChildStyle)]  
+    [Window( Title="登陆账户", View ="setting/safety/login_account.html",Width=900,Height=600, Style=Style.WS_CHILD)]  
     class LoginAccountWindow : BaseWindow< int > {
 
         public LoginAccountWindow() { }

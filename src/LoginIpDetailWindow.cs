@@ -6,7 +6,7 @@ using RaldeRix.Service;
 
 namespace RaldeRix.Control {
     //IP详细设置参数
-    [Window( View="setting/safety/login_ip_detail.html",Title="登录IP编辑",Style=Style.kResizableStyle,Width=440, Height=240)]
+    [Window( View="setting/safety/login_ip_detail.html",Title="登录IP编辑",Style=Style.WS_THICKFRAME,Width=440, Height=240)]
     class LoginIpDetailWindow : BaseWindow<int> {
         public LoginIpDetailWindow() { }
         

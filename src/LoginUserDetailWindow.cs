@@ -5,7 +5,7 @@ using RaldeRix.Model;
 using RaldeRix.Service;
 
 namespace RaldeRix.Control {
-    [Window( View="setting/safety/login_user_detail.html",Title="账号白名单编辑",Style=Style.kResizableStyle, Width=490, Height=300)]
+    [Window( View="setting/safety/login_user_detail.html",Title="账号白名单编辑",Style=Style.WS_THICKFRAME, Width=490, Height=300)]
     class LoginUserDetailWindow : BaseWindow<int> {
         public  LoginUserDetailWindow() {
         }

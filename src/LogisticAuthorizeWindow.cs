@@ -1,7 +1,7 @@
 using Htmlayout;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using RaldeRix.CommonUtil;
+using CommonUtil;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control
@@ -12,8 +12,7 @@ namespace RaldeRix.Control
     /// the same key on OK.
     /// </summary>
     [Window(View = "setting/basic/logistics/logistics_authorize.html",
-                Style = Style.STYLE_TITLEBAR | Style.WS_CAPTION |
-                Style.STYLE_RESIZE | Style.STYLE_CONTROLS | Style.STYLE_CENTER_PARENT | Style.STYLE_BACKGROUND_TYPE,
+                Style = Style.WS_CAPTION | Style.WS_THICKFRAME,
                 Title = "物流授权", Width = 500, Height = 300)]
     class LogisticAuthorizeWindow : BaseWindow<Dictionary<string, object>>
     {
@@ -204,7 +203,7 @@ namespace RaldeRix.Control
 
             }, "[field]");
             args["authorize_info"] = JSON.Stringify(authorize_info);
-            this.EndDialog(DialogResult.OK);
+            this.EndDialog(IDOK);
         }
 
         [Click("#btn_add")]
@@ -212,7 +211,7 @@ namespace RaldeRix.Control
         {
             // After a new authorization is added in the manager window, the authorize_id selector
             // is refreshed so that the new entry can be picked.
-            if (this.DoModal("LogisticsAuthMgrWindow") == (int)DialogResult.OK)
+            if (this.DoModal("LogisticsAuthMgrWindow") == (int)IDOK)
             {
                 this.Q("[field=authorize_id]").Xcall("refresh");
             }

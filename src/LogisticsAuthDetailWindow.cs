@@ -59,7 +59,7 @@ namespace RaldeRix.Control
                 {
                     Q("#auth_info").DbInsert("cfg_logistics_auth_insert");
                 }
-                this.EndDialog(DialogResult.OK);
+                this.EndDialog(IDOK);
             }
             catch (Exception ex)
             {

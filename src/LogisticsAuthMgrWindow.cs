@@ -26,7 +26,7 @@ namespace RaldeRix.Control
         [Click("#btn_add")]
         private void OnClickAdd()
         {
-            if (this.DoModal("LogisticsAuthDetailWindow") == (int)DialogResult.OK)
+            if (this.DoModal("LogisticsAuthDetailWindow") == (int)IDOK)
             {
                 Q("#auto_list").Xcall("refresh");
             }
@@ -43,7 +43,7 @@ namespace RaldeRix.Control
                 return;
             }
             int nRecid = (int)elRow.RecId();
-            if (this.DoModal<LogisticsAuthDetailWindow, int>(nRecid) == (int)DialogResult.OK)
+            if (this.DoModal<LogisticsAuthDetailWindow, int>(null, nRecid) == (int)IDOK)
             {
                 Q("#auto_list").Xcall("refresh");
             }

@@ -46,8 +46,8 @@ namespace RaldeRix.Control
         private void OnClickAddShop()
         {
             // The record id 0 opens the edit window in create mode.
-            if (this.DoModal<LogisticsEditWindow, int>(0)
-                == (int)DialogResult.OK)
+            if (this.DoModal<LogisticsEditWindow, int>(null, 0)
+                == (int)IDOK)
             {
                 Q("#logistics_list").Xcall("refresh");
 
@@ -69,8 +69,8 @@ namespace RaldeRix.Control
 
             }
             int nRecId = (int)el.RecId();
-            if (this.DoModal<LogisticsEditWindow, int>(nRecId)
-                == (int)DialogResult.OK)
+            if (this.DoModal<LogisticsEditWindow, int>(null, nRecId)
+                == (int)IDOK)
             {
                 Q("#logistics_list").Xcall("refresh");
 
@@ -107,9 +107,9 @@ namespace RaldeRix.Control
             }
             // Swapping the priority values, not only the DOM rows, is what gets saved. Each row
             // moved is marked changed so that save picks it up.
-            int temp = prev.GetData<int>("priority");
+            int temp = prev.GetData("priority");
             prev.SetAttr("changed", true, true)
-                .SetData("priority", sel.GetData<int>("priority"));
+                .SetData("priority", sel.GetData("priority"));
             sel.SetAttr("changed", true, true)
                 .SetData("priority", temp);
             sel.Swap(prev);
@@ -132,9 +132,9 @@ namespace RaldeRix.Control
             }
             // There is no lower-bound check here, because Next() returning null already stops at
             // the last row.
-            int temp = next.GetData<int>("priority");
+            int temp = next.GetData("priority");
             next.SetAttr("changed", true, true)
-                .SetData("priority", sel.GetData<int>("priority"));
+                .SetData("priority", sel.GetData("priority"));
             sel.SetAttr("changed", true, true)
                 .SetData("priority", temp);
             sel.Swap(next);
@@ -153,7 +153,7 @@ namespace RaldeRix.Control
                 .ForEach(element =>
                 {
                     long nRecId = element.RecId();
-                    int priority = element.GetData<int>("priority");
+                    int priority = element.GetData("priority");
                     detailParams.Add(new int[] { (int)nRecId, priority });
                 }, "tr[changed]");
 
@@ -190,7 +190,7 @@ namespace RaldeRix.Control
                 ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "单号详情",
-                    Head = new TupleList<string, string> { 
+                    Head = new TupleList { 
                         {"province", "省份"}, 
                         {"city","城市"}, 
                         {"area","区域"}, 

@@ -217,7 +217,7 @@ namespace RaldeRix.Control
             }
 
             Dictionary<string, object> a = new Dictionary<string, object> { { "area", area } };
-            if (DoModal<AreaSelectWindow, Dictionary<string, object>>(args: a) == 1)
+            if (DoModal<AreaSelectWindow, Dictionary<string, object>>(null, a) == 1)
             {
                 area = (List<object>)a["area"];
                 areaList[recId] = area;
@@ -424,7 +424,7 @@ namespace RaldeRix.Control
         private void OnClickAddPolicy()
         {
             long policyId = 0;
-            if (DoModal<StockoutOwnerPolicyDetailWindow, long>(args: policyId) == 1)
+            if (DoModal<StockoutOwnerPolicyDetailWindow, long>(null, policyId) == 1)
             {
                 Q("#owner_stockout_list").Xcall("refresh");
             }
@@ -440,7 +440,7 @@ namespace RaldeRix.Control
                 Alert("请选择要修改的策略");
                 return;
             }
-            if (DoModal<StockoutOwnerPolicyDetailWindow, long>(args: tr.RecId()) == 1)
+            if (DoModal<StockoutOwnerPolicyDetailWindow, long>(null, tr.RecId()) == 1)
             {
                 Q("#owner_stockout_list").Xcall("refresh");
             }

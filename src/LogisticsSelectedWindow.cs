@@ -46,7 +46,7 @@ namespace RaldeRix.Control
             args["objectNO"] = Row["logistics_no"];
             args["objectName"] = Row["logistics_name"];
 
-            this.EndDialog(DialogResult.OK);
+            this.EndDialog(IDOK);
         }
     }
 }

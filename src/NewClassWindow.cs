@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// Edits one list of category names; args picks the category both for the title and for the
     /// queries.
     /// </summary>
-    [Window(View = "common/new_class.html", Title = "新建类别", Style = Style.STYLE_SYSTEM_WINDOW | Style.STYLE_CAPTION | Style.STYLE_SYSMENU, Width = 500, Height = 500)]
+    [Window(View = "common/new_class.html", Title = "新建类别", Style = Style.WS_CAPTION | Style.WS_SYSMENU, Width = 500, Height = 500)]
     class NewClassWindow : BaseWindow<int>
     {
         protected override void OnLoad()

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 using CommonUtil;
-using htmlayout.dom;
 using Htmlayout;
-using htmlayout.dom.managed;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control

@@ -44,7 +44,7 @@ namespace RaldeRix.Control
             Element selectedRow = Q("#owner_fee_list > tr:checked");
             // 发货费用明细 需要  仓库编号 ，货主编号 ，开始时间 ，结束时间 
             var ret = new Dictionary<string, object>() { { "warehouse_id", selectedRow.GetData("warehouse_id", 0) }, { "owner_id", selectedRow.GetData("owner_id", 0) }, { "start_date", Q("#start_date").GetValue() }, { "end_date", Q("#end_date").GetValue() } };
-            DoModal<OwnerOrderFeeStaWindow, Dictionary<string, object>>(args: ret);
+            DoModal<OwnerOrderFeeStaWindow, Dictionary<string, object>>(null, ret);
         }
 
         [Command("#storage_fee_detail")]
@@ -52,7 +52,7 @@ namespace RaldeRix.Control
         {
             Element selectedRow = Q("#owner_fee_list > tr:checked");
             var ret = new Dictionary<string, object>() { { "warehouse_id", selectedRow.GetData("warehouse_id", 0) }, { "owner_id", selectedRow.GetData("owner_id", 0) }, { "start_date", Q("#start_date").GetValue() }, { "end_date", Q("#end_date").GetValue() } };
-            DoModal<OwnerStorageFeeStaWindow, Dictionary<string, object>>(args: ret);
+            DoModal<OwnerStorageFeeStaWindow, Dictionary<string, object>>(null, ret);
         }
 
         [Command("#stockin_fee_detail")]
@@ -60,7 +60,7 @@ namespace RaldeRix.Control
         {
             Element selectedRow = Q("#owner_fee_list > tr:checked");
             var ret = new Dictionary<string, object>() { { "warehouse_id", selectedRow.GetData("warehouse_id", 0) }, { "owner_id", selectedRow.GetData("owner_id", 0) }, { "start_date", Q("#start_date").GetValue() }, { "end_date", Q("#end_date").GetValue() } };
-            DoModal<OwnerStockinFeeStaWindow, Dictionary<string, object>>(args: ret);
+            DoModal<OwnerStockinFeeStaWindow, Dictionary<string, object>>(null, ret);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace RaldeRix.Control
             }
             var ret = new Dictionary<string, object>();
             ret["column_name"] = column_name;
-            int code = DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(args: ret);
+            int code = DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, ret);
             if (code == Const.IDOK)
             {
                 DB.Exec("sys_import_tmp", JSON.Stringify(ret["params_list"]));

@@ -32,7 +32,7 @@ namespace RaldeRix.Control
                 return ;
             }
             LDB.Cfg.Set("pdf_dir", pdfDir);
-            this.EndDialog(ID_OK);
+            this.EndDialog(IDOK);
         }
         public static string GetPdfSaveFilePath()
         {

@@ -83,7 +83,7 @@ namespace RaldeRix.Control
                 { "single",1},
 				{ "warehouse_id", warehouseId}
 			};
-			if(DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, result) != STDIALOG_OK)
+			if(DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, result) != IDOK)
 			{
 					return;
 			}
@@ -101,7 +101,7 @@ namespace RaldeRix.Control
 				{"owner_id", ownerId},
 				{"warehouse_id", warehouseId}
 			};
-			if(DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, result) != STDIALOG_OK)
+			if(DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, result) != IDOK)
 			{
 					return;
 			}

@@ -6,7 +6,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 包装使用分析
     /// </summary>
-    [Window(View = @"setting/strategy/package/package_use_analysis.html", Title = "包装使用情况分析", Style = Style.STYLE_TOOL_DIALOG, Width = 1024, Height = 768)]
+    [Window(View = @"setting/strategy/package/package_use_analysis.html", Title = "包装使用情况分析", Style = Style.WS_DLGFRAME, Width = 1024, Height = 768)]
     class PackageUseAnalysisWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -38,7 +38,7 @@ namespace RaldeRix.Control
         private void OnClickExport()
         {
             // The dialog does its own export; its result is not used here.
-            if (DoModal("ExportPackageUseDetailWindow") != STDIALOG_OK)
+            if (DoModal("ExportPackageUseDetailWindow") != IDOK)
                 return;         
         }
 

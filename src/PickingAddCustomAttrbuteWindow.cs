@@ -47,7 +47,7 @@ namespace RaldeRix.Control
 				DB.Exec("sys_import_tmp", JSON.Stringify((List<long>)args["ids"]));
 				DB.Exec("pick_print_add_custom_attribute", prop1, prop2, prop3);
 				Alert("设置成功！");
-				EndDialog(DialogResult.OK);
+				EndDialog(IDOK);
 			}
 			catch(DbException e)
 			{
@@ -58,7 +58,7 @@ namespace RaldeRix.Control
 		[Click("#btn_cancel")]
 		void OnClickAdd()
         {
-			EndDialog(DialogResult.OK);
+			EndDialog(IDOK);
 		}
 	}
 }

@@ -62,7 +62,7 @@ namespace RaldeRix.Control
                 return;
             }
             // Only idle carts, with status 0, can be edited.
-            if (element.GetData<int>("status", 0) != 0)
+            if (element.GetData("status", 0) != 0)
             {
                 base.Alert("非空闲状态不可修改", false, "仓储管理系统");
                 return;
@@ -88,7 +88,7 @@ namespace RaldeRix.Control
                 return;
             }
             // Force release applies only to carts that are not idle.
-            if (ele.GetData<int>("status", 0) == 0)
+            if (ele.GetData("status", 0) == 0)
             {
                 base.Alert("空闲状态不用释放", false, "仓储管理系统");
                 return;

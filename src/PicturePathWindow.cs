@@ -38,7 +38,7 @@ namespace RaldeRix.Control
                 return;
             }
 
-            this.EndDialog((int)ModalResult.OK);
+            this.EndDialog(IDOK);
         }
 
         

@@ -69,7 +69,7 @@ namespace RaldeRix.Control
 				return;
 			}
 			Alert("保存成功！");
-			EndDialog(DialogResult.OK);
+			EndDialog(IDOK);
 		}
 	}
 }

@@ -100,7 +100,7 @@ namespace RaldeRix.Control
             };
             // The list is refreshed only when the edit window returns 1, so a cancelled edit
             // leaves the list unchanged.
-            if (DoModal<PrintBatchPolicyEditWindow, Dictionary<string, object>>(dic) != 1)
+            if (DoModal<PrintBatchPolicyEditWindow, Dictionary<string, object>>(null, dic) != 1)
             {
                 return;
             }
@@ -204,7 +204,7 @@ namespace RaldeRix.Control
                 { "operateType", 2 },
                 { "RecId", select_tr.RecId().ToInteger() },
             };
-            if (DoModal<PrintBatchPolicyEditWindow, Dictionary<string, object>>(dic) != 1)
+            if (DoModal<PrintBatchPolicyEditWindow, Dictionary<string, object>>(null, dic) != 1)
             {
                 return;
             }

@@ -100,7 +100,7 @@ namespace RaldeRix.Control
                 DB.Exec("cfg_print_plan_insert", plan);
             }
 
-            EndDialog((int)ModalResult.OK);
+            EndDialog(IDOK);
         }
     }
 }

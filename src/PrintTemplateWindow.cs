@@ -260,7 +260,7 @@ namespace RaldeRix.Control
 			Element sprite = panel.Q(".sprite:current");
 			if (sprite != null)
 			{
-				sprite.SetState(ElementState.STATE_NONE, ElementState.STATE_CURRENT);
+				sprite.SetState(0, ElementState.STATE_CURRENT);
 				Element subSp = sprite.Q("[current]");
 				if (subSp != null)
 				{

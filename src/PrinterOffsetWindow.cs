@@ -60,7 +60,7 @@ namespace RaldeRix.Control
                     });
                 }
             }, "#printer_list > div");
-            this.EndDialog((int)ModalResult.OK);
+            this.EndDialog(IDOK);
         }
     }
 

@@ -103,7 +103,7 @@ namespace RaldeRix.Control
             Dictionary<string, object> result = new Dictionary<string, object>();
             // The dialog fills result with specIds, numArr and warehouseIds, which are read in
             // step by index, plus origin_owner_id; the three lists must have the same length.
-            if (DoModal<StockShortageSelectWindow, Dictionary<string, object>>(null, result) != DialogResult.OK) return;
+            if (DoModal<StockShortageSelectWindow, Dictionary<string, object>>(null, result) != IDOK) return;
             if (!Confirm("根据选中的缺货货品生成待审核的生产单，确认生成？", Cfg.MsgCaption)) return;
 
 
@@ -203,7 +203,7 @@ namespace RaldeRix.Control
             Dictionary<string, object> args = new Dictionary<string, object>();
             args["type"] = (int)OrderType.Process;
             args["orderId"] = processId;
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == DialogResult.OK)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 // The row's cached note_count is updated so that reselecting the row shows the new
                 // count without a reload.
@@ -225,7 +225,7 @@ namespace RaldeRix.Control
             // note.
             args["recId"] = el.RecId();
             args["message"] = el.Field("message").GetText();
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == DialogResult.OK)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 Q("#note_list").Xcall("refresh");
             }
@@ -327,7 +327,7 @@ namespace RaldeRix.Control
                     return;
                 }
                 Dictionary<string, object> args = new Dictionary<string, object>() { { "processId", ids[0].ToInteger() } };
-                if (DoModal<ProcessProducingWindow, Dictionary<string, object>>(null, args) == DialogResult.OK)
+                if (DoModal<ProcessProducingWindow, Dictionary<string, object>>(null, args) == IDOK)
                 {
                     // On OK the list refresh below is skipped.
                     return;
@@ -386,7 +386,7 @@ namespace RaldeRix.Control
         private void OnClickExport()
         {
             DialogResult dialogResult = this.DoModal("ExportProcessOutWindow");
-            if (dialogResult == DialogResult.OK)
+            if (dialogResult == IDOK)
             {
                 return;
             }
@@ -411,7 +411,7 @@ namespace RaldeRix.Control
             arg["processID"] = processId;
             // bomID 0 opens the dialog on an existing order and not on a new one from a BOM.
             arg["bomID"] = 0;
-            if (DoModal<ProcessNewWindow, Dictionary<string, object>>(null, arg) == DialogResult.OK)
+            if (DoModal<ProcessNewWindow, Dictionary<string, object>>(null, arg) == IDOK)
             {
                 // The row and the bottom tabs are refreshed only when the dialog saved.
                 RefreshSelectedProcess(processId.ToInteger());
@@ -624,7 +624,7 @@ namespace RaldeRix.Control
                     More = true,
                     Other = sortType,
                     GetPrintData = (doc, orders, sort) => GetGoodsProcessData(orders, doc, sort)
-                }) != DialogResult.OK)
+                }) != IDOK)
                 {
                     return;
                 }
@@ -851,7 +851,7 @@ namespace RaldeRix.Control
                 {"out_warehouse_id", outWarehouseId},//出库仓库id
                 {"in_warehouse_id", inWarehouseId},//入库仓库id
             };
-            if (DoModal<ProcessQuickStepProduceWindow, Dictionary<string, object>>(null, dic) == DialogResult.OK)
+            if (DoModal<ProcessQuickStepProduceWindow, Dictionary<string, object>>(null, dic) == IDOK)
             {
                 Q("#process_list").Xcall("refresh");
             }

@@ -25,12 +25,12 @@ namespace RaldeRix.Control
                 // Suppliers with create_method 1 keep their name fixed.
                 if (udl["create_method"].ToInteger() == 1)
                 {
-                    Q("[field='provider_name']").SetState(ElementState.STATE_DISABLED, ElementState.None, true);
+                    Q("[field='provider_name']").SetState(ElementState.STATE_DISABLED, 0, true);
                 }
                 // Owner and supplier number are always locked while editing, since they are part
                 // of the unique keys reported on save.
-                Q("[field='owner_id']").SetState(ElementState.STATE_DISABLED, ElementState.None, true);
-                Q("[field='provider_no']").SetState(ElementState.STATE_DISABLED, ElementState.None, true);
+                Q("[field='owner_id']").SetState(ElementState.STATE_DISABLED, 0, true);
+                Q("[field='provider_no']").SetState(ElementState.STATE_DISABLED, 0, true);
             }
         }
         [Click("#btn_save")]

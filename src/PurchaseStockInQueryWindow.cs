@@ -235,7 +235,7 @@ namespace RaldeRix.Control
             var select = this.Q("#purchasein_order_list>tr:checked");
             long purchaseinId = select.RecId();
             var param = new Dictionary<string, object>() { { "stockinId", purchaseinId } };
-            if (this.DoModal<StockInNewWindow, Dictionary<string, object>>(param) == Window.RET_OK)
+            if (this.DoModal<StockInNewWindow, Dictionary<string, object>>(null, param) == Window.RET_OK)
             {
                 // Only the edited row is rebound, and only when the dialog returns RET_OK.
                 this.RefreshpurchaseinOrder(purchaseinId);
@@ -255,7 +255,7 @@ namespace RaldeRix.Control
         {
             // The flag editor is opened with 11; afterwards both the flag select and the flag menu
             // are refreshed to show any changes.
-            this.DoModal<FlagWindow, int>(11);
+            this.DoModal<FlagWindow, int>(null, 11);
             this.Q("#purchasein_flag").Xcall("refresh");
             this.Q("#mnu_chg_flag").Xcall("refresh", -2);
         }
@@ -277,7 +277,7 @@ namespace RaldeRix.Control
                 {"orderId", purchaseinId}
             };
 
-            if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(param) == Window.RET_OK)
+            if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == Window.RET_OK)
             {
                 // NoteEditWindow writes noteCount into param; the row data and the counter are
                 // updated from it without requerying the list.
@@ -303,7 +303,7 @@ namespace RaldeRix.Control
                 {"message", select.Field("message").GetText() }
             };
 
-            if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(param) == Window.RET_OK)
+            if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == Window.RET_OK)
             {
                 this.Q("#note_list").Xcall("refresh");
             }
@@ -558,7 +558,7 @@ namespace RaldeRix.Control
 
                     // Closing the preview without RET_OK prints nothing; confirming falls through
                     // to the print branch.
-                    if (this.DoModal<PrintPreviewWindow, PrintPreviewParams>(p) != Window.RET_OK)
+                    if (this.DoModal<PrintPreviewWindow, PrintPreviewParams>(null, p) != Window.RET_OK)
                         break;
                     goto case "print";
                 case "print":

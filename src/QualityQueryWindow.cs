@@ -84,7 +84,7 @@ namespace RaldeRix.Control
                     {
                         Title = "质检单审核错误列表",
                         Key = "quality_id",
-                        Head = new TupleList<String, String>()
+                        Head = new TupleList()
                         {
                             {"quality_no", "质检单"},
                             {"error", "错误原因"}
@@ -214,7 +214,7 @@ namespace RaldeRix.Control
                 {
                     Title = "递交错误列表",
                     Key = "quality_id",
-                    Head = new TupleList<String, String>()
+                    Head = new TupleList()
                         {
                             {"quality_no", "质检单"},
                             {"error", "错误原因"}
@@ -250,7 +250,7 @@ namespace RaldeRix.Control
                 {
                     Title = "质检单返回编辑错误列表",
                     Key = "quality_id",
-                    Head = new TupleList<String, String>()
+                    Head = new TupleList()
                         {
                             {"quality_no", "质检单"},
                             {"error", "错误原因"}
@@ -347,7 +347,7 @@ namespace RaldeRix.Control
                 {
                     Title = "质检单取消错误列表",
                     Key = "quality_id",
-                    Head = new TupleList<String, String>()
+                    Head = new TupleList()
                         {
                             {"quality_no", "质检单"},
                             {"error", "错误原因"}

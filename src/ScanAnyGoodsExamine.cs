@@ -508,7 +508,7 @@ namespace RaldeRix.Control
                 // cleared for the next code.
                 System.Threading.Thread.Sleep(1000);
             }
-            Q("#scan_no").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
+            Q("#scan_no").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, 0, true);
         }
 
         private void WebsocketRequest(Dictionary<string, object> requestDic)
@@ -786,7 +786,7 @@ namespace RaldeRix.Control
             if (setFocus)
             {
                 var txtScanNoElement = Q("#scan_no");
-                txtScanNoElement.SetValue("", true).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
+                txtScanNoElement.SetValue("", true).SetState(ElementState.STATE_FOCUS, 0, true);
             }
         }
 

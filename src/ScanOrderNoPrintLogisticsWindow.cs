@@ -44,7 +44,7 @@ namespace RaldeRix.Control
             string order_no = Q("#order_no").GetValue().ToString().Trim();
             if (order_no == string.Empty)
             {
-                Alert("订单编号不能为空", false, Base.APP_TITLE);
+                Alert("订单编号不能为空", false);
                 Q("#order_no").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
                 return;
             }
@@ -54,7 +54,7 @@ namespace RaldeRix.Control
             // more than one is ambiguous, so only exactly one order proceeds.
             if (tradeRow == null || tradeRow["trade_num"].ToInteger() == 0)
             {
-                Alert("订单不存在", false, Base.APP_TITLE);
+                Alert("订单不存在", false);
                 Q("#order_no").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
                 return;
             }
@@ -65,14 +65,14 @@ namespace RaldeRix.Control
             int packId = tradeRow["pack_id"].ToInteger();
             if (tradeRow["trade_num"].ToInteger() > 1)
             {
-                Alert("一个物流单号包含两条或以上订单记录 请扫描订单编号", false, Base.APP_TITLE);
+                Alert("一个物流单号包含两条或以上订单记录 请扫描订单编号", false);
                 Q("#order_no").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
                 return;
             }
 
             if (logisticsId == 0)
             {
-                Alert("未设置物流公司", false, Base.APP_TITLE);
+                Alert("未设置物流公司", false);
                 Q("#order_no").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
                 return;
             }
@@ -81,14 +81,14 @@ namespace RaldeRix.Control
             int billType = Cache.GetItem("cfg_logistics_setting.bill_type",logisticsId).ToInteger();
             if (string.IsNullOrEmpty(tradeRow["logistics_no"].ToString()) && billType != 0 && logisticsType != 1)
             {
-                Alert("物流单号为空", false, Base.APP_TITLE);
+                Alert("物流单号为空", false);
                 Q("#order_no").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
                 return;
             }
             // Status 5 is treated as cancelled here.
             if (tradeRow["status"].ToInteger() == 5)
             {
-                Alert("订单已取消", false, Base.APP_TITLE);
+                Alert("订单已取消", false);
                 Q("#order_no").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
                 return;
             }
@@ -143,7 +143,7 @@ namespace RaldeRix.Control
                 }
                 catch (DbException ex)
                 {
-                    Alert(ex.ToString(), false, Base.APP_TITLE);
+                    Alert(ex.ToString(), false);
                 }
             }
             else if (ExternalPrintUtils.IsUsePDFPrintLogistics(stockoutId))
@@ -168,7 +168,7 @@ namespace RaldeRix.Control
                 }
                 catch (DbException ex)
                 {
-                    Alert(ex.ToString(), false, Base.APP_TITLE);
+                    Alert(ex.ToString(), false);
                 }
             }
             // Every non-pack route that does not return early ends here and records the reprint

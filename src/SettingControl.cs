@@ -221,7 +221,7 @@ namespace RaldeRix.Control
                     {
                         Title = "平台删除失败原因列表",
                         Key = "platform_id",
-                        Head = new TupleList<string, string> { { "error", "失败原因" } },
+                        Head = new TupleList { { "error", "失败原因" } },
                         Rows = rows
                     });
                     Q("#overtime_list").Xcall("refresh");
@@ -382,7 +382,7 @@ namespace RaldeRix.Control
         {
             Dictionary<string, dynamic> searchArgs = new Dictionary<string, dynamic>();
             searchArgs["column_name"] = "物流单号";
-            var params_list = DoModal<ExcelColumnImportWindow, Dictionary<string, dynamic>>(searchArgs);
+            var params_list = DoModal<ExcelColumnImportWindow, Dictionary<string, dynamic>>(null, searchArgs);
             if (params_list == 1)
             {
                 // The pasted logistics numbers are staged in the temporary import table; the
@@ -461,7 +461,7 @@ namespace RaldeRix.Control
                 Alert("请选择要打印的多货品箱码");
                 return;
             }
-            DoModal<GoodsBoxcodeMoreGoodsPrintWindow, List<long>>(boxCodeIdList);
+            DoModal<GoodsBoxcodeMoreGoodsPrintWindow, List<long>>(null, boxCodeIdList);
         }
 
         [Click("#btn_enabled")]
@@ -539,7 +539,7 @@ namespace RaldeRix.Control
             if (selected != null)
             {
                 parms["boxcode_id"] = selected.RecId();
-                if (DoModal<GoodsBoxCodeMoreGoodsAddWindow, Dictionary<string, dynamic>>(parms) != 1) return;
+                if (DoModal<GoodsBoxCodeMoreGoodsAddWindow, Dictionary<string, dynamic>>(null, parms) != 1) return;
                 Q("#more_goods_boxcode_list").Xcall("refresh");
             }
         }
@@ -549,7 +549,7 @@ namespace RaldeRix.Control
         {
             Dictionary<string, dynamic> paras = new Dictionary<string, dynamic>();
             paras["type"] = 0;
-            if (DoModal<GoodsBoxCodeMoreGoodsAddWindow, Dictionary<string, dynamic>>(paras) != 1) return;
+            if (DoModal<GoodsBoxCodeMoreGoodsAddWindow, Dictionary<string, dynamic>>(null, paras) != 1) return;
             Q("#more_goods_boxcode_list").Xcall("refresh");
         }
     }

@@ -13,8 +13,7 @@ namespace RaldeRix.Control
      */
     [Window(Title = "分析数据展示"
         , View = "statistic/sta_data/sta_analyse_data.html"
-        , Style = Style.DIALOG_FIXED|Style.WINDOW_TOP_MOST|Style.RESIZEABLE
-        , Width = 650
+        , Style = Style.WS_DLGFRAME | Style.WS_THICKFRAME, Width = 650
         , Height = 630)]
     class StaAnalyseDataWindow : BaseWindow<Dictionary<string, object>>
     {

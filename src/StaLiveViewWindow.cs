@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// Live view of pick, inspection and packing performance, reloaded only when refresh is
     /// pressed.
     /// </summary>
-    [Window(Title="实时绩效", View="statistic/sta_perform/sta_live_per.html", Width=900, Height=700, Style = Style.WS_EX_IME | Style.WS_THEMED | Style.WS_RESIZEABLE | Style.WS_MAXIMIZEBOX | Style.WS_DLGFRAME)]
+    [Window(Title="实时绩效", View="statistic/sta_perform/sta_live_per.html", Width=900, Height=700, Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX | Style.WS_DLGFRAME)]
     internal class StaLiveViewWindow : BaseWindow<object>
     {
         protected override void OnLoad()

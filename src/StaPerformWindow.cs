@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Performance statistics, searched by a date range that defaults to the current month so far.
     /// </summary>
-    [Window(Title="绩效统计", View="statistic/sta_perform/sta_perform.html", Width=900, Height=700, Style = Style.WS_EX_IME | Style.WS_THEMED | Style.WS_RESIZEABLE | Style.WS_MAXIMIZEBOX | Style.WS_DLGFRAME)]
+    [Window(Title="绩效统计", View="statistic/sta_perform/sta_perform.html", Width=900, Height=700, Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX | Style.WS_DLGFRAME)]
     internal class StaPerformWindow : BaseWindow<object>
     {
         

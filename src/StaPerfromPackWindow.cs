@@ -1,7 +1,6 @@
 using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Util;
 
 namespace RaldeRix.Control
 {
@@ -9,7 +8,7 @@ namespace RaldeRix.Control
     /// Popup showing per-employee packing statistics for a time range, either as one total per
     /// employee or split by date.
     /// </summary>
-    [Window(Title = "打包绩效", View = "statistic/sta_perform/sta_per_pack_view.html", Style = Style.POPUP_WINDOW, Width = 900, Height = 700)]
+    [Window(Title = "打包绩效", View = "statistic/sta_perform/sta_per_pack_view.html", Style = Style.WS_POPUPWINDOW, Width = 900, Height = 700)]
     public class StaPerfromPackWindow : BaseWindow<object>
     {
         /// <summary>
@@ -30,8 +29,8 @@ namespace RaldeRix.Control
             string ctfrom = Session.Now.ToString("yyyy-MM-dd 00:00:00");
             string ctto = Session.Now.ToString("yyyy-MM-dd 23:59:59");
             // defval holds the same default, so the view can restore the range to today.
-            this.Q<Element>("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
-            this.Q<Element>("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
+            this.Q("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
+            this.Q("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
             // Runs the search once so the list is filled as soon as the window opens.
             OnClickSearch();
         }
@@ -39,7 +38,7 @@ namespace RaldeRix.Control
         [Click("#is_show_deleted_employee")]
         private void OnClickShowDeletedEmployee()
         {
-            if (this.Q<Element>("#is_show_deleted_employee").BoolValue == true)
+            if (this.Q("#is_show_deleted_employee").BoolValue == true)
             {
                 // Switches the employee dropdown to a list that also takes in deleted employees.
                 this.Q("[qp='employee_id']").DbBindSelect("hr_employee_list3");
@@ -59,11 +58,11 @@ namespace RaldeRix.Control
             {
                 // Collects every [qp] field under .flat_bar into the query parameters.
                 string param = this.ToQueryParam(".flat_bar", "[qp]");
-                int type = Q<Element>("#date_flag").IntegerValue;
+                int type = Q("#date_flag").IntegerValue;
                 if(type == STAT_NO_DATE)
-                    Q<Element>("#perform_list").DbBind("sta_performance_pack_nodate_query", param);
+                    Q("#perform_list").DbBind("sta_performance_pack_nodate_query", param);
                 else if(type == STAT_HAVE_DATE)
-                    Q<Element>("#perform_list").DbBind("sta_performance_pack_date_query", param);
+                    Q("#perform_list").DbBind("sta_performance_pack_date_query", param);
             }
         }
 

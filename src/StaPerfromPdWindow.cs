@@ -29,15 +29,15 @@ namespace RaldeRix.Control
             string ctfrom = Session.Now.ToString("yyyy-MM-dd 00:00:00");
             string ctto = Session.Now.ToString("yyyy-MM-dd 23:59:59");
             // defval keeps the same default, so the view can reset the range to today.
-            this.Q<Element>("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
-            this.Q<Element>("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
+            this.Q("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
+            this.Q("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
             OnClickSearch();
         }
 
         [Click("#is_show_deleted_employee")]
         private void OnClickShowDeletedEmployee()
         {
-            if (this.Q<Element>("#is_show_deleted_employee").BoolValue == true)
+            if (this.Q("#is_show_deleted_employee").BoolValue == true)
             {
                 // Includes deleted employees so their past counts can still be picked.
                 this.Q("[qp='employee_id']").DbBindSelect("hr_employee_list3");
@@ -53,7 +53,7 @@ namespace RaldeRix.Control
         {
             // This search binds without a DB.Protect scope.
             string param = this.ToQueryParam(".flat_bar", "[qp]");
-            int type = Q<Element>("#date_flag").IntegerValue;
+            int type = Q("#date_flag").IntegerValue;
             if(type == STAT_NO_DATE)
                 this.Q("#perform_list").DbBind("sta_performance_pd_nodate_query", param);
             else if(type == STAT_HAVE_DATE)

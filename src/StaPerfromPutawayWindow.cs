@@ -2,14 +2,13 @@ using System.Collections.Generic;
 using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Util;
 
 namespace RaldeRix.Control
 {
     /// <summary>
     /// Popup showing per-employee shelving statistics, with order details for a chosen employee.
     /// </summary>
-    [Window(Title = "拣货上架绩效", View = "statistic/sta_perform/sta_per_putaway_view.html", Style = Style.POPUP_WINDOW, Width = 900, Height = 700)]
+    [Window(Title = "拣货上架绩效", View = "statistic/sta_perform/sta_per_putaway_view.html", Style = Style.WS_POPUPWINDOW, Width = 900, Height = 700)]
     public class StaPerfromPutawayWindow : BaseWindow<object>
     {
         /// <summary>
@@ -28,15 +27,15 @@ namespace RaldeRix.Control
             // 23:59:59.
             string ctfrom = Session.Now.ToString("yyyy-MM-dd 00:00:00");
             string ctto = Session.Now.ToString("yyyy-MM-dd 23:59:59");
-            this.Q<Element>("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
-            this.Q<Element>("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
+            this.Q("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
+            this.Q("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
             OnClickSearch();
         }
 
         [Click("#is_show_deleted_employee")]
         private void OnClickShowDeletedEmployee()
         {
-            if (this.Q<Element>("#is_show_deleted_employee").BoolValue == true)
+            if (this.Q("#is_show_deleted_employee").BoolValue == true)
             {
                 // Includes deleted employees so their earlier work can still be picked.
                 this.Q("[qp='employee_id']").DbBindSelect("hr_employee_list3");
@@ -55,7 +54,7 @@ namespace RaldeRix.Control
             using (DB.Protect(false, 180000))
             {
                 string param = this.ToQueryParam(".flat_bar", "[qp]");
-                int type = Q<Element>("#date_flag").IntegerValue;
+                int type = Q("#date_flag").IntegerValue;
                 if(type == STAT_NO_DATE)
                     this.Q("#perform_list").DbBind("sta_performance_putaway_nodate_query", param);
                 else if( type == STAT_HAVE_DATE)
@@ -68,7 +67,7 @@ namespace RaldeRix.Control
         {
             // One checked row is needed; with none, the user is alerted and no detail window
             // opens.
-            var item = Q<Element>("#perform_list > tr:checked");
+            var item = Q("#perform_list > tr:checked");
             if (item == null)
             {
                 Alert("请选择员工", false, "旺店通WMS");
@@ -79,8 +78,8 @@ namespace RaldeRix.Control
             param["employee_id"] = item.GetData("employee_id");
             // Takes the range from the current field values, not from the last search that was
             // run.
-            param["ct_from"] = this.Q<Element>("[qp='ct_from']").GetValue();
-            param["ct_to"] = this.Q<Element>("[qp='ct_to']").GetValue();
+            param["ct_from"] = this.Q("[qp='ct_from']").GetValue();
+            param["ct_to"] = this.Q("[qp='ct_to']").GetValue();
             // Operator type 9 picks shelving operations in the shared detail window, which the
             // adjust window reaches with type 8.
             param["operator_type"] = 9;

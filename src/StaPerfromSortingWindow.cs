@@ -2,18 +2,12 @@ using System;
 using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Service.Entity;
 
 namespace RaldeRix.Control
 {
       [Window(Title = "分拣绩效", 
             View = "statistic/sta_perform/sta_per_sorting_view.html",
-            Style = Style.WS_MINIMIZEBOX
-                  | Style.WS_MAXIMIZEBOX
-                | Style.WS_BORDER
-              | Style.WS_RESIZE
-              | Style.WS_CAPTION
-                  | Style.WS_MAIN_WINDOW,
+            Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_BORDER | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_OVERLAPPEDWINDOW,
             Width = 900, Height = 700)]
     public class StaPerfromSortingWindow : BaseWindow<object>
     {

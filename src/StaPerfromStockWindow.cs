@@ -2,14 +2,13 @@ using System.Collections.Generic;
 using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Util;
 
 namespace RaldeRix.Control
 {
     /// <summary>
     /// Popup showing per-employee stock tidying statistics, with order details for one employee.
     /// </summary>
-    [Window(Title = "理库绩效", View = "statistic/sta_perform/sta_per_stock_view.html", Style = Style.POPUP_WINDOW, Width = 900, Height = 700)]
+    [Window(Title = "理库绩效", View = "statistic/sta_perform/sta_per_stock_view.html", Style = Style.WS_POPUPWINDOW, Width = 900, Height = 700)]
     public class StaPerfromStockWindow : BaseWindow<object>
     {
         /// <summary>
@@ -27,15 +26,15 @@ namespace RaldeRix.Control
             // The default range is the whole current day by session time.
             string ctfrom = Session.Now.ToString("yyyy-MM-dd 00:00:00");
             string ctto = Session.Now.ToString("yyyy-MM-dd 23:59:59");
-            this.Q<Element>("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
-            this.Q<Element>("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
+            this.Q("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
+            this.Q("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
             OnClickSearch();
         }
 
         [Click("#is_show_deleted_employee")]
         private void OnClickShowDeletedEmployee()
         {
-            if (this.Q<Element>("#is_show_deleted_employee").BoolValue == true)
+            if (this.Q("#is_show_deleted_employee").BoolValue == true)
             {
                 // Includes deleted employees so their past stock tidying can still be picked.
                 this.Q("[qp='employee_id']").DbBindSelect("hr_employee_list3");
@@ -51,7 +50,7 @@ namespace RaldeRix.Control
         {
             // This search binds without a DB.Protect scope.
             string param = this.ToQueryParam(".flat_bar", "[qp]");
-            int type = Q<Element>("#date_flag").IntegerValue;
+            int type = Q("#date_flag").IntegerValue;
             if(type == STAT_NO_DATE)
                 this.Q("#perform_list").DbBind("sta_performance_stock_nodate_query", param);
             else if(type == STAT_HAVE_DATE)
@@ -62,7 +61,7 @@ namespace RaldeRix.Control
         private void OnClickOperatorStockAdjust()
         {
             // One checked row is needed; with none, the user is alerted and nothing opens.
-            var item = Q<Element>("#perform_list > tr:checked");
+            var item = Q("#perform_list > tr:checked");
             if (item == null)
             {
                 Alert("请选择员工", false, "旺店通WMS");
@@ -72,8 +71,8 @@ namespace RaldeRix.Control
             Dictionary<string, object> param = new Dictionary<string, object>();
             param["employee_id"] = item.GetData("employee_id");
             // Uses the range now in the fields, which may differ from the range of the list shown.
-            param["ct_from"] = this.Q<Element>("[qp='ct_from']").GetValue();
-            param["ct_to"] = this.Q<Element>("[qp='ct_to']").GetValue();
+            param["ct_from"] = this.Q("[qp='ct_from']").GetValue();
+            param["ct_to"] = this.Q("[qp='ct_to']").GetValue();
             // Operator type 12 picks stock tidying in the shared detail window; adjust uses 8 and
             // putaway 9.
             param["operator_type"] = 12;

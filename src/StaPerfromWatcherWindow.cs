@@ -1,7 +1,6 @@
 using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Util;
 
 namespace RaldeRix.Control
 {
@@ -9,7 +8,7 @@ namespace RaldeRix.Control
     /// Popup showing per-employee inspection statistics, as one total per employee or split by
     /// date.
     /// </summary>
-    [Window(Title = "检视绩效", View = "statistic/sta_perform/sta_per_watcher_view.html", Style = Style.POPUP_WINDOW, Width = 900, Height = 700)]
+    [Window(Title = "检视绩效", View = "statistic/sta_perform/sta_per_watcher_view.html", Style = Style.WS_POPUPWINDOW, Width = 900, Height = 700)]
     public class StaPerfromWatcherWindow : BaseWindow<object>
     {
         /// <summary>
@@ -29,15 +28,15 @@ namespace RaldeRix.Control
             string ctfrom = Session.Now.ToString("yyyy-MM-dd 00:00:00");
             string ctto = Session.Now.ToString("yyyy-MM-dd 23:59:59");
             // defval keeps the same default, so the view can reset the range to today.
-            this.Q<Element>("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
-            this.Q<Element>("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
+            this.Q("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
+            this.Q("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
             OnClickSearch();
         }
 
         [Click("#is_show_deleted_employee")]
         private void OnClickShowDeletedEmployee()
         {
-            if (this.Q<Element>("#is_show_deleted_employee").BoolValue == true)
+            if (this.Q("#is_show_deleted_employee").BoolValue == true)
             {
                 // Includes deleted employees so their past inspections can still be picked.
                 this.Q("[qp='employee_id']").DbBindSelect("hr_employee_list3");
@@ -53,7 +52,7 @@ namespace RaldeRix.Control
         {
             // This search binds without a DB.Protect scope.
             string param = this.ToQueryParam(".flat_bar", "[qp]");
-            int type = Q<Element>("#date_flag").IntegerValue;
+            int type = Q("#date_flag").IntegerValue;
             if(type == STAT_NO_DATE)
                 this.Q("#perform_list").DbBind("sta_performance_watcher_nodate_query", param);
             else if( type == STAT_HAVE_DATE)

@@ -1,14 +1,13 @@
 using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Util;
 
 namespace RaldeRix.Control
 {
     /// <summary>
     /// Popup showing per-employee weighing statistics, as one total per employee or split by date.
     /// </summary>
-    [Window(Title = "称重绩效", View = "statistic/sta_perform/sta_per_weight_view.html", Style = Style.POPUP_WINDOW, Width = 900, Height = 700)]
+    [Window(Title = "称重绩效", View = "statistic/sta_perform/sta_per_weight_view.html", Style = Style.WS_POPUPWINDOW, Width = 900, Height = 700)]
     public class StaPerfromWeightWindow : BaseWindow<object>
     {
         /// <summary>
@@ -28,15 +27,15 @@ namespace RaldeRix.Control
             string ctfrom = Session.Now.ToString("yyyy-MM-dd 00:00:00");
             string ctto = Session.Now.ToString("yyyy-MM-dd 23:59:59");
             // defval keeps the same default, so the view can reset the range to today.
-            this.Q<Element>("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
-            this.Q<Element>("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
+            this.Q("#ct_from").SetValue(ctfrom).SetAttr("defval", ctfrom);
+            this.Q("#ct_to").SetValue(ctto).SetAttr("defval", ctto);
             OnClickSearch();
         }
 
         [Click("#is_show_deleted_employee")]
         private void OnClickShowDeletedEmployee()
         {
-            if (this.Q<Element>("#is_show_deleted_employee").BoolValue == true)
+            if (this.Q("#is_show_deleted_employee").BoolValue == true)
             {
                 // Weighing binds its own employee lists (list4 and list2), unlike the other
                 // performance windows.
@@ -56,11 +55,11 @@ namespace RaldeRix.Control
             using (DB.Protect(false, 180000))
             {
                 string param = this.ToQueryParam(".flat_bar", "[qp]");
-                int type = Q<Element>("#date_flag").IntegerValue;
+                int type = Q("#date_flag").IntegerValue;
                 if(type == STAT_NO_DATE)
-                    this.Q<Element>("#perform_list").DbBind("sta_performance_weight_nodate_query", param);
+                    this.Q("#perform_list").DbBind("sta_performance_weight_nodate_query", param);
                 else if(type == STAT_HAVE_DATE)
-                    this.Q<Element>("#perform_list").DbBind("sta_performance_weight_date_query", param);
+                    this.Q("#perform_list").DbBind("sta_performance_weight_date_query", param);
             }
         }
 

@@ -14,8 +14,7 @@ namespace RaldeRix.Control
      */
     [Window(Title = "热卖分析"
         , View = "statistic/sta_data/sta_pop.html"
-        , Style = Style.SYSTEM_MENU|Style.WINDOW_TOP_MOST|Style.RESIZEABLE
-        , Width = 900
+        , Style = Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 900
         , Height = 700)]
     class StaPopWindow : BaseWindow<object>
     {

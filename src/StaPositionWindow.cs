@@ -13,10 +13,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(Title = "货位分析",
         View = "statistic/sta_data/sta_position.html",
-        Style = WindowStyle.HTMLAYOUT_WINDOW_SIZEABLE_WINDOW |
-                WindowStyle.HTMLAYOUT_WINDOW_HAS_MINIMIZE |
-                WindowStyle.HTMLAYOUT_WINDOW_HAS_MAXIMIZE |
-                WindowStyle.HTMLAYOUT_WINDOW_HAS_CAPTION,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_CAPTION,
         Width = 900, Height = 700)]
     class StaPositionWindow : BaseWindow<Object>
     {

@@ -5,7 +5,7 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-    [Window(Title="补货统计",View = "statistic/sta_data/sta_replenishment.html", Style = Style.DesktopAlignWIthContent , Width = 900, Height = 700)]
+    [Window(Title="补货统计",View = "statistic/sta_data/sta_replenishment.html", Style = Style.WS_OVERLAPPED, Width = 900, Height = 700)]
     public class StaReplenishmentWindow : BaseWindow<object>
     {
         public StaReplenishmentWindow()

@@ -6,7 +6,7 @@ using Htmlayout;
 namespace RaldeRix.Control
 {
     [Window(Title = "待办事项", View = "statistic/sta_schedules/sta_schedules.html",
-        Width = 900, Height = 700, Style = Style.SYSINFO)] 
+        Width = 900, Height = 700, Style = Style.WS_OVERLAPPED)] 
     class StaSchedulesWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -5,7 +5,7 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-     [Window(Title = "货品搭配分析", View = "statistic/sta_data/sta_spec_group.html", Style = Style.DesktopAlignWIthContent, Width = 900, Height = 700)]
+     [Window(Title = "货品搭配分析", View = "statistic/sta_data/sta_spec_group.html", Style = Style.WS_OVERLAPPED, Width = 900, Height = 700)]
     public class StaSpecGroupWindow : BaseWindow<object>
     {
         public StaSpecGroupWindow()

@@ -5,7 +5,7 @@ using RaldeRix.Service;
 namespace RaldeRix.Control
 {
     [Window(View = "statistic/sta_data/sta_spec_position.html", Title = "货品货位分析",
-        Style = Style.CAN_MINIMIZE | Style.CAN_MAXIMIZE | Style.RESIZEABLE | Style.SYSTEM_WINDOW,
+        Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME,
         Width = 900, Height = 700)]
     class StaSpecPositionWindow : BaseWindow<object>
     {

@@ -3,7 +3,7 @@ using RaldeRix.Model;
 using CommonUtil;
 namespace RaldeRix.Control
 {
-    [Window(Title = "滞销分析", View = "statistic/sta_data/sta_unmarketable.html", Style = Style.WIN_STYLE_DEFAULT_VISIBLE, Width = 900, Height = 700)]
+    [Window(Title = "滞销分析", View = "statistic/sta_data/sta_unmarketable.html", Style = Style.WS_OVERLAPPEDWINDOW, Width = 900, Height = 700)]
     class StaUnmarketableWindow : BaseWindow<object>
     {
         public StaUnmarketableWindow()

@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
-using RaldeRix.Model.LDB;
-using RaldeRix.Model.WMS;
+using static RaldeRix.Model.LDB;
 using fastJSON;
 using ZedGraph;
 
@@ -14,7 +13,7 @@ namespace RaldeRix.Control
         public List<KeyValuePair<int, string>> monitor;
     }
 
-    [Window(Title = "实时看板设置", View = "statistic/sta_live_view/statistics_live_view_setting.html", Style = DEFAULT_DIALOG_STYLE, Width = 470, Height = 420)]
+    [Window(Title = "实时看板设置", View = "statistic/sta_live_view/statistics_live_view_setting.html", Style = Style.WS_DLGFRAME, Width = 470, Height = 420)]
     class StatisticsLiveViewSettingWindow : BaseWindow<StatisticsLiveViewSettingParams>
     {
         protected override void OnLoad()

@@ -59,7 +59,7 @@ namespace RaldeRix.Control
             { 
                 { "batchId" , (int)element.RecId() } 
             };
-            if (DoModal<StockBatchNewWindow, Dictionary<string, object>>(dict) == 1)
+            if (DoModal<StockBatchNewWindow, Dictionary<string, object>>(null, dict) == 1)
             {
                 // Only the edited row is rebound instead of reloading the whole list.
                 element.Bind("stock_goods_batch_get", element.RecId());

@@ -158,7 +158,7 @@ namespace RaldeRix.Control
                 {  "show_all",1}
             };
             // The batch dialog writes the chosen batch_no back into param when it returns 1.
-            int dlgResult = this.DoModal<BatchSelectWindow, Dictionary<string, object>>(param: param);
+            int dlgResult = this.DoModal<BatchSelectWindow, Dictionary<string, object>>(null, param);
             if (dlgResult == 1)
             {
                 this.Q("[field='new_batch_no']").SetValue(param["batch_no"]);

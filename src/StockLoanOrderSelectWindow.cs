@@ -136,7 +136,7 @@ namespace RaldeRix.Control
             args["receiver_name"] = el.Field("contact").GetValue();
             args["receiver_telno"] = el.Field("telno").GetValue();
             args["receiver_address"] = string.Empty;
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
     }
 

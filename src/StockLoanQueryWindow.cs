@@ -72,7 +72,7 @@ namespace RaldeRix.Control
             {
                 if (errorWin != null)
                 {
-                    errorWin.EndDialog(DialogResult.OK);
+                    errorWin.EndDialog(IDOK);
                 }
             }
             catch (DbException)
@@ -133,7 +133,7 @@ namespace RaldeRix.Control
         {
             // Flag category 21 selects the loan order flags; both flag pickers are refreshed
             // afterwards so new or edited flags appear.
-            DoModal<FlagWindow, int>(flag: 21);
+            DoModal<FlagWindow, int>(null, 21);
             Q("#loan_flag").Xcall("refresh");
             Q("#mnu_chg_flag").Xcall("refresh", -2);
         }
@@ -237,7 +237,7 @@ namespace RaldeRix.Control
 
             var param = new Dictionary<string, object>() { { "loanId", loanId } };
 
-            if (DoModal<StockLoanWindow, Dictionary<string, object>>(flag: param) == DialogResult.OK)
+            if (DoModal<StockLoanWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 Q("#order_list").Xcall("refresh");
             }
@@ -461,7 +461,7 @@ namespace RaldeRix.Control
             // row's cached count and the tab badge.
             var recId = el.RecId();
             var param = new Dictionary<string, object>() { { "type", (int)NoteSource.SOURCE_STOCK_LOAN }, { "orderId", recId } };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(flag: param) == DialogResult.OK)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 Q(string.Format("#order_list > tr[rec_id={0}]", recId)).SetData("note_count", param["noteCount"]);
                 Q("#note_count").SetValue(param["noteCount"], true);
@@ -486,7 +486,7 @@ namespace RaldeRix.Control
             // Editing sends the note id and its current text, so the new note count is not needed
             // here.
             var param = new Dictionary<string, object>() { { "recId", el.RecId() }, { "message", el.Field("message").GetText() } };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(flag: param) == DialogResult.OK)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 Q("#note_list").Xcall("refresh");
             }
@@ -501,7 +501,7 @@ namespace RaldeRix.Control
         [Click("#btn_loan_detail")]
         void OnClickExportDetail()
         {
-            if (DoModal("ExportLoanDetailWindow")==DialogResult.OK)
+            if (DoModal("ExportLoanDetailWindow")==IDOK)
             {
                 return;
             }

@@ -114,7 +114,7 @@ namespace RaldeRix.Control
 
             args["select_order_list"] = lStockoutIDs;
 
-            EndDialog((int) DialogResult.OK);
+            EndDialog((int) IDOK);
         }
     }
 }

@@ -115,13 +115,13 @@ namespace RaldeRix.Control
 
             if (mask == 0)
             {
-                Alert("至少要修改一种单据打印状态", false, Base.APP_TITLE);
+                Alert("至少要修改一种单据打印状态", false);
                 return;
             }
 
             string ids = DB.ImportArray(args);
             DB.Exec("stockout_unsales_print_set", new Dictionary<string, object>{ {"ids", ids}, {"mask", mask}, {"logistics_status", logistics_status} });
-            EndDialog(TAHO.DIALOG_OK);
+            EndDialog(IDOK);
         }
     }
 }

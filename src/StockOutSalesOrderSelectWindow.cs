@@ -30,7 +30,7 @@ namespace RaldeRix.Control
             // pass a dictionary. A "lock" key of any value disables the status list.
             if (args.ContainsKey("lock"))
             {
-                Q("#status_list").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
+                Q("#status_list").SetState(ElementState.STATE_DISABLED, 0, true);
             }
             // Attaches the detail list to its query so it can later be bound by order id.
             Q("#stockout_sales_order_select_detail_list").Xcall("attach", "stockout_sales_detail_get");

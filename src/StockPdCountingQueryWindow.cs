@@ -38,7 +38,7 @@ namespace RaldeRix.Control
             {
                 if (errorWin != null)
                 {
-                    errorWin.EndDialog(Window.ID_OK);
+                    errorWin.EndDialog(Window.IDOK);
                 }
             }
             catch (Exception)
@@ -260,7 +260,7 @@ namespace RaldeRix.Control
         void OnClickNewCounting()
         {
             int result = DoModal<StockPdCountingNewWindow>();
-            if (result == Window.ID_OK)
+            if (result == Window.IDOK)
             {
                 // The list is refreshed only when the dialog returns OK.
                 Q("#order_list").Xcall("refresh");
@@ -288,7 +288,7 @@ namespace RaldeRix.Control
             // The status is passed along with the id so the edit window receives the sheet's
             // current state.
             int result = DoModal<StockPdCountingNewWindow, Dictionary<string, object>>(null, dict);
-            if (result == Window.ID_OK)
+            if (result == Window.IDOK)
             {
                 Q("#order_list").Xcall("refresh");
             }

@@ -91,7 +91,7 @@ namespace RaldeRix.Control
         [Click("#btn_flag")]
         private void OnClickFlag()
         {
-            DoModal<FlagWindow, int>(param: 12);
+            DoModal<FlagWindow, int>(null, 12);
             Q("#pd_flag").Xcall("refresh");
             // The flag dropdown and the flag menu are reloaded so flags added or renamed in the
             // dialog appear without reopening the window.
@@ -155,7 +155,7 @@ namespace RaldeRix.Control
             };
             // The list is reloaded only when the edit dialog reports it finished, so cancelling
             // the dialog leaves the current rows and selection untouched.
-            if (DoModal<StockPdWindow, Dictionary<string, object>>(param: param) == Consts.WINDOW_FINISH)
+            if (DoModal<StockPdWindow, Dictionary<string, object>>(null, param) == Consts.WINDOW_FINISH)
             {
                 Q("#order_list").Xcall("refresh");
             }
@@ -281,7 +281,7 @@ namespace RaldeRix.Control
                 {
                     Title = "取消盘点单失败列表",
                     Key = "rec_id",
-                    Head = new TupleList<string, string>() {
+                    Head = new TupleList() {
                         {"pd_sys_no", "盘点单编号"}, 
                         {"error", "错误原因"}
                     },
@@ -307,7 +307,7 @@ namespace RaldeRix.Control
                 {
                     Title = "提交盘点单失败列表",
                     Key = "rec_id",
-                    Head = new TupleList<string, string>() {
+                    Head = new TupleList() {
                         {"pd_sys_no", "盘点单编号"}, 
                         {"error", "错误原因"}
                     },
@@ -363,7 +363,7 @@ namespace RaldeRix.Control
                 {"type", CommonModel.NOTE_TYPE_STOCK_PD_ORDER}, 
                 {"orderId", orderId}
             };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(param: param) == Consts.WINDOW_FINISH)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == Consts.WINDOW_FINISH)
             {
                 // The edit dialog writes the new total back into param["noteCount"]; the row data
                 // and badge are updated from it so no requery is needed.
@@ -389,7 +389,7 @@ namespace RaldeRix.Control
                 {"recId", elem.RecId()}, 
                 {"message", elem.Field("message").GetText()}
             };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(param: param) == Consts.WINDOW_FINISH)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == Consts.WINDOW_FINISH)
             {
                 Q("#note_list").Xcall("refresh");
             }
@@ -420,7 +420,7 @@ namespace RaldeRix.Control
                 {"pdId", elem.RecId().ToInteger()}
             };
 
-            if (DoModal<StockPdEntryWindow, Dictionary<string, object>>(param: param) == Consts.WINDOW_FINISH)
+            if (DoModal<StockPdEntryWindow, Dictionary<string, object>>(null, param) == Consts.WINDOW_FINISH)
             {
                 Q("#order_list").Xcall("refresh");
             }
@@ -583,7 +583,7 @@ namespace RaldeRix.Control
                             Other = null,
                             GetPrintData = (doc, orders, sort) => { return GetPdData(orders, doc); }
                         };
-                        var dialogResult = DoModal<PrintPreviewWindow, PrintPreviewParams>(param: param);
+                        var dialogResult = DoModal<PrintPreviewWindow, PrintPreviewParams>(null, param);
                         if (dialogResult == Consts.WINDOW_FINISH)
                             goto case "print";
                         break;
@@ -626,7 +626,7 @@ namespace RaldeRix.Control
                 {
                     Title = "提交盘点单失败列表",
                     Key = "rec_id",
-                    Head = new TupleList<string, string>() {
+                    Head = new TupleList() {
                         {"pd_sys_no", "盘点单编号"}, 
                         {"error", "错误原因"}
                     },

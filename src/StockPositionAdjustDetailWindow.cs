@@ -64,7 +64,7 @@ namespace RaldeRix.Control
             msg["column_name"] = column_name;
             // The import window fills msg["params_list"] and returns 1 on success; any other
             // result skips the search.
-            if (DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(msg) == 1)
+            if (DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, msg) == 1)
             {
                 // The imported codes go into the import temp table first, because the query reads
                 // them from there when the more_* flag is 1.

@@ -39,12 +39,12 @@ namespace RaldeRix.Control
             int numVal = Q("#increment_val").IntegerValue;
             if (numVal <= 0)
             {
-                Alert("生成空箱数不能低于1个", false, Base.APP_TITLE);
+                Alert("生成空箱数不能低于1个", false);
                 return;
             }
             else if (numVal > 100)
             {
-                Alert("一次性生成空箱数不能大于100个", false, Base.APP_TITLE);
+                Alert("一次性生成空箱数不能大于100个", false);
                 return;
             }
             if (args["type"].ToInteger() == 1)
@@ -57,7 +57,7 @@ namespace RaldeRix.Control
                 }
                 catch (Exception e)
                 {
-                    Alert(e.Message, false, Base.APP_TITLE);
+                    Alert(e.Message, false);
                     return;
                 }
             }

@@ -68,7 +68,7 @@ namespace RaldeRix.Control
 
             args["logisticsIds"] = logisticsIds;
 
-            EndDialog((int)DialogResult.OK);
+            EndDialog((int)IDOK);
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace RaldeRix.Control
 
             args["logisticsIds"] = logisticsIds;
 
-            EndDialog((int)DialogResult.OK);
+            EndDialog((int)IDOK);
         }
     }
 }

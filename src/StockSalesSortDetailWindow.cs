@@ -38,7 +38,7 @@ namespace RaldeRix.Control
         [Click("#btn_ok")]
         private void OnClickOk()
         {
-            EndDialog((int)DialogResult.OK);
+            EndDialog((int)IDOK);
         }
 
  

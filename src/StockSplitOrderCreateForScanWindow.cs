@@ -47,7 +47,7 @@ namespace RaldeRix.Control
                 GetPackInfo(stockoutId);
             }
             // Clears the checked state on the barcode field when the screen opens.
-            this.Q("[field='barcode']").SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED, true);
+            this.Q("[field='barcode']").SetState(0, ElementState.STATE_CHECKED, true);
         }
 
         private void LoadConfig() {
@@ -125,7 +125,7 @@ namespace RaldeRix.Control
                 // A carrier with a non-zero bill_type issues its own tracking numbers, so the
                 // box's tracking-number field is locked against manual editing.
                 if(billType != 0) {
-                    selectInfo.Field("logistics_no").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
+                    selectInfo.Field("logistics_no").SetState(ElementState.STATE_DISABLED, 0, true);
                 }
             }
         }
@@ -189,7 +189,7 @@ namespace RaldeRix.Control
             Element tr = e.SelectParent("tr", 0);
             // Only the edited row stays checked, and is_changed marks it for the save.
             this.Q("#stock_pack_list").Xcall("unselect_all");
-            tr.SetAttr("is_changed", 1, true).SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
+            tr.SetAttr("is_changed", 1, true).SetState(ElementState.STATE_CHECKED, 0, true);
             this.Q("#txt_result").SetValue(string.Empty, true);
         }
         [EditValueChanged("#stock_pack_list [field='logistics_no']")]
@@ -239,7 +239,7 @@ namespace RaldeRix.Control
                 if(goods == null) {
                     this.ShowErrMsg("没找到该条码对应的货品", true);
                     this.Q("#edt_barcode")
-                                   .SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
+                                   .SetState(ElementState.STATE_FOCUS, 0, true);
                     return;
                 }
             }
@@ -269,7 +269,7 @@ namespace RaldeRix.Control
                 if(specSelectInfo.AttrInt("is_over", 0) != 0) {
                     this.ShowErrMsg("该货品已经完成装箱", true);
                     this.Q("#edt_barcode")
-                                   .SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
+                                   .SetState(ElementState.STATE_FOCUS, 0, true);
                     return;
                 }
                 // The order row is updated before the box row, so a rejected over-scan never adds
@@ -280,17 +280,17 @@ namespace RaldeRix.Control
                 Element SpecSelectInfo = this.Q($"#stock_pack_detail_list > tr[data-spec_id={specId}]");
                 this.ModifyStockoutPackDetailList(SpecSelectInfo, specSelectInfo, detailList, num);
                 this.S("#stockout_order_detail_list > tr").SetState(0, ElementState.STATE_CHECKED);
-                specSelectInfo.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
+                specSelectInfo.SetState(ElementState.STATE_CHECKED, 0, true);
                 this.Q("#txt_result").SetValue(string.Empty, true);
                 this.PlayAudio("s");
             }else {
                 this.ShowErrMsg("当前出库单不存在该货品", true);
                 this.Q("#edt_barcode")
-                            .SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
+                            .SetState(ElementState.STATE_FOCUS, 0, true);
                 return;
             }
             this.Q("#edt_barcode")
-                            .SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
+                            .SetState(ElementState.STATE_FOCUS, 0, true);
         }
 
         private void PlayAudio(string name) {
@@ -405,7 +405,7 @@ namespace RaldeRix.Control
             // Saved rows (rec_id not 0) are kept, marked deleted and zeroed so the pack step can
             // send a delete for them. Unsaved rows are simply removed.
             if(selectedList.RecId() != 0) {
-                selectedList.SetAttr("deleted", string.Empty, true).SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED, true).Field("num").SetValue(0, true);
+                selectedList.SetAttr("deleted", string.Empty, true).SetState(0, ElementState.STATE_CHECKED, true).Field("num").SetValue(0, true);
             }else {
                 selectedList.Destroy(true);
             }
@@ -467,7 +467,7 @@ namespace RaldeRix.Control
                 this.errorWin = ErrorListWindow.Show(this, new ErrorListParams {
                     Title = "失败原因",
                     Key = "pack_id",
-                    Head = new TupleList<string, string> {
+                    Head = new TupleList {
                             { "pack_no", "装箱单号" },
                             { "error", "错误原因" }
                         },
@@ -479,9 +479,9 @@ namespace RaldeRix.Control
 
         private void judgeRowEditStatus(int billType, long packId) {
             if(billType != 0) {
-                this.Q($"#stock_pack_list > tr[rec_id={packId}]").Field("logistics_no").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
+                this.Q($"#stock_pack_list > tr[rec_id={packId}]").Field("logistics_no").SetState(ElementState.STATE_DISABLED, 0, true);
             } else {
-                this.Q($"#stock_pack_list > tr[rec_id={packId}]").Field("logistics_no").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
+                this.Q($"#stock_pack_list > tr[rec_id={packId}]").Field("logistics_no").SetState(0, ElementState.STATE_DISABLED, true);
             }
         }
 
@@ -780,7 +780,7 @@ namespace RaldeRix.Control
             // row is flagged is_changed so the save button picks it up.
             if(result["success"].ToBool()) {
                 packTr.Field("logistics_no").SetValue(result["msg"], true);
-                packTr.SetAttr("is_changed", 1, true).SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
+                packTr.SetAttr("is_changed", 1, true).SetState(ElementState.STATE_CHECKED, 0, true);
                 this.Q("#txt_result").SetValue(string.Empty, true);
             }else {
                 Alert(result["msg"].ToString(), false, "旺店通WMS");
@@ -921,7 +921,7 @@ namespace RaldeRix.Control
                 int specId = element.GetData("spec_id", 0);
                 Element specSelectInfo = Q(string.Format("#stockout_order_detail_list > tr[data-spec_id = {0}]", specId));
                 if(element.RecId() != 0) {
-                    element.SetAttr("deleted", string.Empty, true).SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED, true).Field("num").SetValue(0, true);
+                    element.SetAttr("deleted", string.Empty, true).SetState(0, ElementState.STATE_CHECKED, true).Field("num").SetValue(0, true);
                 } else {
                     element.Destroy(true);
                 }

@@ -67,7 +67,7 @@ namespace RaldeRix.Control
             {
                 if(errorWin != null)
                 {
-                    errorWin.EndDialog(DialogResult.OK);
+                    errorWin.EndDialog(IDOK);
                 }
             }
             catch(DbException e_)
@@ -146,7 +146,7 @@ namespace RaldeRix.Control
                                  {
                                      Title = "生成物流单号失败原因",
                                      Key = "pack_id",
-                                     Head = new TupleList<string, string> {
+                                     Head = new TupleList {
                                                            {"pack_no", "装箱单号"},                                                          
                                                            { "error", "错误原因" }
                                                        },

@@ -110,7 +110,7 @@ namespace RaldeRix.Control
             }
             else
             {
-                int noteCount = Q("#order_list>tr:checked").GetData<int>("note_count", 0);
+                int noteCount = Q("#order_list>tr:checked").GetData("note_count", 0);
                 // A count of zero shows as empty, not "0".
                 Q("#note_count").SetValue(noteCount > 0 ? noteCount.ToString() : string.Empty, true);
                 int fromWarehouseId = Q("#order_list>tr:checked").GetData("from_warehouse_id", 0);
@@ -252,7 +252,7 @@ namespace RaldeRix.Control
                 {
                     Title = "返回编辑调拨单失败列表",
                     Key = "rec_id",
-                    Head = new TupleList<string, string>()
+                    Head = new TupleList()
                         {
                             { "transfer_sys_no", "调拨单编号"},
                             { "title", "摘要" },
@@ -295,7 +295,7 @@ namespace RaldeRix.Control
                 {
                     Title = "终止调拨单失败列表",
                     Key = "rec_id",
-                    Head = new TupleList<string, string>()
+                    Head = new TupleList()
                         {
                             { "transfer_sys_no", "调拨单编号"},
                             { "title", "摘要" },
@@ -328,7 +328,7 @@ namespace RaldeRix.Control
                 {
                     Title = "取消调拨单失败列表",
                     Key = "rec_id",
-                    Head = new TupleList<string, string>()
+                    Head = new TupleList()
                         {
                             { "transfer_sys_no", "调拨单编号"},
                             { "title", "摘要" },
@@ -361,7 +361,7 @@ namespace RaldeRix.Control
                 {
                     Title = "提交调拨单失败列表",
                     Key = "rec_id",
-                    Head = new TupleList<string, string>()
+                    Head = new TupleList()
                         {
                             { "transfer_sys_no", "调拨单编号"},
                             { "title", "摘要" },
@@ -394,7 +394,7 @@ namespace RaldeRix.Control
                 {
                     Title = "审核调拨单失败列表",
                     Key = "rec_id",
-                    Head = new TupleList<string, string>()
+                    Head = new TupleList()
                         {
                             { "transfer_sys_no", "调拨单编号"},
                             { "title", "摘要" },
@@ -427,7 +427,7 @@ namespace RaldeRix.Control
                 {
                     Title = "驳回调拨单失败列表",
                     Key = "rec_id",
-                    Head = new TupleList<string, string>()
+                    Head = new TupleList()
                         {
                             { "transfer_sys_no", "调拨单编号"},
                             { "title", "摘要" },

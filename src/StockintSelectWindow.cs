@@ -8,7 +8,7 @@ using Htmlayout;
 namespace RaldeRix.Control
 {
     //入库单查询  
-    [Window(View = "stock_in/stockin_select.html", Title = "入库单据查询", Style = TAHO.STYLE_DIALOG | TAHO.POPUP_KEEP | TAHO.FIX_W | TAHO.FIX_H, Width = 960, Height = 640)]
+    [Window(View = "stock_in/stockin_select.html", Title = "入库单据查询", Style = Style.WS_DLGFRAME, Width = 960, Height = 640)]
     class StockintSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         private Window errorWin;
@@ -52,7 +52,7 @@ namespace RaldeRix.Control
             {
                 if (errorWin != null)
                 {
-                    errorWin.EndDialog(TAHO.DIALOG_OK);
+                    errorWin.EndDialog(IDOK);
                 }
             }
             catch (DbException)
@@ -99,7 +99,7 @@ namespace RaldeRix.Control
             Element tr1 = Q("#stockin_order_list>tr:checked");
             if (tr1 == null)
             {
-                Alert("请选择其它入库单据", false, Base.APP_TITLE);
+                Alert("请选择其它入库单据", false);
                 return;
             }
 
@@ -110,7 +110,7 @@ namespace RaldeRix.Control
             args["ownerId"] = tr1.GetData("owner_id",0);
             args["warehouseId"] = tr1.GetData("warehouse_id",0);
 
-            EndDialog(TAHO.DIALOG_OK);
+            EndDialog(IDOK);
         }
     }
 }

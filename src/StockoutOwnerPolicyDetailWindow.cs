@@ -255,7 +255,7 @@ namespace RaldeRix.Control
             // The name comes back in ret["body"] once the input dialog returns OK. Cancelling
             // saves nothing.
             var ret = new Dictionary<string, object>() { { "title", "请输入名称" } };
-            if (DoModal<TextInputWindow, Dictionary<string, object>>(args: ret) != Const.IDOK) return;
+            if (DoModal<TextInputWindow, Dictionary<string, object>>(null, ret) != Const.IDOK) return;
 
             try
             {
@@ -778,7 +778,7 @@ namespace RaldeRix.Control
         [Click("#btn_select_data")]
         private void OnClickSelectData()
         {
-            if (DoModal<FormulaTemplateWindow, int>(args: 5) == Const.IDOK)
+            if (DoModal<FormulaTemplateWindow, int>(null, 5) == Const.IDOK)
             {
                 Q("#template_list").DbBindSelect("formula_template_list", 5);
             }

@@ -34,7 +34,7 @@ namespace RaldeRix.Control
         private void OnClickOk()
         {
             args["is_print"] = 0;
-            EndDialog((int)DialogResult.OK);
+            EndDialog((int)IDOK);
         }
 
 
@@ -78,7 +78,7 @@ namespace RaldeRix.Control
                         Orders = ids,
                         GetPrintData = getPringData
 
-                    }) != (int)DialogResult.OK)
+                    }) != (int)IDOK)
                         return;
                     goto case "print";
 

@@ -151,7 +151,7 @@ namespace RaldeRix.Control
                 // The error window is kept so UnLoad can close it.
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams()
                 {
-                    Title = "停用失败原因", Rows = errorrs, Head = new TupleList<string, string>()
+                    Title = "停用失败原因", Rows = errorrs, Head = new TupleList()
                                 {
                                     {"box_list", "拣货筐编号"},{"error","错误原因"}
                                 },

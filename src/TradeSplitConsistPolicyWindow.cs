@@ -47,7 +47,7 @@ namespace RaldeRix.Control
         [Click("#btn_add")]
         private void OnClickAdd()
         {
-            if (DoModal("TradeSplitConsistPolicyEditWindow") == STDIALOG_OK)
+            if (DoModal("TradeSplitConsistPolicyEditWindow") == IDOK)
                 OnClickSearch();
         }
 
@@ -64,7 +64,7 @@ namespace RaldeRix.Control
             // The row's rec_id is the policy id; a positive value opens the edit dialog in edit
             // mode.
             int policyId = selectedTr.RecId().ToInteger();
-            if (DoModal<TradeSplitConsistPolicyEditWindow, int>(null, policyId) != STDIALOG_OK)
+            if (DoModal<TradeSplitConsistPolicyEditWindow, int>(null, policyId) != IDOK)
             {
                 return;
             }
@@ -210,7 +210,7 @@ namespace RaldeRix.Control
         private void OnClickExport()
         {
             // The dialog does its own export; its result is not used here.
-            if (DoModal("ExportTradeSplitConsistWindow") != STDIALOG_OK)
+            if (DoModal("ExportTradeSplitConsistWindow") != IDOK)
                 return;
         }
     }

@@ -61,7 +61,7 @@ namespace RaldeRix.Control
             {
                 return;
             }
-            DoModal<UserRechargeRecordDetailWindow, int>(rec_id);
+            DoModal<UserRechargeRecordDetailWindow, int>(null, rec_id);
         }
 
         [UpdatePopupUI("#record_ctx_menu")]
@@ -94,7 +94,7 @@ namespace RaldeRix.Control
             {
                 return;
             }
-            DoModal<DeductionFeeDetailWindow, long>(rec_id);
+            DoModal<DeductionFeeDetailWindow, long>(null, rec_id);
         }
 
     }

@@ -21,5 +21,14 @@ namespace RaldeRix.Control
             }
             return null;
         }
+
+        /// <summary>
+        /// The goods whose barcodes of the given kinds (a bit mask) match, or null when none does.
+        /// </summary>
+        public static RowSet GetGoodsByBarcode<T>(BaseWindow<T> win, string barcode, int ownerId, int types)
+        {
+            RowSet rows = DB.Rows("goods_barcode_get_by_barcode", ownerId, barcode, types);
+            return rows.Count == 0 ? null : rows;
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace RaldeRix.Control
 	/// Dialog that builds one box code for a single item spec; on success it stores the inserted
 	/// rows in args["rows"] and ends with 1.
 	/// </summary>
-	[Window( Title = "新建箱码", View = "goods/goods_boxcode/goods_boxcode_add.html", Style = BoxsetWindowStyle, Width = 350, Height = 350 )]
+	[Window( Title = "新建箱码", View = "goods/goods_boxcode/goods_boxcode_add.html", Style = Style.WS_DLGFRAME, Width = 350, Height = 350 )]
 	class GoodsBoxcodeAddWindow : BaseWindow<Dictionary<String, Object>>
 	{
 		protected override void OnLoad ()
@@ -69,7 +69,7 @@ namespace RaldeRix.Control
 			if ( spec_row[ "unit_ratio" ].ToString().ToBool() )
 			{
 				// The ratio is cut to a whole number, e.g. 12.0000 becomes 12 items per box.
-				Int32 ans = spec_row[ "unit_ratio" ].ToDecimal().ToInt32();
+				Int32 ans = spec_row[ "unit_ratio" ].ToDecimal().ToInteger();
 				Q( "[field=num]" ).SetValue( ans, true );
 			}
 			else
@@ -135,7 +135,7 @@ namespace RaldeRix.Control
 	/// Picker that gathers box codes into a right-hand list with counts and hands them back through
 	/// args.
 	/// </summary>
-	[Window(Title = "添加箱码", View = "goods/goods_boxcode/goods_boxcode_select.html", Style = BoxsetWindowStyle, Width = 1024, Height = 600)]
+	[Window(Title = "添加箱码", View = "goods/goods_boxcode/goods_boxcode_select.html", Style = Style.WS_DLGFRAME, Width = 1024, Height = 600)]
 	class GoodsBoxcodeSelectWindow : BaseWindow<Dictionary<String, Object>>
 	{
 

@@ -11,7 +11,7 @@ namespace RaldeRix.Control
 	/// <summary>
 	/// 应付物流资费
 	/// </summary>
-	[Window(View = "statistic/accounting/logistics_pay.html", Title = "应付物流资费", Style = AppWindowStyle, Width = 1024, Height = 768)]
+	[Window(View = "statistic/accounting/logistics_pay.html", Title = "应付物流资费", Style = Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
 	public class LogisticsPayWindow : BaseWindow<Object>
 	{
 		protected override void OnLoad()
@@ -90,7 +90,7 @@ namespace RaldeRix.Control
 				{
 					Title = "取消物流单失败列表",
 					Key = "rec_id",
-					Head = new TupleList<String, String>() { { "logistics_no", "物流单编号" }, { "title", "摘要" }, { "error", "错误原因" } },
+					Head = new TupleList() { { "logistics_no", "物流单编号" }, { "title", "摘要" }, { "error", "错误原因" } },
 					Rows = rs
 				});
 			}

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using RaldeRix.Model;
 using CommonUtil;
 using Htmlayout;
-using RaldeRix.Misc;
 
 namespace RaldeRix.Control
 {

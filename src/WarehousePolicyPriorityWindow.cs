@@ -17,7 +17,7 @@ namespace RaldeRix.Control
             Element e = Q("#area_tree option:nth-child(1)");
             if (null != e)
             {
-                e.SetState(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT, ElementState.STATE_NONE);
+                e.SetState(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT, 0);
                 OnDisplayWarehouse();
             }
             ShowWindow(3);
@@ -120,7 +120,7 @@ namespace RaldeRix.Control
                 option.SetAttr("level", "2");
                 option0.Append(option);
             }
-            curOption.SetState(ElementState.STATE_EXPANDED, ElementState.STATE_NONE, true);         // 展开支持单击
+            curOption.SetState(ElementState.STATE_EXPANDED, 0, true);         // 展开支持单击
         }
     }
 }

@@ -20,7 +20,7 @@ namespace RaldeRix.Control
             Element e = Q("#warehouse_coverage_list > tr:nth-child(3)");
             if (null != e)
             {
-                e.SetState(ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, ElementState.STATE_NONE);
+                e.SetState(ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, 0);
                 OnClickSelectWarehouse();
             }
         }
@@ -71,7 +71,7 @@ namespace RaldeRix.Control
                 option.SetAttr("level", "2");
                 option0.Append(option);
             }
-            curOption.SetState(ElementState.STATE_EXPANDED, ElementState.STATE_NONE, true);         // 展开支持单击
+            curOption.SetState(ElementState.STATE_EXPANDED, 0, true);         // 展开支持单击
         }
 
         [ClickTR("#warehouse_coverage_list")]

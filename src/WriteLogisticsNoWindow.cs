@@ -21,7 +21,7 @@ namespace RaldeRix.Control
         {
             // The focus is deferred by 10 ms so it is applied after the dialog has finished
             // loading.
-            Window.SetTimeout(() => Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE), 10);
+            Window.SetTimeout(() => Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS, 0), 10);
             if (args.Count == 0)
             {
                 return;

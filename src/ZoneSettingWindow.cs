@@ -108,7 +108,7 @@ namespace RaldeRix.Control
 				return;
 			}
 			Alert("保存成功！");
-			this.EndDialog(DialogResult.OK);
+			this.EndDialog(IDOK);
 
 		}
 	}

@@ -7,7 +7,7 @@ using CommonUtil;
 
 namespace RaldeRix.Control {
     //用语admin设置帐号密码窗口，或者用户更改密码
-    [Window( Title="账户信息", View="setting/safety/secret_edit.html",Width=400, Height=250, Style=Style.kDialogStyle)]  
+    [Window( Title="账户信息", View="setting/safety/secret_edit.html",Width=400, Height=250, Style=Style.WS_DLGFRAME)]  
     class SecretEditWindow : BaseWindow< Dictionary < string, object > > {
 
         public SecretEditWindow() { }
@@ -104,7 +104,7 @@ namespace RaldeRix.Control {
     }
 
     //amdin设置账户密码，或者新建账户信息窗口
-    [Window( Title="账户信息", View="setting/safety/account_edit.html",Width=500, Height=300, Style=Style.kDialogStyle)]  
+    [Window( Title="账户信息", View="setting/safety/account_edit.html",Width=500, Height=300, Style=Style.WS_DLGFRAME)]  
     class AccountEditWindow : BaseWindow< Dictionary < string, object > > {
 
         public AccountEditWindow() {}

@@ -6,7 +6,7 @@ using CommonUtil;
 
 namespace RaldeRix.Control
 {
-    [Window(Style = FLAT_BAR, View = "setting/basic/employee/employee.html", Title = "员工", Width = 800, Height = 600)]
+    [Window(Style = Style.WS_OVERLAPPED, View = "setting/basic/employee/employee.html", Title = "员工", Width = 800, Height = 600)]
     class EmployeeManageWindow : BaseWindow<object>
     {
         string editContent = string.Empty;
@@ -61,7 +61,7 @@ namespace RaldeRix.Control
         [Click("#btn_department_deleted")]
         void OnClickDepartmentDeleted()
         {
-            if (DoModal<DepartmentDeletedWindow, bool>() == 1)
+            if (DoModal<DepartmentDeletedWindow, bool>(null, default) == 1)
                 Q("#department_tree").Xcall("refresh");
         }
 
@@ -72,7 +72,7 @@ namespace RaldeRix.Control
             if (!e.Equals(evt.Target))
                 return false;
 
-            if (evt.KeyCode == VK_F2)
+            if (evt.KeyCode == 113u)
                 OnClickModifyDepartment();
 
             return false;
@@ -82,13 +82,13 @@ namespace RaldeRix.Control
         bool OnKeyDown(Element e, KeyArguments evt)
         {
             // Enter saves through the same path as losing focus.
-            if (evt.KeyCode == VK_RETURN)
+            if (evt.KeyCode == 13u)
             {
                 OnLostEditFocus(e);
                 return true;
             }
 
-            if (evt.KeyCode == VK_ESCAPE)
+            if (evt.KeyCode == 27u)
             {
                 // Escape on a renamed node restores the old name; on a node that was never saved
                 // it removes the node.
@@ -216,7 +216,7 @@ namespace RaldeRix.Control
         [Click("#btn_em_add_employee")]
         void OnClickAddEmployee()
         {
-            if (DoModal<EmployeeEditWindow, int>() == 1)
+            if (DoModal<EmployeeEditWindow, int>(null, default) == 1)
                 Q("#employee_table_detail").Xcall("refresh");
         }
 
@@ -271,7 +271,7 @@ namespace RaldeRix.Control
         [Click("#btn_deleted")]
         void OnClickDeleted()
         {
-            DoModal<EmployeeDeletedWindow, bool>();
+            DoModal<EmployeeDeletedWindow, bool>(null, default);
 
             // The table is refreshed whatever the dialog returns, because restores may have
             // happened inside it.
@@ -318,7 +318,7 @@ namespace RaldeRix.Control
         }
     };
 
-    [Window(View = "setting/basic/employee/employee_deleted.html", Title = "员工管理--员工回收站", Style = CAPTION | RESIZEABLE | TOOL, Width = 960, Height = 640)]
+    [Window(View = "setting/basic/employee/employee_deleted.html", Title = "员工管理--员工回收站", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class EmployeeDeletedWindow : BaseWindow<bool>
     {
         Window errorWin;
@@ -340,7 +340,7 @@ namespace RaldeRix.Control
             try
             {
                 if (errorWin != null)
-                    errorWin.EndDialog(ERR_OK);
+                    errorWin.EndDialog(IDOK);
             }
             catch (Model.DbException) { }
         }
@@ -385,7 +385,7 @@ namespace RaldeRix.Control
         }
     }
 
-    [Window(Style = CAPTION | CLOSE_BUTTON | MOVEABLE, View = "setting/basic/employee/employee_select.html", Title = "选择员工", Width = 960, Height = 640)]
+    [Window(Style = Style.WS_CAPTION | Style.WS_SYSMENU, View = "setting/basic/employee/employee_select.html", Title = "选择员工", Width = 960, Height = 640)]
     class EmployeeSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         public EmployeeSelectWindow()
@@ -423,11 +423,11 @@ namespace RaldeRix.Control
             args["objectNO"] = inputs["employee_no"];
             args["objectName"] = inputs["fullname"];
 
-            EndDialog(ERR_OK);
+            EndDialog(IDOK);
         }
     }
 
-    [Window(View = "setting/basic/employee/department_deleted.html", Title = "员工管理--部门回收站", Style = CAPTION | RESIZEABLE | TOOL, Width = 960, Height = 640)]
+    [Window(View = "setting/basic/employee/department_deleted.html", Title = "员工管理--部门回收站", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class DepartmentDeletedWindow : BaseWindow<bool>
     {
         Window errorWin;
@@ -445,7 +445,7 @@ namespace RaldeRix.Control
             try
             {
                 if (errorWin != null)
-                    errorWin.EndDialog(ERR_OK);
+                    errorWin.EndDialog(IDOK);
             }
             catch (Model.DbException) { }
         }
@@ -488,7 +488,7 @@ namespace RaldeRix.Control
         }
     }
 
-    [Window(View = "setting/basic/flag.html", Title = "颜色标记", Style = CAPTION | RESIZEABLE | TOOL, Width = 800, Height = 580)]
+    [Window(View = "setting/basic/flag.html", Title = "颜色标记", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 800, Height = 580)]
     public class FlagWindow : BaseWindow<int>
     {
         static Action<Element> rs;
@@ -537,7 +537,7 @@ namespace RaldeRix.Control
             // With nothing changed the dialog closes as a success without writing.
             if (!el.AttrExists("changed"))
             {
-                EndDialog(ERR_OK);
+                EndDialog(IDOK);
                 return;
             }
 
@@ -573,7 +573,7 @@ namespace RaldeRix.Control
             // The cached flag styles are dropped so that other screens pick up the new colours.
             Cache.RemoveSQL("cfg_flags_style");
 
-            EndDialog(ERR_OK);
+            EndDialog(IDOK);
         }
     }
 
@@ -622,11 +622,11 @@ namespace RaldeRix.Control
             Cache.RemoveSQL("sys_goods_owner_all");
             Cache.RemoveSQL("sys_goods_owner_list");
 
-            EndDialog(ERR_OK);
+            EndDialog(IDOK);
         }
     };
 
-    [Window(View = "setting/basic/goods_owner/goods_owner_mgr.html", Style = FLAT_BAR, Title = "货主管理", Width = 900, Height = 600)]
+    [Window(View = "setting/basic/goods_owner/goods_owner_mgr.html", Style = Style.WS_OVERLAPPED, Title = "货主管理", Width = 900, Height = 600)]
     class GoodsOwnerWindow : BaseWindow<object>
     {
         public GoodsOwnerWindow()
@@ -643,7 +643,7 @@ namespace RaldeRix.Control
         [Click("#btn_add")]
         void OnClickAddGoodsOwner()
         {
-            if (DoModal<GoodsOwnerEditWindow, int>() == 1)
+            if (DoModal<GoodsOwnerEditWindow, int>(null, default) == 1)
                 Q("#goods_owner_list").Xcall("refresh");
         }
 
@@ -768,7 +768,7 @@ namespace RaldeRix.Control
         }
     };
 
-    [Window(View = "setting/basic/logistics/logistics_detail.html", Title = "物流设置", Style = CAPTION | RESIZEABLE | TOOL, Width = 800, Height = 350)]
+    [Window(View = "setting/basic/logistics/logistics_detail.html", Title = "物流设置", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 800, Height = 350)]
     class LogisticsEditWindow : BaseWindow<int>
     {
         public LogisticsEditWindow()
@@ -872,7 +872,7 @@ namespace RaldeRix.Control
             }
 
             Alert("保存成功！");
-            EndDialog(ERR_OK);
+            EndDialog(IDOK);
         }
 
         [ButtonStateChanged("[field='is_support_cod']")]

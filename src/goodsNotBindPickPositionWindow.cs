@@ -5,7 +5,7 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "setting/basic/position/goods_not_bind_pick_position.html", Title = "没有绑定拣货区货位的货品", Style = Style.MAIN_WINDOW | Style.SYSINFO, Width = 1024, Height = 768)]
+    [Window(View = "setting/basic/position/goods_not_bind_pick_position.html", Title = "没有绑定拣货区货位的货品", Style = Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
     class goodsNotBindPickPositionWindow : BaseWindow<object>
     {
 
@@ -105,7 +105,7 @@ namespace RaldeRix.Control
             param["spec_ids"] = strList;
 
 
-            if (this.DoModal<StockPositionAdjustWindow>(null, param) == ID_OK)
+            if (((Window)this).DoModal("StockPositionAdjustWindow", param) == IDOK)
             {
                 Q("#goods_list").Xcall("refresh");
             }

@@ -9,7 +9,7 @@ using CommonUtil;
 namespace RaldeRix.Control {
 
     //刷新动态口令提示框
-    [Window( Title="动态口令",View="setting/safety/dyncode_secret.html", Width=600, Height=300,Style=Style.kResizableStyle)]
+    [Window( Title="动态口令",View="setting/safety/dyncode_secret.html", Width=600, Height=300,Style=Style.WS_THICKFRAME)]
     class LoginSafeSecretWindow : BaseWindow<Dictionary<string,object>> {
         public LoginSafeSecretWindow() {}
 
@@ -58,7 +58,7 @@ namespace RaldeRix.Control {
 
     };
 
-    [Window(Title="安全登录",View="setting/safety/login_safe.html",Style=Style.kResizableStyle, Width=700, Height=500)]
+    [Window(Title="安全登录",View="setting/safety/login_safe.html",Style=Style.WS_THICKFRAME, Width=700, Height=500)]
     class LoginSafeWindow : BaseWindow<object> {
         int loginCtrl;
         public LoginSafeWindow() { }

@@ -34,7 +34,7 @@ namespace RaldeRix.Control
             // Passes the current filter values on, not the original args, so any edits carry into
             // the detail view.
             var ret = new Dictionary<string, object>() { { "warehouse_id", Q("#warehouse_id").GetValue() }, { "owner_id", Q("#owner_id").GetValue() }, { "start_date", Q("#start_date").GetValue() }, { "end_date", Q("#end_date").GetValue() } };
-            DoModal<OwnerStorageFeeDetailStaWindow, Dictionary<string, object>>(args: ret);
+            DoModal<OwnerStorageFeeDetailStaWindow, Dictionary<string, object>>(null, ret);
         }
     }
 

@@ -39,7 +39,7 @@ namespace RaldeRix.Control
                 warehouseId, 1);
             // The saved position wins. Without one, the list's own default selection is used and
             // then saved through positionChanged on later changes.
-            positionId = LDB.Cfg.Get<int>("smart_refund_stockin_positionno", 0);
+            positionId = LDB.Cfg.Get("smart_refund_stockin_positionno", 0);
             if (positionId != 0)
             {
                 Q("#position_list").SetValue(positionId);
@@ -61,8 +61,8 @@ namespace RaldeRix.Control
             {
                 positionName = string.Empty;
             }
-            logisticsEnlarge = LDB.Cfg.Get<int>("smart_refund_stockin_enlarge", 0);
-            openVoicePrompt = LDB.Cfg.Get<int>("smart_refund_open_voice_prompt", 0);
+            logisticsEnlarge = LDB.Cfg.Get("smart_refund_stockin_enlarge", 0);
+            openVoicePrompt = LDB.Cfg.Get("smart_refund_open_voice_prompt", 0);
             errorFrame = LDB.Cfg.Get<bool>("smart_refund_stockin_scan_error_frame", false);
             if (openVoicePrompt == 1)
             {

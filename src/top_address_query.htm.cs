@@ -29,7 +29,7 @@ namespace RaldeRix.Control
             int shopId = (int)Q("[field='shop_id']").GetValue();
             if (shopId == 0)
             {
-                Alert("请先选择店铺", false, AppMainWindow.Title);
+                Alert("请先选择店铺", false);
                 return;
             }
             RowSet data = DB.Rows("sys_ext_cmd", "logistics", "search_waybill",shopId);

@@ -131,7 +131,7 @@ namespace RaldeRix.Control
         {
             // After the flag dialog closes, the flag list is refreshed so that a newly added flag
             // can be picked.
-            DoModal<FlagWindow, int>(1);
+            DoModal<FlagWindow, int>(null, 1);
             Q("#trade_flag").Xcall("refresh");
 
         }
@@ -206,7 +206,7 @@ namespace RaldeRix.Control
         void OnAddSpec()
         {          
             var specs_args = new Dictionary<string, object>();
-            var ret = DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(specs_args);
+            var ret = DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, specs_args);
             if (ret == ResultCode.Ok) {
                 for (int i = 0; i < (specs_args["specids"] as List<object>).Count; i++)
                 {
@@ -267,7 +267,7 @@ namespace RaldeRix.Control
         [Click("#add_flag")]
         void OnClickAddFlag()
         {
-            DoModal<FlagWindow, int>(1);
+            DoModal<FlagWindow, int>(null, 1);
             Q("#trade_flag").Xcall("refresh");
 
         }
@@ -371,7 +371,7 @@ namespace RaldeRix.Control
                 return;
             }
             var inputArgs = new Dictionary<string, object>() { { "title", "请输入名称" } };
-            if (DoModal<TextInputWindow, Dictionary<string, object>>(inputArgs) != ResultCode.Ok)
+            if (DoModal<TextInputWindow, Dictionary<string, object>>(null, inputArgs) != ResultCode.Ok)
             {
                 return;
             }

@@ -72,11 +72,11 @@ namespace RaldeRix.Control
             Element tb = Q("#company_list");
             if (tb.Q("tr:checked") == null)
             {
-                Alert("请选择物流", false, AppMainWindow.Title);
+                Alert("请选择物流", false);
                 return;
             }
 
-		    if (!Confirm("确定要删除所选物流吗?", AppMainWindow.Title))
+		    if (!Confirm("确定要删除所选物流吗?"))
 			    return;
 
             // Saved rows (RecId above zero) are only flagged deleted and unchecked so the save can
@@ -137,7 +137,7 @@ namespace RaldeRix.Control
                     // confirmation, and cancelling skips the save entirely.
                     if (isDisabled && num != null)
                     {
-                        if (!Confirm("仓库有库存，是否依然停用?", AppMainWindow.Title))
+                        if (!Confirm("仓库有库存，是否依然停用?"))
                             return;
                     }
                     DB.Exec("sys_warehouse_update", warehouseId, q);

@@ -44,7 +44,7 @@ namespace RaldeRix.Control
             Element selectRow = Q("#warehouse_list> tr:checked");
             if (selectRow == null)
             {
-                Alert("请选择行！", false, AppMainWindow.Title);
+                Alert("请选择行！", false);
                 return;
             }
             Element prevRow = selectRow.Prev();
@@ -73,7 +73,7 @@ namespace RaldeRix.Control
             Element selectRow = Q("#warehouse_list> tr:checked");
             if (selectRow == null)
             {
-                Alert("请选择行！", false, AppMainWindow.Title);
+                Alert("请选择行！", false);
                 return;
             }
             Element nextRow = selectRow.Next();
@@ -104,7 +104,7 @@ namespace RaldeRix.Control
             // Nothing changed still reports success without touching the database.
             if (detailParams.Count == 0)
             {
-                Alert("保存成功", false, AppMainWindow.Title);
+                Alert("保存成功", false);
                 return;
             }
             // Priorities are staged first, then applied by sys_warehouse_update_priority.
@@ -112,7 +112,7 @@ namespace RaldeRix.Control
 
             DB.Exec("sys_warehouse_update_priority");
 
-            Alert("保存成功", false, AppMainWindow.Title);
+            Alert("保存成功", false);
             Q("#warehouse_list").Xcall("refresh");
 
         }
@@ -127,7 +127,7 @@ namespace RaldeRix.Control
             Element Row = Q("#warehouse_list > tr:checked");
             if (Row == null)
             {
-                Alert("选择的仓库无效,请重新选择!", false, AppMainWindow.Title);
+                Alert("选择的仓库无效,请重新选择!", false);
                 return;
             }
 

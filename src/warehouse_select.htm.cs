@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 
-using HtmlLayoutEx;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.UI;
 using CommonUtil;
 
 namespace RaldeRix.Control
@@ -69,7 +67,7 @@ namespace RaldeRix.Control
                         .SetAttr("rec_id", recId);
                 else
                 {
-                    Alert("仓库已经选择了!",false,AppMainWindow.Title);
+                    Alert("仓库已经选择了!",false);
                     // The return leaves only this row's callback, so rows already handled stay
                     // added.
                     return;
@@ -94,7 +92,7 @@ namespace RaldeRix.Control
             List<long> recIds = Q("#warehouse_select_list").AllRowsId();
             if(recIds.Count ==0)
             {
-                Alert("请选择仓库",false,AppMainWindow.Title);
+                Alert("请选择仓库",false);
                 return;
             }
             args["recIds"] = recIds;
@@ -107,10 +105,10 @@ namespace RaldeRix.Control
             List<long> recIds = Q("#warehouse_select_list").SelectedRowsId(false);
             if (recIds.Count == 0)
             {
-                Alert("请选择删除的仓库!", false, AppMainWindow.Title);
+                Alert("请选择删除的仓库!", false);
                 return;
             }
-            if (!Confirm("确定要删除该仓库吗？", AppMainWindow.Title))
+            if (!Confirm("确定要删除该仓库吗？"))
             {
                 return;
             }
@@ -120,7 +118,7 @@ namespace RaldeRix.Control
         [Click("#btn_clear")]
         void OnClickClear()
         {
-            if (!Confirm("确定要清空选择的仓库吗？", AppMainWindow.Title))
+            if (!Confirm("确定要清空选择的仓库吗？"))
                 return;
             Q("#warehouse_select_list").ListViewClear();
         }

@@ -65,10 +65,10 @@ namespace RaldeRix.Control
             int recNum = recIds.Count;
             if(recNum == 0)
             {
-                Alert("请选择要修改的货位",false,AppMainWindow.Title);
+                Alert("请选择要修改的货位",false);
                 return;
             }
-            if (!Confirm("确定要修改货位类型吗？",AppMainWindow.Title))
+            if (!Confirm("确定要修改货位类型吗？"))
                 return;
             // Menu items give the type through their value attribute; any other element gives it
             // through its value.
@@ -98,7 +98,7 @@ namespace RaldeRix.Control
             Element Row = Q("#zone_list>tr:checked");
             if (Row == null)
             {
-                Alert("请选择货区",false,AppMainWindow.Title);
+                Alert("请选择货区",false);
                 return;
             }
             Dictionary<string, object> dialog_args = new Dictionary<string, object>() {
@@ -184,7 +184,7 @@ namespace RaldeRix.Control
             Element Row = Q("#position_list > tr:checked");
             if (Row == null)
             {
-                Alert("请选择要修改货位",false,AppMainWindow.Title);
+                Alert("请选择要修改货位",false);
                 return;
             }
             long positionId = Row.RecId();
@@ -217,16 +217,16 @@ namespace RaldeRix.Control
             var ret = Q("[import_code=position]").Xcall("import", 0);
             if (ret is Dictionary<string, object>)
             {
-                Alert((string)(((Dictionary<string, object>)ret)["error"]), false, AppMainWindow.Title);
+                Alert((string)(((Dictionary<string, object>)ret)["error"]), false);
                 return;
             }
             if (ret.ToInteger() == 0)
             {
-                Alert("导入失败", false, AppMainWindow.Title);
+                Alert("导入失败", false);
                 return;
             }
 
-            Alert("导入成功", false, AppMainWindow.Title);
+            Alert("导入成功", false);
             // After import the zone list is searched again.
             OnClickSearch();
            

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace CommonUtil
 {
@@ -60,6 +61,33 @@ namespace CommonUtil
             return true;
         }
 
+        public static float ToFloat(this object v)
+        {
+            return (float)v.ToDecimal();
+        }
+
+        /// <summary>
+        /// The last n characters (the whole text when it is shorter).
+        /// </summary>
+        public static string Right(this string s, int n)
+        {
+            return s.Length <= n ? s : s.Substring(s.Length - n);
+        }
+
+        /// <summary>
+        /// The MD5 digest of the text's UTF-8 bytes, as 32 lower-case hex digits.
+        /// </summary>
+        public static string MD5String(this string s)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+                return string.Concat(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(s)).Select(b => b.ToString("x2")));
+        }
+
+        public static bool IsNullOrEmpty(this string s)
+        {
+            return string.IsNullOrEmpty(s);
+        }
+
         /// <summary>
         /// Whether the key names an entry of a dictionary (a decoded JSON object, a Row).
         /// </summary>
@@ -75,7 +103,7 @@ namespace CommonUtil
         /// Rounded to the given digits (a negative count keeps them all); trimZeros drops trailing
         /// zeros after the point, so 1.50 gives "1.5" and 2.00 gives "2".
         /// </summary>
-        public static string ToString(this decimal v, int digits, bool trimZeros)
+        public static string ToString(this decimal v, int digits, bool trimZeros = false)
         {
             var s = digits < 0 ? v.ToString(CultureInfo.InvariantCulture)
                 : Math.Round(v, digits, MidpointRounding.AwayFromZero).ToString("F" + digits, CultureInfo.InvariantCulture);

@@ -28,5 +28,7 @@ namespace CommonUtil
         public extern static void LaunchQQ(string qq);
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppVersion();
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string GetAppPushHost();
     }
 }
