@@ -45,7 +45,7 @@ namespace RaldeRix.Control {
                 {"single", 1}
             };
             if(this.DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, args) == 1) {
-                this.Q("#goods_barcode_detail_info").SetData("spec_id", args["spec_id"]).DbBind("goods_spec_get", args["spec_id"]);
+                this.Q("#goods_boxcode_detail_info").SetData("spec_id", args["spec_id"]).DbBind("goods_spec_get", args["spec_id"]);
             }
         }
 

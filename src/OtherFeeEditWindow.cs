@@ -134,9 +134,9 @@ namespace RaldeRix.Control
             }
 
             // An empty quantity is saved as 0 and not left blank.
-            if (string.IsNullOrEmpty(Q("#[field='num']").StringValue))
+            if (string.IsNullOrEmpty(Q("[field='num']").StringValue))
             {
-                Q("#[field='num']").SetValue(0, true);
+                Q("[field='num']").SetValue(0, true);
             }
 
             if (Q("#warehouse_id").IntegerValue == 0)

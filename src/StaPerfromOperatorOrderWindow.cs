@@ -74,7 +74,7 @@ namespace RaldeRix.Control
                         // The defval of 11 keeps the stock-in operator type when the filter bar is
                         // reset.
                         Q("#operator_type").SetAttr("defval", 11)
-                                            .SetAttr("send_up",string.Empty);
+                                            .SetAttr("send_qp",string.Empty);
                         Q("#operator_type").SetState(ElementState.STATE_DISABLED);
                         Q("#pack_no").SetStyleAttr("display", "none");
                         SetTitle("员工操作的入库单数据");

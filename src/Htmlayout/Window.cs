@@ -389,6 +389,15 @@ namespace Htmlayout
             }
         }
         #endregion
+        #region Destroy
+        /// <summary>
+        /// Removes every element of a set that S() gave, e.g. Destroy(S("#list > tr:checked")).
+        /// </summary>
+        public void Destroy(ElementSet set)
+        {
+            ((dynamic)set).Destroy();
+        }
+        #endregion
         #region RebindSelected 
         public void RebindSelected(String selector, String sql, String keyName, String refSQL = "", bool force = true)
         {

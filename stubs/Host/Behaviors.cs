@@ -58,6 +58,14 @@ namespace Host
                         var fields = Inputs(e, method == "insert" ? "not_insert" : "not_update");
                         Server.Exec(Server.Remote, (string)ps[0], ps.Skip(1).Concat(new object[] { fields }).ToArray(), out affected, out insertId);
                         return new Dictionary<string, object> { { "code", 0 }, { "insert_id", insertId } };
+                    case "ReOpen":
+                        // The main frame's: the screen named ps[0] opens anew, with ps[1] as its arguments.
+                        Shell.Print("REOPEN " + ps[0] + " " + Shell.Json(ps.Length > 1 ? ps[1] : null));
+                        var open = Shell.Named((string)ps[0]);
+                        if (open != null)
+                            Shell.Close(open, Window.IDCANCEL);
+                        Shell.Open((string)ps[0], ps.Length > 1 ? ps[1] : null);
+                        return null;
                     case "unselect_all":
                         foreach (var tr in Rows(e))
                             Dom.SetState(Dom.Handle(tr), 0, Selected);
@@ -117,6 +125,9 @@ namespace Host
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.Count > 0 && (id = row.First().Value) != null)
                     tr.SetAttribute("rec_id", Convert.ToString(id));
+                // The values that no column shows ride on the row as data-NAME (Element.GetData).
+                foreach (var key in row.Keys.Where(k => !names.Contains(k, StringComparer.OrdinalIgnoreCase) && k != "rec_id"))
+                    tr.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
                 foreach (var name in names)
                 {
                     var td = e.Owner.CreateElement("td");
@@ -170,6 +181,10 @@ namespace Host
             object v;
             if (recIdKey != null && values.TryGetValue(recIdKey, out v))
                 e.SetAttribute("rec_id", Convert.ToString(v));
+            // A table row alone keeps, as a list row does, the values that no field shows as data-NAME.
+            if (e.LocalName == "tr")
+                foreach (var key in row.Keys.Where(k => !k.Equals("rec_id", StringComparison.OrdinalIgnoreCase) && !e.QuerySelectorAll("[field]").Any(x => k.Equals(x.GetAttribute("field"), StringComparison.OrdinalIgnoreCase))))
+                    e.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
             foreach (var x in new[] { e }.Concat(e.QuerySelectorAll("[field]")))
             {
                 var field = x.GetAttribute("field");

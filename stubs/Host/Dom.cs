@@ -341,7 +341,7 @@ namespace Host
             if (i == null) return null;
             uint t = CtrlType(i.E);
             if (t == CTL_CHECKBOX || t == CTL_RADIO) return (i.State & CHECKED) != 0;
-            if (IsSelect(t)) { IElement o = CurrentOption(i.E); return o == null ? null : OptionValue(o); }
+            if (IsSelect(t)) return SelectValue(i.E, t);
             if (!IsText(t)) return i.E.TextContent;
             string s = TextValue(i);
             if (t == CTL_NUMERIC)
@@ -350,21 +350,58 @@ namespace Host
                 if (s.Trim() == "") return null;
                 if (int.TryParse(s.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out n)) return n;
                 if (decimal.TryParse(s.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return (int)d;
-                return null;
+                return s;   // text that is no number stays text (and the edit is [invalid])
             }
             if (t == CTL_DECIMAL || t == CTL_CURRENCY)
             {
                 decimal d;
                 if (decimal.TryParse(s.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return d;
-                return null;
+                return s.Trim() == "" ? null : s;
             }
             if ((t == CTL_DATE || t == CTL_TIME) && s == "") return null;
             return s;
         }
 
+        // As HTMLayout gave it: a whole number as int, a multiple select as int[] of its checked
+        // options (null when none).
+        static object SelectValue(IElement e, uint t)
+        {
+            Func<string, object> num = s => { int n; return int.TryParse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out n) && n.ToString(CultureInfo.InvariantCulture) == s ? (object)n : s; };
+            if (t != CTL_SELECT_MULTIPLE) { IElement o = CurrentOption(e); return o == null ? null : num(OptionValue(o)); }
+            var values = Options(e).Where(o => (Of(o).State & CHECKED) != 0).Select(o => num(OptionValue(o))).ToList();
+            if (values.Count == 0) return null;
+            return values.All(v => v is int) ? (object)values.Cast<int>().ToArray() : string.Join(",", values);
+        }
+
+        /// <summary>
+        /// An empty select stands for a list of server records that the native program filled
+        /// (owners, warehouses, employees...), whose ids are above 0: an id set into it, by the
+        /// code or the user ("2", or "1,3" in a multiple one), becomes its option (as does a later
+        /// id, while it holds only such options).
+        /// </summary>
+        public static void AddOptions(IntPtr h, string value)
+        {
+            IElement e = Get(h);
+            if (e == null || value == null || !IsSelect(CtrlType(e)) || Options(e).Any(o => !addedOptions.Contains(o)))
+                return;
+            int id;
+            foreach (string one in (CtrlType(e) == CTL_SELECT_MULTIPLE ? value.Split(',') : new[] { value }).Where(x => int.TryParse(x, out id) && id > 0 && id.ToString() == x))
+            {
+                if (Options(e).Any(o => OptionValue(o) == one))
+                    continue;
+                IElement option = e.Owner.CreateElement("option");
+                option.SetAttribute("value", one);
+                option.TextContent = one;
+                e.AppendChild(option);
+                addedOptions.Add(option);
+            }
+        }
+        static readonly HashSet<IElement> addedOptions = new HashSet<IElement>(new RefEq());
+
         static string Format(object v, uint t)
         {
             if (v == null) return "";
+            if (v is int[]) return string.Join(",", (int[])v);
             if (v is DateTime) return ((DateTime)v).ToString(t == CTL_TIME ? "HH:mm:ss" : "yyyy-MM-dd", CultureInfo.InvariantCulture);
             if (v is bool) return (bool)v ? "true" : "false";
             return Convert.ToString(v, CultureInfo.InvariantCulture);
@@ -390,10 +427,12 @@ namespace Host
             else if (IsSelect(t))
             {
                 string s = v == null ? null : Format(v, t);
+                AddOptions(h, s);
                 foreach (IElement o in Options(i.E))
                 {
                     Info oi = Of(o);
-                    oi.State = s != null && OptionValue(o) == s ? oi.State | CURRENT | CHECKED : oi.State & ~(CURRENT | CHECKED);
+                    bool on = s != null && (t == CTL_SELECT_MULTIPLE ? s.Split(',').Contains(OptionValue(o)) : OptionValue(o) == s);
+                    oi.State = on ? oi.State | CURRENT | CHECKED : oi.State & ~(CURRENT | CHECKED);
                 }
             }
             else if (IsText(t)) i.Value = Format(v, t);
@@ -439,7 +478,7 @@ namespace Host
                 if (t == CTL_CHECKBOX || t == CTL_RADIO) to[k].RemoveAttribute("checked");
                 if (i.E.LocalName == "option") to[k].RemoveAttribute("selected");
                 if (i.State != 0) to[k].SetAttribute("state", StateText(i.State));
-                if (IsSelect(t)) { object v = GetValue(i.H); if (v != null) to[k].SetAttribute("value", v.ToString()); }
+                if (IsSelect(t)) { object v = GetValue(i.H); if (v != null) to[k].SetAttribute("value", Format(v, t)); }
                 else if (IsText(t) && i.Value != null)
                 {
                     if (i.E.LocalName == "textarea") to[k].TextContent = i.Value;

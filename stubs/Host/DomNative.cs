@@ -235,7 +235,7 @@ namespace Host
             {
                 IElement p = Get(H(self)), c = Get(H(child));
                 if (p != null && c != null) InsertAt(p, c, index);
-                return child;
+                return self;
             }));
             Native.Icall(C + "Detach", new SelfBoolFn((self, update) => { Detach(Get(H(self))); return self; }));
             Native.Icall(C + "Swap", new SelfObjFn((self, other) =>

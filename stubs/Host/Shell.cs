@@ -88,7 +88,21 @@ namespace Host
             }
             var attr = (WindowAttribute)Attribute.GetCustomAttribute(w.GetType(), typeof(WindowAttribute));
             win.Window = w;
-            win.Root = Dom.Load(Path.Combine(ViewsDir, string.IsNullOrEmpty(attr?.View) ? MainView : attr.View.TrimStart('/')));
+            var view = Path.Combine(ViewsDir, string.IsNullOrEmpty(attr?.View) ? MainView : attr.View.TrimStart('/'));
+            if (!File.Exists(view))
+            {
+                windows.Remove(win.Id);
+                Print("NO VIEW " + view);
+                return null;
+            }
+            win.Root = Dom.Load(view);
+            // The tabs behavior: in each .strip the [panel] tab marked selected, else the first, is current.
+            Dom.FindAll(win.Root, ".strip", strip =>
+            {
+                var tab = Dom.FindFirst(strip, ":root > [panel][selected]");
+                Dom.SetState(tab != IntPtr.Zero ? tab : Dom.FindFirst(strip, ":root > [panel]"), (uint)ElementState.STATE_CURRENT, 0);
+                return false;
+            });
             setHandle.Invoke(w, new object[] { win.Root });
             stack.Add(win);
             Print("OPEN " + className);
@@ -169,7 +183,10 @@ namespace Host
             {
                 while (ex is TargetInvocationException && ex.InnerException != null)
                     ex = ex.InnerException;
-                Print("EXCEPTION " + ex.GetType().Name + ": " + ex.Message);
+                var site = ex.TargetSite == null ? "" : " (in " + ex.TargetSite.DeclaringType?.Name + "." + ex.TargetSite.Name + ")";
+                Print("EXCEPTION " + ex.GetType().Name + ": " + ex.Message + site);
+                if (Environment.GetEnvironmentVariable("WMS_TRACE") != null)
+                    Print(ex.StackTrace);
             }
         }
 
@@ -184,6 +201,27 @@ namespace Host
             }
             int sp = rest.IndexOf(' ');
             return sp < 0 ? new[] { rest, "" } : new[] { rest.Substring(0, sp), rest.Substring(sp + 1).Trim() };
+        }
+
+        // Typed init arguments as the window's BaseWindow<T> takes them (a dictionary, a number, a params class).
+        static object Args(string className, string json)
+        {
+            var value = CommonUtil.JSON.Decode(json);
+            for (var t = typeof(Window).Assembly.GetTypes().FirstOrDefault(c => c.Name == className); t != null; t = t.BaseType)
+                if (t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseWindow`1")
+                {
+                    var arg = t.GetGenericArguments()[0];
+                    return value == null || arg.IsInstanceOfType(value) ? value : JsonConvert.DeserializeObject(json, arg);
+                }
+            return value;
+        }
+
+        /// <summary>
+        /// An open window by its name (Window.FromName): its class name; the main frame is "MainWindow".
+        /// </summary>
+        public static Win Named(string name)
+        {
+            return stack.LastOrDefault(w => w.Class == (name == "MainWindow" ? "MainWindowHook" : name));
         }
 
         static IntPtr Find(string sel)
@@ -209,7 +247,7 @@ namespace Host
             {
                 case "open":
                     var parts = SplitSelector(rest);
-                    Open(parts[0], parts[1] == "" ? null : CommonUtil.JSON.Decode(parts[1]));
+                    Open(parts[0], parts[1] == "" ? null : Args(parts[0], parts[1]));
                     break;
                 case "reply":
                     var r = SplitSelector(rest);
@@ -274,7 +312,7 @@ namespace Host
             Dispatch(h, Mouse, (uint)MouseEvents.MOUSE_CLICK, h, 0);
             if (IsToggle(h))
             {
-                Dom.SetState(h, Dom.GetState(h) ^ (uint)ElementState.STATE_CHECKED, 0);
+                Dom.SetState(h, ~Dom.GetState(h) & (uint)ElementState.STATE_CHECKED, Dom.GetState(h) & (uint)ElementState.STATE_CHECKED);
                 if ((Dom.GetState(h) & (uint)ElementState.STATE_CHECKED) == 0 && IsRadio(h))
                     Dom.SetState(h, (uint)ElementState.STATE_CHECKED, 0);
                 Behavior(h, (uint)BehaviorEvents.BUTTON_STATE_CHANGED);
@@ -311,6 +349,15 @@ namespace Host
                 Behavior(select, (uint)BehaviorEvents.SELECT_SELECTION_CHANGED);
                 return;
             }
+            if (Dom.Get(h).HasAttribute("panel"))
+            {
+                // A tab of a tab strip: it alone becomes current, and its panel is announced expanded.
+                foreach (var tab in Dom.Get(h).ParentElement.Children.Where(c => c.HasAttribute("panel")))
+                    Dom.SetState(Dom.Handle(tab), 0, (uint)(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT));
+                Dom.SetState(h, (uint)(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT), 0);
+                Behavior(h, (uint)BehaviorEvents.ELEMENT_EXPANDED);
+                return;
+            }
             Dom.SetState(h, (uint)(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT), 0);
             Behavior(h, (uint)BehaviorEvents.SELECT_SELECTION_CHANGED);
         }
@@ -332,6 +379,16 @@ namespace Host
                 return;
             }
             Dom.SetValue(h, value);
+            // HTMLayout's number edits mark typed text that is no number as [invalid].
+            decimal number;
+            if (type == CtlType.CTL_NUMERIC || type == CtlType.CTL_DECIMAL || type == CtlType.CTL_CURRENCY)
+            {
+                if (value.Trim() == "" || decimal.TryParse(value.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out number))
+                    Dom.Get(h).RemoveAttribute("invalid");
+                else
+                    Dom.Get(h).SetAttribute("invalid", "");
+            }
+            MarkChanged(h);
             var select = type == CtlType.CTL_SELECT_SINGLE || type == CtlType.CTL_SELECT_MULTIPLE || type == CtlType.CTL_DD_SELECT;
             Behavior(h, (uint)(select ? BehaviorEvents.SELECT_SELECTION_CHANGED : BehaviorEvents.EDIT_VALUE_CHANGED));
         }
@@ -340,7 +397,18 @@ namespace Host
         {
             var bit = (uint)ElementState.STATE_CHECKED;
             Dom.SetState(h, on ? bit : 0, on ? 0 : bit);
+            MarkChanged(h);
             Behavior(h, (uint)BehaviorEvents.BUTTON_STATE_CHANGED);
+        }
+
+        // An edit inside a list row marks the row and its list "changed", as the native list did.
+        static void MarkChanged(IntPtr h)
+        {
+            var tr = Dom.Get(Dom.SelectParent(h, "tr", 0));
+            if (tr == null || tr == Dom.Get(h))
+                return;
+            tr.SetAttribute("changed", "");
+            tr.ParentElement?.SetAttribute("changed", "");
         }
 
         static void Key(IntPtr h, string key)
