@@ -70,8 +70,6 @@ namespace Host
         {
             var d = new Dictionary<string, Delegate>();
             d["HTMLayoutCreateElement"] = new CreateFn((string tag, string text, out IntPtr phe) => { phe = Create(tag, text); return OK; });
-            d["HTMLayout_UseElement"] = new HeFn(he => OK);
-            d["HTMLayout_UnuseElement"] = new HeFn(he => OK);
             d["HTMLayoutGetChildrenCount"] = new HeOutIntFn((IntPtr he, out int n) => { IElement e = Get(he); n = e == null ? 0 : e.Children.Length; return e == null ? INVALID_HANDLE : OK; });
             d["HTMLayoutGetNthChild"] = new HeIntOutPtrFn((IntPtr he, int n, out IntPtr r) =>
             {

@@ -68,6 +68,15 @@ namespace Host
             return n;
         }
 
+        [DllImport("libc")] static extern IntPtr dlopen(string file, int mode);
+        [DllImport("libc")] static extern IntPtr dlsym(IntPtr handle, string name);
+
+        /// <summary>
+        /// Entry points served by a native function that does nothing of note (getpid): element
+        /// finalizers call them while the runtime shuts down, when no managed code can run.
+        /// </summary>
+        public static readonly HashSet<string> NoOps = new HashSet<string> { "HTMLayout_UseElement", "HTMLayout_UnuseElement" };
+
         public static void ServeLibrary(string libName, Func<string, Delegate> symbol)
         {
             string want = Bare(libName);
@@ -85,6 +94,8 @@ namespace Host
                 {
                     IntPtr fn;
                     if (symbolCache.TryGetValue(key, out fn)) return fn;
+                    if (NoOps.Contains(s))
+                        return symbolCache[key] = dlsym(dlopen(null, 2), "getpid");
                     Delegate d = symbols[lib - 1](s);
                     if (d == null) return IntPtr.Zero;
                     alive.Add(d);

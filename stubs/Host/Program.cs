@@ -12,19 +12,19 @@ namespace Host
     {
         static bool booted;
 
-        [DllImport("libc")]
-        static extern void _exit(int status);
-
         public static int Main(string[] args)
         {
             Boot();
             Start(args);
-            // Ends at once: finalizers run at shutdown would call back into the stand-in's
+            // Ends at once, with no runtime shutdown: that would call back into the stand-in's
             // delegates while the runtime is being torn down.
             Console.Out.Flush();
             _exit(0);
             return 0;
         }
+
+        [DllImport("libc")]
+        static extern void _exit(int status);
 
         /// <summary>
         /// Binds every extern before any project method that calls one is compiled.
