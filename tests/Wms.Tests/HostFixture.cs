@@ -9,13 +9,20 @@ namespace Wms.Tests
     /// The stand-in host, booted once before any test runs project code: tests run typed commands
     /// through it as the program joins the classes, and read what it printed.
     /// </summary>
-    public class HostFixture
+    public class HostFixture : IDisposable
     {
+        readonly string localDb = Path.Combine(Path.GetTempPath(), "wms-tests-" + Guid.NewGuid().ToString("N") + ".db");
+
         public HostFixture()
         {
-            Environment.SetEnvironmentVariable("WMS_LOCAL_DB", Path.Combine(Path.GetTempPath(), "wms-tests-" + Guid.NewGuid().ToString("N") + ".db"));
+            Environment.SetEnvironmentVariable("WMS_LOCAL_DB", localDb);
             Host.Program.Boot();
             Host.Program.Connect();
+        }
+
+        public void Dispose()
+        {
+            File.Delete(localDb);
         }
 
         public static string[] Run(string script)
