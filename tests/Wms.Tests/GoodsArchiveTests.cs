@@ -33,10 +33,6 @@ namespace Wms.Tests
             });
         }
 
-        static string Screen(string[] output, string start)
-        {
-            return output.Single(l => l.StartsWith(start));
-        }
 
         const string Goods = "reply goods_goods_query [{`rec_id`:5,`goods_no`:`G5`,`goods_name`:`Tea`,`flag_id`:2},{`rec_id`:6,`goods_no`:`G6`,`goods_name`:`Cup`}]\n";
         const string Tea = "reply goods_goods_get {`goods_id`:5,`owner_id`:1,`goods_no`:`G5`,`goods_name`:`Tea`,`brand_id`:3}\n" +
@@ -63,8 +59,8 @@ namespace Wms.Tests
             // Back on the variant tab for the same goods: it is not asked again.
             Assert.Single(output, l => l.StartsWith("SERVER goods_spec_get_bygoodsid"));
             Assert.Contains("SERVER goods_log_by_goodsid [5]", output);
-            Assert.Contains("<td field=\"spec_no\">S51</td>", Screen(output, "<table id=\"goods_spec_list\""));
-            Assert.Contains("<td field=\"operator_name\">amy</td>", Screen(output, "<table id=\"goods_log_list\""));
+            Assert.Contains("<td field=\"spec_no\">S51</td>", HostFixture.Screen(output, "<table id=\"goods_spec_list\""));
+            Assert.Contains("<td field=\"operator_name\">amy</td>", HostFixture.Screen(output, "<table id=\"goods_log_list\""));
             Assert.Equal("CLOSE GoodsArchiveWindow 2", output.Last());
         }
 
@@ -85,7 +81,7 @@ namespace Wms.Tests
             var closed = Array.IndexOf(output, "CLOSE GoodsEditWindow 1");
             Assert.True(closed > 0);
             Assert.Equal("SERVER goods_goods_get [5]", output[closed + 1]);
-            Assert.Contains("<td field=\"goods_name\">Green Tea</td>", Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("<td field=\"goods_name\">Green Tea</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
         }
 
         [Fact]
@@ -100,7 +96,7 @@ namespace Wms.Tests
                 "set \"#flag_list>tr[rec_id=2] [field=flag_name]\" Ours\n" +
                 "click #btn_new\nset \"#flag_list>tr:last-child [field=flag_name]\" New\n" +
                 "click #btn_save\nclose");
-            Assert.Contains("<td field=\"flag_name\" state=\"readonly\">Urgent</td>", Screen(output, "<table id=\"flag_list\""));
+            Assert.Contains("<td field=\"flag_name\" state=\"readonly\">Urgent</td>", HostFixture.Screen(output, "<table id=\"flag_list\""));
             Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [2,true]", "SERVER cfg_flags_get_by_class [2,false]" },
                 output.Where(l => l.StartsWith("SERVER cfg_flags_get_by_class")));
             Assert.Contains("SERVER cfg_flags_update [{\"flag_name\":\"Ours\",\"bg_color\":\"#00ff00\",\"font_color\":\"#000000\",\"flag_id\":2}]", output);
@@ -121,7 +117,7 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.EndsWith(": 请选择货品"));
             Assert.Contains("SERVER sys_import_tmp [\"[7,8]\"]", output);
             Assert.Contains("SERVER goods_goods_restore []", output);
-            Assert.Contains("<td field=\"error\">dup</td>", Screen(output, "<table id=\"error_list\""));
+            Assert.Contains("<td field=\"error\">dup</td>", HostFixture.Screen(output, "<table id=\"error_list\""));
             Assert.DoesNotContain(output, l => l.EndsWith(": 恢复成功！"));
             Assert.Equal(new[] { "CLOSE ErrorListWindow 2", "CLOSE GoodsDeletedWindow 2", "CLOSE GoodsArchiveWindow 2" }, output.Where(l => l.StartsWith("CLOSE")));
         }
@@ -142,8 +138,8 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_barcode_update [9,\"B1Y\"]", output);
             Assert.Contains("SERVER goods_barcode_insert [51,\"B1X\"]", output);
             Assert.Contains(output, l => l.EndsWith(": 保存成功!"));
-            Assert.Contains("<td field=\"barcode\">B1Y</td>", Screen(output, "<table id=\"spec_list\""));
-            Assert.Contains("<tr rec_id=\"10\"><td field=\"barcode\">B1X</td>", Screen(output, "<table id=\"goods_barcode_list\""));
+            Assert.Contains("<td field=\"barcode\">B1Y</td>", HostFixture.Screen(output, "<table id=\"spec_list\""));
+            Assert.Contains("<tr rec_id=\"10\"><td field=\"barcode\">B1X</td>", HostFixture.Screen(output, "<table id=\"goods_barcode_list\""));
         }
 
         [Fact]
@@ -155,7 +151,7 @@ namespace Wms.Tests
             Assert.Contains("CONFIRM 确定要恢复该单品吗？ -> yes", output);
             Assert.Contains("SERVER goods_spec_restore [{\"spec_id\":60}]", output);
             Assert.Contains(output, l => l.EndsWith(": 恢复成功!"));
-            Assert.DoesNotContain("rec_id=\"60\"", Screen(output, "<table id=\"spec_list\""));
+            Assert.DoesNotContain("rec_id=\"60\"", HostFixture.Screen(output, "<table id=\"spec_list\""));
             Assert.Equal(new[] { "CLOSE GoodsSpecDeletedWindow 2", "CLOSE GoodsSpecWindow 2" }, output.Where(l => l.StartsWith("CLOSE")));
         }
 
@@ -177,7 +173,7 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.EndsWith(": 新建成功"));
             var closed = Array.IndexOf(output, "CLOSE GoodsBarCodeNewWindow 1");
             Assert.Equal("SERVER goods_barcode_query [\"\"]", output[closed + 1]);
-            Assert.Contains("rec_id=\"11\"", Screen(output, "<table id=\"goods_barcode_info\""));
+            Assert.Contains("rec_id=\"11\"", HostFixture.Screen(output, "<table id=\"goods_barcode_info\""));
         }
 
         [Fact]
@@ -192,12 +188,12 @@ namespace Wms.Tests
                 "click #btn_enabled\nshow #suite_list\nclose");
             Assert.Contains("SERVER goods_suite_detail [3]", output);
             Assert.Contains("SERVER goods_log_by_specid [30,33]", output);
-            Assert.Contains("<td field=\"num\">2</td>", Screen(output, "<table id=\"goods_spec_list\""));
+            Assert.Contains("<td field=\"num\">2</td>", HostFixture.Screen(output, "<table id=\"goods_spec_list\""));
             Assert.Contains("CONFIRM 确认启用选中的组合装么？ -> yes", output);
             Assert.Contains("SERVER sys_import_tmp [\"[3]\"]", output);
             Assert.Contains("SERVER goods_suite_enabled []", output);
             Assert.Contains(output, l => l.EndsWith(": 启用成功"));
-            Assert.Contains("<td field=\"goods_name\">Kit (on)</td>", Screen(output, "<table id=\"suite_list\""));
+            Assert.Contains("<td field=\"goods_name\">Kit (on)</td>", HostFixture.Screen(output, "<table id=\"suite_list\""));
         }
 
         [Fact]
@@ -213,9 +209,9 @@ namespace Wms.Tests
                 "reply goods_suite_info {`suite_id`:3,`spec_no`:`K3`,`goods_name`:`Kit 2`}\n" +
                 "click #btn_save\nshow #suite_list\nclose");
             Assert.Contains("SERVER goods_spec_select [\"08-owner_id:0001-1\"]", output);
-            Assert.Equal(2, Screen(output, "<table id=\"spec_select_list\"").Split(new[] { "<tr rec_id=" }, StringSplitOptions.None).Length - 1);
+            Assert.Equal(2, HostFixture.Screen(output, "<table id=\"spec_select_list\"").Split(new[] { "<tr rec_id=" }, StringSplitOptions.None).Length - 1);
             // S51 was listed already: its quantity grows; S52 comes in as a new row.
-            var detail = Screen(output, "<table id=\"suite_detail\"");
+            var detail = HostFixture.Screen(output, "<table id=\"suite_detail\"");
             Assert.Contains("<td field=\"num\">3</td>", detail);
             Assert.Contains("<td field=\"spec_no\">S52</td>", detail);
             Assert.Contains("SERVER goods_spec_get_info [52]", output);
@@ -224,7 +220,7 @@ namespace Wms.Tests
             Assert.StartsWith("SERVER goods_suite_update [3,\"07-spec_id:0002-33;08-owner_id:0001-1;07-spec_no:0002-K3;", output[staged + 1]);
             Assert.Contains("CLOSE GoodsSuiteEditWindow 1", output);
             Assert.Contains("SERVER goods_suite_info [3]", output.Skip(staged));
-            Assert.Contains("<td field=\"goods_name\">Kit 2</td>", Screen(output, "<table id=\"suite_list\""));
+            Assert.Contains("<td field=\"goods_name\">Kit 2</td>", HostFixture.Screen(output, "<table id=\"suite_list\""));
         }
 
         [Fact]
@@ -295,7 +291,7 @@ namespace Wms.Tests
                 "select #process_list>tr[rec_id=12]\nshow #process_detail_list\nclick #btn_ok");
             Assert.Contains(output, l => l.StartsWith("SERVER goods_process_select_query [\"14-default_status:0002-40;12-operate_type:0001-1;") && l.EndsWith(";10-process_no:0002-P1\"]"));
             Assert.Contains("SERVER goods_process_material_detail_byprocessid [12]", output);
-            Assert.Contains("<td field=\"spec_no\">S51</td>", Screen(output, "<table id=\"process_detail_list\""));
+            Assert.Contains("<td field=\"spec_no\">S51</td>", HostFixture.Screen(output, "<table id=\"process_detail_list\""));
             Assert.Equal("CLOSE GoodsProcessSelectWindow 1", output.Last());
             Assert.Equal(12L, args["orderId"]);
             Assert.Equal("P12", args["orderNo"]);
@@ -310,7 +306,7 @@ namespace Wms.Tests
             var output = Run("reply sales_trade_lack_query [{`rec_id`:1,`spec_no`:`S51`,`goods_name`:`Tea`,`lack_num`:3}]\n" +
                 "open GoodsGatherWindow\nshow #goods_gather_list\nset [qp=spec_no] S51\nclick #btn_search\nclose");
             Assert.Equal(new[] { "SERVER sales_trade_lack_query [\"\"]", "SERVER sales_trade_lack_query [\"07-spec_no:0003-S51\"]" }, output.Where(l => l.StartsWith("SERVER")));
-            Assert.Contains("<td field=\"lack_num\">3</td>", Screen(output, "<table"));
+            Assert.Contains("<td field=\"lack_num\">3</td>", HostFixture.Screen(output, "<table"));
             Assert.Equal("CLOSE GoodsGatherWindow 2", output.Last());
         }
 
@@ -324,7 +320,7 @@ namespace Wms.Tests
             var args = new Dictionary<string, string> { { "dir", dir } };
             var output = RunWith("", "BgImageSelectWindow", args,
                 "show #image_list\nclick #btn_ok\nselect \"#image_list > option:nth-child(2)\"\nclick #btn_ok");
-            var options = Screen(output, "<select id=\"image_list\"");
+            var options = HostFixture.Screen(output, "<select id=\"image_list\"");
             foreach (var name in new[] { "a.png", "b.JPG", "c.gif" })
                 Assert.Contains(">" + name + "<", options);
             Assert.DoesNotContain("d.bmp", options);
@@ -358,7 +354,7 @@ namespace Wms.Tests
             var staged = Array.IndexOf(output, "SERVER sys_import_tmp [\"[5]\"]");
             Assert.Equal("SERVER goods_goods_delete []", output[staged + 1]);
             Assert.EndsWith(": 删除成功", output[staged + 2]);
-            var list = Screen(output, "<table id=\"goods_list\"");
+            var list = HostFixture.Screen(output, "<table id=\"goods_list\"");
             Assert.DoesNotContain("rec_id=\"5\"", list);
             Assert.Contains("rec_id=\"6\"", list);
         }
@@ -374,8 +370,8 @@ namespace Wms.Tests
             var staged = Array.IndexOf(output, "SERVER sys_import_tmp [\"[5]\"]");
             Assert.Equal("SERVER goods_goods_chg_flag [0]", output[staged + 1]);
             Assert.Equal("SERVER goods_goods_cur_select []", output[staged + 2]);
-            Assert.Contains("<tr rec_id=\"5\" data-flag_id=\"0\"", Screen(output, "<table id=\"goods_list\""));
-            Assert.Contains("<td field=\"goods_name\">Tea!</td>", Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("<tr rec_id=\"5\" data-flag_id=\"0\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("<td field=\"goods_name\">Tea!</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
         }
 
         [Fact]
@@ -415,7 +411,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER sys_import_tmp [\"[[51,\\\"\\\",1],[0,\\\"07-spec_no:0003-S53;", string.Join("\n", output));
             Assert.Contains(output, l => l.EndsWith(": 商家编码不能重复"));
             Assert.DoesNotContain(output, l => l.EndsWith(": 保存成功！"));
-            var list = Screen(output, "<table id=\"goods_spec_list\"");
+            var list = HostFixture.Screen(output, "<table id=\"goods_spec_list\"");
             Assert.Contains("<tr rec_id=\"51\" deleted=\"\">", list);
             Assert.Single(list.Split(new[] { "<tr edit=" }, StringSplitOptions.None).Skip(1));
             Assert.Equal("CLOSE GoodsEditWindow 2", output.Last());
@@ -429,7 +425,7 @@ namespace Wms.Tests
                 "open GoodsEditWindow {`goods_id`:5,`type`:0}\nselect #goods_spec_list>tr[rec_id=51]\nclick #btn_spec_del\nshow #goods_spec_list\nclose");
             Assert.Contains(output, l => l.EndsWith(": 货品至少要有一个规格"));
             Assert.DoesNotContain(output, l => l.StartsWith("CONFIRM"));
-            Assert.DoesNotContain("deleted", Screen(output, "<table id=\"goods_spec_list\""));
+            Assert.DoesNotContain("deleted", HostFixture.Screen(output, "<table id=\"goods_spec_list\""));
         }
 
         [Fact]
@@ -437,8 +433,8 @@ namespace Wms.Tests
         {
             var output = Run(Tea + "open GoodsEditWindow {`goods_id`:5,`type`:1}\n" +
                 "select #goods_spec_list>tr[rec_id=51]\nclick #btn_spec_chg\nshow #goods_spec_list\nshow #btn_click\nclose");
-            Assert.DoesNotContain("edit=", Screen(output, "<table id=\"goods_spec_list\""));
-            Assert.Contains("style=\"display: none\"", Screen(output, "<div id=\"btn_click\""));
+            Assert.DoesNotContain("edit=", HostFixture.Screen(output, "<table id=\"goods_spec_list\""));
+            Assert.Contains("style=\"display: none\"", HostFixture.Screen(output, "<div id=\"btn_click\""));
         }
 
         [Fact]
@@ -463,8 +459,8 @@ namespace Wms.Tests
                 "reply goods_spec_delete [{`rec_id`:52,`spec_no`:`S52`,`error`:`has stock`},{`rec_id`:52,`spec_no`:`S52`,`error`:`in order`}]\n" +
                 "click #btn_del_spec\nshow #error_list\nclose\nshow #spec_list\nclose");
             Assert.Contains("SERVER goods_spec_delete [\"51,52,53\"]", output);
-            Assert.Contains("<td field=\"error\">in order</td>", Screen(output, "<table id=\"error_list\""));
-            var list = Screen(output, "<table id=\"spec_list\"");
+            Assert.Contains("<td field=\"error\">in order</td>", HostFixture.Screen(output, "<table id=\"error_list\""));
+            var list = HostFixture.Screen(output, "<table id=\"spec_list\"");
             Assert.Contains("rec_id=\"52\"", list);
             Assert.DoesNotContain("rec_id=\"51\"", list);
             Assert.DoesNotContain("rec_id=\"53\"", list);
@@ -507,7 +503,7 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.EndsWith(": 请选择单品"));
             Assert.Single(output, l => l.StartsWith("SERVER goods_spec_restore"));
             Assert.Contains(output, l => l.EndsWith(": 商家编码已被占用"));
-            Assert.Contains("rec_id=\"60\"", Screen(output, "<table id=\"spec_list\""));
+            Assert.Contains("rec_id=\"60\"", HostFixture.Screen(output, "<table id=\"spec_list\""));
         }
 
         [Fact]
@@ -539,7 +535,7 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.EndsWith(": 批量删除条码密码不正确"));
             Assert.Single(output, l => l.StartsWith("SERVER goods_barcode_delete"));
             Assert.Contains("SERVER goods_barcode_delete [\"9,10\"]", output);
-            Assert.DoesNotContain("rec_id=", Screen(output, "<table id=\"goods_barcode_info\""));
+            Assert.DoesNotContain("rec_id=", HostFixture.Screen(output, "<table id=\"goods_barcode_info\""));
         }
 
         [Fact]
@@ -553,7 +549,7 @@ namespace Wms.Tests
                 "no\nclick #btn_del\n" + Suites + "click #btn_del\nclose");
             Assert.Contains(output, l => l.EndsWith(": 请选择要删除的组合装"));
             Assert.Contains("SERVER goods_suite_disabled []", output);
-            Assert.Contains("<td field=\"error\">in use</td>", Screen(output, "<table id=\"error_list\""));
+            Assert.Contains("<td field=\"error\">in use</td>", HostFixture.Screen(output, "<table id=\"error_list\""));
             Assert.DoesNotContain(output, l => l.EndsWith(": 停用成功"));
             Assert.Single(output, l => l.StartsWith("SERVER goods_suite_delete"));
             var deleted = Array.IndexOf(output, "SERVER goods_suite_delete [\"3,4\"]");
@@ -574,7 +570,7 @@ namespace Wms.Tests
                 "reply goods_suite_update {`error`:101,`message`:`Duplicate entry '66' for key 'UK_goods_suite_id'`}\n" +
                 "click #btn_save\nclose\n" +
                 "open GoodsSuiteEditWindow 0\nclick #btn_add_spec\nclose");
-            var detail = Screen(output, "<table id=\"suite_detail\"");
+            var detail = HostFixture.Screen(output, "<table id=\"suite_detail\"");
             Assert.Contains("<tr rec_id=\"1\" data-spec_id=\"51\" deleted=\"\"><td field=\"spec_no\">S51</td><td field=\"goods_name\">Tea</td><td field=\"spec_name\">Red</td><td field=\"num\">0</td></tr>", detail);
             Assert.DoesNotContain("S52", detail);
             Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"07-spec_id:0002-51\\\",1]]\"]", output);
@@ -594,7 +590,7 @@ namespace Wms.Tests
                 "click #btn_clear\nclick #btn_save\nclose");
             Assert.Equal(2, output.Count(l => l.EndsWith(": 当前选择单品列表为空!")));
             Assert.Equal(new[] { "CONFIRM 确认清空当前已选择单品列表? -> no", "CONFIRM 确认删除当前单品? -> yes", "CONFIRM 确认清空当前已选择单品列表? -> yes" }, output.Where(l => l.StartsWith("CONFIRM")));
-            var list = Screen(output, "<table id=\"spec_select_list\"");
+            var list = HostFixture.Screen(output, "<table id=\"spec_select_list\"");
             Assert.Contains("rec_id=\"51\"", list);
             Assert.DoesNotContain("rec_id=\"52\"", list);
             Assert.Equal("CLOSE GoodsSpecSelectWindow 2", output.Last());

@@ -20,15 +20,7 @@ namespace Wms.Tests
             return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
         }
 
-        static string[] Server(string[] output)
-        {
-            return output.Where(l => l.StartsWith("SERVER ")).ToArray();
-        }
 
-        static string Screen(string[] output, string start)
-        {
-            return output.Single(l => l.StartsWith(start));
-        }
 
         static void Clean(string[] output)
         {
@@ -63,11 +55,11 @@ namespace Wms.Tests
                 "show #boxcode_log_list", "close");
             Clean(output);
             Assert.Contains("SERVER goods_boxcode_log_search [3]", output);
-            Assert.Contains(">amy</td>", Screen(output, "<table id=\"boxcode_log_list\""));
+            Assert.Contains(">amy</td>", HostFixture.Screen(output, "<table id=\"boxcode_log_list\""));
             // The owner chosen on the list goes to the dialog and on to the goods picker.
             Assert.Contains("SERVER goods_spec_select [\"08-owner_id:0001-2\"]", output);
             // The spec's unit ratio becomes the number per box.
-            Assert.Contains("value=\"12\"", Screen(output, "<input type=\"number\" field=\"num\""));
+            Assert.Contains("value=\"12\"", HostFixture.Screen(output, "<input type=\"number\" field=\"num\""));
             Assert.Contains("SERVER sys_import_tmp [\"[[\\\"7\\\",2,1]]\"]", output);
             Assert.Contains("SERVER goods_boxcode_insert [12,\"XM0001\"]", output);
             var saved = Array.IndexOf(output, "CLOSE GoodsBoxcodeAddWindow 1");
@@ -107,11 +99,11 @@ namespace Wms.Tests
             Assert.Contains("ALERT 旺店通WMS: 请选择要修改的箱码！", output);
             Assert.Contains("TITLE 编辑箱码", output);
             // The owner is locked while editing.
-            Assert.Contains("state=\"disabled\" value=\"2\"", Screen(output, "<select id=\"owner\""));
+            Assert.Contains("state=\"disabled\" value=\"2\"", HostFixture.Screen(output, "<select id=\"owner\""));
             Assert.Contains("SERVER goods_boxcode_update [3,24.0]", output);
             Assert.Contains("CLOSE GoodsBoxCodeNewWindow 1", output);
             Assert.Equal(2, output.Count(l => l == "SERVER goods_boxcode_get_by_recid [3]"));
-            Assert.Contains("<td field=\"num\">24</td>", Screen(output, "<table id=\"goods_boxcode_info\""));
+            Assert.Contains("<td field=\"num\">24</td>", HostFixture.Screen(output, "<table id=\"goods_boxcode_info\""));
         }
 
         [Fact]
@@ -156,8 +148,8 @@ namespace Wms.Tests
                     "show #owner_id", "click #btn_save")));
             });
             Clean(output);
-            Assert.Equal("SERVER goods_boxcode_query [\"08-owner_id:0001-2\"]", Server(output)[0]);
-            Assert.Contains("state=\"disabled\"", Screen(output, "<select id=\"owner_id\""));
+            Assert.Equal("SERVER goods_boxcode_query [\"08-owner_id:0001-2\"]", HostFixture.Server(output)[0]);
+            Assert.Contains("state=\"disabled\"", HostFixture.Screen(output, "<select id=\"owner_id\""));
             Assert.Contains("ALERT 仓储管理系统: 请选择货品", output);
             Assert.Contains("CLOSE GoodsBoxcodeSelectWindow 1", output);
             Assert.Equal(new List<long> { 3, 4 }, args["recIds"]);
@@ -183,8 +175,8 @@ namespace Wms.Tests
             // Picked again, the goods keeps its one row and the quantities add up.
             Assert.Single(output, l => l.StartsWith("SERVER goods_spec_get_by_spec_id"));
             Assert.Contains("<tr data-spec_id=\"7\" rec_id=\"0\" state=\"checked\"><td field=\"spec_no\">S7</td><td field=\"goods_name\">Cup</td><td field=\"spec_name\"></td><td field=\"num\">3.0000</td></tr>",
-                Screen(output, "<table id=\"goods_list\""));
-            var saves = Server(output).Skip(Array.FindIndex(Server(output), l => l.StartsWith("SERVER sys_import_tmp"))).ToArray();
+                HostFixture.Screen(output, "<table id=\"goods_list\""));
+            var saves = HostFixture.Server(output).Skip(Array.FindIndex(HostFixture.Server(output), l => l.StartsWith("SERVER sys_import_tmp"))).ToArray();
             Assert.Equal(new[] {
                 "SERVER sys_import_tmp [\"[[0,\\\"07-spec_id:0001-7;03-num:0001-3\\\",0]]\"]",
                 "SERVER goods_boxcode_more_goods_insert [\"08-owner_id:0001-2;10-boxcode_no:0006-XM0002\"]" }, saves);
@@ -209,7 +201,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_boxcode_more_goods_update [11,\"08-owner_id:0001-2;10-boxcode_no:0003-XM2\"]", output);
             Assert.Contains("ALERT 旺店通WMS: 修改多货品箱码失败:box in use", output);
             // A changed owner asks first: "no" puts the owner back, "yes" empties the goods.
-            Assert.Contains("value=\"2\"", Screen(output, "<select id=\"owner_id\""));
+            Assert.Contains("value=\"2\"", HostFixture.Screen(output, "<select id=\"owner_id\""));
             Assert.Equal(2, output.Count(l => l.StartsWith("CONFIRM 更改货主之后")));
             Assert.Contains("CLOSE GoodsBoxCodeMoreGoodsAddWindow 2", output);
         }
@@ -298,10 +290,10 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_mapping_log [7]", output);
             Assert.Contains("SERVER sys_virtual_owner_by_owner_id [2]", output);
             Assert.Contains("SERVER goods_spec_select [\"08-owner_id:0001-5\"]", output);
-            Assert.Contains("value=\"V9\"", Screen(output, "<input field=\"virtual_spec_no\""));
+            Assert.Contains("value=\"V9\"", HostFixture.Screen(output, "<input field=\"virtual_spec_no\""));
             Assert.Contains("SERVER goods_mapping_insert [7,9]", output);
             Assert.Contains("ALERT 旺店通WMS: 关联成功", output);
-            Assert.Contains("<td field=\"virtual_spec_no\">V9</td>", Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("<td field=\"virtual_spec_no\">V9</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
         }
 
         [Fact]
@@ -340,7 +332,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER cfg_warehouse_position_type [false]", output);
             Assert.Contains("SERVER cfg_goods_alarm_stock_insert [{\"spec_id\":\"7\",\"owner_id\":\"2\",\"spec_no\":\"S7\",\"goods_no\":\"G7\",\"goods_name\":\"Cup\",\"position_type\":2,\"alarm_stock\":10.0,\"max_stock\":100.0}]", output);
             Assert.Contains("TITLE 修改警戒库存", output);
-            Assert.Contains("style=\"display: none\"", Screen(output, "<button id=\"btn_sel_spec\""));
+            Assert.Contains("style=\"display: none\"", HostFixture.Screen(output, "<button id=\"btn_sel_spec\""));
             Assert.Contains(output, l => l.StartsWith("SERVER cfg_goods_alarm_stock_update [4,{") && l.EndsWith("\"position_type\":1,\"alarm_stock\":8.0,\"max_stock\":50.0}]"));
             Assert.Equal(2, output.Count(l => l == "CLOSE GoodsAlarmStockDetailWindow 1"));
             Assert.Equal(3, output.Count(l => l.StartsWith("SERVER cfg_goods_alarm_stock_query")));
@@ -372,8 +364,8 @@ namespace Wms.Tests
                 "reply cfg_goods_no_alarm_stock_query [{`rec_id`:7,`spec_no`:`S1`,`goods_name`:`Cup`}]", "click #btn_search",
                 "show #goods_no_alarm_stock_list", "close");
             Clean(output);
-            Assert.Equal(new[] { "SERVER cfg_goods_no_alarm_stock_query [\"\"]", "SERVER cfg_goods_no_alarm_stock_query [\"08-owner_id:0001-2;07-spec_no:0002-S1\"]" }, Server(output));
-            Assert.Contains("<td field=\"goods_name\">Cup</td>", Screen(output, "<table id=\"goods_no_alarm_stock_list\""));
+            Assert.Equal(new[] { "SERVER cfg_goods_no_alarm_stock_query [\"\"]", "SERVER cfg_goods_no_alarm_stock_query [\"08-owner_id:0001-2;07-spec_no:0002-S1\"]" }, HostFixture.Server(output));
+            Assert.Contains("<td field=\"goods_name\">Cup</td>", HostFixture.Screen(output, "<table id=\"goods_no_alarm_stock_list\""));
         }
 
         // ---- goods positions ----
@@ -399,7 +391,7 @@ namespace Wms.Tests
             Assert.Contains("CONFIRM 确定要删除该货品货位？ -> yes", output);
             Assert.Contains("SERVER cfg_goods_position_delete [\"4\"]", output);
             Assert.Contains("TITLE 货品货位删除失败原因", output);
-            Assert.Contains("<td field=\"error\">has stock</td>", Screen(output, "<table id=\"error_list\""));
+            Assert.Contains("<td field=\"error\">has stock</td>", HostFixture.Screen(output, "<table id=\"error_list\""));
             Assert.Equal(3, output.Count(l => l.StartsWith("SERVER cfg_goods_position_query")));
         }
 
@@ -417,7 +409,7 @@ namespace Wms.Tests
             Clean(output);
             var alerts = output.Where(l => l.StartsWith("ALERT")).Select(l => l.Substring(l.IndexOf(": ") + 2)).ToArray();
             Assert.Equal(new[] { "请选择要删除的货品货位", "请选择需要修改的货品", "所选择的货品货位有库存，不能修改！", "拣货区不同货品不能存放在同一货位！", "此货品货位记录已存在！" }, alerts);
-            Assert.Equal(new[] { "SERVER stock_spec_position_get_stock_num [4]", "SERVER stock_spec_position_get_stock_num [5]" }, Server(output).Where(l => l.Contains("get_stock_num")));
+            Assert.Equal(new[] { "SERVER stock_spec_position_get_stock_num [4]", "SERVER stock_spec_position_get_stock_num [5]" }, HostFixture.Server(output).Where(l => l.Contains("get_stock_num")));
             Assert.Equal(2, output.Count(l => l == "SERVER cfg_goods_position_select [\"11\"]"));
             Assert.Single(output, l => l.StartsWith("SERVER cfg_goods_position_update [5,{"));
             Assert.Contains("CLOSE GoodsPositionDetailWindow 2", output);
@@ -447,11 +439,11 @@ namespace Wms.Tests
                 "click #btn_new", "click #btn_new", "set \"#position_type > tr:nth-child(4) [field=position_type]\" Store",
                 "click #btn_save");
             Clean(output);
-            Assert.Equal(new[] { "SERVER cfg_warehouse_position_type [false]", "SERVER cfg_warehouse_position_type [true]" }, Server(output).Take(2));
-            Assert.Contains("<td field=\"position_type\">Old</td>", Screen(output, "<table id=\"position_type\""));
+            Assert.Equal(new[] { "SERVER cfg_warehouse_position_type [false]", "SERVER cfg_warehouse_position_type [true]" }, HostFixture.Server(output).Take(2));
+            Assert.Contains("<td field=\"position_type\">Old</td>", HostFixture.Screen(output, "<table id=\"position_type\""));
             // The row left empty is not saved.
             Assert.Equal(new[] { "SERVER cfg_flags_insert [{\"position_type\":\"Store\",\"is_disabled\":false,\"bg_color\":\"\",\"font_color\":\"\",\"font_name\":\"\",\"is_underline\":0,\"is_italic\":0,\"is_bold\":0,\"flag_name\":\"Store\",\"flag_class\":0}]" },
-                Server(output).Skip(2));
+                HostFixture.Server(output).Skip(2));
             Assert.Contains("CLOSE GoodsPositionTypeWindow 1", output);
         }
 
@@ -513,8 +505,8 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains("SERVER goods_barcode_get_by_barcode [2,\"690\",63]", output);
             Assert.Equal("<div id=\"panel\"><ul class=\"imglist\"><li><picture></picture><span>S7</span><span>Red</span><span>Cup</span></li><li><picture></picture><span>S8</span><span>Blue</span><span>Pan</span></li></ul></div>",
-                Screen(output, "<div id=\"panel\""));
-            Assert.Equal("<input id=\"barcode\" state=\"focus\" value=\"\">", Screen(output, "<input id=\"barcode\""));
+                HostFixture.Screen(output, "<div id=\"panel\""));
+            Assert.Equal("<input id=\"barcode\" state=\"focus\" value=\"\">", HostFixture.Screen(output, "<input id=\"barcode\""));
         }
 
         [Fact]
@@ -544,10 +536,10 @@ namespace Wms.Tests
             Clean(output);
             // A tab already loaded for the same pallet is not asked again.
             Assert.Equal(new[] { "SERVER goods_boxcode_by_salver [3]", "SERVER goods_salver_detail_list_query [3]", "SERVER goods_boxcode_by_salver [4]",
-                "SERVER sys_import_tmp [\"[4]\"]", "SERVER goods_salver_delete []" }, Server(output).Skip(1));
-            Assert.Contains("<td field=\"num\">4</td>", Screen(output, "<table id=\"goods_salver_detail_list\""));
+                "SERVER sys_import_tmp [\"[4]\"]", "SERVER goods_salver_delete []" }, HostFixture.Server(output).Skip(1));
+            Assert.Contains("<td field=\"num\">4</td>", HostFixture.Screen(output, "<table id=\"goods_salver_detail_list\""));
             Assert.Contains("ALERT 仓储管理系统: 删除托盘成功", output);
-            Assert.DoesNotContain("rec_id=\"4\"", Screen(output, "<table id=\"goods_salver_list\""));
+            Assert.DoesNotContain("rec_id=\"4\"", HostFixture.Screen(output, "<table id=\"goods_salver_list\""));
         }
 
         [Fact]
@@ -562,8 +554,8 @@ namespace Wms.Tests
             Assert.Contains("CONFIRM 确认要删除选中的托盘码吗？ -> no", output);
             Assert.Single(output, l => l.StartsWith("SERVER sys_import_tmp"));
             Assert.Contains("TITLE 删除托盘码失败原因", output);
-            Assert.Contains("<td field=\"error\">in stock</td>", Screen(output, "<table id=\"error_list\""));
-            Assert.Contains("rec_id=\"3\"", Screen(output, "<table id=\"goods_salver_list\""));
+            Assert.Contains("<td field=\"error\">in stock</td>", HostFixture.Screen(output, "<table id=\"error_list\""));
+            Assert.Contains("rec_id=\"3\"", HostFixture.Screen(output, "<table id=\"goods_salver_list\""));
             Assert.DoesNotContain("ALERT 仓储管理系统: 删除托盘成功", output);
         }
 
@@ -606,7 +598,7 @@ namespace Wms.Tests
             Assert.Contains("<span id=\"txt_error\" style=\"color: red\">重量异常!</span>", output);
             Assert.Single(output, l => l.StartsWith("SERVER goods_spec_weight_update"));
             Assert.Contains("ALERT 仓储管理系统: spec locked", output);
-            Assert.Contains("value=\"S7\"", Screen(output, "<input field=\"spec_no\""));
+            Assert.Contains("value=\"S7\"", HostFixture.Screen(output, "<input field=\"spec_no\""));
         }
 
         [Fact]
@@ -623,7 +615,7 @@ namespace Wms.Tests
             Assert.Contains("CLOSE EScaleSettingWindow 1", output);
             // Saved, the window connects to the scale again.
             Assert.Equal(2, output.Count(l => l == "HOST RaldeRix.Service.ElectronicScale::Advise"));
-            Assert.Contains("value=\"2\"", Screen(output, "<select id=\"com_port\""));
+            Assert.Contains("value=\"2\"", HostFixture.Screen(output, "<select id=\"com_port\""));
             Assert.Contains("CLOSE EScaleSettingWindow 2", output);
         }
     }

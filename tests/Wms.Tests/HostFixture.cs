@@ -30,6 +30,22 @@ namespace Wms.Tests
             return Capture(() => Host.Shell.Run(new StringReader(script.Replace("\r", ""))));
         }
 
+        /// <summary>
+        /// The calls to the server that a run printed.
+        /// </summary>
+        public static string[] Server(string[] output)
+        {
+            return output.Where(l => l.StartsWith("SERVER ")).ToArray();
+        }
+
+        /// <summary>
+        /// The one line of a run that starts so (a screen that `show` printed).
+        /// </summary>
+        public static string Screen(string[] output, string start)
+        {
+            return output.Single(l => l.StartsWith(start));
+        }
+
         public static string[] Capture(Action action)
         {
             var output = new StringWriter();
