@@ -5,7 +5,7 @@ namespace RaldeRix.Control
     [Window(
        Title = "打印记录",
        View = "stock/stock_barcode_print/stock_barcode_print_record.html",
-       Style = Style.UNPINNABLE | Style.RESIZEABLE | Style.CLOSEABLE | Style.MINIMIZED,
+       Style = Style.WS_THICKFRAME | Style.WS_SYSMENU | Style.WS_MINIMIZE,
        Width = 960,
        Height = 640)]
     partial class BarcodePrintRecordWindow : BaseWindow<object>

@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using HtmlUtil;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +11,7 @@ namespace RaldeRix.Control
     /// 物流打印设置 
     /// </summary>
     [Window(View = "stock_out/stockout_sales/stock_sales_logistics_setting.html", Title = "物流单打印设置", Width = 700, Height = 500,
-        Style = Htmlayout.Style.WS_THIN_DIALOG_WND | Htmlayout.Style.WS_THIN_SYSTEM_WND)]
+        Style = Htmlayout.Style.WS_DLGFRAME)]
     class LogisticsPrintSetting : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -7,7 +7,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(Title = "编辑打印批次策略", View = "setting/strategy/printbatch/print_batch_policy_edit.html", Style = ExpandStyle.StyleMaximize, Width = 960, Height = 640)]
+    [Window(Title = "编辑打印批次策略", View = "setting/strategy/printbatch/print_batch_policy_edit.html", Style = Style.WS_MAXIMIZE, Width = 960, Height = 640)]
     class PrintBatchPolicyEditWindow : BaseWindow<Dictionary<string, object>>
     {
         private uint lastChangeUid = 0;

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using CommonUtil;
-using DbUtil;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.Things;
 
 namespace RaldeRix.Control
 {
@@ -12,7 +10,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(Title = "打印批次策略", 
         View = "setting/strategy/printbatch/print_batch_policy.html",
-        Style = Style.CENTER_ON_PARENT | Style.TOOL_WINDOW | Style.RESIZEABLE, Width = 960, Height = 640)]
+        Style = Style.WS_POPUPWINDOW | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class PrintBatchPolicyWindow : BaseWindow<int>
     {
         protected override void OnLoad()

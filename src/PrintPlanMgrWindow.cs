@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// 打印方案管理
     /// </summary>
     [Window(View = "setting/print/print_plan_mgr.html", Title = "打印方案", Width = 500, Height = 420, 
-        Style = Style.CAPTION | Style.POPUP | Style.TOOL | Style.HAS_MENU | Style.SIZEBOX)]
+        Style = Style.WS_CAPTION | Style.WS_POPUPWINDOW | Style.WS_THICKFRAME)]
     class PrintPlanMgrWindow : BaseWindow<Object>
     {
         public PrintPlanMgrWindow()
@@ -31,7 +31,7 @@ namespace RaldeRix.Control
         void OnAddPlan()
         {
             // An id of 0 opens the plan editor in create mode.
-            if (this.DoModal<PrintPlanWindow,int>(null, 0) == ModalResult.OK)
+            if (this.DoModal<PrintPlanWindow,int>(null, 0) == IDOK)
             {
                 // The list is refreshed only after OK, so cancelling leaves it as it was.
                 this.Q("#print_plan_list").Xcall("refresh");
@@ -54,7 +54,7 @@ namespace RaldeRix.Control
 
             // The checked row's rec_id is the plan id passed to the editor, which reads it as an
             // edit.
-            if (this.DoModal<PrintPlanWindow,int>(null, selection.RecId().ToInteger()) == ModalResult.OK)
+            if (this.DoModal<PrintPlanWindow,int>(null, selection.RecId().ToInteger()) == IDOK)
             {
                 this.Q("#print_plan_list").Xcall("refresh");
             }

@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// 打印方案设置
     /// </summary>
     [Window(View = "setting/print/print_plan.html", Title = "打印方案", Width = 800, Height = 600,
-        Style = Style.TITLEBAR|Style.MAXIMIZE_BOX | Style.RESIZEABLE | Style.SYSMENU | Style.BORDER | Style.SIZABLE | Style.CAPTION)]
+        Style = Style.WS_CAPTION | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.WS_SYSMENU | Style.WS_BORDER)]
     class PrintPlanWindow : BaseWindow<int>
     {
 

@@ -2,26 +2,13 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Drawing;
 using Htmlayout;
-using RaldeRix.Common;
-using RaldeRix.API;
-using RaldeRix.Control.Utils;
 using CommonUtil;
-using REXP = RExp.RegularExprMatch;
-using LOG = Htmlayout.Debuger;
 
-using cmc = RaldeRix.Control.CtrlMethodCanvas;
 
 namespace RaldeRix.Control
 {
-	[WindowAttribute(View = "setting/print/print_template_design.html",
-			Title = "打印模板",
-			Style = Htmlayout.Style.WS_CHILD | Htmlayout.Style.WS_VISIBLE | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_THICKFRAME | Htmlayout.Style.WS_MAXIMIZEBOX,
-			Width = 800,
-			Height = 600
-		)]
 	internal partial class PrintTemplateWindow : BaseWindow<Dictionary<string, object>>
 	{
-		private Element panel;
 
 		/// <summary>
 		/// Rebuilds one saved element as a "sprite" div under e; containers recurse through their

@@ -1,12 +1,9 @@
 using Htmlayout;
 using System.Drawing;
 using System.Collections.Generic;
-using Htmlayout.Graphics;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using RaldeRix.Domain;
 using CommonUtil;
-using CommonUtil.Extension;
 using System.Linq;
 using System.Drawing.Imaging;
 using System.Text.RegularExpressions;

@@ -5,12 +5,11 @@ using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
 using System.Media;
-using PcscLib;
 using System.Security.Cryptography;
 using CommonUtil;
 
 namespace RaldeRix.Control {
-    partial class PrintTemplateWindow : BaseWindow<Dictionary<string, dynamic>> {
+    partial class PrintTemplateWindow : BaseWindow<Dictionary<string, object>> {
 
         /// <summary>
         /// Copies one stored setting onto the element as a style; returns false when the key is
@@ -18,7 +17,7 @@ namespace RaldeRix.Control {
         /// </summary>
         private bool LoadStyleRaw(Htmlayout.Element e, dynamic o, string name, Func<string, string> cb = null) {
 
-            if (!name.In(o)) {
+            if (!name.In((object)o)) {
                 return false;
             }
 
@@ -52,7 +51,7 @@ namespace RaldeRix.Control {
             }));
 
             // Alignment is set as an attribute rather than a style.
-            if ("text_align".In(o)) {
+            if ("text_align".In((object)o)) {
                 e.SetAttr("text_align", o["text_align"]);
             }
             LoadStyleRaw(e, o, "vertical_align");

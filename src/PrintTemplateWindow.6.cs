@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using RaldeRix.Model;
 using Htmlayout;
-using RaldeRix.Util;
-using RaldeRix.Dal;
 using CommonUtil;
 using ZedGraph;
 using fastJSON;

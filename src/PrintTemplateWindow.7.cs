@@ -2,9 +2,6 @@ using Htmlayout;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using RaldeRix.CustomClass;
-using RaldeRix.Util;
-using RaldeRix.DAL;
 using CommonUtil;
 
 namespace RaldeRix.Control

@@ -6,8 +6,6 @@ using ZedGraph;
 
 namespace RaldeRix.Control
 {
-    [Window(Title = "打印模板", View = "setting/print/print_template_design.html",
-        Width=800, Height=600, Style = Style.STYLE_BORDERLESS | Style.STYLE_ALPHA | Style.STYLE_TOOL_WINDOW | Style.STYLE_MAIN) ]
     partial class PrintTemplateWindow : BaseWindow<Dictionary<string, object>>
     {
         /// <summary>
@@ -17,7 +15,7 @@ namespace RaldeRix.Control
         /// </summary>
         void LoadShowMode(Element e, dynamic o)
         {
-            if ("show_mode".In(o))
+            if ("show_mode".In((object)o))
             {
                 if ((int)o["show_mode"] != 0) 
                 {
@@ -31,17 +29,17 @@ namespace RaldeRix.Control
                     }
                     e.SetAttr("barcode", o["show_mode"]);
                   
-                    if ("bc_notext".In(o))
+                    if ("bc_notext".In((object)o))
                         e.SetAttr("bc-notext", o["bc_notext"]);
-                    if ("bc_height".In(o))
+                    if ("bc_height".In((object)o))
                         e.SetAttr("bc-height", o["bc_height"]);
-                    if ("bc_scale".In(o))
+                    if ("bc_scale".In((object)o))
                         e.SetAttr("bc-scale", o["bc_scale"]);
-                    if ("bc_small".In(o))
+                    if ("bc_small".In((object)o))
                         e.SetAttr("bc-small", o["bc_small"]);
                     
                     
-                    if("bc_rotate".In(o))
+                    if("bc_rotate".In((object)o))
                         e.SetAttr("bc-rotate", o["bc_rotate"]);
                     
 

@@ -6,7 +6,6 @@ using System.Drawing.Text;
 using System.Runtime.CompilerServices;
 using CommonUtil;
 using Microsoft.CSharp.RuntimeBinder;
-using Utilmax;
 
 namespace RaldeRix.Control
 {

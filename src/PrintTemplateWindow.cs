@@ -10,7 +10,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-	[Window(View = "setting/print/print_template_design.html", Title = "打印模板",Style = Htmlayout.Style.WS_OVERLAPPED | Htmlayout.Style.WS_CHILD | Htmlayout.Style.WS_VISIBLE | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_SIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX,Width=800,Height=600)]
+	[Window(View = "setting/print/print_template_design.html", Title = "打印模板",Style = Htmlayout.Style.WS_OVERLAPPED | Htmlayout.Style.WS_CHILD | Htmlayout.Style.WS_VISIBLE | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_THICKFRAME | Htmlayout.Style.WS_MAXIMIZEBOX,Width=800,Height=600)]
 	internal partial class PrintTemplateWindow : BaseWindow<Dictionary<string, object>>
 	{
 		Element panel;
@@ -669,7 +669,7 @@ namespace RaldeRix.Control
 		[MouseDown("#panel .sprite,#content")]
 		void OnClickSprite(Element e, MouseArguments evt)
 		{
-			if (evt.ButtonState != (uint)MBUTTON_STATE.MAIN_PRESSED)
+			if (evt.ButtonState != (uint)MouseButtons.MAIN_MOUSE_BUTTON)
 			{
 				return;
 			}
@@ -759,7 +759,7 @@ namespace RaldeRix.Control
 		bool OnDocKeyDown(Element e, KeyArguments evt)
 		{
 			//删除元素
-			if (evt.KeyCode == (uint)KEY_CODE.KEY_DELETE)
+			if (evt.KeyCode == 0x2Eu)
 			{
 				Element sprite = panel.Q(".sprite:current");
 				// Elements being edited and the content root itself are never deleted by the
@@ -772,12 +772,12 @@ namespace RaldeRix.Control
 				UpdateScrollbar();
 				return true;
 			}
-			else if ((evt.AltState & (uint)KEYBOARD_STATES.CONTROL_KEY_PRESSED) != 0 && evt.KeyCode == (uint)'S')
+			else if ((evt.AltState & (uint)KeyboardStates.CONTROL_KEY_PRESSED) != 0 && evt.KeyCode == (uint)'S')
 			{
 				//ctrl+s 保存模板
 				OnClickSave();
 			}
-			else if ((evt.AltState & (uint)KEYBOARD_STATES.CONTROL_KEY_PRESSED) != 0 && evt.KeyCode == (uint)'C')
+			else if ((evt.AltState & (uint)KeyboardStates.CONTROL_KEY_PRESSED) != 0 && evt.KeyCode == (uint)'C')
 			{
 				//ctrl+c 复制元素
 				OnCopyElement();
@@ -789,7 +789,7 @@ namespace RaldeRix.Control
 		bool OnPropKeyDown(Element e, KeyArguments evt)
 		{
 			//ctrl+k 插入全角空格
-			if ((evt.AltState & (uint)KEYBOARD_STATES.CONTROL_KEY_PRESSED) != 0
+			if ((evt.AltState & (uint)KeyboardStates.CONTROL_KEY_PRESSED) != 0
 				&& evt.KeyCode == (uint)'K' && e.CtrlType() == CtlType.CTL_EDIT)
 			{
 				e.Xcall("insertText", "　");

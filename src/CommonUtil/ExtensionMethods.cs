@@ -116,5 +116,14 @@ namespace CommonUtil
         {
             return c == null || c.Count == 0;
         }
+    
+
+        /// <summary>
+        /// The value as JSON text (JSON.Stringify), as the server's import commands take lists.
+        /// </summary>
+        public static string Stringify(this object v)
+        {
+            return JSON.Stringify(v);
+        }
     }
 }

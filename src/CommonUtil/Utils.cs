@@ -30,5 +30,29 @@ namespace CommonUtil
         public extern static string GetAppVersion();
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppPushHost();
+    
+
+        // File dialogs of the host program: the chosen file's path, or null when cancelled.
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string GetOpenFile(IntPtr hwnd, string filter);
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string GetSaveFile(IntPtr hwnd, string filter, string initialDir, string fileName = null);
+
+        /// <summary>
+        /// The text's UTF-8 bytes in Base64 (the form template files are exported in).
+        /// </summary>
+        public static string Base64Encode(string text)
+        {
+            return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text ?? ""));
+        }
+
+        /// <summary>
+        /// The screen's logical pixels per inch, across (or down when vertical).
+        /// </summary>
+        public static int PixelsPerInch(bool vertical)
+        {
+            using (var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
+                return (int)(vertical ? g.DpiY : g.DpiX);
+        }
     }
 }
