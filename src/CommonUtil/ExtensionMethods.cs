@@ -42,7 +42,8 @@ namespace CommonUtil
         }
 
         /// <summary>
-        /// "true" and any non-zero number are true; "false", zero, blank and null are false.
+        /// "true", any non-zero number and other non-blank text are true; "false", zero, blank and
+        /// null are false.
         /// </summary>
         public static bool ToBool(this object v)
         {
@@ -53,7 +54,10 @@ namespace CommonUtil
             {
                 bool b;
                 if (bool.TryParse(s.Trim(), out b)) return b;
-                return s.ToDecimal() != 0;
+                decimal d;
+                // Other text (a JSON list, a name) is true for being there, as an object is.
+                if (!decimal.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return true;
+                return d != 0;
             }
             if (v is IConvertible)
                 return Convert.ToDecimal(v, CultureInfo.InvariantCulture) != 0;

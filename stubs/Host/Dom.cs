@@ -402,6 +402,7 @@ namespace Host
         {
             if (v == null) return "";
             if (v is int[]) return string.Join(",", (int[])v);
+            if (v is System.Collections.Generic.IEnumerable<int>) return string.Join(",", (System.Collections.Generic.IEnumerable<int>)v);
             if (v is DateTime) return ((DateTime)v).ToString(t == CTL_TIME ? "HH:mm:ss" : "yyyy-MM-dd", CultureInfo.InvariantCulture);
             if (v is bool) return (bool)v ? "true" : "false";
             return Convert.ToString(v, CultureInfo.InvariantCulture);
@@ -539,6 +540,8 @@ namespace Host
 
         static void SetStyle(IElement e, string name, string val)
         {
+            // No name: all the element's own styles go.
+            if (name == null) { e.RemoveAttribute("style"); return; }
             name = name.ToLowerInvariant();
             var list = Styles(e).Where(p => p.Key != name).ToList();
             if (val != null) list.Add(new KeyValuePair<string, string>(name, val));

@@ -99,6 +99,8 @@ namespace Host
                 IElement e = Get(he);
                 if (e == null) return INVALID_HANDLE;
                 if (val == null) e.RemoveAttribute(name); else e.SetAttribute(name, val);
+                // A dropdown behavior given to an element brings its popup, as HTMLayout's did.
+                if (name == "type" && val == "dropdown" && e.QuerySelector("popup") == null) e.AppendChild(e.Owner.CreateElement("popup"));
                 return OK;
             });
             d["HTMLayoutGetStyleAttribute"] = new HeNameOutPtrFn((IntPtr he, string name, out IntPtr v) => { IElement e = Get(he); v = e == null ? IntPtr.Zero : Uni(GetStyle(e, name)); return OK; });

@@ -96,6 +96,7 @@ namespace Host
                 return null;
             }
             win.Root = Dom.Load(view);
+            Printing.FillPrinters(win.Root);
             // The tabs behavior: in each .strip the [panel] tab marked selected, else the first, is current.
             Dom.FindAll(win.Root, ".strip", strip =>
             {
@@ -252,6 +253,9 @@ namespace Host
                 case "reply":
                     var r = SplitSelector(rest);
                     Server.Reply(r[0], r[1]);
+                    break;
+                case "file":
+                    Printing.File(rest.Trim('"', '\''));
                     break;
                 case "yes":
                 case "no":

@@ -1,0 +1,189 @@
+// Part of the stand-in host: printers and the host's file dialogs (shared/HOST.md, last section).
+// A printer is a device: Htmlayout.Printer and Htmlayout.PrintDocument (the native print documents
+// that the project's PrintTemplate engine fills) are served here; a document is a DOM of Dom.cs
+// loaded from views/, and each page printed gives a `PRINT <printer> ...` line with the text that
+// reached it. No layout: a measured document has one page. The file dialogs of CommonUtil.Utils
+// answer with the path that the typed command `file PATH` gave (none = cancelled).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using Htmlayout;
+
+namespace Host
+{
+    public static class Printing
+    {
+        delegate void PrinterCtorFn(IntPtr self, IntPtr name, short width, short height, [MarshalAs(UnmanagedType.I1)] bool landscape);
+        delegate int SelfStrToIntFn(IntPtr self, IntPtr s);
+        delegate void SelfFn(IntPtr self);
+        delegate int SelfToIntFn(IntPtr self);
+        delegate IntPtr SelfToPtrFn(IntPtr self);
+        delegate void SelfIntFn(IntPtr self, int n);
+        delegate uint SelfIntToUintFn(IntPtr self, int n);
+        delegate int SelfIntToIntFn(IntPtr self, int n);
+        delegate void SelfStrFn(IntPtr self, IntPtr s);
+        delegate void PrintPageFn(IntPtr self, int pageNo, IntPtr fg);
+        delegate IntPtr CreateFn(IntPtr printer, IntPtr setting);
+        delegate IntPtr OpenFileFn(IntPtr hwnd, IntPtr filter);
+        delegate IntPtr SaveFileFn(IntPtr hwnd, IntPtr filter, IntPtr dir, IntPtr name);
+
+        class PrinterState
+        {
+            public string Name;
+            public string Job;
+            public int Pages;
+        }
+
+        class DocState
+        {
+            public Printer Printer;
+            public IntPtr Root;
+        }
+
+        static readonly Dictionary<Printer, PrinterState> printers = new Dictionary<Printer, PrinterState>();
+        static readonly Dictionary<int, DocState> docs = new Dictionary<int, DocState>();
+        static readonly FieldInfo docField = typeof(PrintDocument).GetField("doc", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly Queue<string> files = new Queue<string>();
+        static int lastDoc, lastJob;
+
+        static string S(IntPtr p) { return (string)Native.Obj(p); }
+
+        static PrinterState P(IntPtr self)
+        {
+            var printer = (Printer)Native.Obj(self);
+            PrinterState st;
+            if (!printers.TryGetValue(printer, out st))
+                printers[printer] = st = new PrinterState { Name = "" };
+            return st;
+        }
+
+        static DocState D(IntPtr self)
+        {
+            DocState st;
+            docs.TryGetValue((int)(IntPtr)docField.GetValue(Native.Obj(self)), out st);
+            return st;
+        }
+
+        /// <summary>
+        /// The answer to the next file dialog (the typed command `file PATH`).
+        /// </summary>
+        public static void File(string path)
+        {
+            files.Enqueue(path);
+        }
+
+        static IntPtr NextFile(string kind, string filter)
+        {
+            var path = files.Count == 0 ? null : files.Dequeue();
+            Shell.Print("FILE " + kind + " " + (path ?? "(cancelled)"));
+            return Native.Ptr(path);
+        }
+
+        /// <summary>
+        /// The text of a page as it reached the printer: the body's text, blanks collapsed, and
+        /// the barcode/image sources its pictures carry.
+        /// </summary>
+        static string PageText(IntPtr root)
+        {
+            var e = Dom.Get(root);
+            var body = e.QuerySelector("body") ?? e;
+            var text = Regex.Replace(body.TextContent ?? "", @"\s+", " ").Trim();
+            var pictures = body.QuerySelectorAll("picture[src],img[src]").Select(p => p.GetAttribute("src")).Where(s => !string.IsNullOrEmpty(s));
+            return string.Join(" ", new[] { text }.Concat(pictures.Select(s => "[" + s + "]")).Where(s => s.Length > 0));
+        }
+
+        /// <summary>
+        /// The printers of this machine (WMS_PRINTERS, comma-separated; else one, "Printer").
+        /// </summary>
+        public static string[] Names
+        {
+            get { return (Environment.GetEnvironmentVariable("WMS_PRINTERS") ?? "Printer").Split(',').Select(n => n.Trim()).Where(n => n != "").ToArray(); }
+        }
+
+        /// <summary>
+        /// A printer list of a view (an element marked [printers]) lists the printers, as the
+        /// native program's printer list did.
+        /// </summary>
+        public static void FillPrinters(IntPtr root)
+        {
+            foreach (var e in Dom.Get(root).QuerySelectorAll("[printers]").ToList())
+                foreach (var name in Names)
+                {
+                    var option = e.Owner.CreateElement("option");
+                    option.SetAttribute("value", name);
+                    option.TextContent = name;
+                    (e.QuerySelector("popup") ?? e).AppendChild(option);
+                }
+        }
+
+        public static void Register()
+        {
+            Native.Icall("Htmlayout.Printer::.ctor(string,int16,int16,bool)", new PrinterCtorFn((self, name, w, h, landscape) =>
+                printers[(Printer)Native.Obj(self)] = new PrinterState { Name = S(name) ?? "" }));
+            Native.Icall("Htmlayout.Printer::Name", new SelfToPtrFn(self => Native.Ptr(P(self).Name)));
+            Native.Icall("Htmlayout.Printer::PixelPerInchX", new SelfToIntFn(self => 96));
+            Native.Icall("Htmlayout.Printer::PixelPerInchY", new SelfToIntFn(self => 96));
+            Native.Icall("Htmlayout.Printer::StartJob", new SelfStrToIntFn((self, name) =>
+            {
+                var p = P(self);
+                p.Job = S(name);
+                p.Pages = 0;
+                return ++lastJob;
+            }));
+            Native.Icall("Htmlayout.Printer::EndJob", new SelfFn(self =>
+            {
+                var p = P(self);
+                Shell.Print("PRINT " + p.Name + " job \"" + p.Job + "\" " + p.Pages + " page(s)");
+                p.Job = null;
+            }));
+            Native.Icall("Htmlayout.Printer::GetJobStatus", new SelfIntToUintFn((self, job) => Printer.JOB_STATUS_PRINTED | Printer.JOB_STATUS_COMPLETE));
+            foreach (var name in new[] { "PauseJob", "ResumeJob", "DeleteJob", "RestartJob" })
+            {
+                var n = name;
+                Native.Icall("Htmlayout.Printer::" + n, new SelfIntFn((self, job) => Shell.Print("PRINT " + P(self).Name + " " + n + " " + job)));
+            }
+            Native.Icall("Htmlayout.Printer::Destroy", new SelfFn(self => { }));
+
+            Native.Icall("Htmlayout.PrintDocument::Create", new CreateFn((printer, setting) =>
+            {
+                docs[++lastDoc] = new DocState { Printer = (Printer)Native.Obj(printer) };
+                return (IntPtr)lastDoc;
+            }));
+            Native.Icall("Htmlayout.PrintDocument::Load", new SelfStrFn((self, url) =>
+            {
+                var d = D(self);
+                var path = Path.Combine(Shell.ViewsDir, S(url).TrimStart('/'));
+                d.Root = System.IO.File.Exists(path) ? Dom.Load(path) : Dom.LoadHtml("<html><body></body></html>");
+            }));
+            Native.Icall("Htmlayout.PrintDocument::DOM", new SelfToPtrFn(self =>
+            {
+                var d = D(self);
+                return d == null || d.Root == IntPtr.Zero ? IntPtr.Zero : Native.Ptr(new Element(d.Root));
+            }));
+            Native.Icall("Htmlayout.PrintDocument::Measure", new SelfFn(self => { }));
+            Native.Icall("Htmlayout.PrintDocument::PageCount", new SelfToIntFn(self => 1));
+            Native.Icall("Htmlayout.PrintDocument::OffsetY", new SelfIntToIntFn((self, page) => 0));
+            Native.Icall("Htmlayout.PrintDocument::PrintPage", new PrintPageFn((self, pageNo, fg) =>
+            {
+                var d = D(self);
+                PrinterState p;
+                if (!printers.TryGetValue(d.Printer, out p))
+                    p = new PrinterState { Name = "" };
+                p.Pages++;
+                var text = PageText(d.Root);
+                var fore = fg == IntPtr.Zero ? null : D(fg);
+                if (fore != null && fore.Root != IntPtr.Zero)
+                    text += " | " + PageText(fore.Root);
+                Shell.Print("PRINT " + p.Name + " page " + (pageNo + 1) + ": " + text);
+            }));
+            Native.Icall("Htmlayout.PrintDocument::Destroy", new SelfFn(self => docs.Remove((int)(IntPtr)docField.GetValue(Native.Obj(self)))));
+
+            Native.Icall("CommonUtil.Utils::GetOpenFile", new OpenFileFn((hwnd, filter) => NextFile("open", S(filter))));
+            Native.Icall("CommonUtil.Utils::GetSaveFile", new SaveFileFn((hwnd, filter, dir, name) => NextFile("save", S(filter))));
+        }
+    }
+}
