@@ -66,6 +66,26 @@ namespace Host
                             Shell.Close(open, Window.IDCANCEL);
                         Shell.Open((string)ps[0], ps.Length > 1 ? ps[1] : null);
                         return null;
+                    case "load":
+                        // A select widget that lists server records itself (its src names the
+                        // command): first column the value, second the text, the rest as data-NAME;
+                        // the first becomes current and its text the caption.
+                        if (e.GetAttribute("src") == null)
+                            goto default;
+                        BindSelect(e, new object[] { e.GetAttribute("src") });
+                        var rows = Server.LastRows;
+                        var options = e.QuerySelectorAll("option").ToList();
+                        for (int i = 0; i < options.Count && i < rows.Count; i++)
+                            foreach (var key in rows[i].Keys.Skip(2))
+                                options[i].SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(rows[i][key]));
+                        if (options.Count > 0)
+                        {
+                            Dom.SetValue(Dom.Handle(e), options[0].GetAttribute("value"));
+                            var caption = e.QuerySelector("caption");
+                            if (caption != null)
+                                caption.TextContent = options[0].TextContent;
+                        }
+                        return null;
                     case "unselect_all":
                         foreach (var tr in Rows(e))
                             Dom.SetState(Dom.Handle(tr), 0, Selected);

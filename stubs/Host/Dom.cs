@@ -113,7 +113,11 @@ namespace Host
         static readonly Regex SelectTag = new Regex(@"<(/?)select\b", RegexOptions.IgnoreCase);
         const string SelectAlias = "hl-select";
 
-        static string Prepare(string html) { return SelectTag.Replace(html ?? "", "<$1" + SelectAlias); }
+        static string Prepare(string html) { return CaptionTag.Replace(SelectTag.Replace(html ?? "", "<$1" + SelectAlias), "<$1" + CaptionAlias); }
+
+        // Likewise a <caption> outside a table (a widget's caption), which the parser drops.
+        static readonly Regex CaptionTag = new Regex(@"<(/?)caption\b", RegexOptions.IgnoreCase);
+        const string CaptionAlias = "hl-caption";
 
         // Undo what the HTML5 parser adds: implied tbody (not in the source text) and the select alias.
         static void Fix(IEnumerable<INode> roots, string src)
@@ -139,9 +143,9 @@ namespace Host
                         e.Parent.RemoveChild(e);
                     }
                 }
-                else if (e.LocalName == SelectAlias)
+                else if (e.LocalName == SelectAlias || e.LocalName == CaptionAlias)
                 {
-                    IElement s = e.Owner.CreateElement("select");
+                    IElement s = e.Owner.CreateElement(e.LocalName.Substring(3));
                     foreach (IAttr a in e.Attributes.ToArray()) s.SetAttribute(a.Name, a.Value);
                     foreach (INode c in e.ChildNodes.ToArray()) s.AppendChild(c);
                     if (e.Parent != null) e.Parent.ReplaceChild(s, e);

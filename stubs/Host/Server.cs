@@ -74,11 +74,17 @@ namespace Host
             }
         }
 
+        /// <summary>
+        /// The rows of the last server answer, as they came (for the behaviors that keep them).
+        /// </summary>
+        public static List<Dictionary<string, object>> LastRows = new List<Dictionary<string, object>>();
+
         public static RowSet Rows(int connection, RowSetParams rsp, string sql, object[] ps)
         {
             if (connection == Local)
                 return Query(sql, ps);
             var rows = RowsOf(Call(sql, ps));
+            LastRows = rows.Select(r => r.Properties().ToDictionary(p => p.Name, p => Plain(p.Value))).ToList();
             var names = rows.SelectMany(r => r.Properties().Select(p => p.Name)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
             return Fill(rows.Count, names, rows.Select(r => names.Select(n => r[n] == null ? null : Plain(r[n])).ToArray()));
         }

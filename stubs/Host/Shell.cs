@@ -184,6 +184,13 @@ namespace Host
             {
                 while (ex is TargetInvocationException && ex.InnerException != null)
                     ex = ex.InnerException;
+                // An AlertException (or PrintException) is the code's way to show an alert: the
+                // native program showed it as the window's ShowException does.
+                if ((ex.GetType().Name == "AlertException" || ex is PrintException) && Current != null)
+                {
+                    Current.Window.ShowException(ex);
+                    return;
+                }
                 var site = ex.TargetSite == null ? "" : " (in " + ex.TargetSite.DeclaringType?.Name + "." + ex.TargetSite.Name + ")";
                 Print("EXCEPTION " + ex.GetType().Name + ": " + ex.Message + site);
                 if (Environment.GetEnvironmentVariable("WMS_TRACE") != null)
