@@ -110,7 +110,20 @@ namespace Host
         /// </summary>
         public static void FillPrinters(IntPtr root)
         {
-            foreach (var e in Dom.Get(root).QuerySelectorAll("[printers]").ToList())
+            // A list of rows, one per printer ([printers=rows]): its first row repeats for each,
+            // with the printer's name in its [field=printer].
+            foreach (var e in Dom.Get(root).QuerySelectorAll("[printers=rows]").ToList())
+            {
+                var first = e.FirstElementChild;
+                foreach (var name in Names)
+                {
+                    var row = (AngleSharp.Dom.IElement)first.Clone(true);
+                    Dom.SetValue(Dom.Handle(row.QuerySelector("[field=printer]")), name);
+                    e.AppendChild(row);
+                }
+                first.Remove();
+            }
+            foreach (var e in Dom.Get(root).QuerySelectorAll("[printers]:not([printers=rows])").ToList())
                 foreach (var name in Names)
                 {
                     var option = e.Owner.CreateElement("option");
