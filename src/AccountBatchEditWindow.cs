@@ -1,10 +1,11 @@
 using RaldeRix.Model;
 using Htmlayout;
+using CommonUtil;
 
 namespace RaldeRix.Control
 {
     //设置批量密码窗口
-    [Window(Title = "批量设置登录账号", View = "setting/safety/account_batch_edit.html", Style = Style.MAIN_WINDOW, Width = 500, Height = 350)]
+    [Window(Title = "批量设置登录账号", View = "setting/safety/account_batch_edit.html", Style = Style.WS_OVERLAPPEDWINDOW, Width = 500, Height = 350)]
     class AccountBatchEditWindow : BaseWindow<string>
     {
         private ErrorListWindow errorWin;
@@ -100,7 +101,7 @@ namespace RaldeRix.Control
             Model.RowSet rows;
             try
             {
-                rows = Model.DB.Rows("set_login_account_batch", idStr, accountType, CommonUtil.Utils.MD5String(pwd));
+                rows = Model.DB.Rows("set_login_account_batch", idStr, accountType, pwd.MD5String());
                 if(rows.Count > 0)
                 {
                     this.ShowErrorList(rows);

@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using RaldeRix.Base;
-using RaldeRix.Utils;
-using RaldeRix.View.Window.Product;
-using RaldeRix.Model.Cache;
 using RaldeRix.Model;
 using RaldeRix.Service;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "setting/sys/add_custom_config.html", Title = "添加自定义设置", Style = Style.FIXED_SIZE | Style.RESIZEABLE | Style.CAPTION | Style.EX_DIALOG, Width = 500, Height = 450)]
+    [Window(View = "setting/sys/add_custom_config.html", Title = "添加自定义设置", Style = Style.WS_SIZABLE_DLG, Width = 500, Height = 450)]
     public class AddCustomSettingWindow : BaseWindow<object>
     {
         private bool openVirtualOwnerManageCfg = false;

@@ -1,13 +1,12 @@
 using CommonUtil;
 using Htmlayout;
-using ZalnozaMsg.Model;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
     [Window(View = "setting/sys/deduction_fee_detail.html",
         Title = "扣费明细",
-        Style = Style.CENTER_ON_PARENT | Style.TOOL_WINDOW,
+        Style = Style.WS_POPUPWINDOW,
         Width = 900, Height = 600)]
     public class DeductionFeeDetailWindow : BaseWindow<long>
     {

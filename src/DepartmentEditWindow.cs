@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// [功能] 员工管理—> 信息操作
     /// </summary>
-    [Window(View = "setting/basic/employee/department_edit.html", Title = "员工管理--信息操作", Width = 500, Height = 150, Style = Htmlayout.Style.WS_THIN_DIALOG_WND | Htmlayout.Style.WS_THIN_SYSTEM_WND)]
+    [Window(View = "setting/basic/employee/department_edit.html", Title = "员工管理--信息操作", Width = 500, Height = 150, Style = Htmlayout.Style.WS_DLGFRAME | Htmlayout.Style.WS_SYSMENU)]
     class DepartmentEditWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

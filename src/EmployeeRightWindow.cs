@@ -5,7 +5,7 @@ using CommonUtil;
 
 namespace RaldeRix.Control
 {
-    [Window(Style=Style.CHILD | Style.VISIBLE | Style.CAPTION | Style.SYSMENU | Style.THICK_FRAME | Style.MINIMIZE_BOX | Style.MAXIMIZE_BOX, Width=900, Height=600, Title="员工权限", View="setting/safety/employee_right_manage.html")]
+    [Window(Style=Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width=900, Height=600, Title="员工权限", View="setting/safety/employee_right_manage.html")]
     class EmployeeRightWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -68,7 +68,7 @@ namespace RaldeRix.Control
             // A saved mapping is used only when its hash matches the current column titles. If the
             // sheet's headers changed, the stale mapping is dropped. A saved map with no hash is
             // still applied.
-            if (map != null && map.ContainsKey("hash") && Utils.MD5String(String.Join(",", optionsStr.ToArray())) != (string) map["hash"])
+            if (map != null && map.ContainsKey("hash") && String.Join(",", optionsStr.ToArray()).MD5String() != (string) map["hash"])
             {
                 map = null;
             }
@@ -160,7 +160,7 @@ namespace RaldeRix.Control
             // The hash is taken over the titles joined with commas in their current order,
             // matching the check in OnLoad. Reordering the columns alone makes the saved map
             // stale.
-            map["hash"] = Utils.MD5String(String.Join(",", optionsStr.ToArray()));
+            map["hash"] = String.Join(",", optionsStr.ToArray()).MD5String();
             LDB.Cfg["import_" + args["type"] + "_map"] = JSON.Stringify(map);
             EndDialog(IDOK);
         }

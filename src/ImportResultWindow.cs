@@ -7,7 +7,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Shows the per-row results of one import, keyed by the int in args["nImportID"].
     /// </summary>
-    [Window(View = "common/import/import_result.html", Title = "导入记录", Width = 960, Height = 640, Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_MAXIMIZEBOX | Style.WS_SIZEBOX | Style.WS_SYSMENU | Style.WS_CAPTION)]
+    [Window(View = "common/import/import_result.html", Title = "导入记录", Width = 960, Height = 640, Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.WS_SYSMENU | Style.WS_CAPTION)]
     class ImportResultWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -10,7 +10,7 @@ using RaldeRix.Control;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "office_automation/new_task.html", Title = "新建事务", Style = Style.RESIZE | Style.POPUP, Width = 1280, Height = 700)]
+    [Window(View = "office_automation/new_task.html", Title = "新建事务", Style = Style.WS_THICKFRAME | Style.WS_POPUPWINDOW, Width = 1280, Height = 700)]
     public class NewTaskWindow : BaseWindow<Dictionary<string, object>>
     {
         enum OrderType { trade = 1, unsales_stockout, stockin };
@@ -177,15 +177,15 @@ namespace RaldeRix.Control
             switch (orderType)
             {
                 case (int)OrderType.trade:
-                    if (DoModal<SalesTradeSelectWindow>(null, data) != DialogResult.YES)
+                    if (DoModal<SalesTradeSelectWindow, Dictionary<string, object>>(null, data) != IDOK)
                         return;
                     break;
                 case (int)OrderType.unsales_stockout:
-                    if (DoModal<StockOutOrderSelectWindow>(null, data) != DialogResult.YES)
+                    if (DoModal<StockOutOrderSelectWindow, Dictionary<string, object>>(null, data) != IDOK)
                         return;
                     break;
                 case (int)OrderType.stockin:
-                    if (DoModal<StockintSelectWindow>(null, data) != DialogResult.YES)
+                    if (DoModal<StockintSelectWindow, Dictionary<string, object>>(null, data) != IDOK)
                         return;
                     break;
                 default:break;
@@ -215,21 +215,21 @@ namespace RaldeRix.Control
 
             if (objectType == (int)EnumOaObject.provider)
             {
-                if (DoModal<ProvidersSelectWindow>(null, data) != DialogResult.YES)
+                if (DoModal<ProvidersSelectWindow, Dictionary<string, object>>(null, data) != IDOK)
                     return;
                 objectId = data["objectId"].ToInteger();
                 Q("[field='object_name']").SetValue(data["objectName"]);
             }
             else if (objectType == (int)EnumOaObject.clerk)
             {
-                if (DoModal<EmployeeSelectWindow>(null, data) != DialogResult.YES)
+                if (DoModal<EmployeeSelectWindow, Dictionary<string, object>>(null, data) != IDOK)
                     return;
                 objectId = data["objectId"].ToInteger();
                 Q("[field='object_name']").SetValue(data["objectName"]);
             }
             else if (objectType == (int)EnumOaObject.express)
             {
-                if (DoModal<LogisticsSelectedWindow>(null, data) != DialogResult.YES)
+                if (DoModal<LogisticsSelectedWindow, Dictionary<string, object>>(null, data) != IDOK)
                     return;
                 objectId = data["objectId"].ToInteger();
                 Q("[field='object_name']").SetValue(data["objectName"].ToString());
@@ -254,7 +254,7 @@ namespace RaldeRix.Control
         [Click("#btn_add_class")]
         void OnClickNewClass()
         {
-            if (DoModal<NewClassWindow,int>(null,(int)EnumOaClass.task) == DialogResult.YES)
+            if (DoModal<NewClassWindow,int>(null,(int)EnumOaClass.task) == IDOK)
             {
                 Q("[field='class_id']").Xcall("refresh");
             }
@@ -312,7 +312,7 @@ namespace RaldeRix.Control
         [Click("#btn_add_dept")]
         void OnClickNewDept()
         {
-            if (DoModal<NewClassWindow,int>(null,(int)EnumOaClass.dept) == DialogResult.YES)
+            if (DoModal<NewClassWindow,int>(null,(int)EnumOaClass.dept) == IDOK)
             {
                 Q("[field='dept_id']").Xcall("refresh");
             }
@@ -343,7 +343,7 @@ namespace RaldeRix.Control
 				{"title","请输入图片URL"}
 			};
             string url = String.Empty;
-            if (DoModal<TextInputWindow>(null, data) != DialogResult.YES)
+            if (DoModal<TextInputWindow, Dictionary<string, object>>(null, data) != IDOK)
                 return;
             
             url = data["body"].ToString();
@@ -588,7 +588,7 @@ namespace RaldeRix.Control
             OnReset();
 
             if (args != null)
-                EndDialog(DialogResult.YES);
+                EndDialog(IDOK);
         }
 
         [Click("#btn_reset")]
@@ -621,7 +621,7 @@ namespace RaldeRix.Control
         {
             Dictionary<string, object> data = new Dictionary<string, object>();
             data["reason_type"] = (int)EnumOaReasonType.task;
-            this.DoModal<ReasonListWindow>(null, data);
+            this.DoModal<ReasonListWindow, Dictionary<string, object>>(null, data);
             Q("#sel_item").Xcall("refresh");
         }
 

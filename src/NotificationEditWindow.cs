@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// Dialog for creating or editing one notification. args["type"] is 0 for a new message and 1
     /// for editing the row named by args["rec_id"].
     /// </summary>
-    [Window(View="help/notification_edit.html", Title="消息编辑", Width=480, Height=400, Style = Style.WS_EX_IME | Style.WS_THEMED | Style.WS_RESIZEABLE | Style.WS_MINIMIZE | Style.WS_MAXIMIZE | Style.WS_CHILD | Style.WS_CLIP_CHILDREN)]
+    [Window(View="help/notification_edit.html", Title="消息编辑", Width=480, Height=400, Style = Style.WS_THICKFRAME | Style.WS_MINIMIZE | Style.WS_MAXIMIZE | Style.WS_CHILD | Style.WS_CLIPCHILDREN)]
     internal class NotificationEditWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -5,7 +5,7 @@ using RaldeRix;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control {
-	[Window(View = "help/notification_manage.html", Title = "通知管理", Style = Style.DIALOG, Width = 960, Height = 640)]
+	[Window(View = "help/notification_manage.html", Title = "通知管理", Style = Style.WS_DLGFRAME, Width = 960, Height = 640)]
 	class NotificationManageWindow : BaseWindow<Object> {
 		public NotificationManageWindow() {
 		}

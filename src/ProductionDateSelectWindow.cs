@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// Picks a production date and position for a spec; the chosen values are returned through
     /// args.
     /// </summary>
-    [Window(View = "common/select_production_date.html", Title = "选择生产日期", Style = Style.STYLE_RESIZEABLE | Style.STYLE_TITLEBAR | Style.STYLE_CENTER, Width = 1024, Height = 800)]
+    [Window(View = "common/select_production_date.html", Title = "选择生产日期", Style = Style.WS_THICKFRAME | Style.WS_CAPTION, Width = 1024, Height = 800)]
     class ProductionDateSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -3,14 +3,12 @@ using Htmlayout;
 using System.Collections.Generic;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Service.Printer;
-using RaldeRix.Extension;
 namespace RaldeRix.Control
 {
     /// <summary>
     /// List window for suppliers; its int argument is not read by the code shown here.
     /// </summary>
-    [Window(View = "setting/basic/purchase_provider/purchase_provider.html", Title = "供应商", Style = Style.RESIZEABLE, Width = 768, Height = 1024)]
+    [Window(View = "setting/basic/purchase_provider/purchase_provider.html", Title = "供应商", Style = Style.WS_THICKFRAME, Width = 768, Height = 1024)]
     class ProviderWindow : BaseWindow<int>
     {
         public ProviderWindow()
@@ -67,7 +65,7 @@ namespace RaldeRix.Control
         {
             // Argument 0 opens the setting dialog in insert mode; the list is refreshed only when
             // the dialog ends with OK.
-            if (DoModal<ProviderSettingWindow, int>(null, 0) == BaseDialog.IDOK) {
+            if (DoModal<ProviderSettingWindow, int>(null, 0) == IDOK) {
                 Q("#provider_list").Xcall("refresh");
             }
         }
@@ -80,7 +78,7 @@ namespace RaldeRix.Control
                 Alert("请选择供应商!");
                 return;
             }
-            if (DoModal<ProviderSettingWindow, int>(null, (int)provider_list.RecId()) == BaseDialog.IDOK) {
+            if (DoModal<ProviderSettingWindow, int>(null, (int)provider_list.RecId()) == IDOK) {
                 Q("#provider_list").Xcall("refresh");
             }
         }

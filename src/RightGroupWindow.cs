@@ -5,7 +5,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-	[Window(Title = "权限组管理", View = "setting/safety/right_group_manage.html", Width = 900, Height = 600, Style = Style.DEFAULT_WINDOW | Style.RESIZEABLE)]
+	[Window(Title = "权限组管理", View = "setting/safety/right_group_manage.html", Width = 900, Height = 600, Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_THICKFRAME)]
 	internal class RightGroupWindow : BaseWindow<object>
 	{
 		private string editContent = string.Empty;

@@ -5,7 +5,7 @@ using RaldeRix.Model;
 using Htmlayout;
 namespace RaldeRix.Control
 {
-    [Window(Title = "SN码管理", View = "stock/sn/sn_manage.html", Style = Style.WIN_STYLE_DEFAULT_VISIBLE, Width = 900, Height = 700)]
+    [Window(Title = "SN码管理", View = "stock/sn/sn_manage.html", Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_VISIBLE, Width = 900, Height = 700)]
     public class SNManageWindow : BaseWindow<Object>
     {
         public SNManageWindow()

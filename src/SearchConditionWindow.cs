@@ -336,7 +336,7 @@ namespace RaldeRix.Control
         bool OnKeyDown2(Element e, KeyArguments evt)
         {
             if (!e.Equals(evt.Target)) return false;
-            if (evt.KeyCode == KeyCodes.F2)
+            if (evt.KeyCode == 113u /* F2 */)
             {
                 OnModify();
             }
@@ -345,12 +345,12 @@ namespace RaldeRix.Control
         [KeyDown("#search_tree[modify] option[edit]")]
         bool OnKeyDown(Element e, KeyArguments evt)
         {
-            if (evt.KeyCode == KeyCodes.Return)
+            if (evt.KeyCode == 13u /* Return */)
             {
                 OnLostEditFocus(e);
                 return true;
             }
-            if (evt.KeyCode == KeyCodes.Esc)
+            if (evt.KeyCode == 27u /* Esc */)
             {
                 // An empty editContent means the option was newly created, so Esc removes it
                 // instead of restoring a name.

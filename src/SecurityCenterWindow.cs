@@ -1,10 +1,7 @@
 using System;
 using Htmlayout;
-using RaldeRix.Base;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Utils;
-using RaldeRix.View.Window;
 using CommonUtil;
 
 namespace RaldeRix.Control {
@@ -12,7 +9,7 @@ namespace RaldeRix.Control {
     /// Opens as its own main window with a caption and a resizable thick frame, centred at 768 by
     /// 1024.
     /// </summary>
-    [WindowAttribute(View = "setting/safety/security_center.html", Title = "安全中心", Style=Style.THICK_FRAME|Style.CENTER|Style.MAIN_WINDOW|Style.RESIZEABLE|Style.CAPTION,Width = 768, Height = 1024)]
+    [WindowAttribute(View = "setting/safety/security_center.html", Title = "安全中心", Style=Style.WS_THICKFRAME|Style.WS_OVERLAPPEDWINDOW|Style.WS_CAPTION,Width = 768, Height = 1024)]
     class SecurityCenterWindow : BaseWindow<object> {
 
         /// <summary>

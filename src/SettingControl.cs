@@ -4,15 +4,13 @@ using Htmlayout;
 using CommonUtil;
 using RaldeRix.Model;
 using System.CodeDom;
-using ZedGraph;
-using RaldeRix.Setting;
 using System.Runtime.CompilerServices;
 
 namespace RaldeRix.Control
 {
     #region 权限设置
 
-    [Window(View = "setting/sys/employee_check_step.html", Title = "多级审核权限设置", Style = Style.HW_BORDER, Width = 1100, Height = 750)]
+    [Window(View = "setting/sys/employee_check_step.html", Title = "多级审核权限设置", Style = Style.WS_BORDER, Width = 1100, Height = 750)]
     public class EmployeeCheckStepWindow : BaseWindow<Dictionary<string, dynamic>>
     {
         private int warehouseId = 0;
@@ -43,7 +41,7 @@ namespace RaldeRix.Control
             if (EmployeeIdList.Count == 0) return;
             // The selected ids are written to the temporary import table before the query, because
             // "hr_employee_check_step_get" takes only warehouse and owner, not the ids.
-            DB.Exec("sys_import_tmp", EmployeeIdList.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(EmployeeIdList));
             var rows = DB.Rows("hr_employee_check_step_get", warehouseId, ownerId);
             // All level boxes are cleared first, so a mixed selection or an early return leaves an
             // empty set rather than the previous employee's levels.
@@ -116,7 +114,7 @@ namespace RaldeRix.Control
             }
             // The rows go through the temporary import table first; "hr_employee_check_step_save"
             // then reads them from there along with warehouse and owner.
-            DB.Exec("sys_import_tmp", detailParams.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(detailParams));
             DB.Exec("hr_employee_check_step_save", warehouseId, ownerId);
             Alert("保存成功");
         }
@@ -125,7 +123,7 @@ namespace RaldeRix.Control
 
     #region 惩罚管理
 
-    [Window(View = "setting/sys/check_platform_overtime.html", Title = "维护平台罚款时间", Style = Style.HW_BORDER, Width = 800, Height = 450)]
+    [Window(View = "setting/sys/check_platform_overtime.html", Title = "维护平台罚款时间", Style = Style.WS_BORDER, Width = 800, Height = 450)]
     public class CheckPlatformOvertimeWindow : BaseWindow<int>
     {
         private ErrorListWindow errorWin;
@@ -143,7 +141,7 @@ namespace RaldeRix.Control
             // edit window insert rather than update.
             param["platform_id"] = -998;
             param["rec_id"] = 0;
-            var rv = DoModal<PlatformOvertimeSettingWindow, Dictionary<string, dynamic>>(param, null);
+            var rv = DoModal<PlatformOvertimeSettingWindow, Dictionary<string, dynamic>>(null, param);
             if (rv == 1)
             {
                 Q("#overtime_list").Xcall("refresh");
@@ -188,7 +186,7 @@ namespace RaldeRix.Control
             param["overtime"] = overtime;
             param["remark"] = tr.Q("[field='remark']").StringValue;
             param["rec_id"] = tr.RecId();
-            var rv = DoModal<PlatformOvertimeSettingWindow, Dictionary<string, dynamic>>(param, null);
+            var rv = DoModal<PlatformOvertimeSettingWindow, Dictionary<string, dynamic>>(null, param);
             if (rv == 1)
             {
                 Q("#overtime_list").Xcall("refresh");
@@ -240,7 +238,7 @@ namespace RaldeRix.Control
         }
     }
 
-    [Window(View = "setting/sys/platform_overtime_setting.html", Title = "编辑平台罚款时间", Style = Style.HW_BORDER, Width = 600, Height = 300)]
+    [Window(View = "setting/sys/platform_overtime_setting.html", Title = "编辑平台罚款时间", Style = Style.WS_BORDER, Width = 600, Height = 300)]
     public class PlatformOvertimeSettingWindow : BaseWindow<Dictionary<string, dynamic>>
     {
         private ErrorListWindow errorWin;
@@ -344,7 +342,7 @@ namespace RaldeRix.Control
 
     #region 退货管理
 
-    [Window(Title = "导出退换单明细", View = "orders/sales/refund_detail_export.html", Style = Style.SYSMENU | Style.HW_SIZE | Style.HW_MAXIMIZE, Width = 1280, Height = 768)]
+    [Window(Title = "导出退换单明细", View = "orders/sales/refund_detail_export.html", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZE, Width = 1280, Height = 768)]
     public class ExportRefundDetailWindow : BaseWindow<object>
     {
         private Dictionary<string, string> SalesRefundPropHeaders;
@@ -388,7 +386,7 @@ namespace RaldeRix.Control
                 // The pasted logistics numbers are staged in the temporary import table; the
                 // "more_logistics_no" flag makes the detail query match against that table instead
                 // of the usual filters.
-                DB.Exec("sys_import_tmp", searchArgs["params_list"].Stringify());
+                DB.Exec("sys_import_tmp", JSON.Stringify(searchArgs["params_list"]));
                 Q("#refund_detail_list").DbPageBind("sales_refund_detail_query", this.ToQueryParam(".flat_bar", new Dictionary<string, dynamic>() { { "more_logistics_no", 1 }, { "export_detail", 1 } }, "[qp]"));
 
             }
@@ -398,7 +396,7 @@ namespace RaldeRix.Control
 
     #region 多货品箱码
 
-    [Window(View = "goods/goods_boxcode/goods_boxcode_more_goods.html", Title = "多货品箱码", Style = Style.SYSMENU | Style.HW_SIZE, Width = 700, Height = 350)]
+    [Window(View = "goods/goods_boxcode/goods_boxcode_more_goods.html", Title = "多货品箱码", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 700, Height = 350)]
     class GoodsBoxCodeMoreGoodsWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -554,7 +552,7 @@ namespace RaldeRix.Control
         }
     }
 
-    [Window(View = "goods/goods_boxcode/goods_boxcode_more_goods_detail.html", Title = "箱码明细导出", Style = Style.SYSMENU | Style.HW_BORDER, Width = 1024, Height = 600)]
+    [Window(View = "goods/goods_boxcode/goods_boxcode_more_goods_detail.html", Title = "箱码明细导出", Style = Style.WS_SYSMENU | Style.WS_BORDER, Width = 1024, Height = 600)]
     class GoodsBoxCodeMoreGoodsDetailExportWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 设置自定义属性名称。
     /// </summary>
-    [Window(Title = "编辑自定义属性名称", View = "setting/prop/setting_prop.html", Style = StyleConst.main_dlg_style, Width = 490, Height = 300)]
+    [Window(Title = "编辑自定义属性名称", View = "setting/prop/setting_prop.html", Style = Style.WS_DLGFRAME, Width = 490, Height = 300)]
     class SettingPropWindow : BaseWindow<object>
     {
         protected override void OnLoad()

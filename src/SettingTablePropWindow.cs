@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 设置自定义属性列表。
     /// </summary>
-    [Window(View = "setting/prop/setting_table_prop.html", Title = "编辑自定义属性列表", Style = StyleConst.center_top | StyleConst.main_dlg_style_plus, Width = 1024, Height = 768)]
+    [Window(View = "setting/prop/setting_table_prop.html", Title = "编辑自定义属性列表", Style = Style.WS_DLGFRAME, Width = 1024, Height = 768)]
     class SettingTablePropWindow : BaseWindow<object>
     {
         /// <summary>

@@ -64,7 +64,7 @@ namespace RaldeRix.Control
             Cache.RemoveSQL("sys_shop_all");
             Cache.RemoveSQL("sys_shop_list");
             StockSalesPrintWindow.ResetShopCache();
-            EndDialog(DIALOG_OK);
+            EndDialog(IDOK);
         }
     }
 }

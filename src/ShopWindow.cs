@@ -1,7 +1,6 @@
 using Htmlayout;
 using RaldeRix.Model;
 using CommonUtil;
-using STD = RaldeRix.Config.StandardTableColumn;
 
 namespace RaldeRix.Control
 {
@@ -9,7 +8,7 @@ namespace RaldeRix.Control
     /// Lists shops and opens the settings dialog to add or edit one.
     /// </summary>
     [Window(View = "setting/basic/shop/shop.html", Title = "店铺", 
-                Style = ZALNOZA_WINDOW | sciter.SCITER_CREATE_FLAGS.SW_MAIN, 
+                Style = Style.WS_OVERLAPPEDWINDOW, 
                 Width = 768, Height = 1024)]
     class ShopWindow : BaseWindow<int>
     {
@@ -34,7 +33,7 @@ namespace RaldeRix.Control
         void OnClickAdd()
         {
             // Passing 0 opens the settings dialog in add mode.
-            if (DoModal<ShopSettingWindow, int>(null, 0) == DIALOG_OK) {
+            if (DoModal<ShopSettingWindow, int>(null, 0) == IDOK) {
                 Q("#shop_list").Xcall("refresh");
             }
         }
@@ -48,7 +47,7 @@ namespace RaldeRix.Control
                 return;
             }
             // The row id is narrowed to int because the dialog's argument type is int.
-            if (DoModal<ShopSettingWindow, int>(null, (int)trChecked.RecId()) == DIALOG_OK) {
+            if (DoModal<ShopSettingWindow, int>(null, (int)trChecked.RecId()) == IDOK) {
                 Q("#shop_list").Xcall("refresh");
             }
         }

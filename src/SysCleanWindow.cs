@@ -6,16 +6,11 @@ namespace RaldeRix.Control {
     using System.Runtime.CompilerServices;
     using System.Xml.Serialization;
     using System.Security.Cryptography;
-    using Helper;
     using Model;
-    using StatusSalaCache;
-    using Storage;
     using Service;
-    using Service.dacRPC;
-    using Service.Report;
 
     // 实施-系统清理
-    [Window(View = "implement/sys_clean.html", Title = "实施-系统清理", Width = 960, Height = 480, Style = Style.STYLE_DIALOG_WINDOW)]
+    [Window(View = "implement/sys_clean.html", Title = "实施-系统清理", Width = 960, Height = 480, Style = Style.WS_DLGFRAME)]
     class SysCleanWindow: BaseWindow<object> {
         public SysCleanWindow() {}
 

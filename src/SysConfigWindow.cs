@@ -1,14 +1,12 @@
 using System;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.Widget.Input;
-using RaldeRix.Widget.Layout;
 using CommonUtil;
 
 namespace RaldeRix.Control {
     /// <summary>系统设置(参数设置) </summary>
     [Window(View = "setting/sys/sys_config.html", Title = "系统设置", Width = 900, Height = 650,
-       Style = Style.WS_OVERLAPPED | Style.SIS_CASPTION)]
+       Style = Style.WS_OVERLAPPED | Style.WS_CAPTION)]
     public class SysConfigWindow : BaseWindow<object> {
         /// <summary>
         /// Settings of class "system" are bound by their key attribute. Keys that have no matching

@@ -1,13 +1,12 @@
 using System;
 using Htmlayout;
+using CommonUtil;
 using RaldeRix.Model;
-using RaldeRix.Widget.Input;
-using RaldeRix.Widget.Layout;
 
 namespace RaldeRix.Control {
     /// <summary> 编码设置 </summary>
     [Window(View = "setting/sys_no/sys_no_setting.html", Title = "编码设置", Width = 800, Height = 580,
-        Style = Style.WS_OVERLAPPED | Style.SIS_CASPTION)]
+        Style = Style.WS_OVERLAPPED | Style.WS_CAPTION)]
     class SysNoWindow : BaseWindow<object> {
         protected override void OnLoad() {
             Q("#sys_no_list").DbBind("sys_no_cfg_all");

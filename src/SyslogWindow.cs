@@ -6,15 +6,10 @@ namespace RaldeRix.Control {
     using System.Runtime.CompilerServices;
     using System.Xml.Serialization;
     using System.Security.Cryptography;
-    using Helper;
     using Model;
-    using StatusSalaCache;
-    using Storage;
     using Service;
-    using Service.dacRPC;
-    using Service.Report;
 
-    [Window(View = "statistic/SysLog.html", Title = "系统日志", Style = Style.STYLE_MAIN_WINDOW, Width = 1024, Height = 768)]
+    [Window(View = "statistic/SysLog.html", Title = "系统日志", Style = Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
     public class SyslogWindow: BaseWindow<object> {
         public SyslogWindow() {}
 

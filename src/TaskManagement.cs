@@ -12,7 +12,7 @@ namespace RaldeRix.Control
     /// Modal task-management screen; the generic argument is the dictionary passed in by the caller
     /// and read back as args.
     /// </summary>
-    [WindowAttribute(View = "office_automation/task_management.html", Title = "事务管理", Style = WindowStyle.MODAL_WINDOW, Width=960, Height=640)]
+    [WindowAttribute(View = "office_automation/task_management.html", Title = "事务管理", Style = Style.WS_DLGFRAME, Width=960, Height=640)]
 	class TaskManagementWindow:BaseWindow<Dictionary<string, object>>
 	{
         protected ErrorListWindow errorWin = null;
@@ -56,7 +56,7 @@ namespace RaldeRix.Control
             // outliving this window.
             if (errorWin != null)
             {
-                errorWin.EndDialog((int)DLG.OK);
+                errorWin.EndDialog(IDOK);
                 errorWin = null;
             }
             taskCustomHeaders = null;
@@ -145,7 +145,7 @@ namespace RaldeRix.Control
                             if (url != string.Empty)
                             {
                                 Element image = new Element("picture");
-                                ImageService.SetElement(image, url, false);
+                                ImageService.SetElement(image, url);
                                 el.Append(image);
                             }
                         }
@@ -198,7 +198,7 @@ namespace RaldeRix.Control
             }
             var args = new Dictionary<string, object>();
             args["column_name"] = column_name;
-            if (this.DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, args) == (int)DLG.OK)
+            if (this.DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 // The pasted values go to a temporary import table first; the type flag below
                 // tells the query to filter against it. The two calls must stay in this order.
@@ -211,7 +211,7 @@ namespace RaldeRix.Control
         [Click("#btn_new")]
         void OnNewTask()
         {
-            if (this.DoModal<NewTaskWindow, Dictionary<string, object>>(null, args) == (int)DLG.OK)
+            if (this.DoModal<NewTaskWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 Q("#task_list").Xcall("refresh");
                 Q("#log_list").Xcall("refresh");
@@ -239,7 +239,7 @@ namespace RaldeRix.Control
                 }
                 arg["rec_id"] = task_ids[0];
                 arg["is_modify"] = 1;
-                if (this.DoModal<NewTaskWindow, Dictionary<string, object>>(null, arg) != (int)DLG.OK)
+                if (this.DoModal<NewTaskWindow, Dictionary<string, object>>(null, arg) != IDOK)
                 {
                     return;
                 }
@@ -280,7 +280,7 @@ namespace RaldeRix.Control
                     return;
                 }
                 Dictionary<string, object> args = new Dictionary<string, object>() { { "status", status }, { "ids", task_ids } };
-                if (this.DoModal<ModifyTaskBatchWindow, Dictionary<string, object>>(null, args) != (int)DLG.OK)
+                if (this.DoModal<ModifyTaskBatchWindow, Dictionary<string, object>>(null, args) != IDOK)
                 {
                     return;
                 }
@@ -304,7 +304,7 @@ namespace RaldeRix.Control
         [Click("#btn_export")]
         void OnClickExport()
         {
-            if (DoModal("ExportTaskDetailWindow") != (int)DLG.OK)
+            if (DoModal("ExportTaskDetailWindow") != IDOK)
             {
                 return;
             }
@@ -328,7 +328,7 @@ namespace RaldeRix.Control
             arg["title"] = "取消原因";
             // Reason type 8 selects the cancel-reason list.
             arg["type"] = 8;
-            if (this.DoModal<ReasonSelectWindow, Dictionary<string, object>>(null, arg) != (int)DLG.OK)
+            if (this.DoModal<ReasonSelectWindow, Dictionary<string, object>>(null, arg) != IDOK)
             {
                 return;
             }
@@ -419,7 +419,7 @@ namespace RaldeRix.Control
     /// Lists task details with the same toolbar filters as the main screen and exports what the
     /// list shows.
     /// </summary>
-    [WindowAttribute(Title = "导出事务明细", View = "office_automation/task_detail_export.html", Style = WindowStyle.MODAL_WINDOW, Width = 1024, Height = 768)]
+    [WindowAttribute(Title = "导出事务明细", View = "office_automation/task_detail_export.html", Style = Style.WS_DLGFRAME, Width = 1024, Height = 768)]
     public class ExportTaskDetailWindow : BaseWindow<object>
     {
         private Dictionary<string, string> taskCustomHeaders;
@@ -484,7 +484,7 @@ namespace RaldeRix.Control
             args["separator_index"] = 0;
             args["title"] = title;
             args["column_name"] = column_name;
-            if (this.DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, args) == (int)DLG.OK)
+            if (this.DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 List<string> src_tids_list = new List<string>();
                 // separator_index picks from this array starting at 1: 1 newline, 2 space, 3
@@ -520,7 +520,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Applies one status and remark to every id in args["ids"].
     /// </summary>
-    [WindowAttribute(View = "office_automation/modify_task_batch.html", Title = "批量修改事务", Style = WindowStyle.MODAL_WINDOW, Width = 600, Height = 400)]
+    [WindowAttribute(View = "office_automation/modify_task_batch.html", Title = "批量修改事务", Style = Style.WS_DLGFRAME, Width = 600, Height = 400)]
     internal class ModifyTaskBatchWindow : BaseWindow<Dictionary<string, object>>
     {
         public ModifyTaskBatchWindow() : base()
@@ -556,7 +556,7 @@ namespace RaldeRix.Control
                 return;
             }
             Alert("保存成功");
-            EndDialog((int)DLG.OK);
+            EndDialog(IDOK);
         }
 
         [Click("#btn_add")]

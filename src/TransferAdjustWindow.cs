@@ -10,7 +10,7 @@ namespace RaldeRix.Control
 	[Window(
 		View = "orders/other/other_stockout_transfer_adjust.html",
 		Title = "调拨调整",
-		Style = Style.NEW_WINDOW,
+		Style = Style.WS_OVERLAPPED,
 		Width = 1024,
 		Height = 640)]
 	class TransferAdjustWindow : BaseWindow<Dictionary<string,Object>>

@@ -6,7 +6,7 @@ using RaldeRix.Service;
 using CommonUtil;
 
 namespace RaldeRix.Control {
-	[Window(View = "help/upgrade_log.html", Title = "升级日志", Style = Style.SIZEABLE + Style.DIALOG, Width = 800, Height = 450)]
+	[Window(View = "help/upgrade_log.html", Title = "升级日志", Style = Style.WS_SIZABLE_DLG, Width = 800, Height = 450)]
 	class UpgradeLogWindow : BaseWindow<Object> {
 		/// <summary>
 		/// construction
@@ -19,7 +19,7 @@ namespace RaldeRix.Control {
 		/// </summary>
 		protected override void OnLoad() {
 			//set frame
-			var webCtrl = AxCtrl("#web_ctrl");
+			dynamic webCtrl = AxCtrl("#web_ctrl");
 			// Dropping onto the embedded browser is turned off, and its script error dialogs are
 			// silenced.
 			webCtrl.RegisterAsDropTarget = false;

@@ -1,13 +1,12 @@
 using CommonUtil;
 using Htmlayout;
-using ZalnozaMsg.Model;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
     [Window(View = "setting/sys/user_recharge_record_detail.html",
             Title = "充值记录详情",
-            Style = Style.CENTER_ON_PARENT | Style.TOOL_WINDOW,
+            Style = Style.WS_POPUPWINDOW,
             Width = 800, Height = 600)]
     public class UserRechargeRecordDetailWindow : BaseWindow<int>
     {

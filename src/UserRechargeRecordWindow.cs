@@ -1,14 +1,12 @@
 using CommonUtil;
 using Htmlayout;
-using ZalnozaMsg.Model;
 using RaldeRix.Model;
-using RaldeRix.Things;
 
 namespace RaldeRix.Control
 {
     [Window(View = "setting/sys/user_recharge_record.html",
         Title = "查询『充值/扣费』记录",
-        Style = Style.CENTER_ON_PARENT | Style.TOOL_WINDOW,
+        Style = Style.WS_POPUPWINDOW,
         Width = 1024, Height = 768)]
     public class UserRechargeRecordWindow : BaseWindow<object>
     {

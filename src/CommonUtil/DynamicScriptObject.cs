@@ -18,6 +18,58 @@ namespace CommonUtil
             target = Marshal.GetObjectForIUnknown(dispatch);
         }
 
+        /// <summary>
+        /// Creates an automation object by the host's name for it ("new:Excel.Application"):
+        /// null when the host cannot create it (the program is not installed).
+        /// </summary>
+        public static DynamicScriptObject CreateObject(string progid)
+        {
+            var dispatch = InternalCreateObject(progid);
+            if (dispatch == IntPtr.Zero)
+                return null;
+            try
+            {
+                return new DynamicScriptObject(dispatch);
+            }
+            finally
+            {
+                Marshal.Release(dispatch);
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        static extern IntPtr InternalCreateObject(string progid);
+
+        /// <summary>
+        /// The running automation object of that name (an outside program already started): null
+        /// when it is not running.
+        /// </summary>
+        public static DynamicScriptObject GetObject(string progid)
+        {
+            var dispatch = InternalGetObject(progid);
+            if (dispatch == IntPtr.Zero)
+                return null;
+            try
+            {
+                return new DynamicScriptObject(dispatch);
+            }
+            finally
+            {
+                Marshal.Release(dispatch);
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        static extern IntPtr InternalGetObject(string progid);
+
+        /// <summary>
+        /// Calls a member by its name.
+        /// </summary>
+        public object Call(string name, params object[] args)
+        {
+            return target.GetType().InvokeMember(name, BindingFlags.InvokeMethod, null, target, args);
+        }
+
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {
             result = target.GetType().InvokeMember(binder.Name, BindingFlags.InvokeMethod, null, target, args);

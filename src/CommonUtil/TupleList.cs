@@ -36,5 +36,22 @@ namespace CommonUtil
     /// </summary>
     public class OptionList : TupleList<object, object>
     {
+        /// <summary>
+        /// Options from a list whose items are either [value, text] pairs or plain values (the
+        /// value is then its own text).
+        /// </summary>
+        public static OptionList FromArray(System.Collections.IEnumerable items)
+        {
+            var list = new OptionList();
+            foreach (var item in items)
+            {
+                var pair = item as System.Collections.IList;
+                if (pair != null && !(item is string) && pair.Count >= 2)
+                    list.Add(pair[0], pair[1]);
+                else
+                    list.Add(item, item);
+            }
+            return list;
+        }
     }
 }

@@ -30,5 +30,25 @@ namespace CommonUtil
         public extern static string GetAppVersion();
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppPushHost();
+
+        /// <summary>
+        /// The host's open-file dialog over the window hwnd; filter is "Caption|NAME;*.ext;...|".
+        /// The chosen path, or null/empty when cancelled.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string GetOpenFile(IntPtr hwnd, string filter);
+
+        /// <summary>
+        /// The host lets the user choose an image file and uploads it to the image service: the
+        /// uploaded image's url, or null/empty when cancelled.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string ImageUpload(IntPtr hwnd);
+
+        /// <summary>
+        /// The host uploads the images on the clipboard: their urls (none when it holds none).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static object[] CopyImage(IntPtr hwnd);
     }
 }

@@ -838,7 +838,17 @@ namespace RaldeRix.Model
 					return (T)(object)val.ToBool();
 				return (T)Convert.ChangeType(val, typeof(T));
 			}
+
+			/// <summary>
+			/// Puts a setting that was just saved into the host's settings cache, so later reads see it.
+			/// </summary>
+			public void Set(string name, object value)
+			{
+				SetCfg(name, value == null ? null : Convert.ToString(value));
+			}
 		}
+		[MethodImpl(MethodImplOptions.InternalCall)]
+		public extern static void SetCfg(string name, string value);
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		public extern static string GetItem(string sql, Int32 key, string def = null);
 		[MethodImpl(MethodImplOptions.InternalCall)]
