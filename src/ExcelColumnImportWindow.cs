@@ -31,6 +31,11 @@ namespace RaldeRix.Control
             }
             args["separator_index"] = group;
             args["src_tids"] = src_tids;
+            // The callers that filter by the entered values read them as a list: split by the
+            // chosen separator (as OnImportExcel joins them) and by line, blanks dropped.
+            string[] separators = { string.Empty, "\n", " ", ",", ";" };
+            args["params_list"] = src_tids.ToString().Split(new[] { separators[group.ToInteger() - 1], "\r", "\n" }.Where(x => x.Length > 0).ToArray(), StringSplitOptions.RemoveEmptyEntries)
+                .Select(x => x.Trim()).Where(x => x.Length > 0).Cast<object>().ToList();
             this.EndDialog(1);
         }
 
@@ -76,7 +81,7 @@ namespace RaldeRix.Control
             var rowCount = theapp.ActiveSheet.UsedRange.Rows.Count;
             var columnCount = theapp.ActiveSheet.UsedRange.Columns.Count;
             dynamic theshell = theapp.Cells;
-            List<object> options = new List<object>();
+            List<Dictionary<int, string>> options = new List<Dictionary<int, string>>();
             //import excel title
             int column=1;
             while (column <= columnCount)
@@ -84,9 +89,10 @@ namespace RaldeRix.Control
                 var cell = theshell.Item[1, column];
                 if (cell != null && cell.Value != null)
                 {
-                    // Each option is a pair of 1-based column index and header value. Blank header
-                    // cells are skipped, so indices can have gaps.
-                    options.Add(new object[]{column,cell.Value});
+                    // Each option is a pair of 1-based column index and header value, keyed 0 and 1
+                    // as ExcelFieldSelectWindow reads them. Blank header cells are skipped, so
+                    // indices can have gaps.
+                    options.Add(new Dictionary<int, string> { { 0, column.ToString() }, { 1, cell.Value.ToString() } });
                 }
                 column++;
             }
@@ -97,7 +103,7 @@ namespace RaldeRix.Control
                 return;
             }
             //select column
-            Dictionary<string, object> arg = new Dictionary<string, object>() { { "field", args["cloumn_name"] }, { "options", options } };
+            Dictionary<string, object> arg = new Dictionary<string, object>() { { "field", args["column_name"] }, { "options", options } };
             // Any result other than 1 means the selection was cancelled, and the application is
             // still quit.
             if (DoModal<ExcelFieldSelectWindow, Dictionary<string, object>>(null, arg) != 1)

@@ -42,6 +42,9 @@ namespace RaldeRix.Control
             // This assumes a checked row exists. If none is checked, e is null and RecId throws.
             Element e = Q("#provider_list>tr:checked");
             args["provider_id"] = e.RecId();
+            // The task form reads the picked object as the other pickers give it.
+            args["objectId"] = e.RecId();
+            args["objectName"] = e.Field("provider_name").GetValue();
             EndDialog(1);
         }
     }
