@@ -407,6 +407,16 @@ namespace Host
         // An edit inside a list row marks the row and its list "changed", as the native list did.
         static void MarkChanged(IntPtr h)
         {
+            // A settings form's control (or the [key] element it sits in) is marked "changed" too, and
+            // so is the tab panel ([name] beside a .strip) that holds it, as the settings views did.
+            var key = Dom.Get(Dom.SelectParent(h, "[key]", 0));
+            key?.SetAttribute("changed", "");
+            for (var p = Dom.Get(h); p != null; p = p.ParentElement)
+                if (p.HasAttribute("name") && p.ParentElement != null && p.ParentElement.Children.Any(c => c.ClassList.Contains("strip")))
+                {
+                    p.SetAttribute("changed", "");
+                    break;
+                }
             var tr = Dom.Get(Dom.SelectParent(h, "tr", 0));
             if (tr == null || tr == Dom.Get(h))
                 return;
