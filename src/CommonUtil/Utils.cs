@@ -54,5 +54,18 @@ namespace CommonUtil
             using (var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
                 return (int)(vertical ? g.DpiY : g.DpiX);
         }
+
+        /// <summary>
+        /// The host lets the user choose an image file and uploads it to the image service: the
+        /// uploaded image's url, or null/empty when cancelled.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string ImageUpload(IntPtr hwnd);
+
+        /// <summary>
+        /// The host uploads the images on the clipboard: their urls (none when it holds none).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static object[] CopyImage(IntPtr hwnd);
     }
 }

@@ -47,7 +47,6 @@ namespace Host
         static readonly Dictionary<Printer, PrinterState> printers = new Dictionary<Printer, PrinterState>();
         static readonly Dictionary<int, DocState> docs = new Dictionary<int, DocState>();
         static readonly FieldInfo docField = typeof(PrintDocument).GetField("doc", BindingFlags.NonPublic | BindingFlags.Instance);
-        static readonly Queue<string> files = new Queue<string>();
         static int lastDoc, lastJob;
 
         static string S(IntPtr p) { return (string)Native.Obj(p); }
@@ -68,17 +67,9 @@ namespace Host
             return st;
         }
 
-        /// <summary>
-        /// The answer to the next file dialog (the typed command `file PATH`).
-        /// </summary>
-        public static void File(string path)
-        {
-            files.Enqueue(path);
-        }
-
         static IntPtr NextFile(string kind, string filter)
         {
-            var path = files.Count == 0 ? null : files.Dequeue();
+            var path = Files.Next();
             Shell.Print("FILE " + kind + " " + (path ?? "(cancelled)"));
             return Native.Ptr(path);
         }
@@ -195,7 +186,6 @@ namespace Host
             }));
             Native.Icall("Htmlayout.PrintDocument::Destroy", new SelfFn(self => docs.Remove((int)(IntPtr)docField.GetValue(Native.Obj(self)))));
 
-            Native.Icall("CommonUtil.Utils::GetOpenFile", new OpenFileFn((hwnd, filter) => NextFile("open", S(filter))));
             Native.Icall("CommonUtil.Utils::GetSaveFile", new SaveFileFn((hwnd, filter, dir, name) => NextFile("save", S(filter))));
         }
     }
