@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.Widget.Input;
-using RaldeRix.Widget.Layout;
 using CommonUtil;
 
 namespace RaldeRix.Control {
@@ -18,14 +16,14 @@ namespace RaldeRix.Control {
         /// </summary>
         protected override void OnLoad() {
             var optionroot = Q("#region_tree > option:first-child");
-            optionroot.SetState(ElementState.STATE_COLLAPSED, false);
+            optionroot.SetState(ElementState.STATE_COLLAPSED, 0, false);
             // 铺 省 市
             RowSet r_provs = LDB.Rows("select province_id,name from province");
             foreach (Row r in r_provs) {
                 Element node = new Element("option", r["name"]);
                 node.SetAttr("value", r["province_id"]);
                 node.SetAttr("level", "1");
-                node.SetState(ElementState.STATE_COLLAPSED, false);
+                node.SetState(ElementState.STATE_COLLAPSED, 0, false);
                 optionroot.Append(node);
             }
 
@@ -50,10 +48,10 @@ namespace RaldeRix.Control {
                 Element node = new Element("option", cityName);
                 node.SetAttr("value", city_id);
                 node.SetAttr("level", "2");
-                node.SetState(ElementState.STATE_COLLAPSED, false);
+                node.SetState(ElementState.STATE_COLLAPSED, 0, false);
                 pop.Append(node);
             }
-            optionroot.SetState(ElementState.STATE_EXPANDED, false);
+            optionroot.SetState(ElementState.STATE_EXPANDED, 0, false);
         }
         protected override void OnUnload() {
         }
@@ -82,7 +80,7 @@ namespace RaldeRix.Control {
                         node.SetAttr("level", "3");
                         curOption.Append(node);
                     }
-                    curOption.SetState(ElementState.STATE_EXPANDED, false);
+                    curOption.SetState(ElementState.STATE_EXPANDED, 0, false);
                 }
             }
             LoadAliasName(curOption);

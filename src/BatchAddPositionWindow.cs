@@ -11,7 +11,7 @@ namespace RaldeRix.Control
 	/// Dialog for generating many positions in one zone from up to four numeric ranges; the result
 	/// is the product of the range sizes, all inserted in one batch.
 	/// </summary>
-	[Window(View = "setting/basic/position/batch_add_position.html", Title = "批量添加货位", Style = WindowStyle.EFFECT_ALPHA_BLEND | WindowStyle.FIXED, Width = 430, Height = 560)]
+	[Window(View = "setting/basic/position/batch_add_position.html", Title = "批量添加货位", Style = Style.WS_OVERLAPPED, Width = 430, Height = 560)]
 	class BatchAddPositionWindow : BaseWindow<Dictionary<string, object>>
 	{
 		int zoneId;

@@ -2,9 +2,7 @@ using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Control;
 using System.Collections.Generic;
-using RaldeRix.PrintComponent;
 using System;
-using Message;
 using RaldeRix.Service;
 using CommonUtil;
 
@@ -15,7 +13,7 @@ namespace RaldeRix.Control
     /// positions, goods and logs for the selected container in the bottom tabs.
     /// </summary>
     [Window(View = "stock/stock_container/stock_container_manage.html", Title = "容器管理",
-      Style = Style.Auto, Width = 1024, Height = 768)]
+      Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class StockContainerQueryWindow : BaseWindow<Object>
     {
         Window errorWin;
@@ -161,7 +159,7 @@ namespace RaldeRix.Control
 
             // The selected ids go to the temporary table that the disable query reads; the rows it
             // returns are containers that failed to disable, with a reason.
-            DB.Exec("sys_import_tmp", ids.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(ids));
             var tbRet = DB.Rows("stock_container_disable");
             Q("#container_list").Xcall("refresh");
 
@@ -190,7 +188,7 @@ namespace RaldeRix.Control
     /// Create or edit dialog for one container and its positions. args is the container id, with 0
     /// meaning new; it returns 1 after a successful save.
     /// </summary>
-    [Window(View = "stock/stock_container/stock_container_edit.html", Title = "容器编辑", Style = Style.Main, Width = 640, Height = 500)]
+    [Window(View = "stock/stock_container/stock_container_edit.html", Title = "容器编辑", Style = Style.WS_OVERLAPPEDWINDOW, Width = 640, Height = 500)]
     class StockContainerEditWindow : BaseWindow<int>
     {
         public StockContainerEditWindow()
@@ -328,7 +326,7 @@ namespace RaldeRix.Control
                 // The position changes are written to the temporary table before the header insert
                 // or update, because that statement reads them from there. Both steps are in the
                 // same try, so a duplicate error from either is caught.
-                DB.Exec("sys_import_tmp", detailParams.Stringify());
+                DB.Exec("sys_import_tmp", JSON.Stringify(detailParams));
 
                 if (recId.ToBool())
                 {

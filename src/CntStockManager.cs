@@ -4,8 +4,6 @@ using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Control;
 using RaldeRix.Service;
-using RaldeRix.PrintComponent;
-using ZedGraph;
 using CommonUtil;
 
 namespace RaldeRix.Control
@@ -14,7 +12,7 @@ namespace RaldeRix.Control
     /// Workbench list screen: search, create, edit, import, enable and disable workbenches, with
     /// pick lists and logs for the selected one shown in the bottom tabs.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/stockout_sales_workbench_mgr.html", Title = "工作台管理", Style = Style.Main, Width = 1024, Height = 768)]
+    [Window(View = "stock_out/stockout_sales/stockout_sales_workbench_mgr.html", Title = "工作台管理", Style = Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
     class StockoutWorkbenchQueryWindow : BaseWindow<Dictionary<string, object>>
     {
         Window errorWin;
@@ -198,7 +196,7 @@ namespace RaldeRix.Control
             // The selected ids are written to the temporary import table first, because the
             // disable and enable queries read their targets from that table rather than taking
             // parameters.
-            DB.Exec("sys_import_tmp", ids.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(ids));
             // Each returned row names a workbench that could not be disabled and why; the others
             // are disabled, so the list is refreshed before the errors are shown.
             var tbRet = DB.Rows("stockout_workbench_disable");
@@ -238,7 +236,7 @@ namespace RaldeRix.Control
 
             // Same two-step pattern as disabling: fill the temporary table, then run the enable
             // query. It returns no per-row failures, so success is always reported.
-            DB.Exec("sys_import_tmp", ids.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(ids));
             DB.Exec("stockout_workbench_enable");
 
             Alert("启用工作台成功");
@@ -250,7 +248,7 @@ namespace RaldeRix.Control
     /// Create or edit dialog for one workbench. args is the workbench id, with 0 meaning a new one;
     /// it returns 1 after a successful save.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/stockout_workbench_edit.html", Title = "工作台编辑", Style = Style.Main, Width = 600, Height = 500)]
+    [Window(View = "stock_out/stockout_sales/stockout_workbench_edit.html", Title = "工作台编辑", Style = Style.WS_OVERLAPPEDWINDOW, Width = 600, Height = 500)]
     class WorkbenchEditWindow : BaseWindow<int>
     {
         public WorkbenchEditWindow() { }

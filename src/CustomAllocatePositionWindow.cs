@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// Lets staff hand-pick storage positions for each line of one outbound order; the result is
     /// written back only when every line has been allocated.
     /// </summary>
-    [Window(View = "common/custom_allocate_position.html", Title = "自定义货位分配", Style = Style.STYLE_RESIZEABLE | Style.STYLE_TITLEBAR | Style.STYLE_CENTER, Width = 1200, Height = 800)]
+    [Window(View = "common/custom_allocate_position.html", Title = "自定义货位分配", Style = Style.WS_THICKFRAME | Style.WS_CAPTION, Width = 1200, Height = 800)]
     class CustomAllocatePositionWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "common/import_excel_column.html", Title = "导入数据", Width = 800, Height = 600, Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_MAXIMIZEBOX)]
+    [Window(View = "common/import_excel_column.html", Title = "导入数据", Width = 800, Height = 600, Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class ExcelColumnImportWindow : BaseWindow<Dictionary<string, object>>
     {
         public ExcelColumnImportWindow() : base() { }
@@ -97,7 +97,7 @@ namespace RaldeRix.Control
                 return;
             }
             //select column
-            Dictionary<string, object> arg = new Dictionary<string, object>() { { "field", args["cloumn_name"] }, { "options", options } };
+            Dictionary<string, object> arg = new Dictionary<string, object>() { { "field", args["column_name"] }, { "options", options } };
             // Any result other than 1 means the selection was cancelled, and the application is
             // still quit.
             if (DoModal<ExcelFieldSelectWindow, Dictionary<string, object>>(null, arg) != 1)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.WMSException;
 
 namespace RaldeRix.Control
 {
@@ -11,7 +10,7 @@ namespace RaldeRix.Control
     /// 分组添加货位
     /// </summary>
     [Window(View = "setting/basic/position/group_add_pos.html", Title = "分组添加货位", Width = 1024, Height = 768,
-        Style = Style.TITLEBAR|Style.MAXIMIZE_BOX | Style.RESIZEABLE | Style.SYSMENU | Style.BORDER | Style.SIZABLE | Style.CAPTION)]
+        Style = Style.WS_CAPTION | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.WS_SYSMENU | Style.WS_BORDER)]
     class GroupAddPositionWindow : BaseWindow<Dictionary<string, object>>
     {
         #region 注解绑定事件
@@ -36,7 +35,7 @@ namespace RaldeRix.Control
             Q("#group_pos_list").DbPageBind("cfg_warehouse_group_detail_get_by_groupid",
                 new object[] { args["group_id"].ToInteger() });
             Q("#zone_pos_list").Xcall("attach", "cfg_warehouse_position_query");
-            ShowWindow(Show.Maximize);
+            ShowWindow(SW_MAXIMIZE);
 
             OnClickSearch();
 
@@ -200,8 +199,8 @@ namespace RaldeRix.Control
 
             // The import dialog writes the pasted text into src_tids and the chosen separator into
             // separator_index, which counts from 1.
-            ModalResult tRet = this.DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, param);
-            if (tRet == ModalResult.OK)
+            int tRet = this.DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, param);
+            if (tRet == IDOK)
             {
                 List<string> importList = new List<string>();
                 char[] separators = { '\n', ' ', ',', ';' };

@@ -5,7 +5,7 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "setting/basic/position/group_del_pos.html", Title = "删除货位", Style = Style.MAIN_WINDOW | Style.SYSINFO, Width = 1024, Height = 768)]
+    [Window(View = "setting/basic/position/group_del_pos.html", Title = "删除货位", Style = Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
     class GroupDelPositionWindow : BaseWindow<Dictionary<string, object>>
     {
         private ErrorListWindow errorWin;

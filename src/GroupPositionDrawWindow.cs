@@ -9,8 +9,8 @@ namespace RaldeRix.Control
     [Window(
         View = "setting/basic/position/goods_position_draw.html",
         Title = "货位分布图",
-        Style = WindowStyle.HTMLAYOUT_WINDOW_SIZEABLE_WINDOW |
-                WindowStyle.HTMLAYOUT_WINDOW_HAS_MAXIMIZE | WindowStyle.WS_MISC_CHILD,
+        Style = Style.WS_THICKFRAME |
+                Style.WS_MAXIMIZEBOX | Style.WS_CHILD,
         Width = 1024, Height = 768)]
     public class GroupPositionDrawWindow : BaseWindow<bool>
     {
@@ -23,7 +23,7 @@ namespace RaldeRix.Control
         protected override void OnLoad()
         {
             // The bool argument decides whether the window opens maximized.
-            if (args) ShowWindow(ShowCommands.SW_MAXIMIZE);
+            if (args) ShowWindow(SW_MAXIMIZE);
             web = AxCtrl("#web_ctrl");
             // Stops files dropped on the map from making the browser navigate away.
             web.RegisterAsDropTarget = false;

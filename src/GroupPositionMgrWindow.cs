@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "setting/basic/position/group_position_mgr.html", Title = "货位分组", Style = WindowStyle.EFFECT_ALPHA_BLEND | WindowStyle.FIXED, Width = 800, Height = 450)]
+    [Window(View = "setting/basic/position/group_position_mgr.html", Title = "货位分组", Style = Style.WS_OVERLAPPED, Width = 800, Height = 450)]
     internal class GroupPositionMgrWindow : BaseWindow<object>
     {
         public GroupPositionMgrWindow()

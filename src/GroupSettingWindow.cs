@@ -8,7 +8,7 @@ using Util = CommonUtil;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "setting/basic/position/group_position_detail_mgr.html", Title = "分组设置", Style = WindowStyle.EFFECT_ALPHA_BLEND | WindowStyle.FIXED, Width = 400, Height = 250)]
+    [Window(View = "setting/basic/position/group_position_detail_mgr.html", Title = "分组设置", Style = Style.WS_OVERLAPPED, Width = 400, Height = 250)]
     internal class GroupSettingWindow : BaseWindow<Dictionary<string, object>>
     {
         public GroupSettingWindow()

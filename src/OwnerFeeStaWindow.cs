@@ -14,7 +14,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(View = "statistic/sta_owner_fee/owner_fee_sta.html", Title = "货主费用",
                      Style = Htmlayout.Style.WS_CAPTION
-                     | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_CHILD | Htmlayout.Style.WS_WINDOWEDGE, Width = 1024, Height = 768)]
+                     | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_CHILD, Width = 1024, Height = 768)]
     public class OwnerFeeStaWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -5,7 +5,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Top-up history across all quotas; the long argument is not used.
     /// </summary>
-    [Window(View = "setting/basic/owner_logistics/owner_logistics_ticket_change_log.html", Title = "充值记录", Width = 1366, Height = 768,Style = Style.WINDOW_RESIZABLE)]
+    [Window(View = "setting/basic/owner_logistics/owner_logistics_ticket_change_log.html", Title = "充值记录", Width = 1366, Height = 768,Style = Style.WS_THICKFRAME)]
     class OwnerLogisticsTicketChangeLogWindow:BaseWindow<long>
     {
         protected override void OnLoad()

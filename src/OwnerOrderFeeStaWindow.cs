@@ -63,7 +63,7 @@ namespace RaldeRix.Control
             var ret = new Dictionary<string, object>();
             ret["column_name"] = column_name;
             int code = DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, ret);
-            if (code == Const.IDOK)
+            if (code == IDOK)
             {
                 DB.Exec("sys_import_tmp", JSON.Stringify(ret["params_list"]));
                 //ids 是通过excel导入的弄到sys_import_tmp表里面的

@@ -7,7 +7,7 @@ using Util = CommonUtil;
 
 namespace RaldeRix.Control
 {
-	[Window(View = "setting/basic/position/position_detail.html", Title = "货位设置", Style = WindowStyle.EFFECT_ALPHA_BLEND | WindowStyle.FIXED, Width = 400, Height = 250)]
+	[Window(View = "setting/basic/position/position_detail.html", Title = "货位设置", Style = Style.WS_OVERLAPPED, Width = 400, Height = 250)]
 	class PositionDetailWindow : BaseWindow<Dictionary<string, object>>
 	{
 		public PositionDetailWindow()

@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// Lists virtual owners. The bottom tabs show linked owners and the log of the checked one.
     /// </summary>
     [Htmlayout.Window(View = "setting/basic/goods_owner/virtual_goods_owner.html",
-                        Style = Htmlayout.Style.WS_DEFAULT, //生成对话框
+                        Style = Htmlayout.Style.WS_OVERLAPPEDWINDOW, //生成对话框
                         Title = "虚拟货主管理", Width = 900, Height = 650)]
     public class VirtualGoodsOwnerWindow : BaseWindow<Object>
     {

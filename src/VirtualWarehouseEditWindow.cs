@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     [Window(
     View = "setting/basic/warehouse/virtual_warehouse_detail.html",
     Title = "虚拟仓设置",
-    Style = Style.VISIBLE | Style.CLOSEABLE | Style.MINIMIZED,
+    Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZE,
     Width = 900,
     Height = 650)]
     partial class VirtualWarehouseEditWindow : BaseWindow<Dictionary<string, object>>

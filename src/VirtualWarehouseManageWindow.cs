@@ -5,7 +5,7 @@ using RaldeRix.Control;
 namespace RaldeRix.Control
 {
     [Window(View = "setting/basic/warehouse/virtual_warehouse_mgr.html",
-    Style = Style.VISIBLE | Style.CLOSEABLE | Style.MINIMIZED,
+    Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZE,
     Title = "仓库管理",
     Width = 900,
     Height = 600)]

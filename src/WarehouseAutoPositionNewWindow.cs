@@ -48,8 +48,8 @@ namespace RaldeRix.Control
             }
 
             // The picker writes its result back into the same dictionary, which is read here after
-            // RetOK.
-            if (this.DoModal<PositionSelectWindow, Dictionary<string, Object>>(null, parms) == RetOK)
+            // IDOK.
+            if (this.DoModal<PositionSelectWindow, Dictionary<string, Object>>(null, parms) == IDOK)
             {
                 Q("[field='position_id']").SetValue(parms["position_id"], true);
                 Q("[field='position_no']").SetValue(parms["position_no"], true);
@@ -70,7 +70,7 @@ namespace RaldeRix.Control
                 parms.Add("warehouse_id", warehouseId);
             }
 
-            if (this.DoModal<ZoneSelectWindow, Dictionary<string, Object>>(null, parms) == RetOK)
+            if (this.DoModal<ZoneSelectWindow, Dictionary<string, Object>>(null, parms) == IDOK)
             {
                 Q("[field='zone_id']").SetValue(parms["zone_id"], true);
                 Q("[field='zone_no']").SetValue(parms["zone_no"], true);
@@ -123,7 +123,7 @@ namespace RaldeRix.Control
                 return;
             }
 
-            this.EndDialog(RetOK);
+            this.EndDialog(IDOK);
         }
 
     }

@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// 自动化仓储任务管理
     /// </summary>
     [Window(View = "stock/stock_warehouse_auto_mgr/warehouse_auto_task.html", Title = "自动化仓储任务管理",
-                  Style = Style.WS_SIZEBOX | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_MAIN,
+                  Style = Style.WS_THICKFRAME | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_OVERLAPPEDWINDOW,
                   Width = 1024, Height = 768)]
     class WarehouseAutoTaskWindow : BaseWindow<Dictionary<string, object>>
     {

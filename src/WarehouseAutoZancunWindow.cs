@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// 自动化仓储暂存区关联
     /// </summary>
     [Window(View = "stock/stock_warehouse_auto_mgr/warehouse_auto_zancun.html", Title = "自动化仓储暂存货位",
-                  Style = Style.WS_SIZEBOX | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_MAIN,
+                  Style = Style.WS_THICKFRAME | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_OVERLAPPEDWINDOW,
                   Width = 1024, Height = 768)]
     class WarehouseAutoZancunWindow : BaseWindow<object>
     {
@@ -32,7 +32,7 @@ namespace RaldeRix.Control
         {
             // Argument 0 opens the dialog in create mode; the whole list is refreshed so the new
             // row appears.
-            if (this.DoModal<WarehouseAutoPositionNewWindow, int>(null, 0) == RetOK)
+            if (this.DoModal<WarehouseAutoPositionNewWindow, int>(null, 0) == IDOK)
             {
                 Q("#position_info").Xcall("refresh");
             }
@@ -53,7 +53,7 @@ namespace RaldeRix.Control
             }
             int recId = (int)el.RecId();
 
-            if (this.DoModal<WarehouseAutoPositionNewWindow, int>(null, recId) == RetOK)
+            if (this.DoModal<WarehouseAutoPositionNewWindow, int>(null, recId) == IDOK)
             {
                 // After an edit, only the checked row is rebound from its rec_id, keeping the list
                 // position and selection.

@@ -7,7 +7,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(Title = "选仓优先级", View = "setting/strategy/warehouse/warehouse_policy_priority.html", Style = Style.SYSINFO | Style.HIDE | Style.SINGULAR, Width = 1024, Height = 768)]
+    [Window(Title = "选仓优先级", View = "setting/strategy/warehouse/warehouse_policy_priority.html", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class WarehousePolicyPriorityWindow : BaseWindow<Object>
     {
         protected override void OnLoad()

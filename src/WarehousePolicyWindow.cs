@@ -5,7 +5,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(Title = "选仓策略", View = "setting/strategy/warehouse/warehouse_policy.html", Style = Style.SYSINFO | Style.SINGULAR | Style.HIDE, Width = 700, Height = 600)]
+    [Window(Title = "选仓策略", View = "setting/strategy/warehouse/warehouse_policy.html", Style = Style.WS_OVERLAPPED, Width = 700, Height = 600)]
     class WarehousePolicyWindow : BaseWindow<Object>
     {
         /// <summary>

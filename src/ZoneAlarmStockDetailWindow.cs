@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Edits one alarm stock row; args is the record id, and 0 means a new row.
     /// </summary>
-    [Window(View = "setting/basic/zone_alarm/zone_alarm_stock_detail.html", Title = "添加警戒库存", Width = 400, Height = 450, Style = Style.WINDOW_RESIZABLE)]
+    [Window(View = "setting/basic/zone_alarm/zone_alarm_stock_detail.html", Title = "添加警戒库存", Width = 400, Height = 450, Style = Style.WS_THICKFRAME)]
     class ZoneAlarmStockDetailWindow : BaseWindow<int>
     {
         /// <summary>

@@ -6,7 +6,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// A zone picker; the caller's args dictionary doubles as the output for the chosen zone.
     /// </summary>
-    [Window(View = "setting/basic/zone_alarm/zone_select.html", Title = "选择货区", Width = 900, Height = 600, Style = Style.WINDOW_RESIZABLE)]
+    [Window(View = "setting/basic/zone_alarm/zone_select.html", Title = "选择货区", Width = 900, Height = 600, Style = Style.WS_THICKFRAME)]
     class ZoneSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

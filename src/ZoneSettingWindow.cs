@@ -10,7 +10,7 @@ namespace RaldeRix.Control
 	/// <summary>
 	/// Create or edit a zone; an existing zone is identified by a nonzero "zoneId" argument.
 	/// </summary>
-	[Window(View = "setting/basic/position/zone_detail.html", Title = "货区", Style = WindowStyle.EFFECT_ALPHA_BLEND | WindowStyle.FIXED, Width = 500, Height = 450)]
+	[Window(View = "setting/basic/position/zone_detail.html", Title = "货区", Style = Style.WS_OVERLAPPED, Width = 500, Height = 450)]
 	class ZoneSettingWindow : BaseWindow<Dictionary<string, object>>
 	{
 		private bool gIsDisabled;

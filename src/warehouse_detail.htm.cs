@@ -1,10 +1,8 @@
 using CommonUtil;
 using Htmlayout;
-using HtmlLayoutEx;
 using System;
 using System.Collections.Generic;
 using RaldeRix.Model;
-using RaldeRix.UI;
 
 namespace RaldeRix.Control
 {

@@ -1,7 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using RaldeRix.UI;
-using HtmlLayoutEx;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control

@@ -2,8 +2,6 @@ using CommonUtil;
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using RaldeRix.UI;
-using HtmlLayoutEx;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using RaldeRix.UI;
-using HtmlLayoutEx;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control

@@ -18,6 +18,23 @@ namespace CommonUtil
             target = Marshal.GetObjectForIUnknown(dispatch);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        static extern IntPtr InternalCreateObject(string progid);
+
+        /// <summary>
+        /// An automation object that the host makes by its ProgID ("new:Excel.Application" makes a
+        /// new instance), or null when none can be made (the program is not installed).
+        /// </summary>
+        public static dynamic CreateObject(string progid)
+        {
+            IntPtr p = InternalCreateObject(progid);
+            if (p == IntPtr.Zero)
+                return null;
+            var obj = new DynamicScriptObject(p);
+            Marshal.Release(p);
+            return obj;
+        }
+
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {
             result = target.GetType().InvokeMember(binder.Name, BindingFlags.InvokeMethod, null, target, args);

@@ -30,5 +30,12 @@ namespace CommonUtil
         public extern static string GetAppVersion();
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppPushHost();
+
+        /// <summary>
+        /// The host's open-file dialog: the chosen file's path, or null when cancelled. The filter
+        /// is "label|pattern;...|".
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string GetOpenFile(IntPtr hwnd, string filter);
     }
 }
