@@ -687,6 +687,10 @@ namespace RaldeRix.Control {
             // Takes the checked row of the list; its record id becomes the chosen position.
             Element tr = Q("#position_list>tr:checked");
             args["position_id"] = tr.RecId();
+            // Callers also read the position's number and warehouse, and the checked rows' ids.
+            args["position_no"] = tr.Field("position_no").StringValue;
+            args["warehouse_id"] = tr.GetData("warehouse_id", 0);
+            args["position_ids"] = Q("#position_list").SelectedRowsId(false);
             EndDialog(1);
         }
     }
