@@ -31,6 +31,8 @@ namespace RaldeRix.Control
             }
             args["separator_index"] = group;
             args["src_tids"] = src_tids;
+            // Callers that stage the values read them as a list.
+            args["params_list"] = src_tids.ToString().Split(new[] { '\r', '\n', ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
             this.EndDialog(1);
         }
 

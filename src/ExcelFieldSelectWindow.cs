@@ -14,9 +14,9 @@ namespace RaldeRix.Control
             SetTitle("选择EXCEL中“" + args["field"] + "”列");
             int firstValue = 0;
             Element optiongroup = Q("#selector > popup > optgroup");
-            // args must hold "options" as a list of dictionaries keyed 0 and 1; each entry's key 0
-            // is the option value and key 1 its visible text.
-            foreach (Dictionary<int, string> element in (List<Dictionary<int, string>>)args["options"])
+            // args must hold "options" as a list of pairs; each entry's item 0 is the option value
+            // and item 1 its visible text.
+            foreach (object[] element in (List<object>)args["options"])
             {
                 // The first entry's text is parsed into firstValue; later entries cannot replace
                 // it unless that parse yields 0.

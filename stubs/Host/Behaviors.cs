@@ -116,6 +116,10 @@ namespace Host
             var rows = Server.Rows(Server.Remote, null, source.Command, source.Args);
             var header = e.Children.Where(c => c.LocalName == "tr").Take(FixedRows(e)).LastOrDefault();
             var columns = header == null ? new List<string>() : header.Children.Select(c => c.GetAttribute("field")).Where(f => f != null).ToList();
+            // A header cell marked editor="TYPE" makes that column's cells edits of TYPE (or a
+            // select), holding the row's value, as the list's editable columns did.
+            var editors = header == null ? new Dictionary<string, string>() : header.Children.Where(c => c.GetAttribute("field") != null && c.HasAttribute("editor"))
+                .ToDictionary(c => c.GetAttribute("field"), c => c.GetAttribute("editor"));
             foreach (var tr in Rows(e))
                 tr.Remove();
             foreach (var row in rows)
@@ -128,15 +132,30 @@ namespace Host
                 // The values that no column shows ride on the row as data-NAME (Element.GetData).
                 foreach (var key in row.Keys.Where(k => !names.Contains(k, StringComparer.OrdinalIgnoreCase) && k != "rec_id"))
                     tr.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
+                var edits = new List<KeyValuePair<IElement, object>>();
                 foreach (var name in names)
                 {
                     var td = e.Owner.CreateElement("td");
-                    td.SetAttribute("field", name);
                     object v;
+                    string editor;
+                    if (editors.TryGetValue(name, out editor))
+                    {
+                        var edit = e.Owner.CreateElement(editor == "select" ? "select" : "edit");
+                        if (editor != "select")
+                            edit.SetAttribute("type", editor);
+                        edit.SetAttribute("field", name);
+                        td.AppendChild(edit);
+                        tr.AppendChild(td);
+                        edits.Add(new KeyValuePair<IElement, object>(edit, row.TryGetValue(name, out v) ? v : null));
+                        continue;
+                    }
+                    td.SetAttribute("field", name);
                     td.TextContent = row.TryGetValue(name, out v) && v != null ? Convert.ToString(v) : "";
                     tr.AppendChild(td);
                 }
                 e.AppendChild(tr);
+                foreach (var edit in edits)
+                    Dom.SetValue(Dom.Handle(edit.Key), edit.Value);
             }
         }
 
