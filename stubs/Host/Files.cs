@@ -48,8 +48,10 @@ namespace Host
             }));
             Native.Icall("CommonUtil.DynamicScriptObject::InternalCreateObject", new CreateObjectFn(progid =>
                 S(progid) == "new:Excel.Application" ? Marshal.GetIDispatchForObject(new ExcelApplication()) : IntPtr.Zero));
+            // The call is noted (HOST) as before, then the export is written.
             Native.Icall("Htmlayout.Window::ExportListView", new ExportListFn((self, sel, fromUI) =>
             {
+                Shell.Print("HOST Htmlayout.Window::ExportListView");
                 var table = Dom.Get(Dom.FindFirst(Shell.H((Window)Native.Obj(self)), S(sel)));
                 if (table == null)
                     return false;
@@ -60,6 +62,7 @@ namespace Host
             }));
             Native.Icall("Htmlayout.Window::ExportBySQL", new ExportSqlFn((self, sql, selectField, p0, p1, p2, p3) =>
             {
+                Shell.Print("HOST Htmlayout.Window::ExportBySQL");
                 var ps = new[] { p0, p1, p2, p3 }.Select(Native.Obj).Where(p => p != null).ToArray();
                 var rs = Server.Rows(Server.Remote, null, S(sql), ps);
                 var rows = new List<List<string>>();
