@@ -19,6 +19,7 @@ namespace Host
         delegate IntPtr ProgIdFn(IntPtr progid);
         [return: MarshalAs(UnmanagedType.I1)] delegate bool ExportFn(IntPtr self, IntPtr selector, [MarshalAs(UnmanagedType.I1)] bool fromUI);
         delegate void SetCfgFn(IntPtr name, IntPtr value);
+        [return: MarshalAs(UnmanagedType.I1)] delegate bool ExportSqlFn(IntPtr self, IntPtr sql, [MarshalAs(UnmanagedType.I1)] bool selectField, IntPtr p0, IntPtr p1, IntPtr p2, IntPtr p3);
 
         static readonly Queue<string> answers = new Queue<string>();
 
@@ -62,6 +63,21 @@ namespace Host
             // No other program runs here to attach to.
             Native.Icall("CommonUtil.DynamicScriptObject::InternalGetObject", new ProgIdFn(progid => IntPtr.Zero));
             Native.Icall("Htmlayout.Window::ExportListView", new ExportFn((self, selector, fromUI) => Export((Window)Native.Obj(self), S(selector))));
+            // The rows that the server answers to the export's query, header first, as CSV.
+            Native.Icall("Htmlayout.Window::ExportBySQL", new ExportSqlFn((self, sql, selectField, p0, p1, p2, p3) =>
+            {
+                Shell.Print("HOST Htmlayout.Window::ExportBySQL");
+                var ps = new[] { p0, p1, p2, p3 }.Select(Native.Obj).Where(p => p != null).ToArray();
+                var rs = Server.Rows(Server.Remote, null, S(sql), ps);
+                var lines = new List<string>();
+                if (rs.Count > 0)
+                    lines.Add(Csv(rs[0].Keys));
+                lines.AddRange(rs.Select(row => Csv(row.Values.Take(row.Count).Select(v => Convert.ToString(v)))));
+                var file = Next() ?? Path.Combine(Path.GetTempPath(), "wms-export-" + Guid.NewGuid().ToString("N") + ".csv");
+                File.WriteAllLines(file, lines, Encoding.UTF8);
+                Shell.Print("EXPORT " + file + " " + rs.Count);
+                return true;
+            }));
             Native.Icall("RaldeRix.Model.Cache::SetCfg", new SetCfgFn((name, value) => Settings[S(name)] = S(value)));
         }
 
