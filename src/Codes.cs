@@ -28,4 +28,184 @@ namespace RaldeRix.Control
         LOT_EMS, LOT_ZJS, LOT_ZTO, LOT_HTKY, LOT_UC, LOT_STO, LOT_YTO, LOT_TTKDEX, LOT_QFKD, LOT_SF,
         LOT_POSTB, LOT_YUNDA, LOT_JBD, LOT_GTO, LOT_FAST, LOT_EYB, LOT_DBKD, LOT_ANKD,
     }
+
+    // Code sets of the stock screens (queries, loans, transfers, defect transfers). As above, the
+    // server's numbers are not in these sources: the members keep their declaration order, but
+    // where the callers say more (a flag mask, a yes/no flag, "OUT equals 0").
+
+    /// <summary>
+    /// Kind of order that images are kept for (stock_order_correlate_img_get).
+    /// </summary>
+    enum StockOrderType
+    {
+        STO_ORDER_TYPE_BATCH,
+    }
+
+    /// <summary>
+    /// Source of an order note (common_order_note_get).
+    /// </summary>
+    enum NoteSource
+    {
+        SOURCE_STOCK_LOAN,
+    }
+
+    /// <summary>
+    /// Side of a loan: what goes out (lent) and what comes in (borrowed). OUT is 0, as the loan
+    /// screen's clear button reads it.
+    /// </summary>
+    enum INOUT_TYPE
+    {
+        OUT,
+        IN,
+    }
+
+    /// <summary>
+    /// Kind of goods line: the real goods (against a virtual one).
+    /// </summary>
+    enum SHIP_ORDER_TYPE
+    {
+        TYPE_REAL,
+    }
+
+    /// <summary>
+    /// A yes/no flag of a goods spec (is_sn_enable ...).
+    /// </summary>
+    enum GOODS_EXIST_BOOL
+    {
+        GOODS_EXIST_BOOL_FALSE,
+        GOODS_EXIST_BOOL_TRUE,
+    }
+
+    /// <summary>
+    /// What is done with an imported detail line.
+    /// </summary>
+    enum LIST_MODE
+    {
+        INSERT,
+        UPDATE,
+        DELETE,
+    }
+
+    /// <summary>
+    /// The code of a saved list: 0 is no error.
+    /// </summary>
+    enum ERROR_LIST
+    {
+        LIST_OK,
+    }
+
+    /// <summary>
+    /// The error code of a loan line: 0 is no error.
+    /// </summary>
+    enum ERROR_CODE
+    {
+        STOCK_LOAN_OK,
+    }
+
+    /// <summary>
+    /// Kind of warehouse zone whose positions are listed.
+    /// </summary>
+    enum ZONE_TYPE
+    {
+        WAREHOUSE_TYPE_NORMAL,
+    }
+
+    /// <summary>
+    /// Status of a defect transfer: a submitted one and later ones are no longer edited.
+    /// </summary>
+    enum WMS_STOCK_DEFECTT_TRANSFER_STATUS
+    {
+        OPEN_ORDER,
+        ALLOCATED,
+        SUBMIT,
+    }
+
+    /// <summary>
+    /// Direction of a defect transfer.
+    /// </summary>
+    enum STOCK_DEFECT_TRANSFER_TYPE
+    {
+        AVAILABLE_TO_DEFECT,
+        DEFECT_TO_AVAILABLE,
+    }
+
+    /// <summary>
+    /// Kind of warehouse position.
+    /// </summary>
+    enum WAREHOUSE_POSITION_TYPE
+    {
+        TEMP_POSITION,
+        ONE_PICK,
+        MULTI_PICK,
+    }
+
+    /// <summary>
+    /// Kinds of barcode a lookup matches: bits of a mask that the callers add up.
+    /// </summary>
+    enum BARCODE_BY_BOX
+    {
+        GLODS_BARCODE_BY_SPEC = 1,
+        GLODS_BARCODE_BY_SUITE = 2,
+    }
+
+    /// <summary>
+    /// How a single spec's stock is looked up (stock_spec_select_mode_single).
+    /// </summary>
+    enum SPEC_SELECT_MODE
+    {
+        BY_POSITION,
+    }
+
+    /// <summary>
+    /// The error code of a defect transfer line: 0 is no error.
+    /// </summary>
+    enum SpecDeffctError
+    {
+        NO_ERR,
+    }
+
+    /// <summary>
+    /// Kind of order whose stock log is read (stock_inout_log_get_by_order).
+    /// </summary>
+    enum StockLogFormType
+    {
+        StockTransfer,
+    }
+
+    /// <summary>
+    /// Kind of order a note belongs to.
+    /// </summary>
+    enum ServiceCaseType
+    {
+        调拨单,
+    }
+
+    /// <summary>
+    /// Status of a transfer order.
+    /// </summary>
+    enum OrderState
+    {
+        未审核,
+        需审核,
+        审核未通过,
+        等待接收,
+        取消未通过,
+        发货未通过,
+    }
+
+    /// <summary>
+    /// Kind of order a refund or fee is for.
+    /// </summary>
+    enum RefundType
+    {
+        Transfer,
+    }
+
+    /// <summary>
+    /// Kind of counterpart (a customer, a logistics company...).
+    /// </summary>
+    enum CustomerType
+    {
+        Logistics,
+    }
 }

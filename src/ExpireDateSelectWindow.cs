@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Picks an expiry date and position for a spec; the chosen values are returned through args.
     /// </summary>
-    [Window(View = "common/select_expire_date.html", Title = "选择有效期", Style = Style.STYLE_RESIZEABLE | Style.STYLE_TITLEBAR | Style.STYLE_CENTER, Width = 1024, Height = 800)]
+    [Window(View = "common/select_expire_date.html", Title = "选择有效期", Style = Style.WS_THICKFRAME | Style.WS_CAPTION, Width = 1024, Height = 800)]
     class ExpireDateSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

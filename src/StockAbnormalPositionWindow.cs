@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// Lists abnormal storage locations using only the filter-bar values and runs a search as soon
     /// as it opens.
     /// </summary>
-    [Window(View = "stock/stock_mgr/stock_abnormal_position.html", Title = "异常货位", Style = WINDOW_STYLE.WS_CHROME | WINDOW_STYLE.WS_TOPMOST, Width = 1500, Height = 800)]
+    [Window(View = "stock/stock_mgr/stock_abnormal_position.html", Title = "异常货位", Style = Style.WS_OVERLAPPED, Width = 1500, Height = 800)]
     public class StockAbnormalPositionWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using HtmlUtil;
 using System.Collections.Generic;
 using RaldeRix.Model;
 
@@ -10,7 +9,7 @@ namespace RaldeRix.Control
     /// [页面] 批次管理
     /// </summary>
     [Window(View = "stock/stock_batch/stock_batch_query.html", Title = "批次管理", Width = 1024, Height = 768, 
-        Style = Htmlayout.Style.WS_RESIZEABLE | Htmlayout.Style.WS_THIN_SYSTEM_WND)]
+        Style = Htmlayout.Style.WS_THICKFRAME)]
     class StockBatchQueryWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -79,7 +78,7 @@ namespace RaldeRix.Control
             }
             // The selected ids are loaded into a temporary import table first; the disable
             // procedure takes no arguments and acts on that table.
-            DB.Exec("sys_import_tmp", recId.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(recId));
             DB.Exec("stock_goods_batch_disable");
             Alert("停用成功", false, "旺店通WMS");
             Q("#batch_list").Xcall("refresh");
@@ -97,7 +96,7 @@ namespace RaldeRix.Control
                 return;
             }
             // Same two-step order as disabling: fill the temporary table, then run the procedure.
-            DB.Exec("sys_import_tmp", recId.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(recId));
             DB.Exec("stock_goods_batch_recover");
             Alert("恢复成功", false, "旺店通WMS");
             Q("#batch_list").Xcall("refresh");

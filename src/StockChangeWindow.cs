@@ -13,8 +13,7 @@ namespace RaldeRix.Control
     /// Stock movement history for one goods spec, split into inbound, outbound and all tabs.
     /// </summary>
     [Window(View = "stock/stock_mgr/stock_change.html", Title = "库存变化",
-    Style = SystemWindowStyles.WS_CHROME | SystemWindowStyles.WS_HASCLOSE
-        | SystemWindowStyles.WS_POPUPWINDOW | SystemWindowStyles.WS_CENTER,
+    Style = Style.WS_SYSMENU | Style.WS_POPUPWINDOW,
     Width = 1200, Height = 600)]
     internal class StockChangeWindow : BaseWindow<Dictionary<string, object>>
     {
@@ -79,7 +78,7 @@ namespace RaldeRix.Control
         {
         }
 
-        [Click(Selector = "#btn_search")]
+        [Click("#btn_search")]
         private void OnClickSearch()
         {
             string queryParams = this.ToQueryParam(".flat_bar", "[qp]");
@@ -88,7 +87,7 @@ namespace RaldeRix.Control
             this.BindTab("#bottom_tabs", OnBindTab, queryParams);
         }
 
-        [Expanded(Selector = "#bottom_tabs")]
+        [Expanded("#bottom_tabs")]
         private void OnBottomTabsSwitch()
         {
             this.OnClickSearch();
@@ -125,7 +124,7 @@ namespace RaldeRix.Control
             Q(target).DbPageBind("stock_change_history_query", queryParams);
         }
 
-        [DblClickTR(Selector ="#stock_in_change_list,#stock_out_change_list,#stock_all_change_list")]
+        [DblClickTR("#stock_in_change_list,#stock_out_change_list,#stock_all_change_list")]
         private void OnDclickStockChange()
         {
             Element panel = Q(".panel[selected]");
@@ -170,7 +169,7 @@ namespace RaldeRix.Control
             }
         }
 
-        [SelectChanged(Selector="#owner_list,#sel_warehouse_list")]
+        [SelectChanged("#owner_list,#sel_warehouse_list")]
         private void OnOwnerWarehouseChange()
         {
             OnClickSearch();

@@ -5,7 +5,6 @@ using CommonUtil;
 using RaldeRix.Model;
 using RaldeRix.Service;
 using System.Text.RegularExpressions;
-using RaldeRix.Dialog;
 using System.Linq;
 
 namespace RaldeRix.Control {

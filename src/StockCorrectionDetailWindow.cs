@@ -1,9 +1,8 @@
 using Htmlayout;
-using RaldeRix.Dialog;
 using RaldeRix.Model;
 namespace RaldeRix.Control
 {
-    [Window(Title = "纠错单明细", View = "stock/stock_correction/stock_correction_detail.html", Style = Style.TITLEBAR | Style.ALERT | Style.ESC_TO_CLOSE, Width = 960, Height = 640)]
+    [Window(Title = "纠错单明细", View = "stock/stock_correction/stock_correction_detail.html", Style = Style.WS_CAPTION | Style.WS_POPUPWINDOW, Width = 960, Height = 640)]
     internal class StockCorrectionDetailWindow : BaseWindow<object>
     {
         protected override void OnLoad()

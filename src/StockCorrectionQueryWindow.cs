@@ -6,7 +6,7 @@ using CommonUtil;
 
 namespace RaldeRix.Control
 {
-    [Window(Title = "纠错单管理", View = "stock/stock_correction/stock_correction_query.html", Style = Style.WIN_STYLE_DEFAULT_MODAL, Width = 960, Height = 640)]
+    [Window(Title = "纠错单管理", View = "stock/stock_correction/stock_correction_query.html", Style = Style.WS_DLGFRAME, Width = 960, Height = 640)]
     class StockCorrectionQueryWindow : BaseWindow<Dictionary<string, Object>>
     {
         private ErrorListWindow errorWin;

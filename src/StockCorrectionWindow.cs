@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using RaldeRix.Model;
 
 using Htmlayout;
-using Htmlayout.Graphics;
 using CommonUtil;
 using RaldeRix.Service;
 
@@ -14,7 +13,7 @@ namespace RaldeRix.Control
     /// owner_id, and holding stockout_id switches both the info query and the save procedure to the
     /// sales variant.
     /// </summary>
-    [Window(View = "stock/stock_mgr/stock_correction.html", Title = "批次有效期纠错", Style = WINDOW_STYLE.WS_CHROME | WINDOW_STYLE.WS_TOPMOST, Width=1100, Height =400)]
+    [Window(View = "stock/stock_mgr/stock_correction.html", Title = "批次有效期纠错", Style = Style.WS_OVERLAPPED, Width=1100, Height =400)]
     class StockCorrectionWindow : BaseWindow<Dictionary<string, object>>
     {
         private int ownerId;

@@ -17,9 +17,7 @@ namespace RaldeRix.Control
     /// warehouse.
     /// </summary>
     [Window(View = "stock/stock_mgr/stock_detail.html", Title = "库存详情",
-    Style = SystemWindowStyles.WS_CHROME | SystemWindowStyles.WS_HASMINISIZE
-        | SystemWindowStyles.WS_HASMAXSIZE | SystemWindowStyles.WS_HASCLOSE
-        | SystemWindowStyles.WS_SIZEBOX | SystemWindowStyles.WS_CENTER,
+    Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_SYSMENU | Style.WS_THICKFRAME,
     Width = 1024, Height = 768)]
     internal class StockDetailQueryWindow : BaseWindow<object>
     {
@@ -30,7 +28,7 @@ namespace RaldeRix.Control
             OnClickSearch();
         }
 
-        [GotFocus(Selector=".more_search  [delay_fill]")]
+        [GotFocus(".more_search  [delay_fill]")]
         private void OnLoadGoodsSpecProp(Element e)
         {
             // Fills the delayed dropdown on first focus, with a delay 50 above its src attribute.
@@ -42,7 +40,7 @@ namespace RaldeRix.Control
 
         }
 
-        [SelectChanged(Selector = "#warehouse_id")]
+        [SelectChanged("#warehouse_id")]
         private void OnWarehouseChange()
         {
             // Stores the choice so the next opening of the window starts on the same warehouse.
@@ -59,7 +57,7 @@ namespace RaldeRix.Control
             Q("#total_defect").SetValue(rowSum["total_defect_num"]);
         }
 
-        [ClickTR(Selector="#all_goods_list")]
+        [ClickTR("#all_goods_list")]
         private void OnClickGoodsList()
         {
             Element e = Q("#all_goods_list>tr:checked");
@@ -78,7 +76,7 @@ namespace RaldeRix.Control
             this.BindTab("#bottom_tabs", OnBindTab, specId, warehouseId, ownerId, picUrl);
         }
 
-        [Expanded(Selector = "#bottom_tabs")]
+        [Expanded("#bottom_tabs")]
         private void OnBottomTabsSwitch()
         {
             this.OnClickGoodsList();
@@ -105,7 +103,7 @@ namespace RaldeRix.Control
             }
         }
 
-        [Click( Selector="#btn_search")]
+        [Click("#btn_search")]
         private void OnClickSearch()
         {
             if (Q("#stock_num[invalid],#available_num[invalid]") != null)
@@ -121,7 +119,7 @@ namespace RaldeRix.Control
             OnTotalInit(queryParams);
         }
 
-        [Command(Selector = "#mnu_stock_change")]
+        [Command("#mnu_stock_change")]
         private void OnCommandStockChange()
         {
             Element e = Q("#all_goods_list > tr:checked");

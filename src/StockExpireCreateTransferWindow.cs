@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     [Window(
     View = "stock/stock_expire/stock_expire_create_transfer.html",
     Title = "快速调拨",
-    Style = Style.VISIBLE | Style.CLOSEABLE | Style.MINIMIZED,
+    Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZE,
     Width = 360,
     Height = 340)]
     partial class StockExpireCreateTransferWindow : BaseWindow<Dictionary<string, object>>

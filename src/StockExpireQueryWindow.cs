@@ -1,5 +1,4 @@
 using Htmlayout;
-using HtmlUtil;
 using RaldeRix.Model;
 using RaldeRix.Service; 
 
@@ -8,7 +7,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// [页面] 到期查询
     /// </summary>
-    [Window(View = "stock/stock_expire/stock_expire_query.html", Title = "到期查询", Width = 1024, Height = 768, Style = Htmlayout.Style.WS_RESIZEABLE | Htmlayout.Style.WS_THIN_SYSTEM_WND)]
+    [Window(View = "stock/stock_expire/stock_expire_query.html", Title = "到期查询", Width = 1024, Height = 768, Style = Htmlayout.Style.WS_THICKFRAME)]
     class StockExpireQueryWindow : BaseWindow<object>
     {
         protected override void OnLoad()

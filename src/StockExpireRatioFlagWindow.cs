@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(View = "stock/stock_expire/stock_expire_ratio_flag.html",
     Title = "到期比例标记",
-    Style = Style.VISIBLE | Style.CLOSEABLE | Style.MINIMIZED,
+    Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZE,
     Width = 1000,
     Height = 580)]
     public partial class StockExpireRatioFlagWindow : BaseWindow<object>

@@ -1,8 +1,6 @@
 using System.Windows.Forms;
 using RaldeRix.Model;
-using ClientControl;
 using Htmlayout;
-using HtmlLayout.Model;
 using System.Collections.Generic;
 using CommonUtil;
 

@@ -34,7 +34,7 @@ namespace RaldeRix.Control
             long batchId = tr.RecId();
             // The editor dialog gets the batch id, and the list is refreshed only when it closes
             // with Success.
-            if (DoModal<StockGoodsBatchNewWindow, long>(null, batchId) == (int)BaseWindow.Result.Success)
+            if (DoModal<StockGoodsBatchNewWindow, long>(null, batchId) == IDOK)
             {
                 Q("#batch_list").Xcall("refresh");
             }

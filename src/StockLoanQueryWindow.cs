@@ -3,16 +3,14 @@ namespace RaldeRix.Control
     using RaldeRix.Model;
     using Htmlayout;
     using System.Collections.Generic;
-    using Htmlayout.Aspects;
     using CommonUtil;
-    using RaldeRix.Dialog;
     using ZedGraph;
 
     /// <summary>
     /// 借调单列表
     /// </summary>
-    [Window(Title = "借调单管理", View = "stock/stock_transfer/stock_loan_query.html", Style = Style.POPUP | Style.CENTER |
-        Style.TITLEBAR, Width = 960, Height = 640)]
+    [Window(Title = "借调单管理", View = "stock/stock_transfer/stock_loan_query.html", Style = Style.WS_POPUPWINDOW |
+        Style.WS_CAPTION, Width = 960, Height = 640)]
     class StockLoanQueryWindow : BaseWindow<Dictionary<string, object>>
     { 
         /// <summary>
@@ -513,7 +511,7 @@ namespace RaldeRix.Control
     /// 导出借调单明细窗口
     /// </summary>
     [Window(View = "stock/stock_transfer/export_loan_detail.html", Title = "导出借调单明细",
-        Style = Htmlayout.Style.POPUP | Htmlayout.Style.TITLEBAR | Htmlayout.Style.CENTER, Width = 900, Height = 600)]
+        Style = Htmlayout.Style.WS_POPUPWINDOW | Htmlayout.Style.WS_CAPTION, Width = 900, Height = 600)]
     public class ExportLoanDetailWindow : BaseWindow<Dictionary<string,object>>
     {
         public ExportLoanDetailWindow() { }

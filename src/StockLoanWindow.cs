@@ -3,8 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using RaldeRix.Model;
+using static RaldeRix.Model.Cache;
 using RaldeRix.Service;
-using RaldeRix.Model.Cache;
 using CommonUtil;
 
 namespace RaldeRix.Control
@@ -148,7 +148,7 @@ namespace RaldeRix.Control
                 }
 
                 //显示窗口
-                ShowWindow((int)ShowWindowCommands.SW_SHOWMAXIMIZED);
+                ShowWindow(SW_SHOWMAXIMIZED);
             }
             else
             {
@@ -604,7 +604,7 @@ namespace RaldeRix.Control
 
             // The picker fills the return values (position_no, position_id, and for the lending
             // side expire_date and batch_id) into ret, which is passed in by reference.
-            if (DoModal<PositionSelectWindow, Dictionary<String, Object>>(null, ret) == (int)ACTION.ACTION_SELECT)
+            if (DoModal<PositionSelectWindow, Dictionary<String, Object>>(null, ret) == IDOK)
             {
                 //借出的话弹出的数据为详细库存
                 if (table == Q("#out_list"))
@@ -671,7 +671,7 @@ namespace RaldeRix.Control
                 {"defect", tr.GetData("defect", 0)},
                 {"warehouse_id",outWarehouseId}
             };
-            if (DoModal<ExpireDateSelectWindow, Dictionary<string, Object>>(null, ret) == (int)ACTION.ACTION_SELECT)
+            if (DoModal<ExpireDateSelectWindow, Dictionary<string, Object>>(null, ret) == IDOK)
             {
                 // 重置该行该字段内容
                 tr.SetData("expire_date", ret["expire_date"]).SetData("position_id", ret["position_id"]).SetAttr("changed", "1");
@@ -1104,13 +1104,13 @@ namespace RaldeRix.Control
             if (inoutType == (int)INOUT_TYPE.OUT)
             {
                 ret["show_mode"] = true;
-                if (DoModal<WareSpecSelectWindow, Dictionary<String, Object>>(null, ret) != (int)ACTION.ACTION_SELECT) { return; }
+                if (DoModal<WareSpecSelectWindow, Dictionary<String, Object>>(null, ret) != IDOK) { return; }
                 OutAddSpecToList(ref ret);
             }
             else
             {
                 ret["mode"] = inoutType;
-                if (DoModal<GoodsSpecSelectWindow, Dictionary<String, Object>>(null, ret) != (int)ACTION.ACTION_SELECT) { return; }
+                if (DoModal<GoodsSpecSelectWindow, Dictionary<String, Object>>(null, ret) != IDOK) { return; }
                 InAddSpecToList(ref ret);
             }
         }
@@ -1631,7 +1631,7 @@ namespace RaldeRix.Control
             }
 
             // 批次选择
-            if (DoModal<BatchSelectWindow, Dictionary<String, Object>>(null, ret) == (int)ACTION.ACTION_SELECT)
+            if (DoModal<BatchSelectWindow, Dictionary<String, Object>>(null, ret) == IDOK)
             {
                 if (inoutType == (int)INOUT_TYPE.OUT)
                 {
@@ -2298,7 +2298,7 @@ namespace RaldeRix.Control
             // succeeds.
             if (this.args != null)
             {
-                this.EndDialog((int)ACTION.ACTION_SELECT);
+                this.EndDialog(IDOK);
             }
 
             // After a save in standalone mode the lists are cleared and the window is locked until

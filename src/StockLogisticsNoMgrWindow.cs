@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using HtmlUtil;
 using System.Collections.Generic;
 using RaldeRix.Model;
 
@@ -9,7 +8,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// [页面] 电子面单号管理
     /// </summary>
-    [Window(Title = "电子面单号管理", View = "stock_out/stockout_sales/stockout_eorder/stock_logistics_no_mgr.html", Style = Htmlayout.Style.WS_RESIZEABLE | Htmlayout.Style.WS_THIN_SYSTEM_WND, Width = 900, Height = 700)]
+    [Window(Title = "电子面单号管理", View = "stock_out/stockout_sales/stockout_eorder/stock_logistics_no_mgr.html", Style = Htmlayout.Style.WS_THICKFRAME, Width = 900, Height = 700)]
     class StockLogisticsNoMgrWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -45,7 +44,7 @@ namespace RaldeRix.Control
                 return;
             }
             List<long> recIds = Q("#logistics_no_list").SelectedRowsId();
-            DB.Exec("sys_import_tmp", recIds.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(recIds));
             // The same ids go into the temporary table and, joined by commas, into the external
             // cancel command, e.g. 7, 9 becomes "7,9".
             string rec_ids = string.Join(",", recIds);
@@ -85,7 +84,7 @@ namespace RaldeRix.Control
 
             List<long> recIds = Q("#logistics_no_list").SelectedRowsId();
             // The temporary table is filled before the void procedure that reads it runs.
-            DB.Exec("sys_import_tmp", recIds.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(recIds));
             DB.Exec("stock_logistics_no_set_invalid");
 
             RefreshSelectedTrades();

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using RaldeRix.Things;
+using static RaldeRix.Model.Cache;
 using RaldeRix.Model;
-using RaldeRix.Model.Cache;
 
 namespace RaldeRix.Control
 {
@@ -13,7 +12,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(Title = "移位单明细",
         View = "stock/stock_position_adjust/stock_position_adjust_detail.html",
-        Style = Style.CENTER_ON_PARENT | Style.RESIZEABLE | Style.MAXIMIZE_BOX, Width = 960, Height = 640)]
+        Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 960, Height = 640)]
     class StockPositionAdjustDetailWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -68,7 +67,7 @@ namespace RaldeRix.Control
             {
                 // The imported codes go into the import temp table first, because the query reads
                 // them from there when the more_* flag is 1.
-                DB.Exec("sys_import_tmp", msg["params_list"].Stringify());
+                DB.Exec("sys_import_tmp", JSON.Stringify(msg["params_list"]));
 				var query_params = ToQueryParam(".flat_bar", new Dictionary<string, object> { { search, 1 } }, "[qp]");
                 Q("#stock_position_adjust_detail_list").DbPageBind(
                 "stock_position_adjust_detail_query", query_params);

@@ -11,7 +11,7 @@ using RaldeRix.Service;
 
 namespace RaldeRix.Control
 {
-   [Window(View = "stock/stock_position_adjust/stock_position_adjust_query.html", Style = WindowSytle.BASIC_WINDOW, Width = 960, Height = 640, Title = "移位单管理")]
+   [Window(View = "stock/stock_position_adjust/stock_position_adjust_query.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640, Title = "移位单管理")]
    class StockPositionAdjustQueryWindow : BaseWindow<Dictionary<string, object>>
    {
       private ErrorListWindow errorWin;
@@ -190,7 +190,7 @@ namespace RaldeRix.Control
          };
 
          // The list is refreshed only when the editor closes with OK.
-         if (this.DoModal<StockPositionAdjustWindow, Dictionary<string, object>>(null, param) == DIALOG_OK)
+         if (this.DoModal<StockPositionAdjustWindow, Dictionary<string, object>>(null, param) == IDOK)
          {
             Q("#order_list").Xcall("refresh");
          }
@@ -396,7 +396,7 @@ namespace RaldeRix.Control
             {"type", 11}, { "orderId", orderId }
          };
 
-         if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == DIALOG_OK)
+         if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == IDOK)
          {
             // On OK the note editor is expected to have put noteCount into param. The row's cached
             // count is updated too, so selecting the row again shows the new value.
@@ -421,7 +421,7 @@ namespace RaldeRix.Control
             {"recId", selectedOrder.RecId()}, {"message", selectedOrder.Field("message").GetText()}
          };
          // Without "type" or "orderId", the editor gets only the existing note's id and text.
-         if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == DIALOG_OK)
+         if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == IDOK)
          {
             Q("#note_list").Xcall("refresh");
          }
@@ -508,7 +508,7 @@ namespace RaldeRix.Control
                      Other = print_sort_type,
                      GetPrintData = (doc, orders, sort) => GetStockPositionAdjustData(orders, doc, sort),
                   };
-                  if (this.DoModal<PrintPreviewWindow, PrintPreviewParams>(null, param) != DIALOG_OK)
+                  if (this.DoModal<PrintPreviewWindow, PrintPreviewParams>(null, param) != IDOK)
                      return;
                }
                // A preview closed with OK falls through to a real print with the same template.

@@ -6,7 +6,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock/stock_position_adjust/stock_position_adjust.html", Style = WS.POPUP | WS.CHILD | WS.VISIBLE | WS.CAPTION | WS.SIZEBOX | WS.SYSMENU | WS.MAXIMIZEBOX,
+    [Window(View = "stock/stock_position_adjust/stock_position_adjust.html", Style = Style.WS_POPUP | Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX,
     Title = "移位开单", Width = 1200, Height = 640)]
     class StockPositionAdjustWindow : BaseWindow<Dictionary<string, object>>
     {
@@ -67,7 +67,7 @@ namespace RaldeRix.Control
             type = Q("#type").GetValue() != null ? Q("#type").GetValue().ToInteger() : 0;
 
             //载入声音提示
-            openVoicePrompt = LDB.Cfg.Get<bool>("stock_positionadjust_open_voice_prompt", false);
+            openVoicePrompt = LDB.Cfg.Get("stock_positionadjust_open_voice_prompt", false);
             try
             {
                 audio.Load('s', "/wav/success.wav");

@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// Opens the stock change history of one goods spec at a location; the opener passes spec_id
     /// and warehouse_id, and may pass startDay, endDay, position_no and defect.
     /// </summary>
-    [Window(View = "stock/stock_mgr/stock_position_change.html", Title = "货位库存变化", Style = WINDOW_STYLE.WS_CHROME | WINDOW_STYLE.WS_TOPMOST, Width = 1200, Height = 600)]
+    [Window(View = "stock/stock_mgr/stock_position_change.html", Title = "货位库存变化", Style = Style.WS_OVERLAPPED, Width = 1200, Height = 600)]
     class StockPositionChangeWindow : BaseWindow<Dictionary<string, object>>
     {
         private long spec_id;

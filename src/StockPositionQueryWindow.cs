@@ -4,7 +4,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Lists stock by storage position, paged, filtered by the [qp] inputs in the toolbar.
     /// </summary>
-    [Window(View = "stock/stock_position/stock_position_query.html", Title = "货位库存管理", Style = SS.FRAME_WINDOW, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_position/stock_position_query.html", Title = "货位库存管理", Style = Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
     class StockPositionQueryWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -17,9 +17,7 @@ namespace RaldeRix.Control
     /// shows position, detail, picture and log tabs for the checked row.
     /// </summary>
     [Window(View = "stock/stock_mgr/stock_query.html", Title = "库存管理",
-    Style = SystemWindowStyles.WS_CHROME | SystemWindowStyles.WS_HASMINISIZE
-        | SystemWindowStyles.WS_HASMAXSIZE | SystemWindowStyles.WS_HASCLOSE
-        | SystemWindowStyles.WS_SIZEBOX | SystemWindowStyles.WS_CENTER,
+    Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_SYSMENU | Style.WS_THICKFRAME,
     Width = 1024, Height = 768)]
     internal class StockQueryWindow : BaseWindow<object>
     {
@@ -89,7 +87,7 @@ namespace RaldeRix.Control
             CloseErrorList();
         }
 
-        [Click(Selector = "#btn_search")]
+        [Click("#btn_search")]
         private void OnClickSearch()
         {
             // Stops before any list is cleared when a low-stock threshold field is not a valid
@@ -119,7 +117,7 @@ namespace RaldeRix.Control
             Cfg.Set("stock_query_sel_owner", currentOwnerIds);
         }
 
-        [ClickTR(Selector = "#all_goods_list")]
+        [ClickTR("#all_goods_list")]
         private void OnClickGoodsList()
         {
             Element e = Q("#all_goods_list>tr:checked");
@@ -138,7 +136,7 @@ namespace RaldeRix.Control
             BindTab("#bottom_tabs", OnBindTab, specId, warehouseIds, ownerIds, picUrl);
         }
 
-        [Expanded(Selector = "#bottom_tabs")]
+        [Expanded("#bottom_tabs")]
         private void OnBottomTabsSwitch()
         {
             // Switching tabs rebinds the newly shown tab for the row that is still checked.
@@ -172,7 +170,7 @@ namespace RaldeRix.Control
             }
         }
 
-        [Command(Selector = "#mnu_stock_change")]
+        [Command("#mnu_stock_change")]
         private void OnCommandStockChange()
         {
             Element e = Q("#all_goods_list > tr:checked");
@@ -193,7 +191,7 @@ namespace RaldeRix.Control
             this.DoModal<StockChangeWindow, Dictionary<string, object>>(null, dict);
         }
 
-        [Click(Selector = "#btn_addspec")]
+        [Click("#btn_addspec")]
         private void OnAddSpec()
         {
             string warehouseIds = Q("#warehouse_list").StringValue;
@@ -227,7 +225,7 @@ namespace RaldeRix.Control
             }
         }
 
-        [Click(Selector = "#btn_delspec")]
+        [Click("#btn_delspec")]
         private void OnDelSpec()
         {
             string warehouseIds = Q("#warehouse_list").StringValue;

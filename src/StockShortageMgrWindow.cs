@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// Lists pick-area shortages and builds a replenishment move order from the quantities entered
     /// per row, in pieces (num) or boxes (box_num = num / unit_ratio).
     /// </summary>
-    [Window(View = "stock/stock_position_adjust/stock_shortage_mgr.html", Title = "拣货区缺货管理", Style = SS.FRAME_WINDOW, Width = 1200, Height = 640)]
+    [Window(View = "stock/stock_position_adjust/stock_shortage_mgr.html", Title = "拣货区缺货管理", Style = Style.WS_OVERLAPPEDWINDOW, Width = 1200, Height = 640)]
     class StockShortageMgrWindow : BaseWindow<Dictionary<string, object>>
     {
         private int warehouseId;

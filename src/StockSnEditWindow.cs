@@ -6,7 +6,7 @@ using Htmlayout;
 using System.Linq;
 namespace RaldeRix.Control
 {
-    [Window(Title = "编辑SN码", View = "stock/sn/stock_sn_edit.html", Style = Style.WIN_STYLE_DEFAULT_MODAL, Width = 460, Height = 270)]
+    [Window(Title = "编辑SN码", View = "stock/sn/stock_sn_edit.html", Style = Style.WS_DLGFRAME, Width = 460, Height = 270)]
     public class StockSnEditWindow : BaseWindow<Dictionary<string, Object>>
     {
         public StockSnEditWindow(){ }

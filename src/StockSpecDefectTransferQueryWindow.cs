@@ -8,7 +8,7 @@ using RaldeRix.Service;
 namespace RaldeRix.Control
 {
 	[Window(View = "stock/stock_spec_defect_transfer/stock_spec_defect_transfer_query.html", Title = "正残转换单管理",
-		Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_SIZEBOX | Style.HTMLAYOUT_OSX_BOUNDLES,
+		Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME,
 		Width = 1024, Height = 768)]
 	class StockSpecDefectTransferQueryWindow : BaseWindow<Dictionary<string, object>>
 	{

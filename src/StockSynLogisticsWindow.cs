@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// [页面] 电子面单同步
     /// </summary>
-    [Window(Title = "电子面单同步", View = "stock_out/stockout_sales/stockout_eorder/stock_syn_logistics.html", Style = Htmlayout.Style.WS_RESIZEABLE | Htmlayout.Style.WS_THIN_SYSTEM_WND, Width = 900, Height = 700)]
+    [Window(Title = "电子面单同步", View = "stock_out/stockout_sales/stockout_eorder/stock_syn_logistics.html", Style = Htmlayout.Style.WS_THICKFRAME, Width = 900, Height = 700)]
     class StockSynLogisticsWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -50,7 +50,7 @@ namespace RaldeRix.Control
                 return;
             }
             // The rows go through the temporary import table, which the following procedure reads.
-            DB.Exec("sys_import_tmp", detailParams.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(detailParams));
             DB.Exec("stockout_logistics_setsync_succ");
             RefreshSelectedTrades();
         }
@@ -81,7 +81,7 @@ namespace RaldeRix.Control
                 Alert(error_msg, false, "旺店通WMS");
                 return;
             }
-            DB.Exec("sys_import_tmp", detailParams.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(detailParams));
             DB.Exec("stockout_logistics_resync");
             RefreshSelectedTrades();
         }

@@ -1,11 +1,7 @@
 using Htmlayout;
-using JsonQueryLib;
-using JsonQueryLib.Json;
 using RaldeRix.Model;
 using System.Windows.Forms;
 using System.Windows;
-using RaldeRix.Info;
-using RaldeRix.Util;
 
 namespace RaldeRix.Control
 {    
@@ -13,7 +9,7 @@ namespace RaldeRix.Control
     /// 热敏统计弹窗
     /// </summary>
     [Window(View = "stock_out/stockout_sales/stockout_eorder/stock_thermal_stat.html",
-          Title = "热敏单量统计", Style = Style.STYLE_DIALOG_SIZEABLE, Width = 1024, Height = 768)]
+          Title = "热敏单量统计", Style = Style.WS_SIZABLE_DLG, Width = 1024, Height = 768)]
     public class StockThermalStatWindow : BaseWindow<object>
     {
         public StockThermalStatWindow() 

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
 	[Window(
 		View = "stock/stock_transfer/stock_transfer_detail_export.html",
 		Title = "导出调拨单明细",
-		Style = Style.RESIZE | Style.MINIMIZE | Style.MAXIMIZE | Style.CONTROLS | Style.MAIN | Style.ALERT,
+		Style = Style.WS_THICKFRAME | Style.WS_MINIMIZE | Style.WS_MAXIMIZE | Style.WS_OVERLAPPEDWINDOW | Style.WS_POPUPWINDOW,
 		Width = 1366,
 		Height = 768)]
 	class StockTransferDetailExportWindow : BaseWindow<Object>

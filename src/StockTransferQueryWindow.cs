@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     [Window(
         Title = "调拨单管理",
         View = "stock/stock_transfer/stock_transfer_query.html",
-        Style = STYLES.STYLE_RESIZEABLE | STYLES.STYLE_TITLEBAR | STYLES.STYLE_MAXIMIZE | STYLES.STYLE_MINIMIZE,
+        Style = Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_MAXIMIZE | Style.WS_MINIMIZE,
         Width = 960, Height = 640
     )]
     class StockTransferQueryWindow : BaseWindow<Dictionary<string, object>>
@@ -190,12 +190,12 @@ namespace RaldeRix.Control
                 // Each menu action is enabled only for the one status it accepts, based on the
                 // checked row. With no checked row the states are left as they were.
                 int status = Q("#order_list>tr:checked").GetData("status", 0).ToInteger();
-                e.S("#mnu_cancel,#mnu_submit").ChangeState(status != (int)OrderState.未审核, STATE.STATE_DISABLED);
-                e.S("#mnu_edit,#mnu_check").ChangeState(status != (int)OrderState.需审核, STATE.STATE_DISABLED);
-                e.Q("#mnu_revert").ChangeState(status != (int)OrderState.审核未通过, STATE.STATE_DISABLED, true);
-                e.Q("#mnu_stopwait").ChangeState(status != (int)OrderState.等待接收, STATE.STATE_DISABLED, true);
-                e.S("#mnu_deliver_transfer_order").ChangeState(status != (int)OrderState.取消未通过, STATE.STATE_DISABLED);
-                e.S("#mnu_cancel_transfer_order").ChangeState(status != (int)OrderState.发货未通过, STATE.STATE_DISABLED);
+                e.S("#mnu_cancel,#mnu_submit").ChangeState(status != (int)OrderState.未审核, ElementState.STATE_DISABLED);
+                e.S("#mnu_edit,#mnu_check").ChangeState(status != (int)OrderState.需审核, ElementState.STATE_DISABLED);
+                e.Q("#mnu_revert").ChangeState(status != (int)OrderState.审核未通过, ElementState.STATE_DISABLED, true);
+                e.Q("#mnu_stopwait").ChangeState(status != (int)OrderState.等待接收, ElementState.STATE_DISABLED, true);
+                e.S("#mnu_deliver_transfer_order").ChangeState(status != (int)OrderState.取消未通过, ElementState.STATE_DISABLED);
+                e.S("#mnu_cancel_transfer_order").ChangeState(status != (int)OrderState.发货未通过, ElementState.STATE_DISABLED);
             }
         }
 
@@ -221,7 +221,7 @@ namespace RaldeRix.Control
                 {"status", status},
                 {"warehouseId", warehouseId}
             };
-            if (DoModal<StockTransferWindow, Dictionary<string, object>>(null, arg) == DLGRET.OK)
+            if (DoModal<StockTransferWindow, Dictionary<string, object>>(null, arg) == IDOK)
             {
                 Q("#order_list").Xcall("refresh");
             }
@@ -490,12 +490,12 @@ namespace RaldeRix.Control
                                                     { "type", (int)ServiceCaseType.调拨单 },
                                                     { "orderId", orderId }
                                                 };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == DLGRET.OK)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 // After OK the note count is read back from the same args dictionary that was
                 // passed to the dialog. The row's cached count and the badge are both updated from
                 // it.
-                Q("#order_list > tr[rec_id={0}]".Fmt(orderId)).SetData("note_count", args["noteCount"]);
+                Q(string.Format("#order_list > tr[rec_id={0}]", orderId)).SetData("note_count", args["noteCount"]);
                 Q("#note_count").SetValue(args["noteCount"], true);
                 Q("#note_list").Xcall("refresh");
             }
@@ -517,7 +517,7 @@ namespace RaldeRix.Control
                                                     { "recId", tr.RecId() },
                                                     { "message", tr.Field("message").GetText() }
                                                 };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == DLGRET.OK)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 Q("#note_list").Xcall("refresh");
             }
@@ -564,7 +564,7 @@ namespace RaldeRix.Control
             // lines in the same order.
             object sort = Q("#print_transfer_sort_type").GetValue();
             // A null result means the settings dialog was dismissed, so nothing is printed.
-            Dictionary<string, object> result = CommonPrintSettingWindow.Get(this, (int)PrintTemplateType.InventoryAllocation);
+            Dictionary<string, object> result = CommonPrintSettingWindow.Get(this, 4); // 4: the transfer's print settings (stock_transfer)
             if (result == null)
             {
                 return;
@@ -581,7 +581,7 @@ namespace RaldeRix.Control
                             More = true,
                             Other = sort,
                             GetPrintData = (doc, orders1, sort1) => GetStockTransferData(orders1, doc, sort1)
-                        }) == DLGRET.OK)
+                        }) == IDOK)
                         {
                             // Confirming the preview jumps to the print branch. It prints the same
                             // orders with the template and printer chosen in the settings dialog.
@@ -747,7 +747,7 @@ namespace RaldeRix.Control
         [Click("#btn_export")]
         void OnClickExport()
         {
-            if(this.DoModal("ExportStockTransferWindow")==DLGRET.OK)
+            if(this.DoModal("ExportStockTransferWindow")==IDOK)
             {
                 return;
             }

@@ -3,12 +3,12 @@ using System;
 using System.Collections.Generic;
 using RaldeRix.Model;
 using CommonUtil;
-using RaldeRix.Model.LDB;
+using static RaldeRix.Model.LDB;
 
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock/stock_transfer/stock_transfer.html", Title = "调拨开单", Style = Style.CAN_MINIMIZE | Style.CAN_MAXIMIZE | Style.RESIZEABLE | Style.ENABLE_DEBUG, Width = 1200, Height = 640)]
+    [Window(View = "stock/stock_transfer/stock_transfer.html", Title = "调拨开单", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME, Width = 1200, Height = 640)]
     class StockTransferWindow : BaseWindow<Dictionary<string, object>>
     {
         private int transferId;
@@ -56,10 +56,10 @@ namespace RaldeRix.Control
             // warehouses.
             if (this.args == null)
             {
-                Q("#from_warehouse_id").SetValue(Cfg.Get<int>("stock_transfer_from_warehouse", 0));
-                Q("#to_warehouse_id").SetValue(Cfg.Get<int>("stock_transfer_to_warehouse", 0));
-                Q("#mode").SetValue(Cfg.Get<int>("stock_transfer_mode", 0));
-                Q("#owner_id").SetValue(Cfg.Get<int>("stock_transfer_owner", 0));
+                Q("#from_warehouse_id").SetValue(Cfg.Get("stock_transfer_from_warehouse", 0));
+                Q("#to_warehouse_id").SetValue(Cfg.Get("stock_transfer_to_warehouse", 0));
+                Q("#mode").SetValue(Cfg.Get("stock_transfer_mode", 0));
+                Q("#owner_id").SetValue(Cfg.Get("stock_transfer_owner", 0));
             }
             else
             {
@@ -88,7 +88,7 @@ namespace RaldeRix.Control
                     this.SetTitle("编辑调拨单");
                 }
 
-                this.ShowWindow(WINDOW_SHOW.SHOW_MAXIMIZED);
+                this.ShowWindow(SW_SHOWMAXIMIZED);
             }
 
             // These fields keep the current selections so the change handlers can restore them
@@ -143,7 +143,7 @@ namespace RaldeRix.Control
             {
                 if (this.errorWin != null)
                 {
-                    this.errorWin.EndDialog((int)DIALOG_RESULT.IDOK);
+                    this.errorWin.EndDialog(IDOK);
                 }
             }
             catch (RaldeRix.Model.DbException) { /* 忽略错误 */}
@@ -370,7 +370,7 @@ namespace RaldeRix.Control
             // in args["position_id"].
             int result = this.DoModal<PositionSelectWindow, Dictionary<string, object>>(null, args, null);
 
-            if (result == (int)DIALOG_RESULT.IDOK)
+            if (result == IDOK)
             {
                 tr.Q("[field=to_position]").SetValue(args["position_id"]);
                 tr.SetData("to_position", args["position_id"]);
@@ -596,7 +596,7 @@ namespace RaldeRix.Control
 
             int result = this.DoModal<WareSpecSelectWindow, Dictionary<string, object>>(null, args, null);
 
-            if (result != (int)DIALOG_RESULT.IDOK)
+            if (result != IDOK)
             {
                 return;
             }
@@ -641,7 +641,7 @@ namespace RaldeRix.Control
 
             int result = this.DoModal<WareSpecSelectWindow, Dictionary<string, object>>(null, args, null);
 
-            if (result != (int)DIALOG_RESULT.IDOK)
+            if (result != IDOK)
             {
                 return;
             }
@@ -1101,7 +1101,7 @@ namespace RaldeRix.Control
             // with its controls disabled until reset.
             if (this.args != null)
             {
-                this.EndDialog((int)DIALOG_RESULT.IDOK);
+                this.EndDialog(IDOK);
             }
 
             Q("#goods_list").ListViewClear();
@@ -1141,7 +1141,7 @@ namespace RaldeRix.Control
 
             if (this.args != null)
             {
-                this.EndDialog((int)DIALOG_RESULT.IDOK);
+                this.EndDialog(IDOK);
             }
 
             Q("#goods_list").ListViewClear();

@@ -1,15 +1,12 @@
 using System.Windows.Forms;
 using RaldeRix.Model;
-using ClientControl;
 using Htmlayout;
-using HtmlLayout.Model;
 using System.Collections.Generic;
 using CommonUtil;
-using RaldeRix.Const;
 
 namespace RaldeRix.Control
 {
-    [WindowAttribute(View = "stock/stock_zone/stock_zone_query_position_detail.html", Title = "货区库存管理-货位明细", Style = ( Style.TOP_MOST | Style.RESIZE | Style.SYSMENU), Width = 1500, Height = 768)]
+    [WindowAttribute(View = "stock/stock_zone/stock_zone_query_position_detail.html", Title = "货区库存管理-货位明细", Style = (Style.WS_THICKFRAME | Style.WS_SYSMENU), Width = 1500, Height = 768)]
     class StockZoneQueryPositionDetailWindow : BaseWindow<List<object>>
     {
         protected override void OnLoad()

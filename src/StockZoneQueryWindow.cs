@@ -1,15 +1,12 @@
 using System.Windows.Forms;
 using RaldeRix.Model;
-using ClientControl;
 using Htmlayout;
-using HtmlLayout.Model;
 using System.Collections.Generic;
-using RaldeRix.Const;
 using CommonUtil;
 
 namespace RaldeRix.Control
 {
-    [WindowAttribute(View = "stock/stock_zone/stock_zone_query.html", Title = "货区库存管理", Style = (Htmlayout.Style.TOP_MOST | Htmlayout.Style.MINIMIZE_BOX | Htmlayout.Style.MAXIMIZE_BOX | Style.RESIZE | Style.SYSMENU), Width = 1024, Height = 768)]
+    [WindowAttribute(View = "stock/stock_zone/stock_zone_query.html", Title = "货区库存管理", Style = (Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.WS_SYSMENU), Width = 1024, Height = 768)]
     class StockZoneQueryWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -30,5 +30,33 @@ namespace RaldeRix.Control
             RowSet rows = DB.Rows("goods_barcode_get_by_barcode", ownerId, barcode, types);
             return rows.Count == 0 ? null : rows;
         }
+
+        /// <summary>
+        /// The box count of a goods row for a number of pieces, from the row's unit ratio (pieces
+        /// per box, data unit_ratio): empty when the row has no ratio. With showSpecificNum the
+        /// exact count (10 pieces at 4 a box: "2.5"), else the whole boxes ("2").
+        /// </summary>
+        public static string NumRatioBox(this Htmlayout.Element tr, decimal num, bool showSpecificNum)
+        {
+            decimal ratio = CommonUtil.ExtensionMethods.ToDecimal(tr.GetData("unit_ratio", "0"));
+            if (ratio == 0)
+                return string.Empty;
+            decimal boxes = num / ratio;
+            if (!showSpecificNum)
+                boxes = decimal.Truncate(boxes);
+            return CommonUtil.ExtensionMethods.ToString(boxes, 4, true);
+        }
+
+        /// <summary>
+        /// The number of pieces for a box count, from the row's unit ratio: empty when the row has
+        /// no ratio.
+        /// </summary>
+        public static string BoxRatioNum(this Htmlayout.Element tr, decimal boxNum)
+        {
+            decimal ratio = CommonUtil.ExtensionMethods.ToDecimal(tr.GetData("unit_ratio", "0"));
+            if (ratio == 0)
+                return string.Empty;
+            return CommonUtil.ExtensionMethods.ToString(boxNum * ratio, 4, true);
+        }
     }
 }

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
 	/// Scan screen that adds shipments by tracking or order number and keeps a running total per
 	/// item spec.
 	/// </summary>
-	[Window(View = "stock_out/stockout_sales/scan_logistics.html", Title = "扫描物流单", Style = AppWindowStyle, Width = 1024, Height = 768)]
+	[Window(View = "stock_out/stockout_sales/scan_logistics.html", Title = "扫描物流单", Style = Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
 	public class ScanLogisticsWindow : BaseWindow<Object>
 	{
 		/// <summary>

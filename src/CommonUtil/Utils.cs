@@ -28,6 +28,12 @@ namespace CommonUtil
         public extern static void LaunchQQ(string qq);
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppVersion();
+        /// <summary>
+        /// The host asks for an image file and uploads it as one of the order's images (type: the
+        /// kind of order); true when one was uploaded.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static bool OrderImageUpload(IntPtr hwnd, int type, long orderId);
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppPushHost();
     }

@@ -780,6 +780,25 @@ namespace Htmlayout {
             return new ElementSet(this, selector);
         }
 
+        /// <summary>
+        /// Whether an element under this one matches the selector.
+        /// </summary>
+        public bool Exists(string selector)
+        {
+            return Q(selector) != null;
+        }
+
+        /// <summary>
+        /// Removes the rows under this list that match the selector (those marked deleted).
+        /// </summary>
+        public Element TrDestroy(string selector)
+        {
+            foreach (Element tr in A(selector))
+                tr.Destroy(false);
+            Update();
+            return this;
+        }
+
         public Element Prev()
         {
             int idx = 0;
