@@ -130,10 +130,11 @@ namespace RaldeRix.Control
 
             Dictionary<string, object> dict = new Dictionary<string, object>();
             long specId = e.RecId();
-            int warehouseId = Q("warehouse_id").GetValue().ToInteger();
+            int warehouseId = Q("#warehouse_id").GetValue().ToInteger();
 
             dict["spec_id"] = specId;
             dict["warehouse_id"] = warehouseId;
+            dict["owner_id"] = e.GetData("owner_id", 0);
             // Date keys set to 0 are taken as given by StockChangeWindow instead of falling back
             // to the current month.
             dict["startDay"] = 0;
