@@ -2294,7 +2294,7 @@ namespace RaldeRix.Control
                 return;
             }
 
-            // When opened from another window, the dialog closes with ACTION_SELECT once the save
+            // When opened from another window, the dialog closes with IDOK once the save
             // succeeds.
             if (this.args != null)
             {
