@@ -131,9 +131,25 @@ namespace Host
                 foreach (var name in names)
                 {
                     var td = e.Owner.CreateElement("td");
-                    td.SetAttribute("field", name);
                     object v;
-                    td.TextContent = row.TryGetValue(name, out v) && v != null ? Convert.ToString(v) : "";
+                    var text = row.TryGetValue(name, out v) && v != null ? Convert.ToString(v) : "";
+                    // A column whose header has edit="TYPE" is typed into, as the list's row
+                    // template made it: the cell holds an <edit field=NAME> with the value.
+                    var th = header == null ? null : header.Children.FirstOrDefault(c => c.GetAttribute("field") == name);
+                    if (th != null && th.HasAttribute("edit"))
+                    {
+                        var edit = e.Owner.CreateElement("edit");
+                        if (th.GetAttribute("edit") != "")
+                            edit.SetAttribute("type", th.GetAttribute("edit"));
+                        edit.SetAttribute("field", name);
+                        edit.SetAttribute("value", text);
+                        td.AppendChild(edit);
+                    }
+                    else
+                    {
+                        td.SetAttribute("field", name);
+                        td.TextContent = text;
+                    }
                     tr.AppendChild(td);
                 }
                 e.AppendChild(tr);
