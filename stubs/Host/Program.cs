@@ -37,6 +37,7 @@ namespace Host
             booted = true;
             Dom.Register();
             Dom.RegisterElementCalls();
+            Exports.Register();
             Services.Register();
         }
 

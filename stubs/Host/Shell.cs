@@ -257,6 +257,9 @@ namespace Host
                 case "no":
                     answers.Enqueue(verb == "yes");
                     break;
+                case "file":
+                    Exports.File(rest);
+                    break;
                 case "show":
                     if ((h = Find(rest)) != IntPtr.Zero)
                         Print(Dom.Show(h));
