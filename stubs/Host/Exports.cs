@@ -39,6 +39,8 @@ namespace Host
         {
             Native.Icall("Htmlayout.Window::ExportListView", new ExportListFn((self, sel, fromUI) =>
             {
+                // The call is still noted as before (HOST), then the export's result is printed.
+                Shell.Print("HOST Htmlayout.Window::ExportListView");
                 var window = (Window)Native.Obj(self);
                 var table = Dom.Get(Dom.FindFirst(Shell.H(window), (string)Native.Obj(sel)));
                 return table != null && ExportTable(table);
