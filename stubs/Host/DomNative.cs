@@ -98,7 +98,10 @@ namespace Host
             {
                 IElement e = Get(he);
                 if (e == null) return INVALID_HANDLE;
-                if (val == null) e.RemoveAttribute(name); else e.SetAttribute(name, val);
+                // HTMLayout takes any attribute name; one that is no HTML name (a date, say) is not
+                // held by this DOM, and nothing can select it.
+                try { if (val == null) e.RemoveAttribute(name); else e.SetAttribute(name, val); }
+                catch (AngleSharp.Dom.DomException) { }
                 return OK;
             });
             d["HTMLayoutGetStyleAttribute"] = new HeNameOutPtrFn((IntPtr he, string name, out IntPtr v) => { IElement e = Get(he); v = e == null ? IntPtr.Zero : Uni(GetStyle(e, name)); return OK; });
