@@ -136,10 +136,10 @@ namespace Host
             var rows = Server.Rows(Server.Remote, null, source.Command, source.Args);
             var header = e.Children.Where(c => c.LocalName == "tr").Take(FixedRows(e)).LastOrDefault();
             var columns = header == null ? new List<string>() : header.Children.Select(c => c.GetAttribute("field")).Where(f => f != null).ToList();
-            // A header cell marked editor="TYPE" makes that column's cells edits of TYPE (or a
-            // select), holding the row's value, as the list's editable columns did.
-            var editors = header == null ? new Dictionary<string, string>() : header.Children.Where(c => c.GetAttribute("field") != null && c.HasAttribute("editor"))
-                .ToDictionary(c => c.GetAttribute("field"), c => c.GetAttribute("editor"));
+            // A header cell marked editor="TYPE" (or edit="TYPE") makes that column's cells edits of
+            // TYPE (or a select), holding the row's value, as the list's editable columns did.
+            var editors = header == null ? new Dictionary<string, string>() : header.Children.Where(c => c.GetAttribute("field") != null && (c.HasAttribute("editor") || c.HasAttribute("edit")))
+                .ToDictionary(c => c.GetAttribute("field"), c => c.GetAttribute("editor") ?? c.GetAttribute("edit"));
             foreach (var tr in Rows(e))
                 tr.Remove();
             foreach (var row in rows)

@@ -95,13 +95,19 @@ namespace Host
             var header = rows.FirstOrDefault(r => r.Children.Any(c => c.LocalName == "th"));
             var lines = new List<string>();
             if (header != null)
-                lines.Add(Csv(header.Children.Select(c => c.TextContent.Trim())));
+                lines.Add(Csv(header.Children.Select(Cell)));
             var body = rows.Where(r => r != header && !r.HasAttribute("hidden")).ToList();
-            lines.AddRange(body.Select(r => Csv(r.Children.Select(c => c.TextContent.Trim()))));
+            lines.AddRange(body.Select(r => Csv(r.Children.Select(Cell))));
             var file = Next() ?? Path.Combine(Path.GetTempPath(), "wms-export-" + Guid.NewGuid().ToString("N") + ".csv");
             File.WriteAllLines(file, lines, Encoding.UTF8);
             Shell.Print("EXPORT " + file + " " + body.Count);
             return true;
+        }
+
+        // A cell's text, or the value of the control it holds.
+        static string Cell(AngleSharp.Dom.IElement cell)
+        {
+            return Convert.ToString(Dom.GetValue(Dom.Handle(cell.QuerySelector("[field]") ?? cell)) ?? cell.TextContent).Trim();
         }
 
         static string Csv(IEnumerable<string> cells)
