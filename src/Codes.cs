@@ -9,6 +9,15 @@ namespace RaldeRix.Control
     enum FlagClass
     {
         POSITION_TYPE,
+        TRADE,
+    }
+
+    /// <summary>
+    /// Class of an operation reason (cfg_oper_reason class, reason_type of ReasonListWindow).
+    /// </summary>
+    enum OperReasonType
+    {
+        TRADE_FREEZE,
     }
 
     /// <summary>

@@ -11,8 +11,7 @@ namespace RaldeRix.Control
     /// to edit, and 0 means create.
     /// </summary>
     [Window(View = "setting/basic/logistics/logistics_auth_detail.html",
-                Style = Style.STYLE_TITLEBAR | Style.STYLE_RESIZE |
-                Style.STYLE_CONTROLS | Style.STYLE_CENTER_PARENT | Style.STYLE_ACCELERATORS | Style.STYLE_BACKGROUND_TYPE,
+                Style = Style.WS_CAPTION | Style.WS_THICKFRAME,
                 Title = "热敏授权明细", Width = 550, Height = 350)]
     class LogisticsAuthDetailWindow : BaseWindow<int>
     {

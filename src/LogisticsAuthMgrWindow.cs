@@ -1,7 +1,7 @@
 using Htmlayout;
 using System;
 using System.Windows.Forms;
-using RaldeRix.CommonUtil;
+using CommonUtil;
 using RaldeRix.Model;
 using RaldeRix.Service;
 
@@ -12,8 +12,7 @@ namespace RaldeRix.Control
     /// marketplace OAuth sign-in in the browser.
     /// </summary>
     [Window(View = "setting/basic/logistics/logistics_auth_mgr.html",
-                Style = Style.STYLE_TITLEBAR | Style.STYLE_RESIZE |
-                Style.STYLE_CONTROLS | Style.STYLE_CENTER_PARENT | Style.STYLE_ACCELERATORS | Style.STYLE_BACKGROUND_TYPE,
+                Style = Style.WS_CAPTION | Style.WS_THICKFRAME,
                 Title = "热敏授权", Width = 850, Height = 600)]
     class LogisticsAuthMgrWindow : BaseWindow<object>
     {
@@ -105,7 +104,7 @@ namespace RaldeRix.Control
             // of authorize_no + shop_name + that prefix, so the callback can check that the three
             // values were not altered.
             string state = Session.SID() + "-" + nRecid + "-" + nType + "-";
-            string state_md5 = Utils.MD5String(authorize_no + shop_name + state);
+            string state_md5 = (authorize_no + shop_name + state).MD5String();
             //调用系统策略。通过浏览器调用erp网站
             System.Diagnostics.Process.Start("https://oauth.taobao.com/authorize?response_type=code&client_id=YOUR_CLIENT_ID&redirect_uri=http%3A%2F%2Ferp.auth-portal.example%2Fauth_wms.php&state=" + state + state_md5 + "-wms");
         }

@@ -1,14 +1,12 @@
 using System.Collections.Generic;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.Widget.Input;
-using RaldeRix.Widget.Layout;
 using CommonUtil;
 
 namespace RaldeRix.Control {
     // 物流复制
     [Window(View = "setting/strategy/logistics/logistics_copy.html", Title = "物流匹配复制", Width = 450, Height = 300,
-        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX)]
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     class LogisticsCopyWindow : BaseWindow<int> {
         /// <summary>
         /// Mode 1 means matching by warehouse. In any other mode, both IDs stay 0 and the copy is

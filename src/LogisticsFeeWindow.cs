@@ -2,21 +2,19 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.Widget.Input;
-using RaldeRix.Widget.Layout;
 using CommonUtil;
 
 namespace RaldeRix.Control {
     // 物流资费
     [Window(View = "setting/strategy/logistics/logistics_postage.html", Title = "物流资费", Width = 700, Height = 400,
-        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX)]
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     class LogisticsFeeWindow : BaseWindow<Dictionary<string, object>> {
         /// <summary>
         /// When rec_id is present the window edits an existing fee; otherwise it adds a new one. On
         /// edit the carrier cannot be changed, because the carrier is part of the stored path.
         /// </summary>
         protected override void OnLoad() {
-            if (args.In("rec_id")) {
+            if ("rec_id".In(args)) {
                 //如果是修改
 
                 //物流公司下拉框不可用
@@ -99,7 +97,7 @@ namespace RaldeRix.Control {
                 }
                 weight = weight_step;
             }
-            if (args.In("rec_id")) {
+            if ("rec_id".In(args)) {
                 // 修改
                 param["rec_id"] = args["rec_id"];
                 DB.Exec("cfg_logistics_fee_update", param);

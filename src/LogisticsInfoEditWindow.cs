@@ -78,7 +78,7 @@ namespace RaldeRix.Control
             {
                 {"type", srcOrderType == 1 ? new List<int>{1} : new List<int>{3, 5, 6, 8, 12, 13, 14}}
             };
-            if (DoModal<StockoutOrderSelectWindow>(null, retDic) != 1)
+            if (DoModal<StockoutOrderSelectWindow, Dictionary<string, object>>(null, retDic) != 1)
             {
                 return;
             }

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using RaldeRix.CommonUtil;
+using CommonUtil;
 using RaldeRix.Model;
 using RaldeRix.Service;
 
@@ -14,7 +14,7 @@ namespace RaldeRix.Control
     /// looks up available waybill numbers.
     /// </summary>
     [Window(View = "setting/basic/logistics/logistics_mgr.html",
-                Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.STYLE_ACCELERATORS,
+                Style = Style.WS_CHILD | Style.WS_VISIBLE,
                 Title = "物流管理", Width = 900, Height = 600)]
     class LogisticsManageWindow : BaseWindow<object>
     {

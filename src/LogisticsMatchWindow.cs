@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.Widget.Input;
-using RaldeRix.Widget.Layout;
 using CommonUtil;
 
 namespace RaldeRix.Control {
@@ -14,14 +12,14 @@ namespace RaldeRix.Control {
         private int curMatchMode;
         protected override void OnLoad() {
             Element optionroot = Q("#region_tree > option:first-child");
-            optionroot.SetState(ElementState.STATE_COLLAPSED, false);
+            optionroot.SetState(ElementState.STATE_COLLAPSED, 0, false);
             // 铺 省 市
             RowSet r_provs = LDB.Rows("select province_id,name from province");
             foreach (Row r in r_provs) {
                 Element node = new Element("option", r["name"]);
                 node.SetAttr("value", r["province_id"]);
                 node.SetAttr("level", "1");
-                node.SetState(ElementState.STATE_COLLAPSED, false);
+                node.SetState(ElementState.STATE_COLLAPSED, 0, false);
                 optionroot.Append(node);
             }
 
@@ -42,10 +40,10 @@ namespace RaldeRix.Control {
                 Element node = new Element("option", cityName);
                 node.SetAttr("value", city_id);
                 node.SetAttr("level", "2");
-                node.SetState(ElementState.STATE_COLLAPSED, false);
+                node.SetState(ElementState.STATE_COLLAPSED, 0, false);
                 pop.Append(node);
             }
-            optionroot.SetState(ElementState.STATE_EXPANDED, false);
+            optionroot.SetState(ElementState.STATE_EXPANDED, 0, false);
 			#endregion
 			//获取匹配设置
             curMatchMode = DB.Cfg.Get("logistics_match_mode", 0);
@@ -122,7 +120,7 @@ namespace RaldeRix.Control {
                         node.SetAttr("level", "3");
                         curOption.Append(node);
                     }
-                    curOption.SetState(ElementState.STATE_EXPANDED, false);
+                    curOption.SetState(ElementState.STATE_EXPANDED, 0, false);
                 }
             }
             LoadLogisticsMatch(curOption);

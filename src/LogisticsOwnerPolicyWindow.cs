@@ -9,7 +9,7 @@ namespace RaldeRix.Control
 {
     [WindowAttribute(View = "setting/strategy/owner_fee/owner_logistics_setting.html",
         Title = "物流运费策略",
-        Style = Style.WS_TITLEBAR | Style.WS_OVERLAPPED | Style.WS_MINIMIZEBOX,
+        Style = Style.WS_CAPTION | Style.WS_OVERLAPPED | Style.WS_MINIMIZEBOX,
         Width = 800,
         Height = 650)]
     class LogisticsOwnerPolicyWindow : BaseWindow<object>

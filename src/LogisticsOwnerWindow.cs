@@ -11,7 +11,7 @@ using RaldeRix.Service;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "setting/strategy/owner_fee/owner_logistics_edit.html", Title = "物流运费策略", Style = Style.STYLE_DIALOG | Style.STYLE_RESIZE | Style.STYLE_MINIMIZE_BOX, Width = 500, Height = 450)]
+    [Window(View = "setting/strategy/owner_fee/owner_logistics_edit.html", Title = "物流运费策略", Style = Style.WS_SIZABLE_DLG | Style.WS_MINIMIZEBOX, Width = 500, Height = 450)]
     class LogisticsOwnerWindow : BaseWindow<long>
 
     {
@@ -60,7 +60,7 @@ namespace RaldeRix.Control
     }
 
     /// <summary>物流运费策略详情 </summary>
-    [Window(View = "setting/strategy/owner_fee/owner_logistics_detail.html", Title = "物流运费策略详情", Style = Style.WINDOW_MIN, Width = 1500, Height = 900)]
+    [Window(View = "setting/strategy/owner_fee/owner_logistics_detail.html", Title = "物流运费策略详情", Style = Style.WS_MINIMIZEBOX, Width = 1500, Height = 900)]
     class LogisticsOwnerDetailWindow : BaseWindow<Dictionary<string, long>>
     {
         //通过rec_id和省市区地址关联
@@ -398,7 +398,7 @@ namespace RaldeRix.Control
 
     ///<summary>出库费用策略</summary>
     [Window(View = "setting/strategy/owner_fee/owner_stockout.html", Title = "出库费用策略", Width = 800, Height = 650,
-        Style = Style.STYLE_DIALOG | Style.STYLE_RESIZE | Style.STYLE_MINIMIZE_BOX | Style.STYLE_MAXIMIZE_BOX)]
+        Style = Style.WS_SIZABLE_DLG | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
     class StockoutOwnerPolicyWindow : BaseWindow<Dictionary<string, object>>
     {
         public StockoutOwnerPolicyWindow()
@@ -605,7 +605,7 @@ namespace RaldeRix.Control
         [Click("#btn_export")]
         private void OnClickExportFee()
         {
-            ExportListView("#owner_stockout_list", exportSelected: false);
+            ExportListView("#owner_stockout_list");
         }
 
         #endregion 菜单

@@ -12,7 +12,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(View = "statistic/accounting/logistics_pay_account.html",
         Title = "物流资费对账",
-        Style = Style.SYSINFO | Style.BASIC,
+        Style = Style.WS_OVERLAPPED,
         Width = 1366, Height = 768)]
     public class LogisticsPayAccountWindow : BaseWindow<Dictionary<string, object>>
     {

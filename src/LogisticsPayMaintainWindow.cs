@@ -128,7 +128,7 @@ namespace RaldeRix.Control
             dic["edit_type"] = 0;
             // The list is refreshed only when the editor closes with 1, which it does after a
             // successful save or submit.
-            if (DoModal<LogisticsInfoEditWindow>(null, dic) != 1)
+            if (DoModal<LogisticsInfoEditWindow, Dictionary<string, object>>(null, dic) != 1)
             {
                 return;
             }
@@ -158,7 +158,7 @@ namespace RaldeRix.Control
             }
             long recId = el.RecId();
             dic["rec_id"] = recId;
-            if (DoModal<LogisticsInfoEditWindow>(null, dic) != 1)
+            if (DoModal<LogisticsInfoEditWindow, Dictionary<string, object>>(null, dic) != 1)
             {
                 return;
             }

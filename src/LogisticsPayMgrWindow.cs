@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(View = "statistic/accounting/logistics_pay_mgr.html",
         Title = "物流资费对账单管理",
-        Style = Style.SYSINFO,
+        Style = Style.WS_OVERLAPPED,
         Width = 1024, Height = 768)]
     public class LogisticsPayMgrWindow : BaseWindow<object>
     {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Htmlayout;
-using RaldeRix.CommonUtil;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control
@@ -10,8 +9,7 @@ namespace RaldeRix.Control
     /// Picker dialog. On OK it returns objectId, objectNO and objectName in args.
     /// </summary>
     [Window(View = "setting/basic/logistics/logistics_selected.html",
-        Style = Style.STYLE_TITLEBAR | Style.STYLE_RESIZE |
-                Style.STYLE_CONTROLS | Style.STYLE_CENTER_PARENT | Style.STYLE_ACCELERATORS | Style.STYLE_BACKGROUND_TYPE,
+        Style = Style.WS_CAPTION | Style.WS_THICKFRAME,
             Title = "物流选择", Width = 900, Height = 600)]
     class LogisticsSelectedWindow : BaseWindow<Dictionary<string, object>>
     {

@@ -1,5 +1,4 @@
 using CommonUtil;
-using htmlayout.dom;
 using Htmlayout;
 using System;
 using System.Collections.Generic;

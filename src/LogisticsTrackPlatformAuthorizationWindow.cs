@@ -25,7 +25,7 @@ namespace RaldeRix.Control
         void OnClickNew()
         {
             var args = new Dictionary<string, object>();
-            if (DoModal<LogisticsPlatAuthorizationformAddWindow>(null, args) == 1)
+            if (DoModal<LogisticsPlatAuthorizationformAddWindow, Dictionary<string, object>>(null, args) == 1)
             {
                 this.Q("#platform_authorization_list").Xcall("refresh");
             }
@@ -68,7 +68,7 @@ namespace RaldeRix.Control
                 args["customer_no"] = json["customer_no"];
             }
 
-            if (DoModal<LogisticsPlatAuthorizationformAddWindow>(null, args) == 1)
+            if (DoModal<LogisticsPlatAuthorizationformAddWindow, Dictionary<string, object>>(null, args) == 1)
             {
                 this.Q("#platform_authorization_list").Xcall("refresh");
             }
@@ -98,7 +98,7 @@ namespace RaldeRix.Control
                 param.Title = "停用失败原因";
                 param.Head = new TupleList { { "auth_name", "物流授权名称" },  { "message", "错误原因" } };
                 param.Rows = error;
-                DoModal<ErrorListWindow>(null, param);
+                DoModal<ErrorListWindow, ErrorListParams>(null, param);
             }
             else
             {
@@ -130,7 +130,7 @@ namespace RaldeRix.Control
                 param.Title = "启用失败原因";
                 param.Head = new TupleList { { "auth_name", "物流授权名称" }, { "message", "错误原因" } };
                 param.Rows = error;
-                DoModal<ErrorListWindow>(null, param);
+                DoModal<ErrorListWindow, ErrorListParams>(null, param);
             }
             else
             {

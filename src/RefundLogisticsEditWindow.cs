@@ -12,7 +12,7 @@ namespace RaldeRix.Control
     /// with code 1 only when no row was rejected.
     /// </summary>
     [Window(View = "stock_in/refund_logistics_edit.html", Title = "退货物流单号录入",
-        Style = Style.SYSTEM_WINDOW,
+        Style = Style.WS_OVERLAPPED,
         Width = 700, Height = 350)]
     class RefundLogisticsEditWindow : BaseWindow<Dictionary<string, object>>
     {

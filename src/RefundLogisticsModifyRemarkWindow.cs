@@ -8,8 +8,7 @@ using RaldeRix.Service;
 namespace RaldeRix.Control
 {
     [Window(View = "stock_in/refund_logistics_modify_remark.html", Title = "批量修改备注",
-        Style = (Style)(WindowStyle.WINDOW_SHADOW_ON_PARENT |
-        Style.WS_POPUP | Style.WS_SIZABLE | Style.WS_CAPTION | Style.WS_VISIBLE), Width = 700, Height = 350)]
+        Style = Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_VISIBLE, Width = 700, Height = 350)]
     public class RefundLogisticsModifyRemarkWindow : BaseWindow<Dictionary<string, object>>
     {
         [Click("#btn_save")]
@@ -41,7 +40,7 @@ namespace RaldeRix.Control
             Alert("修改备注成功！");
             // Reached only after the update succeeded, so the caller can rely on RESULT_OK to
             // refresh its list.
-            EndDialog((int)WindowResult.RESULT_OK);
+            EndDialog(IDOK);
         }
     }
 }

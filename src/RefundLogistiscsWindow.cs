@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// edit dialog and refreshed only when it reports success.
     /// </summary>
     [Window(View = "stock_in/refund_logistics_mgr.html", Title = "退货物流单号管理",
-        Style = Style.SYSTEM_WINDOW | Style.CAN_MAXIMIZE | Style.CAN_MINIMIZE | Style.RESIZEABLE,
+        Style = Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_THICKFRAME,
         Width = 700, Height = 350)]
     class RefundLogistiscsWindow : BaseWindow<Dictionary<string, object>>
     {

@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Shipment summary over a range of consign times, grouped by the chosen dimension.
     /// </summary>
-    [Window(Title="发货汇总", View="statistic/sta_send/send_collect.html", Width=960, Height=640, Style = Style.WS_EX_IME | Style.WS_THEMED | Style.WS_RESIZEABLE | Style.WS_MAXIMIZEBOX | Style.WS_DLGFRAME)]
+    [Window(Title="发货汇总", View="statistic/sta_send/send_collect.html", Width=960, Height=640, Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX | Style.WS_DLGFRAME)]
     internal class SendCollectWindow : BaseWindow<object>
     {
         protected override void OnLoad()

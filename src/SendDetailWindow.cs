@@ -3,11 +3,9 @@ using Htmlayout;
 using CommonUtil;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Service.Printer;
-using RaldeRix.Extension;
 namespace RaldeRix.Control
 {
-    [Window(Title="发货明细账", View = "statistic/sta_send/send_detail.html", Style = Style.DISABLE_MAXIMIZE | Style.RESIZEABLE, Width = 960, Height = 640)]
+    [Window(Title="发货明细账", View = "statistic/sta_send/send_detail.html", Style = Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class SendDetailWindow : BaseWindow<object>
     {
         public SendDetailWindow()

@@ -149,7 +149,7 @@ namespace RaldeRix.Control
             args["ids"] = selectIds;
             args["authorization_id"] = authorizationId;
 
-            DoModal<LogisticsTrackGetTrackDetail>(null, args);
+            DoModal<LogisticsTrackGetTrackDetail, Dictionary<string, object>>(null, args);
             this.Q("#send_logistics_track_list").Xcall("refresh");
         }
 
@@ -233,7 +233,7 @@ namespace RaldeRix.Control
             args["authorization_id"] = selectValue;
             args["title"] = "切换授权后查询物流轨迹";
 
-            DoModal<LogisticsTrackGetTrackDetail>(null, args);
+            DoModal<LogisticsTrackGetTrackDetail, Dictionary<string, object>>(null, args);
             this.Q("#send_logistics_track_list").Xcall("refresh");
         }
 
@@ -299,7 +299,7 @@ namespace RaldeRix.Control
 
             var args = new Dictionary<string, object>();
             args["column_name"] = columnName;
-            if (DoModal<ExcelColumnImportWindow>(null, args) ==1)
+            if (DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, args) ==1)
             {
                 // Imported logistics numbers are staged first, and more_logistics_no=1 makes the
                 // query match against them.
@@ -314,7 +314,7 @@ namespace RaldeRix.Control
         {
             // 23 is passed to FlagWindow; flag lists are refreshed afterwards whatever the dialog
             // returns.
-            this.DoModal<FlagWindow>(null, 23);
+            this.DoModal<FlagWindow, int>(null, 23);
 
             this.Q("#track_flag").Xcall("refresh");
             this.Q("#mnu_chg_flag").Xcall("refresh",-2);

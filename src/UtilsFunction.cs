@@ -4,6 +4,19 @@ namespace RaldeRix.Control
     public static class UtilsFunction
     {
         /// <summary>
+        /// The shops chosen in a shop select (several ids when it takes more than one) as the
+        /// shop_list parameter of a query; null when none is chosen.
+        /// </summary>
+        public static System.Collections.Generic.Dictionary<string, object> GetShopList(Htmlayout.Element shopEl)
+        {
+            var v = shopEl == null ? null : shopEl.Value;
+            string list = v is int[] ? string.Join(",", (int[])v) : v is object[] ? string.Join(",", (object[])v) : System.Convert.ToString(v);
+            if (string.IsNullOrEmpty(list))
+                return null;
+            return new System.Collections.Generic.Dictionary<string, object> { { "shop_list", list } };
+        }
+
+        /// <summary>
         /// The lookup returns a row only when the barcode matches exactly one goods entry. When the
         /// barcode matches no entries or several, it returns null.
         /// </summary>

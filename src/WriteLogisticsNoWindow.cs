@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// Dialog for entering tracking numbers in batches. args is both the initial list and the
     /// output list.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/write_logistics_no.html", Title = "批量填写物流单号页面", Style = Htmlayout.Style.Dialog | Htmlayout.Style.CloseOnBlur, Width = 350, Height = 600)]
+    [Window(View = "stock_out/stockout_sales/write_logistics_no.html", Title = "批量填写物流单号页面", Style = Htmlayout.Style.WS_DLGFRAME, Width = 350, Height = 600)]
     class WriteLogisticsNoWindow : BaseWindow<List<String>>
     {
         public WriteLogisticsNoWindow()

@@ -2,7 +2,6 @@ using CommonUtil;
 using Htmlayout;
 using System.Collections.Generic;
 using RaldeRix.Model;
-using RaldeRix.UI;
 
 namespace RaldeRix.Control
 {

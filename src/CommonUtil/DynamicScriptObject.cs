@@ -13,6 +13,13 @@ namespace CommonUtil
     {
         private readonly object target;
 
+        /// <summary>
+        /// A new object of an outside program that the host creates ("new:Excel.Application"), null
+        /// when it can't.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public extern static DynamicScriptObject CreateObject(string progid);
+
         public DynamicScriptObject(IntPtr dispatch)
         {
             target = Marshal.GetObjectForIUnknown(dispatch);

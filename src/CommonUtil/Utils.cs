@@ -30,5 +30,8 @@ namespace CommonUtil
         public extern static string GetAppVersion();
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppPushHost();
+        /// <summary>The file chosen in the open-file dialog (filter "text|patterns|"), null when cancelled.</summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string GetOpenFile(IntPtr hwnd, string filter);
     }
 }

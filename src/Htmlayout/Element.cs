@@ -159,6 +159,9 @@ namespace Htmlayout {
         [DllImport("htmlayout")]
         public static extern int HTMLayoutGetElementByUID(IntPtr hwnd, uint uid, out IntPtr phe);
 
+        [DllImport("htmlayout")]
+        public static extern int HTMLayoutCallBehaviorMethod(HandleRef he, ref METHOD_ID p);
+
         [DllImport("user32")]
         public static extern int InvalidateRect(IntPtr hWnd, ref RECT rect, int bErase);
         [DllImport("user32")]
@@ -545,6 +548,14 @@ namespace Htmlayout {
             
             if (found == IntPtr.Zero) { return null; }
             return new Element(found);
+        }
+
+        /// <summary>
+        /// Calls a method of the element's behavior; p heads its parameter block (e.g. SELECTION_PARAMS).
+        /// </summary>
+        public bool Call(ref METHOD_ID p)
+        {
+            return HtmlayoutNative.HTMLayoutCallBehaviorMethod(handle, ref p) == HLDOM_OK;
         }
 
         public RECT GetLocation(ElementAreas area)
