@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// 自动打包机 - 设置
     /// </summary>
     [Window(View = "setting/auto_package.html", Title = "自动打包机设置",
-         Style = Style.UI_WINDOW | Style.STD_WINDOW_STYLE, Width = 300, Height = 150)]
+         Style = Style.WS_OVERLAPPEDWINDOW, Width = 300, Height = 150)]
     class AutoPackageSettingWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -6,16 +6,11 @@ namespace RaldeRix.Control {
     using System.Runtime.CompilerServices;
     using System.Xml.Serialization;
     using System.Security.Cryptography;
-    using Helper;
     using Model;
-    using StatusSalaCache;
-    using Storage;
     using Service;
-    using Service.dacRPC;
-    using Service.Report;
 
     // 退出实施模式
-    [Window(View = "implement/verify.html", Title = "完成初始化", Width = 400, Height = 150, Style = Style.STYLE_DIALOG_WINDOW)]
+    [Window(View = "implement/verify.html", Title = "完成初始化", Width = 400, Height = 150, Style = Style.WS_DLGFRAME)]
     class CloseDoorWindow: BaseWindow<object> {
         public CloseDoorWindow() {}
 

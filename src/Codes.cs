@@ -10,6 +10,7 @@ namespace RaldeRix.Control
     {
         POSITION_TYPE,
         TRADE,
+        PACKAGE_BY_COMPOSITION,
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ namespace RaldeRix.Control
 
             // The spec picker writes the chosen ids into dictionary under "specids"; any result
             // other than 1 means nothing was picked.
-            if (DoModal<GoodsSpecSelectWindow>(null, dictionary) != 1) return;
+            if (DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, dictionary) != 1) return;
 
             var detailElement = Q("#goods_list");
             var tempBaseElement = Q("#goods_list_temp >tr");

@@ -6,7 +6,7 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "setting/strategy/owner_fee/owner_package.html", Title = "包装费用策略", Style = Style.ALT_FRAME | Style.RESIZEABLE | Style.TITLEBAR, Width = 800, Height = 650)]
+    [Window(View = "setting/strategy/owner_fee/owner_package.html", Title = "包装费用策略", Style = Style.WS_THICKFRAME | Style.WS_CAPTION, Width = 800, Height = 650)]
     class PackageOwnerPolicyWindow : BaseWindow<Dictionary<string, object>>
     {
         #region 枚举状态
@@ -217,7 +217,7 @@ namespace RaldeRix.Control
         [Click("#btn_export")]
         private void OnClickExportFee()
         {
-            ExportBySQL("owner_package_policy_export", false, false, null, null, null, null);
+            ExportBySQL("owner_package_policy_export", false, false, null, null, null);
         }
         #endregion
     }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
 using Htmlayout;
-using RaldeRix.Resource;
 using RaldeRix.Model;
 
 
@@ -12,7 +11,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 包装按订单组成策略编辑类
     /// </summary>
-    [Window(View = @"setting/strategy/package/package_rule_by_order_composition_edit.html",Style = Style.STYLE_TOOL_DIALOG, Title = "编辑策略", Width = 850, Height = 650)]
+    [Window(View = @"setting/strategy/package/package_rule_by_order_composition_edit.html",Style = Style.WS_DLGFRAME, Title = "编辑策略", Width = 850, Height = 650)]
     class PackageRuleByCompositionEditWindow : BaseWindow<int>
     {
         /// <summary>
@@ -131,7 +130,7 @@ namespace RaldeRix.Control
                     Element newTr = trTemplate.Clone();
                     // New rows carry rec_id 0 so save and the clear handlers treat them as
                     // unsaved; "changed" puts them in the save batch.
-                    newTr.AppendTo(tab).Bind(r).SetAttr("rec_id", 0).SetAttr("changed", "1").Field("num").SetValue(nums[i].ToDecimal(0)); ;
+                    newTr.AppendTo(tab).Bind(r).SetAttr("rec_id", 0).SetAttr("changed", "1").Field("num").SetValue(nums[i].ToDecimal()); ;
                     lastAddedTr = newTr;
                 }
                 else

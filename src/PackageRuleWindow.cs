@@ -7,7 +7,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 包装策略。
     /// </summary>
-    [Window(Title = "包装策略", View = "setting/strategy/package/package_rule.html", Style = StyleConst.center_top | StyleConst.main_dlg_style, Width = 960, Height = 640)]
+    [Window(Title = "包装策略", View = "setting/strategy/package/package_rule.html", Style = Style.WS_OVERLAPPEDWINDOW, Width = 960, Height = 640)]
     class PackageRuleWindow : BaseWindow<object>
     {
         /// <summary>

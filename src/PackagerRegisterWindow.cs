@@ -13,7 +13,7 @@ namespace RaldeRix.Control
     [Window(
         View = @"stock_out/stockout_sales/packager_register.html",
         Title = "打包登记",
-        Style = Style.SW_POPUP | Style.SW_TITLEBAR | Style.SW_CONTROLS | Style.SW_RESIZEABLE,
+        Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_THICKFRAME,
         Width = 1024,
         Height = 768
         )]

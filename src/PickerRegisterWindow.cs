@@ -12,7 +12,7 @@ namespace RaldeRix.Control
     [Window(
         View = @"stock_out/stockout_sales/picker_register.html",
         Title = "拣货员登记",
-        Style = Style.SW_POPUP | Style.SW_TITLEBAR | Style.SW_CONTROLS | Style.SW_RESIZEABLE,
+        Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_THICKFRAME,
         Width = 1024,
         Height = 768
         )]
@@ -97,7 +97,7 @@ namespace RaldeRix.Control
             }
             var picker = DB.Row("hr_employee_picker_get", pickerNo);
             // A row without employee_id is treated the same as no match.
-            if (picker == null || !picker.HasProperty("employee_id"))
+            if (picker == null || !picker.ContainsKey("employee_id"))
             {
                 if (audio != null)
                     audio.Play("f", true);

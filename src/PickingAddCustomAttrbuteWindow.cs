@@ -9,7 +9,7 @@ namespace RaldeRix.Control
 	/// Popup that picks up to three custom attributes for the picking lists whose ids arrive in
 	/// args["ids"] and saves them in one call.
 	/// </summary>
-	[Window(View = "stock_out/stockout_sales/picking_print_add_custom_attribute.html", Title = "添加自定义属性", Style = Style.PopupFixedBounds | Style.ResizeableHint | Style.ControlsHelp | Style.AppWindow, Width = 400, Height = 180)]
+	[Window(View = "stock_out/stockout_sales/picking_print_add_custom_attribute.html", Title = "添加自定义属性", Style = Style.WS_POPUPWINDOW | Style.WS_THICKFRAME, Width = 400, Height = 180)]
 	class PickingAddCustomAttrbuteWindow : BaseWindow<Dictionary<string, object>>
 	{
 		public PickingAddCustomAttrbuteWindow()

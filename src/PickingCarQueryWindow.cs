@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Picking-cart management: search, create, edit, force-release, import and disable.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/picking_car_manage.html", Title = "拣货车管理", Width = 0x400, Height = 0x300, Style = Style.WS_EX_IME | Style.WS_THEMED | Style.WS_MINIMIZE | Style.WS_MAXIMIZE | Style.WS_DLGFRAME)]
+    [Window(View = "stock_out/stockout_sales/picking_car_manage.html", Title = "拣货车管理", Width = 0x400, Height = 0x300, Style = Style.WS_MINIMIZE | Style.WS_MAXIMIZE | Style.WS_DLGFRAME)]
     internal class PickingCarQueryWindow : BaseWindow<object>
     {
 

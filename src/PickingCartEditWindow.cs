@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// Cart editor. An args value of 0 creates a new cart, and any other value is the id of the
     /// cart to edit.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/picking_car_edit.html", Title = "拣货车编辑", Width = 320, Height = 220, Style = Style.WS_EX_IME | Style.WS_THEMED | Style.WS_MINIMIZE | Style.WS_MINIMIZEBOX | Style.WS_DLGFRAME)]
+    [Window(View = "stock_out/stockout_sales/picking_car_edit.html", Title = "拣货车编辑", Width = 320, Height = 220, Style = Style.WS_MINIMIZE | Style.WS_MINIMIZEBOX | Style.WS_DLGFRAME)]
     internal class PickingCartEditWindow : BaseWindow<int>
     {
         protected override void OnLoad()

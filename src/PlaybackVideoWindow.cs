@@ -4,7 +4,7 @@ namespace RaldeRix.Control
     [Window(
         View = "setting/video/playback_video.html",
         Title = "回放视频",
-        Style = Style.WS_Child | Style.WS_Visible | Style.WS_ClipChildren,
+        Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN,
         Width = 700,
         Height = 350
    )]

@@ -1,6 +1,6 @@
 using RaldeRix.Service;
 using Htmlayout;
-using static RaldeRix.ControlUtil.CommonUtil;
+using CommonUtil;
 
 
 namespace RaldeRix.Control
@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// PackageRuleEditWindow.
     /// </summary>
     [Window(Title = "按货品属性推荐", View = "setting/strategy/package/package_rule_by_goods_attribute.html",
-        Style = UI.POPUP_STYLE_RESIZEABLE, Width = 960, Height = 640)]
+        Style = Style.WS_POPUPWINDOW | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class PolicyByGoodsAttributeWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -36,7 +36,7 @@ namespace RaldeRix.Control
         [Htmlayout.Click("#btn_add")]
         void OnClickAdd()
         {
-            if (this.DoModal("PackageRuleEditWindow") == UI.DIALOG_OK)
+            if (this.DoModal("PackageRuleEditWindow") == IDOK)
             {
                 this.OnClickSearch();
             }
@@ -58,7 +58,7 @@ namespace RaldeRix.Control
             // The row id is passed as the editor's argument; add passes none, which the editor
             // sees as a new policy.
             var polishId = el.RecId().ToInteger();
-            if (this.DoModal<PackageRuleEditWindow, int>(null, polishId) == UI.DIALOG_OK)
+            if (this.DoModal<PackageRuleEditWindow, int>(null, polishId) == IDOK)
             {
                 this.OnClickSearch();
             }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using RaldeRix.Model;
 using RaldeRix.Service;
 using Htmlayout;
-using static RaldeRix.ControlUtil.CommonUtil;
+using CommonUtil;
 
 
 namespace RaldeRix.Control
@@ -12,7 +12,7 @@ namespace RaldeRix.Control
     /// delete, import and per-policy detail and log tabs.
     /// </summary>
     [Window(Title = "按订单组成推荐", View = "setting/strategy/package/package_rule_by_order_composition.html",
-        Style = UI.POPUP_STYLE_RESIZEABLE, Width = 960, Height = 640)]
+        Style = Style.WS_POPUPWINDOW | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class PolicyByOrderCompositionWindow : BaseWindow<object>
     {
         /// <summary>
@@ -42,7 +42,7 @@ namespace RaldeRix.Control
             {
                 if (errorWin != null)
                 {
-                    errorWin.EndDialog(UI.DIALOG_OK);
+                    errorWin.EndDialog(IDOK);
                 }
             }
             catch (System.Exception)
@@ -63,7 +63,7 @@ namespace RaldeRix.Control
         [Htmlayout.Click("#btn_add")]
         void OnClickAdd()
         {
-            if (this.DoModal("PackageRuleByCompositionEditWindow") == UI.DIALOG_OK)
+            if (this.DoModal("PackageRuleByCompositionEditWindow") == IDOK)
             {
                 this.OnClickSearch();
             }
@@ -80,7 +80,7 @@ namespace RaldeRix.Control
                 return;
             }
             var policyId = el.RecId().ToInteger();
-            if (this.DoModal<PackageRuleByCompositionEditWindow, int>(null, policyId) == UI.DIALOG_OK)
+            if (this.DoModal<PackageRuleByCompositionEditWindow, int>(null, policyId) == IDOK)
             {
                 this.OnClickSearch();
             }
@@ -90,7 +90,7 @@ namespace RaldeRix.Control
         [Htmlayout.Click("#btn_flag")]
         void OnClickFlag()
         {
-            this.DoModal<FlagWindow, int>(null, (int)WorkFlag.PACKAGE_BY_COMPOSITION);
+            this.DoModal<FlagWindow, int>(null, (int)FlagClass.PACKAGE_BY_COMPOSITION);
             Q("#policy_flag").Xcall("refresh");
         }
 
@@ -265,7 +265,7 @@ namespace RaldeRix.Control
         [Htmlayout.Click("#btn_export")]
         private void OnClickExport()
         {
-            if (this.DoModal("ExportPackageDetailWindow") != UI.DIALOG_OK)
+            if (this.DoModal("ExportPackageDetailWindow") != IDOK)
             {
                 return;
             }

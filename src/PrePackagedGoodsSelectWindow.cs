@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Service.Entity;
 
 namespace RaldeRix.Control
 {
@@ -18,8 +17,8 @@ namespace RaldeRix.Control
         Width = 800, Height = 600,
         Style = Style.WS_MINIMIZEBOX
             | Style.WS_MAXIMIZEBOX
-            | Style.WS_RESIZE
-            | Style.WS_MAIN_WINDOW)]
+            | Style.WS_THICKFRAME
+            | Style.WS_OVERLAPPEDWINDOW)]
     internal class PrePackagedGoodsSelectWindow : BaseWindow<Dictionary<String, Object>>
     {
         private Int32 ownerId;
@@ -125,7 +124,7 @@ namespace RaldeRix.Control
             p["show_type"] = 1;
             p["show_stock_num"] = true;
             p["defect"] = 0;
-            if (DoModal<PositionSelectWindow, Dictionary<String, Object>>(null, p) == RetCode.OK)
+            if (DoModal<PositionSelectWindow, Dictionary<String, Object>>(null, p) == IDOK)
             {
                 tr.Q("[field=position_no]").SetValue(p["position_no"]);
                 tr.SetData("position_id", p["position_id"]);
@@ -190,7 +189,7 @@ namespace RaldeRix.Control
             args["productiondates"] = productionDates;
             args["expiredates"] = expireDates;
             args["positionnos"] = positionNos;
-            EndDialog(RetCode.OK);
+            EndDialog(IDOK);
         }
     }
 }

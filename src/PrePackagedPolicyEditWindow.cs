@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     [Window(
         Title = "编辑预打包策略",
         View = "setting/strategy/prepackaged/pre_packaged_policy_edit.html",
-        Style = Style.POPUP_DIALOGDEFAULT | Style.HIDE_MIN_SYS_BOX | Style.POPUP_HIDDENONCLOSE,
+        Style = Style.WS_POPUPWINDOW | Style.WS_DLGFRAME,
         Width = 700, Height = 600)]
     class PrePackagedPolicyEditWindow : BaseWindow<int>
     {

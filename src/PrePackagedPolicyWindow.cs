@@ -7,7 +7,7 @@ namespace RaldeRix.Control
 {
     [Window(Title = "预打包策略",
         View = "setting/strategy/prepackaged/pre_packaged_policy.html",
-        Style = Style.NOT_RESIZEABLE | Style.HIDE_MIN_SYS_BOX,
+        Style = Style.WS_OVERLAPPED,
         Width = 960, Height = 640)]
     class PrePackagedPolicyWindow : BaseWindow<object>
     {

@@ -7,7 +7,7 @@ namespace RaldeRix.Control
 {
     [Window(Title = "导出",
         View = "setting/strategy/prepackaged/export_prepackaged.html",
-        Style = Style.NOT_RESIZEABLE | Style.POPUP_DIALOGDEFAULT | Style.HIDE_MIN_SYS_BOX | Style.POPUP_HIDDENONCLOSE,
+        Style = Style.WS_POPUPWINDOW | Style.WS_DLGFRAME,
         Width = 900, Height = 600)]
     public class PrePrackagedPolicyExportWindow : BaseWindow<object>
     {

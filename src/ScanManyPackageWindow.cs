@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     [Window(
    View = "stock_out/stockout_sales/check_in_many_package.html",
    Title = "登记多包装",
-   Style = Style.VISIBLE | Style.CLOSEABLE | Style.MINIMIZED,
+   Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZE,
    Width = 600,
    Height = 500
     )]

@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// 非销售拣货登记
     /// </summary>
     [Window(View = "stock_out/stockout_unsales/unsales_picker_register.html", Title = "非销售拣货登记",
-                    Style = Style.WS_SIZEBOX | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_MAIN,
+                    Style = Style.WS_THICKFRAME | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_OVERLAPPEDWINDOW,
                     Width = 1024, Height = 768)]
     class UnsalesPickerRegisterWindow : BaseWindow<object>
     {
@@ -92,7 +92,7 @@ namespace RaldeRix.Control
             var employee = DB.Row("hr_employee_picker_get", picker_no);
             // A row without employee_id is treated the same as no row: the scanned code is not a
             // picker.
-            if (employee == null || !employee.HasProperty("employee_id"))
+            if (employee == null || !employee.ContainsKey("employee_id"))
             {
                 PlayAudio("f");
                 ShowPickerError("该员工不是拣货员 或者 该拣货员在系统中不存在！");

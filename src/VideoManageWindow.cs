@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.Model.LDB;
+using static RaldeRix.Model.LDB;
 
 namespace RaldeRix.Control{
    /// <summary>

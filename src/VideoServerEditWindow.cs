@@ -6,7 +6,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "setting/video/video_server_edit.html", Title = "视频服务器管理", Style = Htmlayout.Style.DIALOG_FIXED, Width = 400, Height = 350)]
+    [Window(View = "setting/video/video_server_edit.html", Title = "视频服务器管理", Style = Htmlayout.Style.WS_DLGFRAME, Width = 400, Height = 350)]
     public class VideoServerEditWindow : BaseWindow<Dictionary<String, Object>>
     {
         protected override void OnLoad()

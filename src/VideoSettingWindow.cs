@@ -3,13 +3,14 @@ using Htmlayout;
 using System;
 using System.Collections.Generic;
 using RaldeRix.Model;
+using RaldeRix.Service.ServiceNode;
 
 namespace RaldeRix.Control
 {
     [Window(
         View = "setting/video/video_setting.html",
         Title = "视频配置",
-        Style = Style.WS_Visible | Style.WS_Caption,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION,
         Width = 800,
         Height = 400
     )]

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Htmlayout;
+using CommonUtil;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control

@@ -33,5 +33,41 @@ namespace CommonUtil
         /// <summary>The file chosen in the open-file dialog (filter "text|patterns|"), null when cancelled.</summary>
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetOpenFile(IntPtr hwnd, string filter);
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static bool ExistsFile(string path);
+        /// <summary>Shows the folder that holds path in the system's file browser.</summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static void OpenFileFolder(string path);
+
+        /// <summary>
+        /// This machine's IPv4 address on the local network (loopback when it has none).
+        /// </summary>
+        public static string GetLocalIp()
+        {
+            foreach (var a in System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName()))
+                if (a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(a))
+                    return a.ToString();
+            return System.Net.IPAddress.Loopback.ToString();
+        }
+
+        /// <summary>
+        /// A port to listen on at ip: port itself when it is free, a free one when port is 0, -1
+        /// when port is taken or ip can't be listened on.
+        /// </summary>
+        public static int PortOccupancy(string ip, int port = 0)
+        {
+            try
+            {
+                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(ip), port);
+                listener.Start();
+                int free = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                return free;
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
+        }
     }
 }

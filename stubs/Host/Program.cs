@@ -61,6 +61,7 @@ namespace Host
             Shell.ViewsDir = Path.Combine(root, "views");
             RaldeRix.Model.DB.SetConnection((IntPtr)Server.Remote);
             RaldeRix.Model.LDB.SetConnection((IntPtr)Server.Local);
+            RaldeRix.Control.HikvisionVideo.Log = Shell.Print;
             Server.OpenLocal(Environment.GetEnvironmentVariable("WMS_LOCAL_DB") ?? Path.Combine(root, "local.db"), Path.Combine(root, "db", "local.sql"));
         }
 

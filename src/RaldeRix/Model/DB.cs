@@ -838,6 +838,32 @@ namespace RaldeRix.Model
 					return (T)(object)val.ToBool();
 				return (T)Convert.ChangeType(val, typeof(T));
 			}
+
+			/// <summary>
+			/// The same, read again from the server when refresh is set.
+			/// </summary>
+			public T Get<T>(string name, T def, bool refresh)
+			{
+				string val = GetCfg(name, null, refresh);
+				if (val == null)
+					return def;
+				if (typeof(T) == typeof(bool))
+					return (T)(object)val.ToBool();
+				return (T)Convert.ChangeType(val, typeof(T));
+			}
+
+			/// <summary>
+			/// A setting kept per warehouse and owner, def when it has none.
+			/// </summary>
+			public T Get<T>(string name, T def, int warehouseId, int ownerId)
+			{
+				var row = DB.Row("sys_setting_get", name, warehouseId, ownerId);
+				if (row == null || row["value"] == null)
+					return def;
+				if (typeof(T) == typeof(bool))
+					return (T)(object)row["value"].ToBool();
+				return (T)Convert.ChangeType(row["value"], typeof(T));
+			}
 		}
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		public extern static string GetItem(string sql, Int32 key, string def = null);

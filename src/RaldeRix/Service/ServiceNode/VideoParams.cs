@@ -12,6 +12,9 @@ namespace RaldeRix.Service.ServiceNode
     /// </summary>
     public class PreviewVideoParam
     {
+        public Htmlayout.Element previewElement;
+        public int width;
+        public int height;
     }
 
     /// <summary>
