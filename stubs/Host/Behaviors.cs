@@ -66,6 +66,10 @@ namespace Host
                             Shell.Close(open, Window.IDCANCEL);
                         Shell.Open((string)ps[0], ps.Length > 1 ? ps[1] : null);
                         return null;
+                    case "row_template":
+                        // A new row from the template that the list names in its row_template attribute.
+                        var template = Dom.Get(Dom.FindFirst(Dom.Handle(e.Owner.DocumentElement), e.GetAttribute("row_template") ?? ""));
+                        return template == null ? null : new Htmlayout.Element(Dom.Handle((IElement)template.Clone(true)));
                     case "unselect_all":
                         foreach (var tr in Rows(e))
                             Dom.SetState(Dom.Handle(tr), 0, Selected);
