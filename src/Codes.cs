@@ -9,6 +9,16 @@ namespace RaldeRix.Control
     enum FlagClass
     {
         POSITION_TYPE,
+        TRADE,
+        PACKAGE_BY_COMPOSITION,
+    }
+
+    /// <summary>
+    /// Class of an operation reason (cfg_oper_reason class, reason_type of ReasonListWindow).
+    /// </summary>
+    enum OperReasonType
+    {
+        TRADE_FREEZE,
     }
 
     /// <summary>

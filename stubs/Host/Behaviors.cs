@@ -86,6 +86,10 @@ namespace Host
                                 caption.TextContent = options[0].TextContent;
                         }
                         return null;
+                    case "row_template":
+                        // A new row from the template that the list names in its row_template attribute.
+                        var template = Dom.Get(Dom.FindFirst(Dom.Handle(e.Owner.DocumentElement), e.GetAttribute("row_template") ?? ""));
+                        return template == null ? null : new Htmlayout.Element(Dom.Handle((IElement)template.Clone(true)));
                     case "unselect_all":
                         foreach (var tr in Rows(e))
                             Dom.SetState(Dom.Handle(tr), 0, Selected);
