@@ -53,7 +53,7 @@ namespace RaldeRix.Control
             {
                 if (errorWin != null)
                 {
-                    errorWin.EndDialog(Constants.IDOK);
+                    errorWin.EndDialog(IDOK);
                 }
             }
             catch (DbException)
@@ -67,7 +67,7 @@ namespace RaldeRix.Control
             {
                 if (errorWin != null)
                 {
-                    errorWin.EndDialog(Constants.IDOK);
+                    errorWin.EndDialog(IDOK);
                 }
             }
             catch(DbException ex)
@@ -286,7 +286,7 @@ namespace RaldeRix.Control
 
             // NoteEditWindow writes noteCount back into args, and it is read only when the dialog
             // returns IDOK.
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == Constants.IDOK)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 // Updates the cached note_count on the matching row so reselecting it shows the
                 // new badge without a reload.

@@ -5,7 +5,6 @@ using CommonUtil;
 using RaldeRix.Service;
 using RaldeRix.Model;
 using Htmlayout;
-using Htmlayout.Graphics;
 
 namespace RaldeRix.Control
 {
@@ -13,7 +12,7 @@ namespace RaldeRix.Control
     /// Analyses shortage goods and creates, assigns or unassigns replenishment orders. When opened
     /// with selected_order, args also hold trade_ids for the selected orders.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/lack_goods.html", Title = "缺货货品", Style = WINDOW_STYLE.WS_SYSMENU, Width = 1024, Height = 768)]
+    [Window(View = "stock_out/stockout_sales/lack_goods.html", Title = "缺货货品", Style = Style.WS_SYSMENU, Width = 1024, Height = 768)]
     class LackGoodsWindow : BaseWindow<Dictionary<string, object>>
     {
         private bool warehouseAutoTask;

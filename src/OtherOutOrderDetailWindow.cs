@@ -7,7 +7,7 @@ using RaldeRix.Service;
 
 namespace RaldeRix.Control
 {
-    [Window(Title = "导出出库业务单明细",View = "orders/other/otherout_order_detail.html",Style = Style.ALERT | Style.MAIN | Style.CONTROLS | Style.MINIMIZE | Style.MAXIMIZE | Style.RESIZE,Width = 1024,Height = 768)]
+    [Window(Title = "导出出库业务单明细",View = "orders/other/otherout_order_detail.html",Style = Style.WS_POPUPWINDOW | Style.WS_OVERLAPPEDWINDOW | Style.WS_MINIMIZE | Style.WS_MAXIMIZE | Style.WS_THICKFRAME,Width = 1024,Height = 768)]
     public class OtherOutOrderDetailWindow : BaseWindow<Object>
     {
         Dictionary<string, string> OtherOutPropHeaders;

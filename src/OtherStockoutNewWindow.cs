@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using Htmlayout;
 using RaldeRix.Service;
 using RaldeRix.Model;
-using RaldeRix.Tools;
-using RaldeRix.Model.LDB;
+using static RaldeRix.Model.LDB;
 using CommonUtil;
 
 namespace RaldeRix.Control
@@ -119,7 +118,7 @@ namespace RaldeRix.Control
             }
             // The selection goes into a temporary import table first, and the query below reads it
             // back with stock and batch details joined.
-            DB.Exec("sys_import_tmp", countList.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(countList));
 
             var rows = DB.Rows("stock_spec_select_mode_multi", 3);
 
@@ -483,7 +482,7 @@ namespace RaldeRix.Control
             Row ret = null;
             // The detail lines are staged in the temp table before the header insert or update,
             // and the procedure reads them from there.
-            DB.Exec("sys_import_tmp", detailParams.Stringify());
+            DB.Exec("sys_import_tmp", JSON.Stringify(detailParams));
             if (otherOutId == 0)
             {
                 ret = DB.Row("stock_other_out_insert", s);

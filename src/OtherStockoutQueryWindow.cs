@@ -10,7 +10,7 @@ namespace RaldeRix.Control {
     /// rows.
     /// </summary>
     [Window(View = "orders/other/other_stockout_query.html", Title = "出库业务单管理",
-        Style = Style.CHILD | Style.VISIBLE | Style.CLIP_CHILDREN,
+        Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN,
         Width = 700, Height = 350)]
     class OtherStockoutQueryWindow : BaseWindow<Dictionary<string, object>> {
         Window errorWin;

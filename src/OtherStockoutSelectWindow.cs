@@ -8,7 +8,7 @@ namespace RaldeRix.Control {
     /// chosen order's fields by double click.
     /// </summary>
     [Window(View = "orders/other/other_stockout_select.html", Title = "选择其他出库单据",
-            Style = Style.SYSMENU | Style.CAPTION | Style.CLOSE_BUTTON | Style.THICK_FRAME | Style.DIALOG_FRAME,
+            Style = Style.WS_SYSMENU | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_DLGFRAME,
             Width = 960, Height = 640)]
     class OtherStockoutSelectWindow : BaseWindow<Dictionary<string, object>> {
         Window errorWin;

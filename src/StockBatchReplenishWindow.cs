@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     [Window(
     View = "stock/stock_position_adjust/batch_replenish.html",
     Title = "批量创建补货单",
-    Style = Style.VISIBLE | Style.CLOSEABLE | Style.MINIMIZED,
+    Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZE,
     Width = 450,
     Height = 350)]
     partial class StockBatchReplenishWindow : BaseWindow<Dictionary<string, object>>

@@ -6,7 +6,7 @@ namespace RaldeRix.Control
     using RaldeRix.Model;
     using RaldeRix.Service;
 
-    [Htmlayout.Window(View = "stock_out/stockout_sales/stockout_chg_logistics_after_consign.html", Title = "发货后物流修改", Style = Htmlayout.Style.TITLEBAR | Htmlayout.Style.SYSMENU, Width = 600, Height = 500)]
+    [Htmlayout.Window(View = "stock_out/stockout_sales/stockout_chg_logistics_after_consign.html", Title = "发货后物流修改", Style = Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU, Width = 600, Height = 500)]
     internal class StockOutChgLogisticsAfterConsignWindow : BaseWindow<object>
     {
         private long stockoutId = 0L;

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// Editing window for non-sales stock-out orders. Args carry "stockoutId": zero or absent opens
     /// a blank new order, nonzero loads that order.
     /// </summary>
-    [Window(View = "stock_out/stockout_unsales/stockout_new.html", Title = "出库开单", Width = 1024, Height = 768, Style = Htmlayout.Style.WS_RESIZEABLE | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_TITLEBAR | Htmlayout.Style.WS_MAXIMIZEBOX | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_MINIMIZEBOX)]
+    [Window(View = "stock_out/stockout_unsales/stockout_new.html", Title = "出库开单", Width = 1024, Height = 768, Style = Htmlayout.Style.WS_THICKFRAME | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_MAXIMIZEBOX | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_MINIMIZEBOX)]
     class StockOutNewWindow : BaseWindow<Dictionary<string, long>>
     {
         /// <summary>
@@ -155,7 +155,7 @@ namespace RaldeRix.Control
                 case 3:    //以采购退单做出库单
                     // Any result other than 1 means the picker was cancelled, so nothing on the
                     // form changes.
-                    if (DoModal<PurchaseReturnStockWindow>(null, popupParam) != 1) return;
+                    if (DoModal<PurchaseReturnStockWindow, Dictionary<string, object>>(null, popupParam) != 1) return;
                     break;
                 case 6:    //以调拨出库为出库单
                     //筛选条件
@@ -164,10 +164,10 @@ namespace RaldeRix.Control
                         { "status", new List<int>(){40, 50} },
                         { "type", 1 },
                     };
-                    if (DoModal<StockTransferOrderSelectWindow>(null, popupParam) != 1) return;
+                    if (DoModal<StockTransferOrderSelectWindow, Dictionary<string, object>>(null, popupParam) != 1) return;
                     break;
                 case 8:    //以其他出库单为出库单
-                    if (DoModal<OtherStockoutSelectWindow>(null, popupParam) != 1) return;
+                    if (DoModal<OtherStockoutSelectWindow, Dictionary<string, object>>(null, popupParam) != 1) return;
                     break;
                 default:
                     break;
@@ -381,7 +381,7 @@ namespace RaldeRix.Control
         {
             // The 10 passed to FlagWindow is handed over as it stands. The flag list is refreshed
             // after the dialog closes.
-            DoModal<FlagWindow>(null, 10);
+            DoModal<FlagWindow, int>(null, 10);
             Q("#stockout_flag").Xcall("refresh");
         }
 
@@ -417,7 +417,7 @@ namespace RaldeRix.Control
             armap["warehouse_id"] = warehouseId;
 
             //选择一批货品
-            if (DoModal<GoodsSpecSelectWindow>(null, armap) != 1)
+            if (DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, armap) != 1)
                 return;
 
             Element goodsList = Q("#goods_list");
@@ -904,7 +904,7 @@ namespace RaldeRix.Control
             int specId = tr.GetData("spec_id", 0);
             //传入货品规格ID, 以便筛选出可用的货位
             Dictionary<string, object> armap = new Dictionary<string, object> { { "warehouseId", warehouseId }, { "spec_id", specId} };
-            int ret = DoModal<PositionSelectWindow>(null, armap);
+            int ret = DoModal<PositionSelectWindow, Dictionary<string, object>>(null, armap);
             if (ret == 1)
             {
                 // The position ID comes back in the same dictionary that was passed to the picker.

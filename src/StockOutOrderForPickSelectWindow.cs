@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// 快速分拣出库单据选择（可以分页）
     /// </summary>
     [Window(View = @"stock_out/stockout_sales/stockout_order_select_for_pick.html", Title = "选择分拣单中的出库单",
-        Style = Style.UI_WINDOW | Style.STD_WINDOW_STYLE, Width = 1024, Height = 768)]
+        Style = Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
     public class StockOutOrderForPickSelectWindow : BaseWindow<Dictionary<string, List<long>>>
     {
         protected override void OnLoad()

@@ -3,7 +3,7 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-    [WindowAttribute(View = "stock_out/stockout_sales/stockout_order_split.html", Title = "已拆出库单", Style = Style.WINDOW_SYSTEM_WINDOW | Style.WINDOW_MAIN | Style.WINDOW_CAN_SIZEABLE, Width = 1024, Height = 768)]
+    [WindowAttribute(View = "stock_out/stockout_sales/stockout_order_split.html", Title = "已拆出库单", Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     public class StockOutOrderSplitWindow : BaseWindow<object>
     {
         #region Window事件

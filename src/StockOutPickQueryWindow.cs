@@ -12,7 +12,7 @@ namespace RaldeRix.Control
     /// Pick list management screen: filter and page pick lists, run bulk actions on the checked
     /// rows, and show the checked list's details and log in the bottom tabs.
     /// </summary>
-    [Window(View = "stock_out/stockout_unsales/stockout_pick_query.html", Title = "拣货单管理", Style = Style.DesktopAlignWIthContent, Width = 1024, Height = 768)]
+    [Window(View = "stock_out/stockout_unsales/stockout_pick_query.html", Title = "拣货单管理", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class StockOutPickQueryWindow : BaseWindow<Dictionary<string, long>>
     {
         public StockOutPickQueryWindow()
@@ -270,7 +270,7 @@ namespace RaldeRix.Control
             // print, so both use the same order.
             object sort_type = Q("#print_stockout_pick_sort_type").GetValue();
 
-            var setting = CommonPrintSettingWindow.Get(this, 10, true, false);
+            var setting = CommonPrintSettingWindow.Get(this, 10, true);
             if (setting == null) {
                 return;
             }
@@ -493,7 +493,7 @@ namespace RaldeRix.Control
         }
     }
 
-    [Window(View = "stock_out/stockout_unsales/stockout_pick_detail_export.html", Title = "拣货单明细导出", Style = Style.DesktopAlignWIthContent, Width = 1024, Height = 600)]
+    [Window(View = "stock_out/stockout_unsales/stockout_pick_detail_export.html", Title = "拣货单明细导出", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 600)]
     class StockOutPickDetailExportWindow : BaseWindow<int>
     {
         public StockOutPickDetailExportWindow()
@@ -519,7 +519,7 @@ namespace RaldeRix.Control
         }
     }
 
-    [Window(View = "stock_out/stockout_unsales/stockout_collect_area_query.html", Title = "集货区管理", Style = Style.DesktopAlignWIthContent, Width = 1024, Height = 768)]
+    [Window(View = "stock_out/stockout_unsales/stockout_collect_area_query.html", Title = "集货区管理", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class StockOutCollectAreaQueryWindow : BaseWindow<Dictionary<string, object>>
     {
         public StockOutCollectAreaQueryWindow()
@@ -621,7 +621,7 @@ namespace RaldeRix.Control
 
     }
 
-    [Htmlayout.Window(View = "stock_out/stockout_unsales/stockout_collect_area_edit.html", Title = "编辑集货区", Style = Style.DesktopAlignWIthContent, Width = 400, Height = 300)]
+    [Htmlayout.Window(View = "stock_out/stockout_unsales/stockout_collect_area_edit.html", Title = "编辑集货区", Style = Style.WS_OVERLAPPED, Width = 400, Height = 300)]
     class StockOutCollectAreaEditWindow : BaseWindow<int>
     {
          public StockOutCollectAreaEditWindow()

@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     using Htmlayout;
 
     //导出货品摘要
-    [Window(Title = "导出货品摘要", View = "stock_out/stockout_sales/stockout_sales_detail_goods_summary.html", Style = TAHO.FIX_W | TAHO.FIX_H | TAHO.STYLE_TOOLWIN | TAHO.POPUP_KEEP, Width = 1024, Height = 768)]
+    [Window(Title = "导出货品摘要", View = "stock_out/stockout_sales/stockout_sales_detail_goods_summary.html", Style = Style.WS_POPUPWINDOW, Width = 1024, Height = 768)]
     public class ExportGoodsSummaryWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -38,7 +38,7 @@ namespace RaldeRix.Control
     }
 
     //出库SN码明细
-    [Window(Title = "出库SN码明细", View = "stock_out/stockout_sales/stock_out_sn_detail.html", Style = TAHO.DEFAULT | TAHO.FIX_W | TAHO.FIX_H | TAHO.TOOLWIN, Width = 960, Height = 640)]
+    [Window(Title = "出库SN码明细", View = "stock_out/stockout_sales/stock_out_sn_detail.html", Style = Style.WS_POPUPWINDOW, Width = 960, Height = 640)]
     public class StockoutSnDetailWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -92,7 +92,7 @@ namespace RaldeRix.Control
     }
 
     //打印状态设置
-    [Window(View = "stock_out/stockout_unsales/stockout_print_status.html", Title = "打印状态设置", Style = TAHO.FIX_W | TAHO.FIX_H | TAHO.STYLE_DIALOG | TAHO.POPUP_KEEP, Width = 600, Height = 300)]
+    [Window(View = "stock_out/stockout_unsales/stockout_print_status.html", Title = "打印状态设置", Style = Style.WS_DLGFRAME, Width = 600, Height = 300)]
     class StockUnSalesPrintStatusWindow : BaseWindow<List<long>>
     {
         protected override void OnLoad()

@@ -255,7 +255,7 @@ namespace RaldeRix.Control
             // The name comes back in ret["body"] once the input dialog returns OK. Cancelling
             // saves nothing.
             var ret = new Dictionary<string, object>() { { "title", "请输入名称" } };
-            if (DoModal<TextInputWindow, Dictionary<string, object>>(null, ret) != Const.IDOK) return;
+            if (DoModal<TextInputWindow, Dictionary<string, object>>(null, ret) != IDOK) return;
 
             try
             {
@@ -350,7 +350,7 @@ namespace RaldeRix.Control
             }
 
             Alert("保存成功！");
-            EndDialog(Const.IDOK);
+            EndDialog(IDOK);
         }
 
         /// <summary>
@@ -560,14 +560,14 @@ namespace RaldeRix.Control
             }
         }
 
-        [Event("#container > div", EVENTS.MOUSE_CLICK, (uint)MouseEvents.MOUSE_DOWN)]
+        [MouseDown("#container > div")]
         void OnMouseDown(Element e, MouseArguments evt)
         {
             var container = Q("#container");
             var caret = Q("#caret");
             if (e.AttrExists("v"))
             {
-                var rc = e.GetLocation();
+                var rc = e.GetLocation(ElementAreas.ROOT_RELATIVE);
                 var index = e.Index;
                 // A click on the right half of a token puts the caret after it, and a click on the
                 // left half puts it before.
@@ -692,7 +692,7 @@ namespace RaldeRix.Control
         /// Typed characters insert tokens at the caret. '=' inserts "==", 'i' inserts IF, 'a' a
         /// string, '1' a number, and '|' or '&amp;' the doubled operators.
         /// </summary>
-        [Event("#container", EVENTS.BEHAVIOR_EVENT_FROM_BUILTIN, (uint)BuiltinEvents.CHAR)]
+        [KeyChar("#container")]
         bool OnContainerChar(Element e, KeyArguments evt)
         {
 
@@ -754,7 +754,7 @@ namespace RaldeRix.Control
                 {
                     e2.SetState(ElementState.STATE_FOCUS);
                     SELECTION_PARAMS sp = new SELECTION_PARAMS();
-                    sp.MethodID.MethodID = Htmlayout.InternalMethods.SELECT_SELECTION;
+                    sp.MethodID.MethodID = (uint)BehaviorMethodIdentifiers.TEXT_EDIT_SET_SELECTION;
                     sp.SelectionStart = 0;
                     sp.SelectionEnd = uint.MaxValue;
 
@@ -778,7 +778,7 @@ namespace RaldeRix.Control
         [Click("#btn_select_data")]
         private void OnClickSelectData()
         {
-            if (DoModal<FormulaTemplateWindow, int>(null, 5) == Const.IDOK)
+            if (DoModal<FormulaTemplateWindow, int>(null, 5) == IDOK)
             {
                 Q("#template_list").DbBindSelect("formula_template_list", 5);
             }

@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(View = "stock_out/stockout_sales/stockout_pick_error_collect_order.html",
         Title = "拣货出错单据汇总",
-        Style = Style.TOP | Style.BORDERED,
+        Style = Style.WS_BORDER,
         Width = 700,
         Height = 350)]
     class StockoutPickErrorCollectOrderWindow : BaseWindow<object>

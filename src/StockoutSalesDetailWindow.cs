@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Read-only browse and export view of sales outbound details.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/stockout_sales_detail.html", Title = "���۳�����ϸ", Width = 1024, Height = 768, Style = Window.StyleAppWindow)]
+    [Window(View = "stock_out/stockout_sales/stockout_sales_detail.html", Title = "���۳�����ϸ", Width = 1024, Height = 768, Style = Style.WS_OVERLAPPEDWINDOW)]
     class StockoutSalesDetailWindow : BaseWindow<Object>
     {
         public StockoutSalesDetailWindow()

@@ -7,7 +7,7 @@ using CommonUtil;
 
 namespace RaldeRix.Control
 {
-    [Htmlayout.Window(View = "stock_out/stockout_sales/stockout_sales_order.html", Title = "销售出库单", Style = Htmlayout.Style.RESIZEABLE | Htmlayout.Style.OVERLAPPED_WINDOW, Width = 1024, Height = 768)]
+    [Htmlayout.Window(View = "stock_out/stockout_sales/stockout_sales_order.html", Title = "销售出库单", Style = Htmlayout.Style.WS_THICKFRAME | Htmlayout.Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
     class StockoutSalesOrderWindow : BaseWindow<Dictionary<string, object>>
     {
         private ErrorListWindow errorWin;
@@ -479,10 +479,10 @@ namespace RaldeRix.Control
                 Head = new TupleList { { "stockout_no", "出库单" }, { "error", "错误原因" } },
                 Rows = rows,
                 Buttons = buttons,
-                Click = (self, btn) =>
+                Click = new Action<Window, string>((self, btn) =>
                 {
                     ErrorListHandle2(self, btn, type);
-                }
+                })
             });
             RefreshSelectedStockoutOrder();
         }

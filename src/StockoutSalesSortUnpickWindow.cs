@@ -12,7 +12,7 @@ namespace RaldeRix.Control
     /// 未分拣汇总
     /// </summary>
     [Window(View = @"stock_out/stockout_sales/stock_sales_sort_unpick.html", Title = "未分拣汇总",
-        Style = Style.UI_WINDOW | Style.STD_WINDOW_STYLE, Width = 1100, Height = 600)]
+        Style = Style.WS_OVERLAPPEDWINDOW, Width = 1100, Height = 600)]
     class StockoutSalesSortUnpickWindow : BaseWindow<Dictionary<string,object>>
     {
         protected override void OnLoad()
@@ -22,7 +22,7 @@ namespace RaldeRix.Control
             List<object> importer = new List<object>();
             foreach (var key in spec_detail.Keys)
             {
-                decimal num = spec_detail[key].ToDecimal(0);
+                decimal num = spec_detail[key].ToDecimal();
                 importer.Add(new object[] {key, num, string.Empty});
             }
             DB.Exec("sys_import_tmp", JSON.Stringify(importer));
@@ -56,11 +56,11 @@ namespace RaldeRix.Control
 
             foreach (var shortageSkuArr in spec_detail) 
             {
-                decimal skuNum = spec_detail[shortageSkuArr.Key].ToDecimal(0);
+                decimal skuNum = spec_detail[shortageSkuArr.Key].ToDecimal();
                 detailParams.Add(new object[] {shortageSkuArr.Key, skuNum});
             }
 
-            Dictionary<string, object> seting = CommonPrintSettingWindow.Get(this, 19, true, false);
+            Dictionary<string, object> seting = CommonPrintSettingWindow.Get(this, 19, true);
 
             if (seting == null) return;
 

@@ -7,7 +7,7 @@ namespace RaldeRix.Control
     using RaldeRix.Service;
 
     //物流信息
-    [Window(View = "stock_out/stockout_sales/stockout_search_logistics_info.html", Title = "查询物流信息", Style = TAHO.FRAME, Width = 800, Height = 650)]
+    [Window(View = "stock_out/stockout_sales/stockout_search_logistics_info.html", Title = "查询物流信息", Style = Style.WS_OVERLAPPED, Width = 800, Height = 650)]
     class StockoutSearchLogisticsInfoWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -7,7 +7,7 @@ namespace RaldeRix.Control
     [WindowAttribute(
         View = "stock_out/stockout_sales/wholesale_box_edit.html",
         Title = "拣货筐编辑", Width = 320, Height = 220,
-        Style = Style.WINDOW_FRAME | Style.DIALOG_DEFAULT)]
+        Style = Style.WS_DLGFRAME)]
     class StockoutWholesaleBoxEditWindow : BaseWindow<int>
     {
         protected override void OnLoad()

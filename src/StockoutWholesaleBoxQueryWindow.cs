@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     [WindowAttribute(
           View = "stock_out/stockout_sales/wholesale_box_manage.html",
           Title = "批销拣货筐管理", Width = 1024, Height = 768,
-          Style = Style.WINDOW_MAXIMIZABLE | Style.DIALOG_DEFAULT)]
+          Style = Style.WS_MAXIMIZEBOX | Style.WS_DLGFRAME)]
     class StockoutWholesaleBoxQueryWindow : BaseWindow<Object>
     {
         private Htmlayout.Window errorWin;

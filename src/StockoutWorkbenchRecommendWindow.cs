@@ -7,7 +7,7 @@ using CommonUtil;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock_out/stockout_sales/workbench_recommend.html", Title = "推荐工作台", Style = Style.ALT_FRAME | Style.RESIZEABLE | Style.TITLEBAR, Width = 1024, Height = 768)]
+    [Window(View = "stock_out/stockout_sales/workbench_recommend.html", Title = "推荐工作台", Style = Style.WS_THICKFRAME | Style.WS_CAPTION, Width = 1024, Height = 768)]
     class StockoutWorkbenchRecommendWindow : BaseWindow<object>
     {
 

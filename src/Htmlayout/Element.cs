@@ -554,6 +554,18 @@ namespace Htmlayout {
           return loc;
         }
 
+        [DllImport("htmlayout")]
+        static extern int HTMLayoutCallBehaviorMethod(HandleRef he, ref METHOD_ID parms);
+
+        /// <summary>
+        /// Calls a method of the element's behavior; parms heads the method's parameter block
+        /// (e.g. SELECTION_PARAMS). True when the behavior handled it.
+        /// </summary>
+        public bool Call(ref METHOD_ID parms)
+        {
+            return HTMLayoutCallBehaviorMethod(handle, ref parms) == 0;
+        }
+
         public Element Refresh()
         {
             const int REFRESH_AREAS = 0x00000020;

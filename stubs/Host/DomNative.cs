@@ -63,6 +63,7 @@ namespace Host
         delegate int CompareFn(IntPtr a, IntPtr b, IntPtr param);
         delegate int ByUidFn(IntPtr hwnd, uint uid, out IntPtr phe);
         delegate int InvalidateRectFn(IntPtr hwnd, ref RECT rc, int erase);
+        delegate int CallMethodFn(IntPtr he, IntPtr parms);
         delegate bool PtInRectFn(ref RECT rc, ref POINT p);
         delegate bool ReleaseCaptureFn();
 
@@ -111,6 +112,8 @@ namespace Host
             d["HTMLayoutGetElementIntrinsicWidths"] = new HeOut2IntFn((IntPtr he, out int a, out int b) => { a = b = 0; return OK; });
             d["HTMLayoutGetElementIntrinsicHeight"] = new HeIntOutIntFn((IntPtr he, int w, out int h) => { h = 0; return OK; });
             d["HTMLayoutScrollToView"] = new HeIntFn((he, n) => OK);
+            // Behavior methods (text selection...) act on layout state that the DOM stand-in has not.
+            d["HTMLayoutCallBehaviorMethod"] = new CallMethodFn((he, parms) => OK);
             d["HTMLayoutGetElementUID"] = new HeOutUintFn((IntPtr he, out uint uid) => { uid = (uint)(long)he; return OK; });
             d["HTMLayoutGetElementType"] = new HeOutPtrFn((IntPtr he, out IntPtr t) => { IElement e = Get(he); t = e == null ? IntPtr.Zero : Ansi(e.LocalName); return OK; });
             d["HTMLayoutSetElementHtml"] = new SetHtmlFn((he, html, len, where) =>
