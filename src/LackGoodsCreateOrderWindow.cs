@@ -321,7 +321,7 @@ namespace RaldeRix.Control
             elGoods.ForEach((element) =>
             {
                 //所有含录入项
-                var inputs = element.Inputs("[field]: not([not_used])");
+                var inputs = element.Inputs("[field]:not([not_used])");
                 long iRecId = element.RecId();
                 inputs["spec_id"] = element.AttrInt("data-spec_id", 0);
                 inputs["pick_position_id"] = element.GetData("pick_position_id", 0).ToInteger();
