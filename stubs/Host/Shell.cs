@@ -36,6 +36,13 @@ namespace Host
         static readonly Dictionary<int, Win> windows = new Dictionary<int, Win>();
         static readonly List<Win> stack = new List<Win>();
         static readonly Queue<bool> answers = new Queue<bool>();
+        // The answers to the next file dialogs (typed `file PATH`); none left = cancelled.
+        static readonly Queue<string> files = new Queue<string>();
+
+        public static string NextFile()
+        {
+            return files.Count > 0 ? files.Dequeue() : null;
+        }
         static int lastId;
         static bool quitting;
         static TextReader input = TextReader.Null;
@@ -256,6 +263,9 @@ namespace Host
                 case "yes":
                 case "no":
                     answers.Enqueue(verb == "yes");
+                    break;
+                case "file":
+                    files.Enqueue(rest);
                     break;
                 case "show":
                     if ((h = Find(rest)) != IntPtr.Zero)
