@@ -406,6 +406,11 @@ namespace Host
         static void Check(IntPtr h, bool on)
         {
             var bit = (uint)ElementState.STATE_CHECKED;
+            // A radio button: checking it unchecks the others of its group (same name).
+            var radio = Dom.Get(h);
+            if (on && radio.LocalName == "input" && radio.GetAttribute("type") == "radio" && radio.HasAttribute("name"))
+                foreach (var other in radio.Owner.QuerySelectorAll("input[type=radio]").Where(r => r != radio && r.GetAttribute("name") == radio.GetAttribute("name")))
+                    Dom.SetState(Dom.Handle(other), 0, bit);
             Dom.SetState(h, on ? bit : 0, on ? 0 : bit);
             MarkChanged(h);
             Behavior(h, (uint)BehaviorEvents.BUTTON_STATE_CHANGED);
