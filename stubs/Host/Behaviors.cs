@@ -131,9 +131,24 @@ namespace Host
                 foreach (var name in names)
                 {
                     var td = e.Owner.CreateElement("td");
-                    td.SetAttribute("field", name);
                     object v;
-                    td.TextContent = row.TryGetValue(name, out v) && v != null ? Convert.ToString(v) : "";
+                    var text = row.TryGetValue(name, out v) && v != null ? Convert.ToString(v) : "";
+                    // A column whose header names a control (cell="edit" / "checkbox") holds that
+                    // control with the value, as the list's cell template did.
+                    var cell = header?.Children.FirstOrDefault(c => c.GetAttribute("field") == name)?.GetAttribute("cell");
+                    if (cell != null)
+                    {
+                        var ctl = e.Owner.CreateElement(cell == "checkbox" ? "input" : cell);
+                        ctl.SetAttribute("field", name);
+                        if (cell == "checkbox") { ctl.SetAttribute("type", "checkbox"); if (text == "1" || text == "true") ctl.SetAttribute("checked", ""); }
+                        else ctl.SetAttribute("value", text);
+                        td.AppendChild(ctl);
+                    }
+                    else
+                    {
+                        td.SetAttribute("field", name);
+                        td.TextContent = text;
+                    }
                     tr.AppendChild(td);
                 }
                 e.AppendChild(tr);
