@@ -504,7 +504,7 @@ namespace RaldeRix.Control
                     Head = new TupleList {
                     	{"error", "错误原因"}
                     },
-                    Rows = ret
+                    Rows = new List<Row> { ret }
                 });
                 return false;
             }

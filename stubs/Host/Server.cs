@@ -45,7 +45,8 @@ namespace Host
             if (!replies.TryGetValue(command, out q) || q.Count == 0)
                 return null;
             var reply = q.Dequeue();
-            if (reply is JObject && reply["error"] != null)
+            // An error reply carries a numeric code; a row may have an "error" text column.
+            if (reply is JObject && reply["error"] != null && reply["error"].Type == JTokenType.Integer)
                 throw new DbException((string)reply["message"] ?? "", (int)reply["error"]);
             return reply;
         }

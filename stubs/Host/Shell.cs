@@ -190,6 +190,13 @@ namespace Host
             {
                 while (ex is TargetInvocationException && ex.InnerException != null)
                     ex = ex.InnerException;
+                // The messages that the code throws to be shown (AlertException, PrintException):
+                // the native program showed them on the window, as Window.ShowException does.
+                if ((ex is PrintException || ex.GetType().FullName == "Htmlayout.AlertException") && Current != null)
+                {
+                    Current.Window.ShowException(ex);
+                    return;
+                }
                 var site = ex.TargetSite == null ? "" : " (in " + ex.TargetSite.DeclaringType?.Name + "." + ex.TargetSite.Name + ")";
                 Print("EXCEPTION " + ex.GetType().Name + ": " + ex.Message + site);
                 if (Environment.GetEnvironmentVariable("WMS_TRACE") != null)
