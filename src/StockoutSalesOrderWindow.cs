@@ -401,7 +401,7 @@ namespace RaldeRix.Control
                 Alert("请选择销售出库单");
                 return null;
             }
-            if (msg.ToBool())
+            if (!string.IsNullOrEmpty(msg))
             {
                 if (!Confirm(msg))
                 {
