@@ -560,7 +560,7 @@ namespace RaldeRix.Control
             }
         }
 
-        [Event("#container > div", Code = (uint)EventGroups.HANDLE_MOUSE, Cmd = (uint)MouseEvents.MOUSE_DOWN)]
+        [MouseDown("#container > div")]
         void OnMouseDown(Element e, MouseArguments evt)
         {
             var container = Q("#container");
@@ -692,7 +692,7 @@ namespace RaldeRix.Control
         /// Typed characters insert tokens at the caret. '=' inserts "==", 'i' inserts IF, 'a' a
         /// string, '1' a number, and '|' or '&amp;' the doubled operators.
         /// </summary>
-        [Event("#container", Code = (uint)EventGroups.HANDLE_KEY, Cmd = (uint)KeyEvents.KEY_CHAR)]
+        [KeyChar("#container")]
         bool OnContainerChar(Element e, KeyArguments evt)
         {
 
@@ -754,7 +754,7 @@ namespace RaldeRix.Control
                 {
                     e2.SetState(ElementState.STATE_FOCUS);
                     SELECTION_PARAMS sp = new SELECTION_PARAMS();
-                    sp.MethodID.MethodID = (uint)Htmlayout.BehaviorMethodIdentifiers.TEXT_EDIT_SET_SELECTION;
+                    sp.MethodID.MethodID = (uint)BehaviorMethodIdentifiers.TEXT_EDIT_SET_SELECTION;
                     sp.SelectionStart = 0;
                     sp.SelectionEnd = uint.MaxValue;
 

@@ -1,3 +1,4 @@
+using CommonUtil;
 using RaldeRix.Model;
 namespace RaldeRix.Control
 {
