@@ -8,7 +8,7 @@ using Cache = RaldeRix.Model.Cache;
 namespace RaldeRix.Control
 {
 	[Window(View = "goods/goods_process/bom_process.html", Title = "物料清单",
-		Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_SIZEBOX,
+		Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME,
 		Width = 1024, Height = 768)]
 	public class BomProcessWindow : BaseWindow<Object>
 	{

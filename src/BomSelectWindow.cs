@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.View;
 
 namespace RaldeRix.Control
 {
@@ -14,7 +13,7 @@ namespace RaldeRix.Control
     [WindowAttribute(
         View = "goods/goods_process/bom_select.html",
         Title = "物料单选择",
-        Style = Style.VISIBLE | Style.CLOSE | Style.RESIZABLE | Style.OVERLAPPED_WINDOW | Style.DLGFRAME | Style.CENTER,
+        Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_OVERLAPPEDWINDOW | Style.WS_DLGFRAME,
         Width = 1024,
         Height = 768)]
     public class BomSelectWindow : BaseWindow<Dictionary<string, object>>
@@ -62,7 +61,7 @@ namespace RaldeRix.Control
             dic["bom_fee"] = selectElement.Field("bom_fee").GetValue();
             dic["bom_remark"] = selectElement.Field("bom_remark").GetValue();
             dic["bom_id"] = selectElement.RecId();
-            EndDialog((int)StdDlgResult.IDOK);
+            EndDialog(IDOK);
         }
 
         [ClickTR("#bom_list > tr:not(.header)")]

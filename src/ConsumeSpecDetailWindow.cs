@@ -14,7 +14,7 @@ namespace RaldeRix.Control
      */
     [Window(View = "consume/consume_spec_detail.html"
     , Title = "添加耗材品"
-    , Style = Style.WINDOW_TOP_MOST|Style.DIALOG_FIXED
+    , Style = Style.WS_DLGFRAME
     , Width = 500
     , Height = 500)]
     public class ConsumeSpecDetailWindow : BaseWindow<Dictionary<string, object>>
@@ -42,7 +42,7 @@ namespace RaldeRix.Control
         private void OnClickCreate()
         {
             // Asks the database for the next number in the consume_goods sequence.
-            var row = this.DB.Row("gain_fn_sys_no_value", "consume_goods");
+            var row = DB.Row("gain_fn_sys_no_value", "consume_goods");
             Q("[field='consume_no']").SetValue(row["name"].ToString(), true);
         }
 

@@ -13,7 +13,7 @@ namespace RaldeRix.Control
      * @Title:耗材品选择
      */
     [Window(View = "consume/consume_spec_select.html"
-    , Style = Style.WINDOW_TOP_MOST|Style.RESIZEABLE|Style.DIALOG_FIXED
+    , Style = Style.WS_THICKFRAME | Style.WS_DLGFRAME
     , Title = "耗材品选择"
     , Width = 900
     , Height = 600)]

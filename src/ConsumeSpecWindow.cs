@@ -13,7 +13,7 @@ namespace RaldeRix.Control
      * @Title:耗材品列表
      */
     [Window(View = "consume/consume_spec.html"
-        , Style = Style.SYSTEM_MENU|Style.WINDOW_TOP_MOST|Style.RESIZEABLE
+        , Style = Style.WS_SYSMENU | Style.WS_THICKFRAME
         , Title = "耗材品列表"
         , Width = 900
         , Height = 600

@@ -14,8 +14,8 @@ namespace RaldeRix.Control
     /// </summary>
     ///
     [Window(View = "consume/consume_stock_in_detail_export.html",
-    Style = (Style)(WindowStyle.WS_TAB_NAV | WindowStyle.WINDOW_SHADOW_ON_PARENT | WindowStyle.WS_MAXIMIZE_BOX |
-        Style.WS_MINIMIZE_BOX | Style.WS_SIZABLE | Style.WS_CAPTION | Style.WS_POPUP | Style.WS_VISIBLE),
+    Style = (Style.WS_MAXIMIZEBOX |
+        Style.WS_MINIMIZEBOX | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_POPUP | Style.WS_VISIBLE),
                 Title = "耗材入库明细导出", Width = 1024, Height = 600)]
     internal class ConsumeStockInDetailExportWindow : BaseWindow<int>
     {

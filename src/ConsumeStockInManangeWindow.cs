@@ -56,7 +56,7 @@ namespace RaldeRix.Control {
             Dictionary<string, long> data = new Dictionary<string, long> { { "consumeinId", stockinId } };
             // The list is refreshed only when the editor returns success, and then only this
             // order's row.
-            if (DoModal<ConsumeStockInWindow, Dictionary<string, long>>(null, data) == BaseWindow.SUCCESS) {
+            if (DoModal<ConsumeStockInWindow, Dictionary<string, long>>(null, data) == IDOK) {
                 RefreshConsumeInOrder(stockinId);
             }
         }
@@ -238,7 +238,7 @@ namespace RaldeRix.Control {
                 case "preview":
                     if (DoModal<PrintPreviewWindow, PrintPreviewParams>(null, new PrintPreviewParams {
                         Template = r["template"].ToInteger(), Orders = ids, More = true, Other = sortType, GetPrintData = (template, orders, sort) => GetConsumeStockInData(orders, template, sort)
-                    }) == SUCCESS) {
+                    }) == IDOK) {
                         // A confirmed preview falls through to real printing, which loads the
                         // template again with the chosen printer.
                         goto case "print";
@@ -363,7 +363,7 @@ namespace RaldeRix.Control {
             Dictionary<string, object> data = new Dictionary<string, object> {
                 { "type", 12 }, { "orderId", consumeInId }
             };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, data) == BaseWindow.SUCCESS) {
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, data) == IDOK) {
                 // The note editor writes the new count back into the same dictionary. The row data
                 // and the label are updated from it without querying again.
                 Q(String.Format("#stockin_order_list > tr[rec_id={0}]", consumeInId)).SetData("note_count", data["noteCount"]);
@@ -385,7 +385,7 @@ namespace RaldeRix.Control {
             Dictionary<string, object> data = new Dictionary<string, object> {
                 { "recId", tr.RecId() }, { "message", tr.Field("message").GetText() }
             };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, data) == SUCCESS) {
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, data) == IDOK) {
                 Q("#note_list").Xcall("refresh");
             }
         }

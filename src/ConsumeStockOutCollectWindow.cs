@@ -13,8 +13,8 @@ namespace RaldeRix.Control
     /// 耗材品出库汇总结
     /// </summary>
     [Window(View = "consume/consume_stockout_collect.html",
-        Style = (Style)(WindowStyle.WINDOW_SHADOW_ON_PARENT |
-        Style.WS_POPUP | Style.WS_SIZABLE | Style.WS_CAPTION | Style.WS_VISIBLE), Title = "耗材出库汇总账", Width = 900, Height = 600)]
+        Style = (
+        Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_VISIBLE), Title = "耗材出库汇总账", Width = 900, Height = 600)]
     public class ConsumeStockOutCollectWindow : BaseWindow<Object>
     {
         //界面加载

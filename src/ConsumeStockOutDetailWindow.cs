@@ -14,8 +14,8 @@ namespace RaldeRix.Control
     /// </summary>
     ///
     [Window(View = "consume/consume_stock_out_detail.html",
-    Style = (Style)(WindowStyle.WINDOW_SHADOW_ON_PARENT |
-        Style.WS_POPUP | Style.WS_SIZABLE | Style.WS_CAPTION | Style.WS_MAXIMIZE | Style.WS_VISIBLE),
+    Style = (
+        Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_MAXIMIZE | Style.WS_VISIBLE),
                 Title = "耗材出库汇明细账", Width = 960, Height = 640)]
     internal class ConsumeStockOutDetailWindow : BaseWindow<Object>
     {

@@ -12,7 +12,7 @@ namespace RaldeRix.Control
     /// Manages consumable stock-out orders: each batch action sends the selected ids to a stored
     /// query, lists any rows it returns as failures, then re-reads the selected rows.
     /// </summary>
-    [Window(View = "consume/consume_stock_out_manange.html",Style = ZALNOZA_WINDOW_WITH_ZORDER, Title = "耗材品出库单管理", Width = 900, Height = 600)]
+    [Window(View = "consume/consume_stock_out_manange.html",Style = Style.WS_OVERLAPPED, Title = "耗材品出库单管理", Width = 900, Height = 600)]
     public class ConsumeStockOutManangeWindow : BaseWindow<Object>
     {
         private ErrorListWindow errorWin;
@@ -96,7 +96,7 @@ namespace RaldeRix.Control
                 { "consumeoutId", consumeoutId }
             };
             // Only the double-clicked row is refreshed, and only when the editor closes with OK.
-            if (DoModal<ConsumeStockOutWindow, Dictionary<string, long>>(null, args) == DIALOG_OK) {
+            if (DoModal<ConsumeStockOutWindow, Dictionary<string, long>>(null, args) == IDOK) {
                 RefreshConsumeOutOrder(consumeoutId);
             }
         }
@@ -235,7 +235,7 @@ namespace RaldeRix.Control
                         Other = sort,
                         GetPrintData =  f
                     };
-                    if (DoModal<PrintPreviewWindow, PrintPreviewParams>(null, args) == DIALOG_OK)
+                    if (DoModal<PrintPreviewWindow, PrintPreviewParams>(null, args) == IDOK)
                         goto case "print";
                     break;
                 case "print":
@@ -398,7 +398,7 @@ namespace RaldeRix.Control
             };
             // The note dialog writes the new note count back into args, and it is copied to the
             // row data and the badge.
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == DIALOG_OK) {
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == IDOK) {
                 Q(string.Format("#stockout_order_list > tr[rec_id={0}]", orderId))
                         .SetData("note_count", args["noteCount"]);
                 Q("#note_count").SetValue(args["noteCount"], true);
@@ -418,7 +418,7 @@ namespace RaldeRix.Control
                     { "recId", tr.RecId() },
                     { "message", tr.Field(STD.MESSAGE).GetText() }
                 };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == DIALOG_OK)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, args) == IDOK)
                 Q("#note_list").Xcall("refresh");
         }
 

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// Base window argument type is Dictionary&lt;string, long&gt;; when present it must hold the
     /// "consumeoutId" key used in OnLoad.
     /// </summary>
-    [Window(View = @"consume/consume_stock_out.html", Style = Htmlayout.Style.WS_THICK_FRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX | Htmlayout.Style.DS_MODALFRAME | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_VISIBLE, Title = "耗材品出库开单", Width = 900, Height = 600)]
+    [Window(View = @"consume/consume_stock_out.html", Style = Htmlayout.Style.WS_THICKFRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX | Htmlayout.Style.WS_DLGFRAME | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_VISIBLE, Title = "耗材品出库开单", Width = 900, Height = 600)]
     public class ConsumeStockOutWindow : BaseWindow<Dictionary<string, long>>
     {
         private int orderType;
@@ -31,7 +31,7 @@ namespace RaldeRix.Control
             if (args != null)
             {
                 LoadStockoutOrder(args["consumeoutId"].ToLong());
-                ShowWindow(SHOW_WINDOW_MODE.SW_MAXIMIZE);
+                ShowWindow(SW_MAXIMIZE);
             }
         }
        
@@ -77,7 +77,7 @@ namespace RaldeRix.Control
         private void SaveOrder(bool isSubmit, bool isEndDialog = false)
         {
 
-            if (!Validate(isCheckRequire: true))
+            if (!Validate())
             {
                 return;
             }
@@ -179,7 +179,7 @@ namespace RaldeRix.Control
             Element orderInfo = Q("#stockout_order_info");
             //订单无需更新的表头数据
             Dictionary<string, object> notUpdateHeadParams = orderInfo.Inputs("[field]:not([not_update]):not([not_insert])");
-            string saveHeadParams = notUpdateHeadParams.ToQueryParam();
+            string saveHeadParams = ToQueryParam(notUpdateHeadParams);
             //行数据
             List<Object> detailParams = new List<Object>();
             //先计算删除行
@@ -205,7 +205,7 @@ namespace RaldeRix.Control
                 long recId = element.RecId();
                 // Changed rows are sent as (rec_id, params, 0); a rec_id of 0 marks an insert, any
                 // other value an update of that stored line.
-                detailParams.Add(new object[] { recId, tmpParams.ToQueryParam(), 0 });
+                detailParams.Add(new object[] { recId, ToQueryParam(tmpParams), 0 });
             }, "tr[changed]:not([deleted])");
 
             //开始执行逻辑
@@ -516,7 +516,7 @@ namespace RaldeRix.Control
         [Click("#btn_flag")]
         void OnClickFlag()
         {
-            DoModal<FlagWindow, int>(null, (int)FLAG_TYPE.FLAG_TYPE_CONSUME_OUT);
+            DoModal<FlagWindow, int>(null, (int)FlagType.ConsumeStockout);
             Q("#stockout_flag").Xcall("refresh");
         }
     }

@@ -7,7 +7,6 @@ using RaldeRix.Service;
 using ZedGraph;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using RaldeRix.Comm;
 
 namespace RaldeRix.Control
 {
@@ -15,8 +14,8 @@ namespace RaldeRix.Control
     /// 耗材品库存变化
     /// </summary>
     [Window(View = "consume/consume_stock_change.html",
-        Style = (Style)(WindowStyle.WINDOW_SHADOW_ON_PARENT |
-        Style.WS_POPUP | Style.WS_SIZABLE | Style.WS_CAPTION | Style.WS_VISIBLE), Title = "耗材品库存变化", Width = 900, Height = 600)]
+        Style = (
+        Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_VISIBLE), Title = "耗材品库存变化", Width = 900, Height = 600)]
     public class ConsumeStockSpecChangeWindow : BaseWindow<Dictionary<String, object>>
     {
         private int consumeId;

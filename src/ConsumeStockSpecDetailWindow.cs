@@ -5,7 +5,6 @@ using RaldeRix.Model;
 using RaldeRix.Service;
 using ZedGraph;
 using System.Drawing.Drawing2D;
-using RaldeRix.Comm;
 
 
 namespace RaldeRix.Control
@@ -14,8 +13,8 @@ namespace RaldeRix.Control
     /// 耗材品库存详情查询
     /// </summary>
     [Window(View = "consume/consume_stock_spec_detail.html",
-        Style = (Style)(WindowStyle.WINDOW_SHADOW_ON_PARENT |
-        Style.WS_POPUP | Style.WS_SIZABLE | Style.WS_CAPTION | Style.WS_MAXIMIZE | Style.WS_VISIBLE), Title = "耗材库存详情", Width = 900, Height = 600)]
+        Style = (
+        Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_MAXIMIZE | Style.WS_VISIBLE), Title = "耗材库存详情", Width = 900, Height = 600)]
     public class ConsumeStockSpecDetailWindow : BaseWindow<Object>
     {
         //界面加载

@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Shows consumable stock: search, add consumables, delete them, and preview the picture.
     /// </summary>
-    [Window(View = "consume/consume_stock_spec.html",Style = ZALNOZA_WINDOW_WITH_ZORDER, Title = "耗材品库存", Width = 900, Height = 600)]
+    [Window(View = "consume/consume_stock_spec.html",Style = Style.WS_OVERLAPPED, Title = "耗材品库存", Width = 900, Height = 600)]
     public class ConsumeStockSpecWindow : BaseWindow<object>
     {
         private ErrorListWindow errorWin;
@@ -39,7 +39,7 @@ namespace RaldeRix.Control
         {
             var args = new Dictionary<string, object>();
             // On OK, the selection dialog leaves its chosen ids in args under consumeids.
-            if (DoModal<ConsumeSpecSelectWindow, Dictionary<string, object>>(null, args) != DIALOG_OK)
+            if (DoModal<ConsumeSpecSelectWindow, Dictionary<string, object>>(null, args) != IDOK)
                 return;
             // The ids are staged in the temp import before the add query, which takes no
             // parameters and reads that staged set.

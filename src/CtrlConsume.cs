@@ -11,10 +11,10 @@ namespace RaldeRix.Control
     /// list is queried as soon as the window loads.
     /// </summary>
     [Window(View = "consume/consume_stockin_collect.html", Title = "耗材入库汇总账",
-    Style = WindowStyle.HTMLAYOUT_WINDOW_SIZEABLE_WINDOW |
-                WindowStyle.HTMLAYOUT_WINDOW_HAS_MINIMIZE |
-                WindowStyle.HTMLAYOUT_WINDOW_HAS_MAXIMIZE |
-                WindowStyle.HTMLAYOUT_WINDOW_HAS_CAPTION,
+    Style = Style.WS_THICKFRAME |
+                Style.WS_MINIMIZEBOX |
+                Style.WS_MAXIMIZEBOX |
+                Style.WS_CAPTION,
         Width = 900, Height = 600)]
     public class ConsumeStockInCollectWindow : BaseWindow<Object>
     {
@@ -43,10 +43,10 @@ namespace RaldeRix.Control
     /// different query and list.
     /// </summary>
     [Window(View = "consume/consume_stockin_collect_detail.html", Title = "耗材入库明细账",
-    Style = WindowStyle.HTMLAYOUT_WINDOW_SIZEABLE_WINDOW |
-                WindowStyle.HTMLAYOUT_WINDOW_HAS_MINIMIZE |
-                WindowStyle.HTMLAYOUT_WINDOW_HAS_MAXIMIZE |
-                WindowStyle.HTMLAYOUT_WINDOW_HAS_CAPTION,
+    Style = Style.WS_THICKFRAME |
+                Style.WS_MINIMIZEBOX |
+                Style.WS_MAXIMIZEBOX |
+                Style.WS_CAPTION,
         Width = 900, Height = 600)]
     public class ConsumeStockInCollectDetailWindow : BaseWindow<Object>
     {

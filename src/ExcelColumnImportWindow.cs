@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "common/import_excel_column.html", Title = "导入数据", Width = 800, Height = 600, Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_MAXIMIZEBOX)]
+    [Window(View = "common/import_excel_column.html", Title = "导入数据", Width = 800, Height = 600, Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class ExcelColumnImportWindow : BaseWindow<Dictionary<string, object>>
     {
         public ExcelColumnImportWindow() : base() { }

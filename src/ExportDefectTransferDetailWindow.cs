@@ -7,7 +7,7 @@ namespace RaldeRix.Control
 {
 	[Window(View = "stock/stock_spec_defect_transfer/export_defect_detail.html",
 		Title = "正残转换单详情",
-		Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_SIZEBOX | Style.HTMLAYOUT_OSX_BOUNDLES,
+		Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME,
 		Width = 1024, Height = 768)]
 	public class ExportDefectTransferDetailWindow : BaseWindow<Object>
 	{

@@ -5,7 +5,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 导出包装策略详情
     /// </summary>
-    [Window(Title = "导出策略明细", View = @"setting/strategy/package/policy_detail_export.html", Style = Style.STYLE_MODAL, Width = 1024, Height = 768)]
+    [Window(Title = "导出策略明细", View = @"setting/strategy/package/policy_detail_export.html", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     public class ExportPackageDetailWindow : BaseWindow<object>
     {
          protected override void OnLoad()

@@ -6,7 +6,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 导出包装使用详情
     /// </summary>
-    [Window(Title = "导出包装使用详情", View = @"setting/strategy/package/package_use_detail_export.html",Style=Style.STYLE_MODAL, Width = 1024, Height = 768)]
+    [Window(Title = "导出包装使用详情", View = @"setting/strategy/package/package_use_detail_export.html",Style=Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     public class ExportPackageUseDetailWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Queries purchase order detail lines page by page and exports the grid.
     /// </summary>
-    [Window(View = "orders/purchase/export_purchase_detail.html", Title = "采购单详情", Style = Style.STYLE_SYSTEM_WINDOW | Style.STYLE_CAPTION | Style.STYLE_SYSMENU, Width = 1024, Height = 768)]
+    [Window(View = "orders/purchase/export_purchase_detail.html", Title = "采购单详情", Style = Style.WS_CAPTION | Style.WS_SYSMENU, Width = 1024, Height = 768)]
     public class ExportPurchaseOrderDetailWindow : BaseWindow<Object>
     {
         protected override void OnLoad()

@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(View = "stock_out/stockout_sales/export_stock_pack_by_orders.html",
         Title = "装箱单",
-        Style = Style.PopupFixedBounds | Style.Caption | Style.ResizeableHint | Style.ControlsHelp | Style.AppWindow,
+        Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION | Style.WS_THICKFRAME,
         Width = 1024, Height = 768)]
     public class ExportStockPackByOrderWindow : BaseWindow<System.Collections.Generic.Dictionary<string, object>>
     {

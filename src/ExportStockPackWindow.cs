@@ -2,7 +2,7 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-    [WindowAttribute(View = "stock_out/stockout_sales/export_stock_pack.html", Title = "装箱详情", Style = Style.WINDOW_SYSTEM_WINDOW | Style.WINDOW_MAIN | Style.WINDOW_CAN_SIZEABLE, Width = 1024, Height = 768)]
+    [WindowAttribute(View = "stock_out/stockout_sales/export_stock_pack.html", Title = "装箱详情", Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     public class ExportStockPackWindow : BaseWindow<object>
     {
         #region Window事件

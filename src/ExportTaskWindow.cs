@@ -7,7 +7,7 @@ using RaldeRix.Service;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "common/export_task.html", Title = "导出任务列表", Style = Style.STYLE_RESIZEABLE | Style.STYLE_TITLEBAR | Style.STYLE_CENTER | Style.STYLE_MINIMIZEBOX, Width = 800, Height = 450)]
+    [Window(View = "common/export_task.html", Title = "导出任务列表", Style = Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_MINIMIZEBOX, Width = 800, Height = 450)]
     class ExportTaskWindow : BaseWindow<Dictionary<string, object>>
     {
         /// <summary>

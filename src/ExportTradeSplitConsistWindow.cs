@@ -6,7 +6,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 导出策略
     /// </summary>
-    [Window(Title = "导出策略明细", View = "setting/strategy/trade_split/trade_split_consist_export.html", Width = 1024, Height = 768, Style = Style.BORDER | Style.TITLEBAR | Style.CONTROLS | Style.RESIZEABLE)]
+    [Window(Title = "导出策略明细", View = "setting/strategy/trade_split/trade_split_consist_export.html", Width = 1024, Height = 768, Style = Style.WS_BORDER | Style.WS_CAPTION | Style.WS_THICKFRAME)]
     public class ExportTradeSplitConsistWindow : BaseWindow<object>
     {
         /// <summary>

@@ -13,7 +13,7 @@ namespace RaldeRix.Control
     /// named here must contain every element id the handlers below look up.
     /// </summary>
     [Window(View = "goods/goods_process/process_mgr.html",
-        Title = "生产单管理", Style = Style.WITH_TITLEBAR | Style.MAIN_WINDOW,
+        Title = "生产单管理", Style = Style.WS_CAPTION | Style.WS_OVERLAPPEDWINDOW,
         Width = 1024, Height = 768)]
     public class ProcessMgrWindow : BaseWindow<object>
     {
@@ -104,7 +104,7 @@ namespace RaldeRix.Control
             // The dialog fills result with specIds, numArr and warehouseIds, which are read in
             // step by index, plus origin_owner_id; the three lists must have the same length.
             if (DoModal<StockShortageSelectWindow, Dictionary<string, object>>(null, result) != IDOK) return;
-            if (!Confirm("根据选中的缺货货品生成待审核的生产单，确认生成？", Cfg.MsgCaption)) return;
+            if (!Confirm("根据选中的缺货货品生成待审核的生产单，确认生成？")) return;
 
 
             // The plain button gives produce type 0 and the step button gives 1.
@@ -258,7 +258,7 @@ namespace RaldeRix.Control
                 return;
             }
 
-            if (!string.IsNullOrEmpty(tip) && !Confirm(tip, Cfg.MsgCaption)) return;
+            if (!string.IsNullOrEmpty(tip) && !Confirm(tip)) return;
             // ImportArray turns the ids into the argument the procedure takes.
             String s = DB.ImportArray(ids);
             RowSet errors = DB.Rows(sql, s);
@@ -385,7 +385,7 @@ namespace RaldeRix.Control
         [Click("#btn_export")]
         private void OnClickExport()
         {
-            DialogResult dialogResult = this.DoModal("ExportProcessOutWindow");
+            int dialogResult = this.DoModal("ExportProcessOutWindow");
             if (dialogResult == IDOK)
             {
                 return;
@@ -468,7 +468,7 @@ namespace RaldeRix.Control
                 Alert("请选择要修改的生产单");
                 return;
             }
-            if (!Confirm("确定要修改回传状态吗？", Cfg.MsgCaption)) return;
+            if (!Confirm("确定要修改回传状态吗？")) return;
 
             // Items in the submenu carry the sync value in their value attribute; any other
             // element supplies its own value.
@@ -609,7 +609,7 @@ namespace RaldeRix.Control
 
             // The sort type is read before the settings dialog and is passed to the detail query.
             object sortType = Q("#print_process_sort_type").GetValue();
-            Dictionary<string, object> rt = CommonPrintSettingWindow.Get(this, 9, true, false);
+            Dictionary<string, object> rt = CommonPrintSettingWindow.Get(this, 9, true);
             if (rt == null) return;
 
             string action = rt["action"].ToString();

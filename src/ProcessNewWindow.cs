@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// <summary>  
     /// 生产开单
     /// </summary>  
-    [Window(View = "goods/goods_process/process_new.html", Title = "生产开单", Style = Windows.CAPTION | Windows.RESIZABLE | Windows.MAIN_WINDOW | Windows.CENTER_SCREEN, Width = 1024, Height = 768)]
+    [Window(View = "goods/goods_process/process_new.html", Title = "生产开单", Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
     public class ProcessNewWindow : BaseWindow<Dictionary<string, object>>
     {
         private ErrorListWindow errorWin;

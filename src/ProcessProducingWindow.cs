@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.View;
 
 namespace RaldeRix.Control
 {
@@ -14,7 +13,7 @@ namespace RaldeRix.Control
     [WindowAttribute(
         View = "goods/goods_process/process_producing.html",
         Title = "生产",
-        Style = Style.MAXIMIZE | Style.VISIBLE | Style.CLOSE | Style.RESIZABLE | Style.HAS_CAPTION | Style.OVERLAPPED_WINDOW,
+        Style = Style.WS_MAXIMIZE | Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_OVERLAPPEDWINDOW,
         Width = 960,
         Height = 640)]
     internal class ProcessProducingWindow : BaseWindow<Dictionary<string, object>>
@@ -210,7 +209,7 @@ namespace RaldeRix.Control
                         return;
                     }
                     Alert("生产成功", title: "云仓WMS");
-                    EndDialog((int)StdDlgResult.IDOK);
+                    EndDialog(IDOK);
                 }
             }
             catch (DbException ex)

@@ -46,7 +46,7 @@ namespace RaldeRix.Control
                 // errorWin is kept from the last production run so it can be closed together with
                 // this window.
                 if (errorWin != null)
-                    errorWin.EndDialog(ACTION_OK);
+                    errorWin.EndDialog(IDOK);
             }
             catch (DbException) { }
         }
@@ -421,10 +421,10 @@ namespace RaldeRix.Control
                     {"show_type",1}
                 };
 
-                if (DoModal<PositionSelectWindow, Dictionary<string, object>>(null, dicPars) == ACTION_OK)
+                if (DoModal<PositionSelectWindow, Dictionary<string, object>>(null, dicPars) == IDOK)
                 {
                     // The selector writes position_no and position_id back into dicPars when it
-                    // returns ACTION_OK.
+                    // returns IDOK.
                     foundTr.Q("[field='position_out_no']").SetValue(dicPars["position_no"]);
                     foundTr.SetAttr("changed", "1");
                     foundTr.SetData("position_out_id", dicPars["position_id"]);
@@ -456,7 +456,7 @@ namespace RaldeRix.Control
                     {"show_type",1}
                 };
 
-                if (DoModal<PositionSelectWindow, Dictionary<string, object>>(null, dicPars) == ACTION_OK)
+                if (DoModal<PositionSelectWindow, Dictionary<string, object>>(null, dicPars) == IDOK)
                 {
                     foundTr.Q("[field='position_in_no']").SetValue(dicPars["position_no"]);
                     foundTr.SetAttr("changed", "1");
@@ -823,7 +823,7 @@ namespace RaldeRix.Control
                 {"ownerId",ownerId},
                 {"show_all",1}
             };
-            if (DoModal<BatchSelectWindow, Dictionary<string, object>>(null, dicPars) == ACTION_OK)
+            if (DoModal<BatchSelectWindow, Dictionary<string, object>>(null, dicPars) == IDOK)
             {
                 foundTr.Q("[field=batch_no]").SetValue(dicPars["batch_no"]);
                 foundTr.SetAttr("changed", "1");
@@ -988,7 +988,7 @@ namespace RaldeRix.Control
                 {
                     Alert("生产完毕！");
                     if (args != null)  //四层窗口完成加工需返回
-                        EndDialog(ACTION_OK);
+                        EndDialog(IDOK);
                     else
                         OnClickReset();
                 }

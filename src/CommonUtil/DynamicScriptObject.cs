@@ -1,6 +1,7 @@
 using System;
 using System.Dynamic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace CommonUtil
@@ -17,6 +18,13 @@ namespace CommonUtil
         {
             target = Marshal.GetObjectForIUnknown(dispatch);
         }
+
+        // The host's automation objects: a new one for "new:ProgId", a running one by its ProgId
+        // (GetObject); null when the program is not there.
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static DynamicScriptObject CreateObject(string progid);
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static DynamicScriptObject GetObject(string progid);
 
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {

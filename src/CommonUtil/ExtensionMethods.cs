@@ -42,6 +42,17 @@ namespace CommonUtil
         }
 
         /// <summary>
+        /// The number, or def when the value is blank or no number.
+        /// </summary>
+        public static decimal ToDecimal(this object v, decimal def)
+        {
+            if (IsBlank(v)) return def;
+            decimal d;
+            if (v is string) return decimal.TryParse(((string)v).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : def;
+            try { return v.ToDecimal(); } catch (FormatException) { return def; } catch (InvalidCastException) { return def; }
+        }
+
+        /// <summary>
         /// "true" and any non-zero number are true; "false", zero, blank and null are false.
         /// </summary>
         public static bool ToBool(this object v)

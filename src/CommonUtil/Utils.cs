@@ -30,5 +30,14 @@ namespace CommonUtil
         public extern static string GetAppVersion();
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppPushHost();
+
+        // The host's file dialogs and its download (with a progress window): the chosen file, or
+        // null when cancelled / failed. The filter is "label|patterns;|".
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string GetOpenFile(IntPtr hwnd, string filter);
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string GetSaveFile(IntPtr hwnd, string filter, string initDir, string fileName = null);
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string HttpDownload(IntPtr hwnd, string url, string file);
     }
 }
