@@ -10,7 +10,7 @@ namespace RaldeRix.Control
 {
     [WindowAttribute(View = "stock_out/stockout_sales/edit_stockout_split_order_detail.html"
         , Title = "修改装箱明细", Width = 800, Height = 600,
-        Style = Style.WINDOW_FRAME | Style.DIALOG_DEFAULT)]
+        Style = Style.WS_DLGFRAME)]
     public class EditStockSplitOrderDetailWindow : BaseWindow<Dictionary<string, object>>
     {
         private long stockoutId = 0;

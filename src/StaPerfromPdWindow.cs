@@ -1,7 +1,6 @@
 using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Util;
 
 namespace RaldeRix.Control
 {
@@ -9,7 +8,7 @@ namespace RaldeRix.Control
     /// Popup showing per-employee inventory count statistics, as one total per employee or split by
     /// date.
     /// </summary>
-    [Window(Title = "盘点绩效", View = "statistic/sta_perform/sta_per_pd_view.html", Style = Style.POPUP_WINDOW, Width = 900, Height = 700)]
+    [Window(Title = "盘点绩效", View = "statistic/sta_perform/sta_per_pd_view.html", Style = Style.WS_POPUPWINDOW, Width = 900, Height = 700)]
     public class StaPerfromPdWindow : BaseWindow<object>
     {
         /// <summary>

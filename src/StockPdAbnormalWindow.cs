@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     [Window(
        View = "stock/stock_pd/stock_pd_abnormal.html",
        Title = "盘点盈亏统计",
-       Style = Style.SUNKEN | Style.RESIZE | Style.TITLEBAR | Style.CONTROLS | Style.MAIN | Style.ALERT,
+       Style = Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_OVERLAPPEDWINDOW | Style.WS_POPUPWINDOW,
        Width = 1060,
        Height = 670)]
     class StockPdAbnormalWindow : BaseWindow<Object>

@@ -9,7 +9,7 @@ using ZedGraph;
 
 namespace RaldeRix.Control
 {	[Window(View = "stock/stock_pd/stock_pd_counting_detail_export.html",
-        Title = "导出清点单明细", Style = Style.KEYBOARD,
+        Title = "导出清点单明细", Style = Style.WS_OVERLAPPED,
         Width = 1366, Height = 768)]
 	public class StockPdCountingDetailExportWindow : BaseWindow<object>
 	{

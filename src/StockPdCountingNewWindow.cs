@@ -6,7 +6,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock/stock_pd/stock_pd_counting_new.html", Title = "清点开单", Style = Style.SYSMENU | Style.CAPTION | Style.RESIZEABLE | Style.MINIMIZE_BOX | Style.MAXIMIZE_BOX, Width = 1366, Height = 768)]
+    [Window(View = "stock/stock_pd/stock_pd_counting_new.html", Title = "清点开单", Style = Style.WS_SYSMENU | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1366, Height = 768)]
     class StockPdCountingNewWindow : BaseWindow<Dictionary<string,object>>
     {
         private int countingId; // 清点单ID

@@ -7,7 +7,7 @@ using RaldeRix.Model;
 namespace RaldeRix.Control
 {
     [Window(View = "stock/stock_pd/stock_pd_counting_query.html", Title = "清点单管理",
-        Style = UX.Resizeable, Width = 1024, Height = 768)]
+        Style = Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     class StockPdCountingQueryWindow : BaseWindow<Dictionary<string, object>>
     {
         ErrorListWindow errorWin;

@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     [Window(
 		View = "stock/stock_pd/stock_pd_detail_export.html",
         Title = "导出盘点单明细",
-        Style = Style.RESIZE | Style.MINIMIZE | Style.MAXIMIZE | Style.CONTROLS | Style.MAIN | Style.ALERT,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZE | Style.WS_MAXIMIZE | Style.WS_OVERLAPPEDWINDOW | Style.WS_POPUPWINDOW,
 		Width = 1366,
 		Height = 768)]
     public class StockPdDetailExportWindow : BaseWindow<Object>

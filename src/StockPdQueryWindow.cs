@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
-using Htmlayout.Scripting.Ext;
 using RaldeRix.Model;
 using CommonUtil;
 using RaldeRix.Service;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock/stock_pd/stock_pd_query.html", Title = "盘点单管理", Style = WindowStyle.RESIZEABLE | WindowStyle.TITLEBAR | WindowStyle.MAX_BUTTON, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_pd/stock_pd_query.html", Title = "盘点单管理", Style = Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class StockPdQueryWindow : BaseWindow<Dictionary<string, object>>
     {
         private ErrorListWindow errorWin;

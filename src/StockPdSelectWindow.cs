@@ -1,12 +1,11 @@
 using System.Collections.Generic;
 using Htmlayout;
 using RaldeRix.Service;
-using Htmlayout.Scripting.Ext;
 using CommonUtil;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock/stock_pd/stock_pd_select.html", Title = "盘点单查询", Style = WindowStyle.TITLEBAR | WindowStyle.RESIZEABLE | WindowStyle.MAX_BUTTON, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_pd/stock_pd_select.html", Title = "盘点单查询", Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class StockPdSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         public StockPdSelectWindow() : base() { }

@@ -8,7 +8,7 @@ using RaldeRix.Service;
 
 namespace RaldeRix.Control
 {
-    [WindowAttribute(View = "stock_out/stockout_sales/stockout_split_order_create_for_scan.html", Title = "装箱开单扫描版", Style = WindowStyles.WS_CHILD | WindowStyles.WS_VISIBLE, Width = 1600, Height = 800)]
+    [WindowAttribute(View = "stock_out/stockout_sales/stockout_split_order_create_for_scan.html", Title = "装箱开单扫描版", Style = Style.WS_CHILD | Style.WS_VISIBLE, Width = 1600, Height = 800)]
     public class StockSplitOrderCreateForScanWindow : BaseWindow<Dictionary<string, object>>
     {
         private WaveOut audio = new WaveOut();

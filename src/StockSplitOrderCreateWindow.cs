@@ -3,7 +3,6 @@ using Htmlayout;
 using System;
 using System.Collections.Generic;
 using RaldeRix.Model;
-using RaldeRix.Util;
 
 namespace RaldeRix.Control
 {

@@ -7,7 +7,7 @@ namespace RaldeRix.Control
 {
     [WindowAttribute(View = "stock_out/stockout_sales/stockout_split_order_detail.html"
         , Title = "装箱单详情", Width = 800, Height = 600,
-        Style = Style.WINDOW_FRAME | Style.DIALOG_DEFAULT)]
+        Style = Style.WS_DLGFRAME)]
     public class StockSplitOrderDetailWindow : BaseWindow<long>
     {
         private long packId = 0;

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
 {
     [Window(View = "stock_out/stockout_sales/stockout_split_order.html",
         Title = "装箱单管理", Width = 1024, Height = 768,
-        Style = Window.STYLE_NOT_RESIZEABLE | Window.STYLE_TOP_LEVEL | Window.STYLE_MAXIMIZE)]
+        Style = Style.WS_MAXIMIZE)]
     public class StockSplitOrderWindow : BaseWindow<object>
     {
         private bool allowSameLogisticsType;

@@ -14,7 +14,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(View = "stock_out/stockout_sales/stockout_split_order_write_logistics_no.html",
         Title = "装箱单填写物流单号",
-        Style = Style.Resizeable | Style.SysMenu | Style.MaximizeBox | Style.Caption | Style.SizeBox | Style.AppWindow,
+        Style = Style.WS_THICKFRAME | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX | Style.WS_CAPTION,
         Width = 1024, Height = 768)]
     class StockSplitOrderWriteLogisticsWindow : BaseWindow<SelectOrders>
     {
