@@ -154,6 +154,14 @@ namespace Host
         }
         static readonly HashSet<Win> modal = new HashSet<Win>();
 
+        // The answers to the next file dialogs (`file PATH`); none left = cancelled.
+        static readonly Queue<string> files = new Queue<string>();
+
+        public static string NextFile()
+        {
+            return files.Count == 0 ? null : files.Dequeue();
+        }
+
         public static bool Confirm(string message)
         {
             var yes = answers.Count == 0 || answers.Dequeue();
@@ -266,6 +274,9 @@ namespace Host
                     break;
                 case "quit":
                     quitting = true;
+                    break;
+                case "file":
+                    files.Enqueue(rest.Trim('"', '\''));
                     break;
                 case "click":
                     if ((h = Find(rest)) != IntPtr.Zero)
