@@ -73,7 +73,7 @@ namespace RaldeRix.Control
             Q("#note_list").Xcall("attach", "common_order_note_get");
         }
 
-        [ClickTR("##process_list")]
+        [ClickTR("#process_list")]
         private void OnClickTrProcess()
         {
             Element tr = Q("#process_list > tr:checked");

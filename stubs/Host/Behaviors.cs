@@ -110,7 +110,8 @@ namespace Host
         {
             if (!IsList(e))
             {
-                BindRow(e, Server.Row(Server.Remote, source.Command, source.Args), null);
+                // A form bound to a record keeps its id as rec_id, as a list row does.
+                BindRow(e, Server.Row(Server.Remote, source.Command, source.Args), "rec_id");
                 return;
             }
             var rows = Server.Rows(Server.Remote, null, source.Command, source.Args);
