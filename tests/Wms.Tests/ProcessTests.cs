@@ -66,6 +66,31 @@ namespace Wms.Tests
             Assert.Contains("CLOSE ProcessNewWindow 1", output);
         }
 
+        [Fact]
+        public void CheckedBomsOfOneOwnerAreProducedTogether()
+        {
+            var output = Run("reply goods_bom_query [{`rec_id`:3,`bom_name`:`A`,`owner_id`:4,`is_disabled`:0},{`rec_id`:4,`bom_name`:`B`,`owner_id`:4,`is_disabled`:0}]",
+                "open BomProcessWindow", "select \"#bom_list > tr[rec_id='3']\"", "check \"#bom_list > tr[rec_id='4']\" on",
+                "reply goods_bom_mass_production_list [{`rec_id`:3,`bom_id`:3,`bom_no`:`B3`,`bom_fee`:1,`process_count`:2},{`rec_id`:4,`bom_id`:4,`bom_no`:`B4`,`bom_fee`:0,`process_count`:1}]",
+                "click #btn_process_more", "set #operator_id 8", "click #btn_process", "close");
+            NoFault(output);
+            Assert.Contains("SERVER goods_bom_mass_production_list [\"3,4\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"07-bom_fee:0001-1;06-bom_no:0002-B3;13-process_count:0001-2;06-remark:0000-\\\",8],[4,\\\"07-bom_fee:0001-0;06-bom_no:0002-B4;13-process_count:0001-1;06-remark:0000-\\\",8]]\"]", output);
+            Assert.Contains("SERVER goods_bom_mass_process []", output);
+            Assert.Contains("CLOSE BomMassProductionWindow 1", output);
+        }
+
+        [Theory]
+        [InlineData("5", "0", "选择的物料清单的货主不一致，不能使用批量生产")]
+        [InlineData("4", "1", "选择的物料清单中存在停用的清单，不能生产")]
+        public void BomsOfTwoOwnersOrADisabledOneAreNotProducedTogether(string owner, string disabled, string alert)
+        {
+            var output = Run("reply goods_bom_query [{`rec_id`:3,`owner_id`:4,`is_disabled`:0},{`rec_id`:4,`owner_id`:" + owner + ",`is_disabled`:" + disabled + "}]",
+                "open BomProcessWindow", "select \"#bom_list > tr[rec_id='3']\"", "check \"#bom_list > tr[rec_id='4']\" on", "click #btn_process_more", "close");
+            Assert.Contains("ALERT 仓储管理系统: " + alert, output);
+            Assert.DoesNotContain("OPEN BomMassProductionWindow", output);
+        }
+
         [Theory]
         [InlineData("", "请选择出库仓库")]
         [InlineData("set #sel_outware 1", "请选择入库仓库")]
