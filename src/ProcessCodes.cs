@@ -28,6 +28,7 @@ namespace RaldeRix.Control
         ConsumeStockOut,
         Process,
         ProcessOut,
+        StockPdOrder,
     }
 
     /// <summary>

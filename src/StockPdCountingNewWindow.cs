@@ -240,7 +240,7 @@ namespace RaldeRix.Control
             // marked deleted, so that saving sends delete operations for them.
             if (countingId == 0)
             {
-                Q("#goods_list").TrDestroy("tr:checked", true);
+                S("#goods_list > tr:checked").Destroy();
             }
             else
             {

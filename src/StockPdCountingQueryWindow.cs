@@ -253,13 +253,13 @@ namespace RaldeRix.Control
         [Click("#btn_export")]
         void OnClickExportDetail()
         {
-            DoModal<StockPdCountingDetailExportWindow>();
+            DoModal("StockPdCountingDetailExportWindow");
         }
 
         [Click("#btn_new")]
         void OnClickNewCounting()
         {
-            int result = DoModal<StockPdCountingNewWindow>();
+            int result = DoModal("StockPdCountingNewWindow");
             if (result == Window.IDOK)
             {
                 // The list is refreshed only when the dialog returns OK.

@@ -659,7 +659,7 @@ namespace RaldeRix.Control
                     Head = new CommonUtil.TupleList() { { "error", "错误原因" } },
                     Rows = errors,
                     Buttons = buttons,
-                    Click = (self, btn) => ErrorListHandle(self, btn),
+                    Click = new Action<Window, string>(ErrorListHandle),
                 });
                 return false;
             }

@@ -154,7 +154,7 @@ namespace RaldeRix.Control
             };
             // The list is reloaded only when the edit dialog reports it finished, so cancelling
             // the dialog leaves the current rows and selection untouched.
-            if (DoModal<StockPdWindow, Dictionary<string, object>>(null, param) == Consts.WINDOW_FINISH)
+            if (DoModal<StockPdWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 Q("#order_list").Xcall("refresh");
             }
@@ -240,7 +240,7 @@ namespace RaldeRix.Control
                     break;
                 case "note_list":
                     // The note query takes the note type, a 0 and the order id.
-                    Q("#note_list").DbBind("common_order_note_get", (int)RaldeRix.Model.CommonModel.NOTE_TYPE_STOCK_PD_ORDER, 0, orderId);
+                    Q("#note_list").DbBind("common_order_note_get", (int)OrderType.StockPdOrder, 0, orderId);
                     break;
             }
         }
@@ -359,10 +359,10 @@ namespace RaldeRix.Control
             long orderId = elem.RecId();
             var param = new Dictionary<string, object>()
             {
-                {"type", CommonModel.NOTE_TYPE_STOCK_PD_ORDER}, 
+                {"type", (int)OrderType.StockPdOrder}, 
                 {"orderId", orderId}
             };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == Consts.WINDOW_FINISH)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 // The edit dialog writes the new total back into param["noteCount"]; the row data
                 // and badge are updated from it so no requery is needed.
@@ -388,7 +388,7 @@ namespace RaldeRix.Control
                 {"recId", elem.RecId()}, 
                 {"message", elem.Field("message").GetText()}
             };
-            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == Consts.WINDOW_FINISH)
+            if (DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 Q("#note_list").Xcall("refresh");
             }
@@ -419,7 +419,7 @@ namespace RaldeRix.Control
                 {"pdId", elem.RecId().ToInteger()}
             };
 
-            if (DoModal<StockPdEntryWindow, Dictionary<string, object>>(null, param) == Consts.WINDOW_FINISH)
+            if (DoModal<StockPdEntryWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 Q("#order_list").Xcall("refresh");
             }
@@ -583,7 +583,7 @@ namespace RaldeRix.Control
                             GetPrintData = (doc, orders, sort) => { return GetPdData(orders, doc); }
                         };
                         var dialogResult = DoModal<PrintPreviewWindow, PrintPreviewParams>(null, param);
-                        if (dialogResult == Consts.WINDOW_FINISH)
+                        if (dialogResult == IDOK)
                             goto case "print";
                         break;
 

@@ -175,7 +175,7 @@ namespace RaldeRix.Control
             // The selected records go into the import table first because the following query
             // reads them from there; reversing the two calls would return rows for the wrong
             // selection.
-            DB.Exec("sys_import_tmp", new object[] { list.Stringify() });
+            DB.Exec("sys_import_tmp", new object[] { JSON.Stringify(list) });
             RowSet rs = DB.Rows("stock_spec_select_mode_multi", new object[] { 4, warehouseId });
             Element list_table = Q("#goods_list");
             Element list_template_tr = Q("#goods_list_template >tr");
@@ -375,7 +375,7 @@ namespace RaldeRix.Control
             {
                 // The detail rows are written to the import table before the order insert or
                 // update so that call can pick them up.
-                DB.Exec("sys_import_tmp", new object[] { detailParams.Stringify() });
+                DB.Exec("sys_import_tmp", new object[] { JSON.Stringify(detailParams) });
                 if (pdId == 0)
                 {
                     //创建新的盘点单

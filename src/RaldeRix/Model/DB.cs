@@ -829,9 +829,9 @@ namespace RaldeRix.Model
 		/// </summary>
 		public class CfgReader
 		{
-			public T Get<T>(string name, T def = default(T))
+			public T Get<T>(string name, T def = default(T), bool refresh = false)
 			{
-				string val = GetCfg(name, null);
+				string val = GetCfg(name, null, refresh);
 				if (val == null)
 					return def;
 				if (typeof(T) == typeof(bool))
