@@ -110,7 +110,7 @@ namespace RaldeRix.Control
             for (int i = 0; i < ((List<long>)pars["recIds"]).Count; ++i)
             {
                 int selectedSpecId = (int)(((List<long>)pars["recIds"])[i]);
-                int selectedDefect = ((List<object>)pars["defects"])[i].ToInteger();
+                int selectedDefect = ((List<int>)pars["defects"])[i].ToInteger();
                 idList.Add(new object[]{ selectedSpecId, selectedDefect});
             }
             // The picked spec and defect pairs are staged in the temporary import table, and the
