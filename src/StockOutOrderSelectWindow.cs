@@ -9,7 +9,7 @@ namespace RaldeRix.Control
 	/// Picker dialog for non-sales outbound orders; on OK the chosen row's fields are written back
 	/// into the caller's args dictionary and the dialog ends with 1.
 	/// </summary>
-	[Window(View = "stock_out/stockout_unsales/stockout_select.html", Title = "选择出库单", Style = Style.Main, Width = 960, Height = 640)]
+	[Window(View = "stock_out/stockout_unsales/stockout_select.html", Title = "选择出库单", Style = Style.WS_OVERLAPPEDWINDOW, Width = 960, Height = 640)]
 	class StockOutOrderSelectWindow : BaseWindow<Dictionary<string, object>>
 	{
 		protected override void OnLoad()

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// Picker dialog for a sales outbound order. The caller passes a dictionary that is filled with
     /// the chosen order's fields and returned through args when the dialog ends with 1.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/stockout_sales_order_select.html", Title = "选择销售出库单", Style = Htmlayout.Style.Dialog | Htmlayout.Style.CloseOnBlur, Width = 960, Height = 640)]
+    [Window(View = "stock_out/stockout_sales/stockout_sales_order_select.html", Title = "选择销售出库单", Style = Htmlayout.Style.WS_DLGFRAME, Width = 960, Height = 640)]
     class StockOutSalesOrderSelectWindow : BaseWindow<Dictionary<string, Object>>
     {
         public StockOutSalesOrderSelectWindow()
@@ -24,7 +24,7 @@ namespace RaldeRix.Control
             // List<int>, or the cast throws.
             if (args != null && args.ContainsKey("status"))
             {
-                Q("[qp='status']").SelectOrderStatusHandler((List<int>)args["status"]);
+                Element.SelectOrderStatusHandler(Q("[qp='status']"), (List<int>)args["status"]);
             }
             // args is dereferenced here without the null check used above, so callers must always
             // pass a dictionary. A "lock" key of any value disables the status list.

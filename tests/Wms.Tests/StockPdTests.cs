@@ -171,6 +171,14 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void SplitOrderNeedsAnOrderTypeAndAPackBeforeAnything()
+        {
+            var output = Run("open StockSplitOrderCreateWindow", "click #btn_select_order", "click #btn_ensure", "close");
+            Assert.Equal(new[] { "请选择出库单据类型", "不存在可以保存的箱子" }, Alerts(output));
+            Assert.Empty(HostFixture.Server(output));
+        }
+
+        [Fact]
         public void PackDetailKeepsItsLastLine()
         {
             var output = HostFixture.Capture(() => Host.Shell.Run(new StringReader(string.Join("\n",
