@@ -6,7 +6,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock/stock_pd/stock_pd_counting_new.html", Title = "清点开单", Style = Style.SYSMENU | Style.CAPTION | Style.RESIZEABLE | Style.MINIMIZE_BOX | Style.MAXIMIZE_BOX, Width = 1366, Height = 768)]
+    [Window(View = "stock/stock_pd/stock_pd_counting_new.html", Title = "清点开单", Style = Style.WS_SYSMENU | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1366, Height = 768)]
     class StockPdCountingNewWindow : BaseWindow<Dictionary<string,object>>
     {
         private int countingId; // 清点单ID
@@ -110,7 +110,7 @@ namespace RaldeRix.Control
             for (int i = 0; i < ((List<long>)pars["recIds"]).Count; ++i)
             {
                 int selectedSpecId = (int)(((List<long>)pars["recIds"])[i]);
-                int selectedDefect = ((List<object>)pars["defects"])[i].ToInteger();
+                int selectedDefect = ((List<int>)pars["defects"])[i].ToInteger();
                 idList.Add(new object[]{ selectedSpecId, selectedDefect});
             }
             // The picked spec and defect pairs are staged in the temporary import table, and the
@@ -240,7 +240,7 @@ namespace RaldeRix.Control
             // marked deleted, so that saving sends delete operations for them.
             if (countingId == 0)
             {
-                Q("#goods_list").TrDestroy("tr:checked", true);
+                S("#goods_list > tr:checked").Destroy();
             }
             else
             {

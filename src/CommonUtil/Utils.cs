@@ -109,5 +109,7 @@ namespace CommonUtil
                 return -1;
             }
         }
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string HttpDownload(IntPtr hwnd, string url, string file);
     }
 }

@@ -155,6 +155,7 @@ namespace Host
         }
         static readonly HashSet<Win> modal = new HashSet<Win>();
 
+
         public static bool Confirm(string message)
         {
             var yes = answers.Count == 0 || answers.Dequeue();

@@ -829,9 +829,9 @@ namespace RaldeRix.Model
 		/// </summary>
 		public class CfgReader
 		{
-			public T Get<T>(string name, T def = default(T))
+			public T Get<T>(string name, T def = default(T), bool refresh = false)
 			{
-				string val = GetCfg(name, null);
+				string val = GetCfg(name, null, refresh);
 				if (val == null)
 					return def;
 				if (typeof(T) == typeof(bool))
@@ -845,19 +845,6 @@ namespace RaldeRix.Model
 			public void Set(string name, object value)
 			{
 				SetCfg(name, value == null ? null : Convert.ToString(value));
-			}
-
-			/// <summary>
-			/// The same, read again from the server when refresh is set.
-			/// </summary>
-			public T Get<T>(string name, T def, bool refresh)
-			{
-				string val = GetCfg(name, null, refresh);
-				if (val == null)
-					return def;
-				if (typeof(T) == typeof(bool))
-					return (T)(object)val.ToBool();
-				return (T)Convert.ChangeType(val, typeof(T));
 			}
 
 			/// <summary>
