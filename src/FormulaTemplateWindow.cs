@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Lists and edits formula templates; args selects which templates are loaded.
     /// </summary>
-    [Window(View = "common/formula_template.html", Title = "公式模板", Style = Style.STYLE_SYSTEM_WINDOW | Style.STYLE_CAPTION | Style.STYLE_SYSMENU, Width = 500, Height = 500)]
+    [Window(View = "common/formula_template.html", Title = "公式模板", Style = Style.WS_CAPTION | Style.WS_SYSMENU, Width = 500, Height = 500)]
     class FormulaTemplateWindow : BaseWindow<int>
     {
         protected override void OnLoad()

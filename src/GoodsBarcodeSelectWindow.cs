@@ -14,12 +14,22 @@ namespace RaldeRix.Control
 
     protected override void OnLoad()
     {
-      // The caller must supply "barcode" and "owner_id"; the chosen spec_id is written back into
-      // the same dictionary.
-      var barcode = args["barcode"].ToString();
-      var ownerID = args["owner_id"].ToInteger();
+      // The scanning screens hand over the goods rows that the barcode matched ("spec_info");
+      // else "barcode" and "owner_id" are looked up. The chosen spec_id is written back into the
+      // same dictionary.
       var goodsList = Q("#goods_barcode_list");
-      goodsList.DbBind("goods_barcode_get_by_barcode", new object[] {ownerID, barcode});
+      if (!args.ContainsKey("spec_info"))
+        goodsList.DbBind("goods_barcode_get_by_barcode", new object[] {args["owner_id"].ToInteger(), args["barcode"].ToString()});
+      else foreach (Row row in (IEnumerable<Row>)args["spec_info"])
+      {
+        var tr = new Element("tr").SetData("spec_id", row["spec_id"]);
+        foreach (var field in new[] { "barcode", "spec_no", "goods_name", "spec_name" })
+        {
+          object v;
+          tr.Append(new Element("td", row.TryGetValue(field, out v) && v != null ? v.ToString() : "").SetAttr("field", field));
+        }
+        goodsList.Append(tr);
+      }
       // The focus and check are set after a short delay, once the bound rows exist; Child(1) skips
       // the header row.
       Window.SetTimeout(()=>{

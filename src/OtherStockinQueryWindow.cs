@@ -8,7 +8,7 @@ namespace RaldeRix.Control {
     /// Main window for managing non-sales inbound orders: search, flag, review, submit, stop
     /// waiting, cancel and notes, with detail, log and note tabs for the checked row.
     /// </summary>
-    [WindowAttribute(View = "orders/other/other_stockin_query.html", Title = "入库业务单管理", Style = CommonStyle.MAIN_WINDOW, Width = 700, Height = 350)]
+    [WindowAttribute(View = "orders/other/other_stockin_query.html", Title = "入库业务单管理", Style = Style.WS_OVERLAPPEDWINDOW, Width = 700, Height = 350)]
     class OtherStockinQueryWindow : BaseWindow<Dictionary<string, object>> {
         Window errorWin = null;
 

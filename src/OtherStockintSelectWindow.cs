@@ -11,7 +11,7 @@ namespace RaldeRix.Control {
     /// Dialog for picking one other-inbound order; on double-click it writes the row's key fields
     /// back into the caller's args and closes with 1.
     /// </summary>
-    [WindowAttribute(View = "orders/other/other_stockin_select.html", Title = "其他入库单据查询", Style = CommonStyle.DIALOG, Width = 960, Height = 640)]
+    [WindowAttribute(View = "orders/other/other_stockin_select.html", Title = "其他入库单据查询", Style = Style.WS_DLGFRAME, Width = 960, Height = 640)]
     class OtherStockintSelectWindow : BaseWindow<Dictionary<string, object>> {
         Window errorWin = null;
 

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using MyUtil;
 using RaldeRix.Model;
 
 
 namespace RaldeRix.Control
 {
-    [Htmlayout.Window(View = "stock_in/pre_entry_goods_mgr.html", Title = "预留货品管理", Style = Style.HtmloNoFrame | Style.HtmloTransparent, Width = 700, Height = 350)]
+    [Htmlayout.Window(View = "stock_in/pre_entry_goods_mgr.html", Title = "预留货品管理", Style = Style.WS_OVERLAPPED, Width = 700, Height = 350)]
     class PreEntryGoodsMgrWindow : BaseWindow<Dictionary<string, object>>
     {
         private uint lastChangeUid = 0;

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// Lets the user pick a purchase order, limited to the statuses in args["status"], and returns
     /// its fields through args.
     /// </summary>
-    [Window(View = "orders/purchase/purchase_order_select.html", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_MAXIMIZEBOX | Style.WS_SIZEBOX | Style.WS_SYSMENU, Title = "选择采购单", Width = 960, Height = 640)]
+    [Window(View = "orders/purchase/purchase_order_select.html", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.WS_SYSMENU, Title = "选择采购单", Width = 960, Height = 640)]
     class PurchaseOrderSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     using RaldeRix.Service;
 
     //采购退货出库明细导出
-    [Window(View = "stock_out/stockout_unsales/purchase_return_detail_export.html", Title = "导出采购退货出库明细", Style = TAHO.STYLE_TOOLWIN | TAHO.POPUP_KEEP | TAHO.FIX_W | TAHO.FIX_H, Width = 1366, Height = 768)]
+    [Window(View = "stock_out/stockout_unsales/purchase_return_detail_export.html", Title = "导出采购退货出库明细", Style = Style.WS_POPUPWINDOW, Width = 1366, Height = 768)]
     class PurchaseReturnDetailExportWindow : BaseWindow<object>
     {
         private Dictionary<string, string> specCustHeaders;

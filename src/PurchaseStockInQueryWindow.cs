@@ -13,7 +13,7 @@ namespace RaldeRix.Control
 	/// 采购入库单查询界面
 	/// </summary>
     [Window(View = "stock_in/purchase_stockin_query.html", Title = "采购入库单管理",
-        Style = Style.MIN_BUTTON | Style.MAX_BUTTON |Style.USE_FLAT_MENU | Style.KEYBOARD,
+        Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 700, Height = 350)]
 	class PurchaseStockInQueryWindow : BaseWindow<Dictionary<string, object>>
 	{
@@ -213,7 +213,7 @@ namespace RaldeRix.Control
             foreach (var r in rs)
             {
                 Element img = new Element("picture");
-                ImageService.SetElement(img, r["img_url"].ToString(),false);
+                ImageService.SetElement(img, r["img_url"].ToString());
 
                 Element remark = null;
                 Element li = new Element("li").Append(img);
@@ -235,7 +235,7 @@ namespace RaldeRix.Control
             var select = this.Q("#purchasein_order_list>tr:checked");
             long purchaseinId = select.RecId();
             var param = new Dictionary<string, object>() { { "stockinId", purchaseinId } };
-            if (this.DoModal<StockInNewWindow, Dictionary<string, object>>(null, param) == Window.RET_OK)
+            if (this.DoModal<StockInNewWindow, Dictionary<string, object>>(null, param) == Window.IDOK)
             {
                 // Only the edited row is rebound, and only when the dialog returns RET_OK.
                 this.RefreshpurchaseinOrder(purchaseinId);
@@ -277,7 +277,7 @@ namespace RaldeRix.Control
                 {"orderId", purchaseinId}
             };
 
-            if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == Window.RET_OK)
+            if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == Window.IDOK)
             {
                 // NoteEditWindow writes noteCount into param; the row data and the counter are
                 // updated from it without requerying the list.
@@ -303,7 +303,7 @@ namespace RaldeRix.Control
                 {"message", select.Field("message").GetText() }
             };
 
-            if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == Window.RET_OK)
+            if (this.DoModal<NoteEditWindow, Dictionary<string, object>>(null, param) == Window.IDOK)
             {
                 this.Q("#note_list").Xcall("refresh");
             }
@@ -475,7 +475,7 @@ namespace RaldeRix.Control
             }, "#purchasein_order_list>tr:checked:not(.header)");
 
             // The dialog result is not used; the handler returns whether or not it equals 1.
-            if (this.DoModal<StockinOrderCollectWindow, string>(JSON.Stringify(detailParams)) == 1)
+            if (this.DoModal<StockinOrderCollectWindow, string>(null, JSON.Stringify(detailParams)) == 1)
             {
                 return;
             }
@@ -546,7 +546,7 @@ namespace RaldeRix.Control
                 case "preview":
 
                     Func<PrintTemplate, List<long>, object, List<PrintData>> getData = (doc, orders, sort)
-                        => StockInQueryWindow.GetStockinData(orders, doc, sort, (int)ELodopType.采购单);
+                        => new StockInQueryWindow().GetStockinData(orders, doc, sort);
                     var p = new PrintPreviewParams
                     {
                         Template = param["template"].ToInteger(),
@@ -558,12 +558,12 @@ namespace RaldeRix.Control
 
                     // Closing the preview without RET_OK prints nothing; confirming falls through
                     // to the print branch.
-                    if (this.DoModal<PrintPreviewWindow, PrintPreviewParams>(null, p) != Window.RET_OK)
+                    if (this.DoModal<PrintPreviewWindow, PrintPreviewParams>(null, p) != Window.IDOK)
                         break;
                     goto case "print";
                 case "print":
                     var doc = PrintTemplate.Load(param["template"].ToInteger(), param["printer"].ToString());
-                    var docs = StockInQueryWindow.GetStockinData(purchaseins, doc, other, (int)ELodopType.采购单);
+                    var docs = new StockInQueryWindow().GetStockinData(purchaseins, doc, other);
                     foreach (var datas in docs)
                     {
                         PrintTemplate.SimplePrint(doc, "采购入库单", datas.Order, datas.Tables);

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
+using static Htmlayout.ElementState;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Control.Stockinorder;
-using RaldeRix.Control.StockTransfer;
 
 namespace RaldeRix.Control
 {
@@ -221,7 +220,7 @@ namespace RaldeRix.Control
                 case (int)Constant.VENDOR_TYPE.CGRK:
                     {
                         Params["multi_selectable"] = false;
-                        if (DoModal<PurchaseOrderSelectWindow, Dictionary<string, object>>(null, Params, null) != (int)Window.RetId.Ok)
+                        if (DoModal<PurchaseOrderSelectWindow, Dictionary<string, object>>(null, Params, null) != Window.IDOK)
                         {
                             return;
                         }
@@ -230,7 +229,7 @@ namespace RaldeRix.Control
                 //退货入库
                 case (int)Constant.VENDOR_TYPE.XSTHRK:
                     {
-                        if (DoModal<SalesRefundOrderSelectWindow, Dictionary<string, object>>(null, Params, null) != (int)Window.RetId.Ok)
+                        if (DoModal<SalesRefundOrderSelectWindow, Dictionary<string, object>>(null, Params, null) != Window.IDOK)
                         {
                             return;
                         }
@@ -246,7 +245,7 @@ namespace RaldeRix.Control
                             {"status",new List<int>(){ (int)Constant.STOCKTRANSFER_ORDER.WCF,(int)Constant.STOCKTRANSFER_ORDER.YJSDC,(int)Constant.STOCKTRANSFER_ORDER.YCFS}}
                         };
                         Params["type"] = (int)Constant.STOCK_TRANSFER_TYPE.IA_TRANSFER;
-                        if (DoModal<StockTransferOrderSelectWindow, Dictionary<string, object>>(null, Params, null) != (int)Window.RetId.Ok)
+                        if (DoModal<StockTransferOrderSelectWindow, Dictionary<string, object>>(null, Params, null) != Window.IDOK)
                         {
                             return;
                         }
@@ -255,7 +254,7 @@ namespace RaldeRix.Control
                 //其它入库
                 case (int)Constant.VENDOR_TYPE.QTRK:
                     {
-                        if (DoModal<OtherStockintSelectWindow, Dictionary<string, object>>(null, Params, null) != (int)Window.RetId.Ok)
+                        if (DoModal<OtherStockintSelectWindow, Dictionary<string, object>>(null, Params, null) != Window.IDOK)
                         {
                             return;
                         }
@@ -277,7 +276,7 @@ namespace RaldeRix.Control
                         };
                         Params["operate_type"] = 2;
 
-                        if (DoModal<GoodsProcessSelectWindow, Dictionary<string, object>>(null, Params, null) != (int)Window.RetId.Ok)
+                        if (DoModal<GoodsProcessSelectWindow, Dictionary<string, object>>(null, Params, null) != Window.IDOK)
                         {
                             return;
                         }
@@ -296,7 +295,7 @@ namespace RaldeRix.Control
                 case (int)Constant.VENDOR_TYPE.JHRK:
                     {
                         Params["type"] = (int)Constant.OTHER_STOCKIN_ORDER_TYPE.JHRK;
-                        if (DoModal<OtherStockintSelectWindow, Dictionary<string, object>>(null, Params, null) != (int)Window.RetId.Ok)
+                        if (DoModal<OtherStockintSelectWindow, Dictionary<string, object>>(null, Params, null) != Window.IDOK)
                         {
                             return;
                         }
@@ -312,7 +311,7 @@ namespace RaldeRix.Control
                             {"status",new List<int>(){ (int)Constant.STOCK_LOAN_ORDER.SHZ,(int)Constant.STOCK_LOAN_ORDER.DCF,(int)Constant.STOCK_LOAN_ORDER.YCF}}
                         };
                         Params["inout_type"] = (int)Constant.STOCK_LOAN_TYPE.LOAN_IN;
-                        if (DoModal<StockLoanOrderSelectWindow, Dictionary<string, object>>(null, Params, null) != (int)Window.RetId.Ok)
+                        if (DoModal<StockLoanOrderSelectWindow, Dictionary<string, object>>(null, Params, null) != Window.IDOK)
                         {
                             return;
                         }
@@ -397,7 +396,7 @@ namespace RaldeRix.Control
                 {"status",new List<int>(){ (int)Constant.STOCKIN_ARRIVAL.DRKJS,(int)Constant.STOCKIN_ARRIVAL.YWC}}
             };
             Params["src_order_type"] = arrivalType;
-            if (DoModal<StockInArrivalSelectWindow, Dictionary<string, object>>(null, Params, null) != (int)Window.RetId.Ok)
+            if (DoModal<StockInArrivalSelectWindow, Dictionary<string, object>>(null, Params, null) != Window.IDOK)
             {
                 return;
             }
@@ -552,7 +551,7 @@ namespace RaldeRix.Control
             Params["warehouse_id"] = warehouseId;
             Params["mode"] = 1;
 
-            if (DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, Params, null) != (int)Window.RetId.Ok)
+            if (DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, Params, null) != Window.IDOK)
             {
                 return;
             }

@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// Main quality-order screen. The top list is paged by quality_order_query, and the bottom tabs
     /// show the lines and log of the checked row.
     /// </summary>
-    [Htmlayout.Window(View = "stock_in/quality_query.html", Title = "质检单管理", Style = Htmlayout.Style.WS_DEFAULT, Width = 700, Height = 350)]
+    [Htmlayout.Window(View = "stock_in/quality_query.html", Title = "质检单管理", Style = Htmlayout.Style.WS_OVERLAPPEDWINDOW, Width = 700, Height = 350)]
     internal class QualityQueryWindow : BaseWindow<Dictionary<string, Object>>
     {
         /// <summary>
@@ -129,9 +129,9 @@ namespace RaldeRix.Control
             Int64 qualityId = tr.RecId();
             // A missing data attribute reads as 0, so the flag selector shows "no flag" for such
             // rows.
-            Int32 flagId = tr.GetData<Int32>("flag_id", 0);
-            Int32 srcOrderId = tr.GetData<Int32>("src_order_id", 0);
-            Int32 srcOrderType = tr.GetData<Int32>("src_order_type", 0);
+            Int32 flagId = tr.GetData("flag_id", 0);
+            Int32 srcOrderId = tr.GetData("src_order_id", 0);
+            Int32 srcOrderType = tr.GetData("src_order_type", 0);
             Q("#quality_flag").SetValue(flagId);
 
             // BindTab calls OnBindTab only for the visible tab, passing the quality id and source
@@ -271,7 +271,7 @@ namespace RaldeRix.Control
                 Alert("请选择要入库的质检单", false, "旺店通WMS");
                 return;
             }
-            int status = tr.GetData<Int32>("status", 0);
+            int status = tr.GetData("status", 0);
             // Only status 40 is accepted for stock-in, and the alert calls it the reviewed state.
             // Only the single checked row is used, not the whole multi-selection.
             if (status != 40)

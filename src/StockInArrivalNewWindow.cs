@@ -10,7 +10,7 @@ namespace RaldeRix.Control
         Title = "到货开单",
         Style = (Style.WS_CHILD |
                  Style.WS_VISIBLE |
-                 Style.WS_MAXIMIZE_BOX),
+                 Style.WS_MAXIMIZEBOX),
         Width = 1024,
         Height = 768)]
     class StockInArrivalNewWindow : BaseWindow<Dictionary<string, object>>
@@ -97,9 +97,9 @@ namespace RaldeRix.Control
             // 根据到货单状态决定是否可编辑
             if (orderStatus >= 30 || orderStatus == 10)
             {
-                Q("#stockin_arrival_info").SetState(ElementState.STATE_DISABLED, ElementState.NONE);
+                Q("#stockin_arrival_info").SetState(ElementState.STATE_DISABLED, 0);
                 Q("body .flat_bar").SetStyleAttr("display", "none");
-                Q("#edt_barcode").SetState(ElementState.STATE_DISABLED, ElementState.NONE);
+                Q("#edt_barcode").SetState(ElementState.STATE_DISABLED, 0);
                 S("#goods_list widget,#goods_list input,#goods_list button").SetState(ElementState.STATE_DISABLED);
                 S("#goods_list >tr[edit]>td").SetState(ElementState.STATE_READONLY);
             }
@@ -166,7 +166,7 @@ namespace RaldeRix.Control
             Q(expectElement).SetValue(paraArg["origin_owner_id"].ToInteger(), true);
 
             arrivalElem.Field("owner_id").SetValue(ownerId, true);
-            arrivalElem.Field("warehouse_id").SetValue(warehouseId, true).SetState(ElementState.STATE_DISABLED, ElementState.NONE, true);
+            arrivalElem.Field("warehouse_id").SetValue(warehouseId, true).SetState(ElementState.STATE_DISABLED, 0, true);
             arrivalElem.Field("sender_name").SetValue(paraArg["sender_name"], true);
             arrivalElem.Field("sender_mobile").SetValue(paraArg["sender_mobile"], true);
             arrivalElem.Field("sender_telno").SetValue(paraArg["sender_telno"], true);
@@ -293,7 +293,7 @@ namespace RaldeRix.Control
                 {
                     tbrowNewOne.Field("total_price").SetValue((row["num"].ToDecimal() * price).ToString(4));
                 }
-                string tmpStr = tbrowNewOne.NumRatioBox(row["num"].ToDecimal(), showSpecificNum);
+                string tmpStr = UtilsFunction.NumRatioBox(tbrowNewOne, row["num"].ToDecimal(), showSpecificNum);
                 tbrowNewOne.Field("box_num").SetValue(tmpStr);
                 changedTr = tbrowNewOne;
 
@@ -382,7 +382,7 @@ namespace RaldeRix.Control
                     {
                         tbrowNewOne.Field("total_price").SetValue((nums[i].ToDecimal() * price).ToString(4));
                     }
-                    string tmpStr = tbrowNewOne.NumRatioBox(nums[i].ToDecimal(), showSpecificNum);
+                    string tmpStr = UtilsFunction.NumRatioBox(tbrowNewOne, nums[i].ToDecimal(), showSpecificNum);
                     tbrowNewOne.Field("box_num").SetValue(tmpStr);
                     tbrowNewOne.Field("num").SetValue(nums[i]);
                     changedTr = tbrowNewOne;
@@ -405,7 +405,7 @@ namespace RaldeRix.Control
                     {
                         elemExists.Field("total_price").SetValue(((originalNum + nums[i].ToDecimal()) * price).ToString(4));
                     }
-                    string tmpStr = elemExists.NumRatioBox(originalNum + nums[i].ToDecimal(), showSpecificNum);
+                    string tmpStr = UtilsFunction.NumRatioBox(elemExists, originalNum + nums[i].ToDecimal(), showSpecificNum);
                     elemExists.Field("box_num").SetValue(tmpStr);
                     elemExists.SetAttr("changed", 1);
                     changedTr = elemExists;
@@ -573,7 +573,7 @@ namespace RaldeRix.Control
             {
                 element.Field("total_price").SetValue((tmpString.ToDecimal() * price).ToString(4));
             }
-            string tmpStr = element.NumRatioBox(tmpString.ToDecimal(), showSpecificNum);
+            string tmpStr = UtilsFunction.NumRatioBox(element, tmpString.ToDecimal(), showSpecificNum);
             if (!string.IsNullOrEmpty(tmpStr))
             {
                 element.Field("box_num").SetValue(tmpStr);
@@ -590,7 +590,7 @@ namespace RaldeRix.Control
             decimal price = element.GetData("price", "").ToDecimal();
             // BoxRatioNum turns a box count into a quantity. An empty result means it could not be
             // converted, so the total and colour stay as they were.
-            string tmpStr = element.BoxRatioNum(tmpString.ToDecimal());
+            string tmpStr = UtilsFunction.BoxRatioNum(element, tmpString.ToDecimal());
             if (string.IsNullOrEmpty(tmpStr))
             {
                 return;
@@ -700,7 +700,7 @@ namespace RaldeRix.Control
                     {
                         elemExists.Field("total_price").SetValue(((originalNum + nums[i].ToDecimal()) * price).ToString(4));
                     }
-                    string tmpStr = elemExists.NumRatioBox(originalNum + nums[i].ToDecimal(), showSpecificNum);
+                    string tmpStr = UtilsFunction.NumRatioBox(elemExists, originalNum + nums[i].ToDecimal(), showSpecificNum);
                     elemExists.Field("box_num").SetValue(tmpStr);
                     elemExists.SetAttr("changed", 1);
 
@@ -748,10 +748,10 @@ namespace RaldeRix.Control
         {
             Q("#goods_list").ListViewClear();
             Q("#edt_order").SetValue(string.Empty);
-            Q("#owner_list").SetValue("0").SetState(ElementState.NONE, ElementState.STATE_DISABLED);
-            Q("#warehouse_list").SetValue("0").SetState(ElementState.NONE, ElementState.STATE_DISABLED);
-            Q("#stockin_arrival_info").Field("src_order_type").SetState(ElementState.NONE, ElementState.STATE_DISABLED);
-            Q("#origin_owner_list").SetValue("0").SetState(ElementState.NONE, ElementState.STATE_DISABLED);
+            Q("#owner_list").SetValue("0").SetState(0, ElementState.STATE_DISABLED);
+            Q("#warehouse_list").SetValue("0").SetState(0, ElementState.STATE_DISABLED);
+            Q("#stockin_arrival_info").Field("src_order_type").SetState(0, ElementState.STATE_DISABLED);
+            Q("#origin_owner_list").SetValue("0").SetState(0, ElementState.STATE_DISABLED);
             S("#stockin_arrival_info edit").SetValue(string.Empty);
             arrivalId = 0;
             ownerId = 0;
@@ -947,14 +947,14 @@ namespace RaldeRix.Control
             // button for choosing a source order is disabled.
             if (orderType == 9)
             {
-                Q("#owner_list").SetState(ElementState.NONE, ElementState.STATE_DISABLED);
-                Q("#btn_select_order").SetState(ElementState.STATE_DISABLED, ElementState.NONE);
+                Q("#owner_list").SetState(0, ElementState.STATE_DISABLED);
+                Q("#btn_select_order").SetState(ElementState.STATE_DISABLED, 0);
 
             }
             else
             {
-                Q("#owner_list").SetState(ElementState.STATE_DISABLED, ElementState.NONE);
-                Q("#btn_select_order").SetState(ElementState.NONE, ElementState.STATE_DISABLED);
+                Q("#owner_list").SetState(ElementState.STATE_DISABLED, 0);
+                Q("#btn_select_order").SetState(0, ElementState.STATE_DISABLED);
             }
         }
         [SelectChanged("#stock_in_type")]
@@ -1031,7 +1031,7 @@ namespace RaldeRix.Control
             {
                 selectTr.Field("total_price").SetValue((numData * priceData).ToString(4));
             }
-            string tmpStr = selectTr.NumRatioBox(numData, showSpecificNum);
+            string tmpStr = UtilsFunction.NumRatioBox(selectTr, numData, showSpecificNum);
             if (!string.IsNullOrEmpty(tmpStr))
             {
                 selectTr.Field("box_num").SetValue(tmpStr);
@@ -1059,7 +1059,7 @@ namespace RaldeRix.Control
             decimal priceData = selectTr.GetData("price", "0.0000").ToDecimal();
             // The typed box count is turned into a quantity. An empty result leaves num and the
             // totals as they were.
-            string tmpStr = selectTr.BoxRatioNum(numData);
+            string tmpStr = UtilsFunction.BoxRatioNum(selectTr, numData);
             if (string.IsNullOrEmpty(tmpStr))
             {
                 return;
@@ -1083,7 +1083,7 @@ namespace RaldeRix.Control
             ChangeTrColor(element);
             decimal price = element.GetData("price", "0.0000").ToDecimal();
             element.Field("total_price").SetValue((num * price).ToString(4));
-            string tmpStr = element.NumRatioBox(num, showSpecificNum);
+            string tmpStr = UtilsFunction.NumRatioBox(element, num, showSpecificNum);
             if (!string.IsNullOrEmpty(tmpStr))
             {
                 element.Field("box_num").SetValue(tmpStr);

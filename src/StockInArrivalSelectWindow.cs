@@ -26,7 +26,7 @@ namespace RaldeRix.Control
             // a List<int>.
             if (args != null && args.ContainsKey("status"))
             {
-                Q("[qp='status']").SelectOrderStatusHandler((List<int>)args["status"]);
+                Element.SelectOrderStatusHandler(Q("[qp='status']"), (List<int>)args["status"]);
             }
             if (args != null && args.ContainsKey("src_order_type"))
             {

@@ -14,7 +14,7 @@ namespace RaldeRix.Control
     }
 
     //入库明细导出
-    [Window(View = "stock_in/stockin_detail_export.html", Title = "入库明细导出", Style = TAHO.STYLE_TOOLWIN | TAHO.POPUP_KEEP | TAHO.FIX_W | TAHO.FIX_H, Width = 1024, Height = 600)]
+    [Window(View = "stock_in/stockin_detail_export.html", Title = "入库明细导出", Style = Style.WS_POPUPWINDOW, Width = 1024, Height = 600)]
     class StockInDetailExportWindow : BaseWindow<Int32>
     {
         private Dictionary<string, string> stockinDetailCustHeaders;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using RaldeRix.Select;
 using RaldeRix.Model;
 using CommonUtil;
 
@@ -306,7 +305,7 @@ namespace RaldeRix.Control {
 			var formDic = Q("#stockin_order_info").Inputs("[field]:not([not_update]):not([not_insert])");
 			var queryParam = Window.ToQueryParam(formDic);
 
-			DB.Exec("sys_import_tmp", new object[] { detailParams.Stringify() });
+			DB.Exec("sys_import_tmp", new object[] { JSON.Stringify(detailParams) });
 			RowSet dbRowSet = null;
 			try {
 				dbRowSet = DB.Rows("stockin_order_alloc_position", queryParam, alloc_position_type);
@@ -1166,7 +1165,7 @@ namespace RaldeRix.Control {
 			{
 				// The detail batch is staged in sys_import_tmp before the insert or update
 				// procedure runs, so this Exec has to come first.
-				DB.Exec("sys_import_tmp", new object[] { detailParams.Stringify() });
+				DB.Exec("sys_import_tmp", new object[] { JSON.Stringify(detailParams) });
 
 				if (stockin_id == 0)
 				{

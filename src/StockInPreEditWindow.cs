@@ -33,7 +33,7 @@ namespace RaldeRix.Control
             {
                 long id = base.args["preId"].ToLong();
                 LoadStockinPreOrder(id);
-                ShowWindow(SciterEnums.SW_MAXIMIZE);
+                ShowWindow(SW_MAXIMIZE);
             }
         }
 
@@ -727,7 +727,7 @@ namespace RaldeRix.Control
         private bool OrderSave(bool isCheck)
         {
             Element baseInfo = Q("#stockin_pre_order_info");
-            var extraCond = baseInfo.Inputs("[field]:not([not_update]):not([not_insert])").ToQueryParam();
+            var extraCond = Window.ToQueryParam(baseInfo.Inputs("[field]:not([not_update]):not([not_insert])"));
 
             Element goodElements = Q("#goods_list");
             List<object> detailParams = new List<object>();
@@ -736,7 +736,7 @@ namespace RaldeRix.Control
                 var row = new Dictionary<string, object>();
                 detailParams.Add(new object[] { 
                     element.RecId(),
-                    row.ToQueryParam(),
+                    Window.ToQueryParam(row),
                     1
                 });
             }, "tr[deleted]");
@@ -747,7 +747,7 @@ namespace RaldeRix.Control
                 row["position_id"] = element.GetData("position_id", 0);
                 detailParams.Add(new object[] { 
                     element.RecId(),
-                    row.ToQueryParam(),
+                    Window.ToQueryParam(row),
                     0
                 });
             }, "tr[changed]:not([deleted]):not(.header)");

@@ -1,11 +1,9 @@
 using System.Collections.Generic;
 using Htmlayout;
-using JsonQueryLib.Json;
-using RaldeRix.Info;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock_in/stockin_pre_query.html", Title = "预入库单管理", Style = Style.STYLE_DIALOG_SIZEABLE,
+    [Window(View = "stock_in/stockin_pre_query.html", Title = "预入库单管理", Style = Style.WS_SIZABLE_DLG,
         Width = 700, Height = 350)]
 #pragma warning disable CS0436
     internal class StockInPreQueryWindow : BaseWindow<Dictionary<string, object>>

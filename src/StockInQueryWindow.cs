@@ -11,7 +11,7 @@ namespace RaldeRix.Control
 	/// Inbound receipt list; every batch action works on the checked rows and reports per-order
 	/// failures through a shared error list window.
 	/// </summary>
-	[Window(View = "stock_in/stockin_query.html", Title = "入库单管理", Style = Style.Child, Width = 700, Height = 350)]
+	[Window(View = "stock_in/stockin_query.html", Title = "入库单管理", Style = Style.WS_CHILD, Width = 700, Height = 350)]
 	class StockInQueryWindow : BaseWindow<Dictionary<string, object>>
 	{
 		/// <summary>
@@ -404,7 +404,7 @@ namespace RaldeRix.Control
 					var datas = GetStockinData(ids, tmpl, sort);                    
                     foreach (var data in datas)
                     {
-						tmpl.SimplePrint("入库单", data.Order, data.Tables);
+						PrintTemplate.SimplePrint(tmpl, "入库单", data.Order, data.Tables);
 					}
 					break;
 			}
@@ -412,7 +412,7 @@ namespace RaldeRix.Control
 
 
         //获取打印数据
-        private List<PrintData> GetStockinData(List<long> ids, PrintTemplate doc, object sortType)
+        internal List<PrintData> GetStockinData(List<long> ids, PrintTemplate doc, object sortType)
         {
             string qParam = DB.ImportArray(ids);
             RowSet main = DB.Rows("stockin_order_print_info", qParam);

@@ -4,7 +4,7 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock_in/stockin_sn_detail.html", Title = "入库sn码明细", Style = Style.ALT_FRAME | Style.RESIZEABLE | Style.TITLEBAR, Width = 700, Height = 350)]
+    [Window(View = "stock_in/stockin_sn_detail.html", Title = "入库sn码明细", Style = Style.WS_THICKFRAME | Style.WS_CAPTION, Width = 700, Height = 350)]
     class StockInSnDetailWindow : BaseWindow<Dictionary<string, object>>
     {
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Aspects;
 using RaldeRix.Model;
 
 namespace RaldeRix.Control
@@ -11,7 +10,7 @@ namespace RaldeRix.Control
     /// 借调单选择
     /// </summary>
     [Window(View = "stock/stock_transfer/stock_loan_select.html", Title = "借调单选择",
-        Style = Style.POPUP | Style.TITLEBAR | Style.CENTER | Style.RESIZEABLE,
+        Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION | Style.WS_THICKFRAME,
         Width = 960, Height = 640)]
     class StockLoanOrderSelectWindow : BaseWindow<Dictionary<string, object>>
     {

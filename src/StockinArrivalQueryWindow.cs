@@ -210,7 +210,7 @@ namespace RaldeRix.Control
             foreach (Row row in rows)
             {
                 Element eleP1 = new Element("picture");
-                Service.ImageService.SetElement(eleP1, row["img_url"].ToString(), false);
+                Service.ImageService.SetElement(eleP1, row["img_url"].ToString());
                 Element eleS = null;
                 Element eleLi = new Element("li").Append(eleP1);
                 // An empty remark becomes a single space, so every picture still gets a caption
@@ -387,7 +387,7 @@ namespace RaldeRix.Control
                 return;
             }
             // 进行打印参数配置
-            var para = CommonPrintSettingWindow.Get(this, 11, true, false);
+            var para = CommonPrintSettingWindow.Get(this, 11, true);
             if (para == null)
                 return;
 

@@ -78,7 +78,7 @@ namespace RaldeRix.Control
             param["warehouse_id"] = warehouseId;
             //设置弹出窗口可多选
             param["multi_selectable"] = true;
-            if (DoModal<PurchaseOrderSelectWindow, Dictionary<string, object>>(null, param) != Window.DIALOG_RESULT.OK)
+            if (DoModal<PurchaseOrderSelectWindow, Dictionary<string, object>>(null, param) != Window.IDOK)
             {
                 return;
             }
@@ -636,7 +636,7 @@ namespace RaldeRix.Control
                             { "spec_info", scanRows }
                         };
                         //跳转到条码选择货品窗口
-                        if (DoModal<GoodsBarcodeSelectWindow, Dictionary<string, object>>(null, spec_info) == Window.DIALOG_RESULT.OK)
+                        if (DoModal<GoodsBarcodeSelectWindow, Dictionary<string, object>>(null, spec_info) == Window.IDOK)
                         {
                             specId = spec_info["spec_id"].ToInteger();
                             num = 1;

@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     using Htmlayout;
 
     //货品汇总
-    [Window(View = "stock_in/stockin_collect.html", Title = "货品汇总", Style = TAHO.DEFAULT | TAHO.FIX_W | TAHO.FIX_H | TAHO.TOOLWIN, Width = 1024, Height = 768)]
+    [Window(View = "stock_in/stockin_collect.html", Title = "货品汇总", Style = Style.WS_POPUPWINDOW, Width = 1024, Height = 768)]
     class StockinOrderCollectWindow : BaseWindow<string>
     {
         protected override void OnLoad()

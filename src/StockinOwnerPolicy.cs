@@ -11,7 +11,7 @@ using RaldeRix.Model;
 namespace RaldeRix.Control
 {
 
-    [Window(View = "setting/strategy/owner_fee/owner_stockin.html", Title = "入库费用策略", Width = 800, Height = 650, Style = Style.TITLEBAR | Style.ALERT | Style.ESC_TO_CLOSE)]
+    [Window(View = "setting/strategy/owner_fee/owner_stockin.html", Title = "入库费用策略", Width = 800, Height = 650, Style = Style.WS_CAPTION | Style.WS_POPUPWINDOW)]
     internal class StockinOwnerPolicyWindow : BaseWindow<Dictionary<string, object>>
     {
         /// <summary>
@@ -38,7 +38,7 @@ namespace RaldeRix.Control
             // an existing policy when the id is greater than 0.
             long policyId = 0;
             int ret = this.DoModal<StockinOwnerPolicyDetailWindow, long>(null, policyId);
-            if(ret == StockinOwnerPolicyDetailWindow.OK){
+            if(ret == IDOK){
                 Q("#stockin_policy_list").Xcall("refresh");
             }
         }
@@ -55,7 +55,7 @@ namespace RaldeRix.Control
                 return;
             }
             int ret = this.DoModal<StockinOwnerPolicyDetailWindow, long>(null, e.RecId());
-            if(ret == StockinOwnerPolicyDetailWindow.OK){
+            if(ret == IDOK){
                 Q("#stockin_policy_list").Xcall("refresh");
             }
         }
@@ -115,7 +115,7 @@ namespace RaldeRix.Control
         }
     }
 
-    [Window(View = "setting/strategy/owner_fee/owner_stockin_detail.html", Title = "编辑入库费用策略", Width = 960, Height = 650, Style = Style.TITLEBAR | Style.RESIZABLE)]
+    [Window(View = "setting/strategy/owner_fee/owner_stockin_detail.html", Title = "编辑入库费用策略", Width = 960, Height = 650, Style = Style.WS_CAPTION | Style.WS_THICKFRAME)]
     internal class StockinOwnerPolicyDetailWindow : BaseWindow<long>
     {
         protected override void OnLoad()
@@ -176,7 +176,7 @@ namespace RaldeRix.Control
             }
 
             Alert("保存成功！", false, "旺店通WMS");
-            EndDialog(StockinOwnerPolicyWindow.OK);
+            EndDialog(IDOK);
         }
 
         /// <summary>
@@ -333,11 +333,7 @@ namespace RaldeRix.Control
             }
         }
 
-        [Event(
-            "#container > div", 
-            1u, 
-            65540u
-        )]
+        [Event(Target = "#container > div", Code = 1u, Cmd = 65540u)]
         private void OnMouseDown(Element e, MouseArguments evt)
         {
             Element container = Q("#container");
@@ -471,11 +467,7 @@ namespace RaldeRix.Control
         }
 
         // 这里的e表示div.container容器，全局事件，所以每个函数末尾都需要判断evt.Target的值
-        [Event(
-            "#container", 
-            2u, 
-            32770u
-        )]
+        [Event(Target = "#container", Code = 2u, Cmd = 32770u)]
         private bool OnContainerChar(Element e, KeyArguments evt)
         {
             Element caret = Q("#caret");
@@ -514,7 +506,7 @@ namespace RaldeRix.Control
                 if(key_code == 97 || key_code == 49){
                     tmpl.SetState(ElementState.STATE_FOCUS, 0);
                     SELECTION_PARAMS sp = new SELECTION_PARAMS();
-                    sp.MethodID.MethodID = HL_METHODS.HL_METHOD_SET_SELECTION;
+                    sp.MethodID.MethodID = (uint)BehaviorMethodIdentifiers.TEXT_EDIT_SET_SELECTION;
                     sp.SelectionStart = 0;
                     sp.SelectionEnd = uint.MaxValue;
                     tmpl.Call(ref sp.MethodID);
@@ -550,7 +542,7 @@ namespace RaldeRix.Control
             }
 
             Dictionary<string, object> param = new Dictionary<string, object>(){{"title", "请输入名称"}};
-            if(this.DoModal<TextInputWindow, Dictionary<string, object>>(null, param) != TextInputWindow.OK){
+            if(this.DoModal<TextInputWindow, Dictionary<string, object>>(null, param) != IDOK){
                 return;
             }
             try
@@ -574,7 +566,7 @@ namespace RaldeRix.Control
         [Click("#btn_select_data")]
         private void OnClickSelectData()
         {
-            if(this.DoModal<FormulaTemplateWindow, int>(null, 6) == FormulaTemplateWindow.OK){
+            if(this.DoModal<FormulaTemplateWindow, int>(null, 6) == IDOK){
                 Q("#template_list").DbBindSelect("formula_template_list", 6);
             }
         }

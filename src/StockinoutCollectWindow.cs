@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// Stock in/out summary report. Both date bounds default to today and the report is queried as
     /// soon as the window opens.
     /// </summary>
-    [Window(Title = "出入库汇总账", View = "statistic/sta_stock/stock_inout_collect.html", Style = Style.Auto, Width = 960, Height = 640)]
+    [Window(Title = "出入库汇总账", View = "statistic/sta_stock/stock_inout_collect.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     internal class StockinoutCollectWindow : BaseWindow<object>
     {
         public StockinoutCollectWindow() { }

@@ -18,6 +18,16 @@ namespace CommonUtil
             target = Marshal.GetObjectForIUnknown(dispatch);
         }
 
+        /// <summary>
+        /// The automation object of a program installed on this machine, by its ProgID (e.g.
+        /// "BarTender.Application"); null when no such program is registered.
+        /// </summary>
+        public static object GetObject(string progId)
+        {
+            Type type = Type.GetTypeFromProgID(progId, false);
+            return type == null ? null : Activator.CreateInstance(type);
+        }
+
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {
             result = target.GetType().InvokeMember(binder.Name, BindingFlags.InvokeMethod, null, target, args);

@@ -33,6 +33,17 @@ namespace CommonUtil
             return Convert.ToInt64(v, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>
+        /// As ToDecimal, but a blank value or text that is no number gives def.
+        /// </summary>
+        public static decimal ToDecimal(this object v, decimal def)
+        {
+            if (IsBlank(v)) return def;
+            decimal d;
+            if (v is string) return decimal.TryParse((string)v, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : def;
+            try { return ToDecimal(v); } catch (FormatException) { return def; } catch (InvalidCastException) { return def; }
+        }
+
         public static decimal ToDecimal(this object v)
         {
             if (IsBlank(v)) return 0;

@@ -30,5 +30,17 @@ namespace CommonUtil
         public extern static string GetAppVersion();
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppPushHost();
+
+        /// <summary>
+        /// The width of a text in single-byte characters: a character beyond ASCII (a Chinese
+        /// one) counts 2.
+        /// </summary>
+        public static int GetStrLength(string s)
+        {
+            int n = 0;
+            foreach (char c in s ?? "")
+                n += c < 0x80 ? 1 : 2;
+            return n;
+        }
     }
 }

@@ -20,6 +20,9 @@ namespace Htmlayout {
         public static extern int HTMLayout_UseElement(HandleRef he);
 
         [DllImport("htmlayout")]
+        public static extern int HTMLayoutCallBehaviorMethod(HandleRef he, ref METHOD_ID prms);
+
+        [DllImport("htmlayout")]
         public static extern int HTMLayout_UnuseElement(HandleRef he);
 
         [DllImport("htmlayout")]
@@ -1424,6 +1427,15 @@ namespace Htmlayout {
             if (val == null)
                 return def;
             return val;
+        }
+
+        /// <summary>
+        /// Calls a method of the element's behavior (HTMLayoutCallBehaviorMethod): the parameters
+        /// start with the method id, the rest of the method's structure follows it.
+        /// </summary>
+        public bool Call(ref METHOD_ID prms)
+        {
+            return HtmlayoutNative.HTMLayoutCallBehaviorMethod(handle, ref prms) == HLDOM_OK;
         }
 
         public Element SetData(string name, object val)

@@ -256,6 +256,18 @@ namespace Htmlayout
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void SetTitle(String title);
 
+        /// <summary>
+        /// The title that the window's [Window] attribute gives it.
+        /// </summary>
+        public String Title
+        {
+            get
+            {
+                var attr = (WindowAttribute)Attribute.GetCustomAttribute(GetType(), typeof(WindowAttribute));
+                return attr == null ? null : attr.Title;
+            }
+        }
+
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public static extern int SetTimeout(Action cb, int nMillsec);
 

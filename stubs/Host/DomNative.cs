@@ -58,6 +58,7 @@ namespace Host
         delegate int Move2Fn(IntPtr he, int x, int y);
         delegate int Move4Fn(IntPtr he, int x, int y, int w, int h);
         delegate int TrackPopupFn(IntPtr he, ref POINT pos, uint mode, out IntPtr item);
+        delegate int CallMethodFn(IntPtr he, IntPtr prms);
         delegate int ShowPopupFn(IntPtr he, ref POINT pos, uint mode);
         delegate int SortFn(IntPtr he, int first, int last, IntPtr cmp, IntPtr param);
         delegate int CompareFn(IntPtr a, IntPtr b, IntPtr param);
@@ -128,6 +129,8 @@ namespace Host
                 return OK;
             });
             d["HTMLayoutGetElementState"] = new HeOutUintFn((IntPtr he, out uint bits) => { bits = GetState(he); return OK; });
+            // A behavior method (text selection and the like): no layout or caret here, it succeeds.
+            d["HTMLayoutCallBehaviorMethod"] = new CallMethodFn((he, prms) => Get(he) == null ? INVALID_HANDLE : OK);
             d["HTMLayoutSetElementState"] = new SetStateFn((he, set, clear, update) => { SetState(he, set, clear); return OK; });
             d["HTMLayoutIsElementEnabled"] = new HeOutBoolFn((IntPtr he, out bool v) => { IElement e = Get(he); v = e != null && IsEnabled(e); return OK; });
             d["HTMLayoutIsElementVisible"] = new HeOutBoolFn((IntPtr he, out bool v) => { IElement e = Get(he); v = e != null && IsVisible(e); return OK; });

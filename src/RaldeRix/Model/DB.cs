@@ -688,6 +688,16 @@ namespace RaldeRix.Model
 				var val = Int32.Parse(str);
 				return val != 0;
 			}
+			/// <summary>
+			/// A setting as it stands for a warehouse and an owner; def when it has no row.
+			/// </summary>
+			public Boolean Get(string key, int warehouseId, int ownerId, Boolean def)
+			{
+				var val = DB.Row("sys_setting_get", key, warehouseId, ownerId);
+				if (val == null || val["value"] == null)
+					return def;
+				return val["value"].ToBool();
+			}
 			public void Set(string key, Object val)
 			{
 				// The third argument "system" is passed along with every write.
@@ -788,6 +798,18 @@ namespace RaldeRix.Model
 				var val = Int32.Parse(str);
 				return val != 0;
 			}
+			/// <summary>
+			/// Typed read of a local setting: def when the key is missing.
+			/// </summary>
+			public T Get<T>(string key, T def)
+			{
+				string str = Get(key);
+				if (str == null)
+					return def;
+				if (typeof(T) == typeof(bool))
+					return (T)(object)str.ToBool();
+				return (T)Convert.ChangeType(str, typeof(T));
+			}
 			public void Set(string key, Object val)
 			{
 				// SQLite "insert or replace" overwrites the row that conflicts on a unique key.
@@ -837,6 +859,20 @@ namespace RaldeRix.Model
 				if (typeof(T) == typeof(bool))
 					return (T)(object)val.ToBool();
 				return (T)Convert.ChangeType(val, typeof(T));
+			}
+
+			/// <summary>
+			/// A setting as it stands for a warehouse and an owner (read from the server, as
+			/// DB.Cfg does); def when it has no row.
+			/// </summary>
+			public T Get<T>(string name, T def, int warehouseId, int ownerId)
+			{
+				var row = DB.Row("sys_setting_get", name, warehouseId, ownerId);
+				if (row == null || row["value"] == null)
+					return def;
+				if (typeof(T) == typeof(bool))
+					return (T)(object)row["value"].ToBool();
+				return (T)Convert.ChangeType(row["value"], typeof(T));
 			}
 		}
 		[MethodImpl(MethodImplOptions.InternalCall)]

@@ -15,3 +15,14 @@ namespace fastJSON
         }
     }
 }
+
+namespace fastJSON
+{
+    /// <summary>
+    /// fastJSON's serializer options; the members that src/ sets.
+    /// </summary>
+    public class JSONParameters
+    {
+        public bool UseEscapedUnicode = true;
+    }
+}
