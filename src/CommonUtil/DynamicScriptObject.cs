@@ -24,8 +24,16 @@ namespace CommonUtil
         /// </summary>
         public static object GetObject(string progId)
         {
-            Type type = Type.GetTypeFromProgID(progId, false);
-            return type == null ? null : Activator.CreateInstance(type);
+            try
+            {
+                Type type = Type.GetTypeFromProgID(progId, false);
+                return type == null ? null : Activator.CreateInstance(type);
+            }
+            catch (Exception ex) when (ex is NotImplementedException || ex is COMException || ex is PlatformNotSupportedException)
+            {
+                // No COM activation here, or the program is not installed.
+                return null;
+            }
         }
 
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
