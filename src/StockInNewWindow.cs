@@ -34,8 +34,9 @@ namespace RaldeRix.Control {
 
 			UpdateUIByOrderType();
 
-			// args is non-null only when an existing order is opened; it must contain "stockinId".
-			if (args != null)
+			// An existing order is opened by its "stockinId"; other callers (the quality and arrival
+			// lists) open the window for a new order.
+			if (args != null && args.ContainsKey("stockinId"))
 			{
 				LoadStockinOrder(args["stockinId"].ToLong());
 				//最大化

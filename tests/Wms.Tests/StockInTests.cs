@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace Wms.Tests
+{
+    /// <summary>
+    /// Stock-in (batch 06): stock-in, purchase, purchase-return, other stock-in, quality and
+    /// arrival lists; the stock-in, arrival, quality and other stock-in editors with their source
+    /// order pickers; pre-entry, batch purchase scanning, smart refund, exports and fee policies.
+    /// </summary>
+    [Collection("host")]
+    public class StockInTests
+    {
+        // Scripts are written one command a line, with ` for the JSON quotes.
+        static string[] Run(params string[] lines)
+        {
+            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
+        }
+
+        static void Clean(string[] output)
+        {
+            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND") || l.StartsWith("NO VIEW"));
+        }
+
+        // ---- lists ----
+
+        [Fact]
+        public void StockInListChecksTheChosenOrderAndListsWhatTheServerRefused()
+        {
+            var output = Run("reply stockin_order_query [{`rec_id`:5,`stockin_no`:`RK5`,`status`:30,`src_order_id`:9,`flag_id`:0,`note_count`:0}]",
+                "open StockInQueryWindow",
+                "reply stockin_order_detail_get_by_stockinid [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:5}]",
+                "select #stockin_order_list>tr[rec_id=5]", "show #stockin_order_detail_list",
+                "reply stockin_order_check [{`rec_id`:5,`stockin_no`:`RK5`,`error`:`locked`}]",
+                "click #btn_check", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockin_order_detail_get_by_stockinid [5]", output);
+            Assert.Contains("<td field=\"goods_name\">Tea</td>", HostFixture.Screen(output, "<table id=\"stockin_order_detail_list\""));
+            Assert.Contains("CONFIRM 确定审核入库单吗? -> yes", output);
+            Assert.Contains("SERVER stockin_order_check [\"5\"]", output);
+            Assert.Contains("TITLE 入库单审核错误列表", output);
+        }
+
+        [Fact]
+        public void PurchaseOrderListSubmitsTheChosenOrderAndRereadsItsRow()
+        {
+            var output = Run("reply purchase_order_query [{`rec_id`:3,`purchase_no`:`CG3`,`status`:20,`flag_id`:0,`note_count`:0}]",
+                "open PurchaseOrderQueryWindow", "click #btn_deliver",
+                "select #purchase_order_list>tr[rec_id=3]",
+                "reply purchase_order_cur_select [{`purchase_id`:3,`purchase_no`:`CG3`,`status`:40}]",
+                "click #btn_deliver", "show #purchase_order_list", "close");
+            Clean(output);
+            Assert.Contains("ALERT 采购单: 请选择采购单", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[3]\"]", output);
+            Assert.Contains("SERVER purchase_order_deliver []", output);
+            Assert.Contains("ALERT 采购单: 递交成功", output);
+            Assert.Contains("<td field=\"status\">40</td>", HostFixture.Screen(output, "<table id=\"purchase_order_list\""));
+        }
+
+        [Fact]
+        public void PurchaseReturnListSubmitsTheChosenReturn()
+        {
+            var output = Run("reply purchase_return_query [{`rec_id`:6,`return_no`:`TH6`,`status`:20,`flag_id`:0,`note_count`:0}]",
+                "open PurchaseReturnQueryWindow", "select #purchase_return_list>tr[rec_id=6]",
+                "reply purchase_return_cur_select [{`return_id`:6,`return_no`:`TH6`,`status`:40}]",
+                "click #btn_deliver", "close");
+            Clean(output);
+            Assert.Contains("SERVER purchase_return_detail_get [6]", output);
+            Assert.Contains("SERVER purchase_return_deliver []", output);
+            Assert.Contains("ALERT 仓储管理系统: 递交成功", output);
+        }
+
+        [Fact]
+        public void OtherStockInListChecksAndSubmitsTheChosenOrder()
+        {
+            var output = Run("reply stock_other_in_order_query [{`rec_id`:4,`other_in_sys_no`:`QT4`,`status`:20,`flag_id`:0,`note_count`:0}]",
+                "open OtherStockinQueryWindow", "select #otherin_order_list>tr[rec_id=4]",
+                "click #btn_check",
+                "reply other_stockin_order_deliver [{`rec_id`:4,`other_in_no`:`QT4`,`error`:`locked`}]",
+                "click #btn_deliver", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER stock_other_in_order_check [\"4\",0]", output);
+            Assert.Contains("ALERT 速仓WMS: 审核成功", output);
+            Assert.Contains("SERVER other_stockin_order_deliver []", output);
+            Assert.Contains("TITLE 其他入库单递交", output);
+        }
+
+        // ---- editors ----
+
+        [Fact]
+        public void StockInFromAPurchaseOrderTakesItsGoodsAndSavesTheOrder()
+        {
+            var output = Run("open StockInNewWindow", "click #btn_select_order", "set #stock_in_type 2",
+                "reply purchase_order_query [{`rec_id`:3,`purchase_sys_no`:`CG3`,`purchase_no`:`P3`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`remark`:`r`,`modified`:`2024-01-01`}]",
+                "click #btn_select_order",
+                "reply stockin_order_by_purchase [{`rec_id`:0,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:5,`num`:5,`spec_id`:51,`src_order_detail_id`:9}]",
+                "dblclick #purchase_order_list>tr[rec_id=3]",
+                "reply stockin_order_insert {`stockin_id`:15,`code`:0}",
+                "reply stockin_order_get_by_stockin_id {`stockin_id`:15,`src_order_type`:2,`status`:20,`owner_id`:1,`warehouse_id`:2,`src_order_id`:3,`goods_count`:5}",
+                "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请先选择入库类型", output);
+            Assert.Contains("SERVER purchase_order_query [\"14-default_status:0005-40,50\"]", output);
+            Assert.Contains("CLOSE PurchaseOrderSelectWindow 1", output);
+            Assert.Contains("SERVER stockin_order_by_purchase [3]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [\"[[0,\\\"07-spec_no:0002-S1;") && l.Contains("07-spec_id:0002-51;14-src_order_type:0001-2;19-src_order_detail_id:0001-9"));
+            Assert.Contains(output, l => l.StartsWith("SERVER stockin_order_insert [") && l.Contains("10-src_oms_no:0002-P3") && l.EndsWith(",false]"));
+            Assert.Contains("ALERT 仓储管理系统: 保存成功!", output);
+            Assert.Contains("SERVER stockin_order_get_by_stockin_id [15]", output);
+        }
+    }
+}
