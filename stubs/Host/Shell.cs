@@ -253,6 +253,9 @@ namespace Host
                     var r = SplitSelector(rest);
                     Server.Reply(r[0], r[1]);
                     break;
+                case "file":
+                    Files.Answer(rest.Trim('"', '\''));
+                    break;
                 case "yes":
                 case "no":
                     answers.Enqueue(verb == "yes");

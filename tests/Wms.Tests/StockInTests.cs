@@ -110,5 +110,29 @@ namespace Wms.Tests
             Assert.Contains("ALERT 仓储管理系统: 保存成功!", output);
             Assert.Contains("SERVER stockin_order_get_by_stockin_id [15]", output);
         }
+
+        // ---- exports and plain lists ----
+
+        [Fact]
+        public void DetailExportsWriteTheListedRowsToTheChosenFile()
+        {
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "stockin-export-" + Guid.NewGuid().ToString("N") + ".csv");
+            var output = Run("reply stockin_detail_purchase_export [{`rec_id`:1,`stockin_no`:`RK1`,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3}]",
+                "open StockInDetailPurchaseExportWindow", "file " + file, "click #btn_export", "close",
+                "reply stockin_detail_export [{`rec_id`:2,`stockin_no`:`RK2`,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:1}]",
+                "open StockInDetailExportWindow 0", "click #btn_export", "close",
+                "open QualityDetailExportWindow 0", "close",
+                "open PurchaseReturnDetailExportWindow", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockin_detail_purchase_export [{\"stockin_detail_prop1\":\"\",\"stockin_detail_prop2\":\"\",\"stockin_detail_prop3\":\"\"},{\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\",\"prop4\":\"\",\"prop5\":\"\",\"prop6\":\"\"},\"\"]", output);
+            Assert.Contains("EXPORT " + file + " 1", output);
+            Assert.Equal("RK1,S1,Tea,3,,,,,,", System.IO.File.ReadAllLines(file)[1]);
+            System.IO.File.Delete(file);
+            // Mode 0 is the detail export, whose list has the stock-in prop captions.
+            Assert.Contains("SERVER stockin_detail_export [{\"stockin_detail_prop1\":\"\",\"stockin_detail_prop2\":\"\",\"stockin_detail_prop3\":\"\"},\"\"]", output);
+            Assert.Contains(output, l => l.StartsWith("EXPORT ") && l.EndsWith(" 1") && !l.Contains(file));
+            Assert.Contains("SERVER quality_detail_export [\"\"]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER purchase_return_detail_export ["));
+        }
     }
 }
