@@ -111,6 +111,68 @@ namespace Wms.Tests
             Assert.Contains("SERVER stockin_order_get_by_stockin_id [15]", output);
         }
 
+        [Fact]
+        public void QualityCheckOfAnOtherStockInTakesItsGoodsAndSavesTheCounts()
+        {
+            var output = Run("open QualityNewWindow", "click #btn_select_order", "set #stock_in_type 7",
+                "reply stock_other_in_order_query [{`rec_id`:4,`other_in_sys_no`:`QT4`,`other_in_no`:`O4`,`owner_id`:1,`warehouse_id`:2,`logistics_no`:``,`remark`:``,`modified`:`2024-01-01`}]",
+                "click #btn_select_order",
+                "reply stockin_order_by_other_in [{`rec_id`:0,`spec_id`:51,`expect_num`:5,`remark`:`box`}]",
+                "reply goods_spec_quality_select {`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:0}",
+                "dblclick #otherin_order_list>tr[rec_id=4]",
+                "set \"#goods_list>tr[data-spec_id=51] [field=qualified_num]\" 4",
+                "set \"#goods_list>tr[data-spec_id=51] [field=disqualified_num]\" 1",
+                "reply quality_order_insert {`quality_id`:21,`code`:0}",
+                "reply quality_order_get {`quality_id`:21,`src_order_type`:7,`status`:20,`owner_id`:1,`warehouse_id`:2,`src_order_id`:4,`qualified_count`:4,`disqualified_count`:1}",
+                "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请先选择入库单类型", output);
+            Assert.Contains("CLOSE OtherStockintSelectWindow 1", output);
+            Assert.Contains("SERVER stockin_order_by_other_in [4]", output);
+            Assert.Contains("SERVER goods_spec_quality_select [{\"spec_id\":51}]", output);
+            // The row's total and rate follow the typed counts; the row goes with the order's type.
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [") && l.Contains("13-qualified_num:0001-4;16-disqualified_num:0001-1;09-total_num:0006-5.0000;14-qualified_rate:0008-80.0000%;06-remark:0003-box;07-spec_id:0002-51;14-src_order_type:0001-7"));
+            Assert.Contains(output, l => l.StartsWith("SERVER quality_order_insert [") && l.Contains("10-src_oms_no:0002-O4") && l.EndsWith(",false]"));
+            Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
+            Assert.Contains("SERVER quality_order_detail_get [21]", output);
+        }
+
+        [Fact]
+        public void ArrivalFromAPurchaseOrderTakesItsGoodsAndSavesTheArrival()
+        {
+            // The purchase picker hands back no sender: the arrival leaves those fields blank.
+            var output = Run("open StockInArrivalNewWindow", "set #stock_in_type 2",
+                "reply purchase_order_query [{`rec_id`:3,`purchase_sys_no`:`CG3`,`purchase_no`:`P3`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`remark`:`r`,`modified`:`2024-01-01`}]",
+                "click #btn_select_order",
+                "reply stockin_arrival_by_purchase [{`rec_id`:0,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:5,`num`:5,`spec_id`:51,`price`:2}]",
+                "dblclick #purchase_order_list>tr[rec_id=3]",
+                "reply stockin_arrival_order_insert {`arrival_id`:31,`code`:0}",
+                "reply stockin_arrival_get {`arrival_id`:31,`src_order_type`:2,`status`:20,`owner_id`:1,`origin_owner_id`:0,`warehouse_id`:2,`goods_count`:5}",
+                "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER sys_origin_owner_by_virtual_owner_all [1]", output);
+            Assert.Contains("SERVER stockin_arrival_by_purchase [3]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [") && l.Contains("03-num:0001-5;") && l.Contains("07-spec_id:0002-51;14-src_order_type:0001-2"));
+            Assert.Contains(output, l => l.StartsWith("SERVER stockin_arrival_order_insert [") && l.Contains("13-provider_name:0004-Acme;11-sender_name:0000-;") && l.EndsWith(",false]"));
+            Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
+            Assert.Contains("SERVER stockin_arrival_get [31]", output);
+        }
+
+        [Fact]
+        public void ArrivalListReceivesTheChosenArrivalsAndListsTheFailures()
+        {
+            var output = Run("reply stockin_arrival_query [{`rec_id`:8,`arrival_no`:`DH8`,`status`:40}]",
+                "open StockInArrivalQueryWindow", "select #stockin_arrival_list>tr[rec_id=8]",
+                "reply stockin_arrival_auto_in [{`rec_id`:8,`arrival_no`:`DH8`,`error`:`no position`}]",
+                "click #btn_arrival_stockin", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockin_arrival_detail_get [8]", output);
+            Assert.Contains("CONFIRM 确定要将到货单全部入库吗? -> yes", output);
+            Assert.Contains("SERVER stockin_arrival_auto_in [\"8\"]", output);
+            Assert.Contains("TITLE 到货单一键上架错误列表", output);
+            Assert.Equal(2, output.Count(l => l == "SERVER stockin_arrival_query [\"\"]"));
+        }
+
         // ---- exports and plain lists ----
 
         [Fact]
