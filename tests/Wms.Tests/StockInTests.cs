@@ -173,6 +173,46 @@ namespace Wms.Tests
             Assert.Equal(2, output.Count(l => l == "SERVER stockin_arrival_query [\"\"]"));
         }
 
+        [Fact]
+        public void PurchaseStockInListSumsTheChosenOrdersGoodsAndChecksThem()
+        {
+            var output = Run("reply purchasein_order_query [{`rec_id`:5,`stockin_no`:`RK5`,`status`:30},{`rec_id`:6,`stockin_no`:`RK6`,`status`:30}]",
+                "open PurchaseStockInQueryWindow",
+                "check #purchasein_order_list>tr[rec_id=5] on", "check #purchasein_order_list>tr[rec_id=6] on",
+                "reply stockin_order_collect [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3},{`rec_id`:2,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:4}]",
+                "menu #mnu_purchasein_collect", "show #total_num", "show #goods_list", "close",
+                "click #btn_check", "close");
+            Clean(output);
+            // The chosen orders go to the collect window as [id, 0, 0] each, staged before its query.
+            Assert.Contains("SERVER sys_import_tmp [\"[[5,0,0],[6,0,0]]\"]", output);
+            Assert.Contains("SERVER stockin_order_collect [\"11-show_detail:0001-0;13-show_shortage:0001-0\"]", output);
+            Assert.Contains("<span id=\"total_num\">7</span>", output);
+            Assert.Contains("hide_column=\"batch_id,expire_date,zone_id,position_no,shortage_num\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("SERVER stockin_order_check [\"5,6\",0]", output);
+        }
+
+        [Fact]
+        public void OtherStockInTakesPickedGoodsOfTheOwnerAndSavesTheOrder()
+        {
+            var output = Run("open OtherStockinNewWindow",
+                "reply cfg_owner_warehouse_get_byowner2 [{`id`:2,`name`:`WH2`}]",
+                "set #owner_list 1", "set #warehouse_list 2",
+                "reply goods_spec_select [{`rec_id`:51,`spec_no`:`S51`},{`rec_id`:52,`spec_no`:`S52`}]",
+                "click #btn_add_goods", "check \"#goods_list>tr[rec_id=51]\" on", "menu #mnu_select",
+                "reply goods_spec_stock_other_in_order {`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`unit_ratio`:4}",
+                "click #btn_save", "show #goods_list",
+                "reply stock_other_in_order_insert {`order_id`:41}",
+                "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER cfg_owner_warehouse_get_byowner2 [1]", output);
+            Assert.Contains("SERVER goods_spec_stock_other_in_order [{\"owner_id\":1,\"warehouse_id\":2,\"spec_id\":51}]", output);
+            // One piece of a goods of four a box is a quarter box.
+            Assert.Contains("field=\"box_num\" value=\"0.2500\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [\"[[0,") && l.Contains("03-num:0001-1;") && l.Contains("07-spec_id:0002-51"));
+            Assert.Contains("SERVER stock_other_in_order_insert [\"08-owner_id:0001-1;12-warehouse_id:0001-2;11-other_in_no:0000-;06-remark:0000-\",0]", output);
+            Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
+        }
+
         // ---- exports and plain lists ----
 
         [Fact]
