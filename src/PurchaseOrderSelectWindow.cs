@@ -66,6 +66,14 @@ namespace RaldeRix.Control
             arg["remark"] = el.Field("remark").GetValue();
             arg["provider_name"] = el.Field("provider_name").GetValue();
             arg["modified"] = el.Field("modified").GetValue();
+            arg["provider_no"] = el.GetData("provider_no", "");
+            // A caller that lets several orders be picked (multi_selectable) gets every checked
+            // order in orderList, with multi_rows_flag set when there are more than one.
+            var orderList = new List<Dictionary<string, object>>();
+            ForEach(tr => orderList.Add(new Dictionary<string, object> { { "orderId", tr.RecId() }, { "provider_name", tr.Field("provider_name").GetValue() }, { "provider_no", tr.GetData("provider_no", "") } }),
+                "#purchase_order_list > tr:checked:not(.header)");
+            arg["multi_rows_flag"] = args.ContainsKey("multi_selectable") && args["multi_selectable"].ToBool() && orderList.Count > 1;
+            arg["orderList"] = orderList;
             EndDialog(IDOK);
         }
     }

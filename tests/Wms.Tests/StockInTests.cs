@@ -213,6 +213,67 @@ namespace Wms.Tests
             Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
         }
 
+        [Fact]
+        public void PreStockInListShowsAnOrdersGoodsAndItsEditorChecksIt()
+        {
+            var output = Run("reply stockin_pre_order_query [{`rec_id`:7,`pre_no`:`YR7`,`status`:20}]",
+                "open StockInPreQueryWindow",
+                "reply stockin_pre_detail_get_by_preid [{`rec_id`:71,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3}]",
+                "select #stockin_pre_order_list>tr[rec_id=7]", "close",
+                "reply stockin_pre_order_by_preid {`pre_id`:7,`pre_no`:`YR7`,`status`:20,`owner_id`:1,`warehouse_id`:2,`remark`:``}",
+                "reply stockin_pre_edit_get_by_preid [{`rec_id`:71,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3,`position_no`:`A-1`,`batch_no`:``,`production_date`:`0000-00-00`,`expire_date`:`0000-00-00`,`validity_days`:0,`spec_id`:51,`position_id`:9,`defect`:0}]",
+                "reply cfg_warehouse_position_get_by_warehouse_type [{`id`:9,`name`:`A-1`}]",
+                "open StockInPreEditWindow {`preId`:7}",
+                "reply sys_goods_owner_get {`owner_id`:1,`is_validity_manange`:0}",
+                "reply stockin_pre_order_update {`code`:0}",
+                "click #btn_check");
+            Clean(output);
+            Assert.Contains("SERVER stockin_pre_detail_get_by_preid [7]", output);
+            Assert.Contains("SERVER cfg_warehouse_position_get_by_warehouse_type [2,1]", output);
+            // The batch rule is the warehouse's and owner's setting.
+            Assert.Contains("SERVER sys_setting_get [\"stockin_order_batch\",2,1]", output);
+            Assert.Contains("SERVER stockin_pre_order_update [7,\"08-owner_id:0001-1;12-warehouse_id:0001-2;06-remark:0000-\",true]", output);
+            Assert.Contains("ALERT 仓储管理系统: 审核成功", output);
+            Assert.Equal("CLOSE StockInPreEditWindow 1", output.Last());
+        }
+
+        [Fact]
+        public void BatchPurchaseCountsScannedGoodsAgainstTheOrdersAndSubmitsThem()
+        {
+            var output = Run("open StockinBatchPurchase", "set #owner_list 1", "set #warehouse_list 2",
+                "reply purchase_order_query [{`rec_id`:3,`purchase_sys_no`:`CG3`,`purchase_no`:`P3`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`provider_no`:`AC`,`remark`:``,`modified`:`2024-01-01`}]",
+                "click #btn_select_order",
+                "reply purchase_order_detail_get_by_purchase_ids [{`rec_id`:91,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:5,`in_num`:0,`packed_num`:0,`out_range_num`:0,`gross_weight`:1,`spec_id`:51},{`rec_id`:92,`spec_no`:`S2`,`goods_name`:`Cup`,`expect_num`:5,`in_num`:0,`packed_num`:0,`out_range_num`:0,`gross_weight`:1,`spec_id`:52}]",
+                "reply purchase_order_get_by_purchase_ids [{`rec_id`:3,`purchase_no`:`P3`,`expect_num`:10,`in_num`:0}]",
+                "reply purchase_order_detail_get_by_purchase_ids_ex [{`purchase_id`:3,`spec_id`:51,`expect_num`:5,`in_num`:0},{`purchase_id`:3,`spec_id`:52,`expect_num`:5,`in_num`:0}]",
+                "dblclick #purchase_order_list>tr[rec_id=3]",
+                "set #edt_barcode B1",
+                "reply goods_barcode_get_by_barcode [{`spec_id`:51,`type`:1,`num`:2,`gross_weight`:1}]",
+                "click #btn_barcode",
+                // A barcode that two goods of the orders share: the picker shows those two.
+                "set #edt_barcode B9",
+                "reply goods_barcode_get_by_barcode [{`spec_id`:51,`type`:0,`barcode`:`B9`,`spec_no`:`S1`,`gross_weight`:1},{`spec_id`:52,`type`:0,`barcode`:`B9`,`spec_no`:`S2`,`gross_weight`:1}]",
+                "click #btn_barcode", "show #goods_barcode_list", "dblclick \"#goods_barcode_list>tr[data-spec_id=52] td\"",
+                "show #order_detail_list",
+                "set #position_list 9",
+                "reply stockin_order_batch_purchase_insert {`code`:0,`error_msg`:``}",
+                "click #btn_submit", "close");
+            Clean(output);
+            Assert.Contains("CLOSE PurchaseOrderSelectWindow 1", output);
+            Assert.Contains("SERVER purchase_order_detail_get_by_purchase_ids [2,1,\"3\"]", output);
+            Assert.Contains("SERVER goods_barcode_get_by_barcode [1,\"B1\"]", output);
+            // The scan rules are the warehouse's and owner's settings.
+            Assert.Contains("SERVER sys_setting_get [\"stockin_purchase_check_num\",2,1]", output);
+            Assert.Contains("<td field=\"spec_no\">S2</td>", HostFixture.Screen(output, "<table id=\"goods_barcode_list\""));
+            Assert.Contains("CLOSE GoodsBarcodeSelectWindow 1", output);
+            var list = HostFixture.Screen(output, "<table id=\"order_detail_list\"");
+            Assert.Contains("<td field=\"in_num\">2</td>", list);
+            Assert.Contains("<td field=\"in_num\">1</td>", list);
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"10-expect_num:0001-5;06-in_num:0001-2\\\",51],[3,\\\"10-expect_num:0001-5;06-in_num:0001-1\\\",52]]\"]", output);
+            Assert.Contains("SERVER stockin_order_batch_purchase_insert [2,1,9]", output);
+            Assert.Contains("ALERT 仓储管理系统: 提交成功", output);
+        }
+
         // ---- exports and plain lists ----
 
         [Fact]
