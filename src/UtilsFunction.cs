@@ -46,6 +46,16 @@ namespace RaldeRix.Control
         }
 
         /// <summary>
+        /// The goods rows that a scanned code names (a barcode of any kind, a box code: the row's
+        /// type tells which), or null when none does.
+        /// </summary>
+        public static RowSet GetGoodsByScan<T>(BaseWindow<T> win, string barcode, int ownerId)
+        {
+            RowSet rows = DB.Rows("goods_barcode_get_by_barcode", ownerId, barcode);
+            return rows.Count == 0 ? null : rows;
+        }
+
+        /// <summary>
         /// The box count of a goods row for a number of pieces, from the row's unit ratio (pieces
         /// per box, data unit_ratio): empty when the row has no ratio. With showSpecificNum the
         /// exact count (10 pieces at 4 a box: "2.5"), else the whole boxes ("2").

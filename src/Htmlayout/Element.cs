@@ -20,6 +20,9 @@ namespace Htmlayout {
         public static extern int HTMLayout_UseElement(HandleRef he);
 
         [DllImport("htmlayout")]
+        public static extern int HTMLayoutCallBehaviorMethod(HandleRef he, ref METHOD_ID prms);
+
+        [DllImport("htmlayout")]
         public static extern int HTMLayout_UnuseElement(HandleRef he);
 
         [DllImport("htmlayout")]
@@ -158,9 +161,6 @@ namespace Htmlayout {
         public static extern int HTMLayoutGetFocusElement(IntPtr hwnd, out IntPtr phe);
         [DllImport("htmlayout")]
         public static extern int HTMLayoutGetElementByUID(IntPtr hwnd, uint uid, out IntPtr phe);
-
-        [DllImport("htmlayout")]
-        public static extern int HTMLayoutCallBehaviorMethod(HandleRef he, ref METHOD_ID p);
 
         [DllImport("user32")]
         public static extern int InvalidateRect(IntPtr hWnd, ref RECT rect, int bErase);

@@ -58,12 +58,12 @@ namespace Host
         delegate int Move2Fn(IntPtr he, int x, int y);
         delegate int Move4Fn(IntPtr he, int x, int y, int w, int h);
         delegate int TrackPopupFn(IntPtr he, ref POINT pos, uint mode, out IntPtr item);
+        delegate int CallMethodFn(IntPtr he, IntPtr prms);
         delegate int ShowPopupFn(IntPtr he, ref POINT pos, uint mode);
         delegate int SortFn(IntPtr he, int first, int last, IntPtr cmp, IntPtr param);
         delegate int CompareFn(IntPtr a, IntPtr b, IntPtr param);
         delegate int ByUidFn(IntPtr hwnd, uint uid, out IntPtr phe);
         delegate int InvalidateRectFn(IntPtr hwnd, ref RECT rc, int erase);
-        delegate int CallMethodFn(IntPtr he, IntPtr parms);
         delegate bool PtInRectFn(ref RECT rc, ref POINT p);
         delegate bool ReleaseCaptureFn();
 
@@ -118,7 +118,6 @@ namespace Host
             d["HTMLayoutGetElementIntrinsicHeight"] = new HeIntOutIntFn((IntPtr he, int w, out int h) => { h = 0; return OK; });
             d["HTMLayoutScrollToView"] = new HeIntFn((he, n) => OK);
             // Behavior methods (text selection...) act on layout state that the DOM stand-in has not.
-            d["HTMLayoutCallBehaviorMethod"] = new CallMethodFn((he, parms) => OK);
             d["HTMLayoutGetElementUID"] = new HeOutUintFn((IntPtr he, out uint uid) => { uid = (uint)(long)he; return OK; });
             d["HTMLayoutGetElementType"] = new HeOutPtrFn((IntPtr he, out IntPtr t) => { IElement e = Get(he); t = e == null ? IntPtr.Zero : Ansi(e.LocalName); return OK; });
             d["HTMLayoutSetElementHtml"] = new SetHtmlFn((he, html, len, where) =>
@@ -136,6 +135,8 @@ namespace Host
                 return OK;
             });
             d["HTMLayoutGetElementState"] = new HeOutUintFn((IntPtr he, out uint bits) => { bits = GetState(he); return OK; });
+            // A behavior method (text selection and the like): no layout or caret here, it succeeds.
+            d["HTMLayoutCallBehaviorMethod"] = new CallMethodFn((he, prms) => Get(he) == null ? INVALID_HANDLE : OK);
             d["HTMLayoutSetElementState"] = new SetStateFn((he, set, clear, update) => { SetState(he, set, clear); return OK; });
             d["HTMLayoutIsElementEnabled"] = new HeOutBoolFn((IntPtr he, out bool v) => { IElement e = Get(he); v = e != null && IsEnabled(e); return OK; });
             d["HTMLayoutIsElementVisible"] = new HeOutBoolFn((IntPtr he, out bool v) => { IElement e = Get(he); v = e != null && IsVisible(e); return OK; });

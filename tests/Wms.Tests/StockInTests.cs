@@ -1,0 +1,320 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace Wms.Tests
+{
+    /// <summary>
+    /// Stock-in (batch 06): stock-in, purchase, purchase-return, other stock-in, quality and
+    /// arrival lists; the stock-in, arrival, quality and other stock-in editors with their source
+    /// order pickers; pre-entry, batch purchase scanning, smart refund, exports and fee policies.
+    /// </summary>
+    [Collection("host")]
+    public class StockInTests
+    {
+        // Scripts are written one command a line, with ` for the JSON quotes.
+        static string[] Run(params string[] lines)
+        {
+            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
+        }
+
+        static void Clean(string[] output)
+        {
+            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND") || l.StartsWith("NO VIEW"));
+        }
+
+        // ---- lists ----
+
+        [Fact]
+        public void StockInListChecksTheChosenOrderAndListsWhatTheServerRefused()
+        {
+            var output = Run("reply stockin_order_query [{`rec_id`:5,`stockin_no`:`RK5`,`status`:30,`src_order_id`:9,`flag_id`:0,`note_count`:0}]",
+                "open StockInQueryWindow",
+                "reply stockin_order_detail_get_by_stockinid [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:5}]",
+                "select #stockin_order_list>tr[rec_id=5]", "show #stockin_order_detail_list",
+                "reply stockin_order_check [{`rec_id`:5,`stockin_no`:`RK5`,`error`:`locked`}]",
+                "click #btn_check", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockin_order_detail_get_by_stockinid [5]", output);
+            Assert.Contains("<td field=\"goods_name\">Tea</td>", HostFixture.Screen(output, "<table id=\"stockin_order_detail_list\""));
+            Assert.Contains("CONFIRM 确定审核入库单吗? -> yes", output);
+            Assert.Contains("SERVER stockin_order_check [\"5\"]", output);
+            Assert.Contains("TITLE 入库单审核错误列表", output);
+        }
+
+        [Fact]
+        public void PurchaseOrderListSubmitsTheChosenOrderAndRereadsItsRow()
+        {
+            var output = Run("reply purchase_order_query [{`rec_id`:3,`purchase_no`:`CG3`,`status`:20,`flag_id`:0,`note_count`:0}]",
+                "open PurchaseOrderQueryWindow", "click #btn_deliver",
+                "select #purchase_order_list>tr[rec_id=3]",
+                "reply purchase_order_cur_select [{`purchase_id`:3,`purchase_no`:`CG3`,`status`:40}]",
+                "click #btn_deliver", "show #purchase_order_list", "close");
+            Clean(output);
+            Assert.Contains("ALERT 采购单: 请选择采购单", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[3]\"]", output);
+            Assert.Contains("SERVER purchase_order_deliver []", output);
+            Assert.Contains("ALERT 采购单: 递交成功", output);
+            Assert.Contains("<td field=\"status\">40</td>", HostFixture.Screen(output, "<table id=\"purchase_order_list\""));
+        }
+
+        [Fact]
+        public void PurchaseReturnListSubmitsTheChosenReturn()
+        {
+            var output = Run("reply purchase_return_query [{`rec_id`:6,`return_no`:`TH6`,`status`:20,`flag_id`:0,`note_count`:0}]",
+                "open PurchaseReturnQueryWindow", "select #purchase_return_list>tr[rec_id=6]",
+                "reply purchase_return_cur_select [{`return_id`:6,`return_no`:`TH6`,`status`:40}]",
+                "click #btn_deliver", "close");
+            Clean(output);
+            Assert.Contains("SERVER purchase_return_detail_get [6]", output);
+            Assert.Contains("SERVER purchase_return_deliver []", output);
+            Assert.Contains("ALERT 仓储管理系统: 递交成功", output);
+        }
+
+        [Fact]
+        public void OtherStockInListChecksAndSubmitsTheChosenOrder()
+        {
+            var output = Run("reply stock_other_in_order_query [{`rec_id`:4,`other_in_sys_no`:`QT4`,`status`:20,`flag_id`:0,`note_count`:0}]",
+                "open OtherStockinQueryWindow", "select #otherin_order_list>tr[rec_id=4]",
+                "click #btn_check",
+                "reply other_stockin_order_deliver [{`rec_id`:4,`other_in_no`:`QT4`,`error`:`locked`}]",
+                "click #btn_deliver", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER stock_other_in_order_check [\"4\",0]", output);
+            Assert.Contains("ALERT 速仓WMS: 审核成功", output);
+            Assert.Contains("SERVER other_stockin_order_deliver []", output);
+            Assert.Contains("TITLE 其他入库单递交", output);
+        }
+
+        // ---- editors ----
+
+        [Fact]
+        public void StockInFromAPurchaseOrderTakesItsGoodsAndSavesTheOrder()
+        {
+            var output = Run("open StockInNewWindow", "click #btn_select_order", "set #stock_in_type 2",
+                "reply purchase_order_query [{`rec_id`:3,`purchase_sys_no`:`CG3`,`purchase_no`:`P3`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`remark`:`r`,`modified`:`2024-01-01`}]",
+                "click #btn_select_order",
+                "reply stockin_order_by_purchase [{`rec_id`:0,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:5,`num`:5,`spec_id`:51,`src_order_detail_id`:9}]",
+                "dblclick #purchase_order_list>tr[rec_id=3]",
+                "reply stockin_order_insert {`stockin_id`:15,`code`:0}",
+                "reply stockin_order_get_by_stockin_id {`stockin_id`:15,`src_order_type`:2,`status`:20,`owner_id`:1,`warehouse_id`:2,`src_order_id`:3,`goods_count`:5}",
+                "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请先选择入库类型", output);
+            Assert.Contains("SERVER purchase_order_query [\"14-default_status:0005-40,50\"]", output);
+            Assert.Contains("CLOSE PurchaseOrderSelectWindow 1", output);
+            Assert.Contains("SERVER stockin_order_by_purchase [3]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [\"[[0,\\\"07-spec_no:0002-S1;") && l.Contains("07-spec_id:0002-51;14-src_order_type:0001-2;19-src_order_detail_id:0001-9"));
+            Assert.Contains(output, l => l.StartsWith("SERVER stockin_order_insert [") && l.Contains("10-src_oms_no:0002-P3") && l.EndsWith(",false]"));
+            Assert.Contains("ALERT 仓储管理系统: 保存成功!", output);
+            Assert.Contains("SERVER stockin_order_get_by_stockin_id [15]", output);
+        }
+
+        [Fact]
+        public void QualityCheckOfAnOtherStockInTakesItsGoodsAndSavesTheCounts()
+        {
+            var output = Run("open QualityNewWindow", "click #btn_select_order", "set #stock_in_type 7",
+                "reply stock_other_in_order_query [{`rec_id`:4,`other_in_sys_no`:`QT4`,`other_in_no`:`O4`,`owner_id`:1,`warehouse_id`:2,`logistics_no`:``,`remark`:``,`modified`:`2024-01-01`}]",
+                "click #btn_select_order",
+                "reply stockin_order_by_other_in [{`rec_id`:0,`spec_id`:51,`expect_num`:5,`remark`:`box`}]",
+                "reply goods_spec_quality_select {`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:0}",
+                "dblclick #otherin_order_list>tr[rec_id=4]",
+                "set \"#goods_list>tr[data-spec_id=51] [field=qualified_num]\" 4",
+                "set \"#goods_list>tr[data-spec_id=51] [field=disqualified_num]\" 1",
+                "reply quality_order_insert {`quality_id`:21,`code`:0}",
+                "reply quality_order_get {`quality_id`:21,`src_order_type`:7,`status`:20,`owner_id`:1,`warehouse_id`:2,`src_order_id`:4,`qualified_count`:4,`disqualified_count`:1}",
+                "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请先选择入库单类型", output);
+            Assert.Contains("CLOSE OtherStockintSelectWindow 1", output);
+            Assert.Contains("SERVER stockin_order_by_other_in [4]", output);
+            Assert.Contains("SERVER goods_spec_quality_select [{\"spec_id\":51}]", output);
+            // The row's total and rate follow the typed counts; the row goes with the order's type.
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [") && l.Contains("13-qualified_num:0001-4;16-disqualified_num:0001-1;09-total_num:0006-5.0000;14-qualified_rate:0008-80.0000%;06-remark:0003-box;07-spec_id:0002-51;14-src_order_type:0001-7"));
+            Assert.Contains(output, l => l.StartsWith("SERVER quality_order_insert [") && l.Contains("10-src_oms_no:0002-O4") && l.EndsWith(",false]"));
+            Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
+            Assert.Contains("SERVER quality_order_detail_get [21]", output);
+        }
+
+        [Fact]
+        public void ArrivalFromAPurchaseOrderTakesItsGoodsAndSavesTheArrival()
+        {
+            // The purchase picker hands back no sender: the arrival leaves those fields blank.
+            var output = Run("open StockInArrivalNewWindow", "set #stock_in_type 2",
+                "reply purchase_order_query [{`rec_id`:3,`purchase_sys_no`:`CG3`,`purchase_no`:`P3`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`remark`:`r`,`modified`:`2024-01-01`}]",
+                "click #btn_select_order",
+                "reply stockin_arrival_by_purchase [{`rec_id`:0,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:5,`num`:5,`spec_id`:51,`price`:2}]",
+                "dblclick #purchase_order_list>tr[rec_id=3]",
+                "reply stockin_arrival_order_insert {`arrival_id`:31,`code`:0}",
+                "reply stockin_arrival_get {`arrival_id`:31,`src_order_type`:2,`status`:20,`owner_id`:1,`origin_owner_id`:0,`warehouse_id`:2,`goods_count`:5}",
+                "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER sys_origin_owner_by_virtual_owner_all [1]", output);
+            Assert.Contains("SERVER stockin_arrival_by_purchase [3]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [") && l.Contains("03-num:0001-5;") && l.Contains("07-spec_id:0002-51;14-src_order_type:0001-2"));
+            Assert.Contains(output, l => l.StartsWith("SERVER stockin_arrival_order_insert [") && l.Contains("13-provider_name:0004-Acme;11-sender_name:0000-;") && l.EndsWith(",false]"));
+            Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
+            Assert.Contains("SERVER stockin_arrival_get [31]", output);
+        }
+
+        [Fact]
+        public void ArrivalListReceivesTheChosenArrivalsAndListsTheFailures()
+        {
+            var output = Run("reply stockin_arrival_query [{`rec_id`:8,`arrival_no`:`DH8`,`status`:40}]",
+                "open StockInArrivalQueryWindow", "select #stockin_arrival_list>tr[rec_id=8]",
+                "reply stockin_arrival_auto_in [{`rec_id`:8,`arrival_no`:`DH8`,`error`:`no position`}]",
+                "click #btn_arrival_stockin", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockin_arrival_detail_get [8]", output);
+            Assert.Contains("CONFIRM 确定要将到货单全部入库吗? -> yes", output);
+            Assert.Contains("SERVER stockin_arrival_auto_in [\"8\"]", output);
+            Assert.Contains("TITLE 到货单一键上架错误列表", output);
+            Assert.Equal(2, output.Count(l => l == "SERVER stockin_arrival_query [\"\"]"));
+        }
+
+        [Fact]
+        public void PurchaseStockInListSumsTheChosenOrdersGoodsAndChecksThem()
+        {
+            var output = Run("reply purchasein_order_query [{`rec_id`:5,`stockin_no`:`RK5`,`status`:30},{`rec_id`:6,`stockin_no`:`RK6`,`status`:30}]",
+                "open PurchaseStockInQueryWindow",
+                "check #purchasein_order_list>tr[rec_id=5] on", "check #purchasein_order_list>tr[rec_id=6] on",
+                "reply stockin_order_collect [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3},{`rec_id`:2,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:4}]",
+                "menu #mnu_purchasein_collect", "show #total_num", "show #goods_list", "close",
+                "click #btn_check", "close");
+            Clean(output);
+            // The chosen orders go to the collect window as [id, 0, 0] each, staged before its query.
+            Assert.Contains("SERVER sys_import_tmp [\"[[5,0,0],[6,0,0]]\"]", output);
+            Assert.Contains("SERVER stockin_order_collect [\"11-show_detail:0001-0;13-show_shortage:0001-0\"]", output);
+            Assert.Contains("<span id=\"total_num\">7</span>", output);
+            Assert.Contains("hide_column=\"batch_id,expire_date,zone_id,position_no,shortage_num\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("SERVER stockin_order_check [\"5,6\",0]", output);
+        }
+
+        [Fact]
+        public void OtherStockInTakesPickedGoodsOfTheOwnerAndSavesTheOrder()
+        {
+            var output = Run("open OtherStockinNewWindow",
+                "reply cfg_owner_warehouse_get_byowner2 [{`id`:2,`name`:`WH2`}]",
+                "set #owner_list 1", "set #warehouse_list 2",
+                "reply goods_spec_select [{`rec_id`:51,`spec_no`:`S51`},{`rec_id`:52,`spec_no`:`S52`}]",
+                "click #btn_add_goods", "check \"#goods_list>tr[rec_id=51]\" on", "menu #mnu_select",
+                "reply goods_spec_stock_other_in_order {`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`unit_ratio`:4}",
+                "click #btn_save", "show #goods_list",
+                "reply stock_other_in_order_insert {`order_id`:41}",
+                "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER cfg_owner_warehouse_get_byowner2 [1]", output);
+            Assert.Contains("SERVER goods_spec_stock_other_in_order [{\"owner_id\":1,\"warehouse_id\":2,\"spec_id\":51}]", output);
+            // One piece of a goods of four a box is a quarter box.
+            Assert.Contains("field=\"box_num\" value=\"0.2500\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [\"[[0,") && l.Contains("03-num:0001-1;") && l.Contains("07-spec_id:0002-51"));
+            Assert.Contains("SERVER stock_other_in_order_insert [\"08-owner_id:0001-1;12-warehouse_id:0001-2;11-other_in_no:0000-;06-remark:0000-\",0]", output);
+            Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
+        }
+
+        [Fact]
+        public void PreStockInListShowsAnOrdersGoodsAndItsEditorChecksIt()
+        {
+            var output = Run("reply stockin_pre_order_query [{`rec_id`:7,`pre_no`:`YR7`,`status`:20}]",
+                "open StockInPreQueryWindow",
+                "reply stockin_pre_detail_get_by_preid [{`rec_id`:71,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3}]",
+                "select #stockin_pre_order_list>tr[rec_id=7]", "close",
+                "reply stockin_pre_order_by_preid {`pre_id`:7,`pre_no`:`YR7`,`status`:20,`owner_id`:1,`warehouse_id`:2,`remark`:``}",
+                "reply stockin_pre_edit_get_by_preid [{`rec_id`:71,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3,`position_no`:`A-1`,`batch_no`:``,`production_date`:`0000-00-00`,`expire_date`:`0000-00-00`,`validity_days`:0,`spec_id`:51,`position_id`:9,`defect`:0}]",
+                "reply cfg_warehouse_position_get_by_warehouse_type [{`id`:9,`name`:`A-1`}]",
+                "open StockInPreEditWindow {`preId`:7}",
+                "reply sys_goods_owner_get {`owner_id`:1,`is_validity_manange`:0}",
+                "reply stockin_pre_order_update {`code`:0}",
+                "click #btn_check");
+            Clean(output);
+            Assert.Contains("SERVER stockin_pre_detail_get_by_preid [7]", output);
+            Assert.Contains("SERVER cfg_warehouse_position_get_by_warehouse_type [2,1]", output);
+            // The batch rule is the warehouse's and owner's setting.
+            Assert.Contains("SERVER sys_setting_get [\"stockin_order_batch\",2,1]", output);
+            Assert.Contains("SERVER stockin_pre_order_update [7,\"08-owner_id:0001-1;12-warehouse_id:0001-2;06-remark:0000-\",true]", output);
+            Assert.Contains("ALERT 仓储管理系统: 审核成功", output);
+            Assert.Equal("CLOSE StockInPreEditWindow 1", output.Last());
+        }
+
+        [Fact]
+        public void BatchPurchaseCountsScannedGoodsAgainstTheOrdersAndSubmitsThem()
+        {
+            var output = Run("open StockinBatchPurchase", "set #owner_list 1", "set #warehouse_list 2",
+                "reply purchase_order_query [{`rec_id`:3,`purchase_sys_no`:`CG3`,`purchase_no`:`P3`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`provider_no`:`AC`,`remark`:``,`modified`:`2024-01-01`}]",
+                "click #btn_select_order",
+                "reply purchase_order_detail_get_by_purchase_ids [{`rec_id`:91,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:5,`in_num`:0,`packed_num`:0,`out_range_num`:0,`gross_weight`:1,`spec_id`:51},{`rec_id`:92,`spec_no`:`S2`,`goods_name`:`Cup`,`expect_num`:5,`in_num`:0,`packed_num`:0,`out_range_num`:0,`gross_weight`:1,`spec_id`:52}]",
+                "reply purchase_order_get_by_purchase_ids [{`rec_id`:3,`purchase_no`:`P3`,`expect_num`:10,`in_num`:0}]",
+                "reply purchase_order_detail_get_by_purchase_ids_ex [{`purchase_id`:3,`spec_id`:51,`expect_num`:5,`in_num`:0},{`purchase_id`:3,`spec_id`:52,`expect_num`:5,`in_num`:0}]",
+                "dblclick #purchase_order_list>tr[rec_id=3]",
+                "set #edt_barcode B1",
+                "reply goods_barcode_get_by_barcode [{`spec_id`:51,`type`:1,`num`:2,`gross_weight`:1}]",
+                "click #btn_barcode",
+                // A barcode that two goods of the orders share: the picker shows those two.
+                "set #edt_barcode B9",
+                "reply goods_barcode_get_by_barcode [{`spec_id`:51,`type`:0,`barcode`:`B9`,`spec_no`:`S1`,`gross_weight`:1},{`spec_id`:52,`type`:0,`barcode`:`B9`,`spec_no`:`S2`,`gross_weight`:1}]",
+                "click #btn_barcode", "show #goods_barcode_list", "dblclick \"#goods_barcode_list>tr[data-spec_id=52] td\"",
+                "show #order_detail_list",
+                "set #position_list 9",
+                "reply stockin_order_batch_purchase_insert {`code`:0,`error_msg`:``}",
+                "click #btn_submit", "close");
+            Clean(output);
+            Assert.Contains("CLOSE PurchaseOrderSelectWindow 1", output);
+            Assert.Contains("SERVER purchase_order_detail_get_by_purchase_ids [2,1,\"3\"]", output);
+            Assert.Contains("SERVER goods_barcode_get_by_barcode [1,\"B1\"]", output);
+            // The scan rules are the warehouse's and owner's settings.
+            Assert.Contains("SERVER sys_setting_get [\"stockin_purchase_check_num\",2,1]", output);
+            Assert.Contains("<td field=\"spec_no\">S2</td>", HostFixture.Screen(output, "<table id=\"goods_barcode_list\""));
+            Assert.Contains("CLOSE GoodsBarcodeSelectWindow 1", output);
+            var list = HostFixture.Screen(output, "<table id=\"order_detail_list\"");
+            Assert.Contains("<td field=\"in_num\">2</td>", list);
+            Assert.Contains("<td field=\"in_num\">1</td>", list);
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"10-expect_num:0001-5;06-in_num:0001-2\\\",51],[3,\\\"10-expect_num:0001-5;06-in_num:0001-1\\\",52]]\"]", output);
+            Assert.Contains("SERVER stockin_order_batch_purchase_insert [2,1,9]", output);
+            Assert.Contains("ALERT 仓储管理系统: 提交成功", output);
+        }
+
+        [Fact]
+        public void SmartRefundFindsTheReturnByItsTrackingNumberAndReceivesItsGoods()
+        {
+            var output = Run("open SmartRefundStockinWindow", "set #owner_list 1", "set #warehouse_list 2",
+                "set #search_type 1", "set #search_value SF100",
+                "reply smart_refund_detail_query [{`refund_id`:61,`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:1,`logistics_no`:`SF100`,`logistics_name`:`SF`,`tel_no`:`138`,`buyer_nick`:`bob`,`name`:`Bob`,`src_tid`:`T1`}]",
+                "click #btn_search", "show #search_type",
+                "reply smart_refund_stockin_create {`code`:0,`message`:``}",
+                "click #btn_save_refund_goods", "show #attention_message", "show #goods_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER smart_refund_detail_query [\"SF100\",1,1,2]", output);
+            // Found: the next scans are goods barcodes.
+            Assert.Contains("value=\"6\"", HostFixture.Screen(output, "<select id=\"search_type\""));
+            Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"07-spec_no:0002-S1;10-goods_name:0003-Tea;03-num:0001-1;13-position_name:0000-;07-spec_id:0002-51;09-refund_id:0002-61\\\",0]]\"]", output);
+            Assert.Contains("SERVER smart_refund_stockin_create [\"14-logistics_name:0002-SF;12-logistics_no:0005-SF100;06-tel_no:0003-138;10-buyer_nick:0003-bob;04-name:0003-Bob;07-src_tid:0002-T1;12-warehouse_id:0001-2;08-owner_id:0001-1;11-position_id:0001-0\"]", output);
+            Assert.Contains("退货成功", HostFixture.Screen(output, "<span id=\"attention_message\""));
+            Assert.DoesNotContain("<td field=\"spec_no\">S1</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
+        }
+
+        // ---- exports and plain lists ----
+
+        [Fact]
+        public void DetailExportsWriteTheListedRowsToTheChosenFile()
+        {
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "stockin-export-" + Guid.NewGuid().ToString("N") + ".csv");
+            var output = Run("reply stockin_detail_purchase_export [{`rec_id`:1,`stockin_no`:`RK1`,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3}]",
+                "open StockInDetailPurchaseExportWindow", "file " + file, "click #btn_export", "close",
+                "reply stockin_detail_export [{`rec_id`:2,`stockin_no`:`RK2`,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:1}]",
+                "open StockInDetailExportWindow 0", "click #btn_export", "close",
+                "open QualityDetailExportWindow 0", "close",
+                "open PurchaseReturnDetailExportWindow", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockin_detail_purchase_export [{\"stockin_detail_prop1\":\"\",\"stockin_detail_prop2\":\"\",\"stockin_detail_prop3\":\"\"},{\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\",\"prop4\":\"\",\"prop5\":\"\",\"prop6\":\"\"},\"\"]", output);
+            Assert.Contains("EXPORT " + file + " 1", output);
+            Assert.Equal("RK1,S1,Tea,3,,,,,,", System.IO.File.ReadAllLines(file)[1]);
+            System.IO.File.Delete(file);
+            // Mode 0 is the detail export, whose list has the stock-in prop captions.
+            Assert.Contains("SERVER stockin_detail_export [{\"stockin_detail_prop1\":\"\",\"stockin_detail_prop2\":\"\",\"stockin_detail_prop3\":\"\"},\"\"]", output);
+            Assert.Contains(output, l => l.StartsWith("EXPORT ") && l.EndsWith(" 1") && !l.Contains(file));
+            Assert.Contains("SERVER quality_detail_export [\"\"]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER purchase_return_detail_export ["));
+        }
+    }
+}
