@@ -28,4 +28,40 @@ namespace RaldeRix.Control
         LOT_EMS, LOT_ZJS, LOT_ZTO, LOT_HTKY, LOT_UC, LOT_STO, LOT_YTO, LOT_TTKDEX, LOT_QFKD, LOT_SF,
         LOT_POSTB, LOT_YUNDA, LOT_JBD, LOT_GTO, LOT_FAST, LOT_EYB, LOT_DBKD, LOT_ANKD,
     }
+
+    /// <summary>
+    /// Stock-out order code sets: the logistics type of a company (cfg_logistics_setting.logistics_type).
+    /// </summary>
+    static class StockOutOrder
+    {
+        public enum LOGISTICS_TYPE
+        {
+            LOGISTICS_AUTO, LOGISTICS_STO, LOGISTICS_YUN, LOGISTICS_POST, LOGISTICS_BAISHI,
+            LOGISTICS_ZHONGTONG, LOGISTICS_YUNDA, LOGISTICS_ANXINDA,
+        }
+    }
+
+    /// <summary>
+    /// Kinds of sales document a print queue holds: the bits of a print plan's queues
+    /// (StockSalesPrintPlanWindow: 1 send bill, 2 logistics bill, 4 pick list).
+    /// </summary>
+    static class OrderType
+    {
+        public const int STOCK_SALES_SEND_BILL = 1;
+        public const int STOCK_SALES_LOGISTICS = 2;
+        public const int STOCK_PICKLIST = 4;
+    }
+
+    /// <summary>
+    /// Print queue codes: the document bits of a print plan (as OrderType) and a document's print
+    /// status (unprinted, printed: their order).
+    /// </summary>
+    static class PrintDefine
+    {
+        public const int PRINT_ORDER_MASK_SEND_BILL = OrderType.STOCK_SALES_SEND_BILL;
+        public const int PRINT_ORDER_MASK_LOGISTICS = OrderType.STOCK_SALES_LOGISTICS;
+        public const int PRINT_ORDER_MASK_PICK_LIST = OrderType.STOCK_PICKLIST;
+        public const int UNPRINT = 0;
+        public const int PRINTED = 1;
+    }
 }

@@ -7,7 +7,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock_out/stockout_sales/print_queue.html", Title = "打印队列", Style = Style.TITLEBAR | Style.MINIMIZE_BOX | Style.MAXIMIZE_BOX | Style.RESIZABLE | Style.MAIN_WINDOW, Width = 1024, Height = 768)]
+    [Window(View = "stock_out/stockout_sales/print_queue.html", Title = "打印队列", Style = Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
     class PrintQueueWindow : BaseWindow<Dictionary<String, Object>>
     {
         public PrintQueueWindow()
@@ -62,7 +62,7 @@ namespace RaldeRix.Control
 
             String lastPickListNo = string.Empty;
 
-            foreach (Row order in orders)
+            foreach (dynamic order in orders)
             {
                 // Sized for three queues; a fourth queue would index past the end of this array.
                 int[] queueCounts = new int[3];
@@ -333,7 +333,7 @@ namespace RaldeRix.Control
 
                 foreach (Row row in rows)
                 {
-                    orders.Add(row["stockout_id"]);
+                    orders.Add(row["stockout_id"].ToLong());
                 }
                 
                 printWin.PrintPicklist(new SelectOrders { orders = orders, logistics = 0 }, true, this);

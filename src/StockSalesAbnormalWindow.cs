@@ -1,7 +1,6 @@
 using System;
 using Htmlayout;
 
-using RaldeRix.Config;
 using RaldeRix.Model;
 using CommonUtil;
 
@@ -12,7 +11,7 @@ namespace RaldeRix.Control
     /// tab.
     /// </summary>
     [Window(View = "stock_out/stockout_sales/stock_sales_abnormal.html", Title = "异常订单", 
-                Style = ZALNOZA_WINDOW_WITH_ZORDER, Width = 700, Height = 350)]
+                Style = Style.WS_OVERLAPPED, Width = 700, Height = 350)]
 	class StockSalesAbnormalWindow : BaseWindow<Object>
 	{
         public StockSalesAbnormalWindow ()

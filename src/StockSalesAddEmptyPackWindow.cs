@@ -8,7 +8,7 @@ namespace RaldeRix.Control
     using RaldeRix.Service;
 
     //出库单添加空箱
-    [Window(View = "stock_out/stockout_sales/stockout_sales_add_empty_pack.html", Title = "添加空箱", Style = TAHO.FRAME, Width = 325, Height = 150)]
+    [Window(View = "stock_out/stockout_sales/stockout_sales_add_empty_pack.html", Title = "添加空箱", Style = Style.WS_BORDER, Width = 325, Height = 150)]
     class StockSalesAddEmptyPackWindow : BaseWindow<Dictionary<string, object>>
     {
         /// <summary>

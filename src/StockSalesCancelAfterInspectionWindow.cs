@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Orders canceled after inspection, which staff mark as handled.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/stock_sales_cancel_after_inspection.html", Title = "验货后已取消", Width = 700, Height = 350, Style = Style.WS_EX_IME | Style.WS_THEMED | Style.WS_MINIMIZE | Style.WS_MINIMIZEBOX | Style.WS_DLGFRAME)]
+    [Window(View = "stock_out/stockout_sales/stock_sales_cancel_after_inspection.html", Title = "验货后已取消", Width = 700, Height = 350, Style = Style.WS_MINIMIZE | Style.WS_MINIMIZEBOX | Style.WS_DLGFRAME)]
     internal class StockSalesCancelAfterInspectionWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// <summary>
     ///  [功能] 销售出库发货
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/stock_sales_confirm.html", Title = "发货确认", Width = 700, Height = 350, Style = Htmlayout.Style.WS_RESIZEABLE | Htmlayout.Style.WS_THIN_SYSTEM_WND)]
+    [Window(View = "stock_out/stockout_sales/stock_sales_confirm.html", Title = "发货确认", Width = 700, Height = 350, Style = Htmlayout.Style.WS_THICKFRAME)]
     class StockSalesConfirmWindow : BaseWindow<object>
     {
         private CommonUtil.WaveOut audio;

@@ -10,7 +10,7 @@ using CommonUtil;
 namespace RaldeRix.Control
 {
     [Window(View = "stock_out/stockout_sales/stock_sales_inspection.html",
-    Title = "出库验货", Style = WindowStyles.SYSTEM_WINDOW | WindowStyles.MAIN_WINDOW | WindowStyles.MINIMIZE_BOX | WindowStyles.MAXIMIZE_BOX | WindowStyles.RESIZABLE
+    Title = "出库验货", Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME
     , Width = 1024, Height = 768)]
 
     class StockSalesInspectionWindow : BaseWindow<object>

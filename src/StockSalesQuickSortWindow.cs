@@ -7,7 +7,7 @@ using RaldeRix.Service;
 using CommonUtil;
 
 namespace RaldeRix.Control {
-	[Window(View = "stock_out/stockout_sales/stock_sales_quick_sort.html", Title = "快速分拣", Style = Style.DIALOG, Width = 700, Height = 350)]
+	[Window(View = "stock_out/stockout_sales/stock_sales_quick_sort.html", Title = "快速分拣", Style = Style.WS_DLGFRAME, Width = 700, Height = 350)]
 	class StockSalesQuickSortWindow: BaseWindow<Object> {
 		//audio object
 		WaveOut audio;

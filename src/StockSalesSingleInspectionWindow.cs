@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// Single-item inspection. The first scan loads a picking list, and later scans inspect one
     /// item at a time until every goods type is done.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/stock_sales_single_inspection.html", Title = "一单一货验货", Width = 700, Height = 350, Style = Style.WS_EX_IME | Style.WS_THEMED | Style.WS_MINIMIZE | Style.WS_MINIMIZEBOX | Style.WS_DLGFRAME)]
+    [Window(View = "stock_out/stockout_sales/stock_sales_single_inspection.html", Title = "一单一货验货", Width = 700, Height = 350, Style = Style.WS_MINIMIZE | Style.WS_MINIMIZEBOX | Style.WS_DLGFRAME)]
     internal class StockSalesSingleInspectionWindow : BaseWindow<object>
     {
         private WaveOut audio;
@@ -44,9 +44,9 @@ namespace RaldeRix.Control
 
         protected override void OnLoad()
         {
-            this.enablePrint = LDB.Cfg.Get<bool>("stockout_sales_single_inspection_print", false);
-            this.enableAudio = LDB.Cfg.Get<bool>("stockout_sales_single_inspection_audio", false);
-            this.enableMsgbox = LDB.Cfg.Get<bool>("stockout_sales_single_inspection_msgbox", false);
+            this.enablePrint = LDB.Cfg.Get("stockout_sales_single_inspection_print", false);
+            this.enableAudio = LDB.Cfg.Get("stockout_sales_single_inspection_audio", false);
+            this.enableMsgbox = LDB.Cfg.Get("stockout_sales_single_inspection_msgbox", false);
             this.templates = new Dictionary<string, PrintTemplate>();
             this.stockoutList = new List<long>();
             try

@@ -5,7 +5,7 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-    [Window(View = @"stock_out/stockout_sales/stock_sales_sort_detail.html", Title = "出库单详情", Style = Style.UI_WINDOW | Style.STD_WINDOW_STYLE, Width = 1100, Height = 600)]
+    [Window(View = @"stock_out/stockout_sales/stock_sales_sort_detail.html", Title = "出库单详情", Style = Style.WS_OVERLAPPEDWINDOW, Width = 1100, Height = 600)]
     class StockSalesSortDetailWindow : BaseWindow<List<Row>>
     {
         protected override void OnLoad()
@@ -20,10 +20,10 @@ namespace RaldeRix.Control
             Element tr_temp = Q("#goods_list_temp >tr");
             foreach (Row row in args)
             {
-                stock_num += row["num"].ToDecimal(0);
-                un_pick_num += row["un_pick_num"].ToDecimal(0);
+                stock_num += row["num"].ToDecimal();
+                un_pick_num += row["un_pick_num"].ToDecimal();
                 Element clone = tr_temp.Clone();
-                if (row["un_pick_num"].ToDecimal(0) > 0)
+                if (row["un_pick_num"].ToDecimal() > 0)
                 {
                     clone.SetAttr("un_pick", 1, true);
                 }

@@ -8,7 +8,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Htmlayout.Window(View="stock_out/stockout_sales/stock_sales_weight_send.html", Title = "包裹称重", Style = WINDOW_STYLE.WS_POPUP | WINDOW_STYLE.RESIZABLE | WINDOW_STYLE.SYSMENU | WINDOW_STYLE.CAPTION | WINDOW_STYLE.MINIMIZE_BOX | WINDOW_STYLE.CENTER_SCREEN | WINDOW_STYLE.MAXIMIZE_BOX | WINDOW_STYLE.ENABLE_DEBUG, Width = 1024, Height = 768)]
+    [Htmlayout.Window(View="stock_out/stockout_sales/stock_sales_weight_send.html", Title = "包裹称重", Style = Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_SYSMENU | Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class StockSalesWeightSendWindow : BaseWindow<Object>
     {
         long tradeId = 0;

@@ -688,6 +688,22 @@ namespace RaldeRix.Model
 				var val = Int32.Parse(str);
 				return val != 0;
 			}
+			/// <summary>
+			/// A setting that a warehouse and owner may set apart: the server answers for that
+			/// pair, read as the two-argument form reads it.
+			/// </summary>
+			public Boolean Get(string key, Int32 warehouseId, Int32 ownerId, Boolean def)
+			{
+				var row = DB.Row("sys_setting_get", key, warehouseId, ownerId);
+				string str = row == null ? null : (string)row["value"];
+				if (String.IsNullOrEmpty(str))
+					return def;
+				if (str == "true")
+					return true;
+				if (str == "false")
+					return false;
+				return Int32.Parse(str) != 0;
+			}
 			public void Set(string key, Object val)
 			{
 				// The third argument "system" is passed along with every write.
