@@ -151,9 +151,23 @@ namespace Host
                 foreach (var name in names)
                 {
                     var td = e.Owner.CreateElement("td");
-                    td.SetAttribute("field", name);
                     object v;
-                    td.TextContent = row.TryGetValue(name, out v) && v != null ? Convert.ToString(v) : "";
+                    var text = row.TryGetValue(name, out v) && v != null ? Convert.ToString(v) : "";
+                    // A header cell that holds a control marked [cell] (an edit, a check box):
+                    // each row's cell gets a copy of it, holding the row's value.
+                    var th = header == null ? null : header.Children.FirstOrDefault(c => c.GetAttribute("field") == name);
+                    var cell = th == null ? null : th.QuerySelector("[cell]");
+                    if (cell != null)
+                    {
+                        var control = (IElement)cell.Clone(true);
+                        control.RemoveAttribute("cell");
+                        td.AppendChild(control);
+                        tr.AppendChild(td);
+                        Dom.SetValue(Dom.Handle(control), v);
+                        continue;
+                    }
+                    td.SetAttribute("field", name);
+                    td.TextContent = text;
                     tr.AppendChild(td);
                 }
                 e.AppendChild(tr);

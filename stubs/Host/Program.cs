@@ -38,6 +38,7 @@ namespace Host
             Dom.Register();
             Dom.RegisterElementCalls();
             Printing.Register();
+            Devices.Register();
             Services.Register();
         }
 

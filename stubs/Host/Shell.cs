@@ -261,6 +261,9 @@ namespace Host
                     var r = SplitSelector(rest);
                     Server.Reply(r[0], r[1]);
                     break;
+                case "weigh":
+                    Guard(() => Devices.Weigh(int.Parse(rest)));
+                    break;
                 case "file":
                     Printing.File(rest.Trim('"', '\''));
                     break;
