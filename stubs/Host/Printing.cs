@@ -91,7 +91,7 @@ namespace Host
         {
             var e = Dom.Get(root);
             var body = e.QuerySelector("body") ?? e;
-            var text = Regex.Replace(body.TextContent ?? "", @"\s+", " ").Trim();
+            var text = string.Join(" ", body.Descendants<AngleSharp.Dom.IText>().Select(t => Regex.Replace(t.Data, @"\s+", " ").Trim()).Where(t => t != ""));
             var pictures = body.QuerySelectorAll("picture[src],img[src]").Select(p => p.GetAttribute("src")).Where(s => !string.IsNullOrEmpty(s));
             return string.Join(" ", new[] { text }.Concat(pictures.Select(s => "[" + s + "]")).Where(s => s.Length > 0));
         }

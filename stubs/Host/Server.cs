@@ -69,6 +69,10 @@ namespace Host
                 case JTokenType.Float: return (decimal)v;
                 case JTokenType.Null: return null;
                 case JTokenType.Object:
+                    // {"$long": N}: a BIGINT column, which the server gives as long however small.
+                    if (((JObject)v).Count == 1 && v["$long"] != null)
+                        return (long)v["$long"];
+                    return CommonUtil.JSON.Decode(v.ToString());
                 case JTokenType.Array: return CommonUtil.JSON.Decode(v.ToString());
                 default: return ((JValue)v).Value;
             }
