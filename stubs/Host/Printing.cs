@@ -11,6 +11,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using AngleSharp.Dom;
 using Htmlayout;
 
 namespace Host
@@ -91,7 +92,7 @@ namespace Host
         {
             var e = Dom.Get(root);
             var body = e.QuerySelector("body") ?? e;
-            var text = string.Join(" ", body.Descendants<AngleSharp.Dom.IText>().Select(t => Regex.Replace(t.Data, @"\s+", " ").Trim()).Where(t => t != ""));
+            var text = string.Join(" ", body.Descendants<IText>().Select(t => Regex.Replace(t.Data, @"\s+", " ").Trim()).Where(t => t != ""));
             var pictures = body.QuerySelectorAll("picture[src],img[src]").Select(p => p.GetAttribute("src")).Where(s => !string.IsNullOrEmpty(s));
             return string.Join(" ", new[] { text }.Concat(pictures.Select(s => "[" + s + "]")).Where(s => s.Length > 0));
         }
@@ -175,7 +176,7 @@ namespace Host
             Native.Icall("Htmlayout.PrintDocument::DOM", new SelfToPtrFn(self =>
             {
                 var d = D(self);
-                return d == null || d.Root == IntPtr.Zero ? IntPtr.Zero : Native.Ptr(new Element(d.Root));
+                return d == null || d.Root == IntPtr.Zero ? IntPtr.Zero : Native.Ptr(new Htmlayout.Element(d.Root));
             }));
             Native.Icall("Htmlayout.PrintDocument::Measure", new SelfFn(self => { }));
             Native.Icall("Htmlayout.PrintDocument::PageCount", new SelfToIntFn(self => 1));
