@@ -21,17 +21,6 @@ namespace RaldeRix.Control
     }
 
     /// <summary>
-    /// Kind of order that order notes and stock-in/out lists are kept for.
-    /// </summary>
-    enum OrderType
-    {
-        ConsumeStockOut,
-        Process,
-        ProcessOut,
-        StockPdOrder,
-    }
-
-    /// <summary>
     /// Kind of production order (goods_process.process_type).
     /// </summary>
     enum ProcessType

@@ -124,7 +124,7 @@ namespace RaldeRix.Control
             _args_["logisticsOrOwnerId"] = logisticsOrOwnerId;
 
             // Cancel or close returns null. Callers must treat null as "do not print".
-            if (DoModal<StockSalesPrintSettingWindow, Dictionary<string, object>>(win, null, _args_) != (UInt32)Window.enMessage.EM_DIALOG_BTN_OK) return null;
+            if (DoModal<StockSalesPrintSettingWindow, Dictionary<string, object>>(win, null, _args_) != IDOK) return null;
 
             PrintOrderCfg _cfg = PrintOrderCfg.FromDictionary(_args_);
             _cfg.action = (String)_args_["action"];
@@ -274,7 +274,7 @@ namespace RaldeRix.Control
             LDB.Cfg[printerKey] = args["printer"];
             LDB.Cfg[tempKey] = args["template"];
 
-            EndDialog((uint)enMessage.EM_DIALOG_BTN_OK);
+            EndDialog(IDOK);
         }
 
     }
@@ -340,7 +340,7 @@ namespace RaldeRix.Control
                            {"picklist_status", picklist}
                     });
 
-            EndDialog((uint)enMessage.EM_DIALOG_BTN_OK);
+            EndDialog(IDOK);
         }
 
     }

@@ -175,6 +175,19 @@ namespace Host
                         continue;
                     }
                     var text = row.TryGetValue(name, out v) && v != null ? Convert.ToString(v) : "";
+                    // A header cell that holds a control marked [cell] (an edit, a check box):
+                    // each row's cell gets a copy of it, holding the row's value.
+                    var th = header == null ? null : header.Children.FirstOrDefault(c => c.GetAttribute("field") == name);
+                    var template = th == null ? null : th.QuerySelector("[cell]");
+                    if (template != null)
+                    {
+                        var control = (IElement)template.Clone(true);
+                        control.RemoveAttribute("cell");
+                        td.AppendChild(control);
+                        tr.AppendChild(td);
+                        Dom.SetValue(Dom.Handle(control), v);
+                        continue;
+                    }
                     // A column whose header names a control (cell="edit" / "checkbox") holds that
                     // control with the value, as the list's cell template did.
                     var cell = header?.Children.FirstOrDefault(c => c.GetAttribute("field") == name)?.GetAttribute("cell");

@@ -262,6 +262,9 @@ namespace Host
                     var r = SplitSelector(rest);
                     Server.Reply(r[0], r[1]);
                     break;
+                case "weigh":
+                    Guard(() => Devices.Weigh(int.Parse(rest)));
+                    break;
                 case "file":
                     Files.Answer(rest.Trim('"', '\''));
                     break;
