@@ -99,6 +99,10 @@ namespace Host
                 IElement e = Get(he);
                 if (e == null) return INVALID_HANDLE;
                 if (val == null) e.RemoveAttribute(name); else e.SetAttribute(name, val);
+                // An editable tree's option in edit mode holds its caption editor as its first child
+                // (the view's style gave it one): a new option gets an empty one.
+                if (val != null && name == "edit" && e.LocalName == "option" && e.FirstElementChild == null)
+                    e.AppendChild(e.Owner.CreateElement("input"));
                 return OK;
             });
             d["HTMLayoutGetStyleAttribute"] = new HeNameOutPtrFn((IntPtr he, string name, out IntPtr v) => { IElement e = Get(he); v = e == null ? IntPtr.Zero : Uni(GetStyle(e, name)); return OK; });
