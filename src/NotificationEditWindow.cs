@@ -23,8 +23,8 @@ namespace RaldeRix.Control
                 this.Q("#receive_modify").SetStyleAttr("display", "none", true);
                 this.Q("#receive_new").SetValue(0, true);
                 // A new message is sent by the current user, so the sender field is filled with
-                // UID.
-                this.Q("[field=sender]").SetValue(this.UID, true);
+                // the user's id.
+                this.Q("[field=sender]").SetValue(Session.UID(), true);
             }
             else
             {

@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     #region 权限设置
 
     [Window(View = "setting/sys/employee_check_step.html", Title = "多级审核权限设置", Style = Style.WS_BORDER, Width = 1100, Height = 750)]
-    public class EmployeeCheckStepWindow : BaseWindow<Dictionary<string, dynamic>>
+    public class EmployeeCheckStepWindow : BaseWindow<Dictionary<string, object>>
     {
         private int warehouseId = 0;
         private int ownerId = 0;
@@ -239,7 +239,7 @@ namespace RaldeRix.Control
     }
 
     [Window(View = "setting/sys/platform_overtime_setting.html", Title = "编辑平台罚款时间", Style = Style.WS_BORDER, Width = 600, Height = 300)]
-    public class PlatformOvertimeSettingWindow : BaseWindow<Dictionary<string, dynamic>>
+    public class PlatformOvertimeSettingWindow : BaseWindow<Dictionary<string, object>>
     {
         private ErrorListWindow errorWin;
 

@@ -118,8 +118,21 @@ namespace Host
             var columns = header == null ? new List<string>() : header.Children.Select(c => c.GetAttribute("field")).Where(f => f != null).ToList();
             foreach (var tr in Rows(e))
                 tr.Remove();
+            // A list whose view names a row template (template="SELECTOR") gets rows cloned from it,
+            // their [field] controls filled, as the native list did for rows with editors.
+            var proto = e.GetAttribute("template") == null ? null : e.Owner.QuerySelector(e.GetAttribute("template"));
             foreach (var row in rows)
             {
+                if (proto != null)
+                {
+                    var copy = (IElement)proto.Clone(true);
+                    object key;
+                    if (row.TryGetValue("rec_id", out key) || row.Count > 0 && (key = row.First().Value) != null)
+                        copy.SetAttribute("rec_id", Convert.ToString(key));
+                    e.AppendChild(copy);
+                    BindRow(copy, row, null);
+                    continue;
+                }
                 var tr = e.Owner.CreateElement("tr");
                 var names = columns.Count > 0 ? columns : row.Keys.ToList();
                 object id;

@@ -19,6 +19,11 @@ namespace Host
         delegate IntPtr ProgIdFn(IntPtr progid);
         [return: MarshalAs(UnmanagedType.I1)] delegate bool ExportFn(IntPtr self, IntPtr selector, [MarshalAs(UnmanagedType.I1)] bool fromUI);
         delegate void SetCfgFn(IntPtr name, IntPtr value);
+        [return: MarshalAs(UnmanagedType.I1)] delegate bool DirFn(IntPtr dir);
+        delegate IntPtr NoArgFn();
+
+        // The folder where the host keeps the goods images it downloads.
+        static string imageDir = Path.Combine(Path.GetTempPath(), "wms-images");
 
         static readonly Queue<string> answers = new Queue<string>();
 
@@ -62,6 +67,24 @@ namespace Host
             // No other program runs here to attach to.
             Native.Icall("CommonUtil.DynamicScriptObject::InternalGetObject", new ProgIdFn(progid => IntPtr.Zero));
             Native.Icall("Htmlayout.Window::ExportListView", new ExportFn((self, selector, fromUI) => Export((Window)Native.Obj(self), S(selector))));
+            Native.Icall("RaldeRix.Service.ImageService::GetImageDir", new NoArgFn(() => Native.Ptr(imageDir)));
+            Native.Icall("RaldeRix.Service.ImageService::SetImageDir", new DirFn(dir =>
+            {
+                // Taken when the folder can be made and written to.
+                try
+                {
+                    Directory.CreateDirectory(S(dir));
+                    var probe = Path.Combine(S(dir), ".wms-probe");
+                    File.WriteAllText(probe, "");
+                    File.Delete(probe);
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+                imageDir = S(dir);
+                return true;
+            }));
             Native.Icall("RaldeRix.Model.Cache::SetCfg", new SetCfgFn((name, value) => Settings[S(name)] = S(value)));
         }
 
