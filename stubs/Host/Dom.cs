@@ -284,7 +284,8 @@ namespace Host
             string tag = e.LocalName, type = (e.GetAttribute("type") ?? "").ToLowerInvariant();
             if (tag == "select") return e.HasAttribute("multiple") ? CTL_SELECT_MULTIPLE : CTL_SELECT_SINGLE;
             if (tag == "textarea") return CTL_TEXTAREA;
-            if (tag == "button") return type == "checkbox" ? CTL_CHECKBOX : type == "radio" ? CTL_RADIO : CTL_BUTTON;
+            // A menu button holds the value of the menu item picked, as a dropdown holds its option's.
+            if (tag == "button") return type == "checkbox" ? CTL_CHECKBOX : type == "radio" ? CTL_RADIO : type == "menu" ? CTL_DD_SELECT : CTL_BUTTON;
             if (tag != "input" && tag != "edit" && tag != "widget") return CTL_NO;
             switch (type)
             {
@@ -296,7 +297,7 @@ namespace Host
                 case "checkbox": return CTL_CHECKBOX;
                 case "radio": return CTL_RADIO;
                 case "select": return e.HasAttribute("multiple") ? CTL_SELECT_MULTIPLE : CTL_SELECT_SINGLE;
-                case "dropdown": return CTL_DD_SELECT;
+                case "dropdown": case "select-dropdown": return CTL_DD_SELECT;
                 case "textarea": return CTL_TEXTAREA;
                 case "htmlarea": return CTL_HTMLAREA;
                 case "password": return CTL_PASSWORD;
@@ -367,7 +368,8 @@ namespace Host
         static object SelectValue(IElement e, uint t)
         {
             Func<string, object> num = s => { int n; return int.TryParse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out n) && n.ToString(CultureInfo.InvariantCulture) == s ? (object)n : s; };
-            if (t != CTL_SELECT_MULTIPLE) { IElement o = CurrentOption(e); return o == null ? null : num(OptionValue(o)); }
+            // A menu button with no item picked yet holds its markup's value.
+            if (t != CTL_SELECT_MULTIPLE) { IElement o = CurrentOption(e); return o != null ? num(OptionValue(o)) : e.LocalName == "button" && e.HasAttribute("value") ? num(e.GetAttribute("value")) : null; }
             var values = Options(e).Where(o => (Of(o).State & CHECKED) != 0).Select(o => num(OptionValue(o))).ToList();
             if (values.Count == 0) return null;
             return values.All(v => v is int) ? (object)values.Cast<int>().ToArray() : string.Join(",", values);

@@ -93,6 +93,8 @@ namespace Host
         /// </summary>
         static bool Export(Window window, string selector)
         {
+            // The host service asked (as the stand-in noted it before it wrote the file).
+            Shell.Print("HOST Htmlayout.Window::ExportListView");
             var table = Dom.Get(Dom.FindFirst(Shell.H(window), selector));
             if (table == null)
                 return false;

@@ -1,0 +1,265 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Wms.Tests
+{
+    /// <summary>
+    /// Tasks (the task manager with the task form, its pickers, the batch dialog and the detail
+    /// export), SN codes (with the SN editor), the Excel column import (with the column picker, read
+    /// through the Excel stand-in), the list screens that search by imported values or export, the
+    /// import records and results, the date and provider pickers, async tasks, error alerts and the
+    /// transfer adjustment.
+    /// </summary>
+    [Collection("host")]
+    public class SettingsTasksImportsTests
+    {
+        static string[] Run(string script)
+        {
+            return HostFixture.Run(script.Replace('`', '"'));
+        }
+
+        // A window opened from C# with arguments that it writes its answer into, then the commands.
+        static string[] RunWith(string className, object args, string script, string replies = "")
+        {
+            return HostFixture.Capture(() =>
+            {
+                Host.Shell.Run(new StringReader(replies.Replace('`', '"')));
+                Host.Shell.Open(className, args);
+                Host.Shell.Run(new StringReader(script.Replace('`', '"')));
+            });
+        }
+
+        static string Csv(string text)
+        {
+            var file = Path.Combine(Path.GetTempPath(), "wms-import-" + System.Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllText(file, text);
+            return file;
+        }
+
+        const string Tasks = "reply oa_task_sales_query [{`rec_id`:11,`title`:`破损`,`status`:10,`image_urls`:`http://img/a.jpg,,http://img/b.jpg`},{`rec_id`:12,`title`:`少件`,`status`:10}]\n";
+        const string Props = "reply sys_setting_get {`value`:`颜色`}\nreply sys_setting_get {`value`:`尺码`}\nreply sys_setting_get {`value`:`批次`}\n";
+
+        // ---- one test per screen ----
+
+        [Fact]
+        public void TaskManagerShowsATasksImagesAndCreatesATaskForAProvider()
+        {
+            var output = Run(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" +
+                "select \"#bottom_tabs .strip > [panel=task_image]\"\nshow #image_area\n" +
+                Props + "click #btn_new\nset #edt_title 少件\nset \"[field=class_id]\" 1\nset \"[field=object_type]\" 1\n" +
+                "reply purchase_provider_query [{`rec_id`:4,`provider_no`:`P4`,`provider_name`:`Acme`}]\n" +
+                "click #btn_object_name\ndblclick \"#provider_list>tr[rec_id=4] td\"\n" +
+                "click #btn_add_detail\nset \"#detail_list>tr:last-child [field=body]\" 联系供应商\nclick #btn_save\nshow #edt_title\nclose\nclose");
+            // Empty entries of the image list are skipped.
+            Assert.Equal("<div id=\"image_area\"><picture></picture><picture></picture></div>", HostFixture.Screen(output, "<div id=\"image_area\""));
+            Assert.Contains("SERVER purchase_provider_query [\"\",1]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"04-body:0005-联系供应商\\\"]]\"]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER oa_task_edit [0,\"05-title:0002-少件;") && l.Contains(";08-class_id:0001-1;") &&
+                l.Contains(";11-object_type:0001-1;11-object_name:0004-Acme;") && l.EndsWith(";08-order_id:0001-0;09-object_id:0001-4\"]"));
+            Assert.Contains("ALERT 仓储管理系统: 保存成功！", output);
+            // Saved, the form is cleared for the next task.
+            Assert.Contains("<edit id=\"edt_title\" field=\"title\" value=\"\"></edit>", output);
+        }
+
+        [Fact]
+        public void TasksAreCancelledWithAReasonAndChangedInABatch()
+        {
+            var output = Run(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" +
+                "reply cfg_oper_reason_get_by_class [{`id`:3,`title`:`重复`}]\nyes\nclick #btn_task_cancel\n" +
+                "select \"#sel_item option[value='3']\"\n" + Tasks + "click #btn_save\n" +
+                "select #task_list>tr[rec_id=11]\ncheck #task_list>tr[rec_id=12] on\nclick #btn_modify\n" +
+                "set \"[field=status]\" 20\nset #task_content 已处理\nclick #btn_save\nclose");
+            Assert.Contains("SERVER cfg_oper_reason_get_by_class [8]", output);
+            Assert.Equal(new[] { "SERVER sys_import_tmp [\"[11]\"]", "SERVER oa_task_cancel [3]" },
+                HostFixture.Server(output).SkipWhile(l => !l.StartsWith("SERVER sys_import_tmp")).Take(2));
+            Assert.Contains("SERVER sys_import_tmp [[11,12]]", output);
+            Assert.Contains("SERVER oa_task_modify_batch [20,\"已处理\"]", output);
+            Assert.Contains("CLOSE ModifyTaskBatchWindow 1", output);
+        }
+
+        [Fact]
+        public void TaskDetailsAreExportedToTheChosenFile()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "wms-tasks-" + System.Guid.NewGuid().ToString("N") + ".csv");
+            var output = Run("reply oa_task_sales_export_query [{`rec_id`:1,`title`:`破损`,`body`:`联系`}]\nopen ExportTaskDetailWindow\n" +
+                "file " + file + "\nclick #btn_export\nclose");
+            Assert.Contains("SERVER oa_task_sales_export_query [{\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\"},\"13-export_detail:0001-1\"]", output);
+            Assert.Contains("EXPORT " + file + " 1", output);
+            Assert.Equal(new[] { "标题,内容,时间", "破损,联系," }, File.ReadAllLines(file));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void SnCodesAreSearchedByAnExcelColumnEditedAndUnbound()
+        {
+            var file = Csv("sn,remark\nSN8,a\n,b\nSN9,c\n");
+            const string sns = "reply stock_goods_sn_query [{`rec_id`:8,`sn`:`SN8`,`status`:20,`warehouse_id`:1},{`rec_id`:9,`sn`:`SN9`,`status`:40,`sn_type`:1,`warehouse_id`:1}]\n";
+            var output = Run(sns + "open SNManageWindow\nclick #btn_search_by_sn\n" +
+                "file " + file + "\nclick #btn_import_excel\nshow #selector\nselect \"#selector option[value='1']\"\nclick #btn_confirm\n" + sns + "click #btn_save\n" +
+                "select #stock_goods_sn_list>tr[rec_id=8]\nreply stock_goods_sn_get {`sn`:`SN8`,`warehouse_id`:1}\n" +
+                "click #btn_edit_sncode\nset \"#sn_info [field=sn]\" SN8-A\n" + sns + "click #btn_save\n" +
+                "select #stock_goods_sn_list>tr[rec_id=9]\nclick #btn_unbind_sncode\nclose");
+            File.Delete(file);
+            // The column picker offers the sheet's header cells.
+            Assert.Contains("<optgroup label=\"EXCEL列\"><option value=\"1\">sn</option><option value=\"2\">remark</option></optgroup>", HostFixture.Screen(output, "<widget type=\"select\" id=\"selector\""));
+            Assert.Contains("TITLE 选择EXCEL中“SN码”列", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[\\\"SN8\\\",\\\"SN9\\\"]\"]", output);
+            Assert.Contains("SERVER stock_goods_sn_query [\"07-more_sn:0001-1\"]", output);
+            Assert.Contains("SERVER stock_goods_sn_update [\"SN8-A\",1,8]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[9,1]]\"]", output);
+            Assert.Contains("SERVER stock_goods_sn_unbind []", output);
+        }
+
+        [Fact]
+        public void RefundDetailsAreSearchedByTypedLogisticsNumbersAndExported()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "wms-refund-" + System.Guid.NewGuid().ToString("N") + ".csv");
+            var output = Run("open ExportRefundDetailWindow\nclick #btn_search_by_logistics_nos\n" +
+                "set #src_tids L1, L2,,L3\nset \"[field=tids_separator]\" 4\n" +
+                "reply sales_refund_detail_query [{`rec_id`:1,`refund_no`:`R1`,`logistics_no`:`L1`,`spec_no`:`S1`,`num`:1}]\nclick #btn_save\n" +
+                "file " + file + "\nclick #btn_sales_refund_detail_export\nclose");
+            Assert.Contains("SERVER sys_import_tmp [\"[\\\"L1\\\",\\\"L2\\\",\\\"L3\\\"]\"]", output);
+            Assert.Contains("SERVER sales_refund_detail_query [\"17-more_logistics_no:0001-1;13-export_detail:0001-1\"]", output);
+            Assert.Contains("EXPORT " + file + " 1", output);
+            Assert.Equal("R1,L1,S1,1", File.ReadAllLines(file).Last());
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void BoxcodesAreDisabledAndTheirDetailExported()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "wms-boxcode-" + System.Guid.NewGuid().ToString("N") + ".csv");
+            var output = Run("reply goods_boxcode_more_goods_query [{`rec_id`:5,`boxcode`:`BX5`}]\nopen GoodsBoxCodeMoreGoodsWindow\n" +
+                "select #more_goods_boxcode_list>tr[rec_id=5]\nyes\nclick #btn_disabled\n" +
+                "reply goods_boxcode_more_goods_detail [{`rec_id`:1,`boxcode`:`BX5`,`spec_no`:`S1`,`num`:2}]\nclick #btn_export_detail\n" +
+                "file " + file + "\nclick #btn_export\nclose\nclose");
+            Assert.Contains("SERVER goods_boxcode_detail_get [5]", output);
+            Assert.Contains("SERVER goods_boxcode_more_boxcode_is_disabled [\"5\",1]", output);
+            Assert.Contains("EXPORT " + file + " 1", output);
+            Assert.Equal(new[] { "箱码,商家编码,数量", "BX5,S1,2" }, File.ReadAllLines(file));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void ImportRecordsAndResultsAreResumedCommittedAndDeleted()
+        {
+            var record = new Dictionary<string, object> { { "type", "goods" } };
+            var output = RunWith("ImportRecordWindow", record, "select #record_list>tr[rec_id=6]\nyes\nclick #btn_commit",
+                "reply tmp_import_record_query [{`rec_id`:6,`file_name`:`a.xlsx`}]");
+            Assert.Equal(true, record["commit"]);
+            Assert.Equal(6L, record["importId"]);
+            output = Run("reply tmp_import_record_query [{`rec_id`:6,`file_name`:`a.xlsx`}]\nopen ImportRecordWindow {`type`:`goods`}\n" +
+                "select #record_list>tr[rec_id=6]\nyes\nclick #btn_delete\nclose\n" +
+                "reply tmp_import_detail_result_query [{`rec_id`:1,`line_no`:2,`result`:`失败`}]\nopen ImportResultWindow {`nImportID`:6}\n" +
+                "select #result_list>tr[rec_id=1]\nyes\nclick #btn_delete\nshow #result_list\nclose");
+            Assert.Contains("SERVER tmp_import_record_query [\"goods\"]", output);
+            Assert.Contains("SERVER tmp_import_record_delete [6]", output);
+            Assert.Contains("SERVER tmp_import_detail_result_delete [{\"rec_id\":1}]", output);
+            Assert.DoesNotContain("rec_id=\"1\"", HostFixture.Screen(output, "<table id=\"result_list\""));
+        }
+
+        [Fact]
+        public void ImportFieldsMapTheSheetColumnsAndRememberTheMapping()
+        {
+            var options = new object[] {
+                new Dictionary<string, object> { { "id", 1 }, { "title", "编码" } },
+                new Dictionary<string, object> { { "id", 2 }, { "title", "名称" } } };
+            var cols = new object[] {
+                new Dictionary<string, object> { { "field", 101 }, { "title", "编码" }, { "require", 1 } },
+                new Dictionary<string, object> { { "field", 102 }, { "title", "备注" }, { "require", 0 } } };
+            var args = new Dictionary<string, object> { { "type", "provider" }, { "options", options }, { "cols", cols } };
+            RunWith("ImportFieldWindow", args, "click #btn_ok");
+            // The column of the same title is taken; the other stays unmapped.
+            Assert.Equal("[{\"db\":101,\"xls\":1}]", Newtonsoft.Json.JsonConvert.SerializeObject(args["map"]));
+            // Opened again, the saved mapping is applied.
+            var again = new Dictionary<string, object> { { "type", "provider" }, { "options", options }, { "cols", cols } };
+            var output = RunWith("ImportFieldWindow", again, "show #field_list\nclose");
+            Assert.Contains("<tr rec_id=\"101\"><td data-require=\"1\">编码</td><td><button type=\"menu\" value=\"1\">", HostFixture.Screen(output, "<table id=\"field_list\""));
+        }
+
+        [Fact]
+        public void PickersAnswerTheChosenRow()
+        {
+            var expire = new Dictionary<string, object> { { "spec_id", 3 }, { "spec_no", "S1" }, { "owner_id", 1 }, { "warehouse_id", 2 }, { "position_no", "" } };
+            var output = RunWith("ExpireDateSelectWindow", expire, "dblclick \"#expire_date_list>tr[rec_id=31] td\"",
+                "reply stock_goods_expire_date_select [{`rec_id`:31,`spec_no`:`S1`,`position_no`:`A-01`,`expire_date`:`2027-01-01`}]");
+            Assert.Contains("SERVER stock_goods_expire_date_select [\"06-defect:0001-0;07-spec_id:0001-3;07-spec_no:0002-S1;08-owner_id:0001-1;12-warehouse_id:0001-2\"]", output);
+            Assert.Equal("2027-01-01", expire["expire_date"]);
+            Assert.Equal("A-01", expire["position_no"]);
+
+            var sheet = new Dictionary<string, object> { { "options", new object[] { "Sheet1", "Sheet2" } } };
+            RunWith("SelectExcelSheetWindow", sheet, "select \"#sheet_list option[value='Sheet2']\"\nclick #btn_ok");
+            Assert.Equal("Sheet2", sheet["activeSheet"]);
+
+            var provider = new Dictionary<string, object>();
+            RunWith("ProvidersSelectWindow", provider, "dblclick \"#provider_list>tr[rec_id=4] td\"",
+                "reply purchase_provider_query [{`rec_id`:4,`provider_no`:`P4`,`provider_name`:`Acme`}]");
+            Assert.Equal(4L, provider["provider_id"]);
+            Assert.Equal("Acme", provider["objectName"]);
+        }
+
+        [Fact]
+        public void AsyncTasksClearTheFailedOnesAndErrorsAreShown()
+        {
+            var output = Run("reply sys_asyn_task_query [{`rec_id`:1,`trade_no`:`T1`,`status`:`失败`}]\nopen AsynTaskWindow {`taskType`:1,`targetType`:2}\n" +
+                "yes\nclick #btn_clear\nclose\n" +
+                "open ErrorAlertWindow {`error`:`库存不足`}\nshow #error_text\nclick #confirm");
+            Assert.Equal(new[] { "SERVER sys_asyn_task_query [1,2,\"\"]", "SERVER sys_asyn_task_clear_failed [1,2]", "SERVER sys_asyn_task_query [1,2,\"\"]" }, HostFixture.Server(output));
+            Assert.Contains("<div id=\"error_text\">库存不足</div>", output);
+            Assert.Equal("CLOSE ErrorAlertWindow 1", output.Last());
+        }
+
+        [Fact]
+        public void TransferAdjustmentStocksInTheEnteredQuantities()
+        {
+            var output = Run("reply other_out_order_cur_select {`stockout_no`:`CK1`,`warehouse_id`:1,`owner_id`:1}\n" +
+                "reply stock_other_out_detail_get [{`rec_id`:21,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:5,`spec_id`:3},{`rec_id`:22,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:2,`spec_id`:4}]\n" +
+                "open TransferAdjustWindow {`otherStockoutId`:9}\n" +
+                "set \"#other_out_detail_list>tr[rec_id=21] [field=in_num]\" 4\nclick #btn_save");
+            // Only the row with a quantity goes in.
+            Assert.Contains("SERVER sys_import_tmp [\"[[21,\\\"07-spec_no:0002-S1;10-goods_name:0003-Tea;03-num:0001-5;06-in_num:0001-4;07-spec_id:0001-3\\\",0]]\"]", output);
+            Assert.Contains("SERVER stock_other_in_order_insert [\"11-stockout_no:0003-CK1;12-warehouse_id:0001-1;08-owner_id:0001-1;12-logistics_no:0000-;06-remark:0004-调拨纠错\",1]", output);
+            Assert.Equal("CLOSE TransferAdjustWindow 1", output.Last());
+        }
+
+        // ---- the rules these screens rest on ----
+
+        [Fact]
+        public void ExcelImportNeedsAHeaderAColumnAndKeepsValuesUpTo500Characters()
+        {
+            var empty = Csv("\n\n");
+            var longValue = Csv("no\nA1\n" + new string('x', 501) + "\nA3\n");
+            var output = Run("open ExcelColumnImportWindow {`column_name`:`单号`}\n" +
+                "click #btn_import_excel\n" +
+                "file " + empty + "\nclick #btn_import_excel\n" +
+                "file " + longValue + "\nclick #btn_import_excel\nclick #btn_confirm\nclose\n" +
+                "file " + longValue + "\nclick #btn_import_excel\nselect \"#selector option[value='1']\"\nclick #btn_confirm\nshow #src_tids\nclose");
+            File.Delete(empty);
+            File.Delete(longValue);
+            // No file chosen: nothing happens.
+            Assert.Equal("OPEN ExcelColumnImportWindow", output[0]);
+            Assert.Equal("OPEN ExcelFieldSelectWindow", output[2]);
+            Assert.Contains("ALERT 仓储管理系统: 表头为空，请检查EXCEL格式！", output);
+            Assert.Contains("ALERT 云仓WMS: 请选择单号", output);
+            Assert.Contains("CLOSE ExcelFieldSelectWindow 2", output);
+            Assert.Contains("ALERT 仓储管理系统: 单号超过500,超过部分忽略!", output);
+            Assert.Contains("<textarea id=\"src_tids\">A1</textarea>", output);
+        }
+
+        [Fact]
+        public void TaskFormNeedsATitleAClassAndAnOrderForItsType()
+        {
+            var output = Run(Props + "open NewTaskWindow {}\nclick #btn_save\nset #edt_title 少件\nclick #btn_save\n" +
+                "set \"[field=class_id]\" 1\nset \"[field=order_type]\" 2\nclick #btn_save\n" +
+                "set \"[field=order_type]\" 0\nclick #btn_order_no\nclick #btn_object_name\nclose");
+            Assert.Contains("ALERT 仓储管理系统: 事务标题不能为空", output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择事务类别", output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择关联单据", output);
+            Assert.Contains("ALERT 仓储管理系统: 请先选择关联业务", output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择关联对象", output);
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER oa_task_edit"));
+        }
+    }
+}
