@@ -103,7 +103,7 @@ namespace Host
             var lines = new List<string>();
             if (header != null)
                 lines.Add(Csv(header.Children.Select(c => c.TextContent.Trim())));
-            var body = rows.Where(r => r != header && !r.HasAttribute("hidden")).ToList();
+            var body = rows.Where(r => r.Children.Any(c => c.LocalName == "td") && !r.HasAttribute("hidden")).ToList();
             lines.AddRange(body.Select(r => Csv(r.Children.Select(c => c.TextContent.Trim()))));
             var file = Next() ?? Path.Combine(Path.GetTempPath(), "wms-export-" + Guid.NewGuid().ToString("N") + ".csv");
             File.WriteAllLines(file, lines, Encoding.UTF8);

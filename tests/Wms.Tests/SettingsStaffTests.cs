@@ -172,6 +172,35 @@ namespace Wms.Tests
             Assert.Equal("CLOSE AccountBatchEditWindow 1", output.Last());
         }
 
+        [Fact]
+        public void RecycleBinsRestoreEmployeesAndDepartments()
+        {
+            var output = Run("open EmployeeManageWindow\n" +
+                "reply hr_employee_query [{`rec_id`:6,`employee_no`:`E6`,`fullname`:`Cy`}]\nclick #btn_deleted\n" +
+                "select #employee_table_detail>tr[rec_id=6]\nyes\nreply hr_employee_restore [{`employee_no`:`E6`,`reason`:`编号重复`}]\nclick #btn_restore\nclose\nclose\n" +
+                "reply hr_department_query [{`rec_id`:3,`department_name`:`旧部门`}]\nclick #btn_department_deleted\n" +
+                "select #department_table_detail>tr[rec_id=3]\nyes\nclick #btn_restore\nclose\nclose");
+            Assert.Contains("SERVER hr_employee_query [\"\",1]", output);
+            Assert.Contains("SERVER hr_employee_restore []", output);
+            // What could not be restored is listed.
+            Assert.Contains("TITLE 恢复失败列表", output);
+            Assert.Contains("SERVER hr_department_query [\"\",1]", output);
+            Assert.Equal(new[] { "SERVER sys_import_tmp [\"[3]\"]", "SERVER hr_department_restore []" },
+                HostFixture.Server(output).SkipWhile(l => l != "SERVER sys_import_tmp [\"[3]\"]").Take(2));
+        }
+
+        [Fact]
+        public void SecurityCenterTurnsOnASafeguardAndSearchesTheDataMonitor()
+        {
+            var output = Run("reply sys_setting_get {`value`:`0`}\nreply sys_setting_get {`value`:`1`}\nopen SecurityCenterWindow\nshow #mark\nclick #btn_open\n" +
+                "select \"#login_tabs .strip > [panel=employee_data_monitor]\"\nset \"#search_condition edit\" amy\nclick #btn_search\nclose");
+            // One safeguard off of two: 90 points.
+            Assert.EndsWith(">90</span>", HostFixture.Screen(output, "<span id=\"mark\""));
+            Assert.Contains("SERVER sys_setting_set [\"login_enable_ip_control\",1,\"system\",0,0]", output);
+            Assert.Contains(output, l => l.StartsWith("BROWSE http://") && l.EndsWith("&&type=2"));
+            Assert.Contains("SERVER cfg_login_employee_data_monitor_query [\"08-fullname:0003-amy\"]", output);
+        }
+
         // ---- the rules these screens rest on ----
 
         [Fact]

@@ -224,6 +224,48 @@ namespace Wms.Tests
             Assert.Equal("CLOSE TransferAdjustWindow 1", output.Last());
         }
 
+        [Fact]
+        public void TasksChangeTheirFlagAndClassAndAreFilteredByPastedNumbers()
+        {
+            var output = Run(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\nyes\n" + Tasks + "set #task_flag 1\n" +
+                "select #task_list>tr[rec_id=12]\nyes\nmenu \"#mnu_chg_class li[value='2']\"\n" +
+                "click #btn_search_by_trade_nos\nset #src_tids T1\nclick #btn_save\nclose");
+            Assert.Equal(new[] { "SERVER sys_import_tmp [\"[11]\"]", "SERVER oa_task_change_flag [1]" },
+                HostFixture.Server(output).SkipWhile(l => !l.StartsWith("SERVER sys_import_tmp")).Take(2));
+            Assert.Contains("SERVER oa_task_chg_class [\"12\",2]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[\\\"T1\\\"]\"]", output);
+            Assert.Contains("SERVER oa_task_sales_query [\"14-more_trade_nos:0001-1\"]", output);
+        }
+
+        [Fact]
+        public void SnCodesChangeFlagAndAreFrozenWithAReasonAndUnfrozen()
+        {
+            const string sn = "reply stock_goods_sn_query [{`rec_id`:8,`sn`:`SN8`,`status`:20,`warehouse_id`:1,`spec_id`:3,`owner_id`:1}]\n";
+            var output = Run(sn + "open SNManageWindow\nselect #stock_goods_sn_list>tr[rec_id=8]\n" +
+                "select \"#bottom_tabs .strip > [panel=goods_position_stock]\"\n" +
+                "yes\nmenu \"#mnu_chg_flag li[value='1']\"\n" +
+                "reply cfg_oper_reason_get_by_class [{`id`:3,`title`:`质检`}]\nmenu #mnu_freeze\nselect \"#sel_item option[value='3']\"\nclick #btn_save\n" +
+                "yes\nmenu #mnu_unfreeze\nclose");
+            Assert.Contains("SERVER stock_spec_get_position_stock [3,1,1]", output);
+            Assert.Contains("SERVER stock_sn_change_flag [1,\"8\"]", output);
+            Assert.Contains("SERVER cfg_oper_reason_get_by_class [12]", output);
+            Assert.Contains("SERVER stock_sn_freeze_unfreeze [3,\"8\"]", output);
+            // A reason of 0 unfreezes.
+            Assert.Contains("SERVER stock_sn_freeze_unfreeze [0,\"8\"]", output);
+            Assert.Equal(3, output.Count(l => l == "SERVER stock_goods_sn_cur_select []"));
+        }
+
+        [Fact]
+        public void CommonDetailExportsItsList()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "wms-detail-" + System.Guid.NewGuid().ToString("N") + ".csv");
+            var args = new Dictionary<string, object> { { "ids", "1,2" }, { "type", 1 }, { "title", "申通" }, { "sqls", new Dictionary<int, string> { { 0, "sto_waybill_query" } } } };
+            var output = RunWith("CommonDetailWindow", args, "file " + file + "\nclick #btn_export\nclose", "reply sto_waybill_query [{`rec_id`:1,`logistics_no`:`L1`}]");
+            Assert.Contains("SERVER sto_waybill_query [\"1,2\"]", output);
+            Assert.Contains("EXPORT " + file + " 1", output);
+            File.Delete(file);
+        }
+
         // ---- the rules these screens rest on ----
 
         [Fact]
@@ -246,6 +288,27 @@ namespace Wms.Tests
             Assert.Contains("CLOSE ExcelFieldSelectWindow 2", output);
             Assert.Contains("ALERT 仓储管理系统: 单号超过500,超过部分忽略!", output);
             Assert.Contains("<textarea id=\"src_tids\">A1</textarea>", output);
+        }
+
+        [Fact]
+        public void TaskImagesMustBeHttpPicturesAndAreUploadedFromAFile()
+        {
+            var image = Csv("x");
+            var output = Run(Props + "open NewTaskWindow {}\n" +
+                "click #btn_add_image\nset #content1 http:/\nclick #btn_ok\n" +
+                "click #btn_add_image\nset #content1 ftp://img/x.jpg\nclick #btn_ok\n" +
+                "click #btn_add_image\nset #content1 http://img/x.gif\nclick #btn_ok\n" +
+                "click #btn_add_image\nset #content1 https://img/x.jpeg\nclick #btn_ok\n" +
+                "click #btn_upload_image\nfile " + image + "\nclick #btn_upload_image\nshow #image_area\nclose");
+            File.Delete(image);
+            Assert.Contains("ALERT 仓储管理系统: 格式不正确", output);
+            Assert.Contains("ALERT 仓储管理系统: URL只支持HTTP或HTTPS", output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择'jpg,png,bmp,jpeg'类型文档！", output);
+            // A cancelled upload adds nothing; the chosen file is uploaded.
+            Assert.Single(output, l => l == "ALERT 仓储管理系统: 上传成功");
+            var area = HostFixture.Screen(output, "<div id=\"image_area\"");
+            Assert.Contains("<picture src_url=\"https://img/x.jpeg\" sign=\"1\">", area);
+            Assert.Contains("<picture src_url=\"" + new System.Uri(image).AbsoluteUri + "\" sign=\"2\">", area);
         }
 
         [Fact]
