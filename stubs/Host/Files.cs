@@ -20,6 +20,11 @@ namespace Host
         [return: MarshalAs(UnmanagedType.I1)] delegate bool ExportFn(IntPtr self, IntPtr selector, [MarshalAs(UnmanagedType.I1)] bool fromUI);
         delegate void SetCfgFn(IntPtr name, IntPtr value);
         [return: MarshalAs(UnmanagedType.I1)] delegate bool ExportSqlFn(IntPtr self, IntPtr sql, [MarshalAs(UnmanagedType.I1)] bool selectField, IntPtr p0, IntPtr p1, IntPtr p2, IntPtr p3);
+        [return: MarshalAs(UnmanagedType.I1)] delegate bool DirFn(IntPtr dir);
+        delegate IntPtr NoArgFn();
+
+        // The folder where the host keeps the goods images it downloads.
+        static string imageDir = Path.Combine(Path.GetTempPath(), "wms-images");
 
         static readonly Queue<string> answers = new Queue<string>();
 
@@ -78,6 +83,24 @@ namespace Host
                 Shell.Print("EXPORT " + file + " " + rs.Count);
                 return true;
             }));
+            Native.Icall("RaldeRix.Service.ImageService::GetImageDir", new NoArgFn(() => Native.Ptr(imageDir)));
+            Native.Icall("RaldeRix.Service.ImageService::SetImageDir", new DirFn(dir =>
+            {
+                // Taken when the folder can be made and written to.
+                try
+                {
+                    Directory.CreateDirectory(S(dir));
+                    var probe = Path.Combine(S(dir), ".wms-probe");
+                    File.WriteAllText(probe, "");
+                    File.Delete(probe);
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+                imageDir = S(dir);
+                return true;
+            }));
             Native.Icall("RaldeRix.Model.Cache::SetCfg", new SetCfgFn((name, value) => Settings[S(name)] = S(value)));
         }
 
@@ -86,7 +109,7 @@ namespace Host
         /// </summary>
         static bool Export(Window window, string selector)
         {
-            // The call is still noted as before (HOST), then the export's result is printed.
+            // The host service asked (as the stand-in noted it before it wrote the file).
             Shell.Print("HOST Htmlayout.Window::ExportListView");
             var table = Dom.Get(Dom.FindFirst(Shell.H(window), selector));
             if (table == null)
@@ -96,7 +119,7 @@ namespace Host
             var lines = new List<string>();
             if (header != null)
                 lines.Add(Csv(header.Children.Select(Cell)));
-            var body = rows.Where(r => r != header && !r.HasAttribute("hidden")).ToList();
+            var body = rows.Where(r => r.Children.Any(c => c.LocalName == "td") && !r.HasAttribute("hidden")).ToList();
             lines.AddRange(body.Select(r => Csv(r.Children.Select(Cell))));
             var file = Next() ?? Path.Combine(Path.GetTempPath(), "wms-export-" + Guid.NewGuid().ToString("N") + ".csv");
             File.WriteAllLines(file, lines, Encoding.UTF8);
