@@ -18,11 +18,11 @@ namespace RaldeRix.Control
             // and item 1 its visible text.
             foreach (object[] element in (List<object>)args["options"])
             {
-                // The first entry's text is parsed into firstValue; later entries cannot replace
-                // it unless that parse yields 0.
+                // The first entry's value (its column) becomes firstValue; later entries cannot
+                // replace it unless that value is 0.
                 if (firstValue == 0)
                 {
-                    firstValue = element[1].ToInteger();
+                    firstValue = element[0].ToInteger();
                 }
                 optiongroup.Append(new Element("option", element[1]).SetAttr("value", element[0]));
             }
