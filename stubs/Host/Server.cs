@@ -117,8 +117,18 @@ namespace Host
         static SqliteCommand Command(string sql, object[] ps)
         {
             var cmd = new SqliteCommand(sql, local);
+            // Named placeholders (":city_id") take the arguments in the order they first appear.
+            var names = System.Text.RegularExpressions.Regex.Matches(sql, @"(?<![:\w])[:@$][A-Za-z_]\w*").Cast<System.Text.RegularExpressions.Match>()
+                .Select(m => m.Value).Distinct().ToList();
+            int i = 0;
             foreach (var p in ps ?? new object[0])
-                cmd.Parameters.Add(new SqliteParameter { Value = p ?? DBNull.Value });
+            {
+                var parameter = new SqliteParameter { Value = p ?? DBNull.Value };
+                if (i < names.Count)
+                    parameter.ParameterName = names[i];
+                i++;
+                cmd.Parameters.Add(parameter);
+            }
             return cmd;
         }
 
