@@ -196,12 +196,12 @@ namespace RaldeRix.Control
             }, "tr:not(.header):checked");
 
             //是否删除了与虚拟货主编号一致的实体货主
-            if (errorFlag && args.ContainsKey("owner_id"))
+            if (errorFlag && args.ContainsKey("virtual_owner_id"))
             {
                 Alert("必须保留与虚拟货主编号一致的实体货主", false, "云仓WMS");
                 // Rebinding from the database restores every row this click marked, so the list
                 // goes back to its saved state.
-                Q("#owner_list").DbBind("sys_virtual_owner_relationship_get", args["owner_id"].ToInteger());
+                Q("#owner_list").DbBind("sys_virtual_owner_relationship_get", args["virtual_owner_id"].ToInteger());
             }
             else
             {

@@ -29,6 +29,9 @@ namespace Host
             {
                 switch (method)
                 {
+                    case "bind_list" when e.LocalName == "menu":
+                        BindMenu(e, (string)ps[0], ps.Skip(1).ToArray());
+                        return null;
                     case "bind":
                     case "bind2":
                     case "page_bind":
@@ -46,7 +49,10 @@ namespace Host
                             return null;
                         if (ps.Length > 0)
                             source.Args = ps;
-                        Bind(e, source);
+                        if (e.LocalName == "menu")
+                            BindMenu(e, source.Command, source.Args);
+                        else
+                            Bind(e, source);
                         return null;
                     case "bind_select":
                     case "bind_tree":
@@ -156,6 +162,30 @@ namespace Host
                 e.AppendChild(tr);
                 foreach (var edit in edits)
                     Dom.SetValue(Dom.Handle(edit.Key), edit.Value);
+            }
+        }
+
+        /// <summary>
+        /// A menu's items from a command's rows: one li a row, the first column its value, a
+        /// span[field] a column its text.
+        /// </summary>
+        static void BindMenu(IElement e, string command, object[] args)
+        {
+            sources[e] = new Source { Command = command, Args = args };
+            foreach (var li in e.Children.Where(c => c.LocalName == "li").ToList())
+                li.Remove();
+            foreach (var row in Server.Rows(Server.Remote, null, command, args))
+            {
+                var li = e.Owner.CreateElement("li");
+                li.SetAttribute("value", Convert.ToString(row.Values.Take(row.Count).FirstOrDefault()));
+                foreach (var key in row.Keys.ToList())
+                {
+                    var span = e.Owner.CreateElement("span");
+                    span.SetAttribute("field", key);
+                    span.TextContent = Convert.ToString(row[key]);
+                    li.AppendChild(span);
+                }
+                e.AppendChild(li);
             }
         }
 

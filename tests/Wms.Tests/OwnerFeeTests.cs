@@ -75,6 +75,19 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void VirtualOwnerKeepsTheOwnerOfItsOwnNumber()
+        {
+            const string Related = "reply sys_virtual_owner_relationship_get [{`rec_id`:1,`owner_no`:`VO1`,`short_name`:`Self`},{`rec_id`:2,`owner_no`:`O2`,`short_name`:`Two`}]";
+            var output = Run("reply sys_virtual_owner_get {`owner_id`:3,`virtual_owner_no`:`VO1`,`name`:`Group`}", Related,
+                "open VirtualOwnerEditWindow {`virtual_owner_id`:9}", "select #owner_list > tr[rec_id=1]", "no", "click #btn_del_owner",
+                Related, "click #btn_del_owner", "select #owner_list > tr[rec_id=2]", "click #btn_del_owner", "show #owner_list", "close");
+            Clean(output);
+            Assert.Equal(new[] { "ALERT 云仓WMS: 必须保留与虚拟货主编号一致的实体货主" }, Alerts(output));
+            Assert.Equal(2, output.Count(l => l == "SERVER sys_virtual_owner_relationship_get [9]"));
+            Assert.Contains("<tr rec_id=\"2\" deleted=\"\" state=\"current\">", HostFixture.Screen(output, "<table id=\"owner_list\""));
+        }
+
+        [Fact]
         public void OwnerPickerSingleChoiceHandsBackTheOwner()
         {
             var output = Run(Owners, "open OwnerSelectWindow {}", "dblclick #owner_list > tr[rec_id=2]");

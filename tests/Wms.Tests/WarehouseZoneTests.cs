@@ -235,6 +235,20 @@ namespace Wms.Tests
             Assert.DoesNotContain(output, l => l.StartsWith("SERVER cfg_warehouse_zone_update"));
         }
 
+        [Fact]
+        public void PositionTypeOfTheCheckedPositionsIsChangedFromTheMenu()
+        {
+            var output = Run("reply cfg_warehouse_position_type [{`rec_id`:1,`name`:`Pick`},{`rec_id`:2,`name`:`Store`}]", Zones, "open ZonePositionMgrWindow",
+                "menu \"#mnu_position_type > li[value='2']\"", Positions, "select #zone_list > tr[rec_id=4]",
+                "select #position_list > tr[rec_id=12]", "no", "menu \"#mnu_position_type > li[value='2']\"",
+                Positions, "menu \"#mnu_position_type > li[value='2']\"", "close");
+            Clean(output);
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择要修改的货位" }, Alerts(output));
+            Assert.Single(output, l => l == "SERVER sys_import_tmp [\"[12]\"]");
+            Assert.Contains("SERVER cfg_warehouse_position_type_change [2]", output);
+            Assert.Equal(2, output.Count(l => l.StartsWith("SERVER cfg_warehouse_position_query")));
+        }
+
         // ---- position groups ----
 
         [Fact]
