@@ -81,7 +81,7 @@ namespace RaldeRix.Control
             var rowCount = theapp.ActiveSheet.UsedRange.Rows.Count;
             var columnCount = theapp.ActiveSheet.UsedRange.Columns.Count;
             dynamic theshell = theapp.Cells;
-            List<Dictionary<int, string>> options = new List<Dictionary<int, string>>();
+            List<object> options = new List<object>();
             //import excel title
             int column=1;
             while (column <= columnCount)
@@ -89,10 +89,9 @@ namespace RaldeRix.Control
                 var cell = theshell.Item[1, column];
                 if (cell != null && cell.Value != null)
                 {
-                    // Each option is a pair of 1-based column index and header value, keyed 0 and 1
-                    // as ExcelFieldSelectWindow reads them. Blank header cells are skipped, so
-                    // indices can have gaps.
-                    options.Add(new Dictionary<int, string> { { 0, column.ToString() }, { 1, cell.Value.ToString() } });
+                    // Each option is a pair of 1-based column index and header value. Blank header
+                    // cells are skipped, so indices can have gaps.
+                    options.Add(new object[]{column,cell.Value});
                 }
                 column++;
             }

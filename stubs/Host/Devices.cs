@@ -19,6 +19,7 @@ namespace Host
         {
             Native.Icall("RaldeRix.Service.ElectronicScale::Advise", new AdviseFn((hwnd, cb) =>
             {
+                Shell.Print("HOST RaldeRix.Service.ElectronicScale::Advise");
                 scales[hwnd] = (Action<int>)Native.Obj(cb);
                 return true;
             }));

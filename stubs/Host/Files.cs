@@ -52,7 +52,12 @@ namespace Host
 
         public static void Register()
         {
-            Native.Icall("CommonUtil.Utils::GetOpenFile", new OpenFileFn((hwnd, filter) => Native.Ptr(Next())));
+            Native.Icall("CommonUtil.Utils::GetOpenFile", new OpenFileFn((hwnd, filter) =>
+            {
+                var file = Next();
+                Shell.Print("FILE " + (file ?? "(cancelled)"));
+                return Native.Ptr(file);
+            }));
             Native.Icall("CommonUtil.Utils::ImageUpload", new HwndFn(hwnd =>
             {
                 var path = Next();
@@ -191,6 +196,7 @@ namespace Host
         public void Quit()
         {
             Cells_ = new List<List<string>>();
+            Shell.Print("EXCEL QUIT");
         }
     }
 
@@ -202,6 +208,7 @@ namespace Host
         public void Open(string filename, int updateLinks, bool readOnly)
         {
             app.Cells_ = Files.ReadCsv(filename);
+            Shell.Print("EXCEL OPEN " + filename + " " + app.Cells_.Count);
         }
     }
 

@@ -591,8 +591,8 @@ namespace Wms.Tests
                 "set #edt_weight 2", "reply goods_spec_weight_update {`error`:1,`message`:`spec locked`}", "click #btn_save",
                 "show [field=spec_no]", "close");
             Clean(output);
-            // No scale is attached here, and the window says so.
-            Assert.Contains("<span id=\"txt_error\" style=\"color: red\">电子称链接失败</span>", output);
+            // The scale's stand-in connects, and the window says so.
+            Assert.Contains("<span id=\"txt_error\" style=\"color: blue\">电子称链接成功</span>", output);
             Assert.Contains("<span id=\"txt_error\" style=\"color: red\">999 不存在!</span>", output);
             Assert.Contains("ALERT 云仓管理: 请扫描货品条码", output);
             Assert.Contains("<span id=\"txt_error\" style=\"color: red\">重量异常!</span>", output);

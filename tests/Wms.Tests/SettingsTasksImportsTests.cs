@@ -280,9 +280,10 @@ namespace Wms.Tests
                 "file " + longValue + "\nclick #btn_import_excel\nselect \"#selector option[value='1']\"\nclick #btn_confirm\nshow #src_tids\nclose");
             File.Delete(empty);
             File.Delete(longValue);
-            // No file chosen: nothing happens.
-            Assert.Equal("OPEN ExcelColumnImportWindow", output[0]);
-            Assert.Equal("OPEN ExcelFieldSelectWindow", output[2]);
+            // No file chosen: nothing happens (the host's own FILE and EXCEL lines aside).
+            var shown = output.Where(l => !l.StartsWith("FILE") && !l.StartsWith("EXCEL")).ToArray();
+            Assert.Equal("OPEN ExcelColumnImportWindow", shown[0]);
+            Assert.Equal("OPEN ExcelFieldSelectWindow", shown[2]);
             Assert.Contains("ALERT 仓储管理系统: 表头为空，请检查EXCEL格式！", output);
             Assert.Contains("ALERT 云仓WMS: 请选择单号", output);
             Assert.Contains("CLOSE ExcelFieldSelectWindow 2", output);
