@@ -183,6 +183,13 @@ namespace Host
             {
                 while (ex is TargetInvocationException && ex.InnerException != null)
                     ex = ex.InnerException;
+                // The native host handed an exception that escaped a handler to the window's
+                // ShowException; an AlertException (or PrintException) is a message to show.
+                if ((ex.GetType().Name == "AlertException" || ex.GetType().Name == "PrintException") && Current != null)
+                {
+                    Current.Window.ShowException(ex);
+                    return;
+                }
                 var site = ex.TargetSite == null ? "" : " (in " + ex.TargetSite.DeclaringType?.Name + "." + ex.TargetSite.Name + ")";
                 Print("EXCEPTION " + ex.GetType().Name + ": " + ex.Message + site);
                 if (Environment.GetEnvironmentVariable("WMS_TRACE") != null)
