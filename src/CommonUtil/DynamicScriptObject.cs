@@ -13,6 +13,13 @@ namespace CommonUtil
     {
         private readonly object target;
 
+        /// <summary>
+        /// An automation object the host creates by its name ("new:Excel.Application"), or null
+        /// when it cannot be had.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public static extern object CreateObject(string progid);
+
         public DynamicScriptObject(IntPtr dispatch)
         {
             target = Marshal.GetObjectForIUnknown(dispatch);

@@ -34,6 +34,12 @@ namespace CommonUtil
         /// </summary>
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static bool OrderImageUpload(IntPtr hwnd, int type, long orderId);
+        /// <summary>
+        /// The host's open-file dialog (filter: "text|pattern;...|"); the chosen path, or null or
+        /// empty when cancelled.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string GetOpenFile(IntPtr hwnd, string filter);
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppPushHost();
     }

@@ -35,8 +35,11 @@ namespace Host
             return files.Count == 0 ? null : files.Dequeue();
         }
 
+        delegate IntPtr OpenFileFn(IntPtr hwnd, IntPtr filter);
+
         public static void Register()
         {
+            Native.Icall("CommonUtil.Utils::GetOpenFile", new OpenFileFn((hwnd, filter) => Native.Ptr(NextFile())));
             Native.Icall("Htmlayout.Window::ExportListView", new ExportListFn((self, sel, fromUI) =>
             {
                 // The call is still noted as before (HOST), then the export's result is printed.

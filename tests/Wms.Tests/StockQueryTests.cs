@@ -113,6 +113,7 @@ namespace Wms.Tests
         [InlineData("StockAbnormalPositionWindow", "stock_abnormal_position_query", "[qp=position_no]", "A1", "11-position_no:0002-A1")]
         [InlineData("StockPositionQueryWindow", "stock_position_query", "[qp=position_no]", "A1", "11-position_no:0002-A1")]
         [InlineData("StockExpireQueryWindow", "stock_expire_query", "#validity_to", "30", "09-date_from:0000-;07-date_to:0000-;11-validity_to:0002-30")]
+        [InlineData("StockPositionAdjustDetailWindow", "stock_position_adjust_detail_query", "[qp=adjust_no]", "YW1", "09-adjust_no:0003-YW1")]
         [InlineData("StockThermalStatWindow", "cfg_logistics_num_query", "[qp=logistics_id]", "3", "12-logistics_id:0001-3;10-start_date:0000-;08-end_date:0000-")]
         public void QueryScreensSearchWithTheirFilters(string window, string command, string filter, string value, string param)
         {
