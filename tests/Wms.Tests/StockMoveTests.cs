@@ -86,6 +86,26 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void ABorrowedLinePickedFromTheGoodsCountsItsBoxesByTheUnitRatio()
+        {
+            var line = "\"#in_list > tr:not(.header) [field={0}]\"";
+            var output = Run("open StockLoanWindow", "set #in_warehouse_id 1", "set #in_owner_id 3",
+                "reply goods_spec_select [{`rec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`}]", "click #btn_in_add",
+                "dblclick #goods_list > tr[rec_id=7]",
+                "reply goods_spec_get2 [{`spec_id`:7,`spec_no`:`S7`,`num`:1,`unit_ratio`:6}]", "click #btn_save",
+                "set " + string.Format(line, "num") + " 15", "show " + string.Format(line, "box_num"),
+                "set " + string.Format(line, "box_num") + " 3", "show " + string.Format(line, "num"),
+                "show #in_goods_count", "close");
+            Clean(output);
+            Assert.Contains("SERVER goods_spec_select [\"08-owner_id:0001-3\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[7,1.0]]\"]", output);
+            // 15 pieces at 6 a box are 2 whole boxes; 3 boxes are 18 pieces.
+            Assert.Contains("<input type=\"number\" field=\"box_num\" value=\"2\">", output);
+            Assert.Contains("<input type=\"number\" field=\"num\" value=\"18\">", output);
+            Assert.Contains("<span id=\"in_goods_count\">18</span>", output);
+        }
+
+        [Fact]
         public void LoanDetailsAreSearchedAndExported()
         {
             var file = Path.Combine(Path.GetTempPath(), "stock-loan-" + Guid.NewGuid().ToString("N") + ".csv");
