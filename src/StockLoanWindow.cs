@@ -832,17 +832,17 @@ namespace RaldeRix.Control
         /// <param name="pars"></param>
         private void OutAddSpecToList(ref Dictionary<String, Object> pars)
         {
-            // 选择模式类型 
-            int mode = pars["mode"].ToInteger();
+            // 选择模式类型: the picker's mode, its default 0 when none was given to it
+            int mode = pars.ContainsKey("mode") ? pars["mode"].ToInteger() : 0;
 
             var detailPars = new List<object>();
             RowSet rows = null;
-            // recIds and nums are parallel lists from the picker, and index i of one belongs to
+            // recIds and numArr are parallel lists from the picker, and index i of one belongs to
             // index i of the other. Each entry written is [rec_id, num].
             for (int i = 0; i < (pars["recIds"] as List<long>).Count; i++)
             {
                 long rec_id = (pars["recIds"] as List<long>)[i];
-                Decimal num = (pars["nums"] as List<object>)[i].ToDecimal();
+                Decimal num = (pars["numArr"] as List<object>)[i].ToDecimal();
                 detailPars.Add(new object[] { rec_id, num });
             }
             DB.Exec("sys_import_tmp", JSON.Stringify(detailPars));

@@ -106,6 +106,23 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void ALentLineIsPickedFromTheWarehouseStockWithItsAvailableNumber()
+        {
+            var output = Run("open StockLoanWindow", "set #out_warehouse_id 1", "set #out_owner_id 2",
+                "reply stock_spec_select_mode_spec [{`rec_id`:70,`spec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`}]",
+                "click #btn_out_add", "dblclick #goods_list > tr[rec_id=70]",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`num`:2,`batch_id`:0,`expire_date`:``,`position_id`:3,`defect`:0,`available_num`:5,`unit_ratio`:2}]",
+                "click #btn_save", "show #out_list", "close");
+            Clean(output);
+            // The picked stock record and its number, resolved in the picker's (default) mode 0.
+            Assert.Contains("SERVER sys_import_tmp [\"[[70,1.0]]\"]", output);
+            Assert.Contains("SERVER stock_spec_select_mode_multi [0,0]", output);
+            var lent = HostFixture.Screen(output, "<table id=\"out_list\"");
+            Assert.Contains("<td field=\"available_num\">5</td>", lent);
+            Assert.Contains("field=\"box_num\" value=\"1\"", lent);
+        }
+
+        [Fact]
         public void LoanDetailsAreSearchedAndExported()
         {
             var file = Path.Combine(Path.GetTempPath(), "stock-loan-" + Guid.NewGuid().ToString("N") + ".csv");
