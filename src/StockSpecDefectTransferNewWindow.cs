@@ -1322,12 +1322,12 @@ namespace RaldeRix.Control
                 origin_owner_id = Q("#origin_owner_id").IntegerValue;
             }
             List<object> detailParams = new List<object>();
-            // The selector returns parallel lists: recIds[i] goes with nums[i].
+            // The selector returns parallel lists: recIds[i] goes with numArr[i].
             for (int i = 0; i < ((List<long>)pars["recIds"]).Count; ++i)
             {
                 // The stock rec_id is narrowed to int for the staged tuple.
                 int v = (int)((List<long>)pars["recIds"])[i];
-                decimal n = ((List<object>)pars["nums"])[i].ToDecimal();
+                decimal n = ((List<object>)pars["numArr"])[i].ToDecimal();
                 detailParams.Add(new object[] { v, n });
             }
             DB.Exec("sys_import_tmp", JSON.Stringify(detailParams));

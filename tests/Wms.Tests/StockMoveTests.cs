@@ -238,6 +238,27 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void ANewDefectTransferTakesTheGoodsPickedFromStockAndIsInserted()
+        {
+            var output = Run("open StockSpecDefectTransferNewWindow", "set #stockspec_transfer_type 0",
+                "set #warehouse_list 1", "set #owner_list 2",
+                "reply stock_spec_select_mode_expire [{`rec_id`:70,`spec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`}]",
+                "click #btn_add_spec", "dblclick #goods_list > tr[rec_id=70]",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`num`:1,`available_num`:5,`stock_num`:5,`position_id`:3,`batch_id`:0,`expire_date`:``}]",
+                "click #btn_save",
+                "reply stock_defect_transfer_insert {`transfer_id`:15}",
+                "reply stock_defect_transfer_get {`owner_id`:2,`warehouse_id`:1,`status`:0,`transfer_type`:0,`origin_owner_id`:0,`goods_count`:1}",
+                "click #btn_save", "close");
+            Clean(output);
+            // The picker runs in expiry mode (3) and its picked record with its number is resolved so.
+            Assert.Contains("SERVER sys_import_tmp [\"[[70,1.0]]\"]", output);
+            Assert.Contains("SERVER stock_spec_select_mode_multi [3,0]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[7,\\\"07-spec_no:0002-S7;10-goods_name:0000-;15-position_out_no:0000-;14-position_in_no:0000-;08-batch_no:0000-;08-batch_id:0001-0;11-expire_date:0000-;09-stock_num:0001-5;13-available_num:0001-5;03-num:0001-1;07-box_num:0000-;06-remark:0000-;07-spec_id:0001-7;15-position_out_id:0001-3;14-position_in_id:0001-0\\\",0]]\"]", output);
+            Assert.Contains("SERVER stock_defect_transfer_insert [\"13-transfer_type:0001-0;12-warehouse_id:0001-1;08-owner_id:0001-2;15-origin_owner_id:0000-;06-remark:0000-\",false]", output);
+            Assert.Contains("SERVER stock_defect_transfer_get [15]", output);
+        }
+
+        [Fact]
         public void ADefectTransferRefusesMoreThanTheAvailableStock()
         {
             var output = Run(DefectTransfer, "reply stock_defect_transfer_detail_new_get_by_transfer_id [{`rec_id`:41,`spec_id`:7,`available_num`:2,`num`:3}]",
