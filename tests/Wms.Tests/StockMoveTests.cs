@@ -161,6 +161,21 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void ANewTransferTakesGoodsPickedFromTheSourceWarehouseAndIsInserted()
+        {
+            var output = Run("open StockTransferWindow", "set #mode 0", "set #owner_id 2", "set #from_warehouse_id 1", "set #to_warehouse_id 4",
+                "reply stock_spec_select_mode_spec [{`rec_id`:70,`spec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`}]",
+                "click #btn_add_spec", "dblclick #goods_list > tr[rec_id=70]",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`num`:1,`stock_num`:5,`position_id`:3,`batch_id`:0,`expire_date`:``,`defect`:0,`unit_ratio`:0}]",
+                "click #btn_save", "reply stock_transfer_insert {`code`:0,`transfer_id`:3}", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER stock_spec_select_mode_multi [0,1]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[7,\\\"07-spec_no:0002-S7;10-goods_name:0000-;16-from_position_no:0000-;09-stock_num:0001-5;11-to_position:0001-0;03-num:0001-1;07-box_num:0000-;06-remark:0000-;07-spec_id:0001-7;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0000-\\\",1]]\"]", output);
+            Assert.Contains("SERVER stock_transfer_insert [\"06-status:0000-;04-mode:0001-0;08-owner_id:0001-2;17-from_warehouse_id:0001-1;15-to_warehouse_id:0001-4;07-contact:0000-;05-telno:0000-;07-address:0000-;06-remark:0000-;11-transfer_no:0000-;09-is_submit:0001-0\"]", output);
+            Assert.Equal(new[] { "保存成功" }, Alerts(output));
+        }
+
+        [Fact]
         public void ATransferRefusesMoreThanTheStockAndSavesNothing()
         {
             var output = Run("reply stock_transfer_get {`status`:20,`mode`:0,`owner_id`:2,`from_warehouse_id`:1,`to_warehouse_id`:4}",
@@ -207,11 +222,17 @@ namespace Wms.Tests
         }
 
         [Fact]
-        public void ANewAdjustmentNeedsGoods()
+        public void ANewAdjustmentNeedsGoodsThenTakesThosePickedByPositionAndIsInserted()
         {
-            var output = Run("open StockPositionAdjustWindow", "click #btn_save", "close");
+            var output = Run("open StockPositionAdjustWindow", "click #btn_save", "set #owner_id 2", "set #warehouse_id 1",
+                "reply stock_spec_select_mode_position [{`rec_id`:70,`spec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`}]",
+                "click #btn_add_spec", "dblclick #goods_list > tr[rec_id=70]",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`num`:1,`available_num`:5,`position_id`:3,`batch_id`:0,`expire_date`:``,`defect`:0,`unit_ratio`:0}]",
+                "click #btn_save", "reply stock_position_adjust_insert {`code`:0,`adjust_id`:3}", "click #btn_save", "close");
             Clean(output);
-            Assert.Equal(new[] { "请选择移位货品" }, Alerts(output));
+            Assert.Equal(new[] { "请选择移位货品", "保存成功" }, Alerts(output));
+            Assert.Contains("SERVER stock_spec_select_mode_multi [1]", output);
+            Assert.Contains("SERVER stock_position_adjust_insert [\"06-status:0000-;08-owner_id:0001-2;12-warehouse_id:0001-1;04-type:0001-0;06-remark:0000-;09-adjust_no:0000-;09-is_submit:0001-0\"]", output);
         }
 
         // ---- defect transfers ----
