@@ -290,8 +290,14 @@ namespace Host
                         Guard(() => Select(h));
                     break;
                 case "menu":
-                    if ((h = Find(rest)) != IntPtr.Zero)
-                        Guard(() => Behavior(h, (uint)BehaviorEvents.MENU_ITEM_CLICK));
+                    // `menu ITEM on OWNER`: the item of the context menu opened on OWNER, which the
+                    // handler gets as the event's source (as HTMLayout gave the menu's owner).
+                    var on = rest.IndexOf(" on ", StringComparison.Ordinal);
+                    IntPtr owner = IntPtr.Zero;
+                    if (on >= 0 && (owner = Find(rest.Substring(on + 4))) == IntPtr.Zero)
+                        break;
+                    if ((h = Find(on >= 0 ? rest.Substring(0, on) : rest)) != IntPtr.Zero)
+                        Guard(() => Dispatch(h, Behavior_, (uint)BehaviorEvents.MENU_ITEM_CLICK, owner != IntPtr.Zero ? owner : h, 0));
                     break;
                 case "set":
                     var s = SplitSelector(rest);

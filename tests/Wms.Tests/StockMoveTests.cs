@@ -176,6 +176,18 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void ANoteIsAddedToATransferAndItsCountShown()
+        {
+            var output = Run("reply stock_transfer_query [{`rec_id`:8,`transfer_no`:`DB8`,`status`:20,`note_count`:0}]",
+                "open StockTransferQueryWindow", "select #order_list > tr[rec_id=8]", "click #btn_add_note",
+                "set #message check", "reply common_order_note_insert {`note_count`:1}", "click #btn_save",
+                "show #note_count", "close");
+            Clean(output);
+            Assert.Contains("SERVER common_order_note_insert [{\"type\":0,\"order_id\":8,\"message\":\"check\"}]", output);
+            Assert.Contains("<span id=\"note_count\">1</span>", output);
+        }
+
+        [Fact]
         public void ATransferRefusesMoreThanTheStockAndSavesNothing()
         {
             var output = Run("reply stock_transfer_get {`status`:20,`mode`:0,`owner_id`:2,`from_warehouse_id`:1,`to_warehouse_id`:4}",

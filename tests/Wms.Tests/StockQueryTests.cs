@@ -216,6 +216,19 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_batch_disable []", output);
         }
 
+        [Fact]
+        public void ACertificateIsDeletedFromTheImageItsMenuWasOpenedOn()
+        {
+            var output = Run("reply goods_batch_query [{`rec_id`:5,`batch_no`:`GB5`}]", "open StockGoodsBatchQueryWindow",
+                "reply stock_order_correlate_img_get [{`rec_id`:11,`img_url`:`u`,`remark`:`cert`}]",
+                "select #batch_list > tr[rec_id=5]", "menu #mnu_pic_delete on #picture_panel picture[rec_id=11]", "close");
+            Clean(output);
+            Assert.Contains("CONFIRM 确定删除此批次合格证吗？ -> yes", output);
+            Assert.Contains("SERVER stock_order_correlate_img_delete [11]", output);
+            Assert.Equal(2, output.Count(l => l == "SERVER stock_order_correlate_img_get [5,0]"));
+            Assert.Equal(new[] { "删除成功" }, Alerts(output));
+        }
+
         // ---- corrections ----
 
         const string CorrectionRows = "reply stock_correction_query [{`rec_id`:4,`correction_no`:`JC4`,`owner_id`:2},{`rec_id`:5,`correction_no`:`JC5`,`owner_id`:3}]";
@@ -258,6 +271,18 @@ namespace Wms.Tests
             Assert.Contains("SERVER stock_crorrection_info_get [{\"owner_id\":2,\"spec_id\":7,\"position_id\":3}]", output);
             Assert.Contains("SERVER stock_spec_detail_correction [\"08-owner_id:0001-2;07-spec_id:0001-7;11-position_id:0001-3;07-new_num:0001-2;15-new_expire_date:0010-2027-06-01;12-new_batch_no:0000-;19-new_production_date:0010-2026-12-01;13-validity_days:0001-0;06-remark:0000-\"]", output);
             Assert.Contains("CLOSE StockCorrectionWindow 1", output);
+        }
+
+        [Fact]
+        public void ACorrectionTakesItsNewBatchFromTheOwnersBatches()
+        {
+            var output = Run("reply stock_crorrection_info_get {`spec_no`:`S1`,`expire_date`:`2027-01-01`,`available_num`:5}",
+                "open StockCorrectionWindow {`owner_id`:2,`spec_id`:7}",
+                "reply stock_goods_batch_select [{`rec_id`:3,`batch_no`:`B3`}]", "click #btn_sel_batch",
+                "dblclick #batch_list > tr[rec_id=3]", "show [field=new_batch_no]", "close");
+            Clean(output);
+            Assert.Contains("OPEN BatchSelectWindow", output);
+            Assert.Contains("<input field=\"new_batch_no\" value=\"B3\">", output);
         }
 
         // ---- expiry ----
