@@ -17,7 +17,7 @@ namespace RaldeRix.Control
     {
         protected override void OnLoad()
         {
-            bool warehouse_auto_task = Config.Get("warehouse_auto_task", false);
+            bool warehouse_auto_task = Cache.Config.Get("warehouse_auto_task", false);
             if (!warehouse_auto_task)
             {
                 // Elements marked with warehouse_auto_task are hidden unless the config flag is
