@@ -11,10 +11,12 @@ namespace Host
     {
         delegate IntPtr PtrFn();
         delegate IntPtr HwndToStrFn(IntPtr hwnd);
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I1)] delegate bool StrToBoolFn(IntPtr s);
 
         public static void Register()
         {
             Native.Icall("CommonUtil.VideoUtils::GetCurPath", new PtrFn(() => Native.Ptr(AppDomain.CurrentDomain.BaseDirectory)));
+            Native.Icall("CommonUtil.Utils::ExistsFile", new StrToBoolFn(path => System.IO.File.Exists((string)Native.Obj(path))));
             Native.Icall("CommonUtil.VideoUtils::VideoGetSavePath", new HwndToStrFn(hwnd =>
             {
                 Shell.Print("HOST CommonUtil.VideoUtils::VideoGetSavePath");
