@@ -1,7 +1,7 @@
 // Part of the stand-in host: what the native program did with files for the screens (HOST.md,
 // last section). File dialogs are answered from the typed command `file PATH`; list exports
 // write the rows as CSV, header first, to the file given (else a temporary one) and print
-// `EXPORT <file> <rows>`.
+// `EXPORT <file> <rows>` after the HOST line that names the service.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,6 +28,7 @@ namespace Host
             Native.Icall("CommonUtil.Utils::GetOpenFile", new OpenFileFn((hwnd, filter) => Native.Ptr(Files.Count > 0 ? Files.Dequeue() : null)));
             Native.Icall("Htmlayout.Window::ExportListView", new ExportListFn((self, sel, fromUI) =>
             {
+                Shell.Print("HOST Htmlayout.Window::ExportListView");
                 var table = Dom.Get(Dom.FindFirst(Shell.H((Window)Native.Obj(self)), S(sel)));
                 if (table == null)
                     return false;
@@ -37,6 +38,7 @@ namespace Host
             }));
             Native.Icall("Htmlayout.Window::ExportBySQL", new ExportSqlFn((self, sql, selectField, p0, p1, p2, p3) =>
             {
+                Shell.Print("HOST Htmlayout.Window::ExportBySQL");
                 var ps = new[] { p0, p1, p2, p3 }.Select(Native.Obj).Where(p => p != null).ToArray();
                 var rows = Server.Rows(Server.Remote, null, S(sql), ps);
                 var lines = new List<IEnumerable<string>>();
