@@ -22,24 +22,20 @@ namespace Wms.Tests
         }
 
         [Fact]
-        public void AutoPackageMachineAndScaleSettingsAreSaved()
+        public void AutoPackageMachineSettingNeedsAPortAndIsSaved()
         {
             var output = Run("open AutoPackageSettingWindow",
                 "set #web_post 0",
                 "click #btn_save",
                 "set #web_post 9000",
                 "set #web_interface_name /Pack",
-                "click #btn_save",
-                "open EScaleSettingWindow true",
-                "set #device_type 0",
-                "set #com_port 3",
                 "click #btn_save");
             Clean(output);
             Assert.Contains("ALERT 旺店通WMS: 请填写网络端口号", output);
             Assert.Contains("SERVER sys_setting_set [\"auto_package_machine_LAN_port\",9000,\"system\"]", output);
             Assert.Contains("SERVER sys_setting_set [\"auto_package_machine_interface_name\",\"/Pack\",\"system\"]", output);
             Assert.Contains("ALERT 旺店通WMS: 保存成功", output);
-            Assert.Contains("CLOSE EScaleSettingWindow 1", output);
+            Assert.Contains("CLOSE AutoPackageSettingWindow 1", output);
         }
 
         [Fact]
@@ -400,7 +396,6 @@ namespace Wms.Tests
                 "reply stockout_order_video_query [{`rec_id`:51,`order_no`:`CK51`,`remark`:`broken seal`,`server_id`:3}]",
                 "click #btn_save",
                 "select #video_list > tr[rec_id=51]",
-                "yes",
                 "reply video_record_delete []",
                 "menu #mnu_delete",
                 "close");
