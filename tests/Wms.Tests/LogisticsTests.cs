@@ -512,5 +512,71 @@ namespace Wms.Tests
             Assert.Contains("SERVER cfg_forbidden_logistics_policy_update [\"11-policy_name:0006-Remote;11-is_disabled:0001-0;14-logistics_type:0001-4;13-warehouse_ids:0003-1,2;03-pcd:0005-1#2#3;04-type:0001-1;09-reason_id:0001-8\",0]", output);
             Assert.Contains("SERVER cfg_forbidden_logistics_policy_update [\"11-policy_name:0006-Remote;11-is_disabled:0001-0;14-logistics_type:0001-4;13-warehouse_ids:0001-1;03-pcd:0003-1#2;04-type:0001-1;09-reason_id:0001-8\",6]", output);
         }
+
+        [Fact]
+        public void StockoutFeePoliciesShowTheirStepsOrFormulaDisableAndExport()
+        {
+            var output = Run("reply owner_stockout_query [{`rec_id`:4,`policy_name`:`Per weight`,`charging_type`:0},{`rec_id`:5,`policy_name`:`Formula`,`charging_type`:4,`formula`:`a+b`}]",
+                "open StockoutOwnerPolicyWindow {}",
+                "reply owner_stockout_policy_detail [{`weight`:1,`price`:3},{`weight`:5,`price`:9}]",
+                "select #owner_stockout_list > tr[rec_id=4]",
+                "show #bottom_tabs",
+                "select #owner_stockout_list > tr[rec_id=5]",
+                "show #bottom_tabs",
+                "reply owner_stockout_query [{`rec_id`:4,`policy_name`:`Per weight`,`charging_type`:0}]",
+                "click #btn_disable_policy",
+                "file /tmp/stockout_policy.csv",
+                "click #btn_export",
+                "close");
+            Clean(output);
+            Assert.Contains("SERVER owner_stockout_policy_detail [4]", output);
+            // A weight policy lists its steps; a formula policy shows its formula instead.
+            Assert.Contains(output, l => l.Contains("<input field=\"weight\" value=\"5\"> 价格 <input field=\"price\" value=\"9\">"));
+            Assert.Contains(output, l => l.Contains("公式：a+b"));
+            Assert.Contains("CONFIRM 是否确认停用选中的策略 -> yes", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[5]\"]", output);
+            Assert.Contains("SERVER owner_stockout_policy_disable []", output);
+            Assert.Contains("ALERT 仓储管理系统: 停用策略成功", output);
+            Assert.Contains("EXPORT /tmp/stockout_policy.csv 1", output);
+        }
+
+        [Fact]
+        public void FeeStepsMustBeFilledInOrderEndAtZeroAndGrow()
+        {
+            var output = Run("reply cfg_logistics_fee_get {`logistics_id`:1,`first_weight`:1,`first_price`:10,`weight_step1`:0,`unit_step1`:1,`price_step1`:2,`weight_step2`:0,`unit_step2`:0,`price_step2`:0,`weight_step3`:0,`unit_step3`:0,`price_step3`:0,`weight_step4`:0,`unit_step4`:0,`price_step4`:0}",
+                "open LogisticsFeeWindow {`rec_id`:9}",
+                "set [field=weight_step1] 3",
+                "set [field=weight_step2]",
+                "click #btn_save",
+                "set [field=weight_step2] 5",
+                "set [field=unit_step2] 1",
+                "set [field=price_step2] 2",
+                "set [field=weight_step3] 7",
+                "set [field=unit_step3] 1",
+                "set [field=price_step3] 2",
+                "set [field=weight_step4] 9",
+                "set [field=unit_step4] 1",
+                "set [field=price_step4] 2",
+                "click #btn_save",
+                "set [field=weight_step4] 0",
+                "set [field=price_step4] 0",
+                "click #btn_save",
+                "set [field=price_step4] 2",
+                "set [field=first_price] 0",
+                "click #btn_save",
+                "set [field=first_price] 10",
+                "set [field=first_weight] 4",
+                "click #btn_save",
+                "set [field=first_weight] 1",
+                "click #btn_save");
+            Clean(output);
+            // A blank step, no closing zero step, a zero step without its unit and price, no first
+            // price, a step not above the one before: each stops the save, in that order.
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 不能跳行或者空格填写！", "ALERT 仓储管理系统: 请在最后一个区间中重量区间填写0！",
+                "ALERT 仓储管理系统: 在重量区间为0的时候，必须填写续重单位和单位资费!", "ALERT 仓储管理系统: 请输入首重及价格",
+                "ALERT 仓储管理系统: 续重区间必须比前面的大", "ALERT 仓储管理系统: 保存成功！" }, output.Where(l => l.StartsWith("ALERT")));
+            Assert.Contains("SERVER cfg_logistics_fee_update [{\"logistics_id\":\"1\",\"first_weight\":\"1\",\"first_price\":\"10\",\"weight_step1\":\"3\",\"unit_step1\":\"1\",\"price_step1\":\"2\",\"weight_step2\":\"5\",\"unit_step2\":\"1\",\"price_step2\":\"2\",\"weight_step3\":\"7\",\"unit_step3\":\"1\",\"price_step3\":\"2\",\"weight_step4\":\"0\",\"unit_step4\":\"1\",\"price_step4\":\"2\",\"rec_id\":9}]", output);
+            Assert.Contains("CLOSE LogisticsFeeWindow 1", output);
+        }
     }
 }
