@@ -173,7 +173,7 @@ namespace Host
         /// Runs a handler or OnLoad as the native program did: an exception that escapes it is
         /// printed, and the program goes on.
         /// </summary>
-        static void Guard(Action a)
+        internal static void Guard(Action a)
         {
             try
             {
@@ -255,6 +255,9 @@ namespace Host
                     break;
                 case "file":
                     Exports.Files.Enqueue(rest);
+                    break;
+                case "pda":
+                    Pda.Scan(rest);
                     break;
                 case "yes":
                 case "no":

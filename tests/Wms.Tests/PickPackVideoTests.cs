@@ -412,5 +412,27 @@ namespace Wms.Tests
             Assert.Contains("SERVER video_record_delete []", output);
             Assert.Contains("ALERT 云仓WMS: 删除异常视频记录成功", output);
         }
+
+        [Fact]
+        public void PdaBoxCodeRequestsAreAnsweredThroughTheOpenPort()
+        {
+            var output = Run("reply cfg_print_port_get_name {`port_name`:`PDA-1`,`port_id`:12}",
+                "open StockPdaBoxcodePrintWindow",
+                "pda /print?boxcode=BX9&warehouse_id=1",
+                "show #txt_boxcodeerror",
+                "click #open_port",
+                "pda /print?boxcode=BX9&warehouse_id=1",
+                "close");
+            Clean(output);
+            // The window names a free port of this machine and listens there with the box-code connection.
+            Assert.Contains(output, l => l.StartsWith("SERVER cfg_print_port_get_name [\"") && l.Contains(",1,\"\","));
+            Assert.Contains("HOST CommonUtil.HttpServer::Open PdaBoxcodeConnection", output);
+            // Without a box-code template the scanner gets code 10 and the reason, which the window shows too.
+            Assert.Contains("PDA {\"code\":10,\"message\":\"打印模板不存在，请重新设置模板\",\"info\":\"\"}", output);
+            Assert.Contains("<div id=\"txt_boxcodeerror\" style=\"color: red\">打印模板不存在，请重新设置模板</div>", output);
+            // Closed, the port answers no more.
+            Assert.Contains("HOST CommonUtil.HttpServer::Close", output);
+            Assert.Contains("PDA - (no port open)", output);
+        }
     }
 }
