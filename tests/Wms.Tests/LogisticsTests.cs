@@ -578,5 +578,33 @@ namespace Wms.Tests
             Assert.Contains("SERVER cfg_logistics_fee_update [{\"logistics_id\":\"1\",\"first_weight\":\"1\",\"first_price\":\"10\",\"weight_step1\":\"3\",\"unit_step1\":\"1\",\"price_step1\":\"2\",\"weight_step2\":\"5\",\"unit_step2\":\"1\",\"price_step2\":\"2\",\"weight_step3\":\"7\",\"unit_step3\":\"1\",\"price_step3\":\"2\",\"weight_step4\":\"0\",\"unit_step4\":\"1\",\"price_step4\":\"2\",\"rec_id\":9}]", output);
             Assert.Contains("CLOSE LogisticsFeeWindow 1", output);
         }
+
+        [Fact]
+        public void FeeBillsNeedTheirSourceOrderAndNumberAreUniqueAndOnlyEditingOnesChange()
+        {
+            var output = Run("reply stockout_logistics_fee_query [{`rec_id`:8,`logistics_no`:`SF100`,`status`:30}]",
+                "open LogisticsPayMaintainWindow",
+                "click #btn_modify",
+                "select #order_list > tr[rec_id=8]",
+                "click #btn_modify",
+                "click #btn_new_order",
+                "set #src_order_type 1",
+                "click #btn_save",
+                "set #src_order_type 0",
+                "set [field=logistics_id] 3",
+                "click #btn_save",
+                "set [field=logistics_no] SF100",
+                "reply logistics_info_insert {`error`:101,`message`:`Duplicate entry 'SF100' for key 'UK_consign_logistics_fee_logitics_no'`}",
+                "click #btn_save",
+                "close",
+                "close");
+            Clean(output);
+            Assert.Equal(new[] { "ALERT 旺店通WMS: 请选择您要修改的物流单", "ALERT 旺店通WMS: 编辑中的物流单才能修改",
+                "ALERT 旺店通WMS: 出库单号不能为空", "ALERT 旺店通WMS: 物流单号不能为空", "ALERT 旺店通WMS: 物流已存在！" },
+                output.Where(l => l.StartsWith("ALERT")));
+            // Only the unique bill reached the server, and the dialog stayed open after it failed.
+            Assert.Single(output, l => l.StartsWith("SERVER logistics_info_insert"));
+            Assert.Contains("CLOSE LogisticsInfoEditWindow 2", output);
+        }
     }
 }

@@ -434,5 +434,33 @@ namespace Wms.Tests
             Assert.Contains("HOST CommonUtil.HttpServer::Close", output);
             Assert.Contains("PDA - (no port open)", output);
         }
+
+        [Fact]
+        public void PackerRegistrationNeedsTheWorkersItsModeNames()
+        {
+            var output = Run("open PackagerRegisterWindow",
+                "set #register_type_list 0",
+                "set #order_no CK1",
+                "click #btn_confirm",
+                "show #txt_error",
+                "set #packager_no K1",
+                "reply hr_employee_packager_get_by_no {`employee_id`:22,`shortname`:`Bob`}",
+                "click #btn_packager_check",
+                "set #order_no CK1",
+                "click #btn_confirm",
+                "show #txt_error",
+                "set #register_type_list 2",
+                "set #order_no CK2",
+                "click #btn_confirm",
+                "show #txt_error",
+                "set #register_type_list 1",
+                "close");
+            Clean(output);
+            // Packer and inspector: the packer is asked for first, then the inspector; inspector only: the inspector.
+            Assert.Equal(new[] { "<div id=\"txt_error\" style=\"color: red\">未扫描打包员</div>",
+                "<div id=\"txt_error\" style=\"color: red\">未扫描检视员</div>", "<div id=\"txt_error\" style=\"color: red\">未扫描检视员</div>" },
+                output.Where(l => l.StartsWith("<div id=\"txt_error\"")));
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER stockout_order_worker_register"));
+        }
     }
 }
