@@ -120,11 +120,11 @@ namespace Host
             if (table == null)
                 return false;
             var rows = table.Children.Where(c => c.LocalName == "tr").ToList();
-            var header = rows.FirstOrDefault(r => r.Children.Any(c => c.LocalName == "th"));
+            var header = rows.FirstOrDefault(r => r.Children.Any(c => c.LocalName == "th") || r.ClassList.Contains("header"));
             var lines = new List<string>();
             if (header != null)
                 lines.Add(Csv(header.Children.Select(Cell)));
-            var body = rows.Where(r => r.Children.Any(c => c.LocalName == "td") && !r.HasAttribute("hidden")).ToList();
+            var body = rows.Where(r => r != header && r.Children.Any(c => c.LocalName == "td") && !r.HasAttribute("hidden")).ToList();
             lines.AddRange(body.Select(r => Csv(r.Children.Select(Cell))));
             var file = Next() ?? Path.Combine(Path.GetTempPath(), "wms-export-" + Guid.NewGuid().ToString("N") + ".csv");
             File.WriteAllLines(file, lines, Encoding.UTF8);
