@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "common/import_excel_column.html", Title = "导入数据", Width = 800, Height = 600, Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_MAXIMIZEBOX)]
+    [Window(View = "common/import_excel_column.html", Title = "导入数据", Width = 800, Height = 600, Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class ExcelColumnImportWindow : BaseWindow<Dictionary<string, object>>
     {
         public ExcelColumnImportWindow() : base() { }
@@ -31,6 +31,13 @@ namespace RaldeRix.Control
             }
             args["separator_index"] = group;
             args["src_tids"] = src_tids;
+            // The callers read the numbers as a list: the text split at the chosen separator (the
+            // same 1-based choice that the Excel import joins with), blank pieces dropped.
+            string[] separators = { string.Empty, "\n", " ", ",", ";" };
+            int separator = group.ToInteger();
+            string text = src_tids.ToString();
+            args["params_list"] = (separator > 1 && separator <= separators.Length ? text.Split(new[] { separators[separator - 1] }, StringSplitOptions.None) : new[] { text })
+                .Select(t => t.Trim()).Where(t => t.Length > 0).ToList();
             this.EndDialog(1);
         }
 
@@ -76,7 +83,7 @@ namespace RaldeRix.Control
             var rowCount = theapp.ActiveSheet.UsedRange.Rows.Count;
             var columnCount = theapp.ActiveSheet.UsedRange.Columns.Count;
             dynamic theshell = theapp.Cells;
-            List<object> options = new List<object>();
+            var options = new List<Dictionary<int, string>>();
             //import excel title
             int column=1;
             while (column <= columnCount)
@@ -84,9 +91,10 @@ namespace RaldeRix.Control
                 var cell = theshell.Item[1, column];
                 if (cell != null && cell.Value != null)
                 {
-                    // Each option is a pair of 1-based column index and header value. Blank header
-                    // cells are skipped, so indices can have gaps.
-                    options.Add(new object[]{column,cell.Value});
+                    // Each option holds the 1-based column index (key 0) and the header value (key 1),
+                    // as the column picker reads them. Blank header cells are skipped, so indices
+                    // can have gaps.
+                    options.Add(new Dictionary<int, string> { { 0, column.ToString() }, { 1, cell.Value.ToString() } });
                 }
                 column++;
             }
@@ -97,7 +105,7 @@ namespace RaldeRix.Control
                 return;
             }
             //select column
-            Dictionary<string, object> arg = new Dictionary<string, object>() { { "field", args["cloumn_name"] }, { "options", options } };
+            Dictionary<string, object> arg = new Dictionary<string, object>() { { "field", args["column_name"] }, { "options", options } };
             // Any result other than 1 means the selection was cancelled, and the application is
             // still quit.
             if (DoModal<ExcelFieldSelectWindow, Dictionary<string, object>>(null, arg) != 1)

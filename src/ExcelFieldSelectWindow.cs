@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using CommonUtil;
 namespace RaldeRix.Control
 {
-    [Window(View = "common/excel_field_select.html", Title = "导入时选择列", Style = Styles.DefaultDialog, Width = 300, Height = 200)]
+    [Window(View = "common/excel_field_select.html", Title = "导入时选择列", Style = Style.WS_DLGFRAME, Width = 300, Height = 200)]
     class ExcelFieldSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         public ExcelFieldSelectWindow() : base()

@@ -18,6 +18,13 @@ namespace CommonUtil
             target = Marshal.GetObjectForIUnknown(dispatch);
         }
 
+        /// <summary>
+        /// An automation object that the host creates by its program id ("new:Excel.Application");
+        /// null when the host cannot create it.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public extern static DynamicScriptObject CreateObject(string progid);
+
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {
             result = target.GetType().InvokeMember(binder.Name, BindingFlags.InvokeMethod, null, target, args);

@@ -30,5 +30,11 @@ namespace CommonUtil
         public extern static string GetAppVersion();
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppPushHost();
+        /// <summary>
+        /// The host's file-open dialog: the chosen path, or null/empty when cancelled. filter is
+        /// "description|name;*.ext;...|".
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static string GetOpenFile(IntPtr hwnd, string filter);
     }
 }

@@ -162,6 +162,23 @@ namespace Wms.Tests
             Assert.Contains("SERVER stockout_pick_error_collect_order_query [\"\"]", output);
         }
 
+        [Fact]
+        public void PreSaleShipmentsAreSearchedByAPastedListOfTrackingNumbers()
+        {
+            var output = Run("reply pre_sales_stockout_order_query [{`rec_id`:1,`src_order_no`:`CK1`}]",
+                "open PreSalesStockout0rderWindow",
+                "click #btn_print_search_by_logistics_nos",
+                "set [field=tids_separator] 4", "set #src_tids L1,,L2 ", "click #btn_save",
+                "click #btn_print_search_by_src_nos", "close",
+                "close");
+            Clean(output);
+            Assert.Equal("SERVER pre_sales_stockout_order_query [\"\"]", output[1]);
+            Assert.Contains("SERVER sys_import_tmp [\"[\\\"L1\\\",\\\"L2\\\"]\"]", output);
+            Assert.Contains("SERVER pre_sales_stockout_order_query [\"17-more_logistics_no:0001-1\"]", output);
+            // Cancelled: no search.
+            Assert.Equal(2, output.Count(l => l.StartsWith("SERVER pre_sales_stockout_order_query")));
+        }
+
         // ---- wholesale pick boxes ----
 
         const string Boxes = "reply stockout_wholesale_box_query [{`rec_id`:3,`box_no`:`K3`,`status`:0},{`rec_id`:4,`box_no`:`K4`,`status`:1}]";
