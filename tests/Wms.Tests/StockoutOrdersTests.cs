@@ -169,6 +169,52 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void StockoutEntryOfOtherKindScansGoodsIntoTheListAndAddsUpRepeats()
+        {
+            const string Spec51 = "reply goods_spec_stockout_select {`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`unit_ratio`:2,`stock_num`:9,`defect`:0}";
+            var output = Run("open StockOutNewWindow", "set #stock_out_type 10",
+                "set #owner_list 2", "set #warehouse_list 1",
+                "set #edt_barcode 690009", "reply goods_barcode_get_by_barcode []", "click #btn_barcode",
+                "set #edt_barcode 690001", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:2}]", Spec51, "click #btn_barcode",
+                "set #edt_barcode 690001", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:2}]", "click #btn_barcode",
+                "show `#goods_list > tr[data-spec_id='51']`", "show #goods_count",
+                "select `#goods_list > tr[data-spec_id='51']`", "click #btn_delete", "show #goods_count",
+                "close");
+            Clean(output);
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 没找到该条码对应的货品" }, Alerts(output));
+            Assert.Single(output, l => l == "SERVER goods_spec_stockout_select [{\"owner_id\":2,\"warehouse_id\":1,\"spec_id\":51,\"defect\":0}]");
+            var row = HostFixture.Screen(output, "<tr data-spec_id=\"51\"");
+            Assert.Contains("<td field=\"num\" filter=\"number\">4.0000</td><td field=\"box_num\" filter=\"number\" not_used=\"\">2.0000</td>", row);
+            Assert.Equal(new[] { "<span id=\"goods_count\">4.0000</span>", "<span id=\"goods_count\">0.0000</span>" }, output.Where(l => l.StartsWith("<span id=\"goods_count\"")).ToArray());
+        }
+
+        [Fact]
+        public void StockoutListRunsItsActionsOnTheCheckedOrder()
+        {
+            const string Order30 = "reply stockout_order_unsales_query [{`rec_id`:30,`stockout_no`:`CK30`,`src_order_type`:8,`src_order_id`:12}]";
+            var output = Run(Order30, "open StockOutQueryWindow",
+                "click #btn_uncheck",
+                "select `#stockout_order_list > tr[rec_id=30]`",
+                "click #btn_uncheck", "click #btn_order_can", "menu #mnu_stockout_consign", "menu #mnu_stockout_submit",
+                "menu `#mnu_chg_sync > li[value='1']`",
+                "reply stock_inout_log_get_by_stock [{`rec_id`:1,`operator_name`:`amy`,`message`:`审核`}]",
+                "select `#bottom_tabs .strip > [panel=stockout_order_log]`",
+                Order30, "menu #mnu_stockout_edit",
+                "close");
+            Clean(output);
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择要反审核的出库单" }, Alerts(output));
+            Assert.Contains("SERVER stockout_check_unsales_writeoff [\"30\"]", output);
+            Assert.Contains("SERVER stockout_check_unsales_cancel [\"30\"]", output);
+            Assert.Contains("SERVER stockout_consign_unsales [\"30\",0,0]", output);
+            Assert.Contains("SERVER stockout_order_submit [\"30\"]", output);
+            Assert.Contains("SERVER stockout_order_chg_sync [1,2]", output);
+            // The log tab is read by source order and stock-out order.
+            Assert.Contains("SERVER stock_inout_log_get_by_stock [12,30,2]", output);
+            Assert.Contains("SERVER stockout_order_edit [\"30\"]", output);
+            Assert.Equal(5, output.Count(l => l == "SERVER stockout_order_cur_select []"));
+        }
+
+        [Fact]
         public void StockoutListChecksAndOpensTheOrderForEditing()
         {
             var output = Run("reply stockout_order_unsales_query [{`rec_id`:30,`stockout_no`:`CK30`,`src_order_type`:8,`src_order_id`:12,`note_count`:0}]",
@@ -337,6 +383,32 @@ namespace Wms.Tests
             // Goods not in the order: a pick error is registered once (confirmed), then only noted.
             Assert.Contains("CONFIRM 出库单不包含该货品,确定该出库单拣货出错吗？ -> yes", output);
             Assert.Single(output, l => l == "SERVER stockout_sales_pick_error [30,0]");
+        }
+
+        [Fact]
+        public void InspectionTicksALineHangsTheOrderAndRegistersAPickError()
+        {
+            var output = Run("open StockOutInspectionWindow",
+                "click #btn_pick_error",
+                "set #control_list 2", "set #edt_scan_no CK30",
+                "reply stockout_order_get {`stockout_id`:30,`stockout_no`:`CK30`,`consign_status`:0,`status`:55,`src_order_type`:8,`logistics_id`:3,`picker_id`:5,`owner_id`:2}",
+                "reply hr_employee_picker_get_by_id {`employee_id`:5,`employee_no`:`E5`}",
+                "reply stockout_order_detail_get [{`rec_id`:1,`spec_id`:51,`spec_no`:`S51`,`num`:2,`check_num`:0,`is_not_need_examine`:0},{`rec_id`:2,`spec_id`:52,`spec_no`:`S52`,`num`:1,`check_num`:0,`is_not_need_examine`:0}]",
+                "click #btn_input_scan_no", "show #edt_user_no_picker",
+                "click #btn_pick_error",
+                "check `#goods_list > tr[rec_id=1] [field=is_checkbox]` on",
+                "click #btn_save",
+                "click #btn_hang",
+                "close");
+            Clean(output);
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择出库单", "ALERT 仓储管理系统: 请确认出库数量正确!" }, Alerts(output));
+            // The order's picker is shown by employee number.
+            Assert.Equal("<span id=\"edt_user_no_picker\">工号:E5</span>", HostFixture.Screen(output, "<span id=\"edt_user_no_picker\""));
+            Assert.Contains("CONFIRM 确定该出库单拣货出错吗？ -> yes", output);
+            Assert.Contains("SERVER stockout_sales_pick_error [30,0]", output);
+            // Hanging keeps the lines already counted in full (the ticked one) on the server.
+            Assert.Equal(new[] { "SERVER stockout_order_detail_update [{\"stockout_id\":30,\"spec_id\":51,\"scan_type\":2}]" }, output.Where(l => l.StartsWith("SERVER stockout_order_detail_update")).ToArray());
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER stockout_order_examine"));
         }
 
         // ---- print status ----

@@ -78,6 +78,28 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void SalesOrderChecksInAndOutAndForcesCheckoutOnlyWithThePassword()
+        {
+            var output = Run(Sales5, "open StockoutSalesOrderWindow",
+                "select `#stockout_sales_list > tr[rec_id=5]`",
+                "menu #mnu_checkin", "menu #mnu_checkout",
+                "reply sys_setting_get {`value`:`pw`}", "menu #mnu_force_checkout", "set #content1 bad", "click #btn_ok",
+                "reply stockout_order_checkout [{`rec_id`:5,`stockout_no`:`CK5`,`error`:`已签出`}]",
+                "reply sys_setting_get {`value`:`pw`}", "menu #mnu_force_checkout", "set #content1 pw", "click #btn_ok",
+                "show #error_list", "close",
+                "menu #mnu_force_cancel",
+                "close");
+            Clean(output);
+            Assert.Contains("SERVER stockout_order_checkin [\"5\",0]", output);
+            Assert.Contains("SERVER stockout_order_checkout [\"5\",0]", output);
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 强制签出密码错误" }, Alerts(output));
+            Assert.Contains("SERVER stockout_order_checkout [\"5\",1]", output);
+            Assert.Contains("TITLE 出库单签出失败原因", output);
+            Assert.Contains("已签出", HostFixture.Screen(output, "<table id=\"error_list\""));
+            Assert.Contains("SERVER stockout_order_force_cancel [\"5\"]", output);
+        }
+
+        [Fact]
         public void SalesOrderSearchStagesSeveralTrackingNumbersAndRefusesFullWidthCommas()
         {
             var output = Run("open StockoutSalesOrderWindow {`name`:`sales_examine_count`,`owner_id`:2}",
