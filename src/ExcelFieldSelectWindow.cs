@@ -18,11 +18,11 @@ namespace RaldeRix.Control
             // is the option value and key 1 its visible text.
             foreach (Dictionary<int, string> element in (List<Dictionary<int, string>>)args["options"])
             {
-                // The first entry's text is parsed into firstValue; later entries cannot replace
-                // it unless that parse yields 0.
+                // The first entry's value (its column index) is kept in firstValue; later entries
+                // cannot replace it unless that value is 0.
                 if (firstValue == 0)
                 {
-                    firstValue = element[1].ToInteger();
+                    firstValue = element[0].ToInteger();
                 }
                 optiongroup.Append(new Element("option", element[1]).SetAttr("value", element[0]));
             }

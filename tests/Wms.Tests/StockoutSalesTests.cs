@@ -201,6 +201,25 @@ namespace Wms.Tests
             Assert.Equal(2, output.Count(l => l.StartsWith("SERVER pre_sales_stockout_order_query")));
         }
 
+        [Fact]
+        public void PreSaleShipmentsTakeTheNumbersFromAColumnOfAnExcelFile()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "stockout-src-nos.csv");
+            File.WriteAllLines(file, new[] { "name,src_order_no", "a,CK1", "b,", "c,CK3" });
+            var output = Run("open PreSalesStockout0rderWindow",
+                "click #btn_print_search_by_src_nos",
+                "click #btn_import_excel",
+                "file " + file, "click #btn_import_excel",
+                "show #selector", "set #selector 2", "click #btn_confirm",
+                "show #src_tids", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("TITLE 选择EXCEL中“仓储单号”列", output);
+            Assert.Contains("<option value=\"1\">name</option><option value=\"2\">src_order_no</option>", HostFixture.Screen(output, "<widget type=\"select\" id=\"selector\""));
+            // The column's cells below the header, blanks skipped, one a line by default.
+            Assert.Contains("SERVER sys_import_tmp [\"[\\\"CK1\\\",\\\"CK3\\\"]\"]", output);
+            Assert.Contains("SERVER pre_sales_stockout_order_query [\"17-more_src_order_no:0001-1\"]", output);
+        }
+
         // ---- wholesale pick boxes ----
 
         const string Boxes = "reply stockout_wholesale_box_query [{`rec_id`:3,`box_no`:`K3`,`status`:0},{`rec_id`:4,`box_no`:`K4`,`status`:1}]";
