@@ -78,6 +78,28 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void SalesOrderChecksInAndOutAndForcesCheckoutOnlyWithThePassword()
+        {
+            var output = Run(Sales5, "open StockoutSalesOrderWindow",
+                "select `#stockout_sales_list > tr[rec_id=5]`",
+                "menu #mnu_checkin", "menu #mnu_checkout",
+                "reply sys_setting_get {`value`:`pw`}", "menu #mnu_force_checkout", "set #content1 bad", "click #btn_ok",
+                "reply stockout_order_checkout [{`rec_id`:5,`stockout_no`:`CK5`,`error`:`已签出`}]",
+                "reply sys_setting_get {`value`:`pw`}", "menu #mnu_force_checkout", "set #content1 pw", "click #btn_ok",
+                "show #error_list", "close",
+                "menu #mnu_force_cancel",
+                "close");
+            Clean(output);
+            Assert.Contains("SERVER stockout_order_checkin [\"5\",0]", output);
+            Assert.Contains("SERVER stockout_order_checkout [\"5\",0]", output);
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 强制签出密码错误" }, Alerts(output));
+            Assert.Contains("SERVER stockout_order_checkout [\"5\",1]", output);
+            Assert.Contains("TITLE 出库单签出失败原因", output);
+            Assert.Contains("已签出", HostFixture.Screen(output, "<table id=\"error_list\""));
+            Assert.Contains("SERVER stockout_order_force_cancel [\"5\"]", output);
+        }
+
+        [Fact]
         public void SalesOrderSearchStagesSeveralTrackingNumbersAndRefusesFullWidthCommas()
         {
             var output = Run("open StockoutSalesOrderWindow {`name`:`sales_examine_count`,`owner_id`:2}",
@@ -160,6 +182,42 @@ namespace Wms.Tests
             Assert.Contains("value=\"" + from + "\"", HostFixture.Screen(output, "<input type=\"datetime\" qp=\"register_from\""));
             Assert.Contains("value=\"" + to + "\"", HostFixture.Screen(output, "<input type=\"datetime\" qp=\"register_to\""));
             Assert.Contains("SERVER stockout_pick_error_collect_order_query [\"\"]", output);
+        }
+
+        [Fact]
+        public void PreSaleShipmentsAreSearchedByAPastedListOfTrackingNumbers()
+        {
+            var output = Run("reply pre_sales_stockout_order_query [{`rec_id`:1,`src_order_no`:`CK1`}]",
+                "open PreSalesStockout0rderWindow",
+                "click #btn_print_search_by_logistics_nos",
+                "set [field=tids_separator] 4", "set #src_tids L1,,L2 ", "click #btn_save",
+                "click #btn_print_search_by_src_nos", "close",
+                "close");
+            Clean(output);
+            Assert.Equal("SERVER pre_sales_stockout_order_query [\"\"]", output[1]);
+            Assert.Contains("SERVER sys_import_tmp [\"[\\\"L1\\\",\\\"L2\\\"]\"]", output);
+            Assert.Contains("SERVER pre_sales_stockout_order_query [\"17-more_logistics_no:0001-1\"]", output);
+            // Cancelled: no search.
+            Assert.Equal(2, output.Count(l => l.StartsWith("SERVER pre_sales_stockout_order_query")));
+        }
+
+        [Fact]
+        public void PreSaleShipmentsTakeTheNumbersFromAColumnOfAnExcelFile()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "stockout-src-nos.csv");
+            File.WriteAllLines(file, new[] { "name,src_order_no", "a,CK1", "b,", "c,CK3" });
+            var output = Run("open PreSalesStockout0rderWindow",
+                "click #btn_print_search_by_src_nos",
+                "click #btn_import_excel",
+                "file " + file, "click #btn_import_excel",
+                "show #selector", "set #selector 2", "click #btn_confirm",
+                "show #src_tids", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("TITLE 选择EXCEL中“仓储单号”列", output);
+            Assert.Contains("<option value=\"1\">name</option><option value=\"2\">src_order_no</option>", HostFixture.Screen(output, "<widget type=\"select\" id=\"selector\""));
+            // The column's cells below the header, blanks skipped, one a line by default.
+            Assert.Contains("SERVER sys_import_tmp [\"[\\\"CK1\\\",\\\"CK3\\\"]\"]", output);
+            Assert.Contains("SERVER pre_sales_stockout_order_query [\"17-more_src_order_no:0001-1\"]", output);
         }
 
         // ---- wholesale pick boxes ----
