@@ -215,10 +215,10 @@ namespace RaldeRix.Control
             // warehouse and zalnozaId.
             int zalnozaId = orderDetail["owner_id"].ToInteger();
             int warehouseId = orderDetail["warehouse_id"].ToInteger();
-            int senderType = Cache.Config.Get("cainiao_logistics_use_sender_type", 0, warehouseId, zalnozaId);
+            int senderType = Cache.Config.Get("cainiao_logistics_use_sender_type", 0);
             // The sender type defaults to 0 and the address source defaults to WAREHOUSE when no
             // setting is stored.
-            int senderAddressType = Cache.Config.Get("cainiao_logistics_use_sender_address_type", (int)SenderAddressType.WAREHOUSE, warehouseId, zalnozaId);
+            int senderAddressType = Cache.Config.Get("cainiao_logistics_use_sender_address_type", (int)SenderAddressType.WAREHOUSE);
 
             DealSenderInfo((SenderType)senderType, ref sender, orderDetail);
             DealSenderAddressInfo((SenderAddressType)senderAddressType, ref sender, orderDetail);

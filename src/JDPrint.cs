@@ -193,10 +193,10 @@ namespace RaldeRix.Control
         {
             int zalnozaId = orderDetail["owner_id"].ToInteger();
             int warehouseId = orderDetail["warehouse_id"].ToInteger();
-            int senderType = Cache.Config.Get("jd_logistics_use_sender_type", 0, warehouseId, zalnozaId);
+            int senderType = Cache.Config.Get("jd_logistics_use_sender_type", 0);
             // The address source defaults to WAREHOUSE. JD uses its own address builder, which
             // stores a single joined address string.
-            int senderAddressType = Cache.Config.Get("jd_logistics_use_sender_address_type", (int)SenderAddressType.WAREHOUSE, warehouseId, zalnozaId);
+            int senderAddressType = Cache.Config.Get("jd_logistics_use_sender_address_type", (int)SenderAddressType.WAREHOUSE);
 
             DealSenderInfo((SenderType)senderType, ref sender, orderDetail);
             DealJDSenderAddressInfo((SenderAddressType)senderAddressType, ref sender, orderDetail);

@@ -254,8 +254,8 @@ namespace RaldeRix.Control
             // which is cast straight to the enum.
             int ownerId = orderDetail["owner_id"].ToInteger();
             int warehouseId = orderDetail["warehouse_id"].ToInteger();
-            int senderType = Model.Cache.Config.Get("pdd_logistics_use_sender_type", 0, warehouseId, ownerId);
-            int senderAddressType = Model.Cache.Config.Get("pdd_logistics_use_sender_address_type", 0, warehouseId, ownerId);
+            int senderType = Model.Cache.Config.Get("pdd_logistics_use_sender_type", 0);
+            int senderAddressType = Model.Cache.Config.Get("pdd_logistics_use_sender_address_type", 0);
 
             // Contact details and address are filled into the same dictionary, which the caller
             // passes in fresh for each order.

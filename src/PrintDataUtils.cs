@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
-using CommonUtil.System.Windows;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Model.Cache;
 
 namespace RaldeRix.Control
 {
@@ -176,7 +174,7 @@ namespace RaldeRix.Control
                     }
                     // The configured extra bits are added to the template bits. This only happens
                     // when the template has custom fields.
-                    mask += Config.Get("cainiao_print_goods_row", 0, false);
+                    mask += Cache.GetCfg("cainiao_print_goods_row", 0, false);
                 }
 
                 tagInfo = new Dictionary<string, object> { { "has_orders", true }, { "mask", mask } };
@@ -424,7 +422,7 @@ namespace RaldeRix.Control
             DB.Exec("sys_import_tmp", CommonUtil.JSON.Stringify(packIds));
             var rows = DB.Rows("stockout_split_pack_order_logistics_print_info", stockOutType);
 
-            var use_stockout_detail = Config.Get("pack_print_logistics_use_stockout_detail", false, false);
+            var use_stockout_detail = Cache.GetCfg("pack_print_logistics_use_stockout_detail", false, false);
             bool contain_goods_orders = true;
             Dictionary<int, int> packStockoutIdMapping = new Dictionary<int, int>();
             Dictionary<long, IList<IDictionary<string, object>>> goodsMap = null;
@@ -459,7 +457,7 @@ namespace RaldeRix.Control
                                     if (cloudPrintTemplate.FindFieldIsInTemplate("_data.goods.detail[i].production_date")) mask += 0x1000000;
                                 }
 
-                                mask += Config.Get("cainiao_print_goods_row", 0, false);
+                                mask += Cache.GetCfg("cainiao_print_goods_row", 0, false);
                             }
 
                             tagInfo = new Dictionary<string, object> { { "has_orders", true }, { "mask", mask } };
@@ -518,7 +516,7 @@ namespace RaldeRix.Control
             DB.Exec("sys_import_tmp", CommonUtil.JSON.Stringify(packIds));
             var rows = DB.Rows("stockout_split_pack_order_logistics_print_info", stockOutType);
 
-            var use_stockout_detail = Config.Get("pack_print_logistics_use_stockout_detail", false, false);
+            var use_stockout_detail = Cache.GetCfg("pack_print_logistics_use_stockout_detail", false, false);
             var contain_goods_orders = template != null ? template.ContainTable("goods_orders") : true;
             Dictionary<int, int> packStockoutIdMapping = new Dictionary<int, int>();
             Dictionary<long, IList<IDictionary<string, object>>> goodsMap = null;
@@ -609,7 +607,7 @@ namespace RaldeRix.Control
             IList<IDictionary<string, object>> goodsList;
             // The setting is read again here. It decides whether goodsMap is keyed by stockout_id
             // or by pack_id, so it has to match the setting the caller used when it built the map.
-            var use_stockout_detail = Config.Get("pack_print_logistics_use_stockout_detail", false, false);
+            var use_stockout_detail = Cache.GetCfg("pack_print_logistics_use_stockout_detail", false, false);
 
             foreach (Row row in rows)
             {
@@ -684,7 +682,7 @@ namespace RaldeRix.Control
                         if (cloudPrintTemplate.FindFieldIsInTemplate("_data.goods.detail[i].discount")) mask += 0x400000;
                         if (cloudPrintTemplate.FindFieldIsInTemplate("_data.goods.detail[i].production_date")) mask += 0x1000000;
                     }
-                    mask += Config.Get("cainiao_print_goods_row", 0, false);
+                    mask += Cache.GetCfg("cainiao_print_goods_row", 0, false);
                 }
 
                 tagInfo = new Dictionary<string, object> { { "has_orders", true }, { "mask", mask } };
@@ -799,7 +797,7 @@ namespace RaldeRix.Control
                         if (cloudPrintTemplate.FindFieldIsInTemplate("_data.goods.detail[i].discount")) mask += 0x400000;
                         if (cloudPrintTemplate.FindFieldIsInTemplate("_data.goods.detail[i].production_date")) mask += 0x1000000;
                     }
-                    mask += Config.Get("cainiao_print_goods_row", 0, false);
+                    mask += Cache.GetCfg("cainiao_print_goods_row", 0, false);
                 }
 
                 tagInfo = new Dictionary<string, object> { { "has_orders", true }, { "mask", mask } };
@@ -928,10 +926,10 @@ namespace RaldeRix.Control
 
         public static RowSet SalesTradePrintDataDecode(RowSet rows, int type)
         {
-            var logisticsIsDecode = Config.Get("is_logistics_print_need_decode", false, false);
-            var sendbillIsDecode = Config.Get("is_sendbill_print_need_decode", false, false);
-            var need_print_decode_logistics_type = Config.Get("need_print_decode_logistics_type", string.Empty, false);
-            var need_print_decode_platform_id = Config.Get("need_print_decode_platform_id", string.Empty, false);
+            var logisticsIsDecode = Cache.GetCfg("is_logistics_print_need_decode", false, false);
+            var sendbillIsDecode = Cache.GetCfg("is_sendbill_print_need_decode", false, false);
+            var need_print_decode_logistics_type = Cache.GetCfg("need_print_decode_logistics_type", string.Empty, false);
+            var need_print_decode_platform_id = Cache.GetCfg("need_print_decode_platform_id", string.Empty, false);
             // Entries are compared exactly, so spaces around commas in the setting stop a match.
             List<string> logistics = need_print_decode_logistics_type.Split(',').ToList<string>();
             List<string> platform = need_print_decode_platform_id.Split(',').ToList<string>();

@@ -7,7 +7,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock_out/stockout_sales/print_queue.html", Title = "打印队列", Style = Style.TITLEBAR | Style.MINIMIZE_BOX | Style.MAXIMIZE_BOX | Style.RESIZABLE | Style.MAIN_WINDOW, Width = 1024, Height = 768)]
+    [Window(View = "stock_out/stockout_sales/print_queue.html", Title = "打印队列", Style = Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.WS_OVERLAPPEDWINDOW, Width = 1024, Height = 768)]
     class PrintQueueWindow : BaseWindow<Dictionary<String, Object>>
     {
         public PrintQueueWindow()
@@ -76,7 +76,7 @@ namespace RaldeRix.Control
                     {
                         if ((int)queue == PrintDefine.PRINT_ORDER_MASK_PICK_LIST)
                         {
-                            String pickListNo = order["picklist_no"];
+                            String pickListNo = (string)order["picklist_no"];
 
                             // Consecutive orders sharing a pick list produce only one pick-list
                             // entry, so this relies on the batch rows coming back grouped by
@@ -88,7 +88,7 @@ namespace RaldeRix.Control
                                 var cPl = tmplOrder.Clone().SetAttr("type", PrintDefine.PRINT_ORDER_MASK_PICK_LIST)
                                     .SetAttr("order_id", order["stockout_id"]);
 
-                                if (order["picklist_print_status"] == PrintDefine.PRINTED)
+                                if (order["picklist_print_status"].ToInteger() == PrintDefine.PRINTED)
                                     cPl.SetAttr("printed");
 
                                 cPl.SetText("分拣单:" + lastPickListNo);
@@ -109,7 +109,7 @@ namespace RaldeRix.Control
                             {
                                 case PrintDefine.PRINT_ORDER_MASK_SEND_BILL:
 
-                                    if (order["sendbill_print_status"] == PrintDefine.PRINTED)
+                                    if (order["sendbill_print_status"].ToInteger() == PrintDefine.PRINTED)
                                         cUnPl.SetAttr("printed");
 
                                     cUnPl.SetText("发货单:" + order["src_order_no"]);
@@ -119,7 +119,7 @@ namespace RaldeRix.Control
                                     break;
                                 case PrintDefine.PRINT_ORDER_MASK_LOGISTICS:
 
-                                    if (order["logistics_print_status"] == PrintDefine.PRINTED)
+                                    if (order["logistics_print_status"].ToInteger() == PrintDefine.PRINTED)
                                         cUnPl.SetAttr("printed");
 
                                     cUnPl.SetText("物流单:" + order["src_order_no"]);
@@ -333,7 +333,7 @@ namespace RaldeRix.Control
 
                 foreach (Row row in rows)
                 {
-                    orders.Add(row["stockout_id"]);
+                    orders.Add(row["stockout_id"].ToLong());
                 }
                 
                 printWin.PrintPicklist(new SelectOrders { orders = orders, logistics = 0 }, true, this);

@@ -34,7 +34,7 @@ namespace RaldeRix.Control
             var scanNo = this.Q("#edt_scan_no").StringValue.Trim();
             this.Q("#edt_scan_no")
                 .SetValue(string.Empty, true)
-                .SetState(Htmlayout.ElementState.STATE_FOCUS, Htmlayout.ElementState.NONE, true);
+                .SetState(Htmlayout.ElementState.STATE_FOCUS, 0, true);
             if (string.IsNullOrEmpty(scanNo))
             {
                 return;
@@ -154,11 +154,11 @@ namespace RaldeRix.Control
             // entry, so the field is disabled.
             if (this.logisticsType != 0)
             {
-                this.Q("[field='logistics_create_no']").SetState(Htmlayout.ElementState.STATE_DISABLED, Htmlayout.ElementState.NONE, true);
+                this.Q("[field='logistics_create_no']").SetState(Htmlayout.ElementState.STATE_DISABLED, 0, true);
             }
             else
             {
-                this.Q("[field='logistics_create_no']").SetState(Htmlayout.ElementState.NONE, Htmlayout.ElementState.STATE_DISABLED, true);
+                this.Q("[field='logistics_create_no']").SetState(0, Htmlayout.ElementState.STATE_DISABLED, true);
             }
             this.isSaveFlag = false;
         }

@@ -5,7 +5,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock_out/stockout_sales/stock_sales_batch_weighing.html", Title = "批量称重", Style = Style.TITLEBAR | Style.MINIMIZE_BOX | Style.MAXIMIZE_BOX | Style.RESIZABLE | Style.MAIN_WINDOW, Width = 300, Height = 180)]
+    [Window(View = "stock_out/stockout_sales/stock_sales_batch_weighing.html", Title = "批量称重", Style = Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.WS_OVERLAPPEDWINDOW, Width = 300, Height = 180)]
     class StockSalesBatchWeighingWindow : BaseWindow<bool>
     {
         Window errorWin;

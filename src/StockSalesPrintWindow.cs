@@ -262,7 +262,7 @@ namespace RaldeRix.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog(ErrorListWindow.OK);
+                errorWin.EndDialog(ErrorListWindow.IDOK);
                 errorWin = null;
             }
         }
@@ -303,7 +303,7 @@ namespace RaldeRix.Control
             if (freeze)
             {
                 var args = new Dictionary<string, object>() { { "title", "冻结原因" }, { "type", 100 } };
-                if (DoModal<ReasonSelectWindow, Dictionary<string, object>>(null, args) != OK)
+                if (DoModal<ReasonSelectWindow, Dictionary<string, object>>(null, args) != IDOK)
                 {
                     return;
                 }
@@ -360,7 +360,7 @@ namespace RaldeRix.Control
             // Cancelling the prompt stops the checkout.
             if (force)
             {
-                if (DoModal<TextInputWindow, Dictionary<string, object>>(null, args) == OK)
+                if (DoModal<TextInputWindow, Dictionary<string, object>>(null, args) == IDOK)
                 {
                     string password = (string)args["body"];
                     string real = DB.Cfg.Get("stockout_force_checkout_pwd", string.Empty);
@@ -533,7 +533,7 @@ namespace RaldeRix.Control
                     // A forced consign uses its own configured password, and the retry passes 1
                     // for both flags.
                     var args = new Dictionary<string, object>() { { "title", "请输入强制发货的密码：" }, { "password1", true } };
-                    if (DoModal<TextInputWindow, Dictionary<string, object>>(self, null, args) == OK)
+                    if (DoModal<TextInputWindow, Dictionary<string, object>>(self, null, args) == IDOK)
                     {
                         string password = (string)args["body"];
                         string real = DB.Cfg.Get("stockout_force_consign_pwd", string.Empty);
@@ -1243,7 +1243,7 @@ namespace RaldeRix.Control
                 Alert("请选择订单", false);
                 return;
             }
-            if (DoModal<StockSalesPrintStatusWindow, List<long>>(null, selectedTrades) == OK)
+            if (DoModal<StockSalesPrintStatusWindow, List<long>>(null, selectedTrades) == IDOK)
             {
                 List<long> newSelectedTrades = tradeList.SelectedRowsId();
                 DB.Exec("sys_import_tmp", JSON.Stringify(newSelectedTrades));
@@ -1457,7 +1457,7 @@ namespace RaldeRix.Control
                 return;
             }
             Dictionary<string, Object> args = new Dictionary<string, Object>() { { "type", 1 }, { "orderId", orderId } };
-            if (DoModal<NoteEditWindow, Dictionary<string, Object>>(null, args) == OK)
+            if (DoModal<NoteEditWindow, Dictionary<string, Object>>(null, args) == IDOK)
             {
                 Q(string.Format("#trade_list > tr[data-src_order_id={0}]", orderId)).SetData("note_count", args["noteCount"]);
                 Q("#note_count").SetValue(args["noteCount"], true);
@@ -1473,7 +1473,7 @@ namespace RaldeRix.Control
                 return;
             }
             Dictionary<string, Object> args = new Dictionary<string, Object>() { { "recId", current.RecId() }, { "message", current.Field("message").GetText() } };
-            if (DoModal<NoteEditWindow, Dictionary<string, Object>>(null, args) == OK)
+            if (DoModal<NoteEditWindow, Dictionary<string, Object>>(null, args) == IDOK)
             {
                 Q("#note_list").Xcall("refresh");
             }
@@ -1494,7 +1494,7 @@ namespace RaldeRix.Control
                 return;
             }
             Dictionary<string, Object> args = new Dictionary<string, Object>() { { "tradeId", tradeId }, { "message", Q("#print_remark").GetValue() } };
-            if (DoModal<PrintRemarkWindow, Dictionary<string, Object>>(null, args) == OK)
+            if (DoModal<PrintRemarkWindow, Dictionary<string, Object>>(null, args) == IDOK)
             {
                 Q("#print_remark").SetValue(args["message"], true);
                 Q(string.Format("#trade_list > tr[data-trade_id={0}] > td[field=print_remark]", tradeId)).SetValue(args["message"], true);
@@ -1512,7 +1512,7 @@ namespace RaldeRix.Control
                 //强制签出
                 case "btn_force_checkout":
                     var args = new Dictionary<string, object>() { { "title", "强制签出密码:" }, { "password1", true } };
-                    if (DoModal<TextInputWindow, Dictionary<string, object>>(null, args) == OK)
+                    if (DoModal<TextInputWindow, Dictionary<string, object>>(null, args) == IDOK)
                     {
                         string password = (string)args["body"];
                         string real = DB.Cfg.Get("stockout_force_checkout_pwd", string.Empty);
@@ -1549,7 +1549,7 @@ namespace RaldeRix.Control
                         self.Alert("请选择订单", false);
                         return;
                     }
-                    if (DoModal<StockSalesPrintStatusWindow, List<long>>(self, null, selected) == OK)
+                    if (DoModal<StockSalesPrintStatusWindow, List<long>>(self, null, selected) == IDOK)
                     {
                         List<long> newSelectedTrades = tradeList.SelectedRowsId();
                         DB.Exec("sys_import_tmp", JSON.Stringify(newSelectedTrades));
@@ -1658,7 +1658,7 @@ namespace RaldeRix.Control
                         Orders = result.orders,
                         More = true,
                         GetPrintData = printParams,
-                    }) != OK)
+                    }) != IDOK)
                     {
                         return;
                     }
@@ -2062,7 +2062,7 @@ namespace RaldeRix.Control
                 args["show_mode"] = 1;
                 args["title"] = "打印备注";
                 args["type"] = 7;
-                if (DoModal<ReasonSelectWindow, Dictionary<string, Object>>(null, args) != OK) {
+                if (DoModal<ReasonSelectWindow, Dictionary<string, Object>>(null, args) != IDOK) {
                    return; 
                 }
                 printRemark = args["pick_remark"].ToString();
@@ -2175,7 +2175,7 @@ namespace RaldeRix.Control
             {
                 case "fill_logistics":
                     result.printBtn = true;
-                    if (DoModal<StockSalesFillLogisticsWindow, SelectOrders>(null, result) != OK)
+                    if (DoModal<StockSalesFillLogisticsWindow, SelectOrders>(null, result) != IDOK)
                     {
                         return;
                     }
@@ -2190,7 +2190,7 @@ namespace RaldeRix.Control
                         Orders = result.orders,
                         More = true,
                         GetPrintData = printParams,
-                    }) != OK)
+                    }) != IDOK)
                     {
                         return;
                     }
@@ -2309,7 +2309,7 @@ namespace RaldeRix.Control
                         Template = cfg.template,
                         Orders = result.orders,
                         GetPrintData = printParams
-                    }) != OK)
+                    }) != IDOK)
                     {
                         return;
                     }
@@ -3364,7 +3364,7 @@ namespace RaldeRix.Control
             }
             // The selected orders are staged with sys_import_tmp for the weighing window to read.
             DB.Exec("sys_import_tmp", JSON.Stringify(selectedTrades));
-            if (DoModal<StockSalesBatchWeighingWindow, bool>(null, false) == OK)
+            if (DoModal<StockSalesBatchWeighingWindow, bool>(null, false) == IDOK)
             { }
             RefreshSelectedTrades();
         }

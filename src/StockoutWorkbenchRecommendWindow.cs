@@ -52,9 +52,9 @@ namespace RaldeRix.Control
             // Single-item printing is read from the shared DB config, while auto print and picker
             // registration below are read from the local LDB config and written back there on
             // toggle.
-            logisticsSinglePrint = DB.Cfg.Get<bool>("logistics_single_print", false);
-            logisticsPrint = LDB.Cfg.Get<bool>("logistics_auto_print", false);
-            registerPicker = LDB.Cfg.Get<bool>("picker_register", false);
+            logisticsSinglePrint = DB.Cfg.Get("logistics_single_print", false);
+            logisticsPrint = LDB.Cfg.Get("logistics_auto_print", false);
+            registerPicker = LDB.Cfg.Get("picker_register", false);
             //按推荐工作台，根据仓库中拣货员的设置判断是否
             if (!registerPicker)
             {
@@ -117,7 +117,7 @@ namespace RaldeRix.Control
             Row row = DB.Row("hr_employee_picker_get", pi_no);
             // A row without employee_id is treated the same as no row: the scan is rejected and
             // the field cleared for a rescan.
-            if (row == null || !row.HasProperty("employee_id"))
+            if (row == null || !row.ContainsKey("employee_id"))
             {
                 PlayAudio("f");
                 ShowPickerError("该员工不是拣货员 或者 该拣货员在系统中不存在！", false);

@@ -178,7 +178,7 @@ namespace RaldeRix.Control
             // Parameter names and values are joined in alphabetical order of name with no
             // separators, wrapped in the secret at both ends, then hashed with MD5.
             string sign1 = APP_SECRET + "app_key" + paramsDic["app_key"].ToString() + "method" + paramsDic["method"].ToString() + "param_json" + paramsDic["param_json"].ToString() + "timestamp" + paramsDic["timestamp"].ToString() + "v" + paramsDic["v"].ToString() + APP_SECRET;
-            string sign2 = CommonUtil.Utils.MD5String(sign1);
+            string sign2 = sign1.MD5String();
             return sign2;
         }
         /// <summary>
@@ -263,8 +263,8 @@ namespace RaldeRix.Control
         {
             int ownerId = orderDetail["owner_id"].ToInteger();
             int warehouseId = orderDetail["warehouse_id"].ToInteger();
-            int senderType = Model.Cache.Config.Get("tiktok_logistics_use_sender_type", 0, warehouseId, ownerId);
-            int senderAddressType = Model.Cache.Config.Get("tiktok_logistics_use_sender_address_type", 0, warehouseId, ownerId);
+            int senderType = Model.Cache.Config.Get("tiktok_logistics_use_sender_type", 0);
+            int senderAddressType = Model.Cache.Config.Get("tiktok_logistics_use_sender_address_type", 0);
 
             DealSenderInfo((SenderType)senderType, ref sender, orderDetail);
             DealSenderAddressInfo((SenderAddressType)senderAddressType, ref sender, orderDetail);

@@ -112,6 +112,21 @@ namespace CommonUtil
             return s;
         }
 
+        /// <summary>
+        /// The entry of a JSON object or row under key, else def (also when the entry is null).
+        /// </summary>
+        public static T GetValue<T>(this IDictionary<string, object> d, string key, T def)
+        {
+            object v;
+            if (d == null || !d.TryGetValue(key, out v) || v == null)
+                return def;
+            if (v is T)
+                return (T)v;
+            if (typeof(T) == typeof(string))
+                return (T)(object)Convert.ToString(v, CultureInfo.InvariantCulture);
+            return typeof(T) == typeof(object) ? (T)v : (T)Convert.ChangeType(v, typeof(T), CultureInfo.InvariantCulture);
+        }
+
         public static bool IsNullOrEmpty<T>(this ICollection<T> c)
         {
             return c == null || c.Count == 0;

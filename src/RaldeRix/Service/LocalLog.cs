@@ -19,6 +19,17 @@ namespace RaldeRix.Service
         /// </summary>
         public const int BUFFER = 10200;
 
+        /// <summary>
+        /// The print method (printMethod) of LogPrintOrder: the numbers it labels (Cainiao 1,
+        /// Yunji 3); JD, which it does not label, comes after them.
+        /// </summary>
+        public enum PrintPlatform
+        {
+            CAINIAO = 1,
+            YUNJI = 3,
+            JD = 4,
+        }
+
         [MethodImpl(MethodImplOptions.InternalCall)]
         public static extern void Log(string log);
 
