@@ -123,5 +123,32 @@ namespace CommonUtil
                 n += c < 0x80 ? 1 : 2;
             return n;
         }
+
+        /// <summary>
+        /// Prints a PDF file on the named printer through the host (a device); false when it
+        /// could not.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static bool PDFPrint(string file, string printer);
+
+        /// <summary>
+        /// The title of a window (its [Window] attribute), for logs; empty for anything else.
+        /// </summary>
+        public static string GetWindowName(object window)
+        {
+            var attr = window == null ? null : (WindowAttribute)Attribute.GetCustomAttribute(window.GetType(), typeof(WindowAttribute));
+            return attr == null ? string.Empty : attr.Title;
+        }
+
+        /// <summary>
+        /// A mobile number with its middle hidden for printing: 13812345678 gives 138****5678;
+        /// one shorter than 7 characters is returned as it is.
+        /// </summary>
+        public static string fuzzyMobile(string mobile)
+        {
+            if (string.IsNullOrEmpty(mobile) || mobile.Length < 7)
+                return mobile;
+            return mobile.Substring(0, 3) + "****" + mobile.Substring(mobile.Length - 4);
+        }
     }
 }
