@@ -5,6 +5,7 @@ using CommonUtil;
 using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Service;
+using RaldeRix.Windows;
 
 namespace RaldeRix.Control {
     public abstract class CloudPrint {

@@ -6,6 +6,7 @@ using CommonUtil;
 using RaldeRix.Model;
 using RaldeRix;
 using RaldeRix.Service;
+using JabbusInterface;
 using System.Drawing.Printing;
 
 namespace RaldeRix.Control

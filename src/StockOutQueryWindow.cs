@@ -13,7 +13,7 @@ namespace RaldeRix.Control
     /// Management window for non-sales outbound orders: review, cancel, ship, flag, notes, sync
     /// status and print.
     /// </summary>
-    [Window(View="stock_out/stockout_unsales/stockout_query.html", Title="出库单管理", Style=Style.WS_OVERLAPPED, Width=700, Height=350)]
+    [Window(View="stock_out/stockout_unsales/stockout_query.html", Title="出库单管理", Style=Window.StyleAppWindow, Width=700, Height=350)]
     class StockOutQueryWindow : BaseWindow<Dictionary<string, object>>
     {
         /// <summary>
