@@ -1137,9 +1137,9 @@ namespace RaldeRix.Control
                         {
                             Dictionary<string, object> param = new Dictionary<string, object>()
                             {
-                                { "spec_info", specInfos }
+                                { "barcode", barCode }, { "owner_id", ownerId }
                             };
-                            if (DoModal<GoodsBarcodeSelectWindow>(null, param) == 1)
+                            if (DoModal<GoodsBarcodeSelectWindow, Dictionary<string, object>>(null, param) == 1)
                             {
                                 specId = param["spec_id"].ToInteger();
                                 num = 1;
