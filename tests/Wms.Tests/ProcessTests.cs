@@ -196,6 +196,36 @@ namespace Wms.Tests
             Assert.Contains("ALERT 仓储管理系统: 保存成功!", output);
         }
 
+        [Fact]
+        public void ConsumablesStockOutForAnEmployeeIsSavedAndReloaded()
+        {
+            var output = Run("open ConsumeStockOutWindow", "set #stock_out_type 1", "set \"[field=owner_id]\" 4", "set \"[field=employee_id]\" 8",
+                "reply consume_goods_query [{`rec_id`:7,`consume_no`:`C7`,`consume_name`:`Box`}]",
+                "reply consume_goods_select {`consume_id`:7,`consume_no`:`C7`,`consume_name`:`Box`,`unit_ratio`:0,`unit`:1}",
+                "click #btn_add_consume", "select \"#consume_list > tr[rec_id='7']\"", "menu #mnu_select", "click #btn_save",
+                "set \"#consume_list > tr[data-consume_id='7'] [field=num]\" 3",
+                "reply consume_stock_out_insert {`consume_out_id`:21,`code`:0}", "reply consume_stock_out_get_by_id {`consume_out_id`:21,`type`:1,`status`:5}",
+                "click #btn_save", "close");
+            NoFault(output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"03-num:0001-3;07-box_num:0000-;05-price:0000-;06-remark:0000-;10-consume_id:0001-7;04-type:0001-1;04-unit:0001-1\\\",0]]\"]", output);
+            Assert.Contains("SERVER consume_stock_out_insert [\"04-type:0001-1;08-owner_id:0001-4;11-employee_id:0001-8;15-to_warehouse_id:0000-;07-contact:0000-;05-telno:0000-;07-address:0000-;12-logistics_id:0000-;12-logistics_no:0000-;07-flag_id:0000-;06-remark:0000-\",false]", output);
+            Assert.Contains("SERVER consume_stock_out_get_by_id [21]", output);
+            Assert.Contains("SERVER consume_stock_out_detail_get_by_consumeoutid [21]", output);
+        }
+
+        [Fact]
+        public void StockOutOrdersAreCheckedThenCompletedOnlyWhenConfirmed()
+        {
+            var output = Run("reply consume_stock_out_query [{`rec_id`:21,`consume_out_no`:`CO21`,`consume_out_id`:21}]", "open ConsumeStockOutManangeWindow",
+                "select \"#stockout_order_list > tr[rec_id='21']\"", "click #btn_check", "no", "click #btn_stockout_complete", "click #btn_stockout_complete", "close");
+            NoFault(output);
+            Assert.Equal(new[] { "SERVER consume_stock_out_query [\"\"]", "SERVER consume_stock_out_detail_get_by_consumeoutid [21]",
+                "SERVER consume_stock_out_check [\"21\"]", "SERVER consume_stock_out_cur_select []",
+                "SERVER consume_stock_out_complete [\"21\"]", "SERVER consume_stock_out_cur_select []" }, HostFixture.Server(output));
+            Assert.Equal(new[] { "CONFIRM 确定审核耗材出库单吗? -> yes", "CONFIRM 确认完成耗材出库单吗? -> no", "CONFIRM 确认完成耗材出库单吗? -> yes" },
+                output.Where(l => l.StartsWith("CONFIRM")).ToArray());
+        }
+
         [Theory]
         [InlineData("0", "", "请选择出库类型")]
         [InlineData("1", "", "员工领用类型需要选择货主和员工")]
