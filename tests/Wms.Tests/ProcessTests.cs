@@ -122,6 +122,20 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void ProductionOrdersAreCheckedWithFailuresListedAndNoted()
+        {
+            var output = Run("reply goods_process_query [{`rec_id`:9,`process_no`:`P9`,`status`:21,`process_type`:0,`note_count`:0}]", "open ProcessMgrWindow",
+                "select \"#process_list > tr[rec_id='9']\"", "reply goods_process_check [{`rec_id`:9,`process_no`:`P9`,`title`:`t`,`error`:`原料不足`}]",
+                "click #btn_check", "close", "click #btn_add_note", "set #message 加急", "reply common_order_note_insert {`note_count`:1}", "click #btn_save",
+                "show #note_count", "close");
+            NoFault(output);
+            Assert.Contains("SERVER goods_process_check [\"9\"]", output);
+            Assert.Contains("TITLE 生产单审核失败原因", output);
+            Assert.Contains("SERVER common_order_note_insert [{\"type\":1,\"order_id\":9,\"message\":\"加急\"}]", output);
+            Assert.Contains("<span id=\"note_count\">1</span>", output);
+        }
+
+        [Fact]
         public void ProducingAnOrderNotYetOutOfStockIsRefused()
         {
             var output = Run("reply goods_process_query [{`rec_id`:9,`process_no`:`P9`,`status`:22,`process_type`:0}]",
