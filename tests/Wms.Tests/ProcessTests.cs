@@ -48,6 +48,16 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void BomsAreSearchedByAPastedListOfNames()
+        {
+            var output = Run("open BomProcessWindow", "click #btn_search_by_bom_names", "set \"[field=tids_separator]\" 4", "set #src_tids A1, B2,",
+                "click #btn_save", "close");
+            NoFault(output);
+            Assert.Equal(new[] { "SERVER goods_bom_query [\"\"]", "SERVER sys_import_tmp [\"[\\\"A1\\\",\\\"B2\\\"]\"]",
+                "SERVER goods_bom_query [\"14-more_bom_names:0001-1\"]" }, HostFixture.Server(output));
+        }
+
+        [Fact]
         public void BomListOpensAProductionOrderOfTheCheckedBomAndSavesIt()
         {
             var output = Run("reply goods_bom_query [{`rec_id`:3,`bom_name`:`Chair`,`bom_fee`:1.5,`owner_id`:4,`is_disabled`:0}]",
