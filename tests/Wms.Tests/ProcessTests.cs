@@ -48,6 +48,16 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void BomsAreSearchedByAPastedListOfNames()
+        {
+            var output = Run("open BomProcessWindow", "click #btn_search_by_bom_names", "set \"[field=tids_separator]\" 4", "set #src_tids A1, B2,",
+                "click #btn_save", "close");
+            NoFault(output);
+            Assert.Equal(new[] { "SERVER goods_bom_query [\"\"]", "SERVER sys_import_tmp [\"[\\\"A1\\\",\\\"B2\\\"]\"]",
+                "SERVER goods_bom_query [\"14-more_bom_names:0001-1\"]" }, HostFixture.Server(output));
+        }
+
+        [Fact]
         public void BomListOpensAProductionOrderOfTheCheckedBomAndSavesIt()
         {
             var output = Run("reply goods_bom_query [{`rec_id`:3,`bom_name`:`Chair`,`bom_fee`:1.5,`owner_id`:4,`is_disabled`:0}]",
@@ -119,6 +129,20 @@ namespace Wms.Tests
             Assert.Contains("SERVER sys_import_tmp [\"[[22,\\\"03-num:0006-2.0000;07-bad_num:0000-\\\"],[21,\\\"03-num:0006-4.0000;07-bad_num:0000-\\\"]]\"]", output);
             Assert.Contains("SERVER goods_process_producing [\"13-reality_count:0001-2;06-remark:0000-;09-processID:0001-9\"]", output);
             Assert.Contains("CLOSE ProcessProducingWindow 1", output);
+        }
+
+        [Fact]
+        public void ProductionOrdersAreCheckedWithFailuresListedAndNoted()
+        {
+            var output = Run("reply goods_process_query [{`rec_id`:9,`process_no`:`P9`,`status`:21,`process_type`:0,`note_count`:0}]", "open ProcessMgrWindow",
+                "select \"#process_list > tr[rec_id='9']\"", "reply goods_process_check [{`rec_id`:9,`process_no`:`P9`,`title`:`t`,`error`:`原料不足`}]",
+                "click #btn_check", "close", "click #btn_add_note", "set #message 加急", "reply common_order_note_insert {`note_count`:1}", "click #btn_save",
+                "show #note_count", "close");
+            NoFault(output);
+            Assert.Contains("SERVER goods_process_check [\"9\"]", output);
+            Assert.Contains("TITLE 生产单审核失败原因", output);
+            Assert.Contains("SERVER common_order_note_insert [{\"type\":1,\"order_id\":9,\"message\":\"加急\"}]", output);
+            Assert.Contains("<span id=\"note_count\">1</span>", output);
         }
 
         [Fact]
@@ -194,6 +218,36 @@ namespace Wms.Tests
             Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"03-num:0002-20;07-box_num:0006-2.0000;05-price:0000-;06-remark:0000-;10-consume_id:0001-7;04-type:0001-1;04-unit:0001-1\\\",0]]\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER consume_stock_in_insert [\"04-type:0001-1;") && l.EndsWith(",true]"));
             Assert.Contains("ALERT 仓储管理系统: 保存成功!", output);
+        }
+
+        [Fact]
+        public void ConsumablesStockOutForAnEmployeeIsSavedAndReloaded()
+        {
+            var output = Run("open ConsumeStockOutWindow", "set #stock_out_type 1", "set \"[field=owner_id]\" 4", "set \"[field=employee_id]\" 8",
+                "reply consume_goods_query [{`rec_id`:7,`consume_no`:`C7`,`consume_name`:`Box`}]",
+                "reply consume_goods_select {`consume_id`:7,`consume_no`:`C7`,`consume_name`:`Box`,`unit_ratio`:0,`unit`:1}",
+                "click #btn_add_consume", "select \"#consume_list > tr[rec_id='7']\"", "menu #mnu_select", "click #btn_save",
+                "set \"#consume_list > tr[data-consume_id='7'] [field=num]\" 3",
+                "reply consume_stock_out_insert {`consume_out_id`:21,`code`:0}", "reply consume_stock_out_get_by_id {`consume_out_id`:21,`type`:1,`status`:5}",
+                "click #btn_save", "close");
+            NoFault(output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"03-num:0001-3;07-box_num:0000-;05-price:0000-;06-remark:0000-;10-consume_id:0001-7;04-type:0001-1;04-unit:0001-1\\\",0]]\"]", output);
+            Assert.Contains("SERVER consume_stock_out_insert [\"04-type:0001-1;08-owner_id:0001-4;11-employee_id:0001-8;15-to_warehouse_id:0000-;07-contact:0000-;05-telno:0000-;07-address:0000-;12-logistics_id:0000-;12-logistics_no:0000-;07-flag_id:0000-;06-remark:0000-\",false]", output);
+            Assert.Contains("SERVER consume_stock_out_get_by_id [21]", output);
+            Assert.Contains("SERVER consume_stock_out_detail_get_by_consumeoutid [21]", output);
+        }
+
+        [Fact]
+        public void StockOutOrdersAreCheckedThenCompletedOnlyWhenConfirmed()
+        {
+            var output = Run("reply consume_stock_out_query [{`rec_id`:21,`consume_out_no`:`CO21`,`consume_out_id`:21}]", "open ConsumeStockOutManangeWindow",
+                "select \"#stockout_order_list > tr[rec_id='21']\"", "click #btn_check", "no", "click #btn_stockout_complete", "click #btn_stockout_complete", "close");
+            NoFault(output);
+            Assert.Equal(new[] { "SERVER consume_stock_out_query [\"\"]", "SERVER consume_stock_out_detail_get_by_consumeoutid [21]",
+                "SERVER consume_stock_out_check [\"21\"]", "SERVER consume_stock_out_cur_select []",
+                "SERVER consume_stock_out_complete [\"21\"]", "SERVER consume_stock_out_cur_select []" }, HostFixture.Server(output));
+            Assert.Equal(new[] { "CONFIRM 确定审核耗材出库单吗? -> yes", "CONFIRM 确认完成耗材出库单吗? -> no", "CONFIRM 确认完成耗材出库单吗? -> yes" },
+                output.Where(l => l.StartsWith("CONFIRM")).ToArray());
         }
 
         [Theory]
