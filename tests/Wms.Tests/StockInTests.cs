@@ -19,6 +19,15 @@ namespace Wms.Tests
             return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
         }
 
+        static string[] RunWith(string className, object args, params string[] lines)
+        {
+            return HostFixture.Capture(() =>
+            {
+                Host.Shell.Open(className, args);
+                Host.Shell.Run(new System.IO.StringReader(string.Join("\n", lines).Replace('`', '"')));
+            });
+        }
+
         static void Clean(string[] output)
         {
             Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND") || l.StartsWith("NO VIEW"));
@@ -291,6 +300,47 @@ namespace Wms.Tests
             Assert.Contains("SERVER smart_refund_stockin_create [\"14-logistics_name:0002-SF;12-logistics_no:0005-SF100;06-tel_no:0003-138;10-buyer_nick:0003-bob;04-name:0003-Bob;07-src_tid:0002-T1;12-warehouse_id:0001-2;08-owner_id:0001-1;11-position_id:0001-0\"]", output);
             Assert.Contains("退货成功", HostFixture.Screen(output, "<span id=\"attention_message\""));
             Assert.DoesNotContain("<td field=\"spec_no\">S1</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
+        }
+
+        [Fact]
+        public void PreEntryAsksTheOmsForTheCountedGoodsAndShowsTheNewAmounts()
+        {
+            var output = Run("reply pre_entry_goods_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`owner_id`:`Own`,`warehouse_id`:`WH`,`pre_in_num`:2,`spec_id`:51}]",
+                "open PreEntryGoodsMgrWindow", "click #btn_update",
+                "dblclick #spec_list>tr[rec_id=1]",
+                "set \"#select_spec_list>tr[data-spec_id=51] [field=num]\" 6",
+                "reply sys_ext_cmd [{`spec_id`:51,`owner_id`:0,`warehouse_id`:0,`success`:1,`msg`:`6`}]",
+                "click #btn_update", "show #select_spec_list", "close");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请添加要更新预入量的货品", output);
+            Assert.Contains("SERVER sys_ext_cmd [\"oms\",\"get_goods_pre_entry_num\",\"51\",\"6\",\"0\",\"0\"]", output);
+            Assert.Contains("ALERT 仓储管理系统: 预留量更新成功", output);
+            Assert.Contains("<td field=\"pre_in_num\">6</td>", HostFixture.Screen(output, "<table id=\"select_spec_list\""));
+            Assert.Equal(2, output.Count(l => l == "SERVER pre_entry_goods_query [\"\"]"));
+        }
+
+        [Fact]
+        public void GoodsPackBoxesTheStockInsGoodsAndHandsBackTheBoxes()
+        {
+            var args = new Dictionary<string, object>();
+            var output = RunWith("StockinGoodsPackWindow", args,
+                "reply stockin_order_query [{`rec_id`:5,`stockin_no`:`RK5`,`owner_id`:1,`warehouse_id`:2}]",
+                "click #btn_select_order",
+                "reply stockin_order_detail_get_by_id [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`stockin_num`:6,`have_pack_num`:0,`no_pack_num`:6,`num`:4,`spec_id`:51,`position_id`:9,`position_no`:`A-1`}]",
+                "dblclick #stockin_order_list>tr[rec_id=5]",
+                "click #btn_pack", "show #stock_goods_info", "click #btn_create_boxcode");
+            Clean(output);
+            Assert.Contains("SERVER stockin_order_detail_get_by_id [5]", output);
+            // Four of six packed: two left, and the entry is cleared for the next box.
+            var goods = HostFixture.Screen(output, "<table id=\"stock_goods_info\"");
+            Assert.Contains("<td field=\"have_pack_num\">4</td><td field=\"no_pack_num\">2.0000</td>", goods);
+            Assert.Equal("CLOSE StockinGoodsPackWindow 1", output.Last());
+            Assert.Equal(1, args["owner_id"]);
+            Assert.Equal(2, args["warehouse_id"]);
+            var box = ((List<Dictionary<string, object>>)args["boxcode_list"]).Single();
+            Assert.Equal("S1", box["spec_no"]);
+            Assert.Equal(4, box["num"]);
+            Assert.Equal(51, box["spec_id"]);
         }
 
         // ---- exports and plain lists ----
