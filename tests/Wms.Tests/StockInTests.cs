@@ -343,6 +343,27 @@ namespace Wms.Tests
             Assert.Equal(51, box["spec_id"]);
         }
 
+        [Fact]
+        public void StockInFeePolicyRebuildsItsFormulaTriesItAndSavesIt()
+        {
+            var output = Run("reply owner_stockin_query [{`rec_id`:3,`policy_name`:`P3`,`formula`:`goods_count * 2`}]",
+                "open StockinOwnerPolicyWindow",
+                "reply owner_stockin_policy_get {`policy_id`:3,`policy_name`:`P3`,`owner_id`:1,`warehouse_id`:2,`order_type`:2,`formula`:`goods_count * 2.5`}",
+                "dblclick #stockin_policy_list>tr[rec_id=3]", "show #container",
+                "click #btn_clear", "click \"#elements div[v=weight]\"", "click \"#elements div[v='+']\"", "click \"#elements div[v=goods_count]\"",
+                "reply owner_formula_imitate [{`rec_id`:1,`fee`:15}]",
+                "click #btn_formula_test", "show #formula_table", "click #btn_save", "close");
+            Clean(output);
+            // The stored formula is parsed back into its tokens.
+            Assert.Contains("<div id=\"container\"><div id=\"caret\"></div><div v=\"goods_count\" sp=\"\">货品数量</div><div v=\"*\" sp=\"\">*</div><div v=\"num\">2.5</div></div>", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"16-goods_type_count:0001-2;11-goods_count:0002-10;06-weight:0001-5;06-volume:0001-1;11-stockin_fee:0000-\\\",0]]\"]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER owner_formula_imitate [\"") && l.Contains("weight") && l.Contains("+") && l.Contains("goods_count"));
+            Assert.Contains("<td field=\"stockin_fee\">15</td>", HostFixture.Screen(output, "<table id=\"formula_table\""));
+            Assert.Contains(output, l => l.StartsWith("SERVER owner_stockin_policy_edit [\"11-policy_name:0002-P3;08-owner_id:0001-1;12-warehouse_id:0001-2;10-order_type:0001-2;09-policy_id:0001-3;07-formula:"));
+            Assert.Contains("CLOSE StockinOwnerPolicyDetailWindow 1", output);
+            Assert.Equal(2, output.Count(l => l == "SERVER owner_stockin_query [\"\"]"));
+        }
+
         // ---- exports and plain lists ----
 
         [Fact]
