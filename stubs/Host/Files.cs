@@ -36,6 +36,8 @@ namespace Host
         {
             Native.Icall("Htmlayout.Window::ExportListView", new ExportFn((self, sel, fromUI) =>
             {
+                // The line that the earlier stand-in printed for this call stays (tests read it).
+                Shell.Print("HOST Htmlayout.Window::ExportListView");
                 var root = Shell.H((Window)Native.Obj(self));
                 var table = Dom.FindFirst(root, (string)Native.Obj(sel));
                 return table != IntPtr.Zero && Export(Dom.Get(table), Next());

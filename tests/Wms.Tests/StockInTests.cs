@@ -364,6 +364,63 @@ namespace Wms.Tests
             Assert.Equal(2, output.Count(l => l == "SERVER owner_stockin_query [\"\"]"));
         }
 
+        [Fact]
+        public void QualityListChecksAnOrderAndReceivesItsRejectedGoods()
+        {
+            var output = Run("reply quality_order_query [{`rec_id`:21,`quality_no`:`ZJ21`,`status`:40}]",
+                "open QualityQueryWindow", "select #quality_order_list>tr[rec_id=21]",
+                "reply quality_order_query [{`rec_id`:21,`quality_no`:`ZJ21`,`status`:40}]",
+                "click #btn_check", "select #quality_order_list>tr[rec_id=21]",
+                "menu #mnu_unquality_stockin", "close",
+                "click #btn_export_detail", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER quality_order_detail_get [21]", output);
+            Assert.Contains("SERVER quality_order_check [\"21\"]", output);
+            // The stock-in window opens for a new order from the reviewed quality check.
+            Assert.Contains("OPEN StockInNewWindow", output);
+            Assert.Contains("CLOSE StockInNewWindow 2", output);
+            Assert.Contains("SERVER quality_detail_export [\"\"]", output);
+        }
+
+        [Fact]
+        public void SourcePickersHandBackTheRefundAndTheArrivalChosen()
+        {
+            var output = Run("open StockInNewWindow", "set #stock_in_type 4",
+                "reply sales_refund_query [{`rec_id`:61,`refund_no`:`TK61`,`src_refund_no`:`R61`,`owner_id`:1,`warehouse_id`:2,`sender_name`:`Bob`,`logistics_no`:`SF1`,`remark`:``}]",
+                "click #btn_select_order",
+                "reply stockin_order_by_sales_refund [{`rec_id`:0,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:1,`num`:1,`spec_id`:51}]",
+                "dblclick #refund_order_list>tr[rec_id=61]", "show #edt_order", "close",
+                "open QualityNewWindow", "set #stock_in_type 2",
+                "reply stockin_arrival_query [{`rec_id`:8,`arrival_no`:`DH8`,`src_order_no`:`CG3`,`owner_id`:1,`warehouse_id`:2,`number`:5,`remark`:``,`provider_name`:`Acme`,`logistics_name`:``,`logistics_no`:``,`sender_address`:``,`sender_telno`:``,`sender_mobile`:``,`sender_name`:``,`modified`:``}]",
+                "click #btn_arrival_order",
+                "reply stockin_arrival_detail_get [{`spec_id`:51,`num`:5,`stockin_num`:2,`remark`:``}]",
+                "reply goods_spec_quality_select {`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:0}",
+                "dblclick #stockin_arrival_list>tr[rec_id=8]", "show #goods_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER sales_refund_query [\"14-default_status:0005-40,50\"]", output);
+            Assert.Contains("SERVER stockin_order_by_sales_refund [61]", output);
+            Assert.Contains("value=\"TK61\"", HostFixture.Screen(output, "<input id=\"edt_order\""));
+            Assert.Contains("CLOSE StockInArrivalSelectWindow 1", output);
+            Assert.Contains("SERVER stockin_arrival_detail_get [8]", output);
+            // What is still to come: five arrived, two already in.
+            Assert.Contains("<td field=\"expect_num\">3</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
+        }
+
+        [Fact]
+        public void AColumnSetOnARowOfASetStaysInTheSetAndTheOtherRowsReadItAsNull()
+        {
+            var rows = new RaldeRix.Model.RowSet(2, new[] { "spec_id", "num" });
+            var add = typeof(RaldeRix.Model.RowSet).GetMethod("Add", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            foreach (var v in new object[] { 51, 5, 52, 7 }.Select((v, i) => new { v, i }))
+                add.Invoke(rows, new object[] { v.i % 2, v.v });
+            foreach (RaldeRix.Model.Row row in rows)
+                if ((int)row["spec_id"] == 51)
+                    row["expect_num"] = 3;
+            Assert.Equal(3, rows[0]["expect_num"]);
+            Assert.Null(rows[1]["expect_num"]);
+            Assert.Equal(new[] { "spec_id", "num", "expect_num" }, rows[1].Select(p => p.Key));
+        }
+
         // ---- exports and plain lists ----
 
         [Fact]
@@ -386,6 +443,38 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.StartsWith("EXPORT ") && l.EndsWith(" 1") && !l.Contains(file));
             Assert.Contains("SERVER quality_detail_export [\"\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER purchase_return_detail_export ["));
+        }
+
+        [Fact]
+        public void SerialNumberAndInOutListsQueryWithTheirFilters()
+        {
+            var output = Run("reply stockin_order_detail_sn_query [{`rec_id`:1,`stockin_no`:`RK1`,`spec_no`:`S1`,`sn`:`SN1`}]",
+                "open StockInSnDetailWindow", "set [qp=sn] SN1", "click #btn_search", "close",
+                "open StockinoutCollectWindow", "set #date_from 2024-01-01", "click #btn_search", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockin_order_detail_sn_query [\"\"]", output);
+            Assert.Contains("SERVER stockin_order_detail_sn_query [\"02-sn:0003-SN1\"]", output);
+            // Today's dates are the defaults, which the query leaves out.
+            Assert.Contains("SERVER stockinout_collect_query [\"\"]", output);
+            Assert.Contains("SERVER stockinout_collect_query [\"09-date_from:0010-2024-01-01\"]", output);
+        }
+
+        [Fact]
+        public void PurchaseReturnPickerHandsBackTheChosenReturn()
+        {
+            var args = new Dictionary<string, object> { { "status", new List<int> { 40 } } };
+            var output = RunWith("PurchaseReturnStockWindow", args,
+                "reply purchase_return_query [{`rec_id`:6,`return_sys_no`:`TH6`,`return_no`:`R6`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`remark`:``,`modified`:``}]",
+                "click #btn_search",
+                "reply purchase_return_detail_selected_by_orderid [{`rec_id`:1,`spec_no`:`S1`}]",
+                "select #purchase_return_list>tr[rec_id=6]", "click #btn_ok");
+            Clean(output);
+            Assert.Contains("SERVER purchase_return_query [\"14-default_status:0002-40\"]", output);
+            Assert.Contains("SERVER purchase_return_detail_selected_by_orderid [6]", output);
+            Assert.Equal("CLOSE PurchaseReturnStockWindow 1", output.Last());
+            Assert.Equal(6L, args["orderId"]);
+            Assert.Equal("TH6", args["orderNo"]);
+            Assert.Equal(2, args["warehouseId"]);
         }
     }
 }

@@ -110,7 +110,7 @@ namespace RaldeRix.Model
 			{
 				var key = this.enumerator.Current;
 				int idx = this.fieldNameToIndex[key];
-				return new KeyValuePair<string, object>(key, this.row[idx]);
+				return new KeyValuePair<string, object>(key, idx < this.row.Length ? this.row[idx] : null);
 			}
 		}
 		object IEnumerator.Current
@@ -119,7 +119,7 @@ namespace RaldeRix.Model
 			{
 				var key = this.enumerator.Current;
 				int idx = this.fieldNameToIndex[key];
-				return new KeyValuePair<string, object>(key, this.row[idx]);
+				return new KeyValuePair<string, object>(key, idx < this.row.Length ? this.row[idx] : null);
 			}
 		}
 		public bool MoveNext()
@@ -187,6 +187,18 @@ namespace RaldeRix.Model
 			this.fieldNameToIndex = fieldNameToIndex;
 			this.row = row;
 		}
+		/// <summary>
+		/// A row of a RowSet: a value set under a new name stays in the set (the grown array is
+		/// put back in its place), and the set's other rows read that name as null.
+		/// </summary>
+		internal Row(Dictionary<string, int> fieldNameToIndex, List<object[]> values, int index)
+			: this(fieldNameToIndex, values[index])
+		{
+			this.owner = values;
+			this.ownerIndex = index;
+		}
+		private List<object[]> owner;
+		private int ownerIndex;
 		public ICollection<string> Keys
 		{
 			get { return this.fieldNameToIndex.Keys; }
@@ -209,7 +221,7 @@ namespace RaldeRix.Model
 				// An unknown key throws KeyNotFoundException. Use TryGetValue when a column may be
 				// absent.
 				int idx = this.fieldNameToIndex[key];
-				return this.row[idx];
+				return idx < this.row.Length ? this.row[idx] : null;
 			}
 
 			// An unknown key is appended at index Count, and the array grows in steps of 8.
@@ -235,6 +247,8 @@ namespace RaldeRix.Model
 						extLen += 8 - (extLen & 0x7);
 					}
 					Array.Resize(ref this.row, this.row.Length + extLen);
+					if (this.owner != null)
+						this.owner[this.ownerIndex] = this.row;
 				}
 				this.row[idx] = value;
 			}
@@ -261,7 +275,7 @@ namespace RaldeRix.Model
 			if (this.fieldNameToIndex.ContainsKey(key))
 			{
 				int idx = this.fieldNameToIndex[key];
-				value = this.row[idx];
+				value = idx < this.row.Length ? this.row[idx] : null;
 				return true;
 			}
 			value = null;
@@ -311,7 +325,7 @@ namespace RaldeRix.Model
 			foreach (var key in keys)
 			{
 				int idx = this.fieldNameToIndex[key];
-				array[i + arrayIndex] = new KeyValuePair<string, object>(key, this.row[idx]);
+				array[i + arrayIndex] = new KeyValuePair<string, object>(key, idx < this.row.Length ? this.row[idx] : null);
 				i++;
 			}
 		}
@@ -362,14 +376,14 @@ namespace RaldeRix.Model
 		{
 			get
 			{
-				return new Row(this.fieldNameToIndex, this.values[this.position]);
+				return new Row(this.fieldNameToIndex, this.values, this.position);
 			}
 		}
 		object IEnumerator.Current
 		{
 			get
 			{
-				return new Row(this.fieldNameToIndex, this.values[this.position]);
+				return new Row(this.fieldNameToIndex, this.values, this.position);
 			}
 		}
 		public bool MoveNext()
@@ -432,7 +446,7 @@ namespace RaldeRix.Model
 		{
 			get
 			{
-				return new Row(this.fieldNameToIndex, this.values[index]);
+				return new Row(this.fieldNameToIndex, this.values, index);
 			}
 
 			set
