@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     [Window(
         Title = "验货业绩",
         View = "statistic/sta_live_view/examine_perform.html",
-        Style = Style.NOT_RESIZEABLE | Style.HIDE_MIN_SYS_BOX,
+        Style = Style.WS_OVERLAPPED,
         Width = 960, Height = 640)]
     public class ExaminePerformWindow : BaseWindow<object>
     {

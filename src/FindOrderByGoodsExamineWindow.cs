@@ -5,12 +5,10 @@ using RaldeRix.Service;
 using RaldeRix.Model;
 using Htmlayout;
 using CommonUtil;
-using RaldeRix.Model.Control;
-using RaldeRix.Service.Report;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock_out/stockout_sales/find_order_by_goods.html", Title = "以货找单验货", Width = 1024, Height = 768, Style = WindowStyles.WS_MAIN_WINDOW)]
+    [Window(View = "stock_out/stockout_sales/find_order_by_goods.html", Title = "以货找单验货", Width = 1024, Height = 768, Style = Style.WS_OVERLAPPEDWINDOW)]
     class FindOrderByGoodsExamineWindow : BaseWindow<object>
     {
         bool enablePrintLogistics = true; //是否打印物流单                         

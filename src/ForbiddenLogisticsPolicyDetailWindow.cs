@@ -2,7 +2,6 @@ using System;
 using Htmlayout;
 using CommonUtil;
 using RaldeRix.Model;
-using RaldeRix.Comm;
 using RaldeRix.Service;
 using System.Collections.Generic;
 
@@ -10,7 +9,7 @@ namespace RaldeRix.Control
 {
     [Window(View = "setting/strategy/order/forbidden_logistics_policy_new.html",
         Title = "添加物流禁发策略",
-        Style = (Style)(WindowStyle.WINDOW_SHADOW_ON_PARENT | Style.WS_POPUP | Style.WS_SIZABLE | Style.WS_CAPTION | Style.WS_VISIBLE),
+        Style = Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_VISIBLE,
         Width = 650, Height = 450)]
     internal class ForbiddenLogisticsPolicyDetailWindow : BaseWindow<int>
     {
@@ -75,7 +74,7 @@ namespace RaldeRix.Control
         }
 
         //选中状态改变的时候需要把区的数据载入出来
-        [Event("#region_tree", 0x1, 0x00010004)]
+        [Event(Target = "#region_tree", Code = 0x1, Cmd = 0x00010004)]
         private void OnDisplayDistrict(Element e, MouseArguments evt)
         {
             Element liEl = Q("#region_tree option:current");
@@ -160,7 +159,7 @@ namespace RaldeRix.Control
         {
             Dictionary<String, object> args = new Dictionary<string, object>();
             args["reason_type"] = (int)OperReasonType.TRADE_FREEZE;
-            if (DoModal<ReasonListWindow, Dictionary<string, object>>(null, args) != (int)WindowResult.RESULT_OK)
+            if (DoModal<ReasonListWindow, Dictionary<string, object>>(null, args) != IDOK)
             {
                 return;
             }
@@ -233,7 +232,7 @@ namespace RaldeRix.Control
                 ShowException(exp);
                 return;
             }
-            EndDialog((int)WindowResult.RESULT_OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace RaldeRix.Control
     /// </summary>
     [Window(Title = "添加策略的条件",
         View = "setting/strategy/order/freeze_order_policy_new.html",
-        Style = Style.NOT_RESIZEABLE | Style.POPUP_DIALOGDEFAULT | Style.POPUP_HIDDENONCLOSE, //弹窗必须加的三个参数
+        Style = Style.WS_POPUPWINDOW | Style.WS_DLGFRAME, //弹窗必须加的三个参数
         Width = 540, Height = 320)]
     internal class FreezeOrderPolicyDetailWindow : BaseWindow<Dictionary<string, int>>
     {

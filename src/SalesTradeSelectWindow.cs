@@ -57,7 +57,7 @@ namespace RaldeRix.Control
             }
             // The chosen order id is returned in args["orderId"].
             args["orderId"] = tradeId;
-            EndDialog(ResultCode.Ok);
+            EndDialog(IDOK);
         }
 
         [Click("#btn_ok")]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
-using RaldeRix.Domain;
 using RaldeRix.Model;
 using RaldeRix.Service;
 using Htmlayout;
@@ -17,7 +16,7 @@ namespace RaldeRix.Control
         public Dictionary<string, Object> orderInfo;
     }
 
-    [Htmlayout.Window(View = @"stock_out/stockout_sales/scan_any_goods_examine.html", Title = "扫任意货品验货", Width = 700, Height = 350, Style = Window.Style.MAIN_WINDOW_STYLE| Window.Style.DLGFRAME)]
+    [Htmlayout.Window(View = @"stock_out/stockout_sales/scan_any_goods_examine.html", Title = "扫任意货品验货", Width = 700, Height = 350, Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_DLGFRAME)]
     class ScanAnyGoodsExamine : BaseWindow<Dictionary<string, object>>
     {
         WaveOut audio;

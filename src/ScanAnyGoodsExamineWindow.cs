@@ -12,7 +12,7 @@ using RaldeRix.Service;
 namespace RaldeRix.Control
 {
     [Window(View = "stock_out/stockout_sales/scan_any_goods_examine.html",
-        Title = "扫任意货品验货", Width = 700, Height = 350, Style = Htmlayout.Style.Popup)]
+        Title = "扫任意货品验货", Width = 700, Height = 350, Style = Htmlayout.Style.WS_POPUPWINDOW)]
     class ScanAnyGoodsExamineWindow : BaseWindow<Dictionary<string, object>>
     {
         private CommonUtil.WaveOut audio = null;

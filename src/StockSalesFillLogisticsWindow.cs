@@ -33,8 +33,8 @@ namespace RaldeRix.Control
 namespace RaldeRix.Control
 {
     [Window(View = "stock_out/stockout_sales/stock_sales_print_logistics_no.html", Title = "填写物流单号",
-        Width = 900, Height = 600, Style = Style.DIALOG_WINDOW
-        | Style.CAN_MAXIMIZE | Style.CAN_MINIMIZE)]
+        Width = 900, Height = 600, Style = Style.WS_DLGFRAME
+        | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX)]
     class StockSalesFillLogisticsWindow : BaseWindow<SelectOrders>
     {
         protected override void OnLoad()

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Htmlayout;
 using RaldeRix.Model;
-using RaldeRix.Misc;
 using CommonUtil;
 
 namespace RaldeRix.Control
@@ -9,7 +8,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 选择订单货品资料弹出层逻辑
     /// </summary>
-    [Window(Title = "选择货品", View = "goods/goods_select/trade_goods_select.html", Style = Style.NoMax, Width = 900, Height = 600)]
+    [Window(Title = "选择货品", View = "goods/goods_select/trade_goods_select.html", Style = Style.WS_OVERLAPPED, Width = 900, Height = 600)]
     public class TradeGoodsSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -8,7 +8,7 @@ using RaldeRix.Model;
 namespace RaldeRix.Control
 {
     //订单处理
-    [Window(View = "orders/sales/trade_mgr.html", Title = "销售订单", Style = Style.WS_CLIENTEDGE | Style.WS_SIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_ACCEPTFILES, Width=1024,Height=768)]
+    [Window(View = "orders/sales/trade_mgr.html", Title = "销售订单", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width=1024,Height=768)]
     class TradeMgrWindow : BaseWindow<Dictionary<string,object>>
     {
         private ErrorListWindow errorWin = null;

@@ -11,7 +11,7 @@ using CommonUtil;
 namespace RaldeRix.Control
 {
     [HtmlWindow(View = "orders/sales/trade_modify.html", Title = "订单修改", Width = 800, Height = 500,
-        Style = HtmlWindowStyle.SYSMENU | HtmlWindowStyle.TOPMOST | HtmlWindowStyle.TOOL | HtmlWindowStyle.INKING)]
+        Style = HtmlWindowStyle.WS_SYSMENU | HtmlWindowStyle.WS_POPUPWINDOW)]
     class TradeModifyWindow : BaseWindow<Dictionary<string, object>>
     {
         int tradeId;

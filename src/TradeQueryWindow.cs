@@ -4,8 +4,6 @@ using System.Linq;
 using Htmlayout;
 using RaldeRix.Model;
 using CommonUtil;
-using CommonUtil.Forms;
-using CommonUtil.Data;
 
 namespace RaldeRix.Control
 {
@@ -50,7 +48,7 @@ namespace RaldeRix.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog((int)GenericDlgButton.Ok);
+                errorWin.EndDialog(IDOK);
             }
         }
 
@@ -228,7 +226,7 @@ namespace RaldeRix.Control
         [Click("#btn_goods_sum")]
         private void OnTradeGoodsSum()
         {
-            if (DoModal("TradeGatherWindow") == (int)GenericDlgButton.Ok)
+            if (DoModal("TradeGatherWindow") == IDOK)
             {
                 Q("#trade_list").Xcall("refresh");
             }
@@ -240,7 +238,7 @@ namespace RaldeRix.Control
         {
             // Flags may be added or edited in the dialog whatever button closes it. Both flag
             // pickers are reloaded afterwards.
-            DoModal<FlagWindow, int>(null, (int)GenericDlgButton.Ok);
+            DoModal<FlagWindow, int>(null, IDOK);
 
             Q("#trade_flag").Xcall("refresh");
             // The -2 argument is passed to the menu's refresh as it stands.
@@ -385,7 +383,7 @@ namespace RaldeRix.Control
                 // The dialog writes the chosen reason back into dd["id"]. Type 2 selects order
                 // reasons.
                 Dictionary<String, Object> dd = new Dictionary<String, Object> { { "title", "冻结原因" }, { "type", 2 } };//2:订单
-                if (DoModal<ReasonSelectWindow,Dictionary<String, Object>>(null, dd) != (int)GenericDlgButton.Ok)
+                if (DoModal<ReasonSelectWindow,Dictionary<String, Object>>(null, dd) != IDOK)
                 {
                     return;
                 }
@@ -750,7 +748,7 @@ namespace RaldeRix.Control
 
 
             Dictionary<String, Object> dd = new Dictionary<String, Object> { { "type", 1 }, { "orderId", tradeId } };
-            if (DoModal<NoteEditWindow, Dictionary<String, Object>>(null, dd) == (int)GenericDlgButton.Ok)
+            if (DoModal<NoteEditWindow, Dictionary<String, Object>>(null, dd) == IDOK)
             {
                 // The row's note_count is updated too, so picking the row again shows the new
                 // count without a re-query.
@@ -772,7 +770,7 @@ namespace RaldeRix.Control
 
             Dictionary<String, Object> dd = new Dictionary<String, Object> { { "recId", r.RecId() }, { "message", r.Field("message").GetText() } };
 
-            if (DoModal<NoteEditWindow, Dictionary<String, Object>>(null, dd) == (int)GenericDlgButton.Ok)
+            if (DoModal<NoteEditWindow, Dictionary<String, Object>>(null, dd) == IDOK)
             {
                 Q("#note_list").Xcall("refresh");
             }
@@ -795,7 +793,7 @@ namespace RaldeRix.Control
             }
 
             Dictionary<String, Object> dd = new Dictionary<String, Object> { { "tradeId", tradeId }, { "message", Q("#print_remark").GetValue() } };
-            if (DoModal<PrintRemarkWindow, Dictionary<String, Object>>(null, dd) == (int)GenericDlgButton.Ok)
+            if (DoModal<PrintRemarkWindow, Dictionary<String, Object>>(null, dd) == IDOK)
             {
                 Q("#print_remark").SetValue(dd["message"], true);
                 // The list cell is patched directly and the row is not re-queried.

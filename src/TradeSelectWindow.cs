@@ -10,7 +10,7 @@ namespace RaldeRix.Control
     /// which is shared with the caller, so the caller must read them only after a result of 1.
     /// </summary>
     [Window(View = "sales/trade_query/trade_select.html", Title = "选择订单", Width = 960, Height = 640,
-        Style = Style.WS_VISIBLE|Style.WS_CLIPCHILDREN|Style.WS_CAPTION|Style.WS_SYSMENU|Style.WS_SIZEBOX|Style.WS_MAXIMIZEBOX)]
+        Style = Style.WS_VISIBLE|Style.WS_CLIPCHILDREN|Style.WS_CAPTION|Style.WS_SYSMENU|Style.WS_THICKFRAME|Style.WS_MAXIMIZEBOX)]
     class TradeSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// Edits one split strategy; args is the policy id, and a value of zero or less opens an empty
     /// form for a new strategy.
     /// </summary>
-    [Window(View = "setting/strategy/trade_split/trade_split_consist_edit.html", Title = "编辑策略", Width = 850, Height = 650, Style = Style.BORDER | Style.TITLEBAR | Style.RESIZEABLE)]
+    [Window(View = "setting/strategy/trade_split/trade_split_consist_edit.html", Title = "编辑策略", Width = 850, Height = 650, Style = Style.WS_BORDER | Style.WS_CAPTION | Style.WS_THICKFRAME)]
     class TradeSplitConsistPolicyEditWindow : BaseWindow<int>
     {
         private int ownerId;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using RaldeRix.Model;
-using Htmlayout.dotnet;
 using RaldeRix.Control;
-using RaldeRix.Resource;
 using RaldeRix.Service;
 
 namespace RaldeRix.Control
@@ -13,7 +11,7 @@ namespace RaldeRix.Control
 	/// <summary>
 	/// 按订单组成拆分页
 	/// </summary>
-    [Window(Title = "按订单组成拆分", View = @"setting/strategy/trade_split/trade_split_consist.html", Style = Style.STYLE_MODAL, Width = 960, Height = 640)]
+    [Window(Title = "按订单组成拆分", View = @"setting/strategy/trade_split/trade_split_consist.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class TradeSplitConsistPolicyWindow : BaseWindow<object>
     {
         /// <summary>

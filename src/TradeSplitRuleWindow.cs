@@ -7,7 +7,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 订单拆分规则
     /// </summary>
-    [Window(Title = "订单拆分规则", View = "setting/strategy/trade_split/trade_split_rule.html", Width = 600, Height = 300, Style = Style.BORDER | Style.TITLEBAR | Style.CONTROLS | Style.RESIZEABLE)]
+    [Window(Title = "订单拆分规则", View = "setting/strategy/trade_split/trade_split_rule.html", Width = 600, Height = 300, Style = Style.WS_BORDER | Style.WS_CAPTION | Style.WS_THICKFRAME)]
     class TradeSplitRuleWindow : BaseWindow<object>
     {
         protected override void OnLoad()

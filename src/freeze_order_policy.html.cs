@@ -1,7 +1,6 @@
 using Htmlayout;
 using CommonUtil;
 using RaldeRix.Model;
-using RaldeRix.Comm;
 using RaldeRix.Service;
 using System;
 using System.Collections.Generic;
@@ -11,7 +10,7 @@ namespace RaldeRix.Control
 {
     [Window(View = "setting/strategy/order/freeze_order_policy.html",
         Title = "订单提醒策略",
-        Style = (Style)(WindowStyle.WINDOW_SHADOW_ON_PARENT | Style.WS_POPUP | Style.WS_SIZABLE | Style.WS_CAPTION | Style.WS_VISIBLE),
+        Style = Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_VISIBLE,
         Width = 960, Height = 640)]
     internal class FreezeOrderPolicyWindow : BaseWindow<Object>
     {
@@ -71,7 +70,7 @@ namespace RaldeRix.Control
             // class_id tells the detail window to create a service-remark policy; editing passes
             // rec_id instead.
             paramQuery[ "class_id"] = (int)TradeFreezePolicyType.SERVICE_REMARK_FREEZE;
-            if (DoModal<FreezeOrderPolicyDetailWindow, Dictionary<string, int>>(null, paramQuery) == (int)WindowResult.RESULT_OK)
+            if (DoModal<FreezeOrderPolicyDetailWindow, Dictionary<string, int>>(null, paramQuery) == IDOK)
             {
                 //刷新数据列表
                 Q("#service_freeze_list").Xcall("refresh");
@@ -90,7 +89,7 @@ namespace RaldeRix.Control
             }
             var paramQuery = new Dictionary<string, int>();
             paramQuery["rec_id"] = trEl.RecId().ToInteger();
-            if (DoModal<FreezeOrderPolicyDetailWindow, Dictionary<string, int>>(null, paramQuery) == (int)WindowResult.RESULT_OK)
+            if (DoModal<FreezeOrderPolicyDetailWindow, Dictionary<string, int>>(null, paramQuery) == IDOK)
             {
                 //刷新数据列表
                 Q("#service_freeze_list").Xcall("refresh");
@@ -140,7 +139,7 @@ namespace RaldeRix.Control
         {
             var paramQuery = new Dictionary<string, int>();
             paramQuery["class_id"] = (int)TradeFreezePolicyType.CUSTOMER_REMARK_FREEZE;
-            if (DoModal<FreezeOrderPolicyDetailWindow, Dictionary<string, int>>(null, paramQuery) == (int)WindowResult.RESULT_OK)
+            if (DoModal<FreezeOrderPolicyDetailWindow, Dictionary<string, int>>(null, paramQuery) == IDOK)
             {
                 //刷新数据列表
                 Q("#customer_freeze_list").Xcall("refresh");
@@ -159,7 +158,7 @@ namespace RaldeRix.Control
             }
             var paramQuery = new Dictionary<string, int>();
             paramQuery["rec_id"] = trEl.RecId().ToInteger();
-            if (DoModal<FreezeOrderPolicyDetailWindow, Dictionary<string, int>>(null, paramQuery) == (int)WindowResult.RESULT_OK)
+            if (DoModal<FreezeOrderPolicyDetailWindow, Dictionary<string, int>>(null, paramQuery) == IDOK)
             {
                 //刷新数据列表
                 Q("#customer_freeze_list").Xcall("refresh");
@@ -187,7 +186,7 @@ namespace RaldeRix.Control
         [Click("#btn_forbidden_logistics_new")]
         private void OnClickForbiddenLogisticsNew()
         {
-            if (DoModal<ForbiddenLogisticsPolicyDetailWindow, int>(null, 0) == (int)WindowResult.RESULT_OK)
+            if (DoModal<ForbiddenLogisticsPolicyDetailWindow, int>(null, 0) == IDOK)
             {
                 //刷新数据列表
                 Q("#forbidden_logistics_list").Xcall("refresh");
@@ -204,7 +203,7 @@ namespace RaldeRix.Control
                 Alert("请选中要修改的记录！");
                 return;
             }
-            if (DoModal<ForbiddenLogisticsPolicyDetailWindow, int>(null, trEl.RecId().ToInteger()) == (int)WindowResult.RESULT_OK)
+            if (DoModal<ForbiddenLogisticsPolicyDetailWindow, int>(null, trEl.RecId().ToInteger()) == IDOK)
             {
                 //刷新数据列表
                 Q("#forbidden_logistics_list").Xcall("refresh");

@@ -167,7 +167,7 @@ namespace RaldeRix.Control
             Alert("拆分成功");
             if (isFinish)
             {
-                EndDialog(ResultCode.Ok);
+                EndDialog(IDOK);
             }
        
             // Takes the split quantities off left_num and clears the new list, so the screen
@@ -207,7 +207,7 @@ namespace RaldeRix.Control
         {          
             var specs_args = new Dictionary<string, object>();
             var ret = DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, specs_args);
-            if (ret == ResultCode.Ok) {
+            if (ret == IDOK) {
                 for (int i = 0; i < (specs_args["specids"] as List<object>).Count; i++)
                 {
                     int spec_id = ((specs_args["specids"] as List<object>)[i]).ToInteger();
@@ -327,7 +327,7 @@ namespace RaldeRix.Control
             RowSet ret = DB.Rows("sales_trade_split_custom",splitype, ctSplit, flag);
             // The procedure's result rows are handed back to the caller through args["error"].
             args["error"] = ret;
-            EndDialog(ResultCode.Ok);
+            EndDialog(IDOK);
         }
 
         [Click("#btn_add_rule")]
@@ -371,7 +371,7 @@ namespace RaldeRix.Control
                 return;
             }
             var inputArgs = new Dictionary<string, object>() { { "title", "请输入名称" } };
-            if (DoModal<TextInputWindow, Dictionary<string, object>>(null, inputArgs) != ResultCode.Ok)
+            if (DoModal<TextInputWindow, Dictionary<string, object>>(null, inputArgs) != IDOK)
             {
                 return;
             }

@@ -34,6 +34,14 @@ namespace CommonUtil
         }
 
         /// <summary>
+        /// string.Format with this text as the format: "tr[rec_id={0}]".Fmt(5).
+        /// </summary>
+        public static string Fmt(this string format, params object[] args)
+        {
+            return string.Format(format, args);
+        }
+
+        /// <summary>
         /// As ToDecimal, but a blank value or text that is no number gives def.
         /// </summary>
         public static decimal ToDecimal(this object v, decimal def)

@@ -27,6 +27,8 @@ namespace CommonUtil
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static void LaunchQQ(string qq);
         [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static void LaunchWangWang(string nick);
+        [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppVersion();
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppPushHost();
