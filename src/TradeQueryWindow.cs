@@ -110,7 +110,7 @@ namespace RaldeRix.Control
         /// Loads one bottom tab for the given trade. The name is the tab's name, and names not
         /// listed here load nothing.
         /// </summary>
-        private void OnBindTab(String name, Element el, int tradeId)
+        private void OnBindTab(String name, Element el, long tradeId)
         {
             switch (name)
             {
