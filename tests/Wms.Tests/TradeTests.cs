@@ -57,5 +57,26 @@ namespace Wms.Tests
             Assert.Contains("SERVER sales_trade_freeze [7]", output);
             Assert.Contains("data-trade_status=\"5\"", HostFixture.Screen(output, "<table id=\"trade_list\""));
         }
+
+        [Fact]
+        public void TradeManagementChecksTradesDroppingThosePassedAndListingTheRest()
+        {
+            var output = Run("reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`receiver_area`:`Beijing`,`receiver_address`:`Road 1`,`buyer_message`:``,`cs_remark`:``,`print_remark`:``,`warehouse_id`:2},{`rec_id`:102,`trade_no`:`T102`,`receiver_area`:``,`receiver_address`:``,`buyer_message`:``,`cs_remark`:``,`print_remark`:``,`warehouse_id`:2}]",
+                "open TradeMgrWindow", "click #btn_check",
+                "reply sales_trade_order_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:2}]",
+                "select #trade_list>tr[rec_id=101]", "click #btn_check", "show #trade_list",
+                "select #trade_list>tr[rec_id=102]",
+                "reply sales_trade_check [{`rec_id`:102,`trade_no`:`T102`,`error`:`stock short`}]",
+                "click #btn_check", "show #error_list", "close", "close");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择订单", output);
+            Assert.Contains("SERVER sales_trade_order_query [101]", output);
+            Assert.Contains("SERVER sales_trade_check [\"101\",false]", output);
+            // A trade that passed leaves the list.
+            Assert.DoesNotContain("rec_id=\"101\"", HostFixture.Screen(output, "<table id=\"trade_list\""));
+            Assert.Contains("SERVER sales_trade_check [\"102\",false]", output);
+            Assert.Contains("TITLE 问题订单列表", output);
+            Assert.Contains("stock short", HostFixture.Screen(output, "<table id=\"error_list\""));
+        }
     }
 }
