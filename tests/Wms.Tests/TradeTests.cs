@@ -18,10 +18,12 @@ namespace Wms.Tests
             return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
         }
 
-        static string[] RunWith(string className, object args, params string[] lines)
+        // The replies go before the window opens (its OnLoad reads them), the lines after.
+        static string[] RunWith(string replies, string className, object args, params string[] lines)
         {
             return HostFixture.Capture(() =>
             {
+                Host.Shell.Run(new System.IO.StringReader(replies.Replace('`', '"')));
                 Host.Shell.Open(className, args);
                 Host.Shell.Run(new System.IO.StringReader(string.Join("\n", lines).Replace('`', '"')));
             });
@@ -77,6 +79,95 @@ namespace Wms.Tests
             Assert.Contains("SERVER sales_trade_check [\"102\",false]", output);
             Assert.Contains("TITLE 问题订单列表", output);
             Assert.Contains("stock short", HostFixture.Screen(output, "<table id=\"error_list\""));
+        }
+
+        [Fact]
+        public void TradeModifyTakesTheAddressPartsFromTheServerAndSavesTheTrade()
+        {
+            var output = RunWith("reply sales_trade_get {`trade_id`:101,`receiver_province`:1,`receiver_city`:2,`receiver_district`:3,`receiver_address`:`Road 1`}",
+                "TradeModifyWindow", new Dictionary<string, object> { { "tradeId", 101 } }, "show [field=receiver_address]",
+                "set [field=receiver_address] Chaoyang Road 9",
+                "reply sys_addr_extract {`province`:11,`city`:12,`district`:13}",
+                "click #btn_addr_extract", "click #btn_save");
+            Clean(output);
+            Assert.Contains("SERVER sales_trade_get [101]", output);
+            Assert.Contains("value=\"Road 1\"", output.Single(l => l.StartsWith("<input field=\"receiver_address\"")));
+            Assert.Contains("SERVER sys_addr_extract [\"Chaoyang Road 9\"]", output);
+            Assert.Contains("SERVER sales_trade_update [\"13-receiver_name:0000-;15-receiver_mobile:0000-;08-province:0002-11;04-city:0002-12;08-district:0002-13;16-receiver_address:0015-Chaoyang Road 9;08-trade_id:0003-101\"]", output);
+            Assert.Equal("CLOSE TradeModifyWindow 1", output.Last());
+        }
+
+        [Fact]
+        public void TradePickersHandBackTheChosenTradeItsCustomerAndTheBlockReason()
+        {
+            var trade = new Dictionary<string, object> { { "phone_no", "138" } };
+            var output = RunWith("", "TradeSelectWindow", trade,
+                "reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`shop_id`:`Shop`,`buyer_nick`:`bob`,`receiver_name`:`Bob`,`customer_id`:9,`warehouse_id`:2}]",
+                "click #btn_search",
+                "reply crm_customer_get {`customer_id`:9,`nickname`:`bobby`}",
+                "dblclick #trade_list>tr[rec_id=101]");
+            Clean(output);
+            Assert.Contains("SERVER sales_trade_query [0,\"08-phone_no:0003-138\"]", output);
+            Assert.Equal(101L, trade["orderId"]);
+            Assert.Equal("bobby", trade["objectNo"]);
+            Assert.Equal(2, trade["warehouseId"]);
+
+            // A trade that a task already names is taken only when the user goes on.
+            var task = new Dictionary<string, object>();
+            output = RunWith("", "SalesTradeSelectWindow", task,
+                "reply sales_trade_query_select [{`rec_id`:101,`trade_no`:`T101`}]", "click #btn_search",
+                "reply oa_task_correlate_sales_trade {`order_no`:`OA1`}", "no", "dblclick #trade_list>tr[rec_id=101]",
+                "reply oa_task_correlate_sales_trade {`order_no`:`OA1`}", "click #btn_ok");
+            Clean(output);
+            Assert.Contains("CONFIRM 订单:OA1已经存在关联事务，是否继续创建？ -> no", output);
+            Assert.Contains("CONFIRM 订单:OA1已经存在关联事务，是否继续创建？ -> yes", output);
+            Assert.Equal(101L, task["orderId"]);
+
+            var block = new Dictionary<string, object>();
+            output = RunWith("", "TradeBlockReasonWindow", block, "select \"#block_id option[value=2]\"", "click #btn_save");
+            Assert.Equal("CLOSE TradeBlockReasonWindow 1", output.Last());
+            Assert.Equal(2, block["id"]);
+        }
+
+        [Fact]
+        public void TradeGoodsPickerShowsTheGoodsGivenAddsPickedOnesAndHandsBackAll()
+        {
+            var args = new Dictionary<string, object>
+            {
+                { "haveGoods", new Dictionary<string, object> { { "specInfo", new List<object> { new Dictionary<string, object> { { "specId", 51 }, { "num", 2 }, { "specType", 1 } } } } } },
+                { "goodsRelation", 1 },
+            };
+            var output = RunWith("reply goods_spec_get_by_spec_id {`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`}",
+                "TradeGoodsSelectWindow", args, "show #goods_relation",
+                "reply goods_spec_select [{`rec_id`:52,`spec_no`:`S52`}]",
+                "click #btn_new_goods", "check \"#goods_list>tr[rec_id=52]\" on", "menu #mnu_select",
+                "reply goods_spec_get_by_spec_id {`spec_id`:52,`spec_no`:`S52`,`goods_name`:`Cup`}",
+                "click #btn_save", "click #btn_save");
+            Clean(output);
+            Assert.Contains("SERVER goods_spec_get_by_spec_id [51]", output);
+            Assert.Contains("value=\"1\"", HostFixture.Screen(output, "<select id=\"goods_relation\""));
+            Assert.Contains("SERVER goods_spec_get_by_spec_id [52]", output);
+            Assert.Equal("CLOSE TradeGoodsSelectWindow 1", output.Last());
+            var specs = ((List<object>)args["specInfo"]).Cast<Dictionary<string, object>>().ToList();
+            Assert.Equal(new long[] { 51, 52 }, specs.Select(d => (long)d["specId"]));
+            Assert.Equal(new object[] { 2, 1 }, specs.Select(d => d["num"]));
+            Assert.Equal(1, args["goodsRelation"]);
+        }
+
+        [Fact]
+        public void TradeDetailAndExaminePerformanceShowWhatTheServerHolds()
+        {
+            var output = Run("reply sales_trade_get {`trade_id`:101,`trade_no`:`T101`,`buyer_nick`:`bob`,`buyer_message`:`fast`,`cs_remark`:``,`print_remark`:``}",
+                "reply sales_trade_order_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:2}]",
+                "open SalesTradeDetailWindow 101", "show #trade_detail", "show #buyer_message", "close",
+                "reply sta_live_view_examine [{`rec_id`:1,`operator_name`:`amy`,`order_count`:5,`goods_count`:9}]",
+                "open ExaminePerformWindow", "show #examine_performance", "close");
+            Clean(output);
+            Assert.Contains("SERVER sales_trade_order_query [101,0]", output);
+            Assert.Contains("<td field=\"buyer_nick\">bob</td>", HostFixture.Screen(output, "<table id=\"trade_detail\""));
+            Assert.Contains("<span id=\"buyer_message\">fast</span>", output);
+            Assert.Contains("SERVER sta_live_view_examine [0]", output);
+            Assert.Contains("<td field=\"operator_name\">amy</td>", HostFixture.Screen(output, "<table id=\"examine_performance\""));
         }
     }
 }
