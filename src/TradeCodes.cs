@@ -45,11 +45,12 @@ namespace RaldeRix.Control
     }
 
     /// <summary>
-    /// Classes of trade freeze policies (cfg_trade_freeze_policy_all).
+    /// Classes of trade freeze policies (cfg_trade_freeze_policy_all): the policy dialog calls
+    /// class 1 the service remark policy, the other the customer remark one.
     /// </summary>
     enum TradeFreezePolicyType
     {
-        SERVICE_REMARK_FREEZE,
+        SERVICE_REMARK_FREEZE = 1,
         CUSTOMER_REMARK_FREEZE,
     }
 

@@ -169,5 +169,37 @@ namespace Wms.Tests
             Assert.Contains("SERVER sta_live_view_examine [0]", output);
             Assert.Contains("<td field=\"operator_name\">amy</td>", HostFixture.Screen(output, "<table id=\"examine_performance\""));
         }
+
+        [Fact]
+        public void FreezePolicyAddsAServiceRemarkRuleAndSavesTheSettings()
+        {
+            var output = Run("reply cfg_trade_freeze_policy_all [{`rec_id`:5,`keyword`:`urgent`,`is_disabled`:0}]",
+                "open FreezeOrderPolicyWindow",
+                "reply cfg_oper_reason_get_by_class [{`id`:7,`name`:`lack`}]",
+                "click #btn_service_new", "click #btn_save", "set [field=keyword] refund", "click #btn_save",
+                "click \"widget[type=radio][value=0]\"", "select \"#freeze_list option[value=7]\"",
+                "reply cfg_trade_freeze_policy_all [{`rec_id`:5,`keyword`:`urgent`,`is_disabled`:0},{`rec_id`:6,`keyword`:`refund`,`is_disabled`:0}]",
+                "click #btn_save", "show #service_freeze_list",
+                "set [qp=freeze_price] 500", "click #btn_save",
+                "set #price_freeze_id 7", "set #invoice_freeze_id 7", "set #trade_flag 2", "click #btn_save",
+                "set #print_remark_begin [", "click #btn_save_cut_out", "set #print_remark_end ]", "click #btn_save_cut_out",
+                "click #open_service_remark_freeze", "close");
+            Clean(output);
+            // Class 1 is the service remark policy.
+            Assert.Contains("SERVER cfg_trade_freeze_policy_all [1]", output);
+            Assert.Contains("TITLE 客服备注策略", output);
+            Assert.Equal(new[] { "ALERT 星河仓储: 关键词不能为空", "ALERT 星河仓储: 请选择处理方式" }, output.Where(l => l.StartsWith("ALERT 星河仓储")));
+            Assert.Contains("SERVER cfg_trade_freeze_policy_insert [1,\"refund\",7,0,0,0]", output);
+            Assert.Contains("rec_id=\"6\"", HostFixture.Screen(output, "<table id=\"service_freeze_list\""));
+            // A setting with no value stops the save there.
+            Assert.Contains("ALERT 仓储管理系统: 冻结原因不能为空", output);
+            Assert.Equal(2, output.Count(l => l == "SERVER sys_setting_set [\"order_freeze_price\",500,\"system\",0,0]"));
+            Assert.Contains("SERVER sys_setting_set [\"order_price_freezon_reason\",7,\"system\",0,0]", output);
+            Assert.Contains("SERVER sys_setting_set [\"order_flag_unit_ratio\",2,\"system\",0,0]", output);
+            Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
+            Assert.Contains("ALERT 仓储管理系统: 请输入完整前后缀", output);
+            Assert.Contains("SERVER sys_setting_set [\"print_remark_end\",\"]\",\"system\"]", output);
+            Assert.Contains("SERVER sys_setting_set [\"open_service_remark_freeze\",1,\"system\"]", output);
+        }
     }
 }
