@@ -201,5 +201,43 @@ namespace Wms.Tests
             Assert.Contains("SERVER sys_setting_set [\"print_remark_end\",\"]\",\"system\"]", output);
             Assert.Contains("SERVER sys_setting_set [\"open_service_remark_freeze\",1,\"system\"]", output);
         }
+
+        [Fact]
+        public void SplitMovesDoubleClickedGoodsToTheNewTradeAndSendsThem()
+        {
+            var output = Run("reply sales_trade_get {`trade_id`:101,`trade_no`:`T101`,`buyer_nick`:`bob`}",
+                "reply sales_trade_split_detail_get [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3,`left_num`:3,`split_num`:0,`single_weight`:0.5,`weight`:1.5,`spec_id`:51,`defect`:0}]",
+                "open TradeSplitWindow 101", "click #btn_finish",
+                "dblclick #main_goods_list>tr[rec_id=1]", "dblclick #main_goods_list>tr[rec_id=1]",
+                "show #new_goods_list", "show #new_weight", "click #btn_continue", "show #main_goods_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER sales_trade_split_detail_get [101]", output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择拆分货品", output);
+            Assert.Contains("<td field=\"num\">2</td>", HostFixture.Screen(output, "<table id=\"new_goods_list\""));
+            Assert.Contains("<span id=\"new_weight\">1.0000</span>", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [\"[[0,\\\"07-spec_no:0002-S1;") && l.Contains("03-num:0001-2;") && l.Contains("07-spec_id:0002-51;06-defect:0001-0"));
+            Assert.Contains("SERVER sales_trade_split [101,0]", output);
+            // What was split off leaves the trade.
+            Assert.Contains("<td field=\"left_num\">1</td><td field=\"split_num\">0</td>", HostFixture.Screen(output, "<table id=\"main_goods_list\""));
+        }
+
+        [Fact]
+        public void CustomSplitTakesTheGoodsTheTradesShareAndSendsThemWithTheTrades()
+        {
+            var args = new Dictionary<string, object> { { "trade_ids", new List<long> { 101, 102 } } };
+            var output = RunWith("", "TradeSplitCustomWindow", args, "click #btn_save",
+                "reply trade_split_get_public_goods [{`spec_id`:51,`num`:2}]",
+                "reply goods_spec_get_info {`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`}",
+                "click #btn_add_public_spec", "show #goods_list",
+                "set #split_type 1", "set #split_relation 2", "click #btn_save");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择货品", output);
+            Assert.Contains("SERVER trade_split_get_public_goods [\"101,102\"]", output);
+            Assert.Contains("value=\"2\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("SERVER sys_import_tmp [\"[[51,\\\"\\\",2],[-3,101,0],[-3,102,0]]\"]", output);
+            Assert.Contains("SERVER sales_trade_split_custom [1,2,0]", output);
+            Assert.Equal("CLOSE TradeSplitCustomWindow 1", output.Last());
+            Assert.NotNull(args["error"]);
+        }
     }
 }
