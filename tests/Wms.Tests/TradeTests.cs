@@ -239,5 +239,42 @@ namespace Wms.Tests
             Assert.Equal("CLOSE TradeSplitCustomWindow 1", output.Last());
             Assert.NotNull(args["error"]);
         }
+
+        [Fact]
+        public void SplitPolicyIsMadeOfPickedGoodsInDifferentTradeOrder()
+        {
+            var output = Run("reply trade_split_consist_query [{`rec_id`:4,`policy_name`:`P4`}]",
+                "open TradeSplitConsistPolicyWindow",
+                "reply trade_split_detail_get_by_policy_id [{`rec_id`:1,`spec_no`:`S1`,`num`:1,`trade_seq`:1}]",
+                "select #trade_split_list>tr[rec_id=4]",
+                "click #btn_add", "set [field=policy_name] Cups", "set #owner_list 1", "set #warehouse_list 2",
+                "reply goods_spec_select [{`rec_id`:51,`spec_no`:`S51`},{`rec_id`:52,`spec_no`:`S52`}]",
+                "click #btn_add", "check \"#goods_list>tr[rec_id=51]\" on", "check \"#goods_list>tr[rec_id=52]\" on", "menu #mnu_select",
+                "reply goods_spec_get_by_spec_id {`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`}",
+                "reply goods_spec_get_by_spec_id {`spec_id`:52,`spec_no`:`S52`,`goods_name`:`Cup`}",
+                "click #btn_save", "show #goods_count", "click #btn_save",
+                "set \"#goods_list>tr[data-spec_id=52] [field=trade_seq]\" 2", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER trade_split_detail_get_by_policy_id [4]", output);
+            // The goods picker is for the policy's owner.
+            Assert.Contains("SERVER goods_spec_select [\"08-owner_id:0001-1\"]", output);
+            Assert.Contains("<span id=\"goods_count\">2</span>", output);
+            Assert.Contains("ALERT 仓储管理系统: 所有货品订单序号不能相同！", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"07-spec_no:0003-S51;10-goods_name:0003-Tea;03-num:0001-1;09-trade_seq:0001-1;07-spec_id:0002-51\\\"],[0,\\\"07-spec_no:0003-S52;10-goods_name:0003-Cup;03-num:0001-1;09-trade_seq:0001-2;07-spec_id:0002-52\\\"]]\"]", output);
+            Assert.Contains("SERVER trade_split_policy_edit [\"11-policy_name:0004-Cups;08-owner_id:0001-1;12-warehouse_id:0001-2;11-is_disabled:0001-0;09-policy_id:0001-0\"]", output);
+            Assert.Contains("CLOSE TradeSplitConsistPolicyEditWindow 1", output);
+            Assert.Equal(2, output.Count(l => l == "SERVER trade_split_consist_query [\"\"]"));
+        }
+
+        [Fact]
+        public void SplitRuleSavesItsThreeSettings()
+        {
+            var output = Run("open TradeSplitRuleWindow", "select \"#logistics_id option[value=3]\"", "set #cs_remark split", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER sys_setting_get [\"trade_split_rule_cs_remark\"]", output);
+            Assert.Equal(new[] { "SERVER sys_setting_set [\"trade_split_rule_logistics_id\",\"3\",\"system\"]", "SERVER sys_setting_set [\"trade_split_rule_cs_remark\",\"split\",\"system\"]", "SERVER sys_setting_set [\"trade_split_rule_buyer_message\",\"\",\"system\"]" },
+                output.Where(l => l.StartsWith("SERVER sys_setting_set")));
+            Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
+        }
     }
 }
