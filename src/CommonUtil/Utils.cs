@@ -27,6 +27,8 @@ namespace CommonUtil
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static void LaunchQQ(string qq);
         [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static void LaunchWangWang(string nick);
+        [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetAppVersion();
         /// <summary>
         /// The host asks for an image file and uploads it as one of the order's images (type: the

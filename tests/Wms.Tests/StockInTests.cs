@@ -19,6 +19,15 @@ namespace Wms.Tests
             return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
         }
 
+        static string[] RunWith(string className, object args, params string[] lines)
+        {
+            return HostFixture.Capture(() =>
+            {
+                Host.Shell.Open(className, args);
+                Host.Shell.Run(new System.IO.StringReader(string.Join("\n", lines).Replace('`', '"')));
+            });
+        }
+
         static void Clean(string[] output)
         {
             Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND") || l.StartsWith("NO VIEW"));
@@ -293,6 +302,125 @@ namespace Wms.Tests
             Assert.DoesNotContain("<td field=\"spec_no\">S1</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
         }
 
+        [Fact]
+        public void PreEntryAsksTheOmsForTheCountedGoodsAndShowsTheNewAmounts()
+        {
+            var output = Run("reply pre_entry_goods_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`owner_id`:`Own`,`warehouse_id`:`WH`,`pre_in_num`:2,`spec_id`:51}]",
+                "open PreEntryGoodsMgrWindow", "click #btn_update",
+                "dblclick #spec_list>tr[rec_id=1]",
+                "set \"#select_spec_list>tr[data-spec_id=51] [field=num]\" 6",
+                "reply sys_ext_cmd [{`spec_id`:51,`owner_id`:0,`warehouse_id`:0,`success`:1,`msg`:`6`}]",
+                "click #btn_update", "show #select_spec_list", "close");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请添加要更新预入量的货品", output);
+            Assert.Contains("SERVER sys_ext_cmd [\"oms\",\"get_goods_pre_entry_num\",\"51\",\"6\",\"0\",\"0\"]", output);
+            Assert.Contains("ALERT 仓储管理系统: 预留量更新成功", output);
+            Assert.Contains("<td field=\"pre_in_num\">6</td>", HostFixture.Screen(output, "<table id=\"select_spec_list\""));
+            Assert.Equal(2, output.Count(l => l == "SERVER pre_entry_goods_query [\"\"]"));
+        }
+
+        [Fact]
+        public void GoodsPackBoxesTheStockInsGoodsAndHandsBackTheBoxes()
+        {
+            var args = new Dictionary<string, object>();
+            var output = RunWith("StockinGoodsPackWindow", args,
+                "reply stockin_order_query [{`rec_id`:5,`stockin_no`:`RK5`,`owner_id`:1,`warehouse_id`:2}]",
+                "click #btn_select_order",
+                "reply stockin_order_detail_get_by_id [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`stockin_num`:6,`have_pack_num`:0,`no_pack_num`:6,`num`:4,`spec_id`:51,`position_id`:9,`position_no`:`A-1`}]",
+                "dblclick #stockin_order_list>tr[rec_id=5]",
+                "click #btn_pack", "show #stock_goods_info", "click #btn_create_boxcode");
+            Clean(output);
+            Assert.Contains("SERVER stockin_order_detail_get_by_id [5]", output);
+            // Four of six packed: two left, and the entry is cleared for the next box.
+            var goods = HostFixture.Screen(output, "<table id=\"stock_goods_info\"");
+            Assert.Contains("<td field=\"have_pack_num\">4</td><td field=\"no_pack_num\">2.0000</td>", goods);
+            Assert.Equal("CLOSE StockinGoodsPackWindow 1", output.Last());
+            Assert.Equal(1, args["owner_id"]);
+            Assert.Equal(2, args["warehouse_id"]);
+            var box = ((List<Dictionary<string, object>>)args["boxcode_list"]).Single();
+            Assert.Equal("S1", box["spec_no"]);
+            Assert.Equal(4, box["num"]);
+            Assert.Equal(51, box["spec_id"]);
+        }
+
+        [Fact]
+        public void StockInFeePolicyRebuildsItsFormulaTriesItAndSavesIt()
+        {
+            var output = Run("reply owner_stockin_query [{`rec_id`:3,`policy_name`:`P3`,`formula`:`goods_count * 2`}]",
+                "open StockinOwnerPolicyWindow",
+                "reply owner_stockin_policy_get {`policy_id`:3,`policy_name`:`P3`,`owner_id`:1,`warehouse_id`:2,`order_type`:2,`formula`:`goods_count * 2.5`}",
+                "dblclick #stockin_policy_list>tr[rec_id=3]", "show #container",
+                "click #btn_clear", "click \"#elements div[v=weight]\"", "click \"#elements div[v='+']\"", "click \"#elements div[v=goods_count]\"",
+                "reply owner_formula_imitate [{`rec_id`:1,`fee`:15}]",
+                "click #btn_formula_test", "show #formula_table", "click #btn_save", "close");
+            Clean(output);
+            // The stored formula is parsed back into its tokens.
+            Assert.Contains("<div id=\"container\"><div id=\"caret\"></div><div v=\"goods_count\" sp=\"\">货品数量</div><div v=\"*\" sp=\"\">*</div><div v=\"num\">2.5</div></div>", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"16-goods_type_count:0001-2;11-goods_count:0002-10;06-weight:0001-5;06-volume:0001-1;11-stockin_fee:0000-\\\",0]]\"]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER owner_formula_imitate [\"") && l.Contains("weight") && l.Contains("+") && l.Contains("goods_count"));
+            Assert.Contains("<td field=\"stockin_fee\">15</td>", HostFixture.Screen(output, "<table id=\"formula_table\""));
+            Assert.Contains(output, l => l.StartsWith("SERVER owner_stockin_policy_edit [\"11-policy_name:0002-P3;08-owner_id:0001-1;12-warehouse_id:0001-2;10-order_type:0001-2;09-policy_id:0001-3;07-formula:"));
+            Assert.Contains("CLOSE StockinOwnerPolicyDetailWindow 1", output);
+            Assert.Equal(2, output.Count(l => l == "SERVER owner_stockin_query [\"\"]"));
+        }
+
+        [Fact]
+        public void QualityListChecksAnOrderAndReceivesItsRejectedGoods()
+        {
+            var output = Run("reply quality_order_query [{`rec_id`:21,`quality_no`:`ZJ21`,`status`:40}]",
+                "open QualityQueryWindow", "select #quality_order_list>tr[rec_id=21]",
+                "reply quality_order_query [{`rec_id`:21,`quality_no`:`ZJ21`,`status`:40}]",
+                "click #btn_check", "select #quality_order_list>tr[rec_id=21]",
+                "menu #mnu_unquality_stockin", "close",
+                "click #btn_export_detail", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER quality_order_detail_get [21]", output);
+            Assert.Contains("SERVER quality_order_check [\"21\"]", output);
+            // The stock-in window opens for a new order from the reviewed quality check.
+            Assert.Contains("OPEN StockInNewWindow", output);
+            Assert.Contains("CLOSE StockInNewWindow 2", output);
+            Assert.Contains("SERVER quality_detail_export [\"\"]", output);
+        }
+
+        [Fact]
+        public void SourcePickersHandBackTheRefundAndTheArrivalChosen()
+        {
+            var output = Run("open StockInNewWindow", "set #stock_in_type 4",
+                "reply sales_refund_query [{`rec_id`:61,`refund_no`:`TK61`,`src_refund_no`:`R61`,`owner_id`:1,`warehouse_id`:2,`sender_name`:`Bob`,`logistics_no`:`SF1`,`remark`:``}]",
+                "click #btn_select_order",
+                "reply stockin_order_by_sales_refund [{`rec_id`:0,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:1,`num`:1,`spec_id`:51}]",
+                "dblclick #refund_order_list>tr[rec_id=61]", "show #edt_order", "close",
+                "open QualityNewWindow", "set #stock_in_type 2",
+                "reply stockin_arrival_query [{`rec_id`:8,`arrival_no`:`DH8`,`src_order_no`:`CG3`,`owner_id`:1,`warehouse_id`:2,`number`:5,`remark`:``,`provider_name`:`Acme`,`logistics_name`:``,`logistics_no`:``,`sender_address`:``,`sender_telno`:``,`sender_mobile`:``,`sender_name`:``,`modified`:``}]",
+                "click #btn_arrival_order",
+                "reply stockin_arrival_detail_get [{`spec_id`:51,`num`:5,`stockin_num`:2,`remark`:``}]",
+                "reply goods_spec_quality_select {`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:0}",
+                "dblclick #stockin_arrival_list>tr[rec_id=8]", "show #goods_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER sales_refund_query [\"14-default_status:0005-40,50\"]", output);
+            Assert.Contains("SERVER stockin_order_by_sales_refund [61]", output);
+            Assert.Contains("value=\"TK61\"", HostFixture.Screen(output, "<input id=\"edt_order\""));
+            Assert.Contains("CLOSE StockInArrivalSelectWindow 1", output);
+            Assert.Contains("SERVER stockin_arrival_detail_get [8]", output);
+            // What is still to come: five arrived, two already in.
+            Assert.Contains("<td field=\"expect_num\">3</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
+        }
+
+        [Fact]
+        public void AColumnSetOnARowOfASetStaysInTheSetAndTheOtherRowsReadItAsNull()
+        {
+            var rows = new RaldeRix.Model.RowSet(2, new[] { "spec_id", "num" });
+            var add = typeof(RaldeRix.Model.RowSet).GetMethod("Add", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            foreach (var v in new object[] { 51, 5, 52, 7 }.Select((v, i) => new { v, i }))
+                add.Invoke(rows, new object[] { v.i % 2, v.v });
+            foreach (RaldeRix.Model.Row row in rows)
+                if ((int)row["spec_id"] == 51)
+                    row["expect_num"] = 3;
+            Assert.Equal(3, rows[0]["expect_num"]);
+            Assert.Null(rows[1]["expect_num"]);
+            Assert.Equal(new[] { "spec_id", "num", "expect_num" }, rows[1].Select(p => p.Key));
+        }
+
         // ---- exports and plain lists ----
 
         [Fact]
@@ -315,6 +443,38 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.StartsWith("EXPORT ") && l.EndsWith(" 1") && !l.Contains(file));
             Assert.Contains("SERVER quality_detail_export [\"\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER purchase_return_detail_export ["));
+        }
+
+        [Fact]
+        public void SerialNumberAndInOutListsQueryWithTheirFilters()
+        {
+            var output = Run("reply stockin_order_detail_sn_query [{`rec_id`:1,`stockin_no`:`RK1`,`spec_no`:`S1`,`sn`:`SN1`}]",
+                "open StockInSnDetailWindow", "set [qp=sn] SN1", "click #btn_search", "close",
+                "open StockinoutCollectWindow", "set #date_from 2024-01-01", "click #btn_search", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockin_order_detail_sn_query [\"\"]", output);
+            Assert.Contains("SERVER stockin_order_detail_sn_query [\"02-sn:0003-SN1\"]", output);
+            // Today's dates are the defaults, which the query leaves out.
+            Assert.Contains("SERVER stockinout_collect_query [\"\"]", output);
+            Assert.Contains("SERVER stockinout_collect_query [\"09-date_from:0010-2024-01-01\"]", output);
+        }
+
+        [Fact]
+        public void PurchaseReturnPickerHandsBackTheChosenReturn()
+        {
+            var args = new Dictionary<string, object> { { "status", new List<int> { 40 } } };
+            var output = RunWith("PurchaseReturnStockWindow", args,
+                "reply purchase_return_query [{`rec_id`:6,`return_sys_no`:`TH6`,`return_no`:`R6`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`remark`:``,`modified`:``}]",
+                "click #btn_search",
+                "reply purchase_return_detail_selected_by_orderid [{`rec_id`:1,`spec_no`:`S1`}]",
+                "select #purchase_return_list>tr[rec_id=6]", "click #btn_ok");
+            Clean(output);
+            Assert.Contains("SERVER purchase_return_query [\"14-default_status:0002-40\"]", output);
+            Assert.Contains("SERVER purchase_return_detail_selected_by_orderid [6]", output);
+            Assert.Equal("CLOSE PurchaseReturnStockWindow 1", output.Last());
+            Assert.Equal(6L, args["orderId"]);
+            Assert.Equal("TH6", args["orderNo"]);
+            Assert.Equal(2, args["warehouseId"]);
         }
     }
 }
