@@ -299,6 +299,10 @@ namespace Host
                     if ((h = Find(on >= 0 ? rest.Substring(0, on) : rest)) != IntPtr.Zero)
                         Guard(() => Dispatch(h, Behavior_, (uint)BehaviorEvents.MENU_ITEM_CLICK, owner != IntPtr.Zero ? owner : h, 0));
                     break;
+                case "focus":
+                    if ((h = Find(rest)) != IntPtr.Zero)
+                        Guard(() => Focus(h));
+                    break;
                 case "set":
                     var s = SplitSelector(rest);
                     if ((h = Find(s[0])) != IntPtr.Zero)
@@ -322,6 +326,19 @@ namespace Host
         }
 
         const uint Behavior_ = 0x100, Mouse = 1, KeyGroup = 2;
+
+        // Focus events (HANDLE_FOCUS, got 32768 / lost 32769, as the GotFocus/LostFocus handlers
+        // register them): `focus SEL` moves the focus, the element that had it loses it first.
+        const uint FocusGroup = 4, GotFocus = 32768, LostFocus = 32769;
+        static IntPtr focused;
+
+        static void Focus(IntPtr h)
+        {
+            if (focused != IntPtr.Zero && focused != h && Dom.Get(focused) != null)
+                Dispatch(focused, FocusGroup, LostFocus, focused, 0);
+            focused = h;
+            Dispatch(h, FocusGroup, GotFocus, h, 0);
+        }
 
         static void Click(IntPtr h)
         {
@@ -477,6 +494,9 @@ namespace Host
                             break;
                         case KeyGroup:
                             handled = entry.Callback.DynamicInvoke(e, target, arg, 0u);
+                            break;
+                        case FocusGroup:
+                            handled = entry.Callback.DynamicInvoke(e, target, false, false);
                             break;
                         default:
                             handled = entry.Callback.DynamicInvoke(e, target, source, 0u, null);

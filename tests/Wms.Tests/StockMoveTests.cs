@@ -321,6 +321,22 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void PickShortageAppliesTheLastTypedNumberToEveryRow()
+        {
+            var row = "\"#goods_list > tr[rec_id=51] [field=num]\"";
+            var output = Run("reply stock_shortage_query [{`rec_id`:51,`spec_id`:7,`position_id`:3,`spec_no`:`S7`,`stock_num`:12,`store_num`:1,`lack_num`:4,`unit_ratio`:6},{`rec_id`:52,`spec_id`:8,`position_id`:4,`spec_no`:`S8`,`stock_num`:30,`store_num`:0,`lack_num`:9,`unit_ratio`:0}]",
+                "open StockShortageMgrWindow", "click #btn_apply_all",
+                "focus " + row, "set " + row + " 6", "focus #btn_apply_all", "click #btn_apply_all",
+                "show #goods_list", "show #all_count", "close");
+            Clean(output);
+            // Both rows take 6; only the one with a unit ratio gets its boxes (6 at 6 a box).
+            var goods = HostFixture.Screen(output, "<table id=\"goods_list\"");
+            Assert.Equal(2, goods.Split(new[] { "field=\"num\" value=\"6\"" }, StringSplitOptions.None).Length - 1);
+            Assert.Contains("field=\"box_num\" value=\"1.0000\"", goods);
+            Assert.Contains("<span id=\"all_count\">12</span>", output);
+        }
+
+        [Fact]
         public void ShortGoodsArePickedIntoTheChosenListForTheCaller()
         {
             var output = Run("open StockShortageSelectWindow {}", "click #btn_save",
