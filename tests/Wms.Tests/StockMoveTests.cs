@@ -247,6 +247,26 @@ namespace Wms.Tests
             Assert.Contains("SERVER stock_position_adjust_insert [\"06-status:0000-;08-owner_id:0001-2;12-warehouse_id:0001-1;04-type:0001-0;06-remark:0000-;09-adjust_no:0000-;09-is_submit:0001-0\"]", output);
         }
 
+        [Fact]
+        public void AnAdjustmentScansAPositionFirstThenTheGoodsOnIt()
+        {
+            var output = Run("open StockPositionAdjustWindow", "set #owner_id 2", "set #warehouse_id 1",
+                "set #edt_barcode 6901", "click #btn_barcode",
+                "set #edt_barcode A-01", "reply cfg_warehouse_position_getby_position_no {`rec_id`:3,`position_no`:`A-01`}", "click #btn_barcode",
+                "set #edt_barcode 6901", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1}]",
+                "reply stock_spec_select_mode_single {`rec_id`:70}",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`num`:1,`available_num`:5,`position_id`:3,`batch_id`:0,`expire_date`:``,`defect`:0,`unit_ratio`:0}]",
+                "click #btn_barcode", "show #txt_barcode", "show #goods_count", "close");
+            Clean(output);
+            Assert.Equal(new[] { "请先扫描货位" }, Alerts(output));
+            // The goods are looked up on the scanned position (3) of the warehouse for the owner.
+            Assert.Contains("SERVER goods_barcode_get_by_barcode [2,\"6901\"]", output);
+            Assert.Contains("SERVER stock_spec_select_mode_single [7,2,1,1,3,0,\"\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[70,1.0]]\"]", output);
+            Assert.Contains("<span id=\"txt_barcode\">当前货位：A-01</span>", output);
+            Assert.Contains("<span id=\"goods_count\">1</span>", output);
+        }
+
         // ---- defect transfers ----
 
         const string DefectTransfer = "reply stock_defect_transfer_get {`owner_id`:2,`warehouse_id`:1,`status`:0,`transfer_type`:1,`origin_owner_id`:0,`goods_count`:1,`remark`:`r`}";
