@@ -31,7 +31,8 @@ namespace RaldeRix.Control
 
     // Code sets of the stock screens (queries, loans, transfers, defect transfers). As above, the
     // server's numbers are not in these sources: the members keep their declaration order, but
-    // where the callers say more (a flag mask, a yes/no flag, "OUT equals 0").
+    // where the callers say more (a flag mask, a yes/no flag, "OUT equals 0", the number other
+    // screens pass for the same query).
 
     /// <summary>
     /// Kind of order that images are kept for (stock_order_correlate_img_get).
@@ -77,13 +78,14 @@ namespace RaldeRix.Control
     }
 
     /// <summary>
-    /// What is done with an imported detail line.
+    /// What is done with an imported detail line: 1 insert, 2 update, 3 delete, as the other
+    /// order screens number the same [key, fields, mode] entries.
     /// </summary>
     enum LIST_MODE
     {
-        INSERT,
-        UPDATE,
-        DELETE,
+        INSERT = 1,
+        UPDATE = 2,
+        DELETE = 3,
     }
 
     /// <summary>
@@ -103,11 +105,12 @@ namespace RaldeRix.Control
     }
 
     /// <summary>
-    /// Kind of warehouse zone whose positions are listed.
+    /// Kind of warehouse zone whose positions are listed: the temporary-position menus of the
+    /// other screens ask cfg_warehouse_position_get_by_warehouse_type for 1.
     /// </summary>
     enum ZONE_TYPE
     {
-        WAREHOUSE_TYPE_NORMAL,
+        WAREHOUSE_TYPE_NORMAL = 1,
     }
 
     /// <summary>
@@ -130,17 +133,18 @@ namespace RaldeRix.Control
     }
 
     /// <summary>
-    /// Kind of warehouse position.
+    /// Kind of warehouse position: the temporary one is 1, as the other screens ask
+    /// cfg_warehouse_position_get_by_warehouse_type for it.
     /// </summary>
     enum WAREHOUSE_POSITION_TYPE
     {
-        TEMP_POSITION,
+        TEMP_POSITION = 1,
         ONE_PICK,
         MULTI_PICK,
     }
 
     /// <summary>
-    /// Kinds of barcode a lookup matches: bits of a mask that the callers add up.
+    /// Kinds of barcode a lookup matches: bits of a mask that the callers combine.
     /// </summary>
     enum BARCODE_BY_BOX
     {

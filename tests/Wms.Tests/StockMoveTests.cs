@@ -64,8 +64,8 @@ namespace Wms.Tests
                 "reply stock_loan_edit {`code`:0,`loan_id`:6}", "click #btn_save", "close");
             Clean(output);
             Assert.Contains("TITLE 编辑借调单", output);
-            // Lent lines are inout type 0, borrowed ones 1; both are updates (mode 1) of saved lines.
-            Assert.Contains("SERVER sys_import_tmp [\"[[11,\\\"07-spec_no:0002-S7;10-goods_name:0000-;09-spec_name:0000-;11-position_no:0000-;08-batch_no:0000-;11-expire_date:0000-;13-available_num:0001-5;03-num:0001-2;07-box_num:0000-;06-remark:0000-;10-inout_type:0001-0;07-spec_id:0001-7;06-defect:0001-0;08-batch_id:0001-0;11-position_id:0001-3\\\",1],[12,\\\"07-spec_no:0002-S7;10-goods_name:0000-;09-spec_name:0000-;11-position_no:0000-;08-batch_no:0000-;11-expire_date:0000-;03-num:0001-2;07-box_num:0000-;06-remark:0000-;10-inout_type:0001-1;07-spec_id:0001-7;06-defect:0001-0;08-batch_id:0001-0;11-position_id:0001-4\\\",1]]\"]", output);
+            // Lent lines are inout type 0, borrowed ones 1; both are updates (mode 2) of saved lines.
+            Assert.Contains("SERVER sys_import_tmp [\"[[11,\\\"07-spec_no:0002-S7;10-goods_name:0000-;09-spec_name:0000-;11-position_no:0000-;08-batch_no:0000-;11-expire_date:0000-;13-available_num:0001-5;03-num:0001-2;07-box_num:0000-;06-remark:0000-;10-inout_type:0001-0;07-spec_id:0001-7;06-defect:0001-0;08-batch_id:0001-0;11-position_id:0001-3\\\",2],[12,\\\"07-spec_no:0002-S7;10-goods_name:0000-;09-spec_name:0000-;11-position_no:0000-;08-batch_no:0000-;11-expire_date:0000-;03-num:0001-2;07-box_num:0000-;06-remark:0000-;10-inout_type:0001-1;07-spec_id:0001-7;06-defect:0001-0;08-batch_id:0001-0;11-position_id:0001-4\\\",2]]\"]", output);
             Assert.Contains("SERVER stock_loan_edit [\"06-status:0002-20;12-out_owner_id:0001-2;19-out_origin_owner_id:0000-;16-out_warehouse_id:0001-1;11-in_owner_id:0001-3;18-in_origin_owner_id:0000-;15-in_warehouse_id:0001-1;07-contact:0000-;05-telno:0000-;06-remark:0001-r;07-loan_no:0000-;09-is_submit:0001-0;07-loan_id:0001-6\"]", output);
             Assert.Equal(new[] { "保存成功" }, Alerts(output));
             Assert.Contains("CLOSE StockLoanWindow 1", output);
