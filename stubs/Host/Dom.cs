@@ -435,7 +435,16 @@ namespace Host
                     oi.State = on ? oi.State | CURRENT | CHECKED : oi.State & ~(CURRENT | CHECKED);
                 }
             }
-            else if (IsText(t)) i.Value = Format(v, t);
+            else if (IsText(t))
+            {
+                i.Value = Format(v, t);
+                // A number edit given a number by the program is valid again (typed text is
+                // checked by the `set` command).
+                decimal number;
+                if ((t == CTL_NUMERIC || t == CTL_DECIMAL || t == CTL_CURRENCY) && i.E.HasAttribute("invalid")
+                    && (v == null || v is IConvertible && !(v is string) || decimal.TryParse(i.Value.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out number)))
+                    i.E.RemoveAttribute("invalid");
+            }
             else i.E.TextContent = Format(v, t);
         }
 

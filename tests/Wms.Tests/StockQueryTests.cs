@@ -302,6 +302,22 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void ARatioThatIsNoNumberIsResetAndANewAdvanceDayResendsEveryFlag()
+        {
+            var output = Run("reply expire_ratio_flag_advance_day_get {`advance_day`:7}",
+                "reply cfg_expire_ratio_flags_get [{`rec_id`:2,`min_ratio`:0,`max_ratio`:0.5,`bg_color`:`#ff0000`,`font_color`:`#000000`,`is_disabled`:0}]",
+                "open StockExpireRatioFlagWindow", "set \"#flag_list > tr[rec_id=2] [field=max_ratio]\" abc",
+                "set #advance_day 10", "reply expire_ratio_flags_edit [{`flag_name`:`red`,`message`:`重叠`}]",
+                "click #btn_save", "close", "close");
+            Clean(output);
+            Assert.Equal(new[] { "请输入有效数据！" }, Alerts(output));
+            Assert.Contains("SERVER sys_import_tmp [\"[[2,\\\"09-min_ratio:0001-0;09-max_ratio:0001-0;08-bg_color:0007-#ff0000;10-font_color:0007-#000000;11-is_disabled:0001-0;11-advance_day:0002-10\\\",2]]\"]", output);
+            // The flags the server refused are listed, and the dialog stays open.
+            Assert.Contains("TITLE 编辑到期比例标记失败", output);
+            Assert.Contains("CLOSE StockExpireRatioFlagWindow 2", output);
+        }
+
+        [Fact]
         public void ExpiredGoodsMoveToAnotherWarehouseOfTheSameOwner()
         {
             var output = Run("open StockExpireCreateTransferWindow {`warehouse_id`:1,`owner_id`:2,`detail_infos`:[[7,3]]}",
