@@ -250,6 +250,15 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void TheSyncStatusChangesOnlyForOrdersOfOneOwner()
+        {
+            var output = Run(CorrectionRows, "open StockCorrectionQueryWindow", "menu #mnu_chg_sync > li[value=1]",
+                "select #order_list > tr[rec_id=4]", "check \"#order_list > tr[rec_id=5]\" on", "menu #mnu_chg_sync > li[value=1]", "close");
+            Assert.Equal(new[] { "请选择要修改的纠错单", "所选单据货主不一致，请重新选择" }, Alerts(output));
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER stock_correction_chg_sync"));
+        }
+
+        [Fact]
         public void CorrectionDetailsSearch()
         {
             var output = Run("open StockCorrectionDetailWindow", "set [qp=correction_no] JC4", "click #btn_search", "close");
