@@ -64,8 +64,8 @@ namespace Wms.Tests
                 "reply stock_loan_edit {`code`:0,`loan_id`:6}", "click #btn_save", "close");
             Clean(output);
             Assert.Contains("TITLE 编辑借调单", output);
-            // Lent lines are inout type 0, borrowed ones 1; both are updates (mode 1) of saved lines.
-            Assert.Contains("SERVER sys_import_tmp [\"[[11,\\\"07-spec_no:0002-S7;10-goods_name:0000-;09-spec_name:0000-;11-position_no:0000-;08-batch_no:0000-;11-expire_date:0000-;13-available_num:0001-5;03-num:0001-2;07-box_num:0000-;06-remark:0000-;10-inout_type:0001-0;07-spec_id:0001-7;06-defect:0001-0;08-batch_id:0001-0;11-position_id:0001-3\\\",1],[12,\\\"07-spec_no:0002-S7;10-goods_name:0000-;09-spec_name:0000-;11-position_no:0000-;08-batch_no:0000-;11-expire_date:0000-;03-num:0001-2;07-box_num:0000-;06-remark:0000-;10-inout_type:0001-1;07-spec_id:0001-7;06-defect:0001-0;08-batch_id:0001-0;11-position_id:0001-4\\\",1]]\"]", output);
+            // Lent lines are inout type 0, borrowed ones 1; both are updates (mode 2) of saved lines.
+            Assert.Contains("SERVER sys_import_tmp [\"[[11,\\\"07-spec_no:0002-S7;10-goods_name:0000-;09-spec_name:0000-;11-position_no:0000-;08-batch_no:0000-;11-expire_date:0000-;13-available_num:0001-5;03-num:0001-2;07-box_num:0000-;06-remark:0000-;10-inout_type:0001-0;07-spec_id:0001-7;06-defect:0001-0;08-batch_id:0001-0;11-position_id:0001-3\\\",2],[12,\\\"07-spec_no:0002-S7;10-goods_name:0000-;09-spec_name:0000-;11-position_no:0000-;08-batch_no:0000-;11-expire_date:0000-;03-num:0001-2;07-box_num:0000-;06-remark:0000-;10-inout_type:0001-1;07-spec_id:0001-7;06-defect:0001-0;08-batch_id:0001-0;11-position_id:0001-4\\\",2]]\"]", output);
             Assert.Contains("SERVER stock_loan_edit [\"06-status:0002-20;12-out_owner_id:0001-2;19-out_origin_owner_id:0000-;16-out_warehouse_id:0001-1;11-in_owner_id:0001-3;18-in_origin_owner_id:0000-;15-in_warehouse_id:0001-1;07-contact:0000-;05-telno:0000-;06-remark:0001-r;07-loan_no:0000-;09-is_submit:0001-0;07-loan_id:0001-6\"]", output);
             Assert.Equal(new[] { "保存成功" }, Alerts(output));
             Assert.Contains("CLOSE StockLoanWindow 1", output);
@@ -247,6 +247,26 @@ namespace Wms.Tests
             Assert.Contains("SERVER stock_position_adjust_insert [\"06-status:0000-;08-owner_id:0001-2;12-warehouse_id:0001-1;04-type:0001-0;06-remark:0000-;09-adjust_no:0000-;09-is_submit:0001-0\"]", output);
         }
 
+        [Fact]
+        public void AnAdjustmentScansAPositionFirstThenTheGoodsOnIt()
+        {
+            var output = Run("open StockPositionAdjustWindow", "set #owner_id 2", "set #warehouse_id 1",
+                "set #edt_barcode 6901", "click #btn_barcode",
+                "set #edt_barcode A-01", "reply cfg_warehouse_position_getby_position_no {`rec_id`:3,`position_no`:`A-01`}", "click #btn_barcode",
+                "set #edt_barcode 6901", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1}]",
+                "reply stock_spec_select_mode_single {`rec_id`:70}",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`num`:1,`available_num`:5,`position_id`:3,`batch_id`:0,`expire_date`:``,`defect`:0,`unit_ratio`:0}]",
+                "click #btn_barcode", "show #txt_barcode", "show #goods_count", "close");
+            Clean(output);
+            Assert.Equal(new[] { "请先扫描货位" }, Alerts(output));
+            // The goods are looked up on the scanned position (3) of the warehouse for the owner.
+            Assert.Contains("SERVER goods_barcode_get_by_barcode [2,\"6901\"]", output);
+            Assert.Contains("SERVER stock_spec_select_mode_single [7,2,1,1,3,0,\"\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[70,1.0]]\"]", output);
+            Assert.Contains("<span id=\"txt_barcode\">当前货位：A-01</span>", output);
+            Assert.Contains("<span id=\"goods_count\">1</span>", output);
+        }
+
         // ---- defect transfers ----
 
         const string DefectTransfer = "reply stock_defect_transfer_get {`owner_id`:2,`warehouse_id`:1,`status`:0,`transfer_type`:1,`origin_owner_id`:0,`goods_count`:1,`remark`:`r`}";
@@ -318,6 +338,22 @@ namespace Wms.Tests
             Assert.Contains("SERVER sys_import_tmp [\"[[7,12.0,3]]\"]", output);
             Assert.Contains("SERVER stock_position_adjust_replenish [\"12-warehouse_id:0001-1;08-owner_id:0001-0\"]", output);
             Assert.Equal(new[] { "保存成功" }, Alerts(output));
+        }
+
+        [Fact]
+        public void PickShortageAppliesTheLastTypedNumberToEveryRow()
+        {
+            var row = "\"#goods_list > tr[rec_id=51] [field=num]\"";
+            var output = Run("reply stock_shortage_query [{`rec_id`:51,`spec_id`:7,`position_id`:3,`spec_no`:`S7`,`stock_num`:12,`store_num`:1,`lack_num`:4,`unit_ratio`:6},{`rec_id`:52,`spec_id`:8,`position_id`:4,`spec_no`:`S8`,`stock_num`:30,`store_num`:0,`lack_num`:9,`unit_ratio`:0}]",
+                "open StockShortageMgrWindow", "click #btn_apply_all",
+                "focus " + row, "set " + row + " 6", "focus #btn_apply_all", "click #btn_apply_all",
+                "show #goods_list", "show #all_count", "close");
+            Clean(output);
+            // Both rows take 6; only the one with a unit ratio gets its boxes (6 at 6 a box).
+            var goods = HostFixture.Screen(output, "<table id=\"goods_list\"");
+            Assert.Equal(2, goods.Split(new[] { "field=\"num\" value=\"6\"" }, StringSplitOptions.None).Length - 1);
+            Assert.Contains("field=\"box_num\" value=\"1.0000\"", goods);
+            Assert.Contains("<span id=\"all_count\">12</span>", output);
         }
 
         [Fact]
