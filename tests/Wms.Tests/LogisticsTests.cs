@@ -606,5 +606,29 @@ namespace Wms.Tests
             Assert.Single(output, l => l.StartsWith("SERVER logistics_info_insert"));
             Assert.Contains("CLOSE LogisticsInfoEditWindow 2", output);
         }
+
+        [Fact]
+        public void OwnerFeesAreCopiedToOtherOwnersNotBackToTheSource()
+        {
+            var output = Run("reply owner_logistics_query [{`rec_id`:7,`warehouse_name`:`W1`,`owner_name`:`O2`,`warehouse_id`:1,`owner_id`:2,`weight_type_value`:1}]",
+                "open LogisticsOwnerPolicyWindow",
+                "select #owner_logistics_list > tr[rec_id=7]",
+                "click #btn_copy",
+                "set [qp=to_warehouse_id] 1",
+                "click #btn_copy",
+                "set [qp=to_owner_id] 2,3",
+                "click #btn_copy",
+                "set [qp=to_owner_id] 3",
+                "click #btn_copy",
+                "close",
+                "close");
+            Clean(output);
+            Assert.Contains("SERVER owner_logistics_detail_type []", output);
+            // The chosen owner's warehouse and owner come in as the source.
+            Assert.Contains("ALERT 旺店通WMS: 请选择目标货主", output);
+            Assert.Contains("ALERT 旺店通WMS: 目标仓库货主中不能包含源仓库货主", output);
+            Assert.Contains("SERVER cfg_owner_logistics_fee_copy [\"17-from_warehouse_id:0001-1;13-from_owner_id:0001-2;15-to_warehouse_id:0001-1;11-to_owner_id:0001-3\"]", output);
+            Assert.Contains("ALERT 旺店通WMS: 复制成功", output);
+        }
     }
 }
