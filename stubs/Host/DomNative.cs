@@ -53,6 +53,7 @@ namespace Host
         delegate int SetTextFn(IntPtr he, [MarshalAs(UnmanagedType.LPWStr)] string text, int len, bool update);
         delegate int SetStateFn(IntPtr he, uint set, uint clear, bool update);
         delegate int HeOutBoolFn(IntPtr he, out bool v);
+        delegate int HePtrFn(IntPtr he, IntPtr p);
         delegate int SendEventFn(IntPtr he, uint code, IntPtr source, uint reason, out bool handled);
         delegate int PostEventFn(IntPtr he, uint code, IntPtr source, uint reason);
         delegate int Move2Fn(IntPtr he, int x, int y);
@@ -132,6 +133,8 @@ namespace Host
             d["HTMLayoutIsElementEnabled"] = new HeOutBoolFn((IntPtr he, out bool v) => { IElement e = Get(he); v = e != null && IsEnabled(e); return OK; });
             d["HTMLayoutIsElementVisible"] = new HeOutBoolFn((IntPtr he, out bool v) => { IElement e = Get(he); v = e != null && IsVisible(e); return OK; });
             d["HTMLayoutCloneElement"] = new HeOutPtrFn((IntPtr he, out IntPtr r) => { IElement e = Get(he); r = e == null ? IntPtr.Zero : Handle((IElement)e.Clone(true)); return OK; });
+            // A behavior method (the edit's text selection and the like): nothing to draw here.
+            d["HTMLayoutCallBehaviorMethod"] = new HePtrFn((he, p) => OK);
             d["HTMLayoutSendEvent"] = new SendEventFn((IntPtr he, uint code, IntPtr src, uint reason, out bool handled) =>
             {
                 handled = OnSendEvent != null && OnSendEvent(he, code, src, reason);
