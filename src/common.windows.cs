@@ -684,9 +684,10 @@ namespace RaldeRix.Control {
 
         [DblClickTR("#position_list")]
         void OnSave() {
-            // Takes the checked row of the list; its record id becomes the chosen position.
+            // Takes the checked row of the list; its record id and number become the chosen position.
             Element tr = Q("#position_list>tr:checked");
             args["position_id"] = tr.RecId();
+            args["position_no"] = tr.Field("position_no").StringValue;
             EndDialog(1);
         }
     }

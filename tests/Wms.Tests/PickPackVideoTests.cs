@@ -462,5 +462,55 @@ namespace Wms.Tests
                 output.Where(l => l.StartsWith("<div id=\"txt_error\"")));
             Assert.DoesNotContain(output, l => l.StartsWith("SERVER stockout_order_worker_register"));
         }
+
+        [Fact]
+        public void PrePackagedGoodsAreAddedByPolicyAndNeedAPositionEach()
+        {
+            var output = Run("reply cfg_pre_packaged_policy_select [{`rec_id`:7,`policy_name`:`Gift`,`number`:0,`last_num`:0}]",
+                "open PrePackagedGoodsSelectWindow {`owner_id`:2,`warehouse_id`:1}",
+                "reply cfg_pre_packaged_policy_detail_get [{`spec_id`:41,`spec_no`:`S41`,`num`:2}]",
+                "dblclick #policy_list > tr[rec_id=7]",
+                "reply cfg_pre_packaged_policy_detail_get [{`spec_id`:41,`spec_no`:`S41`,`num`:2}]",
+                "dblclick #policy_list > tr[rec_id=7]",
+                "show #spec_select_list",
+                "click #btn_save",
+                "reply cfg_warehouse_position_select [{`rec_id`:88,`position_no`:`A-01-01`,`zone_name`:`Z1`}]",
+                "click `#spec_select_list > tr[data-spec_id='41'] #btn_sel_pos`",
+                "dblclick #position_list > tr[rec_id=88]",
+                "click #btn_save");
+            Clean(output);
+            // Each policy taken adds its goods once more (two of S41 per policy).
+            Assert.Contains("<td field=\"number\">4</td>", HostFixture.Screen(output, "<table id=\"spec_select_list\""));
+            Assert.Contains("ALERT 仓储管理系统: 货品中货位不能为空", output);
+            // The position picker is asked for the goods' positions in the policy's warehouse.
+            Assert.Contains("SERVER cfg_warehouse_position_select [\"12-warehouse_id:0001-1;07-spec_id:0002-41;09-show_type:0001-1\"]", output);
+            Assert.Contains("CLOSE PrePackagedGoodsSelectWindow 1", output);
+        }
+
+        [Fact]
+        public void PrePackagedPolicyPositionsAreAddedRemovedAndSaved()
+        {
+            var output = Run("reply cfg_pre_packaged_policy_get {`policy_name`:`Gift`,`warehouse_id`:1,`owner_id`:2,`weight`:1,`score`:0}",
+                "reply cfg_pre_packaged_policy_specific_mode_get [{`rec_id`:3,`position_no`:`A-01-01`,`zone_type`:`pick`,`priority`:1}]",
+                "open PrePackagedPolicyEditWindow 7",
+                "reply cfg_warehouse_position_select [{`rec_id`:89,`position_no`:`A-01-02`,`zone_name`:`Z1`}]",
+                "click #btn_add_position",
+                "reply cfg_warehouse_position_get_by_position_id {`rec_id`:89,`position_no`:`A-01-02`,`position_type`:1,`zone_type`:1,`is_pop`:0,`warehouse_id`:1}",
+                "dblclick #position_list > tr[rec_id=89]",
+                "select #position_list > tr[rec_id=3]",
+                "click #btn_del_position",
+                "reply cfg_pre_packaged_policy_update {`code`:1,`message`:`in use`}",
+                "click #btn_save",
+                "reply cfg_pre_packaged_policy_update {`code`:0}",
+                "click #btn_save");
+            Clean(output);
+            Assert.Contains("CONFIRM 确定要删除选中的指定货位吗？ -> yes", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"\\\",1],[0,\\\"08-priority:0000-;11-position_id:0002-89\\\",0]]\"]", output);
+            Assert.Contains("SERVER cfg_pre_packaged_policy_update [7,\"11-policy_name:0004-Gift;12-warehouse_id:0001-1;08-owner_id:0001-2;06-weight:0001-1;05-score:0001-0\"]", output);
+            Assert.Contains("ALERT 星河仓储: 修改预打包策略失败:in use", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"\\\",1],[0,\\\"08-priority:0000-;11-position_id:0002-89\\\",0]]\"]", output);
+            Assert.Contains("SERVER cfg_pre_packaged_policy_update [7,\"11-policy_name:0004-Gift;12-warehouse_id:0001-1;08-owner_id:0001-2;06-weight:0001-1;05-score:0001-0\"]", output);
+            Assert.Contains("ALERT 星河仓储: 保存成功", output);
+        }
     }
 }
