@@ -31,6 +31,11 @@ namespace RaldeRix.Control
             }
             args["separator_index"] = group;
             args["src_tids"] = src_tids;
+            // The callers read the entered values as params_list, split at the chosen separator
+            // (1 none: one value a line, 2 newline, 3 space, 4 comma, 5 semicolon).
+            string[] separators = { "\n", "\n", " ", ",", ";" };
+            args["params_list"] = src_tids.ToString().Split(new[] { separators[Math.Max(1, Math.Min(5, group.ToInteger())) - 1], "\r" }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(v => v.Trim()).Where(v => v.Length > 0).ToList();
             this.EndDialog(1);
         }
 
@@ -97,7 +102,7 @@ namespace RaldeRix.Control
                 return;
             }
             //select column
-            Dictionary<string, object> arg = new Dictionary<string, object>() { { "field", args["cloumn_name"] }, { "options", options } };
+            Dictionary<string, object> arg = new Dictionary<string, object>() { { "field", args["column_name"] }, { "options", options } };
             // Any result other than 1 means the selection was cancelled, and the application is
             // still quit.
             if (DoModal<ExcelFieldSelectWindow, Dictionary<string, object>>(null, arg) != 1)

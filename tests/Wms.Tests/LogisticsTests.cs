@@ -630,5 +630,22 @@ namespace Wms.Tests
             Assert.Contains("SERVER cfg_owner_logistics_fee_copy [\"17-from_warehouse_id:0001-1;13-from_owner_id:0001-2;15-to_warehouse_id:0001-1;11-to_owner_id:0001-3\"]", output);
             Assert.Contains("ALERT 旺店通WMS: 复制成功", output);
         }
+
+        [Fact]
+        public void TrackingIsQueriedByTheLogisticsNumbersEntered()
+        {
+            var output = Run("open SendLogisticsTrackWindow",
+                "click #btn_track_query_by_logistic_nos",
+                "click #btn_import_excel",
+                "set [field=tids_separator] 4",
+                "set #src_tids SF1, SF2,,SF3",
+                "reply logistics_track_query [{`rec_id`:31,`logistics_no`:`SF1`}]",
+                "click #btn_save",
+                "close");
+            Clean(output);
+            // No file chosen: the Excel import does nothing. The typed numbers, split at the comma, are staged.
+            Assert.Contains("SERVER sys_import_tmp [\"[\\\"SF1\\\",\\\"SF2\\\",\\\"SF3\\\"]\"]", output);
+            Assert.Contains("SERVER logistics_track_query [\"17-more_logistics_no:0001-1\"]", output);
+        }
     }
 }
