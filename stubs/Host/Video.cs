@@ -1,6 +1,6 @@
 // Part of the stand-in host: the video recorder services of the native program (CommonUtil.VideoUtils,
 // the camera on this machine). There is no camera here: the members print what they were asked
-// (a HOST line, as the other unbound host services do); the folder the program runs from and the
+// (a HOST line with its arguments, as the other host services are noted); the folder the program runs from and the
 // folder dialog (answered by `file PATH`) are served as the native program served them.
 using System;
 using Htmlayout;
@@ -11,10 +11,26 @@ namespace Host
     {
         delegate IntPtr PtrFn();
         delegate IntPtr HwndToStrFn(IntPtr hwnd);
+        delegate void IntFn(int n);
+        delegate void StrFn(IntPtr s);
+        delegate void UploadFn(int serverId, IntPtr host, IntPtr user, IntPtr password, int port);
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I1)] delegate bool StrToBoolFn(IntPtr s);
+
+        static string S(IntPtr p) { return (string)Native.Obj(p); }
+
+        static void Note(string member, params object[] args)
+        {
+            Shell.Print("HOST CommonUtil.VideoUtils::" + member + " " + string.Join(" ", args));
+        }
 
         public static void Register()
         {
+            Native.Icall("CommonUtil.VideoUtils::SetVideoDevice", new StrFn(name => Note("SetVideoDevice", S(name))));
+            Native.Icall("CommonUtil.VideoUtils::SetVideoResolution", new IntFn(n => Note("SetVideoResolution", n)));
+            Native.Icall("CommonUtil.VideoUtils::VideoSetFps", new IntFn(n => Note("VideoSetFps", n)));
+            Native.Icall("CommonUtil.VideoUtils::VideoSetPreset", new IntFn(n => Note("VideoSetPreset", n)));
+            Native.Icall("CommonUtil.VideoUtils::ManualUpload", new StrFn(file => Note("ManualUpload", S(file))));
+            Native.Icall("CommonUtil.VideoUtils::ChangeUploadServer", new UploadFn((id, host, user, password, port) => Note("ChangeUploadServer", id, S(host), S(user), port)));
             Native.Icall("CommonUtil.VideoUtils::GetCurPath", new PtrFn(() => Native.Ptr(AppDomain.CurrentDomain.BaseDirectory)));
             Native.Icall("CommonUtil.Utils::ExistsFile", new StrToBoolFn(path => System.IO.File.Exists((string)Native.Obj(path))));
             Native.Icall("CommonUtil.VideoUtils::VideoGetSavePath", new HwndToStrFn(hwnd =>

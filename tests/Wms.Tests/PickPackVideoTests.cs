@@ -376,7 +376,8 @@ namespace Wms.Tests
             Assert.Contains("DEVICE HikvisionVideo 3 Preview 0", output);
             Assert.Contains("DEVICE HikvisionVideo 3 StopPreview", output);
             Assert.Contains("<span id=\"video_tmp_path_zalnoza\">/tmp/videos</span>", output);
-            Assert.Contains("HOST CommonUtil.VideoUtils::ChangeUploadServer", output);
+            // The recorder uploads to the chosen server from now on (the password is not printed).
+            Assert.Contains("HOST CommonUtil.VideoUtils::ChangeUploadServer 3 nvr1.lan u 21", output);
             Assert.Contains("<div id=\"video_msg\">预览成功</div>", output);
         }
 
