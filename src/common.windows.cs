@@ -684,7 +684,7 @@ namespace RaldeRix.Control {
 
         [DblClickTR("#position_list")]
         void OnSave() {
-            // Takes the checked row of the list; its record id becomes the chosen position.
+            // Takes the checked row of the list; its record id and number become the chosen position.
             Element tr = Q("#position_list>tr:checked");
             args["position_id"] = tr.RecId();
             // Callers also read the position's number and warehouse, and the checked rows' ids.
