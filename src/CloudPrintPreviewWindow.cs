@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.IO;
-using WebSocketSharp;
 
 namespace RaldeRix.Control
 {

@@ -1,4 +1,5 @@
 using System;
+using CommonUtil;
 using System.Collections.Generic;
 using System.IO;
 using WebSocketSharp;
@@ -6,7 +7,6 @@ using RaldeRix.Model;
 using RaldeRix.Service;
 using Htmlayout;
 using System.Threading;
-using static RaldeRix.ControlUtil.CommonUtil;
 
 namespace RaldeRix.Control
 {
@@ -325,7 +325,7 @@ namespace RaldeRix.Control
                 var url1 = getImgUrl(imageUrl);
                 myImage.SetAttr("src", url1);
                 // For type 2 the moved png is deleted right after being set as the picture source.
-                if (templateType == 2 && !imageUrl.IsNullOrEmpty())
+                if (templateType == 2 && !string.IsNullOrEmpty(imageUrl))
                 {
                     File.Delete(url1);
                 }
@@ -335,7 +335,7 @@ namespace RaldeRix.Control
         //菜鸟/拼多多/云集的打印组件打印指定图片路径，统一tms标准
         private string getImgUrl(string imgUrl)
         {
-            if (imgUrl.IsNullOrEmpty())
+            if (string.IsNullOrEmpty(imgUrl))
             {
                 return string.Empty;
             }
@@ -600,7 +600,7 @@ namespace RaldeRix.Control
     /// Download dialog: shows the section for the current platform and queues the template download
     /// for a shop, or a logistics entry for type 3.
     /// </summary>
-    [Window(View = "setting/print/cloud_print_template_download.html", Title = "第三方组件模板下载", Style = UI.DIALOG_STYLE, Width = 300, Height = 200)]
+    [Window(View = "setting/print/cloud_print_template_download.html", Title = "第三方组件模板下载", Style = Style.WS_DLGFRAME, Width = 300, Height = 200)]
     class CloudPrintTemplateDownloadWindow : BaseWindow<Dictionary<string, object>>
     {
         int templateType;

@@ -64,4 +64,23 @@ namespace RaldeRix.Control
         public const int UNPRINT = 0;
         public const int PRINTED = 1;
     }
+
+    /// <summary>
+    /// Print order types of the sales print settings (StockSalesPrintSettingWindow.TypeToName).
+    /// </summary>
+    static class p_o_type
+    {
+        public const int SENDBILL = 1;
+        public const int LOGISTICS = 2;
+        public const int PICKLIST = 4;
+    }
+
+    /// <summary>
+    /// Print setting types of CommonPrintSettingWindow that the windows name (numbers not in
+    /// these sources: declaration order).
+    /// </summary>
+    static class RuleType
+    {
+        public const int BatchCertificate = 0;
+    }
 }

@@ -11,7 +11,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 多货品箱码打印
     /// </summary>
-    [WindowAttribute(View = "goods/goods_boxcode/goods_boxcode_more_goods_print.html", Title = "多货品箱码打印", Style = Style.DEFAULT, Width = 1024, Height = 768)]
+    [WindowAttribute(View = "goods/goods_boxcode/goods_boxcode_more_goods_print.html", Title = "多货品箱码打印", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class GoodsBoxcodeMoreGoodsPrintWindow : BaseWindow<List<Int64>>
     {
         /// <summary>

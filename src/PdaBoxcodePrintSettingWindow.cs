@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// PDA箱码打印设置
     /// </summary>
-    [Htmlayout.Window(View = "stock/stock_barcode_print/stock_pda_print_setting.html", Title = "PDA箱码打印设置", Style = Window.StyleDialog, Height = 500, Width = 900)]
+    [Htmlayout.Window(View = "stock/stock_barcode_print/stock_pda_print_setting.html", Title = "PDA箱码打印设置", Style = Style.WS_DLGFRAME, Height = 500, Width = 900)]
     class PdaBoxcodePrintSettingWindow : BaseWindow<Dictionary<string, object>>
     {
         /// <summary>

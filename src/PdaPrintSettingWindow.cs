@@ -8,7 +8,7 @@ using System.IO.Ports;
 namespace RaldeRix.Control
 {
     // PDA打印设置窗体
-    [Window(View = "stock_out/stockout_sales/pda_print/pda_print_setting.html", Title = "PDA打印设置", Style = Window.EnabledMaximize | Window.Resizeable, Width = 900, Height = 700)]
+    [Window(View = "stock_out/stockout_sales/pda_print/pda_print_setting.html", Title = "PDA打印设置", Style = Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME, Width = 900, Height = 700)]
     class PdaPrintSettingWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -2,9 +2,8 @@ namespace RaldeRix.Control
 {
     using CommonUtil;
     using Htmlayout;
-    using global::Logic;
     using RaldeRix.Model;
-    using RaldeRix.Model.LDB;
+    using static RaldeRix.Model.LDB;
     using RaldeRix.Service;
     using System;
     using System.Collections.Generic;
@@ -968,7 +967,7 @@ namespace RaldeRix.Control
             int printCount = row["num"].ToInteger() > 0 ? row["num"].ToInteger() : 1;
             for (int i = 1; i <= headerFields.Count; i++)
             {
-                string fieldValue = row.Values[i - 1].ToString();
+                string fieldValue = System.Linq.Enumerable.ElementAt(row.Values, i - 1).ToString();
                 try
                 {
                     printFormat.SetNamedSubStringValue(headerFields[i - 1], fieldValue);

@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// Picking-list management: search, detail and log tabs, picker assignment, and print remarks.
     /// </summary>
-    [Window(View = "stock_out/stockout_sales/picking_print_manage.html", Title = "分拣单管理", Width = 0x400, Height = 0x300, Style = Style.WS_EX_IME | Style.WS_THEMED | Style.WS_MINIMIZE | Style.WS_MAXIMIZE | Style.WS_DLGFRAME)]
+    [Window(View = "stock_out/stockout_sales/picking_print_manage.html", Title = "分拣单管理", Width = 0x400, Height = 0x300, Style = Style.WS_MINIMIZE | Style.WS_MAXIMIZE | Style.WS_DLGFRAME)]
     internal class PickingPrintQueryWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Htmlayout;
 using Object = System.Object;
-using RaldeRix.Core;
 using RaldeRix.Model;
 using CommonUtil;
 
@@ -12,11 +11,11 @@ namespace RaldeRix.Control
 {
 [Window(View = "goods/goods_process/process_product_barcode_print.html",
         Title = "成品条码打印", Width = 1024, Height = 768,
-        Style = Style.WS_MINSIZE_YES|Style.WS_MAXSIZE_YES|
-                Style.WS_RESIZABLE_YES|
-                Style.WS_WINDOW |
-                Style.WS_SYSTEM_MENU |
-                Style.WS_VISIBLE|Style.WS_CENTER)]
+        Style = Style.WS_MINIMIZEBOX|Style.WS_MAXIMIZEBOX|
+                Style.WS_THICKFRAME|
+                Style.WS_OVERLAPPED |
+                Style.WS_SYSMENU |
+                Style.WS_VISIBLE)]
 public class ProcessProductBarcodePrintWindow : BaseWindow<List<long>>
 {
     private WaveOut audio;

@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     using Htmlayout;
 
     //扫描重打物流信息
-    [Window(View = "stock_out/stockout_sales/stockout_sales_scan_order_print_logistics.html", Title = "扫描重打物流单", Style = TAHO.FRAME, Width = 600, Height = 350)]
+    [Window(View = "stock_out/stockout_sales/stockout_sales_scan_order_print_logistics.html", Title = "扫描重打物流单", Style = Style.WS_BORDER, Width = 600, Height = 350)]
     class ScanOrderNoPrintLogisticsWindow : BaseWindow<object>
     {
         /// <summary>

@@ -1,4 +1,5 @@
 using Htmlayout;
+using CommonUtil;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,7 +7,7 @@ using RaldeRix.Model;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock_out/stockout_sales/stock_sales_shop_tag_barcode_print.html", Title = "吊牌条码打印", Style = Style.MAIN_WINDOW, Width = 700, Height = 500)]
+    [Window(View = "stock_out/stockout_sales/stock_sales_shop_tag_barcode_print.html", Title = "吊牌条码打印", Style = Style.WS_OVERLAPPEDWINDOW, Width = 700, Height = 500)]
     class ShopTagBarcodePrintWindow : BaseWindow<long>
     {
         protected override void OnLoad()

@@ -2,7 +2,6 @@ using System;
 using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Service.Entity;
 
 namespace RaldeRix.Control
 {
@@ -11,9 +10,9 @@ namespace RaldeRix.Control
             Style = Style.WS_MINIMIZEBOX
                   | Style.WS_MAXIMIZEBOX
                 | Style.WS_BORDER
-              | Style.WS_RESIZE
+              | Style.WS_THICKFRAME
               | Style.WS_CAPTION
-                  | Style.WS_MAIN_WINDOW,
+                  | Style.WS_OVERLAPPEDWINDOW,
             Width = 900, Height = 700)]
     public class StaPerfromOrderPrinterWindow : BaseWindow<object>
     {

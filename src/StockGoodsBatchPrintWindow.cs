@@ -9,7 +9,7 @@ using RaldeRix.Service;
 namespace RaldeRix.Control
 {
     [Window(View = "stock/stock_batch/stock_goods_batch_print.html",
-       Title = "打印批次合格证", Style = UX.WS_POPUP_WINDOW | UX.App.WithAppIcon,
+       Title = "打印批次合格证", Style = Style.WS_POPUPWINDOW,
        Width = 1366, Height = 768)]
     class StockGoodsBatchPrintWindow : BaseWindow<long>
     {

@@ -14,7 +14,7 @@ namespace RaldeRix.Control
     /// Listener window that receives box codes from handheld scanners over HTTP and prints one box
     /// label per request with the configured template and printer.
     /// </summary>
-    [Htmlayout.Window(View = "stock/stock_barcode_print/stock_pda_boxcode_print.html", Title = "PDA箱码打印", Style = Window.StyleToolWindow, Width = 1024, Height = 768)]
+    [Htmlayout.Window(View = "stock/stock_barcode_print/stock_pda_boxcode_print.html", Title = "PDA箱码打印", Style = Style.WS_POPUPWINDOW, Width = 1024, Height = 768)]
     class StockPdaBoxcodePrintWindow : BaseWindow<object>
     {
         private CommonUtil.HttpServer httpServer;          // http服务器

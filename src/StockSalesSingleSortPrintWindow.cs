@@ -7,7 +7,7 @@ using RaldeRix.Service;
 namespace RaldeRix.Control
 {
     [Window(View = @"stock_out/stockout_sales/stock_sales_single_sort_print.html", Title = "重新打印",
-       Style = Style.UI_WINDOW | Style.STD_WINDOW_STYLE, Width = 900, Height = 600)]
+       Style = Style.WS_OVERLAPPEDWINDOW, Width = 900, Height = 600)]
     class StockSalesSingleSortPrintWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

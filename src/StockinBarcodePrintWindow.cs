@@ -5,12 +5,12 @@ using Htmlayout;
 using CommonUtil;
 using RaldeRix.Model;
 using System.Windows.Forms;
-using RaldeRix.Model.LDB;
+using static RaldeRix.Model.LDB;
 
 namespace RaldeRix.Control
 {
   //入库条码打印
-  [Window(Title = "入库条码打印", View = "stock_in/stockin_barcode_print.html", Style = Style.WINDOW_SIZEABLE | Style.MAIN | Style.CAPTION | Style.CLOSE, Width = 1000, Height = 600)]
+  [Window(Title = "入库条码打印", View = "stock_in/stockin_barcode_print.html", Style = Style.WS_THICKFRAME | Style.WS_OVERLAPPEDWINDOW | Style.WS_CAPTION | Style.WS_SYSMENU, Width = 1000, Height = 600)]
   class StockinBarcodePrintWindow : BaseWindow<Dictionary<string,object>>
   {
     private bool openVoicePrompt;                               //是否打开语言提示
@@ -345,7 +345,7 @@ namespace RaldeRix.Control
           break;
         case "delete":
           //计算删除明细
-          decimal count = Q("#goods_count").GetValue().ToDecimal(0);
+          decimal count = Q("#goods_count").GetValue().ToDecimal();
           decimal deleteCount = 0;
           ForEach
           (

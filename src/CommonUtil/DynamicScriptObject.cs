@@ -18,6 +18,19 @@ namespace CommonUtil
             target = Marshal.GetObjectForIUnknown(dispatch);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        static extern IntPtr InternalGetObject(string progId);
+
+        /// <summary>
+        /// The running program registered as progId (its automation object), or null when it is
+        /// not running.
+        /// </summary>
+        public static DynamicScriptObject GetObject(string progId)
+        {
+            var dispatch = InternalGetObject(progId);
+            return dispatch == IntPtr.Zero ? null : new DynamicScriptObject(dispatch);
+        }
+
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {
             result = target.GetType().InvokeMember(binder.Name, BindingFlags.InvokeMethod, null, target, args);

@@ -129,5 +129,21 @@ namespace CommonUtil
         {
             return JSON.Stringify(v);
         }
+    
+
+        /// <summary>
+        /// The entry of a dictionary (a decoded JSON reply), or def when it has none.
+        /// </summary>
+        public static object GetValue(this IDictionary<string, object> d, string key, object def)
+        {
+            object v;
+            return d != null && d.TryGetValue(key, out v) ? v : def;
+        }
+
+        public static string GetValue(this IDictionary<string, string> d, string key, string def)
+        {
+            string v;
+            return d != null && d.TryGetValue(key, out v) ? v : def;
+        }
     }
 }

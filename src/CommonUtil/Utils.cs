@@ -54,5 +54,83 @@ namespace CommonUtil
             using (var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
                 return (int)(vertical ? g.DpiY : g.DpiX);
         }
+    
+
+        public static bool ExistsFile(string path)
+        {
+            return System.IO.File.Exists(path);
+        }
+
+        /// <summary>
+        /// Prints a PDF file on the named printer (a device of the host); false when it failed.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static bool PDFPrint(string filePath, string printer);
+
+        /// <summary>
+        /// The name of the window's class, as the print logs record where a print came from.
+        /// </summary>
+        public static string GetWindowName(object window)
+        {
+            return window == null ? string.Empty : window.GetType().Name;
+        }
+
+        /// <summary>
+        /// This machine's first IPv4 address on the network (loopback when it has none).
+        /// </summary>
+        public static string GetLocalIp()
+        {
+            foreach (var a in System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName()))
+                if (a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(a))
+                    return a.ToString();
+            return System.Net.IPAddress.Loopback.ToString();
+        }
+
+        /// <summary>
+        /// A port to listen on at ip: the given one when it is free, else one that the system
+        /// gives; -1 when the address cannot be listened on.
+        /// </summary>
+        public static int PortOccupancy(string ip, int port = 0)
+        {
+            System.Net.IPAddress address;
+            if (!System.Net.IPAddress.TryParse(ip, out address))
+                return -1;
+            foreach (var p in port > 0 ? new[] { port, 0 } : new[] { 0 })
+            {
+                try
+                {
+                    var listener = new System.Net.Sockets.TcpListener(address, p);
+                    listener.Start();
+                    int got = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+                    listener.Stop();
+                    return got;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                }
+            }
+            return -1;
+        }
+
+        /// <summary>
+        /// A mobile number with its middle four digits hidden: 13812345678 gives 138****5678.
+        /// </summary>
+        public static string fuzzyMobile(string mobile)
+        {
+            if (string.IsNullOrEmpty(mobile) || mobile.Length < 7)
+                return mobile;
+            return mobile.Substring(0, 3) + "****" + mobile.Substring(mobile.Length - 4);
+        }
+
+        /// <summary>
+        /// The text's length as a label printer counts it: a character beyond ASCII takes two.
+        /// </summary>
+        public static int GetStrLength(string s)
+        {
+            int n = 0;
+            foreach (var c in s ?? string.Empty)
+                n += c > 127 ? 2 : 1;
+            return n;
+        }
     }
 }

@@ -1,6 +1,7 @@
-// Part of the stand-in host: devices (shared/HOST.md, last section). The electronic scale:
-// ElectronicScale.Advise succeeds and keeps the window's callback; the typed command
-// `weigh GRAMS` calls it, as the scale did on each reading.
+// Part of the stand-in host: devices (shared/HOST.md, last section). The electronic scale: once
+// attached (the typed command `scale on`; `scale off` detaches it), ElectronicScale.Advise
+// succeeds and keeps the window's callback, and the typed command `weigh GRAMS` calls it, as the
+// scale did on each reading. With no scale attached, Advise fails as it did without one.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -14,11 +15,18 @@ namespace Host
         delegate void UnadviseFn(IntPtr hwnd, [MarshalAs(UnmanagedType.I1)] bool forceStop);
 
         static readonly Dictionary<IntPtr, Action<int>> scales = new Dictionary<IntPtr, Action<int>>();
+        public static bool ScaleAttached;
 
         public static void Register()
         {
             Native.Icall("RaldeRix.Service.ElectronicScale::Advise", new AdviseFn((hwnd, cb) =>
             {
+                if (!ScaleAttached)
+                {
+                    // As any host service that the stand-in only notes.
+                    Shell.Print("HOST RaldeRix.Service.ElectronicScale::Advise");
+                    return false;
+                }
                 scales[hwnd] = (Action<int>)Native.Obj(cb);
                 return true;
             }));

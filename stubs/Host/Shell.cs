@@ -261,6 +261,9 @@ namespace Host
                     var r = SplitSelector(rest);
                     Server.Reply(r[0], r[1]);
                     break;
+                case "scale":
+                    Devices.ScaleAttached = rest.Trim() == "on";
+                    break;
                 case "weigh":
                     Guard(() => Devices.Weigh(int.Parse(rest)));
                     break;

@@ -73,10 +73,10 @@ namespace Wms.Tests
         [Fact]
         public void WeightSendTakesTheScaleReadingForTheScannedOrder()
         {
-            var output = Run("open StockSalesWeightSendWindow", "click #btn_save",
+            var output = Run("scale on", "open StockSalesWeightSendWindow", "click #btn_save",
                 "check #auto_read_escale on", "set #edt_trade_no LN5", Trade5, "click #btn_input_tradeno",
                 "weigh 1250", "reply stockout_sales_weight {`post_cost`:8.5}", "click #btn_save",
-                "show [field=post_cost]", "show #txt_tradeerror", "close");
+                "show [field=post_cost]", "show #txt_tradeerror", "close", "scale off");
             Clean(output);
             Assert.Contains("SERVER goods_package_get_by_owner [1]", output);
             // Grams from the scale, saved in kilograms.

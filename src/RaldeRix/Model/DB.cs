@@ -854,6 +854,33 @@ namespace RaldeRix.Model
 					return (T)(object)val.ToBool();
 				return (T)Convert.ChangeType(val, typeof(T));
 			}
+
+			/// <summary>
+			/// As Get, read anew from the server when refresh is set.
+			/// </summary>
+			public T Get<T>(string name, T def, bool refresh)
+			{
+				string val = GetCfg(name, null, refresh);
+				if (val == null)
+					return def;
+				if (typeof(T) == typeof(bool))
+					return (T)(object)val.ToBool();
+				return (T)Convert.ChangeType(val, typeof(T));
+			}
+
+			/// <summary>
+			/// A setting that a warehouse and owner may set apart, as DB.Cfg reads it for them.
+			/// </summary>
+			public T Get<T>(string name, T def, int warehouseId, int ownerId)
+			{
+				var row = DB.Row("sys_setting_get", name, warehouseId, ownerId);
+				string val = row == null ? null : Convert.ToString(row["value"]);
+				if (string.IsNullOrEmpty(val))
+					return def;
+				if (typeof(T) == typeof(bool))
+					return (T)(object)val.ToBool();
+				return (T)Convert.ChangeType(val, typeof(T));
+			}
 		}
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		public extern static string GetItem(string sql, Int32 key, string def = null);

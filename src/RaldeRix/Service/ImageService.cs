@@ -14,5 +14,10 @@ namespace RaldeRix.Service
         public extern static bool SetImageDir(string dir);
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string GetImageDir();
+        /// <summary>
+        /// Fetches the picture at url into the host's image store.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static void DownloadPic(string url);
     }
 }

@@ -19,6 +19,18 @@ namespace RaldeRix.Service
         /// </summary>
         public const int BUFFER = 10200;
 
+        /// <summary>
+        /// The print platform a logged print went through: the print method codes of PrintFactory.
+        /// </summary>
+        public enum PrintPlatform
+        {
+            CAINIAO = 1,
+            PDD = 2,
+            YUNJI = 3,
+            JD = 4,
+            TIKTOK = 5,
+        }
+
         [MethodImpl(MethodImplOptions.InternalCall)]
         public static extern void Log(string log);
 
