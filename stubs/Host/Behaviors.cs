@@ -86,6 +86,17 @@ namespace Host
                                 caption.TextContent = options[0].TextContent;
                         }
                         return null;
+                    case "row_template":
+                        // A new empty row of the list: a cell for each column of its header.
+                        var row = e.Owner.CreateElement("tr");
+                        var head = e.Children.Where(c => c.LocalName == "tr").Take(FixedRows(e)).LastOrDefault();
+                        foreach (var f in head == null ? new List<string>() : head.Children.Select(c => c.GetAttribute("field")).Where(f => f != null))
+                        {
+                            var cell = e.Owner.CreateElement("td");
+                            cell.SetAttribute("field", f);
+                            row.AppendChild(cell);
+                        }
+                        return new Htmlayout.Element(Dom.Handle(row));
                     case "unselect_all":
                         foreach (var tr in Rows(e))
                             Dom.SetState(Dom.Handle(tr), 0, Selected);

@@ -30,6 +30,7 @@ namespace Host
         delegate void PrintPageFn(IntPtr self, int pageNo, IntPtr fg);
         delegate IntPtr CreateFn(IntPtr printer, IntPtr setting);
         delegate IntPtr OpenFileFn(IntPtr hwnd, IntPtr filter);
+        [return: MarshalAs(UnmanagedType.I1)] delegate bool PdfPrintFn(IntPtr file, IntPtr printer);
         delegate IntPtr SaveFileFn(IntPtr hwnd, IntPtr filter, IntPtr dir, IntPtr name);
 
         class PrinterState
@@ -49,7 +50,10 @@ namespace Host
         static readonly Dictionary<int, DocState> docs = new Dictionary<int, DocState>();
         static readonly FieldInfo docField = typeof(PrintDocument).GetField("doc", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly Queue<string> files = new Queue<string>();
-        static int lastDoc, lastJob;
+        static int lastDoc, lastJob, lastWatch;
+        // The printer watchers of windows (Window.WatchPrinter): each printer's job status call-backs.
+        static readonly List<KeyValuePair<string, Action<int, int, int>>> watchers = new List<KeyValuePair<string, Action<int, int, int>>>();
+        delegate int WatchFn(IntPtr self, IntPtr name, IntPtr cb);
 
         static string S(IntPtr p) { return (string)Native.Obj(p); }
 
@@ -153,6 +157,10 @@ namespace Host
                 var p = P(self);
                 Shell.Print("PRINT " + p.Name + " job \"" + p.Job + "\" " + p.Pages + " page(s)");
                 p.Job = null;
+                // The printer reports the job printed (JOB_NOTIFY_FIELD_STATUS, JOB_STATUS_PRINTED).
+                var job = lastJob;
+                foreach (var w in watchers.Where(w => w.Key == p.Name).ToList())
+                    Services.Later(() => w.Value(job, (int)Printer.JOB_NOTIFY_FIELD_STATUS, (int)Printer.JOB_STATUS_PRINTED));
             }));
             Native.Icall("Htmlayout.Printer::GetJobStatus", new SelfIntToUintFn((self, job) => Printer.JOB_STATUS_PRINTED | Printer.JOB_STATUS_COMPLETE));
             foreach (var name in new[] { "PauseJob", "ResumeJob", "DeleteJob", "RestartJob" })
@@ -196,6 +204,17 @@ namespace Host
             }));
             Native.Icall("Htmlayout.PrintDocument::Destroy", new SelfFn(self => docs.Remove((int)(IntPtr)docField.GetValue(Native.Obj(self)))));
 
+            Native.Icall("Htmlayout.Window::WatchPrinter", new WatchFn((self, name, cb) =>
+            {
+                watchers.Add(new KeyValuePair<string, Action<int, int, int>>(S(name), (Action<int, int, int>)Native.Obj(cb)));
+                return ++lastWatch;
+            }));
+            Native.Icall("CommonUtil.Utils::PDFPrint", new PdfPrintFn((file, printer) =>
+            {
+                var exists = System.IO.File.Exists(S(file));
+                Shell.Print("PRINT " + S(printer) + " pdf " + S(file) + (exists ? "" : " (no such file)"));
+                return exists;
+            }));
             Native.Icall("CommonUtil.Utils::GetOpenFile", new OpenFileFn((hwnd, filter) => NextFile("open", S(filter))));
             Native.Icall("CommonUtil.Utils::GetSaveFile", new SaveFileFn((hwnd, filter, dir, name) => NextFile("save", S(filter))));
         }
