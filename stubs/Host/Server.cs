@@ -44,10 +44,45 @@ namespace Host
             Queue<JToken> q;
             if (!replies.TryGetValue(command, out q) || q.Count == 0)
                 return null;
-            var reply = q.Dequeue();
+            // A reply addressed to a call ({"$args": [leading args], ...}) answers only a call
+            // with those arguments (a setting by its name), once, or every time with "$keep": true.
+            var reply = q.FirstOrDefault(r => Matches(r, ps));
+            if (reply == null)
+                return null;
+            if (!(reply is JObject && (bool?)reply["$keep"] == true))
+            {
+                var rest = q.Where(r => !ReferenceEquals(r, reply)).ToList();
+                q.Clear();
+                foreach (var r in rest)
+                    q.Enqueue(r);
+            }
+            if (reply is JObject && reply["$args"] != null)
+            {
+                reply = reply.DeepClone();
+                ((JObject)reply).Remove("$args");
+                ((JObject)reply).Remove("$keep");
+            }
             if (reply is JObject && reply["error"] != null)
                 throw new DbException((string)reply["message"] ?? "", (int)reply["error"]);
             return reply;
+        }
+
+        static bool Matches(JToken reply, object[] ps)
+        {
+            var args = reply is JObject ? reply["$args"] as JArray : null;
+            if (args == null)
+                return true;
+            ps = ps ?? new object[0];
+            return args.Count <= ps.Length && args.Select((a, i) => JToken.FromObject(ps[i] ?? "").ToString() == a.ToString()).All(b => b);
+        }
+
+        /// <summary>
+        /// Whether a reply waits for the command (a cached list is then read anew).
+        /// </summary>
+        public static bool HasReply(string command)
+        {
+            Queue<JToken> q;
+            return replies.TryGetValue(command, out q) && q.Count > 0;
         }
 
         static List<JObject> RowsOf(JToken reply)
