@@ -39,6 +39,7 @@ namespace Host
             Dom.RegisterElementCalls();
             Printing.Register();
             Devices.Register();
+            BarTenderHost.Register();
             Services.Register();
         }
 

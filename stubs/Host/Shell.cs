@@ -261,6 +261,9 @@ namespace Host
                     var r = SplitSelector(rest);
                     Server.Reply(r[0], r[1]);
                     break;
+                case "bartender":
+                    BarTenderHost.Command(rest);
+                    break;
                 case "components":
                     if (rest.Trim() == "on") PrintComponents.Start(); else PrintComponents.Stop();
                     break;
