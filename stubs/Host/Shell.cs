@@ -338,6 +338,9 @@ namespace Host
                 Dom.SetState(h, ~Dom.GetState(h) & (uint)ElementState.STATE_CHECKED, Dom.GetState(h) & (uint)ElementState.STATE_CHECKED);
                 if ((Dom.GetState(h) & (uint)ElementState.STATE_CHECKED) == 0 && IsRadio(h))
                     Dom.SetState(h, (uint)ElementState.STATE_CHECKED, 0);
+                // A radio button checked: the others of its group are not.
+                if (IsRadio(h) && Dom.Get(h).GetAttribute("name") != null)
+                    Dom.SetValue(h, true);
                 Behavior(h, (uint)BehaviorEvents.BUTTON_STATE_CHANGED);
             }
             Behavior(h, (uint)BehaviorEvents.BUTTON_CLICK);

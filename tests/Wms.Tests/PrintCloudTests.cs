@@ -1,0 +1,143 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace Wms.Tests
+{
+    /// <summary>
+    /// Sales document printing (print jobs on local printers, print status), labels printed on
+    /// the logistics platforms' print components over WebSocket, labels printed through BarTender,
+    /// and the reprint of a scanned order's logistics bill.
+    /// </summary>
+    [Collection("host")]
+    public class PrintCloudTests
+    {
+        // Scripts are written one command a line, with ` for the JSON quotes.
+        static string[] Run(params string[] lines)
+        {
+            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
+        }
+
+        static void Clean(string[] output)
+        {
+            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+        }
+
+        const string Trade9 = "reply stockout_order_sales_print_query [{`rec_id`:9,`trade_sys_no`:`CK9`,`src_order_no`:`T9`,`logistics_no`:`LN9`,`receiver_name`:`Amy`,`owner_id`:1,`logistics_id`:30,`src_order_id`:90,`warehouse_id`:1,`stockout_id`:9}]";
+        const string Label = "reply cfg_print_template_get {`rec_id`:7,`title`:`SF label`,`json`:`{\\`clip\\`:0,\\`width\\`:\\`100\\`,\\`height\\`:\\`150\\`,\\`nodes\\`:[{\\`field\\`:\\`logistics_no\\`,\\`desc\\`:\\`No:\\`,\\`dtype\\`:1,\\`t\\`:\\`\\`,\\`nv\\`:1,\\`text\\`:\\`No:\\`,\\`value\\`:\\`\\`,\\`width\\`:\\`50\\`}]}`}";
+        const string Masters = "reply sys_goods_owner_all [{`owner_id`:1,`owner_name`:`Acme`,`mobile`:`13800001111`}]\nreply sys_warehouse_all [{`warehouse_id`:1,`warehouse_name`:`WH1`,`mobile`:`13900002222`,`telno`:`010-1`}]";
+
+        [Fact]
+        public void SalesPrintMakesABatchAndPrintsTheLogisticsBillsAsAPrinterJob()
+        {
+            var output = Run(Trade9, "open StockSalesPrintWindow", "click #btn_print_logistics",
+                "select #trade_list > tr[rec_id=9]",
+                "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]", "click #btn_print_logistics",
+                "set #template_list 7", "set #printer_list Printer",
+                "reply stockout_order_new_print_batch []", "reply stockout_print_batch_get_current {`rec_id`:4,`batch_no`:`B4`,`order_count`:1}",
+                Label,
+                "reply stockout_order_sales_batch_get [{`stockout_id`:9,`logistics_no`:`LN9`,`receiver_name`:`Amy`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:`139`,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:1}}]",
+                Masters, "click #btn_print", "show #print_list", "show #batch_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockout_order_new_print_batch [0,2,30,\"\",\"9\",0]", output);
+            Assert.Contains("PRINT Printer page 1: No: LN9", output);
+            Assert.Contains("PRINT Printer job \"物流单\" 1 page(s)", output);
+            // The printer reports the job printed: the batch's orders are marked printed.
+            Assert.Contains("SERVER stockout_order_printed [\"9\",2]", output);
+            Assert.Contains("<td field=\"status\">完成</td>", HostFixture.Screen(output, "<table id=\"print_list\""));
+            Assert.Contains(">B4</td>", HostFixture.Screen(output, "<table id=\"batch_list\""));
+        }
+
+        [Fact]
+        public void SalesPrintStatusIsSetForTheChosenDocuments()
+        {
+            var output = Run(Trade9, "open StockSalesPrintWindow", "select #trade_list > tr[rec_id=9]",
+                "menu #mnu_mark_print", "click #btn_ok", "click `[name=logistics_status][value='0']`", "click #btn_ok", "close");
+            Clean(output);
+            // Leaving every status as it is changes nothing.
+            Assert.Contains("ALERT 仓储管理系统: 至少要修改一种单据打印状态", output);
+            Assert.Contains("SERVER stockout_order_print_set [{\"ids\":\"9\",\"mask\":2,\"sendbill_status\":-1,\"logistics_status\":0,\"picklist_status\":-1}]", output);
+            Assert.Contains("CLOSE StockSalesPrintStatusWindow 1", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[9]\"]", output);
+        }
+
+        [Fact]
+        public void ACainiaoLabelIsSentToThePrintComponentWithThePrinterChosenForTheCompany()
+        {
+            var output = Run("components on",
+                "reply sys_setting_get {`$args`:[`yz_logistics_use_cainiao_print`],`$keep`:true,`value`:`1`}",
+                "reply cfg_logistics_setting.bill_type [{`logistics_id`:77,`bill_type`:`2`}]",
+                "reply cfg_logistics_setting.logistics_type [{`logistics_id`:77,`logistics_type`:`5`}]",
+                "reply dict_logistics_get2.is_cainiao_print [{`logistics_type`:5,`is_cainiao_print`:`1`}]",
+                "reply cfg_cainiao_print_template_logistics [{`rec_id`:12,`template_name`:`CN std`,`logistics_ids`:`77`}]",
+                "reply cfg_logistics_list [{`logistics_id`:77,`logistics_name`:`ZTO`}]",
+                // The PDA print settings keep the company's component template and printer.
+                "open PdaPrintSettingWindow {`port_id`:1,`unique_code`:2}",
+                "set `#logistics_list > tr[rec_id=77] widget.logistics_template` 12",
+                "set `#logistics_list > tr[rec_id=77] widget.logistics_printers` Printer",
+                "check #print_logistics on", "set #ip 127.0.0.1", "set #port 9100", "click #btn_save",
+                "open ScanOrderNoPrintLogisticsWindow", "set #order_no T77",
+                "reply stockout_sales_trade_get {`trade_num`:1,`stockout_id`:770,`logistics_id`:77,`logistics_type`:5,`logistics_no`:`ZT77`,`pack_id`:0,`status`:55}",
+                "reply cfg_cainiao_print_template_get_one {`rec_id`:12,`user_std_template_url`:`http://std/77`,`user_std_template_custom_url`:``,`custom_fields`:``,`template_id`:0}",
+                "reply cfg_print_template_ [{`rec_id`:12,`title`:`CN std`}]",
+                "click #btn_print", "set #template_list 12", "set #printer_list Printer",
+                "reply stockout_order_sales_batch_get [{`stockout_id`:770,`logistics_no`:`ZT77`,`receiver_name`:`Bo`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:`139`,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:1}}]",
+                Masters, "click #btn_print", "close", "components off");
+            Clean(output);
+            Assert.Contains("CLOSE PdaPrintSettingWindow 1", output);
+            Assert.Contains("SERVER stockout_order_print_set [{\"ids\":770,\"mask\":2,\"sendbill_status\":0,\"logistics_status\":0,\"picklist_status\":0}]", output);
+            var sent = output.Single(l => l.StartsWith("PRINT component cainiao "));
+            Assert.Contains("\"cmd\":\"print\"", sent);
+            Assert.Contains("\"printer\":\"Printer\"", sent);
+            Assert.Contains("\"documentID\":\"770\"", sent);
+            Assert.Contains("\"templateURL\":\"http://std/77\"", sent);
+            Assert.DoesNotContain(output, l => l.StartsWith("ALERT"));
+            Assert.Contains("SERVER stockout_order_printed_again [\"770\",5]", output);
+        }
+
+        [Fact]
+        public void ScannedReprintRefusesUnknownSeveralAndCancelledOrders()
+        {
+            var output = Run("open ScanOrderNoPrintLogisticsWindow", "click #btn_print",
+                "set #order_no X", "click #btn_print",
+                "set #order_no Y", "reply stockout_sales_trade_get {`trade_num`:2,`stockout_id`:1,`logistics_id`:3,`logistics_type`:0,`logistics_no`:`L`,`pack_id`:0,`status`:55}", "click #btn_print",
+                "set #order_no Z", "reply stockout_sales_trade_get {`trade_num`:1,`stockout_id`:1,`logistics_id`:0,`logistics_type`:0,`logistics_no`:`L`,`pack_id`:0,`status`:55}", "click #btn_print",
+                "set #order_no W", "reply stockout_sales_trade_get {`trade_num`:1,`stockout_id`:1,`logistics_id`:31,`logistics_type`:0,`logistics_no`:`L`,`pack_id`:0,`status`:5}", "click #btn_print",
+                "close");
+            Clean(output);
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 订单编号不能为空", "ALERT 仓储管理系统: 订单不存在",
+                "ALERT 仓储管理系统: 一个物流单号包含两条或以上订单记录 请扫描订单编号", "ALERT 仓储管理系统: 未设置物流公司", "ALERT 仓储管理系统: 订单已取消" },
+                output.Where(l => l.StartsWith("ALERT")));
+            Assert.DoesNotContain(output, l => l.StartsWith("PRINT"));
+        }
+
+        [Fact]
+        public void BoxCodeLabelsArePrintedThroughBarTenderWithTheirCopies()
+        {
+            var output = Run("bartender BoxLabel,ShelfLabel",
+                "reply goods_boxcode_more_goods_print_get_info [{`rec_id`:3,`boxcode`:`BX3`,`goods_name`:`Tea`,`print_count`:2}]",
+                "open GoodsBoxcodeMoreGoodsPrintWindow [3]", "show #print_template",
+                "set #printer_list Printer", "set #print_template 1", "click #btn_print", "close",
+                "bartender off", "open GoodsBoxcodeMoreGoodsPrintWindow", "close");
+            Clean(output);
+            // The label formats open in BarTender are the templates to choose from.
+            Assert.Contains("<option value=\"2\">ShelfLabel</option>", HostFixture.Screen(output, "<select id=\"print_template\""));
+            Assert.Contains("CONFIRM 确认打印箱码？ -> yes", output);
+            Assert.Contains(output, l => l.StartsWith("PRINT Printer label \"BoxLabel\" x2: 货品=Tea"));
+            // With BarTender not running there is nothing to print with.
+            Assert.Contains(output, l => l.EndsWith("无法连接到BarTender!"));
+        }
+
+        [Fact]
+        public void PickListsAreSearchedAndShowTheirOrders()
+        {
+            var output = Run("reply stockout_print_pick_query [{`rec_id`:5,`picklist_no`:`P5`}]",
+                "open PickingPrintQueryWindow", "set [qp=picklist_no] P5",
+                "reply stockout_print_pick_query [{`rec_id`:5,`picklist_no`:`P5`}]", "click #btn_search",
+                "select #picking_print_list > tr[rec_id=5]", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockout_print_pick_query [\"11-picklist_no:0002-P5\"]", output);
+            Assert.Contains("SERVER picking_list_detail [5]", output);
+        }
+    }
+}
