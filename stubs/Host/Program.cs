@@ -40,6 +40,7 @@ namespace Host
             Printing.Register();
             Devices.Register();
             BarTenderHost.Register();
+            Pda.Register();
             Services.Register();
         }
 

@@ -261,6 +261,9 @@ namespace Host
                     var r = SplitSelector(rest);
                     Server.Reply(r[0], r[1]);
                     break;
+                case "pda":
+                    Guard(() => Pda.Request(rest));
+                    break;
                 case "bartender":
                     BarTenderHost.Command(rest);
                     break;

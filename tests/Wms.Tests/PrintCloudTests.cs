@@ -139,5 +139,33 @@ namespace Wms.Tests
             Assert.Contains("SERVER stockout_print_pick_query [\"11-picklist_no:0002-P5\"]", output);
             Assert.Contains("SERVER picking_list_detail [5]", output);
         }
+    
+
+        const string BoxLabel = "reply cfg_print_template_get {`rec_id`:8,`title`:`Box label`,`is_disabled`:0,`json`:`{\\`clip\\`:0,\\`width\\`:\\`100\\`,\\`height\\`:\\`50\\`,\\`nodes\\`:[{\\`field\\`:\\`boxcode\\`,\\`desc\\`:\\`Box:\\`,\\`dtype\\`:1,\\`t\\`:\\`\\`,\\`nv\\`:1,\\`text\\`:\\`Box:\\`,\\`value\\`:\\`\\`,\\`width\\`:\\`50\\`}]}`}";
+
+        [Fact]
+        public void APdaAsksForABoxCodeLabelAndTheWindowPrintsIt()
+        {
+            var output = Run("reply cfg_print_port_get_name {`port_name`:`P1`,`port_id`:3}",
+                "open StockPdaBoxcodePrintWindow",
+                // The settings point the port at this machine and choose the label and printer.
+                "reply cfg_print_port_get {`port_name`:`P1`,`ip`:`127.0.0.1`,`port`:18766}",
+                "reply cfg_print_template_by_type [{`rec_id`:8,`title`:`Box label`}]", "click #btn_setting",
+                "set `#boxcode_list > tr widget.boxcode_template` 8", "set `#boxcode_list > tr widget.boxcode_printers` Printer",
+                "reply cfg_print_port_get {`port_name`:`P1`,`ip`:`127.0.0.1`,`port`:18766}", "click #btn_save",
+                "pda 127.0.0.1:18766 /print?warehouse_id=2",
+                "reply stock_boxcode_query {`rec_id`:31,`boxcode`:`BX31`}", BoxLabel, BoxLabel,
+                "reply boxcode_print_info [{`rec_id`:31,`boxcode`:`BX31`}]",
+                "pda 127.0.0.1:18766 /print?boxcode=BX31&warehouse_id=2",
+                "show #boxcode_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER cfg_print_port_update [\"09-port_name:0002-P1;02-ip:0009-127.0.0.1;04-port:0005-18766\"]", output);
+            Assert.Contains("PDA {\"code\":10,\"message\":\"请输入箱码\",\"info\":\"\"}", output);
+            Assert.Contains("SERVER stock_boxcode_query [\"BX31\"]", output);
+            Assert.Contains("PRINT Printer page 1: Box: BX31", output);
+            Assert.Contains("PRINT Printer job \"箱码\" 1 page(s)", output);
+            Assert.Contains("PDA {\"code\":0,\"message\":\"打印成功\",\"info\":\"打印成功\"}", output);
+            Assert.Contains("<td field=\"boxcode\">BX31</td>", HostFixture.Screen(output, "<table id=\"boxcode_list\""));
+        }
     }
 }
