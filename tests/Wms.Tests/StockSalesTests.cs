@@ -165,5 +165,41 @@ namespace Wms.Tests
             Assert.Contains("SERVER stockout_sales_abnormal_detail_get [8]", output);
             Assert.Contains(">Tea</td>", HostFixture.Screen(output, "<table id=\"stockout_order_detail_list\""));
         }
+    
+
+        [Fact]
+        public void InspectionChecksTheScannedGoodsAgainstTheOrderAndExaminesItWhenComplete()
+        {
+            var output = Run("open StockSalesInspectionWindow",
+                "set #edt_scan_no T8",
+                "reply stockout_sales_trade_get {`trade_num`:1,`trade_id`:80,`stockout_id`:8,`logistics_id`:3,`logistics_no`:`LN8`,`logistics_type`:2,`status`:55,`freeze_reason`:0,`consign_status`:0,`picker_id`:0,`owner_id`:1,`src_order_no`:`T8`,`stockout_no`:`CK8`}",
+                "reply stockout_order_detail_get [{`rec_id`:1,`spec_id`:7,`spec_no`:`S7`,`barcode`:`690`,`goods_name`:`Cup`,`num`:2,`check_num`:0,`is_not_need_examine`:0,`img_url`:``}]",
+                "click #btn_input_scan_no", "show #control_list",
+                "set #edt_scan_no 690", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1}]", "click #btn_input_scan_no",
+                "show `#goods_list > tr[rec_id=\"1\"]`",
+                "set #edt_scan_no 690", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1}]",
+                "reply stockout_sales_examine {`code`:0}", "click #btn_input_scan_no", "close");
+            Clean(output);
+            // After the order the scan goes on to its goods.
+            Assert.Contains("<option value=\"3\" state=\"current checked\">", HostFixture.Screen(output, "<select id=\"control_list\""));
+            Assert.Contains("value=\"1\"", HostFixture.Screen(output, "<tr rec_id=\"1\""));
+            Assert.Equal(2, output.Count(l => l == "SERVER goods_barcode_get_by_barcode [0,\"690\"]"));
+            Assert.Single(output, l => l == "SERVER stockout_sales_examine [8,null,0]");
+        }
+
+        [Fact]
+        public void FillLogisticsSavesTheNumbersTypedForTheOrdersAfterAskingAboutBlanks()
+        {
+            var output = Run("reply stockout_order_print_simple_query [{`rec_id`:5,`src_order_no`:`T5`,`receiver_name`:`Amy`,`logistics_no`:``},{`rec_id`:6,`src_order_no`:`T6`,`receiver_name`:`Bo`,`logistics_no`:``}]",
+                "open StockSalesFillLogisticsWindow {`orders`:[5,6],`logistics`:41,`printBtn`:false}",
+                "set `#trade_list > tr[rec_id=5] edit` SF1001", "no", "click #btn_save",
+                "set `#trade_list > tr[rec_id=6] edit` SF1002", "click #btn_save");
+            Clean(output);
+            Assert.Contains("SERVER stockout_order_print_simple_query [\"5,6\"]", output);
+            Assert.Contains("CONFIRM 有物流单号未填，是否继续保存？ -> no", output);
+            Assert.Single(output, l => l.StartsWith("SERVER sys_import_tmp"));
+            Assert.Contains("SERVER sys_import_tmp [\"[[5,\\\"SF1001\\\"],[6,\\\"SF1002\\\"]]\"]", output);
+            Assert.Contains("CLOSE StockSalesFillLogisticsWindow 1", output);
+        }
     }
 }
