@@ -201,5 +201,25 @@ namespace Wms.Tests
             Assert.Contains("SERVER sys_import_tmp [\"[[5,\\\"SF1001\\\"],[6,\\\"SF1002\\\"]]\"]", output);
             Assert.Contains("CLOSE StockSalesFillLogisticsWindow 1", output);
         }
+    
+
+        [Fact]
+        public void QuickSortLoadsThePickListAndSortsItsOrdersThenReleasesTheCart()
+        {
+            var output = Run("open StockSalesQuickSortWindow", "click #btn_sort", "click #btn_input_scan_no",
+                "set #edt_scan_no PK1",
+                "reply stockout_order_detail_by_picklist [{`logistics_id`:3,`stockout_id`:8,`spec_id`:7,`logistics_no`:`LN8`,`picklist_seq`:1,`status`:55,`consign_status`:0,`num`:2,`owner_id`:1,`picklist_no`:`PK1`}]",
+                "reply stockout_order_detail_get [{`rec_id`:1,`spec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`,`num`:2,`check_num`:0,`img_url`:``}]",
+                "click #btn_input_scan_no", "show #goods_list", "click #btn_sort", "show #txt_tradeerror", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockout_order_detail_by_picklist [\"PK1\",false,0]", output);
+            Assert.Contains(">Cup</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("SERVER sys_import_tmp [\"[8]\"]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER stockout_order_sorted [\"11-picklist_no:0003-PK1;"));
+            Assert.Contains("SERVER stockout_order_release_cart [\"PK1\"]", output);
+            Assert.Contains("分拣全部完成", output.Last(l => l.StartsWith("<div id=\"txt_tradeerror\"")));
+            // Sorting before a pick list is scanned does nothing.
+            Assert.Single(output, l => l.StartsWith("SERVER stockout_order_sorted"));
+        }
     }
 }
