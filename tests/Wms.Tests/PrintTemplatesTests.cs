@@ -184,5 +184,20 @@ namespace Wms.Tests
             Assert.Equal(2, output.Count(l => l.StartsWith("SERVER barcode_print_record_get")));
             Assert.Contains(output, l => l.StartsWith("SERVER barcode_print_record_get [\"07-spec_no:0002-S1;"));
         }
+    
+
+        [Fact]
+        public void TemplatesAreCopiedUnderANewNameAndDeletedAfterConfirm()
+        {
+            var list = "reply cfg_print_template_list [{`rec_id`:5,`title`:`Send A`},{`rec_id`:6,`title`:`Send B`}]";
+            var output = Run(list, Fields, "open PrintTemplateWindow {`type`:`sendbill`,`float`:0}",
+                "select #template_list > tr[rec_id=5]", "menu #mnu_copy_temp", "set #content1 Send Copy", list, "click #btn_ok",
+                "select #template_list > tr[rec_id=6]", "no", "menu #mnu_del_temp", list, "menu #mnu_del_temp", "close");
+            Clean(output);
+            Assert.Contains("SERVER cfg_print_template_copy [{\"rec_id\":5,\"title\":\"Send Copy\"}]", output);
+            Assert.Contains("CONFIRM 确定删除此模板？ -> no", output);
+            Assert.Single(output, l => l == "SERVER cfg_print_template_delete [6]");
+            Assert.Equal(3, output.Count(l => l == "SERVER cfg_print_template_list [\"sendbill\"]"));
+        }
     }
 }
