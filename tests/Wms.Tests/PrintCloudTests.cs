@@ -167,5 +167,26 @@ namespace Wms.Tests
             Assert.Contains("PDA {\"code\":0,\"message\":\"打印成功\",\"info\":\"打印成功\"}", output);
             Assert.Contains("<td field=\"boxcode\">BX31</td>", HostFixture.Screen(output, "<table id=\"boxcode_list\""));
         }
+    
+
+        [Fact]
+        public void ComponentTemplatesAreGivenTheirCompaniesAndDownloadedForOne()
+        {
+            var output = Run("reply cfg_cainiao_print_template_list [{`rec_id`:21,`template_name`:`YJ std`}]",
+                "reply cfg_logistics_yj_list [{`logistics_id`:3,`logistics_name`:`YJ`},{`logistics_id`:4,`logistics_name`:`YD`}]",
+                "open CloudPrintTemplateWindow {`mask`:3}", "click #btn_save",
+                "reply cfg_cainiao_print_template_get {`rec_id`:21,`logistics_ids`:`3`}", "dblclick #template_list > tr[rec_id=21]",
+                "show #pic", "set #logistics_list 3,4", "click #btn_save",
+                "click #btn_download", "click #btn_download", "set [field=logistics_id] 3", "click #btn_download", "close");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请双击选择要保存的模板！", output);
+            // The YunJi component shows no preview.
+            Assert.Contains("<div id=\"pic\">此打印组件暂不支持预览</div>", output);
+            Assert.Contains("SERVER cfg_cainiao_print_template_save [\"13-logistics_ids:0003-3,4;06-rec_id:0002-21\"]", output);
+            Assert.Contains("TITLE 云集模板下载", output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择物流", output);
+            Assert.Contains("SERVER sys_ext_cmd [\"logistics\",\"download_yj_logistics_template\",3,0]", output);
+            Assert.Contains("ALERT 仓储管理系统: 下载成功", output);
+        }
     }
 }
