@@ -221,5 +221,35 @@ namespace Wms.Tests
             // Sorting before a pick list is scanned does nothing.
             Assert.Single(output, l => l.StartsWith("SERVER stockout_order_sorted"));
         }
+    
+
+        [Fact]
+        public void SingleInspectionChecksEachGoodsOfThePickListAndReprintsTheChosenOrders()
+        {
+            var output = Run("open StockSalesSingleInspectionWindow", "click #btn_reprint", "show #txt_tradeerror",
+                "set #edt_picklist_no PK2",
+                "reply stockout_order_detail_by_picklist [{`stockout_id`:8,`spec_id`:7,`num`:1,`is_examined`:0,`owner_id`:1,`picklist_no`:`PK2`}]",
+                "click #btn_input_scan_no", "show #picklist_info",
+                "set #edt_picklist_no 690",
+                "reply stockout_order_single_inspection {`stockout_id`:8,`logistics_id`:3,`logistics_no`:`LN8`,`all_ins`:1,`spec_no`:`S7`,`src_order_no`:`T8`}",
+                "click #btn_input_scan_no", "show #txt_tradeerror",
+                "reply stockout_order_sort_print_query [{`rec_id`:8,`stockout_no`:`CK8`,`logistics_no`:`LN8`,`logistics_id`:3}]",
+                "click #btn_reprint",
+                "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]", "click #btn_print",
+                "set #template_list 7", "set #printer_list Printer", Label,
+                "reply stockout_order_sales_batch_get [{`stockout_id`:8,`logistics_no`:`LN8`,`receiver_name`:`Amy`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:`139`,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:1}}]",
+                Masters, "click #btn_print", "close");
+            Clean(output);
+            var shown = output.Where(l => l.StartsWith("<div id=\"txt_tradeerror\"")).ToArray();
+            Assert.Contains("请扫描货品", shown[0]);
+            Assert.Contains("SERVER stockout_order_detail_by_picklist [\"PK2\",false,2]", output);
+            Assert.Contains("value=\"PK2\"", HostFixture.Screen(output, "<div id=\"picklist_info\""));
+            Assert.Contains("SERVER stockout_order_single_inspection [\"PK2\",\"690\",1,false]", output);
+            Assert.Contains("出库单全部验货成功", shown[1]);
+            Assert.Contains("SERVER stockout_order_sort_print_query [\"8\"]", output);
+            Assert.Contains("CLOSE StockSalesSortPrintWindow 1", output);
+            Assert.Contains("PRINT Printer page 1: No: LN8 To: Amy", output);
+            Assert.Contains("SERVER stockout_order_printed [\"8\",258]", output);
+        }
     }
 }
