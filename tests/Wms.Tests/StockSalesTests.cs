@@ -251,5 +251,25 @@ namespace Wms.Tests
             Assert.Contains("PRINT Printer page 1: No: LN8 To: Amy", output);
             Assert.Contains("SERVER stockout_order_printed [\"8\",258]", output);
         }
+    
+
+        [Fact]
+        public void SortPutsEachScannedGoodsIntoItsOrdersBoxAndAsksBeforeFinishingEarly()
+        {
+            var output = Run("open StockSalesSortWindow", "set #edt_picklist_no PK3",
+                "reply stockout_order_detail_by_picklist [{`stockout_id`:8,`logistics_id`:3,`spec_id`:7,`picklist_seq`:1,`logistics_no`:`LN8`,`num`:2,`owner_id`:1,`picklist_no`:`PK3`},{`stockout_id`:9,`logistics_id`:3,`spec_id`:7,`picklist_seq`:2,`logistics_no`:`LN9`,`num`:1,`owner_id`:1,`picklist_no`:`PK3`}]",
+                "click #btn_confirm", "show #panel",
+                "set #edt_picklist_no 690", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1,`type`:0}]", "click #btn_confirm",
+                "show #panel", "no", "click #btn_sort", "click #btn_sort", "close");
+            Clean(output);
+            var panels = output.Where(l => l.StartsWith("<div id=\"panel\"")).ToArray();
+            // One box per order of the pick list, counting its goods.
+            Assert.Contains("<div id=\"2\"><span>2</span><div left=\"1\">0/1</div>", panels[0]);
+            // The first order takes the scanned goods.
+            Assert.Contains("<div id=\"1\" status=\"1\" state=\"current\"><span>1</span><div left=\"1\">1/2</div>", panels[1]);
+            Assert.Contains("CONFIRM 还有未完成分拣的订单，确定分拣完成吗? -> no", output);
+            Assert.Single(output, l => l.StartsWith("SERVER stockout_order_sorted [\"11-picklist_no:0003-PK3;"));
+            Assert.Contains("SERVER sys_import_tmp [\"[8,9]\"]", output);
+        }
     }
 }
