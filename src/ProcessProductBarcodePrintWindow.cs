@@ -13,6 +13,7 @@ namespace RaldeRix.Control
         Title = "成品条码打印", Width = 1024, Height = 768,
         Style = Style.WS_MINIMIZEBOX|Style.WS_MAXIMIZEBOX|
                 Style.WS_THICKFRAME|
+                Style.WS_OVERLAPPED |
                 Style.WS_SYSMENU |
                 Style.WS_VISIBLE)]
 public class ProcessProductBarcodePrintWindow : BaseWindow<List<long>>

@@ -34,7 +34,7 @@ namespace RaldeRix.Control
 
         protected override void OnLoad()
         {
-            autoGet = LDB.Cfg.Get("pda_boxcode_print_ip_auto_get", true);
+            autoGet = LDB.Cfg.Get("pda_print_ip_auto_get", true);
 
             portId = LDB.Cfg.Get("pda_boxcode_print_port_id", 0);
             type = 1;//PDA箱码打印类型
@@ -66,8 +66,6 @@ namespace RaldeRix.Control
 
                 if (item == null)
                 {
-                    // This writes "pda_print_ip_auto_get", the key the settings dialog reads, not
-                    // the "pda_boxcode_print_ip_auto_get" key read into autoGet above.
                     LDB.Cfg["pda_print_ip_auto_get"] = true;              // 更改为默认自动获取
                     ip = Utils.GetLocalIp();
                     port = Utils.PortOccupancy(ip, port);

@@ -93,9 +93,20 @@ namespace Host
                         }
                         return null;
                     case "row_template":
-                        // A new row from the template that the list names in its row_template attribute.
+                        // A new row from the template that the list names in its row_template
+                        // attribute; else an empty row, a cell for each column of its header.
                         var template = Dom.Get(Dom.FindFirst(Dom.Handle(e.Owner.DocumentElement), e.GetAttribute("row_template") ?? ""));
-                        return template == null ? null : new Htmlayout.Element(Dom.Handle((IElement)template.Clone(true)));
+                        if (template != null)
+                            return new Htmlayout.Element(Dom.Handle((IElement)template.Clone(true)));
+                        var row = e.Owner.CreateElement("tr");
+                        var head = e.Children.Where(c => c.LocalName == "tr").Take(FixedRows(e)).LastOrDefault();
+                        foreach (var f in head == null ? new List<string>() : head.Children.Select(c => c.GetAttribute("field")).Where(f => f != null))
+                        {
+                            var cell = e.Owner.CreateElement("td");
+                            cell.SetAttribute("field", f);
+                            row.AppendChild(cell);
+                        }
+                        return new Htmlayout.Element(Dom.Handle(row));
                     case "unselect_all":
                         foreach (var tr in Rows(e))
                             Dom.SetState(Dom.Handle(tr), 0, Selected);

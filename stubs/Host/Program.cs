@@ -39,6 +39,8 @@ namespace Host
             Dom.RegisterElementCalls();
             Printing.Register();
             Devices.Register();
+            BarTenderHost.Register();
+            Pda.Register();
             Services.Register();
         }
 

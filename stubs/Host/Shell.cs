@@ -262,6 +262,12 @@ namespace Host
                     var r = SplitSelector(rest);
                     Server.Reply(r[0], r[1]);
                     break;
+                case "bartender":
+                    BarTenderHost.Command(rest);
+                    break;
+                case "components":
+                    if (rest.Trim() == "on") PrintComponents.Start(); else PrintComponents.Stop();
+                    break;
                 case "weigh":
                     Guard(() => Devices.Weigh(int.Parse(rest)));
                     break;
@@ -269,7 +275,8 @@ namespace Host
                     Files.Answer(rest.Trim('"', '\''));
                     break;
                 case "pda":
-                    Pda.Scan(rest);
+                    // `pda [HOST:PORT] PATH?QUERY`: the scanner's request to the port opened last.
+                    Pda.Scan(rest.Contains(" ") ? rest.Substring(rest.LastIndexOf(' ') + 1) : rest);
                     break;
                 case "yes":
                 case "no":
@@ -356,6 +363,9 @@ namespace Host
                 Dom.SetState(h, ~Dom.GetState(h) & (uint)ElementState.STATE_CHECKED, Dom.GetState(h) & (uint)ElementState.STATE_CHECKED);
                 if ((Dom.GetState(h) & (uint)ElementState.STATE_CHECKED) == 0 && IsRadio(h))
                     Dom.SetState(h, (uint)ElementState.STATE_CHECKED, 0);
+                // A radio button checked: the others of its group are not.
+                if (IsRadio(h) && Dom.Get(h).GetAttribute("name") != null)
+                    Dom.SetValue(h, true);
                 Behavior(h, (uint)BehaviorEvents.BUTTON_STATE_CHANGED);
             }
             Behavior(h, (uint)BehaviorEvents.BUTTON_CLICK);

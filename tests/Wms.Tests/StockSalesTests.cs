@@ -165,5 +165,111 @@ namespace Wms.Tests
             Assert.Contains("SERVER stockout_sales_abnormal_detail_get [8]", output);
             Assert.Contains(">Tea</td>", HostFixture.Screen(output, "<table id=\"stockout_order_detail_list\""));
         }
+    
+
+        [Fact]
+        public void InspectionChecksTheScannedGoodsAgainstTheOrderAndExaminesItWhenComplete()
+        {
+            var output = Run("open StockSalesInspectionWindow",
+                "set #edt_scan_no T8",
+                "reply stockout_sales_trade_get {`trade_num`:1,`trade_id`:80,`stockout_id`:8,`logistics_id`:3,`logistics_no`:`LN8`,`logistics_type`:2,`status`:55,`freeze_reason`:0,`consign_status`:0,`picker_id`:0,`owner_id`:1,`src_order_no`:`T8`,`stockout_no`:`CK8`}",
+                "reply stockout_order_detail_get [{`rec_id`:1,`spec_id`:7,`spec_no`:`S7`,`barcode`:`690`,`goods_name`:`Cup`,`num`:2,`check_num`:0,`is_not_need_examine`:0,`img_url`:``}]",
+                "click #btn_input_scan_no", "show #control_list",
+                "set #edt_scan_no 690", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1}]", "click #btn_input_scan_no",
+                "show `#goods_list > tr[rec_id=\"1\"]`",
+                "set #edt_scan_no 690", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1}]",
+                "reply stockout_sales_examine {`code`:0}", "click #btn_input_scan_no", "close");
+            Clean(output);
+            // After the order the scan goes on to its goods.
+            Assert.Contains("<option value=\"3\" state=\"current checked\">", HostFixture.Screen(output, "<select id=\"control_list\""));
+            Assert.Contains("value=\"1\"", HostFixture.Screen(output, "<tr rec_id=\"1\""));
+            Assert.Equal(2, output.Count(l => l == "SERVER goods_barcode_get_by_barcode [0,\"690\"]"));
+            Assert.Single(output, l => l == "SERVER stockout_sales_examine [8,null,0]");
+        }
+
+        [Fact]
+        public void FillLogisticsSavesTheNumbersTypedForTheOrdersAfterAskingAboutBlanks()
+        {
+            var output = Run("reply stockout_order_print_simple_query [{`rec_id`:5,`src_order_no`:`T5`,`receiver_name`:`Amy`,`logistics_no`:``},{`rec_id`:6,`src_order_no`:`T6`,`receiver_name`:`Bo`,`logistics_no`:``}]",
+                "open StockSalesFillLogisticsWindow {`orders`:[5,6],`logistics`:41,`printBtn`:false}",
+                "set `#trade_list > tr[rec_id=5] edit` SF1001", "no", "click #btn_save",
+                "set `#trade_list > tr[rec_id=6] edit` SF1002", "click #btn_save");
+            Clean(output);
+            Assert.Contains("SERVER stockout_order_print_simple_query [\"5,6\"]", output);
+            Assert.Contains("CONFIRM 有物流单号未填，是否继续保存？ -> no", output);
+            Assert.Single(output, l => l.StartsWith("SERVER sys_import_tmp"));
+            Assert.Contains("SERVER sys_import_tmp [\"[[5,\\\"SF1001\\\"],[6,\\\"SF1002\\\"]]\"]", output);
+            Assert.Contains("CLOSE StockSalesFillLogisticsWindow 1", output);
+        }
+    
+
+        [Fact]
+        public void QuickSortLoadsThePickListAndSortsItsOrdersThenReleasesTheCart()
+        {
+            var output = Run("open StockSalesQuickSortWindow", "click #btn_sort", "click #btn_input_scan_no",
+                "set #edt_scan_no PK1",
+                "reply stockout_order_detail_by_picklist [{`logistics_id`:3,`stockout_id`:8,`spec_id`:7,`logistics_no`:`LN8`,`picklist_seq`:1,`status`:55,`consign_status`:0,`num`:2,`owner_id`:1,`picklist_no`:`PK1`}]",
+                "reply stockout_order_detail_get [{`rec_id`:1,`spec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`,`num`:2,`check_num`:0,`img_url`:``}]",
+                "click #btn_input_scan_no", "show #goods_list", "click #btn_sort", "show #txt_tradeerror", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockout_order_detail_by_picklist [\"PK1\",false,0]", output);
+            Assert.Contains(">Cup</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("SERVER sys_import_tmp [\"[8]\"]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER stockout_order_sorted [\"11-picklist_no:0003-PK1;"));
+            Assert.Contains("SERVER stockout_order_release_cart [\"PK1\"]", output);
+            Assert.Contains("分拣全部完成", output.Last(l => l.StartsWith("<div id=\"txt_tradeerror\"")));
+            // Sorting before a pick list is scanned does nothing.
+            Assert.Single(output, l => l.StartsWith("SERVER stockout_order_sorted"));
+        }
+    
+
+        [Fact]
+        public void SingleInspectionChecksEachGoodsOfThePickListAndReprintsTheChosenOrders()
+        {
+            var output = Run("open StockSalesSingleInspectionWindow", "click #btn_reprint", "show #txt_tradeerror",
+                "set #edt_picklist_no PK2",
+                "reply stockout_order_detail_by_picklist [{`stockout_id`:8,`spec_id`:7,`num`:1,`is_examined`:0,`owner_id`:1,`picklist_no`:`PK2`}]",
+                "click #btn_input_scan_no", "show #picklist_info",
+                "set #edt_picklist_no 690",
+                "reply stockout_order_single_inspection {`stockout_id`:8,`logistics_id`:3,`logistics_no`:`LN8`,`all_ins`:1,`spec_no`:`S7`,`src_order_no`:`T8`}",
+                "click #btn_input_scan_no", "show #txt_tradeerror",
+                "reply stockout_order_sort_print_query [{`rec_id`:8,`stockout_no`:`CK8`,`logistics_no`:`LN8`,`logistics_id`:3}]",
+                "click #btn_reprint",
+                "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]", "click #btn_print",
+                "set #template_list 7", "set #printer_list Printer", Label,
+                "reply stockout_order_sales_batch_get [{`stockout_id`:8,`logistics_no`:`LN8`,`receiver_name`:`Amy`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:`139`,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:1}}]",
+                Masters, "click #btn_print", "close");
+            Clean(output);
+            var shown = output.Where(l => l.StartsWith("<div id=\"txt_tradeerror\"")).ToArray();
+            Assert.Contains("请扫描货品", shown[0]);
+            Assert.Contains("SERVER stockout_order_detail_by_picklist [\"PK2\",false,2]", output);
+            Assert.Contains("value=\"PK2\"", HostFixture.Screen(output, "<div id=\"picklist_info\""));
+            Assert.Contains("SERVER stockout_order_single_inspection [\"PK2\",\"690\",1,false]", output);
+            Assert.Contains("出库单全部验货成功", shown[1]);
+            Assert.Contains("SERVER stockout_order_sort_print_query [\"8\"]", output);
+            Assert.Contains("CLOSE StockSalesSortPrintWindow 1", output);
+            Assert.Contains("PRINT Printer page 1: No: LN8 To: Amy", output);
+            Assert.Contains("SERVER stockout_order_printed [\"8\",258]", output);
+        }
+    
+
+        [Fact]
+        public void SortPutsEachScannedGoodsIntoItsOrdersBoxAndAsksBeforeFinishingEarly()
+        {
+            var output = Run("open StockSalesSortWindow", "set #edt_picklist_no PK3",
+                "reply stockout_order_detail_by_picklist [{`stockout_id`:8,`logistics_id`:3,`spec_id`:7,`picklist_seq`:1,`logistics_no`:`LN8`,`num`:2,`owner_id`:1,`picklist_no`:`PK3`},{`stockout_id`:9,`logistics_id`:3,`spec_id`:7,`picklist_seq`:2,`logistics_no`:`LN9`,`num`:1,`owner_id`:1,`picklist_no`:`PK3`}]",
+                "click #btn_confirm", "show #panel",
+                "set #edt_picklist_no 690", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1,`type`:0}]", "click #btn_confirm",
+                "show #panel", "no", "click #btn_sort", "click #btn_sort", "close");
+            Clean(output);
+            var panels = output.Where(l => l.StartsWith("<div id=\"panel\"")).ToArray();
+            // One box per order of the pick list, counting its goods.
+            Assert.Contains("<div id=\"2\"><span>2</span><div left=\"1\">0/1</div>", panels[0]);
+            // The first order takes the scanned goods.
+            Assert.Contains("<div id=\"1\" status=\"1\" state=\"current\"><span>1</span><div left=\"1\">1/2</div>", panels[1]);
+            Assert.Contains("CONFIRM 还有未完成分拣的订单，确定分拣完成吗? -> no", output);
+            Assert.Single(output, l => l.StartsWith("SERVER stockout_order_sorted [\"11-picklist_no:0003-PK3;"));
+            Assert.Contains("SERVER sys_import_tmp [\"[8,9]\"]", output);
+        }
     }
 }

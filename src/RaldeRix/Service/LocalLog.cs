@@ -20,14 +20,15 @@ namespace RaldeRix.Service
         public const int BUFFER = 10200;
 
         /// <summary>
-        /// The print method (printMethod) of LogPrintOrder: the numbers it labels (Cainiao 1,
-        /// Yunji 3); JD, which it does not label, comes after them.
+        /// The print platform a logged print went through: the print method codes of PrintFactory.
         /// </summary>
         public enum PrintPlatform
         {
             CAINIAO = 1,
+            PDD = 2,
             YUNJI = 3,
             JD = 4,
+            TIKTOK = 5,
         }
 
         [MethodImpl(MethodImplOptions.InternalCall)]
