@@ -1218,7 +1218,7 @@ namespace RaldeRix.Control
                 Alert("该批次未使用智能打印", false);
                 return;
             }
-            List<List<int>> queues = JSON.Parse(strQueues);
+            List<List<int>> queues = Newtonsoft.Json.JsonConvert.DeserializeObject<List<List<int>>>(strQueues);
             string batchNO = tr.GetData("batch_no", string.Empty);
             int logisticsId = tr.GetData("logistics_id", 0);
 

@@ -45,7 +45,7 @@ namespace Wms.Tests
             // The printer reports the job printed: the batch's orders are marked printed.
             Assert.Contains("SERVER stockout_order_printed [\"9\",2]", output);
             Assert.Contains("<td field=\"status\">完成</td>", HostFixture.Screen(output, "<table id=\"print_list\""));
-            Assert.Contains(">B4</td>", HostFixture.Screen(output, "<table id=\"batch_list\""));
+            Assert.Contains("data-batch_no=\"B4\"", HostFixture.Screen(output, "<table id=\"batch_list\""));
         }
 
         [Fact]
@@ -187,6 +187,26 @@ namespace Wms.Tests
             Assert.Contains("ALERT 仓储管理系统: 请选择物流", output);
             Assert.Contains("SERVER sys_ext_cmd [\"logistics\",\"download_yj_logistics_template\",3,0]", output);
             Assert.Contains("ALERT 仓储管理系统: 下载成功", output);
+        }
+    
+
+        [Fact]
+        public void ThePrintQueueOfABatchShowsEachQueuesDocumentsAndMarksThemPrinted()
+        {
+            var output = Run("reply stockout_print_batch_recent [{`rec_id`:4,`batch_no`:`B4`,`order_count`:2,`plan_id`:3,`queue`:`[[1,2],[4]]`,`logistics_id`:30}]",
+                "open StockSalesPrintWindow", "menu #mnu_view_queue", "select #batch_list > tr[rec_id=4]",
+                "reply stockout_order_by_batch_no [{`stockout_id`:8,`src_order_no`:`T8`,`picklist_no`:`PK1`,`picklist_print_status`:0,`sendbill_print_status`:1,`logistics_print_status`:0},{`stockout_id`:9,`src_order_no`:`T9`,`picklist_no`:`PK1`,`picklist_print_status`:0,`sendbill_print_status`:0,`logistics_print_status`:0}]",
+                "menu #mnu_view_queue", "show #queues",
+                "select `#queues div[type=\"2\"][order_id=\"9\"]`", "click #btn_mark_printed", "close", "close");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择批次", output);
+            Assert.Contains("SERVER stockout_order_by_batch_no [\"B4\"]", output);
+            var queues = HostFixture.Screen(output, "<div id=\"queues\"");
+            // Send bill and logistics bill in the first queue, the pick list once in the second.
+            Assert.Contains("<span>发货单+物流单</span>", queues);
+            Assert.Contains("<div type=\"1\" order_id=\"8\" printed=\"\">发货单:T8</div>", queues);
+            Assert.Contains("<div type=\"4\" order_id=\"8\">分拣单:PK1</div>", queues);
+            Assert.Contains(output, l => l.StartsWith("SERVER stockout_order_print_set") && l.Contains("\"mask\":2"));
         }
     }
 }
