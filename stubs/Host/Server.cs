@@ -20,6 +20,14 @@ namespace Host
         static readonly MethodInfo addValue = typeof(RowSet).GetMethod("Add", BindingFlags.NonPublic | BindingFlags.Instance);
         static SqliteConnection local;
 
+        /// <summary>
+        /// Drops the replies that no call took (a test starts from a server with none waiting).
+        /// </summary>
+        public static void Forget()
+        {
+            replies.Clear();
+        }
+
         public static void Reply(string command, string json)
         {
             if (!replies.ContainsKey(command))

@@ -12,15 +12,18 @@ namespace Wms.Tests
     [Collection("host")]
     public class PrintCloudTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
+        // Scripts are written one command a line, with ` for the JSON quotes; replies left by
+        // another test are dropped first.
         static string[] Run(params string[] lines)
         {
+            Host.Server.Forget();
             return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
         }
 
         static void Clean(string[] output)
         {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+            var bad = output.FirstOrDefault(l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+            Assert.True(bad == null, bad);
         }
 
         const string Trade9 = "reply stockout_order_sales_print_query [{`rec_id`:9,`trade_sys_no`:`CK9`,`src_order_no`:`T9`,`logistics_no`:`LN9`,`receiver_name`:`Amy`,`owner_id`:1,`logistics_id`:30,`src_order_id`:90,`warehouse_id`:1,`stockout_id`:9}]";

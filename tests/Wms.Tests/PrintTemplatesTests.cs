@@ -13,15 +13,18 @@ namespace Wms.Tests
     [Collection("host")]
     public class PrintTemplatesTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
+        // Scripts are written one command a line, with ` for the JSON quotes; replies left by
+        // another test are dropped first.
         static string[] Run(params string[] lines)
         {
+            Host.Server.Forget();
             return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
         }
 
         static void Clean(string[] output)
         {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+            var bad = output.FirstOrDefault(l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+            Assert.True(bad == null, bad);
         }
 
         const string Fields = "reply dict_print_field_group_get [{`group_no`:`g1`,`title`:`Order`}]\n"

@@ -12,15 +12,18 @@ namespace Wms.Tests
     [Collection("host")]
     public class StockSalesTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
+        // Scripts are written one command a line, with ` for the JSON quotes; replies left by
+        // another test are dropped first.
         static string[] Run(params string[] lines)
         {
+            Host.Server.Forget();
             return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
         }
 
         static void Clean(string[] output)
         {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+            var bad = output.FirstOrDefault(l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+            Assert.True(bad == null, bad);
         }
 
         const string Label = "reply cfg_print_template_get {`rec_id`:7,`title`:`SF label`,`json`:`{\\`clip\\`:0,\\`width\\`:\\`100\\`,\\`height\\`:\\`150\\`,\\`nodes\\`:["
@@ -231,9 +234,9 @@ namespace Wms.Tests
                 "reply stockout_order_detail_by_picklist [{`stockout_id`:8,`spec_id`:7,`num`:1,`is_examined`:0,`owner_id`:1,`picklist_no`:`PK2`}]",
                 "click #btn_input_scan_no", "show #picklist_info",
                 "set #edt_picklist_no 690",
-                "reply stockout_order_single_inspection {`stockout_id`:8,`logistics_id`:3,`logistics_no`:`LN8`,`all_ins`:1,`spec_no`:`S7`,`src_order_no`:`T8`}",
+                "reply stockout_order_single_inspection {`stockout_id`:8,`logistics_id`:33,`logistics_no`:`LN8`,`all_ins`:1,`spec_no`:`S7`,`src_order_no`:`T8`}",
                 "click #btn_input_scan_no", "show #txt_tradeerror",
-                "reply stockout_order_sort_print_query [{`rec_id`:8,`stockout_no`:`CK8`,`logistics_no`:`LN8`,`logistics_id`:3}]",
+                "reply stockout_order_sort_print_query [{`rec_id`:8,`stockout_no`:`CK8`,`logistics_no`:`LN8`,`logistics_id`:33}]",
                 "click #btn_reprint",
                 "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]", "click #btn_print",
                 "set #template_list 7", "set #printer_list Printer", Label,
