@@ -211,5 +211,30 @@ namespace Wms.Tests
             Assert.Contains("<div type=\"4\" order_id=\"8\">分拣单:PK1</div>", queues);
             Assert.Contains(output, l => l.StartsWith("SERVER stockout_order_print_set") && l.Contains("\"mask\":2"));
         }
+    
+
+        [Fact]
+        public void APdaSendsAPickListAndTheWindowPrintsItsLogisticsBills()
+        {
+            var output = Run("reply cfg_print_port_get_name {`port_name`:`P9`,`port_id`:9}", "open PdaPrintWindow",
+                // The settings point the port at this machine and give the company its template and printer.
+                "reply cfg_print_port_get {`port_name`:`P9`,`ip`:`127.0.0.1`,`port`:18767}",
+                "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`,`logistics_ids`:`35`}]",
+                "reply cfg_logistics_list [{`logistics_id`:35,`logistics_name`:`SF`}]", "click #btn_setting",
+                "set `#logistics_list > tr[rec_id=35] widget.logistics_template` 7",
+                "set `#logistics_list > tr[rec_id=35] widget.logistics_printers` Printer",
+                "check #print_logistics on",
+                "reply cfg_print_port_get {`port_name`:`P9`,`ip`:`127.0.0.1`,`port`:18767}", "click #btn_save",
+                "reply stockout_order_detail_by_picklist [{`stockout_id`:8,`stockout_no`:`CK8`,`logistics_id`:35,`logistics_no`:`LN8`,`picklist_seq`:1,`owner_id`:1,`remark`:``,`spec_id`:7,`num`:1}]",
+                Label,
+                "reply stockout_order_sales_batch_get [{`stockout_id`:8,`logistics_no`:`LN8`,`receiver_name`:`Amy`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:`139`,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:1}}]",
+                Masters, "pda 127.0.0.1:18767 /print?picklist_no=PK1&picker_id=2", "show #order_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockout_order_detail_by_picklist [\"PK1\",0,0]", output);
+            Assert.Contains("PRINT Printer page 1: No: LN8", output);
+            Assert.Contains("PRINT Printer job \"分拣单物流单\" 1 page(s)", output);
+            Assert.Contains("PDA {\"code\":0,\"message\":\"打印成功\",\"info\":\"打印成功\"}", output);
+            Assert.Contains("<td field=\"stockout_no\">CK8</td>", HostFixture.Screen(output, "<table id=\"order_list\""));
+        }
     }
 }
