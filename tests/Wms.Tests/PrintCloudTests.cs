@@ -236,5 +236,26 @@ namespace Wms.Tests
             Assert.Contains("PDA {\"code\":0,\"message\":\"打印成功\",\"info\":\"打印成功\"}", output);
             Assert.Contains("<td field=\"stockout_no\">CK8</td>", HostFixture.Screen(output, "<table id=\"order_list\""));
         }
+    
+
+        [Fact]
+        public void ScannedGoodsBarcodesArePrintedThroughBarTenderWithTheirCounts()
+        {
+            // The custom property titles of goods and specs are settings of the server.
+            var titles = Enumerable.Range(1, 6).SelectMany(i => new[] {
+                "reply sys_setting_get {`$args`:[`goods_spec_prop" + i + "`],`$keep`:true,`value`:`P" + i + "`}",
+                "reply sys_setting_get {`$args`:[`goods_prop" + i + "`],`$keep`:true,`value`:`G" + i + "`}" });
+            var output = Run(titles.Concat(new[] { "bartender Shelf,Goods", "open StockBarcodePrintWindow",
+                "set #printer_list Printer", "set #print_template 2", "click #btn_print",
+                "set #edt_barcode 690", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1,`spec_no`:`S7`}]",
+                "reply goods_spec_barcode_printinfo [{`spec_id`:7,`position_id`:0,`spec_no`:`S7`,`goods_name`:`Cup`,`barcode`:`690`,`num`:3}]",
+                "click #btn_barcode", "show #goods_count", "click #btn_print", "close", "bartender off" }).ToArray());
+            Clean(output);
+            Assert.Contains("ALERT 旺店通WMS: 没有要打印的数据，请添加!", output);
+            Assert.Contains("SERVER goods_spec_barcode_printinfo [\"S7\",0,0,-1]", output);
+            Assert.Contains("<span id=\"goods_count\">3</span>", output);
+            Assert.Contains("CONFIRM 确认打印条码？ -> yes", output);
+            Assert.Contains(output, l => l.StartsWith("PRINT Printer label \"Goods\" x3: 商家编码=S7 货品名称=Cup 条码=690"));
+        }
     }
 }
