@@ -30,6 +30,7 @@ namespace Host
         delegate void PrintPageFn(IntPtr self, int pageNo, IntPtr fg);
         delegate IntPtr CreateFn(IntPtr printer, IntPtr setting);
         delegate IntPtr OpenFileFn(IntPtr hwnd, IntPtr filter);
+        [return: MarshalAs(UnmanagedType.I1)] delegate bool ExportFn(IntPtr self, IntPtr selector, [MarshalAs(UnmanagedType.I1)] bool fromUI);
         [return: MarshalAs(UnmanagedType.I1)] delegate bool PdfPrintFn(IntPtr file, IntPtr printer);
         delegate IntPtr SaveFileFn(IntPtr hwnd, IntPtr filter, IntPtr dir, IntPtr name);
 
@@ -214,6 +215,23 @@ namespace Host
                 var exists = System.IO.File.Exists(S(file));
                 Shell.Print("PRINT " + S(printer) + " pdf " + S(file) + (exists ? "" : " (no such file)"));
                 return exists;
+            }));
+            // List export (the host wrote the list's rows to a file): CSV, header first, to the file
+            // that `file` gave, else a temporary one.
+            Native.Icall("Htmlayout.Window::ExportListView", new ExportFn((self, selector, fromUI) =>
+            {
+                // The call is noted as before (HOST), then the list is written.
+                Shell.Print("HOST Htmlayout.Window::ExportListView");
+                var win = Shell.Of((Window)Native.Obj(self));
+                var table = win == null ? IntPtr.Zero : Dom.FindFirst(win.Root, S(selector));
+                if (table == IntPtr.Zero)
+                    return false;
+                var path = files.Count > 0 ? files.Dequeue() : Path.Combine(Path.GetTempPath(), "wms-export-" + Guid.NewGuid().ToString("N") + ".csv");
+                var rows = Dom.Get(table).Children.Where(c => c.LocalName == "tr").ToList();
+                Func<string, string> cell = t => "\"" + Regex.Replace(t ?? "", @"\s+", " ").Trim().Replace("\"", "\"\"") + "\"";
+                System.IO.File.WriteAllLines(path, rows.Select(tr => string.Join(",", tr.Children.Select(c => cell(c.TextContent)))), new System.Text.UTF8Encoding(false));
+                Shell.Print("EXPORT " + path + " " + Math.Max(0, rows.Count - 1));
+                return true;
             }));
             Native.Icall("CommonUtil.Utils::GetOpenFile", new OpenFileFn((hwnd, filter) => NextFile("open", S(filter))));
             Native.Icall("CommonUtil.Utils::GetSaveFile", new SaveFileFn((hwnd, filter, dir, name) => NextFile("save", S(filter))));

@@ -257,5 +257,28 @@ namespace Wms.Tests
             Assert.Contains("CONFIRM 确认打印条码？ -> yes", output);
             Assert.Contains(output, l => l.StartsWith("PRINT Printer label \"Goods\" x3: 商家编码=S7 货品名称=Cup 条码=690"));
         }
+    
+
+        [Fact]
+        public void OrderPrinterPerformanceIsSearchedByDateAndExported()
+        {
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "wms-perf-" + Guid.NewGuid().ToString("N") + ".csv");
+            try
+            {
+                var output = Run("reply sta_performance_orderprinter_nodate_query [{`employee_name`:`Amy`,`order_count`:3,`goods_count`:5}]",
+                    "open StaPerfromOrderPrinterWindow", "click #is_show_deleted_employee", "set #date_flag 1",
+                    "reply sta_performance_orderprinter_date_query [{`employee_name`:`Amy`,`order_count`:3,`goods_count`:5}]", "click #btn_search",
+                    "file " + file, "click #btn_export", "close");
+                Clean(output);
+                Assert.Contains("SERVER hr_employee_list3 []", output);
+                Assert.Contains("SERVER sta_performance_orderprinter_date_query [\"09-date_flag:0001-1\"]", output);
+                Assert.Contains("EXPORT " + file + " 1", output);
+                Assert.Equal(new[] { "\"员工\",\"订单数\",\"货品数\"", "\"Amy\",\"3\",\"5\"" }, System.IO.File.ReadAllLines(file));
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
+        }
     }
 }
