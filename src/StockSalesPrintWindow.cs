@@ -1493,7 +1493,7 @@ namespace RaldeRix.Control
                 Alert("请选择订单", false);
                 return;
             }
-            Dictionary<string, Object> args = new Dictionary<string, Object>() { { "tradeId", tradeId }, { "message", Q("#print_remark").GetValue() } };
+            Dictionary<string, Object> args = new Dictionary<string, Object>() { { "trade_id", tradeId }, { "message", Q("#print_remark").GetValue() } };
             if (DoModal<PrintRemarkWindow, Dictionary<string, Object>>(null, args) == IDOK)
             {
                 Q("#print_remark").SetValue(args["message"], true);
