@@ -30,6 +30,7 @@ namespace Host
         delegate void PrintPageFn(IntPtr self, int pageNo, IntPtr fg);
         delegate IntPtr CreateFn(IntPtr printer, IntPtr setting);
         delegate IntPtr OpenFileFn(IntPtr hwnd, IntPtr filter);
+        [return: MarshalAs(UnmanagedType.I1)] delegate bool ExportFn(IntPtr self, IntPtr selector, [MarshalAs(UnmanagedType.I1)] bool fromUI);
         [return: MarshalAs(UnmanagedType.I1)] delegate bool PdfPrintFn(IntPtr file, IntPtr printer);
         delegate IntPtr SaveFileFn(IntPtr hwnd, IntPtr filter, IntPtr dir, IntPtr name);
 

@@ -12,15 +12,18 @@ namespace Wms.Tests
     [Collection("host")]
     public class PrintCloudTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
+        // Scripts are written one command a line, with ` for the JSON quotes; replies left by
+        // another test are dropped first.
         static string[] Run(params string[] lines)
         {
+            Host.Server.Forget();
             return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
         }
 
         static void Clean(string[] output)
         {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+            var bad = output.FirstOrDefault(l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+            Assert.True(bad == null, bad);
         }
 
         const string Trade9 = "reply stockout_order_sales_print_query [{`rec_id`:9,`trade_sys_no`:`CK9`,`src_order_no`:`T9`,`logistics_no`:`LN9`,`receiver_name`:`Amy`,`owner_id`:1,`logistics_id`:30,`src_order_id`:90,`warehouse_id`:1,`stockout_id`:9}]";
@@ -45,7 +48,7 @@ namespace Wms.Tests
             // The printer reports the job printed: the batch's orders are marked printed.
             Assert.Contains("SERVER stockout_order_printed [\"9\",2]", output);
             Assert.Contains("<td field=\"status\">完成</td>", HostFixture.Screen(output, "<table id=\"print_list\""));
-            Assert.Contains(">B4</td>", HostFixture.Screen(output, "<table id=\"batch_list\""));
+            Assert.Contains("data-batch_no=\"B4\"", HostFixture.Screen(output, "<table id=\"batch_list\""));
         }
 
         [Fact]
@@ -187,6 +190,95 @@ namespace Wms.Tests
             Assert.Contains("ALERT 仓储管理系统: 请选择物流", output);
             Assert.Contains("SERVER sys_ext_cmd [\"logistics\",\"download_yj_logistics_template\",3,0]", output);
             Assert.Contains("ALERT 仓储管理系统: 下载成功", output);
+        }
+    
+
+        [Fact]
+        public void ThePrintQueueOfABatchShowsEachQueuesDocumentsAndMarksThemPrinted()
+        {
+            var output = Run("reply stockout_print_batch_recent [{`rec_id`:4,`batch_no`:`B4`,`order_count`:2,`plan_id`:3,`queue`:`[[1,2],[4]]`,`logistics_id`:30}]",
+                "open StockSalesPrintWindow", "menu #mnu_view_queue", "select #batch_list > tr[rec_id=4]",
+                "reply stockout_order_by_batch_no [{`stockout_id`:8,`src_order_no`:`T8`,`picklist_no`:`PK1`,`picklist_print_status`:0,`sendbill_print_status`:1,`logistics_print_status`:0},{`stockout_id`:9,`src_order_no`:`T9`,`picklist_no`:`PK1`,`picklist_print_status`:0,`sendbill_print_status`:0,`logistics_print_status`:0}]",
+                "menu #mnu_view_queue", "show #queues",
+                "select `#queues div[type=\"2\"][order_id=\"9\"]`", "click #btn_mark_printed", "close", "close");
+            Clean(output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择批次", output);
+            Assert.Contains("SERVER stockout_order_by_batch_no [\"B4\"]", output);
+            var queues = HostFixture.Screen(output, "<div id=\"queues\"");
+            // Send bill and logistics bill in the first queue, the pick list once in the second.
+            Assert.Contains("<span>发货单+物流单</span>", queues);
+            Assert.Contains("<div type=\"1\" order_id=\"8\" printed=\"\">发货单:T8</div>", queues);
+            Assert.Contains("<div type=\"4\" order_id=\"8\">分拣单:PK1</div>", queues);
+            Assert.Contains(output, l => l.StartsWith("SERVER stockout_order_print_set") && l.Contains("\"mask\":2"));
+        }
+    
+
+        [Fact]
+        public void APdaSendsAPickListAndTheWindowPrintsItsLogisticsBills()
+        {
+            var output = Run("reply cfg_print_port_get_name {`port_name`:`P9`,`port_id`:9}", "open PdaPrintWindow",
+                // The settings point the port at this machine and give the company its template and printer.
+                "reply cfg_print_port_get {`port_name`:`P9`,`ip`:`127.0.0.1`,`port`:18767}",
+                "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`,`logistics_ids`:`35`}]",
+                "reply cfg_logistics_list [{`logistics_id`:35,`logistics_name`:`SF`}]", "click #btn_setting",
+                "set `#logistics_list > tr[rec_id=35] widget.logistics_template` 7",
+                "set `#logistics_list > tr[rec_id=35] widget.logistics_printers` Printer",
+                "check #print_logistics on",
+                "reply cfg_print_port_get {`port_name`:`P9`,`ip`:`127.0.0.1`,`port`:18767}", "click #btn_save",
+                "reply stockout_order_detail_by_picklist [{`stockout_id`:8,`stockout_no`:`CK8`,`logistics_id`:35,`logistics_no`:`LN8`,`picklist_seq`:1,`owner_id`:1,`remark`:``,`spec_id`:7,`num`:1}]",
+                Label,
+                "reply stockout_order_sales_batch_get [{`stockout_id`:8,`logistics_no`:`LN8`,`receiver_name`:`Amy`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:`139`,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:1}}]",
+                Masters, "pda 127.0.0.1:18767 /print?picklist_no=PK1&picker_id=2", "show #order_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockout_order_detail_by_picklist [\"PK1\",0,0]", output);
+            Assert.Contains("PRINT Printer page 1: No: LN8", output);
+            Assert.Contains("PRINT Printer job \"分拣单物流单\" 1 page(s)", output);
+            Assert.Contains("PDA {\"code\":0,\"message\":\"打印成功\",\"info\":\"打印成功\"}", output);
+            Assert.Contains("<td field=\"stockout_no\">CK8</td>", HostFixture.Screen(output, "<table id=\"order_list\""));
+        }
+    
+
+        [Fact]
+        public void ScannedGoodsBarcodesArePrintedThroughBarTenderWithTheirCounts()
+        {
+            // The custom property titles of goods and specs are settings of the server.
+            var titles = Enumerable.Range(1, 6).SelectMany(i => new[] {
+                "reply sys_setting_get {`$args`:[`goods_spec_prop" + i + "`],`$keep`:true,`value`:`P" + i + "`}",
+                "reply sys_setting_get {`$args`:[`goods_prop" + i + "`],`$keep`:true,`value`:`G" + i + "`}" });
+            var output = Run(titles.Concat(new[] { "bartender Shelf,Goods", "open StockBarcodePrintWindow",
+                "set #printer_list Printer", "set #print_template 2", "click #btn_print",
+                "set #edt_barcode 690", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1,`spec_no`:`S7`}]",
+                "reply goods_spec_barcode_printinfo [{`spec_id`:7,`position_id`:0,`spec_no`:`S7`,`goods_name`:`Cup`,`barcode`:`690`,`num`:3}]",
+                "click #btn_barcode", "show #goods_count", "click #btn_print", "close", "bartender off" }).ToArray());
+            Clean(output);
+            Assert.Contains("ALERT 旺店通WMS: 没有要打印的数据，请添加!", output);
+            Assert.Contains("SERVER goods_spec_barcode_printinfo [\"S7\",0,0,-1]", output);
+            Assert.Contains("<span id=\"goods_count\">3</span>", output);
+            Assert.Contains("CONFIRM 确认打印条码？ -> yes", output);
+            Assert.Contains(output, l => l.StartsWith("PRINT Printer label \"Goods\" x3: 商家编码=S7 货品名称=Cup 条码=690"));
+        }
+    
+
+        [Fact]
+        public void OrderPrinterPerformanceIsSearchedByDateAndExported()
+        {
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "wms-perf-" + Guid.NewGuid().ToString("N") + ".csv");
+            try
+            {
+                var output = Run("reply sta_performance_orderprinter_nodate_query [{`employee_name`:`Amy`,`order_count`:3,`goods_count`:5}]",
+                    "open StaPerfromOrderPrinterWindow", "click #is_show_deleted_employee", "set #date_flag 1",
+                    "reply sta_performance_orderprinter_date_query [{`employee_name`:`Amy`,`order_count`:3,`goods_count`:5}]", "click #btn_search",
+                    "file " + file, "click #btn_export", "close");
+                Clean(output);
+                Assert.Contains("SERVER hr_employee_list3 []", output);
+                Assert.Contains("SERVER sta_performance_orderprinter_date_query [\"09-date_flag:0001-1\"]", output);
+                Assert.Contains("EXPORT " + file + " 1", output);
+                Assert.Equal(new[] { "\"员工\",\"订单数\",\"货品数\"", "\"Amy\",\"3\",\"5\"" }, System.IO.File.ReadAllLines(file));
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
         }
     }
 }
