@@ -5,7 +5,6 @@ using CommonUtil;
 using Htmlayout;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Windows;
 
 namespace RaldeRix.Control {
     public abstract class CloudPrint {

@@ -6,7 +6,6 @@ using CommonUtil;
 using RaldeRix.Model;
 using RaldeRix;
 using RaldeRix.Service;
-using JabbusInterface;
 using System.Drawing.Printing;
 
 namespace RaldeRix.Control

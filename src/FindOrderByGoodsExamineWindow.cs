@@ -978,7 +978,7 @@ namespace RaldeRix.Control
 
         private void printPackOrder(List<long> ids)
         {
-            Dictionary<string, Object> target = CommonPrintSettingWindow.Get(this, (int)Module.PrintSubType.PACK_ORDER, true, true);
+            Dictionary<string, Object> target = CommonPrintSettingWindow.Get(this, (int)Module.PrintSubType.PACK_ORDER, true);
             if (target == null) return;
 
             string action = target["action"].ToString();

@@ -7,7 +7,7 @@ using System.IO;
 namespace RaldeRix.Control
 {
     //PDF 文件默认路径设置窗口
-    [Window(View = "setting/local/pdf_path.html", Title = "PDF 文件默认路径设置", Style = Style.DIALOG, Width = 450, Height = 150)]
+    [Window(View = "setting/local/pdf_path.html", Title = "PDF 文件默认路径设置", Style = Style.WS_DLGFRAME, Width = 450, Height = 150)]
     class PDFPathWindow : BaseWindow<object>
     {
         //构造方法

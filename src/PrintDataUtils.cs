@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
-using CommonUtil.System.Windows;
 using RaldeRix.Model;
 using RaldeRix.Service;
-using RaldeRix.Model.Cache;
+using static RaldeRix.Model.Cache;
 
 namespace RaldeRix.Control
 {

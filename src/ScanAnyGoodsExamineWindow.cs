@@ -810,7 +810,7 @@ namespace RaldeRix.Control
             Row goodsRow = DB.Row("goods_spec_get", specId);
             Element ul = new Element("ul").SetAttr("class", "imglist");
             Element img = new Element("picture");
-            Service.ImageService.SetElement(img, goodsRow["img_url"].ToString(), false);
+            Service.ImageService.SetElement(img, goodsRow["img_url"].ToString());
             Element li = new Element("li").SetAttr("class", "pic_style").Append(img);
 
             ul = ul.Append(li);

@@ -6,8 +6,8 @@ using Htmlayout;
 
 namespace RaldeRix.Control
 {
-    [Window(View = "stock_out/stockout_sales/stock_sales_pdf_print_setting.html", Title = "PDF打印设置", Style = WINDOW_STYLE.WS_CHROME | WINDOW_STYLE.WS_TOPMOST, Width = 600, Height = 500)]
-    public class StockSalesPDFPrintSettingWindow : BaseWindow<Dictionary<string, object>>
+    [Window(View = "stock_out/stockout_sales/stock_sales_pdf_print_setting.html", Title = "PDF打印设置", Style = Style.WS_OVERLAPPED, Width = 600, Height = 500)]
+    class StockSalesPDFPrintSettingWindow : BaseWindow<Dictionary<string, object>>
     {
         Element logisticsList;
         Element logisticsTemp;

@@ -9,7 +9,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 销售单打印设置窗口
     /// </summary>
-    [WindowAttribute(View = "stock_out/stockout_sales/stock_sales_print_setting.html", Title = "打印设置", Style = Style.WS_DLGFRAME | Style.WS_POPUP | Style.WS_OVERLAPPED | Style.DS_SETFOREGROUND | Style.WS_VISIBLE | Style.DS_3DLOOK | Style.DS_ABSALIGN, Width = 600, Height = 300)]
+    [WindowAttribute(View = "stock_out/stockout_sales/stock_sales_print_setting.html", Title = "打印设置", Style = Style.WS_DLGFRAME | Style.WS_POPUP | Style.WS_OVERLAPPED | Style.WS_VISIBLE, Width = 600, Height = 300)]
     class StockSalesPrintSettingWindow : BaseWindow<Dictionary<string, object>>
     {
         private string type = String.Empty;
@@ -124,7 +124,7 @@ namespace RaldeRix.Control
             _args_["logisticsOrOwnerId"] = logisticsOrOwnerId;
 
             // Cancel or close returns null. Callers must treat null as "do not print".
-            if (DoModal<StockSalesPrintSettingWindow, Dictionary<string, object>>(win, null, _args_) != (UInt32)Window.enMessage.EM_DIALOG_BTN_OK) return null;
+            if (DoModal<StockSalesPrintSettingWindow, Dictionary<string, object>>(win, null, _args_) != Window.IDOK) return null;
 
             PrintOrderCfg _cfg = PrintOrderCfg.FromDictionary(_args_);
             _cfg.action = (String)_args_["action"];
@@ -274,7 +274,7 @@ namespace RaldeRix.Control
             LDB.Cfg[printerKey] = args["printer"];
             LDB.Cfg[tempKey] = args["template"];
 
-            EndDialog((uint)enMessage.EM_DIALOG_BTN_OK);
+            EndDialog(IDOK);
         }
 
     }
@@ -282,7 +282,7 @@ namespace RaldeRix.Control
     /// <summary>
     /// 销售单打印状态设置窗口
     /// </summary>
-    [WindowAttribute(View = "stock_out/stockout_sales/stock_sales_print_status.html", Title = "打印状态设置", Style = Style.WS_DLGFRAME | Style.WS_POPUP | Style.WS_OVERLAPPED | Style.DS_SETFOREGROUND | Style.WS_VISIBLE | Style.DS_3DLOOK | Style.DS_ABSALIGN, Width = 600, Height = 300)]
+    [WindowAttribute(View = "stock_out/stockout_sales/stock_sales_print_status.html", Title = "打印状态设置", Style = Style.WS_DLGFRAME | Style.WS_POPUP | Style.WS_OVERLAPPED | Style.WS_VISIBLE, Width = 600, Height = 300)]
     class StockSalesPrintStatusWindow : BaseWindow<List<Int64>>
     {
         public StockSalesPrintStatusWindow()
@@ -340,7 +340,7 @@ namespace RaldeRix.Control
                            {"picklist_status", picklist}
                     });
 
-            EndDialog((uint)enMessage.EM_DIALOG_BTN_OK);
+            EndDialog(IDOK);
         }
 
     }

@@ -178,7 +178,7 @@ namespace RaldeRix.Control
             // Parameter names and values are joined in alphabetical order of name with no
             // separators, wrapped in the secret at both ends, then hashed with MD5.
             string sign1 = APP_SECRET + "app_key" + paramsDic["app_key"].ToString() + "method" + paramsDic["method"].ToString() + "param_json" + paramsDic["param_json"].ToString() + "timestamp" + paramsDic["timestamp"].ToString() + "v" + paramsDic["v"].ToString() + APP_SECRET;
-            string sign2 = CommonUtil.Utils.MD5String(sign1);
+            string sign2 = sign1.MD5String();
             return sign2;
         }
         /// <summary>

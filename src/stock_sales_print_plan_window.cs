@@ -16,8 +16,8 @@ namespace RaldeRix.Control
     /// [action(string)] -> cancel / preview / print / recustom
     /// </summary>
     [Window(View = "stock_out/stockout_sales/stock_sales_print_plan.html", Title = "打印方案",
-    Style = SystemWindowStyles.WS_CHROME | SystemWindowStyles.WS_HASCLOSE
-        | SystemWindowStyles.WS_POPUPWINDOW | SystemWindowStyles.WS_CENTER,
+    Style = Style.WS_SYSMENU
+        | Style.WS_POPUPWINDOW,
     Width = 600, Height = 350)]
     internal class StockSalesPrintPlanWindow : BaseWindow<PrintPlanCfg>
     {
@@ -231,7 +231,7 @@ namespace RaldeRix.Control
             Q("#btn_fill_logistics").SetStyleAttr("display", (orderMask & 2) != 0 ? "block" : "none");     // 仅在有物流单时显示物流单补录按钮
         }
 
-        [SelectChanged(Selector = "#queue_list widget")]
+        [SelectChanged("#queue_list widget")]
         private void OnPrinterChange(Element e)
         {
             // The row index is stored as the queue number, so it must line up with the numbering
@@ -255,7 +255,7 @@ namespace RaldeRix.Control
             Cfg["print_plan_setting"] = null;
         }
 
-        [SelectChanged(Selector = "#temp_sendbill widget")]
+        [SelectChanged("#temp_sendbill widget")]
         private void OnSendbillChange(Element e)
         {
             string suffix;
@@ -275,7 +275,7 @@ namespace RaldeRix.Control
             Cfg["print_plan_setting"] = null;
         }
 
-        [SelectChanged(Selector = "#temp_logistics widget")]
+        [SelectChanged("#temp_logistics widget")]
         private void OnLogisticsChange(Element e)
         {
             string suffix;
@@ -295,7 +295,7 @@ namespace RaldeRix.Control
             Cfg["print_plan_setting"] = null;
         }
 
-        [SelectChanged(Selector = "#temp_picklist widget")]
+        [SelectChanged("#temp_picklist widget")]
         private void OnPicklistChange(Element e)
         {
             string suffix;
@@ -314,7 +314,7 @@ namespace RaldeRix.Control
             Cfg["print_plan_setting" + suffix] = null;
         }
 
-        [SelectChanged(Selector = "#print_plan")]
+        [SelectChanged("#print_plan")]
         private void OnPlanChange(Element e)
         {
             // Rows are cleared first because LoadPlan only appends rows.
@@ -322,7 +322,7 @@ namespace RaldeRix.Control
             LoadPlan(args.logisticsId);
         }
 
-        [Click(Selector = "#btn_print,#btn_fill_logistics,#btn_preview")]
+        [Click("#btn_print,#btn_fill_logistics,#btn_preview")]
         private void OnContinue(Element e)
         {
             if (planId <= 0)
@@ -415,7 +415,7 @@ namespace RaldeRix.Control
             EndDialog(1);
         }
 
-        [Click(Selector=".btn_offset")]
+        [Click(".btn_offset")]
         private void OnClickOffsetBtn(Element e)
         {
             int templateId = e.P(".with_label", 0).Q("widget").IntegerValue;

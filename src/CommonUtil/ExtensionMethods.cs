@@ -34,6 +34,15 @@ namespace CommonUtil
         }
 
         /// <summary>
+        /// The value under key, or def when the dictionary has no such key.
+        /// </summary>
+        public static object GetValue(this IDictionary<string, object> dict, string key, object def)
+        {
+            object v;
+            return dict != null && dict.TryGetValue(key, out v) ? v : def;
+        }
+
+        /// <summary>
         /// string.Format with this text as the format: "tr[rec_id={0}]".Fmt(5).
         /// </summary>
         public static string Fmt(this string format, params object[] args)

@@ -712,6 +712,13 @@ namespace RaldeRix.Model
 					return def;
 				return val["value"].ToBool();
 			}
+			public string Get(string key, int warehouseId, int ownerId, string def)
+			{
+				var val = DB.Row("sys_setting_get", key, warehouseId, ownerId);
+				if (val == null || val["value"] == null)
+					return def;
+				return val["value"].ToString();
+			}
 			public void Set(string key, Object val)
 			{
 				// The third argument "system" is passed along with every write.
@@ -876,6 +883,19 @@ namespace RaldeRix.Model
 			}
 
 			/// <summary>
+			/// As Get, reading the setting afresh from the server when refresh is set.
+			/// </summary>
+			public T Get<T>(string name, T def, bool refresh)
+			{
+				string val = GetCfg(name, null, refresh);
+				if (val == null)
+					return def;
+				if (typeof(T) == typeof(bool))
+					return (T)(object)val.ToBool();
+				return (T)Convert.ChangeType(val, typeof(T));
+			}
+
+			/// <summary>
 			/// A setting as it stands for a warehouse and an owner (read from the server, as
 			/// DB.Cfg does); def when it has no row.
 			/// </summary>
@@ -895,6 +915,11 @@ namespace RaldeRix.Model
 		public extern static string GetCfg(string name, string def = null, bool refresh = false);
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static void RemoveSQL(string sql);
+        /// <summary>
+        /// Whether the signed-in user holds the right of that name.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static bool CheckRight(string right);
         /// <summary>
         /// A missing value returns def. A non-numeric value throws FormatException.
         /// </summary>

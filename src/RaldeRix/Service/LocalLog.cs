@@ -23,6 +23,18 @@ namespace RaldeRix.Service
         public static extern void Log(string log);
 
         //print order 
+        /// <summary>
+        /// The print methods that LogPrintOrder labels (0 to 3); JD prints are logged unlabelled.
+        /// </summary>
+        public enum PrintPlatform
+        {
+            SYSTEM = 0,
+            CAINIAO = 1,
+            PDD = 2,
+            YUNJI = 3,
+            JD = 4,
+        }
+
         public static void LogPrintOrder(PrintData orderData, int printMethod = 0)
         {
             LogPrintOrder(orderData.Order, orderData.Tables, printMethod);
