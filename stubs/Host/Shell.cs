@@ -253,6 +253,10 @@ namespace Host
                     var r = SplitSelector(rest);
                     Server.Reply(r[0], r[1]);
                     break;
+                case "machine":
+                    var m = rest.Split(' ');
+                    PackMachine.Start(int.Parse(m[0]), m.Length > 1 ? m[1] : "/SmartPack/Examine");
+                    break;
                 case "file":
                     Files.Answer(rest.Trim('"', '\''));
                     break;

@@ -276,5 +276,50 @@ namespace Wms.Tests
                 output.Where(l => l.StartsWith("SERVER sys_setting_set")));
             Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
         }
+
+        [Fact]
+        public void ScanAnyGoodsExamineChecksTheScannedGoodsOrderAndTellsThePackagingMachine()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Host.PackMachine.Start(port);
+            try
+            {
+                var output = Run(
+                    // The machine's settings: on, its field names, its port and path.
+                    "reply sys_setting_get {`value`:`1`}", "reply sys_setting_get {`value`:`ExpressCompanyCode`}",
+                    "reply sys_setting_get {`value`:`ExpressFaceCode`}", "reply sys_setting_get {`value`:`Sku`}",
+                    "reply sys_setting_get {`value`:`OrderId`}", "reply sys_setting_get {`value`:`" + port + "`}",
+                    "reply sys_setting_get {`value`:`/SmartPack/Examine`}",
+                    "open ScanAnyGoodsExamineWindow",
+                    "check \"widget[lp_key=stockout_sales_any_goods_inspection_print]\" off",
+                    "check \"widget[lp_key=open_auto_pack_machine]\" on",
+                    "click #btn_input_scan_no",
+                    "reply cfg_warehouse_position_get_by_warehouse_type [{`id`:9,`name`:`A-1`}]",
+                    "set #warehouse_list 2", "set #owner_list 1", "set #position_list 9", "set #scan_no B1",
+                    "reply goods_barcode_get_by_barcode [{`spec_id`:51,`type`:0},{`spec_id`:52,`type`:0,`barcode`:`B1`,`spec_no`:`S2`}]",
+                    "reply goods_spec_get {`spec_id`:52,`spec_no`:`S2`,`goods_name`:`Cup`,`img_url`:``}",
+                    "reply stockout_order_any_goods_inspection [{`code`:0,`success_order_count`:1,`pick_id`:3,`picklist_no`:`JH3`,`stockout_id`:77,`stockout_no`:`CK77`,`logistics_id`:4,`logistics_type`:9,`logistics_no`:`SF777`,`src_oms_no`:`OMS77`}]",
+                    "reply dict_logistics_get2.logistics_code [{`id`:9,`code`:`SF`}]",
+                    "click #btn_input_scan_no", "dblclick \"#goods_barcode_list>tr[data-spec_id=52] td\"",
+                    "show #print_order_list", "close");
+                Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+                Assert.Contains("ALERT 仓储管理系统: 仓库不能为空", output);
+                // A barcode of two goods: the picker is given the two rows and the chosen one is examined.
+                Assert.Contains("CLOSE GoodsBarcodeSelectWindow 1", output);
+                Assert.Contains("SERVER stockout_order_any_goods_inspection [\"22-continuity_print_count:0001-1;08-owner_id:0001-1;07-spec_id:0002-52;12-warehouse_id:0001-2;11-position_id:0001-9;07-pick_id:0001-0;12-logistics_id:0000-;07-shop_id:0000-\"]", output);
+                Assert.Contains("<td field=\"stockout_no\">CK77</td>", HostFixture.Screen(output, "<table id=\"print_order_list\""));
+                const string sent = "{\"Body\":{\"ExpressFaceCode\":\"SF777\",\"ExpressCompanyCode\":\"SF\",\"OrderId\":\"OMS77\",\"Sku\":\"B1\"},\"Code\":\"1\",\"Msg\":\"\"}";
+                for (int i = 0; i < 50 && !Host.PackMachine.Received.Contains(sent); i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.Contains(sent, Host.PackMachine.Received);
+            }
+            finally
+            {
+                Host.PackMachine.Stop();
+            }
+        }
     }
 }
