@@ -131,9 +131,22 @@ namespace Host
                 foreach (var name in names)
                 {
                     var td = e.Owner.CreateElement("td");
-                    td.SetAttribute("field", name);
                     object v;
-                    td.TextContent = row.TryGetValue(name, out v) && v != null ? Convert.ToString(v) : "";
+                    var text = row.TryGetValue(name, out v) && v != null ? Convert.ToString(v) : "";
+                    // A column whose header is marked `edit` holds an edit box (td > edit[field]), as the
+                    // native list made for editable columns.
+                    var th = header == null ? null : header.Children.FirstOrDefault(c => c.GetAttribute("field") == name);
+                    if (th != null && th.HasAttribute("edit"))
+                    {
+                        var edit = e.Owner.CreateElement("edit");
+                        edit.SetAttribute("field", name);
+                        td.AppendChild(edit);
+                        tr.AppendChild(td);
+                        Dom.SetValue(Dom.Handle(edit), text);
+                        continue;
+                    }
+                    td.SetAttribute("field", name);
+                    td.TextContent = text;
                     tr.AppendChild(td);
                 }
                 e.AppendChild(tr);

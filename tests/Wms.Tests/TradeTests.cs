@@ -321,5 +321,33 @@ namespace Wms.Tests
                 Host.PackMachine.Stop();
             }
         }
+
+        [Fact]
+        public void FindOrderByGoodsTakesThePickListFindsTheScannedGoodsOrderAndExaminesIt()
+        {
+            var output = Run("open FindOrderByGoodsExamineWindow",
+                "set #control_list 1", "set #edt_scan_no JH1",
+                "reply stockout_print_batch_detail_get [{`pick_id`:3,`owner_id`:1,`src_order_no`:`T1`,`status`:55,`consign_status`:0},{`pick_id`:3,`owner_id`:1,`src_order_no`:`T2`,`status`:55,`consign_status`:0}]",
+                "click #btn_input_scan_no", "show #control_list",
+                "set #edt_scan_no B1",
+                "reply goods_barcode_get_by_barcode [{`spec_id`:51,`type`:0,`is_sn_enable`:0}]",
+                "reply find_order_no_by_spec_id [{`src_order_no`:`T1`}]",
+                "reply stockout_src_order_no_get {`stockout_id`:77,`trade_id`:101,`src_order_no`:`T1`,`stockout_no`:`CK77`,`status`:55,`consign_status`:0,`picker_id`:0,`warehouse_id`:2,`owner_id`:1,`logistics_id`:4,`logistics_no`:`SF777`}",
+                "reply stockout_order_by_stockout_id {`stockout_id`:77,`status`:55,`freeze_reason`:0,`consign_status`:0,`src_order_no`:`T1`,`logistics_type`:9}",
+                "reply stockout_sales_examine {`code`:0,`message`:``}",
+                "reply stockout_order_detail_get [{`rec_id`:1,`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`barcode`:`B1`,`num`:1,`check_num`:0}]",
+                "click #btn_input_scan_no", "show #count_number", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockout_print_batch_detail_get [\"JH1\"]", output);
+            // With the pick list taken, the next scans are barcodes.
+            Assert.Contains("value=\"3\"", HostFixture.Screen(output, "<select id=\"control_list\""));
+            Assert.Contains("SERVER goods_barcode_get_by_barcode [1,\"B1\"]", output);
+            Assert.Contains("SERVER find_order_no_by_spec_id [\"JH1\",51]", output);
+            Assert.Contains("SERVER stockout_order_detail_get [77]", output);
+            // Its one piece is scanned: the order is examined at once.
+            Assert.Contains("SERVER sys_import_tmp [\"[[51,\\\"\\\",1]]\"]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER stockout_sales_examine [77,"));
+            Assert.Contains("<span id=\"count_number\">第1单，共2单</span>", output);
+        }
     }
 }
