@@ -1,4 +1,4 @@
-// Part of the stand-in host: file dialogs and list exports (shared/HOST.md, last section).
+// Part of the stand-in host: file dialogs, list exports and PDF printing (shared/HOST.md, last section).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,6 +13,7 @@ namespace Host
     public static class Files
     {
         [return: MarshalAs(UnmanagedType.I1)] delegate bool ExportFn(IntPtr self, IntPtr selector, [MarshalAs(UnmanagedType.I1)] bool fromUI);
+        [return: MarshalAs(UnmanagedType.I1)] delegate bool PdfPrintFn(IntPtr file, IntPtr printer);
 
         static readonly Queue<string> answers = new Queue<string>();
 
@@ -34,6 +35,12 @@ namespace Host
 
         public static void Register()
         {
+            // A PDF sent to a printer (a device): the stand-in prints what it was handed.
+            Native.Icall("CommonUtil.Utils::PDFPrint", new PdfPrintFn((file, printer) =>
+            {
+                Shell.Print("PRINT " + (string)Native.Obj(printer) + " " + (string)Native.Obj(file));
+                return true;
+            }));
             Native.Icall("Htmlayout.Window::ExportListView", new ExportFn((self, sel, fromUI) =>
             {
                 // The line that the earlier stand-in printed for this call stays (tests read it).
