@@ -271,6 +271,10 @@ namespace Host
                 case "weigh":
                     Guard(() => Devices.Weigh(int.Parse(rest)));
                     break;
+                case "machine":
+                    var m = rest.Split(' ');
+                    PackMachine.Start(int.Parse(m[0]), m.Length > 1 ? m[1] : "/SmartPack/Examine");
+                    break;
                 case "file":
                     Files.Answer(rest.Trim('"', '\''));
                     break;

@@ -712,6 +712,13 @@ namespace RaldeRix.Model
 					return def;
 				return val["value"].ToBool();
 			}
+			public string Get(string key, int warehouseId, int ownerId, string def)
+			{
+				var val = DB.Row("sys_setting_get", key, warehouseId, ownerId);
+				if (val == null || val["value"] == null)
+					return def;
+				return val["value"].ToString();
+			}
 			public void Set(string key, Object val)
 			{
 				// The third argument "system" is passed along with every write.
@@ -904,6 +911,11 @@ namespace RaldeRix.Model
 		public extern static string GetCfg(string name, string def = null, bool refresh = false);
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static void RemoveSQL(string sql);
+        /// <summary>
+        /// Whether the signed-in user holds the right of that name.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static bool CheckRight(string right);
         /// <summary>
         /// A missing value returns def. A non-numeric value throws FormatException.
         /// </summary>
