@@ -7,7 +7,7 @@ using RaldeRix.Service;
 using CommonUtil;
 
 namespace RaldeRix.Control {
-	[Window(View = "stock_out/stockout_sales/stock_sales_quick_sort.html", Title = "快速分拣", Style = Style.DIALOG, Width = 700, Height = 350)]
+	[Window(View = "stock_out/stockout_sales/stock_sales_quick_sort.html", Title = "快速分拣", Style = Style.WS_DLGFRAME, Width = 700, Height = 350)]
 	class StockSalesQuickSortWindow: BaseWindow<Object> {
 		//audio object
 		WaveOut audio;
@@ -53,6 +53,15 @@ namespace RaldeRix.Control {
 
 		//current picklist NO.
 		string curPicklistNO = String.Empty;
+
+		/// <summary>
+		/// The pick list being sorted in the open quick sort window (empty when none is open), for
+		/// the dialogs that pick its orders.
+		/// </summary>
+		public static string GetPicklistNo() {
+			var win = Window.FromName("StockSalesQuickSortWindow") as StockSalesQuickSortWindow;
+			return win == null ? String.Empty : win.curPicklistNO;
+		}
 
 		//empty logistics no
 		List<int> emptyLogisticsNo;
