@@ -220,6 +220,122 @@ namespace Wms.Tests
             Assert.Contains("SERVER pre_sales_stockout_order_query [\"17-more_src_order_no:0001-1\"]", output);
         }
 
+        // ---- sorting, workbench, logistics change after consign, picture inspection ----
+
+        [Fact]
+        public void OrderPickerForSortingGroupsTheChosenOrdersByLogistics()
+        {
+            var args = new Dictionary<string, List<long>>();
+            var output = HostFixture.Capture(() =>
+            {
+                Host.Shell.Run(new StringReader("reply stockout_order_sales_query_for_pick [{\"rec_id\":5,\"stockout_no\":\"CK5\",\"picklist_no\":\"FJ1\",\"logistics_id\":3},{\"rec_id\":6,\"stockout_no\":\"CK6\",\"picklist_no\":\"FJ1\",\"logistics_id\":4},{\"rec_id\":7,\"stockout_no\":\"CK7\",\"picklist_no\":\"FJ1\",\"logistics_id\":3}]"));
+                Host.Shell.Open("StockOutOrderForPickSelectWindow", args);
+                Host.Shell.Run(new StringReader(string.Join("\n", "click #btn_save",
+                    "check \"#order_list > tr[rec_id=5]\" on", "check \"#order_list > tr[rec_id=6]\" on", "check \"#order_list > tr[rec_id=7]\" on",
+                    "menu #mnu_select", "menu #mnu_select",
+                    "select \"#order_select_list > tr[rec_id=6]\"", "click #btn_delete", "click #btn_save")));
+            });
+            Clean(output);
+            Assert.Contains("TITLE 选择要打印的出库单", output);
+            // No quick sort window is open: no pick list is preset.
+            Assert.Contains("SERVER stockout_order_sales_query_for_pick [\"\"]", output);
+            Assert.Equal(new[] { "ALERT 旺店通WMS: 当前选择单据列表为空!" }, Alerts(output));
+            Assert.Equal(new long[] { 5, 7 }, args["3"]);
+            Assert.False(args.ContainsKey("4"));
+            Assert.Equal(new long[] { 5, 7 }, args["select_order_list"]);
+        }
+
+        [Fact]
+        public void WorkbenchIsRecommendedForTheScannedOrderAndItsPrintIsChecked()
+        {
+            var output = Run("open StockoutWorkbenchRecommendWindow",
+                "click #btn_confirm", "click #btn_print_logistics",
+                "set #order_no XS1", "set #group_id 1",
+                "reply stockout_workbench_recommend [{`workbench_no`:`W3`,`canceled_pick_seq`:`2`,`pick_no`:`FJ1`,`order_count`:2,`abnormal_count`:0}]",
+                "click #btn_confirm", "show #txt_workbench",
+                "reply stockout_order_collection_get_by_pickno [{`pick_id`:7,`order_num`:2,`logistics_print_status`:0,`pick_allocated`:0,`pick_logistics_no`:0,`logistics_id`:3,`stockout_id`:5}]",
+                "click #btn_print_logistics",
+                "check #picker_register on", "set #order_no XS2", "click #btn_confirm",
+                "set #picker_no E5", "reply hr_employee_picker_get {`employee_id`:5,`shortname`:`amy`}", "click #btn_picker_check",
+                "reply stockout_workbench_recommend [{`code`:1,`message`:`没有可用工作台`}]", "set #order_no XS2", "click #btn_confirm",
+                "show #txt_error", "check #picker_register off", "close");
+            Clean(output);
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 打印物流单前请先确认工作台", "ALERT 仓储管理系统: 选中的分拣单中包含货位分配状态是未分配状态的单子" }, Alerts(output));
+            Assert.Contains("SERVER stockout_workbench_recommend [0,\"XS1\",false,1]", output);
+            Assert.Contains("推荐工作台：W3", string.Join("\n", output));
+            Assert.Contains("已取消订单分拣序号：2", string.Join("\n", output));
+            Assert.Contains("SERVER stockout_order_collection_get_by_pickno [\"FJ1\"]", output);
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER stock_pick_log_print"));
+            // With pickers registered, the order needs a picker first, then goes with the picker's id.
+            Assert.Contains("SERVER hr_employee_picker_get [\"E5\"]", output);
+            Assert.Contains("SERVER stockout_workbench_recommend [5,\"XS2\",true,1]", output);
+            Assert.Equal("<div id=\"txt_error\" style=\"color: red\">没有可用工作台</div>", HostFixture.Screen(output, "<div id=\"txt_error\""));
+        }
+
+        const string Shipped5 = "reply stockout_order_get_for_logistics {`status`:95,`freeze_reason`:0,`checkouter_id`:0,`@cur_uid`:1,`owner_id`:2,`warehouse_id`:1,`logistics_id`:3,`logistics_no`:`L5`,`stockout_id`:5,`stockout_no`:`CK5`,`src_order_no`:`T5`,`src_oms_no`:``,`picklist_no`:`P1`}";
+
+        [Fact]
+        public void LogisticsOfAShippedOrderIsChangedToTheNewCarrierAndNumber()
+        {
+            var output = Run("open StockOutChgLogisticsAfterConsignWindow",
+                "reply cfg_logistics_get null", "click #btn_save",
+                "set #edt_scan_no L5", Shipped5, "reply cfg_logistics_byowner [{`rec_id`:4,`name`:`顺丰`}]", "click #btn_input_scan_no",
+                "show [field=stockout_no]",
+                "reply cfg_logistics_get {`bill_type`:0,`logistics_type`:2}", "set #logistics_select_list 4",
+                "reply cfg_logistics_get {`bill_type`:0,`logistics_type`:2}", "click #btn_save",
+                "set [field=logistics_create_no] SF1",
+                "reply cfg_logistics_get {`bill_type`:0,`logistics_type`:2}", "click #btn_save",
+                "close");
+            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 请扫描仓储单号或物流单号", "ALERT 仓储管理系统: 物流单号不能为空" }, Alerts(output));
+            Assert.Contains("SERVER stockout_order_get_for_logistics [\"L5\"]", output);
+            Assert.Contains("value=\"CK5\"", HostFixture.Screen(output, "<input field=\"stockout_no\""));
+            Assert.Contains("SERVER cfg_logistics_byowner [2]", output);
+            Assert.Contains("SERVER stockout_order_force_chg_logistics [5,4,\"SF1\"]", output);
+            // Saved: the logistics bill is marked to print again.
+            Assert.Contains("SERVER stockout_order_print_set [{\"ids\":5,\"mask\":2,\"sendbill_status\":0,\"logistics_status\":0,\"picklist_status\":0}]", output);
+        }
+
+        [Fact]
+        public void LogisticsChangeRefusesOrdersNotShippedFrozenOrCheckedOutByOthers()
+        {
+            var output = Run("open StockOutChgLogisticsAfterConsignWindow",
+                "set #edt_scan_no X1", "click #btn_input_scan_no",
+                "set #edt_scan_no X2", "reply stockout_order_get_for_logistics {`status`:55}", "click #btn_input_scan_no",
+                "set #edt_scan_no X3", "reply stockout_order_get_for_logistics {`status`:95,`freeze_reason`:3}", "click #btn_input_scan_no",
+                "set #edt_scan_no X4", "reply stockout_order_get_for_logistics {`status`:95,`freeze_reason`:0,`checkouter_id`:7,`@cur_uid`:1}", "click #btn_input_scan_no",
+                "close");
+            Clean(output);
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 输入的物流单号或仓储单号不存在!", "ALERT 仓储管理系统: 订单不是已发货状态，不可进行操作",
+                "ALERT 仓储管理系统: 该订单已冻结", "ALERT 仓储管理系统: 该出库单被他人签出" }, Alerts(output));
+        }
+
+        [Fact]
+        public void PictureInspectionShowsTheOrderGoodsAndExaminesIt()
+        {
+            const string Trade5 = "reply stockout_sales_trade_get {`trade_id`:9,`stockout_id`:5,`logistics_id`:3,`logistics_no`:`L5`,`trade_num`:1,`picker_id`:0,`status`:55,`freeze_reason`:0,`consign_status`:0,`logistics_type`:2,`src_order_no`:`T5`}";
+            var output = Run("open StockoutSalesPictureInspectionWindow",
+                "set #control_list 2", "set #edt_scan_no T4",
+                "reply stockout_sales_trade_get {`trade_id`:8,`stockout_id`:4,`logistics_id`:3,`logistics_no`:`L4`,`trade_num`:1,`picker_id`:0,`status`:5,`logistics_type`:2}",
+                "click #btn_input_scan_no", "show #txt_error",
+                "set #edt_scan_no T5", Trade5,
+                "reply stockout_order_detail_get [{`spec_id`:51,`spec_no`:`S51`,`num`:2,`img_url`:``}]",
+                "click #btn_input_scan_no", "show #panel", "show `#sales_trade_base_info`",
+                "reply stockout_sales_examine {`code`:0}", "click #btn_save", "show #txt_error",
+                "close");
+            Clean(output);
+            // A cancelled order is refused on the screen (no alert box unless so set).
+            Assert.Empty(Alerts(output));
+            Assert.Equal("<span id=\"txt_error\" style=\"color: red\">单据已取消</span>", output.First(l => l.StartsWith("<span id=\"txt_error\"")));
+            Assert.Contains("SERVER stockout_sales_trade_get [\"T5\"]", output);
+            Assert.Contains("SERVER stockout_order_detail_get [5]", output);
+            Assert.Equal("<div id=\"panel\"><ul class=\"imglist\"><li><picture></picture><div>2</div></li></ul></div>", HostFixture.Screen(output, "<div id=\"panel\""));
+            Assert.Contains("<span field=\"logistics_no\">L5</span>", HostFixture.Screen(output, "<div id=\"sales_trade_base_info\""));
+            // Confirmed by the button: examined as with the universal barcode (flag 8).
+            Assert.Contains("SERVER stockout_sales_examine [5,0,8]", output);
+            Assert.Equal("<span id=\"txt_error\" style=\"color: blue\">验货完成</span>", output.Last(l => l.StartsWith("<span id=\"txt_error\"")));
+        }
+
         // ---- wholesale pick boxes ----
 
         const string Boxes = "reply stockout_wholesale_box_query [{`rec_id`:3,`box_no`:`K3`,`status`:0},{`rec_id`:4,`box_no`:`K4`,`status`:1}]";
