@@ -54,6 +54,15 @@ namespace RaldeRix.Control {
 		//current picklist NO.
 		string curPicklistNO = String.Empty;
 
+		/// <summary>
+		/// The pick list being sorted in the open quick sort window (empty when none is open), for
+		/// the dialogs that pick its orders.
+		/// </summary>
+		public static string GetPicklistNo() {
+			var win = Window.FromName("StockSalesQuickSortWindow") as StockSalesQuickSortWindow;
+			return win == null ? String.Empty : win.curPicklistNO;
+		}
+
 		//empty logistics no
 		List<int> emptyLogisticsNo;
 
