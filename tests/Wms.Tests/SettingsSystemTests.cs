@@ -189,7 +189,7 @@ namespace Wms.Tests
                 "check \"[field=is_support_cod]\" on\nset \"[field=commission_ratio]\" 0.5\nclick #btn_save\n" +
                 "open WorkbenchBindWindow {}\nset #workbench_no W01\nclick #btn_save");
             Assert.Contains("SERVER sys_goods_owner_insert [{\"owner_no\":\"O2\",\"owner_name\":\"Beta\",\"contact\":\"\",\"telno\":\"\",\"address\":\"\"}]", output);
-            Assert.Contains("SERVER cfg_logistics_insert [{\"logistics_no\":\"L1\",\"logistics_name\":\"顺丰\",\"logistics_type\":null,\"bill_type\":null,\"authorize_info\":\"\",\"is_support_cod\":true,\"commission_ratio\":0.5,\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\"}]", output);
+            Assert.Contains("SERVER cfg_logistics_insert [{\"logistics_no\":\"L1\",\"logistics_name\":\"顺丰\",\"logistics_type\":0,\"bill_type\":0,\"authorize_info\":\"\",\"is_support_cod\":true,\"commission_ratio\":0.5,\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\"}]", output);
             Assert.Contains("SERVER workbench_bind_employee [\"W01\"]", output);
             Assert.Equal(new[] { "CLOSE GoodsOwnerEditWindow 1", "CLOSE LogisticsEditWindow 1", "CLOSE WorkbenchBindWindow 1" }, output.Where(l => l.StartsWith("CLOSE")));
         }
