@@ -38,7 +38,7 @@ namespace RaldeRix.Control {
             if( !Confirm("确定重置动态口令？") )
                 return;
 
-            var employeeId = (int)args["employee_id"];
+            var employeeId = args["employee_id"].ToInteger();
             DB.Exec("hr_employee_reset_dyncode_secret",employeeId);//使得secret字符串更新 未重置的自动生成
             Row row;
             if( (employeeId == Session.UID()) && args.ContainsKey("passwd") ) {

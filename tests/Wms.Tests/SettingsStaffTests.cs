@@ -201,6 +201,20 @@ namespace Wms.Tests
             Assert.Contains("SERVER cfg_login_employee_data_monitor_query [\"08-fullname:0003-amy\"]", output);
         }
 
+        [Fact]
+        public void DynamicCodeIsResetAndOwnPasswordChanged()
+        {
+            var output = Run("reply hr_employee_query [{`rec_id`:5,`employee_no`:`E5`,`shortname`:`amy`}]\nopen EmployeeManageWindow\n" +
+                "select #employee_table_detail>tr[rec_id=5]\nreply hr_employee_get_dyncode_secret {`secret`:`ABC234`}\nmenu #mnu_show_dyncode_secret\n" +
+                "yes\nreply hr_employee_get_dyncode_secret {`secret`:`XYZ777`}\nclick #reset_secret\nshow #dyncode2\nclick .link\nclose\nclose\n" +
+                "open SecretEditWindow\nset #old_pwd old12345\nset #pwd abcdefg1\nset #pwd_confim abcdefg1\nclick #btn_save");
+            Assert.Contains("SERVER hr_employee_reset_dyncode_secret [5]", output);
+            Assert.Contains("src=\"barcode:encoding=58;notext=1;value=XYZ777\"", HostFixture.Screen(output, "<img id=\"dyncode2\""));
+            Assert.Contains("SHELL http://downloads.example/update/authenticator.apk", output);
+            Assert.Contains("SERVER hr_employee_chg_pwd [\"" + MD5("old12345") + "\",\"" + MD5("abcdefg1") + "\"]", output);
+            Assert.Equal("CLOSE SecretEditWindow 1", output.Last());
+        }
+
         // ---- the rules these screens rest on ----
 
         [Fact]
