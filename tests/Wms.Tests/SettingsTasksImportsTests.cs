@@ -225,6 +225,20 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void ATaskIsModifiedWithItsOrderShown()
+        {
+            var output = Run(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" + Props +
+                "reply oa_task_get_info {`title`:`破损`,`class_id`:1,`order_id`:70,`order_type`:1,`image`:`http://img/a.jpg`,`prop1`:``,`prop2`:``,`prop3`:``}\n" +
+                "reply sales_trade_get {`trade_no`:`T70`,`shop_name`:`店`,`src_tids`:`X1`,`total_amount`:`12.5`,`warehouse_id`:1,`owner_id`:1,`goods_count`:`3`,`goods_type_count`:2}\n" +
+                "click #btn_modify\nset #edt_title 破损2\nclick #btn_save\nclose");
+            Assert.Contains("TITLE 修改事务", output);
+            Assert.Contains("SERVER sales_trade_get [70]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER oa_task_edit [11,\"05-title:0003-破损2;") && l.Contains(";10-order_type:0001-1;08-order_no:0003-T70;") &&
+                l.Contains(";12-order_amount:0004-12.5;") && l.Contains(";10-image_urls:0017-http://img/a.jpg,;08-order_id:0002-70;"));
+            Assert.Contains("CLOSE NewTaskWindow 1", output);
+        }
+
+        [Fact]
         public void TasksChangeTheirFlagAndClassAndAreFilteredByPastedNumbers()
         {
             var output = Run(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\nyes\n" + Tasks + "set #task_flag 1\n" +
