@@ -349,7 +349,8 @@ namespace Host
             {
                 var option = Dom.Get(h);
                 Dom.SetValue(select, option.GetAttribute("value") ?? option.TextContent);
-                Behavior(select, (uint)BehaviorEvents.SELECT_SELECTION_CHANGED);
+                // As HTMLayout gave it, the source of a selection change is the option picked.
+                Dispatch(select, Behavior_, (uint)BehaviorEvents.SELECT_SELECTION_CHANGED, h, 0);
                 return;
             }
             if (Dom.Get(h).HasAttribute("panel"))

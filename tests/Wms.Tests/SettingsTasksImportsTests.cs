@@ -280,6 +280,25 @@ namespace Wms.Tests
             File.Delete(file);
         }
 
+        [Fact]
+        public void SavedSearchesAreLoadedFromTheLocalDatabasePickedAndDeleted()
+        {
+            RaldeRix.Model.LDB.Exec("replace into user_data(key,data,parent_tag,user_id) values(?,?,?,?)", "qc_stock_test--3--5", "{\"memo\":\"常用\",\"qps\":{\"spec_no\":\"S1\"}}", 0, 1);
+            RaldeRix.Model.LDB.Exec("replace into user_data(key,data,parent_tag,user_id) values(?,?,?,?)", "qc_stock_test--3--6", "{\"memo\":\"旧的\"}", 0, 0);
+            var pick = new Dictionary<string, object> { { "key", "stock_test" }, { "dockable", false } };
+            var output = RunWith("SearchConditionWindow", pick, "show #search_tree\nselect \"#search_tree option[value='5']\"");
+            Assert.Contains("<option value=\"5\" data=\"{&quot;memo&quot;:&quot;常用&quot;,&quot;qps&quot;:{&quot;spec_no&quot;:&quot;S1&quot;}}\" parent_tag=\"0\" private=\"\" leaf=\"\" state=\"expanded\">常用</option>",
+                HostFixture.Screen(output, "<select id=\"search_tree\""));
+            Assert.Equal("query", pick["cmd"]);
+            Assert.Equal("{\"memo\":\"常用\",\"qps\":{\"spec_no\":\"S1\"}}", pick["query"]);
+            output = RunWith("SearchConditionWindow", new Dictionary<string, object> { { "key", "stock_test" }, { "dockable", false } },
+                "select \"#search_tree option[value='6']\"\nyes\nclick #btn_delete\nclose");
+            Assert.Contains("SERVER cfg_user_data_delete [3,\"qc_stock_test\",6]", output);
+            // The deleted search is gone from the local database; the other stays.
+            int left = RaldeRix.Model.LDB.Rows("select key from user_data where key like ?", "qc_stock_test%").Count;
+            Assert.Equal(1, left);
+        }
+
         // ---- the rules these screens rest on ----
 
         [Fact]
