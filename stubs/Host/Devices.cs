@@ -1,7 +1,6 @@
-// Part of the stand-in host: devices (shared/HOST.md, last section). The electronic scale: once
-// attached (the typed command `scale on`; `scale off` detaches it), ElectronicScale.Advise
-// succeeds and keeps the window's callback, and the typed command `weigh GRAMS` calls it, as the
-// scale did on each reading. With no scale attached, Advise fails as it did without one.
+// Part of the stand-in host: devices (shared/HOST.md, last section). The electronic scale:
+// ElectronicScale.Advise succeeds (noted as a HOST line) and keeps the window's callback; the
+// typed command `weigh GRAMS` calls it, as the scale did on each reading.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
