@@ -132,15 +132,21 @@ namespace Wms.Tests
         }
 
         [Fact]
-        public void PickListsAreSearchedAndShowTheirOrders()
+        public void PickListsAreSearchedShowTheirOrdersAndTakeAPrintRemark()
         {
             var output = Run("reply stockout_print_pick_query [{`rec_id`:5,`picklist_no`:`P5`}]",
                 "open PickingPrintQueryWindow", "set [qp=picklist_no] P5",
                 "reply stockout_print_pick_query [{`rec_id`:5,`picklist_no`:`P5`}]", "click #btn_search",
-                "select #picking_print_list > tr[rec_id=5]", "close");
+                "select #picking_print_list > tr[rec_id=5]",
+                "reply cfg_oper_reason_get_by_class [{`rec_id`:3,`title`:`Rush`}]", "menu #mnu_add_remark",
+                "reply cfg_oper_reason_get_name {`title`:`Rush`}", "set #sel_item 3", "set #pick_remark urgent", "click #btn_save", "close");
             Clean(output);
             Assert.Contains("SERVER stockout_print_pick_query [\"11-picklist_no:0002-P5\"]", output);
             Assert.Contains("SERVER picking_list_detail [5]", output);
+            // A print remark is added to the chosen pick list.
+            Assert.Contains("TITLE 打印备注", output);
+            Assert.Contains("SERVER stockout_print_pick_add_remark_batch [\"urgent\",5]", output);
+            Assert.Contains("ALERT 仓储管理系统: 添加打印备注成功", output);
         }
     
 
