@@ -286,5 +286,20 @@ namespace Wms.Tests
                 System.IO.File.Delete(file);
             }
         }
+    
+
+        [Fact]
+        public void ShopTagsOfAStockOutAreListedAndPrintedThroughBarTender()
+        {
+            var output = Run("bartender Tag", "reply stock_sales_hand_tag_print_get_goods [{`rec_id`:1,`spec_no`:`S7`,`goods_name`:`Cup`,`num`:2}]",
+                "open ShopTagBarcodePrintWindow 5", "show #total_num", "click #btn_print",
+                "set #printer_list Printer", "set #print_template 1", "click #btn_print", "close", "bartender off");
+            Clean(output);
+            Assert.Contains("SERVER stock_sales_hand_tag_print_get_goods [5]", output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择打印机！", output);
+            Assert.Contains("CONFIRM 确认打印吊牌？ -> yes", output);
+            // One label a piece: the stock-out quantity is the number to print.
+            Assert.Contains(output, l => l.StartsWith("PRINT Printer label \"Tag\" x2: 商家编码=S7 货品名称=Cup 数量=2"));
+        }
     }
 }
