@@ -100,6 +100,8 @@ namespace CommonUtil
                 try
                 {
                     var listener = new System.Net.Sockets.TcpListener(address, p);
+                    // As on Windows, a port whose last connections are still closing can be listened on.
+                    listener.Server.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, true);
                     listener.Start();
                     int got = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
                     listener.Stop();

@@ -54,6 +54,7 @@ namespace Host
                 if (!IPAddress.TryParse((string)O(host) ?? "", out address))
                     address = IPAddress.Any;
                 st.Listener = new TcpListener(address, port);
+                st.Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 st.Listener.Start();
                 st.Port = ((IPEndPoint)st.Listener.LocalEndpoint).Port;
                 Accept(st);
@@ -84,25 +85,31 @@ namespace Host
             }
         }
 
+        // Requests are taken on a thread of the server's own (not the thread pool, which the
+        // print components' sockets may keep busy).
         static void Accept(ServerState st)
         {
             var listener = st.Listener;
-            listener.BeginAcceptTcpClient(ar =>
+            var thread = new Thread(() =>
             {
-                TcpClient client;
-                try
+                while (true)
                 {
-                    client = listener.EndAcceptTcpClient(ar);
+                    TcpClient client;
+                    try
+                    {
+                        client = listener.AcceptTcpClient();
+                    }
+                    catch (Exception)
+                    {
+                        return;   // the server was closed
+                    }
+                    var request = ReadRequest(client);
+                    st.Connections++;
+                    Services.Later(() => Dispatch(st, client, request));
                 }
-                catch (Exception)
-                {
-                    return;   // the server was closed
-                }
-                var request = ReadRequest(client);
-                st.Connections++;
-                Services.Later(() => Dispatch(st, client, request));
-                Accept(st);
-            }, null);
+            });
+            thread.IsBackground = true;
+            thread.Start();
         }
 
         static string ReadRequest(TcpClient client)
