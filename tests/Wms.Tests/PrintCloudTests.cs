@@ -301,5 +301,20 @@ namespace Wms.Tests
             // One label a piece: the stock-out quantity is the number to print.
             Assert.Contains(output, l => l.StartsWith("PRINT Printer label \"Tag\" x2: 商家编码=S7 货品名称=Cup 数量=2"));
         }
+    
+
+        [Fact]
+        public void EachShopKeepsItsTagLabelFormatByName()
+        {
+            var output = Run("bartender TagA,TagB", "reply sys_shop_list [{`shop_id`:4,`shop_name`:`Shop4`}]",
+                "open ShopTagPrintSetting", "set #printer_list Printer",
+                "set `#shop_tag_list > tr[rec_id=4] #shop_tag_template` 2", "click #btn_save",
+                "reply sys_shop_list [{`shop_id`:4,`shop_name`:`Shop4`}]", "open ShopTagPrintSetting", "show #shop_tag_list", "close",
+                "bartender off", "open ShopTagPrintSetting", "close");
+            Clean(output);
+            Assert.Contains("CLOSE ShopTagPrintSetting 1", output);
+            Assert.Contains("<option value=\"2\" state=\"current checked\">TagB</option>", HostFixture.Screen(output, "<table id=\"shop_tag_list\""));
+            Assert.Contains("ALERT 仓储管理系统: 无法连接到BarTender!", output);
+        }
     }
 }
