@@ -316,5 +316,19 @@ namespace Wms.Tests
             Assert.Contains("<option value=\"2\" state=\"current checked\">TagB</option>", HostFixture.Screen(output, "<table id=\"shop_tag_list\""));
             Assert.Contains("ALERT 仓储管理系统: 无法连接到BarTender!", output);
         }
+    
+
+        [Fact]
+        public void ProductBarcodesArePrintedThroughBarTenderAsManyAsProduced()
+        {
+            var output = Run("bartender Product",
+                "reply process_barcode_print_get_goods_info [{`rec_id`:11,`spec_no`:`P1`,`goods_name`:`Box`,`num`:4,`print_count`:4}]",
+                "open ProcessProductBarcodePrintWindow [11]", "show #total_num",
+                "set #printer_list Printer", "set #print_template 1", "click #btn_print", "close", "bartender off");
+            Clean(output);
+            Assert.Contains("SERVER process_barcode_print_get_goods_info [\"11\"]", output);
+            Assert.Contains("<span id=\"total_num\">4</span>", output);
+            Assert.Contains(output, l => l.StartsWith("PRINT Printer label \"Product\" x4: 商家编码=P1 货品名称=Box 数量=4"));
+        }
     }
 }
