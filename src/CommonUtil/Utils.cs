@@ -47,13 +47,10 @@ namespace CommonUtil
         }
 
         /// <summary>
-        /// The screen's logical pixels per inch, across (or down when vertical).
+        /// The screen's logical pixels per inch, across (or down when vertical): the host's display.
         /// </summary>
-        public static int PixelsPerInch(bool vertical)
-        {
-            using (var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
-                return (int)(vertical ? g.DpiY : g.DpiX);
-        }
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static int PixelsPerInch(bool vertical);
     
 
         public static bool ExistsFile(string path)

@@ -13,12 +13,15 @@ namespace Host
         [return: MarshalAs(UnmanagedType.I1)]
         delegate bool AdviseFn(IntPtr hwnd, IntPtr cb);
         delegate void UnadviseFn(IntPtr hwnd, [MarshalAs(UnmanagedType.I1)] bool forceStop);
+        delegate int DpiFn([MarshalAs(UnmanagedType.I1)] bool vertical);
 
         static readonly Dictionary<IntPtr, Action<int>> scales = new Dictionary<IntPtr, Action<int>>();
         public static bool ScaleAttached;
 
         public static void Register()
         {
+            // The display: no pixels here; its logical resolution is Windows' standard 96 per inch.
+            Native.Icall("CommonUtil.Utils::PixelsPerInch", new DpiFn(vertical => 96));
             Native.Icall("RaldeRix.Service.ElectronicScale::Advise", new AdviseFn((hwnd, cb) =>
             {
                 if (!ScaleAttached)
