@@ -39,6 +39,8 @@ namespace Wms.Tests
             var output = Run("reply cfg_print_template_list [{`rec_id`:5,`title`:`Send A`}]", Fields,
                 "open PrintTemplateWindow {`type`:`sendbill`,`mask`:1,`float`:0}",
                 Template5, "dblclick #template_list > tr[rec_id=5]", "show #content",
+                // The page's properties are edited in the property list: its width.
+                "set `#prop_list tr:nth-child(5) > td:nth-child(2)` 120",
                 "set `#middle .flat_bar [field=title]` Send B", "click #btn_save", "close");
             Clean(output);
             Assert.Contains("SERVER dict_print_field_get [\"sendbill\"]", output);
@@ -50,6 +52,7 @@ namespace Wms.Tests
             Assert.Contains("\\\"field\\\":\\\"order_no\\\"", save);
             Assert.Contains("\\\"width\\\":\\\"50\\\"", save);
             Assert.Contains("\"temp_id\":5", save);
+            Assert.Contains("\\\"width\\\":\\\"120\\\",\\\"height\\\":\\\"150\\\"", save);
         }
 
         [Fact]
