@@ -139,6 +139,24 @@ namespace Host
                 }
         }
 
+        /// <summary>
+        /// A frame of a view (an element with frame="PAGE"): the page's document is loaded into it,
+        /// its head and body as the element's children, as a frame holds its own document (the
+        /// print preview shows the print page so).
+        /// </summary>
+        public static void LoadFrames(IntPtr root)
+        {
+            foreach (var e in Dom.Get(root).QuerySelectorAll("[frame]").ToList())
+            {
+                var path = Path.Combine(Shell.ViewsDir, e.GetAttribute("frame").TrimStart('/'));
+                if (!System.IO.File.Exists(path))
+                    continue;
+                var page = Dom.Get(Dom.Load(path));
+                foreach (var child in page.Children.ToList())
+                    e.AppendChild(child);
+            }
+        }
+
         public static void Register()
         {
             Native.Icall("Htmlayout.Printer::.ctor(string,int16,int16,bool)", new PrinterCtorFn((self, name, w, h, landscape) =>

@@ -330,5 +330,28 @@ namespace Wms.Tests
             Assert.Contains("<span id=\"total_num\">4</span>", output);
             Assert.Contains(output, l => l.StartsWith("PRINT Printer label \"Product\" x4: 商家编码=P1 货品名称=Box 数量=4"));
         }
+    
+
+        [Fact]
+        public void SalesPrintPreviewShowsTheBillsThroughTheTemplateThenPrintsThem()
+        {
+            var batch = "reply stockout_order_sales_batch_get [{`stockout_id`:9,`logistics_no`:`LN9`,`receiver_name`:`Amy`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:`139`,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:1}}]";
+            var current = "reply stockout_print_batch_get_current {`rec_id`:4,`batch_no`:`B4`,`order_count`:1}";
+            var output = Run(Trade9, "open StockSalesPrintWindow", "select #trade_list > tr[rec_id=9]",
+                "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]", "click #btn_print_logistics_more",
+                "set #template_list 7", "set #printer_list Printer", Label, batch, Masters,
+                "click #btn_preview", "show #docs",
+                // Printing from the preview makes the batch and prints it as a job.
+                "reply stockout_order_new_print_batch []", "reply stockout_order_new_print_batch []", current, current, current,
+                Label, batch, "click #btn_print", "show #print_list", "close");
+            Clean(output);
+            Assert.Contains("OPEN PrintPreviewWindow", output);
+            // The preview is the template bound with the order, on the page of the print document.
+            Assert.Contains(output, l => l.Trim().StartsWith("<div id=\"template\"") && l.Contains("<body><div field=\"logistics_no\" t=\"\" nv=\"\" style=\"width: 50mm\"><div>No:</div><div>LN9</div></div></body>"));
+            Assert.Contains("CLOSE PrintPreviewWindow 1", output);
+            Assert.Contains("PRINT Printer page 1: No: LN9", output);
+            Assert.Contains("SERVER stockout_order_printed [\"9\",2]", output);
+            Assert.Contains("<td field=\"status\">完成</td>", HostFixture.Screen(output, "<table id=\"print_list\""));
+        }
     }
 }
