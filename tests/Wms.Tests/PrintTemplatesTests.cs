@@ -13,12 +13,14 @@ namespace Wms.Tests
     [Collection("host")]
     public class PrintTemplatesTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes; replies left by
-        // another test are dropped first.
+        // Scripts are written one command a line, with ` for the JSON quotes; no reply is left
+        // waiting from one test for the next.
         static string[] Run(params string[] lines)
         {
             Host.Server.Forget();
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
+            var output = HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
+            Host.Server.Forget();
+            return output;
         }
 
         static void Clean(string[] output)
