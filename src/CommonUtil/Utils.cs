@@ -55,13 +55,10 @@ namespace CommonUtil
         }
 
         /// <summary>
-        /// The screen's logical pixels per inch, across (or down when vertical).
+        /// The screen's logical pixels per inch, across (or down when vertical): the host's display.
         /// </summary>
-        public static int PixelsPerInch(bool vertical)
-        {
-            using (var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
-                return (int)(vertical ? g.DpiY : g.DpiX);
-        }
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public extern static int PixelsPerInch(bool vertical);
 
         /// <summary>
         /// The host lets the user choose an image file and uploads it to the image service: the
@@ -93,23 +90,31 @@ namespace CommonUtil
         }
 
         /// <summary>
-        /// A port to listen on at ip: port itself when it is free, a free one when port is 0, -1
-        /// when port is taken or ip can't be listened on.
+        /// A port to listen on at ip: the given one when it is free, else one that the system
+        /// gives; -1 when the address cannot be listened on.
         /// </summary>
         public static int PortOccupancy(string ip, int port = 0)
         {
-            try
-            {
-                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(ip), port);
-                listener.Start();
-                int free = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                return free;
-            }
-            catch (Exception)
-            {
+            System.Net.IPAddress address;
+            if (!System.Net.IPAddress.TryParse(ip, out address))
                 return -1;
+            foreach (var p in port > 0 ? new[] { port, 0 } : new[] { 0 })
+            {
+                try
+                {
+                    var listener = new System.Net.Sockets.TcpListener(address, p);
+                    // As on Windows, a port whose last connections are still closing can be listened on.
+                    listener.Server.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, true);
+                    listener.Start();
+                    int got = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+                    listener.Stop();
+                    return got;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                }
             }
+            return -1;
         }
         [MethodImpl(MethodImplOptions.InternalCall)]
         public extern static string HttpDownload(IntPtr hwnd, string url, string file);

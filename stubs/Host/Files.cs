@@ -70,8 +70,6 @@ namespace Host
             Native.Icall("CommonUtil.Utils::CopyImage", new HwndFn(hwnd => Native.Ptr(new object[0])));
             Native.Icall("CommonUtil.DynamicScriptObject::InternalCreateObject", new ProgIdFn(progid =>
                 S(progid) == "new:Excel.Application" ? Marshal.GetIDispatchForObject(new ExcelApplication()) : IntPtr.Zero));
-            // No other program runs here to attach to.
-            Native.Icall("CommonUtil.DynamicScriptObject::InternalGetObject", new ProgIdFn(progid => IntPtr.Zero));
             Native.Icall("Htmlayout.Window::ExportListView", new ExportFn((self, selector, fromUI) => Export((Window)Native.Obj(self), S(selector))));
             // The rows that the server answers to the export's query, header first, as CSV.
             Native.Icall("Htmlayout.Window::ExportBySQL", new ExportSqlFn((self, sql, selectField, p0, p1, p2, p3) =>

@@ -1,9 +1,10 @@
-// Part of the stand-in host: the HTTP server that the native program ran for the handheld
-// scanners (CommonUtil.HttpServer / HttpConnection). Open listens for real on the address and
-// port the window chose; each request makes a connection object of the class the window named
-// and hands it to that object's OnRecv(message, window), as the native server did; Response
-// answers the scanner. The typed command `pda PATH?QUERY` is the scanner: it sends the request
-// to the port that was opened last and prints `PDA <answer>` (or `PDA -` when none came).
+// Part of the stand-in host: the PDA side of the PDA print windows (shared/HOST.md, last section).
+// CommonUtil.HttpServer, the host's small HTTP server that a window opens on its port: it accepts
+// the PDA's requests and hands each, on the window's thread, to a new connection object of the
+// class the window named (its OnRecv(message, owner), message = {"path", "query"}); the
+// connection's Response answers the PDA. The PDA itself is a device: the typed command
+// `pda HOST:PORT /PATH?QUERY` connects and sends a request as the PDA did, runs the window's
+// call-backs while it waits, and prints `PDA <answer>`.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,160 +12,204 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading.Tasks;
-using Htmlayout;
+using System.Threading;
+using CommonUtil;
 
 namespace Host
 {
     public static class Pda
     {
         delegate void SelfFn(IntPtr self);
-        delegate void SelfObjFn(IntPtr self, IntPtr o);
-        delegate void OpenFn(IntPtr self, int port, IntPtr host, IntPtr connection, IntPtr owner);
-        delegate int SelfIntFn(IntPtr self);
+        delegate void CtorFn(IntPtr self, IntPtr connect);
         delegate void ResponseFn(IntPtr self, IntPtr content, IntPtr format);
+        delegate void SelfStrFn(IntPtr self, IntPtr s);
+        delegate void OpenFn(IntPtr self, int port, IntPtr host, IntPtr connection, IntPtr owner);
+        delegate int SelfToIntFn(IntPtr self);
 
-        class Server
+        class ServerState
         {
             public TcpListener Listener;
-            public string Host, Connection;
+            public string Connection;
+            public Htmlayout.Window Owner;
             public int Port;
-            public Window Owner;
+            public int Connections;
         }
 
-        /// <summary>One scanner request being served: what the connection object answers through.</summary>
-        public class Request
-        {
-            public NetworkStream Stream;
-            public bool Answered;
-        }
-
-        static readonly Dictionary<object, Server> servers = new Dictionary<object, Server>();
-        static readonly Dictionary<object, Request> connections = new Dictionary<object, Request>();
-        static Server last;
+        static readonly Dictionary<HttpServer, ServerState> servers = new Dictionary<HttpServer, ServerState>();
+        static readonly Dictionary<HttpConnection, TcpClient> clients = new Dictionary<HttpConnection, TcpClient>();
+        static readonly object sync = new object();
 
         static object O(IntPtr p) { return Native.Obj(p); }
 
         public static void Register()
         {
-            Native.Icall("CommonUtil.HttpServer::.ctor", new SelfFn(self => { }));
+            Native.Icall("CommonUtil.HttpServer::.ctor", new SelfFn(self => servers[(HttpServer)O(self)] = new ServerState()));
             Native.Icall("CommonUtil.HttpServer::Open", new OpenFn((self, port, host, connection, owner) =>
             {
-                var server = new Server { Host = (string)O(host), Port = port, Connection = (string)O(connection), Owner = (Window)O(owner) };
-                server.Listener = new TcpListener(IPAddress.Parse(server.Host), port);
-                server.Listener.Start();
-                servers[O(self)] = last = server;
-                Shell.Print("HOST CommonUtil.HttpServer::Open " + server.Connection);
+                var st = servers[(HttpServer)O(self)];
+                st.Connection = (string)O(connection);
+                st.Owner = (Htmlayout.Window)O(owner);
+                IPAddress address;
+                if (!IPAddress.TryParse((string)O(host) ?? "", out address))
+                    address = IPAddress.Any;
+                st.Listener = new TcpListener(address, port);
+                st.Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                st.Listener.Start();
+                st.Port = ((IPEndPoint)st.Listener.LocalEndpoint).Port;
+                Accept(st);
             }));
-            Native.Icall("CommonUtil.HttpServer::Close", new SelfFn(self => Stop(O(self))));
-            Native.Icall("CommonUtil.HttpServer::Destroy", new SelfFn(self => Stop(O(self))));
-            Native.Icall("CommonUtil.HttpServer::GetPort", new SelfIntFn(self => { Server s; return servers.TryGetValue(O(self), out s) ? s.Port : 0; }));
-            Native.Icall("CommonUtil.HttpServer::ConnSize", new SelfIntFn(self => 0));
-            Native.Icall("CommonUtil.HttpConnection::.ctor", new SelfObjFn((self, connect) => connections[O(self)] = (Request)O(connect)));
-            Native.Icall("CommonUtil.HttpConnection::Response", new ResponseFn((self, content, format) =>
+            Native.Icall("CommonUtil.HttpServer::Close", new SelfFn(self => Stop((HttpServer)O(self))));
+            Native.Icall("CommonUtil.HttpServer::Destroy", new SelfFn(self => Stop((HttpServer)O(self))));
+            Native.Icall("CommonUtil.HttpServer::GetPort", new SelfToIntFn(self => servers[(HttpServer)O(self)].Port));
+            Native.Icall("CommonUtil.HttpServer::ConnSize", new SelfToIntFn(self => servers[(HttpServer)O(self)].Connections));
+
+            Native.Icall("CommonUtil.HttpConnection::.ctor", new CtorFn((self, connect) =>
             {
-                Request r;
-                if (!connections.TryGetValue(O(self), out r) || r.Answered)
-                    return;
-                var type = CommonUtil.JSON.Decode((string)O(format)) as Dictionary<string, object>;
-                var body = Encoding.UTF8.GetBytes((string)O(content) ?? "");
-                var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: " + (type != null && type.ContainsKey("type") ? type["type"] : "text/plain")
-                    + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
-                r.Stream.Write(head, 0, head.Length);
-                r.Stream.Write(body, 0, body.Length);
-                r.Answered = true;
+                lock (sync)
+                    clients[(HttpConnection)O(self)] = (TcpClient)O(connect);
             }));
-            Native.Icall("CommonUtil.HttpConnection::Close", new SelfFn(self => connections.Remove(O(self))));
-            Native.Icall("CommonUtil.HttpConnection::Destroy", new SelfFn(self => connections.Remove(O(self))));
+            Native.Icall("CommonUtil.HttpConnection::Response", new ResponseFn((self, content, format) => Answer((HttpConnection)O(self), (string)O(content))));
+            Native.Icall("CommonUtil.HttpConnection::Send", new SelfStrFn((self, message) => Answer((HttpConnection)O(self), (string)O(message))));
+            Native.Icall("CommonUtil.HttpConnection::Close", new SelfFn(self => Answer((HttpConnection)O(self), null)));
+            Native.Icall("CommonUtil.HttpConnection::Destroy", new SelfFn(self => { }));
         }
 
-        static void Stop(object self)
+        static void Stop(HttpServer server)
         {
-            Server s;
-            if (self == null || !servers.TryGetValue(self, out s))
-                return;
-            s.Listener.Stop();
-            servers.Remove(self);
-            if (last == s)
-                last = null;
-            Shell.Print("HOST CommonUtil.HttpServer::Close");
+            ServerState st;
+            if (server != null && servers.TryGetValue(server, out st) && st.Listener != null)
+            {
+                st.Listener.Stop();
+                st.Listener = null;
+            }
+        }
+
+        // Requests are taken on a thread of the server's own (not the thread pool, which the
+        // print components' sockets may keep busy).
+        static void Accept(ServerState st)
+        {
+            var listener = st.Listener;
+            var thread = new Thread(() =>
+            {
+                while (true)
+                {
+                    TcpClient client;
+                    try
+                    {
+                        client = listener.AcceptTcpClient();
+                    }
+                    catch (Exception)
+                    {
+                        return;   // the server was closed
+                    }
+                    var request = ReadRequest(client);
+                    st.Connections++;
+                    Services.Later(() => Dispatch(st, client, request));
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        static string ReadRequest(TcpClient client)
+        {
+            var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+            var line = reader.ReadLine() ?? "";
+            string header;
+            while (!string.IsNullOrEmpty(header = reader.ReadLine()))
+            {
+            }
+            return line;
+        }
+
+        // "GET /print?boxcode=B1&warehouse_id=2 HTTP/1.1" -> {"path": "/print", "query": {...}}
+        static void Dispatch(ServerState st, TcpClient client, string requestLine)
+        {
+            var target = requestLine.Split(' ').Skip(1).FirstOrDefault() ?? "/";
+            var q = target.IndexOf('?');
+            var query = new Dictionary<string, object>();
+            if (q >= 0)
+                foreach (var pair in target.Substring(q + 1).Split('&').Where(p => p != ""))
+                {
+                    var eq = pair.IndexOf('=');
+                    query[Uri.UnescapeDataString(eq < 0 ? pair : pair.Substring(0, eq))] = eq < 0 ? "" : Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' '));
+                }
+            var message = new Dictionary<string, object> { { "path", q < 0 ? target : target.Substring(0, q) }, { "query", query } };
+            var type = typeof(Htmlayout.Window).Assembly.GetTypes().First(t => t.Name == st.Connection);
+            var connection = Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { client }, null);
+            type.GetMethod("OnRecv", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(connection, new object[] { message, st.Owner });
+        }
+
+        static void Answer(HttpConnection connection, string content)
+        {
+            TcpClient client;
+            lock (sync)
+                if (!clients.TryGetValue(connection, out client))
+                    return;
+            lock (sync)
+                clients.Remove(connection);
+            if (content != null)
+            {
+                var body = Encoding.UTF8.GetBytes(content);
+                var head = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " + body.Length + "\r\n\r\n");
+                var stream = client.GetStream();
+                stream.Write(head, 0, head.Length);
+                stream.Write(body, 0, body.Length);
+                stream.Flush();
+            }
+            client.Close();
         }
 
         /// <summary>
-        /// The scanner's request (`pda PATH?QUERY`), served here while the scanner waits for its answer.
+        /// `pda HOST:PORT /PATH?QUERY`: the PDA's request; the window's call-backs run while it waits.
         /// </summary>
-        public static void Scan(string pathAndQuery)
+        public static void Request(string rest)
         {
-            var server = last;
-            if (server == null)
+            var parts = rest.Trim().Split(new[] { ' ' }, 2);
+            var hostPort = parts[0].Split(':');
+            var path = parts.Length > 1 ? parts[1].Trim() : "/";
+            using (var client = new TcpClient())
             {
-                Shell.Print("PDA - (no port open)");
-                return;
-            }
-            var target = "/" + pathAndQuery.TrimStart('/');
-            var scanner = Task.Run(() =>
-            {
-                using (var client = new TcpClient(server.Host, server.Port))
-                using (var stream = client.GetStream())
+                client.Connect(hostPort[0], int.Parse(hostPort[1]));
+                var stream = client.GetStream();
+                var request = Encoding.UTF8.GetBytes("GET " + path + " HTTP/1.1\r\nHost: " + parts[0] + "\r\n\r\n");
+                stream.Write(request, 0, request.Length);
+                stream.Flush();
+                var answer = new MemoryStream();
+                var buffer = new byte[4096];
+                var until = DateTime.UtcNow.AddSeconds(10);
+                while (DateTime.UtcNow < until)
                 {
-                    var request = Encoding.ASCII.GetBytes("GET " + target + " HTTP/1.1\r\nHost: " + server.Host + "\r\nConnection: close\r\n\r\n");
-                    stream.Write(request, 0, request.Length);
-                    var answer = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
-                    int i = answer.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                    return i < 0 ? null : answer.Substring(i + 4);
-                }
-            });
-            for (int waited = 0; !server.Listener.Pending() && waited < 5000; waited += 10)
-                System.Threading.Thread.Sleep(10);
-            if (server.Listener.Pending())
-            {
-                using (var socket = server.Listener.AcceptTcpClient())
-                {
-                    var stream = socket.GetStream();
-                    var line = ReadLine(stream);
-                    while (ReadLine(stream).Length > 0) { }
-                    var url = line.Split(' ').Skip(1).FirstOrDefault() ?? "/";
-                    var query = new Dictionary<string, object>();
-                    int q = url.IndexOf('?');
-                    if (q >= 0)
-                        foreach (var pair in url.Substring(q + 1).Split('&').Where(p => p.Length > 0))
-                        {
-                            var kv = pair.Split(new[] { '=' }, 2);
-                            query[Uri.UnescapeDataString(kv[0])] = kv.Length > 1 ? Uri.UnescapeDataString(kv[1].Replace('+', ' ')) : "";
-                        }
-                    var message = new Dictionary<string, object> { { "path", q >= 0 ? url.Substring(0, q) : url }, { "query", query } };
-                    var type = typeof(Window).Assembly.GetTypes().FirstOrDefault(t => t.Name == server.Connection);
-                    var request = new Request { Stream = stream };
-                    Shell.Guard(() =>
+                    Services.RunPending();
+                    if (stream.DataAvailable)
                     {
-                        var connection = Activator.CreateInstance(type, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { request }, null);
-                        type.GetMethod("OnRecv", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(connection, new object[] { message, server.Owner });
-                    });
-                    stream.Flush();
+                        int n = stream.Read(buffer, 0, buffer.Length);
+                        if (n <= 0)
+                            break;
+                        answer.Write(buffer, 0, n);
+                        continue;
+                    }
+                    if (answer.Length > 0 && IsClosed(client))
+                        break;
+                    Thread.Sleep(20);
                 }
+                var text = Encoding.UTF8.GetString(answer.ToArray());
+                var split = text.IndexOf("\r\n\r\n");
+                Shell.Print("PDA " + (split < 0 ? text : text.Substring(split + 4)).Trim());
             }
-            string body = null;
-            try
-            {
-                if (scanner.Wait(5000))
-                    body = scanner.Result;
-            }
-            catch (AggregateException)
-            {
-            }
-            Shell.Print("PDA " + (string.IsNullOrEmpty(body) ? "-" : body));
         }
 
-        static string ReadLine(NetworkStream stream)
+        static bool IsClosed(TcpClient client)
         {
-            var sb = new StringBuilder();
-            int c;
-            while ((c = stream.ReadByte()) >= 0 && c != '\n')
-                if (c != '\r')
-                    sb.Append((char)c);
-            return sb.ToString();
+            try
+            {
+                return client.Client.Poll(0, SelectMode.SelectRead) && client.Client.Available == 0;
+            }
+            catch (SocketException)
+            {
+                return true;
+            }
         }
     }
 }

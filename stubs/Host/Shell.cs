@@ -97,6 +97,7 @@ namespace Host
             }
             win.Root = Dom.Load(view);
             Printing.FillPrinters(win.Root);
+            Printing.LoadFrames(win.Root);
             // The tabs behavior: in each .strip the [panel] tab marked selected, else the first, is current.
             Dom.FindAll(win.Root, ".strip", strip =>
             {
@@ -279,8 +280,7 @@ namespace Host
                     Files.Answer(rest.Trim('"', '\''));
                     break;
                 case "pda":
-                    // `pda [HOST:PORT] PATH?QUERY`: the scanner's request to the port opened last.
-                    Pda.Scan(rest.Contains(" ") ? rest.Substring(rest.LastIndexOf(' ') + 1) : rest);
+                    Guard(() => Pda.Request(rest));
                     break;
                 case "yes":
                 case "no":

@@ -12,12 +12,14 @@ namespace Wms.Tests
     [Collection("host")]
     public class PrintCloudTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes; replies left by
-        // another test are dropped first.
+        // Scripts are written one command a line, with ` for the JSON quotes; no reply is left
+        // waiting from one test for the next.
         static string[] Run(params string[] lines)
         {
             Host.Server.Forget();
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
+            var output = HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
+            Host.Server.Forget();
+            return output;
         }
 
         static void Clean(string[] output)
@@ -132,15 +134,21 @@ namespace Wms.Tests
         }
 
         [Fact]
-        public void PickListsAreSearchedAndShowTheirOrders()
+        public void PickListsAreSearchedShowTheirOrdersAndTakeAPrintRemark()
         {
             var output = Run("reply stockout_print_pick_query [{`rec_id`:5,`picklist_no`:`P5`}]",
                 "open PickingPrintQueryWindow", "set [qp=picklist_no] P5",
                 "reply stockout_print_pick_query [{`rec_id`:5,`picklist_no`:`P5`}]", "click #btn_search",
-                "select #picking_print_list > tr[rec_id=5]", "close");
+                "select #picking_print_list > tr[rec_id=5]",
+                "reply cfg_oper_reason_get_by_class [{`rec_id`:3,`title`:`Rush`}]", "menu #mnu_add_remark",
+                "reply cfg_oper_reason_get_name {`title`:`Rush`}", "set #sel_item 3", "set #pick_remark urgent", "click #btn_save", "close");
             Clean(output);
             Assert.Contains("SERVER stockout_print_pick_query [\"11-picklist_no:0002-P5\"]", output);
             Assert.Contains("SERVER picking_list_detail [5]", output);
+            // A print remark is added to the chosen pick list.
+            Assert.Contains("TITLE 打印备注", output);
+            Assert.Contains("SERVER stockout_print_pick_add_remark_batch [\"urgent\",5]", output);
+            Assert.Contains("ALERT 仓储管理系统: 添加打印备注成功", output);
         }
     
 
@@ -273,12 +281,79 @@ namespace Wms.Tests
                 Assert.Contains("SERVER hr_employee_list3 []", output);
                 Assert.Contains("SERVER sta_performance_orderprinter_date_query [\"09-date_flag:0001-1\"]", output);
                 Assert.Contains("EXPORT " + file + " 1", output);
-                Assert.Equal(new[] { "\"员工\",\"订单数\",\"货品数\"", "\"Amy\",\"3\",\"5\"" }, System.IO.File.ReadAllLines(file));
+                Assert.Equal(new[] { "员工,订单数,货品数", "Amy,3,5" }, System.IO.File.ReadAllLines(file));
             }
             finally
             {
                 System.IO.File.Delete(file);
             }
+        }
+    
+
+        [Fact]
+        public void ShopTagsOfAStockOutAreListedAndPrintedThroughBarTender()
+        {
+            var output = Run("bartender Tag", "reply stock_sales_hand_tag_print_get_goods [{`rec_id`:1,`spec_no`:`S7`,`goods_name`:`Cup`,`num`:2}]",
+                "open ShopTagBarcodePrintWindow 5", "show #total_num", "click #btn_print",
+                "set #printer_list Printer", "set #print_template 1", "click #btn_print", "close", "bartender off");
+            Clean(output);
+            Assert.Contains("SERVER stock_sales_hand_tag_print_get_goods [5]", output);
+            Assert.Contains("ALERT 仓储管理系统: 请选择打印机！", output);
+            Assert.Contains("CONFIRM 确认打印吊牌？ -> yes", output);
+            // One label a piece: the stock-out quantity is the number to print.
+            Assert.Contains(output, l => l.StartsWith("PRINT Printer label \"Tag\" x2: 商家编码=S7 货品名称=Cup 数量=2"));
+        }
+    
+
+        [Fact]
+        public void EachShopKeepsItsTagLabelFormatByName()
+        {
+            var output = Run("bartender TagA,TagB", "reply sys_shop_list [{`shop_id`:4,`shop_name`:`Shop4`}]",
+                "open ShopTagPrintSetting", "set #printer_list Printer",
+                "set `#shop_tag_list > tr[rec_id=4] #shop_tag_template` 2", "click #btn_save",
+                "reply sys_shop_list [{`shop_id`:4,`shop_name`:`Shop4`}]", "open ShopTagPrintSetting", "show #shop_tag_list", "close",
+                "bartender off", "open ShopTagPrintSetting", "close");
+            Clean(output);
+            Assert.Contains("CLOSE ShopTagPrintSetting 1", output);
+            Assert.Contains("<option value=\"2\" state=\"current checked\">TagB</option>", HostFixture.Screen(output, "<table id=\"shop_tag_list\""));
+            Assert.Contains("ALERT 仓储管理系统: 无法连接到BarTender!", output);
+        }
+    
+
+        [Fact]
+        public void ProductBarcodesArePrintedThroughBarTenderAsManyAsProduced()
+        {
+            var output = Run("bartender Product",
+                "reply process_barcode_print_get_goods_info [{`rec_id`:11,`spec_no`:`P1`,`goods_name`:`Box`,`num`:4,`print_count`:4}]",
+                "open ProcessProductBarcodePrintWindow [11]", "show #total_num",
+                "set #printer_list Printer", "set #print_template 1", "click #btn_print", "close", "bartender off");
+            Clean(output);
+            Assert.Contains("SERVER process_barcode_print_get_goods_info [\"11\"]", output);
+            Assert.Contains("<span id=\"total_num\">4</span>", output);
+            Assert.Contains(output, l => l.StartsWith("PRINT Printer label \"Product\" x4: 商家编码=P1 货品名称=Box 数量=4"));
+        }
+    
+
+        [Fact]
+        public void SalesPrintPreviewShowsTheBillsThroughTheTemplateThenPrintsThem()
+        {
+            var batch = "reply stockout_order_sales_batch_get [{`stockout_id`:9,`logistics_no`:`LN9`,`receiver_name`:`Amy`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:`139`,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:1}}]";
+            var current = "reply stockout_print_batch_get_current {`rec_id`:4,`batch_no`:`B4`,`order_count`:1}";
+            var output = Run(Trade9, "open StockSalesPrintWindow", "select #trade_list > tr[rec_id=9]",
+                "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]", "click #btn_print_logistics_more",
+                "set #template_list 7", "set #printer_list Printer", Label, batch, Masters,
+                "click #btn_preview", "show #docs",
+                // Printing from the preview makes the batch and prints it as a job.
+                "reply stockout_order_new_print_batch []", "reply stockout_order_new_print_batch []", current, current, current,
+                Label, batch, "click #btn_print", "show #print_list", "close");
+            Clean(output);
+            Assert.Contains("OPEN PrintPreviewWindow", output);
+            // The preview is the template bound with the order, on the page of the print document.
+            Assert.Contains(output, l => l.Trim().StartsWith("<div id=\"template\"") && l.Contains("<body><div field=\"logistics_no\" t=\"\" nv=\"\" style=\"width: 50mm\"><div>No:</div><div>LN9</div></div></body>"));
+            Assert.Contains("CLOSE PrintPreviewWindow 1", output);
+            Assert.Contains("PRINT Printer page 1: No: LN9", output);
+            Assert.Contains("SERVER stockout_order_printed [\"9\",2]", output);
+            Assert.Contains("<td field=\"status\">完成</td>", HostFixture.Screen(output, "<table id=\"print_list\""));
         }
     }
 }

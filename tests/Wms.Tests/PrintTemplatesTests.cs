@@ -13,12 +13,14 @@ namespace Wms.Tests
     [Collection("host")]
     public class PrintTemplatesTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes; replies left by
-        // another test are dropped first.
+        // Scripts are written one command a line, with ` for the JSON quotes; no reply is left
+        // waiting from one test for the next.
         static string[] Run(params string[] lines)
         {
             Host.Server.Forget();
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
+            var output = HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
+            Host.Server.Forget();
+            return output;
         }
 
         static void Clean(string[] output)
@@ -39,6 +41,8 @@ namespace Wms.Tests
             var output = Run("reply cfg_print_template_list [{`rec_id`:5,`title`:`Send A`}]", Fields,
                 "open PrintTemplateWindow {`type`:`sendbill`,`mask`:1,`float`:0}",
                 Template5, "dblclick #template_list > tr[rec_id=5]", "show #content",
+                // The page's properties are edited in the property list: its width.
+                "set `#prop_list tr:nth-child(5) > td:nth-child(2)` 120",
                 "set `#middle .flat_bar [field=title]` Send B", "click #btn_save", "close");
             Clean(output);
             Assert.Contains("SERVER dict_print_field_get [\"sendbill\"]", output);
@@ -50,6 +54,7 @@ namespace Wms.Tests
             Assert.Contains("\\\"field\\\":\\\"order_no\\\"", save);
             Assert.Contains("\\\"width\\\":\\\"50\\\"", save);
             Assert.Contains("\"temp_id\":5", save);
+            Assert.Contains("\\\"width\\\":\\\"120\\\",\\\"height\\\":\\\"150\\\"", save);
         }
 
         [Fact]
