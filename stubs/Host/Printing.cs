@@ -2,8 +2,8 @@
 // A printer is a device: Htmlayout.Printer and Htmlayout.PrintDocument (the native print documents
 // that the project's PrintTemplate engine fills) are served here; a document is a DOM of Dom.cs
 // loaded from views/, and each page printed gives a `PRINT <printer> ...` line with the text that
-// reached it. No layout: a measured document has one page. The file dialogs of CommonUtil.Utils
-// answer with the path that the typed command `file PATH` gave (none = cancelled).
+// reached it. No layout: a measured document has one page. The save dialog of CommonUtil.Utils
+// answers with the path that the typed command `file PATH` gave (none = cancelled).
 using System;
 using System.Collections.Generic;
 using System.IO;
