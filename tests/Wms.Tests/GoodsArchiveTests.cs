@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -15,25 +16,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class GoodsArchiveTests
     {
-        // Scripts are written with ` for the JSON quotes.
-        static string[] Run(string script)
-        {
-            return HostFixture.Run(script.Replace('`', '"'));
-        }
-
-        // A window opened from C# with arguments JSON cannot give (after the replies its opening
-        // needs), then the typed commands.
-        static string[] RunWith(string replies, string className, object args, string script)
-        {
-            return HostFixture.Capture(() =>
-            {
-                Host.Shell.Run(new StringReader(replies.Replace('`', '"')));
-                Host.Shell.Open(className, args);
-                Host.Shell.Run(new StringReader(script.Replace('`', '"')));
-            });
-        }
-
-
         const string Goods = "reply goods_goods_query [{`rec_id`:5,`goods_no`:`G5`,`goods_name`:`Tea`,`flag_id`:2},{`rec_id`:6,`goods_no`:`G6`,`goods_name`:`Cup`}]\n";
         const string Tea = "reply goods_goods_get {`goods_id`:5,`owner_id`:1,`goods_no`:`G5`,`goods_name`:`Tea`,`brand_id`:3}\n" +
             "reply goods_spec_get_bygoodsid [{`rec_id`:51,`spec_no`:`S51`,`spec_name`:`Red`,`barcode`:`B1`},{`rec_id`:52,`spec_no`:`S52`,`spec_name`:`Blue`,`barcode`:`B2`}]\n";
@@ -48,7 +30,7 @@ namespace Wms.Tests
         [Fact]
         public void GoodsArchiveListsTheGoodsAndTheTabsFollowTheCheckedRow()
         {
-            var output = Run("open GoodsArchiveWindow\n" + Goods + "set [qp=goods_no] G\nclick #btn_search\n" +
+            var output = Lines("open GoodsArchiveWindow\n" + Goods + "set [qp=goods_no] G\nclick #btn_search\n" +
                 "reply goods_spec_get_bygoodsid [{`rec_id`:51,`spec_no`:`S51`,`spec_name`:`Red`}]\n" +
                 "select #goods_list>tr[rec_id=5]\n" +
                 "reply goods_log_by_goodsid [{`rec_id`:1,`operator_name`:`amy`,`message`:`created`}]\n" +
@@ -67,7 +49,7 @@ namespace Wms.Tests
         [Fact]
         public void GoodsEditSavesTheTypedNameAndTheArchiveRebindsTheRow()
         {
-            var output = Run("open GoodsArchiveWindow\n" + Goods + "click #btn_search\n" + Tea +
+            var output = Lines("open GoodsArchiveWindow\n" + Goods + "click #btn_search\n" + Tea +
                 "reply goods_brand_select_byowner [{`id`:3,`name`:`Acme`}]\n" +
                 "dblclick \"#goods_list>tr[rec_id=5] td\"\n" +
                 "set \"#goods_baseinfo [field=goods_name]\" Green Tea\n" +
@@ -87,7 +69,7 @@ namespace Wms.Tests
         [Fact]
         public void GoodsFlagManagerSavesTheEditedAndTheNewFlags()
         {
-            var output = Run("open GoodsArchiveWindow\n" +
+            var output = Lines("open GoodsArchiveWindow\n" +
                 "reply cfg_flags_get_by_class [{`rec_id`:1,`flag_name`:`Urgent`,`bg_color`:`#ff0000`,`font_color`:`#000000`,`is_builtin`:1},{`rec_id`:2,`flag_name`:`Mine`,`bg_color`:`#00ff00`,`font_color`:`#000000`,`is_builtin`:0}]\n" +
                 "click #btn_flag\nshow #flag_list\n" +
                 "check #sel_disable on\n" +
@@ -108,7 +90,7 @@ namespace Wms.Tests
         [Fact]
         public void GoodsRecycleBinRestoresAndListsWhatCouldNotBeRestored()
         {
-            var output = Run("open GoodsArchiveWindow\n" +
+            var output = Lines("open GoodsArchiveWindow\n" +
                 "reply goods_goods_query [{`rec_id`:7,`goods_no`:`G7`,`goods_name`:`Old`},{`rec_id`:8,`goods_no`:`G8`,`goods_name`:`Older`}]\n" +
                 "click #btn_deleted\nclick #btn_restore\n" +
                 "check #goods_list>tr[rec_id=7] on\ncheck #goods_list>tr[rec_id=8] on\n" +
@@ -125,7 +107,7 @@ namespace Wms.Tests
         [Fact]
         public void VariantBarcodesAreAddedEditedAndSavedForTheCheckedVariant()
         {
-            var output = Run("open GoodsSpecWindow\n" + Specs + "click #btn_search\n" +
+            var output = Lines("open GoodsSpecWindow\n" + Specs + "click #btn_search\n" +
                 "reply goods_barcode_query_byspecid [{`rec_id`:9,`barcode`:`B1`,`is_master`:1}]\n" +
                 "select #spec_list>tr[rec_id=51]\n" +
                 "click #btn_barcode_new\nset \"#goods_barcode_list>tr:last-child [field=barcode]\" B1X\n" +
@@ -145,7 +127,7 @@ namespace Wms.Tests
         [Fact]
         public void VariantRecycleBinRestoresTheCheckedVariant()
         {
-            var output = Run("open GoodsSpecWindow\n" +
+            var output = Lines("open GoodsSpecWindow\n" +
                 "reply goods_spec_query [{`rec_id`:60,`spec_no`:`S60`,`goods_name`:`Old`,`spec_name`:`X`}]\n" +
                 "click #btn_deleted\nselect #spec_list>tr[rec_id=60]\nclick #btn_restore\nshow #spec_list\nclose\nclose");
             Assert.Contains("CONFIRM 确定要恢复该单品吗？ -> yes", output);
@@ -158,7 +140,7 @@ namespace Wms.Tests
         [Fact]
         public void NewBarcodeTakesAVariantFromThePickerAndBuildsTheCode()
         {
-            var output = Run("open GoodsBarCodeWindow\nclick #btn_new_goods_barcode\nset #owner 1\n" +
+            var output = Lines("open GoodsBarCodeWindow\nclick #btn_new_goods_barcode\nset #owner 1\n" +
                 "reply goods_spec_select [{`rec_id`:51,`spec_no`:`S51`,`goods_no`:`G5`,`goods_name`:`Tea`,`spec_code`:`01`,`spec_name`:`Red`}]\n" +
                 "click #btn_add_spec\n" +
                 "reply goods_spec_get {`spec_id`:51,`spec_no`:`S51`,`goods_no`:`G5`,`goods_name`:`Tea`,`spec_code`:`01`,`spec_name`:`Red`}\n" +
@@ -179,7 +161,7 @@ namespace Wms.Tests
         [Fact]
         public void KitListEnablesTheCheckedKitsAndShowsTheirPartsAndLog()
         {
-            var output = Run("open GoodsSuiteWindow\n" + Suites + "click #btn_search\n" +
+            var output = Lines("open GoodsSuiteWindow\n" + Suites + "click #btn_search\n" +
                 "reply goods_suite_detail [{`rec_id`:1,`spec_no`:`S51`,`goods_name`:`Tea`,`num`:2}]\n" +
                 "select #suite_list>tr[rec_id=3]\n" +
                 "reply goods_log_by_specid [{`rec_id`:1,`operator_name`:`amy`,`message`:`m`}]\n" +
@@ -199,7 +181,7 @@ namespace Wms.Tests
         [Fact]
         public void KitEditorAddsPartsFromThePickerAndStagesThemBeforeTheUpdate()
         {
-            var output = Run("open GoodsSuiteWindow\n" + Suites + "click #btn_search\nselect #suite_list>tr[rec_id=3]\n" + Kit3 +
+            var output = Lines("open GoodsSuiteWindow\n" + Suites + "click #btn_search\nselect #suite_list>tr[rec_id=3]\n" + Kit3 +
                 "click #btn_chg\n" +
                 "reply goods_spec_select [{`rec_id`:51,`spec_no`:`S51`,`goods_no`:`G5`,`goods_name`:`Tea`,`spec_code`:`01`,`spec_name`:`Red`},{`rec_id`:52,`spec_no`:`S52`,`goods_no`:`G5`,`goods_name`:`Tea`,`spec_code`:`02`,`spec_name`:`Blue`}]\n" +
                 "click #btn_add_spec\n" +
@@ -303,7 +285,7 @@ namespace Wms.Tests
         [Fact]
         public void ShortageSummarySearchesWithTheTypedFilter()
         {
-            var output = Run("reply sales_trade_lack_query [{`rec_id`:1,`spec_no`:`S51`,`goods_name`:`Tea`,`lack_num`:3}]\n" +
+            var output = Lines("reply sales_trade_lack_query [{`rec_id`:1,`spec_no`:`S51`,`goods_name`:`Tea`,`lack_num`:3}]\n" +
                 "open GoodsGatherWindow\nshow #goods_gather_list\nset [qp=spec_no] S51\nclick #btn_search\nclose");
             Assert.Equal(new[] { "SERVER sales_trade_lack_query [\"\"]", "SERVER sales_trade_lack_query [\"07-spec_no:0003-S51\"]" }, output.Where(l => l.StartsWith("SERVER")));
             Assert.Contains("<td field=\"lack_num\">3</td>", HostFixture.Screen(output, "<table"));
@@ -336,7 +318,7 @@ namespace Wms.Tests
         [Fact]
         public void ArchiveActionsWithoutACheckedRowOnlyWarn()
         {
-            var output = Run("open GoodsArchiveWindow\n" + Goods + "click #btn_search\n" +
+            var output = Lines("open GoodsArchiveWindow\n" + Goods + "click #btn_search\n" +
                 "click #btn_chg_goods\nclick #btn_del_goods\nmenu \"#mnu_chg_flag > li\"\nclose");
             Assert.Contains(output, l => l.EndsWith(": 选择货品无效，请重新选择!"));
             Assert.Equal(2, output.Count(l => l.EndsWith(": 请选择货品")));
@@ -347,7 +329,7 @@ namespace Wms.Tests
         [Fact]
         public void ArchiveDeleteAsksFirstThenRemovesOnlyTheCheckedRows()
         {
-            var output = Run("open GoodsArchiveWindow\n" + Goods + "click #btn_search\nselect #goods_list>tr[rec_id=5]\n" +
+            var output = Lines("open GoodsArchiveWindow\n" + Goods + "click #btn_search\nselect #goods_list>tr[rec_id=5]\n" +
                 "no\nclick #btn_del_goods\nmenu #mnu_delete\nshow #goods_list\nclose");
             Assert.Equal(2, output.Count(l => l.StartsWith("CONFIRM 确定删除所选货品吗？")));
             Assert.Single(output, l => l == "SERVER sys_import_tmp [\"[5]\"]");
@@ -362,7 +344,7 @@ namespace Wms.Tests
         [Fact]
         public void ArchiveFlagChangeStagesTheCheckedGoodsAndRebindsThem()
         {
-            var output = Run("open GoodsArchiveWindow\n" + Goods + "click #btn_search\nselect #goods_list>tr[rec_id=5]\n" +
+            var output = Lines("open GoodsArchiveWindow\n" + Goods + "click #btn_search\nselect #goods_list>tr[rec_id=5]\n" +
                 "no\nmenu \"#mnu_chg_flag > li\"\n" +
                 "reply goods_goods_cur_select [{`goods_id`:5,`goods_no`:`G5`,`goods_name`:`Tea!`,`flag_id`:0}]\n" +
                 "menu \"#mnu_chg_flag > li\"\nshow #goods_list\nclose");
@@ -377,7 +359,7 @@ namespace Wms.Tests
         [Fact]
         public void NewGoodsNeedsAVariantAndADeletedDuplicateIsSavedOnlyWhenConfirmed()
         {
-            var output = Run("open GoodsEditWindow {`goods_id`:0,`type`:0}\nclick #btn_save\n" +
+            var output = Lines("open GoodsEditWindow {`goods_id`:0,`type`:0}\nclick #btn_save\n" +
                 "click #btn_spec_new\nset \"#goods_spec_list>tr:last-child [field=spec_no]\" S1\n" +
                 "set \"#goods_baseinfo [field=goods_no]\" G1\n" +
                 "reply goods_goods_insert {`dup_no`:`G1`}\nno\nclick #btn_save\n" +
@@ -399,7 +381,7 @@ namespace Wms.Tests
         [Fact]
         public void GoodsEditStagesDeletionsFirstAndMapsKeyErrors()
         {
-            var output = Run(Tea + "open GoodsEditWindow {`goods_id`:5,`type`:0}\n" +
+            var output = Lines(Tea + "open GoodsEditWindow {`goods_id`:5,`type`:0}\n" +
                 "click #btn_spec_del\nselect #goods_spec_list>tr[rec_id=51]\nclick #btn_spec_del\n" +
                 "click #btn_spec_new\nselect \"#goods_spec_list>tr:last-child\"\nclick #btn_spec_del\n" +
                 "click #btn_spec_new\nset \"#goods_spec_list>tr:last-child [field=spec_no]\" S53\n" +
@@ -420,7 +402,7 @@ namespace Wms.Tests
         [Fact]
         public void TheLastVariantOfAGoodsCannotBeDeleted()
         {
-            var output = Run("reply goods_goods_get {`goods_id`:5,`owner_id`:1,`goods_no`:`G5`,`goods_name`:`Tea`,`brand_id`:0}\n" +
+            var output = Lines("reply goods_goods_get {`goods_id`:5,`owner_id`:1,`goods_no`:`G5`,`goods_name`:`Tea`,`brand_id`:0}\n" +
                 "reply goods_spec_get_bygoodsid [{`rec_id`:51,`spec_no`:`S51`,`spec_name`:`Red`}]\n" +
                 "open GoodsEditWindow {`goods_id`:5,`type`:0}\nselect #goods_spec_list>tr[rec_id=51]\nclick #btn_spec_del\nshow #goods_spec_list\nclose");
             Assert.Contains(output, l => l.EndsWith(": 货品至少要有一个规格"));
@@ -431,7 +413,7 @@ namespace Wms.Tests
         [Fact]
         public void GoodsOpenedReadOnlyKeepsItsVariantsClosed()
         {
-            var output = Run(Tea + "open GoodsEditWindow {`goods_id`:5,`type`:1}\n" +
+            var output = Lines(Tea + "open GoodsEditWindow {`goods_id`:5,`type`:1}\n" +
                 "select #goods_spec_list>tr[rec_id=51]\nclick #btn_spec_chg\nshow #goods_spec_list\nshow #btn_click\nclose");
             Assert.DoesNotContain("edit=", HostFixture.Screen(output, "<table id=\"goods_spec_list\""));
             Assert.Contains("style=\"display: none\"", HostFixture.Screen(output, "<div id=\"btn_click\""));
@@ -441,7 +423,7 @@ namespace Wms.Tests
         public void FlagManagerClosesWithoutWritingWhenNothingChangedAndNamesADuplicate()
         {
             var flags = "reply cfg_flags_get_by_class [{`rec_id`:2,`flag_name`:`Mine`,`bg_color`:`#00ff00`,`font_color`:`#000000`,`is_builtin`:0}]\n";
-            var output = Run(flags + "open FlagWindow 3\nclick #btn_save\n" + flags + "open FlagWindow 3\n" +
+            var output = Lines(flags + "open FlagWindow 3\nclick #btn_save\n" + flags + "open FlagWindow 3\n" +
                 "set \"#flag_list>tr[rec_id=2] [field=flag_name]\" Other\n" +
                 "reply cfg_flags_update {`error`:101,`message`:`Duplicate entry 'Other' for key 'UK_cfg_flags'`}\n" +
                 "click #btn_save\nclose");
@@ -454,7 +436,7 @@ namespace Wms.Tests
         [Fact]
         public void VariantDeleteKeepsTheVariantsThatFailedAndListsWhy()
         {
-            var output = Run("open GoodsSpecWindow\n" + Specs + "click #btn_search\n" +
+            var output = Lines("open GoodsSpecWindow\n" + Specs + "click #btn_search\n" +
                 "check #spec_list>tr[rec_id=51] on\ncheck #spec_list>tr[rec_id=52] on\ncheck #spec_list>tr[rec_id=53] on\n" +
                 "reply goods_spec_delete [{`rec_id`:52,`spec_no`:`S52`,`error`:`has stock`},{`rec_id`:52,`spec_no`:`S52`,`error`:`in order`}]\n" +
                 "click #btn_del_spec\nshow #error_list\nclose\nshow #spec_list\nclose");
@@ -469,7 +451,7 @@ namespace Wms.Tests
         [Fact]
         public void VariantBarcodeRulesUnsavedRowsStayLocalAndDuplicatesAreNamed()
         {
-            var output = Run("open GoodsSpecWindow\nclick #btn_barcode_new\n" + Specs + "click #btn_search\n" +
+            var output = Lines("open GoodsSpecWindow\nclick #btn_barcode_new\n" + Specs + "click #btn_search\n" +
                 "reply goods_barcode_query_byspecid [{`rec_id`:9,`barcode`:`B1`,`is_master`:1}]\n" +
                 "select #spec_list>tr[rec_id=51]\n" +
                 "click #btn_barcode_new\nselect \"#goods_barcode_list>tr:last-child\"\nmenu #mnu_made_master\nmenu #mnu_del\n" +
@@ -496,7 +478,7 @@ namespace Wms.Tests
         [Fact]
         public void VariantRestoreAsksFirstAndKeepsTheRowWhenTheCodeIsTaken()
         {
-            var output = Run("reply goods_spec_query [{`rec_id`:60,`spec_no`:`S60`,`goods_name`:`Old`,`spec_name`:`X`}]\n" +
+            var output = Lines("reply goods_spec_query [{`rec_id`:60,`spec_no`:`S60`,`goods_name`:`Old`,`spec_name`:`X`}]\n" +
                 "open GoodsSpecDeletedWindow\nclick #btn_restore\nselect #spec_list>tr[rec_id=60]\nno\nclick #btn_restore\n" +
                 "reply goods_spec_restore {`error`:101,`message`:`Duplicate entry 'S60' for key 'UX_goods_spec_no'`}\n" +
                 "click #btn_restore\nshow #spec_list\nclose");
@@ -510,7 +492,7 @@ namespace Wms.Tests
         public void BarcodeEditRulesUnchangedClosesAndDuplicatesAreNamed()
         {
             var nine = "reply goods_barcode_get_by_recid {`rec_id`:9,`spec_id`:51,`owner_id`:1,`barcode`:`B1`,`spec_no`:`S51`,`goods_no`:`G5`}\n";
-            var output = Run(Barcodes + "open GoodsBarCodeWindow\nclick #btn_new_goods_barcode\nclick #btn_save\nclose\n" +
+            var output = Lines(Barcodes + "open GoodsBarCodeWindow\nclick #btn_new_goods_barcode\nclick #btn_save\nclose\n" +
                 "select #goods_barcode_info>tr[rec_id=9]\n" + nine + "click #btn_chg_goods_barcode\nclick #btn_save\n" +
                 nine + "click #btn_chg_goods_barcode\nset \"#goods_barcode_detail_info [field=barcode]\" B2\n" +
                 "reply goods_barcode_update {`error`:101,`message`:`Duplicate entry 'B2' for key 'UK_goods_barcode_owner_id'`}\n" +
@@ -526,7 +508,7 @@ namespace Wms.Tests
         [Fact]
         public void DeletingSeveralBarcodesNeedsTheBatchPassword()
         {
-            var output = Run(Barcodes + "open GoodsBarCodeWindow\n" +
+            var output = Lines(Barcodes + "open GoodsBarCodeWindow\n" +
                 "check #goods_barcode_info>tr[rec_id=9] on\ncheck #goods_barcode_info>tr[rec_id=10] on\n" +
                 "click #btn_del_goods_barcode\nset #content1 guess\nreply sys_setting_get {`value`:`pw`}\nclick #btn_ok\n" +
                 "click #btn_del_goods_barcode\nclose\n" +
@@ -541,7 +523,7 @@ namespace Wms.Tests
         [Fact]
         public void KitActionsConfirmAndListTheKitsThatFailed()
         {
-            var output = Run("open GoodsSuiteWindow\n" + Suites + "click #btn_search\nclick #btn_del\n" +
+            var output = Lines("open GoodsSuiteWindow\n" + Suites + "click #btn_search\nclick #btn_del\n" +
                 "check #suite_list>tr[rec_id=3] on\ncheck #suite_list>tr[rec_id=4] on\n" +
                 "reply goods_suite_disabled [{`suite_id`:4,`spec_no`:`K4`,`error`:`in use`}]\n" +
                 "reply goods_suite_cur_select [{`suite_id`:3,`spec_no`:`K3`,`goods_name`:`Kit`},{`suite_id`:4,`spec_no`:`K4`,`goods_name`:`Kit4`}]\n" +
@@ -560,7 +542,7 @@ namespace Wms.Tests
         public void KitEditorNeedsABaseItemAndANewOwnerDropsTheParts()
         {
             var picked = "reply goods_spec_select [{`rec_id`:66,`spec_no`:`K6`}]\n";
-            var output = Run(Kit3 + "open GoodsSuiteEditWindow 3\n" +
+            var output = Lines(Kit3 + "open GoodsSuiteEditWindow 3\n" +
                 "reply goods_spec_select [{`rec_id`:52,`spec_no`:`S52`}]\nclick #btn_add_spec\ndblclick \"#goods_list>tr[rec_id=52] td\"\n" +
                 "reply goods_spec_get_info {`spec_no`:`S52`,`goods_name`:`Tea`,`spec_name`:`Blue`}\nclick #btn_save\n" +
                 picked + "click #btn_sel_spec\n" +
@@ -583,7 +565,7 @@ namespace Wms.Tests
         [Fact]
         public void VariantPickerAsksBeforeClearingAndWillNotReturnAnEmptyList()
         {
-            var output = Run("reply goods_spec_select [{`rec_id`:51,`spec_no`:`S51`},{`rec_id`:52,`spec_no`:`S52`}]\n" +
+            var output = Lines("reply goods_spec_select [{`rec_id`:51,`spec_no`:`S51`},{`rec_id`:52,`spec_no`:`S52`}]\n" +
                 "open GoodsSpecSelectWindow {}\nclick #btn_save\n" +
                 "check \"#goods_list>tr[rec_id=51]\" on\ncheck \"#goods_list>tr[rec_id=52]\" on\nmenu #mnu_select\n" +
                 "no\nclick #btn_clear\nselect \"#spec_select_list>tr[rec_id=52]\"\nclick #btn_delete\nshow #spec_select_list\n" +

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -14,19 +15,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class GoodsStorageTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
-        static string[] Run(params string[] lines)
-        {
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-        }
-
-
-
-        static void Clean(string[] output)
-        {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
-        }
-
         // In the single-choice goods picker, a double click on the goods picks it.
         static string PickSpec(int specId)
         {
@@ -41,7 +29,7 @@ namespace Wms.Tests
         [Fact]
         public void BoxCodeListShowsTheLogAndMakesANewBoxCodeForTheChosenOwner()
         {
-            var output = Run("reply goods_boxcode_query [{`rec_id`:3,`boxcode_no`:`BX3`,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:6}]",
+            var output = Lines("reply goods_boxcode_query [{`rec_id`:3,`boxcode_no`:`BX3`,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:6}]",
                 "open GoodsBoxCodeWindow",
                 "reply goods_boxcode_log_search [{`rec_id`:1,`operator_name`:`amy`,`message`:`created`}]",
                 "select #goods_boxcode_info > tr[rec_id=3]",
@@ -71,7 +59,7 @@ namespace Wms.Tests
         [Fact]
         public void BoxCodeNewNeedsAnOwnerAndTheDialogChecksGoodsQuantityAndCode()
         {
-            var output = Run("open GoodsBoxCodeWindow", "click #btn_new_goods_boxcode",
+            var output = Lines("open GoodsBoxCodeWindow", "click #btn_new_goods_boxcode",
                 "set [qp=owner_id] 2", "click #btn_new_goods_boxcode",
                 "click #btn_add",
                 SpecRows, "reply goods_spec_get_by_spec_id {`spec_id`:7,`spec_no`:`S7`,`owner_id`:2,`goods_no`:`G7`,`goods_name`:`Cup`,`unit_ratio`:0}",
@@ -90,7 +78,7 @@ namespace Wms.Tests
         [Fact]
         public void BoxCodeEditSavesTheNewQuantityAndReloadsThatRow()
         {
-            var output = Run(Box3, "open GoodsBoxCodeWindow", "click #btn_chg_goods_boxcode",
+            var output = Lines(Box3, "open GoodsBoxCodeWindow", "click #btn_chg_goods_boxcode",
                 Box3Get, "dblclick #goods_boxcode_info > tr[rec_id=3]",
                 "show #owner", "set [field=num] 24",
                 "reply goods_boxcode_get_by_recid {`rec_id`:3,`spec_id`:7,`boxcode_no`:`BX3`,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:24}",
@@ -109,7 +97,7 @@ namespace Wms.Tests
         [Fact]
         public void BoxCodeEditRefusesZeroAndSkipsTheServerWhenTheQuantityIsUnchanged()
         {
-            var output = Run(Box3, "open GoodsBoxCodeWindow", "select #goods_boxcode_info > tr[rec_id=3]",
+            var output = Lines(Box3, "open GoodsBoxCodeWindow", "select #goods_boxcode_info > tr[rec_id=3]",
                 Box3Get, "click #btn_chg_goods_boxcode",
                 "set [field=num] 0", "click #btn_save", "set [field=num] 12", "click #btn_save", "close");
             Clean(output);
@@ -124,7 +112,7 @@ namespace Wms.Tests
         public void BoxCodeDialogKeepsTheSpecPickedInIt()
         {
             // Opened for a new box code (no record id): the save needs the spec picked here.
-            var output = Run("open GoodsBoxCodeNewWindow 0", "click #btn_save",
+            var output = Lines("open GoodsBoxCodeNewWindow 0", "click #btn_save",
                 SpecRows, "reply goods_spec_get {`spec_id`:8,`spec_no`:`S8`,`goods_name`:`Pan`}",
                 "click #btn_add_spec", PickSpec(8), "set [field=num] 6", "click #btn_save");
             Clean(output);
@@ -162,7 +150,7 @@ namespace Wms.Tests
         [Fact]
         public void MultiGoodsBoxCodeMergesRepeatedGoodsAndSavesDetailsBeforeTheHeader()
         {
-            var output = Run("open GoodsBoxCodeMoreGoodsAddWindow {`type`:0}", "set #owner_id 2",
+            var output = Lines("open GoodsBoxCodeMoreGoodsAddWindow {`type`:0}", "set #owner_id 2",
                 SpecRows, "click #btn_add_spec", "dblclick #goods_list > tr[rec_id=7]",
                 "reply goods_spec_get_by_spec_id {`spec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`}", "click #btn_save",
                 SpecRows, "click #btn_add_spec", "dblclick #goods_list > tr[rec_id=7]", "dblclick #goods_list > tr[rec_id=7]", "click #btn_save",
@@ -187,7 +175,7 @@ namespace Wms.Tests
         [Fact]
         public void MultiGoodsBoxCodeEditSendsDeletedRowsFirstAndShowsTheServersRefusal()
         {
-            var output = Run("reply goods_boxcode_more_goods_get {`boxcode_id`:11,`owner_id`:2,`boxcode_no`:`XM2`}",
+            var output = Lines("reply goods_boxcode_more_goods_get {`boxcode_id`:11,`owner_id`:2,`boxcode_no`:`XM2`}",
                 "reply goods_boxcode_detail_get [{`rec_id`:21,`spec_id`:7,`spec_no`:`S7`,`num`:3},{`rec_id`:22,`spec_id`:8,`spec_no`:`S8`,`num`:1}]",
                 "open GoodsBoxCodeMoreGoodsAddWindow {`type`:1,`boxcode_id`:11}",
                 "click #btn_delete", "select #goods_list > tr[rec_id=22]", "no", "click #btn_delete", "click #btn_delete",
@@ -209,7 +197,7 @@ namespace Wms.Tests
         [Fact]
         public void MultiGoodsBoxCodeChecksWeightsAndWholeNumbersBeforeSaving()
         {
-            var output = Run("reply sys_setting_get {`value`:`1`}", "reply sys_setting_get {`value`:`1`}", "reply sys_setting_get {`value`:`10`}",
+            var output = Lines("reply sys_setting_get {`value`:`1`}", "reply sys_setting_get {`value`:`1`}", "reply sys_setting_get {`value`:`10`}",
                 "open GoodsBoxCodeMoreGoodsAddWindow {`type`:0}", "set #owner_id 2", "set [field=boxcode_no] XM1",
                 SpecRows, "reply goods_spec_get_by_spec_id {`spec_id`:7,`spec_no`:`S7`}", "reply goods_spec_get_by_spec_id {`spec_id`:8,`spec_no`:`S8`}",
                 "click #btn_add_spec", "dblclick #goods_list > tr[rec_id=7]", "dblclick #goods_list > tr[rec_id=8]", "click #btn_save",
@@ -230,7 +218,7 @@ namespace Wms.Tests
         [Fact]
         public void CapacityListAddsEditsAndDeletesCapacities()
         {
-            var output = Run(Capacities, "open GoodsCapacityMgrWindow",
+            var output = Lines(Capacities, "open GoodsCapacityMgrWindow",
                 "click #btn_add_goods_capacity", SpecRows, Spec7, "click #btn_sel_spec", PickSpec(7),
                 "set #warehouse_list 1", "set [field=salver_capacity] 30", "reply cfg_owner_warehouse_get {`rec_id`:1}",
                 Capacities, "click #btn_save",
@@ -255,7 +243,7 @@ namespace Wms.Tests
         [Fact]
         public void CapacityEditChecksItsFieldsTheOwnersWarehouseAndDuplicates()
         {
-            var output = Run("open GoodsCapacityMgrWindow", "click #btn_delete_goods_capacity", "click #btn_chg_goods_capacity",
+            var output = Lines("open GoodsCapacityMgrWindow", "click #btn_delete_goods_capacity", "click #btn_chg_goods_capacity",
                 "click #btn_add_goods_capacity", "click #btn_save",
                 SpecRows, Spec7, "click #btn_sel_spec", PickSpec(7), "click #btn_save",
                 "set #warehouse_list 1", "click #btn_save",
@@ -278,7 +266,7 @@ namespace Wms.Tests
         [Fact]
         public void MappingEditPicksAVirtualGoodsOfTheVirtualOwnerAndRebindsTheRow()
         {
-            var output = Run(Mappings, "open GoodsMappingWindow",
+            var output = Lines(Mappings, "open GoodsMappingWindow",
                 "reply goods_mapping_log [{`rec_id`:1,`message`:`mapped`}]", "select #goods_list > tr[rec_id=7]",
                 Mapping7, "reply sys_virtual_owner_by_owner_id [{`owner_id`:5,`owner_name`:`Virtual`}]", "menu #mnu_modify",
                 "set #virtual_owner 5",
@@ -299,7 +287,7 @@ namespace Wms.Tests
         [Fact]
         public void MappingIsRefusedForUpdatingOwnersAndNeedsAnUnusedVirtualGoods()
         {
-            var output = Run(Mappings, "open GoodsMappingWindow", "click #btn_chg_goods",
+            var output = Lines(Mappings, "open GoodsMappingWindow", "click #btn_chg_goods",
                 "reply goods_mapping_log []", "select #goods_list > tr[rec_id=8]", "click #btn_chg_goods",
                 "reply goods_mapping_log []", "select #goods_list > tr[rec_id=7]",
                 Mapping7, "click #btn_chg_goods", "click #btn_save",
@@ -319,7 +307,7 @@ namespace Wms.Tests
         [Fact]
         public void AlarmStockAddsAGoodsForAPositionTypeAndEditsAnother()
         {
-            var output = Run("reply cfg_goods_alarm_stock_query [{`rec_id`:4,`spec_no`:`S1`,`alarm_stock`:5,`max_stock`:50}]",
+            var output = Lines("reply cfg_goods_alarm_stock_query [{`rec_id`:4,`spec_no`:`S1`,`alarm_stock`:5,`max_stock`:50}]",
                 "open GoodsAlarmStockWindow",
                 "reply cfg_warehouse_position_type [{`flag_id`:1,`flag_name`:`Pick`},{`flag_id`:2,`flag_name`:`Store`}]",
                 "click #btn_add_goods_alarm_stock", SpecRows, Spec7, "click #btn_sel_spec", PickSpec(7),
@@ -341,7 +329,7 @@ namespace Wms.Tests
         [Fact]
         public void AlarmStockNeedsValidNonZeroNumbersWithinTheMaximumAndOneEntryPerType()
         {
-            var output = Run("reply cfg_goods_alarm_stock_get {`spec_id`:3,`spec_no`:`S1`,`position_type`:1,`alarm_stock`:5,`max_stock`:50}",
+            var output = Lines("reply cfg_goods_alarm_stock_get {`spec_id`:3,`spec_no`:`S1`,`position_type`:1,`alarm_stock`:5,`max_stock`:50}",
                 "open GoodsAlarmStockDetailWindow 4",
                 "set [field=max_stock] abc", "click #btn_save",
                 "set [field=max_stock] 50", "set [field=alarm_stock] 0", "click #btn_save",
@@ -360,7 +348,7 @@ namespace Wms.Tests
         [Fact]
         public void NoAlarmStockListSearchesWithTheFilterBar()
         {
-            var output = Run("open GoodsNoAlarmStockWindow", "set [qp=owner_id] 2", "set [qp=spec_no] S1",
+            var output = Lines("open GoodsNoAlarmStockWindow", "set [qp=owner_id] 2", "set [qp=spec_no] S1",
                 "reply cfg_goods_no_alarm_stock_query [{`rec_id`:7,`spec_no`:`S1`,`goods_name`:`Cup`}]", "click #btn_search",
                 "show #goods_no_alarm_stock_list", "close");
             Clean(output);
@@ -375,7 +363,7 @@ namespace Wms.Tests
         [Fact]
         public void GoodsPositionAddsAGoodsToAPickedPositionAndDeletesWithReasons()
         {
-            var output = Run(Positions, "open GoodsPositionWindow",
+            var output = Lines(Positions, "open GoodsPositionWindow",
                 "click #btn_add_goods_position", SpecRows, Spec7, "click #btn_sel_spec", PickSpec(7),
                 "reply cfg_warehouse_position_select [{`rec_id`:12,`position_no`:`B-1`}]",
                 "reply cfg_warehouse_position_get {`position_id`:12,`position_no`:`B-1`,`warehouse_id`:1,`zone_id`:3,`zone_type`:1}",
@@ -398,7 +386,7 @@ namespace Wms.Tests
         [Fact]
         public void GoodsPositionWithStockIsNotEditedAndAPickPositionHoldsOneGoods()
         {
-            var output = Run(Positions, "open GoodsPositionWindow", "click #btn_delete_goods_position", "click #btn_chg_goods_position",
+            var output = Lines(Positions, "open GoodsPositionWindow", "click #btn_delete_goods_position", "click #btn_chg_goods_position",
                 "select #goods_position_list > tr[rec_id=4]", "reply stock_spec_position_get_stock_num {`stock_num`:-2}", "click #btn_chg_goods_position",
                 "select #goods_position_list > tr[rec_id=5]",
                 "reply cfg_goods_position_get {`spec_id`:7,`spec_no`:`S2`,`position_id`:11,`position_no`:`A-2`,`type`:2}",
@@ -418,7 +406,7 @@ namespace Wms.Tests
         [Fact]
         public void GoodsPositionDetailNeedsTheGoodsAndThePosition()
         {
-            var output = Run("open GoodsPositionDetailWindow", "click #btn_save",
+            var output = Lines("open GoodsPositionDetailWindow", "click #btn_save",
                 SpecRows, Spec7, "click #btn_sel_spec", PickSpec(7), "click #btn_save", "close");
             Clean(output);
             var alerts = output.Where(l => l.StartsWith("ALERT")).Select(l => l.Substring(l.IndexOf(": ") + 2)).ToArray();
@@ -433,7 +421,7 @@ namespace Wms.Tests
         [Fact]
         public void PositionTypesAddANewTypeAsAFlagOfItsClass()
         {
-            var output = Run(Types, "open GoodsPositionTypeWindow",
+            var output = Lines(Types, "open GoodsPositionTypeWindow",
                 "reply cfg_warehouse_position_type [{`rec_id`:1,`position_type`:`Pick`,`is_disabled`:0},{`rec_id`:2,`position_type`:`Old`,`is_disabled`:1}]",
                 "click #sel_disable", "show #position_type",
                 "click #btn_new", "click #btn_new", "set \"#position_type > tr:nth-child(4) [field=position_type]\" Store",
@@ -450,7 +438,7 @@ namespace Wms.Tests
         [Fact]
         public void PositionTypesInUseAreNotDisabledAndUnchangedTypesCloseWithoutWriting()
         {
-            var output = Run(Types, "open GoodsPositionTypeWindow", "click #btn_save",
+            var output = Lines(Types, "open GoodsPositionTypeWindow", "click #btn_save",
                 Types, "open GoodsPositionTypeWindow",
                 "set \"#position_type > tr[rec_id=1] > [field=is_disabled]\" 1",
                 "reply cfg_position_type_disabled {`disabled`:3}", "click #btn_save",
@@ -471,7 +459,7 @@ namespace Wms.Tests
         [Fact]
         public void GoodsWithoutPickPositionOpenAnAdjustmentForTheCheckedGoods()
         {
-            var output = Run("open goodsNotBindPickPositionWindow", "set [qp=owner_id] 2", "set [qp=warehouse_id] 1",
+            var output = Lines("open goodsNotBindPickPositionWindow", "set [qp=owner_id] 2", "set [qp=warehouse_id] 1",
                 Unbound, "click #btn_search", "select #goods_list > tr[rec_id=7]", "menu #mnu_add_adjust", "close", "close");
             Clean(output);
             Assert.Contains("SERVER goods_spec_not_bind_pick_positon_query [\"08-owner_id:0001-2;12-warehouse_id:0001-1\"]", output);
@@ -483,7 +471,7 @@ namespace Wms.Tests
         [Fact]
         public void AdjustmentNeedsOneWarehouseAsSearchedAndTheOwnersGoodsWithStock()
         {
-            var output = Run("open goodsNotBindPickPositionWindow", "set [qp=owner_id] 2", "menu #mnu_add_adjust",
+            var output = Lines("open goodsNotBindPickPositionWindow", "set [qp=owner_id] 2", "menu #mnu_add_adjust",
                 "set [qp=warehouse_id] 1,3", "menu #mnu_add_adjust",
                 "set [qp=warehouse_id] 1", "menu #mnu_add_adjust",
                 Unbound, "click #btn_search",
@@ -499,7 +487,7 @@ namespace Wms.Tests
         [Fact]
         public void QualityCheckShowsEachGoodsOfTheScannedBarcodeOnce()
         {
-            var output = Run("open GoodsQualityCheckWindow", "set #zalnoza_ownerid 2", "set #barcode 690",
+            var output = Lines("open GoodsQualityCheckWindow", "set #zalnoza_ownerid 2", "set #barcode 690",
                 "reply goods_barcode_get_by_barcode [{`spec_id`:7,`spec_no`:`S7`,`spec_name`:`Red`,`goods_name`:`Cup`,`img_url`:`a.jpg`},{`spec_id`:7,`spec_no`:`S7`,`spec_name`:`Red`,`goods_name`:`Cup`,`img_url`:`a.jpg`},{`spec_id`:8,`spec_no`:`S8`,`spec_name`:`Blue`,`goods_name`:`Pan`,`img_url`:``}]",
                 "click #btn_confirm", "show #panel", "show #barcode", "close");
             Clean(output);
@@ -512,7 +500,7 @@ namespace Wms.Tests
         [Fact]
         public void QualityCheckNeedsOwnerAndBarcodeAndSaysWhenNoGoodsHasIt()
         {
-            var output = Run("open GoodsQualityCheckWindow", "click #btn_confirm", "set #zalnoza_ownerid 2", "click #btn_confirm",
+            var output = Lines("open GoodsQualityCheckWindow", "click #btn_confirm", "set #zalnoza_ownerid 2", "click #btn_confirm",
                 "set #barcode 000", "click #btn_confirm", "show #txt_error", "show #panel", "close");
             Clean(output);
             Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择货主", "ALERT 仓储管理系统: 请扫描条码" }, output.Where(l => l.StartsWith("ALERT")));
@@ -527,7 +515,7 @@ namespace Wms.Tests
         [Fact]
         public void PalletTabsFollowTheCheckedPalletAndDeleteRemovesIt()
         {
-            var output = Run(Pallets, "open GoodsSalverWindow",
+            var output = Lines(Pallets, "open GoodsSalverWindow",
                 "reply goods_boxcode_by_salver [{`rec_id`:1,`boxcode_no`:`B1`}]", "select #goods_salver_list > tr[rec_id=3]",
                 "reply goods_salver_detail_list_query [{`rec_id`:1,`spec_no`:`S1`,`num`:4}]", "select \"#bottom_tabs .strip > [panel=goods_salver_detail]\"",
                 "select \"#bottom_tabs .strip > [panel=boxcode_list]\"",
@@ -545,7 +533,7 @@ namespace Wms.Tests
         [Fact]
         public void PalletDeleteAsksFirstAndListsThePalletsThatStay()
         {
-            var output = Run(Pallets, "open GoodsSalverWindow", "click #btn_delete",
+            var output = Lines(Pallets, "open GoodsSalverWindow", "click #btn_delete",
                 "reply goods_boxcode_by_salver []", "select #goods_salver_list > tr[rec_id=3]", "no", "click #btn_delete",
                 "reply goods_salver_delete [{`rec_id`:3,`salver_code`:`T3`,`error`:`in stock`}]", "click #btn_delete",
                 "show #error_list", "close", "show #goods_salver_list", "close");
@@ -567,7 +555,7 @@ namespace Wms.Tests
         [Fact]
         public void WeighingSavesTheTypedWeightWhenTheSameBarcodeIsScannedAgain()
         {
-            var output = Run("open GoodsWeightingWindow", "set #owner_id 2", "set #edt_barcode 690", Scan, Spec7Weigh, "click #btn_input_barcode",
+            var output = Lines("open GoodsWeightingWindow", "set #owner_id 2", "set #edt_barcode 690", Scan, Spec7Weigh, "click #btn_input_barcode",
                 "show [field=spec_no]", "set #weight_type 1", "set #edt_weight 1.25", "set #edt_barcode 690", "click #btn_input_barcode",
                 "show [field=spec_no]", "show #edt_weight", "show #txt_error", "close");
             Clean(output);
@@ -583,7 +571,7 @@ namespace Wms.Tests
         [Fact]
         public void WeighingRefusesAnEmptyWeightOrGoodsAndShowsTheServersError()
         {
-            var output = Run("open GoodsWeightingWindow", "show #txt_error",
+            var output = Lines("open GoodsWeightingWindow", "show #txt_error",
                 "set #edt_barcode 999", "click #btn_input_barcode", "show #txt_error",
                 "set #edt_weight 2", "click #btn_save",
                 "set #edt_barcode 690", Scan, Spec7Weigh, "click #btn_input_barcode",
@@ -604,7 +592,7 @@ namespace Wms.Tests
         [Fact]
         public void ScaleSettingsNeedAPortAndABaudRateAndAreKeptLocally()
         {
-            var output = Run("open GoodsWeightingWindow", "click #btn_set_electronic",
+            var output = Lines("open GoodsWeightingWindow", "click #btn_set_electronic",
                 "click #btn_save", "set #com_port 2", "set #bandrate", "click #btn_save",
                 "set #device_type 0", "show #bandrate", "click #btn_save",
                 "click #btn_set_electronic", "show #com_port", "close", "close");

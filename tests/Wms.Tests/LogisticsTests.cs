@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -10,21 +11,10 @@ namespace Wms.Tests
     [Collection("host")]
     public class LogisticsTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
-        static string[] Run(params string[] lines)
-        {
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-        }
-
-        static void Clean(string[] output)
-        {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
-        }
-
         [Fact]
         public void ManageListMovesAPriorityUpShowsFreeNumbersAndSaves()
         {
-            var output = Run("reply cfg_logistics_query [{`rec_id`:1,`logistics_name`:`SF`,`priority`:1},{`rec_id`:2,`logistics_name`:`YTO`,`priority`:2},{`rec_id`:3,`logistics_name`:`ZTO`,`priority`:3}]",
+            var output = Lines("reply cfg_logistics_query [{`rec_id`:1,`logistics_name`:`SF`,`priority`:1},{`rec_id`:2,`logistics_name`:`YTO`,`priority`:2},{`rec_id`:3,`logistics_name`:`ZTO`,`priority`:3}]",
                 "open LogisticsManageWindow",
                 "select #logistics_list > tr[rec_id=3]",
                 "click #btn_moveup",
@@ -43,7 +33,7 @@ namespace Wms.Tests
         [Fact]
         public void AuthorizationsAreAddedEditedUniqueByNumberAndDisabled()
         {
-            var output = Run("open LogisticsAuthMgrWindow",
+            var output = Lines("open LogisticsAuthMgrWindow",
                 "click #btn_add",
                 "set [field=authorize_no] A5",
                 "set [field=shop_name] Shop5",
@@ -71,7 +61,7 @@ namespace Wms.Tests
         [Fact]
         public void CarrierAuthorizationShowsTheInsuredBlockForFixedInsurance()
         {
-            var output = Run("open LogisticAuthorizeWindow {`logistics_type`:9,`bill_type`:0,`authorize_info`:`{\\`customer_code\\`:\\`C1\\`,\\`insures_type\\`:2}`,`logistics_id`:3}",
+            var output = Lines("open LogisticAuthorizeWindow {`logistics_type`:9,`bill_type`:0,`authorize_info`:`{\\`customer_code\\`:\\`C1\\`,\\`insures_type\\`:2}`,`logistics_id`:3}",
                 "show #info_11",
                 "set [field=customer_pwd] pw",
                 "set [field=insures_type] 1",
@@ -89,7 +79,7 @@ namespace Wms.Tests
         [Fact]
         public void MatchByWarehouseAddsAFeeAndCopiesBetweenWarehouses()
         {
-            var output = Run("reply sys_setting_get {`value`:`1`}",
+            var output = Lines("reply sys_setting_get {`value`:`1`}",
                 "open LogisticsMatchWindow",
                 "set #warehouse_list 2",
                 "select #region_tree > option[value=0]",
@@ -130,7 +120,7 @@ namespace Wms.Tests
         [Fact]
         public void SettingListEditsACarrier()
         {
-            var output = Run("reply dict_logistics_list [{`rec_id`:3,`logistics_name`:`SF`,`logistics_code`:`SF`}]",
+            var output = Lines("reply dict_logistics_list [{`rec_id`:3,`logistics_name`:`SF`,`logistics_code`:`SF`}]",
                 "open LogisticsSettingWindow",
                 "reply dict_logistics_get {`rec_id`:3,`logistics_name`:`SF`,`logistics_code`:`SF`,`query_url`:``}",
                 "dblclick #logistics_list > tr[rec_id=3]",
@@ -145,7 +135,7 @@ namespace Wms.Tests
         [Fact]
         public void OwnerLogisticsChangesAPolicyAndSaves()
         {
-            var output = Run("reply owner_logistics_query [{`rec_id`:7,`warehouse_name`:`W1`,`owner_name`:`O2`,`warehouse_id`:1,`owner_id`:2,`weight_type_value`:1}]",
+            var output = Lines("reply owner_logistics_query [{`rec_id`:7,`warehouse_name`:`W1`,`owner_name`:`O2`,`warehouse_id`:1,`owner_id`:2,`weight_type_value`:1}]",
                 "reply owner_logistics_policy_query [{`rec_id`:11,`policy_name`:`P11`,`logistics_type`:4},{`rec_id`:12,`policy_name`:`P12`,`logistics_type`:4}]",
                 "open LogisticsOwnerPolicyWindow",
                 "reply owner_logistics_detail_type [{`logistics_type`:4,`policy_id`:11,`policy_name`:`P11`},{`logistics_type`:4,`policy_id`:12,`policy_name`:`P12`}]",
@@ -174,7 +164,7 @@ namespace Wms.Tests
         [Fact]
         public void OwnerLogisticsAddsAnOwnerAndAPolicyWithItsWeights()
         {
-            var output = Run("open LogisticsOwnerPolicyWindow",
+            var output = Lines("open LogisticsOwnerPolicyWindow",
                 "click #btn_add",
                 "set [field=warehouse_id] 1",
                 "set [field=owner_id] 2",
@@ -202,7 +192,7 @@ namespace Wms.Tests
         [Fact]
         public void FeeMaintenanceSubmitsANewBillAndListsCheckErrors()
         {
-            var output = Run("open LogisticsPayMaintainWindow",
+            var output = Lines("open LogisticsPayMaintainWindow",
                 "click #btn_new_order",
                 "click #btn_save",
                 "set [field=logistics_id] 3",
@@ -228,7 +218,7 @@ namespace Wms.Tests
         [Fact]
         public void PayAccountSettlesTheBillAfterConfirmingTheDifference()
         {
-            var output = Run("reply logistics_fee_order_mgr [{`rec_id`:5,`order_no`:`JS5`,`status`:1,`logistics_type`:4}]",
+            var output = Lines("reply logistics_fee_order_mgr [{`rec_id`:5,`order_no`:`JS5`,`status`:1,`logistics_type`:4}]",
                 "open LogisticsPayMgrWindow",
                 "reply logistics_fee_order_detail_show [{`rec_id`:1,`logistics_no`:`SF1`,`weight`:1,`postage`:8}]",
                 "select #order_list > tr[rec_id=5]",
@@ -258,7 +248,7 @@ namespace Wms.Tests
         [Fact]
         public void PickersChooseACarrierAndTicketCarriers()
         {
-            var output = Run("open LogisticsSelectedWindow {}",
+            var output = Lines("open LogisticsSelectedWindow {}",
                 "set [qp=logistics_name] SF",
                 "reply cfg_logistics_query [{`rec_id`:3,`logistics_no`:`L3`,`logistics_name`:`SF`}]",
                 "click #btn_serach",
@@ -284,7 +274,7 @@ namespace Wms.Tests
         [Fact]
         public void PersonalLogisticsSavesTheTickedCarriers()
         {
-            var output = Run("reply cfg_logistics_by_employee [{`rec_id`:1,`logistics_id`:3,`logistics_name`:`SF`,`checked`:0}]",
+            var output = Lines("reply cfg_logistics_by_employee [{`rec_id`:1,`logistics_id`:3,`logistics_name`:`SF`,`checked`:0}]",
                 "open PersonalLogisticsWindow",
                 "set `#logistics_list > tr[rec_id=1] [field=checked]` 1",
                 "click #btn_save",
@@ -299,7 +289,7 @@ namespace Wms.Tests
         [Fact]
         public void TrackingSearchesByShopQueriesSwitchesRepushesFlagsAndExports()
         {
-            var output = Run("open SendLogisticsTrackWindow",
+            var output = Lines("open SendLogisticsTrackWindow",
                 "set [qp=shop_id] 5",
                 "reply logistics_track_query [{`rec_id`:31,`stockout_no`:`CK31`,`logistics_no`:`SF31`,`authorization_id`:2,`status`:1,`flag_id`:0},{`rec_id`:32,`stockout_no`:`CK32`,`logistics_no`:`SF32`,`authorization_id`:2,`status`:1,`flag_id`:0}]",
                 "click #btn_search",
@@ -341,7 +331,7 @@ namespace Wms.Tests
         [Fact]
         public void TrackingPlatformsAreAddedEditedAndDisabled()
         {
-            var output = Run("open LogisticsTrackPlatformAuthorizationWindow",
+            var output = Lines("open LogisticsTrackPlatformAuthorizationWindow",
                 "click #btn_new",
                 "set #track_platform 3",
                 "set #auth_name K1",
@@ -371,7 +361,7 @@ namespace Wms.Tests
         [Fact]
         public void HistoryTrackingAlwaysAsksForPastShipments()
         {
-            var output = Run("open HisSendLogisticsTrackWindow",
+            var output = Lines("open HisSendLogisticsTrackWindow",
                 "reply his_logistics_track_query [{`rec_id`:9,`logistics_no`:`SF9`}]",
                 "click #btn_search",
                 "reply logistics_track_detail_get [{`track_time`:`t`,`track_info`:`i`}]",
@@ -389,7 +379,7 @@ namespace Wms.Tests
         [Fact]
         public void SendingStatisticsCollectDetailAndPackageTotals()
         {
-            var output = Run("open SendCollectWindow",
+            var output = Lines("open SendCollectWindow",
                 "set #type_collect_list 3",
                 "reply sta_send_collect_bylogistics [{`name`:`SF`,`order_count`:4,`goods_count`:9}]",
                 "click #btn_search",
@@ -418,7 +408,7 @@ namespace Wms.Tests
         [Fact]
         public void RefundNumbersAreEnteredSavedWithErrorsAndUnpacked()
         {
-            var output = Run("open RefundLogistiscsWindow {}",
+            var output = Lines("open RefundLogistiscsWindow {}",
                 "click #btn_add",
                 "set #logistics_id 3",
                 "set #edt_logistics_no SF7",
@@ -450,7 +440,7 @@ namespace Wms.Tests
         [Fact]
         public void LogisticsNumbersAddressesAndConsignCars()
         {
-            var output = Run("open WriteLogisticsNoWindow [`SF1`]",
+            var output = Lines("open WriteLogisticsNoWindow [`SF1`]",
                 "set #edt_scan_no SF2",
                 "click #btn_input_scan_no",
                 "click #btn_logistics_delete",
@@ -491,7 +481,7 @@ namespace Wms.Tests
         [Fact]
         public void ForbiddenPolicyChecksItsFieldsAndSaves()
         {
-            var output = Run("reply cfg_oper_reason_get_by_class [{`reason_id`:8,`title`:`bad area`}]",
+            var output = Lines("reply cfg_oper_reason_get_by_class [{`reason_id`:8,`title`:`bad area`}]",
                 "open ForbiddenLogisticsPolicyDetailWindow 0",
                 "set [field=policy_name] Remote",
                 "click #btn_save",
@@ -516,7 +506,7 @@ namespace Wms.Tests
         [Fact]
         public void StockoutFeePoliciesShowTheirStepsOrFormulaDisableAndExport()
         {
-            var output = Run("reply owner_stockout_query [{`rec_id`:4,`policy_name`:`Per weight`,`charging_type`:0},{`rec_id`:5,`policy_name`:`Formula`,`charging_type`:4,`formula`:`a+b`}]",
+            var output = Lines("reply owner_stockout_query [{`rec_id`:4,`policy_name`:`Per weight`,`charging_type`:0},{`rec_id`:5,`policy_name`:`Formula`,`charging_type`:4,`formula`:`a+b`}]",
                 "open StockoutOwnerPolicyWindow {}",
                 "reply owner_stockout_policy_detail [{`weight`:1,`price`:3},{`weight`:5,`price`:9}]",
                 "select #owner_stockout_list > tr[rec_id=4]",
@@ -543,7 +533,7 @@ namespace Wms.Tests
         [Fact]
         public void FeeStepsMustBeFilledInOrderEndAtZeroAndGrow()
         {
-            var output = Run("reply cfg_logistics_fee_get {`logistics_id`:1,`first_weight`:1,`first_price`:10,`weight_step1`:0,`unit_step1`:1,`price_step1`:2,`weight_step2`:0,`unit_step2`:0,`price_step2`:0,`weight_step3`:0,`unit_step3`:0,`price_step3`:0,`weight_step4`:0,`unit_step4`:0,`price_step4`:0}",
+            var output = Lines("reply cfg_logistics_fee_get {`logistics_id`:1,`first_weight`:1,`first_price`:10,`weight_step1`:0,`unit_step1`:1,`price_step1`:2,`weight_step2`:0,`unit_step2`:0,`price_step2`:0,`weight_step3`:0,`unit_step3`:0,`price_step3`:0,`weight_step4`:0,`unit_step4`:0,`price_step4`:0}",
                 "open LogisticsFeeWindow {`rec_id`:9}",
                 "set [field=weight_step1] 3",
                 "set [field=weight_step2]",
@@ -582,7 +572,7 @@ namespace Wms.Tests
         [Fact]
         public void FeeBillsNeedTheirSourceOrderAndNumberAreUniqueAndOnlyEditingOnesChange()
         {
-            var output = Run("reply stockout_logistics_fee_query [{`rec_id`:8,`logistics_no`:`SF100`,`status`:30}]",
+            var output = Lines("reply stockout_logistics_fee_query [{`rec_id`:8,`logistics_no`:`SF100`,`status`:30}]",
                 "open LogisticsPayMaintainWindow",
                 "click #btn_modify",
                 "select #order_list > tr[rec_id=8]",
@@ -610,7 +600,7 @@ namespace Wms.Tests
         [Fact]
         public void OwnerFeesAreCopiedToOtherOwnersNotBackToTheSource()
         {
-            var output = Run("reply owner_logistics_query [{`rec_id`:7,`warehouse_name`:`W1`,`owner_name`:`O2`,`warehouse_id`:1,`owner_id`:2,`weight_type_value`:1}]",
+            var output = Lines("reply owner_logistics_query [{`rec_id`:7,`warehouse_name`:`W1`,`owner_name`:`O2`,`warehouse_id`:1,`owner_id`:2,`weight_type_value`:1}]",
                 "open LogisticsOwnerPolicyWindow",
                 "select #owner_logistics_list > tr[rec_id=7]",
                 "click #btn_copy",
@@ -634,7 +624,7 @@ namespace Wms.Tests
         [Fact]
         public void TrackingIsQueriedByTheLogisticsNumbersEntered()
         {
-            var output = Run("open SendLogisticsTrackWindow",
+            var output = Lines("open SendLogisticsTrackWindow",
                 "click #btn_track_query_by_logistic_nos",
                 "click #btn_import_excel",
                 "set [field=tids_separator] 4",

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -12,22 +13,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class OwnerFeeTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
-        static string[] Run(params string[] lines)
-        {
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-        }
-
-        static void Clean(string[] output)
-        {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
-        }
-
-        static string[] Alerts(string[] output)
-        {
-            return output.Where(l => l.StartsWith("ALERT")).ToArray();
-        }
-
         const string Owners = "reply sys_goods_owner_query [{`rec_id`:1,`owner_no`:`O1`,`short_name`:`One`},{`rec_id`:2,`owner_no`:`O2`,`short_name`:`Two`}]";
         const string OwnerRows = "reply sys_owner_get_list [{`owner_no`:`O1`,`short_name`:`One`,`full_name`:`One Ltd`,`address`:`A`,`remark`:``},{`owner_no`:`O2`,`short_name`:`Two`,`full_name`:`Two Ltd`,`address`:`B`,`remark`:``}]";
 
@@ -36,7 +21,7 @@ namespace Wms.Tests
         [Fact]
         public void VirtualOwnerIsMadeFromPickedOwnersWithTheirFlags()
         {
-            var output = Run("reply sys_virtual_owner_query [{`rec_id`:9,`virtual_owner_no`:`VO1`,`name`:`Group`}]", "open VirtualGoodsOwnerWindow",
+            var output = Lines("reply sys_virtual_owner_query [{`rec_id`:9,`virtual_owner_no`:`VO1`,`name`:`Group`}]", "open VirtualGoodsOwnerWindow",
                 "reply sys_virtual_owner_relationship_get [{`rec_id`:1,`owner_no`:`O1`,`short_name`:`One`}]", "select #virtual_owner_list > tr[rec_id=9]",
                 "click #btn_add", "set [qp=owner_id] 3", "click #btn_save",
                 Owners, "click #btn_add_owner", "select #owner_list > tr[rec_id=1]", "menu #mnu_select",
@@ -62,7 +47,7 @@ namespace Wms.Tests
         [Fact]
         public void VirtualOwnerEditAsksBeforeDisablingAndKeepsTheOwnerLocked()
         {
-            var output = Run("reply sys_virtual_owner_query [{`rec_id`:9,`virtual_owner_no`:`VO1`,`name`:`Group`}]", "open VirtualGoodsOwnerWindow",
+            var output = Lines("reply sys_virtual_owner_query [{`rec_id`:9,`virtual_owner_no`:`VO1`,`name`:`Group`}]", "open VirtualGoodsOwnerWindow",
                 "select #virtual_owner_list > tr[rec_id=9]",
                 "reply sys_virtual_owner_get {`owner_id`:3,`virtual_owner_no`:`VO1`,`name`:`Group`,`is_disabled`:1}",
                 "reply sys_virtual_owner_relationship_get [{`rec_id`:1,`owner_no`:`O1`,`short_name`:`One`,`is_update_goods`:`否`,`is_bind_goods`:`否`,`is_disabled`:`否`}]",
@@ -78,7 +63,7 @@ namespace Wms.Tests
         public void VirtualOwnerKeepsTheOwnerOfItsOwnNumber()
         {
             const string Related = "reply sys_virtual_owner_relationship_get [{`rec_id`:1,`owner_no`:`VO1`,`short_name`:`Self`},{`rec_id`:2,`owner_no`:`O2`,`short_name`:`Two`}]";
-            var output = Run("reply sys_virtual_owner_get {`owner_id`:3,`virtual_owner_no`:`VO1`,`name`:`Group`}", Related,
+            var output = Lines("reply sys_virtual_owner_get {`owner_id`:3,`virtual_owner_no`:`VO1`,`name`:`Group`}", Related,
                 "open VirtualOwnerEditWindow {`virtual_owner_id`:9}", "select #owner_list > tr[rec_id=1]", "no", "click #btn_del_owner",
                 Related, "click #btn_del_owner", "select #owner_list > tr[rec_id=2]", "click #btn_del_owner", "show #owner_list", "close");
             Clean(output);
@@ -90,7 +75,7 @@ namespace Wms.Tests
         [Fact]
         public void OwnerPickerSingleChoiceHandsBackTheOwner()
         {
-            var output = Run(Owners, "open OwnerSelectWindow {}", "dblclick #owner_list > tr[rec_id=2]");
+            var output = Lines(Owners, "open OwnerSelectWindow {}", "dblclick #owner_list > tr[rec_id=2]");
             Clean(output);
             Assert.Contains("CLOSE OwnerSelectWindow 1", output);
         }
@@ -98,7 +83,7 @@ namespace Wms.Tests
         [Fact]
         public void OriginOwnerStockSearchesByTheFilters()
         {
-            var output = Run("open StockOriginOwnerQueryWindow {}", "set [qp=spec_no] S1", "click #btn_search", "close");
+            var output = Lines("open StockOriginOwnerQueryWindow {}", "set [qp=spec_no] S1", "click #btn_search", "close");
             Clean(output);
             Assert.Equal(new[] { "SERVER stock_origin_owner_query [\"\"]", "SERVER stock_origin_owner_query [\"07-spec_no:0002-S1\"]" }, HostFixture.Server(output));
         }
@@ -109,7 +94,7 @@ namespace Wms.Tests
         public void ConsumableMappingMapsQuicklyAndByHand()
         {
             const string Mapping = "reply consume_goods_mapping_query [{`rec_id`:5,`consume_name`:`Box`,`owner_name`:`One`,`is_auto`:0},{`rec_id`:6,`consume_name`:`Bag`,`is_auto`:1}]";
-            var output = Run(Mapping, "open ConsumeSpecMappingWindow",
+            var output = Lines(Mapping, "open ConsumeSpecMappingWindow",
                 "reply consume_spec_mapping_log [{`operator_name`:`amy`,`message`:`mapped`}]", "select #goods_list > tr[rec_id=5]",
                 "click #btn_quick_mapping", "set #owner_list 1,2", "click #btn_save", "set #consume_list 8", Mapping, "click #btn_save",
                 "reply consume_spec_mapping_detail {`spec_id`:20,`owner_id`:2,`consume_name`:`Box`,`owner_name`:`One`}",
@@ -129,7 +114,7 @@ namespace Wms.Tests
         public void ConsumableMappingIsDisabledAndFailuresAreListed()
         {
             const string Mapping = "reply consume_goods_mapping_query [{`rec_id`:5,`consume_name`:`Box`}]";
-            var output = Run(Mapping, "open ConsumeSpecMappingWindow",
+            var output = Lines(Mapping, "open ConsumeSpecMappingWindow",
                 "select #goods_list > tr[rec_id=5]", "reply consume_spec_mapping_enabled [{`rec_id`:5,`consume_name`:`Box`,`owner_name`:`One`,`error`:`in use`}]",
                 Mapping, "menu #mnu_disabled", "close", "select #goods_list > tr[rec_id=5]", "menu #mnu_enabled", "close");
             Clean(output);
@@ -145,7 +130,7 @@ namespace Wms.Tests
         [Fact]
         public void AutomatedStorageStockRemembersTheFiltersAndSearchesByImportedCodes()
         {
-            var output = Run("open WarehouseAutoTaskStockMgrWindow", "set #warehouse_list 1,2", "click #btn_search", "close",
+            var output = Lines("open WarehouseAutoTaskStockMgrWindow", "set #warehouse_list 1,2", "click #btn_search", "close",
                 "open WarehouseAutoTaskStockMgrWindow", "show #warehouse_list",
                 "click #btn_stock_detail_search_by_spec_no", "set #src_tids S1;S2", "set [field=tids_separator] 5", "click #btn_save", "close");
             Clean(output);
@@ -160,7 +145,7 @@ namespace Wms.Tests
         [Fact]
         public void OwnerFeesOpenTheirDetailsForTheChosenOwner()
         {
-            var output = Run("reply owner_fee_query [{`rec_id`:1,`owner_name`:`One`,`warehouse_id`:2,`owner_id`:3}]", "open OwnerFeeStaWindow",
+            var output = Lines("reply owner_fee_query [{`rec_id`:1,`owner_name`:`One`,`warehouse_id`:2,`owner_id`:3}]", "open OwnerFeeStaWindow",
                 "set #start_date 2026-12-01", "set #end_date 2026-12-10", "select #owner_fee_list > tr[rec_id=1]",
                 "menu #order_fee_detail", "show #owner_id", "click #btn_owner_fee_search_by_logistics_nos", "set #src_tids SF1,SF2", "set [field=tids_separator] 4", "click #btn_save", "close",
                 "menu #stockin_fee_detail", "close", "menu #storage_fee_detail", "close", "close");
@@ -183,7 +168,7 @@ namespace Wms.Tests
         public void StoragePoliciesAreAddedEditedDisabledDeletedAndExported()
         {
             var file = System.IO.Path.GetTempFileName();
-            var output = Run(Policies, "open StorageOwnerPolicyWindow {}", "click #btn_add_policy",
+            var output = Lines(Policies, "open StorageOwnerPolicyWindow {}", "click #btn_add_policy",
                 "set [field=name] Cold", "set [field=price] 2.5", "set [field=charging_date] 2026-12-01", Policies, "click #btn_save",
                 "select #owner_storage_policy_list > tr[rec_id=4]", "reply owner_storage_policy_get {`name`:`Std`,`price`:1.5,`charging_date`:`2026-11-01`}",
                 "click #btn_chg_policy", "set [field=price] 1.8", Policies, "click #btn_save",
@@ -204,7 +189,7 @@ namespace Wms.Tests
         [Fact]
         public void StoragePolicyRefusesAnInvalidPriceAndNamesADuplicate()
         {
-            var output = Run("open StorageOwnerPolicyDetailWindow 0", "set [field=price] abc", "click #btn_save", "set [field=price] 3",
+            var output = Lines("open StorageOwnerPolicyDetailWindow 0", "set [field=price] abc", "click #btn_save", "set [field=price] 3",
                 "reply owner_storage_policy_insert {`error`:101,`message`:`Duplicate entry for key 'UNI_cfg_owner_storage_charge_policy_name'`}",
                 "click #btn_save", "close");
             Clean(output);
@@ -220,7 +205,7 @@ namespace Wms.Tests
         [Fact]
         public void TicketQuotasAreMadeEditedAndToppedUp()
         {
-            var output = Run(Tickets, "open OwnerLogisticsTicketsWindow",
+            var output = Lines(Tickets, "open OwnerLogisticsTicketsWindow",
                 "reply owner_logistics_tickets_detail_get [{`rec_id`:7,`logistics_name`:`SF`}]", "select #owner_logistics_list > tr[rec_id=1]",
                 "click #btn_new", "set #owner_id 2", "set #ticket_name T2", "set #available_num 50", Tickets, "click #btn_save",
                 "select #owner_logistics_list > tr[rec_id=1]", "click #btn_modify", "show #available_num", "set #ticket_name T1b", Tickets, "click #btn_save",
@@ -242,7 +227,7 @@ namespace Wms.Tests
         [Fact]
         public void TicketQuotaCarriersAreAddedAndRemovedAndItsNumbersShown()
         {
-            var output = Run(Tickets, "open OwnerLogisticsTicketsWindow",
+            var output = Lines(Tickets, "open OwnerLogisticsTicketsWindow",
                 "reply owner_logistics_tickets_detail_get [{`rec_id`:7,`logistics_name`:`SF`}]", "select #owner_logistics_list > tr[rec_id=1]",
                 "click #btn_add_logisitics", "click #btn_save", "set #logistics_id 3,4",
                 "reply owner_logistics_tickets_detail_get [{`rec_id`:7,`logistics_name`:`SF`}]", "click #btn_save",

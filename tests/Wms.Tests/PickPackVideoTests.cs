@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -10,21 +11,10 @@ namespace Wms.Tests
     [Collection("host")]
     public class PickPackVideoTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
-        static string[] Run(params string[] lines)
-        {
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-        }
-
-        static void Clean(string[] output)
-        {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
-        }
-
         [Fact]
         public void AutoPackageMachineSettingNeedsAPortAndIsSaved()
         {
-            var output = Run("open AutoPackageSettingWindow",
+            var output = Lines("open AutoPackageSettingWindow",
                 "set #web_post 0",
                 "click #btn_save",
                 "set #web_post 9000",
@@ -41,7 +31,7 @@ namespace Wms.Tests
         [Fact]
         public void CloseDoorFinishesTheInitialisation()
         {
-            var output = Run("open MainWindowHook", "open CloseDoorWindow",
+            var output = Lines("open MainWindowHook", "open CloseDoorWindow",
                 "click #btn_complete", "show #main_menu", "close");
             Clean(output);
             Assert.Contains("SERVER sys_setting_finish_init []", output);
@@ -54,7 +44,7 @@ namespace Wms.Tests
         [Fact]
         public void PackageRulesCheckOwnerWeightsAndPackageThenSave()
         {
-            var output = Run("open PackageRuleWindow",
+            var output = Lines("open PackageRuleWindow",
                 "click #btn_add",
                 "click #btn_save",
                 "set #owner_id 2",
@@ -88,7 +78,7 @@ namespace Wms.Tests
         [Fact]
         public void CompositionPolicyPicksAPackageSavesAndListsDisableErrors()
         {
-            var output = Run("open PolicyByOrderCompositionWindow",
+            var output = Lines("open PolicyByOrderCompositionWindow",
                 "click #btn_add",
                 "click #btn_save",
                 "set [field=policy_name] Pair",
@@ -114,7 +104,7 @@ namespace Wms.Tests
         [Fact]
         public void OwnerPackageFeesAddAPackagePriceDisableAndExport()
         {
-            var output = Run("open PackageOwnerPolicyWindow {}",
+            var output = Lines("open PackageOwnerPolicyWindow {}",
                 "click #btn_add_policy",
                 "reply goods_spec_select [{`rec_id`:41,`spec_no`:`BOX`,`goods_name`:`Box`}]",
                 "click #btn_add",
@@ -145,7 +135,7 @@ namespace Wms.Tests
         [Fact]
         public void PerformanceBoardsAndPersonalBatchPolicies()
         {
-            var output = Run("reply sta_live_view_package [{`packager_name`:`amy`,`package_count`:12,`goods_count`:30}]",
+            var output = Lines("reply sta_live_view_package [{`packager_name`:`amy`,`package_count`:12,`goods_count`:30}]",
                 "open PackagePerformWindow",
                 "show #package_performance",
                 "close",
@@ -172,7 +162,7 @@ namespace Wms.Tests
         [Fact]
         public void PickerPackagerAndUnsalesRegistration()
         {
-            var output = Run("open PickerRegisterWindow",
+            var output = Lines("open PickerRegisterWindow",
                 "click #btn_confirm",
                 "set #picker_no P1",
                 "reply hr_employee_picker_get {`employee_id`:21,`shortname`:`Amy`}",
@@ -211,7 +201,7 @@ namespace Wms.Tests
         [Fact]
         public void PickingCartsAreAddedUniqueByNumberEditedAndDisabled()
         {
-            var output = Run("open PickingCarQueryWindow",
+            var output = Lines("open PickingCarQueryWindow",
                 "click #btn_new",
                 "set [field=cart_no] C1",
                 "reply picking_cart_insert {`error`:101,`message`:`Duplicate entry 'C1' for key 'IX_picking_cart_no'`}",
@@ -245,7 +235,7 @@ namespace Wms.Tests
         [Fact]
         public void PrePackagedPoliciesAreAddedDisabledAndExported()
         {
-            var output = Run("open PrePackagedPolicyWindow",
+            var output = Lines("open PrePackagedPolicyWindow",
                 "click #btn_add_policy",
                 "set [field=policy_name] Gift",
                 "set [field=weight] 1.5",
@@ -276,7 +266,7 @@ namespace Wms.Tests
         [Fact]
         public void ManyPackagesAreScannedIntoTheTrade()
         {
-            var output = Run("reply get_package_by_trade_id [{`package_name`:`Box A`}]",
+            var output = Lines("reply get_package_by_trade_id [{`package_name`:`Box A`}]",
                 "open ScanManyPackageWindow {`trade_id`:5,`owner_id`:2,`recomand_package_id`:0,`warehouse_id`:1}",
                 "click #btn_confirm",
                 "set #edt_scan_no XX",
@@ -299,7 +289,7 @@ namespace Wms.Tests
         [Fact]
         public void VideoServersAreAddedUniqueByHostAndUserAndEdited()
         {
-            var output = Run("reply sys_setting_get {`value`:`1`}",
+            var output = Lines("reply sys_setting_get {`value`:`1`}",
                 "open VideoServerManageWindow",
                 "click #btn_add",
                 "click #btn_save",
@@ -327,7 +317,7 @@ namespace Wms.Tests
         [Fact]
         public void SubtitlesAreAddedAndSaved()
         {
-            var output = Run("open VideoShowSubtitleSettingWindow",
+            var output = Lines("open VideoShowSubtitleSettingWindow",
                 "click #btn_add",
                 "set `#show_subtitle_list > tr:last-child [field=subtitle]` Order {trade_no}",
                 "set `#show_subtitle_list > tr:last-child [field=order_type]` 1",
@@ -343,7 +333,7 @@ namespace Wms.Tests
         [Fact]
         public void VideoRemarkHandsTheTextBack()
         {
-            var output = Run("open VideoRemarkWindow {`title`:`备注`,`message`:`old`}",
+            var output = Lines("open VideoRemarkWindow {`title`:`备注`,`message`:`old`}",
                 "set #message broken seal",
                 "click #btn_save",
                 "open PlaybackVideoWindow 1",
@@ -356,7 +346,7 @@ namespace Wms.Tests
         [Fact]
         public void VideoSettingPicksAFolderSavesAndPreviewsACamera()
         {
-            var output = Run("open VideoSettingWindow {}",
+            var output = Lines("open VideoSettingWindow {}",
                 "file /tmp/videos",
                 "click #btn_video_path_zalnoza",
                 "show #video_tmp_path_zalnoza",
@@ -384,7 +374,7 @@ namespace Wms.Tests
         [Fact]
         public void VideoManagePlaysBackDownloadsRemarksAndDeletes()
         {
-            var output = Run("reply sys_setting_get {`value`:`1`}",
+            var output = Lines("reply sys_setting_get {`value`:`1`}",
                 "reply stockout_order_video_query [{`rec_id`:51,`order_no`:`CK51`,`created`:`2026-12-01 10:00:00`,`time`:`2026-12-01 10:05:00`,`remark`:``,`server_id`:3,`channel_id`:2,`file_name`:`CK51_1`}]",
                 "open VideoManageWindow",
                 "select #video_list > tr[rec_id=51]",
@@ -417,7 +407,7 @@ namespace Wms.Tests
         [Fact]
         public void PackerRegistrationNeedsTheWorkersItsModeNames()
         {
-            var output = Run("open PackagerRegisterWindow",
+            var output = Lines("open PackagerRegisterWindow",
                 "set #register_type_list 0",
                 "set #order_no CK1",
                 "click #btn_confirm",
@@ -445,7 +435,7 @@ namespace Wms.Tests
         [Fact]
         public void PrePackagedGoodsAreAddedByPolicyAndNeedAPositionEach()
         {
-            var output = Run("reply cfg_pre_packaged_policy_select [{`rec_id`:7,`policy_name`:`Gift`,`number`:0,`last_num`:0}]",
+            var output = Lines("reply cfg_pre_packaged_policy_select [{`rec_id`:7,`policy_name`:`Gift`,`number`:0,`last_num`:0}]",
                 "open PrePackagedGoodsSelectWindow {`owner_id`:2,`warehouse_id`:1}",
                 "reply cfg_pre_packaged_policy_detail_get [{`spec_id`:41,`spec_no`:`S41`,`num`:2}]",
                 "dblclick #policy_list > tr[rec_id=7]",
@@ -469,7 +459,7 @@ namespace Wms.Tests
         [Fact]
         public void PrePackagedPolicyPositionsAreAddedRemovedAndSaved()
         {
-            var output = Run("reply cfg_pre_packaged_policy_get {`policy_name`:`Gift`,`warehouse_id`:1,`owner_id`:2,`weight`:1,`score`:0}",
+            var output = Lines("reply cfg_pre_packaged_policy_get {`policy_name`:`Gift`,`warehouse_id`:1,`owner_id`:2,`weight`:1,`score`:0}",
                 "reply cfg_pre_packaged_policy_specific_mode_get [{`rec_id`:3,`position_no`:`A-01-01`,`zone_type`:`pick`,`priority`:1}]",
                 "open PrePackagedPolicyEditWindow 7",
                 "reply cfg_warehouse_position_select [{`rec_id`:89,`position_no`:`A-01-02`,`zone_name`:`Z1`}]",

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -12,22 +13,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class PrintCloudTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes; no reply is left
-        // waiting from one test for the next.
-        static string[] Run(params string[] lines)
-        {
-            Host.Server.Forget();
-            var output = HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-            Host.Server.Forget();
-            return output;
-        }
-
-        static void Clean(string[] output)
-        {
-            var bad = output.FirstOrDefault(l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
-            Assert.True(bad == null, bad);
-        }
-
         const string Trade9 = "reply stockout_order_sales_print_query [{`rec_id`:9,`trade_sys_no`:`CK9`,`src_order_no`:`T9`,`logistics_no`:`LN9`,`receiver_name`:`Amy`,`owner_id`:1,`logistics_id`:30,`src_order_id`:90,`warehouse_id`:1,`stockout_id`:9}]";
         const string Label = "reply cfg_print_template_get {`rec_id`:7,`title`:`SF label`,`json`:`{\\`clip\\`:0,\\`width\\`:\\`100\\`,\\`height\\`:\\`150\\`,\\`nodes\\`:[{\\`field\\`:\\`logistics_no\\`,\\`desc\\`:\\`No:\\`,\\`dtype\\`:1,\\`t\\`:\\`\\`,\\`nv\\`:1,\\`text\\`:\\`No:\\`,\\`value\\`:\\`\\`,\\`width\\`:\\`50\\`}]}`}";
         const string Masters = "reply sys_goods_owner_all [{`owner_id`:1,`owner_name`:`Acme`,`mobile`:`13800001111`}]\nreply sys_warehouse_all [{`warehouse_id`:1,`warehouse_name`:`WH1`,`mobile`:`13900002222`,`telno`:`010-1`}]";
@@ -35,7 +20,7 @@ namespace Wms.Tests
         [Fact]
         public void SalesPrintMakesABatchAndPrintsTheLogisticsBillsAsAPrinterJob()
         {
-            var output = Run(Trade9, "open StockSalesPrintWindow", "click #btn_print_logistics",
+            var output = Fresh(Trade9, "open StockSalesPrintWindow", "click #btn_print_logistics",
                 "select #trade_list > tr[rec_id=9]",
                 "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]", "click #btn_print_logistics",
                 "set #template_list 7", "set #printer_list Printer",
@@ -56,7 +41,7 @@ namespace Wms.Tests
         [Fact]
         public void SalesPrintStatusIsSetForTheChosenDocuments()
         {
-            var output = Run(Trade9, "open StockSalesPrintWindow", "select #trade_list > tr[rec_id=9]",
+            var output = Fresh(Trade9, "open StockSalesPrintWindow", "select #trade_list > tr[rec_id=9]",
                 "menu #mnu_mark_print", "click #btn_ok", "click `[name=logistics_status][value='0']`", "click #btn_ok", "close");
             Clean(output);
             // Leaving every status as it is changes nothing.
@@ -69,7 +54,7 @@ namespace Wms.Tests
         [Fact]
         public void ACainiaoLabelIsSentToThePrintComponentWithThePrinterChosenForTheCompany()
         {
-            var output = Run("components on",
+            var output = Fresh("components on",
                 "reply sys_setting_get {`$args`:[`yz_logistics_use_cainiao_print`],`$keep`:true,`value`:`1`}",
                 "reply cfg_logistics_setting.bill_type [{`logistics_id`:77,`bill_type`:`2`}]",
                 "reply cfg_logistics_setting.logistics_type [{`logistics_id`:77,`logistics_type`:`5`}]",
@@ -103,7 +88,7 @@ namespace Wms.Tests
         [Fact]
         public void ScannedReprintRefusesUnknownSeveralAndCancelledOrders()
         {
-            var output = Run("open ScanOrderNoPrintLogisticsWindow", "click #btn_print",
+            var output = Fresh("open ScanOrderNoPrintLogisticsWindow", "click #btn_print",
                 "set #order_no X", "click #btn_print",
                 "set #order_no Y", "reply stockout_sales_trade_get {`trade_num`:2,`stockout_id`:1,`logistics_id`:3,`logistics_type`:0,`logistics_no`:`L`,`pack_id`:0,`status`:55}", "click #btn_print",
                 "set #order_no Z", "reply stockout_sales_trade_get {`trade_num`:1,`stockout_id`:1,`logistics_id`:0,`logistics_type`:0,`logistics_no`:`L`,`pack_id`:0,`status`:55}", "click #btn_print",
@@ -119,7 +104,7 @@ namespace Wms.Tests
         [Fact]
         public void BoxCodeLabelsArePrintedThroughBarTenderWithTheirCopies()
         {
-            var output = Run("bartender BoxLabel,ShelfLabel",
+            var output = Fresh("bartender BoxLabel,ShelfLabel",
                 "reply goods_boxcode_more_goods_print_get_info [{`rec_id`:3,`boxcode`:`BX3`,`goods_name`:`Tea`,`print_count`:2}]",
                 "open GoodsBoxcodeMoreGoodsPrintWindow [3]", "show #print_template",
                 "set #printer_list Printer", "set #print_template 1", "click #btn_print", "close",
@@ -136,7 +121,7 @@ namespace Wms.Tests
         [Fact]
         public void PickListsAreSearchedShowTheirOrdersAndTakeAPrintRemark()
         {
-            var output = Run("reply stockout_print_pick_query [{`rec_id`:5,`picklist_no`:`P5`}]",
+            var output = Fresh("reply stockout_print_pick_query [{`rec_id`:5,`picklist_no`:`P5`}]",
                 "open PickingPrintQueryWindow", "set [qp=picklist_no] P5",
                 "reply stockout_print_pick_query [{`rec_id`:5,`picklist_no`:`P5`}]", "click #btn_search",
                 "select #picking_print_list > tr[rec_id=5]",
@@ -157,7 +142,7 @@ namespace Wms.Tests
         [Fact]
         public void APdaAsksForABoxCodeLabelAndTheWindowPrintsIt()
         {
-            var output = Run("reply cfg_print_port_get_name {`port_name`:`P1`,`port_id`:3}",
+            var output = Fresh("reply cfg_print_port_get_name {`port_name`:`P1`,`port_id`:3}",
                 "open StockPdaBoxcodePrintWindow",
                 // The settings point the port at this machine and choose the label and printer.
                 "reply cfg_print_port_get {`port_name`:`P1`,`ip`:`127.0.0.1`,`port`:18766}",
@@ -183,7 +168,7 @@ namespace Wms.Tests
         [Fact]
         public void ComponentTemplatesAreGivenTheirCompaniesAndDownloadedForOne()
         {
-            var output = Run("reply cfg_cainiao_print_template_list [{`rec_id`:21,`template_name`:`YJ std`}]",
+            var output = Fresh("reply cfg_cainiao_print_template_list [{`rec_id`:21,`template_name`:`YJ std`}]",
                 "reply cfg_logistics_yj_list [{`logistics_id`:3,`logistics_name`:`YJ`},{`logistics_id`:4,`logistics_name`:`YD`}]",
                 "open CloudPrintTemplateWindow {`mask`:3}", "click #btn_save",
                 "reply cfg_cainiao_print_template_get {`rec_id`:21,`logistics_ids`:`3`}", "dblclick #template_list > tr[rec_id=21]",
@@ -204,7 +189,7 @@ namespace Wms.Tests
         [Fact]
         public void ThePrintQueueOfABatchShowsEachQueuesDocumentsAndMarksThemPrinted()
         {
-            var output = Run("reply stockout_print_batch_recent [{`rec_id`:4,`batch_no`:`B4`,`order_count`:2,`plan_id`:3,`queue`:`[[1,2],[4]]`,`logistics_id`:30}]",
+            var output = Fresh("reply stockout_print_batch_recent [{`rec_id`:4,`batch_no`:`B4`,`order_count`:2,`plan_id`:3,`queue`:`[[1,2],[4]]`,`logistics_id`:30}]",
                 "open StockSalesPrintWindow", "menu #mnu_view_queue", "select #batch_list > tr[rec_id=4]",
                 "reply stockout_order_by_batch_no [{`stockout_id`:8,`src_order_no`:`T8`,`picklist_no`:`PK1`,`picklist_print_status`:0,`sendbill_print_status`:1,`logistics_print_status`:0},{`stockout_id`:9,`src_order_no`:`T9`,`picklist_no`:`PK1`,`picklist_print_status`:0,`sendbill_print_status`:0,`logistics_print_status`:0}]",
                 "menu #mnu_view_queue", "show #queues",
@@ -224,7 +209,7 @@ namespace Wms.Tests
         [Fact]
         public void APdaSendsAPickListAndTheWindowPrintsItsLogisticsBills()
         {
-            var output = Run("reply cfg_print_port_get_name {`port_name`:`P9`,`port_id`:9}", "open PdaPrintWindow",
+            var output = Fresh("reply cfg_print_port_get_name {`port_name`:`P9`,`port_id`:9}", "open PdaPrintWindow",
                 // The settings point the port at this machine and give the company its template and printer.
                 "reply cfg_print_port_get {`port_name`:`P9`,`ip`:`127.0.0.1`,`port`:18767}",
                 "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`,`logistics_ids`:`35`}]",
@@ -253,7 +238,7 @@ namespace Wms.Tests
             var titles = Enumerable.Range(1, 6).SelectMany(i => new[] {
                 "reply sys_setting_get {`$args`:[`goods_spec_prop" + i + "`],`$keep`:true,`value`:`P" + i + "`}",
                 "reply sys_setting_get {`$args`:[`goods_prop" + i + "`],`$keep`:true,`value`:`G" + i + "`}" });
-            var output = Run(titles.Concat(new[] { "bartender Shelf,Goods", "open StockBarcodePrintWindow",
+            var output = Fresh(titles.Concat(new[] { "bartender Shelf,Goods", "open StockBarcodePrintWindow",
                 "set #printer_list Printer", "set #print_template 2", "click #btn_print",
                 "set #edt_barcode 690", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1,`spec_no`:`S7`}]",
                 "reply goods_spec_barcode_printinfo [{`spec_id`:7,`position_id`:0,`spec_no`:`S7`,`goods_name`:`Cup`,`barcode`:`690`,`num`:3}]",
@@ -273,7 +258,7 @@ namespace Wms.Tests
             var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "wms-perf-" + Guid.NewGuid().ToString("N") + ".csv");
             try
             {
-                var output = Run("reply sta_performance_orderprinter_nodate_query [{`employee_name`:`Amy`,`order_count`:3,`goods_count`:5}]",
+                var output = Fresh("reply sta_performance_orderprinter_nodate_query [{`employee_name`:`Amy`,`order_count`:3,`goods_count`:5}]",
                     "open StaPerfromOrderPrinterWindow", "click #is_show_deleted_employee", "set #date_flag 1",
                     "reply sta_performance_orderprinter_date_query [{`employee_name`:`Amy`,`order_count`:3,`goods_count`:5}]", "click #btn_search",
                     "file " + file, "click #btn_export", "close");
@@ -293,7 +278,7 @@ namespace Wms.Tests
         [Fact]
         public void ShopTagsOfAStockOutAreListedAndPrintedThroughBarTender()
         {
-            var output = Run("bartender Tag", "reply stock_sales_hand_tag_print_get_goods [{`rec_id`:1,`spec_no`:`S7`,`goods_name`:`Cup`,`num`:2}]",
+            var output = Fresh("bartender Tag", "reply stock_sales_hand_tag_print_get_goods [{`rec_id`:1,`spec_no`:`S7`,`goods_name`:`Cup`,`num`:2}]",
                 "open ShopTagBarcodePrintWindow 5", "show #total_num", "click #btn_print",
                 "set #printer_list Printer", "set #print_template 1", "click #btn_print", "close", "bartender off");
             Clean(output);
@@ -308,7 +293,7 @@ namespace Wms.Tests
         [Fact]
         public void EachShopKeepsItsTagLabelFormatByName()
         {
-            var output = Run("bartender TagA,TagB", "reply sys_shop_list [{`shop_id`:4,`shop_name`:`Shop4`}]",
+            var output = Fresh("bartender TagA,TagB", "reply sys_shop_list [{`shop_id`:4,`shop_name`:`Shop4`}]",
                 "open ShopTagPrintSetting", "set #printer_list Printer",
                 "set `#shop_tag_list > tr[rec_id=4] #shop_tag_template` 2", "click #btn_save",
                 "reply sys_shop_list [{`shop_id`:4,`shop_name`:`Shop4`}]", "open ShopTagPrintSetting", "show #shop_tag_list", "close",
@@ -323,7 +308,7 @@ namespace Wms.Tests
         [Fact]
         public void ProductBarcodesArePrintedThroughBarTenderAsManyAsProduced()
         {
-            var output = Run("bartender Product",
+            var output = Fresh("bartender Product",
                 "reply process_barcode_print_get_goods_info [{`rec_id`:11,`spec_no`:`P1`,`goods_name`:`Box`,`num`:4,`print_count`:4}]",
                 "open ProcessProductBarcodePrintWindow [11]", "show #total_num",
                 "set #printer_list Printer", "set #print_template 1", "click #btn_print", "close", "bartender off");
@@ -339,7 +324,7 @@ namespace Wms.Tests
         {
             var batch = "reply stockout_order_sales_batch_get [{`stockout_id`:9,`logistics_no`:`LN9`,`receiver_name`:`Amy`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:`139`,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:1}}]";
             var current = "reply stockout_print_batch_get_current {`rec_id`:4,`batch_no`:`B4`,`order_count`:1}";
-            var output = Run(Trade9, "open StockSalesPrintWindow", "select #trade_list > tr[rec_id=9]",
+            var output = Fresh(Trade9, "open StockSalesPrintWindow", "select #trade_list > tr[rec_id=9]",
                 "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]", "click #btn_print_logistics_more",
                 "set #template_list 7", "set #printer_list Printer", Label, batch, Masters,
                 "click #btn_preview", "show #docs",

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -13,22 +14,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class PrintTemplatesTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes; no reply is left
-        // waiting from one test for the next.
-        static string[] Run(params string[] lines)
-        {
-            Host.Server.Forget();
-            var output = HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-            Host.Server.Forget();
-            return output;
-        }
-
-        static void Clean(string[] output)
-        {
-            var bad = output.FirstOrDefault(l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
-            Assert.True(bad == null, bad);
-        }
-
         const string Fields = "reply dict_print_field_group_get [{`group_no`:`g1`,`title`:`Order`}]\n"
             + "reply dict_print_field_get [{`group_no`:`g1`,`title`:`Order No`,`field`:`order_no`,`dtype`:1,`transform`:``,`desc`:``,`is_nv`:1,`is_abs_only`:0,`cols`:``},"
             + "{`group_no`:`g1`,`title`:`Goods`,`field`:`goods`,`dtype`:1,`transform`:``,`desc`:``,`is_nv`:0,`is_abs_only`:0,`cols`:`[[\\`spec_no\\`,\\`SKU\\`]]`}]";
@@ -38,7 +23,7 @@ namespace Wms.Tests
         [Fact]
         public void TemplateDesignerLoadsAStoredTemplateAndSavesItsLayoutBack()
         {
-            var output = Run("reply cfg_print_template_list [{`rec_id`:5,`title`:`Send A`}]", Fields,
+            var output = Fresh("reply cfg_print_template_list [{`rec_id`:5,`title`:`Send A`}]", Fields,
                 "open PrintTemplateWindow {`type`:`sendbill`,`mask`:1,`float`:0}",
                 Template5, "dblclick #template_list > tr[rec_id=5]", "show #content",
                 // The page's properties are edited in the property list: its width.
@@ -63,7 +48,7 @@ namespace Wms.Tests
             var file = Path.Combine(Path.GetTempPath(), "wms-tpl-" + Guid.NewGuid().ToString("N") + ".ptl");
             try
             {
-                var output = Run("reply cfg_print_template_list [{`rec_id`:5,`title`:`Send A`}]", Fields,
+                var output = Fresh("reply cfg_print_template_list [{`rec_id`:5,`title`:`Send A`}]", Fields,
                     "open PrintTemplateWindow {`type`:`sendbill`,`float`:0}",
                     "menu #mnu_export",
                     "select #template_list > tr[rec_id=5]", Template5, "file " + file, "menu #mnu_export",
@@ -83,7 +68,7 @@ namespace Wms.Tests
         [Fact]
         public void PrintPlansAreCreatedEmptyOnConfirmAndEditedWithTheirQueues()
         {
-            var output = Run("open PrintPlanMgrWindow", "click #btn_chg",
+            var output = Fresh("open PrintPlanMgrWindow", "click #btn_chg",
                 "click #btn_add", "set [field=plan_name] Plan A",
                 "reply cfg_print_plan_all [{`rec_id`:3,`plan_name`:`P3`}]", "click #btn_save",
                 "select #print_plan_list > tr[rec_id=3]",
@@ -102,7 +87,7 @@ namespace Wms.Tests
         [Fact]
         public void SalesPrintPlanNeedsAPrinterPerQueueAndKeepsTheChoices()
         {
-            var output = Run("reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]",
+            var output = Fresh("reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]",
                 "reply cfg_print_template_sendbill [{`rec_id`:5,`title`:`Send A`}]",
                 "reply cfg_print_plan_all [{`rec_id`:33,`plan_name`:`P33`,`queues`:`[[1,2]]`,`pick_bill_size`:20}]",
                 "open StockSalesPrintPlanWindow {`logisticsId`:11,`ownerId`:2}",
@@ -115,7 +100,7 @@ namespace Wms.Tests
             Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择打印机", "ALERT 仓储管理系统: 请选择发货单模板" }, output.Where(l => l.StartsWith("ALERT")));
             Assert.Contains("CLOSE StockSalesPrintPlanWindow 1", output);
             // The choices are kept per plan and logistics company.
-            var again = Run("reply cfg_print_plan_all [{`rec_id`:33,`plan_name`:`P33`,`queues`:`[[1,2]]`,`pick_bill_size`:20}]",
+            var again = Fresh("reply cfg_print_plan_all [{`rec_id`:33,`plan_name`:`P33`,`queues`:`[[1,2]]`,`pick_bill_size`:20}]",
                 "open StockSalesPrintPlanWindow {`logisticsId`:11,`ownerId`:0}", "show #queue_list", "close");
             Assert.Contains("value=\"Printer\"", HostFixture.Screen(again, "<table id=\"queue_list\""));
         }
@@ -123,7 +108,7 @@ namespace Wms.Tests
         [Fact]
         public void LogisticsPrintSettingOffersEachCarrierItsTemplatesAndRemembersThem()
         {
-            var output = Run("reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`,`logistics_ids`:`21,3`},{`rec_id`:8,`title`:`YT label`,`logistics_ids`:`22`}]",
+            var output = Fresh("reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`,`logistics_ids`:`21,3`},{`rec_id`:8,`title`:`YT label`,`logistics_ids`:`22`}]",
                 "reply cfg_logistics_list [{`logistics_id`:21,`logistics_name`:`SF`},{`logistics_id`:22,`logistics_name`:`YT`}]",
                 "open LogisticsPrintSetting", "show #logistics_list",
                 "set `#logistics_list > tr[rec_id=21] widget.template` 7",
@@ -145,7 +130,7 @@ namespace Wms.Tests
         [Fact]
         public void PrinterOffsetIsKeptPerTemplateAndPrinterAndZeroRemovesIt()
         {
-            var output = Run("open PrinterOffsetWindow 9",
+            var output = Fresh("open PrinterOffsetWindow 9",
                 "set [field=left_offset] 1.5", "set [field=top_offset] -2", "click #btn_save",
                 "open PrinterOffsetWindow 9", "show #printer_list",
                 "set [field=left_offset] 0", "set [field=top_offset] 0", "click #btn_save",
@@ -162,7 +147,7 @@ namespace Wms.Tests
         [Fact]
         public void BatchPolicyIsAddedWithItsConditionsAndDisabledAfterConfirm()
         {
-            var output = Run("reply cfg_print_batch_policy_query [{`rec_id`:4,`policy_no`:`P4`,`policy_name`:`Small`}]",
+            var output = Fresh("reply cfg_print_batch_policy_query [{`rec_id`:4,`policy_no`:`P4`,`policy_name`:`Small`}]",
                 "open PrintBatchPolicyWindow 0",
                 "click #btn_add_policy", "set [field=policy_no] P9", "set [field=policy_name] Big",
                 "set [field=policy_priority] 500", "click #btn_save",
@@ -186,7 +171,7 @@ namespace Wms.Tests
         [Fact]
         public void BarcodePrintRecordSearchesWithItsFilters()
         {
-            var output = Run("reply barcode_print_record_get [{`rec_id`:1,`spec_no`:`S1`,`print_num`:3}]",
+            var output = Fresh("reply barcode_print_record_get [{`rec_id`:1,`spec_no`:`S1`,`print_num`:3}]",
                 "open BarcodePrintRecordWindow", "set [qp=spec_no] S1", "click #btn_search", "close");
             Clean(output);
             Assert.Equal(2, output.Count(l => l.StartsWith("SERVER barcode_print_record_get")));
@@ -198,7 +183,7 @@ namespace Wms.Tests
         public void TemplatesAreCopiedUnderANewNameAndDeletedAfterConfirm()
         {
             var list = "reply cfg_print_template_list [{`rec_id`:5,`title`:`Send A`},{`rec_id`:6,`title`:`Send B`}]";
-            var output = Run(list, Fields, "open PrintTemplateWindow {`type`:`sendbill`,`float`:0}",
+            var output = Fresh(list, Fields, "open PrintTemplateWindow {`type`:`sendbill`,`float`:0}",
                 "select #template_list > tr[rec_id=5]", "menu #mnu_copy_temp", "set #content1 Send Copy", list, "click #btn_ok",
                 "select #template_list > tr[rec_id=6]", "no", "menu #mnu_del_temp", list, "menu #mnu_del_temp", "close");
             Clean(output);

@@ -1,5 +1,6 @@
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -12,18 +13,12 @@ namespace Wms.Tests
     [Collection("host")]
     public class SettingsStaffTests
     {
-        // Scripts are written with ` for the JSON quotes.
-        static string[] Run(string script)
-        {
-            return HostFixture.Run(script.Replace('`', '"'));
-        }
-
         // ---- one test per screen ----
 
         [Fact]
         public void EmployeeManagerEditsAnEmployeeShowsItsDynamicCodeAndDeletes()
         {
-            var output = Run(
+            var output = Lines(
                 "reply hr_employee_query [{`rec_id`:5,`employee_no`:`E5`,`shortname`:`amy`,`fullname`:`Amy Li`}]\n" +
                 "open EmployeeManageWindow\n" +
                 "select #employee_table_detail>tr[rec_id=5]\n" +
@@ -52,7 +47,7 @@ namespace Wms.Tests
         [Fact]
         public void EmployeeManagerAddsADepartmentFromTheTreeEditor()
         {
-            var output = Run("open EmployeeManageWindow\nclick #btn_em_add_department\n" +
+            var output = Lines("open EmployeeManageWindow\nclick #btn_em_add_department\n" +
                 "set \"#department_tree option[edit] input\" 质检部\n" +
                 "reply hr_department_insert {`department_id`:8}\n" +
                 "key \"#department_tree option[edit]\" Enter\nshow #department_tree\nclose");
@@ -63,7 +58,7 @@ namespace Wms.Tests
         [Fact]
         public void EmployeeRightsSaveTheOwnerTabAndChangeAPassword()
         {
-            var output = Run(
+            var output = Lines(
                 "reply hr_employee_query [{`rec_id`:5,`user_no`:`E5`,`fullname`:`Amy`}]\n" +
                 "open EmployeeRightWindow\n" +
                 "reply sys_login_account_by_userid [{`rec_id`:9,`account`:`amy`}]\n" +
@@ -84,7 +79,7 @@ namespace Wms.Tests
         [Fact]
         public void RightGroupsAddAGroupSaveItsOwnersAndDeleteOne()
         {
-            var output = Run("open RightGroupWindow\nclick #btn_add_group\n" +
+            var output = Lines("open RightGroupWindow\nclick #btn_add_group\n" +
                 "set \"#group_root > option[edit] input\" 打包组\n" +
                 "reply cfg_right_group_insert {`group_id`:3}\n" +
                 "key \"#group_root > option[edit]\" Enter\n" +
@@ -104,7 +99,7 @@ namespace Wms.Tests
         public void LoginAccountsAddAnAccountWithAPasswordAndKeepTheBuiltInOne()
         {
             const string accounts = "reply sys_login_account_all [{`rec_id`:1,`account`:`admin`},{`rec_id`:7,`account`:`amy`}]\n";
-            var output = Run(accounts + "open LoginAccountWindow\n" +
+            var output = Lines(accounts + "open LoginAccountWindow\n" +
                 "reply hr_employee_get {`employee_id`:1,`employee_no`:`E1`,`shortname`:`boss`,`fullname`:`Boss Wang`,`has_password`:0}\n" +
                 "click #btn_new_account\nshow #select_account\n" +
                 "select \"#select_account option:nth-child(2)\"\nset #pwd abc12345\nset #pwd_confim abc12345\n" + accounts +
@@ -121,7 +116,7 @@ namespace Wms.Tests
         [Fact]
         public void SecurityCenterAddsAWhitelistIpAndSavesTheChangedSettings()
         {
-            var output = Run("open SecurityCenterWindow\n" +
+            var output = Lines("open SecurityCenterWindow\n" +
                 "reply sys_client_ip {`client_ip`:`10.0.0.8`}\n" +
                 "reply cfg_login_ip_whitelist_all [{`rec_id`:4,`ip`:`10.0.0.1`}]\n" +
                 "select \"#login_tabs .strip > [panel=ip_whitelist]\"\n" +
@@ -143,7 +138,7 @@ namespace Wms.Tests
         [Fact]
         public void SafeLoginEditsAWhitelistedAccountAndWhitelistsALoggedIp()
         {
-            var output = Run("reply sys_setting_get {`value`:`0`}\nreply sys_client_ip {`client_ip`:`10.0.0.8`}\nopen LoginSafeWindow\n" +
+            var output = Lines("reply sys_setting_get {`value`:`0`}\nreply sys_client_ip {`client_ip`:`10.0.0.8`}\nopen LoginSafeWindow\n" +
                 "reply cfg_login_user_whitelist_all [{`rec_id`:2,`shortname`:`amy`,`is_disabled`:0}]\n" +
                 "select \"#login_tabs .strip > [panel=user_whitelist]\"\n" +
                 "select #user_list>tr[rec_id=2]\n" +
@@ -161,7 +156,7 @@ namespace Wms.Tests
         [Fact]
         public void BatchAccountsSetOnePasswordAndListTheRefusedEmployees()
         {
-            var output = Run("open AccountBatchEditWindow \"3,4\"\n" +
+            var output = Lines("open AccountBatchEditWindow \"3,4\"\n" +
                 "set #pwd abcdefg1!\nset #cpwd abcdefg1!\nset #select_account_type 1\n" +
                 "reply set_login_account_batch [{`rec_id`:4,`employee_no`:`E4`,`error`:`账号已存在`}]\n" +
                 "click #btn_save\nshow #error_list\nclose\n" +
@@ -175,7 +170,7 @@ namespace Wms.Tests
         [Fact]
         public void RecycleBinsRestoreEmployeesAndDepartments()
         {
-            var output = Run("open EmployeeManageWindow\n" +
+            var output = Lines("open EmployeeManageWindow\n" +
                 "reply hr_employee_query [{`rec_id`:6,`employee_no`:`E6`,`fullname`:`Cy`}]\nclick #btn_deleted\n" +
                 "select #employee_table_detail>tr[rec_id=6]\nyes\nreply hr_employee_restore [{`employee_no`:`E6`,`reason`:`编号重复`}]\nclick #btn_restore\nclose\nclose\n" +
                 "reply hr_department_query [{`rec_id`:3,`department_name`:`旧部门`}]\nclick #btn_department_deleted\n" +
@@ -192,7 +187,7 @@ namespace Wms.Tests
         [Fact]
         public void SecurityCenterTurnsOnASafeguardAndSearchesTheDataMonitor()
         {
-            var output = Run("reply sys_setting_get {`value`:`0`}\nreply sys_setting_get {`value`:`1`}\nopen SecurityCenterWindow\nshow #mark\nclick #btn_open\n" +
+            var output = Lines("reply sys_setting_get {`value`:`0`}\nreply sys_setting_get {`value`:`1`}\nopen SecurityCenterWindow\nshow #mark\nclick #btn_open\n" +
                 "select \"#login_tabs .strip > [panel=employee_data_monitor]\"\nset \"#search_condition edit\" amy\nclick #btn_search\nclose");
             // One safeguard off of two: 90 points.
             Assert.EndsWith(">90</span>", HostFixture.Screen(output, "<span id=\"mark\""));
@@ -204,7 +199,7 @@ namespace Wms.Tests
         [Fact]
         public void DynamicCodeIsResetAndOwnPasswordChanged()
         {
-            var output = Run("reply hr_employee_query [{`rec_id`:5,`employee_no`:`E5`,`shortname`:`amy`}]\nopen EmployeeManageWindow\n" +
+            var output = Lines("reply hr_employee_query [{`rec_id`:5,`employee_no`:`E5`,`shortname`:`amy`}]\nopen EmployeeManageWindow\n" +
                 "select #employee_table_detail>tr[rec_id=5]\nreply hr_employee_get_dyncode_secret {`secret`:`ABC234`}\nmenu #mnu_show_dyncode_secret\n" +
                 "yes\nreply hr_employee_get_dyncode_secret {`secret`:`XYZ777`}\nclick #reset_secret\nshow #dyncode2\nclick .link\nclose\nclose\n" +
                 "open SecretEditWindow\nset #old_pwd old12345\nset #pwd abcdefg1\nset #pwd_confim abcdefg1\nclick #btn_save");
@@ -220,7 +215,7 @@ namespace Wms.Tests
         [Fact]
         public void PasswordsMustMatchAndBeStrong()
         {
-            var output = Run("open AccountBatchEditWindow \"3\"\n" +
+            var output = Lines("open AccountBatchEditWindow \"3\"\n" +
                 "set #pwd abcdefg1!\nset #cpwd abcdefg2!\nclick #btn_save\n" +
                 "set #pwd abcdefgh1\nset #cpwd abcdefgh1\nclick #btn_save\n" +
                 "set #pwd ab1!\nset #cpwd ab1!\nclick #btn_save\nclose\n" +
@@ -234,7 +229,7 @@ namespace Wms.Tests
         [Fact]
         public void WhitelistIpsMustBeValidAndARangeMustRiseAndTheBuiltInAccountStays()
         {
-            var output = Run("open LoginIpDetailWindow\n" +
+            var output = Lines("open LoginIpDetailWindow\n" +
                 "set #ip_ipvalue 10.0.0.300\nclick #btn_save\n" +
                 "set #ip_ipvalue 10.0.0\nclick #btn_save\n" +
                 "check #ip_address off\ncheck #ip_range on\nset #ip_minvalue 10.0.0.9\nset #ip_maxvalue 10.0.0.1\nclick #btn_save\n" +

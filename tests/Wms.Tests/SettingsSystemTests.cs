@@ -1,5 +1,6 @@
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -13,11 +14,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class SettingsSystemTests
     {
-        static string[] Run(string script)
-        {
-            return HostFixture.Run(script.Replace('`', '"'));
-        }
-
         const string Config = "reply sys_setting_get_by_class [{`key`:`order_file_interval`,`value`:`30`},{`key`:`sys_goods_no_unique`,`value`:`1`},{`key`:`sys_available_stock`,`value`:`5`},{`key`:`sys_weight_unit`,`value`:`1`}]\n" +
             "reply sys_setting_get {`value`:`1`}\n";
 
@@ -26,7 +22,7 @@ namespace Wms.Tests
         [Fact]
         public void SettingsFormShowsTheStoredValuesAndWritesTheChangedOnes()
         {
-            var output = Run(Config + "open SysConfigWindow\n" +
+            var output = Lines(Config + "open SysConfigWindow\n" +
                 "show \"[key=sys_available_stock]\"\n" +
                 "set \"[key=order_file_interval]\" 60\n" +
                 "check \"#condition widget[stock='2']\" on\n" +
@@ -46,7 +42,7 @@ namespace Wms.Tests
         [Fact]
         public void CustomSettingsAreAddedForAnOwnerOrAWarehouse()
         {
-            var output = Run("reply sys_setting_get {`value`:`0`}\nopen AddCustomSettingWindow\n" +
+            var output = Lines("reply sys_setting_get {`value`:`0`}\nopen AddCustomSettingWindow\n" +
                 "set #owner_id 1\nset #warehouse_id 0\nclick #btn_save");
             Assert.Contains("SERVER sys_setting_get [\"virtual_owner_manage\"]", output);
             Assert.Contains("SERVER sys_setting_user_defined_insert [1,0]", output);
@@ -56,7 +52,7 @@ namespace Wms.Tests
         [Fact]
         public void NumberingRowsAreEditedInPlaceAndSaved()
         {
-            var output = Run("reply sys_no_cfg_all [{`rec_id`:`stockin_no`,`name`:`入库单`,`prefix`:`RK`,`date_form`:1,`postfix_len`:4}]\n" +
+            var output = Lines("reply sys_no_cfg_all [{`rec_id`:`stockin_no`,`name`:`入库单`,`prefix`:`RK`,`date_form`:1,`postfix_len`:4}]\n" +
                 "open SysNoWindow\nselect #sys_no_list>tr[rec_id=stockin_no]\nclick #btn_chg\n" +
                 "set \"#sys_no_list>tr[rec_id=stockin_no] input[field=prefix]\" IN\n" +
                 "set \"#sys_no_list>tr[rec_id=stockin_no] [field=postfix_len]\" 6\nclick #btn_save\nshow #sys_no_list\nclose");
@@ -69,7 +65,7 @@ namespace Wms.Tests
         [Fact]
         public void CleaningRunsTheChosenOperationAfterConfirming()
         {
-            var output = Run("open SysCleanWindow\nclick #btn_exec\nclick \"[name=options][value='2']\"\nno\nclick #btn_exec\nyes\nclick #btn_exec\nclose");
+            var output = Lines("open SysCleanWindow\nclick #btn_exec\nclick \"[name=options][value='2']\"\nno\nclick #btn_exec\nyes\nclick #btn_exec\nclose");
             Assert.Contains("ALERT 旺店通WMS: 请选择清除内容", output);
             Assert.Single(HostFixture.Server(output));
             Assert.Contains("SERVER implement_clean [2]", output);
@@ -79,7 +75,7 @@ namespace Wms.Tests
         [Fact]
         public void SystemLogSearchesTodayByDefault()
         {
-            var output = Run("reply sys_log_other_search [{`rec_id`:1,`operator_name`:`amy`,`message`:`登录`}]\nopen SyslogWindow\n" +
+            var output = Lines("reply sys_log_other_search [{`rec_id`:1,`operator_name`:`amy`,`message`:`登录`}]\nopen SyslogWindow\n" +
                 "set \"[qp=operator_name]\" amy\nclick #btn_search\nclose");
             // Today's dates are the defaults, so they are left out of the query.
             Assert.Equal(new[] { "SERVER sys_log_other_search [\"\"]", "SERVER sys_log_other_search [\"13-operator_name:0003-amy\"]" }, HostFixture.Server(output));
@@ -88,7 +84,7 @@ namespace Wms.Tests
         [Fact]
         public void PropertyNamesAreSavedPerTabAndAColumnIsCleared()
         {
-            var output = Run("open SettingPropWindow\n" +
+            var output = Lines("open SettingPropWindow\n" +
                 "set \"[name=goods] [name=prop1] edit\" 颜色\nset \"[name=goods] [name=prop2] edit\" 尺码\nclick #btn_save\n" +
                 "yes\nclick \"[name=goods] [name=prop2] #btn_del\"\nclose");
             Assert.Contains("SERVER sys_setting_prop_update [{\"type\":1,\"prop1\":\"颜色\",\"prop2\":\"尺码\",\"prop3\":\"\",\"prop4\":\"\",\"prop5\":\"\",\"prop6\":\"\"}]", output);
@@ -100,7 +96,7 @@ namespace Wms.Tests
         [Fact]
         public void PropertyListsAddAValueToTheChosenProperty()
         {
-            var output = Run("open SettingTablePropWindow\n" +
+            var output = Lines("open SettingTablePropWindow\n" +
                 "reply cfg_custom_prop_get_by_type [{`rec_id`:3,`prop_name`:`红`}]\n" +
                 "select \"#prop_tree option[value='11']\"\nclick #btn_add\n" +
                 "set \"#prop_list>tr:last-child [field=prop_name]\" 蓝\nclick #btn_save\nclose");
@@ -113,7 +109,7 @@ namespace Wms.Tests
         public void PlatformOvertimeIsAddedAndEdited()
         {
             const string list = "reply platform_overtime_query [{`rec_id`:2,`platform_name`:`淘宝`,`overtime`:24,`remark`:`r`,`platform_id`:1}]\n";
-            var output = Run(list + "open CheckPlatformOvertimeWindow\nclick #btn_add\nclick #btn_save\n" +
+            var output = Lines(list + "open CheckPlatformOvertimeWindow\nclick #btn_add\nclick #btn_save\n" +
                 "set #overtime 48\nselect \"#platform_id option[value='2']\"\n" + list + "click #btn_save\n" +
                 "select #overtime_list>tr[rec_id=2]\nshow #overtime_list\nclose");
             Assert.Contains("ALERT 仓储管理系统: 请填写平台罚款时间", output);
@@ -125,7 +121,7 @@ namespace Wms.Tests
         [Fact]
         public void LocalPathsAndQuickInputsAreKept()
         {
-            var output = Run("open PDFPathWindow\nset #path /tmp/wms-pdfs\nclick #btn_save\nopen PDFPathWindow\nshow #path\nclose\n" +
+            var output = Lines("open PDFPathWindow\nset #path /tmp/wms-pdfs\nclick #btn_save\nopen PDFPathWindow\nshow #path\nclose\n" +
                 "open PicturePathWindow\nset #path /proc/nowhere\nclick #btn_save\nset #path /tmp/wms-images-test\nclick #btn_save\n" +
                 "open PicturePathWindow\nshow #path\nclose\n" +
                 "reply cfg_user_data_quick_input {`data`:`加急,易碎,到付`}\nopen QuickInputsSetWindow {`type`:2}\nset #qt2 轻放\nclick #btn_save");
@@ -140,7 +136,7 @@ namespace Wms.Tests
         public void NotificationsAreSentEditedAndDeleted()
         {
             const string list = "reply aux_notification_all [{`rec_id`:3,`title`:`停电通知`}]\n";
-            var output = Run(list + "open NotificationManageWindow\nclick #btn_new_message\n" +
+            var output = Lines(list + "open NotificationManageWindow\nclick #btn_new_message\n" +
                 "set \"#content [field=title]\" 盘点通知\ncheck \"[qp=receiver_id] option[value='2']\" on\n" + list + "click #btn_save\n" +
                 "select #notification_list>tr[rec_id=3]\nreply aux_notification_get {`title`:`停电通知`,`message`:`m`}\n" +
                 "click #btn_modify\nset \"#content [field=title]\" 停电通知2\n" + list + "click #btn_save\n" +
@@ -155,7 +151,7 @@ namespace Wms.Tests
         [Fact]
         public void RechargeRecordsSwitchListsAndShowTheDeductionDetail()
         {
-            var output = Run("open UserRechargeRecordWindow\nset \"[qp=type]\" 2\n" +
+            var output = Lines("open UserRechargeRecordWindow\nset \"[qp=type]\" 2\n" +
                 "reply user_recharge_record_query [{`rec_id`:7,`type_name`:`扣费`,`amount`:100}]\nclick #btn_search\n" +
                 "select #record_list>tr[rec_id=7]\nmenu #mnu_deduction_detail\nclose\nclose\n" +
                 "open UserRechargeRecordDetailWindow 7\nclose");
@@ -170,7 +166,7 @@ namespace Wms.Tests
         {
             const string list = "reply purchase_provider_query [{`rec_id`:4,`provider_no`:`P4`,`provider_name`:`Acme`}]\n";
             const string acme = "reply purchase_provider_get {`provider_id`:4,`owner_id`:1,`provider_no`:`P4`,`provider_name`:`Acme`,`create_method`:1}\n";
-            var output = Run(list + "open ProviderWindow\nclick #btn_add\n" +
+            var output = Lines(list + "open ProviderWindow\nclick #btn_add\n" +
                 "set \"#provider_info [field=provider_no]\" P9\nset \"#provider_info [field=provider_name]\" Zeta\n" + list + "click #btn_save\n" +
                 "select #provider_list>tr[rec_id=4]\n" + acme + acme + "click #btn_modified\nset \"#provider_info [field=contact]\" Li\n" + list + "click #btn_save\n" +
                 "select #provider_list>tr[rec_id=4]\nclick #btn_disabled\nclose");
@@ -184,7 +180,7 @@ namespace Wms.Tests
         [Fact]
         public void OwnersLogisticsAndWorkbenchesAreSaved()
         {
-            var output = Run("open GoodsOwnerEditWindow\nset \"#goods_owner_info [field=owner_no]\" O2\nset \"#goods_owner_info [field=owner_name]\" Beta\nclick #btn_save\n" +
+            var output = Lines("open GoodsOwnerEditWindow\nset \"#goods_owner_info [field=owner_no]\" O2\nset \"#goods_owner_info [field=owner_name]\" Beta\nclick #btn_save\n" +
                 "open LogisticsEditWindow\nset \"#logistics_info [field=logistics_no]\" L1\nset \"#logistics_info [field=logistics_name]\" 顺丰\n" +
                 "check \"[field=is_support_cod]\" on\nset \"[field=commission_ratio]\" 0.5\nclick #btn_save\n" +
                 "open WorkbenchBindWindow {}\nset #workbench_no W01\nclick #btn_save");
@@ -197,7 +193,7 @@ namespace Wms.Tests
         [Fact]
         public void UpgradeLogShowsThisVersionsNotesAndOpensTheFullLog()
         {
-            var output = Run("open UpgradeLogWindow\nclick #btn_more\nclose");
+            var output = Lines("open UpgradeLogWindow\nclick #btn_more\nclose");
             Assert.Contains(output, l => l.StartsWith("BROWSE http://www.wms-vendor.example/wms/upgrade.php?version=") && !l.EndsWith("=all"));
             Assert.Contains("SHELL http://www.wms-vendor.example/wms/upgrade.php?version=all", output);
         }
@@ -207,7 +203,7 @@ namespace Wms.Tests
         [Fact]
         public void SettingsAreCheckedBeforeAnyIsWritten()
         {
-            var output = Run(Config + "open SysConfigWindow\nset \"[key=order_file_interval]\" 20\nclick #btn_save\n" +
+            var output = Lines(Config + "open SysConfigWindow\nset \"[key=order_file_interval]\" 20\nclick #btn_save\n" +
                 "set \"[key=order_file_interval]\" 30\nset \"[key=stock_clean_interval]\" 9\nclick #btn_save\nclose\n" +
                 "reply sys_no_cfg_all [{`rec_id`:`stockin_no`,`name`:`入库单`,`prefix`:`RK`,`date_form`:1,`postfix_len`:4}]\n" +
                 "open SysNoWindow\nset \"#sys_no_list>tr[rec_id=stockin_no] [field=postfix_len]\" 11\nclick #btn_save\n" +
@@ -222,7 +218,7 @@ namespace Wms.Tests
         [Fact]
         public void CustomSettingsRefuseAllOwnersWithAllWarehousesOrUnderVirtualOwners()
         {
-            var output = Run("reply sys_setting_get {`value`:`0`}\nopen AddCustomSettingWindow\nset #owner_id 0\nset #warehouse_id 0\nclick #btn_save\nclose\n" +
+            var output = Lines("reply sys_setting_get {`value`:`0`}\nopen AddCustomSettingWindow\nset #owner_id 0\nset #warehouse_id 0\nclick #btn_save\nclose\n" +
                 "reply sys_setting_get {`value`:`1`}\nopen AddCustomSettingWindow\nset #owner_id 0\nset #warehouse_id 1\nclick #btn_save\n" +
                 "set #owner_id 1\nreply sys_setting_user_defined_insert {`error`:101,`message`:`Duplicate entry for key 'UK_sys_setting_user_defined_owner_and_warehouse'`}\nclick #btn_save\nclose");
             Assert.Contains("ALERT 仓储管理系统: 系统中已存在全局配置，不能独立添加全部货主、全部仓库的功能配置！", output);
@@ -234,7 +230,7 @@ namespace Wms.Tests
         [Fact]
         public void CommissionRatioIsAtMostOneAndOnlyForCashOnDelivery()
         {
-            var output = Run("open LogisticsEditWindow\nshow \"[field=commission_ratio]\"\ncheck \"[field=is_support_cod]\" on\n" +
+            var output = Lines("open LogisticsEditWindow\nshow \"[field=commission_ratio]\"\ncheck \"[field=is_support_cod]\" on\n" +
                 "set \"#logistics_info [field=logistics_no]\" L1\nset \"#logistics_info [field=logistics_name]\" 顺丰\n" +
                 "set \"[field=commission_ratio]\" 1.5\nclick #btn_save\nclose");
             Assert.Contains("state=\"disabled\"", HostFixture.Screen(output, "<input type=\"decimal\" field=\"commission_ratio\""));

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -15,11 +16,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class SettingsTasksImportsTests
     {
-        static string[] Run(string script)
-        {
-            return HostFixture.Run(script.Replace('`', '"'));
-        }
-
         // A window opened from C# with arguments that it writes its answer into, then the commands.
         static string[] RunWith(string className, object args, string script, string replies = "")
         {
@@ -46,7 +42,7 @@ namespace Wms.Tests
         [Fact]
         public void TaskManagerShowsATasksImagesAndCreatesATaskForAProvider()
         {
-            var output = Run(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" +
+            var output = Lines(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" +
                 "select \"#bottom_tabs .strip > [panel=task_image]\"\nshow #image_area\n" +
                 Props + "click #btn_new\nset #edt_title 少件\nset \"[field=class_id]\" 1\nset \"[field=object_type]\" 1\n" +
                 "reply purchase_provider_query [{`rec_id`:4,`provider_no`:`P4`,`provider_name`:`Acme`}]\n" +
@@ -66,7 +62,7 @@ namespace Wms.Tests
         [Fact]
         public void TasksAreCancelledWithAReasonAndChangedInABatch()
         {
-            var output = Run(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" +
+            var output = Lines(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" +
                 "reply cfg_oper_reason_get_by_class [{`id`:3,`title`:`重复`}]\nyes\nclick #btn_task_cancel\n" +
                 "select \"#sel_item option[value='3']\"\n" + Tasks + "click #btn_save\n" +
                 "select #task_list>tr[rec_id=11]\ncheck #task_list>tr[rec_id=12] on\nclick #btn_modify\n" +
@@ -83,7 +79,7 @@ namespace Wms.Tests
         public void TaskDetailsAreExportedToTheChosenFile()
         {
             var file = Path.Combine(Path.GetTempPath(), "wms-tasks-" + System.Guid.NewGuid().ToString("N") + ".csv");
-            var output = Run("reply oa_task_sales_export_query [{`rec_id`:1,`title`:`破损`,`body`:`联系`}]\nopen ExportTaskDetailWindow\n" +
+            var output = Lines("reply oa_task_sales_export_query [{`rec_id`:1,`title`:`破损`,`body`:`联系`}]\nopen ExportTaskDetailWindow\n" +
                 "file " + file + "\nclick #btn_export\nclose");
             Assert.Contains("SERVER oa_task_sales_export_query [{\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\"},\"13-export_detail:0001-1\"]", output);
             Assert.Contains("EXPORT " + file + " 1", output);
@@ -96,7 +92,7 @@ namespace Wms.Tests
         {
             var file = Csv("sn,remark\nSN8,a\n,b\nSN9,c\n");
             const string sns = "reply stock_goods_sn_query [{`rec_id`:8,`sn`:`SN8`,`status`:20,`warehouse_id`:1},{`rec_id`:9,`sn`:`SN9`,`status`:40,`sn_type`:1,`warehouse_id`:1}]\n";
-            var output = Run(sns + "open SNManageWindow\nclick #btn_search_by_sn\n" +
+            var output = Lines(sns + "open SNManageWindow\nclick #btn_search_by_sn\n" +
                 "file " + file + "\nclick #btn_import_excel\nshow #selector\nselect \"#selector option[value='1']\"\nclick #btn_confirm\n" + sns + "click #btn_save\n" +
                 "select #stock_goods_sn_list>tr[rec_id=8]\nreply stock_goods_sn_get {`sn`:`SN8`,`warehouse_id`:1}\n" +
                 "click #btn_edit_sncode\nset \"#sn_info [field=sn]\" SN8-A\n" + sns + "click #btn_save\n" +
@@ -116,7 +112,7 @@ namespace Wms.Tests
         public void RefundDetailsAreSearchedByTypedLogisticsNumbersAndExported()
         {
             var file = Path.Combine(Path.GetTempPath(), "wms-refund-" + System.Guid.NewGuid().ToString("N") + ".csv");
-            var output = Run("open ExportRefundDetailWindow\nclick #btn_search_by_logistics_nos\n" +
+            var output = Lines("open ExportRefundDetailWindow\nclick #btn_search_by_logistics_nos\n" +
                 "set #src_tids L1, L2,,L3\nset \"[field=tids_separator]\" 4\n" +
                 "reply sales_refund_detail_query [{`rec_id`:1,`refund_no`:`R1`,`logistics_no`:`L1`,`spec_no`:`S1`,`num`:1}]\nclick #btn_save\n" +
                 "file " + file + "\nclick #btn_sales_refund_detail_export\nclose");
@@ -131,7 +127,7 @@ namespace Wms.Tests
         public void BoxcodesAreDisabledAndTheirDetailExported()
         {
             var file = Path.Combine(Path.GetTempPath(), "wms-boxcode-" + System.Guid.NewGuid().ToString("N") + ".csv");
-            var output = Run("reply goods_boxcode_more_goods_query [{`rec_id`:5,`boxcode`:`BX5`}]\nopen GoodsBoxCodeMoreGoodsWindow\n" +
+            var output = Lines("reply goods_boxcode_more_goods_query [{`rec_id`:5,`boxcode`:`BX5`}]\nopen GoodsBoxCodeMoreGoodsWindow\n" +
                 "select #more_goods_boxcode_list>tr[rec_id=5]\nyes\nclick #btn_disabled\n" +
                 "reply goods_boxcode_more_goods_detail [{`rec_id`:1,`boxcode`:`BX5`,`spec_no`:`S1`,`num`:2}]\nclick #btn_export_detail\n" +
                 "file " + file + "\nclick #btn_export\nclose\nclose");
@@ -150,7 +146,7 @@ namespace Wms.Tests
                 "reply tmp_import_record_query [{`rec_id`:6,`file_name`:`a.xlsx`}]");
             Assert.Equal(true, record["commit"]);
             Assert.Equal(6L, record["importId"]);
-            output = Run("reply tmp_import_record_query [{`rec_id`:6,`file_name`:`a.xlsx`}]\nopen ImportRecordWindow {`type`:`goods`}\n" +
+            output = Lines("reply tmp_import_record_query [{`rec_id`:6,`file_name`:`a.xlsx`}]\nopen ImportRecordWindow {`type`:`goods`}\n" +
                 "select #record_list>tr[rec_id=6]\nyes\nclick #btn_delete\nclose\n" +
                 "reply tmp_import_detail_result_query [{`rec_id`:1,`line_no`:2,`result`:`失败`}]\nopen ImportResultWindow {`nImportID`:6}\n" +
                 "select #result_list>tr[rec_id=1]\nyes\nclick #btn_delete\nshow #result_list\nclose");
@@ -203,7 +199,7 @@ namespace Wms.Tests
         [Fact]
         public void AsyncTasksClearTheFailedOnesAndErrorsAreShown()
         {
-            var output = Run("reply sys_asyn_task_query [{`rec_id`:1,`trade_no`:`T1`,`status`:`失败`}]\nopen AsynTaskWindow {`taskType`:1,`targetType`:2}\n" +
+            var output = Lines("reply sys_asyn_task_query [{`rec_id`:1,`trade_no`:`T1`,`status`:`失败`}]\nopen AsynTaskWindow {`taskType`:1,`targetType`:2}\n" +
                 "yes\nclick #btn_clear\nclose\n" +
                 "open ErrorAlertWindow {`error`:`库存不足`}\nshow #error_text\nclick #confirm");
             Assert.Equal(new[] { "SERVER sys_asyn_task_query [1,2,\"\"]", "SERVER sys_asyn_task_clear_failed [1,2]", "SERVER sys_asyn_task_query [1,2,\"\"]" }, HostFixture.Server(output));
@@ -214,7 +210,7 @@ namespace Wms.Tests
         [Fact]
         public void TransferAdjustmentStocksInTheEnteredQuantities()
         {
-            var output = Run("reply other_out_order_cur_select {`stockout_no`:`CK1`,`warehouse_id`:1,`owner_id`:1}\n" +
+            var output = Lines("reply other_out_order_cur_select {`stockout_no`:`CK1`,`warehouse_id`:1,`owner_id`:1}\n" +
                 "reply stock_other_out_detail_get [{`rec_id`:21,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:5,`spec_id`:3},{`rec_id`:22,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:2,`spec_id`:4}]\n" +
                 "open TransferAdjustWindow {`otherStockoutId`:9}\n" +
                 "set \"#other_out_detail_list>tr[rec_id=21] [field=in_num]\" 4\nclick #btn_save");
@@ -227,7 +223,7 @@ namespace Wms.Tests
         [Fact]
         public void ATaskIsModifiedWithItsOrderShown()
         {
-            var output = Run(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" + Props +
+            var output = Lines(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" + Props +
                 "reply oa_task_get_info {`title`:`破损`,`class_id`:1,`order_id`:70,`order_type`:1,`image`:`http://img/a.jpg`,`prop1`:``,`prop2`:``,`prop3`:``}\n" +
                 "reply sales_trade_get {`trade_no`:`T70`,`shop_name`:`店`,`src_tids`:`X1`,`total_amount`:`12.5`,`warehouse_id`:1,`owner_id`:1,`goods_count`:`3`,`goods_type_count`:2}\n" +
                 "click #btn_modify\nset #edt_title 破损2\nclick #btn_save\nclose");
@@ -241,7 +237,7 @@ namespace Wms.Tests
         [Fact]
         public void TasksChangeTheirFlagAndClassAndAreFilteredByPastedNumbers()
         {
-            var output = Run(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\nyes\n" + Tasks + "set #task_flag 1\n" +
+            var output = Lines(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\nyes\n" + Tasks + "set #task_flag 1\n" +
                 "select #task_list>tr[rec_id=12]\nyes\nmenu \"#mnu_chg_class li[value='2']\"\n" +
                 "click #btn_search_by_trade_nos\nset #src_tids T1\nclick #btn_save\nclose");
             Assert.Equal(new[] { "SERVER sys_import_tmp [\"[11]\"]", "SERVER oa_task_change_flag [1]" },
@@ -255,7 +251,7 @@ namespace Wms.Tests
         public void SnCodesChangeFlagAndAreFrozenWithAReasonAndUnfrozen()
         {
             const string sn = "reply stock_goods_sn_query [{`rec_id`:8,`sn`:`SN8`,`status`:20,`warehouse_id`:1,`spec_id`:3,`owner_id`:1}]\n";
-            var output = Run(sn + "open SNManageWindow\nselect #stock_goods_sn_list>tr[rec_id=8]\n" +
+            var output = Lines(sn + "open SNManageWindow\nselect #stock_goods_sn_list>tr[rec_id=8]\n" +
                 "select \"#bottom_tabs .strip > [panel=goods_position_stock]\"\n" +
                 "yes\nmenu \"#mnu_chg_flag li[value='1']\"\n" +
                 "reply cfg_oper_reason_get_by_class [{`id`:3,`title`:`质检`}]\nmenu #mnu_freeze\nselect \"#sel_item option[value='3']\"\nclick #btn_save\n" +
@@ -306,7 +302,7 @@ namespace Wms.Tests
         {
             var empty = Csv("\n\n");
             var longValue = Csv("no\nA1\n" + new string('x', 501) + "\nA3\n");
-            var output = Run("open ExcelColumnImportWindow {`column_name`:`单号`}\n" +
+            var output = Lines("open ExcelColumnImportWindow {`column_name`:`单号`}\n" +
                 "click #btn_import_excel\n" +
                 "file " + empty + "\nclick #btn_import_excel\n" +
                 "file " + longValue + "\nclick #btn_import_excel\nclick #btn_confirm\nclose\n" +
@@ -328,7 +324,7 @@ namespace Wms.Tests
         public void TaskImagesMustBeHttpPicturesAndAreUploadedFromAFile()
         {
             var image = Csv("x");
-            var output = Run(Props + "open NewTaskWindow {}\n" +
+            var output = Lines(Props + "open NewTaskWindow {}\n" +
                 "click #btn_add_image\nset #content1 http:/\nclick #btn_ok\n" +
                 "click #btn_add_image\nset #content1 ftp://img/x.jpg\nclick #btn_ok\n" +
                 "click #btn_add_image\nset #content1 http://img/x.gif\nclick #btn_ok\n" +
@@ -348,7 +344,7 @@ namespace Wms.Tests
         [Fact]
         public void TaskFormNeedsATitleAClassAndAnOrderForItsType()
         {
-            var output = Run(Props + "open NewTaskWindow {}\nclick #btn_save\nset #edt_title 少件\nclick #btn_save\n" +
+            var output = Lines(Props + "open NewTaskWindow {}\nclick #btn_save\nset #edt_title 少件\nclick #btn_save\n" +
                 "set \"[field=class_id]\" 1\nset \"[field=order_type]\" 2\nclick #btn_save\n" +
                 "set \"[field=order_type]\" 0\nclick #btn_order_no\nclick #btn_object_name\nclose");
             Assert.Contains("ALERT 仓储管理系统: 事务标题不能为空", output);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -13,38 +14,18 @@ namespace Wms.Tests
     [Collection("host")]
     public class StockInTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
-        static string[] Run(params string[] lines)
-        {
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-        }
-
-        static string[] RunWith(string className, object args, params string[] lines)
-        {
-            return HostFixture.Capture(() =>
-            {
-                Host.Shell.Open(className, args);
-                Host.Shell.Run(new System.IO.StringReader(string.Join("\n", lines).Replace('`', '"')));
-            });
-        }
-
-        static void Clean(string[] output)
-        {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND") || l.StartsWith("NO VIEW"));
-        }
-
         // ---- lists ----
 
         [Fact]
         public void StockInListChecksTheChosenOrderAndListsWhatTheServerRefused()
         {
-            var output = Run("reply stockin_order_query [{`rec_id`:5,`stockin_no`:`RK5`,`status`:30,`src_order_id`:9,`flag_id`:0,`note_count`:0}]",
+            var output = Lines("reply stockin_order_query [{`rec_id`:5,`stockin_no`:`RK5`,`status`:30,`src_order_id`:9,`flag_id`:0,`note_count`:0}]",
                 "open StockInQueryWindow",
                 "reply stockin_order_detail_get_by_stockinid [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:5}]",
                 "select #stockin_order_list>tr[rec_id=5]", "show #stockin_order_detail_list",
                 "reply stockin_order_check [{`rec_id`:5,`stockin_no`:`RK5`,`error`:`locked`}]",
                 "click #btn_check", "close", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockin_order_detail_get_by_stockinid [5]", output);
             Assert.Contains("<td field=\"goods_name\">Tea</td>", HostFixture.Screen(output, "<table id=\"stockin_order_detail_list\""));
             Assert.Contains("CONFIRM 确定审核入库单吗? -> yes", output);
@@ -55,12 +36,12 @@ namespace Wms.Tests
         [Fact]
         public void PurchaseOrderListSubmitsTheChosenOrderAndRereadsItsRow()
         {
-            var output = Run("reply purchase_order_query [{`rec_id`:3,`purchase_no`:`CG3`,`status`:20,`flag_id`:0,`note_count`:0}]",
+            var output = Lines("reply purchase_order_query [{`rec_id`:3,`purchase_no`:`CG3`,`status`:20,`flag_id`:0,`note_count`:0}]",
                 "open PurchaseOrderQueryWindow", "click #btn_deliver",
                 "select #purchase_order_list>tr[rec_id=3]",
                 "reply purchase_order_cur_select [{`purchase_id`:3,`purchase_no`:`CG3`,`status`:40}]",
                 "click #btn_deliver", "show #purchase_order_list", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("ALERT 采购单: 请选择采购单", output);
             Assert.Contains("SERVER sys_import_tmp [\"[3]\"]", output);
             Assert.Contains("SERVER purchase_order_deliver []", output);
@@ -71,11 +52,11 @@ namespace Wms.Tests
         [Fact]
         public void PurchaseReturnListSubmitsTheChosenReturn()
         {
-            var output = Run("reply purchase_return_query [{`rec_id`:6,`return_no`:`TH6`,`status`:20,`flag_id`:0,`note_count`:0}]",
+            var output = Lines("reply purchase_return_query [{`rec_id`:6,`return_no`:`TH6`,`status`:20,`flag_id`:0,`note_count`:0}]",
                 "open PurchaseReturnQueryWindow", "select #purchase_return_list>tr[rec_id=6]",
                 "reply purchase_return_cur_select [{`return_id`:6,`return_no`:`TH6`,`status`:40}]",
                 "click #btn_deliver", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER purchase_return_detail_get [6]", output);
             Assert.Contains("SERVER purchase_return_deliver []", output);
             Assert.Contains("ALERT 仓储管理系统: 递交成功", output);
@@ -84,12 +65,12 @@ namespace Wms.Tests
         [Fact]
         public void OtherStockInListChecksAndSubmitsTheChosenOrder()
         {
-            var output = Run("reply stock_other_in_order_query [{`rec_id`:4,`other_in_sys_no`:`QT4`,`status`:20,`flag_id`:0,`note_count`:0}]",
+            var output = Lines("reply stock_other_in_order_query [{`rec_id`:4,`other_in_sys_no`:`QT4`,`status`:20,`flag_id`:0,`note_count`:0}]",
                 "open OtherStockinQueryWindow", "select #otherin_order_list>tr[rec_id=4]",
                 "click #btn_check",
                 "reply other_stockin_order_deliver [{`rec_id`:4,`other_in_no`:`QT4`,`error`:`locked`}]",
                 "click #btn_deliver", "close", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stock_other_in_order_check [\"4\",0]", output);
             Assert.Contains("ALERT 速仓WMS: 审核成功", output);
             Assert.Contains("SERVER other_stockin_order_deliver []", output);
@@ -101,7 +82,7 @@ namespace Wms.Tests
         [Fact]
         public void StockInFromAPurchaseOrderTakesItsGoodsAndSavesTheOrder()
         {
-            var output = Run("open StockInNewWindow", "click #btn_select_order", "set #stock_in_type 2",
+            var output = Lines("open StockInNewWindow", "click #btn_select_order", "set #stock_in_type 2",
                 "reply purchase_order_query [{`rec_id`:3,`purchase_sys_no`:`CG3`,`purchase_no`:`P3`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`remark`:`r`,`modified`:`2024-01-01`}]",
                 "click #btn_select_order",
                 "reply stockin_order_by_purchase [{`rec_id`:0,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:5,`num`:5,`spec_id`:51,`src_order_detail_id`:9}]",
@@ -109,7 +90,7 @@ namespace Wms.Tests
                 "reply stockin_order_insert {`stockin_id`:15,`code`:0}",
                 "reply stockin_order_get_by_stockin_id {`stockin_id`:15,`src_order_type`:2,`status`:20,`owner_id`:1,`warehouse_id`:2,`src_order_id`:3,`goods_count`:5}",
                 "click #btn_save", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("ALERT 仓储管理系统: 请先选择入库类型", output);
             Assert.Contains("SERVER purchase_order_query [\"14-default_status:0005-40,50\"]", output);
             Assert.Contains("CLOSE PurchaseOrderSelectWindow 1", output);
@@ -123,7 +104,7 @@ namespace Wms.Tests
         [Fact]
         public void QualityCheckOfAnOtherStockInTakesItsGoodsAndSavesTheCounts()
         {
-            var output = Run("open QualityNewWindow", "click #btn_select_order", "set #stock_in_type 7",
+            var output = Lines("open QualityNewWindow", "click #btn_select_order", "set #stock_in_type 7",
                 "reply stock_other_in_order_query [{`rec_id`:4,`other_in_sys_no`:`QT4`,`other_in_no`:`O4`,`owner_id`:1,`warehouse_id`:2,`logistics_no`:``,`remark`:``,`modified`:`2024-01-01`}]",
                 "click #btn_select_order",
                 "reply stockin_order_by_other_in [{`rec_id`:0,`spec_id`:51,`expect_num`:5,`remark`:`box`}]",
@@ -134,7 +115,7 @@ namespace Wms.Tests
                 "reply quality_order_insert {`quality_id`:21,`code`:0}",
                 "reply quality_order_get {`quality_id`:21,`src_order_type`:7,`status`:20,`owner_id`:1,`warehouse_id`:2,`src_order_id`:4,`qualified_count`:4,`disqualified_count`:1}",
                 "click #btn_save", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("ALERT 仓储管理系统: 请先选择入库单类型", output);
             Assert.Contains("CLOSE OtherStockintSelectWindow 1", output);
             Assert.Contains("SERVER stockin_order_by_other_in [4]", output);
@@ -150,7 +131,7 @@ namespace Wms.Tests
         public void ArrivalFromAPurchaseOrderTakesItsGoodsAndSavesTheArrival()
         {
             // The purchase picker hands back no sender: the arrival leaves those fields blank.
-            var output = Run("open StockInArrivalNewWindow", "set #stock_in_type 2",
+            var output = Lines("open StockInArrivalNewWindow", "set #stock_in_type 2",
                 "reply purchase_order_query [{`rec_id`:3,`purchase_sys_no`:`CG3`,`purchase_no`:`P3`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`remark`:`r`,`modified`:`2024-01-01`}]",
                 "click #btn_select_order",
                 "reply stockin_arrival_by_purchase [{`rec_id`:0,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:5,`num`:5,`spec_id`:51,`price`:2}]",
@@ -158,7 +139,7 @@ namespace Wms.Tests
                 "reply stockin_arrival_order_insert {`arrival_id`:31,`code`:0}",
                 "reply stockin_arrival_get {`arrival_id`:31,`src_order_type`:2,`status`:20,`owner_id`:1,`origin_owner_id`:0,`warehouse_id`:2,`goods_count`:5}",
                 "click #btn_save", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER sys_origin_owner_by_virtual_owner_all [1]", output);
             Assert.Contains("SERVER stockin_arrival_by_purchase [3]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [") && l.Contains("03-num:0001-5;") && l.Contains("07-spec_id:0002-51;14-src_order_type:0001-2"));
@@ -170,11 +151,11 @@ namespace Wms.Tests
         [Fact]
         public void ArrivalListReceivesTheChosenArrivalsAndListsTheFailures()
         {
-            var output = Run("reply stockin_arrival_query [{`rec_id`:8,`arrival_no`:`DH8`,`status`:40}]",
+            var output = Lines("reply stockin_arrival_query [{`rec_id`:8,`arrival_no`:`DH8`,`status`:40}]",
                 "open StockInArrivalQueryWindow", "select #stockin_arrival_list>tr[rec_id=8]",
                 "reply stockin_arrival_auto_in [{`rec_id`:8,`arrival_no`:`DH8`,`error`:`no position`}]",
                 "click #btn_arrival_stockin", "close", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockin_arrival_detail_get [8]", output);
             Assert.Contains("CONFIRM 确定要将到货单全部入库吗? -> yes", output);
             Assert.Contains("SERVER stockin_arrival_auto_in [\"8\"]", output);
@@ -185,13 +166,13 @@ namespace Wms.Tests
         [Fact]
         public void PurchaseStockInListSumsTheChosenOrdersGoodsAndChecksThem()
         {
-            var output = Run("reply purchasein_order_query [{`rec_id`:5,`stockin_no`:`RK5`,`status`:30},{`rec_id`:6,`stockin_no`:`RK6`,`status`:30}]",
+            var output = Lines("reply purchasein_order_query [{`rec_id`:5,`stockin_no`:`RK5`,`status`:30},{`rec_id`:6,`stockin_no`:`RK6`,`status`:30}]",
                 "open PurchaseStockInQueryWindow",
                 "check #purchasein_order_list>tr[rec_id=5] on", "check #purchasein_order_list>tr[rec_id=6] on",
                 "reply stockin_order_collect [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3},{`rec_id`:2,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:4}]",
                 "menu #mnu_purchasein_collect", "show #total_num", "show #goods_list", "close",
                 "click #btn_check", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             // The chosen orders go to the collect window as [id, 0, 0] each, staged before its query.
             Assert.Contains("SERVER sys_import_tmp [\"[[5,0,0],[6,0,0]]\"]", output);
             Assert.Contains("SERVER stockin_order_collect [\"11-show_detail:0001-0;13-show_shortage:0001-0\"]", output);
@@ -203,7 +184,7 @@ namespace Wms.Tests
         [Fact]
         public void OtherStockInTakesPickedGoodsOfTheOwnerAndSavesTheOrder()
         {
-            var output = Run("open OtherStockinNewWindow",
+            var output = Lines("open OtherStockinNewWindow",
                 "reply cfg_owner_warehouse_get_byowner2 [{`id`:2,`name`:`WH2`}]",
                 "set #owner_list 1", "set #warehouse_list 2",
                 "reply goods_spec_select [{`rec_id`:51,`spec_no`:`S51`},{`rec_id`:52,`spec_no`:`S52`}]",
@@ -212,7 +193,7 @@ namespace Wms.Tests
                 "click #btn_save", "show #goods_list",
                 "reply stock_other_in_order_insert {`order_id`:41}",
                 "click #btn_save", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER cfg_owner_warehouse_get_byowner2 [1]", output);
             Assert.Contains("SERVER goods_spec_stock_other_in_order [{\"owner_id\":1,\"warehouse_id\":2,\"spec_id\":51}]", output);
             // One piece of a goods of four a box is a quarter box.
@@ -225,7 +206,7 @@ namespace Wms.Tests
         [Fact]
         public void PreStockInListShowsAnOrdersGoodsAndItsEditorChecksIt()
         {
-            var output = Run("reply stockin_pre_order_query [{`rec_id`:7,`pre_no`:`YR7`,`status`:20}]",
+            var output = Lines("reply stockin_pre_order_query [{`rec_id`:7,`pre_no`:`YR7`,`status`:20}]",
                 "open StockInPreQueryWindow",
                 "reply stockin_pre_detail_get_by_preid [{`rec_id`:71,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3}]",
                 "select #stockin_pre_order_list>tr[rec_id=7]", "close",
@@ -236,7 +217,7 @@ namespace Wms.Tests
                 "reply sys_goods_owner_get {`owner_id`:1,`is_validity_manange`:0}",
                 "reply stockin_pre_order_update {`code`:0}",
                 "click #btn_check");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockin_pre_detail_get_by_preid [7]", output);
             Assert.Contains("SERVER cfg_warehouse_position_get_by_warehouse_type [2,1]", output);
             // The batch rule is the warehouse's and owner's setting.
@@ -249,7 +230,7 @@ namespace Wms.Tests
         [Fact]
         public void BatchPurchaseCountsScannedGoodsAgainstTheOrdersAndSubmitsThem()
         {
-            var output = Run("open StockinBatchPurchase", "set #owner_list 1", "set #warehouse_list 2",
+            var output = Lines("open StockinBatchPurchase", "set #owner_list 1", "set #warehouse_list 2",
                 "reply purchase_order_query [{`rec_id`:3,`purchase_sys_no`:`CG3`,`purchase_no`:`P3`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`provider_no`:`AC`,`remark`:``,`modified`:`2024-01-01`}]",
                 "click #btn_select_order",
                 "reply purchase_order_detail_get_by_purchase_ids [{`rec_id`:91,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:5,`in_num`:0,`packed_num`:0,`out_range_num`:0,`gross_weight`:1,`spec_id`:51},{`rec_id`:92,`spec_no`:`S2`,`goods_name`:`Cup`,`expect_num`:5,`in_num`:0,`packed_num`:0,`out_range_num`:0,`gross_weight`:1,`spec_id`:52}]",
@@ -267,7 +248,7 @@ namespace Wms.Tests
                 "set #position_list 9",
                 "reply stockin_order_batch_purchase_insert {`code`:0,`error_msg`:``}",
                 "click #btn_submit", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("CLOSE PurchaseOrderSelectWindow 1", output);
             Assert.Contains("SERVER purchase_order_detail_get_by_purchase_ids [2,1,\"3\"]", output);
             Assert.Contains("SERVER goods_barcode_get_by_barcode [1,\"B1\"]", output);
@@ -286,13 +267,13 @@ namespace Wms.Tests
         [Fact]
         public void SmartRefundFindsTheReturnByItsTrackingNumberAndReceivesItsGoods()
         {
-            var output = Run("open SmartRefundStockinWindow", "set #owner_list 1", "set #warehouse_list 2",
+            var output = Lines("open SmartRefundStockinWindow", "set #owner_list 1", "set #warehouse_list 2",
                 "set #search_type 1", "set #search_value SF100",
                 "reply smart_refund_detail_query [{`refund_id`:61,`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:1,`logistics_no`:`SF100`,`logistics_name`:`SF`,`tel_no`:`138`,`buyer_nick`:`bob`,`name`:`Bob`,`src_tid`:`T1`}]",
                 "click #btn_search", "show #search_type",
                 "reply smart_refund_stockin_create {`code`:0,`message`:``}",
                 "click #btn_save_refund_goods", "show #attention_message", "show #goods_list", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER smart_refund_detail_query [\"SF100\",1,1,2]", output);
             // Found: the next scans are goods barcodes.
             Assert.Contains("value=\"6\"", HostFixture.Screen(output, "<select id=\"search_type\""));
@@ -305,13 +286,13 @@ namespace Wms.Tests
         [Fact]
         public void PreEntryAsksTheOmsForTheCountedGoodsAndShowsTheNewAmounts()
         {
-            var output = Run("reply pre_entry_goods_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`owner_id`:`Own`,`warehouse_id`:`WH`,`pre_in_num`:2,`spec_id`:51}]",
+            var output = Lines("reply pre_entry_goods_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`owner_id`:`Own`,`warehouse_id`:`WH`,`pre_in_num`:2,`spec_id`:51}]",
                 "open PreEntryGoodsMgrWindow", "click #btn_update",
                 "dblclick #spec_list>tr[rec_id=1]",
                 "set \"#select_spec_list>tr[data-spec_id=51] [field=num]\" 6",
                 "reply sys_ext_cmd [{`spec_id`:51,`owner_id`:0,`warehouse_id`:0,`success`:1,`msg`:`6`}]",
                 "click #btn_update", "show #select_spec_list", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("ALERT 仓储管理系统: 请添加要更新预入量的货品", output);
             Assert.Contains("SERVER sys_ext_cmd [\"oms\",\"get_goods_pre_entry_num\",\"51\",\"6\",\"0\",\"0\"]", output);
             Assert.Contains("ALERT 仓储管理系统: 预留量更新成功", output);
@@ -329,7 +310,7 @@ namespace Wms.Tests
                 "reply stockin_order_detail_get_by_id [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`stockin_num`:6,`have_pack_num`:0,`no_pack_num`:6,`num`:4,`spec_id`:51,`position_id`:9,`position_no`:`A-1`}]",
                 "dblclick #stockin_order_list>tr[rec_id=5]",
                 "click #btn_pack", "show #stock_goods_info", "click #btn_create_boxcode");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockin_order_detail_get_by_id [5]", output);
             // Four of six packed: two left, and the entry is cleared for the next box.
             var goods = HostFixture.Screen(output, "<table id=\"stock_goods_info\"");
@@ -346,14 +327,14 @@ namespace Wms.Tests
         [Fact]
         public void StockInFeePolicyRebuildsItsFormulaTriesItAndSavesIt()
         {
-            var output = Run("reply owner_stockin_query [{`rec_id`:3,`policy_name`:`P3`,`formula`:`goods_count * 2`}]",
+            var output = Lines("reply owner_stockin_query [{`rec_id`:3,`policy_name`:`P3`,`formula`:`goods_count * 2`}]",
                 "open StockinOwnerPolicyWindow",
                 "reply owner_stockin_policy_get {`policy_id`:3,`policy_name`:`P3`,`owner_id`:1,`warehouse_id`:2,`order_type`:2,`formula`:`goods_count * 2.5`}",
                 "dblclick #stockin_policy_list>tr[rec_id=3]", "show #container",
                 "click #btn_clear", "click \"#elements div[v=weight]\"", "click \"#elements div[v='+']\"", "click \"#elements div[v=goods_count]\"",
                 "reply owner_formula_imitate [{`rec_id`:1,`fee`:15}]",
                 "click #btn_formula_test", "show #formula_table", "click #btn_save", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             // The stored formula is parsed back into its tokens.
             Assert.Contains("<div id=\"container\"><div id=\"caret\"></div><div v=\"goods_count\" sp=\"\">货品数量</div><div v=\"*\" sp=\"\">*</div><div v=\"num\">2.5</div></div>", output);
             Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"16-goods_type_count:0001-2;11-goods_count:0002-10;06-weight:0001-5;06-volume:0001-1;11-stockin_fee:0000-\\\",0]]\"]", output);
@@ -367,13 +348,13 @@ namespace Wms.Tests
         [Fact]
         public void QualityListChecksAnOrderAndReceivesItsRejectedGoods()
         {
-            var output = Run("reply quality_order_query [{`rec_id`:21,`quality_no`:`ZJ21`,`status`:40}]",
+            var output = Lines("reply quality_order_query [{`rec_id`:21,`quality_no`:`ZJ21`,`status`:40}]",
                 "open QualityQueryWindow", "select #quality_order_list>tr[rec_id=21]",
                 "reply quality_order_query [{`rec_id`:21,`quality_no`:`ZJ21`,`status`:40}]",
                 "click #btn_check", "select #quality_order_list>tr[rec_id=21]",
                 "menu #mnu_unquality_stockin", "close",
                 "click #btn_export_detail", "close", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER quality_order_detail_get [21]", output);
             Assert.Contains("SERVER quality_order_check [\"21\"]", output);
             // The stock-in window opens for a new order from the reviewed quality check.
@@ -385,7 +366,7 @@ namespace Wms.Tests
         [Fact]
         public void SourcePickersHandBackTheRefundAndTheArrivalChosen()
         {
-            var output = Run("open StockInNewWindow", "set #stock_in_type 4",
+            var output = Lines("open StockInNewWindow", "set #stock_in_type 4",
                 "reply sales_refund_query [{`rec_id`:61,`refund_no`:`TK61`,`src_refund_no`:`R61`,`owner_id`:1,`warehouse_id`:2,`sender_name`:`Bob`,`logistics_no`:`SF1`,`remark`:``}]",
                 "click #btn_select_order",
                 "reply stockin_order_by_sales_refund [{`rec_id`:0,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:1,`num`:1,`spec_id`:51}]",
@@ -396,7 +377,7 @@ namespace Wms.Tests
                 "reply stockin_arrival_detail_get [{`spec_id`:51,`num`:5,`stockin_num`:2,`remark`:``}]",
                 "reply goods_spec_quality_select {`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:0}",
                 "dblclick #stockin_arrival_list>tr[rec_id=8]", "show #goods_list", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER sales_refund_query [\"14-default_status:0005-40,50\"]", output);
             Assert.Contains("SERVER stockin_order_by_sales_refund [61]", output);
             Assert.Contains("value=\"TK61\"", HostFixture.Screen(output, "<input id=\"edt_order\""));
@@ -427,13 +408,13 @@ namespace Wms.Tests
         public void DetailExportsWriteTheListedRowsToTheChosenFile()
         {
             var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "stockin-export-" + Guid.NewGuid().ToString("N") + ".csv");
-            var output = Run("reply stockin_detail_purchase_export [{`rec_id`:1,`stockin_no`:`RK1`,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3}]",
+            var output = Lines("reply stockin_detail_purchase_export [{`rec_id`:1,`stockin_no`:`RK1`,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3}]",
                 "open StockInDetailPurchaseExportWindow", "file " + file, "click #btn_export", "close",
                 "reply stockin_detail_export [{`rec_id`:2,`stockin_no`:`RK2`,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:1}]",
                 "open StockInDetailExportWindow 0", "click #btn_export", "close",
                 "open QualityDetailExportWindow 0", "close",
                 "open PurchaseReturnDetailExportWindow", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockin_detail_purchase_export [{\"stockin_detail_prop1\":\"\",\"stockin_detail_prop2\":\"\",\"stockin_detail_prop3\":\"\"},{\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\",\"prop4\":\"\",\"prop5\":\"\",\"prop6\":\"\"},\"\"]", output);
             Assert.Contains("EXPORT " + file + " 1", output);
             Assert.Equal("RK1,S1,Tea,3,,,,,,", System.IO.File.ReadAllLines(file)[1]);
@@ -448,10 +429,10 @@ namespace Wms.Tests
         [Fact]
         public void SerialNumberAndInOutListsQueryWithTheirFilters()
         {
-            var output = Run("reply stockin_order_detail_sn_query [{`rec_id`:1,`stockin_no`:`RK1`,`spec_no`:`S1`,`sn`:`SN1`}]",
+            var output = Lines("reply stockin_order_detail_sn_query [{`rec_id`:1,`stockin_no`:`RK1`,`spec_no`:`S1`,`sn`:`SN1`}]",
                 "open StockInSnDetailWindow", "set [qp=sn] SN1", "click #btn_search", "close",
                 "open StockinoutCollectWindow", "set #date_from 2024-01-01", "click #btn_search", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockin_order_detail_sn_query [\"\"]", output);
             Assert.Contains("SERVER stockin_order_detail_sn_query [\"02-sn:0003-SN1\"]", output);
             // Today's dates are the defaults, which the query leaves out.
@@ -468,7 +449,7 @@ namespace Wms.Tests
                 "click #btn_search",
                 "reply purchase_return_detail_selected_by_orderid [{`rec_id`:1,`spec_no`:`S1`}]",
                 "select #purchase_return_list>tr[rec_id=6]", "click #btn_ok");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER purchase_return_query [\"14-default_status:0002-40\"]", output);
             Assert.Contains("SERVER purchase_return_detail_selected_by_orderid [6]", output);
             Assert.Equal("CLOSE PurchaseReturnStockWindow 1", output.Last());

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -12,22 +13,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class StockSalesTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes; no reply is left
-        // waiting from one test for the next.
-        static string[] Run(params string[] lines)
-        {
-            Host.Server.Forget();
-            var output = HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-            Host.Server.Forget();
-            return output;
-        }
-
-        static void Clean(string[] output)
-        {
-            var bad = output.FirstOrDefault(l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
-            Assert.True(bad == null, bad);
-        }
-
         const string Label = "reply cfg_print_template_get {`rec_id`:7,`title`:`SF label`,`json`:`{\\`clip\\`:0,\\`width\\`:\\`100\\`,\\`height\\`:\\`150\\`,\\`nodes\\`:["
             + "{\\`field\\`:\\`logistics_no\\`,\\`desc\\`:\\`No:\\`,\\`dtype\\`:1,\\`t\\`:\\`\\`,\\`nv\\`:1,\\`text\\`:\\`No:\\`,\\`value\\`:\\`\\`,\\`width\\`:\\`50\\`},"
             + "{\\`field\\`:\\`receiver_name\\`,\\`desc\\`:\\`To:\\`,\\`dtype\\`:1,\\`t\\`:\\`\\`,\\`nv\\`:1,\\`text\\`:\\`To:\\`,\\`value\\`:\\`\\`,\\`width\\`:\\`50\\`}]}`}";
@@ -37,7 +22,7 @@ namespace Wms.Tests
         [Fact]
         public void ConfirmShipsTheScannedOrderAndPrintsItsLogisticsBillThroughTheTemplate()
         {
-            var output = Run("open StockSalesConfirmWindow",
+            var output = Fresh("open StockSalesConfirmWindow",
                 "click #btn_confirm", "set #edt_trade_no LN404", "click #btn_confirm",
                 "check `widget[lp_key=stockout_sales_consign_print]` on",
                 "set #edt_trade_no LN100",
@@ -61,7 +46,7 @@ namespace Wms.Tests
         [Fact]
         public void ConfirmRefusesAWaybillOfSeveralOrdersAndACancelledOrder()
         {
-            var output = Run("open StockSalesConfirmWindow",
+            var output = Fresh("open StockSalesConfirmWindow",
                 "set #edt_trade_no LN1", "reply stockout_sales_trade_get {`trade_num`:2}", "click #btn_confirm", "show #txt_tradeerror",
                 "set #edt_trade_no T2", "reply stockout_sales_trade_get {`trade_num`:1,`status`:5}", "click #btn_confirm", "show #txt_tradeerror",
                 "click #btn_print", "close");
@@ -78,7 +63,7 @@ namespace Wms.Tests
         [Fact]
         public void WeightSendTakesTheScaleReadingForTheScannedOrder()
         {
-            var output = Run("open StockSalesWeightSendWindow", "click #btn_save",
+            var output = Fresh("open StockSalesWeightSendWindow", "click #btn_save",
                 "check #auto_read_escale on", "set #edt_trade_no LN5", Trade5, "click #btn_input_tradeno",
                 "weigh 1250", "reply stockout_sales_weight {`post_cost`:8.5}", "click #btn_save",
                 "show [field=post_cost]", "show #txt_tradeerror", "close");
@@ -93,7 +78,7 @@ namespace Wms.Tests
         [Fact]
         public void WeightSendRefusesFrozenCancelledAndAlreadyWeighedOrders()
         {
-            var output = Run("open StockSalesWeightSendWindow",
+            var output = Fresh("open StockSalesWeightSendWindow",
                 "set #edt_trade_no A", "reply stockout_sales_trade_get {`trade_num`:1,`freeze_reason`:2}", "click #btn_input_tradeno", "show #txt_tradeerror",
                 "set #edt_trade_no B", "reply stockout_sales_trade_get {`trade_num`:1,`freeze_reason`:0,`status`:5}", "click #btn_input_tradeno", "show #txt_tradeerror",
                 "set #edt_trade_no C", "reply stockout_sales_trade_get {`trade_num`:1,`freeze_reason`:0,`status`:55,`consign_status`:2}", "click #btn_input_tradeno", "show #txt_tradeerror",
@@ -109,7 +94,7 @@ namespace Wms.Tests
         [Fact]
         public void EmptyPacksAreAddedOneToAHundredAtATime()
         {
-            var output = Run("open StockSalesAddEmptyPackWindow {`type`:1,`stockout_id`:5,`logistics_id`:2}",
+            var output = Fresh("open StockSalesAddEmptyPackWindow {`type`:1,`stockout_id`:5,`logistics_id`:2}",
                 "set #increment_val 0", "click #btn_ok", "set #increment_val 101", "click #btn_ok",
                 "set #increment_val 3", "click #btn_ok");
             Clean(output);
@@ -121,7 +106,7 @@ namespace Wms.Tests
         [Fact]
         public void BatchWeighingNeedsAWeightAndListsTheOrdersThatFailed()
         {
-            var output = Run("open StockSalesBatchWeighingWindow true", "click #btn_save", "set [field=weight] 2.5",
+            var output = Fresh("open StockSalesBatchWeighingWindow true", "click #btn_save", "set [field=weight] 2.5",
                 "reply stock_sales_batch_weighing [{`rec_id`:1,`stockout_no`:`CK1`,`error`:`locked`}]", "click #btn_save",
                 "close", "click #btn_save");
             Clean(output);
@@ -134,7 +119,7 @@ namespace Wms.Tests
         [Fact]
         public void BatchPickListsAreMadeForTheTickedCompaniesAfterConfirm()
         {
-            var output = Run("reply stock_sales_logistics_trade_count [{`logistics_id`:3,`logistics_name`:`SF`,`trade_count`:12},{`logistics_id`:4,`logistics_name`:`YT`,`trade_count`:2}]",
+            var output = Fresh("reply stock_sales_logistics_trade_count [{`logistics_id`:3,`logistics_name`:`SF`,`trade_count`:12},{`logistics_id`:4,`logistics_name`:`YT`,`trade_count`:2}]",
                 "open StockSalesBatchNewPickWindow", "click #new_pick", "set #pick_num 10", "click #new_pick",
                 "check `#logistics_list > tr[rec_id=3] .is_check` on",
                 "reply stock_sales_batch_new_pick {`pick_count`:2}", "click #new_pick", "close");
@@ -147,7 +132,7 @@ namespace Wms.Tests
         [Fact]
         public void CancelledAfterInspectionOrdersShowTheirGoodsAndAreDealtWithOnce()
         {
-            var output = Run("reply stockout_order_cancel_after_inspection_query [{`rec_id`:8,`stockout_no`:`CK8`,`stockout_id`:8,`deal_status`:0},{`rec_id`:9,`stockout_no`:`CK9`,`stockout_id`:9,`deal_status`:1}]",
+            var output = Fresh("reply stockout_order_cancel_after_inspection_query [{`rec_id`:8,`stockout_no`:`CK8`,`stockout_id`:8,`deal_status`:0},{`rec_id`:9,`stockout_no`:`CK9`,`stockout_id`:9,`deal_status`:1}]",
                 "open StockSalesCancelAfterInspectionWindow",
                 "reply stockout_sales_detail_get [{`spec_no`:`S1`,`num`:2}]",
                 "select #stockout_order_cancel_list > tr[rec_id=9]", "menu #deal_order",
@@ -161,7 +146,7 @@ namespace Wms.Tests
         [Fact]
         public void AbnormalOrdersShowTheGoodsOfTheChosenOrder()
         {
-            var output = Run("reply stockout_order_abnormal_query [{`rec_id`:8,`stockout_no`:`CK8`,`stockout_id`:8}]",
+            var output = Fresh("reply stockout_order_abnormal_query [{`rec_id`:8,`stockout_no`:`CK8`,`stockout_id`:8}]",
                 "open StockSalesAbnormalWindow", "set [qp=src_order_no] T8", "reply stockout_order_abnormal_query [{`rec_id`:8,`stockout_no`:`CK8`,`stockout_id`:8}]", "click #btn_search",
                 "reply stockout_sales_abnormal_detail_get [{`spec_no`:`S1`,`goods_name`:`Tea`,`num`:2}]",
                 "select #stockout_order_abnormal_list > tr[rec_id=8]", "show #stockout_order_detail_list", "close");
@@ -175,7 +160,7 @@ namespace Wms.Tests
         [Fact]
         public void InspectionChecksTheScannedGoodsAgainstTheOrderAndExaminesItWhenComplete()
         {
-            var output = Run("open StockSalesInspectionWindow",
+            var output = Fresh("open StockSalesInspectionWindow",
                 "set #edt_scan_no T8",
                 "reply stockout_sales_trade_get {`trade_num`:1,`trade_id`:80,`stockout_id`:8,`logistics_id`:3,`logistics_no`:`LN8`,`logistics_type`:2,`status`:55,`freeze_reason`:0,`consign_status`:0,`picker_id`:0,`owner_id`:1,`src_order_no`:`T8`,`stockout_no`:`CK8`}",
                 "reply stockout_order_detail_get [{`rec_id`:1,`spec_id`:7,`spec_no`:`S7`,`barcode`:`690`,`goods_name`:`Cup`,`num`:2,`check_num`:0,`is_not_need_examine`:0,`img_url`:``}]",
@@ -195,7 +180,7 @@ namespace Wms.Tests
         [Fact]
         public void FillLogisticsSavesTheNumbersTypedForTheOrdersAfterAskingAboutBlanks()
         {
-            var output = Run("reply stockout_order_print_simple_query [{`rec_id`:5,`src_order_no`:`T5`,`receiver_name`:`Amy`,`logistics_no`:``},{`rec_id`:6,`src_order_no`:`T6`,`receiver_name`:`Bo`,`logistics_no`:``}]",
+            var output = Fresh("reply stockout_order_print_simple_query [{`rec_id`:5,`src_order_no`:`T5`,`receiver_name`:`Amy`,`logistics_no`:``},{`rec_id`:6,`src_order_no`:`T6`,`receiver_name`:`Bo`,`logistics_no`:``}]",
                 "open StockSalesFillLogisticsWindow {`orders`:[5,6],`logistics`:41,`printBtn`:false}",
                 "set `#trade_list > tr[rec_id=5] edit` SF1001", "no", "click #btn_save",
                 "set `#trade_list > tr[rec_id=6] edit` SF1002", "click #btn_save");
@@ -211,7 +196,7 @@ namespace Wms.Tests
         [Fact]
         public void QuickSortLoadsThePickListAndSortsItsOrdersThenReleasesTheCart()
         {
-            var output = Run("open StockSalesQuickSortWindow", "click #btn_sort", "click #btn_input_scan_no",
+            var output = Fresh("open StockSalesQuickSortWindow", "click #btn_sort", "click #btn_input_scan_no",
                 "set #edt_scan_no PK1",
                 "reply stockout_order_detail_by_picklist [{`logistics_id`:3,`stockout_id`:8,`spec_id`:7,`logistics_no`:`LN8`,`picklist_seq`:1,`status`:55,`consign_status`:0,`num`:2,`owner_id`:1,`picklist_no`:`PK1`}]",
                 "reply stockout_order_detail_get [{`rec_id`:1,`spec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`,`num`:2,`check_num`:0,`img_url`:``}]",
@@ -231,7 +216,7 @@ namespace Wms.Tests
         [Fact]
         public void SingleInspectionChecksEachGoodsOfThePickListAndReprintsTheChosenOrders()
         {
-            var output = Run("open StockSalesSingleInspectionWindow", "click #btn_reprint", "show #txt_tradeerror",
+            var output = Fresh("open StockSalesSingleInspectionWindow", "click #btn_reprint", "show #txt_tradeerror",
                 "set #edt_picklist_no PK2",
                 "reply stockout_order_detail_by_picklist [{`stockout_id`:8,`spec_id`:7,`num`:1,`is_examined`:0,`owner_id`:1,`picklist_no`:`PK2`}]",
                 "click #btn_input_scan_no", "show #picklist_info",
@@ -261,7 +246,7 @@ namespace Wms.Tests
         [Fact]
         public void SortPutsEachScannedGoodsIntoItsOrdersBoxAndAsksBeforeFinishingEarly()
         {
-            var output = Run("open StockSalesSortWindow", "set #edt_picklist_no PK3",
+            var output = Fresh("open StockSalesSortWindow", "set #edt_picklist_no PK3",
                 "reply stockout_order_detail_by_picklist [{`stockout_id`:8,`logistics_id`:3,`spec_id`:7,`picklist_seq`:1,`logistics_no`:`LN8`,`num`:2,`owner_id`:1,`picklist_no`:`PK3`},{`stockout_id`:9,`logistics_id`:3,`spec_id`:7,`picklist_seq`:2,`logistics_no`:`LN9`,`num`:1,`owner_id`:1,`picklist_no`:`PK3`}]",
                 "click #btn_confirm", "show #panel",
                 "set #edt_picklist_no 690", "reply goods_barcode_get_by_barcode [{`spec_id`:7,`num`:1,`type`:0}]", "click #btn_confirm",

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -14,37 +15,12 @@ namespace Wms.Tests
     [Collection("host")]
     public class StockoutOrdersTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
-        static string[] Run(params string[] lines)
-        {
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-        }
-
-        static string[] RunWith(string className, object args, params string[] lines)
-        {
-            return HostFixture.Capture(() =>
-            {
-                Host.Shell.Open(className, args);
-                Host.Shell.Run(new StringReader(string.Join("\n", lines).Replace('`', '"')));
-            });
-        }
-
-        static void Clean(string[] output)
-        {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND") || l.StartsWith("NO VIEW"));
-        }
-
-        static string[] Alerts(string[] output)
-        {
-            return output.Where(l => l.StartsWith("ALERT")).ToArray();
-        }
-
         // ---- other stock-out orders ----
 
         [Fact]
         public void OtherStockoutEntryAddsPickedGoodsAndSavesTheOrderWithItsLines()
         {
-            var output = Run("open OtherStockoutNewWindow",
+            var output = Lines("open OtherStockoutNewWindow",
                 "set #owner_id 2", "set #warehouse_id 1",
                 "reply stock_spec_select_mode_expire [{`rec_id`:51,`spec_no`:`S51`,`spec_id`:51,`batch_id`:0,`expire_date`:``,`defect`:0}]",
                 "click #btn_add_spec",
@@ -55,7 +31,7 @@ namespace Wms.Tests
                 "set `#basic_info [field=other_out_no]` OUT1",
                 "reply stock_other_out_insert {`code`:0,`otherout_id`:12}",
                 "click #btn_save", "show #goods_list", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             // The picker gets the owner and warehouse chosen here; its choice is staged first.
             Assert.Contains("SERVER goods_brand_select_byowner [2]", output);
             Assert.Contains("SERVER sys_import_tmp [\"[[51,1.0]]\"]", output);
@@ -71,7 +47,7 @@ namespace Wms.Tests
         [Fact]
         public void OtherStockoutEntryNeedsGoodsAPositiveQuantityAndAcceptsNoServerError()
         {
-            var output = Run("open OtherStockoutNewWindow", "set #owner_id 2", "set #warehouse_id 1",
+            var output = Lines("open OtherStockoutNewWindow", "set #owner_id 2", "set #warehouse_id 1",
                 "click #btn_submit",
                 "reply stock_spec_select_mode_expire [{`rec_id`:51,`spec_no`:`S51`,`spec_id`:51,`batch_id`:0,`expire_date`:``,`defect`:0}]",
                 "click #btn_add_spec", "check `#goods_list>tr[rec_id=51]` on", "menu #mnu_select",
@@ -90,7 +66,7 @@ namespace Wms.Tests
         [Fact]
         public void OtherStockoutListChecksDeliversAndCancelsTheCheckedOrderWithAReason()
         {
-            var output = Run("reply stock_other_out_order_query [{`rec_id`:4,`other_out_sys_no`:`QT4`,`status`:20,`note_count`:1}]",
+            var output = Lines("reply stock_other_out_order_query [{`rec_id`:4,`other_out_sys_no`:`QT4`,`status`:20,`note_count`:1}]",
                 "open OtherStockoutQueryWindow",
                 "select `#otherout_order_list > tr[rec_id=4]`",
                 "show #note_count",
@@ -100,7 +76,7 @@ namespace Wms.Tests
                 "reply cfg_oper_reason_get_by_class [{`rec_id`:3,`title`:`不要了`}]",
                 "click #btn_close", "set #sel_item 3", "click #btn_save",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stock_other_out_detail_get [4]", output);
             Assert.Equal("<span id=\"note_count\">1</span>", HostFixture.Screen(output, "<span id=\"note_count\""));
             Assert.Contains("SERVER stock_other_out_order_check [\"4\"]", output);
@@ -117,8 +93,8 @@ namespace Wms.Tests
         [Fact]
         public void OtherStockoutDetailExportSearchesLineRows()
         {
-            var output = Run("open OtherOutOrderDetailWindow", "set [qp=other_out_no] QT4", "click #btn_search", "close");
-            Clean(output);
+            var output = Lines("open OtherOutOrderDetailWindow", "set [qp=other_out_no] QT4", "click #btn_search", "close");
+            Clean(output, "NO VIEW");
             Assert.Equal(3, output.Count(l => l == "SERVER sys_setting_get [\"other_out_prop1\"]" || l == "SERVER sys_setting_get [\"other_out_prop2\"]" || l == "SERVER sys_setting_get [\"other_out_prop3\"]"));
             Assert.Contains("SERVER stock_other_out_order_detail_query [\"09-is_detail:0001-1\"]", output);
             Assert.Contains("SERVER stock_other_out_order_detail_query [\"09-is_detail:0001-1;12-other_out_no:0003-QT4\"]", output);
@@ -131,7 +107,7 @@ namespace Wms.Tests
         [Fact]
         public void StockoutEntryTakesTheSourceOrderCopiesThePlannedQuantitiesAndSubmits()
         {
-            var output = Run("open StockOutNewWindow",
+            var output = Lines("open StockOutNewWindow",
                 "set #stock_out_type 8",
                 OtherOut12, "click #btn_select_order",
                 "reply stockout_order_by_otherout [{`rec_id`:0,`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`expect_num`:3,`num`:0,`unit_ratio`:3,`src_order_detail_id`:8}]",
@@ -140,7 +116,7 @@ namespace Wms.Tests
                 "reply stockout_order_by_src_order_no [{`stockout_id`:29}]",
                 "reply stockout_order_unsales_insert {`stockout_id`:30}",
                 "click #btn_submit", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             // The source order picker lists other stock-out orders waiting to go out.
             Assert.Contains("SERVER stock_other_out_order_query [\"14-default_status:0005-40,50\"]", output);
             Assert.Contains("SERVER stockout_order_by_otherout [{\"warehouse_id\":1,\"other_out_id\":12,\"owner_id\":2}]", output);
@@ -157,13 +133,13 @@ namespace Wms.Tests
         [Fact]
         public void StockoutEntryNeedsATypeASourceOrderAndNonZeroQuantities()
         {
-            var output = Run("open StockOutNewWindow", "set #stock_out_type 0",
+            var output = Lines("open StockOutNewWindow", "set #stock_out_type 0",
                 "click #btn_select_order", "click #btn_add_spec",
                 "set #stock_out_type 8", OtherOut12, "click #btn_select_order",
                 "reply stockout_order_by_otherout [{`rec_id`:0,`spec_id`:51,`spec_no`:`S51`,`expect_num`:3,`num`:0,`unit_ratio`:3}]",
                 "dblclick `#otherout_order_list > tr[rec_id=12]`",
                 "click #btn_submit", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 请先选择出库类型", "ALERT 仓储管理系统: 选择要出库的单据", "ALERT 仓储管理系统: 出库数量不能为0" }, Alerts(output));
             Assert.DoesNotContain(output, l => l.StartsWith("SERVER stockout_order_unsales_insert"));
         }
@@ -172,7 +148,7 @@ namespace Wms.Tests
         public void StockoutEntryOfOtherKindScansGoodsIntoTheListAndAddsUpRepeats()
         {
             const string Spec51 = "reply goods_spec_stockout_select {`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`unit_ratio`:2,`stock_num`:9,`defect`:0}";
-            var output = Run("open StockOutNewWindow", "set #stock_out_type 10",
+            var output = Lines("open StockOutNewWindow", "set #stock_out_type 10",
                 "set #owner_list 2", "set #warehouse_list 1",
                 "set #edt_barcode 690009", "reply goods_barcode_get_by_barcode []", "click #btn_barcode",
                 "set #edt_barcode 690001", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:2}]", Spec51, "click #btn_barcode",
@@ -180,7 +156,7 @@ namespace Wms.Tests
                 "show `#goods_list > tr[data-spec_id='51']`", "show #goods_count",
                 "select `#goods_list > tr[data-spec_id='51']`", "click #btn_delete", "show #goods_count",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 没找到该条码对应的货品" }, Alerts(output));
             Assert.Single(output, l => l == "SERVER goods_spec_stockout_select [{\"owner_id\":2,\"warehouse_id\":1,\"spec_id\":51,\"defect\":0}]");
             var row = HostFixture.Screen(output, "<tr data-spec_id=\"51\"");
@@ -192,7 +168,7 @@ namespace Wms.Tests
         public void StockoutListRunsItsActionsOnTheCheckedOrder()
         {
             const string Order30 = "reply stockout_order_unsales_query [{`rec_id`:30,`stockout_no`:`CK30`,`src_order_type`:8,`src_order_id`:12}]";
-            var output = Run(Order30, "open StockOutQueryWindow",
+            var output = Lines(Order30, "open StockOutQueryWindow",
                 "click #btn_uncheck",
                 "select `#stockout_order_list > tr[rec_id=30]`",
                 "click #btn_uncheck", "click #btn_order_can", "menu #mnu_stockout_consign", "menu #mnu_stockout_submit",
@@ -201,7 +177,7 @@ namespace Wms.Tests
                 "select `#bottom_tabs .strip > [panel=stockout_order_log]`",
                 Order30, "menu #mnu_stockout_edit",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择要反审核的出库单" }, Alerts(output));
             Assert.Contains("SERVER stockout_check_unsales_writeoff [\"30\"]", output);
             Assert.Contains("SERVER stockout_check_unsales_cancel [\"30\"]", output);
@@ -217,7 +193,7 @@ namespace Wms.Tests
         [Fact]
         public void StockoutListChecksAndOpensTheOrderForEditing()
         {
-            var output = Run("reply stockout_order_unsales_query [{`rec_id`:30,`stockout_no`:`CK30`,`src_order_type`:8,`src_order_id`:12,`note_count`:0}]",
+            var output = Lines("reply stockout_order_unsales_query [{`rec_id`:30,`stockout_no`:`CK30`,`src_order_type`:8,`src_order_id`:12,`note_count`:0}]",
                 "open StockOutQueryWindow {`name`:`other_stockout_check_count`,`owner_id`:2,`warehouse_id`:1}",
                 "select `#stockout_order_list > tr[rec_id=30]`",
                 "reply stockout_check_unsales [{`rec_id`:30,`stockout_no`:`CK30`,`error`:`库存不足`}]",
@@ -229,7 +205,7 @@ namespace Wms.Tests
                 "reply stockout_order_unsales_get {`stockout_id`:30,`owner_id`:2,`warehouse_id`:1,`status`:48,`src_order_type`:8,`goods_count`:3}",
                 "reply stockout_order_unsales_get {`stockout_id`:30,`stockout_no`:`CK30`,`status`:48}",
                 "click #btn_save", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             // Opened from the dashboard counter: other stock-outs waiting to be checked.
             Assert.Contains("SERVER stockout_order_unsales_query [\"12-warehouse_id:0001-1;08-owner_id:0001-2;14-src_order_type:0001-8;06-status:0002-50\"]", output);
             Assert.Contains("SERVER stockout_check_unsales [\"30\",0,0]", output);
@@ -250,7 +226,7 @@ namespace Wms.Tests
             var output = RunWith("StockOutOrderSelectWindow", unsales,
                 "reply stockout_order_unsales_query [{`rec_id`:30,`stockout_no`:`CK30`,`src_order_no`:`PD3`,`src_oms_no`:``,`owner_id`:2,`warehouse_id`:1,`logistics_id`:0,`logistics_no`:``,`remark`:`r`}]",
                 "click #btn_search", "select `#stockout_order_list > tr[rec_id=30]`", "click #btn_ok");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_order_unsales_query [\"14-src_order_type:0001-3;06-status:0002-55\"]", output);
             Assert.Equal(30L, unsales["orderId"]);
             Assert.Equal("CK30", unsales["stockoutNo"]);
@@ -261,7 +237,7 @@ namespace Wms.Tests
                 "reply stockout_order_sales_query_for_pack [{`rec_id`:40,`stockout_no`:`XS40`,`src_order_no`:`T40`,`owner_id`:2,`warehouse_id`:1,`remark`:``}]",
                 "click #btn_search", "reply stockout_sales_detail_get [{`rec_id`:1,`spec_no`:`S1`,`num`:1}]",
                 "select `#stockout_sales_order_select_list > tr[rec_id=40]`", "dblclick `#stockout_sales_order_select_list > tr[rec_id=40]`");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_sales_detail_get [40]", output);
             Assert.Equal(40L, sales["orderId"]);
             Assert.Equal("T40", sales["orderNo"]);
@@ -270,7 +246,7 @@ namespace Wms.Tests
             output = RunWith("StockoutOrderSelectWindow", settle,
                 "reply stockout_unsales_order_select_query [{`rec_id`:30,`stockout_no`:`CK30`,`src_order_type`:2,`logistics_no`:`L1`,`goods_count`:3,`post_cost`:1}]",
                 "click #btn_search", "dblclick `#order_list > tr[rec_id=30]`");
-            Clean(output);
+            Clean(output, "NO VIEW");
             // Several types are the non-sales orders; only sales orders carry buyer and address.
             Assert.Contains("SERVER stockout_unsales_order_select_query [\"14-src_order_type:0003-2,3\"]", output);
             Assert.Equal(30L, settle["stockoutId"]);
@@ -284,7 +260,7 @@ namespace Wms.Tests
         [Fact]
         public void PickListFinishesRevokesAndExportsItsDetail()
         {
-            var output = Run(Pick7, "open StockOutPickQueryWindow",
+            var output = Lines(Pick7, "open StockOutPickQueryWindow",
                 "select `#stockout_pick_list > tr[rec_id=7]`",
                 "reply stockout_pick_finish [{`pick_id`:7,`pick_no`:`JH7`,`error`:`未拣完`}]",
                 "click #btn_pick_finish", "close",
@@ -292,7 +268,7 @@ namespace Wms.Tests
                 "reply stockout_pick_detail_export [{`rec_id`:1,`pick_no`:`JH7`,`spec_no`:`S1`,`position_no`:`A-1`,`num`:2}]",
                 "click #btn_pick_export", "file " + Path.Combine(Path.GetTempPath(), "stockout-pick.csv"), "click #btn_export", "close",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_pick_detail_by_pick_id [7]", output);
             Assert.Contains("SERVER stockout_pick_finish [\"7\"]", output);
             Assert.Contains("TITLE 拣货单拣货完成错误列表", output);
@@ -305,14 +281,14 @@ namespace Wms.Tests
         [Fact]
         public void PickListCancelsOnlyWaitingSortingOrdersAndRevokesOnlyPickingOnes()
         {
-            var output = Run("reply stockout_pick_query [{`rec_id`:7,`pick_id`:7,`status`:30,`order_type`:2},{`rec_id`:8,`pick_id`:8,`status`:20,`order_type`:1},{`rec_id`:9,`pick_id`:9,`status`:20,`order_type`:2}]",
+            var output = Lines("reply stockout_pick_query [{`rec_id`:7,`pick_id`:7,`status`:30,`order_type`:2},{`rec_id`:8,`pick_id`:8,`status`:20,`order_type`:1},{`rec_id`:9,`pick_id`:9,`status`:20,`order_type`:2}]",
                 "open StockOutPickQueryWindow",
                 "menu #mnu_stockout_pick_cancel",
                 "select `#stockout_pick_list > tr[rec_id=7]`", "menu #mnu_stockout_pick_cancel",
                 "select `#stockout_pick_list > tr[rec_id=8]`", "menu #mnu_stockout_pick_cancel", "click #btn_revoke_pick",
                 "select `#stockout_pick_list > tr[rec_id=9]`", "menu #mnu_stockout_pick_cancel",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择拣货单", "ALERT 仓储管理系统: 只有待拣货的拣货单才能取消，请重新选择！",
                 "ALERT 仓储管理系统: 取消拣货单只支持单据类型为分拣单的拣货单，请重新选择！", "ALERT 仓储管理系统: 只有拣货中的拣货单才可以撤销，请重新选择！",
                 "ALERT 仓储管理系统: 取消成功！" }, Alerts(output));
@@ -323,7 +299,7 @@ namespace Wms.Tests
         [Fact]
         public void CollectAreaIsCreatedWithANumberAndItsLogShown()
         {
-            var output = Run("reply stockout_collect_area_query [{`rec_id`:3,`collect_area_no`:`A1`}]",
+            var output = Lines("reply stockout_collect_area_query [{`rec_id`:3,`collect_area_no`:`A1`}]",
                 "open StockOutCollectAreaQueryWindow",
                 "reply stockout_pick_log [{`rec_id`:1,`operator_name`:`amy`,`message`:`关联`}]",
                 "select `#collect_area_list > tr[rec_id=3]`",
@@ -331,7 +307,7 @@ namespace Wms.Tests
                 "reply stockout_collect_area_insert {`affected_rows`:1,`insert_id`:4}",
                 "click #btn_save",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_pick_log [3,2]", output);
             Assert.Contains("TITLE 新建集货区", output);
             Assert.Contains("ALERT 仓储管理系统: 集货区编号不能为空", output);
@@ -349,13 +325,13 @@ namespace Wms.Tests
         [Fact]
         public void InspectionScansTheOrderThenItsGoodsUntilTheCountsMatch()
         {
-            var output = Run("open StockOutInspectionWindow",
+            var output = Lines("open StockOutInspectionWindow",
                 "set #control_list 2", "set #edt_scan_no CK30", Order30, Lines30, "click #btn_input_scan_no",
                 "show #control_list",
                 "set #edt_scan_no 690001", Scan51, "click #btn_input_scan_no", "show #txt_scan_goodscount",
                 "set #edt_scan_no 690001", Scan51, "reply stockout_order_examine {`code`:0}", "click #btn_input_scan_no",
                 "show #txt_error", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_order_get [\"CK30\"]", output);
             Assert.Contains("SERVER stockout_order_detail_get [30]", output);
             // After the order, the scan box takes goods barcodes of the order's owner.
@@ -369,7 +345,7 @@ namespace Wms.Tests
         [Fact]
         public void InspectionRefusesOrdersNotWaitingAndRegistersAPickErrorForForeignGoods()
         {
-            var output = Run("open StockOutInspectionWindow",
+            var output = Lines("open StockOutInspectionWindow",
                 "set #control_list 2", "set #edt_scan_no CK31",
                 "reply stockout_order_get {`stockout_id`:31,`status`:50,`consign_status`:0,`src_order_type`:8}", "click #btn_input_scan_no",
                 "set #edt_scan_no CK32",
@@ -378,7 +354,7 @@ namespace Wms.Tests
                 "set #edt_scan_no 690009", "reply goods_barcode_get_by_barcode [{`spec_id`:59,`num`:1}]", "click #btn_input_scan_no",
                 "set #edt_scan_no 690009", "reply goods_barcode_get_by_barcode [{`spec_id`:59,`num`:1}]", "click #btn_input_scan_no",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 出库单号: CK31 状态错误,只有已审核的出库单才能出库验货!", "ALERT 仓储管理系统: 出库单号: CK32 已出库验货!" }, Alerts(output));
             // Goods not in the order: a pick error is registered once (confirmed), then only noted.
             Assert.Contains("CONFIRM 出库单不包含该货品,确定该出库单拣货出错吗？ -> yes", output);
@@ -388,7 +364,7 @@ namespace Wms.Tests
         [Fact]
         public void InspectionTicksALineHangsTheOrderAndRegistersAPickError()
         {
-            var output = Run("open StockOutInspectionWindow",
+            var output = Lines("open StockOutInspectionWindow",
                 "click #btn_pick_error",
                 "set #control_list 2", "set #edt_scan_no CK30",
                 "reply stockout_order_get {`stockout_id`:30,`stockout_no`:`CK30`,`consign_status`:0,`status`:55,`src_order_type`:8,`logistics_id`:3,`picker_id`:5,`owner_id`:2}",
@@ -400,7 +376,7 @@ namespace Wms.Tests
                 "click #btn_save",
                 "click #btn_hang",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择出库单", "ALERT 仓储管理系统: 请确认出库数量正确!" }, Alerts(output));
             // The order's picker is shown by employee number.
             Assert.Equal("<span id=\"edt_user_no_picker\">工号:E5</span>", HostFixture.Screen(output, "<span id=\"edt_user_no_picker\""));
@@ -419,7 +395,7 @@ namespace Wms.Tests
             var ids = new List<long> { 3, 4 };
             var output = RunWith("StockUnSalesPrintStatusWindow", ids,
                 "click #btn_ok", "check `[name=logistics_status][value='1']` on", "click #btn_ok");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 至少要修改一种单据打印状态" }, Alerts(output));
             Assert.Contains("SERVER stockout_unsales_print_set [{\"ids\":\"3,4\",\"mask\":16,\"logistics_status\":1}]", output);
             Assert.Equal("CLOSE StockUnSalesPrintStatusWindow 1", output.Last());
@@ -430,14 +406,14 @@ namespace Wms.Tests
         [Fact]
         public void FeePolicyShowsTheStoredFormulaTriesItAndSavesIt()
         {
-            var output = Run("reply formula_template_list [{`rec_id`:3,`title`:`重量公式`}]",
+            var output = Lines("reply formula_template_list [{`rec_id`:3,`title`:`重量公式`}]",
                 "reply owner_stockout_policy_get {`policy_name`:`P1`,`warehouse_id`:1,`owner_id`:2,`charging_type`:4,`formula`:`IF(weight > 1,weight * 2,\\`x\\`)`}",
                 "open StockoutOwnerPolicyDetailWindow 9",
                 "show #container",
                 "reply owner_formula_imitate [{`rec_id`:1,`fee`:`3.0000`}]",
                 "click #btn_formula_test", "show [field=stockout_fee]",
                 "click #btn_save");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal("<div id=\"container\"><div id=\"caret\"></div><div v=\"IF\">IF</div><div v=\"(\">(</div><div v=\"weight\">重量</div><div v=\">\" sp=\"\">&gt;</div><div v=\"num\">1</div><div v=\",\">,</div><div v=\"weight\">重量</div><div v=\"*\">*</div><div v=\"num\">2</div><div v=\",\">,</div><div v=\"str\">x</div><div v=\")\">)</div></div>",
                 HostFixture.Screen(output, "<div id=\"container\""));
             Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"16-goods_type_count:0001-1;11-goods_count:0001-2;06-weight:0003-1.5;06-volume:0001-0\\\",0]]\"]", output);
@@ -450,17 +426,17 @@ namespace Wms.Tests
         [Fact]
         public void FeePolicyIntervalsAreSentAsLinesAndAnEmptyOrBrokenFormulaIsRefused()
         {
-            var output = Run("reply formula_template_list []",
+            var output = Lines("reply formula_template_list []",
                 "open StockoutOwnerPolicyDetailWindow 0",
                 "set `#policy_info [field=policy_name]` P2",
                 "click .add_interval", "click .add_interval", "click `.tr > div:nth-child(2) .btn_delete`",
                 "set `.tr > div [field=end_value]` 5", "set `.tr > div [field=fee]` 2.5",
                 "click #btn_save");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"11-start_value:0000-;09-end_value:0001-5;03-fee:0003-2.5;10-step_value:0000-;08-step_fee:0000-\\\",0]]\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER owner_stockout_policy_insert [\"11-policy_name:0002-P2;") && l.Contains("13-charging_type:0000-;") && l.EndsWith("07-formula:0000-\"]"));
 
-            output = Run("reply formula_template_list [{`rec_id`:3,`title`:`坏公式`}]",
+            output = Lines("reply formula_template_list [{`rec_id`:3,`title`:`坏公式`}]",
                 "open StockoutOwnerPolicyDetailWindow 0",
                 "set `#policy_info [field=charging_type]` 4",
                 "click #btn_formula_test",

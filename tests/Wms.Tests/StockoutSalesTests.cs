@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -14,22 +15,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class StockoutSalesTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
-        static string[] Run(params string[] lines)
-        {
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-        }
-
-        static void Clean(string[] output)
-        {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND") || l.StartsWith("NO VIEW"));
-        }
-
-        static string[] Alerts(string[] output)
-        {
-            return output.Where(l => l.StartsWith("ALERT")).ToArray();
-        }
-
         // ---- sales stock-out orders ----
 
         const string Sales5 = "reply stockout_order_sales_query [{`rec_id`:5,`stockout_no`:`CK5`,`logistics_no`:`L5`,`trade_id`:9,`note_count`:2,`flag_id`:0}]";
@@ -37,7 +22,7 @@ namespace Wms.Tests
         [Fact]
         public void SalesOrderConfirmShowsFailuresAndForcesThemWithThePassword()
         {
-            var output = Run(Sales5, "open StockoutSalesOrderWindow",
+            var output = Lines(Sales5, "open StockoutSalesOrderWindow",
                 "select `#stockout_sales_list > tr[rec_id=5]`",
                 "reply stockout_sales_consign [{`rec_id`:5,`stockout_no`:`CK5`,`error`:`未称重`}]",
                 "click #btn_confirm", "show #error_list",
@@ -45,7 +30,7 @@ namespace Wms.Tests
                 "reply sys_setting_get {`value`:`pw`}", "click #btn_force_confirm", "set #content1 bad", "click #btn_ok",
                 "reply sys_setting_get {`value`:`pw`}", "click #btn_force_confirm", "set #content1 pw", "click #btn_ok",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_sales_detail_get [5]", output);
             Assert.Contains("CONFIRM 确定完成发货吗？ -> yes", output);
             Assert.Contains("SERVER stockout_sales_consign [\"5\",0,1]", output);
@@ -59,7 +44,7 @@ namespace Wms.Tests
         [Fact]
         public void SalesOrderRevertsFlagsAndFreezesTheCheckedOrders()
         {
-            var output = Run(Sales5, "open StockoutSalesOrderWindow",
+            var output = Lines(Sales5, "open StockoutSalesOrderWindow",
                 "menu #mnu_revert_examine",
                 "select `#stockout_sales_list > tr[rec_id=5]`",
                 "menu #mnu_revert_weight",
@@ -68,7 +53,7 @@ namespace Wms.Tests
                 "menu #mnu_freeze", "set #sel_item 3", "click #btn_save",
                 "menu #mnu_unfreeze",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择销售出库订单", "ALERT 仓储管理系统: 冻结成功", "ALERT 仓储管理系统: 解冻成功" }, Alerts(output));
             Assert.Contains("SERVER stockout_order_revert [\"5\",2,0]", output);
             Assert.Contains("SERVER stockout_order_chg_flag [\"5\",0]", output);
@@ -80,7 +65,7 @@ namespace Wms.Tests
         [Fact]
         public void SalesOrderChecksInAndOutAndForcesCheckoutOnlyWithThePassword()
         {
-            var output = Run(Sales5, "open StockoutSalesOrderWindow",
+            var output = Lines(Sales5, "open StockoutSalesOrderWindow",
                 "select `#stockout_sales_list > tr[rec_id=5]`",
                 "menu #mnu_checkin", "menu #mnu_checkout",
                 "reply sys_setting_get {`value`:`pw`}", "menu #mnu_force_checkout", "set #content1 bad", "click #btn_ok",
@@ -89,7 +74,7 @@ namespace Wms.Tests
                 "show #error_list", "close",
                 "menu #mnu_force_cancel",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_order_checkin [\"5\",0]", output);
             Assert.Contains("SERVER stockout_order_checkout [\"5\",0]", output);
             Assert.Equal(new[] { "ALERT 仓储管理系统: 强制签出密码错误" }, Alerts(output));
@@ -102,11 +87,11 @@ namespace Wms.Tests
         [Fact]
         public void SalesOrderSearchStagesSeveralTrackingNumbersAndRefusesFullWidthCommas()
         {
-            var output = Run("open StockoutSalesOrderWindow {`name`:`sales_examine_count`,`owner_id`:2}",
+            var output = Lines("open StockoutSalesOrderWindow {`name`:`sales_examine_count`,`owner_id`:2}",
                 "set [qp=logistics_no] A1,,B2", "click #btn_search",
                 "set [qp=logistics_no] A1，B2", "click #btn_search",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal("SERVER stockout_order_sales_query [\"17-more_logistics_no:0001-0;08-owner_id:0001-2;06-status:0002--2;11-is_examined:0001-0\"]", output[1]);
             Assert.Contains("SERVER sys_import_tmp [\"[\\\"A1\\\",\\\"B2\\\"]\"]", output);
             Assert.Contains("SERVER stockout_order_sales_query [\"17-more_logistics_no:0001-1;08-owner_id:0001-2;06-status:0002--2;11-is_examined:0001-0;12-logistics_no:0006-A1,,B2\"]", output);
@@ -117,7 +102,7 @@ namespace Wms.Tests
         [Fact]
         public void ArchivedSalesOrdersShowTheirTabsAndAreUnfiled()
         {
-            var output = Run(Sales5, "open HisStockoutSalesOrderWindow",
+            var output = Lines(Sales5, "open HisStockoutSalesOrderWindow",
                 "reply his_stockout_sales_detail_get [{`rec_id`:1,`spec_no`:`S1`,`num`:3}]",
                 "select `#stockout_sales_list > tr[rec_id=5]`",
                 "reply his_sales_trade_get {`trade_no`:`T9`,`owner_id`:2,`warehouse_id`:1}",
@@ -126,7 +111,7 @@ namespace Wms.Tests
                 "select `#bottom_tabs .strip > [panel=note_list]`",
                 "show #note_count", "show `[name=sales_trade]`",
                 "menu #mnu_unfile", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_order_sales_query [\"17-more_logistics_no:0001-0;10-is_history:0001-1\"]", output);
             Assert.Contains("SERVER his_stockout_sales_detail_get [5]", output);
             Assert.Contains("SERVER his_sales_trade_get [9]", output);
@@ -142,11 +127,11 @@ namespace Wms.Tests
         public void DetailListsExportTheRowsTheyShow()
         {
             var file = Path.Combine(Path.GetTempPath(), "stockout-detail.csv");
-            var output = Run("reply stockout_sales_detail_query [{`rec_id`:1,`stockout_no`:`CK1`,`spec_no`:`S,1`,`goods_name`:`Tea`,`num`:2}]",
+            var output = Lines("reply stockout_sales_detail_query [{`rec_id`:1,`stockout_no`:`CK1`,`spec_no`:`S,1`,`goods_name`:`Tea`,`num`:2}]",
                 "open StockoutSalesDetailWindow", "file " + file, "click #btn_export", "close",
                 "open HisStockoutSalesDetailWindow", "close",
                 "open ExportGoodsSummaryWindow", "show [qp=ft_from]", "click #btn_export", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_sales_detail_query [\"\"]", output);
             Assert.Contains("EXPORT " + file + " 1", output);
             Assert.Equal(new[] { "出库单号,商家编码,货品名称,数量", "CK1,\"S,1\",Tea,2" }, File.ReadAllLines(file));
@@ -161,7 +146,7 @@ namespace Wms.Tests
         [Fact]
         public void SmallQueriesOfTheSalesStockout()
         {
-            var output = Run("open StockOutOrderSplitWindow",
+            var output = Lines("open StockOutOrderSplitWindow",
                 "reply stockout_order_for_pack_query [{`rec_id`:6,`stockout_no`:`CK6`,`pack_count`:2}]", "click #btn_search",
                 "reply stockout_split_pack_order_get [{`rec_id`:1,`pack_no`:`P1`,`spec_no`:`S1`,`num`:1}]",
                 "select `#stockout_order_list > tr[rec_id=6]`", "close",
@@ -169,7 +154,7 @@ namespace Wms.Tests
                 "reply logistics_track_detail_get_for_stockout [{`time`:`t1`,`context`:`已揽收`}]",
                 "open StockoutSearchLogisticsInfoWindow {`logistics_no`:`L1`,`logistics_id`:3}", "show #logistics_track_detail", "close",
                 "open StockoutPickErrorCollectOrderWindow", "show [qp=register_from]", "show [qp=register_to]", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_split_pack_order_get [6]", output);
             Assert.Contains("SERVER stockout_order_sales_detail_sn_query [\"10-order_type:0001-1\"]", output);
             Assert.Contains("SERVER stockout_order_unsales_detail_sn_query [\"10-order_type:0001-2\"]", output);
@@ -187,13 +172,13 @@ namespace Wms.Tests
         [Fact]
         public void PreSaleShipmentsAreSearchedByAPastedListOfTrackingNumbers()
         {
-            var output = Run("reply pre_sales_stockout_order_query [{`rec_id`:1,`src_order_no`:`CK1`}]",
+            var output = Lines("reply pre_sales_stockout_order_query [{`rec_id`:1,`src_order_no`:`CK1`}]",
                 "open PreSalesStockout0rderWindow",
                 "click #btn_print_search_by_logistics_nos",
                 "set [field=tids_separator] 4", "set #src_tids L1,,L2 ", "click #btn_save",
                 "click #btn_print_search_by_src_nos", "close",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal("SERVER pre_sales_stockout_order_query [\"\"]", output[1]);
             Assert.Contains("SERVER sys_import_tmp [\"[\\\"L1\\\",\\\"L2\\\"]\"]", output);
             Assert.Contains("SERVER pre_sales_stockout_order_query [\"17-more_logistics_no:0001-1\"]", output);
@@ -206,13 +191,13 @@ namespace Wms.Tests
         {
             var file = Path.Combine(Path.GetTempPath(), "stockout-src-nos.csv");
             File.WriteAllLines(file, new[] { "name,src_order_no", "a,CK1", "b,", "c,CK3" });
-            var output = Run("open PreSalesStockout0rderWindow",
+            var output = Lines("open PreSalesStockout0rderWindow",
                 "click #btn_print_search_by_src_nos",
                 "click #btn_import_excel",
                 "file " + file, "click #btn_import_excel",
                 "show #selector", "set #selector 2", "click #btn_confirm",
                 "show #src_tids", "click #btn_save", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("TITLE 选择EXCEL中“仓储单号”列", output);
             Assert.Contains("<option value=\"1\">name</option><option value=\"2\">src_order_no</option>", HostFixture.Screen(output, "<widget type=\"select\" id=\"selector\""));
             // The column's cells below the header, blanks skipped, one a line by default.
@@ -235,7 +220,7 @@ namespace Wms.Tests
                     "menu #mnu_select", "menu #mnu_select",
                     "select \"#order_select_list > tr[rec_id=6]\"", "click #btn_delete", "click #btn_save")));
             });
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("TITLE 选择要打印的出库单", output);
             // No quick sort window is open: no pick list is preset.
             Assert.Contains("SERVER stockout_order_sales_query_for_pick [\"\"]", output);
@@ -248,7 +233,7 @@ namespace Wms.Tests
         [Fact]
         public void WorkbenchIsRecommendedForTheScannedOrderAndItsPrintIsChecked()
         {
-            var output = Run("open StockoutWorkbenchRecommendWindow",
+            var output = Lines("open StockoutWorkbenchRecommendWindow",
                 "click #btn_confirm", "click #btn_print_logistics",
                 "set #order_no XS1", "set #group_id 1",
                 "reply stockout_workbench_recommend [{`workbench_no`:`W3`,`canceled_pick_seq`:`2`,`pick_no`:`FJ1`,`order_count`:2,`abnormal_count`:0}]",
@@ -259,7 +244,7 @@ namespace Wms.Tests
                 "set #picker_no E5", "reply hr_employee_picker_get {`employee_id`:5,`shortname`:`amy`}", "click #btn_picker_check",
                 "reply stockout_workbench_recommend [{`code`:1,`message`:`没有可用工作台`}]", "set #order_no XS2", "click #btn_confirm",
                 "show #txt_error", "check #picker_register off", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 打印物流单前请先确认工作台", "ALERT 仓储管理系统: 选中的分拣单中包含货位分配状态是未分配状态的单子" }, Alerts(output));
             Assert.Contains("SERVER stockout_workbench_recommend [0,\"XS1\",false,1]", output);
             Assert.Contains("推荐工作台：W3", string.Join("\n", output));
@@ -277,7 +262,7 @@ namespace Wms.Tests
         [Fact]
         public void LogisticsOfAShippedOrderIsChangedToTheNewCarrierAndNumber()
         {
-            var output = Run("open StockOutChgLogisticsAfterConsignWindow",
+            var output = Lines("open StockOutChgLogisticsAfterConsignWindow",
                 "reply cfg_logistics_get null", "click #btn_save",
                 "set #edt_scan_no L5", Shipped5, "reply cfg_logistics_byowner [{`rec_id`:4,`name`:`顺丰`}]", "click #btn_input_scan_no",
                 "show [field=stockout_no]",
@@ -299,13 +284,13 @@ namespace Wms.Tests
         [Fact]
         public void LogisticsChangeRefusesOrdersNotShippedFrozenOrCheckedOutByOthers()
         {
-            var output = Run("open StockOutChgLogisticsAfterConsignWindow",
+            var output = Lines("open StockOutChgLogisticsAfterConsignWindow",
                 "set #edt_scan_no X1", "click #btn_input_scan_no",
                 "set #edt_scan_no X2", "reply stockout_order_get_for_logistics {`status`:55}", "click #btn_input_scan_no",
                 "set #edt_scan_no X3", "reply stockout_order_get_for_logistics {`status`:95,`freeze_reason`:3}", "click #btn_input_scan_no",
                 "set #edt_scan_no X4", "reply stockout_order_get_for_logistics {`status`:95,`freeze_reason`:0,`checkouter_id`:7,`@cur_uid`:1}", "click #btn_input_scan_no",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 输入的物流单号或仓储单号不存在!", "ALERT 仓储管理系统: 订单不是已发货状态，不可进行操作",
                 "ALERT 仓储管理系统: 该订单已冻结", "ALERT 仓储管理系统: 该出库单被他人签出" }, Alerts(output));
         }
@@ -314,7 +299,7 @@ namespace Wms.Tests
         public void PictureInspectionShowsTheOrderGoodsAndExaminesIt()
         {
             const string Trade5 = "reply stockout_sales_trade_get {`trade_id`:9,`stockout_id`:5,`logistics_id`:3,`logistics_no`:`L5`,`trade_num`:1,`picker_id`:0,`status`:55,`freeze_reason`:0,`consign_status`:0,`logistics_type`:2,`src_order_no`:`T5`}";
-            var output = Run("open StockoutSalesPictureInspectionWindow",
+            var output = Lines("open StockoutSalesPictureInspectionWindow",
                 "set #control_list 2", "set #edt_scan_no T4",
                 "reply stockout_sales_trade_get {`trade_id`:8,`stockout_id`:4,`logistics_id`:3,`logistics_no`:`L4`,`trade_num`:1,`picker_id`:0,`status`:5,`logistics_type`:2}",
                 "click #btn_input_scan_no", "show #txt_error",
@@ -323,7 +308,7 @@ namespace Wms.Tests
                 "click #btn_input_scan_no", "show #panel", "show `#sales_trade_base_info`",
                 "reply stockout_sales_examine {`code`:0}", "click #btn_save", "show #txt_error",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             // A cancelled order is refused on the screen (no alert box unless so set).
             Assert.Empty(Alerts(output));
             Assert.Equal("<span id=\"txt_error\" style=\"color: red\">单据已取消</span>", output.First(l => l.StartsWith("<span id=\"txt_error\"")));
@@ -343,7 +328,7 @@ namespace Wms.Tests
         [Fact]
         public void WholesaleBoxesAreCreatedEditedReleasedAndDisabled()
         {
-            var output = Run(Boxes, "open StockoutWholesaleBoxQueryWindow",
+            var output = Lines(Boxes, "open StockoutWholesaleBoxQueryWindow",
                 "click #btn_new", "set `#box_info [field=box_no]` K9",
                 "reply stockout_wholesale_box_insert {`affected_rows`:1,`insert_id`:9}",
                 Boxes, "click #btn_save",
@@ -358,7 +343,7 @@ namespace Wms.Tests
                 "reply stockout_wholesale_box_disable [{`rec_id`:4,`box_list`:`K4`,`error`:`使用中`}]",
                 "click #btn_disable", "show #error_list", "close",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("TITLE 新建拣货筐", output);
             Assert.Contains("SERVER stockout_wholesale_box_insert [{\"box_no\":\"K9\",\"is_disabled\":false,\"remark\":\"\"}]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER stockout_wholesale_box_update [3,{\"box_no\":\"K3\""));
@@ -377,7 +362,7 @@ namespace Wms.Tests
         [Fact]
         public void ShortageMakesAReplenishmentOrderWithAllocatedPositions()
         {
-            var output = Run(Lack7, "open LackGoodsWindow {}",
+            var output = Lines(Lack7, "open LackGoodsWindow {}",
                 "set [qp=warehouse_id] 1", "set [qp=owner_id] 2",
                 "select `#goods_gather_list > tr[rec_id=7]`",
                 Detail7, "click #btn_create",
@@ -388,7 +373,7 @@ namespace Wms.Tests
                 "show `#lack_goods_list > tr:not(.header) [field=box_num]`",
                 "reply stock_adjust_lack_order_insert {`code`:0}",
                 "click #btn_adjust_save", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stock_lack_goods_detail [{\"stock_position_id\":4,\"spec_id\":7,\"pick_position_id\":3,\"warehouse_id\":1}]", output);
             // The copied quantity is converted to boxes by the row's unit ratio.
             Assert.Contains("<td field=\"stock_use_num\" filter=\"number\">6</td><td field=\"box_num\" filter=\"number\">2</td>", HostFixture.Screen(output, "<table id=\"lack_goods_list\""));
@@ -407,7 +392,7 @@ namespace Wms.Tests
         [Fact]
         public void ShortageNeedsOneWarehouseAndOwnerAndGoodsNotYetAssigned()
         {
-            var output = Run("reply stockout_order_detail_lack_goods [{`rec_id`:7,`pick_position_id`:3,`stock_position_id`:4,`warehouse_id`:1,`owner_id`:2,`status`:1,`lack_num`:6},{`rec_id`:8,`pick_position_id`:0,`stock_position_id`:4,`warehouse_id`:1,`owner_id`:2,`status`:1,`lack_num`:2},{`rec_id`:9,`pick_position_id`:3,`stock_position_id`:4,`warehouse_id`:1,`owner_id`:2,`status`:2,`lack_num`:2}]",
+            var output = Lines("reply stockout_order_detail_lack_goods [{`rec_id`:7,`pick_position_id`:3,`stock_position_id`:4,`warehouse_id`:1,`owner_id`:2,`status`:1,`lack_num`:6},{`rec_id`:8,`pick_position_id`:0,`stock_position_id`:4,`warehouse_id`:1,`owner_id`:2,`status`:1,`lack_num`:2},{`rec_id`:9,`pick_position_id`:3,`stock_position_id`:4,`warehouse_id`:1,`owner_id`:2,`status`:2,`lack_num`:2}]",
                 "open LackGoodsWindow {}",
                 "click #btn_create",
                 "select `#goods_gather_list > tr[rec_id=8]`", "click #btn_create",
@@ -415,7 +400,7 @@ namespace Wms.Tests
                 "set [qp=owner_id] 2", "click #btn_create",
                 "select `#goods_gather_list > tr[rec_id=9]`", "click #btn_create", "menu #mnu_assign",
                 "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择需要生成补货单的货品", "ALERT 仓储管理系统: 请选择仓库货主",
                 "ALERT 仓储管理系统: 生成补货单只能选择同一货主", "ALERT 仓储管理系统: 选择的货品中有缺货货位为空的货品",
                 "ALERT 仓储管理系统: 选择的货品中有已指定或补货中的货品", "ALERT 仓储管理系统: 选择的货品中有已指定或补货中的货品" }, Alerts(output));
@@ -436,7 +421,7 @@ namespace Wms.Tests
                     "menu #mnu_assign", "show #error_list", "close",
                     "menu #mnu_clear_assign", "close").Replace('`', '"')));
             });
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_order_detail_lack_goods [\"14-selected_order:0001-1;18-shortage_area_type:0001-0;12-collect_type:0001-0\"]", output);
             var assign = Array.IndexOf(output, "SERVER stock_assign_shortage_goods []");
             Assert.Equal("SERVER sys_import_tmp [\"[[7,\\\"16-pick_position_id:0001-3;17-stock_position_id:0001-4;12-warehouse_id:0001-1;08-owner_id:0001-2;08-lack_num:0001-6;13-stock_max_num:0002-20;07-spec_id:0001-7\\\",0]]\"]", output[assign - 1]);
@@ -452,7 +437,7 @@ namespace Wms.Tests
         [Fact]
         public void ReplenishmentRefusesAFractionUnderIntegerCountingAndGoodsInAPendingMove()
         {
-            Func<string, string, string[]> save = (config, moves) => Run(Lack7, "open LackGoodsWindow {}",
+            Func<string, string, string[]> save = (config, moves) => Lines(Lack7, "open LackGoodsWindow {}",
                 "set [qp=warehouse_id] 1", "set [qp=owner_id] 2", "select `#goods_gather_list > tr[rec_id=7]`",
                 Detail7, config, "click #btn_create",
                 "set `#lack_goods_list > tr:not(.header) [field=stock_use_num]` 2.5",

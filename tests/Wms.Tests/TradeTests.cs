@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -12,32 +13,10 @@ namespace Wms.Tests
     [Collection("host")]
     public class TradeTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
-        static string[] Run(params string[] lines)
-        {
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-        }
-
-        // The replies go before the window opens (its OnLoad reads them), the lines after.
-        static string[] RunWith(string replies, string className, object args, params string[] lines)
-        {
-            return HostFixture.Capture(() =>
-            {
-                Host.Shell.Run(new System.IO.StringReader(replies.Replace('`', '"')));
-                Host.Shell.Open(className, args);
-                Host.Shell.Run(new System.IO.StringReader(string.Join("\n", lines).Replace('`', '"')));
-            });
-        }
-
-        static void Clean(string[] output)
-        {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND") || l.StartsWith("NO VIEW"));
-        }
-
         [Fact]
         public void TradeListSearchesByStatusShowsTheTradeAndFreezesItWithAReason()
         {
-            var output = Run("reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`}]",
+            var output = Lines("reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`}]",
                 "open TradeQueryWindow", "check \"[qp=trade_status] option[value=30]\" on",
                 "reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`receiver_area`:`Beijing`,`receiver_address`:`Road 1`,`buyer_message`:`fast`,`cs_remark`:``,`print_remark`:``,`trade_status`:30,`freeze_reason`:0,`logistics_id`:3,`warehouse_id`:2}]",
                 "click #btn_search",
@@ -47,7 +26,7 @@ namespace Wms.Tests
                 "reply sales_trade_cur_select [{`trade_id`:101,`trade_no`:`T101`,`trade_status`:5}]",
                 "menu #mnu_freeze", "select \"#sel_item option[value=7]\"", "click #btn_save",
                 "show #trade_list", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER sales_trade_query [\"0\",\"\"]", output);
             Assert.Contains("SERVER sales_trade_query [\"30\",\"12-trade_status:0002-30\"]", output);
             // The area goes before the address on the trade's bar; its goods are on the first tab.
@@ -63,14 +42,14 @@ namespace Wms.Tests
         [Fact]
         public void TradeManagementChecksTradesDroppingThosePassedAndListingTheRest()
         {
-            var output = Run("reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`receiver_area`:`Beijing`,`receiver_address`:`Road 1`,`buyer_message`:``,`cs_remark`:``,`print_remark`:``,`warehouse_id`:2},{`rec_id`:102,`trade_no`:`T102`,`receiver_area`:``,`receiver_address`:``,`buyer_message`:``,`cs_remark`:``,`print_remark`:``,`warehouse_id`:2}]",
+            var output = Lines("reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`receiver_area`:`Beijing`,`receiver_address`:`Road 1`,`buyer_message`:``,`cs_remark`:``,`print_remark`:``,`warehouse_id`:2},{`rec_id`:102,`trade_no`:`T102`,`receiver_area`:``,`receiver_address`:``,`buyer_message`:``,`cs_remark`:``,`print_remark`:``,`warehouse_id`:2}]",
                 "open TradeMgrWindow", "click #btn_check",
                 "reply sales_trade_order_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:2}]",
                 "select #trade_list>tr[rec_id=101]", "click #btn_check", "show #trade_list",
                 "select #trade_list>tr[rec_id=102]",
                 "reply sales_trade_check [{`rec_id`:102,`trade_no`:`T102`,`error`:`stock short`}]",
                 "click #btn_check", "show #error_list", "close", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("ALERT 仓储管理系统: 请选择订单", output);
             Assert.Contains("SERVER sales_trade_order_query [101]", output);
             Assert.Contains("SERVER sales_trade_check [\"101\",false]", output);
@@ -89,7 +68,7 @@ namespace Wms.Tests
                 "set [field=receiver_address] Chaoyang Road 9",
                 "reply sys_addr_extract {`province`:11,`city`:12,`district`:13}",
                 "click #btn_addr_extract", "click #btn_save");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER sales_trade_get [101]", output);
             Assert.Contains("value=\"Road 1\"", output.Single(l => l.StartsWith("<input field=\"receiver_address\"")));
             Assert.Contains("SERVER sys_addr_extract [\"Chaoyang Road 9\"]", output);
@@ -106,7 +85,7 @@ namespace Wms.Tests
                 "click #btn_search",
                 "reply crm_customer_get {`customer_id`:9,`nickname`:`bobby`}",
                 "dblclick #trade_list>tr[rec_id=101]");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER sales_trade_query [0,\"08-phone_no:0003-138\"]", output);
             Assert.Equal(101L, trade["orderId"]);
             Assert.Equal("bobby", trade["objectNo"]);
@@ -118,7 +97,7 @@ namespace Wms.Tests
                 "reply sales_trade_query_select [{`rec_id`:101,`trade_no`:`T101`}]", "click #btn_search",
                 "reply oa_task_correlate_sales_trade {`order_no`:`OA1`}", "no", "dblclick #trade_list>tr[rec_id=101]",
                 "reply oa_task_correlate_sales_trade {`order_no`:`OA1`}", "click #btn_ok");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("CONFIRM 订单:OA1已经存在关联事务，是否继续创建？ -> no", output);
             Assert.Contains("CONFIRM 订单:OA1已经存在关联事务，是否继续创建？ -> yes", output);
             Assert.Equal(101L, task["orderId"]);
@@ -143,7 +122,7 @@ namespace Wms.Tests
                 "click #btn_new_goods", "check \"#goods_list>tr[rec_id=52]\" on", "menu #mnu_select",
                 "reply goods_spec_get_by_spec_id {`spec_id`:52,`spec_no`:`S52`,`goods_name`:`Cup`}",
                 "click #btn_save", "click #btn_save");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER goods_spec_get_by_spec_id [51]", output);
             Assert.Contains("value=\"1\"", HostFixture.Screen(output, "<select id=\"goods_relation\""));
             Assert.Contains("SERVER goods_spec_get_by_spec_id [52]", output);
@@ -157,12 +136,12 @@ namespace Wms.Tests
         [Fact]
         public void TradeDetailAndExaminePerformanceShowWhatTheServerHolds()
         {
-            var output = Run("reply sales_trade_get {`trade_id`:101,`trade_no`:`T101`,`buyer_nick`:`bob`,`buyer_message`:`fast`,`cs_remark`:``,`print_remark`:``}",
+            var output = Lines("reply sales_trade_get {`trade_id`:101,`trade_no`:`T101`,`buyer_nick`:`bob`,`buyer_message`:`fast`,`cs_remark`:``,`print_remark`:``}",
                 "reply sales_trade_order_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:2}]",
                 "open SalesTradeDetailWindow 101", "show #trade_detail", "show #buyer_message", "close",
                 "reply sta_live_view_examine [{`rec_id`:1,`operator_name`:`amy`,`order_count`:5,`goods_count`:9}]",
                 "open ExaminePerformWindow", "show #examine_performance", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER sales_trade_order_query [101,0]", output);
             Assert.Contains("<td field=\"buyer_nick\">bob</td>", HostFixture.Screen(output, "<table id=\"trade_detail\""));
             Assert.Contains("<span id=\"buyer_message\">fast</span>", output);
@@ -173,7 +152,7 @@ namespace Wms.Tests
         [Fact]
         public void FreezePolicyAddsAServiceRemarkRuleAndSavesTheSettings()
         {
-            var output = Run("reply cfg_trade_freeze_policy_all [{`rec_id`:5,`keyword`:`urgent`,`is_disabled`:0}]",
+            var output = Lines("reply cfg_trade_freeze_policy_all [{`rec_id`:5,`keyword`:`urgent`,`is_disabled`:0}]",
                 "open FreezeOrderPolicyWindow",
                 "reply cfg_oper_reason_get_by_class [{`id`:7,`name`:`lack`}]",
                 "click #btn_service_new", "click #btn_save", "set [field=keyword] refund", "click #btn_save",
@@ -184,7 +163,7 @@ namespace Wms.Tests
                 "set #price_freeze_id 7", "set #invoice_freeze_id 7", "set #trade_flag 2", "click #btn_save",
                 "set #print_remark_begin [", "click #btn_save_cut_out", "set #print_remark_end ]", "click #btn_save_cut_out",
                 "click #open_service_remark_freeze", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             // Class 1 is the service remark policy.
             Assert.Contains("SERVER cfg_trade_freeze_policy_all [1]", output);
             Assert.Contains("TITLE 客服备注策略", output);
@@ -205,12 +184,12 @@ namespace Wms.Tests
         [Fact]
         public void SplitMovesDoubleClickedGoodsToTheNewTradeAndSendsThem()
         {
-            var output = Run("reply sales_trade_get {`trade_id`:101,`trade_no`:`T101`,`buyer_nick`:`bob`}",
+            var output = Lines("reply sales_trade_get {`trade_id`:101,`trade_no`:`T101`,`buyer_nick`:`bob`}",
                 "reply sales_trade_split_detail_get [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3,`left_num`:3,`split_num`:0,`single_weight`:0.5,`weight`:1.5,`spec_id`:51,`defect`:0}]",
                 "open TradeSplitWindow 101", "click #btn_finish",
                 "dblclick #main_goods_list>tr[rec_id=1]", "dblclick #main_goods_list>tr[rec_id=1]",
                 "show #new_goods_list", "show #new_weight", "click #btn_continue", "show #main_goods_list", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER sales_trade_split_detail_get [101]", output);
             Assert.Contains("ALERT 仓储管理系统: 请选择拆分货品", output);
             Assert.Contains("<td field=\"num\">2</td>", HostFixture.Screen(output, "<table id=\"new_goods_list\""));
@@ -230,7 +209,7 @@ namespace Wms.Tests
                 "reply goods_spec_get_info {`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`}",
                 "click #btn_add_public_spec", "show #goods_list",
                 "set #split_type 1", "set #split_relation 2", "click #btn_save");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("ALERT 仓储管理系统: 请选择货品", output);
             Assert.Contains("SERVER trade_split_get_public_goods [\"101,102\"]", output);
             Assert.Contains("value=\"2\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
@@ -243,7 +222,7 @@ namespace Wms.Tests
         [Fact]
         public void SplitPolicyIsMadeOfPickedGoodsInDifferentTradeOrder()
         {
-            var output = Run("reply trade_split_consist_query [{`rec_id`:4,`policy_name`:`P4`}]",
+            var output = Lines("reply trade_split_consist_query [{`rec_id`:4,`policy_name`:`P4`}]",
                 "open TradeSplitConsistPolicyWindow",
                 "reply trade_split_detail_get_by_policy_id [{`rec_id`:1,`spec_no`:`S1`,`num`:1,`trade_seq`:1}]",
                 "select #trade_split_list>tr[rec_id=4]",
@@ -254,7 +233,7 @@ namespace Wms.Tests
                 "reply goods_spec_get_by_spec_id {`spec_id`:52,`spec_no`:`S52`,`goods_name`:`Cup`}",
                 "click #btn_save", "show #goods_count", "click #btn_save",
                 "set \"#goods_list>tr[data-spec_id=52] [field=trade_seq]\" 2", "click #btn_save", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER trade_split_detail_get_by_policy_id [4]", output);
             // The goods picker is for the policy's owner.
             Assert.Contains("SERVER goods_spec_select [\"08-owner_id:0001-1\"]", output);
@@ -269,8 +248,8 @@ namespace Wms.Tests
         [Fact]
         public void SplitRuleSavesItsThreeSettings()
         {
-            var output = Run("open TradeSplitRuleWindow", "select \"#logistics_id option[value=3]\"", "set #cs_remark split", "click #btn_save", "close");
-            Clean(output);
+            var output = Lines("open TradeSplitRuleWindow", "select \"#logistics_id option[value=3]\"", "set #cs_remark split", "click #btn_save", "close");
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER sys_setting_get [\"trade_split_rule_cs_remark\"]", output);
             Assert.Equal(new[] { "SERVER sys_setting_set [\"trade_split_rule_logistics_id\",\"3\",\"system\"]", "SERVER sys_setting_set [\"trade_split_rule_cs_remark\",\"split\",\"system\"]", "SERVER sys_setting_set [\"trade_split_rule_buyer_message\",\"\",\"system\"]" },
                 output.Where(l => l.StartsWith("SERVER sys_setting_set")));
@@ -287,7 +266,7 @@ namespace Wms.Tests
             Host.PackMachine.Start(port);
             try
             {
-                var output = Run(
+                var output = Lines(
                     // The machine's settings: on, its field names, its port and path.
                     "reply sys_setting_get {`value`:`1`}", "reply sys_setting_get {`value`:`ExpressCompanyCode`}",
                     "reply sys_setting_get {`value`:`ExpressFaceCode`}", "reply sys_setting_get {`value`:`Sku`}",
@@ -325,7 +304,7 @@ namespace Wms.Tests
         [Fact]
         public void FindOrderByGoodsTakesThePickListFindsTheScannedGoodsOrderAndExaminesIt()
         {
-            var output = Run("open FindOrderByGoodsExamineWindow",
+            var output = Lines("open FindOrderByGoodsExamineWindow",
                 "set #control_list 1", "set #edt_scan_no JH1",
                 "reply stockout_print_batch_detail_get [{`pick_id`:3,`owner_id`:1,`src_order_no`:`T1`,`status`:55,`consign_status`:0},{`pick_id`:3,`owner_id`:1,`src_order_no`:`T2`,`status`:55,`consign_status`:0}]",
                 "click #btn_input_scan_no", "show #control_list",
@@ -337,7 +316,7 @@ namespace Wms.Tests
                 "reply stockout_sales_examine {`code`:0,`message`:``}",
                 "reply stockout_order_detail_get [{`rec_id`:1,`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`barcode`:`B1`,`num`:1,`check_num`:0}]",
                 "click #btn_input_scan_no", "show #count_number", "close");
-            Clean(output);
+            Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockout_print_batch_detail_get [\"JH1\"]", output);
             // With the pick list taken, the next scans are barcodes.
             Assert.Contains("value=\"3\"", HostFixture.Screen(output, "<select id=\"control_list\""));

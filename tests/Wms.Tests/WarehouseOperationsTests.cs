@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -12,22 +13,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class WarehouseOperationsTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
-        static string[] Run(params string[] lines)
-        {
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-        }
-
-        static void Clean(string[] output)
-        {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
-        }
-
-        static string[] Alerts(string[] output)
-        {
-            return output.Where(l => l.StartsWith("ALERT")).ToArray();
-        }
-
         // The regions of the local database that the area trees read.
         static void Regions()
         {
@@ -43,7 +28,7 @@ namespace Wms.Tests
         [Fact]
         public void CustomAllocationAppointsPositionsPerGoodsThenSavesThem()
         {
-            var output = Run("reply stockout_order_get_by_stockoutid {`stockout_no`:`SO1`,`warehouse_id`:2}",
+            var output = Lines("reply stockout_order_get_by_stockoutid {`stockout_no`:`SO1`,`warehouse_id`:2}",
                 "reply stockout_order_detail_sales_get_by_stockoutid2 [{`rec_id`:31,`spec_id`:7,`spec_no`:`S7`,`goods_no`:`G7`,`goods_name`:`Cup`,`spec_code`:`C`,`spec_name`:`L`,`num`:5,`status`:`否`}]",
                 "open CustomAllocatePositionWindow {`stockout_id`:9}", "click #btn_ensure_allocate",
                 "select #stockout_order_detail_list > tr[rec_id=31]", PositionStock,
@@ -69,7 +54,7 @@ namespace Wms.Tests
         [Fact]
         public void AppointedAllocationMustCoverTheStockOutQuantity()
         {
-            var output = Run(PositionStock, "reply stockout_order_detail_position_get_by_detail_id {`stockout_num`:5}",
+            var output = Lines(PositionStock, "reply stockout_order_detail_position_get_by_detail_id {`stockout_num`:5}",
                 "open AppointPositionAllocateWindow {`stockout_order_detail_id`:31,`warehouse_id`:2,`spec_id`:7,`allocate_status`:`否`}",
                 "set \"#position_list > tr[rec_id=11] [field=allocate_num]\" 2", "click #btn_save", "close");
             Clean(output);
@@ -80,7 +65,7 @@ namespace Wms.Tests
         [Fact]
         public void MultiPositionAllocationReallocatesPartOfAPosition()
         {
-            var output = Run("reply stockout_order_detail_position_get2 {`spec_no`:`S7`,`position_no`:`A-09`,`stockout_num`:6}", PositionStock,
+            var output = Lines("reply stockout_order_detail_position_get2 {`spec_no`:`S7`,`position_no`:`A-09`,`stockout_num`:6}", PositionStock,
                 "open MultiPositionAllocateWindow {`stockout_order_detail_position_id`:40,`stockout_id`:9,`position_id`:19,`expire_date`:``,`batch_id`:0,`spec_id`:7,`warehouseId`:2}",
                 "set [field=reallocate_num] 7", "click #btn_ensure_allocate",
                 "set [field=reallocate_num] 2", "show #not_allocate_num",
@@ -100,7 +85,7 @@ namespace Wms.Tests
         [Fact]
         public void ContainerIsMadeWithPositionsPickedInItsWarehouse()
         {
-            var output = Run("open StockContainerQueryWindow", "click #btn_new", "set [field=container_no] C1", "set #warehouse_list 2",
+            var output = Lines("open StockContainerQueryWindow", "click #btn_new", "set [field=container_no] C1", "set #warehouse_list 2",
                 "reply cfg_warehouse_position_select [{`rec_id`:11,`position_no`:`A-01`,`warehouse_id`:2}]", "click #btn_add_position",
                 "reply cfg_warehouse_position_get_by_ids [{`rec_id`:11,`position_no`:`A-01`}]", "dblclick #position_list > tr[rec_id=11]",
                 "set \"#position_list input[field=remark]\" top", "click #btn_save", "close");
@@ -117,7 +102,7 @@ namespace Wms.Tests
         public void BusyContainerIsNotEditedAndDisablingListsFailures()
         {
             const string Containers = "reply stock_container_query [{`rec_id`:3,`container_no`:`C1`,`status`:1}]";
-            var output = Run(Containers, "open StockContainerQueryWindow", "click #btn_disable",
+            var output = Lines(Containers, "open StockContainerQueryWindow", "click #btn_disable",
                 "reply stock_container_position_get [{`rec_id`:11,`position_no`:`A-01`}]", "select #container_list > tr[rec_id=3]",
                 "click #btn_modify", "reply stock_container_disable [{`rec_id`:3,`container_no`:`C1`,`error`:`in use`}]",
                 "menu #mnu_disable", "close", "close");
@@ -132,7 +117,7 @@ namespace Wms.Tests
         [Fact]
         public void WorkbenchIsEditedWhenIdleAndItsPickListUnbound()
         {
-            var output = Run("reply stockout_sales_workbench_query [{`rec_id`:3,`workbench_no`:`WB1`,`workbench_name`:`Bench`,`status`:0},{`rec_id`:4,`workbench_no`:`WB2`,`status`:1}]",
+            var output = Lines("reply stockout_sales_workbench_query [{`rec_id`:3,`workbench_no`:`WB1`,`workbench_name`:`Bench`,`status`:0},{`rec_id`:4,`workbench_no`:`WB2`,`status`:1}]",
                 "open StockoutWorkbenchQueryWindow {}",
                 "reply stockout_pick_by_workbench_id [{`rec_id`:70,`picklist_no`:`P70`}]", "select #workbench_list > tr[rec_id=3]",
                 "select #picking_print_list > tr[rec_id=70]", "menu #mun_unbind_one",
@@ -157,7 +142,7 @@ namespace Wms.Tests
         [Fact]
         public void StagingPositionIsLinkedToAPickedPositionAndZone()
         {
-            var output = Run(Staging, "open WarehouseAutoZancunWindow",
+            var output = Lines(Staging, "open WarehouseAutoZancunWindow",
                 "reply warehouse_auto_zancun_log [{`operator_name`:`amy`,`message`:`new`}]", "select #position_info > tr[rec_id=5]",
                 "click #btn_new_goods_barcode", "click #btn_save",
                 "reply cfg_warehouse_position_select [{`rec_id`:11,`position_no`:`Z-02`,`warehouse_id`:2}]", "click #btn_sel_position",
@@ -180,7 +165,7 @@ namespace Wms.Tests
         [Fact]
         public void StagingPositionsAreEnabledAndDisabledAndRowsReloaded()
         {
-            var output = Run(Staging, "open WarehouseAutoZancunWindow", "click #btn_enabled",
+            var output = Lines(Staging, "open WarehouseAutoZancunWindow", "click #btn_enabled",
                 "select #position_info > tr[rec_id=5]", "reply warehouse_auto_zancun_enabled [{`rec_id`:5,`zone_no`:`A`,`error`:`busy`}]",
                 "click #btn_enabled", "close", "select #position_info > tr[rec_id=5]", "no", "click #btn_disabled", "close");
             Clean(output);
@@ -195,7 +180,7 @@ namespace Wms.Tests
         public void AutomatedTasksAreRetriedCancelledAndResyncedByStatus()
         {
             const string Tasks = "reply position_auto_task_query [{`rec_id`:8,`task_no`:`T8`,`status`:40,`push_status`:2},{`rec_id`:9,`task_no`:`T9`,`status`:10,`push_status`:1}]";
-            var output = Run(Tasks, "open WarehouseAutoTaskWindow {}",
+            var output = Lines(Tasks, "open WarehouseAutoTaskWindow {}",
                 "reply stock_auto_task_order_detail_get [{`spec_no`:`S1`,`num`:2}]", "select #task_list > tr[rec_id=9]",
                 "click #btn_task_cancel", "click #btn_retry",
                 "select #task_list > tr[rec_id=8]", Tasks, "click #btn_retry",
@@ -215,7 +200,7 @@ namespace Wms.Tests
         public void WarehousePrioritiesAreListedPerAreaAndSaved()
         {
             Regions();
-            var output = Run("reply warehouse_list_query_by_address [{`rec_id`:1,`warehouse_no`:`W1`,`name`:`North`,`inherit`:`否`,`warehouse_priority`:1}]",
+            var output = Lines("reply warehouse_list_query_by_address [{`rec_id`:1,`warehouse_no`:`W1`,`name`:`North`,`inherit`:`否`,`warehouse_priority`:1}]",
                 "open WarehousePolicyPriorityWindow",
                 "reply warehouse_list_query_by_address [{`rec_id`:1,`warehouse_no`:`W1`,`name`:`North`,`inherit`:`否`,`warehouse_priority`:1}]",
                 "select \"#area_tree option[value='33']\"",
@@ -229,7 +214,7 @@ namespace Wms.Tests
         [Fact]
         public void WarehouseCoverageNeedsAWarehouseAndOpensThePriorities()
         {
-            var output = Run("open WarehousePolicyWindow", "click #btn_save", "click #btn_set_warehouse_priority", "close", "close");
+            var output = Lines("open WarehousePolicyWindow", "click #btn_save", "click #btn_set_warehouse_priority", "close", "close");
             Clean(output);
             Assert.Equal(new[] { "ALERT 仓储WMS: 请选择仓库" }, Alerts(output));
             Assert.Contains("OPEN WarehousePolicyPriorityWindow", output);
@@ -239,7 +224,7 @@ namespace Wms.Tests
         public void AreaAliasIsSavedPerCarrierAndRegionAndClearedToInherit()
         {
             Regions();
-            var output = Run("open AreaAliasWindow", "click #btn_save", "set #logistics 3",
+            var output = Lines("open AreaAliasWindow", "click #btn_save", "set #logistics 3",
                 "reply cfg_logistics_area_alias_query {`alias_name`:`浙`,`level`:1}", "select \"#region_tree option[value='3301']\"",
                 "show #edt_alias", "set #edt_alias 杭", "click #btn_save", "show #txt_info",
                 "reply cfg_logistics_area_alias_query {`alias_name`:`浙`,`level`:1}", "check #inherit on", "close");
@@ -258,7 +243,7 @@ namespace Wms.Tests
         [Fact]
         public void PositionMapBrowsesTheHotPositionPage()
         {
-            var output = Run("open GroupPositionDrawWindow true", "close");
+            var output = Lines("open GroupPositionDrawWindow true", "close");
             Clean(output);
             Assert.Contains("HOST Htmlayout.Window::ShowWindow", output);
             Assert.Contains(output, l => l.StartsWith("BROWSE http://") && l.Contains("/basic_service/hot_pos/php/home.php?sid="));
@@ -268,7 +253,7 @@ namespace Wms.Tests
         public void EmployeePositionsAreAddedWithANumericLevelAndDeleted()
         {
             const string Titles = "reply hr_employee_position_all [{`rec_id`:2,`title`:`Lead`,`level`:3}]";
-            var output = Run(Titles, "open AddPositionWindow true", "click #btn_new_position",
+            var output = Lines(Titles, "open AddPositionWindow true", "click #btn_new_position",
                 "set #content1 Picker", "set #content2 x", "click #btn_ok",
                 "click #btn_new_position", "set #content1 Picker", "set #content2 2", Titles, "click #btn_ok",
                 "select #position_list > tr[rec_id=2]", "click #btn_modify", "set #content2 4", "click #btn_ok",
@@ -284,7 +269,7 @@ namespace Wms.Tests
         [Fact]
         public void WarehouseDownloadListsThePlatformShops()
         {
-            var output = Run("open WarehouseDownloadWindow", "close");
+            var output = Lines("open WarehouseDownloadWindow", "close");
             Clean(output);
             Assert.Contains("SERVER sys_shop_platform [1]", output);
         }

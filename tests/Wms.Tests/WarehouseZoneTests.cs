@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using static Wms.Tests.HostFixture;
 
 namespace Wms.Tests
 {
@@ -11,22 +12,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class WarehouseZoneTests
     {
-        // Scripts are written one command a line, with ` for the JSON quotes.
-        static string[] Run(params string[] lines)
-        {
-            return HostFixture.Run(string.Join("\n", lines).Replace('`', '"'));
-        }
-
-        static void Clean(string[] output)
-        {
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION") || l.StartsWith("NOT FOUND"));
-        }
-
-        static string[] Alerts(string[] output)
-        {
-            return output.Where(l => l.StartsWith("ALERT")).ToArray();
-        }
-
         const string Warehouses = "reply sys_warehouse_query [{`rec_id`:1,`warehouse_no`:`W1`,`name`:`North`,`priority`:1},{`rec_id`:2,`warehouse_no`:`W2`,`name`:`South`,`priority`:2},{`rec_id`:3,`warehouse_no`:`W3`,`name`:`East`,`priority`:3}]";
 
         // ---- warehouses ----
@@ -34,7 +19,7 @@ namespace Wms.Tests
         [Fact]
         public void WarehouseListSwapsPrioritiesOfMovedRowsAndSavesOnlyThose()
         {
-            var output = Run(Warehouses, "open WarehouseManageWindow",
+            var output = Lines(Warehouses, "open WarehouseManageWindow",
                 "select #warehouse_list > tr[rec_id=3]", "click #btn_moveup", "show #warehouse_list",
                 "click #btn_save", "close");
             Clean(output);
@@ -48,7 +33,7 @@ namespace Wms.Tests
         [Fact]
         public void WarehouseListDoesNotMoveTheFirstRowAndSavesNothingUnchanged()
         {
-            var output = Run(Warehouses, "open WarehouseManageWindow", "click #btn_moveup",
+            var output = Lines(Warehouses, "open WarehouseManageWindow", "click #btn_moveup",
                 "select #warehouse_list > tr[rec_id=2]", "click #btn_moveup", "click #btn_save", "close");
             Clean(output);
             Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择行！", "ALERT 仓储管理系统: 保存成功" }, Alerts(output));
@@ -58,7 +43,7 @@ namespace Wms.Tests
         [Fact]
         public void NewWarehouseGetsTheDefaultCarriersAndTheLookedUpAddress()
         {
-            var output = Run(Warehouses, "open WarehouseManageWindow", "click #btn_add",
+            var output = Lines(Warehouses, "open WarehouseManageWindow", "click #btn_add",
                 "set \"#warehouse_info [field=warehouse_no]\" W4", "set \"#warehouse_info [field=name]\" West",
                 "click #btn_top_address_query", "set [field=shop_id] 5",
                 "reply sys_ext_cmd [{`province`:`浙江`,`city`:`杭州`,`district`:`西湖`,`address`:`文三路`}]",
@@ -80,7 +65,7 @@ namespace Wms.Tests
         [Fact]
         public void EditWarehouseAsksBeforeDisablingOneWithStockAndDeletesSavedMappings()
         {
-            var output = Run(Warehouses, "open WarehouseManageWindow", "select #warehouse_list > tr[rec_id=1]",
+            var output = Lines(Warehouses, "open WarehouseManageWindow", "select #warehouse_list > tr[rec_id=1]",
                 "reply sys_warehouse_get {`rec_id`:1,`warehouse_no`:`W1`,`name`:`North`,`is_disabled`:0}",
                 "reply cfg_warehouse_logistics_map_select [{`rec_id`:7,`oms_logistics_name`:`顺丰`,`oms_logistics_code`:`SF`}]",
                 "click #btn_chg", "show [field=warehouse_no]",
@@ -99,7 +84,7 @@ namespace Wms.Tests
         [Fact]
         public void WarehouseSaveNamesADuplicateNumber()
         {
-            var output = Run("open WarehouseEditWindow {}", "set [field=warehouse_no] W1",
+            var output = Lines("open WarehouseEditWindow {}", "set [field=warehouse_no] W1",
                 "reply sys_warehouse_insert {`error`:101,`message`:`Duplicate entry 'W1' for key 'UK_sys_warehouse_no'`}",
                 "click #btn_save", "close");
             Assert.Contains("ALERT 旺店通WMS: 仓库编号不能重复", output);
@@ -111,7 +96,7 @@ namespace Wms.Tests
         [Fact]
         public void VirtualWarehouseIsMadeFromPickedWarehouses()
         {
-            var output = Run("open VirtualWarehouseManageWindow", "click #btn_add",
+            var output = Lines("open VirtualWarehouseManageWindow", "click #btn_add",
                 "set [field=virtual_warehouse_no] V1", "set [field=name] Virtual", "click #btn_save",
                 Warehouses, "click #btn_add_warehouse",
                 "select #warehouse_list > tr[rec_id=1]", "menu #mnu_select",
@@ -131,7 +116,7 @@ namespace Wms.Tests
         [Fact]
         public void VirtualWarehouseSaveListsTheWarehousesThatFailed()
         {
-            var output = Run("reply sys_virtual_warehouse_query [{`rec_id`:5,`virtual_warehouse_no`:`V1`,`name`:`Virtual`}]",
+            var output = Lines("reply sys_virtual_warehouse_query [{`rec_id`:5,`virtual_warehouse_no`:`V1`,`name`:`Virtual`}]",
                 "open VirtualWarehouseManageWindow", "select #virtual_warehouse_list > tr[rec_id=5]",
                 "reply sys_virtual_warehouse_get {`virtual_warehouse_no`:`V1`,`name`:`Virtual`,`is_disabled`:1}",
                 "reply sys_virtual_warehouse_relationship_get [{`rec_id`:8,`warehouse_no`:`W1`,`name`:`North`}]",
@@ -149,7 +134,7 @@ namespace Wms.Tests
         [Fact]
         public void VirtualWarehousePickerHandsBackTheChosenIds()
         {
-            var output = Run("reply sys_virtual_warehouse_query [{`rec_id`:5,`virtual_warehouse_no`:`V1`,`name`:`Virtual`},{`rec_id`:6,`virtual_warehouse_no`:`V2`,`name`:`Other`}]",
+            var output = Lines("reply sys_virtual_warehouse_query [{`rec_id`:5,`virtual_warehouse_no`:`V1`,`name`:`Virtual`},{`rec_id`:6,`virtual_warehouse_no`:`V2`,`name`:`Other`}]",
                 "open VirtualWarehouseSelectWindow {`multiple`:1}",
                 "select #virtual_warehouse_list > tr[rec_id=5]", "menu #mnu_select",
                 "select #virtual_warehouse_list > tr[rec_id=6]", "menu #mnu_select",
@@ -170,7 +155,7 @@ namespace Wms.Tests
         [Fact]
         public void ZoneListShowsItsPositionsAndAddsOneInTheChosenZone()
         {
-            var output = Run(Zones, "open ZonePositionMgrWindow", Positions, "select #zone_list > tr[rec_id=4]",
+            var output = Lines(Zones, "open ZonePositionMgrWindow", Positions, "select #zone_list > tr[rec_id=4]",
                 "check #show_disabled on", "click #btn_add_position", "set [field=position_no] A-03", "click #btn_save", "close");
             Clean(output);
             Assert.Contains("SERVER cfg_warehouse_position_query [\"07-zone_id:0001-4;12-warehouse_id:0001-2;13-show_disabled:0001-0\"]", output);
@@ -183,7 +168,7 @@ namespace Wms.Tests
         [Fact]
         public void PositionWithGoodsCannotBeDisabled()
         {
-            var output = Run(Zones, "open ZonePositionMgrWindow", Positions, "select #zone_list > tr[rec_id=4]",
+            var output = Lines(Zones, "open ZonePositionMgrWindow", Positions, "select #zone_list > tr[rec_id=4]",
                 "select #position_list > tr[rec_id=11]", "reply cfg_warehouse_position_get {`position_no`:`A-01`,`is_disabled`:0}",
                 "click #btn_edit_position", "check [field=is_disabled] on",
                 "reply stock_spec_position_get_by_position_id {`num`:3}", "click #btn_save",
@@ -197,7 +182,7 @@ namespace Wms.Tests
         [Fact]
         public void BatchPositionsAreEveryCombinationOfTheRanges()
         {
-            var output = Run(Zones, "open ZonePositionMgrWindow", "select #zone_list > tr[rec_id=4]", "click #btn_batch_add_position",
+            var output = Lines(Zones, "open ZonePositionMgrWindow", "select #zone_list > tr[rec_id=4]", "click #btn_batch_add_position",
                 "show #zone_name", "set #edt_begin1 1", "set #edt_end1 2", "set #edt_separator1 -",
                 "set #edt_begin2 1", "set #edt_end2 3", "set #edt_separator2 -", "click #btn_template", "show #template_position",
                 "click #btn_save", "close");
@@ -213,7 +198,7 @@ namespace Wms.Tests
         [Fact]
         public void BatchPositionsNeedARangeWhoseStartIsNotAboveItsEnd()
         {
-            var output = Run("open BatchAddPositionWindow {`zone_id`:4,`warehouse_id`:2,`zone_no`:`A`,`type`:2}",
+            var output = Lines("open BatchAddPositionWindow {`zone_id`:4,`warehouse_id`:2,`zone_no`:`A`,`type`:2}",
                 "click #btn_save", "set #edt_begin1 5", "set #edt_end1 2", "click #btn_save", "close");
             Clean(output);
             Assert.Equal(new[] { "ALERT 仓储管理系统: 选择行数不得小于1", "ALERT 仓储管理系统: 起始数值要小于终止数值" }, Alerts(output));
@@ -223,7 +208,7 @@ namespace Wms.Tests
         [Fact]
         public void ZoneSaveAllowsTheHotFlagOnPickingZonesOnly()
         {
-            var output = Run("open ZonePositionMgrWindow", "click #btn_add_zone", "set [field=zone_no] B", "set [field=type] 1",
+            var output = Lines("open ZonePositionMgrWindow", "click #btn_add_zone", "set [field=zone_no] B", "set [field=type] 1",
                 "check [field=is_pop] on", "click #btn_save", "check [field=is_pop] off", Zones, "click #btn_save",
                 "select #zone_list > tr[rec_id=4]", "reply cfg_warehouse_zone_get {`zone_no`:`A`,`warehouse_id`:2,`type`:2,`is_disabled`:0,`is_pop`:0}",
                 "click #btn_chg_zone", "show [field=zone_no]", "check [field=is_disabled] on",
@@ -238,7 +223,7 @@ namespace Wms.Tests
         [Fact]
         public void PositionTypeOfTheCheckedPositionsIsChangedFromTheMenu()
         {
-            var output = Run("reply cfg_warehouse_position_type [{`rec_id`:1,`name`:`Pick`},{`rec_id`:2,`name`:`Store`}]", Zones, "open ZonePositionMgrWindow",
+            var output = Lines("reply cfg_warehouse_position_type [{`rec_id`:1,`name`:`Pick`},{`rec_id`:2,`name`:`Store`}]", Zones, "open ZonePositionMgrWindow",
                 "menu \"#mnu_position_type > li[value='2']\"", Positions, "select #zone_list > tr[rec_id=4]",
                 "select #position_list > tr[rec_id=12]", "no", "menu \"#mnu_position_type > li[value='2']\"",
                 Positions, "menu \"#mnu_position_type > li[value='2']\"", "close");
@@ -256,7 +241,7 @@ namespace Wms.Tests
         {
             var csv = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(csv, "No,Position\n1,A-01\n2,A-02\n");
-            var output = Run("reply cfg_warehouse_group_query [{`rec_id`:3,`group_no`:`G1`,`name`:`Fast`}]", "open GroupPositionMgrWindow",
+            var output = Lines("reply cfg_warehouse_group_query [{`rec_id`:3,`group_no`:`G1`,`name`:`Fast`}]", "open GroupPositionMgrWindow",
                 "reply cfg_warehouse_group_detail_get_by_groupid [{`rec_id`:11,`position_no`:`A-01`}]", "select #group_position_list > tr[rec_id=3]",
                 "reply cfg_warehouse_group_detail_get_by_groupid [{`rec_id`:11,`position_no`:`A-01`}]", Positions,
                 "click #btn_edt_group", "show #edt_no",
@@ -281,7 +266,7 @@ namespace Wms.Tests
         public void GroupsAreMadeEditedAndDeleted()
         {
             const string Groups = "reply cfg_warehouse_group_query [{`rec_id`:3,`group_no`:`G1`,`name`:`Fast`}]";
-            var output = Run(Groups, "open GroupPositionMgrWindow", "click #btn_chg_group", "click #btn_add_group",
+            var output = Lines(Groups, "open GroupPositionMgrWindow", "click #btn_chg_group", "click #btn_add_group",
                 "set [field=group_no] G2", "set [field=name] Slow", Groups, "click #btn_save",
                 "select #group_position_list > tr[rec_id=3]", "reply cfg_warehouse_group_get {`group_no`:`G1`,`name`:`Fast`}",
                 "click #btn_chg_group", "set [field=name] Faster", Groups, "click #btn_save",
@@ -296,7 +281,7 @@ namespace Wms.Tests
         [Fact]
         public void GroupPositionsAreDeletedBySelection()
         {
-            var output = Run("reply cfg_warehouse_group_detail_get_by_condition [{`rec_id`:11,`position_no`:`A-01`},{`rec_id`:12,`position_no`:`A-02`}]",
+            var output = Lines("reply cfg_warehouse_group_detail_get_by_condition [{`rec_id`:11,`position_no`:`A-01`},{`rec_id`:12,`position_no`:`A-02`}]",
                 "open GroupDelPositionWindow {`group_id`:3}", "click #pos_del_all",
                 "select #position_list > tr[rec_id=12]", "click #pos_del_all", "close");
             Clean(output);
@@ -312,7 +297,7 @@ namespace Wms.Tests
             var sheet = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(empty, ",\n,A-01\n");
             System.IO.File.WriteAllText(sheet, "Position\nA-01\n" + new string('x', 501) + "\nA-03\n");
-            var output = Run("open ExcelColumnImportWindow {`column_name`:`货位`}", "click #btn_import_excel",
+            var output = Lines("open ExcelColumnImportWindow {`column_name`:`货位`}", "click #btn_import_excel",
                 "file " + empty, "click #btn_import_excel", "file " + sheet, "click #btn_import_excel",
                 "click #btn_confirm", "select \"#selector option[value=1]\"", "click #btn_confirm", "show #src_tids", "click #btn_save");
             System.IO.File.Delete(empty);
@@ -330,7 +315,7 @@ namespace Wms.Tests
         [Fact]
         public void ZoneAlarmStockIsAddedForAPickedGoodsAndZone()
         {
-            var output = Run("reply cfg_zone_alarm_stock_query [{`rec_id`:6,`zone_no`:`A`,`spec_no`:`S1`,`alarm_stock`:5}]", "open ZoneAlarmStockWindow",
+            var output = Lines("reply cfg_zone_alarm_stock_query [{`rec_id`:6,`zone_no`:`A`,`spec_no`:`S1`,`alarm_stock`:5}]", "open ZoneAlarmStockWindow",
                 "reply zone_alarm_log_search [{`operator_name`:`amy`,`message`:`set 5`}]", "select #zone_alarm_stock_list > tr[rec_id=6]",
                 "click #btn_add_zone_alarm_stock",
                 "reply goods_spec_select [{`rec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`}]", "click #btn_sel_spec",
@@ -354,7 +339,7 @@ namespace Wms.Tests
         {
             const string Alarm = "reply cfg_zone_alarm_stock_query [{`rec_id`:6,`zone_no`:`A`,`spec_no`:`S1`,`alarm_stock`:5}]";
             const string Detail = "reply cfg_zone_alarm_stock_get {`spec_id`:1,`spec_no`:`S1`,`owner_id`:2,`zone_id`:4,`zone_no`:`A`,`warehouse_id`:2,`alarm_stock`:5}";
-            var output = Run(Alarm, "open ZoneAlarmStockWindow", "select #zone_alarm_stock_list > tr[rec_id=6]",
+            var output = Lines(Alarm, "open ZoneAlarmStockWindow", "select #zone_alarm_stock_list > tr[rec_id=6]",
                 Detail, "click #btn_chg_zone_alarm_stock", "show #btn_sel_zone",
                 "reply cfg_owner_warehouse_get {`rec_id`:1}", "click #btn_save",
                 Detail, "click #btn_chg_zone_alarm_stock", "set [field=alarm_stock] 9", "reply cfg_owner_warehouse_get {`rec_id`:1}", Alarm, "click #btn_save",
