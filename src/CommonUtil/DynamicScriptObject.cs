@@ -25,17 +25,7 @@ namespace CommonUtil
         /// </summary>
         public static DynamicScriptObject CreateObject(string progid)
         {
-            var dispatch = InternalCreateObject(progid);
-            if (dispatch == IntPtr.Zero)
-                return null;
-            try
-            {
-                return new DynamicScriptObject(dispatch);
-            }
-            finally
-            {
-                Marshal.Release(dispatch);
-            }
+            return Wrap(InternalCreateObject(progid));
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
@@ -47,7 +37,12 @@ namespace CommonUtil
         /// </summary>
         public static DynamicScriptObject GetObject(string progid)
         {
-            var dispatch = InternalGetObject(progid);
+            return Wrap(InternalGetObject(progid));
+        }
+
+        // The object behind a dispatch pointer the host handed over (and that this releases): null for none.
+        static DynamicScriptObject Wrap(IntPtr dispatch)
+        {
             if (dispatch == IntPtr.Zero)
                 return null;
             try
