@@ -31,7 +31,7 @@ namespace RaldeRix.Control
                 {
                     // Closing the error window can raise DbException; it is swallowed so unloading
                     // can finish.
-                    errorWin.EndDialog((int)BaseWindow.Result.Success);
+                    errorWin.EndDialog(IDOK);
                 }
             }
             catch (DbException)
@@ -303,7 +303,7 @@ namespace RaldeRix.Control
             param["title"] = "打印备注";
             param["type"] = 7;//分拣备注显示
             int closeStatus = this.DoModal<ReasonSelectWindow, Dictionary<string, object>>(null, param);
-            if (closeStatus != (int)BaseWindow.Result.Success)
+            if (closeStatus != IDOK)
             {
                 return false;
             }
@@ -358,7 +358,7 @@ namespace RaldeRix.Control
             DB.Exec("stock_pick_log_print", pickIds, PRINT_UNSALES_PICKLIST_AGAIN, (int)LOG.BEGIN);
             Q("#picking_unsales_print_list").ForEach(delegate(Element element)
             {
-                PrintOrderCfg tmpleate = StockSalesPrintSettingWindow.Get(this, PRINT_UNSALES_PICKLIST);
+                PrintOrderCfg tmpleate = StockSalesPrintSettingWindow.Get(this, PRINT_UNSALES_PICKLIST, 0);
                 if (tmpleate == null)
                 {
                     return;

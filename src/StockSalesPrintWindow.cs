@@ -11,7 +11,7 @@ using RaldeRix.Control;
 namespace RaldeRix.Control
 {
     [Window(View = "stock_out/stockout_sales/stock_sales_print.html", Title = "单据打印", Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN, Width = 1024, Height = 768)]
-    class StockSalesPrintWindow : BaseWindow<Dictionary<string, Object>>
+    partial class StockSalesPrintWindow : BaseWindow<Dictionary<string, Object>>
     {
         Dictionary<string, PrintContext> printersMap;
         Dictionary<int, PrintContext> jobToPrinter;

@@ -1113,5 +1113,39 @@ namespace RaldeRix.Control
                 }
 			}
 		}
+        /// <summary>
+        /// The shortage-replenishment documents (缺货补货单) of these orders: one per order, the
+        /// goods still wanted in it. details (spec key, number still wanted) go to the server's
+        /// import table first; pickId is the pick list they were sorted from and type the list
+        /// they come from (2: the sort's unpicked goods). Each goods row counts into goods_count.
+        /// </summary>
+        public static List<RaldeRix.Service.PrintData> GetShortageData(List<long> orders, RaldeRix.Service.PrintTemplate template, List<object> details, int pickId, int type)
+        {
+            DB.Exec("sys_import_tmp", JSON.Stringify(details));
+            var result = new List<RaldeRix.Service.PrintData>();
+            foreach (long id in orders)
+            {
+                RowSet rows = DB.Rows("stockout_shortage_print_detail", id, pickId, type);
+                var goods = new List<IDictionary<string, object>>();
+                decimal goodsCount = 0;
+                foreach (Row row in rows)
+                {
+                    goods.Add(row);
+                    goodsCount += row["num"].ToDecimal();
+                }
+                result.Add(new RaldeRix.Service.PrintData
+                {
+                    Order = new Dictionary<string, object>
+                    {
+                        { "order_id", id },
+                        { "pick_id", pickId },
+                        { "goods_count", goodsCount },
+                        { "print_time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") },
+                    },
+                    Tables = new Dictionary<string, IList<IDictionary<string, object>>> { { "goods_list", goods } }
+                });
+            }
+            return result;
+        }
     }
 }

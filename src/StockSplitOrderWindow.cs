@@ -345,7 +345,7 @@ namespace RaldeRix.Control
                 Alert("请选择要打印的装箱单");
                 return;
             }
-            var settings = CommonPrintSettingWindow.Get(this, (int)BillType.WithGoodsDetail);
+            var settings = CommonPrintSettingWindow.Get(this, (int)Module.PrintSubType.PACK_ORDER);
             if (settings == null)
             {
                 return;
@@ -638,7 +638,7 @@ namespace RaldeRix.Control
         }
         private void PrintLogistics(SelectOrders result, bool slient, Window owner, List<long> ids, int stockOutType)
         {
-            var printOrder = StockSalesPrintSettingWindow.Get(owner, (int)BillType.LogisticsSingle, result.logistics, slient);
+            var printOrder = StockSalesPrintSettingWindow.Get(owner, (int)Module.PrintSubType.LOGISTICS, result.logistics, slient);
             if (printOrder == null)
             {
                 return;

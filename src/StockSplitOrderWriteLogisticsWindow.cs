@@ -168,7 +168,7 @@ namespace RaldeRix.Control
                 EndDialog();
                 return;
             }
-            Regex regExp = UtilsFunction.LogisticsRegexp1(logisticsId);
+            Regex regExp = UtilsFunction.LogisticsRegexp(logisticsId);
             List<object> detailParams = new List<object>();
             Element eleTable = Q("#trade_list");
             bool isFlag = true;
