@@ -507,7 +507,7 @@ namespace RaldeRix.Control
         }
 
         private void printPackOrder(List<long> ids, bool slient = true) {
-            var action = CommonPrintSettingWindow.Get(this, (int)PrintTemplateType.SplitPack, slient, true);
+            var action = CommonPrintSettingWindow.Get(this, (int)Module.PrintSubType.PACK_ORDER, slient, true);
             if(action == null) {
                 return;
             }
@@ -613,7 +613,7 @@ namespace RaldeRix.Control
         }
 
         private void SystemPrintPackLogistics(SelectOrders result, bool slient, Window owner, List<long> ids, int stockOutType) {
-            PrintOrderCfg action = StockSalesPrintSettingWindow.Get(owner, (int)PrintTemplateType.PackLogistics, result.logistics, slient, printModule: true, saverecord: false);
+            PrintOrderCfg action = StockSalesPrintSettingWindow.Get(owner, (int)Module.PrintSubType.LOGISTICS, result.logistics, slient, printModule: true, saverecord: false);
             if(action == null) {
                 return;
             }

@@ -28,7 +28,7 @@ namespace RaldeRix.Control
             DB.Exec("sys_import_tmp", JSON.Stringify(importer));
 
             Q("#goods_list").DbBind("stockout_sales_sort_unpick", picklist_no);
-            Window.SetTimeout(() => { Q("").SetState(ElementState.STATE_FOCUS); }, 10);
+            Window.SetTimeout(() => { Q("#btn_ok").SetState(ElementState.STATE_FOCUS); }, 10);
         }
         [Click("#btn_ok")]
         private void OnClickOk()

@@ -356,6 +356,16 @@ namespace Host
             if (focused != IntPtr.Zero && focused != h && Dom.Get(focused) != null)
                 Dispatch(focused, FocusGroup, LostFocus, focused, 0);
             focused = h;
+            // An editor of a table cell focused: that cell becomes the table's current cell
+            // (td:current), as HTMLayout's grid made it.
+            var td = Dom.SelectParent(h, "td", 0);
+            if (td != IntPtr.Zero)
+            {
+                var table = Dom.SelectParent(td, "table", 0);
+                if (table != IntPtr.Zero)
+                    Dom.FindAll(table, "td", cell => { Dom.SetState(cell, 0, (uint)ElementState.STATE_CURRENT); return false; });
+                Dom.SetState(td, (uint)ElementState.STATE_CURRENT, 0);
+            }
             Dispatch(h, FocusGroup, GotFocus, h, 0);
         }
 
