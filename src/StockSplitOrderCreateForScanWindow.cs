@@ -235,7 +235,7 @@ namespace RaldeRix.Control
             }
             RowSet goods = null;
             try {
-                goods = UtilsFunction.GetGoodsByBarcode<Dictionary<string, object>>(this, barcode, ownerId, (int)UtilsFunction.GetModalWindows.StockoutDetail);
+                goods = UtilsFunction.GetGoodsByScan(this, barcode, ownerId);
                 if(goods == null) {
                     this.ShowErrMsg("没找到该条码对应的货品", true);
                     this.Q("#edt_barcode")
@@ -507,7 +507,7 @@ namespace RaldeRix.Control
         }
 
         private void printPackOrder(List<long> ids, bool slient = true) {
-            var action = CommonPrintSettingWindow.Get(this, (int)Module.PrintSubType.PACK_ORDER, slient, true);
+            var action = CommonPrintSettingWindow.Get(this, (int)Module.PrintSubType.PACK_ORDER, slient);
             if(action == null) {
                 return;
             }
@@ -580,7 +580,7 @@ namespace RaldeRix.Control
 
         private void cloudPrintPackLogistics(SelectOrders result, bool slient, Window owner, List<long> ids, int stockOutType) {
             int templateType = CloudPrint.GetPrintTemplateType(result.logistics, false);
-            PrintOrderCfg action = StockSalesPrintSettingWindow.Get(owner, templateType, result.logistics, slient, printModule: true, saverecord: false);
+            PrintOrderCfg action = StockSalesPrintSettingWindow.Get(owner, templateType, result.logistics, slient);
             if(action == null) {
                 return;//装箱单打印（第三方组件）
             }
@@ -613,7 +613,7 @@ namespace RaldeRix.Control
         }
 
         private void SystemPrintPackLogistics(SelectOrders result, bool slient, Window owner, List<long> ids, int stockOutType) {
-            PrintOrderCfg action = StockSalesPrintSettingWindow.Get(owner, (int)Module.PrintSubType.LOGISTICS, result.logistics, slient, printModule: true, saverecord: false);
+            PrintOrderCfg action = StockSalesPrintSettingWindow.Get(owner, (int)Module.PrintSubType.LOGISTICS, result.logistics, slient);
             if(action == null) {
                 return;
             }
@@ -899,7 +899,7 @@ namespace RaldeRix.Control
                     } else {
                         // Automatic printing is always silent and covers only the box just
                         // created.
-                        PrintLogistics(new SelectOrders { orders = packIds, logistics = logisticsId }, true, this, packIds, (int)UtilsFunction.StockoutOrderIsComplex.IsSimple);
+                        PrintLogistics(new SelectOrders { orders = packIds, logistics = logisticsId }, true, this, packIds, 1);
                     }
                 }
                 if(autoPrintPack) {

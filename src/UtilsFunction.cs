@@ -84,6 +84,28 @@ namespace RaldeRix.Control
         }
 
         /// <summary>
+        /// Whether some of these pack orders can't have their waybill printed: the server checks
+        /// the print information of each pack (its stockout, carrier and receiver) and returns a
+        /// row for each pack that fails, with the reason. Those are shown in an error list beside
+        /// the window (errorWin, a list the window may already show, is left open) and the answer
+        /// is true; none failing: false.
+        /// </summary>
+        public static bool IsInvalidForPackLogisticsPrintInfo<T>(System.Collections.Generic.List<long> packIds, BaseWindow<T> win, Htmlayout.Window errorWin)
+        {
+            RowSet rows = DB.Rows("stockout_split_pack_order_check_print_info", DB.ImportArray(packIds));
+            if (rows.Count == 0)
+                return false;
+            ErrorListWindow.Show(win, new ErrorListParams
+            {
+                Title = "物流单打印信息错误",
+                Key = "pack_id",
+                Head = new TupleList { { "pack_no", "装箱单号" }, { "error", "错误原因" } },
+                Rows = rows
+            });
+            return true;
+        }
+
+        /// <summary>
         /// The pattern that a hand-typed waybill number of this logistics company must match: the
         /// one of its logistics type (dict_logistics_regex), ignoring case; null when the company
         /// is set not to check numbers (cfg_logistics_setting.uncheck_regexp) or its type has no

@@ -200,5 +200,27 @@ namespace Wms.Tests
             Assert.Contains("PRINT Printer page 1: pick_id: 3 goods_count: 2", output);
             Assert.Contains("CLOSE StockoutSalesSortUnpickWindow 1", output);
         }
+        const string Order9 = "reply stockout_order_by_sales_for_pack [{`rec_id`:1,`spec_id`:51,`spec_no`:`S51`,`goods_no`:`G5`,`goods_name`:`Tea`,`spec_name`:`Red`,`spec_code`:``,`barcode`:`B1`,`num`:3,`pack_num`:0,`contrast_num`:3}]\n"
+            + "reply stockout_order_by_stockout_id {`owner_id`:1,`src_order_no`:`T9`,`logistics_no`:`SF1`,`logistics_id`:3,`status`:55}";
+
+        [Fact]
+        public void ScannedGoodsArePackedIntoABoxThatTakesTheOrderWaybill()
+        {
+            var output = Run(Order9, "open StockSplitOrderCreateForScanWindow {`stockout_id`:9}",
+                "set #edt_barcode B1", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:1,`type`:0}]", "click #btn_barcode",
+                "set #edt_barcode B1", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:5,`type`:0}]", "click #btn_barcode",
+                "show #txt_result",
+                "reply gain_fn_sys_no_value {`name`:`X1`}", "reply stockout_split_pack_confirm {`pack_id`:21}",
+                "click #btn_pack", "show #txt_result", "show #stockout_order_detail_list");
+            Clean(output);
+            Assert.Contains("SERVER goods_barcode_get_by_barcode [1,\"B1\"]", output);
+            // Five more than the two left: refused, the box keeps one.
+            Assert.Contains("<span id=\"txt_result\">该货品扫描数量过多</span>", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [\"[[0,") && l.Contains("03-num:0001-1;07-spec_id:0002-51"));
+            // The first box takes the order's own waybill.
+            Assert.Contains("SERVER stockout_split_pack_confirm [9,\"07-pack_no:0002-X1;12-logistics_id:0001-3;06-remark:0000-;12-logistics_no:0003-SF1\"]", output);
+            Assert.Contains("<span id=\"txt_result\">X1装箱成功</span>", output);
+            Assert.Contains("<td field=\"pack_num\">1</td><td field=\"contrast_num\">2</td>", HostFixture.Screen(output, "<table id=\"stockout_order_detail_list\""));
+        }
     }
 }
