@@ -420,7 +420,7 @@ namespace RaldeRix.Control
                             Orders = data,
                             More = true,
                             Other = sortType,
-                            GetPrintData = (printTemplate, orders, sort) => GetStockoutData(orders, printTemplate, sort, orderType),
+                            GetPrintData = (printTemplate, orders, sort) => GetStockoutData(orders, printTemplate, sort, orderType, this),
                         }) != IDOK)
                         break;
                     // A preview confirmed with OK falls through to a real print using the same
@@ -428,7 +428,7 @@ namespace RaldeRix.Control
                     goto case "print";
                 case "print":
                     var template = PrintTemplate.Load(doc["template"].ToInteger(), doc["printer"].ToString(), false);
-                    var printData = GetStockoutData(data, template, sortType, orderType);
+                    var printData = GetStockoutData(data, template, sortType, orderType, this);
                     foreach (var printDataSet in printData)
                     {
                         PrintTemplate.SimplePrint(template, "出库单", printDataSet.Order, printDataSet.Tables);
@@ -437,7 +437,9 @@ namespace RaldeRix.Control
             }  
         }
 
-        List<PrintData> GetStockoutData(List<long> ids, PrintTemplate doc, object sortType, int orderType)
+        // Other windows print a stockout with it too (the packing screen): a server error is
+        // shown in owner, or thrown to the caller when none is given.
+        internal static List<PrintData> GetStockoutData(List<long> ids, PrintTemplate doc, object sortType, int orderType, Window owner = null)
         {
             string strIds = DB.ImportArray(ids);
             int sort = sortType.ToInteger();
@@ -455,7 +457,7 @@ namespace RaldeRix.Control
                     RowSet rowsOrderGoods = DB.Rows("stockout_order_detail_print_info", sort);
                     orderGoodsRows = RowsToGoodsMap(rowsOrderGoods);
                 }
-                catch (DbException ex) { ShowException(ex); return null; }
+                catch (DbException ex) { if (owner == null) throw; owner.ShowException(ex); return null; }
             }
             List<PrintData> data = new List<PrintData>();
             foreach (Row orderInfo in rowsOrderInfo)
@@ -509,7 +511,7 @@ namespace RaldeRix.Control
             return data;
         }
 
-        Dictionary<long, IList<IDictionary<string, Object>>> RowsToGoodsMap(RowSet rows)
+        static Dictionary<long, IList<IDictionary<string, Object>>> RowsToGoodsMap(RowSet rows)
         {
             Dictionary<long, IList<IDictionary<string, Object>>> map = new Dictionary<long, IList<IDictionary<string, Object>>>();
             IList<IDictionary<string, Object>> arr;

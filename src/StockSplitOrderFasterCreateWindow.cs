@@ -5,6 +5,7 @@ using Htmlayout;
 using RaldeRix.Model;
 using CommonUtil;
 using RaldeRix.Service;
+using RaldeRix.Service.ServiceNode;
 
 namespace RaldeRix.Control
 {
@@ -524,7 +525,7 @@ namespace RaldeRix.Control
                 case 1:
                     parameter = new Dictionary<string, object>() { { "status", new List<int>() { 55 } }, { "lock", 1 } };
                     //销售单默认只显示已审核的销售单
-                    if (DoModal<StockOutSalesOrderSelectWindow>(null, parameter) != 1)
+                    if (DoModal<StockOutSalesOrderSelectWindow, Dictionary<string, object>>(null, parameter) != 1)
                     {
                         return;
                     }
@@ -538,7 +539,7 @@ namespace RaldeRix.Control
                 case 4:
                 case 5:
                     parameter = new Dictionary<string, object>() { { "type", orderType }, { "lock", 1 }, { "status", "55" } };
-                    if (DoModal<StockOutOrderSelectWindow>(null, parameter) != 1)
+                    if (DoModal<StockOutOrderSelectWindow, Dictionary<string, object>>(null, parameter) != 1)
                     {
                         return;
                     }
@@ -1790,7 +1791,7 @@ namespace RaldeRix.Control
         /// <param name="silent"></param>
         void printPackOrder(List<long> ids, bool silent = true)
         {
-            Dictionary<string, object> result = CommonPrintSettingWindow.Get(this, 6, silent, true);
+            Dictionary<string, object> result = CommonPrintSettingWindow.Get(this, 6, silent);
             if (result == null) return;
             switch (result["action"].ToString())
             {
@@ -1799,7 +1800,7 @@ namespace RaldeRix.Control
                     {
                         return PrintDataUtils.GetPackOrderPrintData(orders, doc);
                     };
-                    if (this.DoModal<PrintPreviewWindow>(null, new PrintPreviewParams()
+                    if (this.DoModal<PrintPreviewWindow, PrintPreviewParams>(null, new PrintPreviewParams()
                     {
                         Template = result["template"].ToInteger(),
                         Orders = ids,
@@ -1997,7 +1998,7 @@ namespace RaldeRix.Control
                 PrintTemplate template = GetDocByTemplate(cfg.template, cfg.printer);
 
                 List<PrintData> orders = PrintDataUtils.GetSalesTradePrintData(
-                    new List<long>() { stockoutId }, template, new RefValue<int>(), type);
+                    new List<long>() { stockoutId }, template, new RefValue<int>(0), type);
 
                 // The job title takes the waybill number only for waybills.
                 PrintTemplate.SimplePrint(template, type == 1 ? "发货单" : "物流单" + logisticNo, orders[0].Order, orders[0].Tables, cfg.copies);
@@ -2016,7 +2017,7 @@ namespace RaldeRix.Control
         /// </summary>
         private void PrintUnSalesStockout(bool silent = true)
         {
-            Dictionary<string, object> result = CommonPrintSettingWindow.Get(this, 1, silent, true);
+            Dictionary<string, object> result = CommonPrintSettingWindow.Get(this, 1, silent);
             if (result == null) return;
             int other = 1;
             switch (result["action"].ToString())
@@ -2026,7 +2027,7 @@ namespace RaldeRix.Control
                     {
                         return StockOutQueryWindow.GetStockoutData(orders, doc, sort, mapSrcOrderType(srcOrderType));
                     };
-                    if (this.DoModal<PrintPreviewWindow>(null, new PrintPreviewParams()
+                    if (this.DoModal<PrintPreviewWindow, PrintPreviewParams>(null, new PrintPreviewParams()
                     {
                         Template = result["template"].ToInteger(),
                         Orders = new List<long>() { stockoutId },
@@ -2149,7 +2150,7 @@ namespace RaldeRix.Control
                 Alert("请选择要查看明细的箱子");
                 return;
             }
-            DoModal<StockSplitOrderDetailWindow>(null, packDetail.RecId());
+            DoModal<StockSplitOrderDetailWindow, long>(null, packDetail.RecId());
         }
 
         /// <summary>
@@ -2181,7 +2182,7 @@ namespace RaldeRix.Control
                 { "packCustomNo", packRow.Field("pack_custom_no").StringValue }, 
                 { "remark", packRow.Field("remark").StringValue } 
             };
-            if (DoModal<EditStockSplitOrderDetailWindow>(null, param) == 1)
+            if (DoModal<EditStockSplitOrderDetailWindow, Dictionary<string, object>>(null, param) == 1)
             {
                 ReloadStockoutDetail();
                 ShowMsg("修改成功", true);
@@ -2251,7 +2252,7 @@ namespace RaldeRix.Control
                         {"type",CloudPrint.GetPrintMethod(result.logistics)},
                         {"doc",doc}
                     };
-                    if (this.DoModal<CloudPrintPreviewWindow>(null, param) != 1)
+                    if (this.DoModal<CloudPrintPreviewWindow, Dictionary<string, object>>(null, param) != 1)
                     {
                         break;
                     }
@@ -2279,7 +2280,7 @@ namespace RaldeRix.Control
                     {
                         return PrintDataUtils.GetPackOrderLogisticsInfo(orders, template, stockOutType);
                     };
-                    if (this.DoModal<PrintPreviewWindow>(null, new PrintPreviewParams()
+                    if (this.DoModal<PrintPreviewWindow, PrintPreviewParams>(null, new PrintPreviewParams()
                     {
                         Template = cfg.template,
                         Orders = result.orders,

@@ -84,6 +84,20 @@ namespace RaldeRix.Control
         }
 
         /// <summary>
+        /// Whether a weighed package is outside the tolerance around its estimated weight: more
+        /// than stockout_weight_over above it or more than stockout_weight_low below it (the
+        /// settings of that warehouse and owner). With an estimate of 2, over 0.2 and low 0.1,
+        /// 1.9 to 2.2 are inside.
+        /// </summary>
+        public static bool IsBeyondWeightRange(decimal weight, decimal estimateWeight, int warehouseId, int ownerId)
+        {
+            decimal over = Cache.Config.Get("stockout_weight_over", "0", warehouseId, ownerId).ToDecimal();
+            decimal low = Cache.Config.Get("stockout_weight_low", "0", warehouseId, ownerId).ToDecimal();
+            decimal diff = weight - estimateWeight;
+            return diff > over || diff < -low;
+        }
+
+        /// <summary>
         /// Whether some of these pack orders can't have their waybill printed: the server checks
         /// the print information of each pack (its stockout, carrier and receiver) and returns a
         /// row for each pack that fails, with the reason. Those are shown in an error list beside

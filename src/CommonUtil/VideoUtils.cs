@@ -67,5 +67,14 @@ namespace CommonUtil
         {
             Utils.VideoCloseRecord();
         }
+
+        /// <summary>
+        /// The recorder a window records and previews with: the host program's camera recorder
+        /// (HostVideo), whose messages go to that window.
+        /// </summary>
+        public static IVideo GetVideoInstance(Window window)
+        {
+            return new HostVideo(window);
+        }
     }
 }

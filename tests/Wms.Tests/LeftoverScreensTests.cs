@@ -207,7 +207,7 @@ namespace Wms.Tests
         public void ScannedGoodsArePackedIntoABoxThatTakesTheOrderWaybill()
         {
             var output = Run(Order9, "open StockSplitOrderCreateForScanWindow {`stockout_id`:9}",
-                "set #edt_barcode B1", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:1,`type`:0}]", "click #btn_barcode",
+                "set #edt_barcode B1", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:1,`type`:0,`gross_weight`:0.5}]", "click #btn_barcode",
                 "set #edt_barcode B1", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:5,`type`:0}]", "click #btn_barcode",
                 "show #txt_result",
                 "reply gain_fn_sys_no_value {`name`:`X1`}", "reply stockout_split_pack_confirm {`pack_id`:21}",
@@ -221,6 +221,34 @@ namespace Wms.Tests
             Assert.Contains("SERVER stockout_split_pack_confirm [9,\"07-pack_no:0002-X1;12-logistics_id:0001-3;06-remark:0000-;12-logistics_no:0003-SF1\"]", output);
             Assert.Contains("<span id=\"txt_result\">X1装箱成功</span>", output);
             Assert.Contains("<td field=\"pack_num\">1</td><td field=\"contrast_num\">2</td>", HostFixture.Screen(output, "<table id=\"stockout_order_detail_list\""));
+        }
+        [Fact]
+        public void FastPackingLoadsTheOrderChecksTheScanAndPacksTheBox()
+        {
+            const string Packs = "reply stockout_split_pack_order_by_stockout_id [{`rec_id`:21,`pack_id`:21,`pack_no`:`X1`,`logistics_no`:`SF1`}]";
+            var output = Run("open StockSplitOrderFasterCreateWindow",
+                "set #edt_scan_no T9",
+                "reply stockout_sales_trade_get {`stockout_id`:9,`logistics_id`:3,`logistics_no`:`SF1`,`owner_id`:1,`warehouse_id`:1,`status`:55,`logistics_type`:4,`trade_num`:1,`freeze_reason`:0}",
+                "reply stockout_order_detail_get3 [{`rec_id`:1,`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`num`:2,`check_num`:0,`scan_num`:0,`unit_ratio`:0}]",
+                "reply stockout_wholesale_box_count {`box_num`:0}",
+                "click #btn_input_scan_no",
+                "set #edt_barcode B1", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:1,`type`:0,`gross_weight`:0.5}]", "click #btn_barcode",
+                "set #edt_barcode B1", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:1,`type`:0,`gross_weight`:0.5}]", "click #btn_barcode",
+                "set #edt_barcode B1", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:1,`type`:0,`gross_weight`:0.5}]", "click #btn_barcode",
+                "show #txt_result",
+                "reply gain_fn_sys_no_value {`name`:`X1`}",
+                "reply goods_spec_get2 [{`spec_id`:51,`goods_id`:5,`spec_no`:`S51`,`goods_no`:`G5`,`goods_name`:`Tea`,`spec_name`:`Red`,`spec_code`:``,`remark`:``}]",
+                "reply stockout_split_pack_confirm {`pack_id`:21}", Packs, Packs,
+                "click #btn_pack", "show #txt_result");
+            Clean(output);
+            Assert.Contains("SERVER stockout_sales_trade_get [\"T9\"]", output);
+            Assert.Contains("SERVER stockout_order_detail_get3 [9]", output);
+            Assert.Contains("SERVER goods_barcode_get_by_barcode [1,\"B1\"]", output);
+            // Two of two checked: a third is refused.
+            Assert.Contains("<span id=\"txt_result\" style=\"color: red\">校验量超过货品实际数量，请检查!</span>", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"07-spec_id:0002-51;08-goods_id:0001-5;07-spec_no:0003-S51;08-goods_no:0002-G5;10-goods_name:0003-Tea;09-spec_name:0003-Red;09-spec_code:0000-;06-remark:0000-;03-num:0001-2\\\",0]]\"]", output);
+            Assert.Contains("SERVER stockout_split_pack_confirm [9,\"07-pack_no:0002-X1;12-logistics_id:0001-3;06-remark:0000-;12-logistics_no:0003-SF1\"]", output);
+            Assert.Contains("<span id=\"txt_result\" style=\"color: blue\">最后一箱装入成功</span>", output);
         }
     }
 }

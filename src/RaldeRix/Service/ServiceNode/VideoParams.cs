@@ -5,6 +5,9 @@ namespace RaldeRix.Service.ServiceNode
     /// </summary>
     public class VideoParam
     {
+        /// <summary>The kind of order (VideoRecorder.NewRecord's orderType: 1 sales, 5 packing...).</summary>
+        public int orderType;
+        public long orderId;
     }
 
     /// <summary>
