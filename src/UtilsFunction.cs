@@ -173,7 +173,7 @@ namespace RaldeRix.Control
                 int i8 = GetNumByPos(LogisticsNo1, 8);
 
                 // Weighted check digit over the eight serial digits, using weights 8,6,4,2,3,5,9,7
-                // from left to right. For example, serial 12345679 gives 8+12+12+8+15+30+63+49 =
+                // from left to right. For example, serial 12345677 gives 8+12+12+8+15+30+63+49 =
                 // 197, and 197 % 11 = 10, so 11 - 10 = 1 and the check digit is 1.
                 int nmModel = i1 * 8 + i2 * 6 + i3 * 4 + i4 * 2 + i5 * 3 + i6 * 5 + i7 * 9 + i8 * 7;
                 nmModel = nmModel % 11;

@@ -250,5 +250,48 @@ namespace Wms.Tests
             Assert.Contains("SERVER stockout_split_pack_confirm [9,\"07-pack_no:0002-X1;12-logistics_id:0001-3;06-remark:0000-;12-logistics_no:0003-SF1\"]", output);
             Assert.Contains("<span id=\"txt_result\" style=\"color: blue\">最后一箱装入成功</span>", output);
         }
+        [Fact]
+        public void WaybillRulesStepTheCheckDigitNumberOrTheDigitsByTheIncrement()
+        {
+            var output = Run("reply consign_car_manage_query [{`rec_id`:5,`car_no`:`C5`,`warehouse_id`:1,`logistics_id`:4}]",
+                "open ConsignCarManageWindow", "select `#consign_car_manage_list > tr[rec_id=5]`",
+                "reply consign_car_simple_query [{`rec_id`:5,`car_no`:`C5`,`logistics_no`:``},{`rec_id`:6,`car_no`:`C6`,`logistics_no`:``},{`rec_id`:7,`car_no`:`C7`,`logistics_no`:``}]",
+                "reply cfg_logistics_setting.logistics_type [{`logistics_id`:4,`logistics_type`:`3`}]",
+                "reply cfg_logistics_setting.bill_type [{`logistics_id`:4,`bill_type`:`0`}]",
+                "menu #mnu_fill_logistics", "show #rule",
+                "set `#car_list > tr[rec_id=5] [field=logistics_no]` EA123456765CN",
+                "focus `#car_list > tr[rec_id=6] [field=logistics_no]`", "click #btn_fill", "show #car_list",
+                "set #rule 1", "set #auto_inc_val 5",
+                "set `#car_list > tr[rec_id=5] [field=logistics_no]` SF0099X", "click #btn_fill", "show #car_list",
+                // The check-digit rule takes 13 characters only.
+                "set #rule 2", "click #btn_fill");
+            Clean(output);
+            // Logistics type 3 fills by the check-digit rule (2).
+            Assert.Contains("<option value=\"2\" state=\"current checked\">", HostFixture.Screen(output, "<select id=\"rule\""));
+            var screens = output.Where(l => l.StartsWith("<table id=\"car_list\"")).ToArray();
+            Assert.Contains("value=\"EA123456771CN\"", screens[0]);
+            Assert.Contains("value=\"EA123456785CN\"", screens[0]);
+            Assert.Contains("value=\"SF0104X\"", screens[1]);
+            Assert.Contains("value=\"SF0109X\"", screens[1]);
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 单号格式不正确" }, Alerts(output));
+        }
+
+        [Fact]
+        public void PrintedOrUnallocatedNonSalesPickListsAreNotPrintedAndCancelledOnesNotReprinted()
+        {
+            var output = Run("reply stockout_unsales_print_pick_query [{`rec_id`:7,`pick_id`:7,`picklist_print_status`:1,`pick_allocated`:1,`status`:10}]",
+                "open StockOutUnsalesPickQueryWindow", "click #btn_print_unsales_picklist",
+                "select `#picking_unsales_print_list > tr[rec_id=7]`", "click #btn_print_unsales_picklist",
+                "reply stockout_unsales_print_pick_query [{`rec_id`:8,`pick_id`:8,`picklist_print_status`:0,`pick_allocated`:0,`status`:5}]",
+                "click #btn_search", "select `#picking_unsales_print_list > tr[rec_id=8]`",
+                "click #btn_print_unsales_picklist", "click #btn_print_pick_again");
+            Clean(output);
+            Assert.Equal(new[] {
+                "ALERT 仓储管理系统: 请选择要打印的分拣单",
+                "ALERT 仓储管理系统: 选中的分拣单中包含已打印分拣单的的出库单",
+                "ALERT 仓储管理系统: 选中的分拣单中包含货位分配状态是未分配状态的单子",
+                "ALERT 仓储管理系统: 选中的分拣单中包含已取消的分拣单" }, Alerts(output));
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER stock_pick_log_print"));
+        }
     }
 }
