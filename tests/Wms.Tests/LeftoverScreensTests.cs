@@ -293,5 +293,19 @@ namespace Wms.Tests
                 "ALERT 仓储管理系统: 选中的分拣单中包含已取消的分拣单" }, Alerts(output));
             Assert.DoesNotContain(output, l => l.StartsWith("SERVER stock_pick_log_print"));
         }
+        [Fact]
+        public void ABoxWhosePrintInformationFailsGetsNoWaybillPrinted()
+        {
+            var output = Run(Order9,
+                "reply stockout_split_pack_order_by_stockout_id [{`rec_id`:21,`pack_id`:21,`pack_no`:`X1`,`logistics_no`:`SF1`,`logistics_id`:3,`logistics_print_status`:0,`owner_id`:1,`warehouse_id`:1}]",
+                "open StockSplitOrderCreateForScanWindow {`stockout_id`:9}",
+                "select `#stock_pack_list > tr[rec_id=21]`",
+                "reply stockout_split_pack_order_check_print_info [{`pack_id`:21,`pack_no`:`X1`,`error`:`收件人地址为空`}]",
+                "click #btn_print_pack_logistics", "show #error_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER stockout_split_pack_order_check_print_info [\"21\"]", output);
+            Assert.Contains("收件人地址为空", HostFixture.Screen(output, "<table id=\"error_list\""));
+            Assert.DoesNotContain(output, l => l.StartsWith("OPEN StockSalesPrintSettingWindow") || l.StartsWith("PRINT"));
+        }
     }
 }
