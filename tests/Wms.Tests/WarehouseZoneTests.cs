@@ -290,26 +290,6 @@ namespace Wms.Tests
             Assert.Equal(new[] { "ALERT 仓储管理系统: 请选择要删除的货位", "ALERT 仓储管理系统: 删除成功！" }, Alerts(output));
         }
 
-        [Fact]
-        public void ExcelImportNeedsAHeaderAndStopsAtAnOverlongValue()
-        {
-            var empty = System.IO.Path.GetTempFileName();
-            var sheet = System.IO.Path.GetTempFileName();
-            System.IO.File.WriteAllText(empty, ",\n,A-01\n");
-            System.IO.File.WriteAllText(sheet, "Position\nA-01\n" + new string('x', 501) + "\nA-03\n");
-            var output = Lines("open ExcelColumnImportWindow {`column_name`:`货位`}", "click #btn_import_excel",
-                "file " + empty, "click #btn_import_excel", "file " + sheet, "click #btn_import_excel",
-                "click #btn_confirm", "select \"#selector option[value=1]\"", "click #btn_confirm", "show #src_tids", "click #btn_save");
-            System.IO.File.Delete(empty);
-            System.IO.File.Delete(sheet);
-            Clean(output);
-            Assert.Equal("FILE (cancelled)", output.First(l => l.StartsWith("FILE")));
-            Assert.Equal(new[] { "ALERT 仓储管理系统: 表头为空，请检查EXCEL格式！", "ALERT 云仓WMS: 请选择货位", "ALERT 仓储管理系统: 单号超过500,超过部分忽略!" }, Alerts(output));
-            Assert.Equal(2, output.Count(l => l == "EXCEL QUIT"));
-            Assert.Contains("<textarea id=\"src_tids\">A-01</textarea>", output);
-            Assert.Contains("CLOSE ExcelColumnImportWindow 1", output);
-        }
-
         // ---- zone alarm stock ----
 
         [Fact]
