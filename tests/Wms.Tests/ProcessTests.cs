@@ -61,8 +61,8 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_process_get_detail [0,0,3,0,0]", output);
             Assert.Contains("SERVER goods_process_get_detail [0,0,3,1,0]", output);
             Assert.Contains("SERVER goods_process_insert [\"15-origin_owner_id:0000-;12-process_type:0001-0;08-owner_id:0001-4;16-out_warehouse_id:0001-1;15-in_warehouse_id:0001-2;13-process_count:0001-3;11-operator_id:0000-;19-prepare_finish_date:0010-0000-00-00;06-remark:0000-;08-bom_name:0005-Chair;07-bom_fee:0003-1.5;09-total_fee:0006-4.5000;10-bom_remark:0000-\",false]", output);
-            // The material line goes with its total for three runs.
-            Assert.Contains(HostFixture.Server(output), l => l.StartsWith("SERVER sys_import_tmp [\"[[0,\\\"07-spec_no:0002-M5;10-goods_name:0004-Wood;03-num:0001-2;09-total_num:0001-6;"));
+            // The material line goes with its quantity a run and its spec.
+            Assert.Contains(HostFixture.Server(output), l => l.StartsWith("SERVER sys_import_tmp [\"[[0,\\\"03-num:0001-2;06-remark:0000-;07-spec_id:0001-5;10-is_product:0001-0;"));
             Assert.Equal(new[] { "ALERT 仓储管理系统: 保存成功！" }, output.Where(l => l.StartsWith("ALERT")));
             Assert.Contains("CLOSE ProcessNewWindow 1", output);
         }
