@@ -164,16 +164,17 @@ namespace Wms.Tests
         }
 
         [Fact]
-        public void MassProductionSendsTheEditedRunsFeesAndRemarks()
+        public void MassProductionSendsTheEditedRunsAndRemarksAndRefusesAFeeThatIsNoNumber()
         {
             var output = Fresh("reply goods_bom_query [{`rec_id`:3,`bom_name`:`A`,`owner_id`:4,`is_disabled`:0},{`rec_id`:4,`bom_name`:`B`,`owner_id`:4,`is_disabled`:0}]",
                 "open BomProcessWindow", "select `#bom_list > tr[rec_id='3']`", "check `#bom_list > tr[rec_id='4']` on",
                 "reply goods_bom_mass_production_list [{`rec_id`:3,`bom_id`:3,`bom_no`:`B3`,`bom_fee`:1,`process_count`:2},{`rec_id`:4,`bom_id`:4,`bom_no`:`B4`,`bom_fee`:0,`process_count`:1}]",
                 "click #btn_process_more", "set `#bom_list > tr[rec_id='3'] [field=process_count]` 5",
-                "set `#bom_list > tr[rec_id='4'] [field=bom_fee]` 2.5", "set `#bom_list > tr[rec_id='4'] [field=remark]` R",
+                "set `#bom_list > tr[rec_id='3'] [field=bom_fee]` x", "set `#bom_list > tr[rec_id='4'] [field=bom_fee]` 2.5", "set `#bom_list > tr[rec_id='4'] [field=remark]` R",
                 "set #operator_id 8", "click #btn_process", "close");
             Clean(output, "NO VIEW");
-            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"07-bom_fee:0001-1;06-bom_no:0002-B3;13-process_count:0001-5;06-remark:0000-\\\",8],[4,\\\"07-bom_fee:0003-2.5;06-bom_no:0002-B4;13-process_count:0001-1;06-remark:0001-R\\\",8]]\"]", output);
+            Assert.Equal(new[] { "数量不合法，请重新输入！", "批量生产成功！" }, AlertMessages(output));
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"07-bom_fee:0001-0;06-bom_no:0002-B3;13-process_count:0001-5;06-remark:0000-\\\",8],[4,\\\"07-bom_fee:0003-2.5;06-bom_no:0002-B4;13-process_count:0001-1;06-remark:0001-R\\\",8]]\"]", output);
             Assert.Contains("CLOSE BomMassProductionWindow 1", output);
         }
 
@@ -188,7 +189,7 @@ namespace Wms.Tests
                 "click #btn_print", "close", "close");
             Clean(output);
             Assert.Contains("CLOSE CommonPrintSettingWindow 2", output);
-            Assert.DoesNotContain("SERVER cfg_print_template_get [7]", output);
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER cfg_print_template_get"));
         }
     }
 }
