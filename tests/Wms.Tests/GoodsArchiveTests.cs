@@ -214,7 +214,7 @@ namespace Wms.Tests
                 "check \"#goods_list>tr[rec_id=71]\" on\ncheck \"#goods_list>tr[rec_id=72]\" on\nmenu #mnu_select\n" +
                 "dblclick \"#goods_list>tr[rec_id=71] td\"\nclick #btn_save");
             Assert.Equal("SERVER goods_brand_select_byowner [1]", output[1]);
-            Assert.Contains("SERVER stock_spec_select_mode_position [\"\"]", output);
+            Assert.Contains("SERVER stock_spec_select_mode_position [\"08-owner_id:0001-1;12-warehouse_id:0001-2\"]", output);
             Assert.Equal("CLOSE WareSpecSelectWindow 1", output.Last());
             Assert.Equal(new long[] { 71, 72 }, (List<long>)args["recIds"]);
             Assert.Equal(new object[] { 2, 1 }, (List<object>)args["numArr"]);
@@ -244,7 +244,7 @@ namespace Wms.Tests
             var output = RunWith("reply stock_goods_batch_select [{`rec_id`:8,`batch_no`:`P8`,`spec_no`:`S51`,`goods_name`:`Tea`}]",
                 "BatchSelectWindow", args,
                 "dblclick \"#batch_list>tr[rec_id=8] td\"");
-            Assert.Equal("SERVER stock_goods_batch_select [\"12-warehouse_id:0001-2;08-show_all:0001-0;07-spec_id:0002-51\"]", output[1]);
+            Assert.Equal("SERVER stock_goods_batch_select [\"12-warehouse_id:0001-2;08-show_all:0001-0;08-owner_id:0001-1;07-spec_id:0002-51\"]", output[1]);
             Assert.Equal("CLOSE BatchSelectWindow 1", output.Last());
             Assert.Equal(8L, args["batch_id"]);
             Assert.Equal("P8", args["batch_no"]);

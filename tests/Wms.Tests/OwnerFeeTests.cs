@@ -150,13 +150,14 @@ namespace Wms.Tests
                 "menu #order_fee_detail", "show #owner_id", "click #btn_owner_fee_search_by_logistics_nos", "set #src_tids SF1,SF2", "set [field=tids_separator] 4", "click #btn_save", "close",
                 "menu #stockin_fee_detail", "close", "menu #storage_fee_detail", "close", "close");
             Clean(output);
-            // The detail's filters start at what the summary handed over, kept as their defaults.
-            Assert.Contains("SERVER owner_order_fee_detail_query [\"\"]", output);
+            // The detail's filters start at what the summary handed over, and are sent.
+            const string Chosen = "12-warehouse_id:0001-2;08-owner_id:0001-3;10-start_date:0010-2026-12-01;08-end_date:0010-2026-12-10";
+            Assert.Contains("SERVER owner_order_fee_detail_query [\"" + Chosen + "\"]", output);
             Assert.Contains("state=\"disabled\" value=\"3\"", HostFixture.Screen(output, "<select id=\"owner_id\""));
             Assert.Contains("SERVER sys_import_tmp [\"[\\\"SF1\\\",\\\"SF2\\\"]\"]", output);
-            Assert.Contains("SERVER owner_order_fee_detail_query [\"17-more_logistics_no:0001-1;\"]", output);
-            Assert.Contains("SERVER owner_stockin_fee_query [\"12-warehouse_id:0001-2;08-owner_id:0001-3\"]", output);
-            Assert.Contains("SERVER owner_storage_fee_query [\"12-warehouse_id:0001-2;08-owner_id:0001-3\"]", output);
+            Assert.Contains("SERVER owner_order_fee_detail_query [\"17-more_logistics_no:0001-1;" + Chosen + "\"]", output);
+            Assert.Contains("SERVER owner_stockin_fee_query [\"" + Chosen + "\"]", output);
+            Assert.Contains("SERVER owner_storage_fee_query [\"" + Chosen + "\"]", output);
             Assert.Contains("OPEN OwnerStorageFeeStaWindow", output);
         }
 

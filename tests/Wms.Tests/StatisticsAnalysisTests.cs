@@ -245,10 +245,10 @@ namespace Wms.Tests
         {
             var output = Run("open OwnerStorageFeeStaWindow {\"warehouse_id\":2,\"owner_id\":3,\"start_date\":\"2026-11-01\",\"end_date\":\"2026-11-15\"}\n" +
                 "set #end_date 2026-11-30\nclick #btn_detail\nshow .flat_bar\nclose\nclose");
-            Assert.Contains("SERVER owner_storage_fee_query [\"12-warehouse_id:0001-2;08-owner_id:0001-3\"]", output);
+            Assert.Contains("SERVER owner_storage_fee_query [\"12-warehouse_id:0001-2;08-owner_id:0001-3;10-start_date:0010-2026-11-01;08-end_date:0010-2026-11-15\"]", output);
             Assert.Contains("OPEN OwnerStorageFeeDetailStaWindow", output);
-            Assert.Contains("SERVER owner_storage_fee_detail_query [\"12-warehouse_id:0001-2;08-owner_id:0001-3\"]", output);
-            Assert.Contains("id=\"end_date\" qp=\"end_date\" defval=\"2026-11-30\" value=\"2026-11-30\"", Screen(output, "<div class=\"flat_bar\""));
+            Assert.Contains("SERVER owner_storage_fee_detail_query [\"12-warehouse_id:0001-2;08-owner_id:0001-3;10-start_date:0010-2026-11-01;08-end_date:0010-2026-11-30\"]", output);
+            Assert.Contains("id=\"end_date\" qp=\"end_date\" send_qp=\"\" defval=\"2026-11-30\" value=\"2026-11-30\"", Screen(output, "<div class=\"flat_bar\""));
             Assert.Contains("CLOSE OwnerStorageFeeDetailStaWindow 2", output);
         }
 

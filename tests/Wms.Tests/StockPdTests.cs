@@ -30,7 +30,7 @@ namespace Wms.Tests
                 "click #btn_add_spec", "select \"#goods_list > tr[rec_id='5']\"", "menu #mnu_select", "click #btn_save",
                 "set \"#basic_info [field=remark]\" Q4", "reply stock_pd_insert {`pd_id`:12}", "click #btn_submit", "close");
             Clean(output, "NO VIEW");
-            Assert.Equal(new[] { "SERVER goods_brand_select_byowner [4]", "SERVER stock_spec_select_mode_goods_position [\"\"]",
+            Assert.Equal(new[] { "SERVER goods_brand_select_byowner [4]", "SERVER stock_spec_select_mode_goods_position [\"08-owner_id:0001-4;12-warehouse_id:0001-2\"]",
                 "SERVER sys_import_tmp [\"[[5,0]]\"]", "SERVER stock_spec_select_mode_multi [4,2]",
                 "SERVER sys_import_tmp [\"[[5,\\\"06-remark:0000-;07-spec_id:0001-5;11-position_id:0001-3;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",1]]\"]",
                 "SERVER stock_pd_insert [\"12-warehouse_id:0001-2;08-owner_id:0001-4;04-mode:0001-0;06-remark:0002-Q4;09-is_submit:0001-1\"]" }, HostFixture.Server(output));

@@ -72,7 +72,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER sales_trade_get [101]", output);
             Assert.Contains("value=\"Road 1\"", output.Single(l => l.StartsWith("<input field=\"receiver_address\"")));
             Assert.Contains("SERVER sys_addr_extract [\"Chaoyang Road 9\"]", output);
-            Assert.Contains("SERVER sales_trade_update [\"13-receiver_name:0000-;15-receiver_mobile:0000-;08-province:0002-11;04-city:0002-12;08-district:0002-13;16-receiver_address:0015-Chaoyang Road 9;08-trade_id:0003-101\"]", output);
+            Assert.Contains("SERVER sales_trade_update [\"08-province:0002-11;04-city:0002-12;08-district:0002-13;16-receiver_address:0015-Chaoyang Road 9;08-trade_id:0003-101\"]", output);
             Assert.Equal("CLOSE TradeModifyWindow 1", output.Last());
         }
 

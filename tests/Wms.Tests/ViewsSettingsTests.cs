@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using static Wms.Tests.HostFixture;
+
+namespace Wms.Tests
+{
+    /// <summary>
+    /// Views that hold what their code reads: pickers that search for their caller, the recycle
+    /// bins, the saved-search tree, the package rule columns.
+    /// </summary>
+    [Collection("host")]
+    public class ViewsSettingsTests
+    {
+        [Fact]
+        public void BomPickerSearchesTheCallersOwner()
+        {
+            var output = RunWith("reply goods_bom_query [{`rec_id`:3,`bom_name`:`Chair`}]", "BomSelectWindow",
+                new Dictionary<string, object> { { "owner_id", 4 } }, "dblclick \"#bom_list>tr[rec_id=3] td\"");
+            Clean(output);
+            Assert.Equal("SERVER goods_bom_query [\"11-is_disabled:0001-0;08-owner_id:0001-4\"]", HostFixture.Server(output).First());
+            Assert.Equal("CLOSE BomSelectWindow 1", output.Last());
+        }
+
+        [Fact]
+        public void RecycleBinsAskForDeletedRows()
+        {
+            var output = Fresh("open GoodsDeletedWindow", "close", "open GoodsSpecDeletedWindow", "close");
+            Clean(output);
+            Assert.Contains(output, l => l.StartsWith("SERVER goods_goods_query [{") && l.EndsWith(",\"10-is_deleted:0001-1\"]"));
+            Assert.Contains(output, l => l.StartsWith("SERVER goods_spec_query [{") && l.EndsWith(",\"10-is_deleted:0001-1\"]"));
+        }
+
+        [Fact]
+        public void SavedSearchGroupsAreSavedOnEnterAndOnFocusLoss()
+        {
+            RaldeRix.Model.LDB.Exec("replace into user_data(key,data,parent_tag,user_id) values(?,?,?,?)", "qc_views_test--3--5", "{\"memo\":\"Mine\"}", 0, 1);
+            var output = RunWith("SearchConditionWindow", new Dictionary<string, object> { { "key", "views_test" }, { "dockable", false } },
+                "click #btn_new_group", "set \"#search_tree option[edit] input\" Ours", "reply cfg_user_data_insert {`tag`:7}",
+                "key \"#search_tree option[edit]\" Enter",
+                "click #btn_new_group", "focus \"#search_tree option[edit] input\"", "set \"#search_tree option[edit] input\" Theirs",
+                "reply cfg_user_data_insert {`tag`:8}", "focus #btn_reset", "close");
+            Clean(output);
+            Assert.Equal(new[] { "SERVER cfg_user_data_insert [3,\"qc_views_test\",1,0,\"{\\\"memo\\\":\\\"Ours\\\"}\"]",
+                "SERVER cfg_user_data_insert [3,\"qc_views_test\",1,0,\"{\\\"memo\\\":\\\"Theirs\\\"}\"]" }, HostFixture.Server(output));
+        }
+
+        [Fact]
+        public void PackageRulesHideTheVolumeColumnsByWeight()
+        {
+            var output = Fresh("open PackageRuleWindow", "show #package_rule_list", "close");
+            Clean(output);
+            var list = HostFixture.Screen(output, "<table id=\"package_rule_list\"");
+            Assert.Contains("<td field=\"volume\" hf=\"volume\" style=\"display: none\">", list);
+            Assert.Contains("<td field=\"weight1\" hf=\"weight1\">", list);
+        }
+    }
+}
