@@ -194,7 +194,7 @@ namespace Wms.Tests
             Assert.Equal(2, HostFixture.Screen(output, "<table id=\"spec_select_list\"").Split(new[] { "<tr rec_id=" }, StringSplitOptions.None).Length - 1);
             // S51 was listed already: its quantity grows; S52 comes in as a new row.
             var detail = HostFixture.Screen(output, "<table id=\"suite_detail\"");
-            Assert.Contains("<td field=\"num\">3</td>", detail);
+            Assert.Contains("<input type=\"decimal\" field=\"num\" value=\"3\">", detail);
             Assert.Contains("<td field=\"spec_no\">S52</td>", detail);
             Assert.Contains("SERVER goods_spec_get_info [52]", output);
             var staged = Array.FindIndex(output, l => l.StartsWith("SERVER sys_import_tmp"));
@@ -553,7 +553,7 @@ namespace Wms.Tests
                 "click #btn_save\nclose\n" +
                 "open GoodsSuiteEditWindow 0\nclick #btn_add_spec\nclose");
             var detail = HostFixture.Screen(output, "<table id=\"suite_detail\"");
-            Assert.Contains("<tr rec_id=\"1\" data-spec_id=\"51\" deleted=\"\"><td field=\"spec_no\">S51</td><td field=\"goods_name\">Tea</td><td field=\"spec_name\">Red</td><td field=\"num\">0</td></tr>", detail);
+            Assert.Contains("<tr rec_id=\"1\" data-spec_id=\"51\" deleted=\"\"><td field=\"spec_no\">S51</td><td field=\"goods_name\">Tea</td><td field=\"spec_name\">Red</td><td><input type=\"decimal\" field=\"num\" value=\"0\"></td></tr>", detail);
             Assert.DoesNotContain("S52", detail);
             Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"07-spec_id:0002-51\\\",1]]\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER goods_suite_update [3,\"07-spec_id:0002-66;08-owner_id:0001-2;"));

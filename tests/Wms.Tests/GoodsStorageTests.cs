@@ -428,7 +428,7 @@ namespace Wms.Tests
                 "click #btn_save");
             Clean(output);
             Assert.Equal(new[] { "SERVER cfg_warehouse_position_type [false]", "SERVER cfg_warehouse_position_type [true]" }, HostFixture.Server(output).Take(2));
-            Assert.Contains("<td field=\"position_type\">Old</td>", HostFixture.Screen(output, "<table id=\"position_type\""));
+            Assert.Contains("<input field=\"position_type\" value=\"Old\">", HostFixture.Screen(output, "<table id=\"position_type\""));
             // The row left empty is not saved.
             Assert.Equal(new[] { "SERVER cfg_flags_insert [{\"position_type\":\"Store\",\"is_disabled\":false,\"bg_color\":\"\",\"font_color\":\"\",\"font_name\":\"\",\"is_underline\":0,\"is_italic\":0,\"is_bold\":0,\"flag_name\":\"Store\",\"flag_class\":0}]" },
                 HostFixture.Server(output).Skip(2));
@@ -440,14 +440,14 @@ namespace Wms.Tests
         {
             var output = Lines(Types, "open GoodsPositionTypeWindow", "click #btn_save",
                 Types, "open GoodsPositionTypeWindow",
-                "set \"#position_type > tr[rec_id=1] > [field=is_disabled]\" 1",
+                "check \"#position_type > tr[rec_id=1] [field=is_disabled]\" on",
                 "reply cfg_position_type_disabled {`disabled`:3}", "click #btn_save",
                 "reply cfg_position_type_disabled {`disabled`:0}", "reply cfg_flags_update {`error`:101,`message`:`Duplicate entry`}", "click #btn_save",
                 "close");
             Clean(output);
             Assert.Equal("CLOSE GoodsPositionTypeWindow 1", output[2]);
             Assert.Contains("ALERT 仓储管理系统: 类型：Pick 有货位使用，不能停用", output);
-            Assert.Single(output, l => l.StartsWith("SERVER cfg_flags_update [{\"position_type\":\"Pick\",\"is_disabled\":\"1\"") && l.EndsWith("\"flag_id\":1}]"));
+            Assert.Single(output, l => l.StartsWith("SERVER cfg_flags_update [{\"position_type\":\"Pick\",\"is_disabled\":true") && l.EndsWith("\"flag_id\":1}]"));
             Assert.Contains("ALERT 旺店通WMS: 货位类型不能重复", output);
             Assert.Contains("CLOSE GoodsPositionTypeWindow 2", output);
         }

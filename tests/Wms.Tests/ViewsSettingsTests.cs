@@ -33,6 +33,17 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void KitEditorSavesTheEditedQuantityOfASavedPart()
+        {
+            var output = Fresh("reply goods_suite_info {`suite_id`:3,`spec_id`:33,`owner_id`:1,`spec_no`:`K3`,`goods_name`:`Kit`}",
+                "reply goods_suite_detail [{`rec_id`:1,`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`spec_name`:`Red`,`num`:2}]",
+                "open GoodsSuiteEditWindow 3", "set \"#suite_detail>tr[rec_id=1] [field=num]\" 4", "show #suite_detail", "click #btn_save");
+            Clean(output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"07-spec_no:0003-S51;10-goods_name:0003-Tea;09-spec_name:0003-Red;03-num:0001-4;07-spec_id:0002-51\\\",0]]\"]", output);
+            Assert.Contains("<input type=\"decimal\" field=\"num\" value=\"4\">", HostFixture.Screen(output, "<table id=\"suite_detail\""));
+        }
+
+        [Fact]
         public void SavedSearchGroupsAreSavedOnEnterAndOnFocusLoss()
         {
             RaldeRix.Model.LDB.Exec("replace into user_data(key,data,parent_tag,user_id) values(?,?,?,?)", "qc_views_test--3--5", "{\"memo\":\"Mine\"}", 0, 1);
