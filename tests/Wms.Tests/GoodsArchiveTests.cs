@@ -194,7 +194,7 @@ namespace Wms.Tests
             Assert.Equal(2, HostFixture.Screen(output, "<table id=\"spec_select_list\"").Split(new[] { "<tr rec_id=" }, StringSplitOptions.None).Length - 1);
             // S51 was listed already: its quantity grows; S52 comes in as a new row.
             var detail = HostFixture.Screen(output, "<table id=\"suite_detail\"");
-            Assert.Contains("<td field=\"num\">3</td>", detail);
+            Assert.Contains("<input type=\"decimal\" field=\"num\" value=\"3\">", detail);
             Assert.Contains("<td field=\"spec_no\">S52</td>", detail);
             Assert.Contains("SERVER goods_spec_get_info [52]", output);
             var staged = Array.FindIndex(output, l => l.StartsWith("SERVER sys_import_tmp"));
@@ -214,7 +214,7 @@ namespace Wms.Tests
                 "check \"#goods_list>tr[rec_id=71]\" on\ncheck \"#goods_list>tr[rec_id=72]\" on\nmenu #mnu_select\n" +
                 "dblclick \"#goods_list>tr[rec_id=71] td\"\nclick #btn_save");
             Assert.Equal("SERVER goods_brand_select_byowner [1]", output[1]);
-            Assert.Contains("SERVER stock_spec_select_mode_position [\"\"]", output);
+            Assert.Contains("SERVER stock_spec_select_mode_position [\"08-owner_id:0001-1;12-warehouse_id:0001-2\"]", output);
             Assert.Equal("CLOSE WareSpecSelectWindow 1", output.Last());
             Assert.Equal(new long[] { 71, 72 }, (List<long>)args["recIds"]);
             Assert.Equal(new object[] { 2, 1 }, (List<object>)args["numArr"]);
@@ -244,7 +244,7 @@ namespace Wms.Tests
             var output = RunWith("reply stock_goods_batch_select [{`rec_id`:8,`batch_no`:`P8`,`spec_no`:`S51`,`goods_name`:`Tea`}]",
                 "BatchSelectWindow", args,
                 "dblclick \"#batch_list>tr[rec_id=8] td\"");
-            Assert.Equal("SERVER stock_goods_batch_select [\"12-warehouse_id:0001-2;08-show_all:0001-0;07-spec_id:0002-51\"]", output[1]);
+            Assert.Equal("SERVER stock_goods_batch_select [\"12-warehouse_id:0001-2;08-show_all:0001-0;08-owner_id:0001-1;07-spec_id:0002-51\"]", output[1]);
             Assert.Equal("CLOSE BatchSelectWindow 1", output.Last());
             Assert.Equal(8L, args["batch_id"]);
             Assert.Equal("P8", args["batch_no"]);
@@ -553,7 +553,7 @@ namespace Wms.Tests
                 "click #btn_save\nclose\n" +
                 "open GoodsSuiteEditWindow 0\nclick #btn_add_spec\nclose");
             var detail = HostFixture.Screen(output, "<table id=\"suite_detail\"");
-            Assert.Contains("<tr rec_id=\"1\" data-spec_id=\"51\" deleted=\"\"><td field=\"spec_no\">S51</td><td field=\"goods_name\">Tea</td><td field=\"spec_name\">Red</td><td field=\"num\">0</td></tr>", detail);
+            Assert.Contains("<tr rec_id=\"1\" data-spec_id=\"51\" deleted=\"\"><td field=\"spec_no\">S51</td><td field=\"goods_name\">Tea</td><td field=\"spec_name\">Red</td><td><input type=\"decimal\" field=\"num\" value=\"0\"></td></tr>", detail);
             Assert.DoesNotContain("S52", detail);
             Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"07-spec_id:0002-51\\\",1]]\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER goods_suite_update [3,\"07-spec_id:0002-66;08-owner_id:0001-2;"));
