@@ -428,6 +428,7 @@ namespace RaldeRix.Control
 							area["city_id"] = cid;
 							area["province"] = pname;
 							area["city"] = cname;
+							area["is_all_check"] = el1.GetState(ElementState.STATE_CHECKED);
 							curArea.Add(area);
 						}
 					}

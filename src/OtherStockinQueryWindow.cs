@@ -146,6 +146,9 @@ namespace RaldeRix.Control {
             }
             Dictionary<string, object> map = new Dictionary<string, object>();
             map["stockOtherInId"] = stockOtherInId;
+            if(DoModal<OtherStockinNewWindow, Dictionary<string, object>>(null, map) == 1) {
+                RefreshStockOtherInOrder(stockOtherInId);
+            }
         }
 
         /// <summary>

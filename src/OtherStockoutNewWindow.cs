@@ -350,7 +350,7 @@ namespace RaldeRix.Control
             goodsList.ListViewClear();
 
             var pars = new Dictionary<string, object>();
-            var specids = new List<object>();
+            var specids = new List<long>();
             var nums = new List<object>();
             var remarks = new List<object>();
 
@@ -360,8 +360,8 @@ namespace RaldeRix.Control
                 nums.Add(r["num"].ToDecimal());
                 remarks.Add(r["remark"].ToString());
             }
-            pars["specids"] = specids;
-            pars["nums"] = nums;
+            pars["recIds"] = specids;
+            pars["numArr"] = nums;
             pars["remarks"] = remarks;
             AddSpecToList(ref pars);
         }

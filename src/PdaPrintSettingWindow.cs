@@ -232,6 +232,9 @@ namespace RaldeRix.Control
 
             //打印店铺快递单
             bool print_shoptag = Model.LDB.Cfg.Get("pda_print_shoptag", false);
+            Q("#print_shoptag").SetValue(print_shoptag);
+            Q("#print_sendbill").SetValue(Model.LDB.Cfg.Get("pda_print_sendbill", false));
+            Q("#print_logistics").SetValue(Model.LDB.Cfg.Get("pda_print_logistics", true));
             Q("#shoptag_printer_list").SetValue(Model.LDB.Cfg.Get("stockout_sales_label_print_printer", string.Empty));
             // Shop label rows are loaded only when the setting is on. This avoids connecting to
             // BarTender when shop labels are off.
@@ -369,6 +372,9 @@ namespace RaldeRix.Control
                 Alert("物流单和发货单必须选一个打印");
                 return;
             }
+            Model.LDB.Cfg["pda_print_sendbill"] = print_sendbill;
+            Model.LDB.Cfg["pda_print_logistics"] = print_logistics;
+            Model.LDB.Cfg["pda_print_shoptag"] = Q("#print_shoptag").GetValue().ToBool();
 
             // 保存物流面单配置
             ForEach(element =>

@@ -118,7 +118,7 @@ namespace RaldeRix.Control
                 {
                     Title = "采购单递交",
                     Key = "rec_id",
-                    Head =
+                    Head = new TupleList
                     {
                         { "return_no", "采购退货单编号" },
                         { "error", "错误原因" }
@@ -159,7 +159,7 @@ namespace RaldeRix.Control
                 {
                     Title = "采购退货单取消",
                     Key = "return_id",
-                    Head =
+                    Head = new TupleList
                     {
                         { "return_no", "采购退货单号" },
                         { "error", "错误原因" }

@@ -40,9 +40,8 @@ namespace RaldeRix.Control
                     error_msg = "韵达,云栈,顺丰,保税区的不支持设置同步成功";
                     is_succ = false;
                 }
-                // Each entry is stockout id, carrier type and waybill number converted to an
-                // integer.
-                detailParams.Add(new int[] { element.GetData("stockout_id", 0), element.GetData("logistics_type", 0), element.Field("logistics_no").GetValue().ToInteger() });
+                // Each entry is stockout id, carrier type and waybill number.
+                detailParams.Add(new object[] { element.GetData("stockout_id", 0), element.GetData("logistics_type", 0), element.Field("logistics_no").GetValue() });
             }, ":root > tr:checked:not(.header)");
             if (!is_succ)
             {
@@ -73,7 +72,7 @@ namespace RaldeRix.Control
                     // blocks the request.
                     return;
                 }
-                detailParams.Add(new int[] { element.GetData("stockout_id", 0), element.GetData("logistics_type", 0), element.Field("logistics_no").GetValue().ToInteger() });
+                detailParams.Add(new object[] { element.GetData("stockout_id", 0), element.GetData("logistics_type", 0), element.Field("logistics_no").GetValue() });
             }, "tr:checked:not(.header)");
 
             if (!is_succ)

@@ -747,7 +747,7 @@ namespace RaldeRix.Control
         [Click("#btn_export")]
         void OnClickExport()
         {
-            if(this.DoModal("ExportStockTransferWindow")==IDOK)
+            if(this.DoModal("StockTransferDetailExportWindow")==IDOK)
             {
                 return;
             }

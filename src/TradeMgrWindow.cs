@@ -285,7 +285,6 @@ namespace RaldeRix.Control
                         Title = "问题订单列表",
                         Key = "rec_id",
                         DblClick = OnDblClickErrorList,
-                        DblParams = new object[] { this },
                         Head = new TupleList { { "trade_no", "订单编号" }, { "error", "错误原因" } },
                         Rows = rows
                     });
@@ -349,7 +348,6 @@ namespace RaldeRix.Control
                     Title = "问题订单列表",
                     Key = "rec_id",
                     DblClick = OnDblClickErrorList,
-                    DblParams=new object[]{this},
                     Head = new TupleList { { "trade_no", "订单编号" }, { "error", "错误原因" } },
                     Rows = newRow
                 });

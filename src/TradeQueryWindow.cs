@@ -226,7 +226,7 @@ namespace RaldeRix.Control
         [Click("#btn_goods_sum")]
         private void OnTradeGoodsSum()
         {
-            if (DoModal("TradeGatherWindow") == IDOK)
+            if (DoModal("GoodsGatherWindow") == IDOK)
             {
                 Q("#trade_list").Xcall("refresh");
             }
@@ -792,7 +792,7 @@ namespace RaldeRix.Control
                 return;
             }
 
-            Dictionary<String, Object> dd = new Dictionary<String, Object> { { "tradeId", tradeId }, { "message", Q("#print_remark").GetValue() } };
+            Dictionary<String, Object> dd = new Dictionary<String, Object> { { "trade_id", tradeId }, { "message", Q("#print_remark").GetValue() } };
             if (DoModal<PrintRemarkWindow, Dictionary<String, Object>>(null, dd) == IDOK)
             {
                 Q("#print_remark").SetValue(dd["message"], true);

@@ -124,13 +124,19 @@ namespace RaldeRix.Control
             // 单选模式
             if (!args.ContainsKey("multiple") || dic["multiple"].ToInteger() == 0)
             {
-                // Takes the first checked row; in single mode the dialog returns with only these
-                // four spec fields.
+                // Takes the first checked row; in single mode the dialog returns with its spec,
+                // position, batch, expiry and stock fields.
                 var row = Q("#goods_list > tr:checked");
                 args["specId"] = row.RecId();
                 args["specNo"] = row.Q("td[field='spec_no']").GetValue();
                 args["specName"] = row.Q("td[field='spec_name']").GetValue();
                 args["specCode"] = row.Q("td[field='spec_code']").GetValue();
+                args["position_id"] = row.GetData("position_id", 0);
+                args["position_no"] = row.Q("td[field='position_no']").GetValue();
+                args["batch_id"] = row.GetData("batch_id", 0);
+                args["expire_date"] = row.Q("td[field='expire_date']").GetValue();
+                args["stock_num"] = row.GetData("stock_num", "0");
+                args["reserve_num"] = row.GetData("reserve_num", "0");
                 EndDialog(1);
                 return;
             }

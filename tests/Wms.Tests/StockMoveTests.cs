@@ -404,7 +404,7 @@ namespace Wms.Tests
                 "open StockSynLogisticsWindow", "select #trade_list > tr[rec_id=71]", "menu #mnu_li_set_sync_ok", "menu #mnu_li_resync",
                 "select #trade_list > tr[rec_id=72]", "menu #mnu_li_set_sync_ok", "close");
             Clean(output, "NO VIEW");
-            Assert.Equal(2, output.Count(l => l == "SERVER sys_import_tmp [\"[[9,3,123]]\"]"));
+            Assert.Equal(2, output.Count(l => l == "SERVER sys_import_tmp [\"[[9,3,\\\"123\\\"]]\"]"));
             Assert.Contains("SERVER stockout_logistics_setsync_succ []", output);
             Assert.Contains("SERVER stockout_logistics_resync []", output);
             Assert.Equal(new[] { "韵达,云栈,顺丰,保税区的不支持设置同步成功" }, AlertMessages(output));

@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+using static Wms.Tests.HostFixture;
+
+namespace Wms.Tests
+{
+    /// <summary>
+    /// Callers and callees that now meet: each screen run with its caller's argument and rows.
+    /// </summary>
+    [Collection("host")]
+    public class CodeMendsTests
+    {
+        [Fact]
+        public void TheTransferListExportsTheListedTransferDetails()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "transfer-detail-" + Guid.NewGuid().ToString("N") + ".csv");
+            var output = Fresh("open StockTransferQueryWindow",
+                "reply stock_transfer_detail_export [{`rec_id`:1,`transfer_no`:`DB8`,`spec_no`:`S7`,`goods_name`:`Cup`,`num`:3}]",
+                "click #btn_export", "file " + file, "click #btn_export", "close", "close");
+            Clean(output, "NO VIEW", "NO WINDOW");
+            Assert.Contains("EXPORT " + file + " 1", output);
+            Assert.Equal(new[] { "调拨单号,商家编码,货品名称,数量", "DB8,S7,Cup,3" }, File.ReadAllLines(file));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void TheTradeListOpensTheGoodsSummary()
+        {
+            var output = Fresh("open TradeQueryWindow",
+                "reply sales_trade_lack_query [{`rec_id`:1,`spec_no`:`S51`,`lack_num`:3}]",
+                "click #btn_goods_sum", "close", "close");
+            Clean(output, "NO VIEW", "NO WINDOW");
+            Assert.Contains("OPEN GoodsGatherWindow", output);
+            Assert.Contains("SERVER sales_trade_lack_query [\"\"]", output);
+        }
+
+        [Fact]
+        public void DoubleClickInTheTradeErrorListSearchesThatTrade()
+        {
+            var output = Fresh("reply sales_trade_query [{`rec_id`:102,`trade_no`:`T102`,`warehouse_id`:2}]",
+                "open TradeMgrWindow", "select #trade_list>tr[rec_id=102]",
+                "reply sales_trade_check [{`rec_id`:102,`trade_no`:`T102`,`error`:`stock short`}]",
+                "click #btn_check", "dblclick #error_list > tr[rec_id=102]", "close", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains(output, l => l.StartsWith("SERVER sales_trade_query [") && l.Contains("trade_no:0004-T102"));
+        }
+
+        [Fact]
+        public void TheSourcePositionPickedForAMoveOrderRowIsShownAndSaved()
+        {
+            var output = Fresh("reply stock_zone_query_new_query [{`rec_id`:9,`spec_no`:`S7`,`owner_id`:2,`warehouse_id`:1,`spec_id`:7,`defect`:0,`batch_id`:``,`expire_date`:`0000-00-00 00:00:00`,`stock_num`:0,`max_stock`:0,`from_stock_num`:0,`from_pre_num`:0,`to_position`:8}]",
+                "open StockZoneQueryNewOrderWindow [[7,3,0]]",
+                "reply stock_spec_select_mode_expire [{`rec_id`:70,`spec_no`:`S7`,`position_id`:4,`position_no`:`A1`,`batch_id`:2,`batch_no`:`B2`,`expire_date`:`2027-01-01`,`stock_num`:120,`reserve_num`:20}]",
+                "click #btn_sel_pos", "dblclick #goods_list > tr[rec_id=70]", "show #goods_list",
+                "set \"#goods_list > tr[rec_id=9] [field=num]\" 5",
+                "reply stock_zone_query_new_order {`code`:0}", "click #btn_save", "close");
+            Clean(output, "NO VIEW");
+            var goods = HostFixture.Screen(output, "<table id=\"goods_list\"");
+            Assert.Contains("<span field=\"from_position_no\">A1</span>", goods);
+            Assert.Contains("<td field=\"stock_num\">100.0000</td>", goods);
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [\"[[7,") && l.Contains("from_position:0001-4"));
+            Assert.Contains("CLOSE StockZoneQueryNewOrderWindow 1", output);
+        }
+
+        [Fact]
+        public void DoubleClickOpensTheOtherStockInOrderAndRefreshesItsRow()
+        {
+            var output = Fresh("reply stock_other_in_order_query [{`rec_id`:4,`other_in_sys_no`:`QT4`,`status`:20}]",
+                "open OtherStockinQueryWindow",
+                "reply stock_other_in_order_get {`rec_id`:4,`status`:20,`owner_id`:2,`warehouse_id`:1,`goods_count`:0}",
+                "reply stock_other_in_order_update {`affected_rows`:1}",
+                "reply stock_other_in_order_get {`rec_id`:4,`other_in_sys_no`:`QT4`,`status`:30}",
+                "dblclick #otherin_order_list > tr[rec_id=4]", "click #btn_save", "show #otherin_order_list", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains("SERVER stock_other_in_order_update [4,\"08-owner_id:0001-2;12-warehouse_id:0001-1;11-other_in_no:0000-;06-remark:0000-\",0]", output);
+            Assert.Contains("CLOSE OtherStockinNewWindow 1", output);
+            Assert.Contains("<td field=\"status\">30</td>", HostFixture.Screen(output, "<table id=\"otherin_order_list\""));
+        }
+
+        [Fact]
+        public void RefusedPurchaseReturnsAreListed()
+        {
+            var output = Fresh("reply purchase_return_query [{`rec_id`:6,`return_no`:`TH6`,`status`:20}]",
+                "open PurchaseReturnQueryWindow", "select #purchase_return_list>tr[rec_id=6]",
+                "reply purchase_return_deliver [{`rec_id`:6,`return_no`:`TH6`,`error`:`locked`}]",
+                "click #btn_deliver", "show #error_list", "close", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains("TITLE 采购单递交", output);
+            Assert.Contains("locked", HostFixture.Screen(output, "<table id=\"error_list\""));
+        }
+
+        [Fact]
+        public void TheWaybillSyncSendsTheWaybillNumberAsText()
+        {
+            var output = Fresh("reply stock_logistics_sync_query [{`rec_id`:71,`stockout_no`:`CK1`,`logistics_no`:`SF1234567890`,`bill_type`:1,`logistics_type`:5,`stockout_id`:9}]",
+                "open StockSynLogisticsWindow", "select #trade_list > tr[rec_id=71]", "menu #mnu_li_set_sync_ok", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains("SERVER sys_import_tmp [\"[[9,5,\\\"SF1234567890\\\"]]\"]", output);
+            Assert.Contains("SERVER stockout_logistics_setsync_succ []", output);
+        }
+
+        [Fact]
+        public void PdaPrintSettingsKeepTheSendBillAndShopTagChoices()
+        {
+            var output = Fresh("open PdaPrintSettingWindow {`port_id`:1,`unique_code`:2}",
+                "check #print_sendbill on", "check #print_shoptag on", "set #port 9100", "click #btn_save",
+                "open PdaPrintSettingWindow {`port_id`:1,`unique_code`:2}", "show #print_sendbill", "show #print_shoptag",
+                "check #print_sendbill off", "check #print_shoptag off", "set #port 9100", "click #btn_save");
+            Clean(output, "NO VIEW");
+            Assert.Contains("checked", output.First(l => l.StartsWith("<input type=\"checkbox\" id=\"print_sendbill\"")));
+            Assert.Contains("checked", output.First(l => l.StartsWith("<input type=\"checkbox\" id=\"print_shoptag\"")));
+            Assert.False(RaldeRix.Model.LDB.Cfg.Get("pda_print_sendbill", false));
+        }
+    }
+}
