@@ -87,6 +87,13 @@ namespace RaldeRix.Control {
             dic["otherFee"] = el.GetData("other_fee", "0.0");
             dic["remark"] = el.Field("remark").GetValue();
             dic["modified"] = el.Field("modified").GetValue();
+            dic["origin_owner_id"] = el.GetData("origin_owner_id", 0);
+            dic["provider_name"] = el.GetData("provider_name", "");
+            dic["logistics_name"] = el.GetData("logistics_name", "");
+            dic["sender_name"] = el.GetData("sender_name", "");
+            dic["sender_mobile"] = el.GetData("sender_mobile", "");
+            dic["sender_telno"] = el.GetData("sender_telno", "");
+            dic["sender_address"] = el.GetData("sender_address", "");
             EndDialog(1);
         }
 

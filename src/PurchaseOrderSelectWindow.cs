@@ -67,6 +67,12 @@ namespace RaldeRix.Control
             arg["provider_name"] = el.Field("provider_name").GetValue();
             arg["modified"] = el.Field("modified").GetValue();
             arg["provider_no"] = el.GetData("provider_no", "");
+            arg["origin_owner_id"] = el.GetData("origin_owner_id", 0);
+            arg["logistics_name"] = el.GetData("logistics_name", "");
+            arg["sender_name"] = el.GetData("sender_name", "");
+            arg["sender_mobile"] = el.GetData("sender_mobile", "");
+            arg["sender_telno"] = el.GetData("sender_telno", "");
+            arg["sender_address"] = el.GetData("sender_address", "");
             // A caller that lets several orders be picked (multi_selectable) gets every checked
             // order in orderList, with multi_rows_flag set when there are more than one.
             var orderList = new List<Dictionary<string, object>>();

@@ -56,6 +56,7 @@ namespace RaldeRix.Control
             arg["sender_address"] = el.GetData("sender_address", "");
             arg["remark"] = el.Field("remark").GetValue();
             arg["modified"] = el.GetData("modified", "");
+            arg["provider_name"] = el.GetData("provider_name", "");
             EndDialog(IDOK);
         }
     }

@@ -151,10 +151,6 @@ namespace RaldeRix.Control
                     if (DoModal<OtherStockintSelectWindow, Dictionary<string, object>>(null, paraArg) != 1) { return; }
                     break;
             }
-            // Only the refund picker hands back the sender and the original owner; the others
-            // leave them blank.
-            foreach (var key in new[] { "origin_owner_id", "sender_name", "sender_mobile", "sender_telno", "sender_address", "provider_name", "logistics_name" })
-                if (!paraArg.ContainsKey(key)) paraArg[key] = null;
             var arrivalElem = Q("#stockin_arrival_info");
             // These keys are filled in by the select dialog. If the type is not 2, 4 or 7, no
             // dialog runs and the indexer throws.

@@ -34,11 +34,24 @@ namespace RaldeRix.Control {
 
 			UpdateUIByOrderType();
 
-			// An existing order is opened by its "stockinId"; other callers (the quality and arrival
-			// lists) open the window for a new order.
-			if (args != null && args.ContainsKey("stockinId"))
+			// args is non-null only when an order is opened: an existing one by "stockinId", a new one
+			// for the source order of a quality check ("quality_id", "defect") or of an arrival
+			// ("arrival_id").
+			if (args != null)
 			{
-				LoadStockinOrder(args["stockinId"].ToLong());
+				if (args.ContainsKey("quality_id"))
+				{
+					defect = args["defect"].ToBool() ? 1 : 0;
+					LoadSrcOrder(DB.Row("quality_order_get", args["quality_id"]));
+				}
+				else if (args.ContainsKey("arrival_id"))
+				{
+					LoadSrcOrder(DB.Row("stockin_arrival_get", args["arrival_id"]));
+				}
+				else
+				{
+					LoadStockinOrder(args["stockinId"].ToLong());
+				}
 				//最大化
 				this.ShowWindow(3);
 			}
@@ -108,6 +121,18 @@ namespace RaldeRix.Control {
 			Q("#mnu_temp_position").DbBindList("cfg_warehouse_position_get_by_warehouse_type", warehouse, 1);
 
 			this.OnUpdateTotal();
+		}
+
+		/// <summary>
+		/// A new order for the source order that a quality check or an arrival row names: the
+		/// row fills the order info, the source order's goods are bound as a picked order's are.
+		/// </summary>
+		private void LoadSrcOrder(Row row) {
+			Q("#stockin_order_info").Bind(row);
+			orderType = row["src_order_type"].ToInteger();
+			ownerId = row["owner_id"].ToInteger();
+			warehouseId = row["warehouse_id"].ToInteger();
+			BindSrcGoods(orderType, row["src_order_id"]);
 		}
 
 		/**
@@ -206,21 +231,28 @@ namespace RaldeRix.Control {
 			orderEl.Field("modified").SetValue(args["modified"]);
 			orderEl.Field("src_oms_no").SetValue(ordermsNo);
 
+			BindSrcGoods(inOrderType, args["orderId"]);
+		}
+
+		/// <summary>
+		/// Binds the goods of the source order of the given type and marks them for the save.
+		/// </summary>
+		private void BindSrcGoods(int inOrderType, object orderId) {
 			switch(inOrderType) {
 				case 2:
-					Q("#goods_list").DbBind("stockin_order_by_purchase", args["orderId"]);
+					Q("#goods_list").DbBind("stockin_order_by_purchase", orderId);
 					break;
 
 				case 4:
-					Q("#goods_list").DbBind("stockin_order_by_sales_refund", args["orderId"]);
+					Q("#goods_list").DbBind("stockin_order_by_sales_refund", orderId);
 					break;
 
 				case 6:
-					Q("#goods_list").DbBind("stockin_order_by_transfer", args["orderId"]);
+					Q("#goods_list").DbBind("stockin_order_by_transfer", orderId);
 					break;
 
 				case 7:
-					Q("#goods_list").DbBind("stockin_order_by_other_in", args["orderId"]);
+					Q("#goods_list").DbBind("stockin_order_by_other_in", orderId);
 					break;
 			}
 

@@ -364,9 +364,10 @@ namespace RaldeRix.Control
         [Command("#mnu_stockin_order")]
         void OnClickStockinOrder()
         {
-            // Passes this window's own args on to the new stock-in window, and refreshes the list
-            // when it returns 1.
-            if (DoModal<StockInNewWindow, Dictionary<string, object>>(null, args) == 1)
+            // Passes the chosen arrival to the new stock-in window, and refreshes the list when it
+            // returns 1.
+            var arrival = new Dictionary<string, object> { { "arrival_id", Q("#stockin_arrival_list>tr:checked").RecId() } };
+            if (DoModal<StockInNewWindow, Dictionary<string, object>>(null, arrival) == 1)
             {
                 Q("#stockin_arrival_list").Xcall("refresh");
                 return;

@@ -114,5 +114,59 @@ namespace Wms.Tests
             Assert.Contains("checked", output.First(l => l.StartsWith("<input type=\"checkbox\" id=\"print_shoptag\"")));
             Assert.False(RaldeRix.Model.LDB.Cfg.Get("pda_print_sendbill", false));
         }
+        [Fact]
+        public void StockInOpensForTheSourceOrderOfAQualityCheckOrAnArrival()
+        {
+            var output = Fresh("reply quality_order_query [{`rec_id`:21,`quality_no`:`ZJ21`,`status`:40}]",
+                "open QualityQueryWindow", "select #quality_order_list>tr[rec_id=21]",
+                "reply quality_order_get {`quality_id`:21,`src_order_type`:2,`src_order_id`:3,`src_order_no`:`CG3`,`src_oms_no`:`P3`,`status`:40,`owner_id`:1,`warehouse_id`:2}",
+                "reply stockin_order_by_purchase [{`rec_id`:0,`spec_no`:`S1`,`num`:5,`spec_id`:51,`src_order_detail_id`:9}]",
+                "reply stockin_order_insert {`stockin_id`:15,`code`:0}",
+                "reply stockin_order_get_by_stockin_id {`stockin_id`:15,`src_order_type`:2,`status`:20,`owner_id`:1,`warehouse_id`:2,`src_order_id`:3,`goods_count`:5}",
+                "menu #mnu_quality_stockin", "click #btn_save", "close",
+                "reply stockin_arrival_query [{`rec_id`:8,`arrival_no`:`DH8`,`status`:40}]",
+                "open StockInArrivalQueryWindow", "select #stockin_arrival_list>tr[rec_id=8]",
+                "reply stockin_arrival_get {`arrival_id`:8,`src_order_type`:7,`src_order_id`:4,`src_order_no`:`QT4`,`status`:40,`owner_id`:1,`warehouse_id`:2}",
+                "reply stockin_order_by_other_in [{`rec_id`:0,`spec_no`:`S1`,`num`:5,`spec_id`:51}]",
+                "reply stockin_order_insert {`stockin_id`:16,`code`:0}",
+                "menu #mnu_stockin_order", "click #btn_submit", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains("SERVER quality_order_get [21]", output);
+            Assert.Contains("SERVER stockin_order_by_purchase [3]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [\"[[0,\\\"07-spec_no:0002-S1;") && l.Contains("07-spec_id:0002-51;14-src_order_type:0001-2;19-src_order_detail_id:0001-9"));
+            Assert.Contains("SERVER stockin_order_insert [\"14-src_order_type:0001-2;12-src_order_no:0003-CG3;12-src_order_id:0001-3;08-owner_id:0001-1;12-warehouse_id:0001-2;10-src_oms_no:0002-P3;12-logistics_id:0000-;12-logistics_no:0000-;08-post_fee:0000-;09-other_fee:0000-;06-remark:0000-\",false]", output);
+            // The arrival list passes the chosen arrival; the order goes with its source order.
+            Assert.Contains("SERVER stockin_arrival_get [8]", output);
+            Assert.Contains("SERVER stockin_order_by_other_in [4]", output);
+            Assert.Contains(output, l => l.StartsWith("SERVER stockin_order_insert [\"14-src_order_type:0001-7;12-src_order_no:0003-QT4;12-src_order_id:0001-4;") && l.EndsWith(",true]"));
+            Assert.Equal(2, output.Count(l => l == "CLOSE StockInNewWindow 1"));
+            Assert.Equal(2, output.Count(l => l == "SERVER stockin_arrival_query [\"\"]"));
+        }
+
+        [Fact]
+        public void QualityChecksAndArrivalsSaveTheirSourceOrderAndArrival()
+        {
+            var output = Fresh("open QualityNewWindow", "set #stock_in_type 2",
+                "reply stockin_arrival_query [{`rec_id`:8,`arrival_no`:`DH8`,`src_order_no`:`CG3`,`owner_id`:1,`warehouse_id`:2,`src_order_id`:3}]",
+                "click #btn_arrival_order",
+                "reply stockin_arrival_detail_get [{`rec_id`:0,`spec_id`:51,`num`:5,`stockin_num`:1,`remark`:``}]",
+                "reply goods_spec_quality_select {`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`expect_num`:0}",
+                "dblclick #stockin_arrival_list>tr[rec_id=8]",
+                "set \"#goods_list>tr[data-spec_id=51] [field=qualified_num]\" 4",
+                "reply quality_order_insert {`quality_id`:22,`code`:0}",
+                "reply quality_order_get {`quality_id`:22,`src_order_type`:2,`status`:20,`owner_id`:1,`warehouse_id`:2,`src_order_id`:3,`qualified_count`:4,`disqualified_count`:0}",
+                "click #btn_save", "close",
+                "open StockInArrivalNewWindow", "set #stock_in_type 2",
+                "reply purchase_order_query [{`rec_id`:3,`purchase_sys_no`:`CG3`,`purchase_no`:`P3`,`owner_id`:1,`warehouse_id`:2,`provider_name`:`Acme`,`remark`:``,`modified`:``}]",
+                "click #btn_select_order",
+                "reply stockin_arrival_by_purchase [{`rec_id`:0,`spec_no`:`S1`,`num`:5,`spec_id`:51,`price`:2}]",
+                "dblclick #purchase_order_list>tr[rec_id=3]",
+                "reply stockin_arrival_order_insert {`arrival_id`:31,`code`:0}",
+                "reply stockin_arrival_get {`arrival_id`:31,`src_order_type`:2,`status`:20,`owner_id`:1,`origin_owner_id`:0,`warehouse_id`:2,`goods_count`:5}",
+                "click #btn_save", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains(output, l => l.StartsWith("SERVER quality_order_insert [\"10-quality_no:0000-;14-src_order_type:0001-2;12-src_order_no:0003-CG3;12-src_order_id:0001-3;10-arrival_no:0003-DH8;10-arrival_id:0001-8;"));
+            Assert.Contains(output, l => l.StartsWith("SERVER stockin_arrival_order_insert [\"14-src_order_type:0001-2;12-src_order_no:0003-CG3;12-src_order_id:0001-3;"));
+        }
     }
 }

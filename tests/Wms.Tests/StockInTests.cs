@@ -352,6 +352,7 @@ namespace Wms.Tests
                 "open QualityQueryWindow", "select #quality_order_list>tr[rec_id=21]",
                 "reply quality_order_query [{`rec_id`:21,`quality_no`:`ZJ21`,`status`:40}]",
                 "click #btn_check", "select #quality_order_list>tr[rec_id=21]",
+                "reply quality_order_get {`quality_id`:21,`src_order_type`:2,`src_order_id`:3,`owner_id`:1,`warehouse_id`:2}",
                 "menu #mnu_unquality_stockin", "close",
                 "click #btn_export_detail", "close", "close");
             Clean(output, "NO VIEW");
