@@ -168,5 +168,37 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.StartsWith("SERVER quality_order_insert [\"10-quality_no:0000-;14-src_order_type:0001-2;12-src_order_no:0003-CG3;12-src_order_id:0001-3;10-arrival_no:0003-DH8;10-arrival_id:0001-8;"));
             Assert.Contains(output, l => l.StartsWith("SERVER stockin_arrival_order_insert [\"14-src_order_type:0001-2;12-src_order_no:0003-CG3;12-src_order_id:0001-3;"));
         }
+        [Fact]
+        public void ScannedReturnGoodsFillTheReturnUpToItsActualNumberAndAreSavedWithTheirDefect()
+        {
+            var output = Fresh("open SmartRefundStockinWindow", "set #owner_list 1", "set #warehouse_list 2",
+                "set #search_type 1", "set #search_value SF100",
+                "reply smart_refund_detail_query [{`refund_id`:61,`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`defect`:0,`num`:1,`actual_num`:2,`logistics_no`:`SF100`}]",
+                "click #btn_search",
+                "reply goods_barcode_get_by_barcode {`$keep`:true,`spec_id`:51,`num`:1}",
+                "set #search_value 69021", "click #btn_search",
+                "reply goods_spec_smart_refund_select {`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`defect`:0}",
+                "set #search_value 69021", "click #btn_search",
+                "reply smart_refund_stockin_create {`code`:0,`message`:``}",
+                "click #btn_save_refund_goods", "close");
+            Clean(output, "NO VIEW");
+            // The return's row takes the first scan (2 of its 2); the next goes to a row of its own.
+            Assert.Contains("SERVER goods_spec_smart_refund_select [51,false]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"07-spec_no:0002-S1;10-goods_name:0003-Tea;06-defect:0001-0;03-num:0001-2;10-actual_num:0001-2;13-position_name:0000-;07-spec_id:0002-51;09-refund_id:0002-61\\\",0],[0,\\\"07-spec_no:0002-S1;10-goods_name:0003-Tea;06-defect:0001-0;03-num:0001-1;10-actual_num:0000-;13-position_name:0000-;07-spec_id:0002-51;09-refund_id:0001-0\\\",0]]\"]", output);
+        }
+        [Fact]
+        public void ATypedNumberInAStockInFeeFormulaIsSaved()
+        {
+            var output = Fresh("reply owner_stockin_query [{`rec_id`:3,`policy_name`:`P3`,`formula`:`goods_count`}]",
+                "open StockinOwnerPolicyWindow",
+                "reply owner_stockin_policy_get {`policy_id`:3,`policy_name`:`P3`,`owner_id`:1,`warehouse_id`:2,`order_type`:2,`formula`:`goods_count`}",
+                "dblclick #stockin_policy_list>tr[rec_id=3]", "click #btn_clear",
+                "click \"#elements div[v=goods_count]\"", "click \"#elements div[v='*']\"", "click \"#elements div[v=num]\"",
+                "show #container", "set \"#container div[v=num]\" 1.5", "click #btn_save", "close");
+            Clean(output, "NO VIEW");
+            // The number piece is itself the edit whose value the formula takes.
+            Assert.Contains("<div v=\"*\" sp=\"\">*</div><div v=\"num\">0</div>", output.First(l => l.StartsWith("<div id=\"container\"")));
+            Assert.Contains("SERVER owner_stockin_policy_edit [\"11-policy_name:0002-P3;08-owner_id:0001-1;12-warehouse_id:0001-2;10-order_type:0001-2;09-policy_id:0001-3;07-formula:0019- goods_count  * 1.5\"]", output);
+        }
     }
 }

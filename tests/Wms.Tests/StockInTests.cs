@@ -277,7 +277,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER smart_refund_detail_query [\"SF100\",1,1,2]", output);
             // Found: the next scans are goods barcodes.
             Assert.Contains("value=\"6\"", HostFixture.Screen(output, "<select id=\"search_type\""));
-            Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"07-spec_no:0002-S1;10-goods_name:0003-Tea;03-num:0001-1;13-position_name:0000-;07-spec_id:0002-51;09-refund_id:0002-61\\\",0]]\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"07-spec_no:0002-S1;10-goods_name:0003-Tea;06-defect:0000-;03-num:0001-1;10-actual_num:0000-;13-position_name:0000-;07-spec_id:0002-51;09-refund_id:0002-61\\\",0]]\"]", output);
             Assert.Contains("SERVER smart_refund_stockin_create [\"14-logistics_name:0002-SF;12-logistics_no:0005-SF100;06-tel_no:0003-138;10-buyer_nick:0003-bob;04-name:0003-Bob;07-src_tid:0002-T1;12-warehouse_id:0001-2;08-owner_id:0001-1;11-position_id:0001-0\"]", output);
             Assert.Contains("退货成功", HostFixture.Screen(output, "<span id=\"attention_message\""));
             Assert.DoesNotContain("<td field=\"spec_no\">S1</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
