@@ -116,10 +116,20 @@ namespace Host
                         foreach (var tr in Rows(e))
                             Dom.SetState(Dom.Handle(tr), (uint)ElementState.STATE_CHECKED, 0);
                         return null;
+                    case "import":
+                        // The file chosen (read as CSV) goes to the server under the import's code,
+                        // after the caller's arguments; the rows it took are the count returned.
+                        var file = Files.Next();
+                        Shell.Print("FILE " + (file ?? "(cancelled)"));
+                        if (file == null)
+                            return 0;
+                        int count, id;
+                        Server.Exec(Server.Remote, e.GetAttribute("import_code"), ps.Concat(new object[] { Shell.Json(Files.ReadCsv(file)) }).ToArray(), out count, out id);
+                        return count;
                     default:
-                        // import, video, paging...: no file, device or pager here; nothing done.
+                        // video, paging...: no device or pager here; nothing done.
                         Shell.Print("XCALL " + method + " " + Shell.Json(ps));
-                        return method == "import" ? (object)0 : null;
+                        return null;
                 }
             }
             catch (DbException ex)

@@ -216,7 +216,10 @@ namespace Host
 
             Native.Icall("Htmlayout.Window::WatchPrinter", new WatchFn((self, name, cb) =>
             {
-                watchers.Add(new KeyValuePair<string, Action<int, int, int>>(S(name), (Action<int, int, int>)Native.Obj(cb)));
+                // A closed window watches no more.
+                var window = (Window)Native.Obj(self);
+                var watch = (Action<int, int, int>)Native.Obj(cb);
+                watchers.Add(new KeyValuePair<string, Action<int, int, int>>(S(name), (job, field, status) => { if (Shell.Of(window) != null) watch(job, field, status); }));
                 return ++lastWatch;
             }));
             Native.Icall("CommonUtil.Utils::PDFPrint", new PdfPrintFn((file, printer) =>

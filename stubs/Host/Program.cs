@@ -1,6 +1,6 @@
 // Part of the stand-in host: the start. It binds the externs of src/ first, then opens what the
-// native program opened at login (the main frame with MainWindowHook, then WelcomeWindow), or the
-// window named on the command line, and reads the typed commands of shared/HOST.md.
+// native program opened at login (the main frame with MainWindowHook, then WelcomeWindow or the
+// window named on the command line), and reads the typed commands of the README.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -69,17 +69,23 @@ namespace Host
             Server.OpenLocal(Environment.GetEnvironmentVariable("WMS_LOCAL_DB") ?? Path.Combine(root, "local.db"), Path.Combine(root, "db", "local.sql"));
         }
 
+        /// <summary>
+        /// The main frame, then WelcomeWindow or the window named with its argument.
+        /// </summary>
+        public static void Open(string[] args)
+        {
+            Shell.Open("MainWindowHook", null);
+            if (args.Length == 0)
+                Shell.Open("WelcomeWindow", null);
+            else
+                Shell.Open(args[0], args.Length > 1 ? CommonUtil.JSON.Decode(args[1]) : null);
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void Start(string[] args)
         {
             Connect();
-            if (args.Length == 0)
-            {
-                Shell.Open("MainWindowHook", null);
-                Shell.Open("WelcomeWindow", null);
-            }
-            else
-                Shell.Open(args[0], args.Length > 1 ? CommonUtil.JSON.Decode(args[1]) : null);
+            Open(args);
             Services.RunPending();
             Shell.Run(Console.In);
         }

@@ -64,7 +64,7 @@ namespace Host
                 foreach (var r in rest)
                     q.Enqueue(r);
             }
-            if (reply is JObject && reply["$args"] != null)
+            if (reply is JObject && (reply["$args"] != null || reply["$keep"] != null))
             {
                 reply = reply.DeepClone();
                 ((JObject)reply).Remove("$args");

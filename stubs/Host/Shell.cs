@@ -43,6 +43,8 @@ namespace Host
             typeof(Func<IntPtr, string, object, Window>), typeof(Window).GetMethod("CreateInstance", BindingFlags.NonPublic | BindingFlags.Static));
         static readonly MethodInfo setHandle = typeof(Element).GetMethod("SetHandle", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly MethodInfo onLoad = typeof(Window).GetMethod("OnLoad", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly MethodInfo onUnload = typeof(Window).GetMethod("OnUnload", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly MethodInfo onClosing = typeof(Window).GetMethod("OnWindowClosing", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly FieldInfo handleField = typeof(Element).GetField("handle", BindingFlags.NonPublic | BindingFlags.Instance);
 
         public static void Print(string line)
@@ -114,8 +116,10 @@ namespace Host
 
         public static void Close(Win win, int code)
         {
-            if (!stack.Remove(win))
+            if (!stack.Contains(win))
                 return;
+            Guard(() => onUnload.Invoke(win.Window, null));
+            stack.Remove(win);
             windows.Remove(win.Id);
             Print("CLOSE " + win.Class + " " + code);
         }
@@ -234,11 +238,13 @@ namespace Host
             return stack.LastOrDefault(w => w.Class == (name == "MainWindow" ? "MainWindowHook" : name));
         }
 
-        static IntPtr Find(string sel)
+        static IntPtr Find(string sel, Win frame = null)
         {
             sel = sel.Trim('"', '\'');
             var win = Current;
             var h = win == null ? IntPtr.Zero : (sel == "" ? win.Root : Dom.FindFirst(win.Root, sel));
+            if (h == IntPtr.Zero && frame != null)
+                h = Dom.FindFirst(frame.Root, sel);
             if (h == IntPtr.Zero)
                 Print("NOT FOUND " + sel);
             return h;
@@ -272,6 +278,13 @@ namespace Host
                 case "weigh":
                     Guard(() => Devices.Weigh(int.Parse(rest)));
                     break;
+                case "tick":
+                    Services.Tick();
+                    break;
+                case "push":
+                    var push = SplitSelector(rest);
+                    Services.Push(int.Parse(push[0]), CommonUtil.JSON.Decode(push[1]));
+                    break;
                 case "machine":
                     var m = rest.Split(' ');
                     PackMachine.Start(int.Parse(m[0]), m.Length > 1 ? m[1] : "/SmartPack/Examine");
@@ -291,7 +304,14 @@ namespace Host
                         Print(Dom.Show(h));
                     break;
                 case "close":
-                    EndDialog(Current, Window.IDCANCEL);
+                    // As the window's close box: the window may refuse (OnWindowClosing says no).
+                    var closing = true;
+                    var shut = Current;
+                    if (shut != null)
+                        Guard(() => closing = (bool)onClosing.Invoke(shut.Window, null));
+                    // One that ended itself as it closed keeps its code.
+                    if (closing && shut != null && shut.EndCode == null)
+                        EndDialog(shut, Window.IDCANCEL);
                     break;
                 case "quit":
                     quitting = true;
@@ -315,8 +335,19 @@ namespace Host
                     IntPtr owner = IntPtr.Zero;
                     if (on >= 0 && (owner = Find(rest.Substring(on + 4))) == IntPtr.Zero)
                         break;
-                    if ((h = Find(on >= 0 ? rest.Substring(0, on) : rest)) != IntPtr.Zero)
-                        Guard(() => Dispatch(h, Behavior_, (uint)BehaviorEvents.MENU_ITEM_CLICK, owner != IntPtr.Zero ? owner : h, 0));
+                    // The main frame's menu is there whatever window is current.
+                    if ((h = Find(on >= 0 ? rest.Substring(0, on) : rest, Named("MainWindow"))) == IntPtr.Zero)
+                        break;
+                    // Before the menu shows, the window updates it (its popup request).
+                    var popup = IntPtr.Zero;
+                    for (var p = h; (p = Dom.SelectParent(p, "menu,popup", 0)) != IntPtr.Zero; p = Dom.Handle(Dom.Get(p).ParentElement))
+                        popup = p;
+                    Guard(() => Dispatch(popup, Behavior_, PopupRequest, owner != IntPtr.Zero ? owner : h, 0));
+                    var handled = false;
+                    Guard(() => handled = Dispatch(h, Behavior_, (uint)BehaviorEvents.MENU_ITEM_CLICK, owner != IntPtr.Zero ? owner : h, 0));
+                    // An item that names a screen opens it, as the main frame's menu did.
+                    if (!handled && Dom.Get(h).GetAttribute("target") != null)
+                        Guard(() => Behaviors.Xcall(h, "ReOpen", new object[] { Dom.Get(h).GetAttribute("target") }));
                     break;
                 case "focus":
                     if ((h = Find(rest)) != IntPtr.Zero)
@@ -344,7 +375,7 @@ namespace Host
             Guard(Services.RunPending);
         }
 
-        const uint Behavior_ = 0x100, Mouse = 1, KeyGroup = 2;
+        const uint Behavior_ = 0x100, Mouse = 1, KeyGroup = 2, PopupRequest = 7;
 
         // Focus events (HANDLE_FOCUS, got 32768 / lost 32769, as the GotFocus/LostFocus handlers
         // register them): `focus SEL` moves the focus, the element that had it loses it first.

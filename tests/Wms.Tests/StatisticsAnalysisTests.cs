@@ -143,7 +143,7 @@ namespace Wms.Tests
             var output = Run("open StaSalesTradeProcessWindow\nset #mask 2,5\nclick #btn_search\nclose\nopen StaSalesTradeProcessWindow\nshow #mask\nclose");
             var browse = output.Where(l => l.StartsWith("BROWSE")).ToList();
             Assert.Equal(3, browse.Count);
-            Assert.EndsWith("/basic_service/statistics/php/echarts.php?sid=&&mask=18&&warehouse=&&owner=", browse[1]);
+            Assert.Matches(@"/basic_service/statistics/php/echarts\.php\?sid=\w+&&mask=18&&warehouse=&&owner=$", browse[1]);
             Assert.Equal(browse[1], browse[2]);
             Assert.Contains("value=\"2,5\"", Screen(output, "<select id=\"mask\""));
         }

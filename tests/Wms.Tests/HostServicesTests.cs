@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+using static Wms.Tests.HostFixture;
+
+namespace Wms.Tests
+{
+    /// <summary>
+    /// The host's services as the screens use them: push messages, timers, closing a window,
+    /// the main frame, popup menus, imports, the session and rights.
+    /// </summary>
+    [Collection("host")]
+    public class HostServicesTests
+    {
+        // ---- push messages and timers ----
+
+        // The PDA print window in its server-relayed mode (not by LAN): the port it gets is 9.
+        const string PdaByServer = "reply sys_setting_get {`$args`:[`pda_print_by_lan`],`value`:`0`}\nreply cfg_print_port_get_name {`port_name`:`P9`,`port_id`:9}\nopen PdaPrintWindow";
+
+        static string UniqueCode(string[] output)
+        {
+            return Regex.Match(output.First(l => l.StartsWith("SERVER cfg_print_port_update_status [5,9,")), @"\[5,9,(\d+)\]").Groups[1].Value;
+        }
+
+        [Fact]
+        public void APickListRelayedByTheServerIsPrintedByThePdaPrintWindow()
+        {
+            var code = UniqueCode(Fresh(PdaByServer));
+            var output = Fresh("push 12 {`port_id`:9,`unique_code`:" + code + ",`picklist_no`:`PK1`,`picker_id`:2}", "close");
+            Assert.Contains("SERVER stockout_order_detail_by_picklist [\"PK1\",0,0]", output);
+        }
+
+        [Fact]
+        public void ThePdaPrintWindowKeepsItsPortAliveAndMarksItClosedOnClose()
+        {
+            var code = UniqueCode(Fresh(PdaByServer));
+            var output = Fresh("tick", "close");
+            Assert.Contains("SERVER cfg_print_port_keep_alive [9,\"\"]", output);
+            Assert.Contains("SERVER cfg_print_port_update_status [0,9," + code + "]", output);
+            // Closed, it is sent nothing more.
+            output = Fresh("tick", "push 12 {`port_id`:9,`unique_code`:" + code + ",`picklist_no`:`PK1`,`picker_id`:2}");
+            Assert.Empty(Server(output));
+        }
+
+        [Fact]
+        public void TheExaminePerformanceRefreshesOnItsTimer()
+        {
+            var output = Fresh("open ExaminePerformWindow", "tick", "close");
+            Assert.Equal(2, output.Count(l => l == "SERVER sta_live_view_examine [0]"));
+        }
+
+        [Fact]
+        public void AnExportTaskPushedFinishedDownloadsItsFile()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "wms-export-" + Guid.NewGuid().ToString("N") + ".csv");
+            Lines("open ExportTaskWindow {}", "reply sys_export_task_query [{`rec_id`:4,`created`:`2026-01-02 03:04:05`,`status`:1,`progress`:0}]");
+            // The task list as the view's source lists it.
+            Capture(() => Host.Behaviors.Xcall(Host.Dom.FindFirst(Host.Shell.Current.Root, "#task_list"), "bind", new object[] { "sys_export_task_query" }));
+            var output = Fresh("push 8 {`status`:2,`rec_id`:4,`status_name`:`完成`,`msg`:`ok`,`progress`:100,`url`:`/export/4.zip`}",
+                "select #task_list>tr[rec_id=4]", "file " + file, "menu #download", "close");
+            Assert.DoesNotContain(output, l => l.StartsWith("ALERT"));
+            Assert.Contains(output, l => l.StartsWith("DOWNLOAD http://") && l.EndsWith("/export/4.zip " + Path.Combine(Path.GetTempPath(), "export_4.zip")));
+        }
+
+        // ---- closing a window ----
+
+        [Fact]
+        public void AScanWindowWithUnpackedGoodsStaysOpenWhenTheUserSaysNo()
+        {
+            var output = Fresh("reply stockout_order_by_sales_for_pack [{`rec_id`:1,`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`barcode`:`B1`,`num`:3,`pack_num`:0,`contrast_num`:3}]",
+                "reply stockout_order_by_stockout_id {`owner_id`:1,`src_order_no`:`T9`,`logistics_no`:`SF1`,`logistics_id`:3,`status`:55}",
+                "open StockSplitOrderCreateForScanWindow {`stockout_id`:9}",
+                "set #edt_barcode B1", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:1,`type`:0}]", "click #btn_barcode",
+                "no", "close", "yes", "close");
+            Assert.Equal(2, output.Count(l => l == "CONFIRM 存在已扫描的货品没有装箱，是否退出 -> no" || l == "CONFIRM 存在已扫描的货品没有装箱，是否退出 -> yes"));
+            // Kept at the first close; the second ends it with the code it set itself.
+            Assert.Single(output, l => l.StartsWith("CLOSE StockSplitOrderCreateForScanWindow"));
+            Assert.Contains("CLOSE StockSplitOrderCreateForScanWindow 1", output);
+        }
+
+        // ---- the main frame ----
+
+        [Fact]
+        public void TheDoorClosingWindowRemovesItsItemFromTheMainFrame()
+        {
+            var output = Capture(() => Host.Program.Open(new[] { "CloseDoorWindow" }));
+            output = output.Concat(Fresh("click #btn_complete", "show #main_menu", "close")).ToArray();
+            Clean(output);
+            Assert.Contains("ALERT 旺店通WMS: 操作成功！", output);
+            Assert.DoesNotContain("li_implement", Screen(output, "<menu id=\"main_menu\""));
+            Assert.Contains("CLOSE MainWindowHook 2", output);
+        }
+
+        [Fact]
+        public void TheMainFrameMenuOpensTheScreenItNames()
+        {
+            var output = Capture(() => Host.Program.Open(new string[0]));
+            output = output.Concat(Fresh("menu `#main_menu li[target=StockPdQueryWindow]`", "close", "click #qq_no", "close", "close")).ToArray();
+            Clean(output);
+            Assert.Contains("OPEN StockPdQueryWindow", output);
+            Assert.Contains("SERVER stock_pd_query [\"\"]", output);
+            // The welcome screen's QQ number opens a chat with it.
+            Assert.Contains(output, l => l.StartsWith("SHELL QQ"));
+        }
+
+        // ---- popup menus ----
+
+        [Fact]
+        public void TheCarMenuOffersOnlyWhatTheCarsStatusAllows()
+        {
+            var output = Fresh("reply consign_car_manage_query [{`rec_id`:5,`car_no`:`C5`,`status`:1,`status_name`:`已装车`}]",
+                "open ConsignCarManageWindow", "select `#consign_car_manage_list > tr[rec_id=5]`",
+                "menu #mnu_revert_finish", "show #consign_car_manage_ctx_menu", "close");
+            Assert.Contains("<li id=\"mnu_car_finish\" state=\"disabled\">完成装车</li>", output.Select(l => l.Trim()));
+            Assert.Contains("SERVER consign_car_manage_update_status [2]", output);
+        }
+
+        // ---- imports ----
+
+        [Fact]
+        public void AnImportSendsTheFilesRowsUnderItsCode()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "wms-import-" + Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllText(file, "批次,货品\nP1,Tea\nP2,Milk\n");
+            var output = Fresh("open StockBatchQueryWindow", "file " + file, "reply stock_batch {`affected_rows`:2}",
+                "click `[import_code='stock_batch'] button`", "close");
+            Assert.Contains("SERVER stock_batch [0,\"[[\\\"批次\\\",\\\"货品\\\"],[\\\"P1\\\",\\\"Tea\\\"],[\\\"P2\\\",\\\"Milk\\\"]]\"]", output);
+            Assert.Contains("ALERT 旺店通WMS: 导入成功", output);
+        }
+
+        // ---- the server ----
+
+        [Fact]
+        public void AKeptReplyAnswersEveryCall()
+        {
+            var output = Fresh("reply stock_pd_query {`$keep`:true,`rec_id`:12,`pd_no`:`PD12`,`status`:40}", "open StockPdQueryWindow",
+                "click #btn_search", "show #order_list", "close");
+            Clean(output);
+            Assert.Equal(2, output.Count(l => l.StartsWith("SERVER stock_pd_query")));
+            Assert.Contains("PD12", Screen(output, "<table id=\"order_list\""));
+        }
+    }
+}
