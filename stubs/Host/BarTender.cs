@@ -1,6 +1,6 @@
 // Part of the stand-in host: BarTender, the label-printing program that the barcode, box-code and
 // tag windows drive by automation (DynamicScriptObject.GetObject("BarTender.Application")), an
-// outside program (shared/HOST.md, last section). Its stand-in answers just the members the
+// outside program (README, Stand-ins). Its stand-in answers just the members the
 // callers use: the label formats open in it, a format's print setup, named substrings, copies and
 // PrintOut, which prints a `PRINT <printer> label "<format>" xN: name=value ...` line. A run
 // starts it with its formats by the typed command `bartender NAME[,NAME...]` (`bartender off`

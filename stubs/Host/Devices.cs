@@ -1,4 +1,4 @@
-// Part of the stand-in host: devices (shared/HOST.md, last section). The electronic scale:
+// Part of the stand-in host: devices (README, Stand-ins). The electronic scale:
 // ElectronicScale.Advise succeeds (noted as a HOST line) and keeps the window's callback; the
 // typed command `weigh GRAMS` calls it, as the scale did on each reading.
 using System;

@@ -364,6 +364,8 @@ namespace Host
                 return s.Trim() == "" ? null : s;
             }
             if ((t == CTL_DATE || t == CTL_TIME) && s == "") return null;
+            // A textarea that holds no text and was given none has no value.
+            if (t == CTL_TEXTAREA && i.Value == null && s == "") return null;
             return s;
         }
 

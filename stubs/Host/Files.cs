@@ -1,5 +1,5 @@
 // Part of the stand-in host: what the native program did with files and outside programs
-// (shared/HOST.md, last section): the file dialogs answered from the typed command `file PATH`,
+// (README, Stand-ins): the file dialogs answered from the typed command `file PATH`,
 // list export to CSV (an EXPORT line), image upload and paste, and the automation objects that
 // DynamicScriptObject creates: Excel, whose stand-in reads the chosen file's cells as CSV.
 using System;
@@ -19,6 +19,7 @@ namespace Host
         delegate IntPtr ProgIdFn(IntPtr progid);
         [return: MarshalAs(UnmanagedType.I1)] delegate bool ExportFn(IntPtr self, IntPtr selector, [MarshalAs(UnmanagedType.I1)] bool fromUI);
         delegate void SetCfgFn(IntPtr name, IntPtr value);
+        delegate void ElementStrFn(IntPtr e, IntPtr s);
         [return: MarshalAs(UnmanagedType.I1)] delegate bool ExportSqlFn(IntPtr self, IntPtr sql, [MarshalAs(UnmanagedType.I1)] bool selectField, IntPtr p0, IntPtr p1, IntPtr p2, IntPtr p3);
         [return: MarshalAs(UnmanagedType.I1)] delegate bool DirFn(IntPtr dir);
         delegate IntPtr NoArgFn();
@@ -85,6 +86,12 @@ namespace Host
                 File.WriteAllLines(file, lines, Encoding.UTF8);
                 Shell.Print("EXPORT " + file + " " + rs.Count);
                 return true;
+            }));
+            // A picture shows the image at the URL (its src); the URL is noted.
+            Native.Icall("RaldeRix.Service.ImageService::SetElement", new ElementStrFn((e, url) =>
+            {
+                Shell.Print("HOST ImageService::SetElement " + S(url));
+                Dom.Get(Shell.H((Element)Native.Obj(e)))?.SetAttribute("src", S(url));
             }));
             Native.Icall("RaldeRix.Service.ImageService::GetImageDir", new NoArgFn(() => Native.Ptr(imageDir)));
             Native.Icall("RaldeRix.Service.ImageService::SetImageDir", new DirFn(dir =>

@@ -1,5 +1,5 @@
 // Part of the stand-in host: the packaging machine, a device that the examine screens reach over
-// WebSocket at ws://127.0.0.1:PORT/PATH (shared/HOST.md, last section). It listens there and
+// WebSocket at ws://127.0.0.1:PORT/PATH (README, Stand-ins). It listens there and
 // prints each message it is sent; it sends nothing back, as the screens wait for no answer.
 using System.Collections.Generic;
 using System.Net;

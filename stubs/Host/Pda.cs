@@ -1,4 +1,4 @@
-// Part of the stand-in host: the PDA side of the PDA print windows (shared/HOST.md, last section).
+// Part of the stand-in host: the PDA side of the PDA print windows (README, Stand-ins).
 // CommonUtil.HttpServer, the host's small HTTP server that a window opens on its port: it accepts
 // the PDA's requests and hands each, on the window's thread, to a new connection object of the
 // class the window named (its OnRecv(message, owner), message = {"path", "query"}); the

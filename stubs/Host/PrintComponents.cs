@@ -1,5 +1,5 @@
 // Part of the stand-in host: the logistics platforms' print components, outside programs that the
-// code reaches over WebSocket at ws://127.0.0.1:PORT (shared/HOST.md, last section). One plain
+// code reaches over WebSocket at ws://127.0.0.1:PORT (README, Stand-ins). One plain
 // listener serves the ports that src/ names; it prints each request it receives as a
 // `PRINT component <platform> <request>` line and answers in the form that the callers read:
 // a print task is taken ("success"). It renders nothing, so a preview gets no image. A run starts

@@ -1,4 +1,4 @@
-// Part of the stand-in host: printers and the host's file dialogs (shared/HOST.md, last section).
+// Part of the stand-in host: printers and the host's file dialogs (README, Stand-ins).
 // A printer is a device: Htmlayout.Printer and Htmlayout.PrintDocument (the native print documents
 // that the project's PrintTemplate engine fills) are served here; a document is a DOM of Dom.cs
 // loaded from views/, and each page printed gives a `PRINT <printer> ...` line with the text that

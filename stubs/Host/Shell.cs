@@ -1,4 +1,4 @@
-// Part of the stand-in host: the window manager and the typed commands of shared/HOST.md.
+// Part of the stand-in host: the window manager and the typed commands of the README.
 using System;
 using System.Collections.Generic;
 using System.IO;

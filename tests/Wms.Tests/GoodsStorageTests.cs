@@ -492,7 +492,7 @@ namespace Wms.Tests
                 "click #btn_confirm", "show #panel", "show #barcode", "close");
             Clean(output);
             Assert.Contains("SERVER goods_barcode_get_by_barcode [2,\"690\",63]", output);
-            Assert.Equal("<div id=\"panel\"><ul class=\"imglist\"><li><picture></picture><span>S7</span><span>Red</span><span>Cup</span></li><li><picture></picture><span>S8</span><span>Blue</span><span>Pan</span></li></ul></div>",
+            Assert.Equal("<div id=\"panel\"><ul class=\"imglist\"><li><picture src=\"a.jpg\"></picture><span>S7</span><span>Red</span><span>Cup</span></li><li><picture src=\"\"></picture><span>S8</span><span>Blue</span><span>Pan</span></li></ul></div>",
                 HostFixture.Screen(output, "<div id=\"panel\""));
             Assert.Equal("<input id=\"barcode\" state=\"focus\" value=\"\">", HostFixture.Screen(output, "<input id=\"barcode\""));
         }

@@ -397,7 +397,8 @@ namespace Wms.Tests
             Assert.Contains("ALERT 云仓WMS: 停止回放成功", output);
             // The recording goes to the set video folder (else the program's) under order number and end time.
             Assert.Contains(output, l => l.StartsWith("DEVICE HikvisionVideo 3 Download 2 2026-12-01 10:00:00 2026-12-01 10:05:00 ") && l.EndsWith("CK51-20261201100500.mp4"));
-            Assert.Contains("ALERT 云仓WMS: 下载完成", output);
+            // The recorder here holds no recordings: the download fails.
+            Assert.Contains("ALERT 云仓WMS: no recording on channel 2", output);
             Assert.Contains("SERVER sys_import_tmp [\"[51]\"]", output);
             Assert.Contains("SERVER video_remark_update [\"broken seal\"]", output);
             Assert.Contains("SERVER video_record_delete []", output);

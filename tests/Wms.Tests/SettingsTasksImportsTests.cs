@@ -49,7 +49,7 @@ namespace Wms.Tests
                 "click #btn_object_name\ndblclick \"#provider_list>tr[rec_id=4] td\"\n" +
                 "click #btn_add_detail\nset \"#detail_list>tr:last-child [field=body]\" 联系供应商\nclick #btn_save\nshow #edt_title\nclose\nclose");
             // Empty entries of the image list are skipped.
-            Assert.Equal("<div id=\"image_area\"><picture></picture><picture></picture></div>", HostFixture.Screen(output, "<div id=\"image_area\""));
+            Assert.Equal("<div id=\"image_area\"><picture src=\"http://img/a.jpg\"></picture><picture src=\"http://img/b.jpg\"></picture></div>", HostFixture.Screen(output, "<div id=\"image_area\""));
             Assert.Contains("SERVER purchase_provider_query [\"\",1]", output);
             Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"04-body:0005-联系供应商\\\"]]\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER oa_task_edit [0,\"05-title:0002-少件;") && l.Contains(";08-class_id:0001-1;") &&
@@ -337,8 +337,8 @@ namespace Wms.Tests
             // A cancelled upload adds nothing; the chosen file is uploaded.
             Assert.Single(output, l => l == "ALERT 仓储管理系统: 上传成功");
             var area = HostFixture.Screen(output, "<div id=\"image_area\"");
-            Assert.Contains("<picture src_url=\"https://img/x.jpeg\" sign=\"1\">", area);
-            Assert.Contains("<picture src_url=\"" + new System.Uri(image).AbsoluteUri + "\" sign=\"2\">", area);
+            Assert.Contains("<picture src=\"https://img/x.jpeg\" src_url=\"https://img/x.jpeg\" sign=\"1\">", area);
+            Assert.Contains("<picture src=\"" + new System.Uri(image).AbsoluteUri + "\" src_url=\"" + new System.Uri(image).AbsoluteUri + "\" sign=\"2\">", area);
         }
 
         [Fact]

@@ -193,7 +193,7 @@ namespace Wms.Tests
                 "click #btn_disable", "close");
             Clean(output, "NO VIEW");
             Assert.Contains("SERVER stock_order_correlate_img_get [5,0]", output);
-            Assert.Contains("<li><picture rec_id=\"11\"></picture><span>cert</span></li>", HostFixture.Screen(output, "<div id=\"picture_panel\""));
+            Assert.Contains("<li><picture src=\"http://img/1.png\" rec_id=\"11\"></picture><span>cert</span></li>", HostFixture.Screen(output, "<div id=\"picture_panel\""));
             Assert.Contains("SERVER goods_batch_update [5,{\"batch_no\":\"GB5\",\"owner_id\":2,\"production_date\":null,\"expire_date\":null,\"remark\":\"r\"}]", output);
             // The upload is the host's (a file dialog and an upload); the stand-in uploads nothing.
             Assert.Equal(new[] { "批次合格证数量已有10张，请先删除再上传", "停用成功" }, AlertMessages(output));

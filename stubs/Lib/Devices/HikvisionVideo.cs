@@ -52,11 +52,12 @@ namespace RaldeRix.Control
             Note("StopPlayback");
         }
 
-        /// <summary>Fetches a recording to filePath; progress goes from 0 to 100 as it arrives.</summary>
+        /// <summary>Fetches a recording to filePath; progress goes from 0 to 100 as it arrives. The
+        /// stand-in's recorder holds no recordings: it fails.</summary>
         public void Download(string startTime, string stopTime, string filePath, int channelId, Action<int> progress)
         {
             Note("Download " + channelId + " " + startTime + " " + stopTime + " " + filePath);
-            progress(100);
+            throw new InvalidOperationException("no recording on channel " + channelId);
         }
     }
 }
