@@ -142,5 +142,85 @@ namespace Wms.Tests
             Assert.Equal(2, output.Count(l => l.StartsWith("SERVER stock_pd_query")));
             Assert.Contains("PD12", Screen(output, "<table id=\"order_list\""));
         }
+
+        // ---- the session and rights ----
+
+        [Fact]
+        public void ANonAdminUserCannotSwitchLoginControl()
+        {
+            Environment.SetEnvironmentVariable("WMS_UID", "2");
+            try
+            {
+                var output = Fresh("open LoginSafeWindow", "show #enable_login_ctl", "close");
+                Assert.StartsWith("<select id=\"enable_login_ctl\" disabled=\"\" state=\"disabled\"", Screen(output, "<select id=\"enable_login_ctl\""));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WMS_UID", null);
+            }
+        }
+
+        [Fact]
+        public void AShippedOrderShowsItsLogisticsCompanyByName()
+        {
+            var output = Fresh("reply logistics_name [{`logistics_id`:4,`logistics_name`:`顺丰`}]", "open StockSalesConfirmWindow",
+                "set #edt_trade_no L1",
+                "reply stockout_sales_trade_get {`stockout_id`:9,`logistics_id`:4,`logistics_no`:`L1`,`trade_num`:1,`status`:55,`stockout_no`:`CK9`}",
+                "click #btn_confirm", "show #trade_info", "close");
+            Assert.Contains("<edit field=\"logistics_name\" readonly=\"\" value=\"顺丰\"></edit>", Screen(output, "<div id=\"trade_info\""));
+        }
+
+        [Fact]
+        public void FastPackingRecordsTheOrderWhenTheUserHoldsTheRight()
+        {
+            // The user's switch is on, and the recorder set up (working from then on).
+            Fresh("open StockSplitOrderFasterCreateWindow", "click #open_video", "close", "open VideoSettingWindow {}", "click #btn_save");
+            var output = Fresh("reply sys_setting_get {`$args`:[`sys_video_ext_open_in_faster_pack`],`$keep`:true,`value`:`1`}",
+                "reply cfg_employee_rights_get_by_code {`$args`:[`stockout_split_order_faster_open_video`],`rec_id`:1}",
+                "open StockSplitOrderFasterCreateWindow", "set #edt_scan_no T9",
+                "reply stockout_sales_trade_get {`stockout_id`:9,`logistics_id`:3,`logistics_no`:`SF1`,`owner_id`:1,`warehouse_id`:1,`status`:55,`logistics_type`:4,`trade_num`:1,`freeze_reason`:0}",
+                "reply stockout_order_detail_get3 [{`rec_id`:1,`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`num`:2,`check_num`:0,`scan_num`:0,`unit_ratio`:0}]",
+                "reply stockout_wholesale_box_count {`box_num`:0}", "reply video_insert {`file_name`:`V9`}",
+                "click #btn_input_scan_no", "close");
+            Assert.DoesNotContain("OPEN VideoSettingWindow", output);
+            Assert.Contains("SERVER video_insert [5,9,\"\"]", output);
+            Assert.Contains(output, l => l.StartsWith("HOST CommonUtil.Utils::VideoNewRecord ") && l.EndsWith("V9.mp4"));
+        }
+
+        // ---- video, images and the Excel dialog ----
+
+        [Fact]
+        public void AVideoOnTheVideoServerThatCannotBeFetchedIsReported()
+        {
+            var output = Fresh("reply sys_setting_get {`value`:`0`}",
+                "reply stockout_order_video_query [{`rec_id`:51,`order_no`:`CK51`,`server_id`:3,`file_size`:10,`file_name`:`CK51_1`}]",
+                "open VideoManageWindow", "select #video_list > tr[rec_id=51]",
+                "reply sys_video_server_get_simple {`host`:`127.0.0.1`,`user`:`u`,`password`:`p`,`port`:9}",
+                "menu #mnu_play_video", "show #ctx_menu", "close");
+            Assert.Contains("DOWNLOAD ftp://127.0.0.1:9/CK51_1.mp4 " + Path.Combine(Path.GetTempPath(), "CK51_1.mp4"), output);
+            Assert.Contains("ALERT 云仓WMS: 视频获取失败", output);
+            Assert.DoesNotContain(output, l => l.StartsWith("SHELL"));
+            // The menu offers what the local recording plan allows: no recorder download.
+            Assert.Contains("<li id=\"mnu_download_video\" state=\"disabled\">下载</li>", output.Select(l => l.Trim()));
+        }
+
+        [Fact]
+        public void TheWaybillDesignerOffersTheBackgroundImagesShipped()
+        {
+            var output = Fresh("reply dict_print_field_group_get [{`group_no`:`g1`,`title`:`Order`}]",
+                "reply dict_print_field_get [{`group_no`:`g1`,`title`:`Order No`,`field`:`order_no`,`dtype`:1,`transform`:``,`desc`:``,`is_nv`:1,`is_abs_only`:0,`cols`:``}]",
+                "open PrintTemplateWindow {`type`:`sendbill`,`float`:0}", "click #btn_bg_img", "show #image_list",
+                "select `#image_list > option`", "click #btn_ok", "show picture.bg", "close");
+            Assert.Contains("<select id=\"image_list\" size=\"10\"><option>blank.png</option></select>", output);
+            Assert.Contains(output, l => l.StartsWith("<picture class=\"bg\" src=\"file://") && l.EndsWith("blank.png\"></picture>"));
+        }
+
+        [Fact]
+        public void TheExcelImportDialogAsksForData()
+        {
+            var output = Fresh("open ExcelColumnImportWindow {}", "click #btn_save", "close");
+            Assert.Contains("ALERT 仓储管理系统: 请输入数据", output);
+            Assert.Contains("CLOSE ExcelColumnImportWindow 2", output);
+        }
     }
 }
