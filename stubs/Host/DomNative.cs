@@ -255,7 +255,9 @@ namespace Host
             Native.Icall(C + "Swap", new SelfObjFn((self, other) =>
             {
                 IElement a = Get(H(self)), b = Get(H(other));
-                if (a == null || b == null || a == b || a.Parent == null || b.Parent == null) return self;
+                if (a == null || b == null || a == b || a.Parent == null && b.Parent == null) return self;
+                // One not in the document takes the other's place.
+                if (a.Parent == null || b.Parent == null) { (a.Parent ?? b.Parent).ReplaceChild(a.Parent == null ? a : b, a.Parent == null ? b : a); return self; }
                 INode mark = a.Owner.CreateComment("");
                 a.Parent.ReplaceChild(mark, a);
                 b.Parent.ReplaceChild(a, b);

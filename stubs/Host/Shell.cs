@@ -349,6 +349,29 @@ namespace Host
                     if (!handled && Dom.Get(h).GetAttribute("target") != null)
                         Guard(() => Behaviors.Xcall(h, "ReOpen", new object[] { Dom.Get(h).GetAttribute("target") }));
                     break;
+                case "press":
+                    // `press SEL [icon]`: the main mouse button pressed and released on SEL (on its icon).
+                    var icon = rest.EndsWith(" icon");
+                    if ((h = Find(icon ? rest.Substring(0, rest.Length - 5) : rest)) != IntPtr.Zero)
+                        Guard(() =>
+                        {
+                            MouseEvent(h, (uint)MouseEvents.MOUSE_DOWN, icon, IntPtr.Zero);
+                            MouseEvent(h, (uint)MouseEvents.MOUSE_UP, icon, IntPtr.Zero);
+                        });
+                    break;
+                case "drop":
+                    // `drop SEL on TARGET [copy]`: SEL dragged into TARGET (a copy of it when copy), as the last child there.
+                    var copy = rest.EndsWith(" copy");
+                    var d = (copy ? rest.Substring(0, rest.Length - 5) : rest).Split(new[] { " on " }, 2, StringSplitOptions.None);
+                    IntPtr dragged, onto;
+                    if (d.Length == 2 && (dragged = Find(d[0])) != IntPtr.Zero && (onto = Find(d[1])) != IntPtr.Zero)
+                        Guard(() =>
+                        {
+                            var e = copy ? (AngleSharp.Dom.IElement)Dom.Get(dragged).Clone(true) : Dom.Get(dragged);
+                            Dom.Get(onto).AppendChild(e);
+                            MouseEvent(Dom.Handle(e), (uint)MouseEvents.DROP, false, dragged);
+                        });
+                    break;
                 case "focus":
                     if ((h = Find(rest)) != IntPtr.Zero)
                         Guard(() => Focus(h));
@@ -414,6 +437,14 @@ namespace Host
                 Behavior(h, (uint)BehaviorEvents.BUTTON_STATE_CHANGED);
             }
             Behavior(h, (uint)BehaviorEvents.BUTTON_CLICK);
+        }
+
+        // A mouse event in each form a handler may listen for: sinking, bubbling, handled (0x8000, 0, 0x10000).
+        static void MouseEvent(IntPtr h, uint cmd, bool icon, IntPtr dragging)
+        {
+            foreach (var phase in new uint[] { 0x8000, 0, 0x10000 })
+                if (Dispatch(h, Mouse, cmd | phase, h, (uint)MouseButtons.MAIN_MOUSE_BUTTON, icon, dragging))
+                    return;
         }
 
         static void DblClick(IntPtr h)
@@ -552,7 +583,7 @@ namespace Host
         /// The event goes from the target up to the root; at each element, the handlers of the
         /// current window whose group, command and selector fit it run, until one handles it.
         /// </summary>
-        static bool Dispatch(IntPtr target, uint group, uint cmd, IntPtr source, uint arg)
+        static bool Dispatch(IntPtr target, uint group, uint cmd, IntPtr source, uint arg, bool icon = false, IntPtr dragging = default(IntPtr))
         {
             var win = Current;
             if (win == null)
@@ -569,7 +600,7 @@ namespace Host
                     switch (group)
                     {
                         case Mouse:
-                            handled = entry.Callback.DynamicInvoke(e, target, arg, 0u, false, 0, 0, IntPtr.Zero);
+                            handled = entry.Callback.DynamicInvoke(e, target, arg, 0u, icon, 0, 0, dragging);
                             break;
                         case KeyGroup:
                             handled = entry.Callback.DynamicInvoke(e, target, arg, 0u);

@@ -222,5 +222,46 @@ namespace Wms.Tests
             Assert.Contains("ALERT 仓储管理系统: 请输入数据", output);
             Assert.Contains("CLOSE ExcelColumnImportWindow 2", output);
         }
+
+        // ---- mouse presses and drops ----
+
+        [Fact]
+        public void TheTitlesIconOpensTheSelectedTradesPrintRemark()
+        {
+            var output = Fresh("reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`print_remark`:``}]", "open TradeQueryWindow",
+                "select #trade_list>tr[rec_id=101]", "press #print_title", "press #print_title icon",
+                "set #message fragile", "click #btn_save", "show `#trade_list > tr[rec_id=101] > td[field=print_remark]`", "close");
+            Assert.Single(output, l => l == "OPEN PrintRemarkWindow");
+            Assert.Contains("<td field=\"print_remark\">fragile</td>", output);
+        }
+
+        [Fact]
+        public void TheGoodsFiltersIconClearsIt()
+        {
+            var output = Fresh("open StockSalesPrintWindow", "set #txt_goodsinfo abc", "press #txt_goodsinfo icon", "show #txt_goodsinfo", "close");
+            Assert.Contains("<span id=\"txt_goodsinfo\"></span>", output);
+        }
+
+        [Fact]
+        public void DocumentsDraggedIntoThePrintQueuesAreSaved()
+        {
+            var output = Fresh("open PrintPlanWindow 0", "set [field=plan_name] P1",
+                "drop `#panel > .doc[type='2']` on `#queues > .queue:first-child`", "drop `#panel > .doc[type='4']` on `#queues > .queue:nth-child(2)`",
+                "click #btn_save");
+            Assert.Contains("SERVER cfg_print_plan_insert [{\"plan_name\":\"P1\",\"pick_bill_size\":null,\"remark\":\"\",\"queues\":\"[[2],[4]]\",\"is_empty\":0}]", output);
+        }
+
+        [Fact]
+        public void TheDesignerAddsAFieldDroppedOnThePageSelectsItAndDeletesIt()
+        {
+            var output = Fresh("reply dict_print_field_group_get [{`group_no`:`g1`,`title`:`Order`}]",
+                "reply dict_print_field_get [{`group_no`:`g1`,`title`:`Order No`,`field`:`order_no`,`dtype`:1,`transform`:``,`desc`:``,`is_nv`:1,`is_abs_only`:0,`cols`:``}]",
+                "open PrintTemplateWindow {`type`:`sendbill`,`float`:0}", "drop `[group=g1] .sprite[field=order_no]` on #content copy", "show #content",
+                "press #content", "press `#content > .sprite`", "menu #mnu_del", "show #content", "close");
+            Clean(output);
+            var pages = output.Where(l => l.StartsWith("<div id=\"content\"")).ToArray();
+            Assert.Equal("<div id=\"content\" class=\"sprite\"><div class=\"sprite\" field=\"order_no\" desc=\"Order No\" nv=\"\" dtype=\"1\" t=\"\" state=\"current\"><div>Order No:</div><div>XXXXXX</div></div></div>", pages[0]);
+            Assert.Equal("<div id=\"content\" class=\"sprite\"></div>", pages[1]);
+        }
     }
 }
