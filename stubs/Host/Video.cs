@@ -21,7 +21,7 @@ namespace Host
         delegate void SelfObjFn(IntPtr self, IntPtr o);
         delegate IntPtr DownloadVideoFn(int serverId, IntPtr fileName, int fileSize, IntPtr hwnd, IntPtr host, IntPtr user, IntPtr password, int port);
 
-        // The recorder works once started; the window that set its callback hears when a recording starts and is saved.
+        // The recorder works once started; the window that set its callback hears, while open, when a recording starts and is saved.
         static bool working;
         static Action<string> videoCb;
 
@@ -46,7 +46,12 @@ namespace Host
             Native.Icall("CommonUtil.VideoUtils::VideoSetIsWorking", new VoidFn(() => { Note("VideoSetIsWorking"); working = true; }));
             Native.Icall("CommonUtil.VideoUtils::ReleaseVideo", new VoidFn(() => { Note("ReleaseVideo"); working = false; }));
             Native.Icall("CommonUtil.Utils::VideoGetIsWorking", new BoolFn(() => working));
-            Native.Icall("Htmlayout.Window::SetVideoCB", new SelfObjFn((self, cb) => videoCb = (Action<string>)Native.Obj(cb)));
+            Native.Icall("Htmlayout.Window::SetVideoCB", new SelfObjFn((self, cb) =>
+            {
+                var window = (Window)Native.Obj(self);
+                var call = (Action<string>)Native.Obj(cb);
+                videoCb = msg => { if (Shell.Of(window) != null) call(msg); };
+            }));
             Native.Icall("CommonUtil.Utils::VideoNewRecord", new StrFn(file => { Shell.Print("HOST CommonUtil.Utils::VideoNewRecord " + S(file)); videoCb?.Invoke("视频录制中"); }));
             Native.Icall("CommonUtil.Utils::VideoCloseRecord", new VoidFn(() => { Shell.Print("HOST CommonUtil.Utils::VideoCloseRecord"); videoCb?.Invoke("视频已保存"); }));
             // A recording on the video server, fetched by FTP to the temporary folder (its path, else empty).
