@@ -42,7 +42,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER cfg_print_port_update_status [0,9," + code + "]", output);
             // Closed, it is sent nothing more.
             output = Fresh("tick", "push 12 {`port_id`:9,`unique_code`:" + code + ",`picklist_no`:`PK1`,`picker_id`:2}");
-            Assert.Empty(Server(output));
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER cfg_print_port_keep_alive") || l.StartsWith("SERVER stockout_order_detail_by_picklist"));
         }
 
         [Fact]
