@@ -1,4 +1,4 @@
-// Part of the stand-in host: printers and the host's file dialogs (shared/HOST.md, last section).
+// Part of the stand-in host: printers and the host's file dialogs (README, Stand-ins).
 // A printer is a device: Htmlayout.Printer and Htmlayout.PrintDocument (the native print documents
 // that the project's PrintTemplate engine fills) are served here; a document is a DOM of Dom.cs
 // loaded from views/, and each page printed gives a `PRINT <printer> ...` line with the text that
@@ -216,7 +216,10 @@ namespace Host
 
             Native.Icall("Htmlayout.Window::WatchPrinter", new WatchFn((self, name, cb) =>
             {
-                watchers.Add(new KeyValuePair<string, Action<int, int, int>>(S(name), (Action<int, int, int>)Native.Obj(cb)));
+                // A closed window watches no more.
+                var window = (Window)Native.Obj(self);
+                var watch = (Action<int, int, int>)Native.Obj(cb);
+                watchers.Add(new KeyValuePair<string, Action<int, int, int>>(S(name), (job, field, status) => { if (Shell.Of(window) != null) watch(job, field, status); }));
                 return ++lastWatch;
             }));
             Native.Icall("CommonUtil.Utils::PDFPrint", new PdfPrintFn((file, printer) =>

@@ -1,4 +1,4 @@
-// Part of the stand-in host: the window manager and the typed commands of shared/HOST.md.
+// Part of the stand-in host: the window manager and the typed commands of the README.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,6 +43,8 @@ namespace Host
             typeof(Func<IntPtr, string, object, Window>), typeof(Window).GetMethod("CreateInstance", BindingFlags.NonPublic | BindingFlags.Static));
         static readonly MethodInfo setHandle = typeof(Element).GetMethod("SetHandle", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly MethodInfo onLoad = typeof(Window).GetMethod("OnLoad", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly MethodInfo onUnload = typeof(Window).GetMethod("OnUnload", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly MethodInfo onClosing = typeof(Window).GetMethod("OnWindowClosing", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly FieldInfo handleField = typeof(Element).GetField("handle", BindingFlags.NonPublic | BindingFlags.Instance);
 
         public static void Print(string line)
@@ -114,8 +116,10 @@ namespace Host
 
         public static void Close(Win win, int code)
         {
-            if (!stack.Remove(win))
+            if (!stack.Contains(win))
                 return;
+            Guard(() => onUnload.Invoke(win.Window, null));
+            stack.Remove(win);
             windows.Remove(win.Id);
             Print("CLOSE " + win.Class + " " + code);
         }
@@ -234,11 +238,13 @@ namespace Host
             return stack.LastOrDefault(w => w.Class == (name == "MainWindow" ? "MainWindowHook" : name));
         }
 
-        static IntPtr Find(string sel)
+        static IntPtr Find(string sel, Win frame = null)
         {
             sel = sel.Trim('"', '\'');
             var win = Current;
             var h = win == null ? IntPtr.Zero : (sel == "" ? win.Root : Dom.FindFirst(win.Root, sel));
+            if (h == IntPtr.Zero && frame != null)
+                h = Dom.FindFirst(frame.Root, sel);
             if (h == IntPtr.Zero)
                 Print("NOT FOUND " + sel);
             return h;
@@ -272,6 +278,13 @@ namespace Host
                 case "weigh":
                     Guard(() => Devices.Weigh(int.Parse(rest)));
                     break;
+                case "tick":
+                    Services.Tick();
+                    break;
+                case "push":
+                    var push = SplitSelector(rest);
+                    Services.Push(int.Parse(push[0]), CommonUtil.JSON.Decode(push[1]));
+                    break;
                 case "machine":
                     var m = rest.Split(' ');
                     PackMachine.Start(int.Parse(m[0]), m.Length > 1 ? m[1] : "/SmartPack/Examine");
@@ -291,7 +304,14 @@ namespace Host
                         Print(Dom.Show(h));
                     break;
                 case "close":
-                    EndDialog(Current, Window.IDCANCEL);
+                    // As the window's close box: the window may refuse (OnWindowClosing says no).
+                    var closing = true;
+                    var shut = Current;
+                    if (shut != null)
+                        Guard(() => closing = (bool)onClosing.Invoke(shut.Window, null));
+                    // One that ended itself as it closed keeps its code.
+                    if (closing && shut != null && shut.EndCode == null)
+                        EndDialog(shut, Window.IDCANCEL);
                     break;
                 case "quit":
                     quitting = true;
@@ -315,8 +335,42 @@ namespace Host
                     IntPtr owner = IntPtr.Zero;
                     if (on >= 0 && (owner = Find(rest.Substring(on + 4))) == IntPtr.Zero)
                         break;
-                    if ((h = Find(on >= 0 ? rest.Substring(0, on) : rest)) != IntPtr.Zero)
-                        Guard(() => Dispatch(h, Behavior_, (uint)BehaviorEvents.MENU_ITEM_CLICK, owner != IntPtr.Zero ? owner : h, 0));
+                    // The main frame's menu is there whatever window is current.
+                    if ((h = Find(on >= 0 ? rest.Substring(0, on) : rest, Named("MainWindow"))) == IntPtr.Zero)
+                        break;
+                    // Before the menu shows, the window updates it (its popup request).
+                    var popup = IntPtr.Zero;
+                    for (var p = h; (p = Dom.SelectParent(p, "menu,popup", 0)) != IntPtr.Zero; p = Dom.Handle(Dom.Get(p).ParentElement))
+                        popup = p;
+                    Guard(() => Dispatch(popup, Behavior_, PopupRequest, owner != IntPtr.Zero ? owner : h, 0));
+                    var handled = false;
+                    Guard(() => handled = Dispatch(h, Behavior_, (uint)BehaviorEvents.MENU_ITEM_CLICK, owner != IntPtr.Zero ? owner : h, 0));
+                    // An item that names a screen opens it, as the main frame's menu did.
+                    if (!handled && Dom.Get(h).GetAttribute("target") != null)
+                        Guard(() => Behaviors.Xcall(h, "ReOpen", new object[] { Dom.Get(h).GetAttribute("target") }));
+                    break;
+                case "press":
+                    // `press SEL [icon]`: the main mouse button pressed and released on SEL (on its icon).
+                    var icon = rest.EndsWith(" icon");
+                    if ((h = Find(icon ? rest.Substring(0, rest.Length - 5) : rest)) != IntPtr.Zero)
+                        Guard(() =>
+                        {
+                            MouseEvent(h, (uint)MouseEvents.MOUSE_DOWN, icon, IntPtr.Zero);
+                            MouseEvent(h, (uint)MouseEvents.MOUSE_UP, icon, IntPtr.Zero);
+                        });
+                    break;
+                case "drop":
+                    // `drop SEL on TARGET [copy]`: SEL dragged into TARGET (a copy of it when copy), as the last child there.
+                    var copy = rest.EndsWith(" copy");
+                    var d = (copy ? rest.Substring(0, rest.Length - 5) : rest).Split(new[] { " on " }, 2, StringSplitOptions.None);
+                    IntPtr dragged, onto;
+                    if (d.Length == 2 && (dragged = Find(d[0])) != IntPtr.Zero && (onto = Find(d[1])) != IntPtr.Zero)
+                        Guard(() =>
+                        {
+                            var e = copy ? (AngleSharp.Dom.IElement)Dom.Get(dragged).Clone(true) : Dom.Get(dragged);
+                            Dom.Get(onto).AppendChild(e);
+                            MouseEvent(Dom.Handle(e), (uint)MouseEvents.DROP, false, dragged);
+                        });
                     break;
                 case "focus":
                     if ((h = Find(rest)) != IntPtr.Zero)
@@ -344,7 +398,7 @@ namespace Host
             Guard(Services.RunPending);
         }
 
-        const uint Behavior_ = 0x100, Mouse = 1, KeyGroup = 2;
+        const uint Behavior_ = 0x100, Mouse = 1, KeyGroup = 2, PopupRequest = 7;
 
         // Focus events (HANDLE_FOCUS, got 32768 / lost 32769, as the GotFocus/LostFocus handlers
         // register them): `focus SEL` moves the focus, the element that had it loses it first.
@@ -383,6 +437,14 @@ namespace Host
                 Behavior(h, (uint)BehaviorEvents.BUTTON_STATE_CHANGED);
             }
             Behavior(h, (uint)BehaviorEvents.BUTTON_CLICK);
+        }
+
+        // A mouse event in each form a handler may listen for: sinking, bubbling, handled (0x8000, 0, 0x10000).
+        static void MouseEvent(IntPtr h, uint cmd, bool icon, IntPtr dragging)
+        {
+            foreach (var phase in new uint[] { 0x8000, 0, 0x10000 })
+                if (Dispatch(h, Mouse, cmd | phase, h, (uint)MouseButtons.MAIN_MOUSE_BUTTON, icon, dragging))
+                    return;
         }
 
         static void DblClick(IntPtr h)
@@ -521,7 +583,7 @@ namespace Host
         /// The event goes from the target up to the root; at each element, the handlers of the
         /// current window whose group, command and selector fit it run, until one handles it.
         /// </summary>
-        static bool Dispatch(IntPtr target, uint group, uint cmd, IntPtr source, uint arg)
+        static bool Dispatch(IntPtr target, uint group, uint cmd, IntPtr source, uint arg, bool icon = false, IntPtr dragging = default(IntPtr))
         {
             var win = Current;
             if (win == null)
@@ -538,7 +600,7 @@ namespace Host
                     switch (group)
                     {
                         case Mouse:
-                            handled = entry.Callback.DynamicInvoke(e, target, arg, 0u, false, 0, 0, IntPtr.Zero);
+                            handled = entry.Callback.DynamicInvoke(e, target, arg, 0u, icon, 0, 0, dragging);
                             break;
                         case KeyGroup:
                             handled = entry.Callback.DynamicInvoke(e, target, arg, 0u);
