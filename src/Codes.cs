@@ -14,11 +14,12 @@ namespace RaldeRix.Control
     }
 
     /// <summary>
-    /// Class of an operation reason (cfg_oper_reason class, reason_type of ReasonListWindow).
+    /// Class of an operation reason (cfg_oper_reason class, reason_type of ReasonListWindow): the
+    /// order freeze reasons are class 2, as TradeQueryWindow and TradeMgrWindow pass them.
     /// </summary>
     enum OperReasonType
     {
-        TRADE_FREEZE,
+        TRADE_FREEZE = 2,
     }
 
     /// <summary>

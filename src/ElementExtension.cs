@@ -38,16 +38,5 @@ namespace RaldeRix.Control
 
             return ele_field;
         }
-    
-        /// <summary>
-        /// Removes from the list the rows that the selector matches (rows dropped before saving).
-        /// </summary>
-        public static void TrDestroy(this Element self, string selector)
-        {
-            var rows = new System.Collections.Generic.List<Element>();
-            self.ForEach(tr => rows.Add(tr), selector);
-            foreach (var tr in rows)
-                tr.Destroy();
-        }
     }
 }

@@ -126,7 +126,7 @@ namespace RaldeRix.Control
             foreach (Element element in goodsList.Rows())
             {
                 decimal sUseNum = element.Field("stock_use_num").DecimalValue;
-                decimal sLackNum = element.Field("lack_num").GetValue().ToDecimal();
+                decimal sLackNum = element.Field("lack_num").GetValue().ToDecimal(0);
                 // Rows already equal are left untouched so they are not marked changed.
                 if (sUseNum != sLackNum)
                 {
@@ -210,9 +210,9 @@ namespace RaldeRix.Control
                         throw new Exception("补货量录入不是有效数字");
                     }
                     decimal aDecimal;
-                    aDecimal = element.Q("td[field='stock_use_num']").GetValue().ToDecimal();
+                    aDecimal = element.Q("td[field='stock_use_num']").GetValue().ToDecimal(0);
                     // A shortage of 0 is rejected even if a replenish quantity was entered.
-                    if (element.Q("td[field='lack_num']").GetValue().ToDecimal().Equals(0))
+                    if (element.Q("td[field='lack_num']").GetValue().ToDecimal(0).Equals(0))
                     {
                         throw new Exception("缺货量不能为0");
                     }
@@ -334,7 +334,7 @@ namespace RaldeRix.Control
 
                 // Every row is collected first; a zero shortage anywhere cancels allocation before
                 // anything is staged.
-                if (inputs["lack_num"].ToDecimal() == 0)
+                if (inputs["lack_num"].ToDecimal(0) == 0)
                 {
                     errorFlag = true;
                 }
@@ -379,12 +379,12 @@ namespace RaldeRix.Control
                 // last row's warehouse.
                 warehouseId = rowT["warehouse_id"].ToInteger();
                 positonId = rowT["stock_position_id"].ToInteger();
-                decimal stockUseNum = rowT["stock_use_num"].ToDecimal();
-                decimal stockMaxNum = rowT["stock_max_num"].ToDecimal();
+                decimal stockUseNum = rowT["stock_use_num"].ToDecimal(0);
+                decimal stockMaxNum = rowT["stock_max_num"].ToDecimal(0);
                 string positionAttr = rowT["position_attribute"].ToString();
                 code = rowT["error_code"].ToInteger();
                 string pickPosNo = rowT["pick_position_no"].ToString();
-                decimal lackNum = rowT["lack_num"].ToDecimal();
+                decimal lackNum = rowT["lack_num"].ToDecimal(0);
                 string unitRatio = rowT["unit_ratio"].ToString();
                 string boxNum = rowT["box_num"].ToString();
                 string baseUnit = rowT["base_unit"].ToString();

@@ -31,7 +31,7 @@ namespace RaldeRix.Control
         {
             // Writes the edited fields back through dict_logistics_upadte, then returns 1 so the
             // list window refreshes.
-            Q("#logistics_info").DbUpdate("dict_logistics_upadte");
+            Q("#logistics_info").DbUpdate("dict_logistics_upadte", args);
             Alert("保存成功！", false, "旺店通WMS");
             EndDialog(1);
         }

@@ -130,7 +130,7 @@ namespace RaldeRix.Control
                     Element newTr = trTemplate.Clone();
                     // New rows carry rec_id 0 so save and the clear handlers treat them as
                     // unsaved; "changed" puts them in the save batch.
-                    newTr.AppendTo(tab).Bind(r).SetAttr("rec_id", 0).SetAttr("changed", "1").Field("num").SetValue(nums[i].ToDecimal()); ;
+                    newTr.AppendTo(tab).Bind(r).SetAttr("rec_id", 0).SetAttr("changed", "1").Field("num").SetValue(nums[i].ToDecimal(0)); ;
                     lastAddedTr = newTr;
                 }
                 else

@@ -243,12 +243,11 @@ namespace RaldeRix.Control
                 string errMsg = string.Empty;
                 int errCount = 0;
                 var ret = DB.Rows("stockout_order_worker_register", currentPackagerId, orders, 0, packagerOverWrite, 0);
-                if (ret.Count == 0)
+                // In mode 0 the inspector's registration below reports and counts the order.
+                if (ret.Count == 0 && registerType != 0)
                 {
                     ShowPackagerError("登记成功:" + orders, true);
                     Q("#count_number").SetValue("已完成 " + (SrcOrderNoCount += 1) + " 单", true);
-                    // This return also skips the inspector registration below. So in mode 0, the
-                    // inspector is only registered when the packer registration reported errors.
                     return;
                 }
                 else
@@ -263,7 +262,8 @@ namespace RaldeRix.Control
                         errCount++;
                     }
                 }
-                ShowPackagerError(errMsg, false);
+                if (ret.Count != 0)
+                    ShowPackagerError(errMsg, false);
             }
             // The inspector is registered with role 2, using the inspector's own overwrite flag.
             if (currentWatcherId != 0)

@@ -546,7 +546,7 @@ namespace RaldeRix.Control
                 case "preview":
 
                     Func<PrintTemplate, List<long>, object, List<PrintData>> getData = (doc, orders, sort)
-                        => new StockInQueryWindow().GetStockinData(orders, doc, sort);
+                        => StockInQueryWindow.GetStockinData(orders, doc, sort, this);
                     var p = new PrintPreviewParams
                     {
                         Template = param["template"].ToInteger(),
@@ -563,7 +563,7 @@ namespace RaldeRix.Control
                     goto case "print";
                 case "print":
                     var doc = PrintTemplate.Load(param["template"].ToInteger(), param["printer"].ToString());
-                    var docs = new StockInQueryWindow().GetStockinData(purchaseins, doc, other);
+                    var docs = StockInQueryWindow.GetStockinData(purchaseins, doc, other, this);
                     foreach (var datas in docs)
                     {
                         PrintTemplate.SimplePrint(doc, "采购入库单", datas.Order, datas.Tables);

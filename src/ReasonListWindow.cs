@@ -160,8 +160,8 @@ namespace RaldeRix.Control
                     return false;//continue 
                 }
                 // A row is queued only if it is new or its title or disabled flag differs from the
-                // loaded data-* values.
-                if (bNew || strTitle != el.Attr("data-title") || disabled != el.Attr("data-is_disabled").ToInteger())
+                // loaded data-* values; rows marked changed are queued by the second pass.
+                if (!el.AttrExists("changed") && (bNew || strTitle != el.Attr("data-title") || disabled != el.Attr("data-is_disabled").ToInteger()))
                 {
                     Dictionary<string, object> Row
                         = el.Inputs("[field]:not([not_update]):not([not_insert])");
@@ -171,8 +171,7 @@ namespace RaldeRix.Control
                 return false;
             }, "tr:not(.header)");
 
-            // Rows marked changed by reordering are queued again even if the first pass already
-            // added them, so the same rec_id can be staged twice.
+            // Rows marked changed (edited or reordered) are queued here.
             m_elList.ForEach(element =>
             {
                 if (element.Field("title").GetValue().ToString().Trim() == string.Empty)

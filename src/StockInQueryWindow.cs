@@ -393,7 +393,7 @@ namespace RaldeRix.Control
 						Orders = ids,
 						More = true,						
 						Other = sort,
-                        GetPrintData = (doc, orders, sortType) => GetStockinData(orders, doc, sortType)
+                        GetPrintData = (doc, orders, sortType) => GetStockinData(orders, doc, sortType, this)
 					};
 					// If the preview ends with 1 it falls through to a real print with the same
 					// template and ids.
@@ -401,7 +401,7 @@ namespace RaldeRix.Control
 					break;
 				case "print":
 					var tmpl = RaldeRix.Service.PrintTemplate.Load(args["template"].ToInteger(), args["printer"].ToString());
-					var datas = GetStockinData(ids, tmpl, sort);                    
+					var datas = GetStockinData(ids, tmpl, sort, this);                    
                     foreach (var data in datas)
                     {
 						PrintTemplate.SimplePrint(tmpl, "入库单", data.Order, data.Tables);
@@ -411,8 +411,8 @@ namespace RaldeRix.Control
 		}
 
 
-        //获取打印数据
-        internal List<PrintData> GetStockinData(List<long> ids, PrintTemplate doc, object sortType)
+        //获取打印数据 (the purchase receipts print with it too; a server error is shown in owner)
+        internal static List<PrintData> GetStockinData(List<long> ids, PrintTemplate doc, object sortType, Window owner)
         {
             string qParam = DB.ImportArray(ids);
             RowSet main = DB.Rows("stockin_order_print_info", qParam);
@@ -432,7 +432,7 @@ namespace RaldeRix.Control
                 }
                 catch (DbException ex)
                 {
-                    ShowException(ex);
+                    owner.ShowException(ex);
                     // On a database error this returns null; the print loop would then iterate
                     // over null.
                     return null;
@@ -497,7 +497,7 @@ namespace RaldeRix.Control
         /// <summary>
         /// Groups detail rows by stockin_id, keeping query order within each receipt.
         /// </summary>
-        private Dictionary<int, IList<IDictionary<string, object>>> RowsToGoodsMap(RowSet rows)
+        private static Dictionary<int, IList<IDictionary<string, object>>> RowsToGoodsMap(RowSet rows)
         {
             var subMap = new Dictionary<int, IList<IDictionary<string, object>>>();
             

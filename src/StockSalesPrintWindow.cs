@@ -2372,7 +2372,7 @@ namespace RaldeRix.Control
         /// Builds the single picklist document for a set of orders. resetPicklistNO is passed
         /// through to the query; PullTask passes true and preview passes false.
         /// </summary>
-        private PrintData GetPicklistData(List<long> orders, PrintTemplate template, bool resetPicklistNO)
+        private static PrintData GetPicklistData(List<long> orders, PrintTemplate template, bool resetPicklistNO)
         {
             // The tag holds bits for the template's optional fields: position 1, batch 2, expiry
             // 4, logistics number list 8. Without a template, 7 requests position, batch and
@@ -2403,13 +2403,13 @@ namespace RaldeRix.Control
             }
             string ids = DB.ImportArray(orders);
             RowSet rows = DB.Rows("stockout_order_detail_sales_new_picklist", ids, tag.ToInteger(), resetPicklistNO, 0);
-            return this.BuildPicklist(rows, orders.Count);
+            return BuildPicklist(rows, orders.Count);
         }
         /// <summary>
         /// Sums the num column over all rows and builds a single summary document around them. The
         /// first row supplies the picklist number and the batch number, so rows must not be empty.
         /// </summary>
-        private PrintData BuildPicklist(RowSet rows, int orderCount)
+        private static PrintData BuildPicklist(RowSet rows, int orderCount)
         {
             List<IDictionary<string, Object>> detail = new List<IDictionary<string, Object>>();
             string no, batch;
@@ -2948,7 +2948,7 @@ namespace RaldeRix.Control
                 pt.Tag = tag;
             }
             RowSet rows = DB.Rows("stockout_order_detail_sales_new_picklist", str, tag, 1, 0);
-            return this.BuildPicklist(rows, 0);
+            return BuildPicklist(rows, 0);
         }
         /// <summary>
         /// Expands a combined queue entry into one pending entry per document type, for the same

@@ -20,10 +20,10 @@ namespace RaldeRix.Control
             Element tr_temp = Q("#goods_list_temp >tr");
             foreach (Row row in args)
             {
-                stock_num += row["num"].ToDecimal();
-                un_pick_num += row["un_pick_num"].ToDecimal();
+                stock_num += row["num"].ToDecimal(0);
+                un_pick_num += row["un_pick_num"].ToDecimal(0);
                 Element clone = tr_temp.Clone();
-                if (row["un_pick_num"].ToDecimal() > 0)
+                if (row["un_pick_num"].ToDecimal(0) > 0)
                 {
                     clone.SetAttr("un_pick", 1, true);
                 }

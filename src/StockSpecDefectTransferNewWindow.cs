@@ -306,9 +306,9 @@ namespace RaldeRix.Control
                     }
                     else
                     {
-                        oo = oo.ToDecimal();
+                        oo = oo.ToDecimal((decimal)0);
                     }
-                    goodsCount += ((object)oo).ToDecimal();
+                    goodsCount += ((object)oo).ToDecimal((decimal)0);
                 }
             }, "#goods_list > tr:not(.header):not([deleted])");
 
@@ -1240,7 +1240,7 @@ namespace RaldeRix.Control
                 for (int j = 0; j < ((List<long>)(detial["recIds"])).Count; ++j)
                 {
                     int v = (int)((List<long>)detial["recIds"])[j];
-                    decimal n = ((List<object>)detial["nums"])[j].ToDecimal();
+                    decimal n = ((List<object>)detial["nums"])[j].ToDecimal(0);
                     // Each staged tuple is stock rec_id, scanned quantity and conversion type.
                     detailParams.Add(new object[] { v, n, stockDefectType });
                 }
@@ -1327,7 +1327,7 @@ namespace RaldeRix.Control
             {
                 // The stock rec_id is narrowed to int for the staged tuple.
                 int v = (int)((List<long>)pars["recIds"])[i];
-                decimal n = ((List<object>)pars["numArr"])[i].ToDecimal();
+                decimal n = ((List<object>)pars["numArr"])[i].ToDecimal(0);
                 detailParams.Add(new object[] { v, n });
             }
             DB.Exec("sys_import_tmp", JSON.Stringify(detailParams));

@@ -1138,7 +1138,7 @@ namespace RaldeRix.Control
                         {
                             Dictionary<string, object> param = new Dictionary<string, object>()
                             {
-                                { "barcode", barCode }, { "owner_id", ownerId }
+                                { "spec_info", specInfos }
                             };
                             if (DoModal<GoodsBarcodeSelectWindow, Dictionary<string, object>>(null, param) == 1)
                             {

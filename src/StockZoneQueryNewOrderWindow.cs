@@ -68,7 +68,7 @@ namespace RaldeRix.Control
             tr.Field("expire_date").SetValue(modalParams["expire_date"],true);
             // Movable stock is stock minus reserved, for example 120 - 20 = 100, kept to four
             // decimals.
-            tr.Field("stock_num").SetValue((modalParams["stock_num"].ToDecimal() - modalParams["reserve_num"].ToDecimal()).ToString(4, false), true);
+            tr.Field("stock_num").SetValue((modalParams["stock_num"].ToDecimal(0) - modalParams["reserve_num"].ToDecimal(0)).ToString(4, false), true);
         }
         [Click("#btn_use_box")]
         private void onClickUseBox()
@@ -198,7 +198,7 @@ namespace RaldeRix.Control
             {
                 return;
             }
-            decimal num = tr.Field("num").GetValue().ToDecimal();
+            decimal num = tr.Field("num").GetValue().ToDecimal(0);
             decimal max_stock = tr.Field("max_stock").DecimalValue;
             decimal from_stock = tr.Field("from_stock_num").DecimalValue;
             decimal from_pre_num = tr.Field("from_pre_num").DecimalValue;
@@ -225,7 +225,7 @@ namespace RaldeRix.Control
             List<object> detailParams = new List<object>();
             Q("#goods_list").ForEach(element =>
             {
-                decimal num = element.Field("num").GetValue().ToDecimal();
+                decimal num = element.Field("num").GetValue().ToDecimal(0);
                 // Rows with no positive quantity are skipped and never saved.
                 if (num <= 0)
                 {

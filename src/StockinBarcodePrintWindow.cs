@@ -345,7 +345,7 @@ namespace RaldeRix.Control
           break;
         case "delete":
           //计算删除明细
-          decimal count = Q("#goods_count").GetValue().ToDecimal();
+          decimal count = Q("#goods_count").GetValue().ToDecimal(0);
           decimal deleteCount = 0;
           ForEach
           (

@@ -22,7 +22,7 @@ namespace RaldeRix.Control
             List<object> importer = new List<object>();
             foreach (var key in spec_detail.Keys)
             {
-                decimal num = spec_detail[key].ToDecimal();
+                decimal num = spec_detail[key].ToDecimal(0);
                 importer.Add(new object[] {key, num, string.Empty});
             }
             DB.Exec("sys_import_tmp", JSON.Stringify(importer));
@@ -56,7 +56,7 @@ namespace RaldeRix.Control
 
             foreach (var shortageSkuArr in spec_detail) 
             {
-                decimal skuNum = spec_detail[shortageSkuArr.Key].ToDecimal();
+                decimal skuNum = spec_detail[shortageSkuArr.Key].ToDecimal(0);
                 detailParams.Add(new object[] {shortageSkuArr.Key, skuNum});
             }
 

@@ -487,11 +487,7 @@ namespace RaldeRix.Control
             if (this.DoModal<ExcelColumnImportWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 List<string> src_tids_list = new List<string>();
-                // separator_index picks from this array starting at 1: 1 newline, 2 space, 3
-                // comma, 4 semicolon. CR and LF always split as well, so a pasted column works
-                // under any choice.
-                char[] delimiter = { '\n', ' ', ',', ';' };
-                string[] buffer = args["src_tids"].ToString().Split(new char[] { delimiter[args["separator_index"].ToInteger() - 1], '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] buffer = ((List<object>)args["params_list"]).Cast<string>().ToArray();
                 for (int i = 0; i < buffer.Length; i++)
                 {
                     if (!string.IsNullOrEmpty(buffer[i]))
@@ -545,7 +541,7 @@ namespace RaldeRix.Control
             string remarks = Q("#task_content").StringValue.Replace("\r\n", " ");
             // The ids are staged before the update procedure, which reads them from the temporary
             // table.
-            DB.Exec("sys_import_tmp", (List<long>)args["ids"]);
+            DB.Exec("sys_import_tmp", JSON.Stringify(args["ids"]));
             try
             {
                 DB.Exec("oa_task_modify_batch", status, remarks);

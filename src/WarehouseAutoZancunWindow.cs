@@ -42,7 +42,7 @@ namespace RaldeRix.Control
         /// The double-click handler is bound to #goods_barcode_info, but the row is read from
         /// #position_info.
         /// </summary>
-        [Click("#btn_chg_goods_barcode"), DblClickTR("#position_info")]
+        [Click("#btn_chg_goods_barcode"), DblClickTR("#goods_barcode_info")]
         void OnClickChgGoodsBarCode()
         {
             var el = Q("#position_info >tr:checked");

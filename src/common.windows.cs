@@ -242,7 +242,7 @@ namespace RaldeRix.Control {
 
         [Click("#btn_save")]
         void OnClickSave() {
-            int id = (int)Q("#sel_item").GetValue();
+            int id = Q("#sel_item").GetValue().ToInteger();
             bool show_mode = false;
             // In show mode the dialog can be saved without a reason, so an id of 0 is allowed.
             if (args.ContainsKey("show_mode") && args["show_mode"].ToInteger() == 1) /*the window is for show, which no need to select a reason.*/

@@ -128,7 +128,7 @@ namespace Wms.Tests
                 "click #btn_save",
                 "close");
             Clean(output);
-            Assert.Contains("SERVER dict_logistics_upadte [{\"logistics_name\":\"SF\",\"logistics_code\":\"SF\",\"query_url\":\"http://q\"}]", output);
+            Assert.Contains("SERVER dict_logistics_upadte [3,{\"logistics_name\":\"SF\",\"logistics_code\":\"SF\",\"query_url\":\"http://q\"}]", output);
             Assert.Contains("ALERT 旺店通WMS: 保存成功！", output);
         }
 

@@ -70,7 +70,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER cfg_oper_reason_get_by_class [8]", output);
             Assert.Equal(new[] { "SERVER sys_import_tmp [\"[11]\"]", "SERVER oa_task_cancel [3]" },
                 HostFixture.Server(output).SkipWhile(l => !l.StartsWith("SERVER sys_import_tmp")).Take(2));
-            Assert.Contains("SERVER sys_import_tmp [[11,12]]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[11,12]\"]", output);
             Assert.Contains("SERVER oa_task_modify_batch [20,\"已处理\"]", output);
             Assert.Contains("CLOSE ModifyTaskBatchWindow 1", output);
         }

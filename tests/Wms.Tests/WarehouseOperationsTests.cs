@@ -150,7 +150,7 @@ namespace Wms.Tests
                 "reply cfg_warehouse_zone_query [{`rec_id`:4,`name`:`Pick A`,`warehouse_id`:2,`zone_no`:`A`}]", "click #btn_sel_zone",
                 "dblclick #zone_list > tr[rec_id=4]", Staging, "click #btn_save",
                 "reply warehouse_auto_zancun_by_recid {`position_id`:11,`position_no`:`Z-01`,`zone_id`:4,`zone_no`:`A`,`zone_name`:`Pick A`,`warehouse_id`:2}",
-                "dblclick #position_info > tr[rec_id=5]",
+                "select #position_info > tr[rec_id=5]", "click #btn_chg_goods_barcode",
                 "reply warehouse_auto_zancun_update {`error`:101,`message`:`Duplicate entry for key 'UK_warehouse_auto_zancun_zone'`}",
                 "click #btn_save", "close", "close");
             Clean(output);
