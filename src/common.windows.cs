@@ -665,9 +665,9 @@ namespace RaldeRix.Control {
             if (args.ContainsKey("spec_id")) {
                 int specId = (int)args["spec_id"];
                 Q("#spec_id").SetValue(specId, true);
-                // With a spec given, the list starts in show type 1; without one, that option is
-                // hidden because it needs a spec.
-                Q("[qp='show_type']").SetValue(1, true);
+                // With a spec given, the list starts in the caller's show type, else 1; without one,
+                // option 1 is hidden because it needs a spec.
+                Q("[qp='show_type']").SetValue(args.ContainsKey("show_type") ? args["show_type"] : 1, true);
             }
             else {
                 Q("#show_type").Q("option[value='1']").SetStyleAttr("display", "none");
@@ -687,10 +687,13 @@ namespace RaldeRix.Control {
             // Takes the checked row of the list; its record id and number become the chosen position.
             Element tr = Q("#position_list>tr:checked");
             args["position_id"] = tr.RecId();
-            // Callers also read the position's number and warehouse, and the checked rows' ids.
+            // Callers also read the position's number and warehouse, the checked rows' ids, and
+            // the stock row's expiry and batch.
             args["position_no"] = tr.Field("position_no").StringValue;
             args["warehouse_id"] = tr.GetData("warehouse_id", 0);
             args["position_ids"] = Q("#position_list").SelectedRowsId(false);
+            args["expire_date"] = tr.GetData("expire_date", "");
+            args["batch_id"] = tr.GetData("batch_id", 0);
             EndDialog(1);
         }
     }

@@ -79,5 +79,35 @@ namespace Wms.Tests
             Assert.DoesNotContain("S53", picker);
             Assert.Contains("<td field=\"scan_num\">1</td>", Screen(output, "<tr rec_id=\"2\""));
         }
+
+        [Fact]
+        public void ANewLoanLendsFromAPickedPositionAndIsSaved()
+        {
+            var output = Fresh("open StockLoanWindow", "set #out_warehouse_id 1", "set #out_owner_id 2", "set #in_warehouse_id 1", "set #in_owner_id 3",
+                "reply stock_spec_select_mode_spec [{`rec_id`:70,`spec_id`:7,`spec_no`:`S7`}]", "click #btn_out_add", "dblclick #goods_list > tr[rec_id=70]",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`num`:1,`available_num`:5,`position_id`:3,`position_no`:`A-1`,`batch_id`:0,`expire_date`:``,`defect`:0}]",
+                "click #btn_save",
+                "reply cfg_warehouse_position_select [{`rec_id`:4,`position_no`:`A-2`,`warehouse_id`:1,`batch_id`:9,`expire_date`:`2027-01-01`}]",
+                "click \"#out_list > tr:not(.header) #btn_sel_pos\"", "dblclick #position_list > tr[rec_id=4]",
+                "reply goods_spec_select [{`rec_id`:7,`spec_no`:`S7`}]", "click #btn_in_add", "dblclick #goods_list > tr[rec_id=7]",
+                "reply goods_spec_get2 [{`spec_id`:7,`spec_no`:`S7`,`num`:1}]", "click #btn_save",
+                "reply stock_loan_edit {`code`:0,`loan_id`:6}", "click #btn_save", "close");
+            Clean(output);
+            // The lent line takes the picked position's batch and expiry.
+            Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [\"[[7,") && l.Contains("08-batch_id:0001-9;11-expire_date:0010-2027-01-01;13-available_num:0001-5;03-num:0001-1;") && l.EndsWith("11-position_id:0001-4\\\",1],[7,\\\"07-spec_no:0002-S7;10-goods_name:0000-;09-spec_name:0000-;11-position_no:0000-;08-batch_no:0000-;08-batch_id:0001-0;11-expire_date:0000-;03-num:0001-1;07-box_num:0000-;06-remark:0000-;10-inout_type:0001-1;07-spec_id:0001-7;06-defect:0001-0;11-position_id:0001-0\\\",1]]\"]"));
+            Assert.Contains(output, l => l.StartsWith("SERVER stock_loan_edit [\"06-status:0000-;12-out_owner_id:0001-2;"));
+            Assert.Equal(new[] { "保存成功" }, AlertMessages(output));
+        }
+
+        [Fact]
+        public void AZonesGoodsMoveToAnEmptyPositionPickedFromEmptyOnes()
+        {
+            var output = Fresh("reply stock_zone_query [{`rec_id`:1,`stock_spec_id`:7,`zone_id`:2,`defect`:0}]", "open StockZoneQueryWindow",
+                "check #stock_zone_list > tr[rec_id=1] on",
+                "reply stock_detail_query_by_zone [{`rec_id`:5,`spec_id`:7,`warehouse_id`:1,`defect`:0,`position_no`:`A-1`}]", "menu #mnu_position_detail",
+                "select #goods_position_stock_list > tr[rec_id=5]", "click #empty_position", "close", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER cfg_warehouse_position_select [\"12-warehouse_id:0001-1;07-spec_id:0001-7;09-show_type:0001-2\"]", output);
+        }
     }
 }

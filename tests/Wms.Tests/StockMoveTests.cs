@@ -85,8 +85,8 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_spec_select [\"08-owner_id:0001-3\"]", output);
             Assert.Contains("SERVER sys_import_tmp [\"[[7,1.0]]\"]", output);
             // 15 pieces at 6 a box are 2 whole boxes; 3 boxes are 18 pieces.
-            Assert.Contains("<input type=\"number\" field=\"box_num\" value=\"2\">", output);
-            Assert.Contains("<input type=\"number\" field=\"num\" value=\"18\">", output);
+            Assert.Contains("<td field=\"box_num\" filter=\"number\">2</td>", output);
+            Assert.Contains("<td field=\"num\" filter=\"number\">18</td>", output);
             Assert.Contains("<span id=\"in_goods_count\">18</span>", output);
         }
 
@@ -104,7 +104,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER stock_spec_select_mode_multi [0,0]", output);
             var lent = HostFixture.Screen(output, "<table id=\"out_list\"");
             Assert.Contains("<td field=\"available_num\">5</td>", lent);
-            Assert.Contains("field=\"box_num\" value=\"1\"", lent);
+            Assert.Contains("<td field=\"box_num\" filter=\"number\">1</td>", lent);
         }
 
         [Fact]
