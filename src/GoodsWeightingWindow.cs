@@ -86,9 +86,8 @@ namespace RaldeRix.Control
         {
             if (DoModal<EScaleSettingWindow, bool>(null, false) == 1)
             {
-                // After new scale settings the window subscribes again, with an integer reading
-                // callback here.
-                if (!ElectronicScale.Advise(Hwnd(), (int w) =>
+                // After new scale settings the window subscribes again.
+                if (!ElectronicScale.Advise(Hwnd(), (decimal w) =>
                     {
                         Q("#edt_weight").SetValue(w, true);
                     }))

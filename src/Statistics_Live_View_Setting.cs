@@ -45,9 +45,9 @@ namespace RaldeRix.Control
                 op_monitor.Append(op_item);
             }
 
-            // Selects by the saved monitor name, which matches only if option values and texts
-            // line up with how the name was stored.
-            Q("#monitor").SetValue(Cfg.Get("sta_live_view_select_monitor", string.Empty));
+            // Selects the option whose text is the saved monitor name.
+            foreach (var info in args.monitor.Where(m => m.Value == Cfg.Get("sta_live_view_select_monitor", string.Empty)))
+                Q("#monitor").SetValue(info.Key);
         }
 
         [Htmlayout.Click("#btn_save")]

@@ -53,6 +53,13 @@ namespace RaldeRix.Control
                     }
                     ShowWindow(3);
                 }
+                // Goods that no pick position holds (goodsNotBindPickPositionWindow): its owner and
+                // warehouse, and its goods listed below.
+                else if ("goods_not_bind".In(args))
+                {
+                    Q("#owner_id").SetValue(args["owner_id"], true);
+                    Q("#warehouse_id").SetValue(args["warehouse_id"], true);
+                }
             }
             else
             {
@@ -65,6 +72,16 @@ namespace RaldeRix.Control
             warehouseId = Q("#warehouse_id").GetValue() != null ? Q("#warehouse_id").GetValue().ToInteger() : 0;
             ownerId = Q("#owner_id").GetValue() != null ? Q("#owner_id").GetValue().ToInteger() : 0;
             type = Q("#type").GetValue() != null ? Q("#type").GetValue().ToInteger() : 0;
+            if (args != null && "goods_not_bind".In(args))
+            {
+                var pars = new Dictionary<string, object> { { "recIds", new List<long>() }, { "numArr", new List<object>() } };
+                foreach (var specId in ((string)args["spec_ids"]).Split(','))
+                {
+                    ((List<long>)pars["recIds"]).Add(specId.ToLong());
+                    ((List<object>)pars["numArr"]).Add(0);
+                }
+                AddSpecToList(ref pars);
+            }
 
             //载入声音提示
             openVoicePrompt = LDB.Cfg.Get("stock_positionadjust_open_voice_prompt", false);
@@ -909,7 +926,7 @@ namespace RaldeRix.Control
                     Head = new TupleList {
                         { "error", "错误原因" }
                     },
-                    Rows = result
+                    Rows = new List<Row> { result }
                 });
                 if (openVoicePrompt && audio != null)
                     audio.Play("f", true);

@@ -1362,7 +1362,7 @@ namespace RaldeRix.Control
             // as a per-line error list.
             if (row != null && row["code"].ToInteger() != 0)
             {
-                this.errorWin = ErrorListWindow.Show(this, new ErrorListParams() { Title = "提交调拨单失败", Key = "rec_id", Head = new TupleList() { { "error", "错误原因" } }, Rows = row });
+                this.errorWin = ErrorListWindow.Show(this, new ErrorListParams() { Title = "提交调拨单失败", Key = "rec_id", Head = new TupleList() { { "error", "错误原因" } }, Rows = new List<Row> { row } });
                 if (openVoicePrompt && audio != null)
                 {
                     audio.Play("f");

@@ -109,5 +109,51 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains("SERVER cfg_warehouse_position_select [\"12-warehouse_id:0001-1;07-spec_id:0001-7;09-show_type:0001-2\"]", output);
         }
+
+        const string Unbound = "reply goods_spec_not_bind_pick_positon_query [{`rec_id`:7,`spec_no`:`S7`,`owner_id`:2,`available_num`:`5.0000`}]";
+        const string UnboundStock = "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`num`:0,`available_num`:5,`position_id`:3,`batch_id`:0,`expire_date`:``,`defect`:0,`unit_ratio`:0}]";
+
+        [Fact]
+        public void AnAdjustmentOfGoodsWithoutPickPositionListsThemForTheOwnerAndWarehouse()
+        {
+            var output = Fresh("open goodsNotBindPickPositionWindow", "set [qp=owner_id] 2", "set [qp=warehouse_id] 1", Unbound, "click #btn_search",
+                "select #goods_list > tr[rec_id=7]", UnboundStock, "menu #mnu_add_adjust",
+                "show #owner_id", "show #warehouse_id", "show #goods_list", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[7,0.0]]\"]", output);
+            Assert.Contains("SERVER stock_spec_select_mode_multi [1]", output);
+            Assert.Contains("SERVER cfg_warehouse_position_get_by_warehouse_type [1,1]", output);
+            Assert.Contains("<option value=\"2\" state=\"current checked\">", Screen(output, "<select id=\"owner_id\""));
+            Assert.Contains("<tr data-spec_id=\"7\" data-position_id=\"3\"", Screen(output, "<table id=\"goods_list\" fixedrows=\"1\" multiple"));
+        }
+
+        [Fact]
+        public void RefusedTransferAndMoveOrderSavesListTheServersErrors()
+        {
+            var output = Fresh("open StockTransferWindow", "set #mode 0", "set #owner_id 2", "set #from_warehouse_id 1", "set #to_warehouse_id 4",
+                "reply stock_spec_select_mode_spec [{`rec_id`:70,`spec_id`:7,`spec_no`:`S7`}]", "click #btn_add_spec", "dblclick #goods_list > tr[rec_id=70]",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`num`:1,`stock_num`:5,`position_id`:3,`batch_id`:0,`expire_date`:``,`defect`:0,`unit_ratio`:0}]",
+                "click #btn_save", "reply stock_transfer_insert {`code`:1,`transfer_id`:3,`rec_id`:7,`error`:`库存不足`}", "click #btn_save",
+                "show #error_list", "close", "close",
+                "open goodsNotBindPickPositionWindow", "set [qp=owner_id] 2", "set [qp=warehouse_id] 1", Unbound, "click #btn_search",
+                "select #goods_list > tr[rec_id=7]", UnboundStock, "menu #mnu_add_adjust",
+                "set \"#goods_list > tr[rec_id=0] [field=num]\" 2", "set \"#goods_list > tr[rec_id=0] [field=to_position]\" 4",
+                "reply stock_position_adjust_insert {`code`:1,`adjust_id`:5,`error`:`目标货位不存在`}", "click #btn_save",
+                "show #error_list", "close", "close", "close");
+            Clean(output);
+            var lists = output.Where(l => l.StartsWith("<table id=\"error_list\"")).ToArray();
+            Assert.Equal(2, lists.Length);
+            Assert.Contains("<tr rec_id=\"7\"><td field=\"error\" first=\"\">库存不足</td></tr>", lists[0]);
+            Assert.Contains("<tr rec_id=\"5\"><td field=\"error\" first=\"\">目标货位不存在</td></tr>", lists[1]);
+        }
+
+        [Fact]
+        public void AScaleSetUpAgainStillWeighsInKilograms()
+        {
+            var output = Fresh("open GoodsWeightingWindow", "click #btn_set_electronic", "set #com_port 2", "set #device_type 0", "click #btn_save",
+                "weigh 1250", "show #edt_weight", "close");
+            Clean(output);
+            Assert.Contains("<input id=\"edt_weight\" value=\"1.25\">", output);
+        }
     }
 }

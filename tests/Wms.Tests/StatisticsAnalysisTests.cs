@@ -215,7 +215,7 @@ namespace Wms.Tests
                 open + "show\nclose");
             Assert.Contains("CLOSE StatisticsLiveViewSettingWindow 1", output);
             var screen = Screen(output, "<html>");
-            Assert.Contains("<option value=\"2\">DISPLAY2</option>", screen);
+            Assert.Contains("<option value=\"2\" state=\"current checked\">DISPLAY2</option>", screen);
             Assert.Contains("<input type=\"number\" id=\"roll_num\" value=\"12\">", screen);
             Assert.Contains("<input type=\"number\" id=\"roll_second\" value=\"5\">", screen);
             Assert.Contains("<option value=\"examine\" state=\"current checked\">", screen);
