@@ -103,7 +103,7 @@ namespace Wms.Tests
         public void AZonesGoodsMoveToAnEmptyPositionPickedFromEmptyOnes()
         {
             var output = Fresh("reply stock_zone_query [{`rec_id`:1,`stock_spec_id`:7,`zone_id`:2,`defect`:0}]", "open StockZoneQueryWindow",
-                "check #stock_zone_list > tr[rec_id=1] on",
+                "check \"#stock_zone_list > tr[rec_id=1]\" on",
                 "reply stock_detail_query_by_zone [{`rec_id`:5,`spec_id`:7,`warehouse_id`:1,`defect`:0,`position_no`:`A-1`}]", "menu #mnu_position_detail",
                 "select #goods_position_stock_list > tr[rec_id=5]", "click #empty_position", "close", "close", "close");
             Clean(output);
@@ -154,6 +154,17 @@ namespace Wms.Tests
                 "weigh 1250", "show #edt_weight", "close");
             Clean(output);
             Assert.Contains("<input id=\"edt_weight\" value=\"1.25\">", output);
+        }
+
+        [Fact]
+        public void AMoveQuantityTypedAsNoNumberYetCountsAsNone()
+        {
+            var args = new System.Collections.Generic.List<object> { new object[] { 7, "11-expire_date:0019-0000-00-00 00:00:00;08-batch_id:0001-0;06-defect:0001-0", 3 } };
+            var output = RunWith("reply stock_zone_query_new_query [{`rec_id`:5,`spec_id`:7,`owner_id`:2,`warehouse_id`:1,`spec_no`:`S7`,`stock_num`:9,`from_position`:3}]",
+                "StockZoneQueryNewOrderWindow", args,
+                "set \"#goods_list > tr[rec_id=5] [field=num]\" -", "show \"#goods_list > tr[rec_id=5]\"", "close");
+            Clean(output);
+            Assert.Contains("style=\"background: white\"", Screen(output, "<tr rec_id=\"5\""));
         }
     }
 }
