@@ -30,7 +30,6 @@ namespace Wms.Tests
                 "open FreezeOrderPolicyWindow", "close");
             Clean(output, "NO VIEW");
             Assert.Contains("SERVER cfg_oper_reason_list [1]", output);
-            Assert.Single(output, l => l.StartsWith("SERVER sys_import_tmp") && l.Contains("客户拒收"));
             Assert.Equal(1, output.Single(l => l.StartsWith("SERVER sys_import_tmp")).Split(new[] { "客户拒收" }, StringSplitOptions.None).Length - 1);
             Assert.Contains("SERVER cfg_oper_reason_update_insert [1]", output);
             // The order freeze reasons are class 2, as the order screens pass them.
