@@ -200,5 +200,19 @@ namespace Wms.Tests
             Assert.Contains("<div v=\"*\" sp=\"\">*</div><div v=\"num\">0</div>", output.First(l => l.StartsWith("<div id=\"container\"")));
             Assert.Contains("SERVER owner_stockin_policy_edit [\"11-policy_name:0002-P3;08-owner_id:0001-1;12-warehouse_id:0001-2;10-order_type:0001-2;09-policy_id:0001-3;07-formula:0019- goods_count  * 1.5\"]", output);
         }
+
+        [Fact]
+        public void ImportedGoodsOfAnOtherStockOutAreListedWithTheirQuantities()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "wms-import-" + Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllText(file, "商家编码,数量\nS7,2\n");
+            var output = Fresh("open OtherStockoutNewWindow", "file " + file, "reply owner_goodslist_for_add {`affected_rows`:1}",
+                "reply stockout_new_get_import_specids [{`spec_id`:7,`num`:2,`remark`:`r`}]",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`goods_name`:`Cup`,`batch_id`:0,`expire_date`:``,`defect`:0,`unit_ratio`:1,`num`:2}]",
+                "click `[import_code=owner_goodslist_for_add] button`", "show #goods_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[7,2.0]]\"]", output);
+            Assert.Contains("<edit field=\"num\" filter=\"number\" value=\"2\"></edit>", Screen(output, "<table id=\"goods_list\""));
+        }
     }
 }

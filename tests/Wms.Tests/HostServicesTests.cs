@@ -233,6 +233,7 @@ namespace Wms.Tests
                 "set #message fragile", "click #btn_save", "show `#trade_list > tr[rec_id=101] > td[field=print_remark]`", "close");
             Assert.Single(output, l => l == "OPEN PrintRemarkWindow");
             Assert.Contains("<td field=\"print_remark\">fragile</td>", output);
+            Assert.Contains("SERVER sales_trade_update_print_remark [{\"trade_id\":101,\"print_remark\":\"fragile\"}]", output);
         }
 
         [Fact]
