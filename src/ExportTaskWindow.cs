@@ -36,7 +36,7 @@ namespace RaldeRix.Control
             switch (status)
             {
                 case 0://更新进度
-                    taskList.Refresh();
+                    taskList.Xcall("refresh");
                     taskList.ForEach(o =>
                     {
                         // After a reload the progress bar value is copied from the progress field
@@ -61,7 +61,7 @@ namespace RaldeRix.Control
                     else
                     {
                         // A task not yet in the list is fetched by reloading.
-                        taskList.Refresh();
+                        taskList.Xcall("refresh");
                     }
                     break;
                 case 2://结束

@@ -309,6 +309,7 @@ namespace RaldeRix.Control
         /// Districts are fetched on first expansion only, and the "loaded" flag stops a duplicate
         /// append. Only level-2 (city) nodes have districts.
         /// </summary>
+        [SelectChanged("#area_tree")]
         private void OnDisplayDistrict(Element e)
         {
             Element curOption = Q("#area_tree option:current");

@@ -51,6 +51,8 @@ namespace Host
                             source.Args = ps;
                         if (e.LocalName == "menu")
                             BindMenu(e, source.Command, source.Args);
+                        else if (e.LocalName == "select" && e.HasAttribute("src"))
+                            BindSelect(e, new object[] { source.Command }.Concat(source.Args).ToArray());
                         else
                             Bind(e, source);
                         return null;
@@ -125,6 +127,20 @@ namespace Host
             catch (DbException ex)
             {
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
+            }
+        }
+
+        /// <summary>
+        /// A list, select or menu whose view names its server command in src (a command name; its
+        /// arguments as a JSON array in args) loads when its view opens, and again on refresh.
+        /// </summary>
+        public static void LoadSources(IntPtr root)
+        {
+            foreach (var e in Dom.Get(root).QuerySelectorAll("table[src],select[src],menu[src]").Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.GetAttribute("src"), "^[a-z][a-z0-9_]*$")).ToList())
+            {
+                var args = e.GetAttribute("args") == null ? new object[0] : ((List<object>)CommonUtil.JSON.Decode(e.GetAttribute("args"))).ToArray();
+                sources[e] = new Source { Command = e.GetAttribute("src"), Args = args };
+                Xcall(Dom.Handle(e), "refresh", null);
             }
         }
 

@@ -66,7 +66,7 @@ namespace Host
             RaldeRix.Model.DB.SetConnection((IntPtr)Server.Remote);
             RaldeRix.Model.LDB.SetConnection((IntPtr)Server.Local);
             RaldeRix.Control.HikvisionVideo.Log = Shell.Print;
-            Server.OpenLocal(Environment.GetEnvironmentVariable("WMS_LOCAL_DB") ?? Path.Combine(root, "local.db"), Path.Combine(root, "db", "local.sql"));
+            Server.OpenLocal(Environment.GetEnvironmentVariable("WMS_LOCAL_DB") ?? Path.Combine(root, "local.db"), Path.Combine(root, "db", "local.sql"), Path.Combine(root, "db", "area.sql"));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,6 +1,6 @@
 // Part of the stand-in host: the WMS server is not rebuilt. Every DB call is printed as a SERVER
 // line and answered from what a `reply` command gave for that command (once), else with nothing.
-// LDB calls go to a real SQLite file made from db/local.sql.
+// LDB calls go to a real SQLite file made from db/local.sql and the area codes of db/area.sql.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,11 +35,12 @@ namespace Host
             replies[command].Enqueue(JToken.Parse(json));
         }
 
-        public static void OpenLocal(string file, string schemaFile)
+        public static void OpenLocal(string file, params string[] sqlFiles)
         {
             local = new SqliteConnection("Data Source=" + file);
             local.Open();
-            Execute(File.ReadAllText(schemaFile), new object[0]);
+            foreach (var sqlFile in sqlFiles)
+                Execute(File.ReadAllText(sqlFile), new object[0]);
         }
 
         /// <summary>

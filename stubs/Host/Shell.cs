@@ -98,6 +98,7 @@ namespace Host
             win.Root = Dom.Load(view);
             Printing.FillPrinters(win.Root);
             Printing.LoadFrames(win.Root);
+            Behaviors.LoadSources(win.Root);
             // The tabs behavior: in each .strip the [panel] tab marked selected, else the first, is current.
             Dom.FindAll(win.Root, ".strip", strip =>
             {

@@ -1,0 +1,84 @@
+using System.Linq;
+using Xunit;
+using static Wms.Tests.HostFixture;
+
+namespace Wms.Tests
+{
+    /// <summary>
+    /// Lists that their views load from the server (src) when they open and on refresh, and the
+    /// area trees filled from the shipped division codes.
+    /// </summary>
+    [Collection("host")]
+    public class ListsTests
+    {
+        [Fact]
+        public void WarehousePolicyListsTheWarehousesLoadsTheAreasAndSavesTheTickedCity()
+        {
+            var output = Fresh("reply sys_warehouse_query [{`rec_id`:5,`warehouse_no`:`W1`,`name`:`杭州仓`},{`rec_id`:6,`warehouse_no`:`W2`,`name`:`北京仓`}]",
+                "open WarehousePolicyWindow", "show #warehouse_coverage_list",
+                "select \"#area_tree option[value='3301']\"", "show \"#area_tree option[value='3301']\"",
+                "check \"#area_tree option[value='3302']\" on", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("<tr rec_id=\"5\" state=\"current checked\"><td field=\"warehouse_no\">W1</td>", Screen(output, "<table id=\"warehouse_coverage_list\""));
+            Assert.Contains("<option value=\"330102\" level=\"3\" state=\"checked\">上城区</option>", Screen(output, "<option value=\"3301\""));
+            Assert.Equal(new[] { "SERVER sys_warehouse_query [\"\"]", "SERVER cfg_warehouse_area_log_query [5]", "SERVER cfg_warehouse_area_get_level2 [5]" },
+                HostFixture.Server(output).Take(3));
+            Assert.Contains("SERVER cfg_warehouse_area_insert [5,33,3302,0]", output);
+            Assert.Equal(new[] { "保存成功！" }, AlertMessages(output));
+        }
+
+        [Fact]
+        public void ExportTasksAreListedAndTheCheckedOnesStopped()
+        {
+            var output = Fresh("reply sys_export_task_query [{`rec_id`:1,`created`:`2020-01-02 03:04:05`,`status`:`导出中`},{`rec_id`:2,`created`:`2020-01-02 03:04:06`,`status`:`导出中`}]",
+                "open ExportTaskWindow", "select #task_list > tr[rec_id=2]",
+                "reply sys_export_task_query [{`rec_id`:1,`created`:`2020-01-02 03:04:05`,`status`:`导出中`},{`rec_id`:2,`created`:`2020-01-02 03:04:06`,`status`:`已停止`}]",
+                "click #btn_stop", "show #task_list", "close");
+            Clean(output);
+            Assert.Equal(new[] { "SERVER sys_export_task_query []", "SERVER sys_export_task_stop [\"2\"]", "SERVER sys_export_task_query []" }, HostFixture.Server(output));
+            Assert.Contains("<td field=\"status\">已停止</td>", Screen(output, "<table id=\"task_list\""));
+        }
+
+        [Fact]
+        public void EmployeeCheckStepListsTheEmployeesAndSavesTheTickedLevels()
+        {
+            var output = Fresh("reply hr_employee_query [{`rec_id`:7,`user_no`:`E7`,`fullname`:`张三`},{`rec_id`:8,`user_no`:`E8`,`fullname`:`李四`}]",
+                "open EmployeeCheckStepWindow {`warehouse_id`:1,`owner_id`:2,`check_step`:3,`name`:`入库`}",
+                "select #employee_list > tr[rec_id=8]", "check \"[name=check_level][value='2']\" on", "click #btn_save", "close");
+            Clean(output);
+            Assert.Equal(new[] { "SERVER hr_employee_query [\"\",0]", "SERVER sys_import_tmp [\"[[8,4,0]]\"]", "SERVER hr_employee_check_step_save [1,2]" },
+                HostFixture.Server(output));
+            Assert.Equal(new[] { "保存成功" }, AlertMessages(output));
+        }
+
+        [Fact]
+        public void GoodsOwnersAreListedAndReloadedAfterANewOneIsSaved()
+        {
+            var output = Fresh("reply sys_goods_owner_query [{`rec_id`:3,`owner_no`:`O3`,`owner_name`:`货主3`}]",
+                "open GoodsOwnerWindow", "click #btn_add", "set [field=owner_no] O4", "set [field=owner_name] 货主4",
+                "reply sys_goods_owner_query [{`rec_id`:3,`owner_no`:`O3`,`owner_name`:`货主3`},{`rec_id`:4,`owner_no`:`O4`,`owner_name`:`货主4`}]",
+                "click #btn_save", "show #goods_owner_list", "close");
+            Clean(output);
+            Assert.Equal(new[] { "SERVER sys_goods_owner_query [\"\"]", "SERVER sys_goods_owner_insert [{\"owner_no\":\"O4\",\"owner_name\":\"货主4\",\"contact\":\"\",\"telno\":\"\",\"address\":\"\"}]",
+                "SERVER sys_goods_owner_query [\"\"]" }, HostFixture.Server(output));
+            var list = Screen(output, "<table id=\"goods_owner_list\"");
+            Assert.Contains("<tr rec_id=\"3\">", list);
+            Assert.Contains("<td field=\"owner_name\">货主4</td>", list);
+        }
+
+        [Fact]
+        public void LogisticsMatchSetsAFeeForAProvinceAndForACity()
+        {
+            var fee = new[] { "reply cfg_logistics_list [{`logistics_id`:4,`logistics_name`:`顺丰`}]", "click #btn_add_fee",
+                "select \"[field=logistics_id] option[value='4']\"", "set [field=first_weight] 1", "set [field=first_price] 10",
+                "set [field=weight_step1] 0", "set [field=unit_step1] 1", "set [field=price_step1] 2", "click #btn_save" };
+            var output = Fresh(new[] { "open LogisticsMatchWindow", "select \"#region_tree option[value='33']\"" }.Concat(fee)
+                .Concat(new[] { "select \"#region_tree option[value='3301']\"" }).Concat(fee).Concat(new[] { "close" }).ToArray());
+            Clean(output);
+            var inserts = HostFixture.Server(output).Where(l => l.StartsWith("SERVER cfg_logistics_fee_insert")).ToArray();
+            Assert.Equal(2, inserts.Length);
+            Assert.Contains("\"path\":\"0#,33,#4\",\"target_id\":0,\"level\":1", inserts[0]);
+            Assert.Contains("\"path\":\"0#,33,3301,#4\",\"target_id\":0,\"level\":2", inserts[1]);
+        }
+    }
+}
