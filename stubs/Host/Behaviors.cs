@@ -19,6 +19,7 @@ namespace Host
         }
 
         static readonly Dictionary<IElement, Source> sources = new Dictionary<IElement, Source>();
+        static readonly HashSet<IElement> viewItems = new HashSet<IElement>();
         const uint Selected = (uint)(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT);
 
         public static object Xcall(IntPtr h, string method, object[] ps)
@@ -51,7 +52,7 @@ namespace Host
                             source.Args = ps;
                         if (e.LocalName == "menu")
                             BindMenu(e, source.Command, source.Args);
-                        else if (e.LocalName == "select" && e.HasAttribute("src"))
+                        else if (e.LocalName != "table" && e.HasAttribute("src"))
                             BindSelect(e, new object[] { source.Command }.Concat(source.Args).ToArray());
                         else
                             Bind(e, source);
@@ -132,14 +133,16 @@ namespace Host
 
         /// <summary>
         /// A list, select or menu whose view names its server command in src (a command name; its
-        /// arguments as a JSON array in args) loads when its view opens, and again on refresh.
+        /// arguments as a JSON array in args) loads when its view opens, and again on refresh,
+        /// after the options or items that the view gives it (no flag, all...).
         /// </summary>
         public static void LoadSources(IntPtr root)
         {
-            foreach (var e in Dom.Get(root).QuerySelectorAll("table[src],select[src],menu[src]").Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.GetAttribute("src"), "^[a-z][a-z0-9_]*$")).ToList())
+            foreach (var e in Dom.Get(root).QuerySelectorAll("table[src],select[src],menu[src],widget[type=select-dropdown][src]").Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.GetAttribute("src"), "^[a-z][a-z0-9_]*$")).ToList())
             {
                 var args = e.GetAttribute("args") == null ? new object[0] : ((List<object>)CommonUtil.JSON.Decode(e.GetAttribute("args"))).ToArray();
                 sources[e] = new Source { Command = e.GetAttribute("src"), Args = args };
+                viewItems.UnionWith(e.QuerySelectorAll("option,li"));
                 Xcall(Dom.Handle(e), "refresh", null);
             }
         }
@@ -265,7 +268,7 @@ namespace Host
         static void BindMenu(IElement e, string command, object[] args)
         {
             sources[e] = new Source { Command = command, Args = args };
-            foreach (var li in e.Children.Where(c => c.LocalName == "li").ToList())
+            foreach (var li in e.Children.Where(c => c.LocalName == "li" && !viewItems.Contains(c)).ToList())
                 li.Remove();
             foreach (var row in Server.Rows(Server.Remote, null, command, args))
             {
@@ -291,7 +294,7 @@ namespace Host
             if (command == null)
                 return;
             var holder = e.QuerySelector("popup") ?? e;
-            foreach (var option in holder.Children.Where(c => c.LocalName == "option").ToList())
+            foreach (var option in holder.Children.Where(c => c.LocalName == "option" && !viewItems.Contains(c)).ToList())
                 option.Remove();
             foreach (var row in Server.Rows(Server.Remote, null, command, ps.Skip(1).ToArray()))
             {

@@ -79,7 +79,9 @@ namespace Wms.Tests
                 "click #btn_new\nset \"#flag_list>tr:last-child [field=flag_name]\" New\n" +
                 "click #btn_save\nclose");
             Assert.Contains("<td field=\"flag_name\" state=\"readonly\">Urgent</td>", HostFixture.Screen(output, "<table id=\"flag_list\""));
-            Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [2,true]", "SERVER cfg_flags_get_by_class [2,false]" },
+            // The flag select and menu load on open and again after the dialog (the menu with its refresh's -2).
+            Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [2,false]",
+                "SERVER cfg_flags_get_by_class [2,true]", "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [-2]" },
                 output.Where(l => l.StartsWith("SERVER cfg_flags_get_by_class")));
             Assert.Contains("SERVER cfg_flags_update [{\"flag_name\":\"Ours\",\"bg_color\":\"#00ff00\",\"font_color\":\"#000000\",\"flag_id\":2}]", output);
             Assert.Contains("SERVER cfg_flags_insert [{\"flag_name\":\"New\",\"bg_color\":\"#ffffff\",\"font_color\":\"#000000\",\"flag_class\":2}]", output);
@@ -323,7 +325,7 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.EndsWith(": 选择货品无效，请重新选择!"));
             Assert.Equal(2, output.Count(l => l.EndsWith(": 请选择货品")));
             Assert.DoesNotContain(output, l => l.StartsWith("OPEN GoodsEditWindow") || l.StartsWith("CONFIRM"));
-            Assert.Equal(new[] { "goods_goods_query", "goods_goods_query" }, output.Where(l => l.StartsWith("SERVER") && !l.Contains("sys_setting_get")).Select(l => l.Split(' ')[1]));
+            Assert.Equal(new[] { "cfg_flags_get_by_class", "cfg_flags_get_by_class", "goods_goods_query", "goods_goods_query" }, output.Where(l => l.StartsWith("SERVER") && !l.Contains("sys_setting_get")).Select(l => l.Split(' ')[1]));
         }
 
         [Fact]

@@ -67,6 +67,21 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void AFlagListShowsTheRepliedFlagsAndReloadsThemAfterTheFlagManager()
+        {
+            var output = Fresh("reply cfg_flags_get_by_class [{`flag_id`:3,`flag_name`:`红旗`}]", "reply cfg_flags_get_by_class [{`flag_id`:3,`flag_name`:`红旗`}]",
+                "open StockInQueryWindow", "show #stockin_flag", "show #mnu_chg_flag",
+                "reply cfg_flags_get_by_class []", "reply cfg_flags_get_by_class [{`flag_id`:3,`flag_name`:`红旗`},{`flag_id`:4,`flag_name`:`蓝旗`}]",
+                "click #btn_flag", "close", "show #stockin_flag", "close");
+            Clean(output);
+            var selects = output.Where(l => l.StartsWith("<select id=\"stockin_flag\"")).ToArray();
+            Assert.EndsWith("><option value=\"0\">无</option><option value=\"3\">红旗</option></select>", selects[0]);
+            Assert.Contains("<li value=\"3\"><span field=\"flag_id\">3</span><span field=\"flag_name\">红旗</span></li>", Screen(output, "<menu id=\"mnu_chg_flag\""));
+            Assert.EndsWith("><option value=\"0\">无</option><option value=\"3\">红旗</option><option value=\"4\">蓝旗</option></select>", selects[1]);
+            Assert.Equal(4, HostFixture.Server(output).Count(l => l == "SERVER cfg_flags_get_by_class [11,false]"));
+        }
+
+        [Fact]
         public void LogisticsMatchSetsAFeeForAProvinceAndForACity()
         {
             var fee = new[] { "reply cfg_logistics_list [{`logistics_id`:4,`logistics_name`:`顺丰`}]", "click #btn_add_fee",

@@ -234,7 +234,7 @@ namespace Wms.Tests
             var output = Lines("reply consume_stock_out_query [{`rec_id`:21,`consume_out_no`:`CO21`,`consume_out_id`:21}]", "open ConsumeStockOutManangeWindow",
                 "select \"#stockout_order_list > tr[rec_id='21']\"", "click #btn_check", "no", "click #btn_stockout_complete", "click #btn_stockout_complete", "close");
             Clean(output, "NO VIEW");
-            Assert.Equal(new[] { "SERVER consume_stock_out_query [\"\"]", "SERVER consume_stock_out_detail_get_by_consumeoutid [21]",
+            Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [0,false]", "SERVER cfg_flags_get_by_class [0,false]", "SERVER consume_stock_out_query [\"\"]", "SERVER consume_stock_out_detail_get_by_consumeoutid [21]",
                 "SERVER consume_stock_out_check [\"21\"]", "SERVER consume_stock_out_cur_select []",
                 "SERVER consume_stock_out_complete [\"21\"]", "SERVER consume_stock_out_cur_select []" }, HostFixture.Server(output));
             Assert.Equal(new[] { "CONFIRM 确定审核耗材出库单吗? -> yes", "CONFIRM 确认完成耗材出库单吗? -> no", "CONFIRM 确认完成耗材出库单吗? -> yes" },
@@ -250,7 +250,7 @@ namespace Wms.Tests
         {
             var output = Lines("open ConsumeStockOutWindow", "set #stock_out_type " + type, input, "click #btn_save", "close");
             Assert.Equal(new[] { "ALERT 仓储管理系统: " + alert }, output.Where(l => l.StartsWith("ALERT")));
-            Assert.Empty(HostFixture.Server(output));
+            Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [0,false]" }, HostFixture.Server(output));
         }
 
         [Fact]
@@ -265,8 +265,9 @@ namespace Wms.Tests
                 "reply consume_stock_in_detail_get_by_consumeinid [{`rec_id`:41,`consume_no`:`C7`,`num`:5}]",
                 "dblclick \"#stockin_order_list > tr[rec_id='11'] td\"", "show #consume_count", "show #btn_add_consume", "close", "close");
             Clean(output, "NO VIEW");
-            Assert.Equal(new[] { "SERVER consume_stock_in_query [\"\"]", "SERVER consume_stock_in_detail_get_by_consumeinid [11]",
-                "SERVER consume_stock_in_check [\"11\"]", "SERVER consume_stock_in_cur_select []",
+            Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [16,false]", "SERVER cfg_flags_get_by_class [16,false]",
+                "SERVER consume_stock_in_query [\"\"]", "SERVER consume_stock_in_detail_get_by_consumeinid [11]",
+                "SERVER consume_stock_in_check [\"11\"]", "SERVER consume_stock_in_cur_select []", "SERVER cfg_flags_get_by_class [16,false]",
                 "SERVER consume_stock_in_get_by_id [11]", "SERVER consume_stock_in_detail_get_by_consumeinid [11]" }, HostFixture.Server(output));
             Assert.Contains("TITLE 耗材入库单审核错误列表", output);
             Assert.Contains("<span id=\"consume_count\">5.0000</span>", output);

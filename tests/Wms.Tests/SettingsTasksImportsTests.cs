@@ -44,7 +44,7 @@ namespace Wms.Tests
         {
             var output = Lines(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" +
                 "select \"#bottom_tabs .strip > [panel=task_image]\"\nshow #image_area\n" +
-                Props + "click #btn_new\nset #edt_title 少件\nset \"[field=class_id]\" 1\nset \"[field=object_type]\" 1\n" +
+                Props + "reply information_type_list [{`class_id`:1,`class_name`:`售后`}]\nclick #btn_new\nset #edt_title 少件\nset \"[field=class_id]\" 1\nset \"[field=object_type]\" 1\n" +
                 "reply purchase_provider_query [{`rec_id`:4,`provider_no`:`P4`,`provider_name`:`Acme`}]\n" +
                 "click #btn_object_name\ndblclick \"#provider_list>tr[rec_id=4] td\"\n" +
                 "click #btn_add_detail\nset \"#detail_list>tr:last-child [field=body]\" 联系供应商\nclick #btn_save\nshow #edt_title\nclose\nclose");
@@ -226,7 +226,7 @@ namespace Wms.Tests
             var output = Lines(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\n" + Props +
                 "reply oa_task_get_info {`title`:`破损`,`class_id`:1,`order_id`:70,`order_type`:1,`image`:`http://img/a.jpg`,`prop1`:``,`prop2`:``,`prop3`:``}\n" +
                 "reply sales_trade_get {`trade_no`:`T70`,`shop_name`:`店`,`src_tids`:`X1`,`total_amount`:`12.5`,`warehouse_id`:1,`owner_id`:1,`goods_count`:`3`,`goods_type_count`:2}\n" +
-                "click #btn_modify\nset #edt_title 破损2\nclick #btn_save\nclose");
+                "reply information_type_list [{`class_id`:1,`class_name`:`售后`}]\nclick #btn_modify\nset #edt_title 破损2\nclick #btn_save\nclose");
             Assert.Contains("TITLE 修改事务", output);
             Assert.Contains("SERVER sales_trade_get [70]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER oa_task_edit [11,\"05-title:0003-破损2;") && l.Contains(";10-order_type:0001-1;08-order_no:0003-T70;") &&
@@ -237,7 +237,8 @@ namespace Wms.Tests
         [Fact]
         public void TasksChangeTheirFlagAndClassAndAreFilteredByPastedNumbers()
         {
-            var output = Lines(Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\nyes\n" + Tasks + "set #task_flag 1\n" +
+            var output = Lines("reply cfg_flags_get_by_class [{`flag_id`:1,`flag_name`:`红`}]\nreply information_type_list [{`class_id`:2,`class_name`:`投诉`}]\n" +
+                Tasks + "open TaskManagementWindow\nselect #task_list>tr[rec_id=11]\nyes\n" + Tasks + "set #task_flag 1\n" +
                 "select #task_list>tr[rec_id=12]\nyes\nmenu \"#mnu_chg_class li[value='2']\"\n" +
                 "click #btn_search_by_trade_nos\nset #src_tids T1\nclick #btn_save\nclose");
             Assert.Equal(new[] { "SERVER sys_import_tmp [\"[11]\"]", "SERVER oa_task_change_flag [1]" },
@@ -251,7 +252,7 @@ namespace Wms.Tests
         public void SnCodesChangeFlagAndAreFrozenWithAReasonAndUnfrozen()
         {
             const string sn = "reply stock_goods_sn_query [{`rec_id`:8,`sn`:`SN8`,`status`:20,`warehouse_id`:1,`spec_id`:3,`owner_id`:1}]\n";
-            var output = Lines(sn + "open SNManageWindow\nselect #stock_goods_sn_list>tr[rec_id=8]\n" +
+            var output = Lines("reply cfg_flags_get_by_class []\nreply cfg_flags_get_by_class [{`flag_id`:1,`flag_name`:`红`}]\n" + sn + "open SNManageWindow\nselect #stock_goods_sn_list>tr[rec_id=8]\n" +
                 "select \"#bottom_tabs .strip > [panel=goods_position_stock]\"\n" +
                 "yes\nmenu \"#mnu_chg_flag li[value='1']\"\n" +
                 "reply cfg_oper_reason_get_by_class [{`id`:3,`title`:`质检`}]\nmenu #mnu_freeze\nselect \"#sel_item option[value='3']\"\nclick #btn_save\n" +
@@ -344,7 +345,7 @@ namespace Wms.Tests
         [Fact]
         public void TaskFormNeedsATitleAClassAndAnOrderForItsType()
         {
-            var output = Lines(Props + "open NewTaskWindow {}\nclick #btn_save\nset #edt_title 少件\nclick #btn_save\n" +
+            var output = Lines(Props + "reply information_type_list [{`class_id`:1,`class_name`:`售后`}]\nopen NewTaskWindow {}\nclick #btn_save\nset #edt_title 少件\nclick #btn_save\n" +
                 "set \"[field=class_id]\" 1\nset \"[field=order_type]\" 2\nclick #btn_save\n" +
                 "set \"[field=order_type]\" 0\nclick #btn_order_no\nclick #btn_object_name\nclose");
             Assert.Contains("ALERT 仓储管理系统: 事务标题不能为空", output);
