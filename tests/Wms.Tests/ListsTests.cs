@@ -82,6 +82,15 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void APerformanceViewListsItsEmployeesWhenItOpens()
+        {
+            var output = Fresh("reply hr_employee_list [{`employee_id`:5,`fullname`:`Li`}]", "open StaPerfromPackWindow", "show [qp=employee_id]", "close");
+            Clean(output);
+            Assert.Equal("SERVER hr_employee_list []", HostFixture.Server(output)[0]);
+            Assert.Contains("<option value=\"5\">Li</option>", Screen(output, "<select qp=\"employee_id\""));
+        }
+
+        [Fact]
         public void LogisticsMatchSetsAFeeForAProvinceAndForACity()
         {
             var fee = new[] { "reply cfg_logistics_list [{`logistics_id`:4,`logistics_name`:`顺丰`}]", "click #btn_add_fee",

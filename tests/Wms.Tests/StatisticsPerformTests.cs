@@ -54,7 +54,7 @@ namespace Wms.Tests
         {
             var output = Run("reply sta_performance_" + kind + "_nodate_query " + Employee, "open " + window, "show #perform_list",
                 "set #date_flag 1", "click #btn_search", "click #is_show_deleted_employee", "click #is_show_deleted_employee", "click #btn_export", "close");
-            Assert.Equal(new[] { "SERVER sta_performance_" + kind + "_nodate_query [\"\"]", "SERVER sta_performance_" + kind + "_date_query [\"\"]",
+            Assert.Equal(new[] { "SERVER " + current + " []", "SERVER sta_performance_" + kind + "_nodate_query [\"\"]", "SERVER sta_performance_" + kind + "_date_query [\"\"]",
                 "SERVER " + withDeleted + " []", "SERVER " + current + " []" }, HostFixture.Server(output));
             Assert.Contains("<td field=\"employee_name\">Li</td>", output.Single(l => l.StartsWith("<table")));
             Assert.Contains("HOST Htmlayout.Window::ExportListView", output);
@@ -86,7 +86,7 @@ namespace Wms.Tests
             Assert.Equal(new[] { "SERVER sta_performance_live_query [\"" + range + "\"]",
                 "SERVER stockout_order_query_by_perform [\"" + range + "\"]", "SERVER stockout_order_unsales_query_by_perform [\"" + range + "\"]",
                 "SERVER stockin_order_query_by_perform [\"" + range + ";13-operator_type:0002-11\"]",
-                "SERVER stockout_split_pack_order_query_by_perform [\"" + range + "\"]", "SERVER stock_adjust_query_by_perform [\"" + range + "\"]" }, HostFixture.Server(output));
+                "SERVER stockout_split_pack_order_query_by_perform [\"" + range + "\"]", "SERVER stock_adjust_query_by_perform [\"" + range + "\"]" }, HostFixture.Server(output).Where(l => l != "SERVER hr_employee_list []"));
             Assert.Equal(new[] { "TITLE 员工操作的销售出库单数据", "TITLE 员工操作的非销售出库单数据", "TITLE 员工操作的入库单数据", "TITLE 员工操作的装箱单数据" },
                 output.Where(l => l.StartsWith("TITLE")).ToArray());
         }
@@ -96,7 +96,7 @@ namespace Wms.Tests
         {
             var output = Run("reply sta_performance_picking_nodate_query " + Employee, "open StaPerfromPickingWindow", "select \"#perform_list > tr\"",
                 "menu #mnu_operator_stockout_order", "close", "close");
-            Assert.Equal("SERVER sta_performance_picking_nodate_query [\"10-order_type:0001-1;08-sta_type:0001-0\"]", HostFixture.Server(output)[0]);
+            Assert.Equal("SERVER sta_performance_picking_nodate_query [\"10-order_type:0001-1;08-sta_type:0001-0\"]", HostFixture.Server(output)[1]);
             Assert.Contains("TITLE 员工操作的销售出库单数据", output);
             Assert.Contains("SERVER stockout_order_query_by_perform [\"07-ct_from:0019-" + Today + " 00:00:00;05-ct_to:0019-" + Today + " 23:59:59\"]", output);
         }
@@ -109,7 +109,7 @@ namespace Wms.Tests
             var shown = output.Where(l => l.StartsWith("<select")).ToArray();
             Assert.Contains("<option value=\"1\" style=\"display: none\">", shown[0]);
             Assert.Contains("<option value=\"1\" style=\"display: block\">", shown[1]);
-            Assert.Equal(new[] { "sta_performance_picking_nodate_query", "sta_performance_pda_picking_nodate_query",
+            Assert.Equal(new[] { "hr_employee_list", "sta_performance_picking_nodate_query", "sta_performance_pda_picking_nodate_query",
                 "sta_performance_pda_picking_date_query", "sta_performance_picking_date_query" }, HostFixture.Server(output).Select(l => l.Split(' ')[1]).ToArray());
         }
 
@@ -119,7 +119,7 @@ namespace Wms.Tests
             var output = Run("open StaPerfromExamineGoodsWindow", "set #sel_order_type 1", "click #btn_search", "set #date_flag 1", "click #btn_search",
                 "set #sel_order_type 0", "click #btn_search", "close");
             Assert.Equal(new[] { "sta_performance_examinegoods_nodate_query", "sta_performance_examinegoods_nodate_sales_query",
-                "sta_performance_examinegoods_date_sales_query", "sta_performance_examinegoods_date_query" }, HostFixture.Server(output).Select(l => l.Split(' ')[1]).ToArray());
+                "sta_performance_examinegoods_date_sales_query", "sta_performance_examinegoods_date_query" }, HostFixture.Server(output).Skip(1).Select(l => l.Split(' ')[1]).ToArray());
         }
 
         [Fact]
@@ -128,7 +128,7 @@ namespace Wms.Tests
             var output = Run("open StaPerfromStockInWindow", "set [qp=src_order_type] 2", "click #btn_search", "set #date_flag 1", "click #btn_search",
                 "select \"[qp=src_order_type] > option[value='']\"", "click #btn_search", "close");
             Assert.Equal(new[] { "SERVER sta_performance_stockin_nodate_query2 [\"\"]", "SERVER sta_performance_stockin_nodate_query [\"14-src_order_type:0001-2\"]",
-                "SERVER sta_performance_stockin_date_query [\"14-src_order_type:0001-2\"]", "SERVER sta_performance_stockin_date_query2 [\"\"]" }, HostFixture.Server(output));
+                "SERVER sta_performance_stockin_date_query [\"14-src_order_type:0001-2\"]", "SERVER sta_performance_stockin_date_query2 [\"\"]" }, HostFixture.Server(output).Where(l => l != "SERVER hr_employee_list []"));
         }
 
         [Theory]
@@ -150,7 +150,7 @@ namespace Wms.Tests
                 "set #ct_from 2026-11-01 00:00:00", "click #btn_search", "close",
                 "open StaPerfromOperatorOrderWindow {\"ct_from\":\"2026-12-01 00:00:00\"}", "click #btn_search", "close");
             Assert.Equal(new[] { "SERVER stockin_order_query_by_perform [\"11-employee_id:0001-5;07-ct_from:0019-2026-12-01 00:00:00;05-ct_to:0019-2026-12-02 00:00:00;13-operator_type:0002-11\"]",
-                "SERVER stockin_order_query_by_perform [\"11-employee_id:0001-5;07-ct_from:0019-2026-11-01 00:00:00;05-ct_to:0019-2026-12-02 00:00:00;13-operator_type:0002-11\"]" }, HostFixture.Server(output));
+                "SERVER stockin_order_query_by_perform [\"11-employee_id:0001-5;07-ct_from:0019-2026-11-01 00:00:00;05-ct_to:0019-2026-12-02 00:00:00;13-operator_type:0002-11\"]" }, HostFixture.Server(output).Where(l => l != "SERVER hr_employee_list []"));
         }
     }
 }
