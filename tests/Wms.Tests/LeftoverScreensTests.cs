@@ -84,7 +84,8 @@ namespace Wms.Tests
         {
             const string Shops = "reply sys_shop_query [{`rec_id`:4,`shop_no`:`S4`,`shop_name`:`Old`}]";
             var output = Run(Shops, "open ShopWindow",
-                "click #btn_add", "set `[field=shop_no]` S9", "set `[field=shop_name]` New", Shops, "click #btn_save",
+                "reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`},{`owner_id`:2,`owner_name`:`O2`}]",
+                "click #btn_add", "set `[field=owner_id]` 1", "set `[field=shop_no]` S9", "set `[field=shop_name]` New", Shops, "click #btn_save",
                 "select `#shop_list > tr[rec_id=4]`",
                 "reply sys_shop_get {`rec_id`:4,`owner_id`:2,`shop_no`:`S4`,`shop_name`:`Old`}",
                 "reply sales_trade_for_shop {`num`:3}",
@@ -96,7 +97,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER sys_shop_insert [{\"owner_id\":1,\"shop_no\":\"S9\",\"shop_name\":\"New\",\"contact\":\"\",\"telno\":\"\",\"address\":\"\"}]", output);
             // A shop with trades keeps its name too.
             Assert.Contains(output, l => l.Contains("<input field=\"shop_name\" required=\"\" state=\"disabled\" value=\"Old\">"));
-            Assert.Contains(output, l => l.Contains("<select field=\"owner_id\" state=\"disabled\" value=\"2\">"));
+            Assert.Contains(output, l => l.Contains("<select field=\"owner_id\" src=\"sys_goods_owner_list\" state=\"disabled\" value=\"2\">"));
             Assert.Equal(new[] { "ALERT 旺店通WMS: 店铺编号不能重复" }, Alerts(output));
             Assert.Equal(2, output.Count(l => l == "SERVER sys_shop_update [{\"shop_id\":4},{\"owner_id\":2,\"shop_no\":\"S4\",\"shop_name\":\"Old\",\"contact\":\"Ann\",\"telno\":\"\",\"address\":\"\"}]"));
             Assert.Equal(2, output.Count(l => l == "CLOSE ShopSettingWindow 1"));

@@ -346,14 +346,15 @@ namespace Wms.Tests
         [Fact]
         public void VideoSettingPicksAFolderSavesAndPreviewsACamera()
         {
-            var output = Lines("open VideoSettingWindow {}",
+            const string Servers = "reply sys_video_server_query [{`rec_id`:3,`name`:`NVR1`}]";
+            var output = Lines(Servers, "open VideoSettingWindow {}",
                 "file /tmp/videos",
                 "click #btn_video_path_zalnoza",
                 "show #video_tmp_path_zalnoza",
                 "set #server_id 3",
                 "reply sys_video_server_get_simple {`host`:`nvr1.lan`,`user`:`u`,`password`:`p`,`port`:21}",
                 "click #btn_save",
-                "reply sys_setting_get {`value`:`1`}",
+                "reply sys_setting_get {`value`:`1`}", Servers, Servers,
                 "open VideoSettingWindow {}",
                 "set #hik_server_id 3",
                 "click #btn_preview",

@@ -59,7 +59,7 @@ namespace Wms.Tests
         public void EmployeeRightsSaveTheOwnerTabAndChangeAPassword()
         {
             var output = Lines(
-                "reply hr_employee_query [{`rec_id`:5,`user_no`:`E5`,`fullname`:`Amy`}]\n" +
+                "reply hr_employee_query [{`rec_id`:5,`user_no`:`E5`,`fullname`:`Amy`}]\nreply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`},{`owner_id`:2,`owner_name`:`O2`}]\n" +
                 "open EmployeeRightWindow\n" +
                 "reply sys_login_account_by_userid [{`rec_id`:9,`account`:`amy`}]\n" +
                 "select #employee_list>tr[rec_id=5]\n" +
@@ -79,7 +79,7 @@ namespace Wms.Tests
         [Fact]
         public void RightGroupsAddAGroupSaveItsOwnersAndDeleteOne()
         {
-            var output = Lines("open RightGroupWindow\nclick #btn_add_group\n" +
+            var output = Lines("reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`},{`owner_id`:2,`owner_name`:`O2`}]\nopen RightGroupWindow\nclick #btn_add_group\n" +
                 "set \"#group_root > option[edit] input\" 打包组\n" +
                 "reply cfg_right_group_insert {`group_id`:3}\n" +
                 "key \"#group_root > option[edit]\" Enter\n" +
@@ -100,8 +100,9 @@ namespace Wms.Tests
         {
             const string accounts = "reply sys_login_account_all [{`rec_id`:1,`account`:`admin`},{`rec_id`:7,`account`:`amy`}]\n";
             var output = Lines(accounts + "open LoginAccountWindow\n" +
+                "reply hr_employee_list [{`employee_id`:1,`fullname`:`Boss Wang`}]\nclick #btn_new_account\n" +
                 "reply hr_employee_get {`employee_id`:1,`employee_no`:`E1`,`shortname`:`boss`,`fullname`:`Boss Wang`,`has_password`:0}\n" +
-                "click #btn_new_account\nshow #select_account\n" +
+                "select \"#select_user option[value='1']\"\nshow #select_account\n" +
                 "select \"#select_account option:nth-child(2)\"\nset #pwd abc12345\nset #pwd_confim abc12345\n" + accounts +
                 "click #btn_save\n" +
                 "select #account_detail>tr[rec_id=1]\nclick #btn_modify_account\n" +

@@ -42,7 +42,7 @@ namespace Wms.Tests
         [Fact]
         public void CustomSettingsAreAddedForAnOwnerOrAWarehouse()
         {
-            var output = Lines("reply sys_setting_get {`value`:`0`}\nopen AddCustomSettingWindow\n" +
+            var output = Lines("reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`}]\nreply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]\nreply sys_setting_get {`value`:`0`}\nopen AddCustomSettingWindow\n" +
                 "set #owner_id 1\nset #warehouse_id 0\nclick #btn_save");
             Assert.Contains("SERVER sys_setting_get [\"virtual_owner_manage\"]", output);
             Assert.Contains("SERVER sys_setting_user_defined_insert [1,0]", output);
@@ -166,9 +166,9 @@ namespace Wms.Tests
         {
             const string list = "reply purchase_provider_query [{`rec_id`:4,`provider_no`:`P4`,`provider_name`:`Acme`}]\n";
             const string acme = "reply purchase_provider_get {`provider_id`:4,`owner_id`:1,`provider_no`:`P4`,`provider_name`:`Acme`,`create_method`:1}\n";
-            var output = Lines(list + "open ProviderWindow\nclick #btn_add\n" +
+            var output = Lines(list + "open ProviderWindow\nreply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`}]\nclick #btn_add\nset \"#provider_info [field=owner_id]\" 1\n" +
                 "set \"#provider_info [field=provider_no]\" P9\nset \"#provider_info [field=provider_name]\" Zeta\n" + list + "click #btn_save\n" +
-                "select #provider_list>tr[rec_id=4]\n" + acme + acme + "click #btn_modified\nset \"#provider_info [field=contact]\" Li\n" + list + "click #btn_save\n" +
+                "select #provider_list>tr[rec_id=4]\nreply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`}]\n" + acme + acme + "click #btn_modified\nset \"#provider_info [field=contact]\" Li\n" + list + "click #btn_save\n" +
                 "select #provider_list>tr[rec_id=4]\nclick #btn_disabled\nclose");
             Assert.Contains("SERVER purchase_provider_insert [{\"owner_id\":1,\"provider_no\":\"P9\",\"provider_name\":\"Zeta\",\"contact\":\"\",\"telno\":\"\",\"address\":\"\"}]", output);
             Assert.Contains("SERVER purchase_provider_update [{\"provider_id\":4},{\"owner_id\":1,\"provider_no\":\"P4\",\"provider_name\":\"Acme\",\"contact\":\"Li\",\"telno\":\"\",\"address\":\"\"}]", output);
@@ -219,7 +219,7 @@ namespace Wms.Tests
         public void CustomSettingsRefuseAllOwnersWithAllWarehousesOrUnderVirtualOwners()
         {
             var output = Lines("reply sys_setting_get {`value`:`0`}\nopen AddCustomSettingWindow\nset #owner_id 0\nset #warehouse_id 0\nclick #btn_save\nclose\n" +
-                "reply sys_setting_get {`value`:`1`}\nopen AddCustomSettingWindow\nset #owner_id 0\nset #warehouse_id 1\nclick #btn_save\n" +
+                "reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`}]\nreply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]\nreply sys_setting_get {`value`:`1`}\nopen AddCustomSettingWindow\nset #owner_id 0\nset #warehouse_id 1\nclick #btn_save\n" +
                 "set #owner_id 1\nreply sys_setting_user_defined_insert {`error`:101,`message`:`Duplicate entry for key 'UK_sys_setting_user_defined_owner_and_warehouse'`}\nclick #btn_save\nclose");
             Assert.Contains("ALERT 仓储管理系统: 系统中已存在全局配置，不能独立添加全部货主、全部仓库的功能配置！", output);
             Assert.Contains("ALERT 仓储管理系统: 开启虚拟货主管理时，不允许添加货主为全部的系统自定义配置。", output);

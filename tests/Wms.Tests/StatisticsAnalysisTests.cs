@@ -268,8 +268,8 @@ namespace Wms.Tests
             Assert.Single(output, l => l == "OPEN OtherFeeEditWindow");
             Assert.Contains("SERVER other_fee_info_get [5]", output);
             var screen = Screen(output, "<div id=\"other_fee_info\"");
-            Assert.Contains("<select id=\"warehouse_id\" field=\"warehouse_id\" state=\"disabled\" value=\"1\">", screen);
-            Assert.Contains("<select id=\"owner_id\" field=\"owner_id\" state=\"disabled\" value=\"2\">", screen);
+            Assert.Contains("<select id=\"warehouse_id\" field=\"warehouse_id\" src=\"sys_warehouse_list\" state=\"disabled\" value=\"1\">", screen);
+            Assert.Contains("<select id=\"owner_id\" field=\"owner_id\" src=\"sys_goods_owner_list\" state=\"disabled\" value=\"2\">", screen);
             Assert.Contains("<button id=\"btn_select_order\" state=\"disabled\">", screen);
         }
 
@@ -309,7 +309,7 @@ namespace Wms.Tests
             Assert.Contains("CONFIRM 更改仓库之后，需要重新选择关联单据，是否继续？ -> no", output);
             Assert.Contains("CONFIRM 更改货主之后，需要重新选择关联单据，是否继续？ -> yes", output);
             var screens = new[] { Screen(output, "<div id=\"other_fee_info\""), Screen(output, "<div id=\"other_fee_info\"", 1) };
-            Assert.Contains("<select id=\"warehouse_id\" field=\"warehouse_id\" value=\"1\">", screens[0]);
+            Assert.Contains("<select id=\"warehouse_id\" field=\"warehouse_id\" src=\"sys_warehouse_list\" value=\"1\">", screens[0]);
             Assert.Contains("id=\"edt_order\" field=\"order_no\" readonly=\"\" value=\"RK001\"", screens[0]);
             Assert.Contains("id=\"edt_order\" field=\"order_no\" readonly=\"\" value=\"\"", screens[1]);
             Assert.Contains("id=\"tmp_order_id\" field=\"order_id\" value=\"0\"", screens[1]);
