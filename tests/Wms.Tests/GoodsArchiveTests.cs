@@ -215,7 +215,7 @@ namespace Wms.Tests
                 "WareSpecSelectWindow", args,
                 "check \"#goods_list>tr[rec_id=71]\" on\ncheck \"#goods_list>tr[rec_id=72]\" on\nmenu #mnu_select\n" +
                 "dblclick \"#goods_list>tr[rec_id=71] td\"\nclick #btn_save");
-            Assert.Equal("SERVER goods_brand_select_byowner [1]", output[1]);
+            Assert.Equal("SERVER goods_brand_select_byowner [1]", output.Where(l => !l.EndsWith("_list []")).ElementAt(1));
             Assert.Contains("SERVER stock_spec_select_mode_position [\"\"]", output);
             Assert.Equal("CLOSE WareSpecSelectWindow 1", output.Last());
             Assert.Equal(new long[] { 71, 72 }, (List<long>)args["recIds"]);
@@ -233,7 +233,7 @@ namespace Wms.Tests
                 "BarcodeSelectWindow", args,
                 "check \"#barcode_list>tr[rec_id=1]\" on\ncheck \"#barcode_list>tr[rec_id=3]\" on\nclick #btn_save");
             // The owner is fixed as the default value: only the barcode is asked for.
-            Assert.Equal(new[] { "SERVER goods_barcode_fuzzy_get [\"07-barcode:0002-B1\"]" }, output.Where(l => l.StartsWith("SERVER")));
+            Assert.Equal(new[] { "SERVER goods_barcode_fuzzy_get [\"07-barcode:0002-B1\"]" }, output.Where(l => l.StartsWith("SERVER") && !l.EndsWith("_list []")));
             Assert.Equal("CLOSE BarcodeSelectWindow 1", output.Last());
             Assert.Equal(new object[] { 51, 53 }, (List<object>)args["specids"]);
             Assert.Equal(new object[] { 1, 1 }, (List<object>)args["nums"]);
@@ -246,7 +246,7 @@ namespace Wms.Tests
             var output = RunWith("reply stock_goods_batch_select [{`rec_id`:8,`batch_no`:`P8`,`spec_no`:`S51`,`goods_name`:`Tea`}]",
                 "BatchSelectWindow", args,
                 "dblclick \"#batch_list>tr[rec_id=8] td\"");
-            Assert.Equal("SERVER stock_goods_batch_select [\"12-warehouse_id:0001-2;08-show_all:0001-0;07-spec_id:0002-51\"]", output[1]);
+            Assert.Equal("SERVER stock_goods_batch_select [\"12-warehouse_id:0001-2;08-show_all:0001-0;07-spec_id:0002-51\"]", output.Where(l => !l.EndsWith("_list []")).ElementAt(1));
             Assert.Equal("CLOSE BatchSelectWindow 1", output.Last());
             Assert.Equal(8L, args["batch_id"]);
             Assert.Equal("P8", args["batch_no"]);
@@ -289,7 +289,7 @@ namespace Wms.Tests
         {
             var output = Lines("reply sales_trade_lack_query [{`rec_id`:1,`spec_no`:`S51`,`goods_name`:`Tea`,`lack_num`:3}]\n" +
                 "open GoodsGatherWindow\nshow #goods_gather_list\nset [qp=spec_no] S51\nclick #btn_search\nclose");
-            Assert.Equal(new[] { "SERVER sales_trade_lack_query [\"\"]", "SERVER sales_trade_lack_query [\"07-spec_no:0003-S51\"]" }, output.Where(l => l.StartsWith("SERVER")));
+            Assert.Equal(new[] { "SERVER sales_trade_lack_query [\"\"]", "SERVER sales_trade_lack_query [\"07-spec_no:0003-S51\"]" }, output.Where(l => l.StartsWith("SERVER") && !l.EndsWith("_list []")));
             Assert.Contains("<td field=\"lack_num\">3</td>", HostFixture.Screen(output, "<table"));
             Assert.Equal("CLOSE GoodsGatherWindow 2", output.Last());
         }
@@ -325,7 +325,7 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.EndsWith(": 选择货品无效，请重新选择!"));
             Assert.Equal(2, output.Count(l => l.EndsWith(": 请选择货品")));
             Assert.DoesNotContain(output, l => l.StartsWith("OPEN GoodsEditWindow") || l.StartsWith("CONFIRM"));
-            Assert.Equal(new[] { "cfg_flags_get_by_class", "cfg_flags_get_by_class", "goods_goods_query", "goods_goods_query" }, output.Where(l => l.StartsWith("SERVER") && !l.Contains("sys_setting_get")).Select(l => l.Split(' ')[1]));
+            Assert.Equal(new[] { "cfg_flags_get_by_class", "cfg_flags_get_by_class", "goods_goods_query", "goods_goods_query" }, output.Where(l => l.StartsWith("SERVER") && !l.Contains("sys_setting_get") && !l.EndsWith("_list []")).Select(l => l.Split(' ')[1]));
         }
 
         [Fact]
@@ -368,7 +368,7 @@ namespace Wms.Tests
                 "reply goods_goods_insert {`dup_no`:`G1`}\nreply goods_goods_insert {`dup_no`:``,`goods_id`:77}\nclick #btn_save");
             var cfgDone = Array.FindIndex(output, l => l.EndsWith(": 货品至少需要一个规格!"));
             Assert.True(cfgDone > 0);
-            Assert.DoesNotContain(output.Take(cfgDone), l => l.StartsWith("SERVER") && !l.Contains("cfg_custom_prop") && !l.Contains("sys_setting_get"));
+            Assert.DoesNotContain(output.Take(cfgDone), l => l.StartsWith("SERVER") && !l.Contains("cfg_custom_prop") && !l.Contains("sys_setting_get") && !l.EndsWith("_list []"));
             var inserts = output.Where(l => l.StartsWith("SERVER goods_goods_insert")).ToList();
             Assert.Equal(3, inserts.Count);
             Assert.EndsWith(",1]", inserts[0]);

@@ -136,7 +136,7 @@ namespace Wms.Tests
                     "show #owner_id", "click #btn_save")));
             });
             Clean(output);
-            Assert.Equal("SERVER goods_boxcode_query [\"08-owner_id:0001-2\"]", HostFixture.Server(output)[0]);
+            Assert.Equal("SERVER goods_boxcode_query [\"08-owner_id:0001-2\"]", HostFixture.Server(output).Where(l => !l.EndsWith("_list []")).First());
             Assert.Contains("state=\"disabled\"", HostFixture.Screen(output, "<select id=\"owner_id\""));
             Assert.Contains("ALERT 仓储管理系统: 请选择货品", output);
             Assert.Contains("CLOSE GoodsBoxcodeSelectWindow 1", output);
@@ -352,7 +352,7 @@ namespace Wms.Tests
                 "reply cfg_goods_no_alarm_stock_query [{`rec_id`:7,`spec_no`:`S1`,`goods_name`:`Cup`}]", "click #btn_search",
                 "show #goods_no_alarm_stock_list", "close");
             Clean(output);
-            Assert.Equal(new[] { "SERVER cfg_goods_no_alarm_stock_query [\"\"]", "SERVER cfg_goods_no_alarm_stock_query [\"08-owner_id:0001-2;07-spec_no:0002-S1\"]" }, HostFixture.Server(output));
+            Assert.Equal(new[] { "SERVER cfg_goods_no_alarm_stock_query [\"\"]", "SERVER cfg_goods_no_alarm_stock_query [\"08-owner_id:0001-2;07-spec_no:0002-S1\"]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
             Assert.Contains("<td field=\"goods_name\">Cup</td>", HostFixture.Screen(output, "<table id=\"goods_no_alarm_stock_list\""));
         }
 

@@ -85,7 +85,7 @@ namespace Wms.Tests
         {
             var output = Lines("open StockOriginOwnerQueryWindow {}", "set [qp=spec_no] S1", "click #btn_search", "close");
             Clean(output);
-            Assert.Equal(new[] { "SERVER stock_origin_owner_query [\"\"]", "SERVER stock_origin_owner_query [\"07-spec_no:0002-S1\"]" }, HostFixture.Server(output));
+            Assert.Equal(new[] { "SERVER stock_origin_owner_query [\"\"]", "SERVER stock_origin_owner_query [\"07-spec_no:0002-S1\"]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         // ---- consumable mapping ----

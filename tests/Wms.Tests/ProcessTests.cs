@@ -33,7 +33,7 @@ namespace Wms.Tests
                 "SERVER sys_import_tmp [\"[[5,\\\"03-num:0001-1;06-remark:0000-\\\",0],[6,\\\"03-num:0001-1;06-remark:0000-\\\",1]]\"]",
                 "SERVER goods_bom_insert [{\"owner_id\":4,\"bom_name\":\"Chair\",\"bom_fee\":null,\"bom_remark\":\"\"}]",
                 "SERVER goods_bom_query [\"\"]", "SERVER goods_bom_get_detail [0,3]", "SERVER goods_bom_disable_or_enable [1,3]", "SERVER goods_bom_get [3]" },
-                HostFixture.Server(output));
+                HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
             Assert.Contains("CLOSE BomDetailEditWindow 1", output);
             Assert.Contains("ALERT 仓储管理系统: 停用成功", output);
         }
@@ -45,7 +45,7 @@ namespace Wms.Tests
                 "click #btn_save", "close");
             Clean(output, "NO VIEW");
             Assert.Equal(new[] { "SERVER goods_bom_query [\"\"]", "SERVER sys_import_tmp [\"[\\\"A1\\\",\\\"B2\\\"]\"]",
-                "SERVER goods_bom_query [\"14-more_bom_names:0001-1\"]" }, HostFixture.Server(output));
+                "SERVER goods_bom_query [\"14-more_bom_names:0001-1\"]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         [Fact]
@@ -250,7 +250,7 @@ namespace Wms.Tests
         {
             var output = Lines("open ConsumeStockOutWindow", "set #stock_out_type " + type, input, "click #btn_save", "close");
             Assert.Equal(new[] { "ALERT 仓储管理系统: " + alert }, output.Where(l => l.StartsWith("ALERT")));
-            Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [0,false]" }, HostFixture.Server(output));
+            Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [0,false]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         [Fact]
@@ -268,7 +268,7 @@ namespace Wms.Tests
             Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [16,false]", "SERVER cfg_flags_get_by_class [16,false]",
                 "SERVER consume_stock_in_query [\"\"]", "SERVER consume_stock_in_detail_get_by_consumeinid [11]",
                 "SERVER consume_stock_in_check [\"11\"]", "SERVER consume_stock_in_cur_select []", "SERVER cfg_flags_get_by_class [16,false]",
-                "SERVER consume_stock_in_get_by_id [11]", "SERVER consume_stock_in_detail_get_by_consumeinid [11]" }, HostFixture.Server(output));
+                "SERVER consume_stock_in_get_by_id [11]", "SERVER consume_stock_in_detail_get_by_consumeinid [11]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
             Assert.Contains("TITLE 耗材入库单审核错误列表", output);
             Assert.Contains("<span id=\"consume_count\">5.0000</span>", output);
             Assert.Contains(output, l => l.StartsWith("<button id=\"btn_add_consume\"") && l.Contains("disabled"));

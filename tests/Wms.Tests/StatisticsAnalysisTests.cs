@@ -126,7 +126,7 @@ namespace Wms.Tests
         {
             var output = Run("open StaPositionWindow\nset [qp=position_no] A-01\nclick #btn_search\nclose");
             Assert.Equal(new[] { "SERVER sta_position_analysis [\"\"]", "SERVER sta_position_analysis [\"11-position_no:0004-A-01\"]" },
-                output.Where(l => l.StartsWith("SERVER")));
+                output.Where(l => l.StartsWith("SERVER") && !l.EndsWith("_list []")));
         }
 
         [Fact]

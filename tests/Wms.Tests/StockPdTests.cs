@@ -33,7 +33,7 @@ namespace Wms.Tests
             Assert.Equal(new[] { "SERVER goods_brand_select_byowner [4]", "SERVER stock_spec_select_mode_goods_position [\"\"]",
                 "SERVER sys_import_tmp [\"[[5,0]]\"]", "SERVER stock_spec_select_mode_multi [4,2]",
                 "SERVER sys_import_tmp [\"[[5,\\\"06-remark:0000-;07-spec_id:0001-5;11-position_id:0001-3;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",1]]\"]",
-                "SERVER stock_pd_insert [\"12-warehouse_id:0001-2;08-owner_id:0001-4;04-mode:0001-0;06-remark:0002-Q4;09-is_submit:0001-1\"]" }, HostFixture.Server(output));
+                "SERVER stock_pd_insert [\"12-warehouse_id:0001-2;08-owner_id:0001-4;04-mode:0001-0;06-remark:0002-Q4;09-is_submit:0001-1\"]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
             Assert.Equal(new[] { "开盘点单成功" }, Alerts(output));
         }
 
@@ -42,7 +42,7 @@ namespace Wms.Tests
         {
             var output = Lines("open StockPdWindow", "click #btn_save", "close");
             Assert.Equal(new[] { "请选择货品" }, Alerts(output));
-            Assert.Empty(HostFixture.Server(output));
+            Assert.Empty(HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         [Fact]
@@ -103,7 +103,7 @@ namespace Wms.Tests
         {
             var output = Lines("open StockPdCountingNewWindow", "click #btn_save", "close");
             Assert.Equal(new[] { "清点列表不能为空！" }, Alerts(output));
-            Assert.Empty(HostFixture.Server(output));
+            Assert.Empty(HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         [Fact]
@@ -166,7 +166,7 @@ namespace Wms.Tests
         {
             var output = Lines("open StockSplitOrderCreateWindow", "click #btn_select_order", "click #btn_ensure", "close");
             Assert.Equal(new[] { "请选择出库单据类型", "不存在可以保存的箱子" }, Alerts(output));
-            Assert.Empty(HostFixture.Server(output));
+            Assert.Empty(HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         [Fact]

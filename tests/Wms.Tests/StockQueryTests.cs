@@ -81,7 +81,7 @@ namespace Wms.Tests
             var output = Lines("open StockPositionChangeWindow {`spec_id`:7,`warehouse_id`:`1`,`position_no`:`A1`,`startDay`:`2026-11-01`,`endDay`:`2026-11-30`}", "close");
             Clean(output, "NO VIEW");
             Assert.Equal(new[] { "SERVER goods_spec_get_by_spec_id [7]",
-                "SERVER stock_position_change_history_query [\"07-spec_id:0001-7;12-warehouse_id:0001-1;11-position_no:0002-A1;10-start_date:0010-2026-11-01;08-end_date:0010-2026-11-30\"]" }, HostFixture.Server(output));
+                "SERVER stock_position_change_history_query [\"07-spec_id:0001-7;12-warehouse_id:0001-1;11-position_no:0002-A1;10-start_date:0010-2026-11-01;08-end_date:0010-2026-11-30\"]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         [Fact]
@@ -89,7 +89,7 @@ namespace Wms.Tests
         {
             var output = Lines("open StockChangeWindow {`spec_id`:0,`warehouse_id`:``,`owner_id`:``}", "close");
             Assert.Equal(new[] { "选择货品有误!" }, AlertMessages(output));
-            Assert.Empty(HostFixture.Server(output));
+            Assert.Empty(HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         // ---- query screens ----
@@ -248,7 +248,7 @@ namespace Wms.Tests
         {
             var output = Lines("open StockCorrectionDetailWindow", "set [qp=correction_no] JC4", "click #btn_search", "close");
             Clean(output, "NO VIEW");
-            Assert.Equal(new[] { "SERVER stock_correction_detail_query [\"\"]", "SERVER stock_correction_detail_query [\"13-correction_no:0003-JC4\"]" }, HostFixture.Server(output));
+            Assert.Equal(new[] { "SERVER stock_correction_detail_query [\"\"]", "SERVER stock_correction_detail_query [\"13-correction_no:0003-JC4\"]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         [Fact]

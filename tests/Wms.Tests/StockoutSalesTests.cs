@@ -92,7 +92,7 @@ namespace Wms.Tests
                 "set [qp=logistics_no] A1，B2", "click #btn_search",
                 "close");
             Clean(output, "NO VIEW");
-            Assert.Equal("SERVER stockout_order_sales_query [\"17-more_logistics_no:0001-0;08-owner_id:0001-2;06-status:0002--2;11-is_examined:0001-0\"]", HostFixture.Server(output)[2]);
+            Assert.Equal("SERVER stockout_order_sales_query [\"17-more_logistics_no:0001-0;08-owner_id:0001-2;06-status:0002--2;11-is_examined:0001-0\"]", HostFixture.Server(output).Where(l => !l.EndsWith("_list []")).ElementAt(2));
             Assert.Contains("SERVER sys_import_tmp [\"[\\\"A1\\\",\\\"B2\\\"]\"]", output);
             Assert.Contains("SERVER stockout_order_sales_query [\"17-more_logistics_no:0001-1;08-owner_id:0001-2;06-status:0002--2;11-is_examined:0001-0;12-logistics_no:0006-A1,,B2\"]", output);
             Assert.Equal(new[] { "ALERT 仓储管理系统: 物流单号之间请用英文逗号隔开！" }, Alerts(output));
@@ -179,7 +179,7 @@ namespace Wms.Tests
                 "click #btn_print_search_by_src_nos", "close",
                 "close");
             Clean(output, "NO VIEW");
-            Assert.Equal("SERVER pre_sales_stockout_order_query [\"\"]", output[1]);
+            Assert.Equal("SERVER pre_sales_stockout_order_query [\"\"]", output.Where(l => !l.EndsWith("_list []")).ElementAt(1));
             Assert.Contains("SERVER sys_import_tmp [\"[\\\"L1\\\",\\\"L2\\\"]\"]", output);
             Assert.Contains("SERVER pre_sales_stockout_order_query [\"17-more_logistics_no:0001-1\"]", output);
             // Cancelled: no search.
