@@ -91,6 +91,18 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void ANewOtherFeeChoosesFromTheServersWarehousesOwnersAndClasses()
+        {
+            var output = Fresh("reply sys_warehouse_list [{`warehouse_id`:1,`name`:`北仓`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`甲`}]",
+                "reply other_fee_class_list_all [{`class_id`:3,`class_name`:`搬运费`}]", "open OtherFeeEditWindow {}",
+                "select \"#warehouse_id option[value='1']\"", "select \"#owner_id option[value='2']\"", "select \"#class_id option[value='3']\"",
+                "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains(output, l => l.StartsWith("SERVER other_fee_insert [{\"warehouse_id\":1,\"owner_id\":2,\"class_id\":3,"));
+            Assert.Equal(new[] { "新建成功" }, AlertMessages(output));
+        }
+
+        [Fact]
         public void LogisticsMatchSetsAFeeForAProvinceAndForACity()
         {
             var fee = new[] { "reply cfg_logistics_list [{`logistics_id`:4,`logistics_name`:`顺丰`}]", "click #btn_add_fee",
