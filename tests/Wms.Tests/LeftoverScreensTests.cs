@@ -143,7 +143,7 @@ namespace Wms.Tests
         public void SplitOrdersChangeCarrierGetWaybillsAndShip()
         {
             var output = Run("reply stockout_split_pack_order_query [{`rec_id`:21,`pack_id`:21,`pack_no`:`X21`,`stockout_id`:8,`logistics_id`:3,`owner_id`:1,`warehouse_id`:1,`src_order_type`:1,`logistics_no`:``}]",
-                "open StockSplitOrderWindow",
+                "reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`}]", "open StockSplitOrderWindow",
                 "select `#stockout_pack_list > tr[rec_id=21]`",
                 "reply stockout_split_pack_order_chg_logistics [{`pack_id`:21,`pack_no`:`X21`,`error`:`已发货`}]",
                 "menu `#mnu_set_logistics_id > li[value='3']`", "show #error_list", "close",

@@ -192,7 +192,7 @@ namespace Wms.Tests
         [Fact]
         public void FeeMaintenanceSubmitsANewBillAndListsCheckErrors()
         {
-            var output = Lines("open LogisticsPayMaintainWindow",
+            var output = Lines("reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`}]", "open LogisticsPayMaintainWindow",
                 "click #btn_new_order",
                 "click #btn_save",
                 "set [field=logistics_id] 3",
@@ -408,7 +408,7 @@ namespace Wms.Tests
         [Fact]
         public void RefundNumbersAreEnteredSavedWithErrorsAndUnpacked()
         {
-            var output = Lines("open RefundLogistiscsWindow {}",
+            var output = Lines("reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`}]", "open RefundLogistiscsWindow {}",
                 "click #btn_add",
                 "set #logistics_id 3",
                 "set #edt_logistics_no SF7",
@@ -572,7 +572,7 @@ namespace Wms.Tests
         [Fact]
         public void FeeBillsNeedTheirSourceOrderAndNumberAreUniqueAndOnlyEditingOnesChange()
         {
-            var output = Lines("reply stockout_logistics_fee_query [{`rec_id`:8,`logistics_no`:`SF100`,`status`:30}]",
+            var output = Lines("reply stockout_logistics_fee_query [{`rec_id`:8,`logistics_no`:`SF100`,`status`:30}]", "reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`}]",
                 "open LogisticsPayMaintainWindow",
                 "click #btn_modify",
                 "select #order_list > tr[rec_id=8]",

@@ -136,7 +136,7 @@ namespace Wms.Tests
         public void NotificationsAreSentEditedAndDeleted()
         {
             const string list = "reply aux_notification_all [{`rec_id`:3,`title`:`停电通知`}]\n";
-            var output = Lines(list + "open NotificationManageWindow\nclick #btn_new_message\n" +
+            var output = Lines(list + "open NotificationManageWindow\nreply hr_employee_list [{`employee_id`:1,`fullname`:`Admin`},{`employee_id`:2,`fullname`:`Amy`}]\nreply hr_employee_list [{`employee_id`:1,`fullname`:`Admin`},{`employee_id`:2,`fullname`:`Amy`}]\nclick #btn_new_message\n" +
                 "set \"#content [field=title]\" 盘点通知\ncheck \"[qp=receiver_id] option[value='2']\" on\n" + list + "click #btn_save\n" +
                 "select #notification_list>tr[rec_id=3]\nreply aux_notification_get {`title`:`停电通知`,`message`:`m`}\n" +
                 "click #btn_modify\nset \"#content [field=title]\" 停电通知2\n" + list + "click #btn_save\n" +

@@ -212,6 +212,7 @@ namespace Wms.Tests
         {
             var output = Lines("reply other_out_order_cur_select {`stockout_no`:`CK1`,`warehouse_id`:1,`owner_id`:1}\n" +
                 "reply stock_other_out_detail_get [{`rec_id`:21,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:5,`spec_id`:3},{`rec_id`:22,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:2,`spec_id`:4}]\n" +
+                "reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]\nreply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`}]\n" +
                 "open TransferAdjustWindow {`otherStockoutId`:9}\n" +
                 "set \"#other_out_detail_list>tr[rec_id=21] [field=in_num]\" 4\nclick #btn_save");
             // Only the row with a quantity goes in.

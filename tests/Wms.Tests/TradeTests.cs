@@ -248,7 +248,7 @@ namespace Wms.Tests
         [Fact]
         public void SplitRuleSavesItsThreeSettings()
         {
-            var output = Lines("open TradeSplitRuleWindow", "select \"#logistics_id option[value=3]\"", "set #cs_remark split", "click #btn_save", "close");
+            var output = Lines("reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`}]", "open TradeSplitRuleWindow", "select \"#logistics_id option[value=3]\"", "set #cs_remark split", "click #btn_save", "close");
             Clean(output, "NO VIEW");
             Assert.Contains("SERVER sys_setting_get [\"trade_split_rule_cs_remark\"]", output);
             Assert.Equal(new[] { "SERVER sys_setting_set [\"trade_split_rule_logistics_id\",\"3\",\"system\"]", "SERVER sys_setting_set [\"trade_split_rule_cs_remark\",\"split\",\"system\"]", "SERVER sys_setting_set [\"trade_split_rule_buyer_message\",\"\",\"system\"]" },
