@@ -289,7 +289,8 @@ namespace Wms.Tests
         [Fact]
         public void TrackingSearchesByShopQueriesSwitchesRepushesFlagsAndExports()
         {
-            var output = Lines("reply cfg_flags_get_by_class []", "reply cfg_flags_get_by_class [{`flag_id`:2,`flag_name`:`红`}]", "open SendLogisticsTrackWindow",
+            var output = Lines("reply cfg_flags_get_by_class []", "reply cfg_flags_get_by_class [{`flag_id`:2,`flag_name`:`红`}]",
+                "reply logsitics_platform_list [{`track_platform`:3,`name`:`快递100`}]", "open SendLogisticsTrackWindow",
                 "set [qp=shop_id] 5",
                 "reply logistics_track_query [{`rec_id`:31,`stockout_no`:`CK31`,`logistics_no`:`SF31`,`authorization_id`:2,`status`:1,`flag_id`:0},{`rec_id`:32,`stockout_no`:`CK32`,`logistics_no`:`SF32`,`authorization_id`:2,`status`:1,`flag_id`:0}]",
                 "click #btn_search",

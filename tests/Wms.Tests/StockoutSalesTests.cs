@@ -233,7 +233,7 @@ namespace Wms.Tests
         [Fact]
         public void WorkbenchIsRecommendedForTheScannedOrderAndItsPrintIsChecked()
         {
-            var output = Lines("open StockoutWorkbenchRecommendWindow",
+            var output = Lines("reply workbench_class_list_all [{`class_id`:1,`class_name`:`一组`}]", "open StockoutWorkbenchRecommendWindow",
                 "click #btn_confirm", "click #btn_print_logistics",
                 "set #order_no XS1", "set #group_id 1",
                 "reply stockout_workbench_recommend [{`workbench_no`:`W3`,`canceled_pick_seq`:`2`,`pick_no`:`FJ1`,`order_count`:2,`abnormal_count`:0}]",
