@@ -134,12 +134,12 @@ namespace Host
         /// <summary>
         /// A list, select or menu whose view names its server command in src (a command name; its
         /// arguments as a JSON array in args) loads when its view opens, and again on refresh,
-        /// after the options or items that the view gives it (no flag, all...). A single select
-        /// widget loads when the code calls its load.
+        /// after the options or items that the view gives it (no flag, all...). A select widget
+        /// with a caption loads when the code calls its load.
         /// </summary>
         public static void LoadSources(IntPtr root)
         {
-            foreach (var e in Dom.Get(root).QuerySelectorAll("table[src],select[src],menu[src],widget[type=select-dropdown][src],widget[multiple][src]").Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.GetAttribute("src"), "^[a-z][a-z0-9_]*$")).ToList())
+            foreach (var e in Dom.Get(root).QuerySelectorAll("table[src],select[src],menu[src],widget[src],div[src]").Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.GetAttribute("src"), "^[a-z][a-z0-9_]*$") && x.QuerySelector("caption") == null).ToList())
             {
                 var args = e.GetAttribute("args") == null ? new object[0] : ((List<object>)CommonUtil.JSON.Decode(e.GetAttribute("args"))).ToArray();
                 sources[e] = new Source { Command = e.GetAttribute("src"), Args = args };

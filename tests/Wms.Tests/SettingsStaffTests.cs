@@ -79,7 +79,8 @@ namespace Wms.Tests
         [Fact]
         public void RightGroupsAddAGroupSaveItsOwnersAndDeleteOne()
         {
-            var output = Lines("reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`},{`owner_id`:2,`owner_name`:`O2`}]\nopen RightGroupWindow\nclick #btn_add_group\n" +
+            var output = Lines("reply cfg_right_group_all [{`group_id`:1,`group_name`:`仓管组`},{`group_id`:2,`group_name`:`拣货组`}]\n" +
+                "reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`},{`owner_id`:2,`owner_name`:`O2`}]\nopen RightGroupWindow\nclick #btn_add_group\n" +
                 "set \"#group_root > option[edit] input\" 打包组\n" +
                 "reply cfg_right_group_insert {`group_id`:3}\n" +
                 "key \"#group_root > option[edit]\" Enter\n" +
