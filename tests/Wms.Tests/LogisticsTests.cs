@@ -362,7 +362,7 @@ namespace Wms.Tests
         [Fact]
         public void HistoryTrackingAlwaysAsksForPastShipments()
         {
-            var output = Lines("open HisSendLogisticsTrackWindow",
+            var output = Lines("reply sys_shop_list [{`shop_id`:5,`shop_name`:`Shop5`}]", "open HisSendLogisticsTrackWindow",
                 "reply his_logistics_track_query [{`rec_id`:9,`logistics_no`:`SF9`}]",
                 "click #btn_search",
                 "reply logistics_track_detail_get [{`track_time`:`t`,`track_info`:`i`}]",
@@ -447,13 +447,13 @@ namespace Wms.Tests
                 "click #btn_logistics_delete",
                 "show #logistics_no_list",
                 "click #btn_save",
-                "open TopAddressQueryWindow {}",
+                "reply sys_shop_list [{`shop_id`:5,`shop_name`:`Shop5`}]", "open TopAddressQueryWindow {}",
                 "click #btn_search",
                 "set [field=shop_id] 5",
                 "reply sys_ext_cmd [{`logistics_name`:`SF`,`province`:`Zhejiang`,`city`:`Hangzhou`,`district`:`Xihu`,`address`:`Road 1`}]",
                 "click #btn_search",
                 "dblclick `#logistics_list > tr:not(.header)`",
-                "open ConsignCarManageEditWindow {}",
+                "reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "open ConsignCarManageEditWindow {}",
                 "set #warehouse_id 1",
                 "set #order_no T1",
                 "reply sales_trade_scan_logistics [{`stockout_id`:70,`trade_no`:`T1`,`stockout_no`:`CK70`,`logistics_no`:`SF70`,`id_card`:``,`stockout_status`:55,`warehouse_id`:1}]",

@@ -79,7 +79,8 @@ namespace Wms.Tests
         public void CompositionPolicyPicksAPackageSavesAndListsDisableErrors()
         {
             var output = Lines("open PolicyByOrderCompositionWindow",
-                "click #btn_add",
+                "reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]",
+                "click #btn_add", "set #warehouse_list 1", "set #owner_list 2",
                 "click #btn_save",
                 "set [field=policy_name] Pair",
                 "reply goods_spec_select [{`rec_id`:41,`spec_no`:`BOX`,`goods_name`:`Box`}]",
@@ -105,7 +106,8 @@ namespace Wms.Tests
         public void OwnerPackageFeesAddAPackagePriceDisableAndExport()
         {
             var output = Lines("open PackageOwnerPolicyWindow {}",
-                "click #btn_add_policy",
+                "reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]",
+                "click #btn_add_policy", "set #warehouse_id 1", "set #owner_id 2",
                 "reply goods_spec_select [{`rec_id`:41,`spec_no`:`BOX`,`goods_name`:`Box`}]",
                 "click #btn_add",
                 "dblclick #goods_list > tr[rec_id=41]",
@@ -236,7 +238,8 @@ namespace Wms.Tests
         public void PrePackagedPoliciesAreAddedDisabledAndExported()
         {
             var output = Lines("open PrePackagedPolicyWindow",
-                "click #btn_add_policy",
+                "reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]",
+                "click #btn_add_policy", "set [field=warehouse_id] 1", "set [field=owner_id] 2",
                 "set [field=policy_name] Gift",
                 "set [field=weight] 1.5",
                 "reply cfg_pre_packaged_policy_insert {`code`:0}",

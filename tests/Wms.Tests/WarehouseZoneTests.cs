@@ -45,7 +45,7 @@ namespace Wms.Tests
         {
             var output = Lines(Warehouses, "open WarehouseManageWindow", "click #btn_add",
                 "set \"#warehouse_info [field=warehouse_no]\" W4", "set \"#warehouse_info [field=name]\" West",
-                "click #btn_top_address_query", "set [field=shop_id] 5",
+                "reply sys_shop_list [{`shop_id`:5,`shop_name`:`Shop5`}]", "click #btn_top_address_query", "set [field=shop_id] 5",
                 "reply sys_ext_cmd [{`province`:`浙江`,`city`:`杭州`,`district`:`西湖`,`address`:`文三路`}]",
                 "click #btn_search", "dblclick \"#logistics_list > tr:nth-child(2)\"",
                 "reply sys_warehouse_query []", "click #btn_save", "close");
