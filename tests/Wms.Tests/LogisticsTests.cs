@@ -192,7 +192,7 @@ namespace Wms.Tests
         [Fact]
         public void FeeMaintenanceSubmitsANewBillAndListsCheckErrors()
         {
-            var output = Lines("open LogisticsPayMaintainWindow",
+            var output = Lines("reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`}]", "open LogisticsPayMaintainWindow",
                 "click #btn_new_order",
                 "click #btn_save",
                 "set [field=logistics_id] 3",
@@ -289,7 +289,8 @@ namespace Wms.Tests
         [Fact]
         public void TrackingSearchesByShopQueriesSwitchesRepushesFlagsAndExports()
         {
-            var output = Lines("open SendLogisticsTrackWindow",
+            var output = Lines("reply cfg_flags_get_by_class []", "reply cfg_flags_get_by_class [{`flag_id`:2,`flag_name`:`红`}]",
+                "reply logsitics_platform_list [{`track_platform`:3,`name`:`快递100`}]", "open SendLogisticsTrackWindow",
                 "set [qp=shop_id] 5",
                 "reply logistics_track_query [{`rec_id`:31,`stockout_no`:`CK31`,`logistics_no`:`SF31`,`authorization_id`:2,`status`:1,`flag_id`:0},{`rec_id`:32,`stockout_no`:`CK32`,`logistics_no`:`SF32`,`authorization_id`:2,`status`:1,`flag_id`:0}]",
                 "click #btn_search",
@@ -361,7 +362,7 @@ namespace Wms.Tests
         [Fact]
         public void HistoryTrackingAlwaysAsksForPastShipments()
         {
-            var output = Lines("open HisSendLogisticsTrackWindow",
+            var output = Lines("reply sys_shop_list [{`shop_id`:5,`shop_name`:`Shop5`}]", "open HisSendLogisticsTrackWindow",
                 "reply his_logistics_track_query [{`rec_id`:9,`logistics_no`:`SF9`}]",
                 "click #btn_search",
                 "reply logistics_track_detail_get [{`track_time`:`t`,`track_info`:`i`}]",
@@ -408,7 +409,7 @@ namespace Wms.Tests
         [Fact]
         public void RefundNumbersAreEnteredSavedWithErrorsAndUnpacked()
         {
-            var output = Lines("open RefundLogistiscsWindow {}",
+            var output = Lines("reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`}]", "open RefundLogistiscsWindow {}",
                 "click #btn_add",
                 "set #logistics_id 3",
                 "set #edt_logistics_no SF7",
@@ -446,13 +447,13 @@ namespace Wms.Tests
                 "click #btn_logistics_delete",
                 "show #logistics_no_list",
                 "click #btn_save",
-                "open TopAddressQueryWindow {}",
+                "reply sys_shop_list [{`shop_id`:5,`shop_name`:`Shop5`}]", "open TopAddressQueryWindow {}",
                 "click #btn_search",
                 "set [field=shop_id] 5",
                 "reply sys_ext_cmd [{`logistics_name`:`SF`,`province`:`Zhejiang`,`city`:`Hangzhou`,`district`:`Xihu`,`address`:`Road 1`}]",
                 "click #btn_search",
                 "dblclick `#logistics_list > tr:not(.header)`",
-                "open ConsignCarManageEditWindow {}",
+                "reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "open ConsignCarManageEditWindow {}",
                 "set #warehouse_id 1",
                 "set #order_no T1",
                 "reply sales_trade_scan_logistics [{`stockout_id`:70,`trade_no`:`T1`,`stockout_no`:`CK70`,`logistics_no`:`SF70`,`id_card`:``,`stockout_status`:55,`warehouse_id`:1}]",
@@ -572,7 +573,7 @@ namespace Wms.Tests
         [Fact]
         public void FeeBillsNeedTheirSourceOrderAndNumberAreUniqueAndOnlyEditingOnesChange()
         {
-            var output = Lines("reply stockout_logistics_fee_query [{`rec_id`:8,`logistics_no`:`SF100`,`status`:30}]",
+            var output = Lines("reply stockout_logistics_fee_query [{`rec_id`:8,`logistics_no`:`SF100`,`status`:30}]", "reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`}]",
                 "open LogisticsPayMaintainWindow",
                 "click #btn_modify",
                 "select #order_list > tr[rec_id=8]",

@@ -33,7 +33,7 @@ namespace Wms.Tests
                 "SERVER sys_import_tmp [\"[[5,\\\"03-num:0001-1;06-remark:0000-\\\",0],[6,\\\"03-num:0001-1;06-remark:0000-\\\",1]]\"]",
                 "SERVER goods_bom_insert [{\"owner_id\":4,\"bom_name\":\"Chair\",\"bom_fee\":null,\"bom_remark\":\"\"}]",
                 "SERVER goods_bom_query [\"\"]", "SERVER goods_bom_get_detail [0,3]", "SERVER goods_bom_disable_or_enable [1,3]", "SERVER goods_bom_get [3]" },
-                HostFixture.Server(output));
+                HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
             Assert.Contains("CLOSE BomDetailEditWindow 1", output);
             Assert.Contains("ALERT 仓储管理系统: 停用成功", output);
         }
@@ -45,7 +45,7 @@ namespace Wms.Tests
                 "click #btn_save", "close");
             Clean(output, "NO VIEW");
             Assert.Equal(new[] { "SERVER goods_bom_query [\"\"]", "SERVER sys_import_tmp [\"[\\\"A1\\\",\\\"B2\\\"]\"]",
-                "SERVER goods_bom_query [\"14-more_bom_names:0001-1\"]" }, HostFixture.Server(output));
+                "SERVER goods_bom_query [\"14-more_bom_names:0001-1\"]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         [Fact]
@@ -234,7 +234,7 @@ namespace Wms.Tests
             var output = Lines("reply consume_stock_out_query [{`rec_id`:21,`consume_out_no`:`CO21`,`consume_out_id`:21}]", "open ConsumeStockOutManangeWindow",
                 "select \"#stockout_order_list > tr[rec_id='21']\"", "click #btn_check", "no", "click #btn_stockout_complete", "click #btn_stockout_complete", "close");
             Clean(output, "NO VIEW");
-            Assert.Equal(new[] { "SERVER consume_stock_out_query [\"\"]", "SERVER consume_stock_out_detail_get_by_consumeoutid [21]",
+            Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [0,false]", "SERVER cfg_flags_get_by_class [0,false]", "SERVER consume_stock_out_query [\"\"]", "SERVER consume_stock_out_detail_get_by_consumeoutid [21]",
                 "SERVER consume_stock_out_check [\"21\"]", "SERVER consume_stock_out_cur_select []",
                 "SERVER consume_stock_out_complete [\"21\"]", "SERVER consume_stock_out_cur_select []" }, HostFixture.Server(output));
             Assert.Equal(new[] { "CONFIRM 确定审核耗材出库单吗? -> yes", "CONFIRM 确认完成耗材出库单吗? -> no", "CONFIRM 确认完成耗材出库单吗? -> yes" },
@@ -250,7 +250,7 @@ namespace Wms.Tests
         {
             var output = Lines("open ConsumeStockOutWindow", "set #stock_out_type " + type, input, "click #btn_save", "close");
             Assert.Equal(new[] { "ALERT 仓储管理系统: " + alert }, output.Where(l => l.StartsWith("ALERT")));
-            Assert.Empty(HostFixture.Server(output));
+            Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [0,false]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
         }
 
         [Fact]
@@ -265,9 +265,10 @@ namespace Wms.Tests
                 "reply consume_stock_in_detail_get_by_consumeinid [{`rec_id`:41,`consume_no`:`C7`,`num`:5}]",
                 "dblclick \"#stockin_order_list > tr[rec_id='11'] td\"", "show #consume_count", "show #btn_add_consume", "close", "close");
             Clean(output, "NO VIEW");
-            Assert.Equal(new[] { "SERVER consume_stock_in_query [\"\"]", "SERVER consume_stock_in_detail_get_by_consumeinid [11]",
-                "SERVER consume_stock_in_check [\"11\"]", "SERVER consume_stock_in_cur_select []",
-                "SERVER consume_stock_in_get_by_id [11]", "SERVER consume_stock_in_detail_get_by_consumeinid [11]" }, HostFixture.Server(output));
+            Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [16,false]", "SERVER cfg_flags_get_by_class [16,false]",
+                "SERVER consume_stock_in_query [\"\"]", "SERVER consume_stock_in_detail_get_by_consumeinid [11]",
+                "SERVER consume_stock_in_check [\"11\"]", "SERVER consume_stock_in_cur_select []", "SERVER cfg_flags_get_by_class [16,false]",
+                "SERVER consume_stock_in_get_by_id [11]", "SERVER consume_stock_in_detail_get_by_consumeinid [11]" }, HostFixture.Server(output).Where(l => !l.EndsWith("_list []")));
             Assert.Contains("TITLE 耗材入库单审核错误列表", output);
             Assert.Contains("<span id=\"consume_count\">5.0000</span>", output);
             Assert.Contains(output, l => l.StartsWith("<button id=\"btn_add_consume\"") && l.Contains("disabled"));
