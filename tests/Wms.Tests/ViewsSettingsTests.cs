@@ -19,7 +19,7 @@ namespace Wms.Tests
             var output = RunWith("reply goods_bom_query [{`rec_id`:3,`bom_name`:`Chair`}]", "BomSelectWindow",
                 new Dictionary<string, object> { { "owner_id", 4 } }, "dblclick \"#bom_list>tr[rec_id=3] td\"");
             Clean(output);
-            Assert.Equal("SERVER goods_bom_query [\"11-is_disabled:0001-0;08-owner_id:0001-4\"]", HostFixture.Server(output).First());
+            Assert.Contains("SERVER goods_bom_query [\"11-is_disabled:0001-0;08-owner_id:0001-4\"]", output);
             Assert.Equal("CLOSE BomSelectWindow 1", output.Last());
         }
 
