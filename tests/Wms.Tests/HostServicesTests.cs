@@ -56,10 +56,8 @@ namespace Wms.Tests
         public void AnExportTaskPushedFinishedDownloadsItsFile()
         {
             var file = Path.Combine(Path.GetTempPath(), "wms-export-" + Guid.NewGuid().ToString("N") + ".csv");
-            Lines("open ExportTaskWindow {}", "reply sys_export_task_query [{`rec_id`:4,`created`:`2026-01-02 03:04:05`,`status`:1,`progress`:0}]");
-            // The task list as the view's source lists it.
-            Capture(() => Host.Behaviors.Xcall(Host.Dom.FindFirst(Host.Shell.Current.Root, "#task_list"), "bind", new object[] { "sys_export_task_query" }));
-            var output = Fresh("push 8 {`status`:2,`rec_id`:4,`status_name`:`完成`,`msg`:`ok`,`progress`:100,`url`:`/export/4.zip`}",
+            var output = Fresh("reply sys_export_task_query [{`rec_id`:4,`created`:`2026-01-02 03:04:05`,`status`:1,`progress`:0}]", "open ExportTaskWindow {}",
+                "push 8 {`status`:2,`rec_id`:4,`status_name`:`完成`,`msg`:`ok`,`progress`:100,`url`:`/export/4.zip`}",
                 "select #task_list>tr[rec_id=4]", "file " + file, "menu #download", "close");
             Assert.DoesNotContain(output, l => l.StartsWith("ALERT"));
             Assert.Contains(output, l => l.StartsWith("DOWNLOAD http://") && l.EndsWith("/export/4.zip " + Path.Combine(Path.GetTempPath(), "export_4.zip")));
