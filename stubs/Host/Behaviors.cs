@@ -184,8 +184,8 @@ namespace Host
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.Count > 0 && (id = row.First().Value) != null)
                     tr.SetAttribute("rec_id", Convert.ToString(id));
-                // The values that no column shows ride on the row as data-NAME (Element.GetData).
-                foreach (var key in row.Keys.Where(k => !names.Contains(k, StringComparer.OrdinalIgnoreCase) && k != "rec_id"))
+                // Every value of the row rides on it as data-NAME (Element.GetData), rec_id too.
+                foreach (var key in row.Keys)
                     tr.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
                 var edits = new List<KeyValuePair<IElement, object>>();
                 foreach (var name in names)
@@ -307,9 +307,9 @@ namespace Host
             object v;
             if (recIdKey != null && values.TryGetValue(recIdKey, out v))
                 e.SetAttribute("rec_id", Convert.ToString(v));
-            // A table row alone keeps, as a list row does, the values that no field shows as data-NAME.
+            // A table row alone keeps, as a list row does, every value as data-NAME.
             if (e.LocalName == "tr")
-                foreach (var key in row.Keys.Where(k => !k.Equals("rec_id", StringComparison.OrdinalIgnoreCase) && !e.QuerySelectorAll("[field]").Any(x => k.Equals(x.GetAttribute("field"), StringComparison.OrdinalIgnoreCase))))
+                foreach (var key in row.Keys)
                     e.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
             foreach (var x in new[] { e }.Concat(e.QuerySelectorAll("[field]")))
             {
@@ -321,7 +321,8 @@ namespace Host
 
         public static void Bind1(IntPtr h, string rowJson, string recIdKey)
         {
-            BindRow(Dom.Get(h), (IDictionary<string, object>)CommonUtil.JSON.Decode(rowJson), recIdKey);
+            // No key named: the row's rec_id is the element's, as Element.RecId reads it after Bind(row).
+            BindRow(Dom.Get(h), (IDictionary<string, object>)CommonUtil.JSON.Decode(rowJson), recIdKey ?? "rec_id");
         }
 
         public static void Bind2(IntPtr h, string sql, string psJson)

@@ -121,7 +121,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_barcode_insert [51,\"B1X\"]", output);
             Assert.Contains(output, l => l.EndsWith(": 保存成功!"));
             Assert.Contains("<td field=\"barcode\">B1Y</td>", HostFixture.Screen(output, "<table id=\"spec_list\""));
-            Assert.Contains("<tr rec_id=\"10\"><td field=\"barcode\">B1X</td>", HostFixture.Screen(output, "<table id=\"goods_barcode_list\""));
+            Assert.Contains("<tr rec_id=\"10\" data-rec_id=\"10\" data-barcode=\"B1X\" data-is_master=\"0\"><td field=\"barcode\">B1X</td>", HostFixture.Screen(output, "<table id=\"goods_barcode_list\""));
         }
 
         [Fact]
@@ -352,7 +352,7 @@ namespace Wms.Tests
             var staged = Array.IndexOf(output, "SERVER sys_import_tmp [\"[5]\"]");
             Assert.Equal("SERVER goods_goods_chg_flag [0]", output[staged + 1]);
             Assert.Equal("SERVER goods_goods_cur_select []", output[staged + 2]);
-            Assert.Contains("<tr rec_id=\"5\" data-flag_id=\"0\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("<tr rec_id=\"5\" data-rec_id=\"5\" data-goods_no=\"G5\" data-goods_name=\"Tea!\" data-flag_id=\"0\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
             Assert.Contains("<td field=\"goods_name\">Tea!</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
         }
 
@@ -394,7 +394,7 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.EndsWith(": 商家编码不能重复"));
             Assert.DoesNotContain(output, l => l.EndsWith(": 保存成功！"));
             var list = HostFixture.Screen(output, "<table id=\"goods_spec_list\"");
-            Assert.Contains("<tr rec_id=\"51\" deleted=\"\">", list);
+            Assert.Contains("<tr rec_id=\"51\" data-rec_id=\"51\" data-spec_no=\"S51\" data-spec_name=\"Red\" data-barcode=\"B1\" deleted=\"\">", list);
             Assert.Single(list.Split(new[] { "<tr edit=" }, StringSplitOptions.None).Skip(1));
             Assert.Equal("CLOSE GoodsEditWindow 2", output.Last());
         }
@@ -553,7 +553,7 @@ namespace Wms.Tests
                 "click #btn_save\nclose\n" +
                 "open GoodsSuiteEditWindow 0\nclick #btn_add_spec\nclose");
             var detail = HostFixture.Screen(output, "<table id=\"suite_detail\"");
-            Assert.Contains("<tr rec_id=\"1\" data-spec_id=\"51\" deleted=\"\"><td field=\"spec_no\">S51</td><td field=\"goods_name\">Tea</td><td field=\"spec_name\">Red</td><td field=\"num\">0</td></tr>", detail);
+            Assert.Contains("<tr rec_id=\"1\" data-rec_id=\"1\" data-spec_no=\"S51\" data-goods_name=\"Tea\" data-spec_name=\"Red\" data-num=\"2\" data-spec_id=\"51\" deleted=\"\"><td field=\"spec_no\">S51</td><td field=\"goods_name\">Tea</td><td field=\"spec_name\">Red</td><td field=\"num\">0</td></tr>", detail);
             Assert.DoesNotContain("S52", detail);
             Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"07-spec_id:0002-51\\\",1]]\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER goods_suite_update [3,\"07-spec_id:0002-66;08-owner_id:0001-2;"));

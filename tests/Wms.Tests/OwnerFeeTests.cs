@@ -69,7 +69,7 @@ namespace Wms.Tests
             Clean(output);
             Assert.Equal(new[] { "ALERT 云仓WMS: 必须保留与虚拟货主编号一致的实体货主" }, Alerts(output));
             Assert.Equal(2, output.Count(l => l == "SERVER sys_virtual_owner_relationship_get [9]"));
-            Assert.Contains("<tr rec_id=\"2\" deleted=\"\" state=\"current\">", HostFixture.Screen(output, "<table id=\"owner_list\""));
+            Assert.Contains("<tr rec_id=\"2\" data-rec_id=\"2\" data-owner_no=\"O2\" data-short_name=\"Two\" deleted=\"\" state=\"current\">", HostFixture.Screen(output, "<table id=\"owner_list\""));
         }
 
         [Fact]

@@ -152,7 +152,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER sta_live_view_package [0]", output);
             Assert.Contains("SERVER sta_live_view_pick [0]", output);
             Assert.Contains("SERVER cfg_batch_policy_by_employee []", output);
-            Assert.Contains("SERVER sys_import_tmp [\"[[0,1]]\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[4,1]]\"]", output);
             Assert.Contains("SERVER cfg_employee_batch_policy_update []", output);
             Assert.Contains("ALERT 仓储管理系统: 保存成功！", output);
             Assert.Contains("<td field=\"package_count\">12</td>", HostFixture.Screen(output, "<table id=\"package_performance\""));
@@ -474,10 +474,10 @@ namespace Wms.Tests
                 "click #btn_save");
             Clean(output);
             Assert.Contains("CONFIRM 确定要删除选中的指定货位吗？ -> yes", output);
-            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"\\\",1],[0,\\\"08-priority:0000-;11-position_id:0002-89\\\",0]]\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"\\\",1],[89,\\\"08-priority:0000-;11-position_id:0002-89\\\",0]]\"]", output);
             Assert.Contains("SERVER cfg_pre_packaged_policy_update [7,\"11-policy_name:0004-Gift;12-warehouse_id:0001-1;08-owner_id:0001-2;06-weight:0001-1;05-score:0001-0\"]", output);
             Assert.Contains("ALERT 星河仓储: 修改预打包策略失败:in use", output);
-            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"\\\",1],[0,\\\"08-priority:0000-;11-position_id:0002-89\\\",0]]\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"\\\",1],[89,\\\"08-priority:0000-;11-position_id:0002-89\\\",0]]\"]", output);
             Assert.Contains("SERVER cfg_pre_packaged_policy_update [7,\"11-policy_name:0004-Gift;12-warehouse_id:0001-1;08-owner_id:0001-2;06-weight:0001-1;05-score:0001-0\"]", output);
             Assert.Contains("ALERT 星河仓储: 保存成功", output);
         }

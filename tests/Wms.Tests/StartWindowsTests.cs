@@ -13,7 +13,7 @@ namespace Wms.Tests
         {
             var output = HostFixture.Run(Brands + "open GoodsBrandWindow\nshow #goods_brand\nclose");
             var screen = output.Single(l => l.StartsWith("<table"));
-            Assert.Contains("<tr rec_id=\"2\"><td field=\"brand_no\">B2</td><td field=\"brand_name\">Bolt</td>", screen);
+            Assert.Contains("<tr rec_id=\"2\" data-rec_id=\"2\" data-brand_no=\"B2\" data-brand_name=\"Bolt\"><td field=\"brand_no\">B2</td><td field=\"brand_name\">Bolt</td>", screen);
         }
 
         [Fact]

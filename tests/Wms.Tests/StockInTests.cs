@@ -286,15 +286,15 @@ namespace Wms.Tests
         [Fact]
         public void PreEntryAsksTheOmsForTheCountedGoodsAndShowsTheNewAmounts()
         {
-            var output = Lines("reply pre_entry_goods_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`owner_id`:`Own`,`warehouse_id`:`WH`,`pre_in_num`:2,`spec_id`:51}]",
+            var output = Lines("reply pre_entry_goods_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`owner_id`:3,`warehouse_id`:2,`pre_in_num`:2,`spec_id`:51}]",
                 "open PreEntryGoodsMgrWindow", "click #btn_update",
                 "dblclick #spec_list>tr[rec_id=1]",
                 "set \"#select_spec_list>tr[data-spec_id=51] [field=num]\" 6",
-                "reply sys_ext_cmd [{`spec_id`:51,`owner_id`:0,`warehouse_id`:0,`success`:1,`msg`:`6`}]",
+                "reply sys_ext_cmd [{`spec_id`:51,`owner_id`:3,`warehouse_id`:2,`success`:1,`msg`:`6`}]",
                 "click #btn_update", "show #select_spec_list", "close");
             Clean(output, "NO VIEW");
             Assert.Contains("ALERT 仓储管理系统: 请添加要更新预入量的货品", output);
-            Assert.Contains("SERVER sys_ext_cmd [\"oms\",\"get_goods_pre_entry_num\",\"51\",\"6\",\"0\",\"0\"]", output);
+            Assert.Contains("SERVER sys_ext_cmd [\"oms\",\"get_goods_pre_entry_num\",\"51\",\"6\",\"3\",\"2\"]", output);
             Assert.Contains("ALERT 仓储管理系统: 预留量更新成功", output);
             Assert.Contains("<td field=\"pre_in_num\">6</td>", HostFixture.Screen(output, "<table id=\"select_spec_list\""));
             Assert.Equal(2, output.Count(l => l == "SERVER pre_entry_goods_query [\"\"]"));

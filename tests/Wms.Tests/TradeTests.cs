@@ -81,7 +81,7 @@ namespace Wms.Tests
         {
             var trade = new Dictionary<string, object> { { "phone_no", "138" } };
             var output = RunWith("", "TradeSelectWindow", trade,
-                "reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`shop_id`:`Shop`,`buyer_nick`:`bob`,`receiver_name`:`Bob`,`customer_id`:9,`warehouse_id`:2}]",
+                "reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`shop_id`:4,`buyer_nick`:`bob`,`receiver_name`:`Bob`,`customer_id`:9,`warehouse_id`:2}]",
                 "click #btn_search",
                 "reply crm_customer_get {`customer_id`:9,`nickname`:`bobby`}",
                 "dblclick #trade_list>tr[rec_id=101]");

@@ -93,7 +93,7 @@ namespace Wms.Tests
             Assert.Contains("TITLE 新建容器", output);
             Assert.Contains("SERVER cfg_warehouse_position_select [\"12-warehouse_id:0001-2\"]", output);
             Assert.Contains("SERVER cfg_warehouse_position_get_by_ids [\"11\"]", output);
-            Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"top\\\",0]]\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[11,\\\"top\\\",0]]\"]", output);
             Assert.Contains("SERVER stock_container_insert [{\"container_no\":\"C1\",\"warehouse_id\":2,\"is_disabled\":false}]", output);
             Assert.Contains("CLOSE StockContainerEditWindow 1", output);
         }
@@ -208,7 +208,7 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains("SERVER warehouse_list_query_by_address [{\"province\":\"\",\"city\":\"\",\"level\":0}]", output);
             Assert.Contains("SERVER warehouse_list_query_by_address [{\"province\":33,\"city\":\"\",\"level\":1}]", output);
-            Assert.Contains("SERVER cfg_warehouse_area_update_priority [0,\"2\"]", output);
+            Assert.Contains("SERVER cfg_warehouse_area_update_priority [1,\"2\"]", output);
         }
 
         [Fact]
