@@ -113,13 +113,17 @@ namespace Host
         static readonly Regex SelectTag = new Regex(@"<(/?)select\b", RegexOptions.IgnoreCase);
         const string SelectAlias = "hl-select";
 
-        static string Prepare(string html) { return CaptionTag.Replace(SelectTag.Replace(html ?? "", "<$1" + SelectAlias), "<$1" + CaptionAlias); }
+        static string Prepare(string html) { return OptionTag.Replace(CaptionTag.Replace(SelectTag.Replace(html ?? "", "<$1" + SelectAlias), "<$1" + CaptionAlias), "<$1" + OptionAlias); }
+
+        // Likewise an <option> in an <option> (a tree's folder), which the parser closes first.
+        static readonly Regex OptionTag = new Regex(@"<(/?)option\b", RegexOptions.IgnoreCase);
+        const string OptionAlias = "hl-option";
 
         // Likewise a <caption> outside a table (a widget's caption), which the parser drops.
         static readonly Regex CaptionTag = new Regex(@"<(/?)caption\b", RegexOptions.IgnoreCase);
         const string CaptionAlias = "hl-caption";
 
-        // Undo what the HTML5 parser adds: implied tbody (not in the source text) and the select alias.
+        // Undo what the HTML5 parser adds: implied tbody (not in the source text) and the aliases.
         static void Fix(IEnumerable<INode> roots, string src)
         {
             var all = new List<IElement>();
@@ -143,7 +147,7 @@ namespace Host
                         e.Parent.RemoveChild(e);
                     }
                 }
-                else if (e.LocalName == SelectAlias || e.LocalName == CaptionAlias)
+                else if (e.LocalName == SelectAlias || e.LocalName == CaptionAlias || e.LocalName == OptionAlias)
                 {
                     IElement s = e.Owner.CreateElement(e.LocalName.Substring(3));
                     foreach (IAttr a in e.Attributes.ToArray()) s.SetAttribute(a.Name, a.Value);
@@ -516,6 +520,26 @@ namespace Host
 
         static void Detach(IElement e) { if (e != null && e.Parent != null) e.Parent.RemoveChild(e); }
 
+        // HTMLayout keeps the text runs of an element that holds elements too as <text> elements.
+        static void TextRuns(IElement e)
+        {
+            foreach (INode n in e.ChildNodes.Where(n => n.NodeType == NodeType.Text && n.TextContent.Trim() != "").ToList())
+            {
+                IElement text = e.Owner.CreateElement("text");
+                e.ReplaceChild(text, n);
+                text.AppendChild(n);
+            }
+        }
+
+        // An option's caption is its first child, a <text> (empty in an option being edited that has none).
+        static IElement Caption(IElement e)
+        {
+            if (e == null || e.LocalName != "option") return e;
+            TextRuns(e);
+            if (e.HasAttribute("edit") && e.Children.Length == 0) e.AppendChild(e.Owner.CreateElement("text"));
+            return e;
+        }
+
         static void SetHtml(IElement e, string html, int where)
         {
             IElement parent = where >= 3 ? e.ParentElement : e;
@@ -549,8 +573,15 @@ namespace Host
         static string GetStyle(IElement e, string name)
         {
             name = name.ToLowerInvariant();
-            foreach (var p in Styles(e)) if (p.Key == name) return p.Value;
+            foreach (var p in Styles(e)) if (p.Key == name) return name.EndsWith("color") ? Colour(p.Value) : p.Value;
             return null;
+        }
+
+        // HTMLayout gives a colour back as #rrggbb, whatever name it was set with.
+        static string Colour(string v)
+        {
+            var c = System.Drawing.Color.FromName(v);
+            return c.IsKnownColor ? string.Format("#{0:x2}{1:x2}{2:x2}", c.R, c.G, c.B) : v;
         }
 
         static void SetStyle(IElement e, string name, string val)

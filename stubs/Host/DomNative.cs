@@ -72,10 +72,10 @@ namespace Host
         {
             var d = new Dictionary<string, Delegate>();
             d["HTMLayoutCreateElement"] = new CreateFn((string tag, string text, out IntPtr phe) => { phe = Create(tag, text); return OK; });
-            d["HTMLayoutGetChildrenCount"] = new HeOutIntFn((IntPtr he, out int n) => { IElement e = Get(he); n = e == null ? 0 : e.Children.Length; return e == null ? INVALID_HANDLE : OK; });
+            d["HTMLayoutGetChildrenCount"] = new HeOutIntFn((IntPtr he, out int n) => { IElement e = Caption(Get(he)); n = e == null ? 0 : e.Children.Length; return e == null ? INVALID_HANDLE : OK; });
             d["HTMLayoutGetNthChild"] = new HeIntOutPtrFn((IntPtr he, int n, out IntPtr r) =>
             {
-                IElement e = Get(he);
+                IElement e = Caption(Get(he));
                 r = e != null && n >= 0 && n < e.Children.Length ? Handle(e.Children[n]) : IntPtr.Zero;
                 return OK;
             });
@@ -106,10 +106,6 @@ namespace Host
                 catch (AngleSharp.Dom.DomException) { }
                 // A dropdown behavior given to an element brings its popup, as HTMLayout's did.
                 if (name == "type" && val == "dropdown" && e.QuerySelector("popup") == null) e.AppendChild(e.Owner.CreateElement("popup"));
-                // An editable tree's option in edit mode holds its caption editor as its first child
-                // (the view's style gave it one): a new option gets an empty one.
-                if (val != null && name == "edit" && e.LocalName == "option" && e.FirstElementChild == null)
-                    e.AppendChild(e.Owner.CreateElement("input"));
                 return OK;
             });
             d["HTMLayoutGetStyleAttribute"] = new HeNameOutPtrFn((IntPtr he, string name, out IntPtr v) => { IElement e = Get(he); v = e == null ? IntPtr.Zero : Uni(GetStyle(e, name)); return OK; });
@@ -228,7 +224,8 @@ namespace Host
             Native.Icall(C + "GetHtml", new SelfBoolFn((self, outer) =>
             {
                 IElement e = Get(H(self));
-                return Native.Ptr(e == null ? null : outer ? e.OuterHtml : e.InnerHtml);
+                // A <text> run gives its text alone, as HTMLayout's did.
+                return Native.Ptr(e == null ? null : outer && e.LocalName != "text" ? e.OuterHtml : e.InnerHtml);
             }));
             Native.Icall(C + "ListViewClear", new SelfVoidFn(self =>
             {
@@ -248,7 +245,7 @@ namespace Host
             Native.Icall(C + "Insert", new InsertFn((self, child, index, update) =>
             {
                 IElement p = Get(H(self)), c = Get(H(child));
-                if (p != null && c != null) InsertAt(p, c, index);
+                if (p != null && c != null) { TextRuns(p); InsertAt(p, c, index); }
                 return self;
             }));
             Native.Icall(C + "Detach", new SelfBoolFn((self, update) => { Detach(Get(H(self))); return self; }));

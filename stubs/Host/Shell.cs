@@ -372,6 +372,12 @@ namespace Host
         static void Click(IntPtr h)
         {
             Dispatch(h, Mouse, (uint)MouseEvents.MOUSE_CLICK, h, 0);
+            // An option of a multiple list toggles, as a check box does.
+            if (Dom.Get(h).LocalName == "option" && Dom.SelectParent(h, "[multiple]", 0) != IntPtr.Zero)
+            {
+                Check(h, (Dom.GetState(h) & (uint)ElementState.STATE_CHECKED) == 0);
+                return;
+            }
             if (IsToggle(h))
             {
                 Dom.SetState(h, ~Dom.GetState(h) & (uint)ElementState.STATE_CHECKED, Dom.GetState(h) & (uint)ElementState.STATE_CHECKED);
@@ -417,10 +423,18 @@ namespace Host
             }
             if (Dom.Get(h).HasAttribute("panel"))
             {
-                // A tab of a tab strip: it alone becomes current, and its panel is announced expanded.
-                foreach (var tab in Dom.Get(h).ParentElement.Children.Where(c => c.HasAttribute("panel")))
+                // A tab of a tab strip: it alone becomes current, it and its panel alone are
+                // [selected], and its panel is announced expanded.
+                var tabs = Dom.Get(h).ParentElement.Children.Where(c => c.HasAttribute("panel")).ToList();
+                foreach (var tab in tabs)
+                {
                     Dom.SetState(Dom.Handle(tab), 0, (uint)(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT));
+                    tab.RemoveAttribute("selected");
+                    foreach (var panel in Dom.Get(h).ParentElement.ParentElement.Children.Where(c => c.GetAttribute("name") == tab.GetAttribute("panel")))
+                        if (tab == Dom.Get(h)) panel.SetAttribute("selected", ""); else panel.RemoveAttribute("selected");
+                }
                 Dom.SetState(h, (uint)(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT), 0);
+                Dom.Get(h).SetAttribute("selected", "");
                 Behavior(h, (uint)BehaviorEvents.ELEMENT_EXPANDED);
                 return;
             }
@@ -479,6 +493,9 @@ namespace Host
             // so is the tab panel ([name] beside a .strip) that holds it, as the settings views did.
             var key = Dom.Get(Dom.SelectParent(h, "[key]", 0));
             key?.SetAttribute("changed", "");
+            // An option of a multiple list that is toggled is marked "changed", as HTMLayout's list did.
+            if (Dom.Get(h).LocalName == "option" && Dom.SelectParent(h, "[multiple]", 0) != IntPtr.Zero)
+                Dom.Get(h).SetAttribute("changed", "");
             for (var p = Dom.Get(h); p != null; p = p.ParentElement)
                 if (p.HasAttribute("name") && p.ParentElement != null && p.ParentElement.Children.Any(c => c.ClassList.Contains("strip")))
                 {

@@ -85,5 +85,88 @@ namespace Wms.Tests
             Assert.Contains("<input id=\"overtime\" type=\"number\" value=\"48\">", output);
             Assert.Contains("SERVER platform_overtime_update [5,1,\"48\",\"b\"]", output);
         }
+        // ---- tabs, colours, options and text runs ----
+
+        [Fact]
+        public void ConsumableChangeOpensTheOrderOfTheChosenTab()
+        {
+            var output = Fresh("open ConsumeStockSpecChangeWindow {`consume_id`:7}",
+                "reply consume_change_history_query [{`rec_id`:1,`order_no`:`CO1`,`num`:2,`type`:2,`consumeio_id`:41}]",
+                "select \"#bottom_tabs [panel=consume_out_change_list]\"", "dblclick \"#consume_out_change_list > tr[rec_id=1]\"",
+                "close", "close");
+            Assert.Contains("OPEN ConsumeStockOutWindow", output);
+            Assert.Contains("SERVER consume_stock_out_get_by_id [41]", output);
+        }
+
+        [Fact]
+        public void ProductionStopsAtAMaterialShortOfStock()
+        {
+            var output = Fresh("reply goods_process_get_detail [{`rec_id`:0,`spec_id`:5,`spec_no`:`M5`,`goods_name`:`Wood`,`num`:2,`stock_num`:5}]",
+                "reply goods_process_get_detail [{`rec_id`:0,`spec_id`:6,`spec_no`:`P6`,`goods_name`:`Chair`,`num`:1,`production_date`:`0000-00-00`,`expire_date`:`0000-00-00`}]",
+                "open ProcessNewWindow {`bomID`:3,`processID`:0,`ownerId`:4,`bomName`:`B`,`bomFee`:0,`bomRemark`:``}",
+                "set #sel_outware 1", "set #sel_inware 2", "set #process_count 3", "click #btn_save", "close");
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 原料数量不足" }, Alerts(output));
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER goods_process_insert"));
+            output = Fresh("reply goods_process_query [{`rec_id`:9,`process_no`:`P9`,`status`:27,`process_type`:0,`owner_id`:4,`out_warehouse_id`:1,`in_warehouse_id`:2}]",
+                "open ProcessMgrWindow", "select \"#process_list > tr[rec_id='9']\"",
+                "reply process_list_get_detail_info [{`rec_id`:31,`spec_id`:5,`process_no`:`P9`,`spec_no`:`M5`,`expect_num`:2,`num`:2,`stock_num`:1}]",
+                "reply process_list_get_detail_info [{`rec_id`:32,`spec_id`:6,`process_no`:`P9`,`spec_no`:`P6`,`expect_num`:1,`num`:1,`production_date`:`0000-00-00`,`expire_date`:`0000-00-00`}]",
+                "click #btn_quick_step_produce", "click #btn_copy_metail_num", "click #btn_producing", "close", "close");
+            Assert.Equal(new[] { "ALERT 仓储管理系统: 原料数量不足" }, Alerts(output));
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER process_step_quick_produce"));
+        }
+
+        [Fact]
+        public void AnOwnerTickedAloneIsSavedForTheEmployeeAndTheGroup()
+        {
+            var output = Fresh("reply hr_employee_query [{`rec_id`:5,`user_no`:`E5`,`fullname`:`Amy`}]", "open EmployeeRightWindow",
+                "select #employee_list>tr[rec_id=5]", "reply cfg_employee_owner_get [{`owner_id`:1,`is_denied`:0,`is_group`:0}]",
+                "select \"#bottom_tab .strip > [panel=owner]\"", "click \"#owner_list option[value=2]\"", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[2,1]]\"]", output);
+            Assert.Contains("SERVER cfg_employee_owner_chg [5]", output);
+            output = Fresh("open RightGroupWindow", "select \"#group_root > option[value='1']\"", "reply cfg_right_group_owner_get [{`owner_id`:1}]",
+                "select \"#right .strip > [panel=owner]\"", "click \"#owner_list option[value=2]\"", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[1,1],[2,1]]\"]", output);
+            Assert.Contains("SERVER cfg_right_group_owner_chg [1]", output);
+        }
+
+        [Fact]
+        public void RightsFolderIsCheckedWhenAllItsRightsAre()
+        {
+            var output = Fresh("reply hr_employee_query [{`rec_id`:5,`user_no`:`E5`,`fullname`:`Amy`}]", "open EmployeeRightWindow",
+                "select #employee_list>tr[rec_id=5]",
+                "reply cfg_employee_rights_get [{`right_code`:`goods_add`,`is_denied`:0,`is_group`:0},{`right_code`:`goods_edit`,`is_denied`:0,`is_group`:1}]",
+                "select \"#bottom_tab .strip > [panel=rights]\"", "show \"#rights_tree option[value=goods]\"", "close");
+            Clean(output);
+            Assert.StartsWith("<option value=\"goods\" oval=\"0\" state=\"checked\">", Screen(output, "<option value=\"goods\""));
+        }
+
+        [Fact]
+        public void AreaPickerHandsBackTheCheckedCityWithItsProvince()
+        {
+            RaldeRix.Model.LDB.Exec("insert or replace into province(province_id, name) values(33, '浙江')");
+            RaldeRix.Model.LDB.Exec("insert or replace into city(city_id, name, province_id) values(3301, '杭州', 33)");
+            var area = new List<object> { new Dictionary<string, object> { { "province_id", 33 }, { "city_id", 3301 } } };
+            var output = RunWith("AreaSelectWindow", new Dictionary<string, object> { { "area", area } }, "click #btn_save");
+            Clean(output);
+            var city = (Dictionary<string, object>)area.Single();
+            Assert.Equal("浙江", city["province"]);
+            Assert.Equal("杭州", city["city"]);
+        }
+
+        [Fact]
+        public void FloatingStaticTextKeepsItsTextOnSave()
+        {
+            var output = Fresh("reply cfg_print_template_list [{`rec_id`:5,`title`:`Send A`}]", "reply dict_print_field_group_get [{`group_no`:`g1`,`title`:`Order`}]",
+                "reply dict_print_field_get [{`group_no`:`g1`,`title`:`Order No`,`field`:`order_no`,`dtype`:1,`transform`:``,`desc`:``,`is_nv`:1,`is_abs_only`:0,`cols`:``}]",
+                "open PrintTemplateWindow {`type`:`sendbill`,`float`:0}",
+                "reply cfg_print_template_get {`rec_id`:5,`title`:`Send A`,`logistics_ids`:`1`,`json`:`{\\`clip\\`:0,\\`width\\`:\\`100\\`,\\`height\\`:\\`150\\`,"
+                + "\\`nodes\\`:[{\\`field\\`:\\`StaticText\\`,\\`abs\\`:1,\\`left\\`:\\`1\\`,\\`top\\`:\\`2\\`,\\`desc\\`:\\`\\`,\\`dtype\\`:0,\\`t\\`:\\`\\`,\\`value\\`:\\`Hello\\`,\\`width\\`:\\`30\\`}]}`}",
+                "dblclick #template_list > tr[rec_id=5]", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("\\\"value\\\":\\\"Hello\\\"", output.Single(l => l.StartsWith("SERVER cfg_print_template_update")));
+        }
     }
 }

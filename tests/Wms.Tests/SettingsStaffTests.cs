@@ -48,11 +48,11 @@ namespace Wms.Tests
         public void EmployeeManagerAddsADepartmentFromTheTreeEditor()
         {
             var output = Lines("open EmployeeManageWindow\nclick #btn_em_add_department\n" +
-                "set \"#department_tree option[edit] input\" 质检部\n" +
+                "set \"#department_tree option[edit] > text\" 质检部\n" +
                 "reply hr_department_insert {`department_id`:8}\n" +
                 "key \"#department_tree option[edit]\" Enter\nshow #department_tree\nclose");
             Assert.Contains("SERVER hr_department_insert [{\"department_name\":\"质检部\",\"parent_id\":0}]", output);
-            Assert.Contains("<option value=\"8\" state=\"checked expanded\"><input state=\"focus\" value=\"质检部\">", HostFixture.Screen(output, "<widget type=\"select\" id=\"department_tree\""));
+            Assert.Contains("<option value=\"8\" state=\"checked expanded\"><text state=\"focus\">质检部</text>", HostFixture.Screen(output, "<widget type=\"select\" id=\"department_tree\""));
         }
 
         [Fact]
@@ -80,7 +80,7 @@ namespace Wms.Tests
         public void RightGroupsAddAGroupSaveItsOwnersAndDeleteOne()
         {
             var output = Lines("open RightGroupWindow\nclick #btn_add_group\n" +
-                "set \"#group_root > option[edit] input\" 打包组\n" +
+                "set \"#group_root > option[edit] > text\" 打包组\n" +
                 "reply cfg_right_group_insert {`group_id`:3}\n" +
                 "key \"#group_root > option[edit]\" Enter\n" +
                 "select \"#group_root > option[value='1']\"\n" +
