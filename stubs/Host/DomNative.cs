@@ -106,6 +106,7 @@ namespace Host
                 catch (AngleSharp.Dom.DomException) { }
                 // A dropdown behavior given to an element brings its popup, as HTMLayout's did.
                 if (name == "type" && val == "dropdown" && e.QuerySelector("popup") == null) e.AppendChild(e.Owner.CreateElement("popup"));
+                if (name == "src" && val != null && e.LocalName == "frame") Printing.LoadFrame(e, val);
                 return OK;
             });
             d["HTMLayoutGetStyleAttribute"] = new HeNameOutPtrFn((IntPtr he, string name, out IntPtr v) => { IElement e = Get(he); v = e == null ? IntPtr.Zero : Uni(GetStyle(e, name)); return OK; });
@@ -141,7 +142,18 @@ namespace Host
             d["HTMLayoutSetElementState"] = new SetStateFn((he, set, clear, update) => { SetState(he, set, clear); return OK; });
             d["HTMLayoutIsElementEnabled"] = new HeOutBoolFn((IntPtr he, out bool v) => { IElement e = Get(he); v = e != null && IsEnabled(e); return OK; });
             d["HTMLayoutIsElementVisible"] = new HeOutBoolFn((IntPtr he, out bool v) => { IElement e = Get(he); v = e != null && IsVisible(e); return OK; });
-            d["HTMLayoutCloneElement"] = new HeOutPtrFn((IntPtr he, out IntPtr r) => { IElement e = Get(he); r = e == null ? IntPtr.Zero : Handle((IElement)e.Clone(true)); return OK; });
+            d["HTMLayoutCloneElement"] = new HeOutPtrFn((IntPtr he, out IntPtr r) =>
+            {
+                IElement e = Get(he);
+                r = e == null ? IntPtr.Zero : Handle((IElement)e.Clone(true));
+                // The copy keeps the states of the element and its descendants (focus aside).
+                if (e != null)
+                {
+                    IElement[] from = new[] { e }.Concat(e.Descendants<IElement>()).ToArray(), to = new[] { Get(r) }.Concat(Get(r).Descendants<IElement>()).ToArray();
+                    for (int k = 0; k < from.Length && k < to.Length; k++) Of(to[k]).State = Of(from[k]).State & ~FOCUS;
+                }
+                return OK;
+            });
             // A behavior method (the edit's text selection and the like): nothing to draw here.
             d["HTMLayoutCallBehaviorMethod"] = new HePtrFn((he, p) => OK);
             d["HTMLayoutSendEvent"] = new SendEventFn((IntPtr he, uint code, IntPtr src, uint reason, out bool handled) =>

@@ -148,6 +148,17 @@ namespace Host
             }
         }
 
+        /// <summary>
+        /// A frame given its src at run time: the page, from the current window's view folder,
+        /// is loaded into it as its document.
+        /// </summary>
+        public static void LoadFrame(AngleSharp.Dom.IElement e, string src)
+        {
+            var path = Path.Combine(Path.GetDirectoryName(Shell.Current.View), src);
+            if (System.IO.File.Exists(path))
+                e.AppendChild(Dom.Get(Dom.Load(path)));
+        }
+
         public static void Register()
         {
             Native.Icall("Htmlayout.Printer::.ctor(string,int16,int16,bool)", new PrinterCtorFn((self, name, w, h, landscape) =>

@@ -22,6 +22,7 @@ namespace Host
             public string Class;
             public Window Window;
             public IntPtr Root;
+            public string View;
             public int? EndCode;
             public readonly List<Entry> Entries = new List<Entry>();
         }
@@ -95,6 +96,7 @@ namespace Host
                 Print("NO VIEW " + view);
                 return null;
             }
+            win.View = view;
             win.Root = Dom.Load(view);
             Printing.FillPrinters(win.Root);
             Printing.LoadFrames(win.Root);

@@ -168,5 +168,31 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains("\\\"value\\\":\\\"Hello\\\"", output.Single(l => l.StartsWith("SERVER cfg_print_template_update")));
         }
+        [Fact]
+        public void ShopLabelTemplatesAreSavedFromTheClonedRows()
+        {
+            var output = Fresh("bartender A,B", "reply sys_shop_list [{`shop_id`:51,`shop_name`:`S51`}]", "open ShopTagPrintSetting", "click #btn_save",
+                "open PdaPrintSettingWindow {`port_id`:1,`unique_code`:2}", "set #ip 127.0.0.1", "set #port 9100", "check #print_logistics on",
+                "reply sys_shop_list [{`shop_id`:52,`shop_name`:`S52`}]", "click #print_shoptag", "click #btn_save", "bartender off");
+            Clean(output);
+            Assert.Contains("CLOSE ShopTagPrintSetting 1", output);
+            Assert.Contains("CLOSE PdaPrintSettingWindow 1", output);
+        }
+        [Fact]
+        public void PreviewOfTwoOrdersShowsEachInItsFrame()
+        {
+            const string Label = "reply cfg_print_template_get {`rec_id`:7,`title`:`SF label`,`json`:`{\\`clip\\`:0,\\`width\\`:\\`100\\`,\\`height\\`:\\`150\\`,\\`nodes\\`:[{\\`field\\`:\\`logistics_no\\`,\\`desc\\`:\\`No:\\`,\\`dtype\\`:1,\\`t\\`:\\`\\`,\\`nv\\`:1,\\`text\\`:\\`No:\\`,\\`value\\`:\\`\\`,\\`width\\`:\\`50\\`}]}`}";
+            var output = Fresh("reply stockout_order_sales_print_query [{`rec_id`:9,`logistics_no`:`LN9`,`owner_id`:1,`logistics_id`:30,`warehouse_id`:1,`stockout_id`:9},"
+                + "{`rec_id`:10,`logistics_no`:`LN10`,`owner_id`:1,`logistics_id`:30,`warehouse_id`:1,`stockout_id`:10}]",
+                "open StockSalesPrintWindow", "select #trade_list > tr[rec_id=9]", "check \"#trade_list > tr[rec_id=10]\" on",
+                "reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`}]", "click #btn_print_logistics_more",
+                "set #template_list 7", "set #printer_list Printer", Label, Label,
+                "reply stockout_order_sales_batch_get [{`stockout_id`:9,`logistics_no`:`LN9`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:``,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:1}},"
+                + "{`stockout_id`:10,`logistics_no`:`LN10`,`owner_id`:1,`warehouse_id`:1,`shop_name`:`Shop`,`receiver_mobile`:``,`receiver_telno`:``,`picklist_no`:``,`order_seq`:{`$long`:2}}]",
+                "reply sys_goods_owner_all [{`owner_id`:1,`owner_name`:`Acme`}]", "reply sys_warehouse_all [{`warehouse_id`:1,`warehouse_name`:`WH1`}]",
+                "click #btn_preview", "show #docs", "close", "close", "close");
+            Clean(output);
+            Assert.Contains(output, l => l.Contains("<frame src=\"print.html\"") && l.Contains("<body><div field=\"logistics_no\" t=\"\" nv=\"\" style=\"width: 50mm\"><div>No:</div><div>LN10</div></div></body>"));
+        }
     }
 }
