@@ -471,7 +471,8 @@ namespace Host
                     Dom.Get(h).SetAttribute("invalid", "");
             }
             MarkChanged(h);
-            var select = type == CtlType.CTL_SELECT_SINGLE || type == CtlType.CTL_SELECT_MULTIPLE || type == CtlType.CTL_DD_SELECT;
+            // A select, and a date control (its calendar's pick), sends a selection change.
+            var select = type == CtlType.CTL_SELECT_SINGLE || type == CtlType.CTL_SELECT_MULTIPLE || type == CtlType.CTL_DD_SELECT || type == CtlType.CTL_DATE;
             Behavior(h, (uint)(select ? BehaviorEvents.SELECT_SELECTION_CHANGED : BehaviorEvents.EDIT_VALUE_CHANGED));
         }
 
