@@ -79,7 +79,7 @@ namespace Host
                 Shell.Open("WelcomeWindow", null);
             }
             else
-                Shell.Open(args[0], args.Length > 1 ? CommonUtil.JSON.Decode(args[1]) : null);
+                Shell.Open(args[0], args.Length > 1 ? Shell.Args(args[0], args[1]) : null);
             Services.RunPending();
             Shell.Run(Console.In);
         }

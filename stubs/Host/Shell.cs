@@ -215,17 +215,51 @@ namespace Host
             return sp < 0 ? new[] { rest, "" } : new[] { rest.Substring(0, sp), rest.Substring(sp + 1).Trim() };
         }
 
-        // Typed init arguments as the window's BaseWindow<T> takes them (a dictionary, a number, a params class).
-        static object Args(string className, string json)
+        // Typed init arguments as the window's BaseWindow<T> takes them (a dictionary, a number, a params class,
+        // rows); a dictionary's values take the types that the window's code casts them to.
+        public static object Args(string className, string json)
         {
             var value = CommonUtil.JSON.Decode(json);
-            for (var t = typeof(Window).Assembly.GetTypes().FirstOrDefault(c => c.Name == className); t != null; t = t.BaseType)
+            var type = typeof(Window).Assembly.GetTypes().FirstOrDefault(c => c.Name == className);
+            var dict = value as Dictionary<string, object>;
+            if (dict != null)
+                foreach (var cast in Casts(type).Where(c => dict.ContainsKey(c.Key) && dict[c.Key] != null && !c.Value.IsInstanceOfType(dict[c.Key])))
+                    dict[cast.Key] = Typed(JsonConvert.SerializeObject(dict[cast.Key]), cast.Value);
+            for (var t = type; t != null; t = t.BaseType)
                 if (t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseWindow`1")
                 {
                     var arg = t.GetGenericArguments()[0];
-                    return value == null || arg.IsInstanceOfType(value) ? value : JsonConvert.DeserializeObject(json, arg);
+                    return value == null || arg.IsInstanceOfType(value) ? value : Typed(json, arg);
                 }
             return value;
+        }
+
+        // A list of rows is made of the project's Row; anything else as Json.NET reads it.
+        static object Typed(string json, Type type)
+        {
+            if (type != typeof(List<RaldeRix.Model.Row>))
+                return JsonConvert.DeserializeObject(json, type);
+            return ((List<object>)CommonUtil.JSON.Decode(json)).Cast<Dictionary<string, object>>().Select(d => new RaldeRix.Model.Row(d.Keys.ToArray(), d.Values.ToArray())).ToList();
+        }
+
+        // What the window's code casts args["KEY"] to: ldstr KEY, callvirt get_Item, castclass/isinst T in its IL.
+        static Dictionary<string, Type> Casts(Type window)
+        {
+            var casts = new Dictionary<string, Type>();
+            foreach (var t in new[] { window }.Concat(window.GetNestedTypes(BindingFlags.NonPublic | BindingFlags.Public)))
+                foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var il = m.GetMethodBody()?.GetILAsByteArray() ?? new byte[0];
+                    for (int i = 0; i + 15 <= il.Length; i++)
+                        if (il[i] == 0x72 && il[i + 5] == 0x6F && (il[i + 10] == 0x74 || il[i + 10] == 0x75))
+                            try
+                            {
+                                if (m.Module.ResolveMethod(BitConverter.ToInt32(il, i + 6)).Name == "get_Item")
+                                    casts[m.Module.ResolveString(BitConverter.ToInt32(il, i + 1))] = m.Module.ResolveType(BitConverter.ToInt32(il, i + 11));
+                            }
+                            catch (ArgumentException) { }
+                }
+            return casts;
         }
 
         /// <summary>

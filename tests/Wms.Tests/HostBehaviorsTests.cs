@@ -194,5 +194,21 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains(output, l => l.Contains("<frame src=\"print.html\"") && l.Contains("<body><div field=\"logistics_no\" t=\"\" nv=\"\" style=\"width: 50mm\"><div>No:</div><div>LN10</div></div></body>"));
         }
+        // ---- window arguments in the types the windows take ----
+
+        [Fact]
+        public void WindowsTakeTheirIdListsMapsAndRowsAsTheirCodeReadsThem()
+        {
+            var output = Fresh("open StockTransferOrderSelectWindow {`status`:[10,20]}", "close",
+                "open StockSalesSingleSortPrintWindow {`stockoutIds`:[5,6]}", "close",
+                "open StockinBarcodePrintWindow {`spec_ids`:{`51`:2},`printed_num`:{},`warehouse_id`:1,`owner_id`:2}", "close",
+                "open StockSalesSortDetailWindow [{`stockout_no`:`CK1`,`picklist_seq`:`3`,`spec_no`:`S1`,`num`:2,`un_pick_num`:1},{`stockout_no`:`CK1`,`picklist_seq`:`3`,`spec_no`:`S2`,`num`:3,`un_pick_num`:0}]",
+                "show #total_num", "close");
+            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION InvalidCastException"));
+            Assert.Contains(output, l => l.StartsWith("SERVER stock_transfer_query [\"14-default_status:0005-10,20;"));
+            Assert.Contains("SERVER stockout_order_single_sort_print_query [\"5,6\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[51,2.0,0]]\"]", output);
+            Assert.Contains("<input id=\"total_num\" readonly=\"\" value=\"5\">", output);
+        }
     }
 }
