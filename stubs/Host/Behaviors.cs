@@ -37,10 +37,12 @@ namespace Host
                     case "page_bind":
                     case "page_bind2":
                     case "bind_list":
-                        sources[e] = new Source { Command = (string)ps[0], Args = ps.Skip(1).ToArray() };
+                        // bind2 and page_bind2 take the list's header maps (column titles) before the server's arguments.
+                        sources[e] = new Source { Command = (string)ps[0], Args = ps.Skip(1).SkipWhile(p => method.EndsWith("2") && p is System.Collections.IDictionary).ToArray() };
                         Bind(e, sources[e]);
                         return null;
                     case "attach":
+                    case "attach2":
                         sources[e] = new Source { Command = (string)ps[0] };
                         return null;
                     case "refresh":

@@ -36,8 +36,8 @@ namespace Wms.Tests
                 "reply goods_log_by_goodsid [{`rec_id`:1,`operator_name`:`amy`,`message`:`created`}]\n" +
                 "select \"#bottom_tabs .strip > [panel=goods_log]\"\nselect \"#bottom_tabs .strip > [panel=goods_spec]\"\n" +
                 "show #goods_spec_list\nshow #goods_log_list\nclose");
-            Assert.Contains(output, l => l.StartsWith("SERVER goods_goods_query [{\"prop1\":\"\"") && l.EndsWith(",\"08-goods_no:0001-G\"]"));
-            Assert.Contains(output, l => l.StartsWith("SERVER goods_spec_get_bygoodsid [{") && l.EndsWith("},5]"));
+            Assert.Contains("SERVER goods_goods_query [\"08-goods_no:0001-G\"]", output);
+            Assert.Contains("SERVER goods_spec_get_bygoodsid [5]", output);
             // Back on the variant tab for the same goods: it is not asked again.
             Assert.Single(output, l => l.StartsWith("SERVER goods_spec_get_bygoodsid"));
             Assert.Contains("SERVER goods_log_by_goodsid [5]", output);

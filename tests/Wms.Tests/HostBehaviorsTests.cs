@@ -210,5 +210,15 @@ namespace Wms.Tests
             Assert.Contains("SERVER sys_import_tmp [\"[[51,2.0,0]]\"]", output);
             Assert.Contains("<input id=\"total_num\" readonly=\"\" value=\"5\">", output);
         }
+        [Fact]
+        public void ProductionOrderListsItsMaterialsByItsId()
+        {
+            var output = Fresh("reply goods_process_query [{`rec_id`:31,`process_no`:`P31`,`status`:23,`process_type`:0}]", "open ProcessMgrWindow",
+                "reply goods_process_material_detail_byprocessid [{`rec_id`:21,`spec_no`:`M5`,`num`:4}]", "select \"#process_list > tr[rec_id='31']\"",
+                "show #material_list", "close");
+            Clean(output);
+            Assert.Contains("SERVER goods_process_material_detail_byprocessid [31]", output);
+            Assert.Contains("<td field=\"spec_no\">M5</td>", Screen(output, "<table id=\"material_list\""));
+        }
     }
 }

@@ -81,7 +81,7 @@ namespace Wms.Tests
             var file = Path.Combine(Path.GetTempPath(), "wms-tasks-" + System.Guid.NewGuid().ToString("N") + ".csv");
             var output = Lines("reply oa_task_sales_export_query [{`rec_id`:1,`title`:`破损`,`body`:`联系`}]\nopen ExportTaskDetailWindow\n" +
                 "file " + file + "\nclick #btn_export\nclose");
-            Assert.Contains("SERVER oa_task_sales_export_query [{\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\"},\"13-export_detail:0001-1\"]", output);
+            Assert.Contains("SERVER oa_task_sales_export_query [\"13-export_detail:0001-1\"]", output);
             Assert.Contains("EXPORT " + file + " 1", output);
             Assert.Equal(new[] { "标题,内容,时间", "破损,联系," }, File.ReadAllLines(file));
             File.Delete(file);

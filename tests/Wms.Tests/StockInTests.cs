@@ -415,12 +415,12 @@ namespace Wms.Tests
                 "open QualityDetailExportWindow 0", "close",
                 "open PurchaseReturnDetailExportWindow", "close");
             Clean(output, "NO VIEW");
-            Assert.Contains("SERVER stockin_detail_purchase_export [{\"stockin_detail_prop1\":\"\",\"stockin_detail_prop2\":\"\",\"stockin_detail_prop3\":\"\"},{\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\",\"prop4\":\"\",\"prop5\":\"\",\"prop6\":\"\"},\"\"]", output);
+            Assert.Contains("SERVER stockin_detail_purchase_export [\"\"]", output);
             Assert.Contains("EXPORT " + file + " 1", output);
             Assert.Equal("RK1,S1,Tea,3,,,,,,", System.IO.File.ReadAllLines(file)[1]);
             System.IO.File.Delete(file);
             // Mode 0 is the detail export, whose list has the stock-in prop captions.
-            Assert.Contains("SERVER stockin_detail_export [{\"stockin_detail_prop1\":\"\",\"stockin_detail_prop2\":\"\",\"stockin_detail_prop3\":\"\"},\"\"]", output);
+            Assert.Contains("SERVER stockin_detail_export [\"\"]", output);
             Assert.Contains(output, l => l.StartsWith("EXPORT ") && l.EndsWith(" 1") && !l.Contains(file));
             Assert.Contains("SERVER quality_detail_export [\"\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER purchase_return_detail_export ["));

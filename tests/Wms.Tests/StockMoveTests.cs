@@ -191,7 +191,7 @@ namespace Wms.Tests
                 "reply stock_transfer_detail_export [{`rec_id`:1,`transfer_no`:`DB1`,`spec_no`:`S1`,`num`:2}]",
                 "click #btn_search", "file " + file, "click #btn_export", "close");
             Clean(output, "NO VIEW");
-            Assert.Contains("SERVER stock_transfer_detail_export [{\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\",\"prop4\":\"\",\"prop5\":\"\",\"prop6\":\"\"},\"11-transfer_no:0003-DB1\"]", output);
+            Assert.Contains("SERVER stock_transfer_detail_export [\"11-transfer_no:0003-DB1\"]", output);
             Assert.Contains("EXPORT " + file + " 1", output);
             File.Delete(file);
         }
