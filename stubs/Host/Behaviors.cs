@@ -166,9 +166,11 @@ namespace Host
                 .ToDictionary(c => c.GetAttribute("field"), c => c.GetAttribute("editor") ?? c.GetAttribute("edit"));
             foreach (var tr in Rows(e))
                 tr.Remove();
-            // A list whose view names a row template (template="SELECTOR") gets rows cloned from it,
-            // their [field] controls filled, as the native list did for rows with editors.
-            var proto = e.GetAttribute("template") == null ? null : e.Owner.QuerySelector(e.GetAttribute("template"));
+            // A list whose view names a row template (template="SELECTOR", or the row_template that
+            // the code sets) gets rows cloned from it, their [field] controls filled, as the native
+            // list did for rows with editors.
+            var named = e.GetAttribute("template") ?? e.GetAttribute("row_template");
+            var proto = named == null ? null : e.Owner.QuerySelector(named);
             foreach (var row in rows)
             {
                 if (proto != null)

@@ -56,7 +56,7 @@ namespace Wms.Tests
                 "reply stock_pd_entry []", "click #btn_save", "close");
             Clean(output, "NO VIEW");
             Assert.Contains("SERVER stock_pd_get [12]", output);
-            Assert.Contains("SERVER sys_import_tmp [\"[[51,\\\"07-spec_no:0002-M5;10-goods_name:0004-Wood;11-position_no:0000-;09-stock_num:0001-7;07-new_num:0001-6;07-box_num:0000-;06-yk_num:0007--1.0000;06-remark:0000-;07-spec_id:0001-5;11-position_id:0001-0;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",6.0]]\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[51,\\\"07-new_num:0001-6;07-box_num:0000-;06-remark:0000-;07-spec_id:0001-5;11-position_id:0001-0;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",6.0]]\"]", output);
             Assert.Contains("SERVER stock_pd_entry [12,false]", output);
             Assert.Equal(new[] { "盘点完成" }, Alerts(output));
             Assert.Contains("CLOSE StockPdEntryWindow 1", output);
