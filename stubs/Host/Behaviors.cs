@@ -81,11 +81,7 @@ namespace Host
                         if (e.GetAttribute("src") == null)
                             goto default;
                         BindSelect(e, new object[] { e.GetAttribute("src") });
-                        var rows = Server.LastRows;
                         var options = e.QuerySelectorAll("option").ToList();
-                        for (int i = 0; i < options.Count && i < rows.Count; i++)
-                            foreach (var key in rows[i].Keys.Skip(2))
-                                options[i].SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(rows[i][key]));
                         if (options.Count > 0)
                         {
                             Dom.SetValue(Dom.Handle(e), options[0].GetAttribute("value"));
@@ -271,7 +267,8 @@ namespace Host
         }
 
         /// <summary>
-        /// Options from a command's rows: the first column is the value, the second the text.
+        /// Options from a command's rows: the first column is the value, the second the text, the
+        /// rest as data-NAME.
         /// </summary>
         static void BindSelect(IElement e, object[] ps)
         {
@@ -287,6 +284,8 @@ namespace Host
                 var option = e.Owner.CreateElement("option");
                 option.SetAttribute("value", Convert.ToString(values.FirstOrDefault()));
                 option.TextContent = Convert.ToString(values.Count > 1 ? values[1] : values.FirstOrDefault());
+                foreach (var key in row.Keys.Skip(2))
+                    option.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
                 holder.AppendChild(option);
             }
         }

@@ -87,7 +87,13 @@ namespace Host
                 return OK;
             });
             d["HTMLayoutGetAttributeCount"] = new HeOutIntFn((IntPtr he, out int n) => { IElement e = Get(he); n = e == null ? 0 : e.Attributes.Length; return OK; });
-            d["HTMLayoutGetAttributeByName"] = new HeNameOutPtrFn((IntPtr he, string name, out IntPtr v) => { IElement e = Get(he); v = e == null || name == null ? IntPtr.Zero : Uni(e.GetAttribute(name)); return OK; });
+            // A select's data-NAME is that of its current option, as the code reads it (Element.GetData).
+            d["HTMLayoutGetAttributeByName"] = new HeNameOutPtrFn((IntPtr he, string name, out IntPtr v) =>
+            {
+                IElement e = Get(he);
+                v = e == null || name == null ? IntPtr.Zero : Uni(e.GetAttribute(name) ?? (name.StartsWith("data-") && IsSelect(CtrlType(e)) ? CurrentOption(e)?.GetAttribute(name) : null));
+                return OK;
+            });
             d["HTMLayoutGetNthAttribute"] = new HeNthAttrFn((IntPtr he, int n, out IntPtr name, out IntPtr val) =>
             {
                 IElement e = Get(he);

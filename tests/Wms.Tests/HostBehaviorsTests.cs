@@ -220,5 +220,15 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_process_material_detail_byprocessid [31]", output);
             Assert.Contains("<td field=\"spec_no\">M5</td>", Screen(output, "<table id=\"material_list\""));
         }
+        [Fact]
+        public void VolumeRuleLooksUpTheSpecOfTheChosenPackage()
+        {
+            var output = Fresh("reply sys_setting_get {`value`:`1`}", "open PackageRuleEditWindow 0",
+                "reply goods_goods_package [{`rec_id`:7,`name`:`Box`,`spec_id`:41}]", "set #owner_id 3",
+                "reply goods_spec_get_by_spec_id {`length`:2,`width`:3,`height`:4}", "select \"#package_id option[value='7']\"", "show #length", "close");
+            Clean(output);
+            Assert.Contains("SERVER goods_spec_get_by_spec_id [41]", output);
+            Assert.Contains("<widget type=\"decimal\" id=\"length\" field=\"length\" value=\"2\"></widget>", output);
+        }
     }
 }
