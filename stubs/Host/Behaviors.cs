@@ -276,6 +276,8 @@ namespace Host
             if (command == null)
                 return;
             var holder = e.QuerySelector("popup") ?? e;
+            // The value the select held stays chosen when its option comes in.
+            var held = Dom.GetValue(Dom.Handle(e));
             foreach (var option in holder.Children.Where(c => c.LocalName == "option").ToList())
                 option.Remove();
             foreach (var row in Server.Rows(Server.Remote, null, command, ps.Skip(1).ToArray()))
@@ -288,6 +290,8 @@ namespace Host
                     option.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
                 holder.AppendChild(option);
             }
+            if (held != null)
+                Dom.SetValue(Dom.Handle(e), held);
         }
 
         static Dictionary<string, object> Inputs(IElement e, string skip)

@@ -230,5 +230,14 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_spec_get_by_spec_id [41]", output);
             Assert.Contains("<widget type=\"decimal\" id=\"length\" field=\"length\" value=\"2\"></widget>", output);
         }
+        [Fact]
+        public void MappingKeepsItsVirtualOwnerForTheGoodsPicker()
+        {
+            var output = Fresh("reply goods_mapping_get {`spec_id`:7,`origin_owner_id`:2,`spec_no`:`S7`,`virtual_spec_id`:9,`virtual_owner_id`:5}",
+                "reply sys_virtual_owner_by_owner_id [{`rec_id`:4,`name`:`VA`},{`rec_id`:5,`name`:`VB`}]", "open GoodsMappingEditWindow {`origin_spec_id`:7}",
+                "click #btn_add_spec", "close", "close");
+            Clean(output);
+            Assert.Contains("SERVER goods_spec_select [\"08-owner_id:0001-5\"]", output);
+        }
     }
 }
