@@ -294,6 +294,8 @@ namespace Host
             if (tag == "textarea") return CTL_TEXTAREA;
             // A menu button holds the value of the menu item picked, as a dropdown holds its option's.
             if (tag == "button") return type == "checkbox" ? CTL_CHECKBOX : type == "radio" ? CTL_RADIO : type == "menu" ? CTL_DD_SELECT : CTL_BUTTON;
+            // A checkable menu item holds a checked state, as a check box does.
+            if (tag == "li" && type == "check") return CTL_CHECKBOX;
             if (tag != "input" && tag != "edit" && tag != "widget") return CTL_NO;
             switch (type)
             {

@@ -239,5 +239,14 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains("SERVER goods_spec_select [\"08-owner_id:0001-5\"]", output);
         }
+        [Fact]
+        public void CheckableMenuItemsHoldTheirTicks()
+        {
+            var output = Fresh("open MainWindowHook", "show #mnu_setting", "close",
+                "open StockSalesPrintWindow", "click \"#mnu_setting > li[key=print_sort_by_goods]\"", "close");
+            Clean(output);
+            Assert.Contains(output, l => l.Trim() == "<li topic=\"order\" type=\"check\" state=\"checked\">订单</li>");
+            Assert.True(RaldeRix.Model.LDB.Cfg.Get("print_sort_by_goods", false));
+        }
     }
 }
