@@ -16,6 +16,7 @@ namespace Host
         {
             public string Command;
             public object[] Args = new object[0];
+            public bool Options;   // filled by bind_select / bind_tree
         }
 
         static readonly Dictionary<IElement, Source> sources = new Dictionary<IElement, Source>();
@@ -53,11 +54,14 @@ namespace Host
                             source.Args = ps;
                         if (e.LocalName == "menu")
                             BindMenu(e, source.Command, source.Args);
+                        else if (source.Options)
+                            BindSelect(e, new object[] { source.Command }.Concat(source.Args).ToArray());
                         else
                             Bind(e, source);
                         return null;
                     case "bind_select":
                     case "bind_tree":
+                        sources[e] = new Source { Command = (string)ps[0], Args = ps.Skip(1).ToArray(), Options = true };
                         BindSelect(e, ps);
                         return null;
                     case "insert":

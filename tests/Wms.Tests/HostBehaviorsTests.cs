@@ -248,5 +248,14 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.Trim() == "<li topic=\"order\" type=\"check\" state=\"checked\">订单</li>");
             Assert.True(RaldeRix.Model.LDB.Cfg.Get("print_sort_by_goods", false));
         }
+        [Fact]
+        public void AReasonJustAddedIsListedToPick()
+        {
+            var output = Fresh("reply cfg_oper_reason_get_by_class [{`rec_id`:1,`title`:`Late`}]", "open ReasonSelectWindow {`type`:2}",
+                "reply cfg_oper_reason_get_by_class [{`rec_id`:1,`title`:`Late`},{`rec_id`:2,`title`:`Broken`}]", "click #btn_add", "close",
+                "show #sel_item", "close");
+            Clean(output);
+            Assert.Contains("<select id=\"sel_item\"><option value=\"1\">Late</option><option value=\"2\">Broken</option></select>", output);
+        }
     }
 }
