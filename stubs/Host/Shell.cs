@@ -222,7 +222,7 @@ namespace Host
             var value = CommonUtil.JSON.Decode(json);
             var type = typeof(Window).Assembly.GetTypes().FirstOrDefault(c => c.Name == className);
             var dict = value as Dictionary<string, object>;
-            if (dict != null)
+            if (dict != null && type != null)
                 foreach (var cast in Casts(type).Where(c => dict.ContainsKey(c.Key) && dict[c.Key] != null && !c.Value.IsInstanceOfType(dict[c.Key])))
                     dict[cast.Key] = Typed(JsonConvert.SerializeObject(dict[cast.Key]), cast.Value);
             for (var t = type; t != null; t = t.BaseType)
