@@ -16,6 +16,7 @@ namespace Host
         {
             public string Command;
             public object[] Args = new object[0];
+            public bool Options;   // filled by bind_select / bind_tree
         }
 
         static readonly Dictionary<IElement, Source> sources = new Dictionary<IElement, Source>();
@@ -38,10 +39,12 @@ namespace Host
                     case "page_bind":
                     case "page_bind2":
                     case "bind_list":
-                        sources[e] = new Source { Command = (string)ps[0], Args = ps.Skip(1).ToArray() };
+                        // bind2 and page_bind2 take the list's header maps (column titles) before the server's arguments.
+                        sources[e] = new Source { Command = (string)ps[0], Args = ps.Skip(1).SkipWhile(p => method.EndsWith("2") && p is System.Collections.IDictionary).ToArray() };
                         Bind(e, sources[e]);
                         return null;
                     case "attach":
+                    case "attach2":
                         sources[e] = new Source { Command = (string)ps[0] };
                         return null;
                     case "refresh":
@@ -52,13 +55,14 @@ namespace Host
                             source.Args = ps;
                         if (e.LocalName == "menu")
                             BindMenu(e, source.Command, source.Args);
-                        else if (e.LocalName != "table" && e.HasAttribute("src"))
+                        else if (source.Options)
                             BindSelect(e, new object[] { source.Command }.Concat(source.Args).ToArray());
                         else
                             Bind(e, source);
                         return null;
                     case "bind_select":
                     case "bind_tree":
+                        sources[e] = new Source { Command = (string)ps[0], Args = ps.Skip(1).ToArray(), Options = true };
                         BindSelect(e, ps);
                         return null;
                     case "insert":
@@ -82,11 +86,7 @@ namespace Host
                         if (e.GetAttribute("src") == null)
                             goto default;
                         BindSelect(e, new object[] { e.GetAttribute("src") });
-                        var rows = Server.LastRows;
                         var options = e.QuerySelectorAll("option").ToList();
-                        for (int i = 0; i < options.Count && i < rows.Count; i++)
-                            foreach (var key in rows[i].Keys.Skip(2))
-                                options[i].SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(rows[i][key]));
                         if (options.Count > 0)
                         {
                             Dom.SetValue(Dom.Handle(e), options[0].GetAttribute("value"));
@@ -152,7 +152,7 @@ namespace Host
             foreach (var e in Dom.Get(root).QuerySelectorAll("table[src],select[src],menu[src],widget[src],div[src]").Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.GetAttribute("src"), "^[a-z][a-z0-9_]*$") && x.QuerySelector("caption") == null).ToList())
             {
                 var args = e.GetAttribute("args") == null ? new object[0] : ((List<object>)CommonUtil.JSON.Decode(e.GetAttribute("args"))).ToArray();
-                sources[e] = new Source { Command = e.GetAttribute("src"), Args = args };
+                sources[e] = new Source { Command = e.GetAttribute("src"), Args = args, Options = e.LocalName != "table" };
                 viewItems.UnionWith(e.QuerySelectorAll("option,li"));
                 Xcall(Dom.Handle(e), "refresh", null);
             }
@@ -194,9 +194,11 @@ namespace Host
                 .ToDictionary(c => c.GetAttribute("field"), c => c.GetAttribute("editor") ?? c.GetAttribute("edit"));
             foreach (var tr in Rows(e))
                 tr.Remove();
-            // A list whose view names a row template (template="SELECTOR") gets rows cloned from it,
-            // their [field] controls filled, as the native list did for rows with editors.
-            var proto = e.GetAttribute("template") == null ? null : e.Owner.QuerySelector(e.GetAttribute("template"));
+            // A list whose view names a row template (template="SELECTOR", or the row_template that
+            // the code sets) gets rows cloned from it, their [field] controls filled, as the native
+            // list did for rows with editors.
+            var named = e.GetAttribute("template") ?? e.GetAttribute("row_template");
+            var proto = named == null ? null : e.Owner.QuerySelector(named);
             foreach (var row in rows)
             {
                 if (proto != null)
@@ -214,8 +216,8 @@ namespace Host
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.Count > 0 && (id = row.First().Value) != null)
                     tr.SetAttribute("rec_id", Convert.ToString(id));
-                // The values that no column shows ride on the row as data-NAME (Element.GetData).
-                foreach (var key in row.Keys.Where(k => !names.Contains(k, StringComparer.OrdinalIgnoreCase) && k != "rec_id"))
+                // Every value of the row rides on it as data-NAME (Element.GetData), rec_id too.
+                foreach (var key in row.Keys)
                     tr.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
                 var edits = new List<KeyValuePair<IElement, object>>();
                 foreach (var name in names)
@@ -297,7 +299,8 @@ namespace Host
         }
 
         /// <summary>
-        /// Options from a command's rows: the first column is the value, the second the text.
+        /// Options from a command's rows: the first column is the value, the second the text, the
+        /// rest as data-NAME.
         /// </summary>
         static void BindSelect(IElement e, object[] ps)
         {
@@ -305,6 +308,8 @@ namespace Host
             if (command == null)
                 return;
             var holder = e.QuerySelector("popup") ?? e;
+            // The value the select held stays chosen when its option comes in.
+            var held = Dom.GetValue(Dom.Handle(e));
             foreach (var option in holder.Children.Where(c => c.LocalName == "option" && !viewItems.Contains(c)).ToList())
                 option.Remove();
             foreach (var row in Server.Rows(Server.Remote, null, command, ps.Skip(1).ToArray()))
@@ -313,8 +318,12 @@ namespace Host
                 var option = e.Owner.CreateElement("option");
                 option.SetAttribute("value", Convert.ToString(values.FirstOrDefault()));
                 option.TextContent = Convert.ToString(values.Count > 1 ? values[1] : values.FirstOrDefault());
+                foreach (var key in row.Keys.Skip(2))
+                    option.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
                 holder.AppendChild(option);
             }
+            if (held != null)
+                Dom.SetValue(Dom.Handle(e), held);
         }
 
         static Dictionary<string, object> Inputs(IElement e, string skip)
@@ -337,9 +346,9 @@ namespace Host
             object v;
             if (recIdKey != null && values.TryGetValue(recIdKey, out v))
                 e.SetAttribute("rec_id", Convert.ToString(v));
-            // A table row alone keeps, as a list row does, the values that no field shows as data-NAME.
+            // A table row alone keeps, as a list row does, every value as data-NAME.
             if (e.LocalName == "tr")
-                foreach (var key in row.Keys.Where(k => !k.Equals("rec_id", StringComparison.OrdinalIgnoreCase) && !e.QuerySelectorAll("[field]").Any(x => k.Equals(x.GetAttribute("field"), StringComparison.OrdinalIgnoreCase))))
+                foreach (var key in row.Keys)
                     e.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
             foreach (var x in new[] { e }.Concat(e.QuerySelectorAll("[field]")))
             {
@@ -351,7 +360,8 @@ namespace Host
 
         public static void Bind1(IntPtr h, string rowJson, string recIdKey)
         {
-            BindRow(Dom.Get(h), (IDictionary<string, object>)CommonUtil.JSON.Decode(rowJson), recIdKey);
+            // No key named: the row's rec_id is the element's, as Element.RecId reads it after Bind(row).
+            BindRow(Dom.Get(h), (IDictionary<string, object>)CommonUtil.JSON.Decode(rowJson), recIdKey ?? "rec_id");
         }
 
         public static void Bind2(IntPtr h, string sql, string psJson)

@@ -72,10 +72,10 @@ namespace Host
         {
             var d = new Dictionary<string, Delegate>();
             d["HTMLayoutCreateElement"] = new CreateFn((string tag, string text, out IntPtr phe) => { phe = Create(tag, text); return OK; });
-            d["HTMLayoutGetChildrenCount"] = new HeOutIntFn((IntPtr he, out int n) => { IElement e = Get(he); n = e == null ? 0 : e.Children.Length; return e == null ? INVALID_HANDLE : OK; });
+            d["HTMLayoutGetChildrenCount"] = new HeOutIntFn((IntPtr he, out int n) => { IElement e = Caption(Get(he)); n = e == null ? 0 : e.Children.Length; return e == null ? INVALID_HANDLE : OK; });
             d["HTMLayoutGetNthChild"] = new HeIntOutPtrFn((IntPtr he, int n, out IntPtr r) =>
             {
-                IElement e = Get(he);
+                IElement e = Caption(Get(he));
                 r = e != null && n >= 0 && n < e.Children.Length ? Handle(e.Children[n]) : IntPtr.Zero;
                 return OK;
             });
@@ -87,7 +87,13 @@ namespace Host
                 return OK;
             });
             d["HTMLayoutGetAttributeCount"] = new HeOutIntFn((IntPtr he, out int n) => { IElement e = Get(he); n = e == null ? 0 : e.Attributes.Length; return OK; });
-            d["HTMLayoutGetAttributeByName"] = new HeNameOutPtrFn((IntPtr he, string name, out IntPtr v) => { IElement e = Get(he); v = e == null || name == null ? IntPtr.Zero : Uni(e.GetAttribute(name)); return OK; });
+            // A select's data-NAME is that of its current option, as the code reads it (Element.GetData).
+            d["HTMLayoutGetAttributeByName"] = new HeNameOutPtrFn((IntPtr he, string name, out IntPtr v) =>
+            {
+                IElement e = Get(he);
+                v = e == null || name == null ? IntPtr.Zero : Uni(e.GetAttribute(name) ?? (name.StartsWith("data-") && IsSelect(CtrlType(e)) ? CurrentOption(e)?.GetAttribute(name) : null));
+                return OK;
+            });
             d["HTMLayoutGetNthAttribute"] = new HeNthAttrFn((IntPtr he, int n, out IntPtr name, out IntPtr val) =>
             {
                 IElement e = Get(he);
@@ -106,10 +112,7 @@ namespace Host
                 catch (AngleSharp.Dom.DomException) { }
                 // A dropdown behavior given to an element brings its popup, as HTMLayout's did.
                 if (name == "type" && val == "dropdown" && e.QuerySelector("popup") == null) e.AppendChild(e.Owner.CreateElement("popup"));
-                // An editable tree's option in edit mode holds its caption editor as its first child
-                // (the view's style gave it one): a new option gets an empty one.
-                if (val != null && name == "edit" && e.LocalName == "option" && e.FirstElementChild == null)
-                    e.AppendChild(e.Owner.CreateElement("input"));
+                if (name == "src" && val != null && e.LocalName == "frame") Printing.LoadFrame(e, val);
                 return OK;
             });
             d["HTMLayoutGetStyleAttribute"] = new HeNameOutPtrFn((IntPtr he, string name, out IntPtr v) => { IElement e = Get(he); v = e == null ? IntPtr.Zero : Uni(GetStyle(e, name)); return OK; });
@@ -145,7 +148,18 @@ namespace Host
             d["HTMLayoutSetElementState"] = new SetStateFn((he, set, clear, update) => { SetState(he, set, clear); return OK; });
             d["HTMLayoutIsElementEnabled"] = new HeOutBoolFn((IntPtr he, out bool v) => { IElement e = Get(he); v = e != null && IsEnabled(e); return OK; });
             d["HTMLayoutIsElementVisible"] = new HeOutBoolFn((IntPtr he, out bool v) => { IElement e = Get(he); v = e != null && IsVisible(e); return OK; });
-            d["HTMLayoutCloneElement"] = new HeOutPtrFn((IntPtr he, out IntPtr r) => { IElement e = Get(he); r = e == null ? IntPtr.Zero : Handle((IElement)e.Clone(true)); return OK; });
+            d["HTMLayoutCloneElement"] = new HeOutPtrFn((IntPtr he, out IntPtr r) =>
+            {
+                IElement e = Get(he);
+                r = e == null ? IntPtr.Zero : Handle((IElement)e.Clone(true));
+                // The copy keeps the states of the element and its descendants (focus aside).
+                if (e != null)
+                {
+                    IElement[] from = new[] { e }.Concat(e.Descendants<IElement>()).ToArray(), to = new[] { Get(r) }.Concat(Get(r).Descendants<IElement>()).ToArray();
+                    for (int k = 0; k < from.Length && k < to.Length; k++) Of(to[k]).State = Of(from[k]).State & ~FOCUS;
+                }
+                return OK;
+            });
             // A behavior method (the edit's text selection and the like): nothing to draw here.
             d["HTMLayoutCallBehaviorMethod"] = new HePtrFn((he, p) => OK);
             d["HTMLayoutSendEvent"] = new SendEventFn((IntPtr he, uint code, IntPtr src, uint reason, out bool handled) =>
@@ -228,7 +242,8 @@ namespace Host
             Native.Icall(C + "GetHtml", new SelfBoolFn((self, outer) =>
             {
                 IElement e = Get(H(self));
-                return Native.Ptr(e == null ? null : outer ? e.OuterHtml : e.InnerHtml);
+                // A <text> run gives its text alone, as HTMLayout's did.
+                return Native.Ptr(e == null ? null : outer && e.LocalName != "text" ? e.OuterHtml : e.InnerHtml);
             }));
             Native.Icall(C + "ListViewClear", new SelfVoidFn(self =>
             {
@@ -248,7 +263,7 @@ namespace Host
             Native.Icall(C + "Insert", new InsertFn((self, child, index, update) =>
             {
                 IElement p = Get(H(self)), c = Get(H(child));
-                if (p != null && c != null) InsertAt(p, c, index);
+                if (p != null && c != null) { TextRuns(p); InsertAt(p, c, index); }
                 return self;
             }));
             Native.Icall(C + "Detach", new SelfBoolFn((self, update) => { Detach(Get(H(self))); return self; }));

@@ -78,7 +78,7 @@ namespace Host
             if (args.Length == 0)
                 Shell.Open("WelcomeWindow", null);
             else
-                Shell.Open(args[0], args.Length > 1 ? CommonUtil.JSON.Decode(args[1]) : null);
+                Shell.Open(args[0], args.Length > 1 ? Shell.Args(args[0], args[1]) : null);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

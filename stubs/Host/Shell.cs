@@ -22,6 +22,7 @@ namespace Host
             public string Class;
             public Window Window;
             public IntPtr Root;
+            public string View;
             public int? EndCode;
             public readonly List<Entry> Entries = new List<Entry>();
         }
@@ -97,6 +98,7 @@ namespace Host
                 Print("NO VIEW " + view);
                 return null;
             }
+            win.View = view;
             win.Root = Dom.Load(view);
             Printing.FillPrinters(win.Root);
             Printing.LoadFrames(win.Root);
@@ -218,17 +220,51 @@ namespace Host
             return sp < 0 ? new[] { rest, "" } : new[] { rest.Substring(0, sp), rest.Substring(sp + 1).Trim() };
         }
 
-        // Typed init arguments as the window's BaseWindow<T> takes them (a dictionary, a number, a params class).
-        static object Args(string className, string json)
+        // Typed init arguments as the window's BaseWindow<T> takes them (a dictionary, a number, a params class,
+        // rows); a dictionary's values take the types that the window's code casts them to.
+        public static object Args(string className, string json)
         {
             var value = CommonUtil.JSON.Decode(json);
-            for (var t = typeof(Window).Assembly.GetTypes().FirstOrDefault(c => c.Name == className); t != null; t = t.BaseType)
+            var type = typeof(Window).Assembly.GetTypes().FirstOrDefault(c => c.Name == className);
+            var dict = value as Dictionary<string, object>;
+            if (dict != null && type != null)
+                foreach (var cast in Casts(type).Where(c => dict.ContainsKey(c.Key) && dict[c.Key] != null && !c.Value.IsInstanceOfType(dict[c.Key])))
+                    dict[cast.Key] = Typed(JsonConvert.SerializeObject(dict[cast.Key]), cast.Value);
+            for (var t = type; t != null; t = t.BaseType)
                 if (t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseWindow`1")
                 {
                     var arg = t.GetGenericArguments()[0];
-                    return value == null || arg.IsInstanceOfType(value) ? value : JsonConvert.DeserializeObject(json, arg);
+                    return value == null || arg.IsInstanceOfType(value) ? value : Typed(json, arg);
                 }
             return value;
+        }
+
+        // A list of rows is made of the project's Row; anything else as Json.NET reads it.
+        static object Typed(string json, Type type)
+        {
+            if (type != typeof(List<RaldeRix.Model.Row>))
+                return JsonConvert.DeserializeObject(json, type);
+            return ((List<object>)CommonUtil.JSON.Decode(json)).Cast<Dictionary<string, object>>().Select(d => new RaldeRix.Model.Row(d.Keys.ToArray(), d.Values.ToArray())).ToList();
+        }
+
+        // What the window's code casts args["KEY"] to: ldstr KEY, callvirt get_Item, castclass/isinst T in its IL.
+        static Dictionary<string, Type> Casts(Type window)
+        {
+            var casts = new Dictionary<string, Type>();
+            foreach (var t in new[] { window }.Concat(window.GetNestedTypes(BindingFlags.NonPublic | BindingFlags.Public)))
+                foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var il = m.GetMethodBody()?.GetILAsByteArray() ?? new byte[0];
+                    for (int i = 0; i + 15 <= il.Length; i++)
+                        if (il[i] == 0x72 && il[i + 5] == 0x6F && (il[i + 10] == 0x74 || il[i + 10] == 0x75))
+                            try
+                            {
+                                if (m.Module.ResolveMethod(BitConverter.ToInt32(il, i + 6)).Name == "get_Item")
+                                    casts[m.Module.ResolveString(BitConverter.ToInt32(il, i + 1))] = m.Module.ResolveType(BitConverter.ToInt32(il, i + 11));
+                            }
+                            catch (ArgumentException) { }
+                }
+            return casts;
         }
 
         /// <summary>
@@ -427,6 +463,12 @@ namespace Host
         static void Click(IntPtr h)
         {
             Dispatch(h, Mouse, (uint)MouseEvents.MOUSE_CLICK, h, 0);
+            // An option of a multiple list toggles, as a check box does.
+            if (Dom.Get(h).LocalName == "option" && Dom.SelectParent(h, "[multiple]", 0) != IntPtr.Zero)
+            {
+                Check(h, (Dom.GetState(h) & (uint)ElementState.STATE_CHECKED) == 0);
+                return;
+            }
             if (IsToggle(h))
             {
                 Dom.SetState(h, ~Dom.GetState(h) & (uint)ElementState.STATE_CHECKED, Dom.GetState(h) & (uint)ElementState.STATE_CHECKED);
@@ -480,10 +522,18 @@ namespace Host
             }
             if (Dom.Get(h).HasAttribute("panel"))
             {
-                // A tab of a tab strip: it alone becomes current, and its panel is announced expanded.
-                foreach (var tab in Dom.Get(h).ParentElement.Children.Where(c => c.HasAttribute("panel")))
+                // A tab of a tab strip: it alone becomes current, it and its panel alone are
+                // [selected], and its panel is announced expanded.
+                var tabs = Dom.Get(h).ParentElement.Children.Where(c => c.HasAttribute("panel")).ToList();
+                foreach (var tab in tabs)
+                {
                     Dom.SetState(Dom.Handle(tab), 0, (uint)(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT));
+                    tab.RemoveAttribute("selected");
+                    foreach (var panel in Dom.Get(h).ParentElement.ParentElement.Children.Where(c => c.GetAttribute("name") == tab.GetAttribute("panel")))
+                        if (tab == Dom.Get(h)) panel.SetAttribute("selected", ""); else panel.RemoveAttribute("selected");
+                }
                 Dom.SetState(h, (uint)(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT), 0);
+                Dom.Get(h).SetAttribute("selected", "");
                 Behavior(h, (uint)BehaviorEvents.ELEMENT_EXPANDED);
                 return;
             }
@@ -518,7 +568,8 @@ namespace Host
                     Dom.Get(h).SetAttribute("invalid", "");
             }
             MarkChanged(h);
-            var select = type == CtlType.CTL_SELECT_SINGLE || type == CtlType.CTL_SELECT_MULTIPLE || type == CtlType.CTL_DD_SELECT;
+            // A select, and a date control (its calendar's pick), sends a selection change.
+            var select = type == CtlType.CTL_SELECT_SINGLE || type == CtlType.CTL_SELECT_MULTIPLE || type == CtlType.CTL_DD_SELECT || type == CtlType.CTL_DATE;
             Behavior(h, (uint)(select ? BehaviorEvents.SELECT_SELECTION_CHANGED : BehaviorEvents.EDIT_VALUE_CHANGED));
         }
 
@@ -542,6 +593,9 @@ namespace Host
             // so is the tab panel ([name] beside a .strip) that holds it, as the settings views did.
             var key = Dom.Get(Dom.SelectParent(h, "[key]", 0));
             key?.SetAttribute("changed", "");
+            // An option of a multiple list that is toggled is marked "changed", as HTMLayout's list did.
+            if (Dom.Get(h).LocalName == "option" && Dom.SelectParent(h, "[multiple]", 0) != IntPtr.Zero)
+                Dom.Get(h).SetAttribute("changed", "");
             for (var p = Dom.Get(h); p != null; p = p.ParentElement)
                 if (p.HasAttribute("name") && p.ParentElement != null && p.ParentElement.Children.Any(c => c.ClassList.Contains("strip")))
                 {

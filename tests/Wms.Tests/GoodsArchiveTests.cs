@@ -36,8 +36,8 @@ namespace Wms.Tests
                 "reply goods_log_by_goodsid [{`rec_id`:1,`operator_name`:`amy`,`message`:`created`}]\n" +
                 "select \"#bottom_tabs .strip > [panel=goods_log]\"\nselect \"#bottom_tabs .strip > [panel=goods_spec]\"\n" +
                 "show #goods_spec_list\nshow #goods_log_list\nclose");
-            Assert.Contains(output, l => l.StartsWith("SERVER goods_goods_query [{\"prop1\":\"\"") && l.EndsWith(",\"08-goods_no:0001-G\"]"));
-            Assert.Contains(output, l => l.StartsWith("SERVER goods_spec_get_bygoodsid [{") && l.EndsWith("},5]"));
+            Assert.Contains("SERVER goods_goods_query [\"08-goods_no:0001-G\"]", output);
+            Assert.Contains("SERVER goods_spec_get_bygoodsid [5]", output);
             // Back on the variant tab for the same goods: it is not asked again.
             Assert.Single(output, l => l.StartsWith("SERVER goods_spec_get_bygoodsid"));
             Assert.Contains("SERVER goods_log_by_goodsid [5]", output);
@@ -123,7 +123,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_barcode_insert [51,\"B1X\"]", output);
             Assert.Contains(output, l => l.EndsWith(": 保存成功!"));
             Assert.Contains("<td field=\"barcode\">B1Y</td>", HostFixture.Screen(output, "<table id=\"spec_list\""));
-            Assert.Contains("<tr rec_id=\"10\"><td field=\"barcode\">B1X</td>", HostFixture.Screen(output, "<table id=\"goods_barcode_list\""));
+            Assert.Contains("<tr rec_id=\"10\" data-rec_id=\"10\" data-barcode=\"B1X\" data-is_master=\"0\"><td field=\"barcode\">B1X</td>", HostFixture.Screen(output, "<table id=\"goods_barcode_list\""));
         }
 
         [Fact]
@@ -354,7 +354,7 @@ namespace Wms.Tests
             var staged = Array.IndexOf(output, "SERVER sys_import_tmp [\"[5]\"]");
             Assert.Equal("SERVER goods_goods_chg_flag [0]", output[staged + 1]);
             Assert.Equal("SERVER goods_goods_cur_select []", output[staged + 2]);
-            Assert.Contains("<tr rec_id=\"5\" data-flag_id=\"0\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
+            Assert.Contains("<tr rec_id=\"5\" data-rec_id=\"5\" data-goods_no=\"G5\" data-goods_name=\"Tea!\" data-flag_id=\"0\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
             Assert.Contains("<td field=\"goods_name\">Tea!</td>", HostFixture.Screen(output, "<table id=\"goods_list\""));
         }
 
@@ -396,7 +396,7 @@ namespace Wms.Tests
             Assert.Contains(output, l => l.EndsWith(": 商家编码不能重复"));
             Assert.DoesNotContain(output, l => l.EndsWith(": 保存成功！"));
             var list = HostFixture.Screen(output, "<table id=\"goods_spec_list\"");
-            Assert.Contains("<tr rec_id=\"51\" deleted=\"\">", list);
+            Assert.Contains("<tr rec_id=\"51\" data-rec_id=\"51\" data-spec_no=\"S51\" data-spec_name=\"Red\" data-barcode=\"B1\" deleted=\"\">", list);
             Assert.Single(list.Split(new[] { "<tr edit=" }, StringSplitOptions.None).Skip(1));
             Assert.Equal("CLOSE GoodsEditWindow 2", output.Last());
         }

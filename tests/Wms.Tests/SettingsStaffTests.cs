@@ -48,11 +48,11 @@ namespace Wms.Tests
         public void EmployeeManagerAddsADepartmentFromTheTreeEditor()
         {
             var output = Lines("open EmployeeManageWindow\nclick #btn_em_add_department\n" +
-                "set \"#department_tree option[edit] input\" 质检部\n" +
+                "set \"#department_tree option[edit] > text\" 质检部\n" +
                 "reply hr_department_insert {`department_id`:8}\n" +
                 "key \"#department_tree option[edit]\" Enter\nshow #department_tree\nclose");
             Assert.Contains("SERVER hr_department_insert [{\"department_name\":\"质检部\",\"parent_id\":0}]", output);
-            Assert.Contains("<option value=\"8\" state=\"checked expanded\"><input state=\"focus\" value=\"质检部\">", HostFixture.Screen(output, "<widget type=\"select\" id=\"department_tree\""));
+            Assert.Contains("<option value=\"8\" state=\"checked expanded\"><text state=\"focus\">质检部</text>", HostFixture.Screen(output, "<widget type=\"select\" id=\"department_tree\""));
         }
 
         [Fact]
@@ -81,7 +81,7 @@ namespace Wms.Tests
         {
             var output = Lines("reply cfg_right_group_all [{`group_id`:1,`group_name`:`仓管组`},{`group_id`:2,`group_name`:`拣货组`}]\n" +
                 "reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`},{`owner_id`:2,`owner_name`:`O2`}]\nopen RightGroupWindow\nclick #btn_add_group\n" +
-                "set \"#group_root > option[edit] input\" 打包组\n" +
+                "set \"#group_root > option[edit] > text\" 打包组\n" +
                 "reply cfg_right_group_insert {`group_id`:3}\n" +
                 "key \"#group_root > option[edit]\" Enter\n" +
                 "select \"#group_root > option[value='1']\"\n" +

@@ -286,15 +286,15 @@ namespace Wms.Tests
         [Fact]
         public void PreEntryAsksTheOmsForTheCountedGoodsAndShowsTheNewAmounts()
         {
-            var output = Lines("reply pre_entry_goods_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`owner_id`:`Own`,`warehouse_id`:`WH`,`pre_in_num`:2,`spec_id`:51}]",
+            var output = Lines("reply pre_entry_goods_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`owner_id`:3,`warehouse_id`:2,`pre_in_num`:2,`spec_id`:51}]",
                 "open PreEntryGoodsMgrWindow", "click #btn_update",
                 "dblclick #spec_list>tr[rec_id=1]",
                 "set \"#select_spec_list>tr[data-spec_id=51] [field=num]\" 6",
-                "reply sys_ext_cmd [{`spec_id`:51,`owner_id`:0,`warehouse_id`:0,`success`:1,`msg`:`6`}]",
+                "reply sys_ext_cmd [{`spec_id`:51,`owner_id`:3,`warehouse_id`:2,`success`:1,`msg`:`6`}]",
                 "click #btn_update", "show #select_spec_list", "close");
             Clean(output, "NO VIEW");
             Assert.Contains("ALERT 仓储管理系统: 请添加要更新预入量的货品", output);
-            Assert.Contains("SERVER sys_ext_cmd [\"oms\",\"get_goods_pre_entry_num\",\"51\",\"6\",\"0\",\"0\"]", output);
+            Assert.Contains("SERVER sys_ext_cmd [\"oms\",\"get_goods_pre_entry_num\",\"51\",\"6\",\"3\",\"2\"]", output);
             Assert.Contains("ALERT 仓储管理系统: 预留量更新成功", output);
             Assert.Contains("<td field=\"pre_in_num\">6</td>", HostFixture.Screen(output, "<table id=\"select_spec_list\""));
             Assert.Equal(2, output.Count(l => l == "SERVER pre_entry_goods_query [\"\"]"));
@@ -416,12 +416,12 @@ namespace Wms.Tests
                 "open QualityDetailExportWindow 0", "close",
                 "open PurchaseReturnDetailExportWindow", "close");
             Clean(output, "NO VIEW");
-            Assert.Contains("SERVER stockin_detail_purchase_export [{\"stockin_detail_prop1\":\"\",\"stockin_detail_prop2\":\"\",\"stockin_detail_prop3\":\"\"},{\"prop1\":\"\",\"prop2\":\"\",\"prop3\":\"\",\"prop4\":\"\",\"prop5\":\"\",\"prop6\":\"\"},\"\"]", output);
+            Assert.Contains("SERVER stockin_detail_purchase_export [\"\"]", output);
             Assert.Contains("EXPORT " + file + " 1", output);
             Assert.Equal("RK1,S1,Tea,3,,,,,,", System.IO.File.ReadAllLines(file)[1]);
             System.IO.File.Delete(file);
             // Mode 0 is the detail export, whose list has the stock-in prop captions.
-            Assert.Contains("SERVER stockin_detail_export [{\"stockin_detail_prop1\":\"\",\"stockin_detail_prop2\":\"\",\"stockin_detail_prop3\":\"\"},\"\"]", output);
+            Assert.Contains("SERVER stockin_detail_export [\"\"]", output);
             Assert.Contains(output, l => l.StartsWith("EXPORT ") && l.EndsWith(" 1") && !l.Contains(file));
             Assert.Contains("SERVER quality_detail_export [\"\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER purchase_return_detail_export ["));
