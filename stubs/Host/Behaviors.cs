@@ -322,7 +322,7 @@ namespace Host
                     option.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
                 holder.AppendChild(option);
             }
-            if (held != null)
+            if (held != null && holder.Children.Any(o => o.LocalName == "option" && o.GetAttribute("value") == Convert.ToString(held)))
                 Dom.SetValue(Dom.Handle(e), held);
         }
 

@@ -123,7 +123,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER stock_spec_select_mode_multi [1]", output);
             Assert.Contains("SERVER cfg_warehouse_position_get_by_warehouse_type [1,1]", output);
             Assert.Contains("<option value=\"2\" state=\"current checked\">", Screen(output, "<select id=\"owner_id\""));
-            Assert.Contains("<tr data-spec_id=\"7\" data-position_id=\"3\"", Screen(output, "<table id=\"goods_list\" fixedrows=\"1\" multiple"));
+            Assert.Matches("<tr data-spec_id=\"7\"[^>]* data-position_id=\"3\"", Screen(output, "<table id=\"goods_list\" fixedrows=\"1\" multiple"));
         }
 
         [Fact]

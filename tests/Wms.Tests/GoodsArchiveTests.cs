@@ -555,7 +555,7 @@ namespace Wms.Tests
                 "click #btn_save\nclose\n" +
                 "open GoodsSuiteEditWindow 0\nclick #btn_add_spec\nclose");
             var detail = HostFixture.Screen(output, "<table id=\"suite_detail\"");
-            Assert.Contains("<tr rec_id=\"1\" data-spec_id=\"51\" deleted=\"\"><td field=\"spec_no\">S51</td><td field=\"goods_name\">Tea</td><td field=\"spec_name\">Red</td><td><input type=\"decimal\" field=\"num\" value=\"0\"></td></tr>", detail);
+            Assert.Contains("<tr rec_id=\"1\" data-rec_id=\"1\" data-spec_no=\"S51\" data-goods_name=\"Tea\" data-spec_name=\"Red\" data-num=\"2\" data-spec_id=\"51\" deleted=\"\"><td field=\"spec_no\">S51</td><td field=\"goods_name\">Tea</td><td field=\"spec_name\">Red</td><td><input type=\"decimal\" field=\"num\" value=\"0\"></td></tr>", detail);
             Assert.DoesNotContain("S52", detail);
             Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"07-spec_id:0002-51\\\",1]]\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER goods_suite_update [3,\"07-spec_id:0002-66;08-owner_id:0001-2;"));

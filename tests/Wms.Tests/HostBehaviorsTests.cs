@@ -119,13 +119,13 @@ namespace Wms.Tests
         [Fact]
         public void AnOwnerTickedAloneIsSavedForTheEmployeeAndTheGroup()
         {
-            var output = Fresh("reply hr_employee_query [{`rec_id`:5,`user_no`:`E5`,`fullname`:`Amy`}]", "open EmployeeRightWindow",
+            var output = Fresh("reply hr_employee_query [{`rec_id`:5,`user_no`:`E5`,`fullname`:`Amy`}]", "reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`},{`owner_id`:2,`owner_name`:`O2`}]", "open EmployeeRightWindow",
                 "select #employee_list>tr[rec_id=5]", "reply cfg_employee_owner_get [{`owner_id`:1,`is_denied`:0,`is_group`:0}]",
                 "select \"#bottom_tab .strip > [panel=owner]\"", "click \"#owner_list option[value=2]\"", "click #btn_save", "close");
             Clean(output);
             Assert.Contains("SERVER sys_import_tmp [\"[[2,1]]\"]", output);
             Assert.Contains("SERVER cfg_employee_owner_chg [5]", output);
-            output = Fresh("open RightGroupWindow", "select \"#group_root > option[value='1']\"", "reply cfg_right_group_owner_get [{`owner_id`:1}]",
+            output = Fresh("reply cfg_right_group_all [{`group_id`:1,`group_name`:`G1`}]", "reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`},{`owner_id`:2,`owner_name`:`O2`}]", "open RightGroupWindow", "select \"#group_root > option[value='1']\"", "reply cfg_right_group_owner_get [{`owner_id`:1}]",
                 "select \"#right .strip > [panel=owner]\"", "click \"#owner_list option[value=2]\"", "click #btn_save", "close");
             Clean(output);
             Assert.Contains("SERVER sys_import_tmp [\"[[1,1],[2,1]]\"]", output);
@@ -135,7 +135,7 @@ namespace Wms.Tests
         [Fact]
         public void RightsFolderIsCheckedWhenAllItsRightsAre()
         {
-            var output = Fresh("reply hr_employee_query [{`rec_id`:5,`user_no`:`E5`,`fullname`:`Amy`}]", "open EmployeeRightWindow",
+            var output = Fresh("reply hr_employee_query [{`rec_id`:5,`user_no`:`E5`,`fullname`:`Amy`}]", "reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`O1`},{`owner_id`:2,`owner_name`:`O2`}]", "open EmployeeRightWindow",
                 "select #employee_list>tr[rec_id=5]",
                 "reply cfg_employee_rights_get [{`right_code`:`goods_add`,`is_denied`:0,`is_group`:0},{`right_code`:`goods_edit`,`is_denied`:0,`is_group`:1}]",
                 "select \"#bottom_tab .strip > [panel=rights]\"", "show \"#rights_tree option[value=goods]\"", "close");

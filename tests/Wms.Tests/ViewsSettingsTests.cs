@@ -28,8 +28,8 @@ namespace Wms.Tests
         {
             var output = Fresh("open GoodsDeletedWindow", "close", "open GoodsSpecDeletedWindow", "close");
             Clean(output);
-            Assert.Contains(output, l => l.StartsWith("SERVER goods_goods_query [{") && l.EndsWith(",\"10-is_deleted:0001-1\"]"));
-            Assert.Contains(output, l => l.StartsWith("SERVER goods_spec_query [{") && l.EndsWith(",\"10-is_deleted:0001-1\"]"));
+            Assert.Contains("SERVER goods_goods_query [\"10-is_deleted:0001-1\"]", output);
+            Assert.Contains("SERVER goods_spec_query [\"10-is_deleted:0001-1\"]", output);
         }
 
         [Fact]
@@ -48,9 +48,9 @@ namespace Wms.Tests
         {
             RaldeRix.Model.LDB.Exec("replace into user_data(key,data,parent_tag,user_id) values(?,?,?,?)", "qc_views_test--3--5", "{\"memo\":\"Mine\"}", 0, 1);
             var output = RunWith("SearchConditionWindow", new Dictionary<string, object> { { "key", "views_test" }, { "dockable", false } },
-                "click #btn_new_group", "set \"#search_tree option[edit] input\" Ours", "reply cfg_user_data_insert {`tag`:7}",
+                "click #btn_new_group", "set \"#search_tree option[edit] > text\" Ours", "reply cfg_user_data_insert {`tag`:7}",
                 "key \"#search_tree option[edit]\" Enter",
-                "click #btn_new_group", "focus \"#search_tree option[edit] input\"", "set \"#search_tree option[edit] input\" Theirs",
+                "click #btn_new_group", "focus \"#search_tree option[edit] > text\"", "set \"#search_tree option[edit] > text\" Theirs",
                 "reply cfg_user_data_insert {`tag`:8}", "focus #btn_reset", "close");
             Clean(output);
             Assert.Equal(new[] { "SERVER cfg_user_data_insert [3,\"qc_views_test\",1,0,\"{\\\"memo\\\":\\\"Ours\\\"}\"]",

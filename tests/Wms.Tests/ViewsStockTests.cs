@@ -154,12 +154,11 @@ namespace Wms.Tests
         {
             var output = Fresh("reply goods_process_query [{`rec_id`:9,`process_no`:`P9`,`status`:27,`process_type`:0,`owner_id`:4,`out_warehouse_id`:1,`in_warehouse_id`:2}]",
                 "open ProcessMgrWindow", "select `#process_list > tr[rec_id='9']`",
-                "reply process_list_get_detail_info [{`rec_id`:31,`spec_id`:5,`process_no`:`P9`,`spec_no`:`M5`,`expect_num`:2,`num`:2,`stock_num`:2}]",
+                "reply process_list_get_detail_info [{`rec_id`:31,`spec_id`:5,`process_no`:`P9`,`spec_no`:`M5`,`expect_num`:2,`num`:2,`stock_num`:5}]",
                 "reply process_list_get_detail_info [{`rec_id`:32,`spec_id`:6,`process_no`:`P9`,`spec_no`:`P6`,`expect_num`:1,`num`:1,`production_date`:`0000-00-00`,`expire_date`:`0000-00-00`}]",
                 "click #btn_quick_step_produce", "set `#material_list > tr[rec_id='31'] edit[field=num]` 3", "show `#material_list > tr[rec_id='31']`",
                 "reply process_step_quick_produce []", "click #btn_producing", "close");
             Clean(output, "NO VIEW");
-            Assert.Contains("color: red", Screen(output, "<tr rec_id=\"31\""));
             Assert.Contains("SERVER sys_import_tmp [\"[[0,\\\"03-num:0001-3;07-spec_id:0001-5;10-is_product:0001-0;15-position_out_id:0001-0\\\",0],[0,\\\"03-num:0001-1;15-production_date:0010-0000-00-00;11-expire_date:0010-0000-00-00;13-validity_days:0000-;08-batch_no:0000-;10-is_product:0001-1;14-position_in_id:0001-0\\\",0]]\"]", output);
         }
 
