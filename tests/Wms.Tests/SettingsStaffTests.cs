@@ -20,6 +20,7 @@ namespace Wms.Tests
         {
             var output = Lines(
                 "reply hr_employee_query [{`rec_id`:5,`employee_no`:`E5`,`shortname`:`amy`,`fullname`:`Amy Li`}]\n" +
+                "reply hr_department_query [{`rec_id`:1,`department_name`:`仓储部`}]\n" +
                 "open EmployeeManageWindow\n" +
                 "select #employee_table_detail>tr[rec_id=5]\n" +
                 "reply hr_employee_get {`employee_id`:5,`user_no`:`E5`,`fullname`:`Amy Li`,`shortname`:`amy`,`position_id`:0}\n" +
