@@ -37,6 +37,15 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void AnUnchangedReasonIsNotSavedAgain()
+        {
+            var output = Fresh("reply cfg_oper_reason_list [{`rec_id`:3,`title`:`缺货`,`is_disabled`:0,`priority`:1,`is_builtin`:0}]",
+                "open ReasonListWindow {`reason_type`:1}", "click #btn_save", "close");
+            Clean(output);
+            Assert.Equal(new[] { "SERVER cfg_oper_reason_list [1]" }, HostFixture.Server(output));
+        }
+
+        [Fact]
         public void APrintRemarkIsSavedWithNoReasonPicked()
         {
             var output = Fresh("reply stockout_print_pick_query [{`rec_id`:5,`picklist_no`:`P5`}]", "open PickingPrintQueryWindow",

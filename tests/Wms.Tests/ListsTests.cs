@@ -17,13 +17,14 @@ namespace Wms.Tests
             var output = Fresh("reply sys_warehouse_query [{`rec_id`:5,`warehouse_no`:`W1`,`name`:`杭州仓`},{`rec_id`:6,`warehouse_no`:`W2`,`name`:`北京仓`}]",
                 "open WarehousePolicyWindow", "show #warehouse_coverage_list",
                 "select \"#area_tree option[value='3301']\"", "show \"#area_tree option[value='3301']\"",
-                "check \"#area_tree option[value='3302']\" on", "click #btn_save", "close");
+                "check \"#area_tree option[value='1101']\" on", "click #btn_save", "close");
             Clean(output);
             Assert.Matches("<tr rec_id=\"5\"[^>]* state=\"current checked\">", Screen(output, "<table id=\"warehouse_coverage_list\""));
             Assert.Matches("<option value=\"330102\" level=\"3\" state=\"checked\">[^/]*上城区", Screen(output, "<option value=\"3301\""));
             Assert.Equal(new[] { "SERVER sys_warehouse_query [\"\"]", "SERVER cfg_warehouse_area_log_query [5]", "SERVER cfg_warehouse_area_get_level2 [5]" },
                 HostFixture.Server(output).Take(3));
-            Assert.Contains("SERVER cfg_warehouse_area_insert [5,33,3302,0]", output);
+            // The first city of the first province: child 1 of child 1, after the options' captions.
+            Assert.Contains("SERVER cfg_warehouse_area_insert [5,11,1101,0]", output);
             Assert.Equal(new[] { "保存成功！" }, AlertMessages(output));
         }
 
