@@ -239,9 +239,11 @@ namespace Host
             return value;
         }
 
-        // A list of rows is made of the project's Row; anything else as Json.NET reads it.
+        // A list of rows is made of the project's Row; an array holds what the project's JSON reads; anything else as Json.NET reads it.
         static object Typed(string json, Type type)
         {
+            if (type == typeof(object[]))
+                return ((List<object>)CommonUtil.JSON.Decode(json)).ToArray();
             if (type != typeof(List<RaldeRix.Model.Row>))
                 return JsonConvert.DeserializeObject(json, type);
             return ((List<object>)CommonUtil.JSON.Decode(json)).Cast<Dictionary<string, object>>().Select(d => new RaldeRix.Model.Row(d.Keys.ToArray(), d.Values.ToArray())).ToList();

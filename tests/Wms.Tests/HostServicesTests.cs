@@ -129,6 +129,16 @@ namespace Wms.Tests
             Assert.Contains("ALERT 旺店通WMS: 导入成功", output);
         }
 
+        [Fact]
+        public void TheImportFieldsWindowTakesTheSheetColumnsAndFieldsGivenAsJson()
+        {
+            var output = Fresh("open ImportFieldWindow {`type`:`f2`,`options`:[{`id`:1,`title`:`编码`}],`cols`:[{`field`:101,`title`:`编码`,`require`:1}]}",
+                "show #field_list", "click #btn_ok");
+            Clean(output);
+            Assert.Contains("<tr rec_id=\"101\"><td data-require=\"1\">编码</td><td><button type=\"menu\" value=\"1\">", Screen(output, "<table id=\"field_list\""));
+            Assert.Contains("CLOSE ImportFieldWindow 1", output);
+        }
+
         // ---- the server ----
 
         [Fact]
