@@ -66,5 +66,18 @@ namespace Wms.Tests
             Assert.Contains("<td field=\"volume\" hf=\"volume\" style=\"display: none\">", list);
             Assert.Contains("<td field=\"weight1\" hf=\"weight1\">", list);
         }
+
+        [Fact]
+        public void CountEntryTakesCountsOnUncountedLines()
+        {
+            var output = Fresh("reply stock_pd_get {`pd_no`:`PD12`,`warehouse_id`:2,`mode`:0,`owner_id`:4,`status`:30}",
+                "reply stock_pd_detail_get [{`rec_id`:51,`spec_id`:5,`spec_no`:`M5`,`goods_name`:`Wood`,`stock_num`:7,`unit_ratio`:12},{`rec_id`:52,`spec_id`:6,`spec_no`:`M6`,`goods_name`:`Pine`,`stock_num`:3}]",
+                "open StockPdEntryWindow {`pdId`:12}", "set \"#stock_pd_detail_list > tr[rec_id='51'] [field=new_num]\" 30",
+                "click #btn_set_zero", "reply stock_pd_entry []", "click #btn_save");
+            Clean(output, "NO VIEW");
+            Assert.Contains("SERVER sys_import_tmp [\"[[51,\\\"07-new_num:0002-30;07-box_num:0006-2.5000;06-remark:0000-;07-spec_id:0001-5;11-position_id:0001-0;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",30.0],"
+                + "[52,\\\"07-new_num:0001-0;07-box_num:0001-0;06-remark:0000-;07-spec_id:0001-6;11-position_id:0001-0;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",0.0]]\"]", output);
+            Assert.Equal(new[] { "盘点完成" }, AlertMessages(output));
+        }
     }
 }
