@@ -182,7 +182,7 @@ namespace Host
         public static IntPtr Create(string tag, string text)
         {
             IElement e = scratch.CreateElement(tag);
-            if (text != null) e.TextContent = text;
+            if (text != null) BlockText(e, text);
             return Handle(e);
         }
 
@@ -477,7 +477,14 @@ namespace Host
             Info i = InfoOf(h);
             if (i == null) return;
             if (IsText(CtrlType(i.E))) i.Value = text ?? "";
-            else i.E.TextContent = text ?? "";
+            else BlockText(i.E, text ?? "");
+        }
+
+        // HTMLayout holds the text given to a div (a block of blocks) as a <text> run.
+        static void BlockText(IElement e, string text)
+        {
+            e.TextContent = text;
+            if (e.LocalName == "div") TextRuns(e);
         }
 
         static string StateText(uint bits)

@@ -242,8 +242,8 @@ namespace Host
             Native.Icall(C + "GetHtml", new SelfBoolFn((self, outer) =>
             {
                 IElement e = Get(H(self));
-                // A <text> run gives its text alone, as HTMLayout's did.
-                return Native.Ptr(e == null ? null : outer && e.LocalName != "text" ? e.OuterHtml : e.InnerHtml);
+                // A <text> run gives its text alone, as HTMLayout's did, in its parent's markup too.
+                return Native.Ptr(e == null ? null : (outer && e.LocalName != "text" ? e.OuterHtml : e.InnerHtml).Replace("<text>", "").Replace("</text>", ""));
             }));
             Native.Icall(C + "ListViewClear", new SelfVoidFn(self =>
             {

@@ -168,6 +168,33 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains("\\\"value\\\":\\\"Hello\\\"", output.Single(l => l.StartsWith("SERVER cfg_print_template_update")));
         }
+
+        [Fact]
+        public void DesignerSavesTheLabelsOfItsTexts()
+        {
+            var output = Fresh("reply cfg_print_template_list [{`rec_id`:5,`title`:`Send A`}]", "reply dict_print_field_group_get [{`group_no`:`g1`,`title`:`Order`}]",
+                "open PrintTemplateWindow {`type`:`sendbill`,`float`:0}",
+                "reply cfg_print_template_get {`rec_id`:5,`title`:`Send A`,`logistics_ids`:`1`,`json`:`{\\`clip\\`:0,\\`width\\`:\\`100\\`,\\`height\\`:\\`150\\`,\\`nodes\\`:["
+                + "{\\`field\\`:\\`order_no\\`,\\`desc\\`:\\`No\\`,\\`dtype\\`:1,\\`t\\`:\\`\\`,\\`nv\\`:1,\\`text\\`:\\`No:\\`,\\`value\\`:\\`\\`},"
+                + "{\\`field\\`:\\`StaticText\\`,\\`desc\\`:\\`\\`,\\`dtype\\`:0,\\`t\\`:\\`\\`,\\`value\\`:\\`Hello\\`}]}`}",
+                "dblclick #template_list > tr[rec_id=5]", "click #btn_save", "close");
+            Clean(output);
+            var save = output.Single(l => l.StartsWith("SERVER cfg_print_template_update"));
+            Assert.Contains("\\\"text\\\":\\\"No:\\\"", save);
+            Assert.Contains("\\\"value\\\":\\\"Hello\\\"", save);
+        }
+
+        [Fact]
+        public void ALabelFloatedAndDockedAgainKeepsItsText()
+        {
+            var output = Fresh("reply dict_print_field_group_get [{`group_no`:`g1`,`title`:`Order`}]",
+                "reply dict_print_field_get [{`group_no`:`g1`,`title`:`Order No`,`field`:`order_no`,`dtype`:1,`transform`:``,`desc`:``,`is_nv`:1,`is_abs_only`:0,`cols`:``}]",
+                "open PrintTemplateWindow {`type`:`sendbill`,`float`:0}", "drop `[group=g1] .sprite[field=order_no]` on #content copy",
+                "set `#prop_list tr:nth-child(3) > td:nth-child(2)` true", "set `#prop_list tr:nth-child(3) > td:nth-child(2)` false",
+                "set `#middle .flat_bar [field=title]` T", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("\\\"text\\\":\\\"Order No:\\\"", output.Single(l => l.StartsWith("SERVER cfg_print_template_insert")));
+        }
         [Fact]
         public void ShopLabelTemplatesAreSavedFromTheClonedRows()
         {
@@ -192,7 +219,7 @@ namespace Wms.Tests
                 "reply sys_goods_owner_all [{`owner_id`:1,`owner_name`:`Acme`}]", "reply sys_warehouse_all [{`warehouse_id`:1,`warehouse_name`:`WH1`}]",
                 "click #btn_preview", "show #docs", "close", "close", "close");
             Clean(output);
-            Assert.Contains(output, l => l.Contains("<frame src=\"print.html\"") && l.Contains("<body><div field=\"logistics_no\" t=\"\" nv=\"\" style=\"width: 50mm\"><div>No:</div><div>LN10</div></div></body>"));
+            Assert.Contains(output, l => l.Contains("<frame src=\"print.html\"") && l.Contains("<body><div field=\"logistics_no\" t=\"\" nv=\"\" style=\"width: 50mm\"><div><text>No:</text></div><div><text>LN10</text></div></div></body>"));
         }
         // ---- window arguments in the types the windows take ----
 

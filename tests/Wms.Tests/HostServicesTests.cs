@@ -259,7 +259,7 @@ namespace Wms.Tests
                 "press #content", "press `#content > .sprite`", "menu #mnu_del", "show #content", "close");
             Clean(output);
             var pages = output.Where(l => l.StartsWith("<div id=\"content\"")).ToArray();
-            Assert.Equal("<div id=\"content\" class=\"sprite\"><div class=\"sprite\" field=\"order_no\" desc=\"Order No\" nv=\"\" dtype=\"1\" t=\"\" state=\"current\"><div>Order No:</div><div>XXXXXX</div></div></div>", pages[0]);
+            Assert.Equal("<div id=\"content\" class=\"sprite\"><div class=\"sprite\" field=\"order_no\" desc=\"Order No\" nv=\"\" dtype=\"1\" t=\"\" state=\"current\"><div><text>Order No:</text></div><div><text>XXXXXX</text></div></div></div>", pages[0]);
             Assert.Equal("<div id=\"content\" class=\"sprite\"></div>", pages[1]);
         }
     }

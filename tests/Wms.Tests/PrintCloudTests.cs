@@ -200,8 +200,8 @@ namespace Wms.Tests
             var queues = HostFixture.Screen(output, "<div id=\"queues\"");
             // Send bill and logistics bill in the first queue, the pick list once in the second.
             Assert.Contains("<span>发货单+物流单</span>", queues);
-            Assert.Contains("<div type=\"1\" order_id=\"8\" printed=\"\">发货单:T8</div>", queues);
-            Assert.Contains("<div type=\"4\" order_id=\"8\">分拣单:PK1</div>", queues);
+            Assert.Contains("<div type=\"1\" order_id=\"8\" printed=\"\"><text>发货单:T8</text></div>", queues);
+            Assert.Contains("<div type=\"4\" order_id=\"8\"><text>分拣单:PK1</text></div>", queues);
             Assert.Contains(output, l => l.StartsWith("SERVER stockout_order_print_set") && l.Contains("\"mask\":2"));
         }
     
@@ -334,7 +334,7 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains("OPEN PrintPreviewWindow", output);
             // The preview is the template bound with the order, on the page of the print document.
-            Assert.Contains(output, l => l.Trim().StartsWith("<div id=\"template\"") && l.Contains("<body><div field=\"logistics_no\" t=\"\" nv=\"\" style=\"width: 50mm\"><div>No:</div><div>LN9</div></div></body>"));
+            Assert.Contains(output, l => l.Trim().StartsWith("<div id=\"template\"") && l.Contains("<body><div field=\"logistics_no\" t=\"\" nv=\"\" style=\"width: 50mm\"><div><text>No:</text></div><div><text>LN9</text></div></div></body>"));
             Assert.Contains("CLOSE PrintPreviewWindow 1", output);
             Assert.Contains("PRINT Printer page 1: No: LN9", output);
             Assert.Contains("SERVER stockout_order_printed [\"9\",2]", output);

@@ -336,7 +336,7 @@ namespace Wms.Tests
                 "click #btn_formula_test", "show #formula_table", "click #btn_save", "close");
             Clean(output, "NO VIEW");
             // The stored formula is parsed back into its tokens.
-            Assert.Contains("<div id=\"container\"><div id=\"caret\"></div><div v=\"goods_count\" sp=\"\">货品数量</div><div v=\"*\" sp=\"\">*</div><div v=\"num\">2.5</div></div>", output);
+            Assert.Contains("<div id=\"container\"><div id=\"caret\"></div><div v=\"goods_count\" sp=\"\">货品数量</div><div v=\"*\" sp=\"\">*</div><div v=\"num\"><text>2.5</text></div></div>", output);
             Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"16-goods_type_count:0001-2;11-goods_count:0002-10;06-weight:0001-5;06-volume:0001-1;11-stockin_fee:0000-\\\",0]]\"]", output);
             Assert.Contains(output, l => l.StartsWith("SERVER owner_formula_imitate [\"") && l.Contains("weight") && l.Contains("+") && l.Contains("goods_count"));
             Assert.Contains("<td field=\"stockin_fee\">15</td>", HostFixture.Screen(output, "<table id=\"formula_table\""));

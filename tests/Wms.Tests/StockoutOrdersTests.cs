@@ -414,7 +414,7 @@ namespace Wms.Tests
                 "click #btn_formula_test", "show [field=stockout_fee]",
                 "click #btn_save");
             Clean(output, "NO VIEW");
-            Assert.Equal("<div id=\"container\"><div id=\"caret\"></div><div v=\"IF\">IF</div><div v=\"(\">(</div><div v=\"weight\">重量</div><div v=\">\" sp=\"\">&gt;</div><div v=\"num\">1</div><div v=\",\">,</div><div v=\"weight\">重量</div><div v=\"*\">*</div><div v=\"num\">2</div><div v=\",\">,</div><div v=\"str\">x</div><div v=\")\">)</div></div>",
+            Assert.Equal("<div id=\"container\"><div id=\"caret\"></div><div v=\"IF\">IF</div><div v=\"(\">(</div><div v=\"weight\">重量</div><div v=\">\" sp=\"\">&gt;</div><div v=\"num\"><text>1</text></div><div v=\",\">,</div><div v=\"weight\">重量</div><div v=\"*\">*</div><div v=\"num\"><text>2</text></div><div v=\",\">,</div><div v=\"str\"><text>x</text></div><div v=\")\">)</div></div>",
                 HostFixture.Screen(output, "<div id=\"container\""));
             Assert.Contains("SERVER sys_import_tmp [\"[[1,\\\"16-goods_type_count:0001-1;11-goods_count:0001-2;06-weight:0003-1.5;06-volume:0001-0\\\",0]]\"]", output);
             Assert.Contains("SERVER owner_formula_imitate [\"IF(weight > 1,weight*2,\\\"x\\\")\"]", output);

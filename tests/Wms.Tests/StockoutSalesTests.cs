@@ -314,7 +314,7 @@ namespace Wms.Tests
             Assert.Equal("<span id=\"txt_error\" style=\"color: red\">单据已取消</span>", output.First(l => l.StartsWith("<span id=\"txt_error\"")));
             Assert.Contains("SERVER stockout_sales_trade_get [\"T5\"]", output);
             Assert.Contains("SERVER stockout_order_detail_get [5]", output);
-            Assert.Equal("<div id=\"panel\"><ul class=\"imglist\"><li><picture src=\"\"></picture><div>2</div></li></ul></div>", HostFixture.Screen(output, "<div id=\"panel\""));
+            Assert.Equal("<div id=\"panel\"><ul class=\"imglist\"><li><picture src=\"\"></picture><div><text>2</text></div></li></ul></div>", HostFixture.Screen(output, "<div id=\"panel\""));
             Assert.Contains("<span field=\"logistics_no\">L5</span>", HostFixture.Screen(output, "<div id=\"sales_trade_base_info\""));
             // Confirmed by the button: examined as with the universal barcode (flag 8).
             Assert.Contains("SERVER stockout_sales_examine [5,0,8]", output);
