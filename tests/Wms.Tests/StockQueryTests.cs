@@ -260,9 +260,7 @@ namespace Wms.Tests
                 "set #new_production_date 2026-12-01", "set #new_expire_date 2026-11-01", "click #btn_save",
                 "set #new_expire_date 2027-06-01", "reply stock_spec_detail_correction {`code`:1,`message`:`库存不足`}", "click #btn_save",
                 "reply stock_spec_detail_correction {`code`:0}", "click #btn_save");
-            // The first date picked while the other is still empty fails in the code's own count of days.
-            Assert.Single(output, l => l.StartsWith("EXCEPTION FormatException"));
-            Clean(output.Where(l => !l.StartsWith("EXCEPTION FormatException")).ToArray(), "NO VIEW");
+            Clean(output, "NO VIEW");
             Assert.Equal(new[] { "纠错数量不能为空或者零", "纠错数量不能大于可纠数量", "生产日期不能大于有效期", "库存不足" }, AlertMessages(output));
             Assert.Contains("SERVER stock_crorrection_info_get [{\"owner_id\":2,\"spec_id\":7,\"position_id\":3}]", output);
             Assert.Contains("SERVER stock_spec_detail_correction [\"08-owner_id:0001-2;07-spec_id:0001-7;11-position_id:0001-3;07-new_num:0001-2;15-new_expire_date:0010-2027-06-01;12-new_batch_no:0000-;19-new_production_date:0010-2026-12-01;13-validity_days:0003-182;06-remark:0000-\"]", output);
