@@ -296,7 +296,9 @@ namespace Host
             if (tag == "button") return type == "checkbox" ? CTL_CHECKBOX : type == "radio" ? CTL_RADIO : type == "menu" ? CTL_DD_SELECT : CTL_BUTTON;
             // A checkable menu item holds a checked state, as a check box does.
             if (tag == "li" && type == "check") return CTL_CHECKBOX;
-            if (tag != "input" && tag != "edit" && tag != "widget") return CTL_NO;
+            // Another element is the control that its style's behavior names (a list cell with behavior:decimal edits).
+            if (tag != "input" && tag != "edit" && tag != "widget") type = (GetStyle(e, "behavior") ?? "none").Trim().ToLowerInvariant();
+            if (type == "none") return CTL_NO;
             switch (type)
             {
                 case "": return tag == "widget" ? CTL_NO : CTL_EDIT;

@@ -162,7 +162,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER goods_spec_select [\"08-owner_id:0001-2\"]", output);
             // Picked again, the goods keeps its one row and the quantities add up.
             Assert.Single(output, l => l.StartsWith("SERVER goods_spec_get_by_spec_id"));
-            Assert.Contains("<tr data-spec_id=\"7\" data-spec_no=\"S7\" data-goods_name=\"Cup\" rec_id=\"0\" state=\"checked\"><td field=\"spec_no\">S7</td><td field=\"goods_name\">Cup</td><td field=\"spec_name\"></td><td field=\"num\">3.0000</td></tr>",
+            Assert.Contains("<tr data-spec_id=\"7\" data-spec_no=\"S7\" data-goods_name=\"Cup\" rec_id=\"0\" state=\"checked\"><td field=\"spec_no\">S7</td><td field=\"goods_name\">Cup</td><td field=\"spec_name\"></td><td field=\"num\" style=\"behavior:decimal\" value=\"3.0000\"></td></tr>",
                 HostFixture.Screen(output, "<table id=\"goods_list\""));
             var saves = HostFixture.Server(output).Skip(Array.FindIndex(HostFixture.Server(output), l => l.StartsWith("SERVER sys_import_tmp"))).ToArray();
             Assert.Equal(new[] {

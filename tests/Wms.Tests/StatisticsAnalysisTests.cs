@@ -294,7 +294,7 @@ namespace Wms.Tests
                 "set #class_id 3\nset \"[field=cost]\" abc\nclick #btn_save\nset \"[field=cost]\" 5\n" +
                 "reply other_fee_insert {\"error\":101,\"message\":\"Duplicate entry 'x' for key 'uk_other_fee'\"}\nclick #btn_save\nclose\nclose"));
             var alerts = output.Where(l => l.StartsWith("ALERT")).Select(l => l.Substring(l.IndexOf(": ") + 2)).ToList();
-            Assert.Equal(new[] { "仓库不能为空!", "货主不能为空!", "费用类别不能为空!", "Duplicate entry 'x' for key 'uk_other_fee'" }, alerts);
+            Assert.Equal(new[] { "仓库不能为空!", "货主不能为空!", "费用类别不能为空!", "金额不合法!", "Duplicate entry 'x' for key 'uk_other_fee'" }, alerts);
             Assert.Single(output, l => l.StartsWith("SERVER other_fee_insert"));
             Assert.Contains("CLOSE OtherFeeEditWindow 2", output);
         }

@@ -79,5 +79,18 @@ namespace Wms.Tests
                 + "[52,\\\"07-new_num:0001-0;07-box_num:0001-0;06-remark:0000-;07-spec_id:0001-6;11-position_id:0001-0;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",0.0]]\"]", output);
             Assert.Equal(new[] { "盘点完成" }, AlertMessages(output));
         }
+
+        [Fact]
+        public void BoxCodeQuantitiesAreTypedInTheirCells()
+        {
+            var output = Fresh("reply goods_boxcode_more_goods_get {`boxcode_id`:11,`owner_id`:2,`boxcode_no`:`XM2`}",
+                "reply goods_boxcode_detail_get [{`rec_id`:21,`spec_id`:7,`spec_no`:`S7`,`num`:3}]",
+                "open GoodsBoxCodeMoreGoodsAddWindow {`type`:1,`boxcode_id`:11}", "set \"#goods_list > tr[rec_id=21] td[field=num]\" 4x", "click #btn_save",
+                "set \"#goods_list > tr[rec_id=21] td[field=num]\" 4", "reply goods_boxcode_more_goods_update {`code`:0}", "click #btn_save");
+            Clean(output);
+            Assert.Equal("数量录入不是有效数字", AlertMessages(output).First());
+            Assert.Single(output, l => l.StartsWith("SERVER sys_import_tmp"));
+            Assert.Contains("SERVER sys_import_tmp [\"[[21,\\\"07-spec_id:0001-7;03-num:0001-4\\\",0]]\"]", output);
+        }
     }
 }
