@@ -149,7 +149,7 @@ namespace Host
         /// </summary>
         public static void LoadSources(IntPtr root)
         {
-            foreach (var e in Dom.Get(root).QuerySelectorAll("table[src],select[src],menu[src],widget[src],div[src]").Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.GetAttribute("src"), "^[a-z][a-z0-9_]*$") && x.QuerySelector("caption") == null).ToList())
+            foreach (var e in Dom.Get(root).QuerySelectorAll("table[src],select[src],menu[src],widget[src],div[src],button[src]").Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.GetAttribute("src"), "^[a-z][a-z0-9_]*$") && x.QuerySelector("caption") == null).ToList())
             {
                 var args = e.GetAttribute("args") == null ? new object[0] : ((List<object>)CommonUtil.JSON.Decode(e.GetAttribute("args"))).ToArray();
                 sources[e] = new Source { Command = e.GetAttribute("src"), Args = args, Options = e.LocalName != "table" };

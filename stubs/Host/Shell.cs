@@ -568,9 +568,10 @@ namespace Host
                     Dom.Get(h).SetAttribute("invalid", "");
             }
             MarkChanged(h);
-            // A select, and a date control (its calendar's pick), sends a selection change.
+            // A select, and a date control (its calendar's pick), sends a selection change; a menu
+            // button (the item picked from its popup) a button state change.
             var select = type == CtlType.CTL_SELECT_SINGLE || type == CtlType.CTL_SELECT_MULTIPLE || type == CtlType.CTL_DD_SELECT || type == CtlType.CTL_DATE;
-            Behavior(h, (uint)(select ? BehaviorEvents.SELECT_SELECTION_CHANGED : BehaviorEvents.EDIT_VALUE_CHANGED));
+            Behavior(h, (uint)(select && Dom.Get(h).LocalName == "button" ? BehaviorEvents.BUTTON_STATE_CHANGED : select ? BehaviorEvents.SELECT_SELECTION_CHANGED : BehaviorEvents.EDIT_VALUE_CHANGED));
         }
 
         static void Check(IntPtr h, bool on)

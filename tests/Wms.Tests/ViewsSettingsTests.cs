@@ -92,5 +92,21 @@ namespace Wms.Tests
             Assert.Single(output, l => l.StartsWith("SERVER sys_import_tmp"));
             Assert.Contains("SERVER sys_import_tmp [\"[[21,\\\"07-spec_id:0001-7;03-num:0001-4\\\",0]]\"]", output);
         }
+
+        [Fact]
+        public void ACarrierAddedToAnOwnerLoadsItsPoliciesAndIsSaved()
+        {
+            var output = Fresh("reply owner_logistics_query [{`rec_id`:7,`warehouse_name`:`W1`,`owner_name`:`O2`,`warehouse_id`:1,`owner_id`:2,`weight_type_value`:1}]",
+                "reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`},{`logistics_id`:5,`logistics_name`:`YTO`}]",
+                "reply owner_logistics_policy_query [{`rec_id`:11,`policy_name`:`P11`,`logistics_type`:4}]", "open LogisticsOwnerPolicyWindow", "select #owner_logistics_list > tr[rec_id=7]", "click #btn_add_logistics",
+                "reply cfg_logistics_get {`logistics_id`:5,`logistics_type`:4}", "reply owner_logistics_policy_get_by_type [{`policy_id`:11,`policy_name`:`P11`}]",
+                "set `#logistics_list > tr:last-child #logistics` 5", "show `#logistics_list > tr:last-child [field=policy_id]`",
+                "set `#logistics_list > tr:last-child [field=policy_id]` 11", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER cfg_logistics_get [5]", output);
+            Assert.Contains("SERVER owner_logistics_policy_get_by_type [4]", output);
+            Assert.Contains("<option value=\"11\">P11</option>", Screen(output, "<select field=\"policy_id\""));
+            Assert.Contains("SERVER sys_import_tmp [\"[[0,5,11]]\"]", output);
+        }
     }
 }
