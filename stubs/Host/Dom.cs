@@ -182,7 +182,7 @@ namespace Host
         public static IntPtr Create(string tag, string text)
         {
             IElement e = scratch.CreateElement(tag);
-            if (text != null) e.TextContent = text;
+            if (text != null) BlockText(e, text);
             return Handle(e);
         }
 
@@ -296,7 +296,9 @@ namespace Host
             if (tag == "button") return type == "checkbox" ? CTL_CHECKBOX : type == "radio" ? CTL_RADIO : type == "menu" ? CTL_DD_SELECT : CTL_BUTTON;
             // A checkable menu item holds a checked state, as a check box does.
             if (tag == "li" && type == "check") return CTL_CHECKBOX;
-            if (tag != "input" && tag != "edit" && tag != "widget") return CTL_NO;
+            // Another element is the control that its style's behavior names (a list cell with behavior:decimal edits).
+            if (tag != "input" && tag != "edit" && tag != "widget") type = (GetStyle(e, "behavior") ?? "none").Trim().ToLowerInvariant();
+            if (type == "none") return CTL_NO;
             switch (type)
             {
                 case "": return tag == "widget" ? CTL_NO : CTL_EDIT;
@@ -477,7 +479,14 @@ namespace Host
             Info i = InfoOf(h);
             if (i == null) return;
             if (IsText(CtrlType(i.E))) i.Value = text ?? "";
-            else i.E.TextContent = text ?? "";
+            else BlockText(i.E, text ?? "");
+        }
+
+        // HTMLayout holds the text given to a div (a block of blocks) as a <text> run.
+        static void BlockText(IElement e, string text)
+        {
+            e.TextContent = text;
+            if (e.LocalName == "div") TextRuns(e);
         }
 
         static string StateText(uint bits)

@@ -66,5 +66,47 @@ namespace Wms.Tests
             Assert.Contains("<td field=\"volume\" hf=\"volume\" style=\"display: none\">", list);
             Assert.Contains("<td field=\"weight1\" hf=\"weight1\">", list);
         }
+
+        [Fact]
+        public void CountEntryTakesCountsOnUncountedLines()
+        {
+            var output = Fresh("reply stock_pd_get {`pd_no`:`PD12`,`warehouse_id`:2,`mode`:0,`owner_id`:4,`status`:30}",
+                "reply stock_pd_detail_get [{`rec_id`:51,`spec_id`:5,`spec_no`:`M5`,`goods_name`:`Wood`,`stock_num`:7,`unit_ratio`:12},{`rec_id`:52,`spec_id`:6,`spec_no`:`M6`,`goods_name`:`Pine`,`stock_num`:3}]",
+                "open StockPdEntryWindow {`pdId`:12}", "set \"#stock_pd_detail_list > tr[rec_id='51'] [field=new_num]\" 30",
+                "click #btn_set_zero", "reply stock_pd_entry []", "click #btn_save");
+            Clean(output, "NO VIEW");
+            Assert.Contains("SERVER sys_import_tmp [\"[[51,\\\"07-new_num:0002-30;07-box_num:0006-2.5000;06-remark:0000-;07-spec_id:0001-5;11-position_id:0001-0;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",30.0],"
+                + "[52,\\\"07-new_num:0001-0;07-box_num:0001-0;06-remark:0000-;07-spec_id:0001-6;11-position_id:0001-0;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",0.0]]\"]", output);
+            Assert.Equal(new[] { "盘点完成" }, AlertMessages(output));
+        }
+
+        [Fact]
+        public void BoxCodeQuantitiesAreTypedInTheirCells()
+        {
+            var output = Fresh("reply goods_boxcode_more_goods_get {`boxcode_id`:11,`owner_id`:2,`boxcode_no`:`XM2`}",
+                "reply goods_boxcode_detail_get [{`rec_id`:21,`spec_id`:7,`spec_no`:`S7`,`num`:3}]",
+                "open GoodsBoxCodeMoreGoodsAddWindow {`type`:1,`boxcode_id`:11}", "set \"#goods_list > tr[rec_id=21] td[field=num]\" 4x", "click #btn_save",
+                "set \"#goods_list > tr[rec_id=21] td[field=num]\" 4", "reply goods_boxcode_more_goods_update {`code`:0}", "click #btn_save");
+            Clean(output);
+            Assert.Equal("数量录入不是有效数字", AlertMessages(output).First());
+            Assert.Single(output, l => l.StartsWith("SERVER sys_import_tmp"));
+            Assert.Contains("SERVER sys_import_tmp [\"[[21,\\\"07-spec_id:0001-7;03-num:0001-4\\\",0]]\"]", output);
+        }
+
+        [Fact]
+        public void ACarrierAddedToAnOwnerLoadsItsPoliciesAndIsSaved()
+        {
+            var output = Fresh("reply owner_logistics_query [{`rec_id`:7,`warehouse_name`:`W1`,`owner_name`:`O2`,`warehouse_id`:1,`owner_id`:2,`weight_type_value`:1}]",
+                "reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`},{`logistics_id`:5,`logistics_name`:`YTO`}]",
+                "reply owner_logistics_policy_query [{`rec_id`:11,`policy_name`:`P11`,`logistics_type`:4}]", "open LogisticsOwnerPolicyWindow", "select #owner_logistics_list > tr[rec_id=7]", "click #btn_add_logistics",
+                "reply cfg_logistics_get {`logistics_id`:5,`logistics_type`:4}", "reply owner_logistics_policy_get_by_type [{`policy_id`:11,`policy_name`:`P11`}]",
+                "set `#logistics_list > tr:last-child #logistics` 5", "show `#logistics_list > tr:last-child [field=policy_id]`",
+                "set `#logistics_list > tr:last-child [field=policy_id]` 11", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER cfg_logistics_get [5]", output);
+            Assert.Contains("SERVER owner_logistics_policy_get_by_type [4]", output);
+            Assert.Contains("<option value=\"11\">P11</option>", Screen(output, "<select field=\"policy_id\""));
+            Assert.Contains("SERVER sys_import_tmp [\"[[0,5,11]]\"]", output);
+        }
     }
 }
