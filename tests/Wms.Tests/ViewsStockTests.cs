@@ -108,7 +108,7 @@ namespace Wms.Tests
         public void CountingSheetPagesSaveTheEditedPageFirst()
         {
             var output = Fresh("reply stock_pd_counting_get {`warehouse_id`:2,`owner_id`:4,`remark`:``}",
-                "reply stock_pd_counting_detail_get [{`rec_id`:21,`spec_id`:5,`position_id`:3,`defect`:0,`spec_no`:`M5`,`goods_name`:`Wood`,`stock_num`:7,`new_num`:7}]",
+                "reply stock_pd_counting_detail_get [{`rec_id`:21,`spec_id`:5,`position_id`:3,`defect`:0,`spec_no`:`M5`,`goods_name`:`Wood`,`stock_num`:7,`new_num`:7},{`rec_id`:22,`spec_id`:6,`position_id`:3,`defect`:0,`spec_no`:`M6`,`goods_name`:`Nail`,`stock_num`:2,`new_num`:null}]",
                 "open StockPdCountingNewWindow {`countingId`:3,`status`:30}",
                 "set `#goods_list > tr[rec_id='21'] [field=new_num]` 6", "click #btn_next_page", "close");
             Clean(output);
