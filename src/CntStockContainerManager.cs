@@ -241,7 +241,7 @@ namespace RaldeRix.Control
                         var tr = Q("#position_list_temp > tr").Clone();
                         tr.AppendTo(Q("#position_list"));
                         // New rows are marked changed so the save step sends them as additions.
-                        tr.Bind(row).SetAttr("changed", 1);
+                        tr.Bind(row, "rec_id").SetAttr("changed", 1);
                     }
                     else
                     {

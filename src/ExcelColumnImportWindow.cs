@@ -23,8 +23,8 @@ namespace RaldeRix.Control
         {
             var group = this.Q("[field='tids_separator']").GetValue();
             var src_tids = this.Q("#src_tids").GetValue();
-            // Only null is rejected; an empty string passes through.
-            if (src_tids == null)
+            // Nothing entered, or only blanks, is rejected.
+            if (src_tids == null || src_tids.ToString().Trim() == "")
             {
                 this.Alert("请输入数据", false, "仓储管理系统");
                 return;

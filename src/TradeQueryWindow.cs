@@ -269,30 +269,30 @@ namespace RaldeRix.Control
             {
                 case (int)TradeStatusEnum.FINISHED:
                     S("#mnu_chg_flag,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms,#mnu_restore")
-                        .SetState(ElementState.STATE_DISABLED, 0);
+                        .SetState(0, ElementState.STATE_DISABLED);
                     break;
                 case (int)TradeStatusEnum.FROZEN:
                     if (freezeReason != 0)
                     {
                         S("#mnu_unfreeze,#mnu_chg_flag,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms,#mnu_sales_cancel,#mnu_sales_refund,#mnu_sales_clear_bad")
-                            .SetState(ElementState.STATE_DISABLED, 0);
+                            .SetState(0, ElementState.STATE_DISABLED);
                     }
                     else
                     {
                         S("#mnu_freeze,#mnu_chg_flag,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms,#mnu_sales_cancel,#mnu_sales_refund,#mnu_sales_clear_bad")
-                            .SetState(ElementState.STATE_DISABLED, 0);
+                            .SetState(0, ElementState.STATE_DISABLED);
                     }
                     break;
                 case (int)TradeStatusEnum.WAIT_CHECK_ON_DISTRIBUTION:
                     if (freezeReason != 0)
                     {
                         S("#mnu_unfreeze,#mnu_chg_flag,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms,#mnu_sales_cancel,#mnu_sales_refund,#mnu_sales_clear_bad")
-                            .SetState(ElementState.STATE_DISABLED, 0);
+                            .SetState(0, ElementState.STATE_DISABLED);
                     }
                     else
                     {
                         S("#mnu_freeze,#mnu_chg_flag,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms,#mnu_sales_cancel,#mnu_sales_refund,#mnu_sales_clear_bad")
-                             .SetState(ElementState.STATE_DISABLED, 0);
+                             .SetState(0, ElementState.STATE_DISABLED);
                     }
                     break;
 
@@ -300,12 +300,12 @@ namespace RaldeRix.Control
                     if (freezeReason != 0)
                     {
                         S("#mnu_unfreeze,#mnu_chg_flag,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms,#mnu_sales_cancel,#mnu_sales_refund,#mnu_sales_clear_refund,#mnu_sales_clear_bad")
-                            .SetState(ElementState.STATE_DISABLED, 0);
+                            .SetState(0, ElementState.STATE_DISABLED);
                     }
                     else
                     {
                         S("#mnu_freeze,#mnu_chg_flag,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms,#mnu_sales_cancel,#mnu_sales_refund,#mnu_sales_clear_refund,#mnu_sales_clear_bad")
-                            .SetState(ElementState.STATE_DISABLED, 0);
+                            .SetState(0, ElementState.STATE_DISABLED);
                     }
                     break;
 
@@ -313,12 +313,12 @@ namespace RaldeRix.Control
                     if (freezeReason != 0)
                     {
                         S("#mnu_unfreeze,#mnu_chg_flag,#mnu_sales_revert,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms,#mnu_sales_clear_bad")
-                            .SetState(ElementState.STATE_DISABLED, 0);
+                            .SetState(0, ElementState.STATE_DISABLED);
                     }
                     else
                     {
                         S("#mnu_freeze,#mnu_chg_flag,#mnu_sales_revert,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms,#mnu_sales_clear_bad")
-                            .SetState(ElementState.STATE_DISABLED, 0);
+                            .SetState(0, ElementState.STATE_DISABLED);
                     }
                     break;
                 // These two statuses share one set. Here the intercept item is enabled and
@@ -326,13 +326,13 @@ namespace RaldeRix.Control
                 case (int)TradeStatusEnum.GOODS_ALLOCATED:
                 case (int)TradeStatusEnum.FULL_RESERVED:
                     S("#mnu_chg_flag,#mnu_intercept_stockout,#mnu_sales_revert,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms,#mnu_sales_clear_bad")
-                        .SetState(ElementState.STATE_DISABLED, 0);
+                        .SetState(0, ElementState.STATE_DISABLED);
                     break;
                 // Statuses without their own case get only the flag, service, return and contact
                 // items. Freeze and cancel stay disabled.
                 default:
                     S("#mnu_chg_flag,#mnu_new_servicecase,#mnu_new_goods_servicecase,#mnu_new_sellback,#mnu_relate_wangwang,#mnu_relate_qq,#mnu_relate_sms")
-                        .SetState(ElementState.STATE_DISABLED, 0);
+                        .SetState(0, ElementState.STATE_DISABLED);
                     break;
             }
         }

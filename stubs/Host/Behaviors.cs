@@ -51,7 +51,8 @@ namespace Host
                         Source source;
                         if (!sources.TryGetValue(e, out source))
                             return null;
-                        if (ps.Length > 0)
+                        // A menu's refresh argument (-2) closes it; its items reload with their own arguments.
+                        if (ps.Length > 0 && e.LocalName != "menu")
                             source.Args = ps;
                         if (e.LocalName == "menu")
                             BindMenu(e, source.Command, source.Args);
@@ -346,10 +347,9 @@ namespace Host
             object v;
             if (recIdKey != null && values.TryGetValue(recIdKey, out v))
                 e.SetAttribute("rec_id", Convert.ToString(v));
-            // A table row alone keeps, as a list row does, every value as data-NAME.
-            if (e.LocalName == "tr")
-                foreach (var key in row.Keys)
-                    e.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
+            // The bound element keeps, as a list row does, every value as data-NAME.
+            foreach (var key in row.Keys)
+                e.SetAttribute("data-" + key.ToLowerInvariant(), Convert.ToString(row[key]));
             foreach (var x in new[] { e }.Concat(e.QuerySelectorAll("[field]")))
             {
                 var field = x.GetAttribute("field");
@@ -360,8 +360,7 @@ namespace Host
 
         public static void Bind1(IntPtr h, string rowJson, string recIdKey)
         {
-            // No key named: the row's rec_id is the element's, as Element.RecId reads it after Bind(row).
-            BindRow(Dom.Get(h), (IDictionary<string, object>)CommonUtil.JSON.Decode(rowJson), recIdKey ?? "rec_id");
+            BindRow(Dom.Get(h), (IDictionary<string, object>)CommonUtil.JSON.Decode(rowJson), recIdKey);
         }
 
         public static void Bind2(IntPtr h, string sql, string psJson)

@@ -369,11 +369,11 @@ namespace Host
             {
                 decimal d;
                 if (decimal.TryParse(s.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return d;
-                return s.Trim() == "" ? null : s;
+                // Empty, an edit or input has no value (the forms ask for one); a list cell that is the
+                // editor by its style gives its text "", which the count lines read as not counted.
+                return s.Trim() == "" && (i.E.LocalName == "input" || i.E.LocalName == "edit" || i.E.LocalName == "widget") ? null : s;
             }
             if ((t == CTL_DATE || t == CTL_TIME) && s == "") return null;
-            // A textarea that holds no text and was given none has no value.
-            if (t == CTL_TEXTAREA && i.Value == null && s == "") return null;
             return s;
         }
 
@@ -393,7 +393,7 @@ namespace Host
         /// An empty select stands for a list of server records that the native program filled
         /// (owners, warehouses, employees...), whose ids are above 0: an id set into it, by the
         /// code or the user ("2", or "1,3" in a multiple one), becomes its option (as does a later
-        /// id, while it holds only such options).
+        /// id, while it holds only such options); so does a name (a place that Session.Transform named).
         /// </summary>
         public static void AddOptions(IntPtr h, string value)
         {
@@ -401,7 +401,8 @@ namespace Host
             if (e == null || value == null || !IsSelect(CtrlType(e)) || Options(e).Any(o => !addedOptions.Contains(o)))
                 return;
             int id;
-            foreach (string one in (CtrlType(e) == CTL_SELECT_MULTIPLE ? value.Split(',') : new[] { value }).Where(x => int.TryParse(x, out id) && id > 0 && id.ToString() == x))
+            decimal number;
+            foreach (string one in (CtrlType(e) == CTL_SELECT_MULTIPLE ? value.Split(',') : new[] { value }).Where(x => int.TryParse(x, out id) && id > 0 && id.ToString() == x || x.Trim() != "" && !decimal.TryParse(x, out number)))
             {
                 if (Options(e).Any(o => OptionValue(o) == one))
                     continue;
@@ -608,7 +609,7 @@ namespace Host
             else e.SetAttribute("style", string.Join("; ", list.Select(p => p.Key + ": " + p.Value)));
         }
 
-        static bool IsEnabled(IElement e)
+        public static bool IsEnabled(IElement e)
         {
             for (; e != null; e = e.ParentElement) if ((Of(e).State & DISABLED) != 0) return false;
             return true;

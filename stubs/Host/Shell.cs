@@ -382,6 +382,12 @@ namespace Host
                     for (var p = h; (p = Dom.SelectParent(p, "menu,popup", 0)) != IntPtr.Zero; p = Dom.Handle(Dom.Get(p).ParentElement))
                         popup = p;
                     Guard(() => Dispatch(popup, Behavior_, PopupRequest, owner != IntPtr.Zero ? owner : h, 0));
+                    // A disabled item (by that update or by the code) does not run.
+                    if (!Dom.IsEnabled(Dom.Get(h)))
+                    {
+                        Print("DISABLED " + rest);
+                        break;
+                    }
                     var handled = false;
                     Guard(() => handled = Dispatch(h, Behavior_, (uint)BehaviorEvents.MENU_ITEM_CLICK, owner != IntPtr.Zero ? owner : h, 0));
                     // An item that names a screen opens it, as the main frame's menu did.
@@ -517,7 +523,14 @@ namespace Host
             if (select != IntPtr.Zero && select != h)
             {
                 var option = Dom.Get(h);
-                Dom.SetValue(select, option.GetAttribute("value") ?? option.TextContent);
+                // In a multiple list the option picked becomes the current one; the ticks stay as they are.
+                if (Dom.Get(select).HasAttribute("multiple"))
+                {
+                    Dom.FindAll(select, "option", o => { Dom.SetState(o, 0, (uint)ElementState.STATE_CURRENT); return false; });
+                    Dom.SetState(h, (uint)ElementState.STATE_CURRENT, 0);
+                }
+                else
+                    Dom.SetValue(select, option.GetAttribute("value") ?? option.TextContent);
                 // As HTMLayout gave it, the source of a selection change is the option picked.
                 Dispatch(select, Behavior_, (uint)BehaviorEvents.SELECT_SELECTION_CHANGED, h, 0);
                 return;
@@ -585,6 +598,21 @@ namespace Host
                 foreach (var other in radio.Owner.QuerySelectorAll("input[type=radio]").Where(r => r != radio && r.GetAttribute("name") == radio.GetAttribute("name")))
                     Dom.SetState(Dom.Handle(other), 0, bit);
             Dom.SetState(h, on ? bit : 0, on ? 0 : bit);
+            // A checkmark tree (the nested options of a multiple list): the tick goes to the options
+            // below, and each option above is checked (all below), incomplete (some) or clear (none).
+            var incomplete = (uint)ElementState.STATE_INCOMPLETE;
+            if (radio.LocalName == "option" && Dom.SelectParent(h, "[multiple]", 0) != IntPtr.Zero)
+            {
+                Dom.SetState(h, 0, incomplete);
+                foreach (var below in radio.QuerySelectorAll("option"))
+                    Dom.SetState(Dom.Handle(below), on ? bit : 0, on ? incomplete : bit | incomplete);
+                for (var above = radio.ParentElement; above != null && above.LocalName == "option"; above = above.ParentElement)
+                {
+                    var states = above.Children.Where(c => c.LocalName == "option").Select(c => Dom.GetState(Dom.Handle(c))).ToList();
+                    var state = states.All(x => (x & bit) != 0) ? bit : states.Any(x => (x & (bit | incomplete)) != 0) ? incomplete : 0;
+                    Dom.SetState(Dom.Handle(above), state, (bit | incomplete) & ~state);
+                }
+            }
             MarkChanged(h);
             Behavior(h, (uint)BehaviorEvents.BUTTON_STATE_CHANGED);
         }

@@ -216,17 +216,20 @@ namespace Wms.Tests
         }
 
         [Fact]
-        public void AnAreaPickedForALogisticsFeeShowsItsProvinceAndIsSaved()
+        public void AreasPickedForALogisticsFeeShowTheirProvinceAndAreSaved()
         {
-            RaldeRix.Model.LDB.Exec("insert or replace into province(province_id, name) values(33, '浙江')");
-            RaldeRix.Model.LDB.Exec("insert or replace into city(city_id, name, province_id) values(3301, '杭州', 33)");
             var output = Fresh("open LogisticsOwnerDetailWindow {`policy_id`:0}", "click \"#policy_detail .fee_edit\"",
-                "check \"#area_tree option[value='33']\" on", "check \"#area_tree option[value='3301']\" on", "click #btn_save",
+                "check \"#area_tree option[value='3301']\" on", "check \"#area_tree option[value='3303']\" on", "click #btn_save",
                 "show \"#policy_detail .area\"", "set [field=policy_name] P1", "reply owner_logistics_policy_insert {`policy_id`:4}", "click #btn_save");
             Clean(output);
-            // The whole province checked: shown by its name alone.
-            Assert.Contains("<span class=\"area\">浙江</span>", output);
-            Assert.Contains("SERVER sys_import_tmp [\"[[-1,\\\"11-province_id:0002-33;07-city_id:0004-3301;08-province:0002-浙江;04-city:0002-杭州;12-is_all_check:0001-1\\\",0]]\"]", output);
+            // Two cities ticked alone: their province is incomplete, and they are saved with it.
+            Assert.Contains("<span class=\"area\">浙江省(杭州市,温州市)</span>", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[-1,\\\"11-province_id:0002-33;07-city_id:0004-3301;08-province:0003-浙江省;04-city:0003-杭州市;12-is_all_check:0001-0\\\",0],"
+                + "[-1,\\\"11-province_id:0002-33;07-city_id:0004-3303;08-province:0003-浙江省;04-city:0003-温州市;12-is_all_check:0001-0\\\",0]]\"]", output);
+            // The province ticked: all its cities are, and it is shown by its name alone.
+            output = Fresh("open LogisticsOwnerDetailWindow {`policy_id`:0}", "click \"#policy_detail .fee_edit\"",
+                "check \"#area_tree option[value='33']\" on", "click #btn_save", "show \"#policy_detail .area\"", "close");
+            Assert.Contains("<span class=\"area\">浙江省</span>", output);
         }
     }
 }

@@ -79,9 +79,9 @@ namespace Wms.Tests
                 "click #btn_new\nset \"#flag_list>tr:last-child [field=flag_name]\" New\n" +
                 "click #btn_save\nclose");
             Assert.Contains("<td field=\"flag_name\" state=\"readonly\">Urgent</td>", HostFixture.Screen(output, "<table id=\"flag_list\""));
-            // The flag select and menu load on open and again after the dialog (the menu with its refresh's -2).
+            // The flag select and menu load on open and again after the dialog (the menu with its own arguments, not its refresh's -2).
             Assert.Equal(new[] { "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [2,false]",
-                "SERVER cfg_flags_get_by_class [2,true]", "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [-2]" },
+                "SERVER cfg_flags_get_by_class [2,true]", "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [2,false]", "SERVER cfg_flags_get_by_class [2,false]" },
                 output.Where(l => l.StartsWith("SERVER cfg_flags_get_by_class")));
             Assert.Contains("SERVER cfg_flags_update [{\"flag_name\":\"Ours\",\"bg_color\":\"#00ff00\",\"font_color\":\"#000000\",\"flag_id\":2}]", output);
             Assert.Contains("SERVER cfg_flags_insert [{\"flag_name\":\"New\",\"bg_color\":\"#ffffff\",\"font_color\":\"#000000\",\"flag_class\":2}]", output);

@@ -146,14 +146,12 @@ namespace Wms.Tests
         [Fact]
         public void AreaPickerHandsBackTheCheckedCityWithItsProvince()
         {
-            RaldeRix.Model.LDB.Exec("insert or replace into province(province_id, name) values(33, '浙江')");
-            RaldeRix.Model.LDB.Exec("insert or replace into city(city_id, name, province_id) values(3301, '杭州', 33)");
             var area = new List<object> { new Dictionary<string, object> { { "province_id", 33 }, { "city_id", 3301 } } };
             var output = RunWith("AreaSelectWindow", new Dictionary<string, object> { { "area", area } }, "click #btn_save");
             Clean(output);
             var city = (Dictionary<string, object>)area.Single();
-            Assert.Equal("浙江", city["province"]);
-            Assert.Equal("杭州", city["city"]);
+            Assert.Equal("浙江省", city["province"]);
+            Assert.Equal("杭州市", city["city"]);
         }
 
         [Fact]

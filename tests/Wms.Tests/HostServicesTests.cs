@@ -111,9 +111,11 @@ namespace Wms.Tests
         {
             var output = Fresh("reply consign_car_manage_query [{`rec_id`:5,`car_no`:`C5`,`status`:1,`status_name`:`已装车`}]",
                 "open ConsignCarManageWindow", "select `#consign_car_manage_list > tr[rec_id=5]`",
-                "menu #mnu_revert_finish", "show #consign_car_manage_ctx_menu", "close");
+                "menu #mnu_car_finish", "menu #mnu_revert_finish", "show #consign_car_manage_ctx_menu", "close");
             Assert.Contains("<li id=\"mnu_car_finish\" state=\"disabled\">完成装车</li>", output.Select(l => l.Trim()));
-            Assert.Contains("SERVER consign_car_manage_update_status [2]", output);
+            // A loaded car is not loaded again: the disabled item does not run.
+            Assert.Contains("DISABLED #mnu_car_finish", output);
+            Assert.Equal(new[] { "SERVER consign_car_manage_update_status [2]" }, HostFixture.Server(output).Where(l => l.Contains("update_status")));
         }
 
         // ---- imports ----
@@ -171,7 +173,7 @@ namespace Wms.Tests
         [Fact]
         public void AShippedOrderShowsItsLogisticsCompanyByName()
         {
-            var output = Fresh("reply logistics_name [{`logistics_id`:4,`logistics_name`:`顺丰`}]", "open StockSalesConfirmWindow",
+            var output = Fresh("reply cfg_logistics_list [{`logistics_id`:4,`logistics_name`:`顺丰`}]", "open StockSalesConfirmWindow",
                 "set #edt_trade_no L1",
                 "reply stockout_sales_trade_get {`stockout_id`:9,`logistics_id`:4,`logistics_no`:`L1`,`trade_num`:1,`status`:55,`stockout_no`:`CK9`}",
                 "click #btn_confirm", "show #trade_info", "close");

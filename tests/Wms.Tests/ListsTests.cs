@@ -12,19 +12,25 @@ namespace Wms.Tests
     public class ListsTests
     {
         [Fact]
-        public void WarehousePolicyListsTheWarehousesLoadsTheAreasAndSavesTheTickedCity()
+        public void WarehousePolicyListsTheWarehousesAndSavesOnlyTheTickedDistrict()
         {
+            // Warehouse 6 covers province 12; the user opens city 3302's districts and ticks one.
             var output = Fresh("reply sys_warehouse_query [{`rec_id`:5,`warehouse_no`:`W1`,`name`:`杭州仓`},{`rec_id`:6,`warehouse_no`:`W2`,`name`:`北京仓`}]",
                 "open WarehousePolicyWindow", "show #warehouse_coverage_list",
-                "select \"#area_tree option[value='3301']\"", "show \"#area_tree option[value='3301']\"",
-                "check \"#area_tree option[value='1101']\" on", "click #btn_save", "close");
+                "reply cfg_warehouse_area_get_level2 [{`province_id`:12,`city_id`:0,`level`:1}]",
+                "select #warehouse_coverage_list > tr[rec_id=6]",
+                "select \"#area_tree option[value='3302']\"", "check \"#area_tree option[value='330203']\" on",
+                "show \"#area_tree option[value='33']\"", "click #btn_save", "close");
             Clean(output);
             Assert.Matches("<tr rec_id=\"5\"[^>]* state=\"current checked\">", Screen(output, "<table id=\"warehouse_coverage_list\""));
-            Assert.Matches("<option value=\"330102\" level=\"3\" state=\"checked\">[^/]*上城区", Screen(output, "<option value=\"3301\""));
             Assert.Equal(new[] { "SERVER sys_warehouse_query [\"\"]", "SERVER cfg_warehouse_area_log_query [5]", "SERVER cfg_warehouse_area_get_level2 [5]" },
                 HostFixture.Server(output).Take(3));
-            // The first city of the first province: child 1 of child 1, after the options' captions.
-            Assert.Contains("SERVER cfg_warehouse_area_insert [5,11,1101,0]", output);
+            // The city picked is current, neither it nor its other districts ticked; it and its province are incomplete.
+            var province = Screen(output, "<option value=\"33\"");
+            Assert.Contains("<option value=\"3302\" level=\"2\" loaded=\"1\" state=\"current expanded incomplete\">", province);
+            Assert.Contains("<option value=\"330203\" level=\"3\" changed=\"\" state=\"checked\">", province);
+            Assert.DoesNotMatch("<option value=\"330205\"[^>]*checked", province);
+            Assert.Equal(new[] { "SERVER cfg_warehouse_area_insert [6,33,3302,330203]" }, HostFixture.Server(output).Where(l => l.Contains("cfg_warehouse_area_insert") || l.Contains("cfg_warehouse_area_delete")));
             Assert.Equal(new[] { "保存成功！" }, AlertMessages(output));
         }
 
@@ -79,7 +85,8 @@ namespace Wms.Tests
             Assert.Matches("<option value=\"0\">无</option><option value=\"3\">[^/]*红旗[^/]*</option></select>", selects[0]);
             Assert.Contains("<li value=\"3\"><span field=\"flag_id\">3</span><span field=\"flag_name\">红旗</span></li>", Screen(output, "<menu id=\"mnu_chg_flag\""));
             Assert.Matches("<option value=\"4\">[^/]*蓝旗", selects[1]);
-            Assert.Equal(4, HostFixture.Server(output).Count(l => l == "SERVER cfg_flags_get_by_class [11,false]"));
+            // The menu reloads with its own arguments after the flag manager, as the select does.
+            Assert.Equal(5, HostFixture.Server(output).Count(l => l == "SERVER cfg_flags_get_by_class [11,false]"));
         }
 
         [Fact]

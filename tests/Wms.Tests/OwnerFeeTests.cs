@@ -14,7 +14,7 @@ namespace Wms.Tests
     public class OwnerFeeTests
     {
         const string Owners = "reply sys_goods_owner_query [{`rec_id`:1,`owner_no`:`O1`,`short_name`:`One`},{`rec_id`:2,`owner_no`:`O2`,`short_name`:`Two`}]";
-        const string OwnerRows = "reply sys_owner_get_list [{`owner_no`:`O1`,`short_name`:`One`,`full_name`:`One Ltd`,`address`:`A`,`remark`:``},{`owner_no`:`O2`,`short_name`:`Two`,`full_name`:`Two Ltd`,`address`:`B`,`remark`:``}]";
+        const string OwnerRows = "reply sys_owner_get_list [{`rec_id`:4,`owner_no`:`O1`,`short_name`:`One`,`full_name`:`One Ltd`,`address`:`A`,`remark`:``},{`rec_id`:5,`owner_no`:`O2`,`short_name`:`Two`,`full_name`:`Two Ltd`,`address`:`B`,`remark`:``}]";
 
         // ---- virtual owners ----
 

@@ -391,10 +391,18 @@ namespace Wms.Tests
                 "reply stockout_order_video_query [{`rec_id`:51,`order_no`:`CK51`,`remark`:`broken seal`,`server_id`:3}]",
                 "click #btn_save",
                 "select #video_list > tr[rec_id=51]",
+                "menu #mnu_delete",
+                "close",
+                // A local recording (plan 0) is deleted; the recorder's (plan 1) is not.
+                "reply sys_setting_get {`value`:`0`}",
+                "reply stockout_order_video_query [{`rec_id`:51,`order_no`:`CK51`,`server_id`:3}]",
+                "open VideoManageWindow",
+                "select #video_list > tr[rec_id=51]",
                 "reply video_record_delete []",
                 "menu #mnu_delete",
                 "close");
             Clean(output);
+            Assert.Contains("DISABLED #mnu_delete", output);
             Assert.Contains("DEVICE HikvisionVideo 3 Login", output);
             Assert.Contains("DEVICE HikvisionVideo 3 Playback 2 2026-12-01 10:00:00 2026-12-01 10:05:00", output);
             Assert.Contains("DEVICE HikvisionVideo 3 StopPlayback", output);
@@ -479,10 +487,10 @@ namespace Wms.Tests
                 "click #btn_save");
             Clean(output);
             Assert.Contains("CONFIRM 确定要删除选中的指定货位吗？ -> yes", output);
-            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"\\\",1],[89,\\\"08-priority:0000-;11-position_id:0002-89\\\",0]]\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"\\\",1],[0,\\\"08-priority:0000-;11-position_id:0002-89\\\",0]]\"]", output);
             Assert.Contains("SERVER cfg_pre_packaged_policy_update [7,\"11-policy_name:0004-Gift;12-warehouse_id:0001-1;08-owner_id:0001-2;06-weight:0001-1;05-score:0001-0\"]", output);
             Assert.Contains("ALERT 星河仓储: 修改预打包策略失败:in use", output);
-            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"\\\",1],[89,\\\"08-priority:0000-;11-position_id:0002-89\\\",0]]\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"\\\",1],[0,\\\"08-priority:0000-;11-position_id:0002-89\\\",0]]\"]", output);
             Assert.Contains("SERVER cfg_pre_packaged_policy_update [7,\"11-policy_name:0004-Gift;12-warehouse_id:0001-1;08-owner_id:0001-2;06-weight:0001-1;05-score:0001-0\"]", output);
             Assert.Contains("ALERT 星河仓储: 保存成功", output);
         }

@@ -227,7 +227,7 @@ namespace Wms.Tests
         public void LogisticsFeesShowTotalsAndCancelReportsTheFailures()
         {
             const string sum = "reply stockout_logistics_order_fee_sum {\"order_count\":2,\"total_weight\":1.5,\"total_postage\":12}\n";
-            var output = Run("reply stockout_logistics_order_fee [{\"rec_id\":7,\"logistics_no\":\"L7\",\"status\":1},{\"rec_id\":8,\"logistics_no\":\"L8\",\"status\":0}]\n" + sum +
+            var output = Run("reply stockout_logistics_order_fee [{\"rec_id\":7,\"logistics_no\":\"L7\",\"status\":0},{\"rec_id\":8,\"logistics_no\":\"L8\",\"status\":1}]\n" + sum +
                 "open LogisticsPayWindow\nshow #total_info\nselect \"#logistics_list > tr[rec_id=7]\"\ncheck \"#logistics_list > tr[rec_id=8]\" on\n" +
                 "reply stockout_logistics_order_cancel [{\"rec_id\":7,\"logistics_no\":\"L7\",\"title\":\"t\",\"error\":\"已取消\"}]\n" + sum +
                 "menu #mnu_postage_cancel\nshow #error_list\nclose\nclose");

@@ -67,7 +67,9 @@ namespace Wms.Tests
         {
             var output = Lines("reply stock_pd_query [{`rec_id`:12,`pd_no`:`PD12`,`status`:40}]", "open StockPdQueryWindow",
                 "select \"#order_list > tr[rec_id='12']\"", "menu #mnu_pd_entry", "close");
-            Assert.Equal(new[] { "盘点单状态不正确" }, Alerts(output));
+            // The popup update disables the item for that status, so it does not run.
+            Assert.Contains("DISABLED #mnu_pd_entry", output);
+            Assert.Empty(Alerts(output));
             Assert.DoesNotContain("OPEN StockPdEntryWindow", output);
         }
 

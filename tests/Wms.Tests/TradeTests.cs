@@ -18,7 +18,7 @@ namespace Wms.Tests
         {
             var output = Lines("reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`}]",
                 "open TradeQueryWindow", "check \"[qp=trade_status] option[value=30]\" on",
-                "reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`receiver_area`:`Beijing`,`receiver_address`:`Road 1`,`buyer_message`:`fast`,`cs_remark`:``,`print_remark`:``,`trade_status`:30,`freeze_reason`:0,`logistics_id`:3,`warehouse_id`:2}]",
+                "reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`receiver_area`:`Beijing`,`receiver_address`:`Road 1`,`buyer_message`:`fast`,`cs_remark`:``,`print_remark`:``,`trade_status`:1,`freeze_reason`:0,`logistics_id`:3,`warehouse_id`:2}]",
                 "click #btn_search",
                 "reply sales_trade_order_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:2}]",
                 "select #trade_list>tr[rec_id=101]", "show #mid_bar", "show #goods_list",
@@ -66,13 +66,14 @@ namespace Wms.Tests
             var output = RunWith("reply sales_trade_get {`trade_id`:101,`receiver_province`:1,`receiver_city`:2,`receiver_district`:3,`receiver_address`:`Road 1`}",
                 "TradeModifyWindow", new Dictionary<string, object> { { "tradeId", 101 } }, "show [field=receiver_address]",
                 "set [field=receiver_address] Chaoyang Road 9",
-                "reply sys_addr_extract {`province`:11,`city`:12,`district`:13}",
+                "reply sys_addr_extract {`province`:11,`city`:1101,`district`:110105}",
                 "click #btn_addr_extract", "click #btn_save");
             Clean(output, "NO VIEW");
             Assert.Contains("SERVER sales_trade_get [101]", output);
             Assert.Contains("value=\"Road 1\"", output.Single(l => l.StartsWith("<input field=\"receiver_address\"")));
             Assert.Contains("SERVER sys_addr_extract [\"Chaoyang Road 9\"]", output);
-            Assert.Contains("SERVER sales_trade_update [\"08-province:0002-11;04-city:0002-12;08-district:0002-13;16-receiver_address:0015-Chaoyang Road 9;08-trade_id:0003-101\"]", output);
+            // The places found are shown, and saved, by their names.
+            Assert.Contains("SERVER sales_trade_update [\"08-province:0003-北京市;04-city:0003-市辖区;08-district:0003-朝阳区;16-receiver_address:0015-Chaoyang Road 9;08-trade_id:0003-101\"]", output);
             Assert.Equal("CLOSE TradeModifyWindow 1", output.Last());
         }
 

@@ -13,14 +13,6 @@ namespace Wms.Tests
     [Collection("host")]
     public class WarehouseOperationsTests
     {
-        // The regions of the local database that the area trees read.
-        static void Regions()
-        {
-            RaldeRix.Model.LDB.Exec("insert or replace into province(province_id, name) values(33, '浙江')");
-            RaldeRix.Model.LDB.Exec("insert or replace into city(city_id, name, province_id) values(3301, '杭州', 33)");
-            RaldeRix.Model.LDB.Exec("insert or replace into district(district_id, name, city_id) values(330106, '西湖', 3301)");
-        }
-
         // ---- allocation ----
 
         const string PositionStock = "reply cfg_warehouse_position_stock_num_query [{`rec_id`:11,`position_no`:`A-01`,`batch_no`:``,`expire_date`:``,`available_num`:3,`allocate_num`:0,`batch_id`:0},{`rec_id`:12,`position_no`:`A-02`,`batch_no`:``,`expire_date`:``,`available_num`:4,`allocate_num`:0,`batch_id`:0}]";
@@ -199,7 +191,6 @@ namespace Wms.Tests
         [Fact]
         public void WarehousePrioritiesAreListedPerAreaAndSaved()
         {
-            Regions();
             var output = Lines("reply warehouse_list_query_by_address [{`rec_id`:1,`warehouse_no`:`W1`,`name`:`North`,`inherit`:`否`,`warehouse_priority`:1}]",
                 "open WarehousePolicyPriorityWindow",
                 "reply warehouse_list_query_by_address [{`rec_id`:1,`warehouse_no`:`W1`,`name`:`North`,`inherit`:`否`,`warehouse_priority`:1}]",
@@ -223,7 +214,6 @@ namespace Wms.Tests
         [Fact]
         public void AreaAliasIsSavedPerCarrierAndRegionAndClearedToInherit()
         {
-            Regions();
             var output = Lines("open AreaAliasWindow", "click #btn_save", "set #logistics 3",
                 "reply cfg_logistics_area_alias_query {`alias_name`:`浙`,`level`:1}", "select \"#region_tree option[value='3301']\"",
                 "show #edt_alias", "set #edt_alias 杭", "click #btn_save", "show #txt_info",
