@@ -1,0 +1,26 @@
+using System;
+using System.Linq;
+using Xunit;
+using static Wms.Tests.HostFixture;
+
+namespace Wms.Tests
+{
+    /// <summary>
+    /// Views and code that meet after the fix-ups: loaded rows with their editors and columns, the
+    /// buttons the code listens to, and commands that refuse instead of throwing.
+    /// </summary>
+    [Collection("host")]
+    public class ViewsCodeFixupsTests
+    {
+        [Fact]
+        public void LoadedReasonsCanBeRenamedAndDisabled()
+        {
+            var output = Fresh("reply cfg_oper_reason_list [{`rec_id`:3,`title`:`缺货`,`is_disabled`:0,`priority`:1,`is_builtin`:0},{`rec_id`:4,`title`:`超时`,`is_disabled`:1,`priority`:2,`is_builtin`:0}]",
+                "open ReasonListWindow {`reason_type`:1}", "set \"#reason_list tr[rec_id=3] [field=title]\" 缺货了",
+                "check \"#reason_list tr[rec_id=4] [field=is_disabled]\" off", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"05-title:0003-缺货了;11-is_disabled:0001-0;08-priority:0001-1\\\"],"
+                + "[4,\\\"05-title:0002-超时;11-is_disabled:0001-0;08-priority:0001-2\\\"]]\"]", output);
+        }
+    }
+}
