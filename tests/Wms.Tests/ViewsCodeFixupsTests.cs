@@ -22,5 +22,17 @@ namespace Wms.Tests
             Assert.Contains("SERVER sys_import_tmp [\"[[3,\\\"05-title:0003-缺货了;11-is_disabled:0001-0;08-priority:0001-1\\\"],"
                 + "[4,\\\"05-title:0002-超时;11-is_disabled:0001-0;08-priority:0001-2\\\"]]\"]", output);
         }
+
+        [Fact]
+        public void SmartRefundClearHidesTheReturnColumns()
+        {
+            var output = Fresh("open SmartRefundStockinWindow", "set #search_value SF100",
+                "reply smart_refund_detail_query [{`refund_id`:61,`spec_id`:51,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:1,`actual_num`:2}]",
+                "click #btn_search", "click #btn_clear", "show #goods_list", "close");
+            Clean(output);
+            var list = Screen(output, "<table id=\"goods_list\"");
+            Assert.Contains("hf=\"refund_no\" style=\"display: none\"", list);
+            Assert.Contains("hf=\"actual_num\" style=\"display: none\"", list);
+        }
     }
 }
