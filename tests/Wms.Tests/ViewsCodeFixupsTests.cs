@@ -34,5 +34,17 @@ namespace Wms.Tests
             Assert.Contains("hf=\"refund_no\" style=\"display: none\"", list);
             Assert.Contains("hf=\"actual_num\" style=\"display: none\"", list);
         }
+
+        [Fact]
+        public void ALentLineShowsThePickedBatch()
+        {
+            var output = Fresh("open StockLoanWindow", "set #out_warehouse_id 1", "set #out_owner_id 2",
+                "reply stock_spec_select_mode_spec [{`rec_id`:70,`spec_id`:7,`spec_no`:`S7`}]", "click #btn_out_add", "dblclick #goods_list > tr[rec_id=70]",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`num`:1,`available_num`:5,`position_id`:3,`batch_id`:0,`expire_date`:``,`defect`:0}]",
+                "click #btn_save", "reply stock_goods_batch_select [{`rec_id`:7,`batch_no`:`B7`,`spec_no`:`S7`}]",
+                "click \"#out_list > tr:not(.header) #btn_sel_batch\"", "dblclick \"#batch_list>tr[rec_id=7] td\"", "show #out_list", "close");
+            Clean(output);
+            Assert.Contains("<td><input field=\"batch_id\" value=\"B7\"><button id=\"btn_sel_batch\">", Screen(output, "<table id=\"out_list\""));
+        }
     }
 }
