@@ -46,5 +46,15 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains("<td><input field=\"batch_id\" value=\"B7\"><button id=\"btn_sel_batch\">", Screen(output, "<table id=\"out_list\""));
         }
+
+        [Fact]
+        public void MyBatchPoliciesAreTickedAndUntickedInTheirCheckBoxes()
+        {
+            var output = Fresh("reply cfg_batch_policy_by_employee [{`rec_id`:51,`policy_name`:`A`,`checked`:1},{`rec_id`:52,`policy_name`:`B`,`checked`:0}]",
+                "open PersonalBatchPolicyWindow", "check \"#batch_policy_list tr[rec_id=51] [field=checked]\" off",
+                "check \"#batch_policy_list tr[rec_id=52] [field=checked]\" on", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[51,0],[52,1]]\"]", output);
+        }
     }
 }
