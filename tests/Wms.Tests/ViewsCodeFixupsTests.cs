@@ -56,5 +56,15 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains("SERVER sys_import_tmp [\"[[51,0],[52,1]]\"]", output);
         }
+
+        [Fact]
+        public void TheCarEditButtonEditsTheChosenCar()
+        {
+            var output = Fresh("reply consign_car_manage_query [{`rec_id`:6,`car_no`:`C6`,`status`:0}]", "open ConsignCarManageWindow",
+                "click #btn_edit_car", "select #consign_car_manage_list > tr[rec_id=6]", "click #btn_edit_car", "close", "close");
+            Clean(output);
+            Assert.Equal(new[] { "请选择要修改的发货车次" }, AlertMessages(output));
+            Assert.Contains("TITLE 编辑发货车次", output);
+        }
     }
 }
