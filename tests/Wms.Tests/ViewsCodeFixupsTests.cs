@@ -66,5 +66,15 @@ namespace Wms.Tests
             Assert.Equal(new[] { "请选择要修改的发货车次" }, AlertMessages(output));
             Assert.Contains("TITLE 编辑发货车次", output);
         }
+
+        [Fact]
+        public void AFinishedExportIsOpenedFromItsRowsDownloadButton()
+        {
+            var output = Fresh("reply sys_export_task_query [{`rec_id`:4,`created`:`2026-01-02 03:04:05`,`status`:1,`progress`:0}]", "open ExportTaskWindow {}",
+                "push 8 {`status`:2,`rec_id`:4,`status_name`:`完成`,`msg`:`ok`,`progress`:100,`url`:`/export/4.zip`}",
+                "click \"#task_list>tr[rec_id=4] .download\"", "close");
+            Clean(output);
+            Assert.Contains(output, l => l.StartsWith("SHELL http://") && l.EndsWith("/export/4.zip"));
+        }
     }
 }
