@@ -366,7 +366,13 @@ namespace RaldeRix.Control
         {
             // Passes the chosen arrival to the new stock-in window, and refreshes the list when it
             // returns 1.
-            var arrival = new Dictionary<string, object> { { "arrival_id", Q("#stockin_arrival_list>tr:checked").RecId() } };
+            var tr = Q("#stockin_arrival_list>tr:checked");
+            if (tr == null)
+            {
+                Alert("请选择要处理的到货单", false, "旺店通WMS");
+                return;
+            }
+            var arrival = new Dictionary<string, object> { { "arrival_id", tr.RecId() } };
             if (DoModal<StockInNewWindow, Dictionary<string, object>>(null, arrival) == 1)
             {
                 Q("#stockin_arrival_list").Xcall("refresh");

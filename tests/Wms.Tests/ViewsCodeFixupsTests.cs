@@ -76,5 +76,14 @@ namespace Wms.Tests
             Clean(output);
             Assert.Contains(output, l => l.StartsWith("SHELL http://") && l.EndsWith("/export/4.zip"));
         }
+
+        [Fact]
+        public void StockInFromNoChosenArrivalIsRefused()
+        {
+            var output = Fresh("reply stockin_arrival_query [{`rec_id`:5,`arrival_no`:`DH5`}]", "open StockInArrivalQueryWindow",
+                "menu #mnu_stockin_order", "close");
+            Clean(output);
+            Assert.Equal(new[] { "请选择要处理的到货单" }, AlertMessages(output));
+        }
     }
 }
