@@ -564,6 +564,10 @@ namespace RaldeRix.Control
                 case "print":
                     var doc = PrintTemplate.Load(param["template"].ToInteger(), param["printer"].ToString());
                     var docs = StockInQueryWindow.GetStockinData(purchaseins, doc, other, this);
+                    if (docs == null)
+                    {
+                        break;
+                    }
                     foreach (var datas in docs)
                     {
                         PrintTemplate.SimplePrint(doc, "采购入库单", datas.Order, datas.Tables);

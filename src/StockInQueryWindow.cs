@@ -402,6 +402,7 @@ namespace RaldeRix.Control
 				case "print":
 					var tmpl = RaldeRix.Service.PrintTemplate.Load(args["template"].ToInteger(), args["printer"].ToString());
 					var datas = GetStockinData(ids, tmpl, sort, this);                    
+					if (datas == null) break;
                     foreach (var data in datas)
                     {
 						PrintTemplate.SimplePrint(tmpl, "入库单", data.Order, data.Tables);
@@ -433,8 +434,7 @@ namespace RaldeRix.Control
                 catch (DbException ex)
                 {
                     owner.ShowException(ex);
-                    // On a database error this returns null; the print loop would then iterate
-                    // over null.
+                    // On a database error this returns null, and the callers print nothing.
                     return null;
                 }
             }

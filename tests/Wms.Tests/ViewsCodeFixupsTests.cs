@@ -85,5 +85,22 @@ namespace Wms.Tests
             Clean(output);
             Assert.Equal(new[] { "请选择要处理的到货单" }, AlertMessages(output));
         }
+
+        [Fact]
+        public void StockInReceiptsPrintNothingAfterAServerError()
+        {
+            // A template with a goods table, whose lines the server fails to give.
+            const string Print = "reply cfg_print_template_by_type [{`rec_id`:4,`title`:`T`}]\nclick #btn_print\nset #template_list 4\nset #printer_list Printer\n"
+                + "reply cfg_print_template_get {`rec_id`:4,`title`:`T`,`json`:`{\\`clip\\`:0,\\`width\\`:\\`100\\`,\\`height\\`:\\`150\\`,\\`nodes\\`:[{\\`field\\`:\\`goods_orders\\`,"
+                + "\\`desc\\`:\\`\\`,\\`dtype\\`:1,\\`t\\`:\\`\\`,\\`tab\\`:1,\\`width\\`:\\`80\\`,\\`cols\\`:[{\\`field\\`:\\`spec_no\\`,\\`title\\`:\\`S\\`,\\`t\\`:\\`\\`,\\`hide\\`:0,\\`width\\`:\\`20\\`}]}]}`}\n"
+                + "reply stockin_order_detail_print_info {`error`:1105,`message`:`server down`}\nclick #btn_print";
+            var output = Fresh("reply purchasein_order_query [{`rec_id`:5,`stockin_no`:`RK5`}]", "open PurchaseStockInQueryWindow",
+                "check #purchasein_order_list>tr[rec_id=5] on", Print, "close",
+                "reply stockin_order_query [{`rec_id`:7,`stockin_no`:`RK7`}]", "open StockInQueryWindow",
+                "check #stockin_order_list>tr[rec_id=7] on", Print, "close");
+            Clean(output);
+            Assert.Equal(new[] { "server down", "server down" }, AlertMessages(output));
+            Assert.DoesNotContain(output, l => l.StartsWith("PRINT") || l.StartsWith("SERVER stockin_order_print "));
+        }
     }
 }
