@@ -404,7 +404,7 @@ namespace RaldeRix.Control
                 object template_id = element.Q("widget.sendbill_template").GetValue();
                 if (template_id != null && template_id.ToInteger() >= 0)
                     Model.LDB.Cfg["print_temp_sendbill_" + owner_id] = template_id.ToInteger();
-                string printer = element.Q("widget.sendbill_printers").GetValue().ToString();
+                string printer = element.Q("widget.sendbill_printers").StringValue;
                 if (printer != string.Empty)
                     Model.LDB.Cfg["print_printer_sendbill_" + owner_id] = printer;
             }, "#sendbill_list > tr:not(.header)");

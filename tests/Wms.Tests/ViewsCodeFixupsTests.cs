@@ -102,5 +102,15 @@ namespace Wms.Tests
             Assert.Equal(new[] { "server down", "server down" }, AlertMessages(output));
             Assert.DoesNotContain(output, l => l.StartsWith("PRINT") || l.StartsWith("SERVER stockin_order_print "));
         }
+
+        [Fact]
+        public void PdaPrintSettingsSaveAnOwnerWithNoSendBillPrinterChosen()
+        {
+            var output = Fresh("reply sys_goods_owner_list [{`owner_id`:93,`short_name`:`O93`}]", "open PdaPrintSettingWindow {`port_id`:1,`unique_code`:2}",
+                "check #print_logistics on", "set #port 9100", "click #btn_save");
+            Clean(output);
+            Assert.Contains("SERVER cfg_print_port_update [\"09-port_name:0000-;02-ip:0000-;04-port:0004-9100\"]", output);
+            Assert.Equal("CLOSE PdaPrintSettingWindow 1", output.Last());
+        }
     }
 }
