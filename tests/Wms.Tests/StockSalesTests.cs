@@ -174,7 +174,7 @@ namespace Wms.Tests
             Assert.Contains("<option value=\"3\" state=\"current checked\">", HostFixture.Screen(output, "<select id=\"control_list\""));
             Assert.Contains("value=\"1\"", HostFixture.Screen(output, "<tr rec_id=\"1\""));
             Assert.Equal(2, output.Count(l => l == "SERVER goods_barcode_get_by_barcode [1,\"690\"]"));
-            Assert.Single(output, l => l == "SERVER stockout_sales_examine [8,null,0]");
+            Assert.Single(output, l => l == "SERVER stockout_sales_examine [8,0,0]");
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace Wms.Tests
         [Fact]
         public void OtherStockoutEntryAddsPickedGoodsAndSavesTheOrderWithItsLines()
         {
-            var output = Lines("reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "open OtherStockoutNewWindow",
+            var output = Lines("reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "open OtherStockoutNewWindow",
                 "set #owner_id 2", "set #warehouse_id 1",
                 "reply stock_spec_select_mode_expire [{`rec_id`:51,`spec_no`:`S51`,`spec_id`:51,`batch_id`:0,`expire_date`:``,`defect`:0}]",
                 "click #btn_add_spec",
@@ -47,7 +47,7 @@ namespace Wms.Tests
         [Fact]
         public void OtherStockoutEntryNeedsGoodsAPositiveQuantityAndAcceptsNoServerError()
         {
-            var output = Lines("reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "open OtherStockoutNewWindow", "set #owner_id 2", "set #warehouse_id 1",
+            var output = Lines("reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "open OtherStockoutNewWindow", "set #owner_id 2", "set #warehouse_id 1",
                 "click #btn_submit",
                 "reply stock_spec_select_mode_expire [{`rec_id`:51,`spec_no`:`S51`,`spec_id`:51,`batch_id`:0,`expire_date`:``,`defect`:0}]",
                 "click #btn_add_spec", "check `#goods_list>tr[rec_id=51]` on", "menu #mnu_select",
@@ -107,7 +107,7 @@ namespace Wms.Tests
         [Fact]
         public void StockoutEntryTakesTheSourceOrderCopiesThePlannedQuantitiesAndSubmits()
         {
-            var output = Lines("reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`}]", "open StockOutNewWindow",
+            var output = Lines("reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "reply cfg_logistics_list [{`logistics_id`:3,`logistics_name`:`SF`}]", "open StockOutNewWindow",
                 "set #stock_out_type 8",
                 OtherOut12, "click #btn_select_order",
                 "reply stockout_order_by_otherout [{`rec_id`:0,`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`expect_num`:3,`num`:0,`unit_ratio`:3,`src_order_detail_id`:8}]",
@@ -148,7 +148,7 @@ namespace Wms.Tests
         public void StockoutEntryOfOtherKindScansGoodsIntoTheListAndAddsUpRepeats()
         {
             const string Spec51 = "reply goods_spec_stockout_select {`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`unit_ratio`:2,`stock_num`:9,`defect`:0}";
-            var output = Lines("reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "open StockOutNewWindow", "set #stock_out_type 10",
+            var output = Lines("reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "open StockOutNewWindow", "set #stock_out_type 10",
                 "set #owner_list 2", "set #warehouse_list 1",
                 "set #edt_barcode 690009", "reply goods_barcode_get_by_barcode []", "click #btn_barcode",
                 "set #edt_barcode 690001", "reply goods_barcode_get_by_barcode [{`spec_id`:51,`num`:2}]", Spec51, "click #btn_barcode",
@@ -408,7 +408,7 @@ namespace Wms.Tests
         {
             var output = Lines("reply formula_template_list [{`rec_id`:3,`title`:`重量公式`}]",
                 "reply owner_stockout_policy_get {`policy_name`:`P1`,`warehouse_id`:1,`owner_id`:2,`charging_type`:4,`formula`:`IF(weight > 1,weight * 2,\\`x\\`)`}",
-                "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "open StockoutOwnerPolicyDetailWindow 9",
+                "reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "open StockoutOwnerPolicyDetailWindow 9",
                 "show #container",
                 "reply owner_formula_imitate [{`rec_id`:1,`fee`:`3.0000`}]",
                 "click #btn_formula_test", "show [field=stockout_fee]",
