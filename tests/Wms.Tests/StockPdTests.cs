@@ -115,7 +115,7 @@ namespace Wms.Tests
                 "dblclick \"#pd_exceed_list > tr[rec_id='2'] td\"", "close", "close");
             Clean(output, "NO VIEW");
             Assert.Equal(2, output.Count(l => l == "OPEN CommonDetailWindow"));
-            Assert.Equal(new[] { "SERVER stock_pd_profit_and_loss [\"\"]", "SERVER stock_pd_goods_detail_specifics [\"07-spec_id:0001-5\"]",
+            Assert.Equal(new[] { "SERVER hr_employee_list []", "SERVER stock_pd_profit_and_loss [\"\"]", "SERVER stock_pd_goods_detail_specifics [\"07-spec_id:0001-5\"]",
                 "SERVER stock_pd_detail_profit_and_loss [\"\"]", "SERVER stock_pd_detail_specifics [12]" }, HostFixture.Server(output));
         }
 
