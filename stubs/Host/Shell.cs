@@ -601,12 +601,13 @@ namespace Host
             // A checkmark tree (the nested options of a multiple list): the tick goes to the options
             // below, and each option above is checked (all below), incomplete (some) or clear (none).
             var incomplete = (uint)ElementState.STATE_INCOMPLETE;
-            if (radio.LocalName == "option" && Dom.SelectParent(h, "[multiple]", 0) != IntPtr.Zero)
+            var option = Dom.Get(h);
+            if (option.LocalName == "option" && Dom.SelectParent(h, "[multiple]", 0) != IntPtr.Zero)
             {
                 Dom.SetState(h, 0, incomplete);
-                foreach (var below in radio.QuerySelectorAll("option"))
+                foreach (var below in option.QuerySelectorAll("option"))
                     Dom.SetState(Dom.Handle(below), on ? bit : 0, on ? incomplete : bit | incomplete);
-                for (var above = radio.ParentElement; above != null && above.LocalName == "option"; above = above.ParentElement)
+                for (var above = option.ParentElement; above != null && above.LocalName == "option"; above = above.ParentElement)
                 {
                     var states = above.Children.Where(c => c.LocalName == "option").Select(c => Dom.GetState(Dom.Handle(c))).ToList();
                     var state = states.All(x => (x & bit) != 0) ? bit : states.Any(x => (x & (bit | incomplete)) != 0) ? incomplete : 0;
