@@ -108,6 +108,22 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void CopyingTheLentLinesBorrowsTheirGoodsNumbersAndRemarks()
+        {
+            var output = Fresh("open StockLoanWindow", "set #out_warehouse_id 1", "set #out_owner_id 2",
+                "reply stock_spec_select_mode_spec [{`rec_id`:70,`spec_id`:7,`spec_no`:`S7`},{`rec_id`:71,`spec_id`:8,`spec_no`:`S8`}]",
+                "click #btn_out_add", "dblclick #goods_list > tr[rec_id=70]", "dblclick #goods_list > tr[rec_id=71]",
+                "reply stock_spec_select_mode_multi [{`spec_id`:7,`spec_no`:`S7`,`goods_no`:`G7`,`goods_name`:`Tea`,`num`:2,`available_num`:5,`position_id`:3,`batch_id`:0,`expire_date`:``,`defect`:0},"
+                + "{`spec_id`:8,`spec_no`:`S8`,`goods_no`:`G8`,`goods_name`:`Cup`,`num`:4,`available_num`:5,`position_id`:3,`batch_id`:0,`expire_date`:``,`defect`:0}]",
+                "click #btn_save", "set \"#out_list > tr[data-spec_id='8'] [field=remark]\" gift", "click #btn_copy_out", "show #in_list", "close");
+            Clean(output);
+            var borrowed = Screen(output, "<table id=\"in_list\"");
+            Assert.Contains("<td field=\"spec_no\">S7</td><td field=\"goods_name\">Tea</td>", borrowed);
+            Assert.Contains("<td field=\"num\" filter=\"number\">4</td>", borrowed);
+            Assert.Contains("<input field=\"remark\" value=\"gift\"><input type=\"hidden\" field=\"goods_no\" not_insert=\"\" not_used=\"\" value=\"G8\">", borrowed);
+        }
+
+        [Fact]
         public void LoanDetailsAreSearchedAndExported()
         {
             var file = Path.Combine(Path.GetTempPath(), "stock-loan-" + Guid.NewGuid().ToString("N") + ".csv");
