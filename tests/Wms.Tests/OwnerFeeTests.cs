@@ -96,14 +96,18 @@ namespace Wms.Tests
             const string Mapping = "reply consume_goods_mapping_query [{`rec_id`:5,`consume_name`:`Box`,`owner_name`:`One`,`is_auto`:0},{`rec_id`:6,`consume_name`:`Bag`,`is_auto`:1}]";
             var output = Lines(Mapping, "open ConsumeSpecMappingWindow",
                 "reply consume_spec_mapping_log [{`operator_name`:`amy`,`message`:`mapped`}]", "select #goods_list > tr[rec_id=5]",
-                "click #btn_quick_mapping", "set #owner_list 1,2", "click #btn_save", "set #consume_list 8", Mapping, "click #btn_save",
+                "reply sys_goods_owner_list [{`owner_id`:1,`owner_name`:`One`},{`owner_id`:2,`owner_name`:`Two`}]",
+                "reply consume_goods_query [{`rec_id`:8,`consume_no`:`C8`,`consume_name`:`Box`},{`rec_id`:9,`consume_no`:`C9`,`consume_name`:`Bag`}]",
+                "click #btn_quick_mapping", "click `div[name=owner] .btn_sel_all`", "click #btn_save",
+                "check `#consume_list option[value='8']` on", "check `#consume_list option[value='9']` on", Mapping, "click #btn_save",
                 "reply consume_spec_mapping_detail {`spec_id`:20,`owner_id`:2,`consume_name`:`Box`,`owner_name`:`One`}",
                 "select #goods_list > tr[rec_id=5]", "click #btn_chg_goods", "show #package_id", "set #package_id 21", Mapping, "click #btn_save",
                 "select #goods_list > tr[rec_id=6]", "click #btn_chg_goods", "close");
             Clean(output);
             Assert.Contains("SERVER consume_spec_mapping_log [5]", output);
             Assert.Equal(new[] { "ALERT 云仓WMS: 请选择耗材！", "ALERT 云仓WMS: 快速映射成功", "ALERT 云仓WMS: 映射成功", "ALERT 云仓WMS: 自动映射的货品映射不能修改" }, Alerts(output));
-            Assert.Contains("SERVER sys_import_tmp [\"[[1,0],[2,0],[8,1]]\"]", output);
+            Assert.Contains("SERVER consume_goods_query [\"\"]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[[1,0],[2,0],[8,1],[9,1]]\"]", output);
             Assert.Contains("SERVER consume_spec_mapping_quick []", output);
             Assert.Contains("SERVER goods_goods_package [2]", output);
             Assert.Contains("value=\"20\"", HostFixture.Screen(output, "<select id=\"package_id\""));
