@@ -106,6 +106,20 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void SalesPrintPlanWithAPickListPrintsWithAPickListTemplateFromTheServer()
+        {
+            var output = Fresh("reply cfg_print_template_picklist [{`rec_id`:8,`title`:`Pick A`}]",
+                "reply cfg_print_plan_all [{`rec_id`:34,`plan_name`:`P34`,`queues`:`[[4]]`,`pick_bill_size`:20}]",
+                "open StockSalesPrintPlanWindow {`logisticsId`:11,`ownerId`:2}",
+                "set `#queue_list > tr:nth-child(2) widget[printers]` Printer", "click #btn_print",
+                "set `#temp_picklist > widget` 8", "click #btn_print");
+            Clean(output);
+            Assert.Contains("SERVER cfg_print_template_picklist []", output);
+            Assert.Equal(new[] { "请选择分拣单模板" }, AlertMessages(output));
+            Assert.Contains("CLOSE StockSalesPrintPlanWindow 1", output);
+        }
+
+        [Fact]
         public void LogisticsPrintSettingOffersEachCarrierItsTemplatesAndRemembersThem()
         {
             var output = Fresh("reply cfg_print_template_logistics [{`rec_id`:7,`title`:`SF label`,`logistics_ids`:`21,3`},{`rec_id`:8,`title`:`YT label`,`logistics_ids`:`22`}]",
