@@ -146,6 +146,33 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void ProductionLinesAreAllocatedPositionsByTheMenusModeOnceTheWarehousesArePicked()
+        {
+            const string Products = "[{`rec_id`:0,`spec_id`:6,`spec_no`:`P6`,`num`:1,`validity_days`:30,`position_id`:11,`position_no`:`A-11`,`batch_id`:0,`expire_date`:`0000-00-00`,`defect`:0,`error_code`:0},"
+                + "{`rec_id`:0,`spec_id`:8,`spec_no`:`P8`,`num`:1,`validity_days`:30,`position_id`:11,`position_no`:`A-11`,`batch_id`:0,`expire_date`:`0000-00-00`,`defect`:0,`error_code`:0}]";
+            var output = Fresh("reply goods_process_get_detail [{`rec_id`:0,`spec_id`:5,`spec_no`:`M5`,`num`:2,`stock_num`:100},{`rec_id`:0,`spec_id`:7,`spec_no`:`M7`,`num`:1,`stock_num`:100}]",
+                "reply goods_process_get_detail " + Products,
+                "open ProcessNewWindow {`bomID`:3,`processID`:0,`ownerId`:4,`bomName`:`B`,`bomFee`:0,`bomRemark`:``}",
+                "menu `#stockout_alloc_position > li[value='0']`", "menu `#stockin_alloc_position > li[value='2']`",
+                "set #sel_outware 1", "set #sel_inware 2", "menu `#stockout_alloc_position > li[value='0']`",
+                "reply stockin_order_alloc_position " + Products, "menu `#mnu_stockin_pick_position > li`",
+                "menu `#stockin_alloc_position > li[value='1']`", "menu `#stockin_alloc_position > li[value='2']`", "close");
+            Clean(output);
+            Assert.Equal(new[] { "请选择出货仓库", "请选择入货仓库" }, AlertMessages(output));
+            Assert.Equal(new[] { "SERVER stockout_order_alloc_position [\"08-owner_id:0001-4;12-warehouse_id:0001-1\",0]",
+                "SERVER stockin_order_alloc_position [\"08-owner_id:0001-4;12-warehouse_id:0001-2\",0]",
+                "SERVER stockin_order_alloc_position [\"08-owner_id:0001-4;12-warehouse_id:0001-2\",2]" }, HostFixture.Server(output).Where(l => l.Contains("_alloc_position")));
+            output = Fresh("reply goods_process_query [{`rec_id`:9,`process_no`:`P9`,`status`:27,`process_type`:0,`owner_id`:4,`out_warehouse_id`:1,`in_warehouse_id`:2}]",
+                "open ProcessMgrWindow", "select \"#process_list > tr[rec_id='9']\"",
+                "reply process_list_get_detail_info [{`rec_id`:31,`spec_id`:5,`process_no`:`P9`,`spec_no`:`M5`,`expect_num`:2,`num`:2,`stock_num`:10}]",
+                "reply process_list_get_detail_info [{`rec_id`:32,`spec_id`:6,`process_no`:`P9`,`spec_no`:`P6`,`expect_num`:1,`num`:1,`validity_days`:30,`production_date`:`0000-00-00`,`expire_date`:`0000-00-00`}]",
+                "click #btn_quick_step_produce", "menu `#stockout_alloc_position > li`", "menu `#stockin_alloc_position > li[value='3']`", "close", "close");
+            Clean(output);
+            Assert.Equal(new[] { "SERVER stockout_order_alloc_position [\"08-owner_id:0001-4;12-warehouse_id:0001-1\",0]",
+                "SERVER stockin_order_alloc_position [\"08-owner_id:0001-4;12-warehouse_id:0001-2\",3]" }, HostFixture.Server(output).Where(l => l.Contains("_alloc_position")));
+        }
+
+        [Fact]
         public void QuickStepProductionProducesTheCheckedOrdersLines()
         {
             var output = Lines("reply goods_process_query [{`rec_id`:9,`process_no`:`P9`,`status`:27,`process_type`:0,`owner_id`:4,`out_warehouse_id`:1,`in_warehouse_id`:2}]",
