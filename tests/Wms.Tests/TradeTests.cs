@@ -17,7 +17,7 @@ namespace Wms.Tests
         public void TradeListSearchesByStatusShowsTheTradeAndFreezesItWithAReason()
         {
             var output = Lines("reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`}]",
-                "open TradeQueryWindow", "check \"[qp=trade_status] option[value=30]\" on",
+                "open TradeQueryWindow", "check \"[qp=trade_status] option[value=1]\" on", "check \"[qp=trade_status] option[value=7]\" on",
                 "reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`receiver_area`:`Beijing`,`receiver_address`:`Road 1`,`buyer_message`:`fast`,`cs_remark`:``,`print_remark`:``,`trade_status`:1,`freeze_reason`:0,`logistics_id`:3,`warehouse_id`:2}]",
                 "click #btn_search",
                 "reply sales_trade_order_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:2}]",
@@ -28,7 +28,7 @@ namespace Wms.Tests
                 "show #trade_list", "close");
             Clean(output, "NO VIEW");
             Assert.Contains("SERVER sales_trade_query [\"0\",\"\"]", output);
-            Assert.Contains("SERVER sales_trade_query [\"30\",\"12-trade_status:0002-30\"]", output);
+            Assert.Contains("SERVER sales_trade_query [\"1,7\",\"12-trade_status:0003-1,7\"]", output);
             // The area goes before the address on the trade's bar; its goods are on the first tab.
             Assert.Contains("<span field=\"receiver_address\">Beijing Road 1</span>", output.Single(l => l.Contains("field=\"receiver_address\">Beijing")));
             Assert.Contains("SERVER sales_trade_order_query [0,101]", output);
