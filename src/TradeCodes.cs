@@ -3,13 +3,15 @@ namespace RaldeRix.Control
     // Code sets of the server that the trade screens name. Their numbers are not in these
     // sources: the members keep their declaration order (as in Codes.cs), and where the screens
     // compare them (a trade status "before" another) that order follows the trade's course.
+    // Trade statuses count from 10, the first number of the trade list's example ({10,30}):
+    // the list sends 0 for no status, and 5 is a cancelled trade on the stock screens.
 
     /// <summary>
     /// Status of a sales trade, in the order a trade goes through them.
     /// </summary>
     enum TradeStatusEnum
     {
-        FROZEN,
+        FROZEN = 10,
         WAIT_CHECK_ON_DISTRIBUTION,
         PARTIAL_DISTRIBUTED,
         PARTIAL_RESERVED,

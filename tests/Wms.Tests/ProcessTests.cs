@@ -173,6 +173,18 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void AProductWithoutValidityDaysOrExpiryIsAllocatedWithItsProductionDateAsExpiry()
+        {
+            var output = Fresh("reply goods_process_get_detail [{`rec_id`:0,`spec_id`:5,`spec_no`:`M5`,`num`:2,`stock_num`:100}]",
+                "reply goods_process_get_detail [{`rec_id`:0,`spec_id`:8,`spec_no`:`P8`,`num`:1,`validity_days`:30,`production_date`:`2026-12-01`,`expire_date`:`0000-00-00`}]",
+                "open ProcessNewWindow {`bomID`:3,`processID`:0,`ownerId`:4,`bomName`:`B`,`bomFee`:0,`bomRemark`:``}",
+                "set #sel_outware 1", "set #sel_inware 2", "set `#product_list edit[field=validity_days]` ",
+                "menu `#stockin_alloc_position > li[value='2']`", "close");
+            Clean(output);
+            Assert.Contains("15-production_date:0010-2026-12-01;11-expire_date:0010-2026-12-01;13-validity_days:0000-;", HostFixture.Server(output).Single(l => l.Contains("spec_no:0002-P8")));
+        }
+
+        [Fact]
         public void QuickStepProductionProducesTheCheckedOrdersLines()
         {
             var output = Lines("reply goods_process_query [{`rec_id`:9,`process_no`:`P9`,`status`:27,`process_type`:0,`owner_id`:4,`out_warehouse_id`:1,`in_warehouse_id`:2}]",

@@ -17,18 +17,18 @@ namespace Wms.Tests
         public void TradeListSearchesByStatusShowsTheTradeAndFreezesItWithAReason()
         {
             var output = Lines("reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`}]",
-                "open TradeQueryWindow", "check \"[qp=trade_status] option[value=1]\" on", "check \"[qp=trade_status] option[value=7]\" on",
-                "reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`receiver_area`:`Beijing`,`receiver_address`:`Road 1`,`buyer_message`:`fast`,`cs_remark`:``,`print_remark`:``,`trade_status`:1,`freeze_reason`:0,`logistics_id`:3,`warehouse_id`:2}]",
+                "open TradeQueryWindow", "check \"[qp=trade_status] option[value=11]\" on", "check \"[qp=trade_status] option[value=17]\" on",
+                "reply sales_trade_query [{`rec_id`:101,`trade_no`:`T101`,`receiver_area`:`Beijing`,`receiver_address`:`Road 1`,`buyer_message`:`fast`,`cs_remark`:``,`print_remark`:``,`trade_status`:11,`freeze_reason`:0,`logistics_id`:3,`warehouse_id`:2}]",
                 "click #btn_search",
                 "reply sales_trade_order_query [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:2}]",
                 "select #trade_list>tr[rec_id=101]", "show #mid_bar", "show #goods_list",
                 "reply cfg_oper_reason_get_by_class [{`id`:7,`name`:`lack`}]",
-                "reply sales_trade_cur_select [{`trade_id`:101,`trade_no`:`T101`,`trade_status`:5}]",
+                "reply sales_trade_cur_select [{`trade_id`:101,`trade_no`:`T101`,`trade_status`:10}]",
                 "menu #mnu_freeze", "select \"#sel_item option[value=7]\"", "click #btn_save",
                 "show #trade_list", "close");
             Clean(output, "NO VIEW");
             Assert.Contains("SERVER sales_trade_query [\"0\",\"\"]", output);
-            Assert.Contains("SERVER sales_trade_query [\"1,7\",\"12-trade_status:0003-1,7\"]", output);
+            Assert.Contains("SERVER sales_trade_query [\"11,17\",\"12-trade_status:0005-11,17\"]", output);
             // The area goes before the address on the trade's bar; its goods are on the first tab.
             Assert.Contains("<span field=\"receiver_address\">Beijing Road 1</span>", output.Single(l => l.Contains("field=\"receiver_address\">Beijing")));
             Assert.Contains("SERVER sales_trade_order_query [0,101]", output);
@@ -36,7 +36,7 @@ namespace Wms.Tests
             Assert.Contains("SERVER sys_import_tmp [\"[101]\"]", output);
             Assert.Contains("SERVER cfg_oper_reason_get_by_class [2]", output);
             Assert.Contains("SERVER sales_trade_freeze [7]", output);
-            Assert.Contains("data-trade_status=\"5\"", HostFixture.Screen(output, "<table id=\"trade_list\""));
+            Assert.Contains("data-trade_status=\"10\"", HostFixture.Screen(output, "<table id=\"trade_list\""));
         }
 
         [Fact]
