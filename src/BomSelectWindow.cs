@@ -57,6 +57,7 @@ namespace RaldeRix.Control
             // the caller reads the result after IDOK.
             var dic = this.args;
             var selectElement = Q("#bom_list > tr:checked");
+            if (selectElement == null) return;
             dic["bom_name"] = selectElement.Field("bom_name").GetValue();
             dic["bom_fee"] = selectElement.Field("bom_fee").GetValue();
             dic["bom_remark"] = selectElement.Field("bom_remark").GetValue();
