@@ -72,7 +72,7 @@ namespace RaldeRix.Control
             int type = Q("#sum_type").IntegerValue;
             // stockoutIds is filled only in the stockout_ids branch. In the other branches the
             // summary selector is hidden.
-            Q("#common_list").DbPageBind(sqlDic[type],stockoutIds);
+            Q("#common_list").DbBind(sqlDic[type],stockoutIds);
             // The choice is saved so that the next load restores it.
             LDB.Cfg["stock_sales_sum_type"] = type;
         }
