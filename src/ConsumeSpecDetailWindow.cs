@@ -115,9 +115,11 @@ namespace RaldeRix.Control
                             return;
                         }
                     }
-                    // imgUrl is still empty when the picture was not changed in this dialog, and
-                    // that empty value is what gets written.
-                    Q("#consume_detail").DbUpdate("consume_goods_update", new Dictionary<string, object>() { { "consume_id", args["consumeId"] }, { "img_url", imgUrl} });
+                    // imgUrl is still empty when the picture was not changed in this dialog, so
+                    // it is passed only when a new picture was chosen.
+                    var update_args = new Dictionary<string, object>() { { "consume_id", args["consumeId"] } };
+                    if (!string.IsNullOrEmpty(imgUrl)) update_args["img_url"] = imgUrl;
+                    Q("#consume_detail").DbUpdate("consume_goods_update", update_args);
                 }
                 else
                 {
