@@ -248,6 +248,9 @@ namespace RaldeRix.Control {
                 case "print":
                     PrintTemplate doc = PrintTemplate.Load(r["template"].ToInteger(), r["printer"].ToString());
                     List<PrintData> datas = GetConsumeStockInData(ids, doc, sortType);
+                    if (datas == null) {
+                        break;
+                    }
 
                     foreach (PrintData pd in datas) {
                         PrintTemplate.SimplePrint(doc, "耗材入库单", pd.Order, pd.Tables);
