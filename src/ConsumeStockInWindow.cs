@@ -190,10 +190,11 @@ namespace RaldeRix.Control
 			switch (field)
 			{
 				case "remark":
-					// A remark is copied as it is and does not mark rows changed. num and box_num
+					// A remark is copied as it is and marks rows changed. num and box_num
 					// are copied to every live row, the other unit is recalculated, and each row
 					// is marked changed.
 					S("#consume_list>tr:not([deleted]):not(.header) [field=remark]").SetValue(row.GetValue());
+					S("#consume_list>tr:not([deleted]):not(.header)").SetAttr("changed", "1");
 					return;
 				default:
 					string tmpString = row.StringValue;
