@@ -244,6 +244,8 @@ namespace RaldeRix.Control
 
                     // Each order is printed as its own job.
                     List<PrintData> yls = GetConsumeStockOutData(ids, doc, sort);
+                    if (yls == null)
+                        break;
                     foreach (var datItem in yls) {
                         PrintTemplate.SimplePrint(doc, "耗材出库单", datItem.Order, datItem.Tables);
                     }
