@@ -450,6 +450,7 @@ namespace RaldeRix.Control
             if (field.Equals("remark"))
             {
                 S("#consume_list>tr:not([deleted]):not(.header) [field=remark]").SetValue(tmp.GetValue());
+                S("#consume_list>tr:not([deleted]):not(.header)").SetAttr("changed", "1");
             }
             else
             {
