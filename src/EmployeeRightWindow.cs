@@ -562,6 +562,15 @@ namespace RaldeRix.Control
             // and checking only 3 gives field_rights 8.
             if(Q("#field_list option[changed]") != null || Q("#other_rights_list option[changed]") != null)
             {
+                // A list without edits is reloaded so its options reflect the stored values.
+                if(Q("#field_list option[changed]") == null)
+                {
+                    OnBindTab("field", e, employeeId);
+                }
+                if(Q("#other_rights_list option[changed]") == null)
+                {
+                    OnBindTab("other_rights", e, employeeId);
+                }
                 int field_rights = 0;
                 int mask = 0;
                 ForEach((Element element)=>{
