@@ -174,7 +174,7 @@ namespace RaldeRix.Control
         {
             var sel = Q("#task_list>tr:not(.header):checked");
             // Enables the download item only for a finished task.
-            if (sel.Test("[data-download=1]"))
+            if (sel != null && sel.Test("[data-download=1]"))
             {
                 Q("#download").SetState(0, ElementState.STATE_DISABLED);
             }
