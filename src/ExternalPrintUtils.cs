@@ -152,11 +152,9 @@ namespace RaldeRix.Control
                 {
                     printCheck = false;
                 }
-                // Once this turns false for one order, it stays false for every later order in the
-                // loop, and the send-bill log after the loop is skipped. For example, with orders
-                // A, B and C where B's shop_count is non-zero, C gets no send bill either.
-                noPrintSendBill = noPrintSendBill && printCheck;
-                if (!noPrintSendBill)
+                // Each order is checked on its own. For example, with orders A, B and C where B's
+                // shop_count is non-zero, only B gets no send bill.
+                if (!(noPrintSendBill && printCheck))
                 {
                     continue;
                 }
