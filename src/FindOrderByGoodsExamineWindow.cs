@@ -516,6 +516,8 @@ namespace RaldeRix.Control
                         ShowErrorMsg("请扫描货品条码", false, 3, true);
                         return false;
                     }
+                    List<string> scannedBoxcodes = new List<string>();
+                    tmpBoxcode = string.Empty;
                     foreach (Row row in rowset)
                     {
                         if (row["sn_id"].ToInteger() > 0 && row["sn_status"].ToInteger() != (int)Model.Control.SnStatus.IN_STOCK)
@@ -549,12 +551,9 @@ namespace RaldeRix.Control
                             string boxcodekey = row["barcode"].ToString();
                             // Every box code row is kept for this order so OnConfirmStockOut can
                             // send it. tmpBoxcode ends up as the last non-null barcode seen.
-                            boxcodeDic.Add(boxcodekey);
+                            scannedBoxcodes.Add(boxcodekey);
                             tmpBoxcode = boxcodekey;
                         }
-                    }
-                    if (tmpBoxcode != string.Empty) {
-                        boxcodeList.Add(tmpBoxcode);
                     }
                     
                     // The box's own spec must already be a row of the current order, otherwise the
@@ -565,6 +564,11 @@ namespace RaldeRix.Control
                     {
                         ShowErrorMsg("扫描的箱码对应的货品在列表中不存在", false, 3, true);
                         return false;
+                    }
+                    foreach (string code in scannedBoxcodes)
+                        boxcodeDic.Add(specId + ":" + code);
+                    if (tmpBoxcode != string.Empty) {
+                        boxcodeList.Add(tmpBoxcode);
                     }
                 }
                 else if (type == (int)ScanCodeType.GOODS_BOX_NO) {
@@ -1221,7 +1225,9 @@ namespace RaldeRix.Control
                 // 箱码有数据，则需要推送箱码
                 if (boxcodeDic.Count > 0) {
                     foreach (string boxcode in boxcodeDic) {
-                        string boxcodeKey = "3:" + boxcode.ToString();
+                        int sep = boxcode.IndexOf(':');
+                        if (boxcode.Substring(0, sep) != specId.ToString()) continue;
+                        string boxcodeKey = "3:" + boxcode.Substring(sep + 1);
                         arr.Add(new object[] { specId, boxcodeKey, scanType });
                     }
                 }
