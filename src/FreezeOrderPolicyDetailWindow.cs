@@ -154,8 +154,9 @@ namespace RaldeRix.Control
                 catch (Exception ex)
                 {
                     // A duplicate class, keyword and type hits this unique key and is shown as
-                    // "rule already exists"; the dialog still closes with 1 afterwards.
+                    // "rule already exists"; the dialog then stays open.
                     ShowException(ex, new Dictionary<string, string>() { { "cfg_trade_freeze_policy_class_and_keyword_and_type", "该类型下策略已存在!" } });
+                    return;
                 }
             }
             else if (args.ContainsKey("rec_id"))
@@ -168,10 +169,10 @@ namespace RaldeRix.Control
                 catch (Exception ex)
                 {
                     ShowException(ex, new Dictionary<string, string>() { { "cfg_trade_freeze_policy_class_and_keyword_and_type", "该类型下策略已存在!" } });
+                    return;
                 }
             }
-            // Reached after a failed insert or update too, so callers see 1 even when nothing was
-            // saved.
+            // Reached only when the insert or update did not fail, so callers see 1 after a save.
             EndDialog(1);
         }
     }
