@@ -61,6 +61,7 @@ namespace RaldeRix.Control
     {
       // A different owner makes the chosen variant and barcode invalid, so they are cleared.
       S("[field='goods_name'],[field='goods_no'],[field='spec_no'],[field='spec_code'],[field='spec_name'],[field='barcode']").SetValue(string.Empty);
+      Q("#goods_barcode_detail_info").SetData("spec_id", 0);
     }
 
     [Htmlayout.Click("#btn_save")]
