@@ -34,7 +34,9 @@ namespace RaldeRix.Control
       // the header row.
       Window.SetTimeout(()=>{
         goodsList.SetState(ElementState.STATE_FOCUS, 0, true);
-        goodsList.Child(1).SetState(ElementState.STATE_CURRENT|ElementState.STATE_CHECKED, 0, true);
+        var firstRow = goodsList.Child(1);
+        if(firstRow != null)
+          firstRow.SetState(ElementState.STATE_CURRENT|ElementState.STATE_CHECKED, 0, true);
       }, 10);
     }
 
