@@ -87,7 +87,7 @@ namespace RaldeRix.Control
             }
 
             // Q returns null when the list has no rows other than the header.
-            if (Q("#goods_list > tr:not(.header)") == null)
+            if (Q("#goods_list > tr:not(.header):not([deleted])") == null)
             {
                 Alert("没有选择货品", false, "旺店通WMS");
                 return;
@@ -173,7 +173,7 @@ namespace RaldeRix.Control
             {
                 var dict = new Dictionary<string, object>();
                 var specId = element.AttrInt("data-spec_id", 0);
-                var num = element.Field("num").IntegerValue;
+                var num = element.Field("num").DecimalValue;
                 dict["spec_id"] = specId;
                 dict["num"] = num;
 

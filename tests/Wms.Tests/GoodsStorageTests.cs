@@ -166,7 +166,7 @@ namespace Wms.Tests
                 HostFixture.Screen(output, "<table id=\"goods_list\""));
             var saves = HostFixture.Server(output).Skip(Array.FindIndex(HostFixture.Server(output), l => l.StartsWith("SERVER sys_import_tmp"))).ToArray();
             Assert.Equal(new[] {
-                "SERVER sys_import_tmp [\"[[0,\\\"07-spec_id:0001-7;03-num:0001-3\\\",0]]\"]",
+                "SERVER sys_import_tmp [\"[[0,\\\"07-spec_id:0001-7;03-num:0006-3.0000\\\",0]]\"]",
                 "SERVER goods_boxcode_more_goods_insert [\"08-owner_id:0001-2;10-boxcode_no:0006-XM0002\"]" }, saves);
             Assert.Contains("ALERT 旺店通WMS: 新建成功", output);
             Assert.Contains("CLOSE GoodsBoxCodeMoreGoodsAddWindow 1", output);
