@@ -378,7 +378,7 @@ namespace RaldeRix.Control
                 format.PrintSetup.Printer = printer.ToString();
                 format.UseDatabase = 0;
             }
-            catch (DbException)
+            catch (Exception)
             {
                 ShowErrMsg("BarTender调用失败！", false);
                 return;
@@ -489,7 +489,7 @@ namespace RaldeRix.Control
                     format.PrintSetup.IdenticalCopiesOfLabel = printCount;
                     format.PrintOut(0, 0);
                 }
-                catch (DbException)
+                catch (Exception)
                 {
                     ShowErrMsg("BarTender调用失败", false);
                     continue;
