@@ -280,9 +280,14 @@ namespace RaldeRix.Control
     {
       var changed = false;
 
-      // This assumes a variant row is checked; with none checked, Q returns null and this line
-      // throws.
-      int spec_id = (int)Q("#spec_list > tr:checked").RecId();
+      // A variant row must be checked; with none checked, Q returns null and nothing is saved.
+      var spec_tr = Q("#spec_list > tr:checked");
+      if(spec_tr == null)
+      {
+        Alert("请选择货品");
+        return;
+      }
+      int spec_id = (int)spec_tr.RecId();
       
       // Runs only over rows marked changed; rec_id 0 inserts, anything else updates.
       ForEach(delegate(Element element)
