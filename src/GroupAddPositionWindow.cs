@@ -211,7 +211,7 @@ namespace RaldeRix.Control
                                                 '\r','\n',}, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < targets.Length; i++)
                 {
-                    if (!String.IsNullOrEmpty(targets[i]))
+                    if (!String.IsNullOrWhiteSpace(targets[i]))
                     {
                         string target = targets[i].Trim();
                         // An entry over 39 characters after trimming is taken as a sign the wrong
@@ -221,7 +221,7 @@ namespace RaldeRix.Control
                             Alert("货位过长，请检查分隔符是否正确。", false, "旺店通WMS");
                             return;
                         }
-                        importList.Add(targets[i]);
+                        importList.Add(target);
                     }
                 }
                 // The codes are staged in a temporary import table, and query_by_position makes
