@@ -35,7 +35,7 @@ namespace RaldeRix.Control
         /// </summary>
         protected override void OnLoad()
         {
-            this.Q("#stockout_sales_detail_list").Xcall("attach", "stockout_sales_detail_get");
+            this.Q("#stockout_sales_detail_list").Xcall("attach", "his_stockout_sales_detail_get");
             this.Q("#stockout_sales_detail_position_list").Xcall("attach", "his_stockout_sales_detail_position_get");
             this.Q("#stockout_sales_log_list").Xcall("attach", "his_sales_trade_log_get");
             this.Q("#note_list").Xcall("attach", "common_order_note_get");
