@@ -41,7 +41,7 @@ namespace Htmlayout
                 for (int i = 0; i < args.Length; i++)
                 {
                     Type pt = paras[i].ParameterType;
-                    if (!pt.IsInstanceOfType(args[i]))
+                    if (args[i] == null ? (pt.IsValueType && Nullable.GetUnderlyingType(pt) == null) : !pt.IsInstanceOfType(args[i]))
                     {
                         // An int is accepted where an enum is expected and converted before the
                         // call.
