@@ -100,8 +100,7 @@ namespace Htmlayout
         {
             Dictionary<String, object> qp = null;
             // Merges the fields of every matching element. A later element overwrites an earlier
-            // one on a duplicate key. If nothing matches, qp stays null and is passed on to the
-            // encoder as null.
+            // one on a duplicate key. If nothing matches, an empty string is returned.
             ForEach(e =>
             {
                 var q = e.ToQueryParam(qpselector);
@@ -119,7 +118,7 @@ namespace Htmlayout
                     }
                 }
             }, selector);
-            return ToQueryParam(qp);
+            return qp == null ? String.Empty : ToQueryParam(qp);
         }
 
         public static String ToQueryParam(Element e, String selector = "[qp]")
