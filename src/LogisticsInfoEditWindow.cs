@@ -107,6 +107,12 @@ namespace RaldeRix.Control
         {
             Element el = Q("#src_order_type");
             int orderType = (int)el.GetValue();
+            if (editType == 0)
+            {
+                stockoutId = 0;
+                stockoutNo = String.Empty;
+                Q("#edt_order").SetValue(stockoutNo, true);
+            }
             if (orderType == 0)
             {
                 Q("#owner_list").SetState(0, ElementState.STATE_DISABLED, true);
