@@ -232,8 +232,9 @@ namespace RaldeRix.Control
             else
             {
                 // Without a chosen type InitLogisticsOrder returns false and leaves orderId at 0,
-                // and the import then runs with order 0.
-                InitLogisticsOrder();
+                // and the import stops there.
+                if (!InitLogisticsOrder())
+                    return;
                 if (!ImportLogisticsOrder())
                 {
                     // A new bill whose first import failed is removed again, so no empty bills are
