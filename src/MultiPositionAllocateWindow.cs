@@ -76,10 +76,7 @@ namespace RaldeRix.Control
             {
                 if (oldNum > num)
                 {
-                    if (!OnChangeTr(tr, oldNum - num, false))
-                    {
-                        return;
-                    }
+                    OnChangeTr(tr, oldNum - num, false);
                 }
                 else
                 {
@@ -234,19 +231,20 @@ namespace RaldeRix.Control
                 }
                 if (e.Q("[field='available_num']").IntegerValue > e.Q("edit[field='allocate_num']").IntegerValue)
                 {
-                    if (e.Q("[field='available_num']").IntegerValue > Q("#not_allocate_num").IntegerValue)
+                    int oldAllocate = e.Q("edit[field='allocate_num']").IntegerValue;
+                    if (e.Q("[field='available_num']").IntegerValue - oldAllocate > Q("#not_allocate_num").IntegerValue)
                     {
-                        // Adds the remainder, or the full available_num, on top of the current
-                        // amount, so the row can exceed what is available.
-                        e.Q("edit[field='allocate_num']").SetValue(Q("#not_allocate_num").IntegerValue + e.Q("edit[field='allocate_num']").IntegerValue);
+                        // Adds the remainder on top of the current amount, or fills the row up to
+                        // available_num, so the row never exceeds what is available.
+                        e.Q("edit[field='allocate_num']").SetValue(Q("#not_allocate_num").IntegerValue + oldAllocate);
                     }
                     else
                     {
-                        e.Q("edit[field='allocate_num']").SetValue(e.Q("[field='available_num']").IntegerValue + e.Q("edit[field='allocate_num']").IntegerValue);
+                        e.Q("edit[field='allocate_num']").SetValue(e.Q("[field='available_num']").IntegerValue);
                     }
-                    // This subtracts the whole new row amount, not just the added part, and
+                    // This subtracts only the added part of the row amount, and
                     // OnCalBasicShowData then recomputes the total.
-                    Q("#not_allocate_num").SetValue(Q("#not_allocate_num").IntegerValue - e.Q("edit[field='allocate_num']").IntegerValue);
+                    Q("#not_allocate_num").SetValue(Q("#not_allocate_num").IntegerValue - (e.Q("edit[field='allocate_num']").IntegerValue - oldAllocate));
                 }
                 e.SetAttr("changed", 1);
             }), "tr:checked");
