@@ -240,6 +240,7 @@ namespace RaldeRix.Control
                 // opening a picker.
                 Q("edit[field='object_name']").SetValue(string.Empty);
                 Q("#object_id").SetValue(0);
+                objectId = 0;
             }
             
         }
@@ -249,6 +250,7 @@ namespace RaldeRix.Control
          {
              Q("edit[field='object_name']").SetValue(string.Empty);
              Q("#object_id").SetValue(0);
+             objectId = 0;
          }
 
         [Click("#btn_add_class")]
@@ -556,6 +558,7 @@ namespace RaldeRix.Control
                 {
                     decimal dec = 0.0000M;
                     Field("order_amount").SetValue(dec.ToString(4), true);
+                    param["order_amount"] = dec.ToString(4);
                 }
 
                 // An empty amount is stored as 0, both in the form and in the saved parameters.
@@ -565,7 +568,7 @@ namespace RaldeRix.Control
                     param["order_amount"] = 0;
                 }
                 
-                param["order_id"] = orderId;
+                param["order_id"] = String.IsNullOrEmpty(orderNo) ? 0 : orderId;
                 param["object_id"] = objectId;
 
                 try
@@ -607,6 +610,7 @@ namespace RaldeRix.Control
             Q("widget[field='flag_id']").SetValue("0");
             Q("edit[field='title']").SetValue(string.Empty);
             Q("#object_id").SetValue("0");
+            objectId = 0;
 
             Q("#detail_list").ListViewClear();
 
