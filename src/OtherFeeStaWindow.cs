@@ -94,7 +94,13 @@ namespace RaldeRix.Control
         [Click("#btn_modify")]
         private void OnClickChgShop()
         {
-            // The button skips the right check that the double-click path makes.
+            // The button makes the same right check as the double-click path.
+            Row perRow = DB.Row("cfg_employee_rights_get_by_code", "other_fee_modify");
+            if (null == perRow)
+            {
+                Alert("您的权限不够！");
+                return;
+            }
             OnModify();
         }
 

@@ -255,15 +255,15 @@ namespace Wms.Tests
         // ---- the rules these screens rest on ----
 
         [Fact]
-        public void OnlyPendingFeesOpenForEditingAndTheDoubleClickNeedsTheRight()
+        public void OnlyPendingFeesOpenForEditingAndBothEditPathsNeedTheRight()
         {
-            var output = Run(OpenFees("select \"#other_fee_list > tr[rec_id=6]\"\nclick #btn_modify\n" +
+            var output = Run(OpenFees("select \"#other_fee_list > tr[rec_id=6]\"\nreply cfg_employee_rights_get_by_code {\"rec_id\":1}\nclick #btn_modify\n" +
                 "dblclick \"#other_fee_list > tr[rec_id=5] > td\"\n" +
                 "reply cfg_employee_rights_get_by_code {\"rec_id\":1}\n" +
                 "reply other_fee_info_get {\"rec_id\":5,\"warehouse_id\":1,\"owner_id\":2,\"class_id\":3,\"order_type\":0,\"num\":2,\"cost\":10,\"remark\":\"r\"}\n" +
                 "dblclick \"#other_fee_list > tr[rec_id=5] > td\"\nshow #other_fee_info\nclose\nclose"));
             Assert.Contains(output, l => l.EndsWith(": 待审核的才可以修改!"));
-            Assert.Equal(2, output.Count(l => l == "SERVER cfg_employee_rights_get_by_code [\"other_fee_modify\"]"));
+            Assert.Equal(3, output.Count(l => l == "SERVER cfg_employee_rights_get_by_code [\"other_fee_modify\"]"));
             Assert.Contains(output, l => l.EndsWith(": 您的权限不够！"));
             Assert.Single(output, l => l == "OPEN OtherFeeEditWindow");
             Assert.Contains("SERVER other_fee_info_get [5]", output);
@@ -278,7 +278,7 @@ namespace Wms.Tests
         {
             var output = Run(OpenFees("select \"#other_fee_list > tr[rec_id=5]\"\n" +
                 "reply other_fee_info_get {\"rec_id\":5,\"warehouse_id\":1,\"owner_id\":2,\"class_id\":3,\"order_type\":0,\"num\":2,\"cost\":10,\"remark\":\"r\"}\n" +
-                "click #btn_modify\nset \"[field=num]\" \nset \"[field=cost]\" 12.5\n" + Fees + "click #btn_save\nclose"));
+                "reply cfg_employee_rights_get_by_code {\"rec_id\":1}\nclick #btn_modify\nset \"[field=num]\" \nset \"[field=cost]\" 12.5\n" + Fees + "click #btn_save\nclose"));
             var update = Screen(output, "SERVER other_fee_update [5,{");
             Assert.Contains("\"num\":0", update);
             Assert.Contains("\"cost\":12.5", update);
