@@ -296,7 +296,10 @@ namespace RaldeRix.Control
             Decimal unitRatio = e.GetData("unit_ratio", "").ToDecimal();
             if (type == (int)SPEC_NUM)
             {
-                e.Field("box_num").SetValue((specNum.ToDecimal() / unitRatio.ToDecimal()).ToString(4, false));
+                if (unitRatio != 0)
+                {
+                    e.Field("box_num").SetValue((specNum.ToDecimal() / unitRatio.ToDecimal()).ToString(4, false));
+                }
             }
             else
             {
@@ -451,6 +454,8 @@ namespace RaldeRix.Control
                 {
                     EndDialog(1);
                 }
+                // After saving, the form and the item list are cleared for the next entry.
+                OnClickReset();
             }else {
                 Alert(isSubmit == 1 ? "提交失败" : "保存失败");
             }
@@ -487,21 +492,22 @@ namespace RaldeRix.Control
             {
                 dGoodsCount += el.FindFirst("[field=num]").GetValue().ToDecimal();
                 return false;
-            }, "tr:not(.header)");
+            }, "tr:not(.header):not([deleted])");
             Q("#goods_count").SetValue(dGoodsCount.ToString());
         }
         [Click("#btn_save")]
         void OnClickSave()
         {
             SaveOrder(0, true);
-            // After saving, the form and the item list are cleared for the next entry.
-            OnClickReset();
         }
 
         [Click("#btn_reset")]
         void OnClickReset()
         {
             //清除编辑状态
+            // A new-order window starts the next order afresh; an opened order keeps its id.
+            if (args == null || args.Count == 0)
+                nStockOtherInId = 0;
             S("#stockin_order_info edit").SetValue("");
             // The select widgets are reset to 0, which means nothing is chosen.
             S("#stockin_order_info widget").SetValue(0);
@@ -514,7 +520,6 @@ namespace RaldeRix.Control
         void OnClickSubmit()
         {
             SaveOrder(1, true);
-            OnClickReset();
         }
 
     }
