@@ -42,6 +42,7 @@ namespace RaldeRix.Control
             // The detail windows need warehouse id, owner id, start date and end date. Ids missing
             // on the row fall back to 0.
             Element selectedRow = Q("#owner_fee_list > tr:checked");
+            if (selectedRow == null) return;
             // 发货费用明细 需要  仓库编号 ，货主编号 ，开始时间 ，结束时间 
             var ret = new Dictionary<string, object>() { { "warehouse_id", selectedRow.GetData("warehouse_id", 0) }, { "owner_id", selectedRow.GetData("owner_id", 0) }, { "start_date", Q("#start_date").GetValue() }, { "end_date", Q("#end_date").GetValue() } };
             DoModal<OwnerOrderFeeStaWindow, Dictionary<string, object>>(null, ret);
@@ -51,6 +52,7 @@ namespace RaldeRix.Control
         void OnStorageFeeDetail()
         {
             Element selectedRow = Q("#owner_fee_list > tr:checked");
+            if (selectedRow == null) return;
             var ret = new Dictionary<string, object>() { { "warehouse_id", selectedRow.GetData("warehouse_id", 0) }, { "owner_id", selectedRow.GetData("owner_id", 0) }, { "start_date", Q("#start_date").GetValue() }, { "end_date", Q("#end_date").GetValue() } };
             DoModal<OwnerStorageFeeStaWindow, Dictionary<string, object>>(null, ret);
         }
@@ -59,6 +61,7 @@ namespace RaldeRix.Control
         void OnStockinFeeDetail()
         {
             Element selectedRow = Q("#owner_fee_list > tr:checked");
+            if (selectedRow == null) return;
             var ret = new Dictionary<string, object>() { { "warehouse_id", selectedRow.GetData("warehouse_id", 0) }, { "owner_id", selectedRow.GetData("owner_id", 0) }, { "start_date", Q("#start_date").GetValue() }, { "end_date", Q("#end_date").GetValue() } };
             DoModal<OwnerStockinFeeStaWindow, Dictionary<string, object>>(null, ret);
         }
