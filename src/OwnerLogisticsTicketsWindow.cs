@@ -97,9 +97,13 @@ namespace RaldeRix.Control
         [Command("#mnu_select")]
         void OnCommandSelect()
         {
-            // The row is used without a null check, so this command assumes a row is already
-            // checked.
+            // The user is warned when no row is checked.
             Element se = Q("#owner_logistics_list > tr:checked");
+            if (se == null)
+            {
+                Alert("请选择要查看的数据！");
+                return;
+            }
             Dictionary<string, object> p = new Dictionary<string, object>();
             p.Add("ticket_id", se.GetData("ticket_id", 0));
             if (this.DoModal<TicketLogisticsNoWindow, Dictionary<string, object>>(null, p) == 1)
