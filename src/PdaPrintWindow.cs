@@ -243,6 +243,7 @@ namespace RaldeRix.Control
             }
             catch
             {
+                server = null;
                 Alert("打开端口失败,请更换ip和端口后重试");
                
                 return;
@@ -277,13 +278,15 @@ namespace RaldeRix.Control
             {
                 return;
             }
+            try
+            {
 			NetworkStream ns = myClient.GetStream();
 			string data = String.Empty;
 			byte[] buffer = new byte[1024];
 			while (ns.DataAvailable)
 			{
-				ns.Read(buffer, 0, buffer.Length);
-				data += Encoding.Default.GetString(buffer);
+				int readCount = ns.Read(buffer, 0, buffer.Length);
+				data += Encoding.Default.GetString(buffer, 0, readCount);
 			}
 
 			if (String.IsNullOrEmpty(data) || data.IndexOf("?") <= 0)
@@ -350,6 +353,13 @@ namespace RaldeRix.Control
             catch (System.IO.IOException) { }
             ns.Flush(); ns.Close();
             ns = null; myClient.Close();
+            }
+            catch
+            {
+                myClient.Close();
+                tcpServerReStart();
+                throw;
+            }
 
             //开始侦听，接受来自网络的连接请求。连续侦听
             tcpServerReStart();
@@ -551,7 +561,11 @@ namespace RaldeRix.Control
 			picklistTr.Field("picklist_no").SetValue(picklistNo, true);
 			picklistTr.Field("picker_id").SetValue(pickerId, true);
 			picklistTr.Field("print_time").SetValue(Session.Now.ToString("yyyy-MM-dd HH:mm:ss"), true);
-			picklistTr.Field("print_remark").SetValue(rowset[0]["remark"].ToString(), true);
+			foreach (var firstRow in rowset)
+			{
+				picklistTr.Field("print_remark").SetValue(firstRow["remark"].ToString(), true);
+				break;
+			}
 
             stockoutList = new List<long>();
             logisticsMap = new Dictionary<int, List<long>>();
@@ -618,7 +632,6 @@ namespace RaldeRix.Control
 			}
             
             
-			Row summary = rowset.CurrentRow;
 
 			tradeCount = stockoutList.Count;
 			Q("#picklist_no").SetValue(picklistNo, true);
