@@ -184,17 +184,19 @@ namespace RaldeRix.Control
             }
             //包含货品
             bool breakflag = false;
-            // Index 11 is condition type 22, the included-goods list. A ChildrenCount of 1 means
-            // only the header row is left.
+            // Index 11 is condition type 22, the included-goods list. Rows marked deleted do not
+            // count as goods.
             if (policyType[11] == 1)
             {
-                if (this.Q("#goods_list").ChildrenCount == 1)
+                if (this.Q("#goods_list > tr:not(.header):not([deleted])") == null)
                 {
                     this.Alert("请添加货品", false, "旺店通WMS");
                     return true;
                 }
                 foreach (Element element in this.Q("#goods_list").Rows())
                 {
+                    if (element.AttrExists("deleted"))
+                        continue;
                     if (!element.RecId().ToBool())
                     {
                         this.Alert("存在无效货品！", false, "旺店通WMS");
@@ -226,13 +228,15 @@ namespace RaldeRix.Control
             //不包含货品
             if (policyType[9] == 1)
             {
-                if (this.Q("#ungoods_list").ChildrenCount == 1)
+                if (this.Q("#ungoods_list > tr:not(.header):not([deleted])") == null)
                 {
                     this.Alert("请添加货品", false, "旺店通WMS");
                     return true;
                 }
                 foreach (Element element in this.Q("#ungoods_list").Rows())
                 {
+                    if (element.AttrExists("deleted"))
+                        continue;
                     if (!element.RecId().ToBool())
                     {
                         this.Alert("存在无效货品！", false, "旺店通WMS");
