@@ -628,8 +628,17 @@ namespace RaldeRix.Control
 			}
 			sr.Close();
 			// File content is base64 text of the UTF-8 template JSON, matching what export writes.
-			string txt = Encoding.UTF8.GetString(Convert.FromBase64String(Encoding.UTF8.GetString(buf)));
-			dynamic json = JSON.Parse(txt);
+			string txt;
+			try
+			{
+				txt = Encoding.UTF8.GetString(Convert.FromBase64String(Encoding.UTF8.GetString(buf)));
+			}
+			catch (FormatException)
+			{
+				Alert("文件格式不正确");
+				return;
+			}
+			dynamic json = JSON.SafeDecode(txt, null);
 			if (json == null)
 			{
 				Alert("文件格式不正确");
