@@ -875,7 +875,7 @@ namespace RaldeRix.Control
                 // Barcodes need a status at or past Finished, which relies on the numeric order of
                 // the status values.
                 if (element.GetData("status", 0).ToInteger() < (int)ProcessOrderStatus.Finished
-                    || element.GetData("process_type", 0).ToInteger() == (int)ProcessType.QuickProcess)
+                    || element.GetData("process_type", 0).ToInteger() != (int)ProcessType.QuickProcess)
                 {
                     flag = true;
                 }
