@@ -464,6 +464,18 @@ namespace RaldeRix.Control
             bool errorFlag = false;    //生产数量是否为0标志位
             productTr.ForEach((element) =>
             {
+                if (element.Field("num").DecimalValue == 0)
+                {
+                    errorFlag = true;
+                }
+            }, "tr:not([deleted]):not(.header)");
+            if (errorFlag)
+            {
+                Alert("货品列表中有数量为0的货品，请填写数量再分配货位");
+                return;
+            }
+            productTr.ForEach((element) =>
+            {
                 Dictionary<string, object> goodsParams = element.Inputs("[field]:not([not_used])");
                 long recId = element.RecId();
 
@@ -697,6 +709,18 @@ namespace RaldeRix.Control
             bool errorFlag = false;    //生产数量是否为0标志位
             materialTr.ForEach((element) =>
             {
+                if (element.Field("num").DecimalValue == 0)
+                {
+                    errorFlag = true;
+                }
+            }, "tr:not([deleted]):not(.header)");
+            if (errorFlag)
+            {
+                Alert("货品列表中有数量为0的货品，请填写数量再分配货位");
+                return;
+            }
+            materialTr.ForEach((element) =>
+            {
                 Dictionary<string, object> tmpGoodsParams = element.Inputs("[field]:not([not_used])");
                 long recId = element.RecId();
                 tmpGoodsParams["defect"] = element.GetData("defect", 0);
@@ -826,10 +850,13 @@ namespace RaldeRix.Control
                 }
                 else
                 {
+                    // A row revived here starts from 0; one already filled by an earlier result row
+                    // (another batch) adds to its own total.
+                    decimal baseNum = tr.AttrExists("deleted") ? 0 : tr.Field("total_num").DecimalValue;
                     tr.RemoveAttr("deleted");
                     //叠加计算框
                     //调用计量单位转换
-                    num = Session.Transform("goods_count", num.ToDecimal(0) + row["num"].ToDecimal(0));
+                    num = Session.Transform("goods_count", baseNum + row["num"].ToDecimal(0));
                     tr.Field("total_num").SetValue(num, true);
                     string num3 = Session.Transform("goods_count", num.ToDecimal(0) / Q("#process_count").DecimalValue);
                     //叠加正品、残次品
@@ -1136,7 +1163,7 @@ namespace RaldeRix.Control
             if (this.DoModal<GoodsSpecSelectWindow, Dictionary<string, object>>(null, queryParams, null) == 1)
             {
                 List<int> specids = new List<int>();
-                List<int> nums = new List<int>();
+                List<decimal> nums = new List<decimal>();
                 for (int i = 0; i < (queryParams["specids"] as List<object>).Count; i++)
                 {
                     int specId = (queryParams["specids"] as List<object>)[i].ToInteger();
@@ -1197,7 +1224,7 @@ namespace RaldeRix.Control
                     // Only specs that matched no existing row reach this point. They are then
                     // looked up together in one call below.
                     specids.Add(specId);
-                    nums.Add(num.ToInteger());
+                    nums.Add(num.ToDecimal(0));
                 }
 
                 if (specids.Count > 0)
@@ -1264,7 +1291,7 @@ namespace RaldeRix.Control
                         foreach (Row row in rows)
                         {
                             int num_indexof = specids.IndexOf(row["spec_id"].ToInteger());
-                            int num = nums[num_indexof].ToInteger();
+                            decimal num = nums[num_indexof];
                             Element newTr = template.Clone();
                             newTr.AppendTo(tableTr, true).Bind(row, "spec_id", "goods_process_get_goods_info")
                             .SetAttr("rec_id", 0, true);
