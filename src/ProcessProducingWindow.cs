@@ -107,7 +107,7 @@ namespace RaldeRix.Control
             materialList.ForEach(element =>
             {
                 // Each row scales linearly and is shown to four decimals. Temp_num 1.5 with 3 runs
-                // gives 4.5000. This overwrites any product num already reduced by damaged units.
+                // gives 4.5000. Product rows also subtract any damaged units already entered.
                 var num = processCount * element.Q("[field='temp_num']").DecimalValue;
                 element.Q("[field='num']").SetValue(num.ToString(4), true);
             }, "tr:not([deleted]):not(.header)");
@@ -115,7 +115,13 @@ namespace RaldeRix.Control
             productList.ForEach(element =>
             {
                 var num = processCount * element.Q("[field='temp_num']").DecimalValue;
-                element.Q("[field='num']").SetValue(num.ToString(4), true);
+                var badNum = element.Q("[field='bad_num']").DecimalValue;
+                if (badNum > num)
+                {
+                    element.Q("[field='bad_num']").SetValue(0, true);
+                    badNum = 0;
+                }
+                element.Q("[field='num']").SetValue((num - badNum).ToString(4), true);
             }, "tr:not([deleted]):not(.header)");
 
         }
