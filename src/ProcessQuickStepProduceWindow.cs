@@ -273,6 +273,7 @@ namespace RaldeRix.Control
             //数量为0时，给出提示
             if (errorFlag)
             {
+                S("#material_list tr[bDeleted]").RemoveAttr("bDeleted");
                 Alert("货品列表中有数量为0的货品，请填写数量再分配货位");
                 return;
             }
@@ -299,7 +300,7 @@ namespace RaldeRix.Control
             }
             catch (DbException exc)
             {
-                S("#material_list tr[deleted]").RemoveAttr("deleted");
+                S("#material_list tr[bDeleted]").RemoveAttr("bDeleted");
                 ShowException(exc);
                 return;
             }
@@ -574,6 +575,7 @@ namespace RaldeRix.Control
             //数量为0时，给出提示
             if (errorFlag)
             {
+                S("#product_list tr[bDeleted]").RemoveAttr("bDeleted");
                 Alert("货品列表中有数量为0的货品，请填写数量再分配货位");
                 return;
             }
@@ -593,7 +595,7 @@ namespace RaldeRix.Control
             }
             catch (DbException exc)
             {
-                S("#product_list tr[deleted]").RemoveAttr("deleted");
+                S("#product_list tr[bDeleted]").RemoveAttr("bDeleted");
                 ShowException(exc);
                 return;
             }
