@@ -834,6 +834,7 @@ namespace RaldeRix.Control
             if (field.Equals("remark"))
             {
                 S("#goods_list>tr:not([deleted]):not(.header) [field=remark]").SetValue(el.GetValue());
+                S("#goods_list>tr:not([deleted]):not(.header)").SetAttr("changed","1");
                 return;
             }
 
