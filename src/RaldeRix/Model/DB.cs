@@ -692,7 +692,7 @@ namespace RaldeRix.Model
 			{
 				string str = Get(key);
 				if (String.IsNullOrEmpty(str))
-					return false;
+					return def;
 				// Only lowercase "true" and "false" are recognised as words. Anything else must
 				// parse as an integer, and nonzero means true.
 				if (str == "true")
