@@ -69,6 +69,7 @@ namespace RaldeRix.Service
             // This check makes repeated calls to Dispose harmless.
             if (tts != IntPtr.Zero)
             {
+                TTS.Destroy(tts);
                 tts = IntPtr.Zero;
             }
         }
