@@ -659,7 +659,7 @@ namespace RaldeRix.Control
 				string name = tabs.Q(".strip > [panel]:current").Attr("panel");
 				// Reads the group id from the selector as an int; 0 disables the panel instead of
 				// reloading.
-				int num = (int)this.Q("#right_group").GetValue();
+				int num = (this.Q("#right_group").GetValue() as int?) ?? 0;
 				if (num == 0)
 				{
 					this.Q("#right").SetState(ElementState.STATE_DISABLED, default(ElementState), true);
