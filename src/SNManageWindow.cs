@@ -316,9 +316,26 @@ namespace RaldeRix.Control
                 return;
             }
             DB.Exec("sys_import_tmp", JSON.Stringify(sns));
-            // The returned rows are not examined, so success is always reported.
-            DB.Rows("stock_goods_sn_unbind");
-            Alert("解绑成功", false, "仓储管理系统");
+            // Returned rows are the SNs that could not be unbound.
+            RowSet errRows = DB.Rows("stock_goods_sn_unbind");
+            if (errRows.Count > 0)
+            {
+                ErrorListWindow.Show(this,
+                    new ErrorListParams
+                    {
+                        Title = "解绑失败原因",
+                        Key = "rec_id",
+                        Head = new TupleList() { 
+                            { "SN", "SN码" },
+                            { "error", "错误原因" }
+                        },
+                        Rows = errRows
+                    });
+            }
+            else
+            {
+                Alert("解绑成功", false, "仓储管理系统");
+            }
             Q("#stock_goods_sn_list").Xcall("refresh");
         }
     }
