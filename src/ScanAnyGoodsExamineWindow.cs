@@ -69,6 +69,14 @@ namespace RaldeRix.Control
             // This restores the position cached by selectChangePosition, so the station reopens on
             // the position it used last.
             Q("#position_list").SetValue(lastPositionId);
+            if (!DB.Cfg.Get("any_scan_picked_trade", Q("#warehouse_list").IntegerValue, Q("#owner_list").IntegerValue, false))
+            {
+                Q("#position_list option[value='-2']").SetStyleAttr("display", "none");
+                if (lastPositionId == -2)
+                {
+                    Q("#position_list").SetValue(0);
+                }
+            }
 
             // 请求自动打包机的socket
             Q("#auto_pack_machine").SetStyleAttr("display", PackageMachineConfig.OpenLAN ? "block" : "none");
