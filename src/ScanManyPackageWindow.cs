@@ -88,7 +88,7 @@ namespace RaldeRix.Control
                         }
                     }
                     //2)已经推荐也不是第一次包装，如果扫包装和推荐不一致，不允许登记
-                    if (recomand_package_id != specId && recomand_package_id > 0 || usedRecommend == 1)
+                    if (recomand_package_id != specId && (recomand_package_id > 0 || usedRecommend == 1))
                     {
                         // When neither branch applies, a mismatching package is still registered.
                         if (recomm_package_source == 1)
