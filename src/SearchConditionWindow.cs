@@ -395,7 +395,12 @@ namespace RaldeRix.Control
             string key = getKey();
             if (el.AttrExists("leaf")) //搜索区域和导入查询共有。 查询时赋值过 qps 所以作区分。 
             {
-                if (opt != null && opt.ContainsKey("key"))  //导入搜索赋值
+                if (el.AttrExists("data"))
+                {
+                    Dictionary<string, object> oldData = (Dictionary<string, object>)JSON.Decode(el.Attr("data"));
+                    newOpt["qps"] = oldData["qps"];
+                }
+                else if (opt != null && opt.ContainsKey("key"))  //导入搜索赋值
                 {
                     newOpt["qps"] = opt["qps"];
                 }
