@@ -50,7 +50,7 @@ namespace RaldeRix.Control{
 				audio.Load('n', "/wav/normal.wav");
 				audio.Open();
 			}
-			catch (DbException ex)
+			catch (Exception ex)
 			{
 				// With audio null, every later sound call becomes a no-op.
 				audio = null;
@@ -391,7 +391,7 @@ namespace RaldeRix.Control{
 				printSetup.Printer = printer.ToString();
 				format.UseDatabase = 0;
 			}
-			catch (DbException){
+			catch (Exception){
 				audioPlay(false);
 				Alert("BarTender调用失败！", false, "旺店通WMS");
 				return;
@@ -427,11 +427,12 @@ namespace RaldeRix.Control{
 					// as a single job.
 					format.IdenticalCopiesOfLabel = printCount;
 					format.PrintOut(0, 0);
-				}catch(DbException) {
+				}catch(Exception) {
 					audioPlay(false);
 					Alert("BarTender调用失败", false, "旺店通WMS");
 				}
 			}
+			ClearWaitPrintBarGoods();
 			OnUpdateTotal("all");
 		}
 		void OnUpdateTotal(string type) {
