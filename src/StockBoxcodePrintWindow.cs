@@ -157,9 +157,9 @@ namespace RaldeRix.Control
         [SelectChanged("#printer_list")]
         void OnPrinterChage(Element e)
         {
-            // These keys differ from the ones OnLoad reads (stock_boxcode_print_printer and
-            // stock_boxcode_print_template), so the choice is not restored on the next load.
-            LDB.Cfg["stock_boxcode_printer_list"] = e.GetValue();
+            // This key matches the one OnLoad reads (stock_boxcode_print_printer), so the choice
+            // is restored on the next load.
+            LDB.Cfg["stock_boxcode_print_printer"] = e.GetValue();
         }
 
         [SelectChanged("#print_template")]
@@ -364,7 +364,7 @@ namespace RaldeRix.Control
                 }
             }
 
-
+            ClearWaitPrintBarGoods();
             OnUpdateTotal("all");
         }
 
