@@ -43,6 +43,10 @@ namespace RaldeRix.Control
             // this one; otherwise the day count is derived from the two dates.
             if (validity_days != 0 && Q("#info").GetData("validate_flag",0)==1)
             {
+                if (productDate.Equals("0000-00-00"))
+                {
+                    return;
+                }
                 caculateExpireDate(productDate,validity_days);
             }
             else
@@ -69,6 +73,10 @@ namespace RaldeRix.Control
             // expiry date, otherwise the day count is recomputed.
             if (validity_days != 0 && Q("#info").GetData("validate_flag", 0) == 1)
             {
+                if (expireDate.Equals("0000-00-00"))
+                {
+                    return;
+                }
                 caculateProducDate(expireDate, validity_days);
             }
             else
