@@ -143,6 +143,7 @@ namespace RaldeRix.Control
             if (this.stockoutId <= 0)
                 return ;
             Q("#panel").Clear();
+            this.imgUrlList.Clear();
             RowSet rowSet = DB.Rows("stockout_print_batch_certificate_detail", this.stockoutId);
 
             Element ul = new Element("ul").SetAttr("class", "imglist");
@@ -187,13 +188,13 @@ namespace RaldeRix.Control
                 string specNo = staff["spec_no"].ToString();
                 string specName = staff["spec_name"].ToString();
 
-                // When all three labels are shown, the per-label height and the URL list are both
-                // skipped. Only the order id is recorded, so the download button gets no URLs in
-                // this mode.
+                // When all three labels are shown, the per-label height is skipped. The order id
+                // and the image URL are still recorded.
                 if(this.OpenSpecNo && this.OpenSpecName && this.OpenGoodsName)
                 {
                     if (!this.stockoutIds.Contains(staff["stockout_id"].ToLong()))
                         this.stockoutIds.Add(staff["stockout_id"].ToLong());
+                    this.imgUrlList.Add(staff["img_url"].ToString());
                     continue;
                 }
                 
@@ -341,6 +342,11 @@ namespace RaldeRix.Control
                     // template without a "goods_orders" table gets an empty list and nothing is
                     // printed.
                     List<PrintData> datas = GetStockoutBatchCertificateData(this.stockoutIds, temp);
+                    if (datas == null)
+                    {
+                        temp.releaseResource();
+                        break;
+                    }
                     foreach (var pData in datas)
                     {
                         var batchCertificates = pData.Tables["goods_orders"];
