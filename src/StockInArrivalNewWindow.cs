@@ -536,6 +536,7 @@ namespace RaldeRix.Control
             if (field.Equals("remark"))
             {
                 S("#goods_list>tr:not([deleted]):not(.header) [field=remark]").SetValue(el.GetValue());
+                S("#goods_list>tr:not([deleted]):not(.header)").SetAttr("changed", "1");
                 return;
             }
             ForEach((element) =>
@@ -595,9 +596,9 @@ namespace RaldeRix.Control
             {
                 return;
             }
-            // The converted quantity is written into box_num here, while the num field keeps the
+            // The converted quantity is written into num here, while the box_num field keeps the
             // raw box text written above.
-            element.Field("box_num").SetValue(tmpStr);
+            element.Field("num").SetValue(tmpStr);
             element.Field("total_price").SetValue((tmpStr.ToDecimal() * price).ToString(4));
             ChangeTrColor(element);
         }
