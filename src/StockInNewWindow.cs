@@ -298,6 +298,7 @@ namespace RaldeRix.Control {
 			//修改结果保存到sys_import_tmp
 			var detailParams = new List<object>();
 			var errorFlag = false;
+			var markedRows = new List<Element>();
 			goodsList.ForEach(element => {
 				var dataDic = element.Inputs("[field]:not([not_used])");
 				var recId = element.RecId();
@@ -311,6 +312,7 @@ namespace RaldeRix.Control {
 					//有rec_id交易GUI删除,没有则交由程序
 					if (recId > 0 || element.GetData("src_order_detail_id", 0) > 0) {
 						element.SetAttr("deleted", string.Empty, true).SetState(0, ElementState.STATE_CHECKED, true);
+						markedRows.Add(element);
 					} else {
 						element.SetAttr("bDeleted", 1, true);
 					}
@@ -332,6 +334,8 @@ namespace RaldeRix.Control {
 
 			if (errorFlag)
 			{
+				foreach (var markedRow in markedRows) markedRow.RemoveAttr("deleted", true);
+				S("#goods_list tr[bDeleted]").RemoveAttr("bDeleted");
 				Alert("货品列表中有数量为0的货品，请填写数量再分配货位");
 				return;
 			}
