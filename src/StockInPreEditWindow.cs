@@ -645,9 +645,8 @@ namespace RaldeRix.Control
                     {
                         throw new Exception("入库数量不是有效数字");
                     }
-                    // This looks up the first position cell in the window rather than the cell on
-                    // the current row.
-                    if (string.Empty.Equals(Q("td[field='position_no']").GetValue().ToString()))
+                    // This looks up the position cell on the current row.
+                    if (string.Empty.Equals(element.Q("td[field='position_no']").GetValue().ToString()))
                     {
                         throw new Exception("入库货位不能为空");
                     }
