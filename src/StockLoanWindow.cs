@@ -200,14 +200,15 @@ namespace RaldeRix.Control
             Q("#in_origin_owner_id").DbBindSelect("sys_origin_owner_by_virtual_owner", inOwnerId);
             // For an existing order, the selects are set to the origin owners stored on the order,
             // which replaces the default choice made by the bind above. The outOriginOwnerId and
-            // inOriginOwnerId fields are not updated here, so they stay 0 until a change handler
-            // sets them.
+            // inOriginOwnerId fields are then read from the selects.
             if (enableVirtualOwner && loanId != 0)
             {
                 Row order = DB.Row("stock_loan_get", loanId);
                 Q("#out_origin_owner_id").SetValue(order["out_origin_owner_id"]);
                 Q("#in_origin_owner_id").SetValue(order["in_origin_owner_id"]);
             }
+            outOriginOwnerId = Q("#out_origin_owner_id").IntegerValue;
+            inOriginOwnerId = Q("#in_origin_owner_id").IntegerValue;
 
             // Each list is attached to the same query that filled it, presumably so that cloned
             // and bound rows map their columns the same way.
@@ -1014,8 +1015,8 @@ namespace RaldeRix.Control
             }
 
             Element goodsTr = Q("#in_template >tr");
-            // Every non-header row is copied, including rows marked deleted. Each copy becomes a
-            // new row with rec_id 0.
+            // Every live non-header row is copied; rows marked deleted are skipped. Each copy
+            // becomes a new row with rec_id 0.
             Q("#out_list").ForEach(element =>
             {
                 Element tr = goodsTr.Clone();
@@ -1048,7 +1049,7 @@ namespace RaldeRix.Control
                 tr.Field("unit_ratio").SetValue(element.Field("unit_ratio").StringValue);
                 tr.Field("box_num").SetValue(element.Field("box_num").GetText());
                 tr.Field("remark").SetValue(element.Field("remark").StringValue);
-            }, "tr:not(.header)");
+            }, "tr:not([deleted]):not(.header)");
             OnUpdateTotal("all");
         }
 
