@@ -15,6 +15,8 @@ namespace RaldeRix.Control
         private int logisticsType = 0;
         private bool isSaveFlag = false;
         private string logisticsNo = string.Empty;
+        private int selectedLogisticsId = 0;
+        private bool isRevertingLogistics = false;
 
         protected override void OnLoad()
         {
@@ -85,6 +87,7 @@ namespace RaldeRix.Control
                 this.Q("[field='picklist_no']").SetValue(row["picklist_no"], true);
                 this.Q("[field='logistics_create_no']").SetValue(string.Empty, true);
                 this.Q("#logistics_select_list").DbBindSelect("cfg_logistics_byowner", ownerId);
+                this.selectedLogisticsId = this.Q("#logistics_select_list").IntegerValue;
                 // A new order has been loaded and nothing is saved for it yet, so printing stays
                 // blocked until it is saved.
                 this.isSaveFlag = false;
@@ -136,15 +139,29 @@ namespace RaldeRix.Control
         [Htmlayout.SelectChanged("#logistics_select_list")]
         private void OnChangeLogisticsId()
         {
+            if (this.isRevertingLogistics)
+            {
+                return;
+            }
             if (!string.IsNullOrEmpty(this.Q("[field='logistics_create_no']").StringValue))
             {
                 if (!this.Confirm("切换物流公司会清除物流单号,是否继续？"))
                 {
+                    this.isRevertingLogistics = true;
+                    try
+                    {
+                        this.Q("#logistics_select_list").SetValue(this.selectedLogisticsId, true);
+                    }
+                    finally
+                    {
+                        this.isRevertingLogistics = false;
+                    }
                     return;
                 }
             }
             this.Q("[field='logistics_create_no']").SetValue(string.Empty, true);
             var newLogisticsId = this.Q("#logistics_select_list").IntegerValue;
+            this.selectedLogisticsId = newLogisticsId;
             var logisticsOfNew = DB.Row("cfg_logistics_get", newLogisticsId);
             if (logisticsOfNew != null)
             {
