@@ -141,8 +141,8 @@ namespace RaldeRix.Control
 
             // Removing accesskey stops the key binding from triggering the confirm. The same
             // switch, when toggled at runtime, sets it back to "!SPACE".
-            if (closeAccesskey == 0)
-            {  // 未打开验货确认键
+            if (closeAccesskey > 0)
+            {  // 关闭验货确认键
                 Q("#btn_save").RemoveAttr("accesskey");
             }
 
