@@ -55,7 +55,7 @@ namespace RaldeRix.Control
                 audio.Load('s', "/wav/success.wav");
                 audio.Load('f', "/wav/fail.wav");
                 audio.Open();
-            } catch (DbException ex) {
+            } catch (Exception ex) {
                 // With audio null, every Play call below is skipped, so scanning still works
                 // without sound.
                 audio = null;
