@@ -38,7 +38,10 @@ namespace RaldeRix.Control
         void OnClickTrStockOutOrderList()
         {
             // The id of the checked order row is what the details tab is bound with.
-            var rec_id = Q("#stockout_order_list > tr:checked").RecId();
+            var checked_tr = Q("#stockout_order_list > tr:checked");
+            if (checked_tr == null)
+                return;
+            var rec_id = checked_tr.RecId();
             // 切换下方标签内容
             BindTab("#bottom_tabs", new Action<string, Element, long>(OnBindTab), rec_id);
         }
