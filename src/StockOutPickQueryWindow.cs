@@ -304,6 +304,10 @@ namespace RaldeRix.Control
                     // Print data is fetched again here rather than reused from the preview, so it
                     // reflects the chosen template and printer.
                     List<PrintData> list2 = GetStockoutPickData(ids, template, sort_type);
+                    if (list2 == null)
+                    {
+                        break;
+                    }
                     foreach (PrintData data2 in list2)
                     {
                         PrintTemplate.SimplePrint(template, "拣货单", data2.Order, data2.Tables);
