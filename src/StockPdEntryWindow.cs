@@ -478,6 +478,13 @@ namespace RaldeRix.Control
                 }
             }
             
+            if (row == null)
+            {
+                if (openVoicePrompt && audio != null) audio.Play("f", true);
+                Alert("盘点类型不支持", false, "仓储助手");
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS);
+                return;
+            }
             //用数组获取当前spec的信息
             var new_spec_id = row["spec_id"].ToInteger();
             // The position always comes from the scan, not from the stock row.
