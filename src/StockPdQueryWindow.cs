@@ -595,6 +595,8 @@ namespace RaldeRix.Control
                         // so detail is fetched only if the template needs it.
                         var doc = PrintTemplate.Load(template, printConfig["printer"].ToString(), false);
                         var printData = GetPdData(order_ids, doc);
+                        if (printData == null)
+                            break;
                         foreach (var data in printData)
                         {
                             PrintTemplate.SimplePrint(doc, "盘点单", data.Order, data.Tables, 1);
