@@ -425,7 +425,7 @@ namespace RaldeRix.Control
         [Click("#btn_reset")]
         void OnReset()
         {
-            S("#pd_info,btn:not(#btn_reset)").SetState(0, ElementState.STATE_DISABLED);
+            S("#pd_info,#search,btn:not(#btn_reset)").SetState(0, ElementState.STATE_DISABLED);
             Q("[field=remark]").SetValue(string.Empty, true);
             // OnPdModeChange may ask for confirmation when rows are present. pdId is still the old
             // value while it runs, and is reset to 0 only afterwards.
