@@ -477,9 +477,11 @@ namespace RaldeRix.Control
 
                 if (hasGoodsOrders)
                 {
-                    // Assumes every box returned has at least one goods row. A box with none has
-                    // no key, and the indexer throws.
-                    goodsList = goodsMap[row["rec_id"].ToInteger()];
+                    // A box with no goods rows has no key and gets an empty goods list.
+                    if (!goodsMap.TryGetValue(row["rec_id"].ToInteger(), out goodsList))
+                    {
+                        goodsList = new List<IDictionary<string, object>>();
+                    }
                     order["line_num"] = goodsList.Count;
                 }
                 else
