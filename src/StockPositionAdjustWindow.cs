@@ -201,6 +201,7 @@ namespace RaldeRix.Control
 
             var detailParams = new List<object>();
             bool errorFlag = false;
+            var markedList = new List<Element>();
             // Every visible line is sent to the temp table with op 0 and its current inputs. Lines
             // with a nonzero quantity are then hidden until the server answers: saved or
             // source-order lines get "deleted" and are unchecked, so a later save can delete them;
@@ -216,6 +217,7 @@ namespace RaldeRix.Control
 
                 if (element.Field("num").GetValue().ToDecimal() != 0)
                 {
+                    markedList.Add(element);
                     if (recId > 0 || element.GetData("src_order_detail_id", 0) > 0)
                     {
                         element.SetAttr("deleted").SetState(0, ElementState.STATE_CHECKED, true);
@@ -235,6 +237,8 @@ namespace RaldeRix.Control
 
             if (errorFlag)
             {
+                foreach (var marked in markedList)
+                    marked.RemoveAttr("deleted", true).RemoveAttr("bDeleted", true);
                 Alert("货品列表中有数量为0的货品，请填写数量再分配货位", false, "旺店通WMS");
                 return;
             }
