@@ -132,7 +132,7 @@ namespace RaldeRix.Control
                 audio.Load('n', "/wav/normal.wav");
                 audio.Open();
             }
-            catch (Model.DbException e)
+            catch (Exception e)
             {
                 audio = null;
                 this.Alert("打开WAV文件失败:" + e, false, "仓储管理系统");
@@ -808,6 +808,10 @@ namespace RaldeRix.Control
             // Acts on the highlighted row; the check_num edit is enabled only while the order has
             // not been confirmed (confirmed rows carry is_checked).
             Element tr = Q("#goods_list>tr:checked");
+            if (tr == null)
+            {
+                return;
+            }
             if (tr.GetData("is_not_need_examine", 0) > 0)
             {
                 this.Alert("货品无需验货不用强制修改校验量");
