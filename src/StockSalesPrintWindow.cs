@@ -524,7 +524,7 @@ namespace RaldeRix.Control
             switch (btnId)
             {
                 case "btn_force_check":
-                    List<long> selectedLogs = Q("#error_list").SelectedRowsId(true);
+                    List<long> selectedLogs = self.Q("#error_list").SelectedRowsId(true);
                     if (selectedLogs.Count == 0)
                     {
                         Alert("选择订单", false);
@@ -642,7 +642,7 @@ namespace RaldeRix.Control
             switch (btnId)
             {
                 case "btn_force_revert":
-                    List<long> selectedLogs = Q("#error_list").SelectedRowsId(true);
+                    List<long> selectedLogs = errorWin.Q("#error_list").SelectedRowsId(true);
                     if (selectedLogs.Count == 0)
                     {
                         Alert("选择订单", false);
@@ -1806,9 +1806,9 @@ namespace RaldeRix.Control
                 }
                 // Shop details are keyed by owner_id concatenated with shop_name, the same key
                 // GetShopDetail builds. Owner 12 and shop "A" give "12A".
-                string shop = row["owner_id"].ToString() + row["shop_name"].ToString();
                 if (row["shop_name"] != null)
                 {
+                    string shop = row["owner_id"].ToString() + row["shop_name"].ToString();
                     IDictionary<string, Object> tmp = GetShopDetail(shop);
                     if (tmp != null)
                     {
@@ -1991,7 +1991,7 @@ namespace RaldeRix.Control
                         return;
                     }
                 }
-                else if (ctx.pending != null && ctx.pending.Count > 0)
+                if (ctx.pending != null && ctx.pending.Count > 0)
                 {
                     // c and j are adjusted after each RemoveAt so that the following entry is not
                     // skipped.
@@ -2169,6 +2169,7 @@ namespace RaldeRix.Control
                 }
                 return (string)currentBatch["batch_no"];
             };
+            string pbatch = null;
             // Only fill_logistics, preview and print continue. Any other action leaves without
             // creating a batch.
             switch (cfg.action)
@@ -2194,7 +2195,7 @@ namespace RaldeRix.Control
                     {
                         return;
                     }
-                    string pbatch = createBatch();
+                    pbatch = createBatch();
                     if (string.IsNullOrEmpty(pbatch))
                     {
                         return;
@@ -2222,7 +2223,7 @@ namespace RaldeRix.Control
                 default:
                     return;
             }
-            string batchNO = createBatch();
+            string batchNO = pbatch ?? createBatch();
             if (string.IsNullOrEmpty(batchNO))
             {
                 return;
@@ -3014,7 +3015,7 @@ namespace RaldeRix.Control
                         {
                             foreach (KeyValuePair<string, Object> pair in tmpOwner)
                             {
-                                newRow[pair.Key] = pair.Value;
+                                newRow["owner_" + pair.Key] = pair.Value;
                             }
                         }
                         IDictionary<string, Object> warehouse = GetWarehouseDetail((int)row["warehouse_id"]);
@@ -3212,7 +3213,7 @@ namespace RaldeRix.Control
                     break;
                 default:
                     //出现打印错误则进行记录
-                    if (status == 0x40 || status == 0x01 || status == 0x02 || status == 0x20 || status == 0x200 || status == 0x400)
+                    if (status == 0x40 || status == 0x02 || status == 0x20 || status == 0x200 || status == 0x400)
                     {
                         DB.Exec("sys_log_write", "printer_status", status);
                         // Only when this config is on does a printer error drop all queued work
