@@ -123,8 +123,8 @@ namespace RaldeRix.Control {
 
 			//audio
 			try {
-				// If the WAV setup throws, audio is set to null and ShowMsg skips playback. Only
-				// DbException is caught here.
+				// If the WAV setup throws, audio is set to null and ShowMsg skips playback. Any
+				// exception is caught here.
 				audio = new WaveOut();
 				for (char c = '0'; c <= '9'; c++) {
 					audio.Load(c, "/wav/digital/" + c.ToString() + ".wav");
@@ -135,7 +135,7 @@ namespace RaldeRix.Control {
 				audio.Load('f', "/wav/fail.wav");
 				audio.Load('n', "/wav/normal.wav");
 				audio.Open();
-			} catch (DbException e) {
+			} catch (Exception e) {
 				audio = null;
 				Alert("打开WAV文件失败:" + e, false, "云仓WMS");
 			}
@@ -255,6 +255,7 @@ namespace RaldeRix.Control {
 					// A new pick list scan resets every per-list collection, so sorting or
 					// printing acts only on the latest list.
 					stockoutList = new List<long>();
+					complete = false;
 					specList = new List<int>();
 					printMap = new Dictionary<int, List<long>>();
 					emptyLogisticsNo = new List<int>();
@@ -410,7 +411,7 @@ namespace RaldeRix.Control {
 
 			//验货数量自动匹配，不允许手输改变
 			if (autoEditable > 0) {
-				tr.Q("td > edit[field='check_num']").SetState(0, ElementState.STATE_DISABLED, true);
+				tr.Q("td > edit[field='check_num']").SetState(ElementState.STATE_DISABLED, 0, true);
 			}
 
 			if (OnCheckStockNum()) {
