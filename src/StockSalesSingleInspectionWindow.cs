@@ -63,7 +63,7 @@ namespace RaldeRix.Control
                 this.audio.Load('n', "/wav/normal.wav");
                 this.audio.Open();
             }
-            catch (DbException exception)
+            catch (Exception exception)
             {
                 // If loading fails, audio stays null and ShowMsg plays no sounds.
                 this.audio = null;
