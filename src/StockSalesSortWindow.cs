@@ -31,7 +31,7 @@ namespace RaldeRix.Control
         Dictionary<long, Dictionary<string, object>> stockoutMap;
         /// <summary>
         /// For each spec, the stockout ids still waiting for it, in load order. One entry is added
-        /// per detail row, so an order with two rows of the same spec appears twice.
+        /// per order and spec, even when an order has two rows of the same spec.
         /// </summary>
         Dictionary<string, List<long>> goodsMap;
         /// <summary>
@@ -93,7 +93,7 @@ namespace RaldeRix.Control
                 audio.Load('n', "/wav/normal.wav");
                 audio.Open();
             }
-            catch (DbException ex)
+            catch (System.Exception ex)
             {
                 // With audio null, every play call is skipped and the screen works without sound.
                 audio = null;
@@ -216,15 +216,19 @@ namespace RaldeRix.Control
                 }
 
                 // Each order's map holds "index" plus one entry per spec with the quantity still
-                // to sort; a later row with the same spec overwrites the earlier quantity.
-                stockoutMap[stockout_id][spec_id] = r["num"].ToDecimal();
+                // to sort; a later row with the same spec adds to the earlier quantity.
+                bool newSpec = !stockoutMap[stockout_id].ContainsKey(spec_id);
+                stockoutMap[stockout_id][spec_id] = (newSpec ? 0m : stockoutMap[stockout_id][spec_id].ToDecimal()) + r["num"].ToDecimal();
 
                 if (!goodsMap.ContainsKey(spec_id))
                 {
                     goodsMap[spec_id] = new List<long>();
                 }
 
-                goodsMap[spec_id].Add(stockout_id);
+                if (newSpec)
+                {
+                    goodsMap[spec_id].Add(stockout_id);
+                }
 
                 if (numMap.ContainsKey(stockout_id))
                 {
@@ -311,9 +315,10 @@ namespace RaldeRix.Control
             catch (DbException ex)
             {
                 ShowException(ex);
+                return;
             }
 
-            // On a lookup error specId stays null, and ScanSpec is still called with it.
+            // A lookup error returns above, so specId is set when ScanSpec is called.
             if (ScanSpec(specId, num))
             {
                 ShowMsg("条码" + barcode, 1, audioFlag);
@@ -366,9 +371,9 @@ namespace RaldeRix.Control
                 eDiv.Q("div[left=1]").SetValue(Session.Transform("goods_count", numMap[stockout_id][1].ToString()) + "/" + 
                     Session.Transform("goods_count", numMap[stockout_id][0]), true);
             }
-            // Exactly zero counts as done. A barcode whose num overshoots goes negative and never
-            // clears the slot.
-            if (map[specId].ToDecimal().Equals(0m))
+            // Zero or below counts as done, so a barcode whose num overshoots still clears the
+            // slot.
+            if (map[specId].ToDecimal() <= 0m)
             {
                 map.Remove(specId);
                 goodsMap[specId].RemoveAt(0);
