@@ -709,7 +709,10 @@ namespace RaldeRix.Control
                         S(string.Format("#goods_list>tr:not([deleted]):not(.header) [field={0}]", field)).SetValue(e.GetValue());
                         // Applying a target position copies both the shown code and the hidden
                         // position_in_id from the source row.
-                        S("#goods_list>tr:not([deleted]):not(.header)").SetData("position_in_id", curtr.GetData("position_in_id", 0));
+                        if (field == "position_in_no")
+                        {
+                            S("#goods_list>tr:not([deleted]):not(.header)").SetData("position_in_id", curtr.GetData("position_in_id", 0));
+                        }
                         S("#goods_list>tr:not([deleted]):not(.header)").SetAttr("changed", "1");
                     }
                     break;
@@ -794,7 +797,7 @@ namespace RaldeRix.Control
                 Element tr = Q(string.Format("#goods_list > tr[data-spec_id={0}][data-position_out_id={1}][data-batch_id={2}][data-expire_date='{3}']", spec_id, position_id, batch_id, expire_date));
                 if (tr == null)
                 {
-                    return;
+                    continue;
                 }
                 tr.Field("stock_num").SetValue(row["stock_num"].ToString());
                 tr.Field("defect_num").SetValue(row["defect_num"].ToString());
@@ -1435,6 +1438,18 @@ namespace RaldeRix.Control
             bool errorFlag = false;
             tb.ForEach((Element element) =>
             {
+                if (element.Field("num").GetValue().ToDecimal() == 0)
+                {
+                    errorFlag = true;
+                }
+            }, "tr:not([deleted]):not(.header)");
+            if (errorFlag)
+            {
+                Alert("货品列表中有数量为0的货品，请填写数量再分配货位");
+                return;
+            }
+            tb.ForEach((Element element) =>
+            {
                 Dictionary<string, object> updatePars = element.Inputs("[field]:not([not_used])");
                 long rec_id = element.RecId();
                 updatePars["spec_id"] = element.GetData("spec_id", 0);
@@ -1450,6 +1465,7 @@ namespace RaldeRix.Control
                 {
                     if (rec_id > 0)
                     {
+                        element.SetAttr("alloc_num", element.Field("num").StringValue);
                         element.SetAttr("deleted").SetState(0, ElementState.STATE_CHECKED).Field("num").SetValue(0);
                     }
                     else
@@ -1478,12 +1494,19 @@ namespace RaldeRix.Control
                 // Unsaved rows are destroyed only once allocation succeeds, so a failure leaves
                 // them in place.
                 Q("#goods_list").TrDestroy("tr[bDeleted]");
+                S("#goods_list tr[alloc_num]").RemoveAttr("alloc_num");
             }
             catch (Model.DbException ex)
             {
                 // On failure the delete marks are removed, so the grid shows the rows as they
                 // were.
-                S("#goods_list tr[deleted]").RemoveAttr("deleted");
+                ForEach(element =>
+                {
+                    element.RemoveAttr("deleted");
+                    element.Field("num").SetValue(element.Attr("alloc_num"));
+                    element.RemoveAttr("alloc_num");
+                }, "#goods_list tr[alloc_num]");
+                S("#goods_list tr[bDeleted]").RemoveAttr("bDeleted");
                 ShowException(ex);
                 return;
             }
