@@ -266,6 +266,8 @@ namespace RaldeRix.Control
 				return;
 			PrintTemplate doc = PrintTemplate.Load(print["template"].ToInteger(), print["printer"].ToString());
 			List<PrintData> orders = GetDefectTransferData(ids, doc, sortType);
+			if (orders == null)
+				return;
 			foreach (PrintData data in orders)
 				PrintTemplate.SimplePrint(doc, "正残转换单", data.Order, data.Tables);
 		}
@@ -348,9 +350,9 @@ namespace RaldeRix.Control
 				{
 					list = goods[transferId];
 				}
-				// Fills brand_name from the brand cache; ToString on the cache result will throw
-				// if the brand id is not in the cache.
-				row["brand_name"] = Cache.GetItem("goods_brand_list2.brand_name", row["brand_id"].ToInteger(), null).ToString();
+				// Fills brand_name from the brand cache; a brand id not in the cache gives an
+				// empty name.
+				row["brand_name"] = Convert.ToString(Cache.GetItem("goods_brand_list2.brand_name", row["brand_id"].ToInteger(), null));
 				IDictionary<string, object> goodsInfo = new Dictionary<string, object>
 				{
 					{ "spec_no",row["spec_no"]},
