@@ -356,7 +356,7 @@ namespace RaldeRix.Control
         /// <summary>
         /// specSelectInfo is the existing box row for the spec, or null. When it is null, a row is
         /// cloned from the hidden template with rec_id 0, which the pack step treats as a new
-        /// detail line. data-oldnum starts at 1, which matches the single unit a double-click adds.
+        /// detail line. data-oldnum starts at the quantity placed in the new row.
         /// </summary>
         private void ModifyStockoutPackDetailList(Element specSelectInfo, Element selTr, Element detailTr, decimal inNum) {
             if(specSelectInfo == null) {
@@ -371,7 +371,7 @@ namespace RaldeRix.Control
                 newSpecTr.SetAttr("data-spec_id", selTr.GetData("spec_id", 0), true)
                     .SetAttr("data-goods_id", selTr.GetData("goods_id", 0), true)
                     .SetAttr("rec_id", 0, true)
-                    .SetAttr("data-oldnum", 1, true)
+                    .SetAttr("data-oldnum", inNum.ToInteger(), true)
                     .SetAttr("changed", "1", true);
             } else {
                 // A row that was marked deleted and is scanned again is revived rather than
@@ -874,9 +874,6 @@ namespace RaldeRix.Control
                 if(packId == 0) return;
                 paramsList.Add(new Object[] { packId, string.Empty, 1 });
             }, "tr[deleted]");
-            // The box-detail rows are cleared before the database call, because paramsList already
-            // holds everything needed. If the call fails, the screen does not restore them.
-            this.S("#stock_pack_detail_list > tr:not(.header)").Destroy();
             this.Q("#stock_pack_list").DbBind("stockout_split_pack_order_by_stockout_id", stockoutId);
             try {
                 // The detail rows are staged through sys_import_tmp first, and
@@ -884,6 +881,9 @@ namespace RaldeRix.Control
                 // this order.
                 DB.Exec("sys_import_tmp", JSON.Stringify(paramsList));
                 Row result = DB.Row("stockout_split_pack_confirm", stockoutId, new_pack_param);
+                // The box-detail rows are cleared only after the database call succeeds, so a
+                // failed call leaves them on screen.
+                this.S("#stock_pack_detail_list > tr:not(.header)").Destroy();
                 this.Q("#stock_pack_list").DbBind("stockout_split_pack_order_by_stockout_id", stockoutId);
                 Q("#txt_result").SetValue(param["pack_no"] + "装箱成功", true);
                 List<long> packIds = new List<long>();
