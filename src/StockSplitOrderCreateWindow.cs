@@ -63,7 +63,7 @@ namespace RaldeRix.Control
                 audio.Load('f', "/wav/fail.wav");
                 audio.Open();
             }
-            catch (DbException e)
+            catch (Exception e)
             {
                 audio = null;
                 Alert("打开WAV文件失败:" + e, false, "示例仓储WMS");
