@@ -62,8 +62,8 @@ namespace RaldeRix.Control
         private bool autoUseMasterLogisticsNo;
         private bool copyLogisticsNo;
         /// <summary>
-        /// Set only by calculatePackNum: true when every line's check_num equals its num at the
-        /// moment a box is packed. Inspection is refused while it is false.
+        /// Set by calculatePackNum: true when every line's check_num equals its num at the
+        /// moment a box is packed. Reset clears it. Inspection is refused while it is false.
         /// </summary>
         private bool lastPack;	                //是否为最后一箱
         decimal lastWeight;
@@ -172,6 +172,7 @@ namespace RaldeRix.Control
             if (openFastPackageVideoRecord)
             {
                 if (video == null) return;
+                Window.ClearTimer(timeId);
                 // The recording is keyed by order type 5 and the current stockoutId. Call it only
                 // after saveTradeInfo has set the id.
                 video.RecordAndPreviewVideo(new VideoParam() { orderType = 5, orderId = stockoutId },
@@ -924,6 +925,7 @@ namespace RaldeRix.Control
             {
                 // A repeating interval, not a one-shot timer. EndRecordVideo clears it the first
                 // time it fires.
+                Window.ClearTimer(timeId);
                 timeId = Window.SetInterval(() =>
                 {
                     //到达指定时间,完成装箱录像
@@ -1372,7 +1374,7 @@ namespace RaldeRix.Control
                     // Box sequence 1 is the master box and keeps the order's waybill. Every other
                     // box of the order without a waybill is tried here, not only the new ones. The
                     // first failure stops the loop, but numbers already fetched are still saved.
-                    if (packInfo["pack_seq_no"].ToInteger() != 1)
+                    if (packInfo["pack_seq_no"].ToInteger() != 1 && string.IsNullOrEmpty(packInfo["logistics_no"].ToString()))
                     {
                         if (gotBillType == 0)
                         {
@@ -2609,6 +2611,7 @@ namespace RaldeRix.Control
 
             // A new order starts with no used box codes.
             boxcodeIdList.Clear();
+            lastPack = false;
         }
 
         /// <summary>
