@@ -226,7 +226,8 @@ namespace RaldeRix.Control
                 return;
             }
             // GetSelectedOrders with forced equality ensures every checked box uses the same
-            // carrier. That makes it valid to read the carrier id from the checked rows below.
+            // carrier, or the same carrier type when the setting allows it. Each box's waybill is
+            // requested from its own carrier below.
             SelectOrders selectOrder = GetSelectedOrders("物流公司不一致，请重新选择", true);
             if (selectOrder == null)
             {
@@ -260,7 +261,7 @@ namespace RaldeRix.Control
                 else
                 {
                     int stockoutId = element.GetData("stockout_id", 0);
-                    var res = DB.Row("sys_ext_cmd", "logistics", "multi_get_waybill", logisticsId, stockoutId, element.Field("pack_no").GetValue());
+                    var res = DB.Row("sys_ext_cmd", "logistics", "multi_get_waybill", element.GetData("logistics_id", 0), stockoutId, element.Field("pack_no").GetValue());
                     if (res["success"].ToBool())
                     {
                         element.Field("logistics_no").SetValue(res["msg"], true);
