@@ -374,6 +374,7 @@ namespace RaldeRix.Control
             {
                 tr.Q("[field=to_position]").SetValue(args["position_id"]);
                 tr.SetData("to_position", args["position_id"]);
+                tr.SetAttr("changed", 1); //标记行修改过, 保存的只保存修改过的行
             }
         }
 
@@ -875,12 +876,12 @@ namespace RaldeRix.Control
         [Htmlayout.Click("#btn_copy_stock")]
         void OnClickCopyStock()
         {
-            // This copies stock into num for every row, deleted ones included, and does not mark
-            // rows changed. An existing order's untouched rows therefore are not saved with the
-            // copied quantity.
+            // This copies stock into num for every row, deleted ones included, and marks each
+            // row changed so the copied quantity is saved.
             foreach (Element element in Q("#goods_list").Rows())
             {
                 element.Field("num").SetValue(element.Field("stock_num").GetValue());
+                element.SetAttr("changed", 1); //标记行修改过, 保存的只保存修改过的行
 
                 decimal unitRatio = element.GetData("unit_ratio", string.Empty).ToDecimal();
 
@@ -925,6 +926,7 @@ namespace RaldeRix.Control
             if (field.Equals("remark") || field.Equals("to_position"))
             {
                 S(String.Format("#goods_list>tr:not([deleted]):not(.header) [field={0}]", field)).SetValue(el.GetValue());
+                S("#goods_list>tr:not([deleted]):not(.header)").SetAttr("changed", 1); //标记行修改过, 保存的只保存修改过的行
             }
             //计算字段, 需要重新计算
             else if (field.Equals("num") || field.Equals("box_num"))
@@ -1260,7 +1262,7 @@ namespace RaldeRix.Control
                     throw new AlertException("货品启用序列号管理,不支持快速调拨");
                 }
 
-            }, "#goods_list > tr:not(.header)");
+            }, "#goods_list > tr:not([deleted]):not(.header)");
 
             Element tbBasic = Q("#basic_info");
 
