@@ -296,13 +296,14 @@ namespace RaldeRix.Control
           // of this row's label.
           Format.PrintOut(0, 0);
         }
-        catch (DbException)
+        catch (Exception)
         {
           audioPlay(false);
           Alert("BarTender调用失败", false, "旺店通WMS");
+          continue;
         }
-        // The record is inserted even if PrintOut threw, since the catch above does not return. A
-        // failed print still adds to the printed totals.
+        // The record is inserted only when PrintOut succeeded, since the catch above skips the row.
+        // A failed print does not add to the printed totals.
         DB.Exec("barcode_print_record_insert", warehouseId, ownerId, specId, printNum);
         //更新已打印数量
         if (barcodePrintedNum.ContainsKey(specId))
