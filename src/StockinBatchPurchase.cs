@@ -208,6 +208,7 @@ namespace RaldeRix.Control
                 {
                     Alert("输入的数量不能小于已装箱的数量");
                     tr.Field("in_num").SetValue(PackedNum.ToString(), true);
+                    NumChange(tr);
                     tr.Q("[field='in_num']").SetState(ElementState.STATE_FOCUS, 0, true);
                     return;
                 }
@@ -1251,7 +1252,7 @@ namespace RaldeRix.Control
                 // below.
                 btFormat.UseDatabase = 0;
             }
-            catch (DbException)
+            catch (Exception)
             {
                 PlayAudio("f");
                 Alert("BarTender调用失败！");
@@ -1307,7 +1308,7 @@ namespace RaldeRix.Control
                 btFormat.IdenticalCopiesOfLabel = 1;
                 btFormat.PrintOut(0, 0);
             }
-            catch (DbException)
+            catch (Exception)
             {
                 PlayAudio("f");
                 Alert("BarTender调用失败");
