@@ -340,6 +340,7 @@ namespace RaldeRix.Control
             Element caret = Q("#caret");
             if(e.AttrExists("v")){
                 RECT rc = e.GetLocation(ElementAreas.ROOT_RELATIVE);
+                caret.Detach();
                 int index = e.Index;
                 // A click in the right half of an element places the caret after it, in the left
                 // half before it.
