@@ -98,6 +98,7 @@ namespace RaldeRix.Control
                 Q("#buyer_message").SetValue(string.Empty, true);
                 Q("#cs_remark").SetValue(string.Empty, true);
                 Q("#print_remark").SetValue(string.Empty, true);
+                Q("#remark").SetData("trade_id", 0);
                 return null;
             }
             this.tradeId = tr.RecId();
