@@ -73,7 +73,7 @@ namespace RaldeRix.Control
             // string instead of throwing.
             var cust = DB.Row("crm_customer_get", customerId);
             arg["objectId"] = customerId;
-            arg["objectNo"] = cust.ContainsKey("nickname") ? cust["nickname"] : string.Empty;
+            arg["objectNo"] = cust != null && cust.ContainsKey("nickname") ? cust["nickname"] : string.Empty;
             arg["warehouseId"] = el.GetData("warehouse_id", 0);
             arg["buyerNick"] = el.Field("buyer_nick").GetValue();
             arg["receiverName"] = el.Field("receiver_name").GetValue();
