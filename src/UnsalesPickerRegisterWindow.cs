@@ -98,12 +98,13 @@ namespace RaldeRix.Control
                 ShowPickerError("该员工不是拣货员 或者 该拣货员在系统中不存在！");
                 Q("#picker_no").SetValue(String.Empty);
                 Q("#picker_name").SetValue(String.Empty);
+                currentPickerId = 0;
                 Q("#picker_no").SetState(ElementState.STATE_FOCUS, 0, true);
                 return;
             }
 
-            // The picker stays set for later scans until reset or another successful lookup; a
-            // failed lookup only clears the fields, not this id.
+            // The picker stays set for later scans until reset or another lookup; a failed lookup
+            // clears the fields and this id.
             currentPickerId = (int)employee["employee_id"];
             Q("#picker_name").SetValue(employee["shortname"]);
             Q("#order_no").SetState(ElementState.STATE_FOCUS, 0, true);
