@@ -313,9 +313,9 @@ namespace RaldeRix.Control{
 		{
 			Element element = Q("#video_list >tr:checked:not(.header)");
 			int serverId = element.GetData("server_id", 0);
-			// Playing needs a server id, so rows without one cannot be played here even when a
-			// local file exists.
-			if (serverId <= 0) {
+			// Outside plan 0, playing needs a server id, so rows without one cannot be played
+			// here; under plan 0 they are played from the local file.
+			if (serverId <= 0 && videoRecordPlan != 0) {
 				Alert("播放失败，视频数据关联的服务器为空", false, "云仓WMS"); 
 		    	return;
 			}
