@@ -45,7 +45,12 @@ namespace RaldeRix.Control
             if (!args.ContainsKey("multiple") || args["multiple"].ToInteger() == 0)
             {
                 Element row = Q("#virtual_warehouse_list > tr:checked");
-                // This assumes a row is checked; the checked row's id is returned and the dialog
+                if (row == null)
+                {
+                    Alert("请选择仓库");
+                    return;
+                }
+                // The checked row's id is returned and the dialog
                 // closes.
                 args["warehouseId"] = row.RecId().ToInteger();
                 EndDialog(1);
