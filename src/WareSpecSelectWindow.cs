@@ -127,6 +127,8 @@ namespace RaldeRix.Control
                 // Takes the first checked row; in single mode the dialog returns with its spec,
                 // position, batch, expiry and stock fields.
                 var row = Q("#goods_list > tr:checked");
+                if (row == null)
+                    return;
                 args["specId"] = row.RecId();
                 args["specNo"] = row.Q("td[field='spec_no']").GetValue();
                 args["specName"] = row.Q("td[field='spec_name']").GetValue();
