@@ -168,14 +168,18 @@ namespace RaldeRix.Control
                 return false;
             }
             Element root = Q("#area_tree > option:first-child");
-            // Root was saved as whole-country coverage and is now fully unchecked. A single delete
-            // at level 0 covers everything, and the "p" markers below are cleared too.
-            if (!root.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && root.AttrExists("p"))
+            // Root was saved as whole-country coverage and is now unchecked or partly checked. A
+            // single delete at level 0 covers everything, and the "p" markers below are cleared
+            // too. A partly checked root then saves its checked parts below.
+            if (!root.GetState(ElementState.STATE_CHECKED) && root.AttrExists("p"))
             {
                 // 清除
                 DB.Exec("cfg_warehouse_area_delete", warehouseId, 0, 0, 0);
                 root.RemoveAttr("p", true);
-                return true;
+                if (!root.GetState(ElementState.STATE_INCOMPLETE))
+                {
+                    return true;
+                }
             }
             if (root.GetState(ElementState.STATE_CHECKED))
             {
