@@ -40,8 +40,9 @@ namespace RaldeRix.Control
         [Click("#btn_save")]
         void OnClickSave()
         {
-            // Rows are only appended to args, so deleting a row in the grid never removes a number
-            // that was already in args. Duplicates are skipped by exact string match.
+            // args is rebuilt from the rows in the grid, so deleting a row removes its number.
+            // Duplicates are skipped by exact string match.
+            args.Clear();
             Q("#logistics_no_list").ForEach((element) =>
             {
                 String str = element.Field("logistics_no").StringValue;
