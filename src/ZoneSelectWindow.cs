@@ -39,9 +39,12 @@ namespace RaldeRix.Control
             // the dialog stays open.
             if (args.ContainsKey("single"))
             {
-                // There is no null check here: the double-click path always has a row, but the
-                // menu command may not.
+                // The double-click path always has a row, but the menu command may not.
                 Element e = Q("#zone_list>tr:checked");
+                if (e == null)
+                {
+                    return;
+                }
                 args["zone_id"] = e.RecId();
                 args["warehouse_id"] = e.GetData("warehouse_id",0);
                 args["zone_no"] = e.GetData("zone_no",string.Empty);
