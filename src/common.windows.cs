@@ -278,7 +278,7 @@ namespace RaldeRix.Control {
             {
                 var row = DB.Row("cfg_oper_reason_get_name", val);
                 // Only fills the remark when the lookup finds a reason name.
-                if (row.Count > 0)
+                if (row != null && row.Count > 0)
                 {
                     Q("#pick_remark").SetValue(row["title"].ToString(), true);
                 }
