@@ -23,6 +23,7 @@ namespace RaldeRix.Control
         [Click("#btn_em_add_department")]
         void OnClickAddDepartment()
         {
+            editContent = string.Empty;
             // With no department checked, the new node goes under the company root as a top-level
             // department.
             Element root = Q("#department_tree option:checked");
