@@ -648,8 +648,8 @@ namespace RaldeRix.Control
                     selectType = 6;
                 }
             }
-            SearchTypeChange();
             this.Q("#search_type").SetValue(selectType);
+            SearchTypeChange();
         }
         /// <summary>
         /// Runs both from the select and from changeSearchType. It also clears the search box and
