@@ -47,6 +47,11 @@ namespace RaldeRix.Control
             if(!data.ContainsKey("multiple") || data["multiple"].ToInteger() == 0)
             {
                 Element Row = Q("#warehouse_list > tr:checked");
+                if (Row == null)
+                {
+                    Alert("请选择仓库",false);
+                    return;
+                }
                 // Single mode expects a checked row; the id is returned as an integer.
                 args["warehouseId"] = Row.RecId().ToInteger();
                 EndDialog(1);
