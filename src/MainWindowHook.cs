@@ -43,7 +43,7 @@ namespace RaldeRix.Control
                     msgAudio.Load('m', "/wav/ring.wav");
                     msgAudio.Open();
                 }
-            }catch(DbException ex){ ShowException(ex); }
+            }catch(Exception ex){ ShowException(ex); }
            
         }
 

@@ -58,7 +58,7 @@ namespace RaldeRix.Control
                 audio.Load('s', "/wav/success.wav");
                 audio.Open();
             }
-            catch (DbException e)
+            catch (Exception e)
             {
                 audio = null;
                 Alert("打开WAV文件失败:" + e, false, "仓储系统");

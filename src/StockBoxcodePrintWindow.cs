@@ -43,7 +43,7 @@ namespace RaldeRix.Control
                 audio.Load('n', "/wav/normal.wav");
                 audio.Open();
             }
-            catch (DbException ex)
+            catch (Exception ex)
             {
                 audio = null;
                 Alert("打开WAV文件失败:" + ex, false, "旺店通WMS");

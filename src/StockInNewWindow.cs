@@ -64,7 +64,7 @@ namespace RaldeRix.Control {
 				audio.Load('f', "/wav/fail.wav");
 				audio.Open();
 			}
-			catch (DbException ex) {
+			catch (Exception ex) {
 				audio = null;
 				Alert("打开WAV文件失败:" + ex, false, "仓储管理系统");
 			}

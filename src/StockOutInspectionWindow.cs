@@ -104,7 +104,7 @@ namespace RaldeRix.Control
                 audio.Load('f', "/wav/fail.wav"); //失败提示
                 audio.Load('n', "/wav/normal.wav"); //正常提示
                 audio.Open();
-            }catch(DbException ex)
+            }catch(Exception ex)
             {
                 // With audio set to null, every Play call below is skipped, because each one
                 // checks for null first.

@@ -73,7 +73,7 @@ namespace RaldeRix.Control
                 audio.Load('n', "/wav/normal.wav");
                 audio.Open();
             }
-            catch (DbException err)
+            catch (Exception err)
             {
                 audio = null;
                 Alert("打开WAV文件失败:" + err, false, "仓储助手");

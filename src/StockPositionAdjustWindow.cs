@@ -92,7 +92,7 @@ namespace RaldeRix.Control
                 audio.Open();
             }
 
-            catch (DbException ex)
+            catch (Exception ex)
             {
                 // audio set to null turns off every later prompt, since each Play call checks for
                 // it.

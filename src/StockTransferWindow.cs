@@ -126,7 +126,7 @@ namespace RaldeRix.Control
                 audio.Load('f', "/wav/fail.wav");
                 audio.Open();
             }
-            catch (RaldeRix.Model.DbException ex)
+            catch (Exception ex)
             {
                 audio = null;
                 Alert("打开WAV文件失败:" + ex, false, "旺店通WMS");

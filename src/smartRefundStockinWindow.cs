@@ -74,7 +74,7 @@ namespace RaldeRix.Control
                     audio.Load('n', "/wav/normal.wav");
                     audio.Open();
                 }
-                catch (DbException e)
+                catch (Exception e)
                 {
                     audio = null;
                     showErrorMsg("打开WAV文件失败:" + e, 0);
