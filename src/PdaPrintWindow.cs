@@ -972,7 +972,7 @@ namespace RaldeRix.Control
                 printSetup.Printer = printer.ToString();
                 printFormat.UseDatabase = 0;
             }
-            catch (DbException)
+            catch (Exception)
             {
                 Alert("BarTender调用失败！");
                 return;
@@ -996,7 +996,7 @@ namespace RaldeRix.Control
                 printFormat.IdenticalCopiesOfLabel = printCount;
                 printFormat.PrintOut(0, 0);
             }
-            catch (DbException)
+            catch (Exception)
             {
                 Alert("BarTender调用失败");
             }

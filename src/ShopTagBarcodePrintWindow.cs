@@ -181,7 +181,7 @@ namespace RaldeRix.Control
                 printSetup.Printer = printer.ToString();
                 btFormat.UseDatabase = 0;
             }
-            catch (DbException)
+            catch (Exception)
             {
                 Alert("BarTender调用失败！");
                 return;
@@ -234,7 +234,7 @@ namespace RaldeRix.Control
                     btFormat.IdenticalCopiesOfLabel = printCount;
                     btFormat.PrintOut(0, 0);
                 }
-                catch(DbException)
+                catch(Exception)
                 {
                     Alert("BarTender调用失败");
                 }

@@ -311,7 +311,7 @@ namespace RaldeRix.Control
                 ps.Printer = printerName.ToString();
                 btFormat.UseDatabase = 0;
             }
-            catch (DbException)
+            catch (Exception)
             {
                 audioPlay(false);
                 Alert("BarTender调用失败！", false, "旺店通WMS");
@@ -357,7 +357,7 @@ namespace RaldeRix.Control
                     btFormat.IdenticalCopiesOfLabel = printCount;
                     btFormat.PrintOut(0, 0);
                 }
-                catch (DbException)
+                catch (Exception)
                 {
                     audioPlay(false);
                     Alert("BarTender调用失败", false, "旺店通WMS");

@@ -249,7 +249,7 @@ namespace RaldeRix.Control
         // database.
         Format.UseDatabase = 0;
       }
-      catch (DbException)
+      catch (Exception)
       {
         audioPlay(false);
         Alert("BarTender调用失败！", false, "旺店通WMS");

@@ -244,7 +244,7 @@ namespace RaldeRix.Control
                 // the template.
                 btFormat.UseDatabase = 0;
             }
-            catch (DbException)
+            catch (Exception)
             {
                 showErrorMsg("BarTender调用失败！", 0);
                 return;
@@ -289,7 +289,7 @@ namespace RaldeRix.Control
                     btFormat.IdenticalCopiesOfLabel = printCount;
                     btFormat.PrintOut(0, 0);
                 }
-                catch (DbException)
+                catch (Exception)
                 {
                     showErrorMsg("BarTender调用失败", 0);
                 }
@@ -352,7 +352,7 @@ namespace RaldeRix.Control
                 btPrinter.Printer = printer.ToString();
                 btFormat.UseDatabase = 0;
             }
-            catch (DbException)
+            catch (Exception)
             {
                 showErrorMsg("BarTender调用失败！", 0);
                 return;
@@ -390,7 +390,7 @@ namespace RaldeRix.Control
                 btFormat.IdenticalCopiesOfLabel = printCount;
                 btFormat.PrintOut(0, 0);
             }
-            catch (DbException)
+            catch (Exception)
             {
                 showErrorMsg("BarTender调用失败", 0);
             }
