@@ -637,6 +637,7 @@ namespace RaldeRix.Control
             // The template is loaded with the printer chosen in the settings dialog.
             PrintTemplate tpl = PrintTemplate.Load(rt["template"].ToInteger(), rt["printer"].ToString(), false);
             List<PrintData> orderList = GetGoodsProcessData(ids, tpl, sortType);
+            if (orderList == null) return;
             foreach (PrintData o in orderList)
             {
                 PrintTemplate.SimplePrint(tpl, "生产单", o.Order, o.Tables, 1);

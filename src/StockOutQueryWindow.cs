@@ -429,6 +429,7 @@ namespace RaldeRix.Control
                 case "print":
                     var template = PrintTemplate.Load(doc["template"].ToInteger(), doc["printer"].ToString(), false);
                     var printData = GetStockoutData(data, template, sortType, orderType, this);
+                    if (printData == null) break;
                     foreach (var printDataSet in printData)
                     {
                         PrintTemplate.SimplePrint(template, "出库单", printDataSet.Order, printDataSet.Tables);

@@ -370,6 +370,7 @@ namespace RaldeRix.Control
                 case "print":
                     PrintTemplate template = PrintTemplate.Load(settings["template"].ToInteger(), settings["printer"].ToString());
                     var list = GetPackData(ids, template);
+                    if (list == null) break;
                     foreach (PrintData order in list)
                     {
                         PrintTemplate.SimplePrint(template, "装箱单", order.Order, order.Tables);
@@ -669,6 +670,7 @@ namespace RaldeRix.Control
                     {
                         PrintTemplate template = PrintTemplate.Load(printOrder.template, printOrder.printer);
                         var list = GetLogisticsInfoForPack(template, ids, stockOutType);
+                        if (list == null) break;
                         foreach (PrintData order in list)
                         {
                             PrintTemplate.SimplePrint(template, "物流单", order.Order, order.Tables);

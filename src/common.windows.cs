@@ -341,6 +341,8 @@ namespace RaldeRix.Control {
             }
 
             List<PrintData> list = args.GetPrintData(template, doc_orders, args.Other);
+            // The data query has shown its error and handed back null; the preview stays empty.
+            if (list == null) return;
 
             var pr_settings = template.PrinterSetting();
             // Printer sizes are held in tenths of a millimetre; 2100 becomes "210.00mm".
@@ -419,6 +421,7 @@ namespace RaldeRix.Control {
             var doc_orders = args.Orders.GetRange(5, args.Orders.Count - 5);
      
             var list = args.GetPrintData(template, doc_orders, args.Other);
+            if (list == null) return;
             foreach (var orderData in list) {
                 Load(args.Template, width, height, template, null, orderData);
             }
