@@ -379,6 +379,7 @@ namespace RaldeRix.Control
             if (!args.ContainsKey("multiple") || args["multiple"].ToInteger() == 0)
             {
                 Element selected = Q("#owner_list > tr:checked");
+                if (selected == null) return;
                 // In single mode the result is returned through args["owner_id"].
                 args["owner_id"] = selected.RecId().ToInteger();
                 EndDialog();

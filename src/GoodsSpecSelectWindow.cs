@@ -55,6 +55,7 @@ namespace RaldeRix.Control
             if (args.ContainsKey("single"))
             {
                 Element first = Q("#goods_list>tr:checked");
+                if (first == null) return;
                 args["spec_id"] = first.RecId();
                 args["spec_no"] = first.Field("spec_no").GetValue();
                 args["spec_name"] = first.Field("spec_name").GetValue();
