@@ -713,6 +713,7 @@ namespace RaldeRix.Control {
 
 			if (field.Equals("remark")) {
 				S("#goods_list>tr:not([deleted]):not(.header) [field=remark]").SetValue(currentEl.GetValue());
+				S("#goods_list>tr:not([deleted]):not(.header)").SetAttr("changed", "1");
 				return;
 			}
 
