@@ -568,6 +568,7 @@ namespace RaldeRix.Control
             if (e.AttrExists("v"))
             {
                 var rc = e.GetLocation(ElementAreas.ROOT_RELATIVE);
+                caret.Detach();
                 var index = e.Index;
                 // A click on the right half of a token puts the caret after it, and a click on the
                 // left half puts it before.
