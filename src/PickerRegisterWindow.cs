@@ -104,6 +104,7 @@ namespace RaldeRix.Control
                 ShowPickerError("该员工不是拣货员 或者 该拣货员在系统中不存在！", false);
                 Q("#picker_no").SetValue(string.Empty, true);
                 Q("#picker_name").SetValue(string.Empty, true);
+                currentPackagerId = 0;
                 Q("#picker_no").SetState(ElementState.STATE_FOCUS, 0, true);
                 return;
             }
