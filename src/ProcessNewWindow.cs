@@ -494,6 +494,7 @@ namespace RaldeRix.Control
                         // vanish. They are marked deleted with num 0 so that save sends them as
                         // removals. Rows that were never saved are only tagged bDeleted and
                         // destroyed once allocation succeeds.
+                        element.SetAttr("alloc_num", element.Field("num").StringValue);
                         element.SetAttr("deleted", string.Empty).SetState(0, ElementState.STATE_CHECKED).Field("num").SetValue(0, true);
                     }
                     else
@@ -535,12 +536,19 @@ namespace RaldeRix.Control
                 rows = DB.Rows("stockin_order_alloc_position", new object[] { headerParams, allocMode });
                 //清除所有源行
                 S("#product_list tr[bDeleted]").Destroy();
+                S("#product_list tr[alloc_num]").RemoveAttr("alloc_num");
             }
             catch (DbException ex)
             {
-                // This rolls back the soft deletes made while collecting rows, so the rows
-                // reappear with quantity 0. The quantities are not restored.
-                S("#product_list tr[deleted]").RemoveAttr("deleted");
+                // This rolls back the soft deletes made while collecting rows, with their
+                // quantities.
+                ForEach(element =>
+                {
+                    element.RemoveAttr("deleted");
+                    element.Field("num").SetValue(element.Attr("alloc_num"));
+                    element.RemoveAttr("alloc_num");
+                }, "#product_list tr[alloc_num]");
+                S("#product_list tr[bDeleted]").RemoveAttr("bDeleted");
                 ShowException(ex);
                 return;
             }
@@ -737,6 +745,7 @@ namespace RaldeRix.Control
                 {
                     if (recId > 0 || element.GetData("src_order_detail_id", 0) > 0)
                     {
+                        element.SetAttr("alloc_num", element.Field("num").StringValue);
                         element.SetAttr("deleted", string.Empty).SetState(0, ElementState.STATE_CHECKED).Field("num").SetValue(0, true);
                     }
                     else
@@ -797,10 +806,17 @@ namespace RaldeRix.Control
             {
                 rows = DB.Rows("stockout_order_alloc_position", new object[] { headerParams, allocMode });
                 S("#material_list tr[bDeleted]").Destroy();
+                S("#material_list tr[alloc_num]").RemoveAttr("alloc_num");
             }
             catch (DbException ex)
             {
-                S("#material_list tr[deleted]").RemoveAttr("deleted");
+                ForEach(element =>
+                {
+                    element.RemoveAttr("deleted");
+                    element.Field("num").SetValue(element.Attr("alloc_num"));
+                    element.RemoveAttr("alloc_num");
+                }, "#material_list tr[alloc_num]");
+                S("#material_list tr[bDeleted]").RemoveAttr("bDeleted");
                 ShowException(ex);
                 return;
             }

@@ -352,7 +352,8 @@ namespace RaldeRix.Control {
 				S("#goods_list tr[bDeleted]").Destroy();
 			}
 			catch (DbException ex) {
-				S("#goods_list tr[deleted]").RemoveAttr("deleted");
+				foreach (var markedRow in markedRows) markedRow.RemoveAttr("deleted", true);
+				S("#goods_list tr[bDeleted]").RemoveAttr("bDeleted");
 				this.ShowException(ex);
 				return;
 			}

@@ -257,7 +257,8 @@ namespace RaldeRix.Control
             catch (DbException ex)
             {
                 // 恢复已标记为删除的行
-                S("#goods_list tr[deleted]").RemoveAttr("deleted");
+                foreach (var marked in markedList)
+                    marked.RemoveAttr("deleted", true).RemoveAttr("bDeleted", true);
                 ShowException(ex);
                 return;
             }
