@@ -67,7 +67,8 @@ namespace RaldeRix.Control
         [ClickTR("#order_list")]
         private void OnClickOrderList()
         {
-            int orderId = (int)Q("#order_list>tr:checked").RecId();
+            var checkedTr = Q("#order_list>tr:checked");
+            int orderId = checkedTr == null ? 0 : (int)checkedTr.RecId();
             // A RecId of 0 means no row is checked, so only the note badge is cleared and the tabs
             // are left unbound.
             if (orderId == 0)

@@ -33,7 +33,10 @@ namespace RaldeRix.Control
         private void OnClickStockoutOrderCancelList()
         {
             // Uses the checked row to decide which detail tab content to load.
-            long selectId = this.Q("#stockout_order_cancel_list > tr:checked").RecId();
+            var checkedTr = this.Q("#stockout_order_cancel_list > tr:checked");
+            if (checkedTr == null)
+                return;
+            long selectId = checkedTr.RecId();
             base.BindTab("#bottom_tabs", new Action<string, Element, long>(this.OnBindTab), selectId, new object[0]);
         }
 

@@ -52,7 +52,10 @@ namespace RaldeRix.Control
         [ClickTR("#stockout_pack_list")]
         private void OnClickTrStockoutPackList()
         {
-            long packId = Q("#stockout_pack_list > tr:checked").RecId();
+            var checkedTr = Q("#stockout_pack_list > tr:checked");
+            if (checkedTr == null)
+                return;
+            long packId = checkedTr.RecId();
             BindTab("#bottom_tabs", OnBindTab, packId);
         }
         [Expanded("#bottom_tabs")]
