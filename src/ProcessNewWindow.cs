@@ -2173,6 +2173,7 @@ namespace RaldeRix.Control
         /// <param name="validate">有效天数</param>
         private void caculateExpireDate(Element selectTr, string productDate, int validate)
         {
+            if (productDate == "0000-00-00") return;
             DateTime from = Convert.ToDateTime(productDate);
             string expireDate = "9999-12-31";
             try
@@ -2194,6 +2195,7 @@ namespace RaldeRix.Control
         /// <param name="validate">有效天数</param>
         private void caculateProducDate(Element selectTr, string expireDate, int validate)
         {
+            if (expireDate == "0000-00-00") return;
             DateTime to = Convert.ToDateTime(expireDate);
             string productDate = "0001-01-01";
             try

@@ -895,6 +895,7 @@ namespace RaldeRix.Control
         //计算失效日期
         private void caculateExpireDate(Element selectTr, string productDate, int validate)
         {
+            if (productDate == "0000-00-00") return;
             DateTime start = Convert.ToDateTime(productDate);
             string expireDate = "9999-12-31";
             try
@@ -914,6 +915,7 @@ namespace RaldeRix.Control
         //计算生产日期
         private void caculateProducDate(Element selectTr, string expireDate, int validate)
         {
+            if (expireDate == "0000-00-00") return;
             DateTime end = Convert.ToDateTime(expireDate);
             string productDate = "0001-01-01";
             try
