@@ -540,7 +540,7 @@ namespace RaldeRix.Control
                 }
                 // The brand name is looked up in the cache by brand_id and overwrites whatever the
                 // row held.
-                row["brand_name"] = Model.Cache.GetItem("goods_brand_list2.brand_name", row["brand_id"].ToInteger()).ToString();
+                row["brand_name"] = Model.Cache.GetItem("goods_brand_list2.brand_name", row["brand_id"].ToInteger(), string.Empty).ToString();
 
                 var dict = new Dictionary<string, object> {
                     { "spec_no",        row["spec_no"] },
