@@ -151,7 +151,8 @@ namespace RaldeRix.Control
                     tmp.Q("edit[field='num']").SetValue(tmpNum, true);
                     // Box count follows the quantity divided by the unit ratio, kept to four
                     // places; for example, 30 units at a ratio of 12 shows 2.5000 boxes.
-                    tmp.Field("box_num").SetValue((tmpNum / unitRatio).ToString(4), true);
+                    if (unitRatio != 0)
+                        tmp.Field("box_num").SetValue((tmpNum / unitRatio).ToString(4), true);
                     tmp.RemoveAttr("deleted", true);
                     tmp.SetAttr("changed", "1", true);
                     updateEl = tmp;
@@ -258,7 +259,8 @@ namespace RaldeRix.Control
                 el.Q("[field=" + field + "]").SetValue(tmpNum, true);
                 if (field.Equals("num"))
                 {
-                    el.Field("box_num").SetValue((tmpNum / el.Field("unit_ratio").GetValue().ToDecimal()).ToString(4), true);
+                    if (el.Field("unit_ratio").GetValue().ToDecimal() != 0)
+                        el.Field("box_num").SetValue((tmpNum / el.Field("unit_ratio").GetValue().ToDecimal()).ToString(4), true);
                 }
                 else
                 {
@@ -274,7 +276,8 @@ namespace RaldeRix.Control
         {
             Element tr = e.SelectParent("tr", 0);
             tr.SetAttr("changed", "1", true);
-            tr.Field("box_num").SetValue((tr.Field("num").GetValue().ToDecimal() / tr.Field("unit_ratio").GetValue().ToDecimal()).ToString(4), true);
+            if (tr.Field("unit_ratio").GetValue().ToDecimal() != 0)
+                tr.Field("box_num").SetValue((tr.Field("num").GetValue().ToDecimal() / tr.Field("unit_ratio").GetValue().ToDecimal()).ToString(4), true);
             OnUpdateTotal("all");
         }
 
