@@ -879,6 +879,7 @@ namespace RaldeRix.Control
             }
             if (tr == null)
             {
+                Q("#remark").SetData("trade_id", 0);
                 return null;
             }
             long tradeId = tr.GetData("trade_id", 0L);
