@@ -321,7 +321,7 @@ namespace RaldeRix.Control
             if (Info["freeze_reason"].ToInteger() > 0)
             {
                 Row reason = DB.Row("cfg_oper_reason_get_name", Info["freeze_reason"].ToInteger());
-                ShowErrorMsg("订单: " + Info["src_order_no"].ToString() + " 已经冻结! 冻结原因：" + reason["title"].ToString(), false, 3, true);
+                ShowErrorMsg("订单: " + Info["src_order_no"].ToString() + " 已经冻结! 冻结原因：" + (reason != null ? reason["title"].ToString() : string.Empty), false, 3, true);
                 return false;
             }
             // Bit 1 of consign_status marks an order as already examined.
