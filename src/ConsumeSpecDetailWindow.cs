@@ -32,6 +32,7 @@ namespace RaldeRix.Control
             if (this.args != null && this.args.ContainsKey("consumeId"))
             {
                 Q("#consume_detail").Bind("consume_goods_get", args["consumeId"]);
+                imgUrl = Q("#consume_detail").GetData("img_url", string.Empty);
                 Q("[field='consume_no']").SetState(Htmlayout.ElementState.STATE_DISABLED, 0, true);
                 Q("#btn_create").SetState(Htmlayout.ElementState.STATE_DISABLED, 0, true);
                 gIsDisabled = Q("[field='is_disabled']").BoolValue;
@@ -115,11 +116,8 @@ namespace RaldeRix.Control
                             return;
                         }
                     }
-                    // imgUrl is still empty when the picture was not changed in this dialog, so
-                    // it is passed only when a new picture was chosen.
-                    var update_args = new Dictionary<string, object>() { { "consume_id", args["consumeId"] } };
-                    if (!string.IsNullOrEmpty(imgUrl)) update_args["img_url"] = imgUrl;
-                    Q("#consume_detail").DbUpdate("consume_goods_update", update_args);
+                    // imgUrl holds the loaded picture unless a new one was chosen in this dialog.
+                    Q("#consume_detail").DbUpdate("consume_goods_update", new Dictionary<string, object>() { { "consume_id", args["consumeId"] }, { "img_url", imgUrl} });
                 }
                 else
                 {
