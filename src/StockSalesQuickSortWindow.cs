@@ -411,7 +411,7 @@ namespace RaldeRix.Control {
 
 			//验货数量自动匹配，不允许手输改变
 			if (autoEditable > 0) {
-				tr.Q("td > edit[field='check_num']").SetState(ElementState.STATE_DISABLED, 0, true);
+				tr.Q("td > edit[field='check_num']").SetState(0, ElementState.STATE_DISABLED, true);
 			}
 
 			if (OnCheckStockNum()) {
