@@ -24,8 +24,6 @@ namespace RaldeRix.Control
         private Dictionary<string, object> templates;
         //物流单单品打印
         bool logisticsSinglePrint;
-        //本次打印是否出现数据库错误
-        private bool printFailed;
 
         //工作台号
         private string workbenchNo = string.Empty;
@@ -362,7 +360,6 @@ namespace RaldeRix.Control
             }
             //记录日志开始
             DB.Exec("stock_pick_log_print", pick_id, LOG_TYPE_LOGISTICS, (int)LOG.BEGIN);
-            printFailed = false;
             //物流单
             if (logisticsSinglePrint)
             {
@@ -398,10 +395,6 @@ namespace RaldeRix.Control
                     // in StockoutPrint show.
                     StockoutPrint(pair.Key, pair.Value, 2);
                 }
-            }
-            if (printFailed)
-            {
-                return;
             }
             //记录日志结束
             DB.Exec("stock_pick_log_print", pick_id, LOG_TYPE_LOGISTICS, (int)LOG.END);
@@ -460,7 +453,7 @@ namespace RaldeRix.Control
                 }
                 printer.EndJob();
                 // The print log is written only after the job ends without a database error; a
-                // DbException skips logging, is shown and marks the print as failed.
+                // DbException skips logging and is shown.
                 string stockout_id_list = DB.ImportArray(stockoutIds);
                 //插入打印日志
                 ExternalPrintUtils.InsertPrintLog(stockout_id_list, type, new LogSourceParams() { window = this }, 0);
@@ -468,7 +461,6 @@ namespace RaldeRix.Control
             catch (DbException ex)
             {
                 ShowException(ex);
-                printFailed = true;
                 return;
             }
         }
