@@ -207,7 +207,7 @@ namespace RaldeRix.Control
                 {
                     Element provinceElement = root.Child(i);
                     int province_id = provinceElement.Attr("value").ToInteger();
-                    if (!provinceElement.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && provinceElement.AttrExists("p"))
+                    if (!provinceElement.GetState(ElementState.STATE_CHECKED) && provinceElement.AttrExists("p"))
                     {
                         // 清除
                         DB.Exec("cfg_warehouse_area_delete", warehouseId, province_id, 0, 0);
@@ -231,7 +231,7 @@ namespace RaldeRix.Control
                         {
                             Element cityElement = provinceElement.Child(j);
                             int city_id = cityElement.Attr("value").ToInteger();
-                            if (!cityElement.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && cityElement.AttrExists("p"))
+                            if (!cityElement.GetState(ElementState.STATE_CHECKED) && cityElement.AttrExists("p"))
                             {
                                 // 清除
                                 DB.Exec("cfg_warehouse_area_delete", warehouseId, province_id, city_id, 0);
