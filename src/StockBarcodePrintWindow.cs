@@ -319,7 +319,7 @@ namespace RaldeRix.Control{
 		}
 		[SelectChanged("#printer_list")]
 		void OnPrinterChage(Element e) {
-			LDB.Cfg["stock_barcode_printer_list"] = e.GetValue();
+			LDB.Cfg["stock_barcode_print_printer"] = e.GetValue();
 		}
 		[SelectChanged("#print_template")]
 		void OnTemplateChange(Element e) {

@@ -1198,7 +1198,7 @@ namespace RaldeRix.Control
         [SelectChanged("#printer_list")]
         private void OnPrinterChage(Element e)
         {
-            LDB.Cfg["stock_boxcode_printer_list"] = e.GetValue();
+            LDB.Cfg["stock_boxcode_print_printer"] = e.GetValue();
         }
 
         //打印
