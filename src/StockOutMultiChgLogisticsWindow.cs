@@ -436,9 +436,10 @@ namespace RaldeRix.Control
         void OnChangeLogisticsId()
         {
             // Any change of carrier clears every tracking number. Declining the prompt keeps the
-            // old carrier id, although the dropdown itself is not reset here.
+            // old carrier id, and the dropdown goes back to it.
             if (this.logisticsId != 0 && !this.Confirm("切换物流公司会清除物流单号,是否继续？", "旺店通WMS"))
             {
+                Q("#logistics_select_list").SetValue(this.logisticsId);
                 return;
             }
             S("#trade_list > tr > td[field='logistics_no']").SetValue((string)string.Empty);
