@@ -2449,7 +2449,8 @@ namespace RaldeRix.Control
             if (result == null) return;
 
             // The carrier comes from the first checked box. GetSelectedOrders above has already
-            // required all checked boxes to share it.
+            // required all checked boxes to share it, or its type when the setting allows it; each
+            // box's waybill is requested from its own carrier below.
             Element selectedPack = Q("#stock_pack_list > tr:checked");
             int logisticsId = selectedPack.GetData("logistics_id", 0);
 
@@ -2479,7 +2480,7 @@ namespace RaldeRix.Control
                         // Each fetch is one external call per box without a waybill. Every outcome
                         // is recorded with 1 for success or 0 for failure, and the DB returns the
                         // failures for display.
-                        Row sysExtCmd = DB.Row("sys_ext_cmd", "logistics", "multi_get_waybill", logisticsId, stockoutId, element.Field("pack_no").GetValue());
+                        Row sysExtCmd = DB.Row("sys_ext_cmd", "logistics", "multi_get_waybill", element.GetData("logistics_id", 0), stockoutId, element.Field("pack_no").GetValue());
                         if (sysExtCmd["success"].ToBool())
                         {
                             element.Field("logistics_no").SetValue(sysExtCmd["msg"]);
