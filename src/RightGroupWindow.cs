@@ -566,6 +566,9 @@ namespace RaldeRix.Control
 				// must be rebuilt together, or one list's bits would be lost.
 				if (this.Q("#field_list option[changed]") != null || this.Q("#other_rights_list option[changed]") != null)
 				{
+					// A list without edits is reloaded so its options reflect the stored values.
+					if (this.Q("#field_list option[changed]") == null) this.OnBindTab("field", null, (int)value);
+					if (this.Q("#other_rights_list option[changed]") == null) this.OnBindTab("other_rights", null, (int)value);
 					int rights = 0;
 					this.ForEach(delegate(Element element)
 					{
