@@ -201,6 +201,24 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void UnsalesPickerRegistrationForgetsAPickerWhoseLookupFailed()
+        {
+            var output = Fresh("open UnsalesPickerRegisterWindow",
+                "set #picker_no P1",
+                "reply hr_employee_picker_get {`employee_id`:21,`shortname`:`Amy`}",
+                "click #btn_picker_check",
+                "set #picker_no P9",
+                "click #btn_picker_check",
+                "set #order_no QT1",
+                "click #btn_confirm",
+                "show #txt_error",
+                "close");
+            Clean(output);
+            Assert.Contains("请扫描拣货员", HostFixture.Screen(output, "<div id=\"txt_error\""));
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER stockout_unsales_order_pick_worker_register"));
+        }
+
+        [Fact]
         public void PickingCartsAreAddedUniqueByNumberEditedAndDisabled()
         {
             var output = Lines("open PickingCarQueryWindow",
@@ -286,6 +304,21 @@ namespace Wms.Tests
             Assert.Contains("ALERT 仓储管理系统: 无效包装", output);
             // The scanned package heads the list, kept by its spec id, and the dialog ends.
             Assert.Contains("<tr data-rec_id=\"41\"><td field=\"package_name\">Box S</td></tr>", HostFixture.Screen(output, "<table id=\"package_list\""));
+            Assert.Contains("CLOSE ScanManyPackageWindow 1", output);
+        }
+
+        [Fact]
+        public void TheRecommendedPackageIsAddedAfterAnEarlierPackage()
+        {
+            var output = Fresh("reply get_package_by_trade_id [{`package_name`:`Box A`}]",
+                "open ScanManyPackageWindow {`trade_id`:5,`owner_id`:2,`recomand_package_id`:41,`warehouse_id`:1}",
+                "set #edt_scan_no BOX-S",
+                "reply goods_goods_package_get {`spec_id`:41,`NAME`:`Box S`}",
+                "reply sales_trade_ext_get {`recomm_package_source`:1}",
+                "click #btn_input_scan_no",
+                "click #btn_confirm");
+            Clean(output);
+            Assert.Empty(Alerts(output));
             Assert.Contains("CLOSE ScanManyPackageWindow 1", output);
         }
 

@@ -146,6 +146,16 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void AFinishedQuickProductionOrderOpensItsBarcodePrint()
+        {
+            var output = Lines("reply goods_process_query [{`rec_id`:9,`process_no`:`P9`,`status`:28,`process_type`:0}]",
+                "open ProcessMgrWindow", "select \"#process_list > tr[rec_id='9']\"", "click #btn_print_barcode", "close", "close");
+            Clean(output, "NO VIEW");
+            Assert.DoesNotContain("ALERT 仓储管理系统: 只有已完成状态的快速生产可以打印条码", output);
+            Assert.Contains("OPEN ProcessProductBarcodePrintWindow", output);
+        }
+
+        [Fact]
         public void ProductionLinesAreAllocatedPositionsByTheMenusModeOnceTheWarehousesArePicked()
         {
             const string Products = "[{`rec_id`:0,`spec_id`:6,`spec_no`:`P6`,`num`:1,`validity_days`:30,`position_id`:11,`position_no`:`A-11`,`batch_id`:0,`expire_date`:`0000-00-00`,`defect`:0,`error_code`:0},"
@@ -182,6 +192,20 @@ namespace Wms.Tests
                 "menu `#stockin_alloc_position > li[value='2']`", "close");
             Clean(output);
             Assert.Contains("15-production_date:0010-2026-12-01;11-expire_date:0010-2026-12-01;13-validity_days:0000-;", HostFixture.Server(output).Single(l => l.Contains("spec_no:0002-P8")));
+        }
+
+        [Fact]
+        public void AFailedAllocationRestoresTheStoredProductsQuantitiesAndKeepsTheDeletedOneDeleted()
+        {
+            var output = Fresh("reply goods_process_cur_select {`rec_id`:9,`status`:20,`process_type`:0,`owner_id`:4,`out_warehouse_id`:1,`in_warehouse_id`:2,`process_count`:1}",
+                "reply goods_process_get_produce_info [{`rec_id`:31,`spec_id`:6,`spec_no`:`P6`,`num`:2,`total_num`:2},{`rec_id`:32,`spec_id`:8,`spec_no`:`P8`,`num`:3,`total_num`:3}]",
+                "open ProcessNewWindow {`processID`:9,`bomID`:0}", "select \"#product_list > tr[rec_id='32']\"", "dblclick \"#product_list > tr[rec_id='32'] td\"",
+                "reply stockin_order_alloc_position {`error`:1,`message`:`x`}", "menu `#stockin_alloc_position > li[value='2']`", "show #product_list", "close");
+            Clean(output);
+            var rows = Screen(output, "<table id=\"product_list\"").Split(new[] { "<tr " }, StringSplitOptions.None);
+            Assert.Contains("field=\"num\" value=\"2\"", rows.Single(r => r.StartsWith("rec_id=\"31\"")));
+            Assert.DoesNotContain("deleted", rows.Single(r => r.StartsWith("rec_id=\"31\"")));
+            Assert.Contains("deleted", rows.Single(r => r.StartsWith("rec_id=\"32\"")));
         }
 
         [Fact]
@@ -265,6 +289,19 @@ namespace Wms.Tests
             Assert.Contains("SERVER consume_stock_out_insert [\"04-type:0001-1;08-owner_id:0001-4;11-employee_id:0001-8;15-to_warehouse_id:0000-;07-contact:0000-;05-telno:0000-;07-address:0000-;12-logistics_id:0000-;12-logistics_no:0000-;07-flag_id:0000-;06-remark:0000-\",false]", output);
             Assert.Contains("SERVER consume_stock_out_get_by_id [21]", output);
             Assert.Contains("SERVER consume_stock_out_detail_get_by_consumeoutid [21]", output);
+        }
+
+        [Fact]
+        public void ARemarkAppliedToAllRowsOfAStoredStockOutIsSavedWithEveryRow()
+        {
+            var remark = "\"#consume_list > tr[rec_id='41'] [field=remark]\"";
+            var output = Fresh("reply consume_stock_out_get_by_id {`consume_out_id`:5,`type`:1,`status`:5,`owner_id`:4,`employee_id`:8,`$keep`:true}",
+                "reply consume_stock_out_detail_get_by_consumeoutid [{`rec_id`:41,`consume_id`:7,`consume_no`:`C7`,`num`:2},{`rec_id`:42,`consume_id`:8,`consume_no`:`C8`,`num`:3}]",
+                "open ConsumeStockOutWindow {`consumeoutId`:5}", "focus " + remark, "set " + remark + " 急用", "focus #btn_apply_all", "click #btn_apply_all",
+                "reply consume_stock_out_update {`code`:0}", "click #btn_save", "close");
+            Clean(output, "NO VIEW");
+            var rows = HostFixture.Server(output).Single(l => l.StartsWith("SERVER sys_import_tmp"));
+            Assert.Equal(2, rows.Split(new[] { "06-remark:0002-急用" }, StringSplitOptions.None).Length - 1);
         }
 
         [Fact]

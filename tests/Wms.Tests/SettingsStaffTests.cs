@@ -247,6 +247,18 @@ namespace Wms.Tests
             Assert.DoesNotContain(output, l => l.StartsWith("SERVER sys_login_account_delete"));
         }
 
+        [Fact]
+        public void FieldRightsSavedFromOneTabKeepTheOtherTabsStoredRights()
+        {
+            const string rights = "reply hr_employee_field_rights {`field_rights`:512,`group_field_rights`:0,`field_mask`:512}\n";
+            var output = Fresh("reply hr_employee_query [{`rec_id`:5,`user_no`:`E5`,`fullname`:`Amy`}]\nopen EmployeeRightWindow\n" +
+                "select #employee_list>tr[rec_id=5]\n" + rights +
+                "select \"#bottom_tab .strip > [panel=field]\"\ncheck \"#field_list option[value='0']\" on\n" + rights +
+                "click #btn_save\nclose");
+            // Option 9 of the other rights, never shown, stays on beside the field option 0.
+            Assert.Contains("SERVER hr_employee_chg_field_rights [{\"employee_id\":5,\"field_rights\":513,\"field_mask\":771}]", output);
+        }
+
         static string MD5(string s)
         {
             using (var md5 = System.Security.Cryptography.MD5.Create())

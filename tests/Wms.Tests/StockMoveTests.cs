@@ -200,6 +200,19 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void CopyingTheStockIntoAStoredTransferSavesEveryRowWithItsCopiedNumber()
+        {
+            var output = Fresh("reply stock_transfer_get {`status`:20,`mode`:0,`owner_id`:2,`from_warehouse_id`:1,`to_warehouse_id`:4}",
+                "reply stock_transfer_detail_get [{`rec_id`:21,`spec_id`:7,`stock_num`:9,`num`:3},{`rec_id`:22,`spec_id`:8,`stock_num`:5,`num`:1}]",
+                "open StockTransferWindow {`type`:0,`transferId`:8,`status`:20,`warehouseId`:1}",
+                "click #btn_copy_stock", "reply stock_transfer_update {`code`:0}", "click #btn_save", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains("SERVER sys_import_tmp [\"[[21,\\\"07-spec_no:0000-;10-goods_name:0000-;16-from_position_no:0000-;09-stock_num:0001-9;11-to_position:0000-;03-num:0001-9;07-box_num:0000-;06-remark:0000-;07-spec_id:0001-7;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",2],"
+                + "[22,\\\"07-spec_no:0000-;10-goods_name:0000-;16-from_position_no:0000-;09-stock_num:0001-5;11-to_position:0000-;03-num:0001-5;07-box_num:0000-;06-remark:0000-;07-spec_id:0001-8;06-defect:0001-0;08-batch_id:0001-0;11-expire_date:0019-0000-00-00 00:00:00\\\",2]]\"]", output);
+            Assert.Equal(new[] { "保存成功" }, AlertMessages(output));
+        }
+
+        [Fact]
         public void TransferDetailsAreSearchedWithTheGoodsPropertiesAndExported()
         {
             var file = Path.Combine(Path.GetTempPath(), "stock-transfer-" + Guid.NewGuid().ToString("N") + ".csv");
@@ -268,6 +281,18 @@ namespace Wms.Tests
             Assert.Contains("<span id=\"goods_count\">1</span>", output);
         }
 
+        [Fact]
+        public void AnAllocationRefusedForAZeroRowLeavesTheOtherAdjustmentRowsUndeleted()
+        {
+            var output = Fresh("reply stock_position_adjust_get {`status`:20,`owner_id`:2,`warehouse_id`:1,`type`:0}",
+                "reply stock_position_adjust_detail_get [{`rec_id`:31,`spec_id`:7,`num`:3,`to_position`:`B1`},{`rec_id`:32,`spec_id`:8,`num`:0,`to_position`:`B1`}]",
+                "open StockPositionAdjustWindow {`adjustId`:9}", "menu \"#alloc_position > li[value='0']\"",
+                "reply stock_position_adjust_update {`code`:0}", "click #btn_save");
+            Clean(output, "NO VIEW");
+            Assert.Equal(new[] { "货品列表中有数量为0的货品，请填写数量再分配货位", "保存成功" }, AlertMessages(output));
+            Assert.Contains("SERVER sys_import_tmp [\"[]\"]", output);
+        }
+
         // ---- defect transfers ----
 
         const string DefectTransfer = "reply stock_defect_transfer_get {`owner_id`:2,`warehouse_id`:1,`status`:0,`transfer_type`:1,`origin_owner_id`:0,`goods_count`:1,`remark`:`r`}";
@@ -319,6 +344,20 @@ namespace Wms.Tests
                 "open StockSpecDefectTransferNewWindow {`transferId`:12}", "click #btn_save", "close");
             Assert.Equal(new[] { "转换数量不能大于可出库存量" }, AlertMessages(output));
             Assert.DoesNotContain(output, l => l.StartsWith("SERVER stock_defect_transfer_update"));
+        }
+
+        [Fact]
+        public void AFailedPositionAllocationKeepsTheDefectTransferRowsAsTheyWere()
+        {
+            var output = Fresh(DefectTransfer, "reply stock_defect_transfer_detail_new_get_by_transfer_id [{`rec_id`:1,`spec_id`:7,`available_num`:9,`num`:2},{`rec_id`:2,`spec_id`:8,`available_num`:9,`num`:3}]",
+                "open StockSpecDefectTransferNewWindow {`transferId`:12}", "select #goods_list > tr[rec_id=2]", "click #btn_delete",
+                "reply stock_defect_transfer_alloc_position {`error`:1,`message`:`x`}", "menu \"#alloc_position > li[value='0']\"",
+                "show #goods_list", "close");
+            Clean(output, "NO VIEW");
+            Assert.Equal(new[] { "x" }, AlertMessages(output));
+            var goods = Screen(output, "<table id=\"goods_list\"");
+            Assert.Contains("<tr rec_id=\"2\" data-rec_id=\"2\" data-spec_id=\"8\" data-available_num=\"9\" data-num=\"3\" deleted=\"\"", goods);
+            Assert.Contains("<td field=\"num\">2</td>", goods);
         }
 
         // ---- shortage and replenishment ----
