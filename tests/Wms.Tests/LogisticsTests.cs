@@ -581,6 +581,9 @@ namespace Wms.Tests
                 "click #btn_new_order",
                 "set #src_order_type 1",
                 "click #btn_save",
+                "reply stockout_sales_order_select_query [{`rec_id`:31,`stockout_no`:`CK31`,`src_order_type`:1}]",
+                "click #btn_select_order",
+                "dblclick #order_list > tr[rec_id=31]",
                 "set #src_order_type 0",
                 "set [field=logistics_id] 3",
                 "click #btn_save",
@@ -594,7 +597,8 @@ namespace Wms.Tests
                 "ALERT 旺店通WMS: 出库单号不能为空", "ALERT 旺店通WMS: 物流单号不能为空", "ALERT 旺店通WMS: 物流已存在！" },
                 output.Where(l => l.StartsWith("ALERT")));
             // Only the unique bill reached the server, and the dialog stayed open after it failed.
-            Assert.Single(output, l => l.StartsWith("SERVER logistics_info_insert"));
+            // A bill switched to no source after an order was picked is sent without that order.
+            Assert.StartsWith("SERVER logistics_info_insert [0,false,", output.Single(l => l.StartsWith("SERVER logistics_info_insert")));
             Assert.Contains("CLOSE LogisticsInfoEditWindow 2", output);
         }
 

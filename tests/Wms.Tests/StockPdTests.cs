@@ -85,6 +85,18 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void CountEntryRefusesAScanOnAnOrderNotCountedByPosition()
+        {
+            var output = Fresh("reply stock_pd_get {`pd_no`:`PD12`,`warehouse_id`:2,`mode`:0,`owner_id`:4,`status`:30}",
+                "reply stock_pd_detail_get [{`rec_id`:51,`spec_id`:5,`spec_no`:`M5`,`goods_name`:`Wood`,`stock_num`:7}]",
+                "open StockPdEntryWindow {`pdId`:12}", "set #edt_barcode 6901",
+                "reply goods_barcode_get_by_barcode [{`spec_id`:5,`num`:1}]", "click #btn_barcode", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains("SERVER goods_barcode_get_by_barcode [4,\"6901\"]", output);
+            Assert.Equal(new[] { "盘点类型不支持" }, Alerts(output));
+        }
+
+        [Fact]
         public void CountingSheetIsCreatedWithTheCountedDifference()
         {
             var output = Lines("open StockPdCountingQueryWindow", "click #btn_new", "set #warehouse_id 2", "set #owner_id 4", PickWood,

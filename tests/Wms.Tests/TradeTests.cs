@@ -92,6 +92,15 @@ namespace Wms.Tests
             Assert.Equal("bobby", trade["objectNo"]);
             Assert.Equal(2, trade["warehouseId"]);
 
+            // A customer the server does not have still hands the trade back, with no nickname.
+            var unknown = new Dictionary<string, object>();
+            output = RunWith("", "TradeSelectWindow", unknown,
+                "reply sales_trade_query [{`rec_id`:102,`trade_no`:`T102`,`customer_id`:8}]", "click #btn_search",
+                "dblclick #trade_list>tr[rec_id=102]");
+            Clean(output, "NO VIEW");
+            Assert.Equal("CLOSE TradeSelectWindow 1", output.Last());
+            Assert.Equal("", unknown["objectNo"]);
+
             // A trade that a task already names is taken only when the user goes on.
             var task = new Dictionary<string, object>();
             output = RunWith("", "SalesTradeSelectWindow", task,
@@ -158,6 +167,8 @@ namespace Wms.Tests
                 "reply cfg_oper_reason_get_by_class [{`id`:7,`name`:`lack`}]",
                 "click #btn_service_new", "click #btn_save", "set [field=keyword] refund", "click #btn_save",
                 "click \"widget[type=radio][value=0]\"", "select \"#freeze_list option[value=7]\"",
+                "reply cfg_trade_freeze_policy_insert {`error`:101,`message`:`Duplicate entry 'refund' for key 'cfg_trade_freeze_policy_class_and_keyword_and_type'`}",
+                "click #btn_save",
                 "reply cfg_trade_freeze_policy_all [{`rec_id`:5,`keyword`:`urgent`,`is_disabled`:0},{`rec_id`:6,`keyword`:`refund`,`is_disabled`:0}]",
                 "click #btn_save", "show #service_freeze_list",
                 "set [qp=freeze_price] 500", "click #btn_save",
@@ -169,7 +180,9 @@ namespace Wms.Tests
             Assert.Contains("SERVER cfg_trade_freeze_policy_all [1]", output);
             Assert.Contains("TITLE 客服备注策略", output);
             Assert.Equal(new[] { "ALERT 星河仓储: 关键词不能为空", "ALERT 星河仓储: 请选择处理方式" }, output.Where(l => l.StartsWith("ALERT 星河仓储")));
-            Assert.Contains("SERVER cfg_trade_freeze_policy_insert [1,\"refund\",7,0,0,0]", output);
+            // A rule that already exists is refused and the dialog stays open to be saved again.
+            Assert.Contains("该类型下策略已存在!", AlertMessages(output));
+            Assert.Equal(2, output.Count(l => l == "SERVER cfg_trade_freeze_policy_insert [1,\"refund\",7,0,0,0]"));
             Assert.Contains("rec_id=\"6\"", HostFixture.Screen(output, "<table id=\"service_freeze_list\""));
             // A setting with no value stops the save there.
             Assert.Contains("ALERT 仓储管理系统: 冻结原因不能为空", output);
