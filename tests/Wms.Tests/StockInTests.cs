@@ -102,6 +102,19 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void StockInPositionAllocationStoppedByAZeroRowLeavesTheOtherRowsInTheOrder()
+        {
+            var output = Fresh("reply stockin_order_get_by_stockin_id {`stockin_id`:5,`src_order_type`:2,`status`:20,`owner_id`:1,`warehouse_id`:2,`src_order_id`:3,`goods_count`:5}",
+                "reply stockin_order_detail_new_get_by_stockinid [{`rec_id`:11,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:5,`spec_id`:51},{`rec_id`:12,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:0,`spec_id`:52}]",
+                "open StockInNewWindow {`stockinId`:5}",
+                "menu `#alloc_position > li[value='2']`", "show #goods_list", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains("ALERT 仓储管理系统: 货品列表中有数量为0的货品，请填写数量再分配货位", output);
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER stockin_order_alloc_position"));
+            Assert.DoesNotContain("deleted", HostFixture.Screen(output, "<table id=\"goods_list\""));
+        }
+
+        [Fact]
         public void QualityCheckOfAnOtherStockInTakesItsGoodsAndSavesTheCounts()
         {
             var output = Lines("open QualityNewWindow", "click #btn_select_order", "set #stock_in_type 7",
@@ -192,6 +205,11 @@ namespace Wms.Tests
                 "reply goods_spec_stock_other_in_order {`spec_id`:51,`spec_no`:`S51`,`goods_name`:`Tea`,`unit_ratio`:4}",
                 "click #btn_save", "show #goods_list",
                 "reply stock_other_in_order_insert {`order_id`:41}",
+                "click #btn_save",
+                // The window stays open for the next order, which is a new one.
+                "reply cfg_owner_warehouse_get_byowner2 [{`id`:2,`name`:`WH2`}]",
+                "set #owner_list 1", "set #warehouse_list 2",
+                "reply stock_other_in_order_insert {`order_id`:42}",
                 "click #btn_save", "close");
             Clean(output, "NO VIEW");
             Assert.Contains("SERVER cfg_owner_warehouse_get_byowner2 [1]", output);
@@ -199,7 +217,8 @@ namespace Wms.Tests
             // One piece of a goods of four a box is a quarter box.
             Assert.Contains("field=\"box_num\" value=\"0.2500\"", HostFixture.Screen(output, "<table id=\"goods_list\""));
             Assert.Contains(output, l => l.StartsWith("SERVER sys_import_tmp [\"[[0,") && l.Contains("03-num:0001-1;") && l.Contains("07-spec_id:0002-51"));
-            Assert.Contains("SERVER stock_other_in_order_insert [\"08-owner_id:0001-1;12-warehouse_id:0001-2;11-other_in_no:0000-;06-remark:0000-\",0]", output);
+            Assert.Equal(2, output.Count(l => l == "SERVER stock_other_in_order_insert [\"08-owner_id:0001-1;12-warehouse_id:0001-2;11-other_in_no:0000-;06-remark:0000-\",0]"));
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER stock_other_in_order_update"));
             Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
         }
 
@@ -225,6 +244,21 @@ namespace Wms.Tests
             Assert.Contains("SERVER stockin_pre_order_update [7,\"08-owner_id:0001-1;12-warehouse_id:0001-2;06-remark:0000-\",true]", output);
             Assert.Contains("ALERT 仓储管理系统: 审核成功", output);
             Assert.Equal("CLOSE StockInPreEditWindow 1", output.Last());
+        }
+
+        [Fact]
+        public void PreStockInEditorRefusesToSaveARowWithoutAPosition()
+        {
+            var output = Fresh("reply stockin_pre_order_by_preid {`pre_id`:7,`pre_no`:`YR7`,`status`:20,`owner_id`:1,`warehouse_id`:2,`remark`:``}",
+                "reply stockin_pre_edit_get_by_preid [{`rec_id`:71,`spec_no`:`S1`,`goods_name`:`Tea`,`num`:3,`position_no`:`A-1`,`batch_no`:``,`production_date`:`0000-00-00`,`expire_date`:`0000-00-00`,`validity_days`:0,`spec_id`:51,`position_id`:9,`defect`:0},{`rec_id`:72,`spec_no`:`S2`,`goods_name`:`Cup`,`num`:2,`position_no`:``,`batch_no`:``,`production_date`:`0000-00-00`,`expire_date`:`0000-00-00`,`validity_days`:0,`spec_id`:52,`position_id`:0,`defect`:0}]",
+                "reply cfg_warehouse_position_get_by_warehouse_type [{`id`:9,`name`:`A-1`}]",
+                "open StockInPreEditWindow {`preId`:7}",
+                "reply sys_goods_owner_get {`owner_id`:1,`is_validity_manange`:0}",
+                "reply stockin_pre_order_update {`code`:0}",
+                "click #btn_save", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains("ALERT 仓储管理系统: 入库货位不能为空", output);
+            Assert.DoesNotContain(output, l => l.StartsWith("SERVER stockin_pre_order_update"));
         }
 
         [Fact]
