@@ -258,6 +258,17 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void EditedConsumableKeepsItsStoredPicture()
+        {
+            var output = Lines("reply consume_goods_get {`consume_no`:`H1`,`consume_name`:`T`,`price`:1,`unit_ratio`:1,`is_disabled`:false,`img_url`:`http://img/h1.png`}",
+                "open ConsumeSpecDetailWindow {`consumeId`:7}", "set \"[field=consume_name]\" Tape",
+                "reply consume_goods_update {`affected_rows`:1}", "click #btn_save");
+            Clean(output, "NO VIEW");
+            Assert.Contains("SERVER consume_goods_update [{\"consume_id\":7,\"img_url\":\"http://img/h1.png\"},{\"consume_no\":\"H1\",\"consume_name\":\"Tape\",\"consume_code\":\"\",\"price\":1.0,\"unit_ratio\":1.0,\"is_disabled\":false,\"img_url\":\"http://img/h1.png\"}]", output);
+            Assert.Contains("CLOSE ConsumeSpecDetailWindow 1", output);
+        }
+
+        [Fact]
         public void ConsumablesStockInIsSubmittedWithThePickedLines()
         {
             var output = Lines("open ConsumeStockInWindow", "set #stock_in_type 1",

@@ -282,6 +282,19 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void DecliningTheCarrierSwitchKeepsTheNumberWithTheKeptCarrier()
+        {
+            var output = Lines("open StockOutChgLogisticsAfterConsignWindow",
+                "set #edt_scan_no L5", Shipped5, "reply cfg_logistics_byowner [{`rec_id`:4,`name`:`顺丰`},{`rec_id`:6,`name`:`中通`}]", "click #btn_input_scan_no",
+                "reply cfg_logistics_get {`bill_type`:0,`logistics_type`:2}", "set #logistics_select_list 4",
+                "set [field=logistics_create_no] SF1", "no", "set #logistics_select_list 6",
+                "reply cfg_logistics_get {`bill_type`:0,`logistics_type`:2}", "click #btn_save", "close");
+            Clean(output, "NO VIEW");
+            Assert.Contains("CONFIRM 切换物流公司会清除物流单号,是否继续？ -> no", output);
+            Assert.Contains("SERVER stockout_order_force_chg_logistics [5,4,\"SF1\"]", output);
+        }
+
+        [Fact]
         public void LogisticsChangeRefusesOrdersNotShippedFrozenOrCheckedOutByOthers()
         {
             var output = Lines("open StockOutChgLogisticsAfterConsignWindow",

@@ -72,6 +72,20 @@ namespace Wms.Tests
             Assert.Contains("CLOSE MultiPositionAllocateWindow 1", output);
         }
 
+        [Fact]
+        public void AutoAllocationFillsARowOnlyUpToItsAvailableStock()
+        {
+            var output = Lines("reply stockout_order_detail_position_get2 {`spec_no`:`S7`,`position_no`:`A-09`,`stockout_num`:6}", PositionStock,
+                "open MultiPositionAllocateWindow {`stockout_order_detail_position_id`:40,`stockout_id`:9,`position_id`:19,`expire_date`:``,`batch_id`:0,`spec_id`:7,`warehouseId`:2}",
+                "set [field=reallocate_num] 5", "set \"#position_list > tr[rec_id=11] [field=allocate_num]\" 1",
+                "select #position_list > tr[rec_id=11]", "check \"#position_list > tr[rec_id=12]\" on", "menu #mnu_auto_allocate",
+                "reply stockout_order_detail_appoint_position {`code`:0}", "click #btn_ensure_allocate");
+            Clean(output);
+            Assert.Empty(Alerts(output));
+            Assert.Contains("SERVER sys_import_tmp [\"[[11,\\\"12-allocate_num:0001-3;11-expire_date:0000-;08-batch_id:0001-0\\\"],[12,\\\"12-allocate_num:0001-2;11-expire_date:0000-;08-batch_id:0001-0\\\"]]\"]", output);
+            Assert.Contains("CLOSE MultiPositionAllocateWindow 1", output);
+        }
+
         // ---- containers and workbenches ----
 
         [Fact]
@@ -209,6 +223,20 @@ namespace Wms.Tests
             Clean(output);
             Assert.Equal(new[] { "ALERT 仓储WMS: 请选择仓库" }, Alerts(output));
             Assert.Contains("OPEN WarehousePolicyPriorityWindow", output);
+        }
+
+        [Fact]
+        public void UntickingAProvinceOfAWholeCountryCoverageSavesTheOtherProvinces()
+        {
+            var output = Lines("reply sys_warehouse_query [{`rec_id`:5,`warehouse_no`:`W1`,`name`:`杭州仓`}]",
+                "reply cfg_warehouse_area_get_level2 [{`province_id`:0,`city_id`:0,`level`:0}]", "open WarehousePolicyWindow",
+                "check \"#area_tree option[value='33']\" off", "click #btn_save", "close");
+            Clean(output);
+            var writes = Server(output).Where(l => l.Contains("cfg_warehouse_area_insert") || l.Contains("cfg_warehouse_area_delete")).ToArray();
+            Assert.Equal("SERVER cfg_warehouse_area_delete [5,0,0,0]", writes.FirstOrDefault());
+            Assert.Contains("SERVER cfg_warehouse_area_insert [5,11,0,0]", writes);
+            Assert.DoesNotContain(writes, l => l.StartsWith("SERVER cfg_warehouse_area_insert [5,33,"));
+            Assert.Equal(new[] { "保存成功！" }, AlertMessages(output));
         }
 
         [Fact]
