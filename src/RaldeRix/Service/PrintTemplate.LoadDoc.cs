@@ -2,6 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using RaldeRix.Model;
 using CommonUtil;
+using RaldeRix.Control;
 
 namespace RaldeRix.Service
 {
