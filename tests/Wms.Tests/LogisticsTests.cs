@@ -6,7 +6,7 @@ using static Wms.Tests.HostFixture;
 namespace Wms.Tests
 {
     /// <summary>
-    /// Logistics (batch 11): carriers and their authorizations, fee matching, owner logistics fees, fee accounting, pickers, tracking and its platforms, sending statistics, refund numbers, consign cars, forbidden-carrier policies.
+    /// Logistics: carriers and their authorizations, fee matching, owner logistics fees, fee accounting, pickers, tracking and its platforms, sending statistics, refund numbers, consign cars, forbidden-carrier policies.
     /// </summary>
     [Collection("host")]
     public class LogisticsTests

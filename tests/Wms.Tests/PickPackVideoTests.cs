@@ -6,7 +6,7 @@ using static Wms.Tests.HostFixture;
 namespace Wms.Tests
 {
     /// <summary>
-    /// Picking and packing (batch 16): auto package and scale settings, package rules and policies, owner package fees, performance boards, picker and packer registration, picking carts, pre-packaged policies, many-package scans, and video (servers, subtitles, settings with the camera recorder, recordings).
+    /// Picking and packing: auto package and scale settings, package rules and policies, owner package fees, performance boards, picker and packer registration, picking carts, pre-packaged policies, many-package scans, and video (servers, subtitles, settings with the camera recorder, recordings).
     /// </summary>
     [Collection("host")]
     public class PickPackVideoTests

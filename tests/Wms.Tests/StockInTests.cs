@@ -7,7 +7,7 @@ using static Wms.Tests.HostFixture;
 namespace Wms.Tests
 {
     /// <summary>
-    /// Stock-in (batch 06): stock-in, purchase, purchase-return, other stock-in, quality and
+    /// Stock-in: stock-in, purchase, purchase-return, other stock-in, quality and
     /// arrival lists; the stock-in, arrival, quality and other stock-in editors with their source
     /// order pickers; pre-entry, batch purchase scanning, smart refund, exports and fee policies.
     /// </summary>

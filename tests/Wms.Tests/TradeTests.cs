@@ -7,7 +7,7 @@ using static Wms.Tests.HostFixture;
 namespace Wms.Tests
 {
     /// <summary>
-    /// Trade (batch 12): the trade list and trade management, the trade pickers and the order
+    /// Trade: the trade list and trade management, the trade pickers and the order
     /// modify, block reason, split and freeze policies, and the examine performance screen.
     /// </summary>
     [Collection("host")]

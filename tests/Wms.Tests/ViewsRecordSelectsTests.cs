@@ -10,7 +10,7 @@ namespace Wms.Tests
     /// carries its id.
     /// </summary>
     [Collection("host")]
-    public class ViewsSelectsSweepTests
+    public class ViewsRecordSelectsTests
     {
         [Fact]
         public void ProductionScreensTakeThePickedOwnerAndOperator()

@@ -5,11 +5,11 @@ using static Wms.Tests.HostFixture;
 namespace Wms.Tests
 {
     /// <summary>
-    /// Jobs that the host's controls stopped: checkmark trees, bound forms' data, empty textareas and
+    /// Jobs that rest on the host's controls: checkmark trees, bound forms' data, empty textareas and
     /// the count cells' number editors.
     /// </summary>
     [Collection("host")]
-    public class HostFixupsTests
+    public class HostControlsTests
     {
         [Fact]
         public void UntickingAFoldersOnlyRightClearsTheFolderForTheEmployeeAndTheGroup()

@@ -7,12 +7,12 @@ using Xunit;
 namespace Wms.Tests
 {
     /// <summary>
-    /// The screens left out of the batches until the print cascade came in: the consign cars with
-    /// their waybill fill, the shops, the non-sales pick lists, the split (pack) orders with their
-    /// waybill numbers, and the unpicked sort summary with its shortage print.
+    /// The consign cars with their waybill fill, the shops, the non-sales pick lists, the split
+    /// (pack) orders with their waybill numbers, and the unpicked sort summary with its shortage
+    /// print.
     /// </summary>
     [Collection("host")]
-    public class LeftoverScreensTests
+    public class ConsignAndSplitOrderTests
     {
         // Scripts are written one command a line, with ` for the JSON quotes.
         static string[] Run(params string[] lines)

@@ -11,7 +11,7 @@ namespace Wms.Tests
     /// Callers and callees that now meet: each screen run with its caller's argument and rows.
     /// </summary>
     [Collection("host")]
-    public class CodeMendsTests
+    public class CallerArgumentsTests
     {
         [Fact]
         public void TheTransferListExportsTheListedTransferDetails()

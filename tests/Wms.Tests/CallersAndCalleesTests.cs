@@ -6,10 +6,10 @@ using static Wms.Tests.HostFixture;
 namespace Wms.Tests
 {
     /// <summary>
-    /// Callers and callees that now meet, and lines restored to the first commit's.
+    /// Callers and callees that meet, and the lines they rest on.
     /// </summary>
     [Collection("host")]
-    public class CodeMends2Tests
+    public class CallersAndCalleesTests
     {
         [Fact]
         public void TaskDetailsAreFilteredByValuesSplitAtTheChosenSeparator()

@@ -6,11 +6,11 @@ using static Wms.Tests.HostFixture;
 namespace Wms.Tests
 {
     /// <summary>
-    /// Views and code that meet after the fix-ups: loaded rows with their editors and columns, the
+    /// Views and code that meet: loaded rows with their editors and columns, the
     /// buttons the code listens to, and commands that refuse instead of throwing.
     /// </summary>
     [Collection("host")]
-    public class ViewsCodeFixupsTests
+    public class ViewsAndCodeTests
     {
         [Fact]
         public void LoadedReasonsCanBeRenamedAndDisabled()
