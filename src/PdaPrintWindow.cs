@@ -561,11 +561,8 @@ namespace RaldeRix.Control
 			picklistTr.Field("picklist_no").SetValue(picklistNo, true);
 			picklistTr.Field("picker_id").SetValue(pickerId, true);
 			picklistTr.Field("print_time").SetValue(Session.Now.ToString("yyyy-MM-dd HH:mm:ss"), true);
-			foreach (var firstRow in rowset)
-			{
-				picklistTr.Field("print_remark").SetValue(firstRow["remark"].ToString(), true);
-				break;
-			}
+			if (rowset.Count > 0)
+				picklistTr.Field("print_remark").SetValue(rowset[0]["remark"].ToString(), true);
 
             stockoutList = new List<long>();
             logisticsMap = new Dictionary<int, List<long>>();

@@ -352,7 +352,7 @@ namespace RaldeRix.Control
 				}
 				// Fills brand_name from the brand cache; a brand id not in the cache gives an
 				// empty name.
-				row["brand_name"] = Convert.ToString(Cache.GetItem("goods_brand_list2.brand_name", row["brand_id"].ToInteger(), null));
+				row["brand_name"] = Cache.GetItem("goods_brand_list2.brand_name", row["brand_id"].ToInteger(), string.Empty);
 				IDictionary<string, object> goodsInfo = new Dictionary<string, object>
 				{
 					{ "spec_no",row["spec_no"]},
