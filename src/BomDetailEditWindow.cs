@@ -176,11 +176,8 @@ namespace RaldeRix.Control
             // without clearing anything.
             if (this.Q("#material_list").ChildrenCount < 2 && this.Q("#product_list").ChildrenCount < 2)
             {
-                // With empty lists, the stored owner follows the selection only for a new bill.
-                if (args["type"].ToInteger() == 0)
-                {
-                    ownerId = Q("#owner_id").IntegerValue;
-                }
+                // With empty lists, the stored owner follows the selection at once.
+                ownerId = Q("#owner_id").IntegerValue;
                 return;
             }
             if (!this.Confirm("更改货主会清空原料与成品列表，是否确认？"))

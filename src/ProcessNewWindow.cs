@@ -1284,9 +1284,9 @@ namespace RaldeRix.Control
                                 cur_check_tr.RemoveAttr("deleted");
                                 int num_indexof = specids.IndexOf(row["spec_id"].ToInteger());
                                 string numNewAdd = nums[num_indexof].ToString();
-                                // The cell is rewritten from the text built here, and the row is
+                                // The picked quantity is added to the cell's, and the row is
                                 // flagged as changed so that save sends it as an update.
-                                string cur_num = cur_check_tr.Q("edit[field='num']").DecimalValue + numNewAdd;
+                                string cur_num = (cur_check_tr.Q("edit[field='num']").DecimalValue + numNewAdd.ToDecimal()).ToString();
                                 cur_check_tr.Field("num").SetValue(cur_num, true);
                                 cur_check_tr.SetAttr("changed", 1, true);
                                 lastTr = cur_check_tr;

@@ -68,6 +68,29 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void EditedBomWithEmptyListsImportsUnderTheOwnerChosenLast()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "wms-bom-" + Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllText(file, "商家编码,数量\nM5,2\n");
+            var output = Fresh("reply goods_bom_get_detail []", "reply goods_bom_get_detail []",
+                "open BomDetailEditWindow {`type`:1,`bom_id`:9,`owner_id`:4,`bom_name`:`B`}",
+                "set #owner_id 5", "file " + file, "click #btn_im_bom", "close");
+            Assert.Contains(output, l => l.StartsWith("SERVER import_goods2 [9,1,0,0,5,"));
+        }
+
+        [Fact]
+        public void MaterialPickedForALiveRowOfTheLookedUpDefectAddsToItsQuantity()
+        {
+            var output = Fresh("reply goods_process_get_detail [{`rec_id`:0,`spec_id`:5,`spec_no`:`M5`,`num`:3,`stock_num`:100,`defect`:1}]",
+                "reply goods_process_get_detail []",
+                "open ProcessNewWindow {`bomID`:3,`processID`:0,`ownerId`:4,`bomName`:`B`,`bomFee`:0,`bomRemark`:``}", "set #sel_outware 1",
+                "reply goods_spec_select [" + Wood + "]", "click #btn_add_material", "select \"#goods_list > tr[rec_id='5']\"", "menu #mnu_select",
+                "reply goods_process_get_goods_info [{`spec_id`:5,`spec_no`:`M5`,`defect`:1,`available_num`:100,`defect_available_num`:5}]",
+                "click #btn_save", "show #material_list", "close");
+            Assert.Contains("field=\"num\" value=\"4\"", Screen(output, "<table id=\"material_list\""));
+        }
+
+        [Fact]
         public void CheckedBomsOfOneOwnerAreProducedTogether()
         {
             var output = Lines("reply goods_bom_query [{`rec_id`:3,`bom_name`:`A`,`owner_id`:4,`is_disabled`:0},{`rec_id`:4,`bom_name`:`B`,`owner_id`:4,`is_disabled`:0}]",
