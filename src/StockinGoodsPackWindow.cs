@@ -45,10 +45,6 @@ namespace RaldeRix.Control
         /// <param name="Params"></param>
         private void BindStockInInfo(Dictionary<string, object> Params)
         {
-            orderId = Params["orderId"].ToLong();
-            ownerId = Params["ownerId"].ToInteger();
-            warehouseId = Params["warehouseId"].ToInteger();
-
             //更换选择入库单时，会清空之前加载的数据
             if (Q("#stock_goods_info > tr:not([deleted]):not(.header)") != null)
             {
@@ -57,6 +53,10 @@ namespace RaldeRix.Control
                     return;
                 }
             }
+
+            orderId = Params["orderId"].ToLong();
+            ownerId = Params["ownerId"].ToInteger();
+            warehouseId = Params["warehouseId"].ToInteger();
 
             Q("#edt_order_no").SetValue(Params["orderNo"]);
             // Boxes packed for the previous order are dropped together with its goods.

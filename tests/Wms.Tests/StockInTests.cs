@@ -343,6 +343,9 @@ namespace Wms.Tests
                 "click #btn_select_order",
                 "reply stockin_order_detail_get_by_id [{`rec_id`:1,`spec_no`:`S1`,`goods_name`:`Tea`,`stockin_num`:6,`have_pack_num`:0,`no_pack_num`:6,`num`:4,`spec_id`:51,`position_id`:9,`position_no`:`A-1`}]",
                 "dblclick #stockin_order_list>tr[rec_id=5]",
+                // Another order picked, and its clearing declined: the boxes stay with order 5.
+                "reply stockin_order_query [{`rec_id`:6,`stockin_no`:`RK6`,`owner_id`:3,`warehouse_id`:4}]",
+                "click #btn_select_order", "no", "dblclick #stockin_order_list>tr[rec_id=6]",
                 "click #btn_pack", "show #stock_goods_info", "click #btn_create_boxcode");
             Clean(output, "NO VIEW");
             Assert.Contains("SERVER stockin_order_detail_get_by_id [5]", output);
