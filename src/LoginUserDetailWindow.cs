@@ -32,6 +32,10 @@ namespace RaldeRix.Control {
                         new Dictionary<string,object>{{"employee_id",rec_id},{"is_disabled",is_disabled}});
             }else{
                 //新用户employee_id
+                 if( Field("employee_id").GetValue() == null ){
+                     Alert("请选择员工！");
+                     return;
+                 }
                  rec_id = (int)Field("employee_id").GetValue();
                  DB.Exec("cfg_login_user_whitelist_insert",
                         new Dictionary<string,object>{{"employee_id",rec_id},{"is_disabled",is_disabled}});

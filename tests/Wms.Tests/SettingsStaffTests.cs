@@ -147,11 +147,14 @@ namespace Wms.Tests
                 "select #user_list>tr[rec_id=2]\n" +
                 "reply cfg_login_user_whitelist_get {`employee_id`:2,`is_disabled`:0}\n" +
                 "click #btn_modify_user\ncheck \"#user_info [field=is_disabled]\" on\nclick #btn_save\n" +
+                "click #btn_new_user\nclick #btn_save\nclose\n" +
                 "reply cfg_login_ip_log_get_all [{`rec_id`:1,`ip`:`10.1.1.1`,`fullname`:`amy`}]\n" +
                 "select \"#login_tabs .strip > [panel=login_ip_log]\"\n" +
                 "select #login_ip_log>tr[rec_id=1]\nyes\nclick #btn_add_whitelist\nclose");
             Assert.Contains("SERVER cfg_login_user_whitelist_get [2]", output);
             Assert.Contains("SERVER cfg_login_user_whitelist_update [{\"employee_id\":2,\"is_disabled\":true}]", output);
+            // A new entry needs an employee.
+            Assert.Contains("ALERT 仓储管理系统: 请选择员工！", output);
             Assert.Contains("SERVER cfg_login_ip_whitelist_exists_ip [\"10.1.1.1\"]", output);
             Assert.Contains("SERVER cfg_login_ip_whitelist_insert [\"10.1.1.1\",\"10.1.1.1\",0,0]", output);
         }
