@@ -519,7 +519,7 @@ namespace RaldeRix.Control
         {
             if(videoRecordPlan == 0)
             {
-                saveZalnozaVideoConfig();
+                if (!saveZalnozaVideoConfig()) return;
             }else if(videoRecordPlan == 1)
             {
                 saveHikvisionVideoConfig();
@@ -527,14 +527,14 @@ namespace RaldeRix.Control
             EndDialog(1);
         }
 
-        private void saveZalnozaVideoConfig()
+        private bool saveZalnozaVideoConfig()
         {
             OnClickClose();
 
             // 不提交视频确认
             if (this.Q("#server_id").IntegerValue == 0 && !Confirm("录制的视频将保存在本地，不上传到服务器，确定吗？", "旺店通WMS"))
             {
-                return;
+                return false;
             }
 
             // 如果没有存储路径、服务器改动，就停止当前后台任务(重启视频功能)
@@ -587,6 +587,7 @@ namespace RaldeRix.Control
             {
                 Alert(VideoUtils.VideoGetMsg() + " 请重试！", false, "旺店通WMS");
             }
+            return true;
         }
 
         private void saveHikvisionVideoConfig()

@@ -409,6 +409,14 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void VideoSettingWithNoServerStaysOpenWhenLocalSavingIsDeclined()
+        {
+            var output = Lines("open VideoSettingWindow {}", "no", "click #btn_save", "yes", "click #btn_save");
+            Assert.Equal(new[] { "CONFIRM 录制的视频将保存在本地，不上传到服务器，确定吗？ -> no", "CONFIRM 录制的视频将保存在本地，不上传到服务器，确定吗？ -> yes", "CLOSE VideoSettingWindow 1" },
+                output.Where(l => l.StartsWith("CONFIRM") || l.StartsWith("CLOSE")));
+        }
+
+        [Fact]
         public void VideoManagePlaysBackDownloadsRemarksAndDeletes()
         {
             var output = Lines("reply sys_setting_get {`value`:`1`}",
