@@ -32,7 +32,7 @@ namespace RaldeRix.Control
             Q("#total_num").SetValue(stock_num,true);
             Q("#total_un_pick_num").SetValue(un_pick_num,true);
 
-            Window.SetTimeout(()=> { Q("").SetState(ElementState.STATE_FOCUS); }, 10);
+            Window.SetTimeout(()=> { Q("#btn_ok").SetState(ElementState.STATE_FOCUS); }, 10);
 
         }
         [Click("#btn_ok")]

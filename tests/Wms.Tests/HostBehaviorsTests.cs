@@ -228,12 +228,14 @@ namespace Wms.Tests
                 "open StockSalesSingleSortPrintWindow {`stockoutIds`:[5,6]}", "close",
                 "open StockinBarcodePrintWindow {`spec_ids`:{`51`:2},`printed_num`:{},`warehouse_id`:1,`owner_id`:2}", "close",
                 "open StockSalesSortDetailWindow [{`stockout_no`:`CK1`,`picklist_seq`:`3`,`spec_no`:`S1`,`num`:2,`un_pick_num`:1},{`stockout_no`:`CK1`,`picklist_seq`:`3`,`spec_no`:`S2`,`num`:3,`un_pick_num`:0}]",
-                "show #total_num", "close");
-            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION InvalidCastException"));
+                "show #total_num", "tick", "show #btn_ok", "close");
+            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION"));
             Assert.Contains(output, l => l.StartsWith("SERVER stock_transfer_query [\"14-default_status:0005-10,20;"));
             Assert.Contains("SERVER stockout_order_single_sort_print_query [\"5,6\"]", output);
             Assert.Contains("SERVER sys_import_tmp [\"[[51,2.0,0]]\"]", output);
             Assert.Contains("<input id=\"total_num\" readonly=\"\" value=\"5\">", output);
+            // The sort detail's OK button takes the focus once the window is shown.
+            Assert.Contains("<button id=\"btn_ok\" state=\"focus\">确定</button>", output);
         }
         [Fact]
         public void ProductionOrderListsItsMaterialsByItsId()
