@@ -126,9 +126,18 @@ namespace RaldeRix.Control
             }
             //全部添加
             string qp = ToQueryParam(".flat_bar", "[qp]");
-            // This replaces the group list with every position matching the current filters, not
-            // only the visible page of the search list.
+            // This adds to the group list every position matching the current filters, not only
+            // the visible page of the search list; the positions it held already are kept.
+            List<Element> groupPositions = new List<Element>();
+            Q("#group_pos_list").ForEach(element => groupPositions.Add(element.Clone()), "tr:not(.header)");
             Q("#group_pos_list").DbPageBind("cfg_warehouse_position_query", qp);
+            foreach (Element groupPosition in groupPositions)
+            {
+                if (Q(string.Format("#group_pos_list> tr[rec_id={0}]", groupPosition.RecId())) == null)
+                {
+                    groupPosition.AppendTo(Q("#group_pos_list"), true);
+                }
+            }
             Q("#txt_message").SetValue(string.Empty,true);
         }
         //删除货位
@@ -203,9 +212,10 @@ namespace RaldeRix.Control
             if (tRet == IDOK)
             {
                 List<string> importList = new List<string>();
-                char[] separators = { '\n', ' ', ',', ';' };
-                // separator_index picks from the array with a minus-one offset, so 1 means newline
-                // and 4 means semicolon; carriage returns and newlines always split as well.
+                char[] separators = { '\r', '\n', ' ', ',', ';' };
+                // separator_index picks from the array with a minus-one offset, as the dialog
+                // numbers them: 1 none, 2 newline, 5 semicolon; carriage returns and newlines always
+                // split as well.
                 String[] targets = param["src_tids"].ToString().Split(
                                         new Char[] {separators[param["separator_index"].ToInteger() - 1],
                                                 '\r','\n',}, StringSplitOptions.RemoveEmptyEntries);

@@ -263,6 +263,18 @@ namespace Wms.Tests
         }
 
         [Fact]
+        public void GroupAddsAllFoundPositionsToThoseItHoldsAndSplitsAPastedListBySemicolons()
+        {
+            var output = Lines("reply cfg_warehouse_group_detail_get_by_groupid [{`rec_id`:11,`position_no`:`A-01`}]", Positions,
+                "open GroupAddPositionWindow {`group_id`:3,`group_no`:`G1`,`group_name`:`Fast`}",
+                "reply cfg_warehouse_position_query [{`rec_id`:12,`position_no`:`A-02`}]", "click #pos_add_all", "click #btn_save",
+                "set #sel_warelist 2", "click #btn_search_by_position", "set \"[field=tids_separator]\" 5", "set #src_tids A-01;A-02", "click #btn_save", "close");
+            Clean(output);
+            Assert.Contains("SERVER cfg_warehouse_group_detail_set [\"12,11\",3]", output);
+            Assert.Contains("SERVER sys_import_tmp [\"[\\\"A-01\\\",\\\"A-02\\\"]\"]", output);
+        }
+
+        [Fact]
         public void GroupsAreMadeEditedAndDeleted()
         {
             const string Groups = "reply cfg_warehouse_group_query [{`rec_id`:3,`group_no`:`G1`,`name`:`Fast`}]";
