@@ -216,7 +216,7 @@ namespace RaldeRix.Control
             {
                 // For an order that is already saved, clearing marks rows deleted instead of
                 // removing them, so the deletions reach the server on the next save.
-                goodsList.SetAttr("deleted", string.Empty, true);
+                S("#goods_list > tr:not(.header)").SetAttr("deleted");
             }
             OnUpdateTotal("reset");
         }

@@ -199,13 +199,14 @@ namespace RaldeRix.Control
                    case "start":
                         switch (cur)
                         {
-                            case '(': case ')': case '=': case ',':
+                            case '(': case ')': case ',':
                             case '+': case '-': case '*': case '/':
                             case '%':
                                 AddElement(cur.ToString()); break;
-                            case '<': case '>':
-                                // "<=" and ">=" are read as one token by looking one character
-                                // ahead and skipping it; a lone "<" or ">" stays single.
+                            case '<': case '>': case '=':
+                                // "<=", ">=" and "==" are read as one token by looking one
+                                // character ahead and skipping it; a lone "<", ">" or "=" stays
+                                // single.
                                 if((i + 1 < len) && formulaString[i + 1] == '='){
                                     string op = formulaString.Substring(i, 2);
                                     AddElement(op);

@@ -356,7 +356,7 @@ namespace RaldeRix.Control
         /// <summary>
         /// Turns formula text back into token elements using a small state machine: start, quoted
         /// string, number, or custom name. Single-character operators become tokens at once.
-        /// "&lt;=" and "&gt;=" become one token each, a lone "|" or "&amp;" is rejected, and
+        /// "&lt;=", "&gt;=" and "==" become one token each, a lone "|" or "&amp;" is rejected, and
         /// whitespace is skipped. For example IF(w&gt;=10,"a",2) gives IF ( w &gt;= num10 , str a ,
         /// num2 ).
         /// </summary>
@@ -382,7 +382,6 @@ namespace RaldeRix.Control
                         case ',':
                         case '(':
                         case ')':
-                        case '=':
                         case '*':
                         case '-':
                         case '+':
@@ -393,6 +392,7 @@ namespace RaldeRix.Control
 
                         case '<':
                         case '>':
+                        case '=':
                             if (i + 1 < length && formulaString[i + 1] == '=')
                             {
                                 string ss = formulaString.Substring(i, 2);

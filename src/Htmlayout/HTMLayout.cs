@@ -166,8 +166,9 @@ namespace Htmlayout
             // Focus handlers need the focus group; a Cmd without the matching Code would never be
             // dispatched.
             Code = (uint)EventGroups.HANDLE_FOCUS;
-            // The two focus commands are 32768 and 32769; got and lost differ only by this value.
-            Cmd = 32768u;
+            // The two focus commands are 32768 and 32769 (lost and got, each with the sinking flag);
+            // got and lost differ only by this value.
+            Cmd = 32769u;
         }
     }
 
@@ -177,7 +178,7 @@ namespace Htmlayout
         public LostFocusAttribute(string target) : base(target)
         {
             Code = (uint)EventGroups.HANDLE_FOCUS;
-            Cmd = 32769u;
+            Cmd = 32768u;
         }
     }
 

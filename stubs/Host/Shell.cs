@@ -445,9 +445,9 @@ namespace Host
 
         const uint Behavior_ = 0x100, Mouse = 1, KeyGroup = 2, PopupRequest = 7;
 
-        // Focus events (HANDLE_FOCUS, got 32768 / lost 32769, as the GotFocus/LostFocus handlers
-        // register them): `focus SEL` moves the focus, the element that had it loses it first.
-        const uint FocusGroup = 4, GotFocus = 32768, LostFocus = 32769;
+        // Focus events (HANDLE_FOCUS, got 32769 / lost 32768, as HTMLayout sends them):
+        // `focus SEL` moves the focus, the element that had it loses it first.
+        const uint FocusGroup = 4, GotFocus = 32769, LostFocus = 32768;
         static IntPtr focused;
 
         static void Focus(IntPtr h)

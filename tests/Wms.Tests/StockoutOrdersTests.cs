@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 using static Wms.Tests.HostFixture;
 
@@ -42,6 +43,33 @@ namespace Wms.Tests
             Assert.Contains("ALERT 仓储管理系统: 保存成功", output);
             // Saved: the list is emptied and the window locked until reset.
             Assert.DoesNotContain("data-spec_id", HostFixture.Screen(output, "<table id=\"goods_list\""));
+        }
+
+        const string TwoGoodsPicked = "reply stock_spec_select_mode_expire [{`rec_id`:51,`spec_no`:`S51`,`spec_id`:51,`batch_id`:0,`expire_date`:``,`defect`:0},{`rec_id`:52,`spec_no`:`S52`,`spec_id`:52,`batch_id`:0,`expire_date`:``,`defect`:0}]\n" +
+            "click #btn_add_spec\ncheck `#goods_list>tr[rec_id=51]` on\ncheck `#goods_list>tr[rec_id=52]` on\nmenu #mnu_select\n" +
+            "reply stock_spec_select_mode_multi [{`spec_id`:51,`spec_no`:`S51`,`batch_id`:0,`expire_date`:``,`defect`:0,`unit_ratio`:1,`num`:2},{`spec_id`:52,`spec_no`:`S52`,`batch_id`:0,`expire_date`:``,`defect`:0,`unit_ratio`:1,`num`:5}]\n" +
+            "click #btn_save";
+
+        [Fact]
+        public void OtherStockoutAppliesTheCellLastLeftToAllRows()
+        {
+            var output = Lines("reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "open OtherStockoutNewWindow",
+                "set #owner_id 2", "set #warehouse_id 1", TwoGoodsPicked,
+                "focus `#goods_list > tr[data-spec_id=51] edit[field=num]`", "focus `#goods_list > tr[data-spec_id=52] edit[field=num]`",
+                "click #btn_apply_all", "show #goods_list", "close");
+            Clean(output);
+            Assert.Equal(2, Regex.Matches(Screen(output, "<table id=\"goods_list\""), "field=\"num\" filter=\"number\" value=\"2\"").Count);
+        }
+
+        [Fact]
+        public void OtherStockoutClearedAfterAServerIdDeletesItsRows()
+        {
+            var output = Lines("reply sys_warehouse_list [{`warehouse_id`:1,`name`:`W1`}]", "reply sys_goods_owner_list [{`owner_id`:2,`owner_name`:`O2`}]", "open OtherStockoutNewWindow",
+                "set #owner_id 2", "set #warehouse_id 1", TwoGoodsPicked,
+                "reply stock_other_out_insert {`code`:1,`otherout_id`:12,`rec_id`:0,`error`:`库存不足`}", "click #btn_save", "close",
+                "click #btn_clear", "click #btn_save", "close");
+            Assert.Equal("ALERT 仓储管理系统: 请选择移位货品", Alerts(output).Last());
+            Assert.DoesNotContain("SERVER stock_other_out_update", string.Join("\n", output));
         }
 
         [Fact]
@@ -421,6 +449,19 @@ namespace Wms.Tests
             Assert.Contains("value=\"3.0000\"", HostFixture.Screen(output, "<input field=\"stockout_fee\""));
             Assert.Contains("SERVER owner_stockout_policy_insert [\"11-policy_name:0002-P1;12-warehouse_id:0001-1;08-owner_id:0001-2;13-charging_type:0001-4;18-calc_weight_backup:0000-;10-trunc_mode:0000-;09-policy_id:0001-9;07-formula:0027-IF(weight > 1,weight*2,\\\"x\\\")\"]", output);
             Assert.Equal("CLOSE StockoutOwnerPolicyDetailWindow 1", output.Last());
+        }
+
+        [Fact]
+        public void FeePolicyFormulasReadAnEqualityBackAsOneToken()
+        {
+            var output = Lines("reply formula_template_list []",
+                "reply owner_stockout_policy_get {`policy_name`:`P1`,`warehouse_id`:1,`owner_id`:2,`charging_type`:4,`formula`:`IF(weight == 1,2,3)`}",
+                "open StockoutOwnerPolicyDetailWindow 9", "show #container", "close",
+                "reply owner_stockin_query [{`rec_id`:3,`policy_name`:`P3`,`formula`:`goods_count`}]", "open StockinOwnerPolicyWindow",
+                "reply owner_stockin_policy_get {`policy_id`:3,`policy_name`:`P3`,`owner_id`:1,`warehouse_id`:2,`order_type`:2,`formula`:`IF(weight == 1,2,3)`}",
+                "dblclick #stockin_policy_list>tr[rec_id=3]", "show #container", "close", "close");
+            Clean(output, "NO VIEW");
+            Assert.Equal(2, output.Count(l => l.StartsWith("<div id=\"container\"") && l.Contains("<div v=\"==\" sp=\"\">==</div><div v=\"num\"><text>1</text>")));
         }
 
         [Fact]
