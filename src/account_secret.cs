@@ -180,6 +180,10 @@ namespace RaldeRix.Control {
 
                 } else {
                     //新添加
+                    if( Q("#select_user").GetValue() == null ) {
+                        Alert("请选择员工！");
+                        return;
+                    }
                     int employeeId = (int)Q("#select_user").GetValue();
 
 
@@ -226,6 +230,8 @@ namespace RaldeRix.Control {
             popup.Clear(true);//清除
             //填充数据到popup
             var dict= new Dictionary<string,object>();
+            // No employee chosen yet: the popup stays empty.
+            if( employee == null ) return;
             foreach( var kv in employee ) {
                 var fieldValue = kv.Value.ToString();
                 if( string.IsNullOrEmpty(fieldValue) ) continue;

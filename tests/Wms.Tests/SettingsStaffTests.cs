@@ -102,13 +102,16 @@ namespace Wms.Tests
         {
             const string accounts = "reply sys_login_account_all [{`rec_id`:1,`account`:`admin`},{`rec_id`:7,`account`:`amy`}]\n";
             var output = Lines(accounts + "open LoginAccountWindow\n" +
-                "reply hr_employee_list [{`employee_id`:1,`fullname`:`Boss Wang`}]\nclick #btn_new_account\n" +
+                "reply hr_employee_list [{`employee_id`:1,`fullname`:`Boss Wang`}]\nclick #btn_new_account\nclick #btn_save\n" +
                 "reply hr_employee_get {`employee_id`:1,`employee_no`:`E1`,`shortname`:`boss`,`fullname`:`Boss Wang`,`has_password`:0}\n" +
                 "select \"#select_user option[value='1']\"\nshow #select_account\n" +
                 "select \"#select_account option:nth-child(2)\"\nset #pwd abc12345\nset #pwd_confim abc12345\n" + accounts +
                 "click #btn_save\n" +
                 "select #account_detail>tr[rec_id=1]\nclick #btn_modify_account\n" +
                 "select #account_detail>tr[rec_id=7]\nyes\nclick #btn_del_account\nclose");
+            // Until an employee is chosen the account names are empty and saving asks for one.
+            Assert.DoesNotContain(output, l => l.StartsWith("EXCEPTION"));
+            Assert.Contains("ALERT 仓储管理系统: 请选择员工！", output);
             // The account names offered are the employee's own names.
             Assert.Contains("<option>E1</option><option>boss</option><option>Boss Wang</option>", HostFixture.Screen(output, "<widget type=\"select\" id=\"select_account\""));
             Assert.Contains("SERVER sys_login_account_insert [{\"employee_id\":1,\"account\":\"boss\",\"password\":\"" + MD5("abc12345") + "\"}]", output);
